@@ -1,0 +1,69 @@
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Data.Models;
+using Privobex.BuildMaster.Extensibility.RepositoryMonitors;
+using Privobex.BuildMaster.Web.Controls.LegacyApplicationsTinyMCE;
+using Privobex.BuildMaster.Web.Controls.LegacyConfig;
+using Privobex.BuildMaster.Web.Controls.LegacyRelease;
+using Privobex.BuildMaster.Web.WebApplication.Controls;
+using Privobex.Documentation;
+using Privobex.ExecutionEngine;
+using Privobex.Extensibility.RepositoryMonitors;
+using Privobex.Serialization;
+using Privobex.Serialization.Xml;
+using Privobex.Web;
+using Privobex.Web.Controls;
+using Privobex.Web.Controls.ButtonLinks;
+using Privobex.Web.Controls.Layout;
+using Privobex.Web.Handlers;
+using Privobex.Web.PageFree;
+
+namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.AutomaticBuildTriggers
+{
+    /// <summary>
+    /// The whole page needs Builds_AccessControl.
+    /// </summary>
+    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Builds_AccessControl)]
+    [PageTitle("Automatic Build Triggers")]
+    [AlternateUrl("/administration/repository-monitors")]
+    [AlternateUrl("/administration/webhooks")]
+    [CanonicalUrl("/administration/automatic-build-triggers")]
+    internal sealed class AutomaticBuildTriggersOverviewPage : BuildMasterSimplePage
+    {
+        /// <summary>
+        /// Both alternate URLs resolve to this page, and this builds the canonical one.
+        /// </summary>
+        public static string BuildUrl() => BuildUrl<AutomaticBuildTriggersOverviewPage>();
+
+        protected override void CreateChildControls()
+        {
+            this.MainContent.Add(
+                new BreadcrumbBanner
+                {
+                    {"Admin", AdministrationOverviewPage.BuildUrl()},
+                    {this.Title, string.Empty}
+                },
+                new ContentContainer(
+                    new AutomaticBuildTriggerTable(RefreshRepositoryMonitor) { IncludeInactive = true },
+                    new ActionButtonContainer(
+                        new OpenModalButtonLink(SelectBuildTriggerPage.BuildUrl(), "Create New Build Trigger") { RefreshOnClose = true },
+                        new OpenModalButtonLink(EditRepositoryMonitorPage.BuildUrl(typeof(ScheduledJobMonitor)), "Create New Scheduled Job") { RefreshOnClose = true }
+                    )
+                )
+            );
+        }
+
+        /// <summary>
+        /// This is reachable directly as an AJAX endpoint, so it checks the privilege again rather
+        /// than relying on the page attribute.
+        /// </summary>
+        [AjaxMethod]
+        public static void RefreshRepositoryMonitor(int repositoryMonitorId)
+        {
+            Web.Security.WebUserContext.ValidatePrivileges(Privobex.Security.BuildMasterSecuredTask.Builds_AccessControl);
+            // This only asks the service to run the monitor. The page does not wait for or report
+            // the result.
+            BuildMasterServiceMessenger.RunRepositoryMonitorExecuter(repositoryMonitorId);
+        }
+
+    }
+}

@@ -1,0 +1,66 @@
+using System.Linq;
+using Privobex.Agents;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Web.Security;
+using Privobex.BuildMaster.Web.WebApplication.Controls;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.AutomaticBuildTriggers;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Executions;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Builds;
+using Privobex.BuildMaster.Web.WebApplication.PageFree;
+using Privobex.Security;
+using Privobex.Serialization;
+using Privobex.Web.Controls;
+using Privobex.Web.Controls.ButtonLinks;
+using Privobex.Web.Controls.Layout;
+using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web.Handlers;
+using Privobex.Web.HttpArgs;
+using Privobex.Web.PageFree;
+namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
+{
+    [PageTitle("Automatic Build Triggers")]
+    [ApplicationCanonicalUrl("/automatic-build-triggers")]
+    [SecuredTaskRequired(BuildMasterSecuredTask.ManageDeployment)]
+    internal sealed class ApplicationAutomaticBuildTriggersPage : ApplicationSimplePageBase
+    {
+        public static string BuildUrl(int applicationId) => BuildBaseUrl<ApplicationAutomaticBuildTriggersPage>(applicationId);
+
+        protected override void CreateChildControls()
+        {
+            this.MainContent.Add(
+                new ApplicationNavigationBanner(this.ApplicationId, "Automatic Build Triggers"),
+                new ContentContainer(
+                    new UnderlinedTabs(
+                        new Tab("Builds", ListBuildsPage.BuildUrl(this.ApplicationId)),
+                        new Tab("Triggers", BuildUrl(this.ApplicationId)) {Selected = true },
+                        new Tab("Deployments", ExecutionHistoryPage.BuildUrl(this.ApplicationId)),
+                        new Tab("Unit Tests", BuildTestResultsPage.BuildUrl(this.ApplicationId))
+                    ),
+                    new AutomaticBuildTriggerTable(RefreshRepositoryMonitor)
+                    {
+                        ApplicationId = this.ApplicationId,
+                        HideScope = true,
+                        IncludeInactive = true
+                    },
+                    new ActionButtonContainer(
+                        new OpenModalButtonLink(SelectBuildTriggerPage.BuildUrl(this.ApplicationId), "Create New Build Trigger")
+                        {
+                            RefreshOnClose = true,
+                            Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.CreateUpdateAutomaticBuildTrigger, null, this.ApplicationId) || 
+                                      WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageApplication, null, this.ApplicationId)
+                        }
+                    )
+                )
+            );
+        }
+
+        [AjaxMethod]
+        public static void RefreshRepositoryMonitor(int repositoryMonitorId)
+        {
+            var rm = DB.RepositoryMonitors_GetRepositoryMonitor(repositoryMonitorId).RepositoryMonitors_Extended.FirstOrDefault();
+
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageApplication, rm?.ApplicationGroup_Id, rm?.Application_Id);
+            BuildMasterServiceMessenger.RunRepositoryMonitorExecuter(repositoryMonitorId);
+        }
+    }
+}

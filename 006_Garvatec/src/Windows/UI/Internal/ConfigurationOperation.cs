@@ -1,0 +1,15 @@
+namespace Garvatec.Windows.UI.Internal
+{
+	/// <summary>
+	/// An operation attempted relative to a configuration instance list.
+	/// </summary>
+    internal enum ConfigurationOperation
+    {
+		/// <summary/>
+        Add,
+		/// <summary/>
+        Edit,
+		/// <summary/>
+        Remove
+    }
+}

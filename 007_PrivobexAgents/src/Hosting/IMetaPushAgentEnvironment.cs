@@ -1,0 +1,11 @@
+using Privobex.Agents.Connections;
+
+#nullable enable
+
+namespace Privobex.Agents.Hosting
+{
+    internal interface IMetaPushAgentEnvironment : IMetaAgentEnvironment
+    {
+        void SetConnectionContext(IConnectionContext context);
+    }
+}

@@ -1,0 +1,27 @@
+using System;
+
+namespace Privobex.Agents
+{
+    internal static class MessageTypeCodes
+    {
+        public const int MessageResponse = 0;
+        public const int JobMessage = 1;
+        /// <summary>
+        /// Body includes the updated assemblies.
+        /// </summary>
+        public const int UpdateAgent = 2;
+        /// <summary>
+        /// Requests the agent's working directory which is used by hosted agents. Return value is a String.
+        /// </summary>
+        public const int GetAgentRootPath = 3;
+        /// <summary>
+        /// Immediately returns a true value to verify that the current agent process is running.
+        /// </summary>
+        public const int HealthCheck = 4;
+
+        public const int SetConnectionContext = 5;
+        public const int GetMetaAgentEnvironmentInfo = 6;
+        public const int CreateSession = 7;
+        public const int TerminateSession = 8;
+    }
+}

@@ -1,0 +1,8 @@
+namespace Privobex.Agents
+{
+    public enum PrivobexAgentPlatform
+    {
+        Windows,
+        Linux
+    }
+}

@@ -1,0 +1,9 @@
+using Privobex.Serialization;
+
+namespace Privobex.ServiceMessaging
+{
+    [SlimSerializable]
+    public abstract class ServiceMessage
+    {
+    }
+}
