@@ -8,7 +8,7 @@ using System.Windows.Controls;
 using System.Xml.Linq;
 using TordeLin.Configuration;
 using TordeLin.Data;
-using Privobex.Web;
+using Privobex;
 
 namespace TordeLin.Pages
 {

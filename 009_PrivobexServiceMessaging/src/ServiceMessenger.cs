@@ -92,7 +92,7 @@ namespace Privobex.ServiceMessaging
                 if (string.IsNullOrEmpty(pipeName))
                     throw new ArgumentException("Invalid pipe name.");
 
-                return new ServiceMessengerClient(() => MessengerChannel.ConnectPipeAsync(pipeName), getEncryptionKey);
+                return new ServiceMessengerClient(() => MessengerChannel.ConnectPipeAsync(pipeName), () => getEncryptionKey());
             }
 
             if (endpoint.StartsWith("tcp://"))
@@ -101,7 +101,7 @@ namespace Privobex.ServiceMessaging
                 if (parts.Length != 2 || !int.TryParse(parts[1], out int port))
                     throw new ArgumentException("Invalid TCP/IP address specification.");
 
-                return new ServiceMessengerClient(() => MessengerChannel.ConnectTcpAsync(parts[0], port), getEncryptionKey);
+                return new ServiceMessengerClient(() => MessengerChannel.ConnectTcpAsync(parts[0], port), () => getEncryptionKey());
             }
 
             throw new ArgumentException("Protocol not supported.");
@@ -250,7 +250,7 @@ namespace Privobex.ServiceMessaging
                 lock (this.pendingResponses)
                     this.pendingResponses.Add(id, tcs);
                 await this.SendMessageInternalAsync(id, Serialize(message), cancellationToken).ConfigureAwait(false);
-                return await tcs.Task.ConfigureAwait(false);
+                return await tcs.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
             }
             finally
             {
@@ -295,7 +295,7 @@ namespace Privobex.ServiceMessaging
                     }
                     catch (Exception ex)
                     {
-                        response = new(null, ex);
+                        response = new(null, (ex as System.Reflection.TargetInvocationException)?.InnerException ?? ex);
                     }
                 }
                 else

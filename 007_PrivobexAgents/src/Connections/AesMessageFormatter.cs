@@ -33,7 +33,7 @@ namespace Privobex.Agents.Connections
                 {
                     var output = new MemoryStream();
                     using (var transform = this.encryption.CreateEncryptor())
-                    using (var cs = new CryptoStream(new UndisposableStream(output), transform, CryptoStreamMode.Write))
+                    using (var cs = new CryptoStream(new Privobex.IO.UndisposableStream(output), transform, CryptoStreamMode.Write))
                     {
                         cs.Write(ivBytes, 0, ivBytes.Length);
                         var writer = new BinaryWriter(cs);
@@ -61,7 +61,7 @@ namespace Privobex.Agents.Connections
                 {
                     var output = new MemoryStream();
                     using (var transform = this.encryption.CreateEncryptor())
-                    using (var cs = new CryptoStream(new UndisposableStream(output), transform, CryptoStreamMode.Write))
+                    using (var cs = new CryptoStream(new Privobex.IO.UndisposableStream(output), transform, CryptoStreamMode.Write))
                     {
                         cs.Write(ivBytes, 0, ivBytes.Length);
                         var writer = new BinaryWriter(cs);

@@ -57,7 +57,7 @@ namespace Privobex.Agents.Connections
                 output.Write(ivBytes, 0, 16);
 
                 using (var transform = this.encryption.CreateEncryptor())
-                using (var cs = new CryptoStream(new UndisposableStream(output), transform, CryptoStreamMode.Write))
+                using (var cs = new CryptoStream(new Privobex.IO.UndisposableStream(output), transform, CryptoStreamMode.Write))
                 {
                     var writer = new BinaryWriter(cs);
                     writer.Write(messageTypeCode);

@@ -1,0 +1,10 @@
+namespace Privobex.Diagnostics
+{
+    public enum MessageLevel
+    {
+        Debug,
+        Information,
+        Warning,
+        Error
+    }
+}
