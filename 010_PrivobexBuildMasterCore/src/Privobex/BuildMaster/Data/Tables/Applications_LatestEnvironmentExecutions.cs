@@ -1,0 +1,25 @@
+using System;
+
+namespace Privobex.BuildMaster.Data.Tables
+{
+    /// <summary>A row of the view "Applications_LatestEnvironmentExecutions".</summary>
+    public sealed partial class Applications_LatestEnvironmentExecutions
+    {
+        public int Application_Id { get; set; }
+        public string Application_Name { get; set; }
+        public int? Environment_Id { get; set; }
+        public string Environment_Name { get; set; }
+        public int Execution_Id { get; set; }
+        public int Build_Id { get; set; }
+        public string Build_Number { get; set; }
+        public int? Release_Id { get; set; }
+        public string Release_Number { get; set; }
+        public string Release_Name { get; set; }
+        public string Pipeline_Name { get; set; }
+        public string PipelineStage_Name { get; set; }
+        public string ExecutionRunState_Code { get; set; }
+        public string ExecutionStatus_Code { get; set; }
+        public DateTime ExecutionStart_Date { get; set; }
+        public DateTime? ExecutionEnded_Date { get; set; }
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace Privobex.BuildMaster.Data.Tables
+{
+    /// <summary>A row of the view "BuildArtifacts_Extended".</summary>
+    public sealed partial class BuildArtifacts_Extended
+    {
+        public int Build_Id { get; set; }
+        public string Build_Number { get; set; }
+        public int Application_Id { get; set; }
+        public string Application_Name { get; set; }
+        public int? Release_Id { get; set; }
+        public string Release_Number { get; set; }
+        public string Artifact_Name { get; set; }
+        public string Artifact_Path { get; set; }
+        public int? Deployable_Id { get; set; }
+        public string Deployable_Name { get; set; }
+        public int? AddedToBuildIn_Execution_Id { get; set; }
+        public DateTime Created_Date { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace Privobex.BuildMaster.Data.Tables
+{
+    /// <summary>A row of the table "BuildNotes".</summary>
+    public sealed partial class BuildNotes
+    {
+        public int Build_Id { get; set; }
+        public int BuildNote_Sequence { get; set; }
+        public string Notes_Text { get; set; }
+        public DateTime CreatedOn_Date { get; set; }
+        public string CreatedBy_User_Name { get; set; }
+    }
+}

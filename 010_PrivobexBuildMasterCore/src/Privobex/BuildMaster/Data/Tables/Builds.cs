@@ -1,0 +1,28 @@
+using System;
+
+namespace Privobex.BuildMaster.Data.Tables
+{
+    /// <summary>A row of the table "Builds".</summary>
+    public sealed partial class Builds
+    {
+        public int Build_Id { get; set; }
+        public int Application_Id { get; set; }
+        public int? Release_Id { get; set; }
+        public string Build_Number { get; set; }
+        public int Build_Sequence { get; set; }
+        public string Pipeline_Name { get; set; }
+        public string BuildStatus_Name { get; set; }
+        public string BuildConfiguration_Xml { get; set; }
+        public DateTime? CreatedOn_Date { get; set; }
+        public string CreatedBy_User_Name { get; set; }
+        public DateTime? Rejected_Date { get; set; }
+        public string RejectedBy_User_Name { get; set; }
+        public string Rejection_Notes { get; set; }
+        public string GitRepository_Name { get; set; }
+        public string GitBranch_Name { get; set; }
+        public byte[] GitCommit_Hash { get; set; }
+        public string CIProject_Name { get; set; }
+        public string CIBuild_Id { get; set; }
+        public string DockerRepository_Name { get; set; }
+    }
+}

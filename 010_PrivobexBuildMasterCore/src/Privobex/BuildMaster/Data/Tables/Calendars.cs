@@ -1,0 +1,11 @@
+namespace Privobex.BuildMaster.Data.Tables
+{
+    /// <summary>A row of the table "Calendars".</summary>
+    public sealed partial class Calendars
+    {
+        public int Calendar_Id { get; set; }
+        public string Calendar_Name { get; set; }
+        public string CalendarType_Code { get; set; }
+        public string Principal_Name { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Privobex.BuildMaster.Data.Tables
+{
+    /// <summary>A row of the table "Calendars26".</summary>
+    public sealed partial class Calendars26
+    {
+        public int Calendar_Id { get; set; }
+        public string Calendar_Name { get; set; }
+        public string Calendar_Configuration { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using Privobex.Data;
+
+namespace Privobex.BuildMaster.Data.Tables
+{
+    /// <summary>A row of the table "ClusterNodes".</summary>
+    public sealed partial class ClusterNodes
+    {
+        public int ClusterNode_Id { get; set; }
+        public string Node_Name { get; set; }
+        public string NodeType_Code { get; set; }
+        public string Node_Configuration { get; set; }
+        public string MessengerEndpointAddress_Text { get; set; }
+        public DateTime LastUpdated_Date { get; set; }
+        public YNIndicator Primary_Indicator { get; set; }
+    }
+}

@@ -1,0 +1,23 @@
+using System;
+using Privobex.Data;
+
+namespace Privobex.BuildMaster.Data.Tables
+{
+    /// <summary>A row of the view "ConfigurationFiles_Extended".</summary>
+    public sealed partial class ConfigurationFiles_Extended
+    {
+        public int ConfigurationFile_Id { get; set; }
+        public int? Application_Id { get; set; }
+        public string Application_Name { get; set; }
+        public int? Deployable_Id { get; set; }
+        public string Deployable_Name { get; set; }
+        public string ConfigurationFile_Name { get; set; }
+        public string FilePath_Text { get; set; }
+        public string Description_Text { get; set; }
+        public string ConfigType_Code { get; set; }
+        public string VariableReplacement_Code { get; set; }
+        public YNIndicator Active_Indicator { get; set; }
+        public DateTime? LatestDeployment_DeployedOn_Date { get; set; }
+        public string LatestDeployment_Server_Name { get; set; }
+    }
+}

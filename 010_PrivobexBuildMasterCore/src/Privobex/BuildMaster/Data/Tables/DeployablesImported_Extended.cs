@@ -1,0 +1,12 @@
+namespace Privobex.BuildMaster.Data.Tables
+{
+    /// <summary>A row of the view "DeployablesImported_Extended".</summary>
+    public sealed partial class DeployablesImported_Extended
+    {
+        public int Application_Id { get; set; }
+        public int Deployable_Id { get; set; }
+        public string Deployable_Name { get; set; }
+        public int ImportedFrom_Application_Id { get; set; }
+        public string ImportedFrom_Application_Name { get; set; }
+    }
+}

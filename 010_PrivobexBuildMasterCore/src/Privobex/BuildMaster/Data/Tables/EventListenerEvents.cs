@@ -1,0 +1,9 @@
+namespace Privobex.BuildMaster.Data.Tables
+{
+    /// <summary>A row of the table "EventListenerEvents".</summary>
+    public sealed partial class EventListenerEvents
+    {
+        public int EventListener_Id { get; set; }
+        public string Event_Code { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using Privobex.Data;
+
+namespace Privobex.BuildMaster.Data.Tables
+{
+    /// <summary>A row of the table "EventListeners".</summary>
+    public sealed partial class EventListeners
+    {
+        public int EventListener_Id { get; set; }
+        public string EventListener_Name { get; set; }
+        public string EventListener_Configuration { get; set; }
+        public string Owner_User_Name { get; set; }
+        public YNIndicator Active_Indicator { get; set; }
+    }
+}

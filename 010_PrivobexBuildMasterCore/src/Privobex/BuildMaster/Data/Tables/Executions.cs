@@ -1,0 +1,25 @@
+using System;
+using Privobex.Data;
+
+namespace Privobex.BuildMaster.Data.Tables
+{
+    /// <summary>A row of the table "Executions".</summary>
+    public sealed partial class Executions
+    {
+        public int Execution_Id { get; set; }
+        public string ExecutionMode_Code { get; set; }
+        public string ExecutionRunState_Code { get; set; }
+        public string ExecutionStatus_Code { get; set; }
+        public int? Application_Id { get; set; }
+        public int? Environment_Id { get; set; }
+        public int? ClusterNode_Id { get; set; }
+        public int? Overridden_Execution_Id { get; set; }
+        public YNIndicator HighAvailability_Indicator { get; set; }
+        public DateTime CreatedOn_Date { get; set; }
+        public string CreatedBy_User_Name { get; set; }
+        public DateTime Start_Date { get; set; }
+        public DateTime? End_Date { get; set; }
+        public DateTime? CanceledOn_Date { get; set; }
+        public string CanceledBy_User_Name { get; set; }
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace Privobex.BuildMaster.Data.Tables
+{
+    /// <summary>A row of the view "ReleaseNotes_Extended".</summary>
+    public sealed partial class ReleaseNotes_Extended
+    {
+        public int Release_Id { get; set; }
+        public int ReleaseNote_Sequence { get; set; }
+        public int? Build_Id { get; set; }
+        public string Build_Number { get; set; }
+        public string Notes_Text { get; set; }
+        public DateTime CreatedOn_Date { get; set; }
+        public string CreatedBy_User_Name { get; set; }
+    }
+}

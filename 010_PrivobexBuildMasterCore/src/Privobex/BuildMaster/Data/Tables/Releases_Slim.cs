@@ -1,0 +1,23 @@
+using System;
+
+namespace Privobex.BuildMaster.Data.Tables
+{
+    /// <summary>A row of the view "Releases_Slim".</summary>
+    public sealed partial class Releases_Slim
+    {
+        public int Release_Id { get; set; }
+        public int Application_Id { get; set; }
+        public string Release_Number { get; set; }
+        public string Release_Name { get; set; }
+        public int Release_Sequence { get; set; }
+        public string Pipeline_Name { get; set; }
+        public string ReleaseTemplate_Name { get; set; }
+        public string ReleaseStatus_Name { get; set; }
+        public DateTime? Target_Date { get; set; }
+        public DateTime? CreatedOn_Date { get; set; }
+        public string GitRepository_Name { get; set; }
+        public string GitBranch_Name { get; set; }
+        public string CIProject_Name { get; set; }
+        public string CIScope_Name { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using Privobex.Data;
+
+namespace Privobex.BuildMaster.Data.Tables
+{
+    /// <summary>A row of the table "Tasks".</summary>
+    public sealed partial class Tasks
+    {
+        public int Task_Id { get; set; }
+        public string Task_Name { get; set; }
+        public string Task_Description { get; set; }
+        public YNIndicator Application_Scopeable_Indicator { get; set; }
+        public YNIndicator Environment_Scopeable_Indicator { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+namespace Privobex.BuildMaster.Data.Tables
+{
+    /// <summary>A row of the view "VariableValueRenderers_Extended".</summary>
+    public sealed partial class VariableValueRenderers_Extended
+    {
+        public int VariableValueRenderer_Id { get; set; }
+        public string Variable_Name { get; set; }
+        public int? ApplicationGroup_Id { get; set; }
+        public string ApplicationGroup_Name { get; set; }
+        public int? Application_Id { get; set; }
+        public string Application_Name { get; set; }
+        public string Render_Text { get; set; }
+    }
+}

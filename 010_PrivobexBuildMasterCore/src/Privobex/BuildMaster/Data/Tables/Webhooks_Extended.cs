@@ -1,0 +1,18 @@
+using Privobex.Data;
+
+namespace Privobex.BuildMaster.Data.Tables
+{
+    /// <summary>A row of the view "Webhooks_Extended".</summary>
+    public sealed partial class Webhooks_Extended
+    {
+        public int Webhook_Id { get; set; }
+        public string Webhook_Name { get; set; }
+        public int? Application_Id { get; set; }
+        public string Application_Name { get; set; }
+        public YNIndicator? Application_Active_Indicator { get; set; }
+        public string Plan_Name { get; set; }
+        public string Webhook_Configuration { get; set; }
+        public YNIndicator CreateVariables_Indicator { get; set; }
+        public YNIndicator Active_Indicator { get; set; }
+    }
+}
