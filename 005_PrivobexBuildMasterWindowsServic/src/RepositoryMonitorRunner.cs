@@ -304,7 +304,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
                     // First() throws if the monitor ID does not exist; the exception escapes to
                     // the subtask, since it is outside the per-application try block.
                     monitor = monitors.First();
-                    var properties = AhReflection.GetCustomAttribute<RepositoryMonitorPropertiesAttribute>(Persistence.DeserializeFromPersistedObjectXml<RepositoryMonitor>(monitor.RepositoryMonitor_Configuration, true).GetType()) ?? new RepositoryMonitorPropertiesAttribute();
+                    var properties = CustomAttributeExtensions.GetCustomAttribute<RepositoryMonitorPropertiesAttribute>(Persistence.DeserializeFromPersistedObjectXml<RepositoryMonitor>(monitor.RepositoryMonitor_Configuration, true).GetType()) ?? new RepositoryMonitorPropertiesAttribute();
                     statesByApplication = states.ToLookup(s => s.Application_Id);
                     if (!string.IsNullOrWhiteSpace(monitor.BranchFilter_Text))
                     {

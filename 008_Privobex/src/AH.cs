@@ -48,7 +48,8 @@ namespace Privobex
         public static T? NullIf<T>(this T value, T nullValue) where T : struct => EqualityComparer<T>.Default.Equals(value, nullValue) ? null : value;
 
         public static int? ParseInt(this string value) => int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int result) ? result : null;
-        public static DateTime? ParseDate(string value) => DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var result) ? result : null;
+        public static DateTime SetKind(this DateTime value, DateTimeKind kind) => DateTime.SpecifyKind(value, kind);
+        public static DateTime? ParseDate(string value) => DateTime.TryParse(value, out var result) ? result : null;
 
         /// <summary>
         /// Starts a switch on <paramref name="value"/>; finish it with <see cref="Switcher{TIn, TOut}.End"/>.
@@ -100,7 +101,7 @@ namespace Privobex
             static string Plural(int n, string unit) => n == 1 ? $"1 {unit}" : $"{n} {unit}s";
         }
 
-        public static SecureString CreateSecureString(string value)
+        public static SecureString CreateSecureString(this string value)
         {
             var secure = new SecureString();
             foreach (char c in value ?? string.Empty)

@@ -9,7 +9,7 @@ using Privobex.BuildMaster.Execution;
 using Privobex.BuildMaster.Extensibility.Agents;
 using Privobex.Diagnostics;
 using Privobex.Extensibility.DatabaseConnections;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions;

@@ -723,10 +723,10 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
             /// <summary>
             /// The convenience constructors always use status "E" and log each string as an error.
             /// </summary>
-            public CompletedExecution(int executionId, params string[] errorMessages) : this(executionId, "E", errorMessages.Select(m => new SimpleLogMessage(MessageLevel.Error, m)))
+            public CompletedExecution(int executionId, params string[] errorMessages) : this(executionId, "E", errorMessages.Select(m => new LogMessageEventArgs(MessageLevel.Error, m)))
             {
             }
-            public CompletedExecution(int executionId, IEnumerable<string> errorMessages) : this(executionId, "E", errorMessages.Select(m => new SimpleLogMessage(MessageLevel.Error, m)))
+            public CompletedExecution(int executionId, IEnumerable<string> errorMessages) : this(executionId, "E", errorMessages.Select(m => new LogMessageEventArgs(MessageLevel.Error, m)))
             {
             }
 

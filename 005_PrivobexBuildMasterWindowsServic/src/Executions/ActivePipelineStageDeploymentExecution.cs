@@ -11,7 +11,7 @@ using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecuter;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.Extensibility.RaftRepositories;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using System;
 using System.Data.SqlTypes;
 using System.Linq;

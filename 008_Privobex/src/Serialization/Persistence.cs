@@ -18,7 +18,8 @@ namespace Privobex.Serialization
     /// <summary>
     /// Writes an object's [Persistent] properties as XML and reads them back. The root element is named by the
     /// type's full name and has an Assembly attribute; simple values are attributes named by the property,
-    /// collections and nested objects are child elements named by the property. Null values are left out.
+    /// collections and nested objects are child elements named by the property, holding Item elements for simple
+    /// values and elements named like the root for objects. Null values are left out (an empty Item in a collection).
     /// Encrypted and SecureString values are stored AES-GCM encrypted with this user's persistence key.
     /// </summary>
     public static class Persistence
@@ -26,13 +27,13 @@ namespace Privobex.Serialization
         private const string AssemblyAttribute = "Assembly";
         private const string ItemElement = "Item";
 
-        public static string SerializeToPersistedObjectXml(object obj) => obj == null ? null : WriteObject(XmlConvert.EncodeLocalName(obj.GetType().FullName), obj).ToString(SaveOptions.DisableFormatting);
+        public static string SerializeToPersistedObjectXml(this object obj) => obj == null ? null : WriteObject(XmlConvert.EncodeLocalName(obj.GetType().FullName), obj).ToString(SaveOptions.DisableFormatting);
 
         /// <summary>
         /// Reads the object back; null for empty XML. In safe mode the stored type is looked up only in
         /// assemblies already loaded, so stored data cannot make the process load an assembly.
         /// </summary>
-        public static T DeserializeFromPersistedObjectXml<T>(string xml, bool inSafeMode = false)
+        public static T DeserializeFromPersistedObjectXml<T>(this string xml, bool inSafeMode = false)
         {
             if (string.IsNullOrWhiteSpace(xml))
                 return default;
@@ -99,8 +100,6 @@ namespace Privobex.Serialization
         {
             var type = obj.GetType();
             var element = new XElement(elementName, new XAttribute(AssemblyAttribute, type.Assembly.GetName().Name));
-            if (elementName != XmlConvert.EncodeLocalName(type.FullName))
-                element.Add(new XAttribute("Type", type.FullName));
 
             foreach (var property in GetPersistentProperties(type))
             {
@@ -122,7 +121,7 @@ namespace Privobex.Serialization
             {
                 return new XElement(name, items.Cast<object>().Select(i => i == null ? new XElement(ItemElement)
                     : IsSimple(i.GetType()) ? new XElement(ItemElement, ToText(i, false))
-                    : WriteObject(ItemElement, i)));
+                    : WriteObject(XmlConvert.EncodeLocalName(i.GetType().FullName), i)));
             }
 
             return new XElement(name, WriteObject(XmlConvert.EncodeLocalName(value.GetType().FullName), value));
@@ -158,7 +157,7 @@ namespace Privobex.Serialization
                 return inner == null ? null : ReadObject(inner, ResolveType(inner, inSafeMode) ?? type, inSafeMode);
             }
 
-            var items = element.Elements(ItemElement).Select(e => ReadItem(e, itemType, inSafeMode)).ToList();
+            var items = element.Elements().Select(e => ReadItem(e, itemType, inSafeMode)).ToList();
             if (type.IsArray)
             {
                 var array = Array.CreateInstance(itemType, items.Count);
@@ -177,7 +176,7 @@ namespace Privobex.Serialization
         {
             if (IsSimple(itemType))
                 return element.IsEmpty ? null : FromText(element.Value, itemType, false);
-            if (!element.HasAttributes)
+            if (element.Name == ItemElement)
                 return null;
 
             return ReadObject(element, ResolveType(element, inSafeMode) ?? itemType, inSafeMode);
@@ -191,7 +190,7 @@ namespace Privobex.Serialization
 
         private static Type ResolveType(XElement element, bool inSafeMode)
         {
-            var typeName = (string)element.Attribute("Type") ?? DecodeName(element);
+            var typeName = DecodeName(element);
             var assemblyName = (string)element.Attribute(AssemblyAttribute);
             if (assemblyName == null)
                 return null;
