@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using Garvatec.Analyst.Data;
 using Garvatec.Monitor;
+using Garvatec.Monitor.AddIn.Internal;
 
 namespace Garvatec.Data
 {

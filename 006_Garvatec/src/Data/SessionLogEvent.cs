@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using Garvatec.Analyst.Data;
+using Garvatec.Monitor.AddIn.Internal;
 
 namespace Garvatec.Data
 {
@@ -444,7 +445,7 @@ namespace Garvatec.Data
         /// Adds the metrics from a log message to this event 
         /// </summary>
         /// <param name="message">The message to add</param>
-        public void AddMessage(ReadOnlyLogMessage message)
+        internal void AddMessage(ReadOnlyLogMessage message)
         {
             // Every call counts, with no check that the message belongs to this event or was
             // already added.

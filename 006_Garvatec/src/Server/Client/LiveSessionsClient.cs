@@ -5,6 +5,7 @@ using Garvatec.Analyst.Data;
 using Garvatec.Data;
 using Garvatec.Messaging.Net;
 using Garvatec.Monitor;
+using Garvatec.Monitor.AddIn.Internal;
 
 namespace Garvatec.Server.Client
 {

@@ -160,6 +160,14 @@ namespace Garvatec.Monitor.AddIn.Internal
         }
 
         /// <summary>
+        /// Whether the log message names the method it was written from.
+        /// </summary>
+        public bool HasMethodInfo
+        {
+            get { return !string.IsNullOrEmpty(m_Message.MethodName); }
+        }
+
+        /// <summary>
         /// Whether or not the log message has exception information.
         /// </summary>
         public bool HasException

@@ -1,6 +1,7 @@
 using System;
 
 using Garvatec.Analyst.Data;
+using Garvatec.Data;
 
 namespace Garvatec.Monitor.AddIn.Internal
 {

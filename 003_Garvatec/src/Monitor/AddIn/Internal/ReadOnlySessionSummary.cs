@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Reflection;
 using System.Windows.Forms;
+using Garvatec.Analyst.Data;
 
 // Turn off warnings about missing XML comments
 #pragma warning disable 1591
@@ -13,7 +14,7 @@ namespace Garvatec.Monitor.AddIn.Internal
     /// A wrapper for our internal ISession class that converts all of the access to an IReadOnlySession interface.
     /// </summary>
     [System.Diagnostics.DebuggerDisplay("Id: {Id} Product: {Product} Application: {Application}")]
-    internal class ReadOnlySessionSummary : Garvatec.Analyst.Data.ISessionSummary
+    internal class ReadOnlySessionSummary : Garvatec.Analyst.Data.ISessionSummary, IDynamicData
     {
         /// <summary>
         /// Only the data-row constructor assigns this. It is the source for loading the session and
@@ -151,6 +152,53 @@ namespace Garvatec.Monitor.AddIn.Internal
             m_Properties = summary.Properties;
             // Taken as given rather than derived as in the data-row constructor.
             m_FullyQualifiedUserName = summary.FullyQualifiedUserName;
+        }
+
+        /// <summary>
+        /// A summary of a live session from the header its agent sent; Update takes later headers.
+        /// </summary>
+        internal ReadOnlySessionSummary(SessionHeader header, Garvatec.Data.UserDataPreferences dataPreferences)
+        {
+            m_Id = header.Id;
+            m_ProductName = header.Product;
+            m_ApplicationName = header.Application;
+            m_ApplicationVersion = header.ApplicationVersion;
+            m_UserName = header.UserName;
+            m_UserDomainName = header.UserDomainName;
+            m_HostName = header.HostName;
+            m_FullyQualifiedUserName = string.IsNullOrEmpty(m_UserDomainName) ? m_UserName : m_UserDomainName + @"\" + m_UserName;
+            m_Properties = new Dictionary<string, string>();
+            Update(header, true);
+        }
+
+        /// <summary>
+        /// Takes the caption, status and times of a newer header of the same session, and its message
+        /// counts when includeCounts is set. Returns whether anything changed.
+        /// </summary>
+        internal bool Update(SessionHeader header, bool includeCounts)
+        {
+            if (header.Id != m_Id)
+                throw new ArgumentException("The header is not for this session.", "header");
+
+            bool changed = m_Caption != header.Caption || m_Status != header.Status
+                           || m_StartDateTime != header.StartDateTime || m_EndDateTime != header.EndDateTime;
+            m_Caption = header.Caption;
+            m_Status = header.Status;
+            m_StartDateTime = header.StartDateTime;
+            m_EndDateTime = header.EndDateTime;
+            m_Duration = m_EndDateTime - m_StartDateTime;
+
+            if (includeCounts)
+            {
+                changed = changed || m_MessageCount != header.MessageCount || m_CriticalMessageCount != header.CriticalCount
+                          || m_ErrorMessageCount != header.ErrorCount || m_WarningMessageCount != header.WarningCount;
+                m_MessageCount = header.MessageCount;
+                m_CriticalMessageCount = header.CriticalCount;
+                m_ErrorMessageCount = header.ErrorCount;
+                m_WarningMessageCount = header.WarningCount;
+            }
+
+            return changed;
         }
 
         /// <summary>

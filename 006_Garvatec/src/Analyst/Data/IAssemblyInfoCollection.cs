@@ -1,0 +1,9 @@
+namespace Garvatec.Analyst.Data
+{
+    /// <summary>
+    /// The assemblies of a session.
+    /// </summary>
+    public interface IAssemblyInfoCollection
+    {
+    }
+}

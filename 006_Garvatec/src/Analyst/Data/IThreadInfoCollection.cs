@@ -1,0 +1,9 @@
+namespace Garvatec.Analyst.Data
+{
+    /// <summary>
+    /// The threads of a session.
+    /// </summary>
+    public interface IThreadInfoCollection
+    {
+    }
+}

@@ -1,0 +1,4 @@
+namespace Garvatec.Messaging
+{
+    public delegate void HubConnectionCanConnectEventHandler(object sender, HubConnectionCanConnectEventArgs e);
+}

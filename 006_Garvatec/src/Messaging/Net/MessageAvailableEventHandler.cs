@@ -1,0 +1,4 @@
+namespace Garvatec.Messaging.Net
+{
+    public delegate void MessageAvailableEventHandler(object sender, MessageAvailableEventArgs e);
+}

@@ -1,0 +1,11 @@
+using System.Configuration;
+
+namespace Garvatec.Agent
+{
+    /// <summary>
+    /// The garvatec/networkViewer section.
+    /// </summary>
+    public sealed class NetworkViewerElement : ConfigurationSection
+    {
+    }
+}

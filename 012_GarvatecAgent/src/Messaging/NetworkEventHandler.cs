@@ -1,0 +1,4 @@
+namespace Garvatec.Messaging
+{
+    public delegate void NetworkEventHandler(object sender, NetworkEventArgs e);
+}

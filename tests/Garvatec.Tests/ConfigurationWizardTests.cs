@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Windows.Forms;
+using System.Xml;
+using Garvatec.Windows.UI;
+using Garvatec.Windows.UI.Internal;
+using Xunit;
+
+namespace Garvatec.Tests
+{
+    public sealed class ConfigurationWizardTests : IDisposable
+    {
+        // The request copies the SDK's agent files beside the application and looks for them beside the
+        // running program. The agent is built here; the web agent and the packagers are not, so empty
+        // files stand in for them while the tests run.
+        private static readonly string[] MissingRedistributables = { "Garvatec.Agent.Web.dll", "Garvatec.Packager.exe", "Garvatec.Packager.NET40.exe" };
+
+        private readonly string m_Folder = Path.Combine(Path.GetTempPath(), "garvatec-app-" + Guid.NewGuid().ToString("N"));
+        private readonly List<string> m_StandIns = new List<string>();
+        private readonly string m_Application;
+
+        public ConfigurationWizardTests()
+        {
+            Directory.CreateDirectory(m_Folder);
+            m_Application = Path.Combine(m_Folder, "Sample.exe");
+            File.WriteAllText(m_Application, string.Empty);
+
+            string programFolder = Path.GetDirectoryName(Application.ExecutablePath);
+            foreach (string name in MissingRedistributables)
+            {
+                string path = Path.Combine(programFolder, name);
+                if (!File.Exists(path))
+                {
+                    File.WriteAllText(path, string.Empty);
+                    m_StandIns.Add(path);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (string path in m_StandIns)
+                File.Delete(path);
+            Directory.Delete(m_Folder, true);
+        }
+
+        [Fact]
+        public void Request_adds_edits_and_removes_the_agent_of_an_application()
+        {
+            ConfigurationRequest add = new ConfigurationRequest { TargetFileNamePath = m_Application };
+            Assert.False(add.AgentConfigured);
+            add.Operation = ConfigurationOperation.Add;
+            add.Configuration.Packager.AllowEmail = true;
+            add.Configuration.Packager.DestinationEmailAddress = "support@example.com";
+            add.Configuration.Server.Server = "sessions.example.com";
+            add.Execute();
+
+            Assert.True(File.Exists(Path.Combine(m_Folder, "Garvatec.Agent.dll")));
+            Assert.True(File.Exists(Path.Combine(m_Folder, "Garvatec.Packager.exe")));
+
+            ConfigurationRequest edit = new ConfigurationRequest { TargetFileNamePath = m_Application };
+            Assert.True(edit.AgentConfigured);
+            Assert.Equal("support@example.com", edit.Configuration.Packager.DestinationEmailAddress);
+            Assert.Equal("sessions.example.com", edit.Configuration.Server.Server);
+            edit.Operation = ConfigurationOperation.Edit;
+            edit.Configuration.Email.Server = "smtp.example.com";
+            edit.Execute();
+
+            XmlDocument config = LoadConfig();
+            Assert.Equal("smtp.example.com", config.SelectSingleNode("/configuration/garvatec/email/@server").Value);
+            Assert.Equal(1, config.SelectNodes("/configuration/configSections/sectionGroup[@name='garvatec']").Count);
+            Assert.NotNull(config.SelectSingleNode("/configuration/system.diagnostics/trace/listeners/add[@type='Garvatec.Agent.LogListener, Garvatec.Agent']"));
+
+            ConfigurationRequest remove = new ConfigurationRequest { TargetFileNamePath = m_Application };
+            remove.Operation = ConfigurationOperation.Remove;
+            remove.Execute();
+
+            config = LoadConfig();
+            Assert.Null(config.SelectSingleNode("/configuration/garvatec"));
+            Assert.Null(config.SelectSingleNode("/configuration/configSections/sectionGroup[@name='garvatec']"));
+            Assert.Null(config.SelectSingleNode("/configuration/system.diagnostics/trace/listeners/add"));
+            Assert.False(File.Exists(Path.Combine(m_Folder, "Garvatec.Agent.dll")));
+            Assert.False(new ConfigurationRequest { TargetFileNamePath = m_Application }.AgentConfigured);
+        }
+
+        [Fact]
+        public void Sequencer_skips_the_pages_that_the_packager_settings_rule_out()
+        {
+            ConfigurationRequest request = new ConfigurationRequest { TargetFileNamePath = m_Application, Operation = ConfigurationOperation.Add };
+            WizardEngine engine = new WizardEngine();
+            engine.Pages.AddRange(new IUIWizardInputPage[]
+            {
+                new UIConfigurationApplicationPage(), new UIConfigurationPublisherPage(), new UIConfigurationPackagerPage(),
+                new UIConfigurationServerPage(), new UIConfigurationAutoSendPage(), new UIConfigurationEmailPage()
+            });
+            engine.FinishedPage = new UIConfigurationFinishPage();
+            ConfigurationSequencer sequencer = new ConfigurationSequencer();
+            sequencer.Initialize(engine, request);
+            const int packagerPage = 2, serverPage = 3, emailPage = 5;
+
+            request.Configuration.Packager.AllowServer = true;
+            engine.CurrentPageIndex = packagerPage;
+            Assert.Same(engine.Pages[serverPage], sequencer.MoveNext());
+
+            request.Configuration.Packager.AllowServer = false;
+            request.Configuration.Packager.AllowEmail = true;
+            Assert.Same(engine.Pages[emailPage], sequencer.MoveNext());
+            engine.CurrentPageIndex = emailPage;
+            Assert.Same(engine.Pages[packagerPage], sequencer.MovePrevious());
+
+            request.Configuration.Packager.AllowEmail = false;
+            engine.CurrentPageIndex = packagerPage;
+            Assert.Same(engine.FinishedPage, sequencer.MoveNext());
+
+            request.Operation = ConfigurationOperation.Remove;
+            engine.CurrentPageIndex = 0;
+            Assert.Same(engine.FinishedPage, sequencer.MoveNext());
+            Assert.Null(sequencer.MovePrevious());
+        }
+
+        private XmlDocument LoadConfig()
+        {
+            XmlDocument config = new XmlDocument();
+            config.Load(m_Application + ".config");
+            return config;
+        }
+    }
+}
