@@ -13,5 +13,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public string User_Name { get; set; }
         public string Requirement_Description { get; set; }
         public DateTime Approved_Date { get; set; }
+        public string Comments_Text { get; set; }
     }
 }
