@@ -196,7 +196,9 @@ public abstract class BuildMasterDatabaseContext : IDisposable, IAsyncDisposable
         Enum e => Convert.ToInt32(e),
         VarBinaryInput b => (object)b.Bytes ?? DBNull.Value,
         char c => c.ToString(),
-        string or bool or byte or short or int or long or float or double or decimal or DateTime or DateTimeOffset or TimeSpan or Guid or byte[] => value,
+        // the routines take timestamp (without time zone): Npgsql would send a UTC DateTime as timestamptz
+        DateTime d => DateTime.SpecifyKind(d, DateTimeKind.Unspecified),
+        string or bool or byte or short or int or long or float or double or decimal or DateTimeOffset or TimeSpan or Guid or byte[] => value,
         XNode x => x.ToString(),
         _ => value.ToString()
     };
