@@ -4,6 +4,7 @@ namespace Privobex.BuildMaster.Data.Tables
     public sealed partial class BuildOutputs
     {
         public int Execution_Id { get; set; }
+        public int Output_Sequence { get; set; }
         public string OutputType_Code { get; set; }
         public byte[] Output_Bytes { get; set; }
     }
