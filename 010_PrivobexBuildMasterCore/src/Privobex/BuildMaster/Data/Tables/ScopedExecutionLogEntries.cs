@@ -2,8 +2,8 @@ using System;
 
 namespace Privobex.BuildMaster.Data.Tables
 {
-    /// <summary>A row of the table "ExecutionLogEntries".</summary>
-    public sealed partial class ExecutionLogEntries
+    /// <summary>A row of the table "ExecutionLogEntries", under the name the code reads it by.</summary>
+    public sealed partial class ScopedExecutionLogEntries
     {
         public int Execution_Id { get; set; }
         public int LogEntry_Sequence { get; set; }

@@ -1,0 +1,46 @@
+-- The built-in tasks (BuildMasterSecuredTask: Task_Id is the enum value, Task_Name its name) with the
+-- scopes a privilege for them may have. Security_GetTasks returns them and resetadminpassword
+-- grants them all to the Administer role.
+
+INSERT INTO "Tasks" ("Task_Id", "Task_Name", "Task_Description", "Application_Scopeable_Indicator", "Environment_Scopeable_Indicator")
+VALUES
+    (1, 'Admin_ConfigureBuildMaster', 'Change the global settings, extensions, licensing, service, cluster and database.', 'N', 'N'),
+    (2, 'Admin_ManageSecurity', 'Manage users, groups, tasks, privileges, user directories and API keys.', 'N', 'N'),
+    (10, 'Applications_ViewApplication', 'View applications and their overview.', 'Y', 'N'),
+    (11, 'Applications_ManageApplication', 'Change an application''s settings, deployables, variables and templates.', 'Y', 'N'),
+    (12, 'Applications_CreateApplication', 'Create, import and clone applications.', 'N', 'N'),
+    (20, 'Builds_ViewBuild', 'View builds, their artifacts, packages and test results.', 'Y', 'N'),
+    (21, 'Builds_CreateBuild', 'Create builds.', 'Y', 'N'),
+    (22, 'Builds_ManageBuild', 'Edit builds, their status, variables and artifacts, and purge them.', 'Y', 'N'),
+    (23, 'Builds_DeployBuild', 'Deploy builds to pipeline stages, approve and reject them.', 'Y', 'Y'),
+    (30, 'Releases_ViewRelease', 'View releases.', 'Y', 'N'),
+    (31, 'Releases_ManageRelease', 'Create, edit, cancel and purge releases, their notes, variables and templates.', 'Y', 'N'),
+    (40, 'Pipelines_ViewPipeline', 'View pipelines.', 'Y', 'N'),
+    (41, 'Pipelines_ManagePipeline', 'Create and edit pipelines, stages and gates.', 'Y', 'N'),
+    (50, 'Executions_ViewExecution', 'View executions and their logs.', 'Y', 'Y'),
+    (51, 'Executions_ManageExecution', 'Cancel, re-run and change the status of executions, and perform manual actions.', 'Y', 'Y'),
+    (52, 'Executions_ViewDebugLogs', 'View the debug-level entries of execution logs.', 'Y', 'Y'),
+    (60, 'Infrastructure_ViewInfrastructure', 'View servers, server roles and environments.', 'N', 'Y'),
+    (61, 'Infrastructure_ManageInfrastructure', 'Manage servers, agents, server roles and environments.', 'N', 'Y'),
+    (70, 'Credentials_ViewCredentials', 'View credentials and secure resources.', 'Y', 'Y'),
+    (71, 'Credentials_ManageCredentials', 'Create, edit and delete credentials and secure resources.', 'Y', 'Y'),
+    (72, 'Credentials_ViewPasswords', 'View the secret fields of credentials.', 'Y', 'Y'),
+    (80, 'Variables_ManageGlobalVariables', 'Manage global variables and variable value renderers.', 'N', 'N'),
+    (90, 'ConfigurationFiles_ViewConfigurationFiles', 'View configuration files.', 'Y', 'Y'),
+    (91, 'ConfigurationFiles_ManageConfigurationFiles', 'Create and edit configuration files.', 'Y', 'Y'),
+    (92, 'ConfigurationFiles_DeployConfigurationFiles', 'Deploy configuration files.', 'Y', 'Y'),
+    (100, 'Scripts_ViewScripts', 'View scripts and text templates.', 'Y', 'N'),
+    (101, 'Scripts_ManageScripts', 'Create and edit scripts, plans and text templates.', 'Y', 'N'),
+    (110, 'Rafts_ViewRafts', 'View rafts and their items.', 'Y', 'N'),
+    (111, 'Rafts_ManageRafts', 'Manage rafts and their items.', 'Y', 'N'),
+    (120, 'DatabaseChangeScripts_ViewChangeScripts', 'View and download database change scripts.', 'Y', 'Y'),
+    (121, 'DatabaseChangeScripts_ManageChangeScripts', 'Create and edit database change scripts and connections.', 'Y', 'N'),
+    (122, 'DatabaseChangeScripts_ExecuteChangeScripts', 'Run database change scripts.', 'Y', 'Y'),
+    (130, 'Issues_ViewIssues', 'View issues.', 'Y', 'N'),
+    (131, 'Issues_ManageIssues', 'Edit issues, issue sources and issue trackers.', 'Y', 'N'),
+    (140, 'Connections_ViewConnections', 'Browse Git repositories and CI servers.', 'Y', 'N'),
+    (141, 'Connections_ManageConnections', 'Manage Git, CI, issue tracker and other connections.', 'Y', 'N'),
+    (150, 'Monitors_ViewMonitors', 'View repository and resource monitors.', 'Y', 'N'),
+    (151, 'Monitors_ManageMonitors', 'Manage repository and resource monitors, build triggers, scheduled jobs and webhooks.', 'Y', 'N')
+ON CONFLICT ("Task_Id") DO UPDATE SET "Task_Name" = EXCLUDED."Task_Name", "Task_Description" = EXCLUDED."Task_Description",
+    "Application_Scopeable_Indicator" = EXCLUDED."Application_Scopeable_Indicator", "Environment_Scopeable_Indicator" = EXCLUDED."Environment_Scopeable_Indicator";
