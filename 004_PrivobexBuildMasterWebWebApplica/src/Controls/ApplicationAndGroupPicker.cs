@@ -62,14 +62,14 @@ internal sealed class ApplicationAndGroupPicker : SelectList
             // under its own option group.
             ddlApplicationsAndGroups.Items.AddRange(
                 from a in ApplicationCache.GetApplications(false)
-                where !lockApplications || WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageApplicationSettings, applicationId: a.Application_Id)
+                where !lockApplications || WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ManageApplication, applicationId: a.Application_Id)
                 orderby a.Application_Name
                 select new SelectListItem(a.Application_Name, $"A{a.Application_Id}", false, "Applications")
             );
 
             ddlApplicationsAndGroups.Items.AddRange(
                 from g in await db.ApplicationGroups_GetApplicationGroupsAsync()
-                where !lockApplications || WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageApplicationSettings, applicationGroupId: g.ApplicationGroup_Id)
+                where !lockApplications || WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ManageApplication, applicationGroupId: g.ApplicationGroup_Id)
                 orderby g.ApplicationGroup_Name
                 select new SelectListItem(g.ApplicationGroup_Name, $"G{g.ApplicationGroup_Id}", false, "Groups")
             );

@@ -13,7 +13,7 @@ internal sealed class ApplicationPicker : SimplePageControl
     {
         ddlApplications = new Select2(
             from a in ApplicationCache.GetApplications(false)
-            where WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageApplicationSettings, applicationId: a.Application_Id)
+            where WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ManageApplication, applicationId: a.Application_Id)
             orderby a.ApplicationGroup_Name, a.Application_Name
             select new Option(a.Application_Name, a.Application_Id.ToString())
             {

@@ -15,7 +15,7 @@ internal sealed class ApplicationPickerOfTheOld : SelectList, ISimplePostControl
     {
         this.Items.AddRange(
             from a in ApplicationCache.GetApplications(false)
-            where WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageApplicationSettings, applicationId: a.Application_Id)
+            where WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ManageApplication, applicationId: a.Application_Id)
             orderby a.ApplicationGroup_Name, a.Application_Name
             select new SelectListItem(
                 a.Application_Name,

@@ -1,3 +1,4 @@
+using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 

@@ -27,7 +27,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
             {
                 // Children of a hidden environment are skipped too, even if the user may manage
                 // them.
-                if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageInfrastructure, node.Environment.Environment_Id, null, null, null))
+                if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, node.Environment.Environment_Id, null, null, null))
                 {
                     // The parent's name is the item's group label; root-level items get null.
                     this.Items.Add(new SelectListItem(node.Environment.Environment_Name, node.Environment.Environment_Id.ToString(), false, root.Environment?.Environment_Name));

@@ -5,7 +5,7 @@ using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Pages;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 using Privobex.Diagnostics;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web;
@@ -36,7 +36,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
             // first, then by group name and application name.
             var applications = ApplicationCache.GetApplications()
                 .Where(a => string.IsNullOrEmpty(searchTerm) || a.Application_Name.Contains(searchTerm, StringComparison.OrdinalIgnoreCase) || (a.ApplicationGroup_Name?.Contains(searchTerm, StringComparison.OrdinalIgnoreCase) ?? false))
-                .Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageArtifacts, a.ApplicationGroup_Id, a.Application_Id, null, null))
+                .Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_ManageBuild, a.ApplicationGroup_Id, a.Application_Id, null, null))
                 .OrderBy(a => a.ApplicationGroup_Id != null ? 1 : 0)
                 .ThenBy(a => a.ApplicationGroup_Name)
                 .ThenBy(a => a.Application_Name);
@@ -71,7 +71,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
                 selected_icon = this.ApplicationId == null ? null : new ApplicationIcon(this.ApplicationId.Value, ApplicationIconSize.Icon14).ToString(),
 
                 all_apps_url = AllApplicationsPage.BuildUrl(),
-                create_new_url = WebUserContext.CanPerformTask(BuildMasterSecuredTask.CreateApplication, null, null, null, null) ? CreateApplicationPage.BuildUrl() : null,
+                create_new_url = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_CreateApplication, null, null, null, null) ? CreateApplicationPage.BuildUrl() : null,
                 can_favorite = true
             });
 

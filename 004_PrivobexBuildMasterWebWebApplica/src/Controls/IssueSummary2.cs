@@ -34,7 +34,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
             if (!appConfig.DisplayIssues)
                 return;
 
-            bool canManageIssues = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageIssues, applicationId: application.Application_Id);
+            bool canManageIssues = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Issues_ManageIssues, applicationId: application.Application_Id);
             bool canAddIssues = canManageIssues && appConfig.AllowBuildMasterIssues;
 
             var heading = new TitledContainerHeading("Issues");
@@ -148,7 +148,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
 
                 var userContext = UserContext.Current;
                 var appConfig = ApplicationConfiguration.TryCreate(ApplicationCache.GetApplication(applicationId)) ?? new ApplicationConfiguration();
-                bool canManage = userContext.CanPerformTask(BuildMasterSecuredTask.ManageIssues, applicationId: applicationId);
+                bool canManage = userContext.CanPerformTask(BuildMasterSecuredTask.Issues_ManageIssues, applicationId: applicationId);
                 bool canAddIssues = canManage && appConfig.AllowBuildMasterIssues;
 
                 var issues = await DB.Issues_GetIssuesAsync(applicationId, releaseNumber);

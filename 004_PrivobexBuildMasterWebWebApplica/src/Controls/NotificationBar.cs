@@ -144,7 +144,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
 
             if ((bool?)alerts.Attribute("ExtUpdateReminder") == true)
             {
-                if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.ExtensionsUpdateCheck))
+                if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Admin_ConfigureBuildMaster))
                 {
                     notifications.Add(new Notification(NotificationType.update, InfoBlock.Success(new A(ExtensionsOverviewPage.BuildUrl(), "There are extension updates available for download.")) ));
                 }
@@ -211,7 +211,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
                     ReleaseName = e.Attribute("ReleaseName")?.Value,
                     PipelineStageName = (string?)e.Attribute("PipelineStageName")
                 } into e
-                where WebUserContext.CanPerformTask(BuildMasterSecuredTask.DeployToPipelineStage, null, e.ApplicationId)
+                where WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_DeployBuild, null, e.ApplicationId)
                 select e;
 
             var rexecs = runningExecutions.ToList();

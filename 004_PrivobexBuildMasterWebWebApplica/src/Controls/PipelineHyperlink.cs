@@ -37,7 +37,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
                     Style = string.IsNullOrEmpty(info.Pipeline.Color) ? null : $"background-color: {info.Pipeline.Color}; color: {info.Pipeline.Color.GetContrastingTextColor()}",
                     Href = PipelineOverviewPage.BuildUrl(info.PipelineId, context),
                     Text = name,
-                    Tasks = new[] { Privobex.Security.BuildMasterSecuredTask.Pipelines_Create, Privobex.Security.BuildMasterSecuredTask.Pipelines_View },
+                    Tasks = new[] { Privobex.Security.BuildMasterSecuredTask.Pipelines_ManagePipeline, Privobex.Security.BuildMasterSecuredTask.Pipelines_ViewPipeline },
                     TaskMode = SecuredLink.TaskValidationMode.Any,
                     ApplicationId = info.PipelineId.ApplicationId,
                     Visible = true

@@ -52,7 +52,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
             await base.InitializeAsync();
 
             var rows = Releases.Where(
-                r => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_View, applicationId: r.Application_Id)
+                r => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ViewRelease, applicationId: r.Application_Id)
                 ).Select(
                 r => new StyledTableRow(
                 new StyledTableCell(
@@ -62,7 +62,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
                             NavigateUrl = ApplicationOverviewPage.BuildUrl(r.Application_Id),
                             Tasks = new[]
                             {
-                            BuildMasterSecuredTask.Releases_View
+                            BuildMasterSecuredTask.Releases_ViewRelease
                         },
                             ApplicationId = r.Application_Id
                         }
@@ -78,7 +78,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
                                 NavigateUrl = ReleaseOverviewPage.BuildUrl(r.Application_Id, r.Release_Id),
                                 Tasks = new[]
                                 {
-                                BuildMasterSecuredTask.Releases_View
+                                BuildMasterSecuredTask.Releases_ViewRelease
                             },
                                 ApplicationId = r.Application_Id
                             }
@@ -88,7 +88,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
                                 r.ReleaseStatus_Name == "Active" ? InfoBlockType.Primary :
                                 r.ReleaseStatus_Name == "Deployed" ? InfoBlockType.Success :
                                 r.ReleaseStatus_Name == "Cancelled" ? InfoBlockType.Error :
-                                InfoBlockType.Info,
+                                InfoBlockType.Information,
                             Solid = false
                         }
                     ) { Attributes = {
@@ -103,7 +103,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
                                 NavigateUrl = BuildOverviewPage.BuildUrl(r.Application_Id, r.Latest_Build_Id.Value),
                                 Tasks = new[]
                                 {
-                                BuildMasterSecuredTask.Releases_View
+                                BuildMasterSecuredTask.Releases_ViewRelease
                             },
                                 ApplicationId = r.Application_Id
                             }
@@ -132,7 +132,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
                             new ModalHyperLink(SelectReleaseTemplatePage.BuildUrl(this.ApplicationId.GetValueOrDefault()), "create")
                         )
                         {
-                            Visible = this.ApplicationId != null && WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_Add, applicationId: this.ApplicationId),
+                            Visible = this.ApplicationId != null && WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: this.ApplicationId),
                         }
                     ),
                     new StyledTable(
@@ -181,7 +181,7 @@ bindTable();
             if (r.Latest_Execution_Id == null || r.Latest_Execution_Start_Date == null)
                 return new I("(none)");
 
-            bool canDrillDown = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_View, applicationId: r.Application_Id, environmentId: r.Latest_Execution_Environment_Id);
+            bool canDrillDown = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ViewExecution, applicationId: r.Application_Id, environmentId: r.Latest_Execution_Environment_Id);
             var blockType = GetBlockTypeFromConflatedExecutionStatus(r);
             string formattedDate = WUtil.FormatUtcDateTime(r.Latest_Execution_Start_Date, DateTimeFormat.DateTimeWithoutQuotes);
             if (canDrillDown)
@@ -219,7 +219,7 @@ bindTable();
             else if (r.Latest_Execution_Status_Code == "E")
                 return InfoBlockType.Error;
             else
-                return InfoBlockType.Info;
+                return InfoBlockType.Information;
         }
     }
 }

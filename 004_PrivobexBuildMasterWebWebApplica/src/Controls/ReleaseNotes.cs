@@ -60,7 +60,7 @@ internal sealed class ReleaseNotes : SimplePageControl
         this.canManage =
             (this.releaseModel == null || this.releaseModel.Release?.ReleaseStatus_Name == "Active")
             && (this.buildModel == null || this.buildModel.Build.BuildStatus_Name == "Active")
-            && WebUserContext.CanPerformTask(Privobex.Security.BuildMasterSecuredTask.ManageReleases, applicationId: this.applicationId);
+            && WebUserContext.CanPerformTask(Privobex.Security.BuildMasterSecuredTask.Releases_ManageRelease, applicationId: this.applicationId);
 
         // Rows are built here, after the fields they read have been set.
         this.tblReleaseNotes.Rows.AddRange(this.EnumerateRows());
@@ -73,7 +73,7 @@ internal sealed class ReleaseNotes : SimplePageControl
         addNoteLink.Href = EditReleaseNotePage.BuildUrl(this.releaseModel?.ReleaseId, this.buildModel?.Build?.Build_Id);
 
         var container = new TitledContainer(
-            new TitledContainerHeading(title: "Notes", actionButtons: new ActionButtonContainer(addNoteLink) { Visible = this.canManage }),
+            new TitledContainerHeading(heading: "Notes", secondaryContent: new ActionButtonContainer(addNoteLink) { Visible = this.canManage }),
             this.tblReleaseNotes
         );
         container.Classes.Add("release-notes-container");

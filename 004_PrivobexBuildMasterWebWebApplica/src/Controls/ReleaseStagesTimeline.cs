@@ -31,7 +31,7 @@ internal sealed class ReleaseStagesTimeline : Timeline4
         {
             var perms = UserContext.Current;
             // The create-build link needs manage-builds permission for this release's application.
-            if (perms.CanPerformTask(BuildMasterSecuredTask.ManageBuilds, applicationId: model.Release.Application_Id))
+            if (perms.CanPerformTask(BuildMasterSecuredTask.Builds_DeployBuild, applicationId: model.Release.Application_Id))
             {
                 string createBuildUrl = CreateBuildPage.BuildUrl(model.Release.Application_Id, releaseNumber: model.Release.Release_Number);
                 // A release tied to a Git branch links to the Git build page. This happens only if

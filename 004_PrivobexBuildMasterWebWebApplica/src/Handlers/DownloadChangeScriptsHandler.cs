@@ -38,7 +38,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Handlers
             if (application == null)
                 throw new ArgumentException("Invalid application ID.");
 
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.CreateDatabaseChangeScript_, applicationId: applicationId);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.DatabaseChangeScripts_ViewChangeScripts, applicationId: applicationId);
             // Character class of every character not allowed in a file name; each match is
             // replaced by "-" in folder, entry and download names.
             string invalidFileRegex = $"[{Regex.Escape(new string(Path.GetInvalidFileNameChars()))}]";

@@ -108,7 +108,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages
                 var content = new Div { Class = "all-applications2" };
 
                 // Applications are filtered by the group from the query string and by the
-                // Application_Status privilege. Then each one is paired with its latest
+                // Applications_ViewApplication privilege. Then each one is paired with its latest
                 // executions, which may be an empty sequence. Applications with no pipelines are
                 // still listed.
                 var groupedApps = ApplicationCache.GetApplications()
@@ -116,7 +116,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages
                         !this.ApplicationGroupId.HasValue
                         || (a.ApplicationGroup_Id.HasValue && ApplicationCache.IsMemberOfGroup(a, this.ApplicationGroupId.Value))
                     )
-                    .Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Application_Status, null, a.Application_Id, null, null))
+                    .Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ViewApplication, null, a.Application_Id, null, null))
                     .GroupJoin(
                         inner: applicationList,
                         outerKeySelector: a => a.Application_Id,
@@ -205,12 +205,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages
                                 // without a build show a status but no details.
                                 if (!string.IsNullOrEmpty(env.Execution.Build_Number))
                                 {
-                                    var buildLink = CreateSecuredLink("Bld " + env.Execution.Build_Number, BuildOverviewPage.BuildUrl(env.Execution), BuildMasterSecuredTask.Application_Status, item.Application.Application_Id);
-                                    var releaseLink = CreateSecuredLink(env.Execution.Release_Name, ReleaseOverviewPage.BuildUrl(env.Execution.Application_Id, env.Execution.Release_Id), BuildMasterSecuredTask.Application_Status, item.Application.Application_Id);
-                                    // Viewing the execution requires Execution_Log, while the
-                                    // build and release links require Application_Status. Any link
+                                    var buildLink = CreateSecuredLink("Bld " + env.Execution.Build_Number, BuildOverviewPage.BuildUrl(env.Execution), BuildMasterSecuredTask.Applications_ViewApplication, item.Application.Application_Id);
+                                    var releaseLink = CreateSecuredLink(env.Execution.Release_Name, ReleaseOverviewPage.BuildUrl(env.Execution.Application_Id, env.Execution.Release_Id), BuildMasterSecuredTask.Applications_ViewApplication, item.Application.Application_Id);
+                                    // Viewing the execution requires Executions_ViewExecution, while the
+                                    // build and release links require Applications_ViewApplication. Any link
                                     // the user lacks permission for is rendered as plain text.
-                                    var executionLink = CreateSecuredLink(WUtil.FormatUtcDateTime(env.Execution.ExecutionStart_Date, DateTimeFormat.Date_Short_Time_12Hour), ExecutionDetailsPage.BuildUrl(env.Execution.Execution_Id), BuildMasterSecuredTask.Execution_Log, item.Application.Application_Id);
+                                    var executionLink = CreateSecuredLink(WUtil.FormatUtcDateTime(env.Execution.ExecutionStart_Date, DateTimeFormat.Date_Short_Time_12Hour), ExecutionDetailsPage.BuildUrl(env.Execution.Execution_Id), BuildMasterSecuredTask.Executions_ViewExecution, item.Application.Application_Id);
                                     timelineStage.AddItems(
                                         new Li(releaseLink, " - ", buildLink),
                                         new Li(executionLink)

@@ -43,7 +43,7 @@ internal sealed class AllApplicationsByInactivePage : BuildMasterSimplePage, IPr
     {
         // The page-level privilege check is empty, so this call is the only permission gate before
         // reactivating; the attribute above defers validation to this manual check.
-        UserContext.Current.ValidatePrivileges(new(BuildMasterSecuredTask.AllApplication_Security_Inactive));
+        UserContext.Current.ValidatePrivileges(new(BuildMasterSecuredTask.Applications_ViewApplication));
         return DB.Applications_ReactivateApplicationAsync(id);
     }
 

@@ -47,7 +47,7 @@ internal sealed class AllApplicationsPage : BuildMasterSimplePage, IPrivilegesVa
                 new Tab("Deployments to Environment", AllApplicationsByEnvironmentsPage.BuildUrl(appGroupId), page is AllApplicationsByEnvironmentsPage),
                 new Tab("Deactivated Applications", AllApplicationsByInactivePage.BuildUrl(), page is AllApplicationsByInactivePage)
             ),
-            new ButtonLink(CreateApplicationPage.BuildUrl(), "Create Application").ToModalLink().ToSecuredLink(BuildMasterSecuredTask.Global_ManageApplications_Task)
+            new ButtonLink(CreateApplicationPage.BuildUrl(), "Create Application").ToModalLink().ToSecuredLink(BuildMasterSecuredTask.Applications_ManageApplication)
         );
     }
 
@@ -66,7 +66,7 @@ internal sealed class AllApplicationsPage : BuildMasterSimplePage, IPrivilegesVa
                 new ContentContainer(
                     InfoBox.Info(
                         new P("There are no applications configured in the system."),
-                        new ButtonLink(CreateApplicationPage.BuildUrl(), "Create Application").ToModalLink().ToSecuredLink(BuildMasterSecuredTask.Global_ManageApplications_Task)
+                        new ButtonLink(CreateApplicationPage.BuildUrl(), "Create Application").ToModalLink().ToSecuredLink(BuildMasterSecuredTask.Applications_ManageApplication)
                     )
                 )
             );
@@ -240,7 +240,7 @@ internal sealed class AllApplicationsPage : BuildMasterSimplePage, IPrivilegesVa
                                 GetInfoItem(
                                     buildText,
                                     BuildOverviewPage.BuildUrl(build),
-                                    BuildMasterSecuredTask.Application_Builds_Builds_Task,
+                                    BuildMasterSecuredTask.Builds_ViewBuild,
                                     app.Application_Id
                                 )
                             )
@@ -257,7 +257,7 @@ internal sealed class AllApplicationsPage : BuildMasterSimplePage, IPrivilegesVa
                                 build.Latest_Execution_Id != null
                                     ? ExecutionDetailsPage.BuildUrl(build.Latest_Execution_Id.Value)
                                     : "#",
-                                BuildMasterSecuredTask.Application_Executions_Executions_Task,
+                                BuildMasterSecuredTask.Executions_ViewExecution,
                                 app.Application_Id
                             )
                         )

@@ -300,7 +300,7 @@ internal sealed class BuildMasterOverviewPage : BuildMasterSimplePage, IPrivileg
         // listed, with the latest promotion first.
         var releases = (await DB.Releases_GetReleasesAsync(releaseStatus: "Active"))
             .Where(r => r.Furthest_PipelineStage_Name != null)
-            .Where(r => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_Deploy, applicationId: r.Application_Id))
+            .Where(r => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_DeployBuild, applicationId: r.Application_Id))
             .OrderByDescending(r => r.Latest_Promoted_Date)
             .ToList();
 
@@ -325,7 +325,7 @@ internal sealed class BuildMasterOverviewPage : BuildMasterSimplePage, IPrivileg
                     new A(BuildOverviewPage.BuildUrl(rp.r.Application_Id, rp.r.Latest_Build_Id.Value, rp.r.Release_Number, rp.r.Latest_Build_Number), $"{rp.r.Latest_Promotion_PipelineStage_Name} (Bld {rp.r.Latest_Build_Number}, {WUtil.FormatUtcDateTime(rp.r.Latest_Promoted_Date, DateTimeFormat.DateAndTimeShort)})"))
                 {
                     // Any status other than Failed or Completed is shown as Info.
-                    BlockType = rp.r.Latest_PromotionStatus_Name == "Failed" ? InfoBlockType.Error : (rp.r.Latest_PromotionStatus_Name == "Completed" ? InfoBlockType.Success : InfoBlockType.Info),
+                    BlockType = rp.r.Latest_PromotionStatus_Name == "Failed" ? InfoBlockType.Error : (rp.r.Latest_PromotionStatus_Name == "Completed" ? InfoBlockType.Success : InfoBlockType.Information),
                     Solid = false
                 }
             ])));
@@ -359,14 +359,14 @@ internal sealed class BuildMasterOverviewPage : BuildMasterSimplePage, IPrivileg
         var container = new Div();
 
         var executions = (await db.Builds_GetExecutionsInProgressAsync())
-            .Where(e => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_ViewExecutionProgram, null, e.Application_Id, e.Environment_Id))
+            .Where(e => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ViewExecution, null, e.Application_Id, e.Environment_Id))
             .OrderByDescending(e => e.ExecutionStart_Date)
             .ToList();
 
         // Only ten recent deployments are fetched before the permission filter runs, so fewer than
         // ten may be shown.
         var recentTargetExecutions = (await db.Builds_GetRecentDeploymentsAsync(10))
-            .Where(e => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_ViewExecutionProgram, null, e.Application_Id, e.Environment_Id))
+            .Where(e => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ViewExecution, null, e.Application_Id, e.Environment_Id))
             .Where(e => e.ExecutionEnded_Date != null)
             .OrderByDescending(e => e.ExecutionEnded_Date)
             .ToList();

@@ -105,7 +105,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages
         }
         protected override string GetProductVersionText()
         {
-            return CoalesceString(productVersion.Value, base.GetProductVersionText());
+            return AH.CoalesceString(productVersion.Value, base.GetProductVersionText());
         }
         public override ISimpleControl GetNotificationBar()
         {
@@ -184,7 +184,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages
 
             // The application slug is preferred. If the application is not in the cache or has no
             // slug, the numeric id is used instead, for example "/applications/42".
-            return "/applications/" + CoalesceString(appSlug, applicationId.Id.ToString());
+            return "/applications/" + AH.CoalesceString(appSlug, applicationId.Id.ToString());
 
         }
 

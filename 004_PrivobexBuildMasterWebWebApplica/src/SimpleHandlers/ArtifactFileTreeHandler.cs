@@ -34,7 +34,7 @@ internal sealed class ArtifactFileTreeHandler : SimpleAsyncHandler
             throw new InvalidOperationException("Invalid arguments supplied for artifact search.");
         }
 
-        if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_ViewArtifact, applicationId: applicationId))
+        if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_ViewBuild, applicationId: applicationId))
         {
             throw new SecurityException("User is not authorized to view artifact.");
         }
@@ -120,7 +120,7 @@ internal sealed class ArtifactFileTreeHandler : SimpleAsyncHandler
         return null;
     }
 
-    private static DirectoryEntryInfo GetZipEntryInfo(IO.Compression.ZipArchive zipFile)
+    private static DirectoryEntryInfo GetZipEntryInfo(System.IO.Compression.ZipArchive zipFile)
     {
         var root = new DirectoryEntryBuilder(string.Empty);
 

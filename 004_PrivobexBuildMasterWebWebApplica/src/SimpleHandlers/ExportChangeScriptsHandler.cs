@@ -42,7 +42,7 @@ internal sealed class ExportChangeScriptsHandler : SimpleAsyncHandler
             throw new ArgumentException("Invalid application ID.");
         }
 
-        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ChangeScripts_Browse, applicationId: applicationId);
+        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.DatabaseChangeScripts_ViewChangeScripts, applicationId: applicationId);
 
         var scripts = await DB.DatabaseChangeScripts_GetChangeScriptsAsync(applicationId, isOutOfBand: false);
         var orderedScripts = scripts.OrderBy(s => s.Numeric_Release_Number).ThenBy(s => s.Script_Name);

@@ -22,22 +22,22 @@ internal sealed class FileBrowserHandler : SimpleAsyncHandler
 {
     private static readonly (BuildMasterSecuredTask task, bool IsServerScoped)[] tasks =
     [
-        (BuildMasterSecuredTask.Global_ViewServers, false),
-        (BuildMasterSecuredTask.Global_ManageServers, false),
-        (BuildMasterSecuredTask.Agents_ConnectInbound, false),
-        (BuildMasterSecuredTask.Agents_Admin, false),
-        (BuildMasterSecuredTask.Builds_ViewArtifact, true),
-        (BuildMasterSecuredTask.Deployment_ExecuteDeployment, true),
-        (BuildMasterSecuredTask.Pipelines_Manage, true),
-        (BuildMasterSecuredTask.Pipelines_ManualTest, true),
-        (BuildMasterSecuredTask.Applications_ExportPackage, true),
-        (BuildMasterSecuredTask.Jobs_Execute, true),
-        (BuildMasterSecuredTask.BuildMasterAgents_ExecuteCommand, true),
-        (BuildMasterSecuredTask.BuildMasterAgents_ManageResumes, true),
-        (BuildMasterSecuredTask.BuildMasterAgents_ManualPing, true),
-        (BuildMasterSecuredTask.BuildMasterAgents_ReconnectServiceAgentBuiltIn, true),
-        (BuildMasterSecuredTask.BuildMasterAgents_ViewRemoteFileSystem, true),
-        (BuildMasterSecuredTask.BuildMasterAgents_View, true),
+        (BuildMasterSecuredTask.Infrastructure_ViewInfrastructure, false),
+        (BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, false),
+        (BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, false),
+        (BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, false),
+        (BuildMasterSecuredTask.Builds_ViewBuild, true),
+        (BuildMasterSecuredTask.Builds_DeployBuild, true),
+        (BuildMasterSecuredTask.Pipelines_ManagePipeline, true),
+        (BuildMasterSecuredTask.Executions_ManageExecution, true),
+        (BuildMasterSecuredTask.Applications_ManageApplication, true),
+        (BuildMasterSecuredTask.Monitors_ManageMonitors, true),
+        (BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, true),
+        (BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, true),
+        (BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, true),
+        (BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, true),
+        (BuildMasterSecuredTask.Infrastructure_ViewInfrastructure, true),
+        (BuildMasterSecuredTask.Infrastructure_ViewInfrastructure, true),
     ];
 
     protected override string ResponseContentType => "application/json";

@@ -31,7 +31,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers
         {
             try
             {
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.VisualDesigner, applicationId: this.ApplicationId);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Scripts_ManageScripts, applicationId: this.ApplicationId);
 
                 string itemName = ((this.Path?.Trim('/') ?? "/") + "/" + this.qqfilename).Trim('/');
                 var raftItemId = new RaftItemId(this.RaftId.Valid ? this.RaftId : RaftId.DefaultRaftId, (ApplicationId)this.ApplicationId, GetRaftItemType(this.qqfilename), itemName);

@@ -60,12 +60,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout
             // test the same flag in opposite ways.
             if (!appConfig.Sources.HasFlag(ApplicationSources.CIServer))
             {
-                buildsUl.Controls.Add(GetALHtml(CreateBuildPage.BuildUrl(id), "Create New Build", BuildMasterSecuredTask.Builds_Create));
+                buildsUl.Controls.Add(GetALHtml(CreateBuildPage.BuildUrl(id), "Create New Build", BuildMasterSecuredTask.Builds_CreateBuild));
             }
 
             if (appConfig.Sources.HasFlag(ApplicationSources.CIServer))
             {
-                buildsUl.Controls.Add(GetALHtml(ImportCiBuildPage.BuildUrl(this.ApplicationId), "Import Build", BuildMasterSecuredTask.Builds_Create));
+                buildsUl.Controls.Add(GetALHtml(ImportCiBuildPage.BuildUrl(this.ApplicationId), "Import Build", BuildMasterSecuredTask.Builds_CreateBuild));
             }
 
             buildsUl.Controls.Add(this.GetLIHtml(ListBuildsPage.BuildUrl(this.ApplicationId), "View Builds"));
@@ -110,7 +110,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout
                         new PrimaryNavLi(
                             GetLHtml(ListReleasesPage.BuildUrl(id), "Release"),
                             new Ul(
-                                GetALHtml(CreateReleasePage.BuildUrl(this.ApplicationId), "Create Release", BuildMasterSecuredTask.Releases_Create),
+                                GetALHtml(CreateReleasePage.BuildUrl(this.ApplicationId), "Create Release", BuildMasterSecuredTask.Releases_ManageRelease),
                                 this.GetLIHtml(ListReleasesPage.BuildUrl(id), "View Releases")
                             )
                         )
@@ -142,12 +142,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout
                             Visible = appConfig.Sources.HasFlag(ApplicationSources.Docker)
                         },
                         new PrimaryNavLi(
-                            GetLHtml(ApplicationAllSettingsPage.BuildUrl(id), "Settings", BuildMasterSecuredTask.Applications_Configure, BuildMasterSecuredTask.Applications_ReleaseType),
+                            GetLHtml(ApplicationAllSettingsPage.BuildUrl(id), "Settings", BuildMasterSecuredTask.Applications_ManageApplication, BuildMasterSecuredTask.Applications_ManageApplication),
                             new Ul(
                                 this.GetLIHtml(ListScriptsPage.BuildUrl(this.ApplicationId, false), "Scripts"),
                                 this.GetLIHtml(ListPipelinesPage.BuildUrl(id), "Pipelines"),
-                                this.GetLIHtml(ConfigurationFileOverviewPage.BuildUrl(id), "Configuration Files", BuildMasterSecuredTask.ConfigurationFilesGlobalSettings_Manage),
-                                this.GetLIHtml(ApplicationAllSettingsPage.BuildUrl(id), "All Settings", BuildMasterSecuredTask.Applications_Configure)
+                                this.GetLIHtml(ConfigurationFileOverviewPage.BuildUrl(id), "Configuration Files", BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles),
+                                this.GetLIHtml(ApplicationAllSettingsPage.BuildUrl(id), "All Settings", BuildMasterSecuredTask.Applications_ManageApplication)
                             )
                         )
                         {
@@ -167,7 +167,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout
         }
 
         /// <summary>
-        /// With no tasks, the item falls back to the ShowSecureResourceWarning permission check.
+        /// With no tasks, the item falls back to the Credentials_ViewCredentials permission check.
         /// </summary>
         private Li GetLIHtml(string url, string name, params BuildMasterSecuredTask[] tasks)
         {
@@ -191,11 +191,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout
         /// <summary>
         /// Returns a link when the user can perform any of the tasks for this application,
         /// otherwise a plain span with the same text. An empty task list is replaced by
-        /// ShowSecureResourceWarning, so every item is still permission-checked.
+        /// Credentials_ViewCredentials, so every item is still permission-checked.
         /// </summary>
         private Element GetLHtml(string url, string name, params BuildMasterSecuredTask[] tasks)
         {
-            if (!tasks.DefaultIfEmpty(BuildMasterSecuredTask.ShowSecureResourceWarning).Any(t => WebUserContext.CanPerformTask(t, applicationId: this.ApplicationId)))
+            if (!tasks.DefaultIfEmpty(BuildMasterSecuredTask.Credentials_ViewCredentials).Any(t => WebUserContext.CanPerformTask(t, applicationId: this.ApplicationId)))
                 return new Span(name);
 
             return new A(url, name);
@@ -206,7 +206,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout
         /// </summary>
         private object GetALHtml(string url, string name, params BuildMasterSecuredTask[] tasks)
         {
-            if (!tasks.DefaultIfEmpty(BuildMasterSecuredTask.ShowSecureResourceWarning).Any(t => WebUserContext.CanPerformTask(t, applicationId: this.ApplicationId)))
+            if (!tasks.DefaultIfEmpty(BuildMasterSecuredTask.Credentials_ViewCredentials).Any(t => WebUserContext.CanPerformTask(t, applicationId: this.ApplicationId)))
                 return new Li(new Span(name));
 
             return new Li(new ModalHyperLink(url, name));

@@ -49,86 +49,86 @@ internal sealed partial class AdministrationOverviewPage : BuildMasterSimplePage
                     new Div(
                         new AdminBlock(
                             "Security & Authentication",
-                            new AdminBlockLink("Manage Security", Security.UserDirectories.ManageUserDirectoriesPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity),
-                            new AdminBlockLink("API Keys & Access Logs", ApiKeys.ApiKeysOverviewPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity),
+                            new AdminBlockLink("Manage Security", Security.UserDirectories.ManageUserDirectoriesPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity),
+                            new AdminBlockLink("API Keys & Access Logs", ApiKeys.ApiKeysOverviewPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity),
                             new AdminBlockLink(
-                                BuildMasterSecuredTask.ViewCredentials,
+                                BuildMasterSecuredTask.Credentials_ViewCredentials,
                                 ("Services & Credentials", Credentials.ListSecureCredentialsPage.BuildUrl(), false),
                                 ("Resources", ListSecureResourcesPage.BuildUrl(), false)
                             ),
-                            new AdminBlockLink("ProGet Integration", ProGetConnectionsOverviewPage.BuildUrl(), BuildMasterSecuredTask.ViewCredentials)
+                            new AdminBlockLink("ProGet Integration", ProGetConnectionsOverviewPage.BuildUrl(), BuildMasterSecuredTask.Credentials_ViewCredentials)
                         ),
                         new AdminBlock(
                             "Applications",
-                            new AdminBlockLink("Application Groups", Applications.GroupsOverviewPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity),
+                            new AdminBlockLink("Application Groups", Applications.GroupsOverviewPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity),
                             new AdminBlockLink(
-                                BuildMasterSecuredTask.DeleteApplicationGroup,
+                                BuildMasterSecuredTask.Applications_ManageApplication,
                                 ("Deactivate", Applications.PurgeApplicationPage.BuildUrl(purgeDependentObjects: true), true),
                                 ("Purge", Applications.PurgeApplicationPage.BuildUrl(purgeDependentObjects: false), true)
                             ),
                             new AdminBlockLink(
-                                BuildMasterSecuredTask.ManageSecurity,
+                                BuildMasterSecuredTask.Admin_ManageSecurity,
                                 ("Backup", BackupAllApplicationsPage.BuildUrl(), true),
                                 ("Restore", RestoreApplicationPage.BuildUrl(), true)
                             )
                         ),
                         new AdminBlock(
                             "Global Components",
-                            new AdminBlockLink("Variables", Administration.Variables.SystemVariablesOverviewPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity),
+                            new AdminBlockLink("Variables", Administration.Variables.SystemVariablesOverviewPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity),
                             new AdminBlockLink("Manage Calendars", ListCalendarsPage.BuildUrl(), null),
                             new AdminBlockLink("Legacy Release Calendars (deprecated)", Administration.Calendars.ManageCalendarsPage.BuildUrl(), null),
-                            new AdminBlockLink("Pipelines", Pipelines.ListPipelinesPage.BuildUrl(), BuildMasterSecuredTask.ManageBuildmasterCode),
-                            new AdminBlockLink("Script & Assets", Scripts.ListScriptsPage.BuildUrl(), BuildMasterSecuredTask.ManageTemplates),
-                            new AdminBlockLink("Resource Monitors & Scheduled Jobs", ListResourceMonitorsPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity),
-                            new AdminBlockLink("Image-based Services (containerized builds)", ImageBasedServices.ManageImageBasedServicesPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity)
+                            new AdminBlockLink("Pipelines", Pipelines.ListPipelinesPage.BuildUrl(), BuildMasterSecuredTask.Admin_ConfigureBuildMaster),
+                            new AdminBlockLink("Script & Assets", Scripts.ListScriptsPage.BuildUrl(), BuildMasterSecuredTask.Admin_ConfigureBuildMaster),
+                            new AdminBlockLink("Resource Monitors & Scheduled Jobs", ListResourceMonitorsPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity),
+                            new AdminBlockLink("Image-based Services (containerized builds)", ImageBasedServices.ManageImageBasedServicesPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity)
                         ),
                         new AdminBlock(
                             "Infrastructure",
-                            new AdminBlockLink("Servers", Pages.Infrastructure.Servers.ListServersPage.BuildUrl(), BuildMasterSecuredTask.ManageServers),
-                            new AdminBlockLink("Roles", ServerRoles.ListServerRolesPage.BuildUrl(), BuildMasterSecuredTask.ManageServers),
-                            new AdminBlockLink("Environments", Pages.Infrastructure.Environments.ListEnvironmentsPage.BuildUrl(), BuildMasterSecuredTask.ManageServers),
+                            new AdminBlockLink("Servers", Pages.Infrastructure.Servers.ListServersPage.BuildUrl(), BuildMasterSecuredTask.Infrastructure_ManageInfrastructure),
+                            new AdminBlockLink("Roles", ServerRoles.ListServerRolesPage.BuildUrl(), BuildMasterSecuredTask.Infrastructure_ManageInfrastructure),
+                            new AdminBlockLink("Environments", Pages.Infrastructure.Environments.ListEnvironmentsPage.BuildUrl(), BuildMasterSecuredTask.Infrastructure_ManageInfrastructure),
                             new AdminBlockLink(
-                                BuildMasterSecuredTask.ManageServers,
+                                BuildMasterSecuredTask.Infrastructure_ManageInfrastructure,
                                 ("Import", Administration.Infrastructure.ImportInfrastructurePage.BuildUrl(), true),
                                 ("Export", Administration.Infrastructure.ExportInfrastructurePage.BuildUrl(), true),
                                 ("Sync", Administration.Infrastructure.InfrastructureSyncSettingsPage.BuildUrl(), true)
                             ),
-                            new AdminBlockLink("Agent Listeners", AgentListener.AgentListenerDashboard.BuildUrl(), BuildMasterSecuredTask.ManageServers)
+                            new AdminBlockLink("Agent Listeners", AgentListener.AgentListenerDashboard.BuildUrl(), BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)
                         ),
                         new AdminBlock(
                             "Storage",
-                            new AdminBlockLink("Artifacts", Applications.ListArtifactsPage.BuildUrl(), BuildMasterSecuredTask.ViewArtifactFeeds),
-                            new AdminBlockLink("Raft Repositories", ListRaftsPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity),
-                            new AdminBlockLink("Retention Policies", Administration.Retention.RetentionPoliciesOverviewPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity)
+                            new AdminBlockLink("Artifacts", Applications.ListArtifactsPage.BuildUrl(), BuildMasterSecuredTask.Builds_ViewBuild),
+                            new AdminBlockLink("Raft Repositories", ListRaftsPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity),
+                            new AdminBlockLink("Retention Policies", Administration.Retention.RetentionPoliciesOverviewPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity)
                         ),
                         new AdminBlock(
                             "Software Configuration",
-                            new AdminBlockLink("License Key & Activation", Administration.Licensing.LicensingOverviewPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity),
-                            new AdminBlockLink("Software & Database Overview", Administration.Database.DatabaseOverviewPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity),
-                            new AdminBlockLink("BuildMaster Updates", UpdatesPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity, modal: true)
+                            new AdminBlockLink("License Key & Activation", Administration.Licensing.LicensingOverviewPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity),
+                            new AdminBlockLink("Software & Database Overview", Administration.Database.DatabaseOverviewPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity),
+                            new AdminBlockLink("BuildMaster Updates", UpdatesPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity, modal: true)
                         ),
                         new AdminBlock(
                             "System Configuration",
-                            new AdminBlockLink("HTTP/S & Certificate Settings", Administration.WebServer.HttpSettingsPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity),
-                            new AdminBlockLink("Proxy Settings", ProxyConfigurationPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity, modal: true),
-                            new AdminBlockLink("SMTP Settings", SmtpConfigurationPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity, modal: true),
-                            new AdminBlockLink("Extensions", Administration.Extensions.ExtensionsOverviewPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity),
-                            new AdminBlockLink("Announcement Banner", ConfigureAnnouncementBannerPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity, modal: true),
-                            new AdminBlockLink("Prepare for Shutdown", PrepareForShutdownPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity, modal: true),
-                            new AdminBlockLink("Advanced Settings", AllSettingsPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity)
+                            new AdminBlockLink("HTTP/S & Certificate Settings", Administration.WebServer.HttpSettingsPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity),
+                            new AdminBlockLink("Proxy Settings", ProxyConfigurationPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity, modal: true),
+                            new AdminBlockLink("SMTP Settings", SmtpConfigurationPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity, modal: true),
+                            new AdminBlockLink("Extensions", Administration.Extensions.ExtensionsOverviewPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity),
+                            new AdminBlockLink("Announcement Banner", ConfigureAnnouncementBannerPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity, modal: true),
+                            new AdminBlockLink("Prepare for Shutdown", PrepareForShutdownPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity, modal: true),
+                            new AdminBlockLink("Advanced Settings", AllSettingsPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity)
                         )
                     ) { Class = "left" },
                     new Div(
-                        new NotificationsBlock() { Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageSecurity) },
+                        new NotificationsBlock() { Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Admin_ManageSecurity) },
                         await CreateServiceContainerAsync(),
                         CreateClusterContainer(),
                         new TwoColumnContainer(
                             new AdminBlock(
                                 "Additional Logs & Events",
-                                new AdminBlockLink("Diagnostic Center", global::Privobex.BuildMaster.WebApplication.Pages.Administration.ErrorLogs.DiagnosticCenterPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity),
+                                new AdminBlockLink("Diagnostic Center", global::Privobex.BuildMaster.WebApplication.Pages.Administration.ErrorLogs.DiagnosticCenterPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity),
                                 new AdminBlockLink("Executions", Executions.ListExecutionsPage.BuildUrl(), null),
-                                new AdminBlockLink("Event Log", Events.EventsOverviewPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity),
-                                new AdminBlockLink("API Access Logs", ApiKeys.ApiKeyLogsPage.BuildUrl(), BuildMasterSecuredTask.ManageSecurity)
+                                new AdminBlockLink("Event Log", Events.EventsOverviewPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity),
+                                new AdminBlockLink("API Access Logs", ApiKeys.ApiKeyLogsPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity)
                             ),
                             new AdminBlock(
                                 "Reference Documentation",
@@ -205,7 +205,7 @@ internal sealed partial class AdministrationOverviewPage : BuildMasterSimplePage
                             new H3(info.Status.ToString()),
                             (info.Status != ExtendedServiceStatus.Running ? info.ErrorText ?? "Service is not currently running" : "Service appears to be OK")
                         ),
-                        new ButtonLink(ServiceMonitorPage.BuildUrl(), "Manage Service") { Classes = { "button", "solid", "grey" }, Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageSecurity) }
+                        new ButtonLink(ServiceMonitorPage.BuildUrl(), "Manage Service") { Classes = { "button", "solid", "grey" }, Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Admin_ManageSecurity) }
                     ) { Class = "details" }
                 ) { Class = "service-status" }
             );

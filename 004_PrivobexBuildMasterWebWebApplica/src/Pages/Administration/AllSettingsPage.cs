@@ -14,7 +14,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration
 {
     [LicenseNotRequired]
     [PageTitle("Advanced Settings")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageGlobalConfiguration)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     [CanonicalUrl("/administration/all-settings")]
     internal sealed class AllSettingsPage : BuildMasterSimplePage
     {

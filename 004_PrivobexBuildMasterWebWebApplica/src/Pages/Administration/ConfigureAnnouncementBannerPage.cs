@@ -10,7 +10,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration
     [ModalPage]
     [PageTitle("Announcement Banner Configuration")]
     [CanonicalUrl("/administration/announcement-banner")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageGlobalConfiguration)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     internal sealed class ConfigureAnnouncementBannerPage : BuildMasterSimplePage
     {
         public static string BuildUrl()

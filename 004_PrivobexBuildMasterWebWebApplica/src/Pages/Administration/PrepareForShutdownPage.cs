@@ -26,7 +26,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration
             // it and everyone else only sees a notice.
             if (!BuildMasterConfig.Service.ShutdownPreparationEnabled)
             {
-                if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageGlobalConfiguration))
+                if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Admin_ConfigureBuildMaster))
                 {
                     var chkEnableShutdownPreparation = new AhCheckboxInput("Enable Shutdown Preparation");
                     var chkAutoDisable = new AhCheckboxInput("Disable Shutdown Preparation after Service Restart");
@@ -68,7 +68,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration
             }
             else
             {
-                if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageGlobalConfiguration))
+                if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Admin_ConfigureBuildMaster))
                 {
                     // The cached flag may be out of date because another node or a restart could
                     // have cleared it, so the cache is dropped and the flag read again before the
@@ -118,7 +118,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration
 
         /// <summary>
         /// Left empty so that any signed-in user can open this page; the checks against
-        /// ManageGlobalConfiguration inside CreateChildControls decide what each user sees.
+        /// Admin_ConfigureBuildMaster inside CreateChildControls decide what each user sees.
         /// </summary>
         void IPrivilegesValidator.ValidatePrivileges()
         {

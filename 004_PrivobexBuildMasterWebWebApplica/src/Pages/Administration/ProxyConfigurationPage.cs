@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration
     [ModalPage]
     [PageTitle("Proxy Configuration")]
     [CanonicalUrl("/administration/proxy-configuration")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageBuildMasterSettings)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     [LicenseNotRequired]
     internal sealed class ProxyConfigurationPage : BuildMasterSimplePage
     {

@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration;
 
 [PageTitle("Service Status")]
 [CanonicalUrl("/administration/service-status")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ConfigureBuildMaster)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class ServiceMonitorPage : BuildMasterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ServiceMonitorPage>();
@@ -46,7 +46,7 @@ internal sealed class ServiceMonitorPage : BuildMasterSimplePage
                     new P("The BuildMaster service performs executions (builds, deployments, etc.) and other background tasks including agent updates and retention policies. ",
                     "This page shows the service status, service output, and lists the task runners that are currently defined in the system. " +
                     "See the ")),
-                new InfoBox(InfoBoxType.Info, new P($"BuildMaster is running as a cluster. Most of these tasks will be run by the primary node, which is currently {primaryNode?.Node_Name}.")) { Visible = primaryNode != null },
+                new InfoBox(InfoBoxType.Information, new P($"BuildMaster is running as a cluster. Most of these tasks will be run by the primary node, which is currently {primaryNode?.Node_Name}.")) { Visible = primaryNode != null },
                 new KnockoutContainer(this)
                 {
                     EntryPoint = "BmServiceMonitorPage",
@@ -70,14 +70,14 @@ internal sealed class ServiceMonitorPage : BuildMasterSimplePage
     }
 
     [AjaxMethod]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ConfigureBuildMaster)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     private static void RestartWebApp()
     {
         RestartMan.RestartProcess();
     }
 
     [AjaxMethod]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ConfigureBuildMaster)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     private static async Task<object> GetServiceStatus(string sessionId)
     {
         // Guid.Parse throws a FormatException if sessionId is missing or is not a GUID, so a
@@ -132,7 +132,7 @@ internal sealed class ServiceMonitorPage : BuildMasterSimplePage
     }
 
     [AjaxMethod]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ConfigureBuildMaster)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     private static void RunExecuter(AhHttpContext context)
     {
         var name = context.Request.QueryString["name"];

@@ -13,7 +13,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration;
 [ModalPage]
 [CanonicalUrl("/administration/smtp")]
 [PageTitle("SMTP Configuration")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ConfigureBuildMaster)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class SmtpConfigurationPage : BuildMasterSimplePage
 {
     public static string BuildUrl() => BuildUrlBase<SmtpConfigurationPage>();

@@ -11,7 +11,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration;
 
 [ModalPage]
 [PageTitle("BuildMaster Updates and Notification Settings")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ConfigureBuildMaster)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 [CanonicalUrl("/administration/updates")]
 internal sealed class UpdatesPage : BuildMasterSimplePage
 {

@@ -28,7 +28,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
     /// the settings are stored as serialized configuration on the application row.
     /// </summary>
     [CanonicalUrl("/settings/advanced")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ConfigureApplication)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     [ApplicationNavigationCategory(PrimaryApplicationNavigationCategory.Settings)]
     [PageTitle("Advanced Application Settings")]
     internal sealed class AdvancedApplicationSettingsPage : BuildMasterSimplePage, IApplicationHandler

@@ -2,7 +2,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 
 [CanonicalUrl("/settings")]
 [ApplicationNavigationCategory(PrimaryApplicationNavigationCategory.Settings)]
-[SecuredTaskRequired(BuildMasterSecuredTask.ApplicationSettings_Manage)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
 [PageTitle("Application Settings")]
 internal sealed partial class ApplicationAllSettingsPage : BuildMasterSimplePage, IApplicationHandler
 {
@@ -121,7 +121,7 @@ internal sealed partial class ApplicationAllSettingsPage : BuildMasterSimplePage
     {
         var table = new AhTable();
 
-        var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ResourceMonitorAndJobs_Manage, applicationId: this.ApplicationId);
+        var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Monitors_ManageMonitors, applicationId: this.ApplicationId);
         var monitors = ResourceMonitorModel.GetResourceMonitors(applicationId: this.ApplicationId);
         foreach (var resourceMonitorObj in monitors)
         {
@@ -334,7 +334,7 @@ internal sealed partial class ApplicationAllSettingsPage : BuildMasterSimplePage
         var table = new AhTable();
         var usedOtherCredentials = new HashSet<string>();
 
-        var canManage = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Connections_Manage, applicationId: this.ApplicationId);
+        var canManage = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Connections_ManageConnections, applicationId: this.ApplicationId);
 
         var appCredentials = (await Data.DB.Credentials_GetCredentialsAsync())
             .Where(c => c.Application_Id == this.ApplicationId)
@@ -650,13 +650,13 @@ internal sealed partial class ApplicationAllSettingsPage : BuildMasterSimplePage
     [AjaxMethod, ForceManualTaskValidation]
     private static void DeleteSecureResource(int id)
     {
-        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ApplicationSettings_Manage, Data.DB.Credentials_GetCredential(id)?.Application_Id);
+        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, Data.DB.Credentials_GetCredential(id)?.Application_Id);
         Data.DB.SecureResources_DeleteSecureResource(id);
     }
     [AjaxMethod, ForceManualTaskValidation]
     private static void DeleteSecureCredentials(int id)
     {
-        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Connections_Manage, Data.DB.Credentials_GetCredential(id)?.Application_Id);
+        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Connections_ManageConnections, Data.DB.Credentials_GetCredential(id)?.Application_Id);
         Data.DB.Credentials_DeleteCredential(id);
     }
 

@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
 {
     [PageTitle("Automatic Build Triggers")]
     [ApplicationCanonicalUrl("/automatic-build-triggers")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageDeployment)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     internal sealed class ApplicationAutomaticBuildTriggersPage : ApplicationSimplePageBase
     {
         public static string BuildUrl(int applicationId) => BuildBaseUrl<ApplicationAutomaticBuildTriggersPage>(applicationId);
@@ -46,8 +46,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                         new OpenModalButtonLink(SelectBuildTriggerPage.BuildUrl(this.ApplicationId), "Create New Build Trigger")
                         {
                             RefreshOnClose = true,
-                            Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.CreateUpdateAutomaticBuildTrigger, null, this.ApplicationId) || 
-                                      WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageApplication, null, this.ApplicationId)
+                            Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Monitors_ManageMonitors, null, this.ApplicationId) || 
+                                      WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ManageApplication, null, this.ApplicationId)
                         }
                     )
                 )
@@ -59,7 +59,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
         {
             var rm = DB.RepositoryMonitors_GetRepositoryMonitor(repositoryMonitorId).RepositoryMonitors_Extended.FirstOrDefault();
 
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageApplication, rm?.ApplicationGroup_Id, rm?.Application_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, rm?.ApplicationGroup_Id, rm?.Application_Id);
             BuildMasterServiceMessenger.RunRepositoryMonitorExecuter(repositoryMonitorId);
         }
     }

@@ -29,7 +29,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 
 [CanonicalUrl("/overview")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageReleases_Overview)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ViewApplication)]
 [ApplicationNavigationCategory(PrimaryApplicationNavigationCategory.Overview)]
 internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicationHandler
 {
@@ -73,7 +73,7 @@ internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicat
 
             // The same permission gates both the purge hint and the reactivate button; users
             // without it see only the inactive notice.
-            var hasReactivatePermission = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageSettings_DeactivateApplications, applicationId: this.ApplicationId);
+            var hasReactivatePermission = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ManageApplication, applicationId: this.ApplicationId);
 
             Add(
                 new CuteInfoBox(
@@ -81,7 +81,7 @@ internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicat
                     new SimplePageControl(
                         new P(
                             "This application is currently inactive and preserved for historical purposes. It will not appear in any lists or reports throughout BuildMaster. ",
-                            new SimplePageControl("To purge this application, visit the ", new A(ApplicationAllSettingsPage.BuildUrl(this.ApplicationId), "Advanced Settings").ToSecuredLink(BuildMasterSecuredTask.ManageSettings_DeactivateApplications, this.ApplicationId), " page.") { Visible = hasReactivatePermission }
+                            new SimplePageControl("To purge this application, visit the ", new A(ApplicationAllSettingsPage.BuildUrl(this.ApplicationId), "Advanced Settings").ToSecuredLink(BuildMasterSecuredTask.Applications_ManageApplication, this.ApplicationId), " page.") { Visible = hasReactivatePermission }
                         ),
                         new ActionButtonContainer(
                             new PostBackButtonLink("Reactivate Application", () =>
@@ -129,7 +129,7 @@ internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicat
                 new H2(""),
                 new P(
                     "Unable to synchronize repository information; see the ",
-                    new A(ApplicationAllSettingsPage.BuildUrl(this.ApplicationId), "application settings page").ToSecuredLink(BuildMasterSecuredTask.ManageSettings_DeactivateApplications, this.ApplicationId),
+                    new A(ApplicationAllSettingsPage.BuildUrl(this.ApplicationId), "application settings page").ToSecuredLink(BuildMasterSecuredTask.Applications_ManageApplication, this.ApplicationId),
                     " to see and resolve these errors.")
                 )
             );
@@ -215,7 +215,7 @@ internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicat
                 {
                     NavigateUrl = BuildOverviewPage.BuildUrl(execution),
                     EnvironmentId = stageExecution.Environment_Id.GetValueOrDefault(),
-                    Tasks = new[] { BuildMasterSecuredTask.ManageReleases_ViewDeployments },
+                    Tasks = new[] { BuildMasterSecuredTask.Executions_ViewExecution },
                     Text = WUtil.FormatUtcDateTime(stageExecution.Promoted_Date, DateTimeFormat.Short)
                 };
 
@@ -271,7 +271,7 @@ internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicat
                 secondaryContent: new ActionButtonContainer(
                     // Wrap in a SimplePageControl to show/hide both the link and the separator.
                     new SimplePageControl(new A(ListReleasesPage.BuildUrl(this.ApplicationId, null, null), "view all"), " | ") { Visible = results.Count == 6 },
-                    new A(CreateReleasePage.BuildUrl(this.ApplicationId, null, null, null), "create").ToModalLink().ToSecuredLink(BuildMasterSecuredTask.ManageReleases, this.ApplicationId)
+                    new A(CreateReleasePage.BuildUrl(this.ApplicationId, null, null, null), "create").ToModalLink().ToSecuredLink(BuildMasterSecuredTask.Releases_ManageRelease, this.ApplicationId)
                 )
             ),
             results.Take(5).Select(r => new ReleaseOverview(new ReleaseModel(r)))
@@ -492,7 +492,7 @@ internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicat
                         new StyledTableCell(
                             new ActionButtonContainer(
                                 new A(ListDeploysPage.BuildUrl(build.Application_Id.Value, build.Release_Number, build.Build_Number), "view deployments")
-                                    .ToSecuredLink(BuildMasterSecuredTask.ManageReleases_ViewDeployments, build.Application_Id)
+                                    .ToSecuredLink(BuildMasterSecuredTask.Executions_ViewExecution, build.Application_Id)
                             )
                         )
                     );
@@ -514,9 +514,9 @@ internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicat
         private InfoBlockType GetBlockTypeFromConflatedExecutionStatus(Builds_Extended build)
         {
             if (build.Latest_Execution_RunState_Code == null)
-                return InfoBlockType.Info;
+                return InfoBlockType.Information;
             if (build.Latest_Execution_RunState_Code == "P")
-                return InfoBlockType.Info;
+                return InfoBlockType.Information;
             if (build.Latest_Execution_RunState_Code == "X")
                 return InfoBlockType.Executing;
             if (build.Latest_Execution_Status_Code == "S")
@@ -535,7 +535,7 @@ internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicat
         private InfoBlockType GetBlockTypeFromBuildStatus(string status)
         {
             if (status == "Active")
-                return InfoBlockType.Info;
+                return InfoBlockType.Information;
             if (status == "Deployed")
                 return InfoBlockType.Success;
             if (status == "Rejected")
@@ -719,7 +719,7 @@ internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicat
                     {
                         NavigateUrl = BuildOverviewPage.BuildUrl(execution),
                         Text = execution.Release_Number + " #" + execution.Build_Number,
-                        Tasks = new[] { BuildMasterSecuredTask.ManageReleases_Overview },
+                        Tasks = new[] { BuildMasterSecuredTask.Applications_ViewApplication },
                     }
                 }
             );
@@ -763,7 +763,7 @@ internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicat
                 {
                     (!string.IsNullOrEmpty(issue.IssueTracker_IssueUrl_Text) ? new Privobex.Web.Controls.SimpleHtml.A(issue.IssueTracker_IssueUrl_Text, issue.IssueTracker_IssueId_Text ?? $"#{issue.Issue_Id}") { Target = "_blank" } : new Privobex.Web.Controls.SimpleHtml.A(Pages.Issues.ViewIssuePage.BuildUrl(issue.Application_Id, issue.Issue_Id), issue.IssueTracker_IssueId_Text ?? $"#{issue.Issue_Id}").ToModalLink()),
                     new AhTableCell(
-                        new SecuredLink() { NavigateUrl = ReleaseOverviewPage.BuildUrl(this.ApplicationId, issue.Release_Id.GetValueOrDefault()), Tasks = new[] { BuildMasterSecuredTask.ManageReleases_Overview }, Text = issue.Release_Name ?? issue.Release_Number, Visible = issue.Release_Id != null },
+                        new SecuredLink() { NavigateUrl = ReleaseOverviewPage.BuildUrl(this.ApplicationId, issue.Release_Id.GetValueOrDefault()), Tasks = new[] { BuildMasterSecuredTask.Applications_ViewApplication }, Text = issue.Release_Name ?? issue.Release_Number, Visible = issue.Release_Id != null },
                         issue.Release_Id == null ? "-" : ""),
                     issue.Type_Text,
                     issue.Title_Text,

@@ -33,7 +33,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
     [CanonicalUrl("/apply-template")]
     [PageTitle("Apply Application Template")]
     [ModalPage(MinimumWidth = 650, MinimumHeight = 400)]
-    [SecuredTaskRequired(BuildMasterSecuredTask.Edit_PerformActions)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     internal sealed class ApplyTemplatePage : BuildMasterSimplePage, ISecuredByApplicationShim
     {
         [IdQueryStringArgument]

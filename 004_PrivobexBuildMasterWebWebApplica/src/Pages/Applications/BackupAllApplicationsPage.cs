@@ -21,12 +21,12 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 
 /// <summary>
-/// Exporting requires the ExportApplication task. Cloning requires ManageApplications instead.
+/// Exporting requires the Applications_ManageApplication task. Cloning requires Applications_ManageApplication instead.
 /// </summary>
 [PageTitle("Backup All Applications")]
 [CanonicalUrl("/backup-all-applications")]
 [ModalPage(MinimumWidth = 650, MinimumHeight = 400)]
-[SecuredTaskRequired(BuildMasterSecuredTask.ExportApplication)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
 internal sealed class BackupAllApplicationsPage : BuildMasterSimplePage
 {
     [QueryStringArgument(IsOptional = true)]
@@ -45,7 +45,7 @@ internal sealed class BackupAllApplicationsPage : BuildMasterSimplePage
         // The picker starts on the PackageSourceId from the query string when one is given.
         var ddlPackageSource = new PackageSourcePicker(PackageSourceId, false, false);
 
-        MainContent.AhControls(
+        MainContent.Add(
             InfoBox.Warning(["This will back-up all active applications (including configuration and history) to the target package source. ",
                 "See our ",
                 PrivobexDocsLink.BackingUpRestoringApplications("Backing Up & Restoring Applications Documentation"),

@@ -23,7 +23,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 [PageTitle("Backup Applications")]
 [CanonicalUrl("/backup-application")]
 [ModalPage(MinimumWidth = 650, MinimumHeight = 400)]
-[SecuredTaskRequired(BuildMasterSecuredTask.ExportApplication)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
 internal sealed class BackupApplicationsPage : BuildMasterSimplePage
 {
     /// <summary>
@@ -55,7 +55,7 @@ internal sealed class BackupApplicationsPage : BuildMasterSimplePage
         var ddlPackageSource = new PackageSourcePicker(PackageSourceId, false, true);
         var txtOutputDir = new AhTextInput { Placeholder = "ex: C:\\exports" };
 
-        MainContent.AhControls(
+        MainContent.Add(
             InfoBox.Info(["Backing-up an application will create a package with all of the application's configuration and history to the target package source. ",
                 "See our ",
                 PrivobexDocsLink.BackingUpRestoringApplications("Backing Up & Restoring Applications Documentation"),

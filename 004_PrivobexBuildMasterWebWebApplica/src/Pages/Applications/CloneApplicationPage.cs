@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 [ModalPage(MinimumHeight = 480, MinimumWidth = 640)]
 [CanonicalUrl("/administration/applications/clone")]
 [PageTitle("Clone Application")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageApplications)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
 internal sealed class CloneApplicationPage : BuildMasterSimplePage
 {
     public static string BuildUrl()
@@ -66,7 +66,7 @@ internal sealed class CloneApplicationPage : BuildMasterSimplePage
             this.CloseModalWindow(ExecutionInProgressPage.BuildUrl(executionId));
         };
 
-        this.MainContent.AhControls(
+        this.MainContent.Add(
             new InfoBox(default(InfoBoxType), new P(
                 "Cloning will essentially create a backup of the target application, then restoring it without history. See the ",
                 PrivobexDocsLink.BackingUpRestoringApplications("Backing Up & Restoring Applications Documentation"),

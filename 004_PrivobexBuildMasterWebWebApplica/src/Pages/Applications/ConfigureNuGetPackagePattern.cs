@@ -36,7 +36,7 @@ using Privobex.Web.Razor;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
 {
     [CanonicalUrl("/administration/applications/new/nuget-package")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageApplications)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     [ModalPage(MinimumHeight = 500)]
     internal sealed class ConfigureNuGetPackagePattern : BuildMasterSimplePage, ISecuredByApplication
     {

@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 
 [PageTitle("Create Application from Template")]
 [CanonicalUrl("/administration/applications/new/from-sample")]
-[SecuredTaskRequired(BuildMasterSecuredTask.CreateApplication)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_CreateApplication)]
 internal sealed class CreateApplicationFromSamplePage : BuildMasterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<CreateApplicationFromSamplePage>();
@@ -140,7 +140,7 @@ internal sealed class CreateApplicationFromSamplePage : BuildMasterSimplePage
     [ModalPage]
     [CanonicalUrl("/administration/applications/create/from-template")]
     [PageTitle("Import Sample Application")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.CreateApplication)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_CreateApplication)]
     public sealed class CreateFromSampleTemplatePage : BuildMasterSimplePage
     {
         [QueryStringArgument]

@@ -26,7 +26,7 @@ using static Privobex.BuildMaster.Data.DB;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 
 [CanonicalUrl("/administration/applications/new/select-source")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageApplications)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
 [ModalPage(MinimumHeight = 500)]
 internal sealed class CreateApplicationPage : BuildMasterSimplePage
 {
@@ -115,7 +115,7 @@ internal sealed class CreateApplicationPage : BuildMasterSimplePage
     /// </summary>
     [PageTitle("Create Blank Application")]
     [CanonicalUrl("/administration/applications/create-blank")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageApplications)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     [ModalPage]
     public sealed class CreateBlankApplicationPage : BuildMasterSimplePage
     {

@@ -26,7 +26,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
     [CanonicalUrl("/administration/applications/create-blank")]
     [PageTitle("Create Blank Application")]
     [ModalPage]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageApplications)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     internal sealed class CreateBlankApplicationPage : BuildMasterSimplePage
     {
         public static string BuildUrl() => HttpArgumentProvider.BuildUrl<CreateBlankApplicationPage>();

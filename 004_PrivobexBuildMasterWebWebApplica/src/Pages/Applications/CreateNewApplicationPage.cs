@@ -28,7 +28,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
 {
     [PageTitle("Create New Application")]
     [CanonicalUrl("/administration/applications/create62")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageConfiguration)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_CreateApplication)]
     internal sealed partial class CreateNewApplicationPage : BuildMasterSimplePage
     {
         public static string BuildUrl() => HttpArgumentProvider.BuildUrl<CreateNewApplicationPage>();
@@ -181,7 +181,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
         [ModalPage]
         [CanonicalUrl("/administration/applications/create/from-template")]
         [PageTitle("Create Application From Template")]
-        [SecuredTaskRequired(BuildMasterSecuredTask.ManageConfiguration)]
+        [SecuredTaskRequired(BuildMasterSecuredTask.Applications_CreateApplication)]
         private sealed class CreateApplcationFromTemplatePage : BuildMasterSimplePage
         {
             [QueryStringArgument]

@@ -18,7 +18,7 @@ using System.Linq;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
 {
     [CanonicalUrl("/settings")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageApplication)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     [ApplicationNavigationCategory(PrimaryApplicationNavigationCategory.Settings)]
     [PageTitle("Basic Application Settings")]
     internal sealed class EditApplicationPage : BuildMasterSimplePage, IApplicationHandler

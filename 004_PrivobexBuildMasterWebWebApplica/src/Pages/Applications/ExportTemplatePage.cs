@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 [PageTitle("Export Sample Application")]
 [CanonicalUrl("/export-sample-template")]
 [ModalPage(MinimumWidth = 650, MinimumHeight = 400)]
-[SecuredTaskRequired(BuildMasterSecuredTask.ConfigureApplicationSettings)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
 internal sealed class ExportTemplatePage : BuildMasterSimplePage, ISecuredByApplicationShim
 {
     [IdQueryStringArgument]

@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 
 [PageTitle("Test Results")]
 [CanonicalUrl("/test-results")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageBuildAndDeploymentData)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Builds_ManageBuild)]
 internal sealed class ListTestResultsPage : BuildMasterSimplePage, IApplicationHandler
 {
     [QueryStringArgument(IsOptional = true)]

@@ -40,7 +40,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
 {
     [CanonicalUrl("/administration/applications/new/name")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ConfigureApplications)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_CreateApplication)]
     [ModalPage(MinimumHeight = 500)]
     internal sealed class NameNewApplicationPage : BuildMasterSimplePage, ISecuredByApplication
     {
@@ -149,7 +149,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                     !string.IsNullOrEmpty(txtApplicationGroup.Value) ? db.ApplicationGroups_GetOrCreateApplicationGroup(txtApplicationGroup.Value, null) : null,
                     null,
                     null,
-                    application.ApplicationConfiguration.ToPersistedXml(),
+                    application.ApplicationConfiguration.SerializeToPersistedObjectXml(),
                     AH.NullIf(ddlRafts.SelectedValue, string.Empty)
                 );
                 db.CommitTransaction();
@@ -206,7 +206,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
         }
 
         [CanonicalUrl("/administration/applications/new/docker")]
-        [SecuredTaskRequired(BuildMasterSecuredTask.ConfigureApplications)]
+        [SecuredTaskRequired(BuildMasterSecuredTask.Applications_CreateApplication)]
         [ModalPage(MinimumHeight = 500)]
         internal sealed class CreateDockerRepositoryPage : BuildMasterSimplePage, ISecuredByApplication
         {
@@ -277,7 +277,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                                     secureResourceName: null,
                                     applicationId: this.ApplicationId,
                                     secureResourceType_Code: "D",
-                                    configuration_Xml: secureResource.ToPersistedXml(),
+                                    configuration_Xml: secureResource.SerializeToPersistedObjectXml(),
                                     credentialName: secureResource.CredentialName);
 
                                 application.ApplicationConfiguration.Target = ApplicationTarget.ContainerRegistry;
@@ -293,7 +293,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                                 // page.
                                 DB.Applications_EditApplication(application.Application_Id,
                                     application.Application_Name, application.Application_Description,
-                                    application.ApplicationGroup_Id, configuration_Xml: application.ApplicationConfiguration.ToPersistedXml());
+                                    application.ApplicationGroup_Id, configuration_Xml: application.ApplicationConfiguration.SerializeToPersistedObjectXml());
 
                                 // The three operation scripts are written to the application's own
                                 // raft. They are named BuildDockerImage, Tag and Deploy.
@@ -350,7 +350,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
         }
 
         [CanonicalUrl("/administration/applications/new/deploy")]
-        [SecuredTaskRequired(BuildMasterSecuredTask.ConfigureApplications)]
+        [SecuredTaskRequired(BuildMasterSecuredTask.Applications_CreateApplication)]
         [ModalPage(MinimumHeight = 500)]
         public sealed class SelectDeployTargetPage : BuildMasterSimplePage, ISecuredByApplication
         {
@@ -432,7 +432,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                             appConfig.DisplayBuildDepends = false;
                             appConfig.ReleaseUsage = ReleaseUsageSettings.Disabled;
                         }
-                        DB.Applications_EditApplication(application.Application_Id, application.Application_Name, application.Application_Description, application.ApplicationGroup_Id, configuration_Xml: appConfig.ToPersistedXml());
+                        DB.Applications_EditApplication(application.Application_Id, application.Application_Name, application.Application_Description, application.ApplicationGroup_Id, configuration_Xml: appConfig.SerializeToPersistedObjectXml());
 
                         // Package targets go on to configure the package pattern. Every other
                         // target finishes the wizard here.
@@ -454,7 +454,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
         }
 
         [CanonicalUrl("/administration/applications/new/docker-usage")]
-        [SecuredTaskRequired(BuildMasterSecuredTask.ConfigureApplications)]
+        [SecuredTaskRequired(BuildMasterSecuredTask.Applications_CreateApplication)]
         [ModalPage(MinimumHeight = 500)]
         public sealed class SelectDeployToDockerPage : BuildMasterSimplePage, ISecuredByApplication
         {
@@ -486,7 +486,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
         }
 
         [CanonicalUrl("/administration/applications/new/platform")]
-        [SecuredTaskRequired(BuildMasterSecuredTask.ConfigureApplications)]
+        [SecuredTaskRequired(BuildMasterSecuredTask.Applications_CreateApplication)]
         [ModalPage(MinimumHeight = 500)]
         public sealed class SelectNewApplicationDevPlatformPage : BuildMasterSimplePage, ISecuredByApplication
         {
@@ -539,7 +539,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                         application.Application_Name,
                         application.Application_Description,
                         application.ApplicationGroup_Id,
-                        configuration_Xml: application.ApplicationConfiguration.ToPersistedXml()
+                        configuration_Xml: application.ApplicationConfiguration.SerializeToPersistedObjectXml()
                     );
 
                     this.Context.Response.Redirect(SelectDeployToDockerPage.BuildUrl(this.ApplicationId, this.SecureResourceId));

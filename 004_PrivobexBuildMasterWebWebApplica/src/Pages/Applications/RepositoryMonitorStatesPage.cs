@@ -81,11 +81,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
             // found, falls back to the global view privilege.
             if (!applicationId.HasValue && !groupId.HasValue)
             {
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.RecurringRepositoryMonitors_View);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ViewMonitors);
                 return;
             }
 
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.RecurringRepositoryMonitorApplicationOrGroup_View, groupId, applicationId);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ViewMonitors, groupId, applicationId);
         }
     }
 

@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
     [PageTitle("Restore Application from Backup")]
     [CanonicalUrl("/restore-application")]
     [ModalPage(MinimumWidth = 650, MinimumHeight = 400)]
-    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_Manage)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     internal sealed class RestoreApplicationPage : BuildMasterSimplePage
     {
         [QueryStringArgument(IsOptional = true)]

@@ -24,7 +24,7 @@ using Span = Privobex.Web.Controls.SimpleHtml.Span;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Artifacts;
 
 [BuildPageUrl("artifacts-browse")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Artifacts_Browse)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Builds_ViewBuild)]
 [ApplicationNavigationCategory(PrimaryApplicationNavigationCategory.Builds)]
 internal sealed class BrowseArtifactPage : BuildPageBase
 {
@@ -246,7 +246,7 @@ internal sealed class BrowseArtifactPage : BuildPageBase
     }
 
     /// <summary>
-    /// This runs outside the page, so the query values are checked and the Artifacts_Browse
+    /// This runs outside the page, so the query values are checked and the Builds_ViewBuild
     /// privilege is validated here against the artifact's own application.
     /// </summary>
     [AjaxMethod, ForceManualTaskValidation]
@@ -261,7 +261,7 @@ internal sealed class BrowseArtifactPage : BuildPageBase
             throw new FileNotFoundException($"Cannot find {file} in {artifactName}");
 
         var artifact = await Artifact.GetArtifactAsync(buildId.Value, artifactName);
-        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Artifacts_Browse, applicationId: artifact.ApplicationId);
+        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Builds_ViewBuild, applicationId: artifact.ApplicationId);
 
         using var files = await artifact.OpenZipAsync(context.CancellationToken);
         var fileEntry = files.GetEntry(file);

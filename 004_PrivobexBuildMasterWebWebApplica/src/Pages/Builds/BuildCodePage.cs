@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds;
 
 [BuildPageUrl("code")]
 [PageTitle("Code")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ViewBuilds)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Builds_ViewBuild)]
 [ApplicationNavigationCategory(PrimaryApplicationNavigationCategory.Builds)]
 internal sealed class BuildCodePage : BuildPageBase
 {

@@ -47,7 +47,7 @@ using Privobex.Web.HttpArgs;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
 {
     [BuildPageUrl("build")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.BuildsView)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Builds_ViewBuild)]
     [ApplicationNavigationCategory(CoreLayout.PrimaryApplicationNavigationCategory.Builds)]
     internal sealed class BuildOverviewPage : BuildPageBase
     {
@@ -175,7 +175,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                 )
                 {
                     Solid = false,
-                    BlockType = InfoBlockType.Info
+                    BlockType = InfoBlockType.Information
                 };
             }
             else
@@ -267,7 +267,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
 
             this.divBuildOverview.Controls.Add(
                 new TitledContainer(
-                    new TitledContainerHeading("Build #" + this.Build.Build_Number + " Overview", new A(EditBuildPage.BuildUrl(this.Build.Build_Id), "edit").ToModalLink().ToSecuredLink(BuildMasterSecuredTask.BuildsManage, this.Build.Application_Id)),
+                    new TitledContainerHeading("Build #" + this.Build.Build_Number + " Overview", new A(EditBuildPage.BuildUrl(this.Build.Build_Id), "edit").ToModalLink().ToSecuredLink(BuildMasterSecuredTask.Builds_ManageBuild, this.Build.Application_Id)),
                     buildStatusTable
                 )
             );
@@ -384,7 +384,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
             }
             else
             {
-                clw(InfoBlockType.Info, "No deployment window restrictions", "");
+                clw(InfoBlockType.Information, "No deployment window restrictions", "");
             }
 
             ApprovalStatus approvalStatus = null;
@@ -413,14 +413,14 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                 }
                 else
                 {
-                    clw(InfoBlockType.Info, "No manual approvals are configured", "");
+                    clw(InfoBlockType.Information, "No manual approvals are configured", "");
                 }
 
                 if (nextStage.Gate.AutomatedChecks.HasAutomatedChecks)
                 {
                     foreach (var check in approvalStatus.AutomatedChecks)
                     {
-                        var checkType = check.State == PromotionRequirementState.Met ? InfoBlockType.Success : check.State == PromotionRequirementState.NotMet ? InfoBlockType.Warning : InfoBlockType.Info;
+                        var checkType = check.State == PromotionRequirementState.Met ? InfoBlockType.Success : check.State == PromotionRequirementState.NotMet ? InfoBlockType.Warning : InfoBlockType.Information;
                         tblChecks.Rows.Add(new StyledTableRow(new InfoBlock(check.Description)
                         {
                             BlockType = checkType,
@@ -430,14 +430,14 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                 }
                 else
                 {
-                    clw(InfoBlockType.Info, "No issue status, test status, or variable requirements", "");
+                    clw(InfoBlockType.Information, "No issue status, test status, or variable requirements", "");
                 }
 
                 if (nextStage.Gate.AutomaticApprovals?.Count > 0)
                 {
                     foreach (var approval in approvalStatus.AutomaticApprovals)
                     {
-                        var checkType = approval.State == PromotionRequirementState.Met ? InfoBlockType.Success : approval.State == PromotionRequirementState.NotMet ? InfoBlockType.Warning : InfoBlockType.Info;
+                        var checkType = approval.State == PromotionRequirementState.Met ? InfoBlockType.Success : approval.State == PromotionRequirementState.NotMet ? InfoBlockType.Warning : InfoBlockType.Information;
                         tblChecks.Rows.Add(new StyledTableRow(new InfoBlock(approval.Description)
                         {
                             BlockType = checkType,
@@ -486,7 +486,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
             var build = this.Model.Build;
             // Only users who can manage builds see this section. Active builds are offered
             // rejection, and any other status is offered a purge.
-            if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.BuildsManage, applicationId: build.Application_Id))
+            if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_ManageBuild, applicationId: build.Application_Id))
                 return;
 
             if (build.BuildStatus_Name == "Active")
@@ -764,13 +764,13 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                         by.Attributes["title"] += ": " + this.Build.Rejection_Notes;
                     }
 
-                    var link = new ModalHyperLink(EditBuildStatusPage.BuildUrl(this.Build.Build_Id), "Rejected").ToSecuredLink(BuildMasterSecuredTask.BuildStatusManage, this.Build.Application_Id);
+                    var link = new ModalHyperLink(EditBuildStatusPage.BuildUrl(this.Build.Build_Id), "Rejected").ToSecuredLink(BuildMasterSecuredTask.Builds_ManageBuild, this.Build.Application_Id);
                     this.Add(new Timeline4Item(link, on, by) { Status = StatusType.Failed });
                 }
 
                 if (this.Build.BuildStatus_Name == "Deployed")
                 {
-                    var releasedLink = new ModalHyperLink(EditBuildStatusPage.BuildUrl(this.Build.Build_Id), "deployed").ToSecuredLink(BuildMasterSecuredTask.BuildStatusManage, this.Build.Application_Id);
+                    var releasedLink = new ModalHyperLink(EditBuildStatusPage.BuildUrl(this.Build.Build_Id), "deployed").ToSecuredLink(BuildMasterSecuredTask.Builds_ManageBuild, this.Build.Application_Id);
                     this.Add(new Timeline4Item(releasedLink));
                 }
             }
@@ -931,7 +931,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                 // shows success only when the last stage's promotion completed.
                 if (!this.Pipeline.EnforceStageSequence)
                 {
-                    var lastPromotion = new Timeline4Item(new ModalHyperLink(DeployBuildPage.BuildUrl(this.Build.Build_Id), "set deployed").ToSecuredLink(BuildMasterSecuredTask.StagePromote, this.Build.Application_Id));
+                    var lastPromotion = new Timeline4Item(new ModalHyperLink(DeployBuildPage.BuildUrl(this.Build.Build_Id), "set deployed").ToSecuredLink(BuildMasterSecuredTask.Builds_DeployBuild, this.Build.Application_Id));
 
                     if (promotionState.LastOrDefault()?.promotion?.PromotionStatus_Name == "Completed")
                     {
@@ -1004,7 +1004,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                     BlockType = item.Status == StatusType.Failed ? InfoBlockType.Error
                         : item.Status == StatusType.Success ? InfoBlockType.Success
                         : item.Status == StatusType.Warning ? InfoBlockType.Warning
-                        : InfoBlockType.Info
+                        : InfoBlockType.Information
                 };
 
                 item.Add(on);
@@ -1061,7 +1061,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                 // Variables can be edited only on active builds by users with manage rights. When
                 // the pipeline uses template variables, per-variable edit and delete are hidden
                 // and the heading offers "set" instead of "add".
-                bool canMakeChanges = build.BuildStatus_Name == "Active" && UserContext.Current.CanPerformTask(BuildMasterSecuredTask.BuildsManage, applicationId: build.Application_Id);
+                bool canMakeChanges = build.BuildStatus_Name == "Active" && UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Builds_ManageBuild, applicationId: build.Application_Id);
                 bool usingTemplates = false;
                 if (model.Pipeline != null && model.Pipeline.TemplateVariables.Count > 0)
                     usingTemplates = true;
@@ -1140,7 +1140,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                 // Privileges are checked against the build's own application, looked up from the
                 // build ID. A missing build gives a null application ID for the check.
                 int? appId = Data.DB.Builds_GetBuildById(buildId)?.Application_Id;
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.BuildsManage, applicationId: appId);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Builds_ManageBuild, applicationId: appId);
                 Data.DB.Variables_DeleteBuildVariable(buildId, variableName);
             }
         }

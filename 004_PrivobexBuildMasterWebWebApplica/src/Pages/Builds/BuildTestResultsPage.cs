@@ -25,7 +25,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
     /// </summary>
     [PageTitle("Unit Tests")]
     [ApplicationCanonicalUrl("/builds/unit-tests")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.UnitTestsResults)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Builds_ViewBuild)]
     internal sealed class BuildTestResultsPage : ApplicationSimplePageBase
     {
         /// <summary>

@@ -239,7 +239,7 @@ internal sealed class CreateBuildPage(): BuildMasterSimplePage, ISecuredByApplic
         {
             this.ctlPreventDeployToFirstStage.InnerText = "Deployment variable input is required before advancing to the first pipeline stage; you can deploy after creating the build.";
         }
-        else if (firstStage.Targets.Any(t => !WebUserContext.CanPerformTask(BuildMasterSecuredTask.Deployments_Deploy, applicationId: this.ApplicationId, environmentId: this.environments.Value.SingleOrDefault(e => e.Environment_Name.Equals(t.EnvironmentName, StringComparison.OrdinalIgnoreCase))?.Environment_Id)))
+        else if (firstStage.Targets.Any(t => !WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_DeployBuild, applicationId: this.ApplicationId, environmentId: this.environments.Value.SingleOrDefault(e => e.Environment_Name.Equals(t.EnvironmentName, StringComparison.OrdinalIgnoreCase))?.Environment_Id)))
         {
             this.ctlPreventDeployToFirstStage.InnerText = "The \"Builds_Deploy\" task is required for all environments to advanced to the first pipeline stage; you can deploy after creating the build.";
         }

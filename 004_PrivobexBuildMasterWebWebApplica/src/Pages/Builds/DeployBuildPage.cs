@@ -14,7 +14,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds;
 
 [ModalPage]
 [CanonicalUrl("/builds/release-build")]
-[SecuredTaskRequired(BuildMasterSecuredTask.PromotePipelineExecution)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Builds_DeployBuild)]
 internal sealed class DeployBuildPage : BuildMasterSimplePage, ISecuredByApplicationShim
 {
     /// <summary>

@@ -24,7 +24,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
     [CanonicalUrl("/builds/edit")]
     [ModalPage]
     [PageTitle("Edit Build Properties")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ApplicationAdmin)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Builds_ManageBuild)]
     internal sealed class EditBuildPage : BuildMasterSimplePage, ISecuredByApplicationShim
     {
         [QueryStringArgument]

@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds;
 
 [ModalPage]
 [CanonicalUrl("/builds/edit-status")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Builds_Whitelisted_CanAccessBuildActions)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Builds_ManageBuild)]
 internal sealed class EditBuildStatusPage : BuildMasterSimplePage, ISecuredByApplication
 {
     private readonly Lazy<Tables.Builds_Extended?> buildLazy;

@@ -28,7 +28,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds;
 
 [BuildPageUrl("artifacts")]
 [PageTitle("Artifacts")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Builds_Whitelisted_CanViewBuilds)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Builds_ViewBuild)]
 [ApplicationNavigationCategory(PrimaryApplicationNavigationCategory.Builds)]
 internal sealed class ListBuildArtifactsPage : BuildPageBase
 {

@@ -22,7 +22,7 @@ using System.Collections.Generic;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
 {
     [CanonicalUrl("/builds")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ViewBuilds)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Builds_ViewBuild)]
     [AllowGlobalAccess]
     internal sealed class ListBuildsPage : BuildMasterSimplePage, IApplicationHandler
     {
@@ -69,7 +69,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
             if (@global)
             {
                 ddlApplications.Controls.AddRange(ApplicationCache.GetApplications(false)
-                    .Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ViewBuilds, null, a.Application_Id, null, null))
+                    .Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_ViewBuild, null, a.Application_Id, null, null))
                     .Select(a => new Option(a.Application_Name, a.Application_Id.ToString()))
                 );
             }
@@ -109,7 +109,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                     new BorderBox(content),
                     new ActionButtonContainer(
                         new OpenModalButtonLink(CreateBuildPage.BuildUrl(this.ApplicationId.Id), "Create Build")
-                            { Visible = !this.ApplicationId.IsGlobal && WebUserContext.CanPerformTask(BuildMasterSecuredTask.CreateBuilds, null, (int?)this.ApplicationId, null, null) }
+                            { Visible = !this.ApplicationId.IsGlobal && WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_CreateBuild, null, (int?)this.ApplicationId, null, null) }
                     )
                 )
             );
@@ -138,7 +138,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
 
                         var actions = new ActionButtonContainer(
                             new A(ListDeploysPage.BuildUrl((ApplicationId)build.Application_Id, build.Release_Number, build.Build_Number), "view deployments")
-                                .ToSecuredLink(BuildMasterSecuredTask.ViewDeployments, build.Application_Id)
+                                .ToSecuredLink(BuildMasterSecuredTask.Executions_ViewExecution, build.Application_Id)
                         );
 
                         table.AddRow(new BuildHyperlink(build) { ShowApplication = global }, branchLink, new InfoBlock(build.BuildStatus_Name) { BlockType = GetBlockTypeFromBuildStatus(build.BuildStatus_Name), Solid = false }, GetPipelineAndFurthestStage(build), executionTime, actions);

@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
 {
     [BuildPageUrl("dependencies")]
     [Privobex.Web.PageFree.PageTitle("Packages & Dependencies")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageBuildsView)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Builds_ViewBuild)]
     [ApplicationNavigationCategory(PrimaryApplicationNavigationCategory.Builds)]
     internal sealed class PackagesAndDependenciesPage : BuildPageBase
     {

@@ -23,7 +23,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
     /// </summary>
     [Privobex.Web.PageFree.ModalPage]
     [Privobex.Web.PageFree.CanonicalUrl("/builds/purge-artifact")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageBuildsPurge)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Builds_ManageBuild)]
     internal sealed class PurgeArtifactPage : BuildMasterSimplePage, ISecuredByApplication
     {
         [QueryStringArgument]

@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
     /// </summary>
     [Privobex.Web.PageFree.ModalPage]
     [Privobex.Web.PageFree.CanonicalUrl("/builds/purge")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageBuildsPurge)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Builds_ManageBuild)]
     internal sealed class PurgeBuildPage : BuildMasterSimplePage, ISecuredByApplication
     {
         [QueryStringArgument]

@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
     /// </summary>
     [Privobex.Web.PageFree.ModalPage]
     [Privobex.Web.PageFree.CanonicalUrl("/builds/reject-build")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ReviewApproveReject)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Builds_DeployBuild)]
     internal sealed class RejectBuildPage : BuildMasterSimplePage, ISecuredByApplicationShim
     {
         /// <summary>

@@ -24,7 +24,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds;
 [ModalPage]
 [CanonicalUrl("/builds/select-artifact")]
 [PageTitle("Select Artifact Type")]
-[SecuredTaskRequired(BuildMasterSecuredTask.AddEditBuildVariables)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Builds_ManageBuild)]
 internal sealed class SelectArtifactPage : BuildMasterSimplePage, ISecuredByApplication
 {
     /// <summary>

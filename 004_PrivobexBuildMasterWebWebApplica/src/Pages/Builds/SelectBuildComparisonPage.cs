@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds;
 [ModalPage]
 [CanonicalUrl("/builds/code/select")]
 [PageTitle("Select Build to Compare")]
-[SecuredTaskRequired(BuildMasterSecuredTask.AddEditBuildVariables)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Builds_ManageBuild)]
 internal sealed class SelectBuildComparisonPage : BuildMasterSimplePage, ISecuredByApplication
 {
     private readonly Lazy<Builds_Extended?> build;

@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.CI
     /// Simple view of builds on an external CI server.
     /// </summary>
     [CanonicalUrl("/ci/builds")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.AddEditConnections)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Connections_ManageConnections)]
     internal sealed class ListCIServerBuildsPage : BuildMasterSimplePage
     {
         /// <summary>

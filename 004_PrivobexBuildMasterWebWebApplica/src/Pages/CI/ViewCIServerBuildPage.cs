@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.CI
     /// Detail view of a single build that exists in an external CI server.
     /// </summary>
     [CanonicalUrl("/ci/builds/detail")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.AddEditConnections)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Connections_ManageConnections)]
     internal sealed class ViewCIServerBuildPage : BuildMasterSimplePage
     {
         [QueryStringArgument]
@@ -51,13 +51,13 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.CI
             this.Title = connection.Service.ServiceName + " Build #" + ciBuild.CIBuild_Number;
 
             // LastImported_Build_Id being null means the build was never imported. The import link
-            // then also requires OperateReleases on this application, on top of the
-            // AddEditConnections that the page itself requires.
+            // then also requires Builds_CreateBuild on this application, on top of the
+            // Connections_ManageConnections that the page itself requires.
             ISimpleControl buildCell = ciBuild.LastImported_Build_Id == null
                 ? new AhTableCell(
                     new I("not imported"),
                     " [",
-                    new A(ImportCiBuildPage.BuildUrl(ciBuild), "import").ToModalLink().ToSecuredLink(BuildMasterSecuredTask.OperateReleases, this.ApplicationId),
+                    new A(ImportCiBuildPage.BuildUrl(ciBuild), "import").ToModalLink().ToSecuredLink(BuildMasterSecuredTask.Builds_CreateBuild, this.ApplicationId),
                     "]"
                 )
                 : new Controls.BuildHyperlink(DB.Builds_GetBuildById(ciBuild.LastImported_Build_Id));

@@ -38,7 +38,7 @@ internal sealed class DeleteCalendarViewPage : BuildMasterSimplePage, IPrivilege
 
         // The delete runs by the view's own id, captured when the page was built, not by the
         // index, so it removes the view that was confirmed.
-        var deleteButton = new PostBackButtonLink("Delete View", callback: () => {
+        var deleteButton = new PostBackButtonLink("Delete View", postback: () => {
             DB.Calendars_DeleteCalendarView(v.Id);
             // Passing true closes the modal and signals the opener to refresh its list.
             this.CloseModalWindow(true);

@@ -35,12 +35,12 @@ internal sealed class EditCalendarPage : BuildMasterSimplePage, IPrivilegesValid
         var calendar = Calendar.Create(this.CalendarId);
 
         // Computed before any Validate call, because Validate reads it.
-        this.canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageCalendars);
+        this.canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Admin_ConfigureBuildMaster);
         if (calendar != null)
         {
             this.Title = "Edit Calendar";
             // Editing an existing calendar is checked against its stored type and owner, so a user
-            // without ManageCalendars cannot open another user's or a shared calendar.
+            // without Admin_ConfigureBuildMaster cannot open another user's or a shared calendar.
             if (!this.Validate(calendar.Data.CalendarType_Code, calendar.Data.Principal_Name))
                 return;
             
@@ -102,7 +102,7 @@ internal sealed class EditCalendarPage : BuildMasterSimplePage, IPrivilegesValid
             AllowMultiple = false,
         };
 
-        var saveButton = new PostBackButtonLink("Save Calendar", callback: () =>
+        var saveButton = new PostBackButtonLink("Save Calendar", postback: () =>
         {
             var type = ddlCalendarType.SelectedValue;
             // A personal calendar belongs to the chosen user, or the current user when none is
@@ -152,7 +152,7 @@ internal sealed class EditCalendarPage : BuildMasterSimplePage, IPrivilegesValid
             return false;
         }
 
-        // Without ManageCalendars a user may only edit calendars owned by their own name.
+        // Without Admin_ConfigureBuildMaster a user may only edit calendars owned by their own name.
         if (!this.canManage && principal != WebUserContext.UserInfo.Name)
         {
             this.MainContent.Add(

@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Calendars26;
 
 [CanonicalUrl("/calendar26")]
 [PageTitle("Calendar")]
-[SecuredTaskRequired(SecuredTasks.Administration_ManageBuildMaster)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class CalendarOverview26Page : BuildMasterSimplePage
 {
     [QueryStringArgument(IsOptional = true)]

@@ -20,7 +20,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
 {
     [CanonicalUrl("/configuration-files/all-versions")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ConfigFiles_View)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFiles_ViewConfigurationFiles)]
     internal sealed class AllConfigurationFileVersionsPage : BuildMasterSimplePage, IApplicationHandler
     {
         [QueryStringArgument]
@@ -82,7 +82,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
             var configFileInfo = DB.ConfigurationFiles_GetConfigurationFile(configurationFileId, includeInstances: YNIndicator.Yes);
             var file = configFileInfo.ConfigurationFiles_Extended.First();
 
-            const BuildMasterSecuredTask requiredTasks = BuildMasterSecuredTask.ConfigFiles_View;
+            const BuildMasterSecuredTask requiredTasks = BuildMasterSecuredTask.ConfigurationFiles_ViewConfigurationFiles;
             // Permission is checked here against the file's own application, so building the table
             // through this method is guarded even apart from the page attribute.
             if (!WebUserContext.CanPerformTask(requiredTasks, applicationId: file.Application_Id)) throw new SecurityException();
@@ -163,7 +163,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
                 };
                 // Visibility is checked per instance against its application and environment, so
                 // one row can show some instance links and hide others.
-                link.Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ModifyWorkflow, applicationId: i.Application_Id, environmentId: i.Environment_Id);
+                link.Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles, applicationId: i.Application_Id, environmentId: i.Environment_Id);
                 return link;
             }
             else
@@ -173,7 +173,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
                     InnerText = i.Instance_Name,
                     Href = ViewConfigurationFilePage.BuildUrl(i.ConfigurationFile_Id, i.Instance_Name, version.Number)
                 };
-                link.Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ModifyWorkflow, applicationId: i.Application_Id, environmentId: i.Environment_Id);
+                link.Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles, applicationId: i.Application_Id, environmentId: i.Environment_Id);
                 return link;
             }
         }

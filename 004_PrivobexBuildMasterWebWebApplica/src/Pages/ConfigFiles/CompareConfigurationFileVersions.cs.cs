@@ -29,7 +29,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
     [ModalPage]
     [PageTitle("Compare Configuration File Versions")]
     [CanonicalUrl("/applications/configuration-files/compare")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFilesManage)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles)]
     internal sealed class CompareConfigurationFileVersionsPage : BuildMasterSimplePage, ISecuredByApplicationShim
     {
         private Lazy<ConfigurationFiles_Extended> getConfigFile;
@@ -91,7 +91,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
             // Only instances whose application and environment the user can manage are offered in
             // the instance dropdowns.
             var instances = this.getInstances.Value
-                .Where(i => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFilesManage, applicationId: i.Application_Id, environmentId: i.Environment_Id))
+                .Where(i => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles, applicationId: i.Application_Id, environmentId: i.Environment_Id))
                 .Select(i => i.Instance_Name)
                 .ToList();
 
@@ -159,13 +159,13 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
             // SecurityException instead of showing its content. First() throws if no version
             // matches.
             var config1 = DB.Context.Default.ConfigurationFiles_GetConfigurationFileVersion(this.ConfigurationFileId, this.SourceInstanceName, this.SourceVersion).First();
-            if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFilesManage, applicationId: config1.Application_Id, environmentId: config1.Environment_Id))
+            if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles, applicationId: config1.Application_Id, environmentId: config1.Environment_Id))
                 throw new System.Security.SecurityException();
 
             // The target gets the same check as the source, because each side may belong to a
             // different application or environment.
             var config2 = DB.Context.Default.ConfigurationFiles_GetConfigurationFileVersion(this.ConfigurationFileId, this.TargetInstanceName, this.TargetVersion).First();
-            if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFilesManage, applicationId: config2.Application_Id, environmentId: config2.Environment_Id))
+            if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles, applicationId: config2.Application_Id, environmentId: config2.Environment_Id))
                 throw new System.Security.SecurityException();
 
             // The dropdown is seeded from ApplyTemplate, so this reflects the query string. Only

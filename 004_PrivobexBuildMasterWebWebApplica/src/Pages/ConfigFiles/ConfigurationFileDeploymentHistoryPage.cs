@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 
 [CanonicalUrl("/configuration-files/deployment-history")]
 [PageTitle("Configuration File Deployment History")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ViewConfigurationFiles)]
+[SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFiles_ViewConfigurationFiles)]
 internal sealed class ConfigurationFileDeploymentHistoryPage : BuildMasterSimplePage, IApplicationHandler
 {
     [QueryStringArgument(IsOptional = true)]
@@ -101,7 +101,7 @@ internal sealed class ConfigurationFileDeploymentHistoryPage : BuildMasterSimple
 
     private static StyledTable GetDeployments(int applicationId, int? configurationFileId = null, int? serverId = null, int? count = null)
     {
-        const BuildMasterSecuredTask task = BuildMasterSecuredTask.ViewConfigurationFiles;
+        const BuildMasterSecuredTask task = BuildMasterSecuredTask.ConfigurationFiles_ViewConfigurationFiles;
         // The page attribute does not scope this check. It is repeated here against the specific
         // application, and a failure throws instead of rendering.
         if (!WebUserContext.CanPerformTask(task, applicationId: applicationId))
@@ -150,13 +150,13 @@ internal sealed class ConfigurationFileDeploymentHistoryPage : BuildMasterSimple
     private static ISimpleControl GetDeployedByControl(Data.Tables.ConfigurationFileDeployments_Extended deployment)
     {
         // A deployment with an execution came from a run and links to it; the link also needs
-        // ViewReleases. Otherwise the user who deployed is shown as plain text.
+        // Releases_ViewRelease. Otherwise the user who deployed is shown as plain text.
         if (deployment.Execution_Id != null)
         {
             return new SecuredLink
             {
                 Text = deployment.Release_Name + " Build " + deployment.Build_Number,
-                Tasks = new[] { BuildMasterSecuredTask.ViewReleases },
+                Tasks = new[] { BuildMasterSecuredTask.Releases_ViewRelease },
                 ApplicationId = deployment.Application_Id,
                 NavigateUrl = ExecutionDetailsPage.BuildUrl(deployment.Execution_Id.Value)
             };

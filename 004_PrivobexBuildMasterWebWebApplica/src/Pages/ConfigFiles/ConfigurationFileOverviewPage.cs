@@ -11,11 +11,11 @@ using Privobex.BuildMaster.Web.WebApplication.Onboarding;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 
 /// <summary>
-/// This page needs ManageConfigurationFiles, while the history page needs only
-/// ViewConfigurationFiles.
+/// This page needs ConfigurationFiles_ManageConfigurationFiles, while the history page needs only
+/// ConfigurationFiles_ViewConfigurationFiles.
 /// </summary>
 [CanonicalUrl("/configuration-files")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageConfigurationFiles)]
+[SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles)]
 internal sealed class ConfigurationFileOverviewPage : BuildMasterSimplePage, IApplicationHandler
 {
     public ApplicationId ApplicationId { get; set; }

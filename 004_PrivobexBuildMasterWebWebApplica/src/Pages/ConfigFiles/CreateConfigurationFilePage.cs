@@ -38,7 +38,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 /// </summary>
 [Privobex.Web.PageFree.ModalPage(Width = 640, MinimumHeight = 410)]
 [Privobex.Web.PageFree.CanonicalUrl(CreateConfigurationFilePage.UrlPath)]
-[Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.ManageConfigurationFiles)]
+[Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles)]
 internal sealed class CreateConfigurationFilePage : BuildMasterSimplePage, Privobex.BuildMaster.Web.Security.ISecuredByApplication
 {
     private const string UrlPath = "/applications/configuration-files/create";

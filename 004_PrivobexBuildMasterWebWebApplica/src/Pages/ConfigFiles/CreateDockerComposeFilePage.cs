@@ -24,7 +24,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 
 [Privobex.Web.PageFree.ModalPageAttribute(Width = 640, MinimumHeight = 440)]
 [Privobex.Web.PageFree.CanonicalUrlAttribute("/applications/docker-compose/create")]
-[Privobex.Security.SecuredTaskRequiredAttribute(Privobex.Security.BuildMasterSecuredTask.ManageConfigFiles)]
+[Privobex.Security.SecuredTaskRequiredAttribute(Privobex.Security.BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles)]
 [Privobex.Web.PageFree.PageTitleAttribute("Create Docker Compose File")]
 internal sealed class CreateDockerComposeFilePage : BuildMasterSimplePage, Privobex.BuildMaster.Web.Security.ISecuredByApplication
 {

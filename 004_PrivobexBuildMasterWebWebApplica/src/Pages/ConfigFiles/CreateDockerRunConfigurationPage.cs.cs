@@ -7,7 +7,6 @@ using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Onboarding;
 using Privobex.Diagnostics;
-using Privobex.PrivobexLib;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
@@ -22,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 
 [ModalPage(Width = 640, MinimumHeight = 440)]
 [CanonicalUrl("/applications/docker-run-configuration/create")]
-[SecuredTaskRequired(BuildMasterSecuredTask.CreateConfigurationFiles)]
+[SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles)]
 [PageTitle("Create Docker Run Config")]
 internal sealed class CreateDockerRunConfigurationPage : BuildMasterSimplePage, ISecuredByApplication
 {

@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
 {
     [CanonicalUrl("/applications/configuration-files/edit-instance")]
     [ModalPage(Width = 640, MinimumHeight = 300)]
-    [SecuredTaskRequired(BuildMasterSecuredTask.EditConfigFile)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles)]
     internal sealed class CreateOrEditConfigurationFileInstancePage : BuildMasterSimplePage, ISecuredByApplicationShim, ISecuredByEnvironment
     {
         private readonly Lazy<ConfigurationFiles_Extended> getConfigFile;
@@ -97,7 +97,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
             var ddlEnvironment = new Select(
                 new Option("(any environment)", string.Empty),
                 from e in DB.Environments_GetEnvironments()
-                where WebUserContext.CanPerformTask(BuildMasterSecuredTask.EditConfigFile, null, configFile.Application_Id, e.Environment_Id, null)
+                where WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles, null, configFile.Application_Id, e.Environment_Id, null)
                 select new Option(e.Environment_Name, e.Environment_Id.ToString())
             );
 

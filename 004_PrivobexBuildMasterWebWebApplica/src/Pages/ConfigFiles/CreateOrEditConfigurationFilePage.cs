@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
 {
     [ModalPage(Width = 640, MinimumHeight = 300)]
     [CanonicalUrl("/applications/configuration-files/create-classic")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageConfigFile)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles)]
     internal sealed class CreateOrEditConfigurationFilePage : BuildMasterSimplePage, ISecuredByApplicationShim
     {
         private readonly Lazy<ConfigurationFiles_Extended> getConfigFile;

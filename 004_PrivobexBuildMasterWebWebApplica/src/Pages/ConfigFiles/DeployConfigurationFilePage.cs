@@ -66,7 +66,7 @@ internal sealed class DeployConfigurationFilePage : BuildMasterSimplePage, IPriv
         var configFile = configFileInfo.ConfigurationFiles_Extended.FirstOrDefault() ?? throw new ArgumentException("Configuration file not found", nameof(this.ConfigurationFileId));
         var instances = configFileInfo.ConfigurationFileInstances_Extended
             .Where(i => !i.Template_Indicator || i.LatestVersion_Version_Number != null)
-            .Where(i => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigFilesDeploy, null, i.Application_Id, i.Environment_Id))
+            .Where(i => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_DeployConfigurationFiles, null, i.Application_Id, i.Environment_Id))
             .ToList();
 
         if (instances.Count == 0)
@@ -166,7 +166,7 @@ internal sealed class DeployConfigurationFilePage : BuildMasterSimplePage, IPriv
         else if (this.Path == "__ahselect")
         {
             var ddlServer = new Select2(
-                Servers_GetServers(null).Where(s => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigFilesDeploy, null, null, null, s.Server_Id))
+                Servers_GetServers(null).Where(s => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_DeployConfigurationFiles, null, null, null, s.Server_Id))
                 .Select(s => new Option(s.Server_Name, s.Server_Id.ToString()))
             )
             {

@@ -15,7 +15,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 
 [CanonicalUrl("/applications/configuration-files/edit/compare-deploy")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Application_ViewConfigurationFiles)]
+[SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFiles_ViewConfigurationFiles)]
 internal sealed class DeployDiffsPage : BuildMasterSimplePage, ISecuredByApplicationShim, ISecuredByEnvironment
 {
     /// <summary>

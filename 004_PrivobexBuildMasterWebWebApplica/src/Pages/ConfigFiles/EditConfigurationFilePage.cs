@@ -16,7 +16,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 
 [CanonicalUrl("/applications/configuration-files/edit")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Application_EditConfigurationFiles)]
+[SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles)]
 internal sealed class EditConfigurationFilePage : BuildMasterSimplePage, ISecuredByApplicationShim
 {
     /// <summary>
@@ -71,7 +71,7 @@ internal sealed class EditConfigurationFilePage : BuildMasterSimplePage, ISecure
 
         // Instances the user may not edit are dropped before anything goes to the client. The
         // filter is lazy and is enumerated twice below, once for instances and once for templates.
-        var instances = this.getInstances.Value.Where(i => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Application_EditConfigurationFiles, null, i.Application_Id, i.Environment_Id, null));
+        var instances = this.getInstances.Value.Where(i => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles, null, i.Application_Id, i.Environment_Id, null));
         this.Title = "Edit " + file.FilePath_Text;
         this.MainContent.Add(
             new KnockoutContainer(this)
@@ -158,7 +158,7 @@ internal sealed class EditConfigurationFilePage : BuildMasterSimplePage, ISecure
                 // Validation happens before the Version element is written. A refused instance
                 // throws part-way through, and nothing is saved, because the database call comes
                 // after the loop.
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Application_EditConfigurationFiles, null, configFile.Application_Id, instance.EnvironmentId, null);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles, null, configFile.Application_Id, instance.EnvironmentId, null);
                 saved = true;
                 writer.WriteStartElement("Version");
                 writer.WriteAttributeString("Instance_Name", instance.Name);

@@ -10,7 +10,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 
 [CanonicalUrl("/docker-run-configuration")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Application_ViewConfigurationFiles)]
+[SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFiles_ViewConfigurationFiles)]
 internal sealed class ListDockerRunConfigurations : BuildMasterSimplePage, IApplicationHandler
 {
     /// <summary>

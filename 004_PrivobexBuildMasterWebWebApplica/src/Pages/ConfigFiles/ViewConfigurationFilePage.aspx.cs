@@ -22,7 +22,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 
 [ModalPage]
-[SecuredTaskRequired(BuildMasterSecuredTask.Application_ViewConfigurationFilesInEnvironment)]
+[SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFiles_ViewConfigurationFiles)]
 [CanonicalUrl("/applications/configuration-files/view")]
 internal sealed class ViewConfigurationFilePage : BuildMasterSimplePage, ISecuredByApplicationShim, ISecuredByEnvironment
 {

@@ -24,7 +24,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 /// as the right-hand side.
 /// </summary>
 [CanonicalUrl("/applications/configuration-files/edit/compare-pending")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ApplicationConfigurationFilesManage)]
+[SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles)]
 internal sealed class PendingDiffsPage : BuildMasterSimplePage, ISecuredByApplicationShim, ISecuredByEnvironment
 {
     public static string BuildUrl(int configurationFileId, string instanceName, int versionNumber) => HttpArgumentProvider.BuildUrl<PendingDiffsPage>(

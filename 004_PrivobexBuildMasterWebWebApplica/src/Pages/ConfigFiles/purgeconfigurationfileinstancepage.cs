@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 /// </summary>
 [ModalPage(Width = 512, MinimumHeight = 300)]
 [CanonicalUrl("/applications/configuration-files/purge-instance")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ApplicationConfigurationFilesOverrideManage)]
+[SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles)]
 internal sealed class PurgeConfigurationFileInstancePage : BuildMasterSimplePage, ISecuredByApplicationShim, ISecuredByEnvironment
 {
     public static string BuildUrl(int configurationFileId, string instanceName) => HttpArgumentProvider.BuildUrl<PurgeConfigurationFileInstancePage>(

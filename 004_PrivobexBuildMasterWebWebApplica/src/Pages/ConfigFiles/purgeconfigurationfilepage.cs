@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 /// </summary>
 [ModalPage(Width = 512, MinimumHeight = 300)]
 [CanonicalUrl("/applications/configuration-files/purge-file")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ApplicationConfigurationFilesOverrideManage)]
+[SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles)]
 internal sealed class PurgeConfigurationFilePage : BuildMasterSimplePage, ISecuredByApplicationShim
 {
     public static string BuildUrl(int configurationFileId) => HttpArgumentProvider.BuildUrl<PurgeConfigurationFilePage>(

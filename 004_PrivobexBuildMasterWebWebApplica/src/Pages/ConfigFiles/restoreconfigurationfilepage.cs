@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 /// </summary>
 [ModalPage(Width = 512, MinimumHeight = 300)]
 [CanonicalUrl("/applications/configuration-files/restore-file")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ApplicationConfigurationFilesOverrideManage)]
+[SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles)]
 internal sealed class RestoreConfigurationFilePage : BuildMasterSimplePage, ISecuredByApplicationShim
 {
     public static string BuildUrl(int configurationFileId) => HttpArgumentProvider.BuildUrl<RestoreConfigurationFilePage>(

@@ -23,7 +23,7 @@ internal sealed class DeleteConnectionPage : BuildMasterSimplePage, IPrivilegesV
     protected override void CreateChildControls()
     {
         var resource = DB.SecureResources_GetSecureResource(this.SecureResourcelId) ?? throw new InvalidOperationException($"Resource ID={this.SecureResourcelId} not found");
-        WebUserContext.ValidatePrivileges(Operations.BuildMasterSecuredTask.EditConnections, applicationId: resource.Application_Id);
+        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Connections_ManageConnections, applicationId: resource.Application_Id);
 
         this.MainContent.Add(
             InfoBox.Error(

@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections;
 
 [CanonicalUrl("/connections/select")]
 [PageTitle("Select Connection Type")]
-[SecuredTaskRequired(Operations.BuildMasterSecuredTask.EditConnections)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Connections_ManageConnections)]
 [ModalPage]
 internal sealed class SelectConnectionTypePage : BuildMasterSimplePage, ISecuredByApplication
 {

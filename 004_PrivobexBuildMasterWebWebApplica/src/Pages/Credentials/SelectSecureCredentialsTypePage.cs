@@ -26,7 +26,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials;
 
 [CanonicalUrl("/secure-credentials/select-type")]
 [PageTitle("Select Secure Credentials Type")]
-[SecuredTaskRequired(Operations.BuildMasterSecuredTask.ManageApplicationComponents | Operations.BuildMasterSecuredTask.EditConnections | Operations.BuildMasterSecuredTask.ManageServerConfiguration)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Credentials_ManageCredentials)]
 [ModalPage]
 internal sealed class SelectSecureCredentialsTypePage : BuildMasterSimplePage
 {

@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
     [Privobex.Web.PageFree.ModalPage]
     [Privobex.Web.PageFree.CanonicalUrl("/secure-credentials/select-account-type")]
     [Privobex.Web.PageFree.PageTitle("Select Service Account Type")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.CredentialsManage)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Credentials_ManageCredentials)]
     internal sealed class SelectServiceAccountTypePage : BuildMasterSimplePage
     {
         /// <summary>

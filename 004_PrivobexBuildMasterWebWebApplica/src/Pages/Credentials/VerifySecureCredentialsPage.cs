@@ -14,7 +14,7 @@ using Privobex.Web;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials;
 
 [CanonicalUrl("/secure-credentials/verify")]
-[SecuredTaskRequired(Operations.BuildMasterSecuredTask.ManageApplicationComponents | Operations.BuildMasterSecuredTask.EditConnections | Operations.BuildMasterSecuredTask.ManageServerConfiguration)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Credentials_ManageCredentials)]
 [ModalPage(MinimumWidth = 600, MinimumHeight = 400)]
 internal sealed class VerifySecureCredentialsPage : BuildMasterSimplePage, IPrivilegesValidator
 {

@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Databases;
 /// or delete them.
 /// </summary>
 [CanonicalUrl("/databases")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageDatabaseConnections)]
+[SecuredTaskRequired(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts)]
 [PageTitle("Database Connections")]
 internal sealed class DatabasesOverviewPage : BuildMasterSimplePage, IApplicationHandler
 {
@@ -63,8 +63,8 @@ internal sealed class DatabasesOverviewPage : BuildMasterSimplePage, IApplicatio
             // Editing needs both rights: modifying database connections for the application, and
             // managing the connection's own environment. A user who lacks either sees the name as
             // plain text and gets no delete link.
-            bool canEdit = Security.WebUserContext.CanPerformTask(BuildMasterSecuredTask.ModifyDatabaseConnections, applicationId: ApplicationId)
-                && Security.WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageEnvironments, applicationId: ApplicationId, environmentId: connection.Environment_Id);
+            bool canEdit = Security.WebUserContext.CanPerformTask(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts, applicationId: ApplicationId)
+                && Security.WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, applicationId: ApplicationId, environmentId: connection.Environment_Id);
 
             dbTable.Rows.Add(
                 new StyledTableRow(
@@ -132,14 +132,14 @@ internal sealed class DatabasesOverviewPage : BuildMasterSimplePage, IApplicatio
             },
             new ContentContainer(
                 new SolidTabs(
-                    new Tab(new A(BuildUrl(ApplicationId, false), "Database Connections"), initiallyActive: true),
+                    new Tab(new A(BuildUrl(ApplicationId, false), "Database Connections"), selected: true),
                     new Tab(new A(ChangeScriptsOverviewPage.BuildUrl(ApplicationId.Id), "SQL Scripts"))
                 ),
                 warningBox,
                 dbTable,
                 new ActionButtonContainer(addButton)
                 {
-                    Visible = Security.WebUserContext.CanPerformTask(BuildMasterSecuredTask.ModifyDatabaseConnections, applicationId: ApplicationId.Id)
+                    Visible = Security.WebUserContext.CanPerformTask(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts, applicationId: ApplicationId.Id)
                 }
             )
         );

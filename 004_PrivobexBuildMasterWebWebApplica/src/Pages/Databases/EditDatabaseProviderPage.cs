@@ -24,7 +24,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Databases;
 /// </summary>
 [ModalPage]
 [CanonicalUrl("/databases/edit-provider")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ModifyDatabaseConnections)]
+[SecuredTaskRequired(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts)]
 internal sealed class EditDatabaseProviderPage : BuildMasterSimplePage, IPrivilegesValidator
 {
     private readonly Lazy<DatabaseConnections_Extended?> connection;
@@ -116,7 +116,7 @@ internal sealed class EditDatabaseProviderPage : BuildMasterSimplePage, IPrivile
         {
             // Only environments the user may manage are offered. An existing connection in an
             // environment outside that list may have no matching option for its selected value.
-            bool canViewEnv = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageEnvironments, applicationId: this.ApplicationId, environmentId: env.Environment_Id);
+            bool canViewEnv = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, applicationId: this.ApplicationId, environmentId: env.Environment_Id);
             if (canViewEnv)
                 ddlEnvironment.Items.Add(new Option(env.Environment_Name, env.Environment_Id.ToString()));
         }
@@ -171,7 +171,7 @@ internal sealed class EditDatabaseProviderPage : BuildMasterSimplePage, IPrivile
     }
 
     /// <summary>
-    /// Guards both modes. In create mode only the ManageApplication check runs.
+    /// Guards both modes. In create mode only the Applications_ManageApplication check runs.
     /// </summary>
     void IPrivilegesValidator.ValidatePrivileges()
     {
@@ -187,9 +187,9 @@ internal sealed class EditDatabaseProviderPage : BuildMasterSimplePage, IPrivile
             
             // Editing a connection also requires the right to manage that connection's
             // environment, matching the canEdit rule on the overview page.
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageEnvironments, applicationId: connection?.Application_Id, environmentId: connection?.Environment_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, applicationId: connection?.Application_Id, environmentId: connection?.Environment_Id);
         }
 
-        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageApplication, applicationId: this.ApplicationId);
+        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, applicationId: this.ApplicationId);
     }
 }

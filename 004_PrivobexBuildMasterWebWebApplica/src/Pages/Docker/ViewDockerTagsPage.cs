@@ -23,7 +23,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Docker;
 
 [PageTitle("Docker Tags")]
 [CanonicalUrl("/docker-tags")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageDeployment)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
 internal sealed class ViewDockerTagsPage : BuildMasterSimplePage, IApplicationHandler, IHttpAsyncHandler
 {
     [QueryStringArgument(IsOptional = true)]

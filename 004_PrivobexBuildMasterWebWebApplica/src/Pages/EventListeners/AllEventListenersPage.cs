@@ -154,7 +154,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.EventListeners
                 
                 // The table is always built and only hidden here, so rows exist even for users who
                 // cannot see them.
-                tblOtherListeners.Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageOtherUsersEventListeners);
+                tblOtherListeners.Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Admin_ConfigureBuildMaster);
 
                 AhControls.Add(divTables.Controls, new BorderBox(tblListeners), new BorderBox(tblOtherListeners));
 
@@ -195,10 +195,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.EventListeners
                 if (eventListener != null)
                 {
                     // A user may delete their own listeners, compared case-insensitively. Anyone
-                    // else's requires ManageOtherUsersEventListeners, and ValidatePrivileges is
+                    // else's requires Admin_ConfigureBuildMaster, and ValidatePrivileges is
                     // called before the delete runs.
                     if (!string.Equals(eventListener.Owner_User_Name, WebUserContext.UserInfo.Name, StringComparison.OrdinalIgnoreCase))
-                        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageOtherUsersEventListeners);
+                        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Admin_ConfigureBuildMaster);
 
                     await context.EventListeners_DeleteEventListenerAsync(eventListenerId);
                 }

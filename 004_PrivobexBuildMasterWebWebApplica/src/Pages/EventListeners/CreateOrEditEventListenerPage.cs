@@ -71,7 +71,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.EventListeners
                 txtStages.SelectedTags.AddRange(data.EventListenerStages.Select(s => s.PipelineStage_Name));
             }
 
-            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageAll))
+            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Admin_ConfigureBuildMaster))
             {
                 txtEmailAddresses.Rows = 3;
                 txtEmailAddresses.ReadOnly = false;
@@ -82,7 +82,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.EventListeners
 
             if (listener.GetType().GetCustomAttribute<EventListenerPropertiesAttribute>()?.RequiresManageAllPrivileges ?? true)
             {
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageAll);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Admin_ConfigureBuildMaster);
             }
 
             this.MainContent.Add(

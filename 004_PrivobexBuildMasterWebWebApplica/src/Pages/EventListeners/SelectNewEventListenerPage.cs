@@ -26,7 +26,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.EventListeners
 
         protected override void CreateChildControls()
         {
-            var auth = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageAll);
+            var auth = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Admin_ConfigureBuildMaster);
             this.MainContent.Add(
                 new PickList(
                     ExtensionsManager.GetComponentsByBaseClass<EventListenerBase>()

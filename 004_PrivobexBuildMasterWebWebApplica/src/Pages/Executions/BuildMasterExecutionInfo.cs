@@ -61,8 +61,8 @@ internal sealed class BuildMasterExecutionInfo
             PipelineName = buildExec?.Pipeline_Name ?? deployExec?.Pipeline_Name,
             PipelineStageName = buildExec?.PipelineStage_Name ?? deployExec?.PipelineStage_Name,
 
-            CanCancel = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_Cancel, applicationId: exec.Application_Id, environmentId: exec.Environment_Id),
-            CanReExecute = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ReRun, applicationId: exec.Application_Id, environmentId: exec.Environment_Id),
+            CanCancel = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ManageExecution, applicationId: exec.Application_Id, environmentId: exec.Environment_Id),
+            CanReExecute = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ManageExecution, applicationId: exec.Application_Id, environmentId: exec.Environment_Id),
             CanViewDebugLogs = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ViewDebugLogs, applicationId: exec.Application_Id, environmentId: exec.Environment_Id)
         };
 
@@ -81,7 +81,7 @@ internal sealed class BuildMasterExecutionInfo
             // Mode "D" cannot be re-executed, and cancel rights come from the change-status
             // permission instead of the executions cancel permission.
             summary.CanReExecute = false;
-            summary.CanCancel = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Deployments_ChangeStatus, applicationId: exec.Application_Id, environmentId: exec.Environment_Id);
+            summary.CanCancel = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ManageExecution, applicationId: exec.Application_Id, environmentId: exec.Environment_Id);
         }
         else if(exec.ExecutionMode_Code == "M")
         {

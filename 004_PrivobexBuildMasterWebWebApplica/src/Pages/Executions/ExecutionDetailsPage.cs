@@ -32,7 +32,7 @@ using Privobex.Extensibility.Configurations;
 using Privobex.IO;
 using Privobex.Security;
 using Privobex.UPack;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using static Privobex.BuildMaster.Web.WebApplication.Pages.Executions.ExecutionDetailsPageBase;
 using static Privobex.BuildMaster.Web.WebApplication.Pages.Executions.ExecutionDetailsPageBase.LogTree;
 
@@ -41,7 +41,7 @@ using static Privobex.BuildMaster.Web.WebApplication.Pages.Executions.ExecutionD
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
 {
     [CanonicalUrl("/executions/execution-details")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ViewExecution)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Executions_ViewExecution)]
     internal sealed partial class ExecutionDetailsPage: ExecutionDetailsPageBase,
         ISecuredByApplicationShim, ISecuredByEnvironment
     {
@@ -142,10 +142,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
         {
             var execution = await DB.Executions_GetExecutionAsync(executionId)
                 ?? throw new HttpException(404, "Invalid execution ID.");
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ViewExecution, null, execution.Application_Id, execution.Environment_Id, null);
-            // Without ViewDebugLogs, debug entries are filtered out, which is why some groups may
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Executions_ViewExecution, null, execution.Application_Id, execution.Environment_Id, null);
+            // Without Executions_ViewDebugLogs, debug entries are filtered out, which is why some groups may
             // appear empty.
-            bool viewDebugLogs = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ViewDebugLogs, null, execution.Application_Id, execution.Environment_Id, null);
+            bool viewDebugLogs = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ViewDebugLogs, null, execution.Application_Id, execution.Environment_Id, null);
             var entries = await DB.Executions_GetLogEntriesAsync(executionId, scopeSequence, null, viewDebugLogs);
             return entries.Select(e => new ScopedExecutionLogEntryData(e));
         }
@@ -330,7 +330,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
                 }
                 );
 
-                if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.AddExecutionStatus))
+                if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ManageExecution))
                 {
                     value.Controls.Add(
                         " [",

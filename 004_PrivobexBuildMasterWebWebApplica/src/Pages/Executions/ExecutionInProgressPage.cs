@@ -123,7 +123,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
                         InfoBoxType.Error,
                         new Div(
                             "No executions can occur when the BuildMaster service is not running. Visit the ",
-                            WebUserContext.CanPerformTask(BuildMasterSecuredTask.AdministrationOverview) ? new A(AdministrationOverviewPage.BuildUrl(), "administration section") : new Span("administration section"),
+                            WebUserContext.CanPerformTask(BuildMasterSecuredTask.Admin_ConfigureBuildMaster) ? new A(AdministrationOverviewPage.BuildUrl(), "administration section") : new Span("administration section"),
                             " to start the service.",
                             new P("Refresh this page to hide this message once the service is started.")
                         )
@@ -164,7 +164,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
                 InitialExecutionId = this.ExecutionId,
                 UpdateUrl = Ajax.GetUrl(GetProgress),
                 RedirectUrl = redirectUrl,
-                CanShowDebug = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageDebugging, applicationId: exec.Application_Id, environmentId: exec.Environment_Id),
+                CanShowDebug = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ViewDebugLogs, applicationId: exec.Application_Id, environmentId: exec.Environment_Id),
                 Executions = update.Executions,
                 ExecutionsEnded = update.ExecutionsEnded,
                 ServiceError = update.ServiceError,
@@ -193,13 +193,13 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
                 return;
 
             if (exec.ExecutionMode_Code == "B")
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.DeploymentCancelation, applicationId: exec.Application_Id, environmentId: exec.Environment_Id);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Executions_ManageExecution, applicationId: exec.Application_Id, environmentId: exec.Environment_Id);
             else if (exec.ExecutionMode_Code == "S")
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.DeploymentCancelation, applicationId: exec.Application_Id, environmentId: exec.Environment_Id);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Executions_ManageExecution, applicationId: exec.Application_Id, environmentId: exec.Environment_Id);
             else if (exec.ExecutionMode_Code == "T")
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.DeploymentCancelation, applicationId: exec.Application_Id, environmentId: exec.Environment_Id);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Executions_ManageExecution, applicationId: exec.Application_Id, environmentId: exec.Environment_Id);
             else
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.AdministrationOverview);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Admin_ConfigureBuildMaster);
 
             await db.Executions_CancelExecutionAsync(executionId);
             db.CommitTransaction();
@@ -213,13 +213,13 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
         private static bool CanCancel(Executions_Related exec)
         {
             if (exec.ExecutionMode_Code == "B")
-                return WebUserContext.CanPerformTask(BuildMasterSecuredTask.DeploymentCancelation, applicationId: exec.Application_Id, environmentId: exec.Environment_Id);
+                return WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ManageExecution, applicationId: exec.Application_Id, environmentId: exec.Environment_Id);
             else if (exec.ExecutionMode_Code == "S")
-                return WebUserContext.CanPerformTask(BuildMasterSecuredTask.DeploymentCancelation, applicationId: exec.Application_Id, environmentId: exec.Environment_Id);
+                return WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ManageExecution, applicationId: exec.Application_Id, environmentId: exec.Environment_Id);
             else if (exec.ExecutionMode_Code == "T")
-                return WebUserContext.CanPerformTask(BuildMasterSecuredTask.DeploymentCancelation, applicationId: exec.Application_Id, environmentId: exec.Environment_Id);
+                return WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ManageExecution, applicationId: exec.Application_Id, environmentId: exec.Environment_Id);
             else
-                return WebUserContext.CanPerformTask(BuildMasterSecuredTask.AdministrationOverview);
+                return WebUserContext.CanPerformTask(BuildMasterSecuredTask.Admin_ConfigureBuildMaster);
         }
 
         private static bool IsLocalUrl(string url)
@@ -288,36 +288,36 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
 
             if (execution.ExecutionMode_Code == "B" || execution.ExecutionMode_Code == "T" || execution.ExecutionMode_Code == "S")
             {
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.DeploymentOperations, applicationId: execution.Application_Id, environmentId: execution.Environment_Id);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Executions_ManageExecution, applicationId: execution.Application_Id, environmentId: execution.Environment_Id);
             }
             else if (execution.ExecutionMode_Code == "D")
             {
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.DatabaseOperations, applicationId: execution.Application_Id, environmentId: execution.Environment_Id);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.DatabaseChangeScripts_ExecuteChangeScripts, applicationId: execution.Application_Id, environmentId: execution.Environment_Id);
             }
             else if (execution.ExecutionMode_Code == "M" && !string.IsNullOrEmpty(execution.ManualExecution_Configuration))
             {
                 var genExec = Persistence.DeserializeFromPersistedObjectXml<GeneralExecution>(execution.ManualExecution_Configuration, true);
                 if (genExec is ImportApplicationExecution)
                 {
-                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ApplicationCreation);
+                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_CreateApplication);
                 }
                 else if (genExec is IApplicationGeneralExecution appGenExec)
                 {
-                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageSettings, applicationId: appGenExec.ApplicationId);
+                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, applicationId: appGenExec.ApplicationId);
                 }
                 else if (genExec is ExportApplicationExecution expGenExec && expGenExec.ApplicationIds.Length > 0)
                 {
                     foreach (var appId in expGenExec.ApplicationIds)
-                        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageSettings, applicationId: appId);
+                        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, applicationId: appId);
                 }
                 else
                 {
-                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.AdministrationOverview);
+                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Admin_ConfigureBuildMaster);
                 }
             }
             else
             {
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.AdministrationOverview);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Admin_ConfigureBuildMaster);
             }
         }
 

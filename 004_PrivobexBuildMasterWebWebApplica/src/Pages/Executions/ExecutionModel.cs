@@ -89,8 +89,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
         /// </summary>
         private bool CanCancel => 
             Mode == "B" || Mode == "S" || Mode == "T" ?
-            WebUserContext.CanPerformTask(BuildMasterSecuredTask.ExecuteDeployment,null, this.Execution.Application_Id,  this.Execution.Environment_Id) :
-            WebUserContext.CanPerformTask(BuildMasterSecuredTask.ExecuteManualAction);
+            WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_DeployBuild,null, this.Execution.Application_Id,  this.Execution.Environment_Id) :
+            WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ManageExecution);
         private string getReexecuteUrl()
         {
             // A re-run link is offered only for pipeline executions tied to a promotion and only
@@ -121,7 +121,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
             // Debug lines are sent only when both requested and permitted for the primary
             // execution's application and environment.
             bool includeDebug = includeDebugLogs && WebUserContext.CanPerformTask(
-                BuildMasterSecuredTask.ViewDebugLogs,
+                BuildMasterSecuredTask.Executions_ViewDebugLogs,
                 null,
                 execution.Application_Id,
                 execution.Environment_Id

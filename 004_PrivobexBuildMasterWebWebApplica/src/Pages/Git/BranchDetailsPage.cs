@@ -26,7 +26,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Git
     /// </summary>
     [PageTitle("Git Branch")]
     [CanonicalUrl("/git/branch")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageGitBranches)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Connections_ManageConnections)]
     internal sealed class BranchDetailsPage : BrowseRepositoryPageBase
     {
         /// <summary>

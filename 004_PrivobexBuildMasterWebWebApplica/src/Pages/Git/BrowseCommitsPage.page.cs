@@ -18,7 +18,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Git;
 
 [PageTitle("Git Commits"), CanonicalUrl("/git/commits")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Administration_Connections)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Connections_ViewConnections)]
 internal sealed class BrowseCommitsPage : BrowseRepositoryPageBase
 {
     protected override bool ShowCountPicker => false;

@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Git
 {
     [PageTitle("Browse Files in Git")]
     [CanonicalUrl("/git/browse")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.Repository_Browse)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Connections_ViewConnections)]
     [ApplicationNavigationCategory(PrimaryApplicationNavigationCategory.Overview)]
     internal sealed class BrowseFilesPage : BrowseRepositoryPageBase
     {

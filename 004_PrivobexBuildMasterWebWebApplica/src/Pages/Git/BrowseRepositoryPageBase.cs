@@ -19,7 +19,7 @@ using Privobex.Web.HttpArgs;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Git
 {
     
-    [SecuredTaskRequired(BuildMasterSecuredTask.GitBrowse)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Connections_ViewConnections)]
     [ApplicationNavigationCategory(Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout.PrimaryApplicationNavigationCategory.Source)]
     internal abstract class BrowseRepositoryPageBase : BuildMasterSimplePage, IApplicationHandler
     {

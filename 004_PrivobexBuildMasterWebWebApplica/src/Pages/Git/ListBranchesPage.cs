@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Git
 {
     [PageTitle("Git Repository")]
     [CanonicalUrl("/git/repository")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.BrowseRepositories_Browse)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Connections_ViewConnections)]
     [ApplicationNavigationCategory(PrimaryApplicationNavigationCategory.Overview)]
     internal sealed class ListBranchesPage : BrowseRepositoryPageBase
     {

@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Git
 {
     [PageTitle("View File")]
     [CanonicalUrl("/git/item")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.BrowseRepositories_Browse)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Connections_ViewConnections)]
     internal sealed class ViewFilePage : BuildMasterSimplePage, ISecuredByApplication
     {
         protected override FauxMasterPage FauxMasterPage => FauxMasterPages.PopupWindowPage;

@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ImageBasedServices;
 [ModalPage]
 [CanonicalUrl("/administration/ibs/edit")]
 [PageTitle("Edit Image Based Service")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageGlobalServerSettings)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
 internal sealed class CreateOrEditImageBasedServicePage : BuildMasterSimplePage
 {
     [QueryStringArgument(IsOptional = true)]

@@ -13,7 +13,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ImageBasedServices;
 [ModalPage]
 [CanonicalUrl("/administration/ibs/delete")]
 [PageTitle("Delete Image-based Service")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageGlobalServerSettings)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
 internal sealed class DeleteImageBasedServicePage : BuildMasterSimplePage
 {
     [QueryStringArgument]

@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ImageBasedServices;
 
 [CanonicalUrl("/administration/ibs")]
 [PageTitle("Manage Image-Based Services")]
-[SecuredTaskRequired(BuildMasterSecuredTask.SystemAdmin)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
 internal sealed class ManageImageBasedServicesPage : BuildMasterSimplePage
 {
     /// <summary>

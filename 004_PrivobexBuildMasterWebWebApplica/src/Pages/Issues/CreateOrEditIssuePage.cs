@@ -25,7 +25,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues;
 [ModalPage]
 [CanonicalUrl("/issues/edit")]
 [ApplicationNavigationCategory(PrimaryApplicationNavigationCategory.Settings)]
-[SecuredTaskRequired(BuildMasterSecuredTask.Issues_Manage)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Issues_ManageIssues)]
 internal sealed class CreateOrEditIssuePage : BuildMasterSimplePage, IApplicationHandler
 {
     [QueryStringArgument(IsOptional = true)]
@@ -155,7 +155,7 @@ internal sealed class CreateOrEditIssuePage : BuildMasterSimplePage, IApplicatio
             new SlimFormField("Status:", chkClosed)
             {
                 Visible = WebUserContext.CanPerformTask(
-                    BuildMasterSecuredTask.Issues_Manage,
+                    BuildMasterSecuredTask.Issues_ManageIssues,
                     applicationId: this.ApplicationId
                 )
             },

@@ -16,7 +16,7 @@ using Privobex.Security;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues
 {
     [ModalPage, CanonicalUrl("/issues/external"), PageTitle("Configure External Issue Source")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.EditApplicationGroupResources)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Issues_ManageIssues)]
     internal sealed class EditApplicationIssueSourcePage : BuildMasterSimplePage, PageFree.IApplicationHandler
     {
         public ApplicationId ApplicationId { get; set; }

@@ -93,10 +93,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues
             // Users with global rights skip the check and may pick any application or group.
             // Everyone else is validated against the stored source's scope, or the query-string
             // application when creating, and gets a locked picker.
-            if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.EditGlobalResources))
+            if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Issues_ManageIssues))
             {
                 WebUserContext.ValidatePrivileges(
-                    BuildMasterSecuredTask.EditApplicationGroupResources,
+                    BuildMasterSecuredTask.Issues_ManageIssues,
                     issueSourceData?.ApplicationGroup_Id,
                     issueSourceData != null ? issueSourceData.Application_Id : AH.NullIf<int>(this.ApplicationId.Id, 0)
                 );
@@ -186,7 +186,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues
                 if (lockApplications)
                 {
                     WebUserContext.ValidatePrivileges(
-                        BuildMasterSecuredTask.EditApplicationGroupResources,
+                        BuildMasterSecuredTask.Issues_ManageIssues,
                         appGroupId,
                         appId
                     );

@@ -26,7 +26,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues;
 
 /// <summary>
 /// Lists every configured issue source. Anyone who can open the page can view it; creating, editing
-/// and deleting also need AdministerIssueTrackingIntegration.
+/// and deleting also need Issues_ManageIssues.
 /// </summary>
 [CanonicalUrl("/administration/issue-sources")]
 [PageTitle("Issue Sources")]
@@ -38,7 +38,7 @@ internal sealed class IssueSourcesOverviewPage : BuildMasterSimplePage, IPrivile
 
     protected override void CreateChildControls()
     {
-        var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.AdministerIssueTrackingIntegration);
+        var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Issues_ManageIssues);
 
         // Every stored configuration is deserialized up front. A failure is kept with its row
         // rather than thrown, so one unreadable source still lets the page render.
@@ -99,7 +99,7 @@ internal sealed class IssueSourcesOverviewPage : BuildMasterSimplePage, IPrivile
             ),
             new ContentContainer(
                 new InfoBox(
-                    InfoBoxType.Info,
+                    InfoBoxType.Information,
                     [
                         "No Issue Sources have been configured. Many projects rely on issue tracking tools to manage changes " +
                         "in applications, and integrating these tools into BuildMaster offers several advantages. Find out more about Issue Sources in our ",
@@ -135,7 +135,7 @@ internal sealed class IssueSourcesOverviewPage : BuildMasterSimplePage, IPrivile
     [Privobex.Web.Handlers.AjaxMethod, ForceManualTaskValidation]
     private static void DeleteIssueSource(int id)
     {
-        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.AdministerIssueTrackingIntegration);
+        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Issues_ManageIssues);
 
         DB.IssueSources_DeleteIssueSource(id);
     }

@@ -27,7 +27,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues;
 
 [CanonicalUrl("/issues")]
 [PageTitle("Issues")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ViewIssues)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Issues_ViewIssues)]
 internal sealed class ListIssuesPage : BuildMasterSimplePage, IApplicationHandler
 {
     public ApplicationId ApplicationId { get; set; }
@@ -48,9 +48,9 @@ internal sealed class ListIssuesPage : BuildMasterSimplePage, IApplicationHandle
         var app = ApplicationCache.GetApplication(this.ApplicationId) ?? throw new InvalidOperationException($"Application ID={this.ApplicationId} not found");
         Title = app.Application_Name + " Issues";
 
-        var canManageIssues = this.User.CanPerformTask(BuildMasterSecuredTask.ManageIssues, applicationId: this.ApplicationId);
+        var canManageIssues = this.User.CanPerformTask(BuildMasterSecuredTask.Issues_ManageIssues, applicationId: this.ApplicationId);
         var canManage = canManageIssues
-            || this.User.CanPerformTask(BuildMasterSecuredTask.EditApplications, applicationId: this.ApplicationId);
+            || this.User.CanPerformTask(BuildMasterSecuredTask.Issues_ManageIssues, applicationId: this.ApplicationId);
         var canAdd = canManage && app.ApplicationConfiguration.AllowBuildMasterIssues;
 
         var secureTrackers = DB.SecureResources_GetSecureResources(this.ApplicationId)

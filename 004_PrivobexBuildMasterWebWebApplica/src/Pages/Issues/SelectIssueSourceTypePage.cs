@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues
     /// Modal picker listing the issue source types found in installed extensions. Choosing one
     /// opens EditIssueSourcePage for that type.
     /// </summary>
-    [ModalPage, CanonicalUrl("/administration/issue-sources/select-type"), SecuredTaskRequired(BuildMasterSecuredTask.AdministerIssueTrackingIntegration)]
+    [ModalPage, CanonicalUrl("/administration/issue-sources/select-type"), SecuredTaskRequired(BuildMasterSecuredTask.Issues_ManageIssues)]
     internal class SelectIssueSourceTypePage : BuildMasterSimplePage
     {
         /// <summary>

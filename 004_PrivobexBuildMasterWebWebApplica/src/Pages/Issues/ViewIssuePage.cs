@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues;
 [PageTitle("View Issue")]
 [ModalPage(MinimumWidth = 700, MinimumHeight = 500)]
 [CanonicalUrl("/issues/view")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ViewIssues)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Issues_ViewIssues)]
 internal sealed class ViewIssuePage : BuildMasterSimplePage, IApplicationHandler
 {
     public static string BuildUrl(ApplicationId applicationId, int issueId) => BuildUrlBase<ViewIssuePage>(applicationId, Arg(nameof(IssueId), issueId));
@@ -33,7 +33,7 @@ internal sealed class ViewIssuePage : BuildMasterSimplePage, IApplicationHandler
     {
         var issue = DB.Issues_GetIssue(this.ApplicationId, this.IssueId) ?? throw new ArgumentException("IssueId");
         bool canChangeStatus = issue.BuildMasterIssue_Indicator
-            && User.CanPerformTask(BuildMasterSecuredTask.EditApplications, applicationId: this.ApplicationId);
+            && User.CanPerformTask(BuildMasterSecuredTask.Issues_ManageIssues, applicationId: this.ApplicationId);
 
         var status = issue.IssueTracker_IssueStatus_Text ?? (issue.Closed_Indicator ? "Closed" : "Open");
         object statusControl = issue.Closed_Indicator

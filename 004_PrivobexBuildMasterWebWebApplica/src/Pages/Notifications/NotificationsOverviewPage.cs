@@ -16,12 +16,12 @@ using Privobex.Web.HttpArgs;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Notifications;
 
 /// <summary>
-/// Needs Global_ViewData. With no query arguments, the page lists up to 50 notifications, read ones
+/// Needs Admin_ConfigureBuildMaster. With no query arguments, the page lists up to 50 notifications, read ones
 /// included.
 /// </summary>
 [CanonicalUrl("/notifications")]
 [PageTitle("ProGet Notifications")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Global_ViewData)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class NotificationsOverviewPage : BuildMasterSimplePage
 {
     /// <summary>

@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Notifications;
 [ModalPage]
 [PageTitle("View Notification")]
 [CanonicalUrl("/notifications/view")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Global_ViewData)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class ViewNotificationPage : BuildMasterSimplePage
 {
     [QueryStringArgument]

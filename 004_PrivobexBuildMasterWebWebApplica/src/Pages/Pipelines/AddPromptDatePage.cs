@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 /// </summary>
 [ModalPage]
 [CanonicalUrl("/pipelines/edit-release-prompt-date")]
-[SecuredTaskRequired(BuildMasterSecuredTask.PipelineConfiguration_Promotions_Overview)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 internal sealed class AddPromptDatePage : PipelineEditorPage
 {
     [QueryStringArgument(IsOptional = true)]

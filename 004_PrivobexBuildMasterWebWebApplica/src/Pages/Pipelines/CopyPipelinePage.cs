@@ -34,7 +34,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 /// </summary>
 [ModalPage]
 [CanonicalUrl("/pipelines/create/copy")]
-[SecuredTaskRequired(BuildMasterSecuredTask.PipelineConfiguration_Promotions_Overview)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 [PageTitle("Copy Existing Pipeline")]
 internal sealed class CopyPipelinePage : BuildMasterSimplePage, ISecuredByApplication
 {

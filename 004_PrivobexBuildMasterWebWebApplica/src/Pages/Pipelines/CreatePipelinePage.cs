@@ -31,7 +31,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 
 [ModalPage]
 [CanonicalUrl("/pipelines/create")]
-[Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.AddPipeline)]
+[Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 [PageTitle("Create New Pipeline")]
 internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByApplication
 {

@@ -14,7 +14,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 
 [CanonicalUrl("/pipelines/delete")]
 [ModalPage(MinimumWidth = 600, MinimumHeight = 400)]
-[SecuredTaskRequired(BuildMasterSecuredTask.ViewPipelines)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 internal sealed class DeletePipelinePage : PipelineEditorPage
 {
     public static string BuildUrl(RaftItemId pipelineId) => BuildUrl<DeletePipelinePage>(Arg(nameof(PipelineId), pipelineId));

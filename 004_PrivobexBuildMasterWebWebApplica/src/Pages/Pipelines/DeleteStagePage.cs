@@ -11,7 +11,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 
 [CanonicalUrl("/pipelines/delete-stage")]
 [ModalPage(MinimumWidth = 600, MinimumHeight = 400)]
-[SecuredTaskRequired(BuildMasterSecuredTask.ViewPipelines)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 internal sealed class DeleteStagePage : PipelineEditorPage
 {
     public static string BuildUrl(RaftItemId pipelineId, string? stageName = null) => BuildUrl<DeleteStagePage>(Arg(nameof(PipelineId), pipelineId), Arg(nameof(StageName), stageName));

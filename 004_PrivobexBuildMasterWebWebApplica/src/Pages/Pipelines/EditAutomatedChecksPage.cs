@@ -16,7 +16,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
         [ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
         [CanonicalUrl("/pipelines/edit-automated-checks")]
         [PageTitle("Edit Automated Checks")]
-        [SecuredTaskRequired(BuildMasterSecuredTask.EditPipelinePromotionRequirements)]
+        [SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
         internal sealed class EditAutomatedChecksPage : PipelineEditorPage
     {
         public static string BuildUrl(RaftItemId pipelineId, string stageName) => HttpArgumentProvider.BuildUrl<EditAutomatedChecksPage>(Arg("PipelineId", pipelineId), Arg("StageName", stageName));

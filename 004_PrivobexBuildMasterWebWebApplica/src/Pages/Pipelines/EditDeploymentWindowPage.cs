@@ -14,7 +14,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 [CanonicalUrl("/pipelines/deployment-window")]
 [PageTitle("Create Deployment Window")]
 [ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
-[SecuredTaskRequired(BuildMasterSecuredTask.ViewPipelines)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 internal sealed class EditDeploymentWindowPage : PipelineEditorPage
 {
     public static string BuildUrl(RaftItemId pipelineId, string stageName, int? index = null) => BuildUrl<EditDeploymentWindowPage>(Arg(nameof(PipelineId), pipelineId), Arg(nameof(StageName), stageName), Arg(nameof(Index), index));

@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
     /// </summary>
     [CanonicalUrl("/pipelines/edit-manual-approval-group")]
     [ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManagePipelines)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
     [PageTitle("Create Group Approval")]
     internal sealed class EditGroupApprovalPage : PipelineEditorPage
     {

@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
     /// </summary>
     [CanonicalUrl("/pipelines/edit-manual-approval")]
     [ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManagePipelines)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
     [PageTitle("Create User Approval")]
     internal sealed class EditManualApprovalPage : PipelineEditorPage
     {

@@ -14,7 +14,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 [CanonicalUrl("/pipelines/edit-details")]
 [PageTitle("Edit Pipeline Details")]
 [ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
-[SecuredTaskRequired(BuildMasterSecuredTask.ViewPipelines)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 internal sealed class EditPipelineDetailsPage : PipelineEditorPage
 {
     public static string BuildUrl(RaftItemId pipelineId) => BuildUrl<EditPipelineDetailsPage>(Arg(nameof(PipelineId), pipelineId));

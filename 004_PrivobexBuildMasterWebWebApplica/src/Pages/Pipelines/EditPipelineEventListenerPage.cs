@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 
 [ModalPage]
 [CanonicalUrl("/pipelines/event-listener/edit")]
-[SecuredTaskRequired(BuildMasterSecuredTask.PipelineEdit)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 internal sealed class EditPipelineEventListenerPage : PipelineEditorPage
 {
     [QueryStringArgument(IsOptional = true)]
@@ -174,7 +174,7 @@ internal sealed class EditPipelineEventListenerPage : PipelineEditorPage
     [ModalPage]
     [CanonicalUrl("/pipelines/event-listener/new")]
     [PageTitle("Create Pipeline Event Listener")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.PipelineEdit)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
     public sealed class CreateNew : PipelineEditorPage
     {
         [QueryStringArgument(IsOptional = true)]

@@ -13,7 +13,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
     [CanonicalUrl("/pipelines/edit-stage-execution-mode")]
     [ModalPage(MinimumHeight = 450, MinimumWidth = 650)]
     [PageTitle("Edit Pipeline Stage Execution Mode")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.PipelineEditing)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
     internal sealed class EditPipelineStageExecutionModePage : PipelineEditorPage
     {
         public static string BuildUrl(

@@ -25,7 +25,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 
 [ModalPage]
 [CanonicalUrl("/pipelines/edit/template-variable")]
-[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.ManageApplications)]
+[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Applications_ManageApplication)]
 internal sealed class EditPipelineTemplateVariablePage : PipelineEditorPage
 {
     [QueryStringArgument(IsOptional = true)]
@@ -90,7 +90,7 @@ internal sealed class EditPipelineTemplateVariablePage : PipelineEditorPage
     [PageTitle("Edit Variable (Input Prompt)")]
     [ModalPage]
     [CanonicalUrl("/pipelines/edit/variable/constant")]
-    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.ManageApplications)]
+    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Applications_ManageApplication)]
     internal sealed class ConstantPage : PipelineEditorPage
     {
         [QueryStringArgument(IsOptional = true)]
@@ -226,7 +226,7 @@ internal sealed class EditPipelineTemplateVariablePage : PipelineEditorPage
     [PageTitle("Edit Variable (Input Prompt)")]
     [ModalPage]
     [CanonicalUrl("/pipelines/edit/variable/prompt")]
-    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.ManageApplications)]
+    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Applications_ManageApplication)]
     internal sealed class PromptPage : PipelineEditorPage
     {
         [QueryStringArgument(IsOptional = true)]
@@ -626,7 +626,7 @@ internal sealed class EditPipelineTemplateVariablePage : PipelineEditorPage
 
     [PageTitle("Edit Input Prompt Source")]
     [CanonicalUrl("/pipelines/edit/variable/prompt/source")]
-    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.ManageApplications)]
+    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Applications_ManageApplication)]
     [ModalPage]
     internal sealed class PromptSourcePage : PipelineEditorPage
     {

@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
     /// </summary>
     [CanonicalUrl("/pipelines/variable")]
     [ModalPage(Width = 600, Height = 500)]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManagePipelines)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
     internal sealed class EditPipelineVariablePage : PipelineEditorPage
     {
         [QueryStringArgument(IsOptional = true)]

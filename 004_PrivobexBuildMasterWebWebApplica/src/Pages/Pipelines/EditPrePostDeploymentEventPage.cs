@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 /// </summary>
 [ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
 [CanonicalUrl("/pipelines/stage-event")]
-[SecuredTaskRequired(BuildMasterSecuredTask.EditPipelineDetails)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 internal sealed class EditPrePostDeploymentEventPage : PipelineEditorPage
 {
     [QueryStringArgument]
@@ -38,7 +38,7 @@ internal sealed class EditPrePostDeploymentEventPage : PipelineEditorPage
 [ModalPage]
 [PageTitle("Edit Pipeline Release Date Prompts")]
 [CanonicalUrl("/pipelines/edit-release-date-prompts")]
-[SecuredTaskRequired(BuildMasterSecuredTask.EditPipelineDetails)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 internal sealed class EditReleaseDatePrompts : PipelineEditorPage
 {
     public static string BuildUrl(RaftItemId pipelineId)
@@ -104,7 +104,7 @@ internal sealed class EditReleaseDatePrompts : PipelineEditorPage
 
 [ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
 [CanonicalUrl("/pipelines/edit-stage")]
-[SecuredTaskRequired(BuildMasterSecuredTask.EditPipelineDetails)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 internal sealed class EditStagePage : PipelineEditorPage
 {
     [QueryStringArgument(IsOptional = true)]

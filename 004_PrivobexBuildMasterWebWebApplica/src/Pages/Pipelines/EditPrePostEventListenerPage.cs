@@ -18,7 +18,7 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
 {
-    [SecuredTaskRequired(BuildMasterSecuredTask.ConfigurePipelines)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
     [ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
     [CanonicalUrl("/pipelines/stage-step/event/listeners/edit")]
     internal sealed class EditPrePostEventListenerPage : PipelineEditorPage

@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 
 [ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
 [CanonicalUrl("/pipelines/add-target")]
-[SecuredTaskRequired(BuildMasterSecuredTask.EditPipelines)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 internal sealed class EditTargetPage : PipelineEditorPage
 {
     public static string BuildUrl(RaftItemId pipelineId, string stageName, int? targetIndex = null)

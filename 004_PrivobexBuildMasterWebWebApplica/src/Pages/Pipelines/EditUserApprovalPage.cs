@@ -13,7 +13,7 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
 {
-    [SecuredTaskRequired(BuildMasterSecuredTask.ConfigurePipelines)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
     [ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
     [CanonicalUrl("/pipelines/edit-manual-approval-user")]
     [PageTitle("Create User Approval")]

@@ -20,7 +20,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 
 [CanonicalUrl("/pipelines/pipeline/variables/list")]
-[SecuredTaskRequired(BuildMasterSecuredTask.PipelineView)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ViewPipeline)]
 internal sealed class ListAllPipelineVariablesPage : PipelineEditorPage
 {
     public static string BuildUrl(RaftItemId pipelineId, ApplicationId? context)
@@ -157,7 +157,7 @@ internal sealed class ListAllPipelineVariablesPage : PipelineEditorPage
     {
         var pipelineId = RaftItemId.Parse(id);
         UserContext.Current.ValidatePrivileges(
-            new ScopedTask(BuildMasterSecuredTask.PipelineManage, pipelineId.ApplicationId)
+            new ScopedTask(BuildMasterSecuredTask.Pipelines_ManagePipeline, pipelineId.ApplicationId)
         );
 
         var pipeline = GetWorkingPipeline(pipelineId);

@@ -153,7 +153,7 @@ internal sealed class ListPipelinesPage : BuildMasterSimplePage, IApplicationHan
                     )
                     { Visible = !this.ApplicationId.IsGlobal },
                     new MultiButtonLink(
-                      new A(CreatePipelinePage.BuildUrl(this.ApplicationId, this.Global), "Create Pipeline").ToModalLink().ToSecuredLink(BuildMasterSecuredTask.PipelineManage, this.ApplicationId)
+                      new A(CreatePipelinePage.BuildUrl(this.ApplicationId, this.Global), "Create Pipeline").ToModalLink().ToSecuredLink(BuildMasterSecuredTask.Pipelines_ManagePipeline, this.ApplicationId)
                     )
                 ),
                 cnt

@@ -24,7 +24,7 @@ internal abstract class PipelineEditorPage : BuildMasterSimplePage, ISecuredByAp
     {
         this.pipelineInfo = new Lazy<PipelineLoadResults>(() => Pipeline.LoadFromRaft(this.PipelineId));
         this.workingPipeline = new Lazy<Pipeline?>(this.TryGetWorkingPipeline);
-        this.canManage = new Lazy<bool>(() => this.User.CanPerformTask(BuildMasterSecuredTask.EditPipelines, applicationId: this.PipelineId.ApplicationId));
+        this.canManage = new Lazy<bool>(() => this.User.CanPerformTask(BuildMasterSecuredTask.Pipelines_ManagePipeline, applicationId: this.PipelineId.ApplicationId));
     }
 
     public bool CanManage => this.canManage.Value;

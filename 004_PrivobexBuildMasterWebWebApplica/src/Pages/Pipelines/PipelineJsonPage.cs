@@ -17,7 +17,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 
 [CanonicalUrl("/pipelines/edit-json")]
-[SecuredTaskRequired(BuildMasterSecuredTask.RequestPipelines)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ViewPipeline)]
 internal sealed class PipelineJsonPage : PipelineEditorPage
 {
     public static string BuildUrl(RaftItemId pipelineId, ApplicationId context) => BuildUrlBase<PipelineJsonPage>(context, Arg("PipelineId", pipelineId));

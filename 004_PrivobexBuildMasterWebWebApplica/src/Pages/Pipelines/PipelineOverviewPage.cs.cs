@@ -24,7 +24,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 
 [CanonicalUrl("/pipelines/pipeline")]
-[SecuredTaskRequired(BuildMasterSecuredTask.DesignWorkflows)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 internal sealed class PipelineOverviewPage : PipelineEditorPage
 {
     private readonly Div divUnsavedWarning = new Div();
@@ -109,8 +109,8 @@ internal sealed class PipelineOverviewPage : PipelineEditorPage
         var contentContainer = new ContentContainer(
             new OnboardingUtil(this, this.ApplicationId).CreateOnboardingControls(),
             new SolidTabs(
-                new Tab("Visual Editor", BuildUrl(this.PipelineId, this.ApplicationId), isSelected: true),
-                new Tab("JSON Editor", PipelineJsonPage.BuildUrl(this.PipelineId, this.ApplicationId), isSelected: false)
+                new Tab("Visual Editor", BuildUrl(this.PipelineId, this.ApplicationId), selected: true),
+                new Tab("JSON Editor", PipelineJsonPage.BuildUrl(this.PipelineId, this.ApplicationId), selected: false)
             ),
             divUnsavedWarning,
             new InfoBox(InfoBoxType.Warning, new H2("This pipeline hasn't been created yet."), new ActionButtonContainer(new ActionButtonLink() { InnerText = "Cancel Create", Solid = true, Color = ButtonColor.Red, ConfirmationMessage = "Are you sure you want to cancel editing? Your working changes will be removed.", ActionHandler = ActionHandlerDirective.Create(DeleteWorkingFile, this.PipelineId.ToString()), RefreshOnClose = true }, new ButtonLink(SavePipelinePage.BuildUrl(this.PipelineId, this.ApplicationId), "Create Pipeline"))) { Visible = (info.Exists == false) },
@@ -781,7 +781,7 @@ internal sealed class PipelineOverviewPage : PipelineEditorPage
 
 
     /// <summary>
-    /// This is the shared path for every Ajax edit. It parses the ID, checks EditPipelines rights
+    /// This is the shared path for every Ajax edit. It parses the ID, checks Pipelines_ManagePipeline rights
     /// for the pipeline's application, then loads, edits and saves the working copy. A malformed
     /// ID, or a failed privilege check, stops the edit before anything is saved.
     /// </summary>
@@ -789,7 +789,7 @@ internal sealed class PipelineOverviewPage : PipelineEditorPage
     {
         var pipeId = RaftItemId.Parse(id);
 
-        UserContext.Current.ValidatePrivileges(new ScopedTask(BuildMasterSecuredTask.EditPipelines, pipeId.ApplicationId));
+        UserContext.Current.ValidatePrivileges(new ScopedTask(BuildMasterSecuredTask.Pipelines_ManagePipeline, pipeId.ApplicationId));
 
         var pipeline = GetWorkingPipeline(pipeId);
         editAction(pipeline);

@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 
 [ModalPage(MinimumWidth = 600, MinimumHeight = 400)]
 [CanonicalUrl("/pipelines/rename")]
-[SecuredTaskRequired(BuildMasterSecuredTask.EditPipelines)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 [PageTitle("Rename Pipeline")]
 internal sealed class RenamePipelinePage : PipelineEditorPage
 {

@@ -13,7 +13,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 
 [CanonicalUrl("/pipelines/save")]
-[SecuredTaskRequired(BuildMasterSecuredTask.EditPipelines)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 internal sealed class SavePipelinePage : PipelineEditorPage
 {
     public static string BuildUrl(RaftItemId pipelineId, ApplicationId context)

@@ -15,7 +15,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Plans
 {
     [ModalPage, Privobex.Web.PageFree.CanonicalUrl("/plans/delete")]
-    [Privobex.Web.PageFree.PageTitle("Delete OtterScript"), Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.DeletePlans)]
+    [Privobex.Web.PageFree.PageTitle("Delete OtterScript"), Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.Scripts_ManageScripts)]
     internal sealed class DeletePlanPage : BuildMasterSimplePage, ISecuredByApplicationShim
     {
         public static string BuildUrl(Privobex.BuildMaster.Rafts.RaftItemId planId) => HttpArgumentProvider.BuildUrl<DeletePlanPage>(Arg("PlanId", planId));
@@ -28,7 +28,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Plans
         public Privobex.BuildMaster.Rafts.RaftItemId PlanId { get; set; }
 
         /// <summary>
-        /// Scopes the DeletePlans check to the plan's own application rather than a separate query
+        /// Scopes the Scripts_ManageScripts check to the plan's own application rather than a separate query
         /// argument.
         /// </summary>
         int? ISecuredByApplicationShim.ApplicationId => this.PlanId.ApplicationId;

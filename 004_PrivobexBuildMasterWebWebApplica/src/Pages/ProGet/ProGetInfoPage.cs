@@ -71,7 +71,7 @@ internal sealed class ProGetInfoPage : BuildMasterSimplePage, IPrivilegesValidat
 
 [CanonicalUrl("/proget")]
 [PageTitle("ProGet Connections")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageCredentials | BuildMasterSecuredTask.AddCredentials | BuildMasterSecuredTask.ModifyCredentials | BuildMasterSecuredTask.DeleteCredentials)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Credentials_ManageCredentials)]
 internal sealed class ProGetConnectionsOverviewPage : BuildMasterSimplePage
 {
     public static string BuildUrl() => HttpArgs.HttpArgumentProvider.BuildUrl<ProGetConnectionsOverviewPage>();

@@ -156,7 +156,7 @@ internal sealed class CompareRaftItemVersionsPage : RaftItemPage, IPrivilegesVal
         // Global variable items need the global privilege; every other item type is checked
         // against its application.
         WebUserContext.ValidatePrivileges(
-            this.RaftItemId.ItemType == RaftItemType.GlobalVariables ? BuildMasterSecuredTask.ManageGlobalRaftItems : BuildMasterSecuredTask.ManageApplicationRaftItems,
+            this.RaftItemId.ItemType == RaftItemType.GlobalVariables ? BuildMasterSecuredTask.Rafts_ManageRafts : BuildMasterSecuredTask.Rafts_ManageRafts,
             applicationId: this.ApplicationId
         );
     }

@@ -16,12 +16,12 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts;
 
 /// <summary>
-/// Modal confirmation page for deleting one raft; requires the ManageRafts task.
+/// Modal confirmation page for deleting one raft; requires the Rafts_ManageRafts task.
 /// </summary>
 [CanonicalUrl("/administration/rafts/delete")]
 [PageTitle("Delete Raft")]
 [ModalPage(MinimumHeight = 350)]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageRafts)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Rafts_ManageRafts)]
 internal sealed class DeleteRaftPage : BuildMasterSimplePage
 {
     [IdQueryStringArgument]

@@ -25,7 +25,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts;
 /// </summary>
 [CanonicalUrl("/rafts/items/edit")]
 [PageTitle("Edit Raw Raft Item")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageRafts)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Rafts_ManageRafts)]
 internal sealed class EditRaftItemPage : RaftItemPage
 {
     public static string BuildUrl(RaftItemId raftItemId)

@@ -24,7 +24,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts;
 [CanonicalUrl("/administration/rafts/edit")]
 [PageTitle("Create or Edit Raft")]
 [ModalPage]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageRafts)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Rafts_ManageRafts)]
 internal sealed class EditRaftPage : BuildMasterSimplePage
 {
     [IdQueryStringArgument(IsOptional = true)]

@@ -16,10 +16,10 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts;
 
 /// <summary>
-/// Modal page for importing a zip archive as a new raft; requires the ManageRafts task.
+/// Modal page for importing a zip archive as a new raft; requires the Rafts_ManageRafts task.
 /// </summary>
 [ModalPage, PageTitle("Import Raft"), CanonicalUrl("/rafts/import")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageRafts)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Rafts_ManageRafts)]
 internal sealed class ImportRaftPage : BuildMasterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ImportRaftPage>();

@@ -71,14 +71,14 @@ internal sealed class ListRaftItemVersionsPage : RaftItemPage, IPrivilegesValida
     }
 
     /// <summary>
-    /// Artifact items require ManageArtifactDefs, while every other item type requires RaftView.
+    /// Artifact items require Rafts_ManageRafts, while every other item type requires Rafts_ViewRafts.
     /// Either check is scoped to the item's application when one is set.
     /// </summary>
     void IPrivilegesValidator.ValidatePrivileges()
     {
         var privileges = this.RaftItemId.ItemType == RaftItemType.Artifacts
-            ? BuildMasterSecuredTask.ManageArtifactDefs
-            : BuildMasterSecuredTask.RaftView;
+            ? BuildMasterSecuredTask.Rafts_ManageRafts
+            : BuildMasterSecuredTask.Rafts_ViewRafts;
 
         WebUserContext.ValidatePrivileges(
             privileges,

@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts;
 /// optional type and count filters.
 /// </summary>
 [PageTitle("View Raw Raft Items"), CanonicalUrl("/rafts/items")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageRafts)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Rafts_ManageRafts)]
 internal sealed class ListRaftItemsPage : BuildMasterSimplePage
 {
     [IdQueryStringArgument(IsOptional = true)]
@@ -86,7 +86,7 @@ internal sealed class ListRaftItemsPage : BuildMasterSimplePage
         var ddlApplication = new Select(
             new Option("(global)", ""),
             from a in ApplicationCache.GetApplications(false)
-            where this.User.CanPerformTask(BuildMasterSecuredTask.RaftView, applicationId: a.Application_Id)
+            where this.User.CanPerformTask(BuildMasterSecuredTask.Rafts_ViewRafts, applicationId: a.Application_Id)
             orderby a.ApplicationGroup_Name, a.Application_Name
             select new Option(a.Application_Name, a.Application_Id.ToString()) { OptGroup = a.ApplicationGroup_Name }
         );

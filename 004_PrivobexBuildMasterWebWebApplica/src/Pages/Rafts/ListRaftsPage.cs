@@ -28,7 +28,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
 {
     [CanonicalUrl("/rafts")]
     [PageTitle("Rafts Overview")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageRaft)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Rafts_ManageRafts)]
     internal sealed class ListRaftsPage : BuildMasterSimplePage
     {
         public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ListRaftsPage>();
@@ -155,9 +155,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
 
             protected override async Task ProcessRequestAsync(AhHttpContext context)
             {
-                // Users with a session and the ManageRaft task skip this block. All others need a
+                // Users with a session and the Rafts_ManageRafts task skip this block. All others need a
                 // Basic header whose user holds that task, or they get 400, 401 or 403.
-                if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageRaft))
+                if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Rafts_ManageRafts))
                 {
                     var authorization = context.Request.Headers["Authorization"]
                         ?? string.Empty;
@@ -179,7 +179,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
                             throw new HttpException(401, "Invalid username/password.");
                         }
 
-                        var task = new ScopedTask(BuildMasterSecuredTask.ManageRaft);
+                        var task = new ScopedTask(BuildMasterSecuredTask.Rafts_ManageRafts);
                         // A result of zero or less means the user has no grant for the task.
                         if (UserContext.CurrentTaskChecker.FindPrivilege(user, ref task) <= 0)
                         {

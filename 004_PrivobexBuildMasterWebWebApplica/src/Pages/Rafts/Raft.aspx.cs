@@ -33,7 +33,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
                 case RaftItemType.ServerOperations:
                 case RaftItemType.DeploymentTemplates:
                 case RaftItemType.LegacyReleaseCreationOperations:
-                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageRaftItems);
+                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Rafts_ManageRafts);
                     break;
                 default:
                     throw new ArgumentException();
@@ -207,7 +207,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
     [ModalPage]
     [CanonicalUrl("/administration/rafts/new")]
     [PageTitle("Select Raft Type to Create")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageRafts)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Rafts_ManageRafts)]
     internal sealed class SelectRaftTypePage : BuildMasterSimplePage
     {
         public static string BuildUrl() => HttpArgumentProvider.BuildUrl<SelectRaftTypePage>();
@@ -225,7 +225,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
 
     [CanonicalUrl("/rafts/items/view")]
     [PageTitle("View Raw Raft Item")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageRafts)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Rafts_ManageRafts)]
     internal sealed class ViewRaftItemPage : RaftItemPage, IPrivilegesValidator
     {
         [QueryStringArgument]
@@ -251,6 +251,6 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
         }
 
         void IPrivilegesValidator.ValidatePrivileges() =>
-            WebUserContext.ValidatePrivileges(this.RaftItemId.ItemType == RaftItemType.ServerOperations ? BuildMasterSecuredTask.ManageRaftItems : BuildMasterSecuredTask.ManageRaftItems, appId: (int?)this.ApplicationId);
+            WebUserContext.ValidatePrivileges(this.RaftItemId.ItemType == RaftItemType.ServerOperations ? BuildMasterSecuredTask.Rafts_ManageRafts : BuildMasterSecuredTask.Rafts_ManageRafts, appId: (int?)this.ApplicationId);
     }
 }

@@ -19,12 +19,12 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
 {
     /// <summary>
-    /// Modal page for creating a release template; requires the ManageReleaseTemplates task,
+    /// Modal page for creating a release template; requires the Releases_ManageRelease task,
     /// checked against the application from the query string.
     /// </summary>
     [ModalPage]
     [CanonicalUrl("/release-templates/create")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageReleaseTemplates)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Releases_ManageRelease)]
     [PageTitle("Create Release Template")]
     internal sealed class CreateReleaseTemplatePage : BuildMasterSimplePage, ISecuredByApplicationShim
     {

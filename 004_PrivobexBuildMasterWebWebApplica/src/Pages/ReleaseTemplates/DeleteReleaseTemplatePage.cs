@@ -16,7 +16,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
     /// </summary>
     [ModalPage]
     [CanonicalUrl("/release-templates/delete")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageReleaseTemplates)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Releases_ManageRelease)]
     [PageTitle("Delete Release Template")]
     internal sealed class DeleteReleaseTemplatePage : BuildMasterSimplePage, ISecuredByApplicationShim
     {

@@ -17,7 +17,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
     [ModalPage]
     [CanonicalUrl("/release-templates/edit/deployables")]
     [PageTitle("Edit Release Template Deployables")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageReleaseTemplates)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Releases_ManageRelease)]
     internal sealed class EditReleaseTemplateDeployablesPage : ReleaseTemplateEditorPageBase
     {
         public static string BuildUrl(ApplicationId applicationId, RaftItemId templateId) => BuildMasterSimplePage.BuildUrlBase<EditReleaseTemplateDeployablesPage>(applicationId, Arg("TemplateId", templateId));

@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
     [ModalPage]
     [CanonicalUrl("/release-templates/edit/details")]
     [PageTitle("Edit Release Template Details")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageReleaseTemplates)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Releases_ManageRelease)]
     internal sealed class EditReleaseTemplateDetailsPage : ReleaseTemplateEditorPageBase
     {
         public static string BuildUrl(ApplicationId applicationId, RaftItemId templateId) => BuildMasterSimplePage.BuildUrlBase<EditReleaseTemplateDetailsPage>(applicationId, Arg("TemplateId", templateId));

@@ -24,7 +24,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
     /// saved or undone.
     /// </summary>
     [CanonicalUrl("/release-templates/edit-json")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageReleaseTemplates)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Releases_ManageRelease)]
     [AllowGlobalAccess]
     internal sealed class EditReleaseTemplateJsonPage : ReleaseTemplateEditorPageBase
     {

@@ -14,7 +14,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
     [ModalPage]
     [CanonicalUrl("/release-templates/edit/restrictions")]
     [PageTitle("Edit Release Template Details")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageReleaseTemplates)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Releases_ManageRelease)]
     internal sealed class EditReleaseTemplateRestrictionsPage : ReleaseTemplateEditorPageBase
     {
         public static string BuildUrl(ApplicationId applicationId, RaftItemId templateId) => BuildMasterSimplePage.BuildUrlBase<EditReleaseTemplateRestrictionsPage>(applicationId, Arg("TemplateId", templateId));

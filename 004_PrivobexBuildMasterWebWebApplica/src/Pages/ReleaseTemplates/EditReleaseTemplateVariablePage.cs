@@ -32,7 +32,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
     [ModalPage]
     [CanonicalUrl("/release-templates/edit/variable")]
     [PageTitle("Edit Template Variable")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageCredentialsAndVariables)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Releases_ManageRelease)]
     internal sealed class EditReleaseTemplateVariablePage : ReleaseTemplateEditorPageBase
     {
         /// <summary>

@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
     /// </summary>
     [CanonicalUrl("/release-templates/edit/variable-source")]
     [PageTitle("Edit Template Variable Source")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageCredentialsAndVariables)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Releases_ManageRelease)]
     [ModalPage]
     internal sealed class EditReleaseTemplateVariableSourcePage : ReleaseTemplateEditorPageBase
     {

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Privobex.AH;
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility;
@@ -34,7 +33,7 @@ using Newtonsoft.Json;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates;
 
 [CanonicalUrl("/release-templates")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ViewArtifactReferenceTemplates)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Releases_ViewRelease)]
 [PageTitle("Release Templates")]
 [AllowGlobalAccess]
 internal sealed class ListReleaseTemplatesPage : BuildMasterSimplePage, IApplicationHandler, ISecuredByApplicationShim
@@ -69,7 +68,7 @@ internal sealed class ListReleaseTemplatesPage : BuildMasterSimplePage, IApplica
 
     var temporaryFiles = DB.TemporaryFiles_GetFiles();
 
-    var canManage = this.User.CanPerformTask(BuildMasterSecuredTask.ManageArtifactReferenceTemplates, null, (int?)this.ApplicationId);
+    var canManage = this.User.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, null, (int?)this.ApplicationId);
 
     var table = new StyledTable(
       new StyledTableHeaderRow("Name", "Pipeline", "Last Modified", ""),
@@ -100,7 +99,7 @@ internal sealed class ListReleaseTemplatesPage : BuildMasterSimplePage, IApplica
         : new StyledTableRow(
           new StyledTableCell(
             new Span("🖉 "){ Visible = hasDraft, Title = "Draft in Progress"},
-            new A(ReleaseTemplateOverviewPage.BuildUrl(this.ApplicationId, t.raftItem.RaftItemId), t.raftItem.GetScopedName(appIdInContext)).ToSecuredLink(BuildMasterSecuredTask.ManageArtifactReferenceTemplates, appIdInContext)
+            new A(ReleaseTemplateOverviewPage.BuildUrl(this.ApplicationId, t.raftItem.RaftItemId), t.raftItem.GetScopedName(appIdInContext)).ToSecuredLink(BuildMasterSecuredTask.Releases_ManageRelease, appIdInContext)
           ),
           GetPipelineBlock(t.releaseTemplate, appIdInContext),
           modifiedByElement,
@@ -162,7 +161,7 @@ internal sealed class ListReleaseTemplatesPage : BuildMasterSimplePage, IApplica
   [AjaxMethod]
   private static async Task CreateDefaultTemplate(int appId)
   {
-    string name = CoalesceString(ApplicationConfiguration.TryCreate(appId)?.DefaultReleaseTemplateName, "Default");
+    string name = AH.CoalesceString(ApplicationConfiguration.TryCreate(appId)?.DefaultReleaseTemplateName, "Default");
     var defaultPipeline = PipelineCache.GetApplicationPipelines(appId, false, includeDeleted: false).FirstOrDefault();
 
     await RaftItems.WriteItemAsync(

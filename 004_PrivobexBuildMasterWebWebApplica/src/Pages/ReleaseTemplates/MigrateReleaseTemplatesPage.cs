@@ -7,7 +7,6 @@ using Privobex.Security;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Executions;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Data;
-using Privobex.PrivobexLib;
 using Privobex.Serialization;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
@@ -59,7 +58,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
                 return;
             }
 
-            if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.GlobalSettings_Administration, null, null, null, null))
+            if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Admin_ConfigureBuildMaster, null, null, null, null))
             {
                 if (this.ApplicationIds == null || this.ApplicationIds.Length == 0)
                 {
@@ -69,7 +68,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
                 else
                 {
                     foreach (var x in this.ApplicationIds)
-                        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.GlobalSettings_Administration, null, x, null, null);
+                        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Admin_ConfigureBuildMaster, null, x, null, null);
                 }
             }
 
@@ -193,7 +192,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
 
             protected override void CreateChildControls()
             {
-                var isAdministratorForAnyApp = WebUserContext.CanPerformTask(BuildMasterSecuredTask.GlobalSettings_Administration, null, null, null, null);
+                var isAdministratorForAnyApp = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Admin_ConfigureBuildMaster, null, null, null, null);
 
                 if (this.ApplicationIds == null)
                     this.ApplicationIds = Array.Empty<int>();

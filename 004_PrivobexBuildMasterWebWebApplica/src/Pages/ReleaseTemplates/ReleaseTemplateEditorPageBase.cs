@@ -8,7 +8,7 @@ using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.PageFree;
 using Privobex.Data;
 using Privobex.Extensibility.RaftRepositories;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.Web;
 using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;

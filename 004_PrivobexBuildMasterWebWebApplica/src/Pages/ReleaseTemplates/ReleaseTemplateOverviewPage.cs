@@ -26,7 +26,7 @@ using Privobex.BuildMaster.Web.WebApplication.Controls;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
 {
 	[CanonicalUrl("/release-templates/overview")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ViewApplications)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_ViewApplication)]
     [AllowGlobalAccess]
 	[PageTitle("Edit Release Template")]
 	internal sealed class ReleaseTemplateOverviewPage : ReleaseTemplateEditorPageBase

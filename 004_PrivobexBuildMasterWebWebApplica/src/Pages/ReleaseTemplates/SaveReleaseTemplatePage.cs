@@ -16,7 +16,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
 {
 	[CanonicalUrl("/release-templates/save")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ViewApplications)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_ViewApplication)]
 	[PageTitle("Review Changes")]
 	internal sealed class SaveReleaseTemplatePage : ReleaseTemplateEditorPageBase
 	{

@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
 {
     [Privobex.Web.PageFree.ModalPage]
     [Privobex.Web.PageFree.CanonicalUrl("/releases/cancel-release")]
-    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.CancelRelease)]
+    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Releases_ManageRelease)]
     internal sealed class CancelReleasePage : ReleasePage
     {
         public static string BuildUrl(int releaseId) => Privobex.Web.HttpArgs.HttpArgumentProvider.BuildUrl<CancelReleasePage>(Privobex.Web.PageFree.SimplePageBase.Arg("ReleaseId", releaseId));
@@ -55,7 +55,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
 
                 this.MainContent.Add(
                     new SlimFormField("Cancellation reason:", txtReason),
-                    new InfoBox(InfoBoxType.Info, new P("Change scripts and configuration files for this release will remain active and will be deployed with your next release unless you explicitly delete them.")) { Visible = hasChanges },
+                    new InfoBox(InfoBoxType.Information, new P("Change scripts and configuration files for this release will remain active and will be deployed with your next release unless you explicitly delete them.")) { Visible = hasChanges },
                     new ActionButtonContainer(
                         new LeftAlignedButtonContainer(
                             new ButtonLink(PurgeReleasePage.BuildUrl(release.Release_Id), "Purge Release...")
@@ -66,7 +66,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                         {
                             // Purging is offered only to users allowed to delete releases;
                             // cancelling alone needs only the page's cancel permission.
-                            Visible = WebUserContext.CanPerformTask(Privobex.Security.BuildMasterSecuredTask.DeleteRelease)
+                            Visible = WebUserContext.CanPerformTask(Privobex.Security.BuildMasterSecuredTask.Releases_ManageRelease)
                         },
                         btnCancel,
                         new CloseModalButtonLink { InnerText = "Keep Active" }

@@ -23,7 +23,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases;
 
 [ModalPage(MinimumWidth = 750, MinimumHeight = 500), CanonicalUrl("/releases/create"), PageTitle("Create New Release")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageReleases)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Releases_ManageRelease)]
 internal sealed class CreateReleasePage : BuildMasterSimplePage, ISecuredByApplicationShim
 {
     [IdQueryStringArgument(IsOptional = true)]
@@ -36,7 +36,7 @@ internal sealed class CreateReleasePage : BuildMasterSimplePage, ISecuredByAppli
     public string? ReturnUrl { get; set; }
 
     /// <summary>
-    /// The security shim reads the application id from the query string, so the ManageReleases
+    /// The security shim reads the application id from the query string, so the Releases_ManageRelease
     /// check applies to that application.
     /// </summary>
     int? ISecuredByApplicationShim.ApplicationId => this.ApplicationId;

@@ -11,7 +11,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases;
 
 [ModalPage, PageTitle("Delete Note"), CanonicalUrl("/releases/delete-note")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ApproveDeployment)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Releases_ManageRelease)]
 internal sealed class DeleteReleaseNotePage : BuildMasterSimplePage
 {
     [QueryStringArgument(IsOptional = true)]

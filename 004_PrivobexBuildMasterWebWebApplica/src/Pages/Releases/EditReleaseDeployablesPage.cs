@@ -14,11 +14,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
 {
     /// <summary>
     /// Modal page that replaces the set of deployables included in one release. Saving requires the
-    /// ReleaseEdit task, which the attribute checks before the page runs.
+    /// Releases_ManageRelease task, which the attribute checks before the page runs.
     /// </summary>
     [ModalPage(Height = 500, Width = 750)]
     [CanonicalUrl("/releases/edit-release-deployables")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ReleaseEdit)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Releases_ManageRelease)]
     internal sealed class EditReleaseDeployablesPage : ReleasePage
     {
         [QueryStringArgument(IsOptional = true)]

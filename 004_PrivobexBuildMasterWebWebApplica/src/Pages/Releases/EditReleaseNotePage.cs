@@ -74,22 +74,22 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                 ddlBuild.SelectedValue = note.Build_Id.ToString();
                 txtNotes.Value = note.Notes_Text;
                 target = this.ReleaseId != null ? note.Release_Name : "#" + note.Build_Number;
-                // Editing checks ManageReleaseNote against the note's own application, while
-                // creating checks CreateReleaseNote.
-                WebUserContext.ValidatePrivileges(PrivobexSdk.BuildMasterSecuredTask.ManageReleaseNote, application_Id: note.Application_Id);
+                // Editing checks Releases_ManageRelease against the note's own application, while
+                // creating checks Releases_ManageRelease.
+                WebUserContext.ValidatePrivileges(PrivobexSdk.BuildMasterSecuredTask.Releases_ManageRelease, application_Id: note.Application_Id);
             }
             else if (this.ReleaseId != null)
             {
                 ddlBuild.SelectedValue = this.BuildId.ToString();
                 target = release!.Release_Name;
-                WebUserContext.ValidatePrivileges(PrivobexSdk.BuildMasterSecuredTask.CreateReleaseNote, application_Id: release.Application_Id);
+                WebUserContext.ValidatePrivileges(PrivobexSdk.BuildMasterSecuredTask.Releases_ManageRelease, application_Id: release.Application_Id);
             }
             else
             {
                 // With neither ReleaseId nor BuildId in the query, BuildId.Value throws here.
                 var build = new BuildModel(this.BuildId!.Value).Build;
                 target = "#" + build.Build_Number;
-                WebUserContext.ValidatePrivileges(PrivobexSdk.BuildMasterSecuredTask.CreateReleaseNote, application_Id: build.Application_Id);
+                WebUserContext.ValidatePrivileges(PrivobexSdk.BuildMasterSecuredTask.Releases_ManageRelease, application_Id: build.Application_Id);
             }
 
             var btnSave = new PostBackButtonLink("Save Note", () =>
@@ -107,7 +107,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                 this.CloseModalWindow();
             });
 
-            this.MainContent.AhAdd(
+            this.MainContent.Add(
                 new SlimFormField("Release:", new LiteralHtml(target, true)) { Visible = this.ReleaseId != null },
                 new SlimFormField("Build:", ddlBuild) { Visible = this.ReleaseId != null },
                 new SlimFormField("Build:", new LiteralHtml(target, true)) { Visible = this.ReleaseId == null },

@@ -25,7 +25,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
 {
     [ModalPage]
     [CanonicalUrl("/releases/edit")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ReleaseConfigure)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Releases_ManageRelease)]
     [PageTitle("Edit Release Details")]
     internal sealed class EditReleasePage : BuildMasterSimplePage, ISecuredByApplicationShim
     {
@@ -180,7 +180,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                     new SlimFormField("Branch:", ddlBranch) { Visible = gitConnections.Count > 0 },
                     new SlimFormField("CI Project:", ddlCIProject) { Visible = ciConnections.Count > 0 },
                     new SlimFormField("Release name:", txtReleaseName),
-                    new SlimFormField("Restore active:", chkRestoreActive) { HelpText = "Administrators may restore release status of Deployed releases.", Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ApplicationManage, null, null, null, null) && release?.ReleaseStatus_Name == "Deployed" },
+                    new SlimFormField("Restore active:", chkRestoreActive) { HelpText = "Administrators may restore release status of Deployed releases.", Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, null, null, null, null) && release?.ReleaseStatus_Name == "Deployed" },
                     buttons,
                     ctlReleaseDates,
                     new ActionButtonContainer(

@@ -11,7 +11,7 @@ using System.Linq;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases;
 
 [ModalPage]
-[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.ManageReleaseTargetDate)]
+[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Releases_ManageRelease)]
 [CanonicalUrl("/releases/edit-target-date")]
 internal sealed class EditReleaseTargetDatePage : ReleasePage
 {

@@ -9,7 +9,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases;
 
 [ModalPage]
-[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.PurgeReleaseData)]
+[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Releases_ManageRelease)]
 [CanonicalUrl("/releases/purge")]
 internal sealed class PurgeReleasePage : ReleasePage
 {

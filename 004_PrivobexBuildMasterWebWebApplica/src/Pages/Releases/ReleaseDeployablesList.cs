@@ -64,11 +64,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
             var release = DB.Releases_GetReleaseSlim(applicationId, releaseNumber);
 
             // The release lookup above runs before the view privilege is checked.
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ApplicationView, applicationId: applicationId);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ViewApplication, applicationId: applicationId);
 
             return new
             {
-                manageUrl = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ReleaseManage, applicationId: applicationId) ? EditReleaseDeployablesPage.BuildUrl(release.Release_Id, returnUrl) : null,
+                manageUrl = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: applicationId) ? EditReleaseDeployablesPage.BuildUrl(release.Release_Id, returnUrl) : null,
                 deployables = DB.Releases_GetReleaseDeployables(applicationId).Where(d => string.Equals(d.Release_Number, releaseNumber, System.StringComparison.OrdinalIgnoreCase)).OrderBy(d => d.Deployable_Name).ThenBy(d => d.Referenced_Application_Name).Select(d => new
                 {
                     deployableName = d.Deployable_Name,

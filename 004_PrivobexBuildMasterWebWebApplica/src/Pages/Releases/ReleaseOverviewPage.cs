@@ -29,7 +29,7 @@ using Privobex.Web.Controls.ButtonLinks;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
 {
     [CanonicalUrl("/releases/release")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ReleaseView)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Releases_ViewRelease)]
     internal sealed class ReleaseOverviewPage : ReleasePage, IApplicationHandler, IHttpAsyncHandler
     {
         protected override void CreateChildControls()
@@ -55,7 +55,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
 
             // Computed once here and passed to the variables section; other sections read
             // model.CanManage instead, so the two checks can differ.
-            var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ApplicationManage, this.ApplicationId);
+            var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, this.ApplicationId);
 
             this.Title = $"{r.Application_Name} {r.Release_Name}";
 
@@ -72,7 +72,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                     }
                 )
                 {
-                    // The restore button is hidden for users without ApplicationManage, but the
+                    // The restore button is hidden for users without Releases_ManageRelease, but the
                     // cancellation notice and reason still show.
                     Visible = canManage
                 })
@@ -144,7 +144,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                 if (!model.ApplicationModel.ApplicationConfiguration.DisplayIssues)
                     return;
 
-                var allowManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ApplicationAddIssue, model.ApplicationModel.ApplicationId);
+                var allowManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Issues_ManageIssues, model.ApplicationModel.ApplicationId);
                 var issueTable = new IssuesTable(model.Issues, false);
                 this.Controls.Add(
                     new TitledContainer(
@@ -159,7 +159,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                             }
                         ),
                         new InfoBox(
-                            InfoBoxType.Info,
+                            InfoBoxType.Information,
                             new H2("Issue Integration Incomplete"),
                             new P("The current pipeline is not configured to prevent deployments if there are open issues, update issue statues after deployment, etc."),
                             new ActionButtonContainer(new ButtonLink(ListPipelinesPage.BuildUrl(model.ApplicationModel.ApplicationId), "View Pipelines"))
@@ -302,7 +302,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                                     UpdateOnClose = table,
                                     Visible = canManage && isTemplateRelease == false
                                 },
-                                new LiteralHtml(prefix + rvariable.Variable_Name, encode: true) { Visible = !canManage || isTemplateRelease }
+                                new LiteralHtml(prefix + rvariable.Variable_Name, isEncoded: true) { Visible = !canManage || isTemplateRelease }
                             ),
                             new StyledTableCell(factory.CreateRenderer(rvariable)) { Class = "fixed-width" },
                             new ActionButtonContainer(
@@ -361,8 +361,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                 // against the release's own application, not one supplied by the client.
                 var appId = DB.Releases_GetReleaseById(releaseId).Application_Id;
                 // Must run before the delete; it is expected to stop the call when the user lacks
-                // ApplicationManage.
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ApplicationManage, appId);
+                // Releases_ManageRelease.
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Releases_ManageRelease, appId);
                 DB.Variables_DeleteReleaseVariable(releaseId, variableName);
             }
         }
@@ -431,7 +431,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                     throw new InvalidOperationException("Release target not found for specified release.");
 
                 // The check comes after the existence lookup but before any change.
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ApplicationManage, release.Application_Id);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Releases_ManageRelease, release.Application_Id);
 
                 DB.Releases_DeleteReleaseTargetDate(releaseTargetDateId);
             }
@@ -448,8 +448,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                 if (!releaseConfigFiles.Any())
                     return;
 
-                var canManageConfigFiles = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFilesManage, release.Application_Id);
-                var canDeployConfigFiles = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFilesDeploy, release.Application_Id);
+                var canManageConfigFiles = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles, release.Application_Id);
+                var canDeployConfigFiles = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_DeployConfigurationFiles, release.Application_Id);
 
                 this.Controls.Add(
                     new TitledContainer(
@@ -515,10 +515,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                                 Href = SetReleaseConfigurationFileVersion.BuildUrl(release.Release_Id, cf.ConfigFile.ConfigurationFile_Id),
                             };
 
-                        // The set link needs both ApplicationManage and ReleaseManage on the
+                        // The set link needs both Releases_ManageRelease and Releases_ManageRelease on the
                         // file's application.
-                        setLink.Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ApplicationManage, cf.ConfigFile.Application_Id)
-                            && WebUserContext.CanPerformTask(BuildMasterSecuredTask.ReleaseManage, cf.ConfigFile.Application_Id);
+                        setLink.Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, cf.ConfigFile.Application_Id)
+                            && WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, cf.ConfigFile.Application_Id);
 
                         row.Cells.Add(
                             new StyledTableCell(
@@ -546,7 +546,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                 {
                     table.Rows.Add(
                         new StyledTableRow(
-                            new A(ChangeScriptPage.BuildUrl(release.Application_Id, c.Script_Id), c.Script_Name) { Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ApplicationViewSql, release.Application_Id) },
+                            new A(ChangeScriptPage.BuildUrl(release.Application_Id, c.Script_Id), c.Script_Name) { Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.DatabaseChangeScripts_ViewChangeScripts, release.Application_Id) },
                             new StyledTableCell()
                         )
                     );
@@ -585,7 +585,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                         )
                     );
                 }
-                else if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Administration_ManageData))
+                else if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Admin_ConfigureBuildMaster))
                 {
                     this.Controls.Add(
                         new ActionButtonContainer(

@@ -12,7 +12,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
 {
     [CanonicalUrl("/releases/restore-release")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ReleaseManage)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Releases_ManageRelease)]
     [ModalPage]
     internal sealed class RestoreReleasePage : ReleasePage
     {

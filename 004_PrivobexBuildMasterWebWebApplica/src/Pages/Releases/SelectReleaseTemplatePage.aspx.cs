@@ -17,7 +17,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
     [PageTitle("Select Release Template")]
     [CanonicalUrl("/releases/select-template")]
     [ModalPage]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ReleaseCreate)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Releases_ManageRelease)]
     internal sealed class SelectReleaseTemplatePage : BuildMasterSimplePage, ISecuredByApplicationShim
     {
         public static string BuildUrl(ApplicationId applicationId, bool? doNotRedirect = null, string returnUrl = null, int? releaseId = null)

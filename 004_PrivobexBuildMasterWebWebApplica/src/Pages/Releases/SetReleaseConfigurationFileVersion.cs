@@ -13,8 +13,8 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
 {
     [CanonicalUrl("/releases/set-configuration-file-version")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ReleaseManage)]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFilesView)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Releases_ManageRelease)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFiles_ViewConfigurationFiles)]
     [ModalPage(MinimumWidth = 450, MinimumHeight = 300)]
     internal sealed class SetReleaseConfigurationFileVersion : ReleasePage
     {

@@ -14,7 +14,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ResourceMonitors;
 /// <summary>
 /// Rights are checked for the application in ApplicationId, through ISecuredByApplication.
 /// </summary>
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageResourceMonitors)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Monitors_ManageMonitors)]
 [PageTitle("Create Git Repository Monitor")]
 [CanonicalUrl("/repository-monitors/create/git")]
 [ModalPage]

@@ -128,7 +128,7 @@ internal class EditResourceMonitorPage : BuildMasterSimplePage, IPrivilegesValid
             }
             else
             {
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageResourceMonitors, application: model.MonitorInfo.Application_Id);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors, application: model.MonitorInfo.Application_Id);
             }
 
             // The resource name is shown only for global monitors.
@@ -155,7 +155,7 @@ internal class EditResourceMonitorPage : BuildMasterSimplePage, IPrivilegesValid
 
                 // The resource type comes from the stored configuration rather than from the query
                 // string. A configuration that cannot be read throws.
-                resourceType = Serialization.Persistence.DeserializeFromPersistedObjectXml<SecureResource>(resource.Configuration_Xml, throwOnFailure: true).GetType();
+                resourceType = Serialization.Persistence.DeserializeFromPersistedObjectXml<SecureResource>(resource.Configuration_Xml, inSafeMode: true).GetType();
             }
             else if (this.ResourceType != null)
             {
@@ -172,7 +172,7 @@ internal class EditResourceMonitorPage : BuildMasterSimplePage, IPrivilegesValid
             }
             else
             {
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageResourceMonitors, application: this.ApplicationId);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors, application: this.ApplicationId);
             }
 
 

@@ -51,9 +51,9 @@ internal class EditScheduledJobPage : BuildMasterSimplePage, IPrivilegesValidato
             // Monitors with no application are global and need the global privilege. Otherwise the
             // privilege is checked against the monitor's stored application, not the query string.
             if (model.MonitorInfo.Application_Id == null)
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageGlobalMonitors);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors);
             else
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageApplicationMonitors, null, model.MonitorInfo.Application_Id);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors, null, model.MonitorInfo.Application_Id);
         }
         else
         {
@@ -62,9 +62,9 @@ internal class EditScheduledJobPage : BuildMasterSimplePage, IPrivilegesValidato
             // When creating, the privilege is checked against the application named in the query
             // string, or the global privilege when none is given.
             if (this.ApplicationId == null)
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageGlobalMonitors);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors);
             else
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageApplicationMonitors, null, (int?)this.ApplicationId);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors, null, (int?)this.ApplicationId);
         }
 
         var attr = typeof(ScheduledJobMonitor).GetCustomAttribute<DisplayNameAttribute>();

@@ -265,7 +265,7 @@ $('#{ddlAction.ID}').on('change', function() {{
             }
 
             if (appId == null)
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Webhooks_ManageWebhook);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors);
             else
                 WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, null, appId);
         }

@@ -28,11 +28,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ResourceMonitors
             var monitor = ResourceMonitorModel.Create(this.ResourceMonitorId);
             if (monitor.MonitorInfo.Application_Id == null)
             {
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Global_ManageResourceMonitors);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors);
             }
             else
             {
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Application_ManageResourceMonitor, applicationId: monitor.MonitorInfo.Application_Id);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors, applicationId: monitor.MonitorInfo.Application_Id);
             }
 
             this.Title = "Latest " + monitor.StateTypeDisplayName + " info for " + monitor.ResourceInfo?.SecureResource_Name;

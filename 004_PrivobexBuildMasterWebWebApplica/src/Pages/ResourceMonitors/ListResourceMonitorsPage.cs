@@ -38,7 +38,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ResourceMonitors
 
         protected override void CreateChildControls()
         {
-            var manageMonitorFeatureAccess = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Global_ManageResourceMonitors);
+            var manageMonitorFeatureAccess = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Monitors_ManageMonitors);
 
             var monitorInfos = DB.ResourceMonitors_GetResourceMonitors((int?)this.ApplicationId, null);
 
@@ -51,7 +51,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ResourceMonitors
 
             foreach (var monitorInfo in monitorInfos.ResourceMonitors_Extended)
             {
-                var manageAppMonitorFeatureAccess = manageMonitorFeatureAccess || WebUserContext.CanPerformTask(BuildMasterSecuredTask.Application_IsMember, applicationId: (int?)monitorInfo.Application_Id);
+                var manageAppMonitorFeatureAccess = manageMonitorFeatureAccess || WebUserContext.CanPerformTask(BuildMasterSecuredTask.Monitors_ManageMonitors, applicationId: (int?)monitorInfo.Application_Id);
 
                 var logBuilder = new LogBuilder();
 

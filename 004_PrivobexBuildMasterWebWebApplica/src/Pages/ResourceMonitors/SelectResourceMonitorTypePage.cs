@@ -29,7 +29,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ResourceMonitors
     [ModalPage]
     [PageTitle("Create Resource Monitor")]
     [CanonicalUrl("/resource-monitor/create/type")]
-    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.ManageConnections)]
+    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Monitors_ManageMonitors)]
     internal sealed class SelectResourceMonitorTypePage : BuildMasterSimplePage, ISecuredByApplication
     {
         [IdQueryStringArgument(IsOptional = true)]
@@ -57,7 +57,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ResourceMonitors
         [ModalPage]
         [PageTitle("Create Resource Monitor")]
         [CanonicalUrl("/resource-monitor/create/type2")]
-        [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.ManageApplicationConnections)]
+        [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Monitors_ManageMonitors)]
         internal sealed class SelectAppAndResourcePage : BuildMasterSimplePage
         {
             [IdQueryStringArgument(IsOptional = true)]

@@ -24,7 +24,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ScriptAssets
     /// </summary>
     [ModalPage]
     [CanonicalUrl("/scripts/edit")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ViewPlanScripts)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Scripts_ViewScripts)]
     internal sealed class EditScriptPage : BuildMasterSimplePage, ISecuredByApplicationShim
     {
         public static string BuildUrl(RaftItemId scriptId) => HttpArgumentProvider.BuildUrl<EditScriptPage>(Arg(nameof(ScriptId), scriptId));
@@ -69,7 +69,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ScriptAssets
 
             // Only the title wording changes here; the editor's read-only flag and the button
             // visibility are checked separately below.
-            if (UserContext.Current.CanPerformTask(BuildMasterSecuredTask.EditPlanScripts, null, scriptInfo.ApplicationId))
+            if (UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Scripts_ManageScripts, null, scriptInfo.ApplicationId))
             {
                 this.Title = "Edit " + item.ItemName + " " + scriptType + " Script";
             }
@@ -82,7 +82,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ScriptAssets
             {
                 Mode = editorMode,
                 Text = item.ReadAllText(),
-                ReadOnly = !this.User.CanPerformTask(BuildMasterSecuredTask.EditPlanScripts, null, scriptInfo.ApplicationId),
+                ReadOnly = !this.User.CanPerformTask(BuildMasterSecuredTask.Scripts_ManageScripts, null, scriptInfo.ApplicationId),
                 DarkMode = UserConfig.DarkMode
             };
 
@@ -94,14 +94,14 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ScriptAssets
                     // Re-checked on the postback itself, since hidden buttons do not stop a
                     // crafted request; without rights the script is left unchanged and the modal
                     // still closes.
-                    if (User.CanPerformTask(BuildMasterSecuredTask.EditPlanScripts, null, scriptInfo.ApplicationId))
+                    if (User.CanPerformTask(BuildMasterSecuredTask.Scripts_ManageScripts, null, scriptInfo.ApplicationId))
                     {
                         await RaftItems.WriteItemAsync(scriptInfo.RaftItemId, txtScript.Text);
                     }
 
                     this.CloseModalWindow();
                 },
-                Visible = User.CanPerformTask(BuildMasterSecuredTask.EditPlanScripts, null, scriptInfo.ApplicationId)
+                Visible = User.CanPerformTask(BuildMasterSecuredTask.Scripts_ManageScripts, null, scriptInfo.ApplicationId)
             };
 
             // Rename opens its own page, and it is shown only to users who could also save.
@@ -109,7 +109,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ScriptAssets
             {
                 InnerText = "Rename",
                 Href = RenameScriptPage.BuildUrl(this.ScriptId),
-                Visible = User.CanPerformTask(BuildMasterSecuredTask.EditPlanScripts, null, scriptInfo.ApplicationId)
+                Visible = User.CanPerformTask(BuildMasterSecuredTask.Scripts_ManageScripts, null, scriptInfo.ApplicationId)
             };
 
             // The flex-grow style pushes Rename to the left, away from Save and Close.

@@ -18,12 +18,12 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.ScriptAssets
 {
     /// <summary>
-    /// Text template editor; anyone with ViewPlanScripts may open it, but saving and editing need
-    /// EditPlanScripts for the template's application.
+    /// Text template editor; anyone with Scripts_ViewScripts may open it, but saving and editing need
+    /// Scripts_ManageScripts for the template's application.
     /// </summary>
     [ModalPage(MinimumWidth = 800, MinimumHeight = 650)]
     [CanonicalUrl("/scripts/edit-text-template")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ViewPlanScripts)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Scripts_ViewScripts)]
     internal sealed class EditTextTemplatePage : BuildMasterSimplePage, ISecuredByApplicationShim
     {
         [RaftItemIdQueryStringArgument(ItemType = RaftItemType.TextTemplate)]
@@ -47,7 +47,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ScriptAssets
                 throw new HttpException(404, "Invalid script ID.");
 
             var item = scriptInfo.Item;
-            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.EditPlanScripts, null, scriptInfo.ApplicationId))
+            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Scripts_ManageScripts, null, scriptInfo.ApplicationId))
             {
                 this.Title = "Edit " + item.ItemName + " Text Template";
             }
@@ -59,7 +59,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ScriptAssets
             var txtScript = new SimpleCodeEditor
             {
                 Text = item.ReadAllText(),
-                ReadOnly = !this.User.CanPerformTask(BuildMasterSecuredTask.EditPlanScripts, null, scriptInfo.ApplicationId),
+                ReadOnly = !this.User.CanPerformTask(BuildMasterSecuredTask.Scripts_ManageScripts, null, scriptInfo.ApplicationId),
                 DarkMode = UserConfig.DarkMode
             };
 
@@ -71,7 +71,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ScriptAssets
                     // The rights check is repeated at click time because a postback can arrive
                     // even when the Save button was hidden; without it, a read-only user could
                     // write.
-                    if (this.User.CanPerformTask(BuildMasterSecuredTask.EditPlanScripts, null, scriptInfo.ApplicationId))
+                    if (this.User.CanPerformTask(BuildMasterSecuredTask.Scripts_ManageScripts, null, scriptInfo.ApplicationId))
                     {
                         await RaftItems.WriteItemAsync(scriptInfo.RaftItemId, txtScript.Text);
                     }
@@ -79,7 +79,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ScriptAssets
                     // The modal closes whether or not anything was saved.
                     this.CloseModalWindow();
                 },
-                Visible = this.User.CanPerformTask(BuildMasterSecuredTask.EditPlanScripts, null, scriptInfo.ApplicationId)
+                Visible = this.User.CanPerformTask(BuildMasterSecuredTask.Scripts_ManageScripts, null, scriptInfo.ApplicationId)
             };
 
             this.MainContent.Add(

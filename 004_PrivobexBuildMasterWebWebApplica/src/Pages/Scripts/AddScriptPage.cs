@@ -31,7 +31,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts;
 
 [PageTitle("Add Script")]
 [CanonicalUrl("/scripts/add")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Raft_ManageScripts)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Scripts_ManageScripts)]
 [ModalPage(MinimumWidth = 800, MinimumHeight = 600)]
 internal sealed class AddScriptPage : BuildMasterSimplePage, ISecuredByApplicationShim
 {

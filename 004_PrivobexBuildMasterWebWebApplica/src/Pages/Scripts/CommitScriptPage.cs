@@ -16,7 +16,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts;
 
 [ModalPage]
 [CanonicalUrl("/scripts/commit")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageScript)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Scripts_ManageScripts)]
 internal sealed class CommitScriptPage : EditScriptPageBase
 {
     protected override void IncludePageClientResources()

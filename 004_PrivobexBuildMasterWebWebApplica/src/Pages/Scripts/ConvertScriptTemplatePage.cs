@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts;
 
 [ModalPage]
 [CanonicalUrl("/scripts/edit-as-otterscript")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageScript)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Scripts_ManageScripts)]
 internal sealed class ConvertScriptTemplatePage : BuildMasterSimplePage, ISecuredByApplication
 {
     [RaftItemIdQueryStringArgument]

@@ -21,7 +21,7 @@ internal sealed class CreateBuildScriptPage
 
 [ModalPage]
 [CanonicalUrl("/scripts/create")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageScript)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Scripts_ManageScripts)]
 internal sealed class CreateScriptPage : BuildMasterSimplePage, ISecuredByApplication
 {
     internal static string BuildUrl(Privobex.Extensibility.RaftRepositories.RaftItemType itemType, string path, RaftId raftId, BM? applicationId = null, string extension = null)

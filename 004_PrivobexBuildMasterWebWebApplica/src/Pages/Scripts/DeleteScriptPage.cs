@@ -11,7 +11,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts;
 [ModalPage]
 [CanonicalUrl("/scripts/delete")]
 [PageTitle("Delete Script")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageScript)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Scripts_ManageScripts)]
 internal sealed class DeleteScriptPage : BuildMasterSimplePage, ISecuredByApplication
 {
     public static string BuildUrl(RaftItemId scriptId) => HttpArgumentProvider.BuildUrl<DeleteScriptPage>(Arg("ScriptId", scriptId));

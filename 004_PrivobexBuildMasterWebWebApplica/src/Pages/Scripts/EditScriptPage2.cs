@@ -33,7 +33,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts
 {
 	[ModalPage]
     [CanonicalUrl("/scripts/edit")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageScript)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Scripts_ManageScripts)]
     internal sealed class EditScriptPage2 : EditScriptPageBase, ISecuredByApplicationShim
     {
         public static string BuildUrl(RaftItemId scriptId, bool? readOnly = null)
@@ -158,9 +158,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts
             var scriptId = context.Request.QueryString["scriptId"]!;
             var itemId = RaftItemId.Parse(scriptId);
 
-            // Saving checks EditScript against the application in the script id, while loading
-            // checks ManageScript. ForceManualTaskValidation leaves this check to the method body.
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.EditScript, applicationId: itemId.ApplicationId);
+            // Saving checks Scripts_ManageScripts against the application in the script id, while loading
+            // checks Scripts_ManageScripts. ForceManualTaskValidation leaves this check to the method body.
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Scripts_ManageScripts, applicationId: itemId.ApplicationId);
 
             // A missing or unparsable flag counts as false.
             var commit = bool.TryParse(context.Request.QueryString["commit"], out var doCommit) && doCommit;
@@ -250,7 +250,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts
             var scriptId = context.Request.QueryString["scriptId"]!;
             // The returned text is the working draft if one exists, as GetScript is also used to
             // detect uncommitted changes.
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageScript, applicationId: RaftItemId.Parse(scriptId).ApplicationId);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Scripts_ManageScripts, applicationId: RaftItemId.Parse(scriptId).ApplicationId);
 
             context.Response.ContentType = "application/text";
             using var writer = new StreamWriter(context.Response.OutputStream, PrivobexLib.UTF8Encoding);

@@ -33,9 +33,9 @@ internal abstract class EditScriptPageBase : BuildMasterSimplePage, ISecuredByAp
     protected override Controls.FauxMasterPage FauxMasterPage => FauxMasterPages.PopupWindowPage;
 
     /// <summary>
-    /// Manage rights are never granted in ReadOnly mode, even to a user who holds ManageData.
+    /// Manage rights are never granted in ReadOnly mode, even to a user who holds Scripts_ManageScripts.
     /// </summary>
-    protected bool CanManage => !ReadOnly && UserContext.Current.CanPerformTask(BuildMasterSecuredTask.ManageData, null, this.ApplicationId);
+    protected bool CanManage => !ReadOnly && UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Scripts_ManageScripts, null, this.ApplicationId);
 
     /// <summary>
     /// Each get of these properties builds a new Lazy, so the value is cached only within that one

@@ -25,7 +25,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts;
 /// requires a raft item that contains only action statements and carries a ScriptTemplate= header.
 /// </summary>
 [ModalPage, CanonicalUrl("/scripts/edit-template")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageData)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Scripts_ManageScripts)]
 internal sealed class EditScriptTemplatePage : BuildMasterSimplePage, ISecuredByApplication
 {
     [IdQueryStringArgument]

@@ -20,7 +20,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts
 {
     [CanonicalUrl("/dockerfiles")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.CreateScripts)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Scripts_ManageScripts)]
     internal sealed class ListDockerfilesPage : BuildMasterSimplePage, IApplicationHandler
     {
         public static string BuildUrl(int applicationId) => BuildMasterSimplePage.BuildUrlBase<ListDockerfilesPage>(applicationId);

@@ -60,7 +60,7 @@ internal sealed class ListScriptsPage : BuildMasterSimplePage, IApplicationHandl
 
     protected override async Task CreateChildControlsAsync()
     {
-        var canManageScripts = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.ScriptsManage);
+        var canManageScripts = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Scripts_ManageScripts);
 
         var temporaryFiles = DB.TemporaryFiles_GetFiles();
 

@@ -27,7 +27,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts;
 [ModalPage(MinimumWidth = 600, MinimumHeight = 400)]
 [CanonicalUrl("/scripts/rename")]
 [PageTitle("Rename Script")]
-[SecuredTaskRequired(BuildMasterSecuredTask.EditReleaseScripts)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Scripts_ManageScripts)]
 internal sealed class RenameScriptPage : BuildMasterSimplePage, ISecuredByApplication
 {
     public static string BuildUrl(RaftItemId scriptId)

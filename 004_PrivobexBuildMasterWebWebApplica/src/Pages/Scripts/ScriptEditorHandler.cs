@@ -91,7 +91,7 @@ internal sealed class ScriptEditorHandler : SimpleAsyncHandler, IPrivilegesValid
         {
             // Creating a missing item writes to the repository, so only here is the edit privilege
             // checked; opening an existing item needs none.
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.EditReleaseScripts, applicationId: scriptId.ApplicationId);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Scripts_ManageScripts, applicationId: scriptId.ApplicationId);
             // A missing item is created empty, so the editor always opens on something that
             // exists.
             RaftItems.WriteItem(scriptId, string.Empty);

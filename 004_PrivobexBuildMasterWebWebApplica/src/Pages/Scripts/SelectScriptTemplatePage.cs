@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts;
 
 [ModalPage]
 [CanonicalUrl("/scripts/select-template")]
-[SecuredTaskRequired(BuildMasterSecuredTask.EditReleaseScripts)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Scripts_ManageScripts)]
 internal sealed class SelectScriptTemplatePage : BuildMasterSimplePage
 {
     [IdQueryStringArgument]

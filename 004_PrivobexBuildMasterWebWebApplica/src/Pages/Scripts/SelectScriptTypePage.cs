@@ -38,8 +38,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts
         {
             // OtterScript plans and modules need the application-editing task, while script assets
             // need only the plan-script task, so the two checks gate different items.
-            var canUseBuilding = WebUserContext.CanPerformTask(BuildMasterSecuredTask.AddEditApplications, null, this.ApplicationId);
-            var canUseStandard = WebUserContext.CanPerformTask(BuildMasterSecuredTask.EditPlanScripts, null, this.ApplicationId);
+            var canUseBuilding = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Scripts_ManageScripts, null, this.ApplicationId);
+            var canUseStandard = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Scripts_ManageScripts, null, this.ApplicationId);
 
             // If both flags are false no item shows, but ValidatePrivileges rejects that case
             // before the list is ever seen.
@@ -85,18 +85,18 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts
         }
 
         /// <summary>
-        /// The page is allowed if either task is granted; the denial names EditPlanScripts even
+        /// The page is allowed if either task is granted; the denial names Scripts_ManageScripts even
         /// when both are missing.
         /// </summary>
         void IPrivilegesValidator.ValidatePrivileges()
         {
-            var canUseBuilding = WebUserContext.CanPerformTask(BuildMasterSecuredTask.AddEditApplications, null, this.ApplicationId);
-            var canUseStandard = WebUserContext.CanPerformTask(BuildMasterSecuredTask.EditPlanScripts, null, this.ApplicationId);
+            var canUseBuilding = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Scripts_ManageScripts, null, this.ApplicationId);
+            var canUseStandard = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Scripts_ManageScripts, null, this.ApplicationId);
 
             var user = WebUserContext.UserInfo;
 
             if (!canUseBuilding && !canUseStandard)
-                throw new SecuredTaskDeniedException(BuildMasterSecuredTask.EditPlanScripts, user.Name);
+                throw new SecuredTaskDeniedException(BuildMasterSecuredTask.Scripts_ManageScripts, user.Name);
         }
     }
 }

@@ -16,7 +16,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts;
 [CanonicalUrl("/scripts/upload-scripts")]
 [ModalPage(MinimumHeight = 550, MinimumWidth = 700)]
 [PageTitle("Upload Script Assets")]
-[SecuredTaskRequired(BuildMasterSecuredTask.EditReleaseScripts)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Scripts_ManageScripts)]
 internal sealed class UploadScriptsPage : BuildMasterSimplePage
 {
     [QueryStringArgument(IsOptional = true)]

@@ -23,7 +23,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.SecureResources;
 
 [ModalPage(MinimumWidth = 600, MinimumHeight = 400)]
 [CanonicalUrl("/secure-resources/edit")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ResourcesView)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Credentials_ViewCredentials)]
 [PageTitle("Create Secure Resource")]
 internal sealed class EditSecureResourcePage : BuildMasterSimplePage, ISecuredByApplicationShim
 {
@@ -99,12 +99,12 @@ internal sealed class EditSecureResourcePage : BuildMasterSimplePage, ISecuredBy
         };
 
         var ddlApplications = new Select();
-        if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.ResourcesOperations, null, null, null, null))
+        if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, null, null, null, null))
             ddlApplications.Items.Add(new Option("(global)", ""));
 
         ddlApplications.Items.AddRange(
             from a in BuildMaster.ApplicationCache.GetApplications()
-            where WebUserContext.CanPerformTask(BuildMasterSecuredTask.ResourcesOperations, applicationId: a.Application_Id)
+            where WebUserContext.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: a.Application_Id)
             select new Option(a.Application_Name, a.Application_Id.ToString())
         );
         ddlApplications.SelectedValue = ((secureResource == null ? null : secureResource.Application_Id) ?? (int?)this.ApplicationId)?.ToString();
@@ -130,7 +130,7 @@ internal sealed class EditSecureResourcePage : BuildMasterSimplePage, ISecuredBy
             "Save Resource",
             () =>
             {
-                int? applicationId = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ResourcesOperations, null, null, null, null)
+                int? applicationId = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, null, null, null, null)
                     ? ddlApplications.SelectedValue.ParseInt()
                     : this.ApplicationId.Id;
 

@@ -47,7 +47,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.SecureResources
             var applicationId = this.ApplicationId;
             var applicationsSelect = new Select(
                 new Option("any", ""),
-                ApplicationCache.GetApplications(false).Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Secure_View, applicationId: a.Application_Id))
+                ApplicationCache.GetApplications(false).Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Credentials_ViewCredentials, applicationId: a.Application_Id))
                     .Select(a => new Option(a.Application_Name, a.Application_Id.ToString()))
             );
             var typesSelect = new Select(
@@ -81,7 +81,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.SecureResources
                     deserializationError = ex.Message;
                 }
 
-                if (data.Application_Id != null && !UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Secure_View, applicationId: data.Application_Id))
+                if (data.Application_Id != null && !UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ViewCredentials, applicationId: data.Application_Id))
                     continue;
                 if (Type != null)
                 {
@@ -95,7 +95,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.SecureResources
                 if (this.CredentialName != null && AH.NullIf(this.CredentialName, "(none)") != data.Credential_Name)
                     continue;
 
-                var userCanEdit = data.Application_Id != ApplicationId.Global ? UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Secure_Manage_SecureResource, applicationId: data.Application_Id) : UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Secure_Manage_SecureResource);
+                var userCanEdit = data.Application_Id != ApplicationId.Global ? UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: data.Application_Id) : UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials);
                 var row = new StyledTableRow();
                 string name = data.Application_Id == null ? "global::" + data.SecureResource_Name : data.SecureResource_Name;
                 if (deserializationError != null)
@@ -194,7 +194,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.SecureResources
                                 .ToModalLink(table),
                             new A(SelectSecureResourceTypePage.BuildUrl(applicationId, "ci"), "Add CI Project")
                                 .ToModalLink(table)
-                        ) { Visible = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Secure_Manage_SecureResource, applicationId: (int?)this.ApplicationId) }
+                        ) { Visible = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: (int?)this.ApplicationId) }
                     ),
                     new BorderBox(table)
                 )

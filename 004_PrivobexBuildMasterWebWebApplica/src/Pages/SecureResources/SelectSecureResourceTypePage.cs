@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.SecureResources;
 
 [CanonicalUrl("/secure-resources/select-type")]
 [PageTitle("Select Secure Resource Type")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageSecureResources)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Credentials_ManageCredentials)]
 [ModalPage]
 internal sealed class SelectSecureResourceTypePage : BuildMasterSimplePage, ISecuredByApplication
 {

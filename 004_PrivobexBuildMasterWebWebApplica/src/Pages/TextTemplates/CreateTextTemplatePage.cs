@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.TextTemplates
     [PageTitle("Create Text Template")]
     [CanonicalUrl("/text-templates/create")]
     [ModalPage]
-    [SecuredTaskRequired(BuildMasterSecuredTask.EditPlanScripts)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Scripts_ManageScripts)]
     internal sealed class CreateTextTemplatePage : BuildMasterSimplePage, ISecuredByApplicationShim
     {
         [IdQueryStringArgument(IsOptional = true)]

@@ -23,7 +23,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.TextTemplates
     [CanonicalUrl("/text-templates")]
     [PageTitle("Text Templates")]
     [Privobex.BuildMaster.Web.WebApplication.PageFree.AllowGlobalAccess]
-    [Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.ViewApplicationVariables)]
+    [Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.Scripts_ViewScripts)]
     internal sealed class TextTemplatesOverviewPage : BuildMasterSimplePage, ISecuredByApplicationShim, IApplicationHandler
     {
         [QueryStringArgument(IsOptional = true)]
@@ -48,8 +48,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.TextTemplates
             // is supplied; create links and scoped names use this resolved scope.
             var appIdInContext = this.ApplicationId.IsGlobal || this.Global ? ApplicationId.Global : this.ApplicationId;
             // Permission is checked against the requested application, not the resolved scope, so
-            // the Global tab follows the application's ManageScripts right.
-            bool canManageScripts = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.ManageScripts, appId: this.ApplicationId);
+            // the Global tab follows the application's Scripts_ManageScripts right.
+            bool canManageScripts = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Scripts_ManageScripts, appId: this.ApplicationId);
 
             // "all" lifts the limit entirely; a missing or unparsable value falls back to 50, so
             // "abc" shows 50 rows.
@@ -166,7 +166,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.TextTemplates
             var itemId = RaftItemId.Parse(itemIdString);
             // Privilege is checked against the application encoded in the item id, not the page's
             // query string.
-            UserContext.Current.ValidatePrivileges(new ScopedTask(BuildMasterSecuredTask.ManageScripts, itemId.ApplicationId));
+            UserContext.Current.ValidatePrivileges(new ScopedTask(BuildMasterSecuredTask.Scripts_ManageScripts, itemId.ApplicationId));
             // Only text templates are deleted here; ids of other raft item types are silently
             // ignored.
             if (itemId.ItemType == RaftItemType.TextTemplate)

@@ -52,10 +52,10 @@ internal sealed class OpenApprovalsPage : BuildMasterSimplePage, IPrivilegesVali
                             NavigateUrl = ApplicationOverviewPage.BuildUrl(row.Build.Application_Id.GetValueOrDefault()),
                             HideIfUnauthorized = false,
                             ApplicationId = row.Build.Application_Id,
-                            Tasks = [BuildMasterSecuredTask.Builds_View_Build],
+                            Tasks = [BuildMasterSecuredTask.Builds_ViewBuild],
                             Visible = row.Build.Application_Id != null
                         },
-                        new LiteralHtml("-", isLiteral: false)
+                        new LiteralHtml("-", isEncoded: true)
                         {
                             Visible = row.Build.Application_Id == null
                         }
@@ -69,7 +69,7 @@ internal sealed class OpenApprovalsPage : BuildMasterSimplePage, IPrivilegesVali
                             NavigateUrl = ReleaseOverviewPage.BuildUrl(row.Build.Application_Id.GetValueOrDefault(), row.Build.Release_Id.GetValueOrDefault()),
                             HideIfUnauthorized = false,
                             ApplicationId = row.Build.Application_Id,
-                            Tasks = [BuildMasterSecuredTask.Builds_View_Build],
+                            Tasks = [BuildMasterSecuredTask.Builds_ViewBuild],
                             Visible = row.Build.Release_Id != null
                         },
                         new SecuredLink
@@ -78,7 +78,7 @@ internal sealed class OpenApprovalsPage : BuildMasterSimplePage, IPrivilegesVali
                             NavigateUrl = BuildOverviewPage.BuildUrl(row.Build),
                             HideIfUnauthorized = false,
                             ApplicationId = row.Build.Application_Id,
-                            Tasks = [BuildMasterSecuredTask.Builds_View_Build]
+                            Tasks = [BuildMasterSecuredTask.Builds_ViewBuild]
                         }
                     ),
                     row.Description,

@@ -78,7 +78,7 @@ internal sealed class OpenTasksPage : BuildMasterSimplePage, IPrivilegesValidato
                             {
                                 Text = action.Application_Name,
                                 NavigateUrl = ApplicationOverviewPage.BuildUrl(action.Application_Id ?? 0),
-                                Tasks = [BuildMasterSecuredTask.Application_Viewing],
+                                Tasks = [BuildMasterSecuredTask.Applications_ViewApplication],
                                 ApplicationId = action.Application_Id,
                                 Visible = action.Application_Id != null
                             }
@@ -89,7 +89,7 @@ internal sealed class OpenTasksPage : BuildMasterSimplePage, IPrivilegesValidato
                             {
                                 Text = action.Release_Name,
                                 NavigateUrl = ReleaseOverviewPage.BuildUrl((ApplicationId)(action.Application_Id ?? 0), action.Release_Id ?? 0),
-                                Tasks = [BuildMasterSecuredTask.Application_Viewing],
+                                Tasks = [BuildMasterSecuredTask.Applications_ViewApplication],
                                 ApplicationId = action.Application_Id,
                                 Visible = action.Release_Id != null
                             }
@@ -100,7 +100,7 @@ internal sealed class OpenTasksPage : BuildMasterSimplePage, IPrivilegesValidato
                             {
                                 Text = action.Build_Number,
                                 NavigateUrl = BuildOverviewPage.BuildUrl(action),
-                                Tasks = [BuildMasterSecuredTask.Application_Viewing],
+                                Tasks = [BuildMasterSecuredTask.Applications_ViewApplication],
                                 ApplicationId = action.Application_Id
                             }
                         ),
@@ -110,7 +110,7 @@ internal sealed class OpenTasksPage : BuildMasterSimplePage, IPrivilegesValidato
                             {
                                 Text = action.Execution_Id.ToString(),
                                 NavigateUrl = ExecutionInProgressPage.BuildUrl(action.Execution_Id),
-                                Tasks = [BuildMasterSecuredTask.View_Executions],
+                                Tasks = [BuildMasterSecuredTask.Executions_ViewExecution],
                                 ApplicationId = action.Application_Id
                             }
                         ),

@@ -164,21 +164,21 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Variables
             {
                 if (this.ApplicationId != null || this.ApplicationGroupId != null)
                 {
-                    if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Operations_CreateRelease_Tasks, this.ApplicationGroupId, this.ApplicationId, null, null))
+                    if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, this.ApplicationGroupId, this.ApplicationId, null, null))
                         throw new System.Security.SecurityException();
                     return;
                 }
             }
             else if (this.ApplicationId == null && this.ApplicationGroupId == null)
             {
-                if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Config_ManageEnvironments, null, null, this.EnvironmentId, this.ServerId))
+                if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, null, null, this.EnvironmentId, this.ServerId))
                     throw new System.Security.SecurityException();
                 return;
             }
 
             // Every other combination, including global and mixed infrastructure-plus-application
             // scopes, requires the broad variable management right.
-            if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Config_ManageVariables, null, null, null, null))
+            if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Variables_ManageGlobalVariables, null, null, null, null))
                 throw new System.Security.SecurityException();
 
         }

@@ -36,7 +36,7 @@ internal sealed class ExecutionLogHandler : IHttpAsyncHandler
 
         var exec = await db.Executions_GetExecutionAsync(executionId) ?? throw new HttpException(404, "The specified execution was not found.");
 
-        if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_ViewDeploymentLogs, applicationId: exec.Application_Id, environmentId: exec.Environment_Id))
+        if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ViewExecution, applicationId: exec.Application_Id, environmentId: exec.Environment_Id))
             throw new HttpException(403, "Builds_ViewDeploymentLogs is required to use this endpoint.");
 
 
@@ -53,7 +53,7 @@ internal sealed class ExecutionLogHandler : IHttpAsyncHandler
             context.Response.ContentType = "text/plain";
         }
 
-        bool includeHidden = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_IncludeHiddenLogEntries, applicationId: exec.Application_Id, environmentId: exec.Environment_Id);
+        bool includeHidden = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ViewDebugLogs, applicationId: exec.Application_Id, environmentId: exec.Environment_Id);
 
         // Hidden entries are shown only at level 0 and only to users who hold the privilege; any
         // filter above 0 hides them. Levels are filtered in memory after the query.

@@ -12,7 +12,6 @@ using Privobex.BuildMaster.Web.Security.UserDirectories;
 using Privobex.BuildMaster.Web.WebApplication.Pages;
 using Privobex.BuildMaster.Web.WebApplication.Security;
 using Privobex.Diagnostics;
-using Privobex.PrivobexLib;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Handlers;

@@ -13,7 +13,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ApiKeys
     [ModalPage(MinimumWidth = 720, MinimumHeight = 550)]
     [CanonicalUrl("/administration/api-keys/access-logs/details")]
     [PageTitle("API Key Log Details")]
-    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Security_ManageGlobal)]
+    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Admin_ManageSecurity)]
     internal sealed class ApiKeyLogDetailsPage : BuildMasterSimplePage
     {
         public static string BuildUrl(int accessLogId) => BuildUrl<ApiKeyLogDetailsPage>(Arg("AccessLogId", accessLogId));

@@ -14,7 +14,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ApiKeys
     /// </summary>
     [CanonicalUrl("/administration/api-keys/access-logs")]
     [PageTitle("API Key Access Logs")]
-    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Security_ManageGlobal)]
+    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Admin_ManageSecurity)]
     internal sealed class ApiKeyLogsPage : BuildMasterSimplePage
     {
         [QueryStringArgument(IsOptional = true)]

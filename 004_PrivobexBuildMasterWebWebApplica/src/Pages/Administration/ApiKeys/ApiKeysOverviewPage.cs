@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ApiKeys
 {
     [CanonicalUrl("/administration/api-keys")]
     [PageTitle(PageTitle)]
-    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Security_ManageGlobal)]
+    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Admin_ManageSecurity)]
     internal sealed class ApiKeysOverviewPage : SecurityPageBase
     {
         public const string PageTitle = "API Keys";

@@ -14,7 +14,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ApiKeys
     [ModalPage]
     [CanonicalUrl("/administration/api-keys/delete")]
     [PageTitle("Delete API Key")]
-    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Security_ManageGlobal)]
+    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Admin_ManageSecurity)]
     internal sealed class DeleteApiKeyPage : BuildMasterSimplePage
     {
         public static string BuildUrl(int apiKeyId) => BuildUrl<DeleteApiKeyPage>(Arg("ApiKeyId", apiKeyId));

@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applicati
     /// </summary>
     [CanonicalUrl("/administration/artifacts/overview")]
     [PageTitle("Artifacts Overview")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ViewArtifacts)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Builds_ViewBuild)]
     internal sealed partial class ArtifactsOverviewPage : BuildMasterSimplePage
     {
         /// <summary>
@@ -57,7 +57,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applicati
                 new Option("any", ""),
                     (
                         from a in ApplicationCache.GetApplications(false)
-                        where WebUserContext.CanPerformTask(BuildMasterSecuredTask.ViewArtifacts, null, a.Application_Id, null, null)
+                        where WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_ViewBuild, null, a.Application_Id, null, null)
                         select new Option(a.Application_Name, a.Application_Id.ToString())
                     )
             );
@@ -136,7 +136,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applicati
                         new ActionButtonContainer(
                             new SecuredModalHyperLink()
                             {
-                                Tasks = new[] { BuildMasterSecuredTask.ViewArtifacts },
+                                Tasks = new[] { BuildMasterSecuredTask.Builds_ViewBuild },
                                 ApplicationId = a.Application_Id,
                                 HideIfUnauthorized = true,
                                 Href = ArtifactDetailsPage.BuildUrl(a.Build_Id, a.Artifact_Name),

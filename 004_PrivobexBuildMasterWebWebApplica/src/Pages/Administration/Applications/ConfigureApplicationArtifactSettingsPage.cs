@@ -31,7 +31,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applicati
 [ModalPage]
 [PageTitle("Configure Artifact & Component Hosting")]
 [CanonicalUrl("/administration/artifacts/application-configuration")]
-[SecuredTaskRequired(BuildMasterSecuredTask.DeploymentGroups_AddDeploymentGroup)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
 internal sealed class ConfigureApplicationArtifactSettingsPage : BuildMasterSimplePage, ISecuredByApplication
 {
     [IdQueryStringArgument]

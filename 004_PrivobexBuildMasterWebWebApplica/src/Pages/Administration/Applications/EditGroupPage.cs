@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applicati
 {
     [ModalPage(Width = 725, Height = 450)]
     [CanonicalUrl("/administration/applications/groups/edit")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageApplications)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     internal sealed class EditGroupPage : BuildMasterSimplePage
     {
         [QueryStringArgument(IsOptional = true)]

@@ -16,7 +16,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applicati
 {
     [CanonicalUrl("/administration/applications/groups")]
     [PageTitle("Manage Application Groups")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageApplications)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     internal sealed class GroupsOverviewPage : BuildMasterSimplePage
     {
         public static string BuildUrl() => HttpArgumentProvider.BuildUrl<GroupsOverviewPage>();
@@ -98,7 +98,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applicati
                                Text = a.Application_Name,
                                NavigateUrl = ApplicationOverviewPage.BuildUrl(a.Application_Id),
                                ApplicationId = a.Application_Id,
-                               Tasks = [BuildMasterSecuredTask.ConfigureApplication]
+                               Tasks = [BuildMasterSecuredTask.Applications_ManageApplication]
                            };
 
             return appLinks.Interleave(() => new LiteralHtml(", ")).ToArray();

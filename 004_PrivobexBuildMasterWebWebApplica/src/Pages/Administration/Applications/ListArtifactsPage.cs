@@ -21,7 +21,7 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applications;
 
-[Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.ManageArtifacts)]
+[Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.Builds_ManageBuild)]
 [Privobex.Web.PageFree.CanonicalUrl("/administration/artifacts/overview")]
 [Privobex.Web.PageFree.PageTitle("Artifacts Overview")]
 internal sealed class ListArtifactsPage : BuildMasterSimplePage
@@ -55,7 +55,7 @@ internal sealed class ListArtifactsPage : BuildMasterSimplePage
                 // Only applications the current user may manage artifacts for are offered,
                 // matching the per-row check on the view link.
                 var options = from p in ApplicationCache.GetApplications(false)
-                              where WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageArtifacts, null, p.Application_Id, null, null)
+                              where WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_ManageBuild, null, p.Application_Id, null, null)
                               select new SimpleHtml.Option(p.Application_Name, p.Application_Id.ToString());
 
                 return WithAnyOption(options).ToAsyncEnumerable();
@@ -122,7 +122,7 @@ internal sealed class ListArtifactsPage : BuildMasterSimplePage
                         artifact.Release_Number,
                         artifact.Build_Number,
                         new ActionButtonContainer(
-                            new SimpleHtml.A(BrowseArtifactPage.BuildUrl(artifact.Application_Id, artifact.Build_Id, artifact.Release_Number, artifact.Build_Number, artifact.Artifact_Name), "view").ToSecuredLink(BuildMasterSecuredTask.ManageArtifacts, artifact.Application_Id)
+                            new SimpleHtml.A(BrowseArtifactPage.BuildUrl(artifact.Application_Id, artifact.Build_Id, artifact.Release_Number, artifact.Build_Number, artifact.Artifact_Name), "view").ToSecuredLink(BuildMasterSecuredTask.Builds_ManageBuild, artifact.Application_Id)
                         )
                     )
                 );

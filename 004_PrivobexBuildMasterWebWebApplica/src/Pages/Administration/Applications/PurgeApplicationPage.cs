@@ -20,7 +20,7 @@ using static Privobex.BuildMaster.Data.DB;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applications
 {
     [ModalPage]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageApplications)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     [CanonicalUrl("/purge-application")]
     internal sealed class PurgeApplicationPage : BuildMasterSimplePage
     {
@@ -76,7 +76,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applicati
 
             this.MainContent.Add(
                 new InfoBox(
-                    InfoBoxType.Info,
+                    InfoBoxType.Information,
                     "Purging an application is permanent and cannot be undone. Consider ",
                     new A(BackupApplicationsPage.BuildUrl(this.ApplicationId), "backing-up your applications"),
                     " first or ",
@@ -135,7 +135,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applicati
                 updating = true;
 
                 // Every application starts as Info, shown as still purging, with an empty message.
-                purgingStatus = selectedApplicationIds.Select(s => (s.Id, s.Name, InfoBlockType.Info, "")).ToList();
+                purgingStatus = selectedApplicationIds.Select(s => (s.Id, s.Name, InfoBlockType.Information, "")).ToList();
 
                 AhHostingEnvironment.QueueBackgroundWorkItem(async (cancellationToken) =>
                 {
@@ -183,7 +183,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applicati
                     foreach (var (id, name, status, message) in purgingStatus)
                     {
                         var block = new InfoBlock(
-                            status == InfoBlockType.Info ? "Purging " + name + "..." :
+                            status == InfoBlockType.Information ? "Purging " + name + "..." :
                             status == InfoBlockType.Error ? "Error purging " + name + ": " + message :
                                 name + " Purged"
                         )

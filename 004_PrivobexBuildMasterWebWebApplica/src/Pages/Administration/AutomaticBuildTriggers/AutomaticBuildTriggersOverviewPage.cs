@@ -20,9 +20,9 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.AutomaticBuildTriggers
 {
     /// <summary>
-    /// The whole page needs Builds_AccessControl.
+    /// The whole page needs Monitors_ManageMonitors.
     /// </summary>
-    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Builds_AccessControl)]
+    [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Monitors_ManageMonitors)]
     [PageTitle("Automatic Build Triggers")]
     [AlternateUrl("/administration/repository-monitors")]
     [AlternateUrl("/administration/webhooks")]
@@ -59,7 +59,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
         [AjaxMethod]
         public static void RefreshRepositoryMonitor(int repositoryMonitorId)
         {
-            Web.Security.WebUserContext.ValidatePrivileges(Privobex.Security.BuildMasterSecuredTask.Builds_AccessControl);
+            Web.Security.WebUserContext.ValidatePrivileges(Privobex.Security.BuildMasterSecuredTask.Monitors_ManageMonitors);
             // This only asks the service to run the monitor. The page does not wait for or report
             // the result.
             BuildMasterServiceMessenger.RunRepositoryMonitorExecuter(repositoryMonitorId);

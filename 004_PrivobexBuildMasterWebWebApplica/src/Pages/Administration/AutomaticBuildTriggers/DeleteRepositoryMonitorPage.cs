@@ -25,8 +25,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
         public int RepositoryMonitorId { get; set; }
 
         /// <summary>
-        /// A monitor tied to an application needs Applications_Edit on that application. A global
-        /// monitor, or an id with no matching row, falls back to Builds_AccessControl.
+        /// A monitor tied to an application needs Monitors_ManageMonitors on that application. A global
+        /// monitor, or an id with no matching row, falls back to Monitors_ManageMonitors.
         /// </summary>
         void IPrivilegesValidator.ValidatePrivileges()
         {
@@ -34,9 +34,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
 
             var applicationId = repositoryMonitor_extended?.Application_Id;
             if (applicationId == null)
-                WebUserContext.ValidatePrivileges(Privobex.Security.BuildMasterSecuredTask.Builds_AccessControl);
+                WebUserContext.ValidatePrivileges(Privobex.Security.BuildMasterSecuredTask.Monitors_ManageMonitors);
             else
-                WebUserContext.ValidatePrivileges(Privobex.Security.BuildMasterSecuredTask.Applications_Edit, applicationId: applicationId);
+                WebUserContext.ValidatePrivileges(Privobex.Security.BuildMasterSecuredTask.Monitors_ManageMonitors, applicationId: applicationId);
         }
 
         public static string BuildUrl(int repositoryMonitorId) => BuildUrl<DeleteRepositoryMonitorPage>(Arg("RepositoryMonitorId", repositoryMonitorId));

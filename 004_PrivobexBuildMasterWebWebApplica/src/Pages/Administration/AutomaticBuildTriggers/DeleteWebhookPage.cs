@@ -60,15 +60,15 @@ internal sealed class DeleteWebhookPage : BuildMasterSimplePage, IPrivilegesVali
     void IPrivilegesValidator.ValidatePrivileges()
     {
         var webhook = DB.Webhooks_GetWebhook(this.WebhookId);
-        // Webhooks tied to an application need ManageWebhooks for that application; global ones,
-        // and unknown IDs, need ManageServersGlobal.
+        // Webhooks tied to an application need Monitors_ManageMonitors for that application; global ones,
+        // and unknown IDs, need Monitors_ManageMonitors.
         if (webhook != null && webhook.Application_Id != null)
         {
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageWebhooks, applicationId: webhook.Application_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors, applicationId: webhook.Application_Id);
         }
         else
         {
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageServersGlobal);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors);
         }
     }
 }

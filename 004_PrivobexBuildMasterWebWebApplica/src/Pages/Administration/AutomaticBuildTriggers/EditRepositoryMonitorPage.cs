@@ -85,9 +85,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
             // system-wide privilege rather than an application one.
             var appInContext = (Privobex.BuildMaster.ApplicationId)(this.ApplicationId ?? repositoryMonitor?.Application_Id);
             if (appInContext.IsGlobal)
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.AccessBuildMaster);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors);
             else
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageApplication, null, (int?)appInContext);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, null, (int?)appInContext);
 
             var txtName = new AhTextInput
             {
@@ -365,16 +365,16 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
             // opened within an application, and it cannot be set to create builds.
             if (this.properties.SystemOnly)
             {
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.AccessBuildMaster);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors);
                 this.ddlAction.Items.RemoveAll(i => i.Value == "build");
             }
 
             var readOnly = false;
             // Users who only manage the application still get the form, but with a read-only
             // application picker, so they cannot move the monitor to another scope.
-            if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.AccessBuildMaster))
+            if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Monitors_ManageMonitors))
             {
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageApplication, repositoryMonitor?.ApplicationGroup_Id, repositoryMonitor?.Application_Id);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, repositoryMonitor?.ApplicationGroup_Id, repositoryMonitor?.Application_Id);
                 readOnly = true;
             }
 

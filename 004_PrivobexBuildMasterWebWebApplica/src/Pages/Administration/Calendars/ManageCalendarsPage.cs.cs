@@ -58,7 +58,7 @@ internal sealed class ManageCalendarsPage : BuildMasterSimplePage, IPrivilegesVa
         public CalendarList(CalendarType type, IEnumerable<Calendar> calendars, UserContext userContext)
         {
             this.Classes.Add("calendar-list");
-            var canManage = userContext.CanPerformTask(BuildMasterSecuredTask.Functionality_ChangeCalendars);
+            var canManage = userContext.CanPerformTask(BuildMasterSecuredTask.Admin_ConfigureBuildMaster);
             this.Controls.Add(
                 new TitledContainer(
                     new TitledContainerHeading(

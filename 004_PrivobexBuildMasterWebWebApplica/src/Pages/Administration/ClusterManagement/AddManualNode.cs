@@ -4,7 +4,7 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Models;
 using Privobex.BuildMaster.Web.WebApplication.Controls.Plugins;
 using Privobex.Security;
-using Privobex.Serialization.Persistence;
+using Privobex.Serialization;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ClusterMa
 [PageFree.ModalPage]
 [PageFree.PageTitle("Manually Add Node")]
 [PageFree.CanonicalUrl("/administration/cluster/add-node")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageBuildMaster)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class AddManualNode : BuildMasterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<AddManualNode>();

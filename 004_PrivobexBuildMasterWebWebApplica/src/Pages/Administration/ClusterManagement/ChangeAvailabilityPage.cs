@@ -17,7 +17,7 @@ using Privobex.Web.Plugins;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ClusterManagement;
 
 [PageFree.ModalPage(Width = 640, Height = 400)]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageBuildMaster)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 [PageFree.CanonicalUrl("/administration/high-availability/configure")]
 internal sealed class ChangeAvailabilityPage : BuildMasterSimplePage
 {
@@ -66,7 +66,7 @@ internal sealed class ChangeAvailabilityPage : BuildMasterSimplePage
     }
 
     [AjaxMethod]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageBuildMaster)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     private static object ChangeMode(bool highAvailability, bool enabled)
     {
         if (highAvailability)
@@ -88,7 +88,7 @@ internal sealed class ChangeAvailabilityPage : BuildMasterSimplePage
     }
 
     [AjaxMethod]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageBuildMaster)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     public static object Ping() => 1000;
 
     protected override void AddSideBySideResources() => this.IncludeClientResource(new JavascriptResource("/pages/administration/clustermanagement/changeavailabilitypage.cs.js"));

@@ -14,7 +14,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ClusterMa
 [ModalPage]
 [PageTitle("Configure Failover")]
 [CanonicalUrl("/administration/cluster/configure-failover")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Security_ManageGlobal)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
 internal sealed class ConfigureFailOver : BuildMasterSimplePage
 {
     public static string BuildUrl() => BuildUrl<ConfigureFailOver>();
@@ -36,7 +36,7 @@ internal sealed class ConfigureFailOver : BuildMasterSimplePage
         });
 
         this.MainContent.Add(
-            new InfoBox(InfoBoxType.Info, "When High Availability mode is enabled, if the primary service node doesn't register a heartbeat after so many minutes, another service node ",
+            new InfoBox(InfoBoxType.Information, "When High Availability mode is enabled, if the primary service node doesn't register a heartbeat after so many minutes, another service node ",
             "will take its place. You can change the default of 30 seconds / 5 minutes if you find failovers occurring too frequently. Lower than these values is not recommended."),
             new SlimFormField("Heartbeat (seconds):", txtHeartbeat),
             new SlimFormField("Stale timer (minutes):", txtStaleMinutes),

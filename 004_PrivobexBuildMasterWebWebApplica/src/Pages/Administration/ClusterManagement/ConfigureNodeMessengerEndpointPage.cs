@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ClusterMa
 
 [ModalPage]
 [PageTitle("Configure Node Messenger Endpoint")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageService)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 [CanonicalUrl("/administration/cluster/configure-node-messenger-endpoint")]
 internal sealed class ConfigureNodeMessengerEndpointPage : BuildMasterSimplePage
 {

@@ -25,7 +25,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Database
     [ModalPage]
     [PageTitle("Configure Database Logging")]
     [CanonicalUrl("/administration/database/logging")]
-    [SecuredTaskRequired(SpecialTaskAccess.Admin)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     internal sealed class ConfigureDatabaseLoggingPage : BuildMasterSimplePage
     {
         /// <summary>
@@ -39,7 +39,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Database
             {
                 this.MainContent.Add(
                     new InfoBox(
-                        InfoBoxType.Info,
+                        InfoBoxType.Information,
                         new P("Database logging is currently enabled.")
                     ),
                     new ActionButtonContainer(
@@ -64,7 +64,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Database
             else if (!DatabaseMan.IsPostgresLoggingCollectorEnabled() && !SharedConfig.EmbeddedDatabaseEnabled)
             {
                 this.MainContent.Add(
-                    new InfoBox(InfoBoxType.Info,
+                    new InfoBox(InfoBoxType.Information,
                         new P("Before database logging can be enabled, you must enable the logging_collector in your PostgreSQL configuration. This is\n" +
                             "typically done by adding \"logging_collector = on\" to your postgresql.conf file and restarting the database. Once this is enabled, you can then enable and disable\n" +
                             "logging here as needed without further database restarts.")
@@ -75,7 +75,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Database
             else
             {
                 this.MainContent.Add(
-                    new InfoBox(InfoBoxType.Info,
+                    new InfoBox(InfoBoxType.Information,
                         new P("Database logging is resource intensive and can consume a large amount of disk space very quickly. You should only \n" +
                             "enable it for short periods to diagnose specific problems or as directed by Privobex support.")
                     ),

@@ -18,7 +18,7 @@ using Npgsql;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Database;
 
 [CanonicalUrl("/administration/database")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageGlobalConfiguration)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 [PageTitle("Database Overview Page")]
 internal sealed class DatabaseOverviewPage : BuildMasterSimplePage
 {

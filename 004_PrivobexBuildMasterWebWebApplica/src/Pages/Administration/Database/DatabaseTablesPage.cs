@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Database
     /// </summary>
     [Privobex.Web.PageFree.PageTitle("Database Tables Page")]
     [Privobex.Web.PageFree.CanonicalUrl("/administration/database/tables")]
-    [Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.ManageSettings)]
+    [Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     internal sealed class DatabaseTablesPage : BuildMasterSimplePage
     {
         public static string BuildUrl()

@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Database
     [Privobex.Web.PageFree.ModalPage]
     [Privobex.Web.PageFree.PageTitle("Export Database")]
     [Privobex.Web.PageFree.CanonicalUrl("/administration/database/export")]
-    [Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.ManageSettings)]
+    [Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     internal sealed class ExportDatabasePage : BuildMasterSimplePage
     {
         public static string BuildUrl()

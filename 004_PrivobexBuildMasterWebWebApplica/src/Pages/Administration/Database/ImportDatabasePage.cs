@@ -23,7 +23,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Database;
 [LicenseNotRequired]
 [PageTitle("Import Database")]
 [CanonicalUrl("/administration/database/import")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageServerConfiguration)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class ImportDatabasePage : BuildMasterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ImportDatabasePage>();

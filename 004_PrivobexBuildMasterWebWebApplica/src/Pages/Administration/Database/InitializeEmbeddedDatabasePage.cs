@@ -57,7 +57,7 @@ internal sealed class InitializeEmbeddedDatabasePage : BuildMasterSimplePage
 
     private void CreateSupervisorUninclusedControls()
     {
-        this.MainContent.AhControls.Add(
+        this.MainContent.Add(
             new CuteInfoBox(
                 "Restart Required: BuildMaster's Windows Services ",
                 new SimplePageControl(
@@ -90,7 +90,7 @@ internal sealed class InitializeEmbeddedDatabasePage : BuildMasterSimplePage
             Visible = false
         };
         var txtErrorData = new AhTextArea { Rows = 5, Visible = false };
-        this.MainContent.AhControls.Add(
+        this.MainContent.Add(
             ctlErrorInfoBox,
             new Div(txtErrorData)
         );
@@ -98,7 +98,7 @@ internal sealed class InitializeEmbeddedDatabasePage : BuildMasterSimplePage
         if (!EmbeddedDatabaseMan.IsConfigured)
         {
 
-            this.MainContent.AhControls.Add(
+            this.MainContent.Add(
                 new CuteInfoBox(
                     "Let's Initialize the PostgreSQL Backend",
                     new SimplePageControl("Clicking the Initialize button below will launch the embedded database engine process (PostgreSQL), connect to it, and then create an empty database file. Once complete, you'll be able to migrate data."),
@@ -170,7 +170,7 @@ internal sealed class InitializeEmbeddedDatabasePage : BuildMasterSimplePage
         }
         else if (string.IsNullOrEmpty(SharedConfig.PostgresConnectionString))
         {
-            this.MainContent.AhControls.Add(
+            this.MainContent.Add(
                 InfoBox.Error(
                     new H2("Unable to Connect (Missing PostgresConnectionString)"),
                     new P("There appears to be an embedded database already configured in BuildMaster's data directory:"),
@@ -191,7 +191,7 @@ internal sealed class InitializeEmbeddedDatabasePage : BuildMasterSimplePage
             switch (await EmbeddedDatabaseMan.GetDatabaseStatusAsync())
             {
                 case EmbeddedDatabaseStatus.Online:
-                    this.MainContent.AhControls.Add(
+                    this.MainContent.Add(
                         InfoBox.Success("Embedded database is online."),
                         new ActionButtonContainer(
                             new CloseModalButtonLink()
@@ -200,7 +200,7 @@ internal sealed class InitializeEmbeddedDatabasePage : BuildMasterSimplePage
                     break;
 
                 case EmbeddedDatabaseStatus.Stopped:
-                    this.MainContent.AhControls.Add(
+                    this.MainContent.Add(
                         InfoBox.Warning("Embedded database is stopped."),
                         new ActionButtonContainer(
                             new PostBackButtonLink(

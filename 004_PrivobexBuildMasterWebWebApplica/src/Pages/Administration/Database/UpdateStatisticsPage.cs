@@ -24,7 +24,7 @@ internal sealed class UpdateStatisticsPage : BuildMasterSimplePage
 
     protected override void CreateChildControls()
     {
-        this.MainContent.AhControls.Add(
+        this.MainContent.Add(
             new InfoBox(
                 InfoBoxType.Warning,
                 "This operation may take a while. Please do not reload this page, this window will close once it has been completed."

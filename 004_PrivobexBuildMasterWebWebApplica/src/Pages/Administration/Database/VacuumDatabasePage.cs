@@ -26,7 +26,7 @@ internal sealed class VacuumDatabasePage : BuildMasterSimplePage
 
     protected override void CreateChildControls()
     {
-        this.MainContent.AhControls.Add(
+        this.MainContent.Add(
             InfoBox.Info(
                 new P(
                     "Running a vacuum and analyze will reclaim wasted space and potentially improve query performance of large tables.\n" +

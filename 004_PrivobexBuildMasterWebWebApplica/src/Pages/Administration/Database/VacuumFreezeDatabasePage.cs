@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Database;
 [PageFree.ModalPage]
 [PageFree.PageTitle("Vacuum Freeze Database")]
 [PageFree.CanonicalUrl("/administration/database/vacuum-freeze")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageDatabase)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class VacuumFreezeDatabasePage : BuildMasterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<VacuumFreezeDatabasePage>();

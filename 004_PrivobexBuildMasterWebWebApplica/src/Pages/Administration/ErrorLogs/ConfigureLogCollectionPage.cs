@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ErrorLogs
 {
     [PageTitle("Configure Collection & Transmission")]
     [CanonicalUrl("/administration/log-collection")]
-    [SecuredTaskRequired(SpecialTaskAccess.Admin)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     [ModalPage]
     internal sealed class ConfigureLogCollectionPage : BuildMasterSimplePage
     {

@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Events
     /// query string.
     /// </summary>
     [CanonicalUrl("/administration/events/event")]
-    [SecuredTaskRequired(SpecialTaskAccess.Admin)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     [ModalPage]
     internal sealed class EventDetailsPage : BuildMasterSimplePage
     {

@@ -26,7 +26,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Events
     /// </summary>
     [CanonicalUrl("/administration/events")]
     [PageTitle("BuildMaster Events")]
-    [SecuredTaskRequired(SpecialTaskAccess.Admin)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     internal sealed class EventsOverviewPage : BuildMasterSimplePage
     {
         /// <summary>
@@ -62,7 +62,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Events
             var ddlApplication = new ComboBox(
                 new Option("any", ""),
                 from a in ApplicationCache.GetApplications(false)
-                where WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_View, applicationId: a.Application_Id)
+                where WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ViewApplication, applicationId: a.Application_Id)
                 select new Option(a.Application_Name, a.Application_Id.ToString()));
 
             var filter = new SimpleFilter(events_table)

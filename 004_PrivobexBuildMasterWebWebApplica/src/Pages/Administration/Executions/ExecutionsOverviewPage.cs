@@ -59,7 +59,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Execution
                 var rows = context
                     .Executions_GetExecutions(Count, this.RunState, this.Status)
                     .Where(e => (this.Mode == null || this.Mode == e.ExecutionMode_Code))
-                    .Where(e => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_View, applicationId: e.Application_Id))
+                    .Where(e => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ViewApplication, applicationId: e.Application_Id))
                     .Select(e =>
                         new StyledTableRow(
                             new A(ExecutionDetailsPage.BuildUrl(e.Execution_Id), GetExecutionModeName(e)),

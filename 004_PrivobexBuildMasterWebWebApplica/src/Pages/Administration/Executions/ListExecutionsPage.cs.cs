@@ -50,7 +50,7 @@ internal sealed class ListExecutionsPage : BuildMasterSimplePage, IPrivilegesVal
         // than Count rows can appear even when more executions match.
         var rows = (from e in context.Executions_GetExecutions(this.Count, this.RunState, this.Status)
                     where Mode == null || Mode == e.ExecutionMode_Code
-                    where WebUserContext.CanPerformTask(BuildMasterSecuredTask.View__FteBoard, applicationId: e.Application_Id)
+                    where WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ViewExecution, applicationId: e.Application_Id)
                     select new StyledTableRow(
                         new A(ExecutionDetailsPage.BuildUrl(e.Execution_Id), GetExecutionModeName(e)),
                         WUtil.FormatUtcDateTime(e.Start_Date),

@@ -13,7 +13,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extension
 [ModalPage]
 [CanonicalUrl("/administration/extensions/change-settings")]
 [PageTitle("Change Extensions Settings")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManagePermissions)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class ChangeExtensionSettingsPage : BuildMasterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ChangeExtensionSettingsPage>();

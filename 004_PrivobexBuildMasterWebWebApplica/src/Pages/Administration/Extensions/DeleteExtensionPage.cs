@@ -17,7 +17,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extension
 /// </summary>
 [ModalPage(MinimumWidth = 500, MinimumHeight = 250)]
 [CanonicalUrl("/administration/extensions/delete")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManagePermissions)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class DeleteExtensionPage : BuildMasterSimplePage
 {
     [QueryStringArgument]

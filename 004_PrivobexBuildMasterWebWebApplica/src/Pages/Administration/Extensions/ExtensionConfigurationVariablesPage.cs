@@ -20,7 +20,7 @@ using Privobex.Web;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extensions
 {
 [CanonicalUrl("/administration/extensions/extension/variables")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageGlobalConfiguration)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class ExtensionConfigurationVariablesPage : BuildMasterSimplePage
 {
     [Privobex.Web.HttpArgs.QueryStringArgument]

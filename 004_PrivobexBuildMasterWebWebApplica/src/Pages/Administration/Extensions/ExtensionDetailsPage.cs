@@ -14,7 +14,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extensions
 {
 [CanonicalUrl("/administration/extensions/extension")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageGlobalConfiguration)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class ExtensionDetailsPage : BuildMasterSimplePage
 {
     [Privobex.Web.HttpArgs.QueryStringArgument]

@@ -24,7 +24,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extension
 
 [PageTitle("Extensions (Plug-ins)")]
 [CanonicalUrl("/administration/extensions")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ViewBuildMaster)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class ExtensionsOverviewPage : BuildMasterSimplePage
 {
     /// <summary>

@@ -16,7 +16,7 @@ using Option = Privobex.Web.Controls.SimpleHtml.Option;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extensions;
 
-[SecuredTaskRequired(BuildMasterSecuredTask.Administration_Security_Super)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 [PageTitle("Install Extensions")]
 [ModalPage(MinimumWidth = 640, MinimumHeight = 250)]
 [CanonicalUrl("/administration/extensions/install/version")]

@@ -11,7 +11,7 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extensions;
 
-[SecuredTaskRequired(BuildMasterSecuredTask.Administration_Security_Super)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 [PageTitle("Install Extensions")]
 [ModalPage(MinimumWidth = 640, MinimumHeight = 250)]
 [CanonicalUrl("/administration/extensions/install")]

@@ -10,7 +10,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extensions;
 
 [ModalPage(Height = 275)]
-[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.ManageService)]
+[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 [CanonicalUrl("/administration/extensions/reload")]
 [PageTitle("Reload Extensions")]
 internal sealed class ReloadExtensionsPage : BuildMasterSimplePage
@@ -20,7 +20,7 @@ internal sealed class ReloadExtensionsPage : BuildMasterSimplePage
     protected override void CreateChildControls()
     {
         this.MainContent.Add(
-            new InfoBox(InfoBoxType.Info, "Reloading the extensions will clear the loaded extensions, clear the extensions cache, and then reload the extensions stored in \"", new I(BuildMasterConfig.Extensions.ExtensionsPath), "\"."),
+            new InfoBox(InfoBoxType.Information, "Reloading the extensions will clear the loaded extensions, clear the extensions cache, and then reload the extensions stored in \"", new I(BuildMasterConfig.Extensions.ExtensionsPath), "\"."),
             new ActionButtonContainer(
                 new PostBackButtonLink(
                     "Reload Extensions",

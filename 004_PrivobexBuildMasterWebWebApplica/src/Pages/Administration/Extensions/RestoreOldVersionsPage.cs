@@ -15,14 +15,14 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extension
 [ModalPage]
 [PageTitle("Restore Old Extension Versions")]
 [CanonicalUrl("/administration/extensions/restore")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Administration_Security_Super)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class RestoreOldVersionsPage : BuildMasterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<RestoreOldVersionsPage>();
 
     protected override void CreateChildControls() => this.MainContent.Add(
         new InfoBox(
-            InfoBoxType.Info,
+            InfoBoxType.Information,
             new object[]
             {
                 new P(new B("For debugging purposes only: "), "It is recommended to use the latest version of an extension, but when an older version of an extension is needed it can be restored by:"),

@@ -13,7 +13,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extensions;
 
 [ModalPage]
-[SecuredTaskRequired(BuildMasterSecuredTask.Administration_Security_Super)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 [CanonicalUrl("/administration/security/extensions/upload")]
 [PageTitle("Upload Custom Extension")]
 internal sealed class UploadExtensionPage : BuildMasterSimplePage

@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Infrastru
 [ModalPage(Width = 600, Height = 500)]
 [PageTitle("Export Infrastructure")]
 [CanonicalUrl("/administration/infrastructure/export")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ModifyServers)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
 internal sealed class ExportInfrastructurePage : BuildMasterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ExportInfrastructurePage>();
@@ -49,7 +49,7 @@ internal sealed class ExportInfrastructurePage : BuildMasterSimplePage
     /// attribute.
     /// </summary>
     [AjaxMethod]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ModifyServers)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
     private static async Task DownloadInfrastructureAsync(AhHttpContext context)
     {
         // The JSON is written fully into memory first so the response can be sent as one complete

@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Infrastru
 [ModalPage(Width = 720, Height = 575)]
 [PageTitle("Import Infrastructure")]
 [CanonicalUrl("/administration/infrastructure/import")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ModifyServers)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
 internal sealed class ImportInfrastructurePage : BuildMasterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ImportInfrastructurePage>();

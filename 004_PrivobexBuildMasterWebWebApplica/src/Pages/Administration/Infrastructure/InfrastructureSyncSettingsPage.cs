@@ -17,7 +17,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Infrastru
 [ModalPage(Width = 600, Height = 400)]
 [PageTitle("Automatic Infrastructure Sync Settings")]
 [CanonicalUrl("/administration/infrastructure/sync-settings")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ModifyServers)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
 internal sealed class InfrastructureSyncSettingsPage : BuildMasterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<InfrastructureSyncSettingsPage>();

@@ -17,7 +17,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Licensing
 /// </summary>
 [LicenseNotRequired]
 [ModalPage(MinimumWidth = 640, MinimumHeight = 480)]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageLicense)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 [PageTitle("Change License Key")]
 [CanonicalUrl("/administration/licensing/change-license-key")]
 internal sealed class ChangeLicenseKeyPage : BuildMasterSimplePage

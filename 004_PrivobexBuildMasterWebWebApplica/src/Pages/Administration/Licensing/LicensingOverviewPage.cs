@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Licensing
 /// </summary>
 [LicenseNotRequired]
 [PageTitle("Licensing Overview")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageLicense)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 [CanonicalUrl("/administration/licensing")]
 internal sealed class LicensingOverviewPage : BuildMasterSimplePage
 {

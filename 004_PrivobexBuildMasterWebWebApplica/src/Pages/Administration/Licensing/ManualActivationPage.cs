@@ -16,7 +16,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Licensing
 /// </summary>
 [LicenseNotRequired]
 [ModalPage(MinimumWidth = 660, MinimumHeight = 500)]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageLicense)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 [PageTitle("Manual Activation Required")]
 [CanonicalUrl("/administration/licensing/manual-activation")]
 internal sealed class ManualActivationPage : BuildMasterSimplePage

@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Licensing
 [ModalPage(MinimumWidth = 640, MinimumHeight = 480)]
 [CanonicalUrl("/administration/licensing/request-license-key")]
 [PageTitle("Request a License Key")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManagePermissions)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 [LicenseNotRequired]
 internal sealed class RequestLicenseKeyPage : BuildMasterSimplePage
 {
@@ -96,7 +96,7 @@ internal sealed class RequestLicenseKeyPage : BuildMasterSimplePage
 
         this.MainContent.AddRange(
             new InfoBox(
-                InfoBoxType.Info,
+                InfoBoxType.Information,
                 new P("This will request a new BuildMaster Free or Enterprise (30 Day Trial) key to be used in BuildMaster immediately.  You can also request a key from ", new A("my.privobex.com") { Href = "https://my.privobex.com/?utm_source=buildmaster&utm_medium=product&utm_campaign=buildmaster7", Target = "_blank" }, ".") { IsIdRequired = false },
                 new P("If you already have a license key, you can ", new A("enter a new license key here") { Href = ChangeLicenseKeyPage.BuildUrl() }, ".") { IsIdRequired = false }
             ),

@@ -18,7 +18,7 @@ using Privobex.Security;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security; 
 
-[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.ManageSecurity)]
+[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Admin_ManageSecurity)]
 [Privobex.Web.PageFree.PageTitle("Add Permission")]
 [Privobex.Web.PageFree.ModalPage(MinimumWidth = 640, MinimumHeight = 480)]
 [Privobex.Web.PageFree.CanonicalUrl("/administration/security/privileges/add")]

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Web.WebApplication.Controls.Administration.Security;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.Security;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
@@ -17,7 +17,7 @@ using ButtonLinks = Privobex.Web.Controls.ButtonLinks;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security
 {
-    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_Security_Roles_Edit)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
     [PageTitle("Create Custom Task")]
     [ModalPage(MinimumWidth = 850, MinimumHeight = 600)]
     [CanonicalUrl("/administration/security/privileges/roles/edit")]

@@ -16,7 +16,7 @@ using Enumerable = System.Linq.Enumerable;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security;
 
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageSecurity)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
 [PageTitle("View Effective Privileges")]
 [ModalPage(MinimumWidth = 640, MinimumHeight = 480)]
 [CanonicalUrl("/administration/security/privileges/view-effective")]

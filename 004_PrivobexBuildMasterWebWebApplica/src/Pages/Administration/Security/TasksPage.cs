@@ -26,7 +26,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security
 {
     [CanonicalUrl("/administration/security/tasks")]
     [PageTitle(PageTitle)]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManusersprivilegesAssignUserstogroups)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
     internal sealed class TasksPage : SecurityPageBase
     {
         public const string PageTitle = "Tasks / Permissions";
@@ -47,7 +47,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security
         [AjaxMethod]
         public static void ClearUserCache() => WebSecurity.ClearCache();
 
-        [AjaxMethod, SecuredTaskRequired(BuildMasterSecuredTask.ManusersprivilegesAssignUserstogroups)]
+        [AjaxMethod, SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
         private static async Task RemovePrivilege(int privilegeId)
         {
             await DB.Security_RemovePrivilegeAsync(privilegeId);

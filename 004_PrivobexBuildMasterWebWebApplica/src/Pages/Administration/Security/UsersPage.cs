@@ -15,7 +15,7 @@ using Privobex.BuildMaster.Data.DB.Outputs;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security
 {
-    [SecuredTaskRequired(BuildMasterSecuredTask.SecureAdministration)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
     [PageTitle("Users - Security")]
     [CanonicalUrl("/administration/security/users")]
     internal sealed class UsersPage : SecurityPageBase

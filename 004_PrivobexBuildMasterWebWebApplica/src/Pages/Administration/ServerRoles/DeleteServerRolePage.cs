@@ -16,7 +16,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRol
     /// </summary>
     [ModalPage(MinimumWidth = 500)]
     [CanonicalUrl("/administration/server-roles/delete")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageEnvironments)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
     internal sealed class DeleteServerRolePage : ServerRolePageBase
     {
         public static string BuildUrl(int serverRoleId) => HttpArgumentProvider.BuildUrl<DeleteServerRolePage>(Arg("ServerRoleId", serverRoleId));

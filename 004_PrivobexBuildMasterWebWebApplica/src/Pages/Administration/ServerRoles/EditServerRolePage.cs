@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRol
     [ModalPage(MinimumWidth = 600, MinimumHeight = 400)]
     [PageTitle("Create Server Role")]
     [CanonicalUrl("/administration/server-roles/edit")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageEnvironments)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
     internal sealed class EditServerRolePage : BuildMasterSimplePage
     {
         public static string BuildUrl(int? serverRoleId = null) => HttpArgumentProvider.BuildUrl<EditServerRolePage>(Arg("ServerRoleId", serverRoleId));
@@ -62,8 +62,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRol
             }
 
             var saveButton = new PostBackButtonLink(
-                linkText: "Save Server Role",
-                click: () =>
+                buttonText: "Save Server Role",
+                postback: () =>
                 {
                     // Trimmed to match the trimmed comparison in validation, so the stored name is
                     // the one that was checked.

@@ -39,7 +39,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRol
         {
             // Hides the create button when the user lacks the task or sync is on; the table
             // computes its own flag the same way.
-            var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageServerRoles);
+            var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure);
 
             // The empty value stands for all environments and is the filter's unfiltered option.
             var envFilter = new Select(
@@ -73,7 +73,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRol
         {
             // Delete links are hidden under the same two conditions as the create button, so
             // synced roles cannot be removed from this list.
-            var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageServerRoles) && !BuildMasterConfig.InfrastructureSync.Enabled;
+            var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure) && !BuildMasterConfig.InfrastructureSync.Enabled;
             using (var context = new DB.Context())
             {
                 // Only environments returned for this context count as visible; roles tied to any

@@ -15,7 +15,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRoles
 {
     [CanonicalUrl("/administration/server-roles/details")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageEnvironments)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
     internal sealed class ServerRoleDetailsPage : ServerRolePageBase
     {
         public static string BuildUrl(int serverRoleId) => HttpArgumentProvider.BuildUrl<ServerRoleDetailsPage>(Arg("ServerRoleId", serverRoleId));

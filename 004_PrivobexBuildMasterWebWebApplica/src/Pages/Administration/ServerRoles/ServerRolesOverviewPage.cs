@@ -38,7 +38,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRol
             // infrastructure sync to be off, matching the rule BuildTable applies to delete
             // buttons.
             var canManage = Web.Security.WebUserContext.CanPerformTask(
-                BuildMasterSecuredTask.ManageServerRoles
+                BuildMasterSecuredTask.Infrastructure_ManageInfrastructure
             );
 
             var ddlEnvironment = new Select(
@@ -80,8 +80,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRol
         private Element BuildTable()
         {
             // Delete buttons are hidden when infrastructure sync is enabled, even for users who
-            // hold the ManageServerRoles task.
-            var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageServerRoles)
+            // hold the Infrastructure_ManageInfrastructure task.
+            var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)
                 && !BuildMasterConfig.InfrastructureSync.Enabled;
 
             using (var context = new DB.Context())

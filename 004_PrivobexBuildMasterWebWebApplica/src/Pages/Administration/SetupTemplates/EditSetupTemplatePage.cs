@@ -20,12 +20,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.SetupTemp
 {
     /// <summary>
     /// Modal page that creates, edits or duplicates a setup template; the mode comes from the two
-    /// optional query arguments, and only users allowed the ManageSecurity task can open it.
+    /// optional query arguments, and only users allowed the Admin_ManageSecurity task can open it.
     /// </summary>
     [ModalPage]
     [CanonicalUrl("/administration/setup-templates/edit")]
     [PageTitle("Create Setup Template")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageSecurity)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
     internal sealed class EditSetupTemplatePage : BuildMasterSimplePage
     {
         [QueryStringArgument(IsOptional = true)]

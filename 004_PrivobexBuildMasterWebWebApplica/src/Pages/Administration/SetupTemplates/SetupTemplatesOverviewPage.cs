@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.SetupTemp
     /// </summary>
     [CanonicalUrl("/administration/setup-templates")]
     [PageTitle("Setup Templates")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageSecurity)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
     internal sealed class SetupTemplatesOverviewPage : BuildMasterSimplePage
     {
         [QueryStringArgument(IsOptional = true)]

@@ -88,7 +88,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Variables
                 }
             }
 
-            bool canChangeScope = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Variables_Modify_Global);
+            bool canChangeScope = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Variables_ManageGlobalVariables);
 
             var txtName = new AhTextInput
             {
@@ -215,7 +215,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Variables
         void IPrivilegesValidator.ValidatePrivileges()
         {
             // Global variable rights allow any renderer, so the per-application check is skipped.
-            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Variables_Modify_Global))
+            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Variables_ManageGlobalVariables))
                 return;
 
             // Privileges are checked through the synchronous path of the same lazy loader that
@@ -226,7 +226,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Variables
             var r = this.getRenderer.Value;
             int? applicationId = r?.Application_Id ?? this.ApplicationId;
 
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Variables_Modify_ApplicationOrGroup, applicationId: applicationId);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, applicationId: applicationId);
         }
     }
 }

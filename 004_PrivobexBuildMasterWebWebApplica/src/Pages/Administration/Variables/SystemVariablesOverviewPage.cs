@@ -53,9 +53,9 @@ internal sealed partial class SystemVariablesOverviewPage : BuildMasterSimplePag
         // The global id requires the global-variable privilege. Any other id requires the
         // application-variable privilege for that specific application.
         if (this.ApplicationId.IsGlobal)
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageGlobalVariables);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Variables_ManageGlobalVariables);
         else
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageApplicationVariables, null, (int?)this.ApplicationId);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Variables_ManageGlobalVariables, null, (int?)this.ApplicationId);
     }
 
     protected override void CreateChildControls()

@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Variables
 {
     [PageTitle("Legacy Variable Value Renderers")]
     [CanonicalUrl("/administration/variables/value-renderers")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageVariableValueRenderers)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Variables_ManageGlobalVariables)]
     internal sealed class VariableValueRenderersOverviewPage : BuildMasterSimplePage
     {
         [QueryStringArgument(IsOptional = true)]
@@ -161,7 +161,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Variables
                 new ContentContainer(
                     new UnderlinedTabs(
                         new Tab("Variables", SystemVariablesOverviewPage.BuildUrl()),
-                        new Tab("Value Renderers", BuildUrl(), active: true)
+                        new Tab("Value Renderers", BuildUrl(), selected: true)
                     ),
                     new InfoBox(
                         new P(

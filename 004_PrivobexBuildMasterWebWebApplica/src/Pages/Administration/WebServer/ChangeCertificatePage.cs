@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.WebServer
 [ModalPage]
 [CanonicalUrl("/administration/web-server/change-certificate")]
 [PageTitle("Update SSL Certificate")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ConfigureBuildProductSite)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed partial class ChangeCertificatePage : BuildMasterSimplePage
 {
     /// <summary>

@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.WebServer
     [ModalPage]
     [CanonicalUrl("/administration/web-server/edit-bindings")]
     [PageTitle("Edit HTTP/HTTPS Bindings")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageGlobalConfiguration)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     internal sealed class EditHttpBindingsPage : BuildMasterSimplePage
     {
         /// <summary>

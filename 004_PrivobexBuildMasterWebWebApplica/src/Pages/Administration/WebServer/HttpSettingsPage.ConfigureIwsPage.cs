@@ -14,7 +14,7 @@ partial class HttpSettingsPage
 {
     [CanonicalUrl("/administration/web-server/http-settings/configure")]
     [PageTitle("Web Server Settings")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.GlobalConfiguration)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     [ModalPage]
     internal sealed class ConfigureWebServerPage : BuildMasterSimplePage
     {

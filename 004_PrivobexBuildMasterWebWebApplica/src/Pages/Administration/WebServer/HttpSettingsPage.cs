@@ -16,7 +16,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.WebServer
 
 [CanonicalUrl("/administration/web-server/http-settings")]
 [PageTitle("HTTP/S & Certificate Settings")]
-[SecuredTaskRequired(BuildMasterSecuredTask.GlobalConfiguration)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed partial class HttpSettingsPage : BuildMasterSimplePage
 {
     /// <summary>

@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Builds;
 [ModalPage]
 [CanonicalUrl("/builds/upload-build-artifact")]
 [PageTitle("Upload Artifacts File")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Builds_AttachArtifactContainer)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Builds_ManageBuild)]
 internal sealed class UploadArtifactPage : BuildMasterSimplePage, ISecuredByApplicationShim
 {
     private readonly Lazy<Builds_Extended> getBuild;

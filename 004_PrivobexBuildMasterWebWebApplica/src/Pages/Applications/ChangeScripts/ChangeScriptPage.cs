@@ -21,7 +21,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScripts
 {
     [CanonicalUrl("/change-scripts/script")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.AppViewDbDetails)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.DatabaseChangeScripts_ViewChangeScripts)]
     [ApplicationNavigationCategory(PrimaryApplicationNavigationCategory.ConfigurationAndDatabases)]
     internal sealed class ChangeScriptPage: BuildMasterSimplePage, IApplicationHandler
     {
@@ -72,7 +72,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
                         new ModalHyperLink { InnerText = "edit", Href = CreateOrUpdateChangeScriptPage.BuildUrl(null, changeScript.Script_Id), RefreshOnClose = true, ModalWidth = 730, ModalHeight = 520 }
                     )
                     {
-                        Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.AppEditDbDetails, null, changeScript.Application_Id)
+                        Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts, null, changeScript.Application_Id)
                     }
                 ),
                 detailsTable
@@ -114,7 +114,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
                             Solid = true,
                             ConfirmationMessage = "Are you sure?\n\nThis cannot be undone.",
                             RedirectToOnClose = ChangeScriptsOverviewPage.BuildUrl(this.ApplicationId.Id),
-                            Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.AppEditDbDetails, null, changeScript.Application_Id)
+                            Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts, null, changeScript.Application_Id)
                         }
                     )
                 )
@@ -133,7 +133,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
                 if (changeScript == null)
                     throw new HttpException(400, "Invalid script ID.");
 
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.AppEditDbDetails, null, changeScript.Application_Id);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts, null, changeScript.Application_Id);
 
                 context.DatabaseChangeScripts_DeleteChangeScript(scriptId);
                 context.CommitTransaction();

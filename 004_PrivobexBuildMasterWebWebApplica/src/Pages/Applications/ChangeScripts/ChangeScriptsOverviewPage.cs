@@ -52,7 +52,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
 
         protected override void CreateChildControls()
         {
-            var task = BuildMasterSecuredTask.Applications_DatabaseChangeScripts_ViewContents;
+            var task = BuildMasterSecuredTask.DatabaseChangeScripts_ViewChangeScripts;
             // Without view permission only the banner and a notice are rendered, and nothing is
             // loaded from the database.
             if (!WebUserContext.CanPerformTask(task, applicationId: this.ApplicationId))
@@ -142,7 +142,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
                         ) {
                             // The create-release button is hidden for users who lack permission,
                             // leaving only the message.
-                            Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_CreateRelease, applicationId: this.ApplicationId)
+                            Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: this.ApplicationId)
                         }
                     ) { Visible = releases.Count == 0 },
                     new SimplePageControl(
@@ -158,14 +158,14 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
                                     DownloadChangeScriptsHandler.BuildUrl(this.ApplicationId.Id), "Download All Scripts"
                                 ) { Classes = { "button", "solid", "grey" } }
                             ) {
-                                Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_DatabaseChangeScripts_ViewContents, applicationId: this.ApplicationId)
+                                Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.DatabaseChangeScripts_ViewChangeScripts, applicationId: this.ApplicationId)
                             },
                             new OpenModalButtonLink(
                                 CreateOrUpdateChangeScriptPage.BuildUrl(this.ApplicationId),
                                 "Create SQL Script"
                             ) {
                                 Visible = WebUserContext.CanPerformTask(
-                                    BuildMasterSecuredTask.Applications_DatabaseChangeScripts_CreateScript, 
+                                    BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts, 
                                     applicationId: this.ApplicationId
                                 )
                             }
@@ -193,7 +193,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
         {
             // This throws for a user without list permission; CreateChildControls only checks
             // ViewContents before calling here.
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_DatabaseChangeScripts_ViewList, applicationId: appId);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.DatabaseChangeScripts_ViewChangeScripts, applicationId: appId);
 
             // An empty release number or group name means "any", matching the empty option value
             // in those dropdowns. A status other than "active", "inactive" or "any" matches no
@@ -220,9 +220,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
                 )
             ) { ID = "tblChangeScripts" };
 
-            var allowView = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_DatabaseChangeScripts_ViewContents, applicationId: appId);
-            var allowModify = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_DatabaseChangeScripts_CreateScript, applicationId: appId);
-            var allowExecute = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_DatabaseChangeScripts_ExecuteScript, applicationId: appId);
+            var allowView = WebUserContext.CanPerformTask(BuildMasterSecuredTask.DatabaseChangeScripts_ViewChangeScripts, applicationId: appId);
+            var allowModify = WebUserContext.CanPerformTask(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts, applicationId: appId);
+            var allowExecute = WebUserContext.CanPerformTask(BuildMasterSecuredTask.DatabaseChangeScripts_ExecuteChangeScripts, applicationId: appId);
 
             int recordCount = 0;
             // The query is enumerated lazily here, once, and recordCount is counted during the

@@ -17,11 +17,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
 {
     /// <summary>
     /// Modal page for adding a change script (no ScriptId) or editing one (ScriptId given); access
-    /// needs ManageChangeScripts and is also checked against the application resolved below.
+    /// needs DatabaseChangeScripts_ManageChangeScripts and is also checked against the application resolved below.
     /// </summary>
     [CanonicalUrl("/change-scripts/edit")]
     [ModalPage(MinimumWidth = 720, MinimumHeight = 550)]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageChangeScripts)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts)]
     internal sealed class CreateOrUpdateChangeScriptPage : BuildMasterSimplePage, ISecuredByApplicationShim
     {
         /// <summary>

@@ -15,11 +15,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
 {
     /// <summary>
     /// Modal that offers the offline deployment tool for one application; needs
-    /// DownloadChangeScripts.
+    /// DatabaseChangeScripts_ViewChangeScripts.
     /// </summary>
     [ModalPage(Width = 625, Height = 400)]
     [CanonicalUrl("/change-scripts/download-deployment-tool")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.DownloadChangeScripts)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.DatabaseChangeScripts_ViewChangeScripts)]
     internal sealed class DownloadChangeScriptPackagePage : BuildMasterSimplePage, IApplicationHandler, IHttpAsyncHandler
     {
         public ApplicationId ApplicationId { get; set; }

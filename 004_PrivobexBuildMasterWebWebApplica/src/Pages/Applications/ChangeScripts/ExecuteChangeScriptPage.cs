@@ -18,11 +18,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
 {
     /// <summary>
     /// Modal that queues one change script against a database connection the user may deploy to;
-    /// needs ExecuteChangeScripts.
+    /// needs DatabaseChangeScripts_ExecuteChangeScripts.
     /// </summary>
     [CanonicalUrl("/change-scripts/execute")]
     [ModalPage(MinimumWidth = 600, MinimumHeight = 550)]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ExecuteChangeScripts)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.DatabaseChangeScripts_ExecuteChangeScripts)]
     internal sealed class ExecuteChangeScriptPage : BuildMasterSimplePage, ISecuredByApplicationShim
     {
         /// <summary>
@@ -61,9 +61,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
             int? applicationId = script.Application_Id;
 
             // Keeps only connections whose own application and environment allow
-            // ExecuteChangeScripts for this user.
+            // DatabaseChangeScripts_ExecuteChangeScripts for this user.
             var databases = from c in DB.DatabaseConnections_GetConnections(applicationId)
-                            where WebUserContext.CanPerformTask(BuildMasterSecuredTask.ExecuteChangeScripts, applicationId: c.Application_Id, environmentId: c.Environment_Id)
+                            where WebUserContext.CanPerformTask(BuildMasterSecuredTask.DatabaseChangeScripts_ExecuteChangeScripts, applicationId: c.Application_Id, environmentId: c.Environment_Id)
                             orderby c.Application_Name
                             select c;
 
@@ -83,7 +83,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
                 ddlDatabase.Items.Insert(0, new SelectListItem("(select...)", string.Empty, true));
             }
 
-            bool canDownloadPackage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.DownloadChangeScripts, applicationId: script.Application_Id);
+            bool canDownloadPackage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.DatabaseChangeScripts_ViewChangeScripts, applicationId: script.Application_Id);
 
             var dbRequiredBox = new InfoBox(InfoBoxType.Error, "Database connection is required.") { Visible = false };
 

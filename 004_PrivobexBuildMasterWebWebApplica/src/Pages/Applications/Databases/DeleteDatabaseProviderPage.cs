@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Databases
 {
     [ModalPage]
     [CanonicalUrl("/databases/delete-provider")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.DatabaseEditConnection)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts)]
     internal sealed class DeleteDatabaseProviderPage : BuildMasterSimplePage, IPrivilegesValidator
     {
         [QueryStringArgument]
@@ -34,8 +34,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Databases
                 throw new ArgumentException("Invalid connection ID.");
             }
 
-            UserContext.Current.ValidatePrivileges(BuildMasterSecuredTask.DatabaseEditConnection, provider.Application_Id);
-            UserContext.Current.ValidatePrivileges(BuildMasterSecuredTask.AppDeployWithRequirementsApproval, provider.Application_Id, provider.Environment_Id);
+            UserContext.Current.ValidatePrivileges(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts, provider.Application_Id);
+            UserContext.Current.ValidatePrivileges(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts, provider.Application_Id, provider.Environment_Id);
 
             this.Title = "Delete " + provider.DatabaseConnection_Name;
 

@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Deployables
     /// Permanently removes a deployable. The user chooses whether its change scripts, configuration
     /// files and build artifacts are also deleted.
     /// </summary>
-    [ModalPage, CanonicalUrl("/deployables/delete"), SecuredTaskRequired(BuildMasterSecuredTask.RemoveDeployable)]
+    [ModalPage, CanonicalUrl("/deployables/delete"), SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     internal sealed class DeleteDeployablePage : BuildMasterSimplePage, ISecuredByApplicationShim
     {
         /// <summary>
@@ -38,7 +38,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Deployables
         }
 
         /// <summary>
-        /// Lets the application-scoped security layer check RemoveDeployable against the
+        /// Lets the application-scoped security layer check Applications_ManageApplication against the
         /// deployable's own application.
         /// </summary>
         int? ISecuredByApplicationShim.ApplicationId => this.getDeployable.Value.Application_Id;

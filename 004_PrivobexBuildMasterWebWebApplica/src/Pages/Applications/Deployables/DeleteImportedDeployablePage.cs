@@ -17,7 +17,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Deployables
     /// Removes only one application's reference to a deployable imported from elsewhere. The
     /// deployable itself is not deleted.
     /// </summary>
-    [ModalPage, CanonicalUrl("/deployables/delete-imported"), SecuredTaskRequired(BuildMasterSecuredTask.RemoveDeployable)]
+    [ModalPage, CanonicalUrl("/deployables/delete-imported"), SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     internal sealed class DeleteImportedDeployablePage : BuildMasterSimplePage, ISecuredByApplicationShim
     {
         [QueryStringArgument]

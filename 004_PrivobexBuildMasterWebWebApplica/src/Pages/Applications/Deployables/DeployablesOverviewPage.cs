@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Deployables
 /// in one grid that each modal refreshes on close.
 /// </summary>
 [CanonicalUrl("/deployables")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageApplicationsDetails)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
 [ApplicationNavigationCategory(PrimaryApplicationNavigationCategory.Settings)]
 internal sealed class DeployablesOverviewPage : BuildMasterSimplePage, IApplicationHandler
 {
@@ -45,10 +45,10 @@ internal sealed class DeployablesOverviewPage : BuildMasterSimplePage, IApplicat
             IsIdRequired = true,
         };
 
-        // Viewing needs only ManageApplicationsDetails, but the edit links, delete buttons and
+        // Viewing needs only Applications_ManageApplication, but the edit links, delete buttons and
         // create/import buttons are hidden unless the user can also manage deployables for this
         // application.
-        var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageDeployables, applicationId: this.ApplicationId);
+        var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ManageApplication, applicationId: this.ApplicationId);
 
         foreach (var dep in application.Deployables_Extended.OrderBy(d => d.Deployable_Name))
         {

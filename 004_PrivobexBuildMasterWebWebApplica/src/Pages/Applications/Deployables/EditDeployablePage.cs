@@ -26,7 +26,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Deployables
 [ModalPage]
 [PageTitle("Edit Deployable")]
 [CanonicalUrl("/deployables/edit")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageDeployables)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
 internal sealed class EditDeployablePage : BuildMasterSimplePage, ISecuredByApplicationShim
 {
     [IdQueryStringArgument]

@@ -23,7 +23,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Deployables
 [ModalPage]
 [PageTitle("Import Deployable")]
 [CanonicalUrl("/deployables/import")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageDeployables)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
 internal sealed class ImportDeployablePage : BuildMasterSimplePage, IApplicationHandler
 {
     public ApplicationId ApplicationId { get; set; }

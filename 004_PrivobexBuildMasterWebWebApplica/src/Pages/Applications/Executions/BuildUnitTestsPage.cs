@@ -2,7 +2,6 @@ using System.Threading.Tasks;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Privobex.AH;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Web.Controls;
@@ -22,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Executions;
 
 [BuildPageUrl("unit-tests")]
 [PageTitle("Tests")]
-[SecuredTaskRequired(BuildMasterSecuredTask.PipelineBuilds)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Builds_ViewBuild)]
 internal sealed class BuildUnitTestsPage : BuildPageBase
 {
     public static string BuildUrl(ApplicationId applicationId, int buildId, string releaseNumber, string buildNumber) => BuildPageBuildUrl<BuildUnitTestsPage>(applicationId, buildId, releaseNumber, buildNumber);
@@ -70,7 +69,7 @@ internal sealed class BuildUnitTestsPage : BuildPageBase
             new AhTableRow(
                 new B("Execution"),
                 new A(ExecutionDetailsPage.BuildUrl(stageExecution.Execution_Id), WUtil.FormatUtcDateTime(stageExecution.ExecutionStart_Date))
-                    .ToSecuredLink(BuildMasterSecuredTask.ExecutionDelete, this.ApplicationId, environmentId: stageExecution.Environment_Id)
+                    .ToSecuredLink(BuildMasterSecuredTask.Builds_ManageBuild, this.ApplicationId, environmentId: stageExecution.Environment_Id)
             ),
             new AhTableRow(
                 new B("Environment"),

@@ -22,7 +22,7 @@ using Privobex.Web.HttpArgs;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Executions
 {
     [ApplicationCanonicalUrl("/executions/history")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ReleaseDeployments_View)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Executions_ViewExecution)]
     [ApplicationNavigationCategory(PrimaryApplicationNavigationCategory.DeploymentPlans)]
     internal sealed class ExecutionHistoryPage : ApplicationSimplePageBase
     {
@@ -133,7 +133,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Executions
                                 {
                                     NavigateUrl = BuildOverviewPage.BuildUrl(execution),
                                     EnvironmentId = execution.Environment_Id.GetValueOrDefault(),
-                                    Tasks = new[] { BuildMasterSecuredTask.DeploymentPlans_Execute },
+                                    Tasks = new[] { BuildMasterSecuredTask.Builds_DeployBuild },
                                     Text = WUtil.FormatUtcDateTime(execution.Promoted_Date),
                                 }
                             )
@@ -184,7 +184,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Executions
                                     // shown in its place. GetValueOrDefault only keeps the URL
                                     // build from throwing.
                                     NavigateUrl = ReleaseOverviewPage.BuildUrl(execution.Application_Id.Value, execution.Release_Id.GetValueOrDefault()),
-                                    Tasks = new[] { BuildMasterSecuredTask.ReleaseDeployments_View },
+                                    Tasks = new[] { BuildMasterSecuredTask.Executions_ViewExecution },
                                     Text = execution.Release_Number,
                                     Visible = execution.Release_Id.HasValue,
                                 },
@@ -195,7 +195,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Executions
                         {
                             NavigateUrl = BuildOverviewPage.BuildUrl(execution),
                             Text = execution.Build_Number,
-                            Tasks = new[] { BuildMasterSecuredTask.ReleaseDeployments_View }
+                            Tasks = new[] { BuildMasterSecuredTask.Executions_ViewExecution }
                         },
                         new StyledTableCell(
                             new InfoBlock(
@@ -203,7 +203,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Executions
                                 {
                                     NavigateUrl = ExecutionDetailsPage.BuildUrl(execution.Execution_Id, null),
                                     EnvironmentId = execution.Environment_Id.GetValueOrDefault(),
-                                    Tasks = new[] { BuildMasterSecuredTask.DeploymentPlans_Execute },
+                                    Tasks = new[] { BuildMasterSecuredTask.Builds_DeployBuild },
                                     Text = WUtil.FormatUtcDateTime(execution.ExecutionStart_Date)
                                 }
                             ) { BlockType = GetConflatedExecutionStatus(execution), Solid = false },
@@ -242,7 +242,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Executions
                     new UnderlinedTabs(
                         new Tab("Builds", target: ListBuildsPage.BuildUrl(this.ApplicationId)),
                         new Tab("Triggers", target: ApplicationAutomaticBuildTriggersPage.BuildUrl(this.ApplicationId)),
-                        new Tab("Deployments", target: BuildUrl(this.ApplicationId), isActive: true),
+                        new Tab("Deployments", target: BuildUrl(this.ApplicationId), selected: true),
                         new Tab("Unit Tests", target: BuildTestResultsPage.BuildUrl(this.ApplicationId))
                     ),
                     table

@@ -20,7 +20,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Executions;
 
 [CanonicalUrl("/executions/test-history")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageUnitTestResults)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Builds_ManageBuild)]
 internal sealed class TestHistoryPage : BuildMasterSimplePage, IApplicationHandler
 {
     /// <summary>
@@ -69,7 +69,7 @@ internal sealed class TestHistoryPage : BuildMasterSimplePage, IApplicationHandl
         var applicationList = new Select(
             new Option("any", ""),
             ApplicationCache.GetApplications(false)
-                .Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageUnitTestResults, applicationId: a.Application_Id))
+                .Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_ManageBuild, applicationId: a.Application_Id))
                 .Select(a => new Option(a.Application_Name, a.Application_Id.ToString()))
         );
 

@@ -20,11 +20,11 @@ using static Privobex.AH;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Executions;
 
 /// <summary>
-/// Access needs the TestsView task, plus the checks tied to the execution's application and
+/// Access needs the Builds_ViewBuild task, plus the checks tied to the execution's application and
 /// environment through the two interfaces below.
 /// </summary>
 [CanonicalUrl("/executions/test-results")]
-[SecuredTaskRequired(BuildMasterSecuredTask.TestsView)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Builds_ViewBuild)]
 internal sealed class TestResultsPage : BuildMasterSimplePage, ISecuredByApplicationShim, ISecuredByEnvironment
 {
 
@@ -78,11 +78,11 @@ internal sealed class TestResultsPage : BuildMasterSimplePage, ISecuredByApplica
         var summaryTable = new StyledTable(
             new StyledTableRow(
                 new B("Environment"),
-                CoalesceString(buildExecution.Environment_Name, "N/A")
+                AH.CoalesceString(buildExecution.Environment_Name, "N/A")
             ),
             new StyledTableRow(
                 new B("Test Group"),
-                CoalesceString(this.GroupName, "All Groups")
+                AH.CoalesceString(this.GroupName, "All Groups")
             ),
             new StyledTableRow(
                 new B("Test Results"),
@@ -123,7 +123,7 @@ internal sealed class TestResultsPage : BuildMasterSimplePage, ISecuredByApplica
         var groupNameSelect = new Select(
             new Option("any", ""),
             from g in results
-            select new Option(CoalesceString(g.GroupName, "(ungrouped)"), g.GroupName)
+            select new Option(AH.CoalesceString(g.GroupName, "(ungrouped)"), g.GroupName)
         );
 
         if (this.GroupName != null)

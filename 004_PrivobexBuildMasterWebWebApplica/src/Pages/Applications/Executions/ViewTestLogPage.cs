@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Executions;
 /// </summary>
 [ModalPage]
 [CanonicalUrl("/executions/view-test-log")]
-[Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.TestsLogView)]
+[Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.Builds_ViewBuild)]
 internal sealed class ViewTestLogPage : BuildMasterSimplePage, ISecuredByApplicationShim, ISecuredByEnvironment
 {
     [QueryStringArgument]

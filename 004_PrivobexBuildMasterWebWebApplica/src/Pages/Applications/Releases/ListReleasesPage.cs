@@ -82,15 +82,15 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
                 // Only applications the user can manage are offered in the filter, matching the
                 // per-row permission check in the table.
                 applicationBox.Controls.AddRange(ApplicationCache.GetApplications()
-                    .Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ReleasesManage, applicationId: a.Application_Id))
+                    .Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: a.Application_Id))
                     .Select(a => new Option(a.Application_Name, a.Application_Id.ToString())));
             }
             else
             {
-                // A specific application requires ReleasesManage there. In the global view there
+                // A specific application requires Releases_ManageRelease there. In the global view there
                 // is no page-wide check, and access is enforced per application in the dropdown
                 // and in each table row.
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ReleasesManage, applicationId: this.ApplicationId);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: this.ApplicationId);
             }
             var countBox = new Select(
                 from n in new[] { 25, 50, 100, 250 }
@@ -126,7 +126,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
                 )
             );
             // Onboarding controls are built only when an application id is present. The create
-            // button additionally needs ReleasesCreate on that application.
+            // button additionally needs Releases_ManageRelease on that application.
             this.MainContent.Add(
                 new ContentContainer(
                     this.ApplicationId == null ? null : new OnboardingUtil(this, this.ApplicationId).CreateOnboardingControls(),
@@ -139,7 +139,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
                         }
                     )
                     {
-                        Visible = !appId.IsGlobal && WebUserContext.CanPerformTask(BuildMasterSecuredTask.ReleasesCreate, applicationId: this.ApplicationId)
+                        Visible = !appId.IsGlobal && WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: this.ApplicationId)
                     }
                 )
             );
@@ -192,13 +192,13 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
                     _ => releases.AsEnumerable()
                 };
 
-                // Rows are filtered by ReleasesManage per application after the count limit is
+                // Rows are filtered by Releases_ManageRelease per application after the count limit is
                 // applied, so a global list can show fewer than Count rows when some applications
                 // are not permitted.
-                var rows = sortedReleases.Where(r => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ReleasesManage, applicationId: r.Application_Id)).Select(r => new AhTableRow(
-                    new AhTableCell(new A(ApplicationOverviewPage.BuildUrl(r.Application_Id), r.Application_Name).ToSecuredLink(BuildMasterSecuredTask.ReleasesManage, r.Application_Id)) { Visible = showApplicationName },
-                    new InfoBlock(new A(ReleaseOverviewPage.BuildUrl(r.Application_Id, r.Release_Id), r.Release_Name).ToSecuredLink(BuildMasterSecuredTask.ReleasesManage, r.Application_Id)) { BlockType = r.ReleaseStatus_Name == ReleaseStatus.Active ? InfoBlockType.Information : r.ReleaseStatus_Name == ReleaseStatus.Deployed ? InfoBlockType.Success : r.ReleaseStatus_Name == ReleaseStatus.Cancelled ? InfoBlockType.Failed : InfoBlockType.Note, Solid = false },
-                    (r.Latest_Build_Id == null) ? new I("(none)") : new A(BuildOverviewPage.BuildUrl(r.Application_Id, r.Latest_Build_Id.Value, r.Release_Number, r.Latest_Build_Number), "#" + r.Latest_Build_Number).ToSecuredLink(BuildMasterSecuredTask.ReleasesManage, r.Application_Id),
+                var rows = sortedReleases.Where(r => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: r.Application_Id)).Select(r => new AhTableRow(
+                    new AhTableCell(new A(ApplicationOverviewPage.BuildUrl(r.Application_Id), r.Application_Name).ToSecuredLink(BuildMasterSecuredTask.Releases_ManageRelease, r.Application_Id)) { Visible = showApplicationName },
+                    new InfoBlock(new A(ReleaseOverviewPage.BuildUrl(r.Application_Id, r.Release_Id), r.Release_Name).ToSecuredLink(BuildMasterSecuredTask.Releases_ManageRelease, r.Application_Id)) { BlockType = r.ReleaseStatus_Name == ReleaseStatus.Active ? InfoBlockType.Information : r.ReleaseStatus_Name == ReleaseStatus.Deployed ? InfoBlockType.Success : r.ReleaseStatus_Name == ReleaseStatus.Cancelled ? InfoBlockType.Failed : InfoBlockType.Note, Solid = false },
+                    (r.Latest_Build_Id == null) ? new I("(none)") : new A(BuildOverviewPage.BuildUrl(r.Application_Id, r.Latest_Build_Id.Value, r.Release_Number, r.Latest_Build_Number), "#" + r.Latest_Build_Number).ToSecuredLink(BuildMasterSecuredTask.Releases_ManageRelease, r.Application_Id),
                     r.GitBranch_Name != null ? new GitBranchHyperlink(r.Application_Id, r.GitRepository_Name, r.GitBranch_Name) : r.Latest_Build_GitBranch_Name != null ? new GitBranchHyperlink(r.Application_Id, r.Latest_Build_GitRepository_Name, r.Latest_Build_GitBranch_Name) : null,
                     new PipelineHyperlink(r.Application_Id, r.Pipeline_Name),
                     (r.Furthest_PipelineStage_Name == null) ? new I("(none)") : new Span(r.Furthest_PipelineStage_Name),
@@ -219,7 +219,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
 
             // Execution links are checked against the environment of that execution, so a user may
             // see the date as plain text without being able to open it.
-            bool canLink = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ExecutionsView, applicationId: r.Application_Id, environmentId: r.Latest_Execution_Environment_Id, serverId: null, deploymentPlanId: null);
+            bool canLink = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ViewExecution, applicationId: r.Application_Id, environmentId: r.Latest_Execution_Environment_Id, serverId: null, deploymentPlanId: null);
             var status = GetInfoBlockType(r);
             string statusName = WUtil.FormatUtcDateTime(r.Latest_Execution_Start_Date.Value);
             if (canLink)

@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
 {
     [CanonicalUrl("/releases/resequence")]
     [PageTitle("Resequence Releases")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.AppEditRelease)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Releases_ManageRelease)]
     internal sealed class ResequenceReleasesPage : BuildMasterSimplePage, IApplicationHandler
     {
         public ApplicationId ApplicationId { get; set; }
@@ -53,7 +53,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
         }
 
         [AjaxMethod]
-        [SecuredTaskRequired(BuildMasterSecuredTask.AppEditRelease)]
+        [SecuredTaskRequired(BuildMasterSecuredTask.Releases_ManageRelease)]
         [WriteExceptionsAsText]
         private static void ResequenceRelease(AhHttpContext context)
         {
@@ -112,7 +112,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
                             {
                                 Text = release.Release_Number,
                                 NavigateUrl = ReleaseOverviewPage.BuildUrl(release.Application_Id, release.Release_Id),
-                                Tasks = [BuildMasterSecuredTask.Releases_View],
+                                Tasks = [BuildMasterSecuredTask.Releases_ViewRelease],
                                 ApplicationId = release.Application_Id
                             },
                             release.Release_Name,

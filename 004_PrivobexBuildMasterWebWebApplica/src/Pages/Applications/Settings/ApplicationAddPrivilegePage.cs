@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings;
 [CanonicalUrl("/privileges/add")]
 [PageTitle("Add Permission")]
 [ModalPage]
-[SecuredTaskRequired(BuildMasterSecuredTask.SecurityManagement)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
 internal sealed class ApplicationAddPrivilegePage : BuildMasterSimplePage, IApplicationHandler
 {
     [QueryStringArgument(IsOptional = true)]

@@ -30,7 +30,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
 {
     [CanonicalUrl("/setup")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ViewApplication)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_ViewApplication)]
     [ApplicationNavigationCategory(PrimaryApplicationNavigationCategory.Overview)]
     internal sealed class ApplicationSetupPage : BuildMasterSimplePage, IApplicationHandler
     {
@@ -67,7 +67,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                                 Href = AdvancedApplicationSettingsPage.BuildUrl(ApplicationId),
                                 InnerText = "Advanced Settings",
                                 ApplicationId = this.ApplicationId,
-                                Tasks = new[] { BuildMasterSecuredTask.ManageSettings }
+                                Tasks = new[] { BuildMasterSecuredTask.Applications_ManageApplication }
                             },
                             "."
                         ),
@@ -108,7 +108,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                         new InfoBox(InfoBoxType.Success,
                             new H2("✓ " + template.Title + " Template Applied"),
                             new P(template.Description,
-                            "To select a different settings template, go to ", new SecuredLink() { Href = AdvancedApplicationSettingsPage.BuildUrl(this.applicationId), InnerText = "Advanced Settings", ApplicationId = this.applicationId, Tasks = new[] { BuildMasterSecuredTask.ManageSettings } } , ".")
+                            "To select a different settings template, go to ", new SecuredLink() { Href = AdvancedApplicationSettingsPage.BuildUrl(this.applicationId), InnerText = "Advanced Settings", ApplicationId = this.applicationId, Tasks = new[] { BuildMasterSecuredTask.Applications_ManageApplication } } , ".")
                         )
                     );
                 }
@@ -119,8 +119,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                             new H2("✗ " + template.Title + " Template Cannot be Applied"),
                             new P("You must install the \"" + string.Join("\" extension and the \"", requiredExtensions) + "\" extension to use this template; this is usually done from Administration > Extensions."),
                             new P(template.Description,
-                            "To select a different settings template, go to ", new SecuredLink() { Href = AdvancedApplicationSettingsPage.BuildUrl(this.applicationId), InnerText = "Advanced Settings", ApplicationId = this.applicationId, Tasks = new[] { BuildMasterSecuredTask.ManageSettings } } , "."),
-                            new ActionButtonContainer(new OpenModalButtonLink(Administration.Extensions.InstallExtensionsPage.BuildUrl(string.Join(",", requiredExtensions)), "Install " + string.Join(",", requiredExtensions) + " Extension") { RefreshOnClose = true }) { Visible = Security.WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageServer) }
+                            "To select a different settings template, go to ", new SecuredLink() { Href = AdvancedApplicationSettingsPage.BuildUrl(this.applicationId), InnerText = "Advanced Settings", ApplicationId = this.applicationId, Tasks = new[] { BuildMasterSecuredTask.Applications_ManageApplication } } , "."),
+                            new ActionButtonContainer(new OpenModalButtonLink(Administration.Extensions.InstallExtensionsPage.BuildUrl(string.Join(",", requiredExtensions)), "Install " + string.Join(",", requiredExtensions) + " Extension") { RefreshOnClose = true }) { Visible = Security.WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ManageApplication) }
                         )
                     );
                 }
@@ -313,7 +313,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 {
                     try
                     {
-                        settingNameControl = new SecuredModalHyperLink() { Tasks = new[] { BuildMasterSecuredTask.ManageSettings }, Href = Credentials.EditCredentialPage.BuildUrl(match.Credential_Id, null, match.Application_Id, null, null, true), InnerText = settingName };
+                        settingNameControl = new SecuredModalHyperLink() { Tasks = new[] { BuildMasterSecuredTask.Applications_ManageApplication }, Href = Credentials.EditCredentialPage.BuildUrl(match.Credential_Id, null, match.Application_Id, null, null, true), InnerText = settingName };
 
                         var cred = ResourceCredentials.TryCreate(match.LegacyResourceCredentialType_Name, match.Credential_Name, match.Environment_Id, match.Application_Id, true);
                         description = $"The \"{match.Credential_Name}\" resource credential is configured ({cred?.GetDescription()?.ToString() ?? "«unknown»"}){settingPurpose}.";
@@ -328,7 +328,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 configuredMethodControl = new SecuredLink()
                 {
                     Text = "Credentials",
-                    Tasks = new[] { BuildMasterSecuredTask.ManageSettings },
+                    Tasks = new[] { BuildMasterSecuredTask.Applications_ManageApplication },
                     Href = Credentials.ListSecureCredentialsPage.BuildUrl(this.applicationId)
                 };
 
@@ -372,7 +372,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 {
                     try
                     {
-                        settingNameControl = new ModalHyperLink() { Href = Pages.SecureResources.EditSecureResourcePage.BuildUrl(match.Id), InnerText = settingName }.ToSecuredLink(BuildMasterSecuredTask.ManageSettings);
+                        settingNameControl = new ModalHyperLink() { Href = Pages.SecureResources.EditSecureResourcePage.BuildUrl(match.Id), InnerText = settingName }.ToSecuredLink(BuildMasterSecuredTask.Applications_ManageApplication);
 
                         var res = SecureResource.Create(match.QualifiedName, new ResourceResolutionContext(this.applicationId));
                         description = $"The \"{match.QualifiedName}\" resource credential is configured ({res?.GetDescription()?.ToString() ?? "«unknown»"}){settingPurpose}.";
@@ -387,7 +387,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 configuredMethodControl = new A(SecureResources.ListSecureResourcesPage.BuildUrl(this.applicationId), "Secure Resources"
                 )
                 {
-                }.ToSecuredLink(BuildMasterSecuredTask.ManageSettings);
+                }.ToSecuredLink(BuildMasterSecuredTask.Applications_ManageApplication);
 
                 return (new StyledTableRow(
                     settingNameControl,
@@ -425,7 +425,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 {
                     settingNameControl = new SecuredModalHyperLink()
                     {
-                        Tasks = new[] { BuildMasterSecuredTask.ManageSettings },
+                        Tasks = new[] { BuildMasterSecuredTask.Applications_ManageApplication },
                         Href = Variables.CreateOrEditVariablePage.BuildUrl(variable.Id),
                         InnerText = settingName
                     };
@@ -489,7 +489,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 configuredMethodControl = new SecuredLink()
                 {
                     Text = "Pipelines",
-                    Tasks = new[] { BuildMasterSecuredTask.ManagePipelines },
+                    Tasks = new[] { BuildMasterSecuredTask.Pipelines_ManagePipeline },
                     Href = Pipelines.ListPipelinesPage.BuildUrl(this.applicationId, includeInherited: false),
                     ApplicationId = this.applicationId
                 };
@@ -530,7 +530,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                     settingNameControl = new SecuredLink()
                     {
                         Text = settingName,
-                        Tasks = new[] { BuildMasterSecuredTask.ManageReleaseTemplates },
+                        Tasks = new[] { BuildMasterSecuredTask.Releases_ManageRelease },
                         Href = Pages.ReleaseTemplates.ReleaseTemplateOverviewPage.BuildUrl(this.applicationId, results.ReleaseTemplateId),
                         ApplicationId = this.applicationId
                     };
@@ -636,7 +636,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                         {
                             InnerText = settingName,
                             Href = Administration.AutomaticBuildTriggers.EditRepositoryMonitorPage.BuildUrl(matchRepository.RepositoryMonitor_Id),
-                            Tasks = new[] { BuildMasterSecuredTask.ManageSettings },
+                            Tasks = new[] { BuildMasterSecuredTask.Applications_ManageApplication },
                             ApplicationId = this.applicationId
                         };
                     }
@@ -646,7 +646,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                         {
                             InnerText = settingName,
                             Href = Administration.AutomaticBuildTriggers.EditWebhookPage.BuildUrl(matchWebhook.Webhook_Id),
-                            Tasks = new[] { BuildMasterSecuredTask.ManageSettings },
+                            Tasks = new[] { BuildMasterSecuredTask.Applications_ManageApplication },
                             ApplicationId = this.applicationId
                         };
                     }
@@ -693,7 +693,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                     {
                         InnerText = settingName,
                         Href = Issues.EditIssueSourcePage.BuildUrl(match.IssueSource_Id),
-                        Tasks = new[] { BuildMasterSecuredTask.ManageSettings },
+                        Tasks = new[] { BuildMasterSecuredTask.Applications_ManageApplication },
                         ApplicationId = this.applicationId
                     };
 
@@ -853,7 +853,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                     {
                         InnerText = settingName,
                         Href = SecureResources.EditSecureResourcePage.BuildUrl(match.ResourceInfo.Id),
-                        Tasks = new[] { BuildMasterSecuredTask.ManageSettings }
+                        Tasks = new[] { BuildMasterSecuredTask.Applications_ManageApplication }
                     };
                     settingNameControl = match.RegistryPrefix.Equals(initialPrefix, StringComparison.OrdinalIgnoreCase) ? (ISimpleControl)new InfoBlock(link) { BlockType = InfoBlockType.Warning, Solid = false } : link;
                     description = $"This is used to {settingPurpose}.";
@@ -902,7 +902,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                     Href = AdvancedApplicationSettingsPage.BuildUrl(this.applicationId),
                     InnerText = "Advanced Settings",
                     ApplicationId = this.applicationId,
-                    Tasks = new[] { BuildMasterSecuredTask.ManageSettings }
+                    Tasks = new[] { BuildMasterSecuredTask.Applications_ManageApplication }
                 };
 
                 return new StyledTableRow(

@@ -23,7 +23,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
 {
     [CanonicalUrl("/privileges")]
     [PageTitle("Permissions")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageApplication)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     internal sealed class ApplicationTasksPage : BuildMasterSimplePage, IApplicationHandler
     {
         public ApplicationId ApplicationId { get; set; }
@@ -49,7 +49,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
 
                 // Checked before the delete so a user who manages one application cannot remove
                 // another application's privileges.
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageApplication, 
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, 
                     applicationId: privilege.Application_Id.Value
                 );
                 await db.Security_RemovePrivilegeAsync(privilegeId);
@@ -175,7 +175,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 },
                 InfoBox.Info(
                     new P($"The following table displays privileges scoped directly to the ", ApplicationCache.GetApplication(ApplicationId).Application_Name, " application only. "),
-                    new P("To test, view, or modify permissions at the system or application group level, visit the ", new A(TasksPage.BuildUrl(), "System Tasks"), " page.") { Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ViewPrivileges) }
+                    new P("To test, view, or modify permissions at the system or application group level, visit the ", new A(TasksPage.BuildUrl(), "System Tasks"), " page.") { Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ViewApplication) }
                 ),
             tasks,
             new ActionButtonContainer(

@@ -30,7 +30,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
 {
     [CanonicalUrl("/settings/variables")]
     [PageTitle("Variables")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageAppVariables)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     internal sealed class ApplicationVariablesPage : BuildMasterSimplePage, BMPageFree.IApplicationHandler
     {
         public new ApplicationId ApplicationId { get; set; }

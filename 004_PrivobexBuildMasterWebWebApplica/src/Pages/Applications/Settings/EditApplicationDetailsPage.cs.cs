@@ -17,7 +17,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
 {
     [ModalPage]
     [CanonicalUrl("/administration/settings/application-group")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageApplication)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     [PageTitle("Change Application Icon & Details")]
     internal sealed class EditApplicationDetailsPage : BuildMasterSimplePage, ISecuredByApplication
     {

@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings;
 
 [ModalPage]
 [CanonicalUrl("/administration/settings/application-features")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageApplications)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
 [PageTitle("Update Build & Release Features")]
 internal sealed class EditApplicationFeaturesPage : BuildMasterSimplePage, ISecuredByApplication
 {

@@ -13,7 +13,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings;
 
 [CanonicalUrl("/settings/git-library")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageApplications)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
 [PageTitle("Git Library Settings")]
 [ModalPage]
 internal sealed class GitSettingsPage : BuildMasterSimplePage, IApplicationHandler
@@ -72,7 +72,7 @@ internal sealed class GitSettingsPage : BuildMasterSimplePage, IApplicationHandl
             ),
             new ActionButtonContainer()
             {
-                new LeftAlignedButtonContainer(new ButtonLink(SystemGitSettingsPage.BuildUrl(), "Set for all Apps...") { Color = ButtonColor.Light }.ToSecuredLink(BuildMasterSecuredTask.ManageServerLevelSettings)),
+                new LeftAlignedButtonContainer(new ButtonLink(SystemGitSettingsPage.BuildUrl(), "Set for all Apps...") { Color = ButtonColor.Light }.ToSecuredLink(BuildMasterSecuredTask.Applications_ManageApplication)),
                 button,
                 new CloseModalButtonLink()
             }
@@ -84,7 +84,7 @@ internal sealed class GitSettingsPage : BuildMasterSimplePage, IApplicationHandl
     /// link to it is likewise secured.
     /// </summary>
     [CanonicalUrl("/settings/git-library/system")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageServerLevelSettings)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
     [PageTitle("Force New Git Library Settings")]
     [ModalPage]
     internal sealed class SystemGitSettingsPage : BuildMasterSimplePage

@@ -11,7 +11,7 @@ using System;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings;
 
 [CanonicalUrl("/settings/descriptions")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageApplications)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
 [PageTitle("Other Legacy Settings Descriptions")]
 [ModalPage]
 internal sealed class LegacySettingsPage : BuildMasterSimplePage, IApplicationHandler

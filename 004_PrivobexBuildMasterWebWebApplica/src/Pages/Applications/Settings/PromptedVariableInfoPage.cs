@@ -16,7 +16,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings;
 
 [ModalPage(Height = 300)]
 [CanonicalUrl("/variables/prompt-info")]
-[SecuredTaskRequired(BuildMasterSecuredTask.VariablesManage)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
 internal sealed class PromptedVariableInfoPage : BuildMasterSimplePage, IApplicationHandler
 {
     public ApplicationId ApplicationId { get; set; }

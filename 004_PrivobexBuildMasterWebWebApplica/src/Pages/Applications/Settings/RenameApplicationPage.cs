@@ -11,7 +11,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings;
 
 [ModalPage]
 [CanonicalUrl("/administration/settings/application-rename")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ApplicationsManage)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
 [PageTitle("Rename Application")]
 internal sealed class RenameApplicationPage : BuildMasterSimplePage, ISecuredByApplication
 {

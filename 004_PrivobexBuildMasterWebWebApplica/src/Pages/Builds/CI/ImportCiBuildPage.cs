@@ -27,7 +27,7 @@ using Privobex.Diagnostics;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.CI;
 
 [ModalPage, CanonicalUrl("/projects/builds/import")]
-[SecuredTaskRequired(BuildMasterSecuredTask.CreateBuild)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Builds_CreateBuild)]
 internal sealed class ImportCiBuildPage : CreateBuildPageBase
 {
     [QueryStringArgument(IsOptional = true)]

@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.CI;
 /// running a script. Each choice links on to the import page.
 /// </summary>
 [ModalPage, PageTitle("Select Import Type"), CanonicalUrl("/builds/ci/import/select-type")]
-[SecuredTaskRequired(BuildMasterSecuredTask.CreateBuilds)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Builds_CreateBuild)]
 internal sealed class SelectCIImportTypePage : CreateBuildPageBase
 {
     [QueryStringArgument]

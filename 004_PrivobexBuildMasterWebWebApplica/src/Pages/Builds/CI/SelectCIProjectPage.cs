@@ -16,7 +16,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.CI;
 /// Modal first step of a CI import: pick one of the application's CI server connections.
 /// </summary>
 [ModalPage, PageTitle("Select CI Project"), CanonicalUrl("/builds/ci/import/select-project")]
-[SecuredTaskRequired(BuildMasterSecuredTask.CreateBuilds)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Builds_CreateBuild)]
 internal sealed class SelectCIProjectPage : CreateBuildPageBase
 {
     public static string BuildUrl(ApplicationId applicationId) => HttpArgumentProvider.BuildUrl<SelectCIProjectPage>(Arg(nameof(ApplicationId), applicationId));

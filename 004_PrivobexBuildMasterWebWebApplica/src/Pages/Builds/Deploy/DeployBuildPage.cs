@@ -30,7 +30,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Deploy
 {
     [ModalPage]
     [CanonicalUrl("/projects/builds/deploy")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageBuilds)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Builds_DeployBuild)]
     [PageTitle("Deploy Build")]
     internal sealed class DeployBuildPage : BuildMasterSimplePage, ISecuredByApplication
     {

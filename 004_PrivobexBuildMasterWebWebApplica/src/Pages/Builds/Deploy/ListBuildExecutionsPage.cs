@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Deploy;
 
 [BuildPageUrl("executions")]
 [PageTitle("Deploys & Executions")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageDeploymentsAndExecutions)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Executions_ViewExecution)]
 [ApplicationNavigationCategory(PrimaryApplicationNavigationCategory.DeploymentPlans)]
 internal sealed class ListBuildExecutionsPage : BuildPageBase
 {
@@ -58,14 +58,14 @@ internal sealed class ListBuildExecutionsPage : BuildPageBase
 
             tblExecutions.AddRow(
                 new AhTableRow(
-                    new InfoBlock(new A(ExecutionDetailsPage.BuildUrl(execution.Execution_Id), WUtil.FormatUtcDateTime(execution.ExecutionStart_Date)).ToSecuredLink(BuildMasterSecuredTask.ViewDeploymentsAndExecutions, null, null, execution.Environment_Id.GetValueOrDefault()))
+                    new InfoBlock(new A(ExecutionDetailsPage.BuildUrl(execution.Execution_Id), WUtil.FormatUtcDateTime(execution.ExecutionStart_Date)).ToSecuredLink(BuildMasterSecuredTask.Executions_ViewExecution, null, null, execution.Environment_Id.GetValueOrDefault()))
                     {
                         BlockType = GetConflatedExecutionStatus(execution),
                         Solid = false
                     },
                     execution is PipelineStageTargetExecutions_Extended vExecution ? (object)(vExecution.PipelineStage_Name + "::" + vExecution.Environment_Name) : new I("none"),
-                    this.Build?.GitBranch_Name != null ? new GitBranchHyperlink(this.Build).ToSecuredLink(BuildMasterSecuredTask.ManageDeploymentsAndExecutions, execution.Application_Id) : null,
-                    this.Build is { GitCommit: not null } ? new GitCommitHyperlink(this.Build).ToSecuredLink(BuildMasterSecuredTask.ManageDeploymentsAndExecutions, execution.Application_Id) : null,
+                    this.Build?.GitBranch_Name != null ? new GitBranchHyperlink(this.Build).ToSecuredLink(BuildMasterSecuredTask.Executions_ViewExecution, execution.Application_Id) : null,
+                    this.Build is { GitCommit: not null } ? new GitCommitHyperlink(this.Build).ToSecuredLink(BuildMasterSecuredTask.Executions_ViewExecution, execution.Application_Id) : null,
                     GetExecutionTime()
                 )
             );

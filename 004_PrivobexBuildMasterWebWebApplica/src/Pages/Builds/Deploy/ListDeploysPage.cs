@@ -23,7 +23,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Deploy;
 
 [CanonicalUrl("/deploys")]
 [AllowGlobalAccess]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageDeployerApplication)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Executions_ViewExecution)]
 [ApplicationNavigationCategory(PrimaryApplicationNavigationCategory.DeploymentPlans)]
 internal sealed class ListDeploysPage : BuildMasterSimplePage, IApplicationHandler, IHttpAsyncHandler
 {
@@ -59,7 +59,7 @@ internal sealed class ListDeploysPage : BuildMasterSimplePage, IApplicationHandl
         var showApplications = new List<SimpleHtml.Option> { new("All", string.Empty) };
         showApplications.AddRange(
             from a in ApplicationCache.GetApplications()
-            where WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageDeployerApplication, applicationId: a.Application_Id)
+            where WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ViewExecution, applicationId: a.Application_Id)
             select new SimpleHtml.Option(a.Application_Name, a.Application_Id.ToString())
         );
         var selectApplication = new Select2(showApplications.ToArray())
@@ -153,12 +153,12 @@ internal sealed class ListDeploysPage : BuildMasterSimplePage, IApplicationHandl
             foundAny = true;
             tblExecutions.AddRow(
                 new AhTableCell(new ApplicationHyperlink(execution.Application_Id, true)){Visible = false},
-                new AhTableCell(new BuildHyperlink(dr) { HideRelease = false, ShowApplication = this.ApplicationId.IsGlobal }.ToSecuredLink(BuildMasterSecuredTask.ManageDeployerApplication, applicationId: execution.Application_Id)),
+                new AhTableCell(new BuildHyperlink(dr) { HideRelease = false, ShowApplication = this.ApplicationId.IsGlobal }.ToSecuredLink(BuildMasterSecuredTask.Executions_ViewExecution, applicationId: execution.Application_Id)),
                 dr?.GitBranch_Name != null ?
                     new AhTableCell(
-                        new GitBranchHyperlink(dr).ToSecuredLink(BuildMasterSecuredTask.ManageDeployerApplication, applicationId: execution.Application_Id),
+                        new GitBranchHyperlink(dr).ToSecuredLink(BuildMasterSecuredTask.Executions_ViewExecution, applicationId: execution.Application_Id),
                         " (",
-                        new GitCommitHyperlink(dr).ToSecuredLink(BuildMasterSecuredTask.ManageDeployerApplication, applicationId: execution.Application_Id),
+                        new GitCommitHyperlink(dr).ToSecuredLink(BuildMasterSecuredTask.Executions_ViewExecution, applicationId: execution.Application_Id),
                         ")")
                 :
                     new(),
@@ -168,7 +168,7 @@ internal sealed class ListDeploysPage : BuildMasterSimplePage, IApplicationHandl
                 new AhTableCell(
                     new InfoBlock(
                         new SimpleHtml.A(ExecutionDetailsPage.BuildUrl(execution.Execution_Id), WUtil.FormatUtcDateTime(execution.ExecutionStart_Date))
-                            .ToSecuredLink(BuildMasterSecuredTask.ViewExecution, environmentId: execution.Environment_Id ?? 0)
+                            .ToSecuredLink(BuildMasterSecuredTask.Executions_ViewExecution, environmentId: execution.Environment_Id ?? 0)
                     )
                     {
                         BlockType = GetConflatedExecutionStatus(execution),
@@ -217,14 +217,14 @@ internal sealed class ListDeploysPage : BuildMasterSimplePage, IApplicationHandl
         // no onboarding controls.
         if (this.ApplicationId == default)
         {
-            this.MainContent.AddControls(
+            this.MainContent.Add(
                 new BuildMasterBanner("Deployments", filters.ToArray()),
                 new ContentContainer(new BorderBox(tblExecutions))
             );
         }
         else
         {
-            this.MainContent.AddControls(
+            this.MainContent.Add(
                 new ApplicationNavigationBanner(this.ApplicationId, "Deployments & Executions", filters.ToArray()),
                 new ContentContainer(
                     new OnboardingUtil(this, this.ApplicationId).CreateOnboardingControls(),

@@ -28,7 +28,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Git
 {
     [ModalPage]
     [CanonicalUrl("/projects/builds/create")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.Builds_ManualCreate)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Builds_CreateBuild)]
     internal sealed class CreateGitBuildPage : CreateBuildPageBase
     {
         [QueryStringArgument(IsOptional = true)]

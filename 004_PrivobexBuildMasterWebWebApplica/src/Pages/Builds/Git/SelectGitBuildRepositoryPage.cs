@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Git
     [ModalPage]
     [PageTitle("Select Git Repository")]
     [CanonicalUrl("/builds/git/create/select-repository")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.CreateBuildPage)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Builds_CreateBuild)]
     internal sealed class SelectGitBuildRepositoryPage : CreateBuildPageBase
     {
         /// <summary>

@@ -29,7 +29,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Git
     [ModalPage]
     [PageTitle("Select Build Type")]
     [CanonicalUrl("/builds/git/create/select-type")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.CreateBuildPage)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Builds_CreateBuild)]
     internal sealed class SelectGitBuildTypePage : CreateBuildPageBase
     {
         [QueryStringArgument]

@@ -28,7 +28,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Promotions
     [ModalPage]
     [PageTitle("Deploy Build")]
     [CanonicalUrl("/builds/promote")]
-    [SecuredTaskRequired(PipelineSecuredTasks.PromoteBuilds)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Builds_DeployBuild)]
     internal sealed class PromoteBuildPage : BuildMasterSimplePage, IPrivilegesValidator
     {
         private readonly StyledTableRow trStatus = new("Status:");

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Privobex.AH;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.DataModels;

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Privobex.AH;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.DataModels;
 using Privobex.BuildMaster.Suggestions;

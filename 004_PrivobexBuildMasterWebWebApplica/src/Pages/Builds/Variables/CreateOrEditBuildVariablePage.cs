@@ -4,7 +4,7 @@ using Privobex.BuildMaster.Variables;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls.Variables;
 using Privobex.Extensibility.VariableTemplates;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Variables;
 /// Modal for creating one build variable or editing it when VariableName matches an existing one.
 /// </summary>
 [ModalPage]
-[SecuredTaskRequired(BuildMasterSecuredTask.AddEditBuildVariables)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Builds_ManageBuild)]
 [CanonicalUrl("/variables/edit-build-variable")]
 internal sealed class CreateOrEditBuildVariablePage : BuildMasterSimplePage, IPrivilegesValidator
 {
@@ -40,7 +40,7 @@ internal sealed class CreateOrEditBuildVariablePage : BuildMasterSimplePage, IPr
     protected override void CreateChildControls()
     {
         var build = new BuildModel(this.BuildId);
-        BuildMasterSecuredTask requiredPermissions = BuildMasterSecuredTask.AddEditBuildVariables;
+        BuildMasterSecuredTask requiredPermissions = BuildMasterSecuredTask.Builds_ManageBuild;
         // Permission is checked against the build's application here, because the interface check
         // below does nothing.
         WebUserContext.ValidatePrivileges(requiredPermissions, null, build.Build.Application_Id, null, null);

@@ -35,7 +35,7 @@ internal sealed class EditBuildVariablesFromTemplatePage : BuildMasterSimplePage
         this.Title = "Set Build Variables";
 
         var build = new BuildModel(this.BuildId);
-        var requiredPermissions = BuildMasterSecuredTask.AddEditBuildVariables;
+        var requiredPermissions = BuildMasterSecuredTask.Builds_ManageBuild;
         // Permission depends on the build's application, so it is checked after loading the build
         // and not through the interface.
         WebUserContext.ValidatePrivileges(requiredPermissions, null, build.Build.Application_Id, null, null);
@@ -109,7 +109,7 @@ internal sealed class EditBuildVariablesFromTemplatePage : BuildMasterSimplePage
                     new ButtonLink(EditJsonBuildVariablesPage.BuildUrl(this.BuildId), "Override...")
                     {
                         Color = ButtonColor.Blue,
-                        Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.AddEditPipelineVariables, null, build.Build.Application_Id, null, null)
+                        Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_ManageBuild, null, build.Build.Application_Id, null, null)
                     }
                 ),
                 btnSaveVariables,

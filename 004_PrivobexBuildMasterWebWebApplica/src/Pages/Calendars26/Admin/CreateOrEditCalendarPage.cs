@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Calendars26.Admin;
 
 [CanonicalUrl("/calendars26/edit")]
 [PageTitle("Create Calendar")]
-[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.EditAssets)]
+[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 [ModalPage(Width = 600, Height = 350)]
 internal sealed class CreateOrEditCalendarPage : BuildMasterSimplePage
 {

@@ -34,13 +34,13 @@ internal sealed class ListCalendarsPage : BuildMasterSimplePage, Security.IPrivi
         tblCalendars.Body.Rows.AddRange(
             from c in calendars
             select new AhTableRow(
-                new AhTableCell(new A(CalendarOverview26Page.BuildUrl(c.Calendar_Id), c.Calendar_Name), " ", new SmallEditButton { Href = CreateOrEditCalendarPage.BuildUrl(c.Calendar_Id), Style = "vertical-align: middle" }.ToModalLink(tblCalendars).ToSecuredLink(BuildMasterSecuredTask.EditAssets)),
+                new AhTableCell(new A(CalendarOverview26Page.BuildUrl(c.Calendar_Id), c.Calendar_Name), " ", new SmallEditButton { Href = CreateOrEditCalendarPage.BuildUrl(c.Calendar_Id), Style = "vertical-align: middle" }.ToModalLink(tblCalendars).ToSecuredLink(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)),
                 GetApplications(c),
                 WUtil.FormatUtcDateTime(c.ModifiedOn_Date),
                 new SmallDeleteActionButton(ActionHandlerDirective.Create(DeleteCalendar, c.Calendar_Id), "Are you sure you would like to delete this calendar?")
                 {
                     RefreshOnClose = true
-                }.ToSecuredLink(BuildMasterSecuredTask.EditAssets)
+                }.ToSecuredLink(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)
             )
         );
 
@@ -57,7 +57,7 @@ internal sealed class ListCalendarsPage : BuildMasterSimplePage, Security.IPrivi
             new ContentContainer(
                 new ActionButtonContainer(
                     new MultiButtonLink([new A(CreateOrEditCalendarPage.BuildUrl(), "Create Calendar").ToModalLink(tblCalendars)])
-                        .ToSecuredLink(BuildMasterSecuredTask.EditAssets)),
+                        .ToSecuredLink(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)),
                 tblCalendars
             )
         );

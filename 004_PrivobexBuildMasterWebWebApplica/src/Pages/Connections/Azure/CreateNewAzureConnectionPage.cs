@@ -23,7 +23,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Azure;
 
 [ModalPage(MinimumWidth = 780, MinimumHeight = 680)]
 [CanonicalUrl("/secure-credentials/create-azure-service-credentials")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageCredentials)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Credentials_ManageCredentials)]
 internal sealed class CreateNewAzureConnectionPage : BuildMasterSimplePage, ISecuredByApplication
 {
     [IdQueryStringArgument(IsOptional = true)]
@@ -111,7 +111,7 @@ internal sealed class CreateNewAzureConnectionPage : BuildMasterSimplePage, ISec
         // application. The empty-valued first option means no restriction.
         ddlEnvironment.Items.AddRange(
             DB.Environments_GetEnvironments()
-            .Where(e => UserContext.Current.CanPerformTask(BuildMasterSecuredTask.ManageCredentials, applicationId: ApplicationId, environmentId: e.Environment_Id))
+            .Where(e => UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: ApplicationId, environmentId: e.Environment_Id))
             .Select(e => new Option(e.Environment_Name, e.Environment_Id.ToString()))
         );
         var chkAllowFunctionAccess = new AhCheckboxInput

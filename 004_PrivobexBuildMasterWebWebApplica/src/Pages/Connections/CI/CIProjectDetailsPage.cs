@@ -31,16 +31,16 @@ internal sealed class CIProjectDetailsPage : BuildMasterSimplePage, IPrivilegesV
     protected override void CreateChildControls()
     {
         var connection = CIServerConnection.FromSecureResourceId(SecureResourcelId);
-        // InventoryView is required for the application that owns the resource.
-        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.InventoryView, null, connection.ResourceInfo.Application_Id);
+        // Connections_ViewConnections is required for the application that owns the resource.
+        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Connections_ViewConnections, null, connection.ResourceInfo.Application_Id);
 
         object credDescriptionElement;
         if(connection.CredentialInfo is not null)
         {
             credDescriptionElement = connection.CredentialDisplayName;
-            // Users with InventoryView on the application also get an edit link for the
+            // Users with Connections_ViewConnections on the application also get an edit link for the
             // credentials.
-            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.InventoryView, connection.ResourceInfo.Application_Id))
+            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Connections_ViewConnections, connection.ResourceInfo.Application_Id))
             {
                 credDescriptionElement = new SimplePageControl(
                     connection.CredentialDisplayName,

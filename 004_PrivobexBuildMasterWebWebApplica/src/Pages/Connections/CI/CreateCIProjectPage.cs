@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.CI;
 /// </summary>
 [ModalPage]
 [CanonicalUrl("/connections/ci/new-project")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageCIServerProject)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Connections_ManageConnections)]
 internal sealed class CreateCIProjectPage : BuildMasterSimplePage, ISecuredByApplication
 {
     /// <summary>
@@ -100,7 +100,7 @@ internal sealed class CreateCIProjectPage : BuildMasterSimplePage, ISecuredByApp
                 new P("Errors connecting are usually related to incorrect API Urls, missing account permissions, or firewall/proxy errors.")
             );
             
-            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.EditConnections, applicationId: credentialInfo?.Application_Id))
+            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Connections_ManageConnections, applicationId: credentialInfo?.Application_Id))
             {
                 infoBox.Controls.Add(new ActionButtonContainer(
                     new ButtonLink(EditCICredentialsPage.BuildUrl(this.SecureCredentialId), "Edit Credentials")
@@ -125,7 +125,7 @@ internal sealed class CreateCIProjectPage : BuildMasterSimplePage, ISecuredByApp
             );
             infoBox.BoxType = InfoBoxType.Warning;
 
-            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.EditConnections, applicationId: credentialInfo.Application_Id))
+            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Connections_ManageConnections, applicationId: credentialInfo.Application_Id))
             {
                 infoBox.Controls.Add(new ActionButtonContainer(
                     new ButtonLink(EditCICredentialsPage.BuildUrl(this.SecureCredentialId), "Edit Credentials")

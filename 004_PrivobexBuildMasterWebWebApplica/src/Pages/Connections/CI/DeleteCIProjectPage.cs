@@ -42,7 +42,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.CI
             var resource = DB.SecureResources_GetSecureResource(this.SecureResourcelId);
             // The check runs before any content or postback handler is created, so a denied user
             // never reaches the delete action.
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageCIServerProject, appId: resource.Application_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Connections_ManageConnections, appId: resource.Application_Id);
 
             this.MainContent.Add(
                 InfoBox.Error(

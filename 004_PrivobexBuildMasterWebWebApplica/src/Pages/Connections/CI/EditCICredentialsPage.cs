@@ -47,7 +47,7 @@ internal sealed class EditCICredentialsPage : BuildMasterSimplePage, IPrivileges
             credentialInfo = DB.Credentials_GetCredential(credentialId) ?? throw new ArgumentException($"Credential not found (ID={credentialId}).");
             // Checked against the stored credential's own application and environment, not the
             // query string, so editing cannot be widened by changing URL arguments.
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageApplicationCredentials, default, credentialInfo.Application_Id, credentialInfo.Environment_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Connections_ManageConnections, default, credentialInfo.Application_Id, credentialInfo.Environment_Id);
             credentials = Persistence.DeserializeFromPersistedObjectXml<CIServiceCredentials>(credentialInfo.Configuration_Xml);
             serviceInfo = CIServerConnection.GetServiceFromType(credentials.GetType()) ?? throw new InvalidOperationException("Unexpected error: type is not CIService");
             this.Title = $"Edit {credentialInfo.Credential_Name} Credentials";
@@ -59,7 +59,7 @@ internal sealed class EditCICredentialsPage : BuildMasterSimplePage, IPrivileges
             if (this.ServiceInfoType is null)
                 throw new ArgumentNullException(nameof(this.ServiceInfoType));
 
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageApplicationCredentials, default, (int?)this.ApplicationId);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Connections_ManageConnections, default, (int?)this.ApplicationId);
             credentialInfo = null;
             credentials = null;
             serviceInfo = Activator.CreateInstance(this.ServiceInfoType) as CIService ?? throw new InvalidOperationException("Unexpected error: type is not CIService");
@@ -92,7 +92,7 @@ internal sealed class EditCICredentialsPage : BuildMasterSimplePage, IPrivileges
         // offered.
         ddlEnvironment.Items.AddRange(
             from e in DB.Environments_GetEnvironments().AsEnumerable()
-            where UserContext.Current.CanPerformTask(BuildMasterSecuredTask.ManageApplicationCredentials, default, credentialInfo?.Application_Id ?? (int?)this.ApplicationId, e.Environment_Id)
+            where UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Connections_ManageConnections, default, credentialInfo?.Application_Id ?? (int?)this.ApplicationId, e.Environment_Id)
             select new Option(e.Environment_Name, e.Environment_Id.ToString())
         );
         var chkEncrypted = new AhCheckboxInput { Checked = credentialInfo?.AllowFunctionAccess_Indicator ?? false, LabelText = "Allow encrypted properties to be accessed in OtterScript using the $CredentialProperty() function" };

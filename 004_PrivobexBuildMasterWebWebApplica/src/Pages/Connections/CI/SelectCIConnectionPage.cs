@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.CI;
 [ModalPage]
 [CanonicalUrl("/connections/ci/select-connection")]
 [PageTitle("Select CI Server Connection")]
-[SecuredTaskRequired(BuildMasterSecuredTask.CreateCIProject)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Connections_ManageConnections)]
 internal sealed class SelectCIConnectionPage : BuildMasterSimplePage, ISecuredByApplication
 {
     [IdQueryStringArgument]
@@ -55,13 +55,13 @@ internal sealed class SelectCIConnectionPage : BuildMasterSimplePage, ISecuredBy
 
         void createSelectCIServiceControls()
         {
-            // Creating a new connection needs ManageCIConnections as well as the CreateCIProject
+            // Creating a new connection needs Connections_ManageConnections as well as the Connections_ManageConnections
             // task the page already requires. Without it, the user sees only the notice and a
             // close button.
-            if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageCIConnections, applicationId: this.ApplicationId))
+            if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Connections_ManageConnections, applicationId: this.ApplicationId))
             {
-                this.MainContent.AhAdd(
-                    CuteInfoBox.Unauthorized(BuildMasterSecuredTask.ManageCIConnections, applicationId: this.ApplicationId),
+                this.MainContent.Add(
+                    CuteInfoBox.Unauthorized(BuildMasterSecuredTask.Connections_ManageConnections, applicationId: this.ApplicationId),
                     new ActionButtonContainer(
                         new CloseModalButtonLink()
                     )
@@ -124,7 +124,7 @@ internal sealed class SelectCIConnectionPage : BuildMasterSimplePage, ISecuredBy
             useExistingButton.Color = ButtonColor.Gray;
             useExistingButton.Solid = false;
 
-            this.MainContent.AhAdd(
+            this.MainContent.Add(
                 new TwoColumnContainer(leftSide, rightSide),
                 new ActionButtonContainer(
                     [
@@ -195,7 +195,7 @@ internal sealed class SelectCIConnectionPage : BuildMasterSimplePage, ISecuredBy
             return;
         }
 
-        this.MainContent.AhAdd(
+        this.MainContent.Add(
             new CuteInfoBox("Select a CI server Connection", "You've already connected to a CI server, and you can use the account credentials you've already entered.", "ci-hold.svg"),
             existingConnections,
             new ActionButtonContainer(

@@ -27,7 +27,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Docker;
 /// </summary>
 [ModalPage]
 [CanonicalUrl("/connections/docker/new-repository")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Admin)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 [PageTitle("Connect to Docker Repository")]
 internal sealed class CreateDockerRepositoryPage : BuildMasterSimplePage, IPrivilegesValidator
 {

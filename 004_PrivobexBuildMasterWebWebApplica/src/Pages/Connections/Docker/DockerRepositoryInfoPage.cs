@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Docker;
 [PageTitle("Docker Repository Connection")]
 [ModalPage]
 [CanonicalUrl("/connections/docker/repository")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Admin)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class DockerRepositoryInfoPage : BuildMasterSimplePage, IPrivilegesValidator
 {
     [QueryStringArgument]

@@ -51,7 +51,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Git
             var connection = GitConnection.FromSecureResourceId(this.SecureResourceId);
             var application = ApplicationCache.GetApplication(connection.ResourceInfo.Application_Id) ?? throw new InvalidOperationException($"Application ID={connection.ResourceInfo.Application_Id} not found");
 
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageGitRepositories, null, application.Application_Id, null, null);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Connections_ManageConnections, null, application.Application_Id, null, null);
 
             // A supplied RedirectUrl is used only if it is a path on this site. Anything else
             // falls back to the repository details page.
@@ -130,7 +130,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Git
                 )
             );
 
-            this.MainContent.AhControls(
+            this.MainContent.Add(
                 ctlStatus,
                 new ActionButtonContainer(new CloseModalButtonLink())
             );

@@ -22,7 +22,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Git
 {
     [ModalPage]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageSecureResources)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Credentials_ManageCredentials)]
     [CanonicalUrl("/connections/git/new-generic-repository")]
     [PageTitle("Connect to Generic Git Repository")]
     internal sealed class CreateGenericGitRepositoryPage : BuildMasterSimplePage, ISecuredByApplication
@@ -69,7 +69,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Git
             var ddlEnvironment = new Privobex.Web.Controls.SimpleHtml.Select(new Option("(allow in all environments)", string.Empty));
             ddlEnvironment.Items.AddRange(
                 DB.Environments_GetEnvironments()
-                    .Where(e => UserContext.Current.CanPerformTask(BuildMasterSecuredTask.ManageSecureCredentials, applicationId: this.ApplicationId, environmentId: e.Environment_Id))
+                    .Where(e => UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: this.ApplicationId, environmentId: e.Environment_Id))
                     .Select(e => new Option(e.Environment_Name, e.Environment_Id.ToString()))
             );
 

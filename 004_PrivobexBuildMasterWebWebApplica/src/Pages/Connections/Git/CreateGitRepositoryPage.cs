@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Git;
 
 [ModalPage]
 [CanonicalUrl("/connections/git/new-repository")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageCredentials)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Credentials_ManageCredentials)]
 internal sealed class CreateGitRepositoryPage : BuildMasterSimplePage, ISecuredByApplication
 {
     /// <summary>
@@ -89,7 +89,7 @@ internal sealed class CreateGitRepositoryPage : BuildMasterSimplePage, ISecuredB
 
             // The credential lookup has already succeeded by this point. The Edit Credentials link
             // is offered only to users who may manage the credential's application.
-            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageApplication, applicationId: credentialInfo?.Application_Id))
+            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ManageApplication, applicationId: credentialInfo?.Application_Id))
             {
                 errBox.Controls.Add(new ActionButtonContainer(new ButtonLink(EditGitCredentialsPage.BuildUrl(this.SecureCredentialId), "Edit Credentials")));
             }
@@ -112,7 +112,7 @@ internal sealed class CreateGitRepositoryPage : BuildMasterSimplePage, ISecuredB
             {
                 BoxType = InfoBoxType.Warning,
             };
-            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageApplication, applicationId: credentialInfo.Application_Id))
+            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ManageApplication, applicationId: credentialInfo.Application_Id))
             {
                 noNamespaceBox.Controls.Add(new ActionButtonContainer(new ButtonLink(EditGitCredentialsPage.BuildUrl(this.SecureCredentialId), "Edit Credentials")));
             }

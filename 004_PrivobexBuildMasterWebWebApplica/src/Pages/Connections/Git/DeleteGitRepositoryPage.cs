@@ -33,7 +33,7 @@ internal sealed class DeleteGitRepositoryPage : BuildMasterSimplePage, IPrivileg
         var resource = DB.SecureResources_GetSecureResource(this.SecureResourcelId)!;
         // This check replaces the empty IPrivilegesValidator hook, because the application id is
         // known only once the resource is loaded.
-        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageCredentials, applicationId: resource.Application_Id);
+        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: resource.Application_Id);
 
         this.MainContent.Add(
             InfoBox.Error(

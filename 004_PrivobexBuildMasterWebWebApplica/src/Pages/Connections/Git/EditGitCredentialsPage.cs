@@ -56,7 +56,7 @@ internal sealed class EditGitCredentialsPage() : BuildMasterSimplePage, IPrivile
             // scope the privilege check, and its XML gives the concrete credential type and so the
             // Git service.
             credentialInfo = DB.Credentials_GetCredential(this.CredentialId) ?? throw new ArgumentException($"Credential not found (ID={this.CredentialId}).");
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageCredentials, appId: credentialInfo.Application_Id, envId: credentialInfo.Environment_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Credentials_ManageCredentials, appId: credentialInfo.Application_Id, envId: credentialInfo.Environment_Id);
             credentials = Persistence.DeserializeFromPersistedObjectXml<GitServiceCredentials>(credentialInfo.Configuration_Xml);
             serviceInfo = GitConnection.GetServiceFromType(credentials.GetType()) ?? throw new InvalidOperationException("Unexpected error: type is not GitService");
             this.Title = $"Edit {credentialInfo.Credential_Name} Credentials";
@@ -66,7 +66,7 @@ internal sealed class EditGitCredentialsPage() : BuildMasterSimplePage, IPrivile
             // A new credential needs ServiceInfoType to know which service to build; without it
             // nothing can be created.
             if (this.ServiceInfoType == null) throw new ArgumentNullException(nameof(ServiceInfoType));
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageCredentials, appId: this.ApplicationId);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Credentials_ManageCredentials, appId: this.ApplicationId);
             credentialInfo = null;
             credentials = null;
             serviceInfo = Activator.CreateInstance(this.ServiceInfoType) as GitService ?? throw new InvalidOperationException("Unexpected error: type is not GitService");
@@ -123,7 +123,7 @@ internal sealed class EditGitCredentialsPage() : BuildMasterSimplePage, IPrivile
             DB.Environments_GetEnvironments()
                 .Where(e =>
                     UserContext.Current.CanPerformTask(
-                        BuildMasterSecuredTask.ManageCredentials,
+                        BuildMasterSecuredTask.Credentials_ManageCredentials,
                         appId: credentialInfo?.Application_Id ?? this.ApplicationId,
                         envId: e.Environment_Id
                     )
@@ -287,7 +287,7 @@ internal sealed class EditGitCredentialsPage() : BuildMasterSimplePage, IPrivile
     }
 
     /// <summary>
-    /// Left empty because the page checks ManageCredentials itself in CreateChildControls, once it
+    /// Left empty because the page checks Credentials_ManageCredentials itself in CreateChildControls, once it
     /// knows the credential's application and environment.
     /// </summary>
     void IPrivilegesValidator.ValidatePrivileges() { }

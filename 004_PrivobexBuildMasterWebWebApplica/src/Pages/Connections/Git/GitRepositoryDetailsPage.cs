@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Git;
 /// Requires the site-wide secure-resource task; the per-application credential check happens in
 /// CreateChildControlsAsync once the resource's application is known.
 /// </summary>
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageSecureResources)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Credentials_ManageCredentials)]
 [ModalPage]
 [PageTitle("Git Repository Details")]
 [CanonicalUrl("/connections/git/repository")]
@@ -44,7 +44,7 @@ internal sealed class GitRepositoryDetailsPage : BuildMasterSimplePage, IPrivile
 
         // Scopes the check to the resource's own application, so a user allowed for one
         // application cannot open another's repository.
-        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageSecureCredentials, applicationId: resource.Application_Id);
+        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: resource.Application_Id);
 
         string syncRepositoryText = "Resync Repository";
 
@@ -101,7 +101,7 @@ internal sealed class GitRepositoryDetailsPage : BuildMasterSimplePage, IPrivile
             else
             {
                 account = connection.CredentialDisplayName;
-                if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageSecureCredentials, connection.ResourceInfo.Application_Id))
+                if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, connection.ResourceInfo.Application_Id))
                 {
                     account = new SimplePageControl(
                         connection.CredentialDisplayName,

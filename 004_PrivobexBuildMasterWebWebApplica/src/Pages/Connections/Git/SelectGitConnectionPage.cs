@@ -20,9 +20,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Git;
 
 /// <summary>
 /// Creating an application is enough to open the page; creating a new service connection also
-/// requires ManageSecureCredentials, which is checked in CreateSelectGitServiceControls.
+/// requires Credentials_ManageCredentials, which is checked in CreateSelectGitServiceControls.
 /// </summary>
-[SecuredTaskRequired(BuildMasterSecuredTask.CreateApplication)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Applications_CreateApplication)]
 [ModalPage(MinimumHeight = 500)]
 [CanonicalUrl("/connections/git/select-connection")]
 internal sealed class SelectGitConnectionPage : BuildMasterSimplePage, ISecuredByApplication
@@ -54,10 +54,10 @@ internal sealed class SelectGitConnectionPage : BuildMasterSimplePage, ISecuredB
         {
             // Without permission to manage credentials, only the unauthorized notice and a close
             // button are shown.
-            if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageSecureCredentials, applicationId: this.ApplicationId))
+            if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: this.ApplicationId))
             {
                 this.MainContent.Add(
-                    CuteInfoBox.Unauthorized(BuildMasterSecuredTask.ManageSecureCredentials, applicationId: this.ApplicationId),
+                    CuteInfoBox.Unauthorized(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: this.ApplicationId),
                     new ActionButtonContainer(
                         new CloseModalButtonLink()
                     )

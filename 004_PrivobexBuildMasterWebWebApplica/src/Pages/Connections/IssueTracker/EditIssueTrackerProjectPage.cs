@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.IssueTracker
 [ModalPage]
 [PageTitle("Edit Issue Tracker Project")]
 [CanonicalUrl("/connections/issues/edit-project")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Project_Edit)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Issues_ManageIssues)]
 internal sealed class EditIssueTrackerProjectPage : BuildMasterSimplePage, IPrivilegesValidator
 {
     [QueryStringArgument]
@@ -39,7 +39,7 @@ internal sealed class EditIssueTrackerProjectPage : BuildMasterSimplePage, IPriv
 
         // Privileges are checked against the resource's own application, so access to the page
         // alone does not grant editing of another application's project.
-        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Project_Edit, applicationId: projectInfo.Application_Id);
+        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Issues_ManageIssues, applicationId: projectInfo.Application_Id);
 
         var ddlMappingExpression = new Select(
             new Option("$ReleaseNumber", "$ReleaseNumber"),

@@ -27,7 +27,7 @@ internal sealed class IssuesTable : AhTable
             }
             else
             {
-                status = new InfoBlock(InfoBlockType.Info) { Title = ri.IssueTracker_IssueStatus_Text ?? "Open" };
+                status = new InfoBlock(InfoBlockType.Information) { Title = ri.IssueTracker_IssueStatus_Text ?? "Open" };
                 statusDate = "was opened on " + WUtil.FormatUtcDateTime(ri.CreatedOn_Date, DateTimeFormat.Full);
             }
             // Fixed size so the status block renders as a small icon rather than expanding with

@@ -35,7 +35,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.IssueTracker
 
 [ModalPage(MinimumHeight = 500)]
 [CanonicalUrl("/connections/issues/select-connection")]
-[SecuredTaskRequired(BuildMasterSecuredTask.IssueTrackers_Write)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Issues_ManageIssues)]
 internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISecuredByApplication
 {
     [IdQueryStringArgument]
@@ -154,9 +154,9 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
     }
     private void CreateSelectIssueServiceControls()
     {
-        // Creating a new connection creates a credential, so Credentials_Manage is needed on top
-        // of the page's IssueTrackers_Write.
-        var issueTrackersPriv = BuildMasterSecuredTask.Credentials_Manage;
+        // Creating a new connection creates a credential, so Credentials_ManageCredentials is needed on top
+        // of the page's Issues_ManageIssues.
+        var issueTrackersPriv = BuildMasterSecuredTask.Credentials_ManageCredentials;
 
         if (!WebUserContext.CanPerformTask(issueTrackersPriv, applicationId: this.ApplicationId))
         {
@@ -253,7 +253,7 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
                 credentialInfo = DB.Credentials_GetCredential(this.CredentialId) ?? throw new ArgumentException($"Credential not found (ID={this.CredentialId}).");
                 // Privileges are checked against the credential's own application and environment,
                 // not the query string. That is why IPrivilegesValidator is left empty.
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Credentials_Manage, applicationId: credentialInfo.Application_Id, environmentId: credentialInfo.Environment_Id);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: credentialInfo.Application_Id, environmentId: credentialInfo.Environment_Id);
 
                 var credentialConfigObj = Persistence.DeserializeFromPersistedObjectXml<IIssueTrackerServiceCredentials>(credentialInfo.Configuration_Xml, true);
 
@@ -266,7 +266,7 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
             }
             else
             {
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Credentials_Manage, applicationId: this.ApplicationId);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: this.ApplicationId);
 
                 credentialInfo = null;
                 serviceInfo = Activator.CreateInstance(this.ServiceInfoType) as IssueTrackerService ?? throw new InvalidOperationException("Unexpected error: type is not IssueTrackerService");
@@ -312,7 +312,7 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
             var ddlEnvironment = new Select(new Option("(allow in all environments)", string.Empty));
             ddlEnvironment.Items.AddRange(
                 from e in DB.Environments_GetEnvironments()
-                where UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_Manage, applicationId: credentialInfo?.Application_Id ?? this.ApplicationId, environmentId: e.Environment_Id)
+                where UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: credentialInfo?.Application_Id ?? this.ApplicationId, environmentId: e.Environment_Id)
                 select new Option(e.Environment_Name, e.Environment_Id.ToString())
             );
 
@@ -454,7 +454,7 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
             var releases = DB.Releases_GetReleases(projectInfo.Application_Id, "Active");
 
             var app = ApplicationCache.GetApplication(projectInfo.Application_Id!) ?? throw new InvalidOperationException($"Application ID={projectInfo.Application_Id} not found");
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.IssueTrackers_Write, applicationId: app.Application_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Issues_ManageIssues, applicationId: app.Application_Id);
 
             var versionFieldName = (project as IVersionFieldProvider)?.VersionFieldName ?? service.DefaultVersionFieldName;
 
@@ -566,7 +566,7 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
 
     [ModalPage]
     [CanonicalUrl("/connections/issues/new-project")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.IssueTrackers_Write)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Issues_ManageIssues)]
     internal sealed class CreateIssueTrackerProjectPage : BuildMasterSimplePage, ISecuredByApplication
     {
         [QueryStringArgument]
@@ -622,7 +622,7 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
                         new P("Errors connecting are usually related to incorrect API Urls, missing account permissions, or firewall/proxy errors.")
                     );
 
-                    if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Credentials_Manage, applicationId: credentialInfo.Application_Id))
+                    if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: credentialInfo.Application_Id))
                     {
                         errBox.Controls.Add(
                             new ActionButtonContainer(
@@ -650,7 +650,7 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
                         BoxType = InfoBoxType.Warning
                     };
 
-                    if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Credentials_Manage, applicationId: credentialInfo.Application_Id))
+                    if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: credentialInfo.Application_Id))
                     {
                         noNsBox.Controls.Add(
                             new ActionButtonContainer(
@@ -803,7 +803,7 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
             var service = IssuesUtil.GetService(project);
 
             var app = ApplicationCache.GetApplication(projectInfo.Application_Id!) ?? throw new InvalidOperationException($"Application ID={projectInfo.Application_Id} not found");
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Issues_Configure, applicationId: app.Application_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Issues_ManageIssues, applicationId: app.Application_Id);
 
             // The first full render shows only a progress block. The slow query to the tracker
             // runs in the partial render that the script requests a second later. This keeps the
@@ -824,7 +824,7 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
                     ctlStatus = new InfoBlock("Query completed, finalizing...")
                     {
                         Solid = false,
-                        BlockType = InfoBlockType.Info,
+                        BlockType = InfoBlockType.Information,
                         Attributes = { ["data-ahredirect"] = nextUrl }
                     };
                 }
@@ -893,7 +893,7 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
             var service = IssuesUtil.GetService(issueTacker);
 
             var app = ApplicationCache.GetApplication(issueTackerInfo.Application_Id!) ?? throw new InvalidOperationException($"Application ID={issueTackerInfo.Application_Id} not found");
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.IssueTrackers_Write, applicationId: app.Application_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Issues_ManageIssues, applicationId: app.Application_Id);
 
             var ddlFields = new Select();
             await foreach (var field in issueTacker.EnumerateVersionFieldsAsync(new CredentialResolutionContext(issueTackerInfo.Application_Id), this.Context.CancellationToken))

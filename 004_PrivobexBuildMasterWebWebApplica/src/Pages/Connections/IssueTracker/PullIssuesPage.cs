@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.IssueTracker
 /// Requires permission to manage issue trackers, checked within the application given by
 /// ApplicationId.
 /// </summary>
-[ModalPage, PageTitle("Manually Sync Issues"), CanonicalUrl("/connections/issues/sync"), SecuredTaskRequired(BuildMasterSecuredTask.ManageIssueTrackers)]
+[ModalPage, PageTitle("Manually Sync Issues"), CanonicalUrl("/connections/issues/sync"), SecuredTaskRequired(BuildMasterSecuredTask.Issues_ManageIssues)]
 internal sealed class PullIssuesPage : BuildMasterSimplePage, ISecuredByApplication
 {
     [IdQueryStringArgument]

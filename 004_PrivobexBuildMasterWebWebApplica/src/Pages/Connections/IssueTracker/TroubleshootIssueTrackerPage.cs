@@ -53,7 +53,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.IssueTracker
             // This is the page's real privilege check. IPrivilegesValidator.ValidatePrivileges is
             // left empty because the application can only be known after the secure resource is
             // loaded.
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageIssueTrackers, null, projectInfo.Application_Id, null, null);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Issues_ManageIssues, null, projectInfo.Application_Id, null, null);
 
             // The option values are the strings compared against ddTest.SelectedValue in the Test
             // handler. Renaming one here means changing the matching comparison too.
@@ -104,7 +104,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.IssueTracker
 
             string options = IssuesUtil.FullProjectName(project);
 
-            this.MainContent.AhControls(
+            this.MainContent.Add(
                 new InfoBox(InfoBoxType.Warning, $"This page is intended to troubleshoot connections to your issue tracker project. While these tests will not update any information inside of BuildMaster, the \"Ensure {service.VersionDisplayName}\" and \"Transition issues\" tests may modify data on your issue tracker project. "),
                 new SlimFormField("Source: ", options),
 

@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Environme
 [PageTitle("Add Environment")]
 [CanonicalUrl("/administration/environments/edit")]
 [AlternateUrl("/administration/environments/rename-environment")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageInfrastructure)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
 internal sealed class CreateOrEditEnvironmentPage : BuildMasterSimplePage, ISecuredByEnvironment
 {
     [QueryStringArgument(IsOptional = true)]

@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Environme
 
 [ModalPage]
 [CanonicalUrl("/administration/environments/delete-environment")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageInfrastructure)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
 internal sealed class DeleteEnvironmentPage : BuildMasterSimplePage, ISecuredByEnvironment
 {
     [QueryStringArgument]

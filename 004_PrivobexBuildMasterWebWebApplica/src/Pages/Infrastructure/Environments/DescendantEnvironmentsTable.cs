@@ -57,7 +57,7 @@ internal sealed class DescendantEnvironmentsTable : StyledTable
                     new A(node.Environment.Servers_Count) { Href = ListServersPage.BuildUrl(node.Environment.Environment_Id) },
                     new ActionButtonContainer(
                         new SmallDeleteButton { Href = DeleteEnvironmentPage.BuildUrl(node.Environment.Environment_Id) }
-                    ) { Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageInfrastructure) && !BuildMasterConfig.InfrastructureSync.Enabled }
+                    ) { Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure) && !BuildMasterConfig.InfrastructureSync.Enabled }
                 ]);
             // The depth class lets the stylesheet indent each level.
             row.Classes.Add($"depth-{depth}");

@@ -31,7 +31,7 @@ internal sealed class EnvironmentPage : BuildMasterSimplePage, IPrivilegesValida
 
     protected override void CreateChildControls()
     {
-        var canManageInfrastructure = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageInfrastructure);
+        var canManageInfrastructure = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure);
         var environmentSet = DB.Environments_GetEnvironment(this.EnvironmentId);
         var environmentRow = environmentSet.Environments_Extended.FirstOrDefault();
         // An unknown id is reported as an error, not rendered as an empty page.
@@ -85,7 +85,7 @@ internal sealed class EnvironmentPage : BuildMasterSimplePage, IPrivilegesValida
                 )
                 {
                     // Edit and purge are hidden under the same rule as the server link; the modal
-                    // pages themselves also require ManageInfrastructure.
+                    // pages themselves also require Infrastructure_ManageInfrastructure.
                     Visible = canManageInfrastructure && !BuildMasterConfig.InfrastructureSync.Enabled
                 },
                 new TitledContainer(new TitledContainerHeading("Descendant Environments"), new DescendantEnvironmentsTable(environmentRow))

@@ -38,11 +38,11 @@ internal sealed class ListEnvironmentsPage : BuildMasterSimplePage, IPrivilegesV
                     {
                         // Create and resequence are offered only to users who manage
                         // infrastructure while infrastructure sync is off.
-                        Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageInfrastructure) && !BuildMasterConfig.InfrastructureSync.Enabled
+                        Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure) && !BuildMasterConfig.InfrastructureSync.Enabled
                     }
                 ),
                 new BorderBox(tblEnvironments) { Visible = tblEnvironments.Visible },
-                new InfoBox(InfoBoxType.Info, [
+                new InfoBox(InfoBoxType.Information, [
                     "You must have at least one environment configured for BuildMaster to function properly. An environment is a logical grouping of Servers, and generally describes one stage of the development process. See our ",
                     PrivobexDocsLink.Environments("Environments Documentation"),
                     " for more information."

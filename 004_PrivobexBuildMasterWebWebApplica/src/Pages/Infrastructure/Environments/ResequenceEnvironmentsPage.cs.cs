@@ -21,7 +21,7 @@ using BTabs = Privobex.BuildMaster.Web.WebApplication.Controls.BreadcrumbBanner;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Environments;
 
 [CanonicalUrl("/administration/environments/resequence")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageEnvironments)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
 [PageTitle("Environments")]
 internal sealed class ResequenceEnvironmentsPage : BuildMasterSimplePage
 {

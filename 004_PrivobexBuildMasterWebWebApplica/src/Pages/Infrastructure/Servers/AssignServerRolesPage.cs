@@ -19,7 +19,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
 {
     [ModalPage(MinimumWidth = 640, MinimumHeight = 300)]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageServerSettings)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
     [CanonicalUrl("/administration/environments/servers/assign-roles")]
 
     internal sealed class AssignServerRolesPage : BuildMasterSimplePage

@@ -24,7 +24,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
     [ModalPage(MinimumHeight = 450, MinimumWidth = 640)]
     [PageTitle("Create Server")]
     [CanonicalUrl("/servers/edit")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageInfrastructure)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
     internal sealed partial class CreateOrEditServerPage : BuildMasterSimplePage
     {
         /// <summary>

@@ -61,7 +61,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
         /// </summary>
         void IPrivilegesValidator.ValidatePrivileges()
         {
-            const BuildMasterSecuredTask taskId = BuildMasterSecuredTask.ManageServerSettings;
+            const BuildMasterSecuredTask taskId = BuildMasterSecuredTask.Infrastructure_ManageInfrastructure;
             if (!WebUserContext.CanPerformTask(taskId, serverId: this.ServerId))
                 throw new System.Security.SecurityException();
         }

@@ -15,7 +15,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
 {
     [ModalPage]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageServerSettings)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
     [CanonicalUrl("/administration/environments/environment-servers")]
     [AlternateUrl("/administration/environments/environmentservers", CopyQueryString = true, RedirectType = RedirectType.MovedPermanently)]
     internal sealed class EnvironmentServersPage : BuildMasterSimplePage

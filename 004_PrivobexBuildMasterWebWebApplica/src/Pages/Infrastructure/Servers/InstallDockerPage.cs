@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers;
     MinimumHeight = 500,
     MinimumWidth = 700)]
 [CanonicalUrl("/administration/environments/servers/install-docker")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageServers)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
 internal sealed class InstallDockerPage : BuildMasterSimplePage
 {
     /// <summary>
@@ -170,7 +170,7 @@ internal sealed class InstallDockerPage : BuildMasterSimplePage
     /// </summary>
     [ModalPage]
     [PageTitle("Install Docker for Windows")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageServers)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
     [CanonicalUrl("/administration/environments/servers/install-docker-windows")]
     public sealed class InstallDockerForWindowsPage : BuildMasterSimplePage
     {
@@ -219,7 +219,7 @@ internal sealed class InstallDockerPage : BuildMasterSimplePage
     /// </summary>
     [ModalPage]
     [PageTitle("Install Docker on WSL")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageServers)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
     [CanonicalUrl("/administration/environments/servers/install-docker-wsl")]
     public sealed class InstallDockerOnWslPage : BuildMasterSimplePage
     {

@@ -12,7 +12,7 @@ using Privobex.BuildMaster.Extensibility.Agents;
 using Privobex.BuildMaster.Servers;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers.Editing;
 using Privobex.BuildMaster.Web.Security;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web;
@@ -84,7 +84,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
         }
         protected override async Task CreateChildControlsAsync()
         {
-            var canManageServers = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageServers_Infrastructure);
+            var canManageServers = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure);
 
             DB.Outputs.Environments_GetEnvironmentsAndServers info;
             SortedList<int, ServerRoles_Extended> allRoles;
@@ -201,7 +201,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
                         serverInfoItem.AgentDisplay?.Value ?? "unknown",
                         new AhTableCell(new InlineButtonContainer(serverEnvironments.Select(e => new EnvironmentButtonLink(e))) { Small = true, Visible = serverEnvironments.Count > 0 }, new I("none") { Visible = serverEnvironments.Count == 0 }),
                         new AhTableCell(new InlineButtonContainer(serverRoles.Select(r => new ServerRoleButtonLink(r))) { Small = true, Visible = serverRoles.Count > 0 }, new I("none") { Visible = serverRoles.Count == 0 }),
-                        new ActionButtonContainer(new ModalHyperLink() { Class = "SmallDeleteButton", Href = DeleteServerPage.BuildUrl(serverInfoItem.Server_Id), Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageServers_Infrastructure) && !BuildMasterConfig.InfrastructureSync.Enabled })
+                        new ActionButtonContainer(new ModalHyperLink() { Class = "SmallDeleteButton", Href = DeleteServerPage.BuildUrl(serverInfoItem.Server_Id), Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure) && !BuildMasterConfig.InfrastructureSync.Enabled })
                     )
                     { DataId = serverInfoItem.Server_Id.ToString() }
                 );
@@ -331,7 +331,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
                         if (!string.IsNullOrEmpty(id))
                         {
                             var serverId = AH.ParseInt(id);
-                            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageServers_Infrastructure, serverId: serverId))
+                            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, serverId: serverId))
                             {
                                 var current = await db.Servers_GetServerAsync(serverId);
                                 if (current.Servers.Count == 1)
@@ -352,7 +352,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
                         {
                             var permittedServerIds = hdnPackageIds.Value.Split(',')
                                 .Select(id => AH.ParseInt(id))
-                                .Where(id => id != null && WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageServers_Infrastructure, serverId: id))
+                                .Where(id => id != null && WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, serverId: id))
                                 .Select(id => id.Value)
                                 .ToList();
 
@@ -433,7 +433,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
                         if (!string.IsNullOrEmpty(id))
                         {
                             var serverId = AH.ParseInt(id);
-                            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageServers_Infrastructure, serverId: serverId))
+                            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, serverId: serverId))
                             {
                                 await DB.Servers_DeleteServerAsync(serverId);
                             }

@@ -26,7 +26,7 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Administration;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers.Editing;
 using Privobex.Security;
 using Privobex.Web.Handlers;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 
 
 using Div = Privobex.Web.Controls.SimpleHtml.Div;
@@ -49,7 +49,7 @@ internal sealed class ServerDetailsPage : BuildMasterSimplePage, IPrivilegesVali
     protected override async Task CreateChildControlsAsync()
     {
         Data.Tables.Servers server;
-        var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Servers_Servers);
+        var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure);
         IList<LogMessages_Extended> logItems;
         DB.Outputs.Servers_GetServer data;
         using (var db = new DB.Context())

@@ -57,7 +57,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
         }
         protected override async System.Threading.Tasks.Task CreateChildControlsAsync()
         {
-            var canManageServers = Privobex.BuildMaster.Web.Security.WebUserContext.CanPerformTask(Privobex.Security.BuildMasterSecuredTask._ManageServers);
+            var canManageServers = Privobex.BuildMaster.Web.Security.WebUserContext.CanPerformTask(Privobex.Security.BuildMasterSecuredTask.Infrastructure_ManageInfrastructure);
 
             var privobexAgentsVersion = typeof(AgentEndpoint).Assembly.GetName().Version;
             Environments_GetEnvironmentsAndServers info;
@@ -226,7 +226,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
                     var configurationXml = XElement.Parse(s.server.Agent_Configuration);
                     var typeName = configurationXml.Name.LocalName + "," + (string)configurationXml.Attribute("Assembly");
                     var type = Type.GetType(typeName, true);
-                    agentName = ReflectionExtensions.GetCustomAttribute<DisplayNameAttribute>(type).DisplayName;
+                    agentName = System.Reflection.CustomAttributeExtensions.GetCustomAttribute<DisplayNameAttribute>(type).DisplayName;
                     if (agentName.EndsWith(" Agent", StringComparison.OrdinalIgnoreCase))
                     {
                         agentName = agentName.Substring(0, agentName.Length - " Agent".Length);
@@ -266,7 +266,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
                             {
                                 Class = "SmallDeleteButton",
                                 Href = DeleteServerPage.BuildUrl(s.server.Server_Id),
-                                Visible = Privobex.BuildMaster.Web.Security.WebUserContext.CanPerformTask(Privobex.Security.BuildMasterSecuredTask._ManageServers) && !Privobex.BuildMaster.BuildMasterConfig.InfrastructureSync.Enabled
+                                Visible = Privobex.BuildMaster.Web.Security.WebUserContext.CanPerformTask(Privobex.Security.BuildMasterSecuredTask.Infrastructure_ManageInfrastructure) && !Privobex.BuildMaster.BuildMasterConfig.InfrastructureSync.Enabled
                             }
                         )
                     )

@@ -13,7 +13,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers;
 
 [PageTitle("Docker Engine Information")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Servers_Servers)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
 [CanonicalUrl("/administration/environments/servers/docker-host")]
 [ModalPage]
 internal sealed class ViewDockerHostPage : BuildMasterSimplePage

@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines.Gates;
 [ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
 [CanonicalUrl("/pipelines/edit-automated-checks/issues")]
 [PageTitle("Edit Automated Checks For Issues")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManagePipelines)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 internal sealed class EditAutomatedChecksIssuesPage : AutomatedChecksPageBase
 {
     public static string BuildUrl(RaftItemId pipelineId, string stageName)

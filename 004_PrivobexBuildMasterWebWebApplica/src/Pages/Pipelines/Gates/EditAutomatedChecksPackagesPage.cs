@@ -17,7 +17,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines.Gates;
 [ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
 [CanonicalUrl("/pipelines/edit-automated-checks/packages")]
 [PageTitle("Edit Automated Checks For Package & Dependency Issues")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManagePipelines)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 internal sealed class EditAutomatedChecksPackagesPage : AutomatedChecksPageBase
 {
     public static string BuildUrl(RaftItemId pipelineId, string stageName)

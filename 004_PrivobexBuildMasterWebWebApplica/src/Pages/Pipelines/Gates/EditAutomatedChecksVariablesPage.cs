@@ -16,7 +16,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines.Gates;
 [ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
 [CanonicalUrl("/pipelines/edit-automated-checks/variables")]
 [PageTitle("Edit Automated Checks For Issues")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManagePipelines)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 internal sealed class EditAutomatedChecksVariablesPage : AutomatedChecksPageBase
 {
     public static string BuildUrl(RaftItemId pipelineId, string stageName)

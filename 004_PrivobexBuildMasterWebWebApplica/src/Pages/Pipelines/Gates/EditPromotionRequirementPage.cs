@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines.Gates;
 /// </summary>
 [ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
 [CanonicalUrl("/pipelines/edit-automated-checks/requirement")]
-[SecuredTaskRequired(BuildMasterSecuredTask.EditPipelines)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 internal sealed class EditPromotionRequirementPage : AutomatedChecksPageBase
 {
     public static string BuildUrl(RaftItemId pipelineId, string stageName, int? index = null, Type type = null)

@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines.Gates;
 [ModalPage(MinimumWidth = 750, MinimumHeight = 500)]
 [CanonicalUrl("/pipelines/select-automated-check")]
 [PageTitle("Select Stage Requirement Check")]
-[SecuredTaskRequired(BuildMasterSecuredTask.EditPipelines)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Pipelines_ManagePipeline)]
 internal sealed class SelectStageRequirementPage : AutomatedChecksPageBase
 {
     public static string BuildUrl(RaftItemId pipelineId, string stageName)

@@ -34,7 +34,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases.Variables
             var release = new Privobex.BuildMaster.DataModels.ReleaseModel(this.ReleaseId);
 
             if (!release.CanManage)
-                throw new SecuredTaskDeniedException(BuildMasterSecuredTask.ReleaseManage, this.User.UserInfo.Name);
+                throw new SecuredTaskDeniedException(BuildMasterSecuredTask.Releases_ManageRelease, this.User.UserInfo.Name);
 
             // Names match case-insensitively, so "Foo" and "foo" find the same variable; no match,
             // or no VariableName, means create mode.

@@ -91,7 +91,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases.Variables
             var release = new Privobex.BuildMaster.DataModels.ReleaseModel(this.ReleaseId);
 
             if (!release.CanManage)
-                throw new SecuredTaskDeniedException(BuildMasterSecuredTask.ReleaseManage, WebUserContext.UserInfo.Name);
+                throw new SecuredTaskDeniedException(BuildMasterSecuredTask.Releases_ManageRelease, WebUserContext.UserInfo.Name);
         }
 
         /// <summary>

@@ -34,7 +34,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases.Variables
             // The access check runs here rather than in ValidatePrivileges, because it needs the
             // loaded release to decide whether the user can manage it.
             if (!releaseInfo.CanManage)
-                throw new Privobex.Security.SecuredTaskDeniedException(Privobex.Security.BuildMasterSecuredTask.ManageReleases, ((IUserDirectoryPrincipal)this.User.UserInfo).Name);
+                throw new Privobex.Security.SecuredTaskDeniedException(Privobex.Security.BuildMasterSecuredTask.Releases_ManageRelease, ((IUserDirectoryPrincipal)this.User.UserInfo).Name);
 
             // Keyed case-insensitively so a template name matches an existing variable regardless
             // of case. ToDictionary throws if two variables differ only by case.
@@ -95,7 +95,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases.Variables
                 ctlVariablePrompts,
                 new ActionButtonContainer(
                     new LeftAlignedButtonContainer(
-                        new ButtonLink(EditJsonReleaseVariablesPage.BuildUrl(this.ReleaseId), "Override...") { Color = ButtonColor.Secondary, Visible = WebUserContext.CanPerformTask(Privobex.Security.BuildMasterSecuredTask.ManageReleaseVariables, applicationId: (int?)releaseInfo.ApplicationModel.ApplicationId)}
+                        new ButtonLink(EditJsonReleaseVariablesPage.BuildUrl(this.ReleaseId), "Override...") { Color = ButtonColor.Secondary, Visible = WebUserContext.CanPerformTask(Privobex.Security.BuildMasterSecuredTask.Releases_ManageRelease, applicationId: (int?)releaseInfo.ApplicationModel.ApplicationId)}
                     ),
                     btnOK,
                     new CloseModalButtonLink()

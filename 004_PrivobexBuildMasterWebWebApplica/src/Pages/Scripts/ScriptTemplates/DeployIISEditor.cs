@@ -334,7 +334,7 @@ internal sealed class DeployIISEditor : ScriptTemplateEditor
         {
             yield return Action("Deploy-ConfigFile",
               ("ConfigFileName", this.ddlBmConfigFile.SelectedValue),
-              ("Instance", NullIf(this.txtBmConfigInstance.Value, String.Empty) ?? "$PipelineStageName"),
+              ("Instance", AH.NullIf(this.txtBmConfigInstance.Value, String.Empty) ?? "$PipelineStageName"),
               ("To", IO.PathEx.Combine(this.txtDeployToPath.Value, this.txtBmConfigDeployPath.Value ?? string.Empty))
             );
         }

@@ -67,7 +67,7 @@ public sealed partial class VariableValueRendererFactory
 
         // This fallback HTML-encodes the unprocessed text. Dictionary values reach it only when a
         // renderer for the name exists and has thrown.
-        return new LiteralHtml(variable.UnprocessedValue, encode: true);
+        return new LiteralHtml(variable.UnprocessedValue, isEncoded: true);
     }
     public ISimpleControl CreateRenderer(ReleaseVariables variable) => this.CreateRenderer(new BuildMasterVariable(variable));
     public ISimpleControl CreateRenderer(BuildVariables variable) => this.CreateRenderer(new BuildMasterVariable(variable));

@@ -18,7 +18,7 @@ namespace Privobex.Web.Controls
 
             // Character: iconValue is a CSS class. Image: it is an image source. Otherwise: it is
             // the icon's text content.
-            if (type == LinkBoxIconType.Character)
+            if (type == LinkBoxIconType.Class)
                 this.Controls.Add(new Div() { Class = "character-icon "+iconValue });
             else if (type == LinkBoxIconType.Image)
                 this.Controls.Add(new Img(iconValue) { Class = "character-icon" });

@@ -91,7 +91,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
             StandardApiHandler.EnsureMethod(context, "POST");
 
             (var a, var groupId, var cfg) = ParseApplicationInfo(context.Request);
-            WebUserContext.ValidatePrivileges(BuildMasterPrivileges.EditApplication, groupId);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, groupId);
 
             var appId = (await DB.Applications_CreateApplicationAsync(
                 a.Name,
@@ -130,7 +130,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
             if (existingToApp != null)
                 throw new HttpException(400, "Application " + a.Name + " already exists.");
 
-            WebUserContext.ValidatePrivileges(BuildMasterPrivileges.EditApplication, fromApp.ApplicationGroup_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, fromApp.ApplicationGroup_Id);
 
             var execution = new CloneApplicationExecution
             {
@@ -171,7 +171,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
             StandardApiHandler.EnsureMethod(context, "POST");
             // Import checks the privilege with no group argument because the application does not
             // exist yet. Clone, by contrast, checks against the source application's group.
-            WebUserContext.ValidatePrivileges(BuildMasterPrivileges.EditApplication);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication);
 
             var a = ParseImportApplication(context.Request);
             if (string.IsNullOrEmpty(a.PackageSource))
@@ -240,7 +240,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
 
             // The privilege is checked against the existing application, so update can also move
             // the application into a group the caller has no edit rights on.
-            WebUserContext.ValidatePrivileges(BuildMasterPrivileges.EditApplication, existingApp.Application_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, existingApp.Application_Id);
 
             var groupId = ParseApplicationGroup(a);
             // The existing configuration is taken as the base, and only properties the client sent
@@ -282,7 +282,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
                 throw new HttpException(400, "Missing required \"application\" parameter.");
 
             var appId = (await GetApplicationAsync(nameOrId)).Application_Id;
-            WebUserContext.ValidatePrivileges(BuildMasterPrivileges.EditApplication, appId);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, appId);
             // The purge uses its own context with an explicit 1000 timeout, not the default used
             // by the other calls.
             using (var db = new DB.Context { Timeout = 1000 })
@@ -303,7 +303,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
                 // Only active applications are listed, and then only those the current user can
                 // view. An empty result still writes "[]".
                 var apps = await DB.Applications_GetApplicationsAsync(active_Indicator: YNIndicator.Yes);
-                foreach (var a in apps.Where(a => WebUserContext.CanPerformTask(BuildMasterPrivileges.ViewApplication, null, a.Application_Id)))
+                foreach (var a in apps.Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ViewApplication, null, a.Application_Id)))
                     serializer.Serialize(writer, new ApplicationInfo(a));
 
                 writer.WriteEndArray();

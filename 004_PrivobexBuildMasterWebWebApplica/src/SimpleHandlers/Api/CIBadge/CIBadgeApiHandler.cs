@@ -111,7 +111,7 @@ internal sealed partial class CIBadgeApiHandler : BuildMasterApiKeySecuredHandle
 
         // this is fundamentally hard because there is no enterprise construct; you can have two apps with the same name...
 
-        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ViewApplications, null, appId);
+        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ViewApplication, null, appId);
 
         string? releaseNumber = null;
         // $ReleaseNumber is only used when an application was given, and $BuildNumber only when a

@@ -60,7 +60,7 @@ internal sealed partial class InfrastructureApiHandler : BuildMasterApiKeySecure
         // Impersonation must come before the privilege check, because ValidatePrivileges tests the
         // current web user, which this call sets from the key.
         HandleUserImpersonation(context, apiKey.Key);
-        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageInfrastructure);
+        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure);
 
         // All changes go through one transaction, and CommitTransaction is reached only when no
         // exception was thrown. Any 4xx raised along the way therefore leaves the transaction

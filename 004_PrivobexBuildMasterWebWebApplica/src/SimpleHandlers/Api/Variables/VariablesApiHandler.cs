@@ -135,11 +135,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Variables
 
         /// <summary>
         /// Global scope means all five scope ids are null. Every method, including GET, requires
-        /// ManageGlobalVariables.
+        /// Variables_ManageGlobalVariables.
         /// </summary>
         private async Task ProcessGlobalAsync(string httpMethod, Stream input, LoggedResponseStream output, string variableName)
         {
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageGlobalVariables, null, null, null, null);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Variables_ManageGlobalVariables, null, null, null, null);
 
             if (httpMethod == "GET")
             {
@@ -268,7 +268,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Variables
         /// </summary>
         private async Task ProcessScopedAllAsync(string httpMethod, Stream input, LoggedResponseStream output)
         {
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageGlobalVariables, null, null, null, null);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Variables_ManageGlobalVariables, null, null, null, null);
             if (httpMethod == "GET")
             {
                 using (var db = new DB.Context())
@@ -387,7 +387,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Variables
         /// </summary>
         private async Task ProcessScopedSingleAsync(string httpMethod, Stream input, LoggedResponseStream output)
         {
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageGlobalVariables, null, null, null, null);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Variables_ManageGlobalVariables, null, null, null, null);
             if (httpMethod == "POST" || httpMethod == "PUT")
             {
                 using (var reader = new StreamReader(input, UTF8Encoding, true, 1024, true))
@@ -460,7 +460,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Variables
                     serverId = db.Servers_GetServers(true).FirstOrDefault(s => string.Equals(s.Server_Name, entityName, StringComparison.OrdinalIgnoreCase))?.Server_Id;
                     // Privileges are checked before the not-found test. An unknown name is checked
                     // with a null server id, and a 403 from that check wins over the 404.
-                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageInfrastructure, null, null, null, serverId);
+                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, null, null, null, serverId);
                     if (!serverId.HasValue)
                         throw new HttpException(404, "The specified server was not found.");
                 }
@@ -469,14 +469,14 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Variables
                     roleId = db.ServerRoles_GetServerRoles().FirstOrDefault(r => string.Equals(r.ServerRole_Name, entityName, StringComparison.OrdinalIgnoreCase))?.ServerRole_Id;
                     // Roles are checked without a role-specific id, so only the general
                     // infrastructure privilege applies.
-                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageInfrastructure, null, null, null, null);
+                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, null, null, null, null);
                     if (!roleId.HasValue)
                         throw new HttpException(404, "The specified role was not found.");
                 }
                 else if (string.Equals(entityType, "environment", StringComparison.OrdinalIgnoreCase))
                 {
                     environmentId = db.Environments_GetEnvironments().FirstOrDefault(e => string.Equals(e.Environment_Name, entityName, StringComparison.OrdinalIgnoreCase))?.Environment_Id;
-                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageInfrastructure, null, null, environmentId, null);
+                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, null, null, environmentId, null);
                     if (!environmentId.HasValue)
                         throw new HttpException(404, "The specified environment was not found.");
                 }
@@ -485,7 +485,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Variables
                     // Applications are looked up through ApplicationCache rather than the open db
                     // context.
                     applicationId = ApplicationCache.GetApplication(entityName)?.Application_Id;
-                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageApplication, null, applicationId, null, null);
+                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, null, applicationId, null, null);
                     if (!applicationId.HasValue)
                         throw new HttpException(404, "The specified application was not found.");
                 }
@@ -493,8 +493,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Variables
                 {
                     applicationGroupId = db.ApplicationGroups_GetApplicationGroups().FirstOrDefault(g => string.Equals(g.ApplicationGroup_Name, entityName, StringComparison.OrdinalIgnoreCase))?.ApplicationGroup_Id;
                     // An application group is checked as the first scope argument of
-                    // ManageApplication.
-                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageApplication, applicationGroupId, null, null, null);
+                    // Applications_ManageApplication.
+                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, applicationGroupId, null, null, null);
                     if (!applicationGroupId.HasValue)
                         throw new HttpException(404, "The specified application group was not found.");
                 }
@@ -616,7 +616,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Variables
                 var applicationId = ApplicationCache.GetApplication(applicationName)?.Application_Id;
                 // Privileges are checked before the 404 test, so an unknown application is checked
                 // with a null id.
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageApplication, null, applicationId, null, null);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, null, applicationId, null, null);
                 if (!applicationId.HasValue)
                     throw new HttpException(404, "The specified application was not found.");
 
@@ -706,7 +706,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Variables
                 db.BeginTransaction();
 
                 var applicationId = ApplicationCache.GetApplication(applicationName)?.Application_Id;
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageApplication, null, applicationId, null, null);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, null, applicationId, null, null);
                 if (!applicationId.HasValue)
                     throw new HttpException(404, "The specified application was not found.");
 

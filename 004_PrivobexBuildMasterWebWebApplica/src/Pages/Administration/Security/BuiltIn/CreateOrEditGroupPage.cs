@@ -17,7 +17,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
 {
     [ModalPage]
     [CanonicalUrl("/administration/security/built-in/edit-group")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageUsers)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
     internal sealed class CreateOrEditGroupPage : BuildMasterSimplePage
     {
         public static string BuildUrl(string groupName = null) => HttpArgumentProvider.BuildUrl<CreateOrEditGroupPage>(Arg("GroupName", groupName));

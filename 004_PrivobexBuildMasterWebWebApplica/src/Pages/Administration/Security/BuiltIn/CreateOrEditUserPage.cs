@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
 {
     [ModalPage]
     [CanonicalUrl("/administration/security/built-in/create-user")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageUsers)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
     internal class CreateOrEditUserPage : BuildMasterSimplePage
     {
         public static string BuildUrl(string username = null) => HttpArgumentProvider.BuildUrl<CreateOrEditUserPage>(Arg("UserName", username));

@@ -16,7 +16,7 @@ using Privobex.Web.Security;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.BuiltIn;
 
-[ModalPage, SecuredTaskRequired(BuildMasterSecuredTask.ManageUserDirectories), PageTitle("Disable Built-in User Sign-On"), CanonicalUrl("/administration/security/disable-builtin-users")]
+[ModalPage, SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity), PageTitle("Disable Built-in User Sign-On"), CanonicalUrl("/administration/security/disable-builtin-users")]
 internal sealed class DisableBuiltInUsersPage : BuildMasterSimplePage
 {
     public static string BuildUrl() => HttpArgs.HttpArgumentProvider.BuildUrl<DisableBuiltInUsersPage>();
@@ -78,7 +78,7 @@ internal sealed class DisableBuiltInUsersPage : BuildMasterSimplePage
                 return;
             }
 
-            if (!new TaskChecker().CanPerformTask(user, BuildMasterSecuredTask.ManageUserDirectories))
+            if (!new TaskChecker().CanPerformTask(user, BuildMasterSecuredTask.Admin_ManageSecurity))
             {
                 // The role is matched by name, ignoring case. If no such role exists, nothing is
                 // granted and the check below reports the failure.
@@ -93,11 +93,11 @@ internal sealed class DisableBuiltInUsersPage : BuildMasterSimplePage
             // Checked again because the grant above may not have happened: no role named
             // "Administer" may exist, or the privilege may still not carry the task. Disabling
             // without this check could leave no account able to manage user directories.
-            if (!new TaskChecker().CanPerformTask(user, BuildMasterSecuredTask.ManageUserDirectories))
+            if (!new TaskChecker().CanPerformTask(user, BuildMasterSecuredTask.Admin_ManageSecurity))
             {
                 ctlErrorBox.Visible = true;
                 ctlErrorBox.Controls.Add(
-                    new P($"User {user.Name} does not have permission to perform the {BuildMasterSecuredTask.ManageUserDirectories} task attribute, and the \"Administer\" task could not be automatically assigned."),
+                    new P($"User {user.Name} does not have permission to perform the {BuildMasterSecuredTask.Admin_ManageSecurity} task attribute, and the \"Administer\" task could not be automatically assigned."),
                     new P(["Before disabling Built-in User Sign-on, you'll need ", new A(TasksPage.BuildUrl(), "assign privileges") { Target = "_top" }, "."])
                 );
                 return;

@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
     /// </summary>
     [PageTitle("Configure SAML Authentication")]
     [ModalPage(Width = 720, Height = 600)]
-    [SecuredTaskRequired(BuildMasterSecuredTask.LimitedAdmin)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
     [CanonicalUrl("/administration/security/external/configure-saml-authentication")]
     internal sealed class ConfigureSamlAuthenticationPage : BuildMasterSimplePage
     {

@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
 
 [PageTitle("Configure Entra ID (Azure AD) Authentication")]
 [CanonicalUrl("/administration/security/external/configure-saml-azure-ad")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageSecurity)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
 [ModalPage(Width = 720, Height = 600)]
 internal sealed class ConfigureSamlAzureAdAuthenticationPage : BuildMasterSimplePage
 {

@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
 	[CanonicalUrl("/administration/security/external/configure-saml-ping-id")]
 	[ModalPage (Width = 720, Height = 600)]
 	[PageTitle("Configure PingID Authentication")]
-	[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.ManageSecurity)]
+	[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Admin_ManageSecurity)]
 
 	internal sealed class ConfigureSamlPingIdAuthenticationPage : BuildMasterSimplePage
 	{

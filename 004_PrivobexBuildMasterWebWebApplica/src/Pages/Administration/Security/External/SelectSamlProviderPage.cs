@@ -13,7 +13,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
 	[CanonicalUrl("/administration/security/select-saml-provider")]
 	[ModalPage]
 	[PageTitle("Choose SAML Provider")]
-	[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.ManageSecurity)]
+	[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Admin_ManageSecurity)]
 	internal sealed class SelectSamlProviderPage : BuildMasterSimplePage
 	{
 

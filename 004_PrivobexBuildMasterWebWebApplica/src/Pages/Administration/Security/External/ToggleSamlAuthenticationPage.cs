@@ -17,7 +17,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
 [CanonicalUrl("/administration/security/toggle-saml-authentication")]
 [ModalPage (Height = 250)]
 [PageTitle("Enable Integrated Authentication")]
-[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.ManageSecurity)]
+[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Admin_ManageSecurity)]
 internal sealed class ToggleSamlAuthenticationPage : BuildMasterSimplePage
 {
 

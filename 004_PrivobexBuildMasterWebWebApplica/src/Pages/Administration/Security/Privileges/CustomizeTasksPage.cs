@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
 /// </summary>
 [CanonicalUrl("/administration/security/customize-tasks")]
 [PageTitle("Customize Tasks")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageSecurity)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
 internal sealed class CustomizeTasksPage : BuildMasterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<CustomizeTasksPage>();

@@ -16,7 +16,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
 
 [CanonicalUrl("/administration/security/roles/delete")]
 [ModalPage(MinimumWidth = 640, MinimumHeight = 200)]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageSecurity)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
 internal sealed class DeleteRolePage : BuildMasterSimplePage
 {
     [QueryStringArgument]

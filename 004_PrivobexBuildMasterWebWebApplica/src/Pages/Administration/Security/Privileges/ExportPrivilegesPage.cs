@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
 [CanonicalUrl("/administration/security/privileges/export")]
 [PageTitle("Export Privileges and Restrictions")]
 [ModalPage]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageSecurity)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
 internal sealed class ExportPrivilegesPage : BuildMasterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ExportPrivilegesPage>();
@@ -53,7 +53,7 @@ internal sealed class ExportPrivilegesPage : BuildMasterSimplePage
     /// loading the page.
     /// </summary>
     [AjaxMethod]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageSecurity)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
     private static async Task DownloadPrivilegesAsync(AhHttpContext context)
     {
         using var buffer = new MemoryStream();

@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
 [CanonicalUrl("/administration/security/privileges/import")]
 [PageTitle("Import Tasks and Permissions")]
 [ModalPage]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageSecurity)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
 internal sealed class ImportPrivilegesPage : BuildMasterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ImportPrivilegesPage>();

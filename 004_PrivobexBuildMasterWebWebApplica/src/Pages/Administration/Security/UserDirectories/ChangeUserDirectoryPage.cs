@@ -18,7 +18,7 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.UserDirectories
 {
-    [SecuredTaskRequired(BuildMasterSecuredTask.SecureAdministration)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
     [ModalPage]
     [CanonicalUrl("/administration/security/change-directory")]
     internal sealed class ChangeUserDirectoryPage : BuildMasterSimplePage
@@ -113,13 +113,13 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
                     }
 
                     var checker = TaskChecker.Create(this.DirectoryId);
-                    // Requires a system-wide SecureAdministration grant (all scopes null) in the
+                    // Requires a system-wide Admin_ManageSecurity grant (all scopes null) in the
                     // new directory's privileges; a value of zero or less means no grant, so the
                     // switch cannot lock out every administrator.
-                    if (checker.FindPrivilege(user, new ScopedTask(BuildMasterSecuredTask.SecureAdministration, null, null, null)) <= 0)
+                    if (checker.FindPrivilege(user, new ScopedTask(BuildMasterSecuredTask.Admin_ManageSecurity, null, null, null)) <= 0)
                     {
                         ctlErrorBox.Visible = true;
-                        ctlErrorBox.Controls.Add(new LiteralHtml($"User {user.Name} does not have permission to perform the the {BuildMasterSecuredTask.SecureAdministration} task.", true));
+                        ctlErrorBox.Controls.Add(new LiteralHtml($"User {user.Name} does not have permission to perform the the {BuildMasterSecuredTask.Admin_ManageSecurity} task.", true));
                         return;
                     }
 
@@ -138,7 +138,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
 
             this.MainContent.Add(
                 InfoBox.Warning(
-                    new P("When you change user directories, you will no longer be able to sign in using the current directory (", selectedInfo.UserDirectory_Name, "). Provide credentials for an account in the new directory that has the " + BuildMasterSecuredTask.SecureAdministration.ToString() + " task to proceed."),
+                    new P("When you change user directories, you will no longer be able to sign in using the current directory (", selectedInfo.UserDirectory_Name, "). Provide credentials for an account in the new directory that has the " + BuildMasterSecuredTask.Admin_ManageSecurity.ToString() + " task to proceed."),
                     new P(
                         "To configure privileges for this directory, go to the ",
                         new A(TasksPage.BuildUrl(this.DirectoryId), "assign privileges") { Target = "_top" },

@@ -18,7 +18,7 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.UserDirectories;
 
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageUserDirectories)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
 [ModalPage(MinimumWidth = 700, MinimumHeight = 600)]
 [PageTitle("Configure User Directory")]
 [CanonicalUrl("/administration/security/directories/edit")]

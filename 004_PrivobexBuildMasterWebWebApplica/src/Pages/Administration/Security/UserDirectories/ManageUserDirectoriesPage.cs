@@ -26,7 +26,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
 
 [CanonicalUrl("/administration/security/manage-directories")]
 [PageTitle(PageTitle)]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageGlobalSecurity)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
 internal sealed class ManageUserDirectoriesPage : SecurityPageBase
 {
     public const string PageTitle = "Domains / User Directories";
@@ -140,7 +140,7 @@ internal sealed class ManageUserDirectoriesPage : SecurityPageBase
         // The anonymous user is checked for the same task this page requires, so the warning means
         // anyone could reach this page without signing in.
         var anonymousSecurityRisk = new TaskChecker()
-            .CanPerformTask(UserDirectory.AnonymousUser, BuildMasterSecuredTask.ManageGlobalSecurity);
+            .CanPerformTask(UserDirectory.AnonymousUser, BuildMasterSecuredTask.Admin_ManageSecurity);
 
         mainContent.Add(
             new ContentContainer(

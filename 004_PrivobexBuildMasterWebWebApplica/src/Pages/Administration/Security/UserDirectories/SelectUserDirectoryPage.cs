@@ -13,7 +13,7 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.UserDirectories
 {
-    [SecuredTaskRequired(BuildMasterSecuredTask.SecureAdministration)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
     [PageTitle("Change User Directory")]
     [ModalPage(MinimumWidth = 640, MinimumHeight = 350)]
     [CanonicalUrl("/administration/security/select-directory")]

@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
 {
     [ModalPage(Width = 600, Height = 450)]
     [CanonicalUrl("/administration/security/users/delete-user")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManusersprivilegesAssignUserstogroups)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
     internal sealed class DeleteUserPage : BuildMasterSimplePage
     {
         [QueryStringArgument]

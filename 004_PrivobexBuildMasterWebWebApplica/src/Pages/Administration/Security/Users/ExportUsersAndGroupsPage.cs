@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
     [ModalPage]
     [PageTitle("Export Users And Groups")]
     [CanonicalUrl("/administration/security/users/export")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManusersprivilegesAssignUserstogroups)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
     internal sealed class ExportUsersAndGroupsPage : BuildMasterSimplePage
     {
         [QueryStringArgument(IsOptional = true)]
@@ -56,7 +56,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
             );
         }
 
-        [AjaxMethod, SecuredTaskRequired(BuildMasterSecuredTask.ManusersprivilegesAssignUserstogroups)]
+        [AjaxMethod, SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
         private static async Task DownloadUsersAndGroupsAsync(AhHttpContext context)
         {
             using (var buffer = new MemoryStream())

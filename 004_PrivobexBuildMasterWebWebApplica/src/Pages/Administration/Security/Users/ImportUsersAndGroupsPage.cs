@@ -27,7 +27,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
     [ModalPage]
     [PageTitle("Import Users And Groups")]
     [CanonicalUrl("/administration/security/users/import")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManusersprivilegesAssignUserstogroups)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity)]
     internal sealed class ImportUsersAndGroupsPage : BuildMasterSimplePage
     {
         public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ImportUsersAndGroupsPage>();

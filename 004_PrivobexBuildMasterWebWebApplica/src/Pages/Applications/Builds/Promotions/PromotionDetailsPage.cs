@@ -19,7 +19,7 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Builds.Promotions
 {
-    [ModalPage(MinimumHeight = 550, MinimumWidth = 700), CanonicalUrl("/builds/promotion"), SecuredTaskRequired(BuildMasterSecuredTask.BuildViewDetails)]
+    [ModalPage(MinimumHeight = 550, MinimumWidth = 700), CanonicalUrl("/builds/promotion"), SecuredTaskRequired(BuildMasterSecuredTask.Builds_ViewBuild)]
     internal sealed class PromotionDetailsPage : BuildMasterSimplePage, IPrivilegesValidator
     {
         /// <summary>
@@ -183,7 +183,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Builds.Prom
                             {
                                 Target = "_top"
                             }
-                            .ToSecuredLink(BuildMasterSecuredTask.ExecutionView, appId, null, x.EnvironmentId, excludeFullControl: true),
+                            .ToSecuredLink(BuildMasterSecuredTask.Executions_ViewExecution, appId, null, x.EnvironmentId, excludeFullControl: true),
                             CreateExecutionStatusBlock(x.RunState, x.Status)
                         ))
                     ) { Visible = executions.Count > 0 }
@@ -238,7 +238,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Builds.Prom
             foreach (int environmentId in environmentIds)
             {
                 UserContext.Current.ValidatePrivileges(
-                    BuildMasterSecuredTask.ExecutionIssue,
+                    BuildMasterSecuredTask.Executions_ViewExecution,
                     this.promotion.Application_Id,
                     null,
                     environmentId
@@ -251,7 +251,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Builds.Prom
             if (environmentIds.Count == 0)
             {
                 UserContext.Current.ValidatePrivileges(
-                    BuildMasterSecuredTask.ExecutionIssue,
+                    BuildMasterSecuredTask.Executions_ViewExecution,
                     this.promotion.Application_Id,
                     null,
                     null

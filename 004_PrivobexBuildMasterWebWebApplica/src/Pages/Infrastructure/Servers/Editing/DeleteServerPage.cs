@@ -16,7 +16,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers.E
 [LicenseNotRequired]
 [PageTitle("Delete Server")]
 [CanonicalUrl("/servers/delete")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Servers_Servers)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
 internal sealed class DeleteServerPage : EditServerPageBase
 {
     public static string BuildUrl(int? serverId) => HttpArgumentProvider.BuildUrl<DeleteServerPage>(Arg("ServerId", serverId));

@@ -12,7 +12,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers.E
 
 [CanonicalUrl("/servers/edit/local")]
 [ModalPage]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageServers)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
 internal sealed class EditLocalAgentPage : EditAgentPageBase<LocalAgent>
 {
     public static string BuildUrl(int? serverId) => HttpArgumentProvider.BuildUrl<EditLocalAgentPage>(Arg("ServerId", serverId));

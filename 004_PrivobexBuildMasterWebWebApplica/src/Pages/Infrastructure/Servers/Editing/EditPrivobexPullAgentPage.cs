@@ -16,7 +16,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers.E
 
 [CanonicalUrl("/servers/edit/privobex-pull")]
 [ModalPage(MinimumWidth = 640, MinimumHeight = 450)]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageServers)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
 internal sealed class EditPrivobexPullAgentPage : EditAgentPageBase<PullTcpAgent>
 {
     public static string BuildUrl(int? serverId) => HttpArgumentProvider.BuildUrl<EditPrivobexPullAgentPage>(Arg("ServerId", serverId));

@@ -16,7 +16,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers.E
 
 [CanonicalUrl("/servers/edit/privobex-push")]
 [ModalPage]
-[SecuredTaskRequired(BuildMasterSecuredTask.ManageServers)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
 internal sealed class EditPrivobexPushAgentPage : EditAgentPageBase<TcpAgent>
 {
     public static string BuildUrl(int? serverId) => HttpArgumentProvider.BuildUrl<EditPrivobexPushAgentPage>(Arg("ServerId", serverId));

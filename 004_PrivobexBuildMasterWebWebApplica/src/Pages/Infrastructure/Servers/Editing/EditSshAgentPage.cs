@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers.E
 /// </summary>
 [CanonicalUrl("/servers/edit/ssh")]
 [ModalPage]
-[SecuredTaskRequired(BuildMasterSecuredTask.Servers_Add)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
 internal sealed class EditSshAgentPage : EditAgentPageBase<SshAgent>
 {
     public static string BuildUrl(int? serverId)

@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers.E
 [PageTitle("Select Agent/Communication Type")]
 [CanonicalUrl("/servers/select-agent")]
 [ModalPage(MinimumWidth = 640, MinimumHeight = 575)]
-[SecuredTaskRequired(BuildMasterSecuredTask.Servers_Add)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure)]
 internal sealed class SelectAgentTypePage : BuildMasterSimplePage
 {
     [QueryStringArgument(IsOptional = true)]

@@ -89,7 +89,7 @@ namespace Privobex.BuildMaster.Web.Controls
 
             // The create option is shown only to users who may manage releases in this
             // application.
-            if (this.ShowCreateOption && WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageRelease, applicationId: this.ApplicationId))
+            if (this.ShowCreateOption && WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: this.ApplicationId))
             {
                 var request = AhHttpContext.Current.Request;
                 var item = new SelectListItem("Create...", "create");

@@ -85,7 +85,7 @@ namespace Privobex.BuildMaster.Web.Handlers
             var execution = DB.Executions_GetExecution(output.Execution_Id);
             // The permission check comes after loading, so a missing output throws before access
             // is checked.
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ViewBuildReport, applicationId: execution.Application_Id, environmentId: execution.Environment_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Builds_ViewBuild, applicationId: execution.Application_Id, environmentId: execution.Environment_Id);
 
             // T is plain text, H is HTML, Z is a zip of pages; any other code throws.
             switch (output.OutputType_Code)

@@ -31,7 +31,7 @@ namespace Privobex.BuildMaster.WebApplication.Controls
         /// </summary>
         private static bool ShowAdminBadge()
         {
-            return WebUserContext.CanPerformTask(BuildMasterSecuredTask.ManageServerConfiguration)
+            return WebUserContext.CanPerformTask(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)
                 && DB.Notifications_GetNotifications(1, false).Count > 0;
         }
     }

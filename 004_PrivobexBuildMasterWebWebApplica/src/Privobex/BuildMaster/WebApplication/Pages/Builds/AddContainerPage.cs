@@ -33,7 +33,7 @@ internal sealed class AddContainerPage : BuildMasterSimplePage, IPrivilegesValid
         // The check runs before the null check on the build, so a missing build is tested with no
         // application scope. If the user is denied, the modal closes without revealing whether the
         // build exists.
-        if (!UserContext.Current.CanPerformTask(BuildMasterSecuredTask.AssignBuildContainers, applicationId: build.Build?.Application_Id))
+        if (!UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Builds_ManageBuild, applicationId: build.Build?.Application_Id))
         {
             this.CloseModalWindow();
             return;

@@ -43,7 +43,7 @@ internal sealed class AddPackagePage : BuildMasterSimplePage, IPrivilegesValidat
         var context = new BuildModel(this.BuildId);
         // The privilege check runs before the null check, so a missing build is tested with a null
         // application id and the modal closes without a 404 when that check fails.
-        if (!UserContext.Current.CanPerformTask(BuildMasterSecuredTask.ApplicationOps_Execute, applicationId: context.Build?.Application_Id))
+        if (!UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Builds_ManageBuild, applicationId: context.Build?.Application_Id))
         {
             this.CloseModalWindow(true);
             return;

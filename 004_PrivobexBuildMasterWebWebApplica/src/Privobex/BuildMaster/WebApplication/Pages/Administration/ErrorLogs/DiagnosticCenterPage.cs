@@ -24,7 +24,7 @@ namespace Privobex.BuildMaster.WebApplication.Pages.Administration.ErrorLogs;
 [AlternateUrl("/administration/error-log", CopyQueryString = true, RedirectType = RedirectType.Permanent)]
 [CanonicalUrl("/administration/logs")]
 [PageTitle("Diagnostic Center")]
-[SecuredTaskRequired(BuildMasterSecuredTask.ViewDiagnosticCenter)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class DiagnosticCenterPage : BuildMasterSimplePage
 {
     /// <summary>
@@ -75,7 +75,7 @@ internal sealed class DiagnosticCenterPage : BuildMasterSimplePage
         // list nothing.
         var ddlMinimumSeverity = new Select(
             new Option("Debug", ((int)MessageLevel.Debug).ToString()) { Visible = BuildMasterConfig.Diagnostics.MinimumLogLevel <= (int)MessageLevel.Debug },
-            new Option("Information", ((int)MessageLevel.Info).ToString()) { Visible = BuildMasterConfig.Diagnostics.MinimumLogLevel <= (int)MessageLevel.Info },
+            new Option("Information", ((int)MessageLevel.Information).ToString()) { Visible = BuildMasterConfig.Diagnostics.MinimumLogLevel <= (int)MessageLevel.Information },
             new Option("Warning", ((int)MessageLevel.Warning).ToString()) { Visible = BuildMasterConfig.Diagnostics.MinimumLogLevel <= (int)MessageLevel.Warning },
             new Option("Error", ((int)MessageLevel.Error).ToString()) { Visible = BuildMasterConfig.Diagnostics.MinimumLogLevel <= (int)MessageLevel.Error }
         )
@@ -177,7 +177,7 @@ internal sealed class DiagnosticCenterPage : BuildMasterSimplePage
     /// </summary>
     internal static InfoBlockType GetInfoBlockType(int messageLevel) => (MessageLevel)messageLevel switch
     {
-        MessageLevel.Info => InfoBlockType.Information,
+        MessageLevel.Information => InfoBlockType.Information,
         MessageLevel.Warning => InfoBlockType.Warning,
         MessageLevel.Error => InfoBlockType.Error,
         _ => InfoBlockType.None
@@ -188,7 +188,7 @@ internal sealed class DiagnosticCenterPage : BuildMasterSimplePage
     /// needs only view permission.
     /// </summary>
     [AjaxMethod]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ViewDiagnosticCenter)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     private static void DeleteLogMessage(int id)
     {
         DB.LogMessages_DeleteMessages(id);
@@ -198,7 +198,7 @@ internal sealed class DiagnosticCenterPage : BuildMasterSimplePage
     /// Deletes every logged message, including those hidden by the current filters.
     /// </summary>
     [AjaxMethod]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ViewDiagnosticCenter)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     private static void DeleteAllMessages()
     {
         DB.LogMessages_DeleteMessages();
@@ -209,7 +209,7 @@ internal sealed class DiagnosticCenterPage : BuildMasterSimplePage
     /// </summary>
     [CanonicalUrl("/administration/fake-error")]
     [PageTitle("Fake Error Page")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ViewDiagnosticCenter)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     internal sealed class FakeErrorPage : BuildMasterSimplePage
     {
         public static string BuildUrl() => BuildUrlBase<FakeErrorPage>();

@@ -2,7 +2,7 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web;
 using Privobex.BuildMaster.Web.WebApplication.Pages;
 using Privobex.Diagnostics;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.WebApplication.Pages.Administration.ErrorLogs
     /// read logged errors even without a valid license.
     /// </summary>
     [CanonicalUrl("/administration/error-log/entry")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageServerConfiguration)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     [PageTitle("View Message")]
     [ModalPage]
     [LicenseNotRequired]
