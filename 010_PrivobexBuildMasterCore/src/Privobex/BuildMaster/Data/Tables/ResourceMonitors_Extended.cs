@@ -17,5 +17,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public DateTime? LastRun_Date { get; set; }
         public string LastRunErrorMessage_Text { get; set; }
         public string LastRunErrorStack_Text { get; set; }
+        public string ResourceMonitor_Configuration { get; set; }
     }
 }
