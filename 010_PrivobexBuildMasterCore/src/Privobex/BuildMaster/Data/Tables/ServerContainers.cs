@@ -10,6 +10,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Image_Name { get; set; }
         public string Image_Digest { get; set; }
         public string State_Name { get; set; }
+        public string Status_Text { get; set; }
         public DateTime? Created_Date { get; set; }
         public DateTime Recorded_Date { get; set; }
     }
