@@ -22,6 +22,6 @@ partial class DB
         public void Calendars_DeleteCalendarView(int? calendarViewId) => this.Call("Calendars_DeleteCalendarView", calendarViewId);
         /// <summary>The application's (or every) deployment in that run state that ran between the two days, both included.</summary>
         public List<Calendars_GetDeployments> Calendars_GetDeployments(string executionRunState_Code, DateTime startDate, DateTime endDate, int? applicationId)
-            => this.Rows<Calendars_GetDeployments>("Calendars_GetDeployments", executionRunState_Code, DateTime.SpecifyKind(startDate, DateTimeKind.Unspecified), DateTime.SpecifyKind(endDate, DateTimeKind.Unspecified), applicationId);
+            => this.Rows<Calendars_GetDeployments>("Calendars_GetDeployments", executionRunState_Code, startDate, endDate, applicationId);
     }
 }

@@ -23,9 +23,9 @@ partial class DB
         public void Calendars26_DeleteCalendar(int? calendarId) => this.Call("Calendars26_DeleteCalendar", calendarId);
         /// <summary>The scheduled promotions between the two days (both included) of the applications that the calendar shows.</summary>
         public List<BuildPromotionsScheduled_Extended> Calendars26_GetScheduledPromotions(int? calendarId, DateTime startDate, DateTime endDate)
-            => this.Rows<BuildPromotionsScheduled_Extended>("Calendars26_GetScheduledPromotions", calendarId, DateTime.SpecifyKind(startDate, DateTimeKind.Unspecified), DateTime.SpecifyKind(endDate, DateTimeKind.Unspecified));
+            => this.Rows<BuildPromotionsScheduled_Extended>("Calendars26_GetScheduledPromotions", calendarId, startDate, endDate);
         /// <summary>The release target dates that overlap the two days (both included), of the applications that the calendar shows.</summary>
         public List<ReleaseTargetDates_Extended> Calendars26_GetReleaseTargetDates(int? calendarId, DateTime startDate, DateTime endDate)
-            => this.Rows<ReleaseTargetDates_Extended>("Calendars26_GetReleaseTargetDates", calendarId, DateTime.SpecifyKind(startDate, DateTimeKind.Unspecified), DateTime.SpecifyKind(endDate, DateTimeKind.Unspecified));
+            => this.Rows<ReleaseTargetDates_Extended>("Calendars26_GetReleaseTargetDates", calendarId, startDate, endDate);
     }
 }

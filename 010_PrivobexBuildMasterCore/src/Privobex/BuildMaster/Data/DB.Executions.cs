@@ -92,13 +92,13 @@ partial class DB
         public Task Executions_PurgeSystemExecutionsAsync(int keepCount) => this.CallAsync("Executions_PurgeSystemExecutions", keepCount);
 
         public int? Executions_CreateLogScope(int executionId, byte[] scopeName, int? parentScopeSequence, DateTime startDate)
-            => this.Scalar<int?>("Executions_CreateLogScope", executionId, scopeName, parentScopeSequence, Timestamp.Of(startDate));
+            => this.Scalar<int?>("Executions_CreateLogScope", executionId, scopeName, parentScopeSequence, startDate);
         public Task<int?> Executions_CreateLogScopeAsync(int executionId, byte[] scopeName, int? parentScopeSequence, DateTime startDate)
-            => this.ScalarAsync<int?>("Executions_CreateLogScope", executionId, scopeName, parentScopeSequence, Timestamp.Of(startDate));
-        public void Executions_CompleteLogScope(int executionId, int? scopeSequence, DateTime endDate) => this.Call("Executions_CompleteLogScope", executionId, scopeSequence, Timestamp.Of(endDate));
+            => this.ScalarAsync<int?>("Executions_CreateLogScope", executionId, scopeName, parentScopeSequence, startDate);
+        public void Executions_CompleteLogScope(int executionId, int? scopeSequence, DateTime endDate) => this.Call("Executions_CompleteLogScope", executionId, scopeSequence, endDate);
         public List<ExecutionLogScopes> Executions_GetExecutionLogScopes(int executionId) => this.Rows<ExecutionLogScopes>("Executions_GetExecutionLogScopes", executionId);
         public void Executions_AddLogEntry(int executionId, int? scopeSequence, int logEntryLevel, byte[] logEntryText, DateTime logEntryDate)
-            => this.Call("Executions_AddLogEntry", executionId, scopeSequence, logEntryLevel, logEntryText, Timestamp.Of(logEntryDate));
+            => this.Call("Executions_AddLogEntry", executionId, scopeSequence, logEntryLevel, logEntryText, logEntryDate);
         /// <summary>In order; debug entries only with <paramref name="includeHidden"/>.</summary>
         public List<ScopedExecutionLogEntries> Executions_GetLogEntries(int executionId, int? scopeSequence, int? minimumLevel, bool includeHidden)
             => this.Rows<ScopedExecutionLogEntries>("Executions_GetLogEntries", executionId, scopeSequence, minimumLevel, includeHidden);
@@ -115,11 +115,3 @@ partial class DB
     }
 }
 
-/// <summary>
-/// The columns are <c>timestamp</c> (no zone) and hold UTC: a date is sent as it reads, whatever
-/// its Kind, since Npgsql would send a UTC one as <c>timestamptz</c>, which no routine takes.
-/// </summary>
-file static class Timestamp
-{
-    public static DateTime Of(DateTime date) => DateTime.SpecifyKind(date, DateTimeKind.Unspecified);
-}

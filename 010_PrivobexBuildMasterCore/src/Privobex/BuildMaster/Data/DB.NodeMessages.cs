@@ -11,6 +11,6 @@ partial class DB
     {
         /// <summary>Deletes the messages received before the (UTC) date; returns how many.</summary>
         public Task<int?> NodeMessages_PurgeMessagesAsync(DateTime olderThanDate)
-            => this.ScalarAsync<int?>("NodeMessages_PurgeMessages", DateTime.SpecifyKind(olderThanDate, DateTimeKind.Unspecified));
+            => this.ScalarAsync<int?>("NodeMessages_PurgeMessages", olderThanDate);
     }
 }

@@ -23,17 +23,17 @@ partial class DB
         public void Promotions_DeleteApproval(int approvalId) => this.Call("Promotions_DeleteApproval", approvalId);
 
         /// <summary>The scheduled promotions due by the date given (UTC), earliest first.</summary>
-        public Task<List<BuildPromotionsScheduled_Extended>> Promotions_GetScheduledAsync(DateTime scheduledDate) => this.RowsAsync<BuildPromotionsScheduled_Extended>("Promotions_GetScheduled", Timestamp.Of(scheduledDate));
+        public Task<List<BuildPromotionsScheduled_Extended>> Promotions_GetScheduledAsync(DateTime scheduledDate) => this.RowsAsync<BuildPromotionsScheduled_Extended>("Promotions_GetScheduled", scheduledDate);
 
         /// <summary>
         /// Schedules the promotion for the date (UTC) given, or once the "after" date has passed,
         /// replacing an earlier schedule of the build and stage; with neither, clears it.
         /// </summary>
         public void Promotions_SchedulePromotion(int Build_Id, string PipelineStage_Name, DateTime? PromoteOn_Date, string Comments = null, string variables = null, DateTime? PromoteAfter = null)
-            => this.Call("Promotions_SchedulePromotion", Build_Id, PipelineStage_Name, Timestamp.Of(PromoteOn_Date), Comments, variables, Timestamp.Of(PromoteAfter));
+            => this.Call("Promotions_SchedulePromotion", Build_Id, PipelineStage_Name, PromoteOn_Date, Comments, variables, PromoteAfter);
         /// <summary>Schedules the promotion to the stage for the time given; no stage, nothing to schedule.</summary>
         public Task Promotions_SchedulePromotionAsync(int buildId, string stageName, DateTime timestamp)
-            => this.CallAsync("Promotions_SchedulePromotion", buildId, stageName, Timestamp.Of(timestamp), null, null, null);
+            => this.CallAsync("Promotions_SchedulePromotion", buildId, stageName, timestamp, null, null, null);
 
         /// <summary>Records whether the requirement is met for the build that the application, release and build numbers name.</summary>
         public Task Promotions_SetAutomaticRequirementStatusAsync(int requirementId, int applicationId, string releaseNumber, string buildNumber, string pipelineStageName, bool met, bool error, string statusText)
@@ -41,11 +41,3 @@ partial class DB
     }
 }
 
-/// <summary>
-/// The columns are <c>timestamp</c> (no zone) and hold UTC: a date is sent as it reads, whatever
-/// its Kind, since Npgsql would send a UTC one as <c>timestamptz</c>, which no routine takes.
-/// </summary>
-file static class Timestamp
-{
-    public static DateTime? Of(DateTime? date) => date is { } d ? DateTime.SpecifyKind(d, DateTimeKind.Unspecified) : null;
-}

@@ -105,7 +105,7 @@ partial class DB
         public List<ReleaseTargetDates> Releases_GetReleaseTargetDates(int? releaseId) => this.Rows<ReleaseTargetDates>("Releases_GetReleaseTargetDates", releaseId);
         /// <summary>By id; without one, the release's date of that name, or a new date. A missing end is the start.</summary>
         public void Releases_CreateOrUpdateReleaseTargetDate(int Release_Id, string Target_Name, DateTime? Start_Date, DateTime? End_Date, int? ReleaseTargetDate_Id)
-            => this.Call("Releases_CreateOrUpdateReleaseTargetDate", Release_Id, Target_Name, Timestamp.Of(Start_Date), Timestamp.Of(End_Date), ReleaseTargetDate_Id);
+            => this.Call("Releases_CreateOrUpdateReleaseTargetDate", Release_Id, Target_Name, Start_Date, End_Date, ReleaseTargetDate_Id);
         public void Releases_DeleteReleaseTargetDate(int releaseTargetDateId) => this.Call("Releases_DeleteReleaseTargetDate", releaseTargetDateId);
 
         public ReleaseNotes_Extended Releases_GetReleaseNote(int? releaseId, int? sequenceNumber) => this.Rows<ReleaseNotes_Extended>("Releases_GetReleaseNote", releaseId, sequenceNumber).FirstOrDefault();
@@ -115,11 +115,3 @@ partial class DB
     }
 }
 
-/// <summary>
-/// The columns are <c>timestamp</c> (no zone) and hold UTC: a date is sent as it reads, whatever
-/// its Kind, since Npgsql would send a UTC one as <c>timestamptz</c>, which no routine takes.
-/// </summary>
-file static class Timestamp
-{
-    public static DateTime? Of(DateTime? date) => date is { } d ? DateTime.SpecifyKind(d, DateTimeKind.Unspecified) : null;
-}

@@ -55,7 +55,7 @@ partial class DB
             => this.CallAsync("RepositoryMonitors_CreateOrUpdateRepositoryMonitor", repositoryMonitorName, applicationId, applicationGroupId, configuration, cronExpression, active, executeOnServerId, planName, branchFilter, createVariables, releaseNumberFilter, repositoryMonitorId);
         public Task RepositoryMonitors_DeleteRepositoryMonitorAsync(int? repositoryMonitorId) => this.CallAsync("RepositoryMonitors_DeleteRepositoryMonitor", repositoryMonitorId);
         public Task RepositoryMonitors_SetLastRunDateAsync(int? repositoryMonitorId, DateTime? lastRunDate)
-            => this.CallAsync("RepositoryMonitors_SetLastRunDate", repositoryMonitorId, lastRunDate is { } d ? DateTime.SpecifyKind(d, DateTimeKind.Unspecified) : null);
+            => this.CallAsync("RepositoryMonitors_SetLastRunDate", repositoryMonitorId, lastRunDate);
         /// <summary>Stores the branch's state; a null state removes it.</summary>
         public Task RepositoryMonitors_SetStateAsync(int? repositoryMonitorId, int? applicationId, string branchName, string stateConfiguration)
             => this.CallAsync("RepositoryMonitors_SetState", repositoryMonitorId, applicationId, branchName, stateConfiguration);
