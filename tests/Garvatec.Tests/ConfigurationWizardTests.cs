@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Windows.Forms;
 using System.Xml;
 using Garvatec.Windows.UI;
 using Garvatec.Windows.UI.Internal;
@@ -11,13 +9,7 @@ namespace Garvatec.Tests
 {
     public sealed class ConfigurationWizardTests : IDisposable
     {
-        // The request copies the SDK's agent files beside the application and looks for them beside the
-        // running program. The agent is built here; the web agent and the packagers are not, so empty
-        // files stand in for them while the tests run.
-        private static readonly string[] MissingRedistributables = { "Garvatec.Agent.Web.dll", "Garvatec.Packager.exe", "Garvatec.Packager.NET40.exe" };
-
         private readonly string m_Folder = Path.Combine(Path.GetTempPath(), "garvatec-app-" + Guid.NewGuid().ToString("N"));
-        private readonly List<string> m_StandIns = new List<string>();
         private readonly string m_Application;
 
         public ConfigurationWizardTests()
@@ -25,23 +17,10 @@ namespace Garvatec.Tests
             Directory.CreateDirectory(m_Folder);
             m_Application = Path.Combine(m_Folder, "Sample.exe");
             File.WriteAllText(m_Application, string.Empty);
-
-            string programFolder = Path.GetDirectoryName(Application.ExecutablePath);
-            foreach (string name in MissingRedistributables)
-            {
-                string path = Path.Combine(programFolder, name);
-                if (!File.Exists(path))
-                {
-                    File.WriteAllText(path, string.Empty);
-                    m_StandIns.Add(path);
-                }
-            }
         }
 
         public void Dispose()
         {
-            foreach (string path in m_StandIns)
-                File.Delete(path);
             Directory.Delete(m_Folder, true);
         }
 
