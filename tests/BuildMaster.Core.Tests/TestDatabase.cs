@@ -37,6 +37,13 @@ public sealed class TestDatabase : IAsyncLifetime
         Directory.Delete(this.DataDirectory, true);
     }
 
+    /// <summary>Applies every script of the shipped SqlScriptsPostgres.zip.</summary>
+    public async Task ApplyAllScriptsAsync()
+    {
+        var zip = Path.Combine(AppContext.BaseDirectory, "SqlScriptsPostgres.zip");
+        Assert.Equal(0, await Privobex.DbUpdater.ConsoleHost.RunAsync(["update", zip, "--platform=pgsql", "--connection-string=" + this.ConnectionString], TextWriter.Null, TextWriter.Null));
+    }
+
     /// <summary>Applies the scripts of this issue (0001–0099) from the shipped SqlScriptsPostgres.zip.</summary>
     public async Task ApplyCoreScriptsAsync()
     {

@@ -1,11 +1,9 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Npgsql;
 using Privobex.BuildMaster.Data;
 using Privobex.Data;
-using Privobex.DbUpdater;
 using Xunit;
 
 namespace BuildMaster.Core.Tests.Routines;
@@ -19,8 +17,7 @@ public sealed class AppsTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await this.db.InitializeAsync();
-        var zip = Path.Combine(AppContext.BaseDirectory, "SqlScriptsPostgres.zip");
-        Assert.Equal(0, await ConsoleHost.RunAsync(["update", zip, "--platform=pgsql", "--connection-string=" + this.db.ConnectionString], TextWriter.Null, TextWriter.Null));
+        await this.db.ApplyAllScriptsAsync();
     }
 
     public Task DisposeAsync() => this.db.DisposeAsync();

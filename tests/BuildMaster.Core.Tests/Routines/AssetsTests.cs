@@ -1,12 +1,10 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Npgsql;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.TableTypes;
 using Privobex.Data;
-using Privobex.DbUpdater;
 using Xunit;
 
 namespace BuildMaster.Core.Tests.Routines;
@@ -20,8 +18,7 @@ public sealed class AssetsTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await this.db.InitializeAsync();
-        var zip = Path.Combine(AppContext.BaseDirectory, "SqlScriptsPostgres.zip");
-        Assert.Equal(0, await ConsoleHost.RunAsync(["update", zip, "--platform=pgsql", "--connection-string=" + this.db.ConnectionString], TextWriter.Null, TextWriter.Null));
+        await this.db.ApplyAllScriptsAsync();
         await this.db.ExecuteAsync(
             """
             INSERT INTO "ApplicationGroups" ("ApplicationGroup_Id", "ApplicationGroup_Name") VALUES (1, 'Web');

@@ -1,10 +1,8 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Npgsql;
 using Privobex.BuildMaster.Data;
-using Privobex.DbUpdater;
 using Xunit;
 
 namespace BuildMaster.Core.Tests.Routines;
@@ -18,8 +16,7 @@ public sealed class BuildsTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await this.db.InitializeAsync();
-        var zip = Path.Combine(AppContext.BaseDirectory, "SqlScriptsPostgres.zip");
-        Assert.Equal(0, await ConsoleHost.RunAsync(["update", zip, "--platform=pgsql", "--connection-string=" + this.db.ConnectionString], TextWriter.Null, TextWriter.Null));
+        await this.db.ApplyAllScriptsAsync();
         // App 1 has release 1.0 (pipeline "Rel") with builds 1 and 2, and build 3 outside any release;
         // build 1 went to Integration (execution 1, finished with a warning, two tests) and is
         // now in Testing (execution 2, running); App 2 has build 4.

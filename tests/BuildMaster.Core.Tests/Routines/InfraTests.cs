@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -8,7 +7,6 @@ using Npgsql;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.TableTypes;
 using Privobex.Data;
-using Privobex.DbUpdater;
 using Xunit;
 
 namespace BuildMaster.Core.Tests.Routines;
@@ -22,8 +20,7 @@ public sealed class InfraTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await this.db.InitializeAsync();
-        var zip = Path.Combine(AppContext.BaseDirectory, "SqlScriptsPostgres.zip");
-        Assert.Equal(0, await ConsoleHost.RunAsync(["update", zip, "--platform=pgsql", "--connection-string=" + this.db.ConnectionString], TextWriter.Null, TextWriter.Null));
+        await this.db.ApplyAllScriptsAsync();
     }
 
     public Task DisposeAsync() => this.db.DisposeAsync();
