@@ -1,0 +1,68 @@
+using System;
+using System.Text.RegularExpressions;
+
+namespace Privobex.Web.PageFree
+{
+    /// <summary>The URL path at which the page or handler is served.</summary>
+    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    public sealed class CanonicalUrlAttribute : Attribute
+    {
+        public CanonicalUrlAttribute(string url) => this.Url = url;
+        public string Url { get; }
+    }
+
+    /// <summary>An older URL path that redirects to the canonical one, keeping the query string.</summary>
+    [AttributeUsage(AttributeTargets.Class, Inherited = false, AllowMultiple = true)]
+    public sealed class AlternateUrlAttribute : Attribute
+    {
+        public AlternateUrlAttribute(string url) => this.Url = url;
+        public string Url { get; }
+    }
+
+    /// <summary>
+    /// The handler is served at the paths that its static <c>UrlRegex()</c> matches, and made by its
+    /// <see cref="IPageFreeRegexHandler.Create"/>.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    public sealed class CanonicalRegexUrlAttribute : Attribute
+    {
+    }
+
+    /// <summary>A handler made for the match of its URL expression.</summary>
+    public interface IPageFreeRegexHandler
+    {
+        static abstract IHttpAsyncHandler Create(Match match);
+    }
+
+    /// <summary>
+    /// A URL given by an expression (<see cref="FullExpression"/>); the page is also found at <see cref="RootUrl"/> alone.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class, Inherited = true)]
+    public abstract class RegexUrlAttribute : Attribute
+    {
+        public string RootUrl { get; set; }
+        public virtual string FullExpression => "^" + Regex.Escape(this.RootUrl ?? string.Empty) + "$";
+    }
+
+    /// <summary>The page opens in a modal window (no navigation; it closes with <see cref="SimplePageBase.CloseModalWindow(bool, string, object)"/>).</summary>
+    [AttributeUsage(AttributeTargets.Class, Inherited = true)]
+    public sealed class ModalPageAttribute : Attribute
+    {
+    }
+
+    [AttributeUsage(AttributeTargets.Class, Inherited = true)]
+    public sealed class PageTitleAttribute : Attribute
+    {
+        public PageTitleAttribute(string title) => this.Title = title;
+        public string Title { get; }
+    }
+
+    /// <summary>
+    /// Marks a partial method that returns the route table of its assembly's pages, built from their attributes
+    /// (<see cref="PageFreeHandler2.FromAssembly"/>).
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class GeneratedPageFreeHandlerAttribute : Attribute
+    {
+    }
+}
