@@ -25,7 +25,7 @@ using Privobex.Diagnostics;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Licensing;
 using Privobex.Security;
-using Privobex.Security.UserContext;
+using static Privobex.Security.UserContext;
 using Privobex.Web;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
@@ -397,7 +397,7 @@ namespace Privobex.BuildMaster.Web.WebApplication
                         int? environmentId = AH.ParseInt(app.Context.Request.QueryString["environmentId"])
                             ?? AH.ParseInt(app.Context.Request.Form["environmentId"]);
 
-                        WebUserContext.ValidatePrivileges(secondaryArg: environmentId, task: (BuildMasterSecuredTask)a.Task);
+                        WebUserContext.ValidatePrivileges(environmentId: environmentId, task: (BuildMasterSecuredTask)a.Task);
                     }
                 }
             }
@@ -416,7 +416,7 @@ namespace Privobex.BuildMaster.Web.WebApplication
 
                 foreach (var a in attrs)
                 {
-                    WebUserContext.ValidatePrivileges(task: (BuildMasterSecuredTask)a.Task, primaryArg: applicationId, secondaryArg: envId);
+                    WebUserContext.ValidatePrivileges(task: (BuildMasterSecuredTask)a.Task, applicationId: applicationId, environmentId: envId);
                 }
             }
         }

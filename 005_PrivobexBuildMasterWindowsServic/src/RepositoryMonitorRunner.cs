@@ -100,7 +100,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
                                 {
                                     var evaluatedValue = await Privobex.ExecutionEngine.Variables.ProcessedString.Parse(value).EvaluateValueAsync(
                                         new BuildMasterVariableEvaluationContext(
-                                            new Privobex.BuildMaster.Extensibility.SimpleBuildMasterContext(monitor.Application?.ApplicationGroup_Id, monitor.Application?.Application_Id, null, null, null, monitor.RepositoryMonitor.ExecuteOn_Server_Id, null, null, null, null),
+                                            new Privobex.BuildMaster.Extensibility.SimpleBuildMasterContext(monitor.Application?.ApplicationGroup_Id, monitor.Application?.Application_Id, null, null, monitor.RepositoryMonitor.ExecuteOn_Server_Id, null, null, null, null, null),
                                             variables: null
                                         )
                                     );

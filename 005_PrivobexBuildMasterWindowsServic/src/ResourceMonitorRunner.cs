@@ -317,7 +317,7 @@ internal sealed class ResourceMonitorRunner : TaskRunnerWithSubtasks<int>
         using var db = new DB.Context();
         int? executionId = null;
 
-        if (trigger.TriggerAction == TriggerAction.ApplicationRelease)
+        if (trigger.TriggerAction == TriggerAction.DoBuildInRelease)
         {
             // we're going to do this based on the release.
             var releases = db.Releases_GetReleasesSlim(applicationId, "Active")
@@ -325,8 +325,8 @@ internal sealed class ResourceMonitorRunner : TaskRunnerWithSubtasks<int>
                 {
                     GitBranchState => trigger.ReleaseMatching switch
                     {
-                        ReleaseMatching.PipelineName => ResourceMonitorRunner.Matches(r.Pipeline_Name, trigger.ReleaseMatchPipeline),
-                        ReleaseMatching.ReleaseNumber => ResourceMonitorRunner.Matches(r.Release_Number, trigger.ReleaseMatchNumber),
+                        ReleaseMatching.ByPipeline => ResourceMonitorRunner.Matches(r.Pipeline_Name, trigger.ReleaseMatchPipeline),
+                        ReleaseMatching.ByNumber => ResourceMonitorRunner.Matches(r.Release_Number, trigger.ReleaseMatchNumber),
                         _ => r.GitRepository_Name == resourceName && r.GitBranch_Name == stateScope
                     },
                     CILatestBuildState => r.CIProject_Name == resourceName && r.CIScope_Name == stateScope,
@@ -397,7 +397,7 @@ internal sealed class ResourceMonitorRunner : TaskRunnerWithSubtasks<int>
             }
         }
 
-        else if (trigger.TriggerAction == TriggerAction.Pipeline)
+        else if (trigger.TriggerAction == TriggerAction.DoBuildWithPipeline)
         {
             if (trigger.PipelineFilter == null)
                 throw new InvalidOperationException("No Pipeline Filter on Trigger for monitor:" + resourceMonitorId);
@@ -416,7 +416,7 @@ internal sealed class ResourceMonitorRunner : TaskRunnerWithSubtasks<int>
                 executionId = await build.DeployBuildAsync(plan);
             }
         }
-        else if (trigger.TriggerAction == TriggerAction.AdHocOrchestration)
+        else if (trigger.TriggerAction == TriggerAction.DoBuildWithScript)
         {
             var server = db.Servers_GetServerByName(trigger.ServerName)
                 ?? throw new InvalidOperationException($"Unknown server name ({trigger.ServerName}) on monitor:{resourceMonitorId}");
@@ -424,7 +424,7 @@ internal sealed class ResourceMonitorRunner : TaskRunnerWithSubtasks<int>
             await SetBuildVariables(build.BuildId);
             executionId = await build.DeployAdHocBuildAsync(trigger.ScriptName!, server.Server_Id);
         }
-        else if (trigger.TriggerAction == TriggerAction.Task)
+        else if (trigger.TriggerAction == TriggerAction.DoCustomScript)
         {
             // Task triggers create an execution directly, without a build or release.
             var newExecutionId = await db.Executions_CreateBuildTriggerExecutionAsync(

@@ -21,7 +21,7 @@ internal sealed class InfrastructureSyncWarningBox : InfoBox
         // infrastructure synchronization.
         this.Visible = BuildMasterConfig.InfrastructureSync.Enabled
             && BuildMasterConfig.InfrastructureSync.ShowBanner
-            && Security.WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure);
+            && Privobex.BuildMaster.Web.Security.WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure);
         this.BoxType = InfoBoxType.Warning;
         this.Controls.Add(
             new P("Automatic infrastructure synchronization is enabled, therefore servers, roles, and environments are automatically synchronized from an external source and must be edited there. Visit the ", new A(AdministrationOverviewPage.BuildUrl(), "Administration Overview page"), " to modify synchronization settings."),
@@ -38,7 +38,7 @@ internal sealed class InfrastructureSyncWarningBox : InfoBox
         // This requires a different permission from the one needed to see the banner, so a user
         // who can see it may not be able to dismiss it. Dismissing changes a server-wide setting
         // and hides the banner for all users.
-        Security.WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure);
+        Privobex.BuildMaster.Web.Security.WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure);
         BuildMasterConfig.InfrastructureSync.ShowBanner = false;
     }
 }

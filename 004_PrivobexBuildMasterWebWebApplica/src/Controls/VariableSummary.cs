@@ -10,7 +10,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls;
 
 internal sealed class VariableSummary : Div
 {
-    public VariableSummary(IBuildMasterContext context)
+    public VariableSummary(Privobex.BuildMaster.Extensibility.IBuildMasterContext context)
     {
         this.ID = "variable-summary";
         this.IsIdRequired = true;

@@ -677,14 +677,14 @@ internal sealed class OnboardingUtil
 
         // Applications created without an integration or import source have nothing to guide, so
         // they are treated as finished immediately.
-        if (!this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.Integration) &&
+        if (!this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.ContinuousIntegration) &&
             !this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.Import))
         {
             return ApplicationSetupStage.Complete;
         }
 
         // general
-        if (this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.Integration) &&
+        if (this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.ContinuousIntegration) &&
             this.model.ApplicationConfiguration.DevelopmentPlatform == ApplicationDevelopmentPlatform.Other &&
             this.model.ApplicationConfiguration.Target == ApplicationTarget.General)
         {
@@ -736,7 +736,7 @@ internal sealed class OnboardingUtil
                 {
                     return ApplicationSetupStage.NoSuccessfulBuildPackages;
                 }
-                else if (this.model.ApplicationConfiguration.BuildFeatures.HasFlag(ApplicationBuildFeatures.Container))
+                else if (this.model.ApplicationConfiguration.BuildFeatures.HasFlag(ApplicationBuildFeatures.Docker))
                 {
                     // before we create the build package, make sure we have a Dockerfile
                     if (this.model.AllRaftItems.Any(r => r.RaftItemId.ItemType == RaftItemType.Dockerfile && r.ItemName == "Dockerfile"))
@@ -819,7 +819,7 @@ internal sealed class OnboardingUtil
 
         // The integration branch runs before the import branch, so an application with both source
         // flags is guided through integration only.
-        if (this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.Integration))
+        if (this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.ContinuousIntegration))
         {
             if (this.model.ApplicationConfiguration.UsesPackagePattern)
             {
@@ -1040,14 +1040,14 @@ internal sealed class OnboardingUtil
             AddPretty("Release Package", completed: this.stage > ApplicationSetupStage.NoReleases);
         }
         else if (this.model.ApplicationConfiguration.Target == ApplicationTarget.ContainerImage
-            && this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.Integration))
+            && this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.ContinuousIntegration))
         {
             if (this.stage == ApplicationSetupStage.NoProGet)
                 AddPretty("Connect to ProGet", completed: false);
 
             AddPretty("Create Build Script", completed: this.stage > ApplicationSetupStage.NoBuildScript);
             AddPretty("Build", completed: this.stage > ApplicationSetupStage.NoSuccessfulBuilds);
-            if (this.model.ApplicationConfiguration.BuildFeatures.HasFlag(ApplicationBuildFeatures.Container))
+            if (this.model.ApplicationConfiguration.BuildFeatures.HasFlag(ApplicationBuildFeatures.Docker))
             {
                 AddPretty("Create Dockerfile", completed: this.stage > ApplicationSetupStage.NoDockerfile);
             }
@@ -1058,7 +1058,7 @@ internal sealed class OnboardingUtil
         }
         else
         {
-            if (this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.Integration))
+            if (this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.ContinuousIntegration))
             {
                 AddPretty("Create Build Script", completed: this.stage > ApplicationSetupStage.NoBuildScript);
                 AddPretty("Build", completed: this.stage > ApplicationSetupStage.NoSuccessfulBuilds);

@@ -128,7 +128,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages
             // Username/password stays available when it is explicitly enabled, when neither SAML
             // nor integrated login is enabled (so the page never has zero methods), or on a Free
             // license, which cannot use the other methods.
-            var usernamePasswordEnabled = BuildMasterConfig.Web.UsernamePasswordAuthenticationEnabled || !BuildMasterConfig.Web.SAMLAuthenticationEnabled && !BuildMasterConfig.Web.IntegratedAuthenticationEnabled || LicensingInformation.Current.LicenseKey.LicenseType == BuildMasterLicenseType.Free;
+            var usernamePasswordEnabled = BuildMasterConfig.Web.UsernamePasswordAuthenticationEnabled || !BuildMasterConfig.Web.SAMLAuthenticationEnabled && !BuildMasterConfig.Web.IntegratedAuthenticationEnabled || LicensingInformation.Current.LicenseKey?.LicenseType == BuildMasterLicenseType.Free;
 
             // The Admin/Admin warning and auto-login button only make sense when a
             // username/password form is rendered to use them with.
@@ -175,7 +175,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages
 
             // Integrated Windows login is never offered on a Free license, even when it is enabled
             // in configuration.
-            if (BuildMasterConfig.Web.IntegratedAuthenticationEnabled && LicensingInformation.Current.LicenseKey.LicenseType != BuildMasterLicenseType.Free)
+            if (BuildMasterConfig.Web.IntegratedAuthenticationEnabled && LicensingInformation.Current.LicenseKey?.LicenseType != BuildMasterLicenseType.Free)
             {
                 authList.Add(new TabbedContent("Windows Credentials", getIntegratedWindows(ctlLogInError)));
             }

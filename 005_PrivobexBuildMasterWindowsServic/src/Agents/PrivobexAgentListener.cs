@@ -61,7 +61,7 @@ internal sealed class PrivobexAgentListener : PrivobexPullAgentServer
     protected override async Task ValidateConnectionAsync(PullAgentHostIdentifier hostIdentifier, IPullConnection connection, CancellationToken cancellationToken)
     {
         var servers = await DB.Servers_GetServersAsync();
-        foreach (var server in servers.Where(s => s.Agent_Configuration.Contains("Privobex.BuildMaster.Extensions.Agents.Tcp.PullTcpAgent", StringComparison.Ordinal)).ToList())
+        foreach (var server in servers.Where(s => s.Agent_Configuration.Contains("Privobex.BuildMaster.Extensibility.Agents.Tcp.PullTcpAgent", StringComparison.Ordinal)).ToList())
         {
             using var agent = BuildMasterAgent.Create(server);
             if (agent is PullTcpAgent pullAgent && pullAgent.UniqueId is not null && new PullAgentHostIdentifier(pullAgent.UniqueId).Equals(hostIdentifier))

@@ -1233,7 +1233,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 
                 var script = buildStageTargets();
 
-                var preDeploymentEventStatements = getStatementsForEvent(PipelineEvent.PreDeployment);
+                var preDeploymentEventStatements = getStatementsForEvent(PipelineEvent.BeforeStageDeploy);
                 if (preDeploymentEventStatements.Length > 0)
                 {
                     // Pre-deployment listeners run first, and the bare AwaitStatement waits for
@@ -1246,7 +1246,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                     ]);
                 }
 
-                var postDeploymentEventStatements = getStatementsForEvent(PipelineEvent.PostDeployment);
+                var postDeploymentEventStatements = getStatementsForEvent(PipelineEvent.StageDeploySuccess);
                 if (postDeploymentEventStatements.Length > 0)
                 {
                     // Post-deployment steps are appended after the existing top-level statements.
@@ -1257,7 +1257,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                     ]);
                 }
 
-                var postDeploymentErrorEventStatements = getStatementsForEvent(PipelineEvent.AfterDeploymentFailed);
+                var postDeploymentErrorEventStatements = getStatementsForEvent(PipelineEvent.StageDeployFailure);
                 if (postDeploymentErrorEventStatements.Length > 0)
                 {
                     // The failure handler is applied last so it wraps both the pre-deployment and
@@ -1312,7 +1312,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 
                     var statement = new SetContextStatement("server", server, new ScopedStatementBlock([l.ToStatement()]));
 
-                    if (e.Event == PipelineEvent.BuildCompletionSuccess)
+                    if (e.Event == PipelineEvent.PipelineComplete)
                     {
                         if (execution.BuildStatus_Name == "Rejected")
                         {

@@ -123,7 +123,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                         var build = await db.Builds_GetBuildByIdAsync(promotion.Build_Id)
                             .ConfigureAwait(false);
 
-                        await pipeline.HandleEventAsync(build, Pipelines.Events.PipelineEvent.ReleaseCompleted, db);
+                        await pipeline.HandleEventAsync(build, Pipelines.Events.PipelineEvent.PipelineComplete, db);
                     }
                     else if (stage.AutoPromote)
                     {

@@ -48,7 +48,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout
             // Created hidden and added to the list regardless, so its position between Git and
             // Builds is kept; it is only shown when the CI server source flag is set.
             var ciBuildLi = new PrimaryNavLi { Visible = false };
-            if (appConfig.Sources.HasFlag(ApplicationSources.CIServer))
+            if (appConfig.Sources.HasFlag(ApplicationSources.ContinuousIntegration))
             {
                 ciBuildLi.Visible = true;
                 ciBuildLi.Controls.Add(GetLHtml(ListCIServerBuildsPage.BuildUrl(this.ApplicationId), appConfig.CIBuildsNavText ?? "CI Builds"));
@@ -58,12 +58,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout
 
             // Exactly one of "Create New Build" and "Import Build" appears, because the two checks
             // test the same flag in opposite ways.
-            if (!appConfig.Sources.HasFlag(ApplicationSources.CIServer))
+            if (!appConfig.Sources.HasFlag(ApplicationSources.ContinuousIntegration))
             {
                 buildsUl.Controls.Add(GetALHtml(CreateBuildPage.BuildUrl(id), "Create New Build", BuildMasterSecuredTask.Builds_CreateBuild));
             }
 
-            if (appConfig.Sources.HasFlag(ApplicationSources.CIServer))
+            if (appConfig.Sources.HasFlag(ApplicationSources.ContinuousIntegration))
             {
                 buildsUl.Controls.Add(GetALHtml(ImportCiBuildPage.BuildUrl(this.ApplicationId), "Import Build", BuildMasterSecuredTask.Builds_CreateBuild));
             }
@@ -88,7 +88,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout
                         )
                         {
                             Selected = this.SelectedCategory == PrimaryApplicationNavigationCategory.Source,
-                            Visible = appConfig.Sources.HasFlag(ApplicationSources.Git)
+                            Visible = appConfig.Sources.HasFlag(ApplicationSources.GitRepository)
                         },
                         ciBuildLi,
                         new PrimaryNavLi(
@@ -119,7 +119,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout
                             // their own categories, so selecting Deploy can highlight up to three
                             // entries at once.
                             Selected = this.SelectedCategory == PrimaryApplicationNavigationCategory.Deploy,
-                            Visible = appConfig.ReleaseUsage != ReleaseUsageSettings.Hidden
+                            Visible = appConfig.ReleaseUsage != ReleaseUsageSettings.Disabled
                         },
                         new PrimaryNavLi(
                             GetLHtml(ListIssuesPage.BuildUrl(id), "Issues")
@@ -132,7 +132,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout
                             GetLHtml(ListScriptsPage.BuildUrl(this.ApplicationId, false), "Docker"),
                             new Ul(
                                 this.GetLIHtml(ViewDockerTagsPage.BuildUrl(this.ApplicationId), "Docker Tags"),
-                                GetLiHtml(ListDockerfilesPage.BuildUrl(this.ApplicationId), "Dockerfiles", () => appConfig.BuildFeatures.HasFlag(ApplicationBuildFeatures.EnableDockerBuilds)),
+                                GetLiHtml(ListDockerfilesPage.BuildUrl(this.ApplicationId), "Dockerfiles", () => appConfig.BuildFeatures.HasFlag(ApplicationBuildFeatures.Docker)),
                                 this.GetLIHtml(ListDockerRunConfigurations.BuildUrl(this.ApplicationId), "Docker Run Configs"),
                                 this.GetLIHtml(ListDockerComposeFilesPage.BuildUrl(this.ApplicationId), "Docker Compose Files")
                             )

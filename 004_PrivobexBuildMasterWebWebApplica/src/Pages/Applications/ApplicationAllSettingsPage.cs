@@ -208,7 +208,7 @@ internal sealed partial class ApplicationAllSettingsPage : BuildMasterSimplePage
                 {
                     if (v.Scope.HasFlag(BuildMasterVariableScope.Application) && v.ApplicationId == applicationId)
                         return true;
-                    else if (v.Scope.HasFlag(BuildMasterVariableScope.Group))
+                    else if (v.Scope.HasFlag(BuildMasterVariableScope.ApplicationGroup))
                         return context.ApplicationGroupId.HasValue
                             && (context.ApplicationGroupId == v.ApplicationGroupId || appGroups.IsDescendantOfGroup(v.ApplicationGroupId.Value, context.ApplicationGroupId.Value));
                     else
@@ -251,7 +251,7 @@ internal sealed partial class ApplicationAllSettingsPage : BuildMasterSimplePage
 
             return parent;
         }
-        private VariableSummary22(AhTable tblVariables, IBuildMasterContext context, bool showAddLinks)
+        private VariableSummary22(AhTable tblVariables, Privobex.BuildMaster.Extensibility.IBuildMasterContext context, bool showAddLinks)
         {
             this.ID = "variable-summary";
             this.IsIdRequired = true;
@@ -650,13 +650,13 @@ internal sealed partial class ApplicationAllSettingsPage : BuildMasterSimplePage
     [AjaxMethod, ForceManualTaskValidation]
     private static void DeleteSecureResource(int id)
     {
-        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, Data.DB.Credentials_GetCredential(id)?.Application_Id);
+        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, applicationId: Data.DB.Credentials_GetCredential(id)?.Application_Id);
         Data.DB.SecureResources_DeleteSecureResource(id);
     }
     [AjaxMethod, ForceManualTaskValidation]
     private static void DeleteSecureCredentials(int id)
     {
-        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Connections_ManageConnections, Data.DB.Credentials_GetCredential(id)?.Application_Id);
+        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Connections_ManageConnections, applicationId: Data.DB.Credentials_GetCredential(id)?.Application_Id);
         Data.DB.Credentials_DeleteCredential(id);
     }
 

@@ -112,7 +112,7 @@ internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicat
 
         // ensure app is connected to Git repo
         this.gitConnections = model.GitResources
-            .Where(a => cfg.Sources.HasFlag(ApplicationSources.Git))
+            .Where(a => cfg.Sources.HasFlag(ApplicationSources.GitRepository))
             .Select(r => new GitConnection(r))
             .ToList();
 
@@ -154,7 +154,7 @@ internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicat
 
         // The Git panel is awaited because fetching branches is asynchronous; with no Git
         // connections it yields an empty control.
-        if (cfg.Sources.HasFlag(ApplicationSources.Git))
+        if (cfg.Sources.HasFlag(ApplicationSources.GitRepository))
         {
             var gitPanel = await this.GetGitPanelAsync();
             Add(gitPanel);

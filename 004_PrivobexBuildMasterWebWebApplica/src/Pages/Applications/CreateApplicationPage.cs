@@ -50,7 +50,7 @@ internal sealed class CreateApplicationPage : BuildMasterSimplePage
                 new PickListItem2(
                     "CI Project",
                     "Connect to a CI tool like Jenkins or TeamCity to import build artifacts, monitor new builds, and deploy those artifacts to different environments.",
-                    () => Context.Response.Redirect(Pages.Connections.CI.SelectCIConnectionPage.BuildUrl(CreateDraftApplication(ApplicationSources.CIProject)))
+                    () => Context.Response.Redirect(Pages.Connections.CI.SelectCIConnectionPage.BuildUrl(CreateDraftApplication(ApplicationSources.ContinuousIntegration)))
                 ),
                 new PickListItem2(
                     CloneApplicationPage.BuildUrl(),
@@ -90,7 +90,7 @@ internal sealed class CreateApplicationPage : BuildMasterSimplePage
 
             var config = ApplicationConfiguration.CreateDefaultNew();
             config.Sources = sources;
-            config.ReleaseUsage = ReleaseUsageSettings.Enabled; // always enable releases
+            config.ReleaseUsage = ReleaseUsageSettings.Optional; // always enable releases
 
             // create the app w/ sources
             var draftApp = db.Applications_CreateApplication(
@@ -282,7 +282,7 @@ internal sealed class CreateApplicationPage : BuildMasterSimplePage
                                         buildStage.Targets.Add(new PipelineStageTarget
                                         {
                                             ScriptId = "Build",
-                                            DefaultServerContext = DefaultTargetServerContext.All
+                                            DefaultServerContext = DefaultTargetServerContext.AllActiveServersInEnvironment
                                         });
                                         pipeline.Stages.Add(buildStage);
 
@@ -295,7 +295,7 @@ internal sealed class CreateApplicationPage : BuildMasterSimplePage
                                             deployStage.Targets.Add(new PipelineStageTarget
                                             {
                                                 ScriptId = "Deploy",
-                                                DefaultServerContext = DefaultTargetServerContext.All
+                                                DefaultServerContext = DefaultTargetServerContext.AllActiveServersInEnvironment
                                             });
                                             pipeline.Stages.Add(deployStage);
                                         }

@@ -185,7 +185,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                                         foreach (var name in new[] { "Integration", "Testing", "Production" })
                                         {
                                             var stage = new PipelineStage { Name = name };
-                                            stage.Targets.Add(new PipelineStageTarget { PlanName = "Deploy" });
+                                            stage.Targets.Add(new PipelineStageTarget { ScriptId = "Deploy" });
                                             pipeline.Stages.Add(stage);
                                         }
 

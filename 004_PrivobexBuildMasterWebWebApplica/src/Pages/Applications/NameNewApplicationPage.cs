@@ -8,8 +8,6 @@ using System.Threading.Tasks;
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.ContainerImages;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Extensibility.Credentials;
-using Privobex.BuildMaster.Extensions.SecureResources;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Git;
@@ -281,12 +279,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                                     credentialName: secureResource.CredentialName);
 
                                 application.ApplicationConfiguration.Target = ApplicationTarget.ContainerRegistry;
-                                application.ApplicationConfiguration.BuildFeatures |= ApplicationBuildFeatures.DockerImage;
+                                application.ApplicationConfiguration.BuildFeatures |= ApplicationBuildFeatures.Docker;
                                 // UseDockerfile is set only when BuildMaster manages the
                                 // Dockerfile. The build script then names "Dockerfile"; otherwise
                                 // it passes an empty string.
                                 if (ddlDockerfile.SelectedValue == bool.TrueString)
-                                    application.ApplicationConfiguration.BuildFeatures |= ApplicationBuildFeatures.UseDockerfile;
+                                    application.ApplicationConfiguration.BuildFeatures |= ApplicationBuildFeatures.Dockerfile;
 
                                 // The configuration is saved before the scripts are written. The
                                 // script editors read the application's settings through this

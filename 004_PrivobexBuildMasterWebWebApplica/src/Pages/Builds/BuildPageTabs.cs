@@ -50,7 +50,7 @@ internal sealed class BuildPageTabs : SimplePageControl
         {
             // Code needs a repository source; Tests and Packages tabs follow the application's
             // display settings.
-            if (name == "Code" && !app.Sources.HasFlag(ApplicationSources.Repository))
+            if (name == "Code" && !app.Sources.HasFlag(ApplicationSources.GitRepository))
                 continue;
             if (name == "Packages & Dependencies" && !app.DisplayBuildDepends)
                 continue;

@@ -275,7 +275,7 @@ internal sealed class CreateBuildPage(): BuildMasterSimplePage, ISecuredByApplic
 
                     // With releases hidden, the build is always created without a release,
                     // whatever the picker holds.
-                    var releaseNumber = this.appConfiguration.ReleaseUsage == ReleaseUsageSettings.Hidden ? null : this.txtReleaseNumber.SelectedValue.NullIf(string.Empty);
+                    var releaseNumber = this.appConfiguration.ReleaseUsage == ReleaseUsageSettings.Disabled ? null : this.txtReleaseNumber.SelectedValue.NullIf(string.Empty);
                     // A blank build number is passed as null so the application's numbering scheme
                     // assigns one.
                     var buildNumber = this.txtBuildNumber.Value?.Trim().NullIf(string.Empty);
@@ -334,7 +334,7 @@ internal sealed class CreateBuildPage(): BuildMasterSimplePage, ISecuredByApplic
 
         this.MainContent.Add(
             this.ctlError,
-            new SlimFormField("Release:", this.txtReleaseNumber) { Visible = this.appConfiguration.ReleaseUsage != ReleaseUsageSettings.Hidden },
+            new SlimFormField("Release:", this.txtReleaseNumber) { Visible = this.appConfiguration.ReleaseUsage != ReleaseUsageSettings.Disabled },
             new SlimFormField("Build number:", this.txtBuildNumber)
             {
                 HelpText = "By default, BuildMaster will automatically increment the build number based on the application's build number scheme."

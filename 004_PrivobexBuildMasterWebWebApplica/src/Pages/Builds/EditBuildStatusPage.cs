@@ -78,7 +78,7 @@ internal sealed class EditBuildStatusPage : BuildMasterSimplePage, ISecuredByApp
                 }
                 if (ddlStatus.SelectedValue == BuildStatus.Deployed)
                 {
-                    await BuildModel.HandleBuildCompletionAsync(build, null, PipelineEvent.BuildDeployed);
+                    await BuildModel.HandleBuildCompletionAsync(build, null, PipelineEvent.PipelineComplete);
                     if(hasRelease && chkDeployRelease.Checked)
                         DB.AdminEdit_UpdateReleaseStatus(build.Application_Id, build.Release_Number, ReleaseStatus.Deployed);
                 }
@@ -89,7 +89,7 @@ internal sealed class EditBuildStatusPage : BuildMasterSimplePage, ISecuredByApp
                 }
                 else if (ddlStatus.SelectedValue == BuildStatus.Rejected)
                 {
-                    await BuildModel.HandleBuildCompletionAsync(build, null, PipelineEvent.BuildExecutionFail);
+                    await BuildModel.HandleBuildCompletionAsync(build, null, PipelineEvent.BuildCompletionFailed);
                 }
 
                 DB.AdminEdit_UpdateBuildStatus(build.Build_Id, ddlStatus.SelectedValue);

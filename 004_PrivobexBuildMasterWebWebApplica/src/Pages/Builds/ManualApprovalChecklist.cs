@@ -34,7 +34,7 @@ public sealed class ManualApprovalChecklist : SimplePageControl, IMandatoryClien
         this.model = model;
         this.stage = stage;
 
-        this.canManage = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Builds_DeployBuild, appId: this.model.Build.Application_Id);
+        this.canManage = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Builds_DeployBuild, applicationId: this.model.Build.Application_Id);
 
         this.hdnSelectedIndex = new Element("input");
         this.hdnSelectedIndex.Attributes["type"] = "hidden";

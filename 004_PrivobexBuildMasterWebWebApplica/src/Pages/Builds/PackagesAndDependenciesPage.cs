@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.DataModels;
-using Privobex.BuildMaster.Extensibility.ConfigurationMetadata;
 using Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout;
 using Privobex.ExecutionEngine;
 using Privobex.ProGet;

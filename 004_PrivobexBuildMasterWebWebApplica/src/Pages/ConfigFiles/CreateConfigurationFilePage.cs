@@ -129,7 +129,7 @@ internal sealed class CreateConfigurationFilePage : BuildMasterSimplePage, Privo
                 }
 
                 // if git is configured in the application, skip to the import step
-                if (application.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.Git))
+                if (application.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.GitRepository))
                     ShowStepImportGit();
                 else
                     ShowEnterInstances();
@@ -160,7 +160,7 @@ internal sealed class CreateConfigurationFilePage : BuildMasterSimplePage, Privo
             // Include the "import" option only in Git is connected
             this.MainContent.Add(
                 new PickList(
-                    new PickListItem(this.BuildUrl(Steps.ImportGit), "Import File from Git Repository (Recommended)", "Create multiple instances (e.g. Integration, Test, Production) of this file in BuildMaster that you can secure and edit") { Visible = application.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.Git) },
+                    new PickListItem(this.BuildUrl(Steps.ImportGit), "Import File from Git Repository (Recommended)", "Create multiple instances (e.g. Integration, Test, Production) of this file in BuildMaster that you can secure and edit") { Visible = application.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.GitRepository) },
                     new PickListItem(this.BuildUrl(Steps.EnterInstances, "S"), "Create a Blank Configuration File", "You can add instances later"),
                     new PickListItem(this.BuildUrl(Steps.EnterInstances, "K"), "Use Key/Value Pairs and a Template", "Create multiple instances of key/value pairs that will be applied to a template file before deployment"),
                     new PickListItem(CreateOrEditConfigurationFilePage.BuildUrl(this.ApplicationId, null), "Create a Classic Configuration File", "Create a classic BuildMaster Configuration file.  This is the format used by BuildMaster 2022 and below.")

@@ -4,7 +4,6 @@ using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Resources.WebResources;
-using Privobex.BuildMaster.Web.WebApplication.Users;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.ClientResources;

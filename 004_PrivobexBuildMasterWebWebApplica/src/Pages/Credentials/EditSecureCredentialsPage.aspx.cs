@@ -80,7 +80,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
 
             // This must run after the stored row is loaded. Otherwise a user could pass a broader
             // or different scope in the query string.
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Credentials_ManageCredentials, this.ApplicationId, EnvironmentId);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: this.ApplicationId, environmentId: EnvironmentId);
 
             // The stored instance's type wins over the Type argument. Creating a credential with
             // neither one throws.
@@ -91,7 +91,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
             // new ServiceCredentials subtype.
             this.Title = $"{(rowCred == null ? "Create " : $"Edit {rowCred.Credential_Name} ")}{(type.IsAssignableTo(typeof(ServiceCredentials)) ? "Service/Credentials" : "Secure Credentials")}";
 
-            var canSeePasswords = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ViewPasswords, this.ApplicationId, EnvironmentId);
+            var canSeePasswords = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ViewPasswords, applicationId: this.ApplicationId, environmentId: EnvironmentId);
             var canManageGlobal = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials);
 
             // The placeholder is the type display name with spaces removed. For example, "User
@@ -116,7 +116,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
             // credentials. Otherwise only the context application is offered.
             if (appIdInContext.IsGlobal)
             {
-                ddlApplications.Items.AddRange(ApplicationCache.GetApplications(false).Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, a.Application_Id)).Select(a => new Option(a.Application_Name, a.Application_Id.ToString())));
+                ddlApplications.Items.AddRange(ApplicationCache.GetApplications(false).Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: a.Application_Id)).Select(a => new Option(a.Application_Name, a.Application_Id.ToString())));
                 ddlApplications.SelectedValue = rowCred?.Application_Id?.ToString();
             }
             else
@@ -127,11 +127,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
             var ddlEnvironment = new Select();
             // "(any)" is offered only to users who can manage credentials for the application as a
             // whole, not just for particular environments.
-            if (UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, this.ApplicationId))
+            if (UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: this.ApplicationId))
                 ddlEnvironment.Items.Add(new Option("(any)", string.Empty));
             ddlEnvironment.Items.AddRange(
                 from e in DB.Environments_GetEnvironments()
-                where UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, this.ApplicationId, e.Environment_Id)
+                where UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: this.ApplicationId, environmentId: e.Environment_Id)
                 select new Option(e.Environment_Name, e.Environment_Id.ToString())
             );
             // A null EnvironmentId gives an empty string, which matches the "(any)" option's
@@ -157,7 +157,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
                 // View-password rights are evaluated against the scope being saved, not the scope
                 // the page opened with. Without them, null is passed instead of the checkbox
                 // value.
-                var canRestrict = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ViewPasswords, applicationId, environmentId);
+                var canRestrict = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ViewPasswords, applicationId: applicationId, environmentId: environmentId);
 
                 // A null CredentialId creates a new credential. Otherwise the existing row is
                 // updated.

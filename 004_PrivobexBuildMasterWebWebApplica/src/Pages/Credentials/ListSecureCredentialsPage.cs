@@ -44,7 +44,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
             var appFilter = new Select(
                 new Option("any", ""),
                 Enumerable.Select(
-                    Enumerable.Where(ApplicationCache.GetApplications(false), a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Credentials_ViewCredentials, application_id: a.Application_Id)),
+                    Enumerable.Where(ApplicationCache.GetApplications(false), a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Credentials_ViewCredentials, applicationId: a.Application_Id)),
                     a => new Option(a.Application_Name, a.Application_Id.ToString())
                 )
             );
@@ -82,7 +82,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
 
                 // Rows are filtered only after deserializing, so a stored configuration that fails
                 // to load still gets a row with a warning instead of breaking the whole page.
-                if (data.Application_Id != null && !UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ViewCredentials, application_id: data.Application_Id))
+                if (data.Application_Id != null && !UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ViewCredentials, applicationId: data.Application_Id))
                     continue;
                 // When a type filter is set, a credential that failed to deserialize has no type
                 // and is always hidden.
@@ -96,8 +96,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
                 // Global credentials are checked against the environment alone; application-scoped
                 // ones need the manage right for both their application and environment.
                 bool hasPermission = data.Application_Id != ApplicationId.Global
-                    ? UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, application_id: data.Application_Id, environment_id: data.Environment_Id)
-                    : UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, environment_id: data.Environment_Id);
+                    ? UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: data.Application_Id, environmentId: data.Environment_Id)
+                    : UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, environmentId: data.Environment_Id);
 
                 var row = new StyledTableRow();
 
@@ -276,7 +276,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
                         {
                             // The add buttons are gated on manage rights for the current scope.
                             // The listing itself has no view check (see ValidatePrivileges).
-                            Visible = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, application_id: this.ApplicationId)
+                            Visible = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: this.ApplicationId)
                         }
                     ),
                     new BorderBox(table)
@@ -296,7 +296,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
             var result = DB.Credentials_GetCredential(id);
             // This must run before the delete. The client can invoke this AJAX method with any id,
             // so the hidden button gives no protection on its own.
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Credentials_ManageCredentials, application_id: result.Application_Id, environment_id: result.Environment_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: result.Application_Id, environmentId: result.Environment_Id);
             DB.Credentials_DeleteCredential(id);
         }
     }

@@ -63,8 +63,8 @@ internal sealed class DatabasesOverviewPage : BuildMasterSimplePage, IApplicatio
             // Editing needs both rights: modifying database connections for the application, and
             // managing the connection's own environment. A user who lacks either sees the name as
             // plain text and gets no delete link.
-            bool canEdit = Security.WebUserContext.CanPerformTask(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts, applicationId: ApplicationId)
-                && Security.WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, applicationId: ApplicationId, environmentId: connection.Environment_Id);
+            bool canEdit = Privobex.BuildMaster.Web.Security.WebUserContext.CanPerformTask(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts, applicationId: ApplicationId)
+                && Privobex.BuildMaster.Web.Security.WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure, applicationId: ApplicationId, environmentId: connection.Environment_Id);
 
             dbTable.Rows.Add(
                 new StyledTableRow(
@@ -139,7 +139,7 @@ internal sealed class DatabasesOverviewPage : BuildMasterSimplePage, IApplicatio
                 dbTable,
                 new ActionButtonContainer(addButton)
                 {
-                    Visible = Security.WebUserContext.CanPerformTask(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts, applicationId: ApplicationId.Id)
+                    Visible = Privobex.BuildMaster.Web.Security.WebUserContext.CanPerformTask(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts, applicationId: ApplicationId.Id)
                 }
             )
         );

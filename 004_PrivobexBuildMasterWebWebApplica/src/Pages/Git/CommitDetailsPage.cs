@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Extensibility.SecureResources;
 using Privobex.BuildMaster.Web.WebApplication._WIP.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Controls.Layout;

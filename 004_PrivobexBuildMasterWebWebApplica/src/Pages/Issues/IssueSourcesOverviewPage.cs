@@ -20,7 +20,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.Web.PageFree.Pagers;
-using Privobex.Web.Plugins;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues;
 

@@ -22,7 +22,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.ConversionHandlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Rendering;
 
 #nullable enable
 

@@ -1,7 +1,6 @@
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
-using Privobex.BuildMaster.Extensibility.ListVariableSources;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Pipelines.Events;
 using Privobex.BuildMaster.Rafts;
@@ -324,7 +323,7 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
             // Branch templates are suggested only for applications that are neither imported nor
             // Docker and that have a code repository source; a missing application gets no branch
             // templates.
-            if (this.ShowAll || !(isImport || isDocker || app?.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.CodeRepository) != true))
+            if (this.ShowAll || !(isImport || isDocker || app?.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.GitRepository) != true))
             {
                 yield return GetTemplate(Templates.MainBranch);
                 yield return GetTemplate(Templates.HotfixBranch);
@@ -367,8 +366,8 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
                 newStage("RC", "Deploy-RC", "localhost"),  // uses local agent
                 newStage("Release", "Deploy", "localhost")    // uses local agent
             );
-            pipeline.EventListeners.Add(new DeployReleaseEventListener() { Event = PipelineEvent.ApplicationRelease });
-            pipeline.EventListeners.Add(new CreateReleaseEventListener() { Event = PipelineEvent.ApplicationRelease });
+            pipeline.EventListeners.Add(new DeployReleaseEventListener() { Event = PipelineEvent.PipelineComplete });
+            pipeline.EventListeners.Add(new CreateReleaseEventListener() { Event = PipelineEvent.PipelineComplete });
 
             return pipeline;
         }
@@ -384,8 +383,8 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
                 newStage("Testing", "Deploy"),
                 newStage("Production", "Deploy")
             );
-            pipeline.EventListeners.Add(new GitTagEventListener() { Event = PipelineEvent.ApplicationRelease });
-            pipeline.EventListeners.Add(new DeployReleaseEventListener() { Event = PipelineEvent.ApplicationRelease });
+            pipeline.EventListeners.Add(new GitTagEventListener() { Event = PipelineEvent.PipelineComplete });
+            pipeline.EventListeners.Add(new DeployReleaseEventListener() { Event = PipelineEvent.PipelineComplete });
 
             return pipeline;
         }
@@ -405,13 +404,13 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
             // Turning off stage sequencing lets a hotfix build go straight to any stage; the
             // approval on the last stage, Production, gates that path.
             pipeline.EnforceStageSequence = false;
-            pipeline.EventListeners.Add(new GitTagEventListener() { Event = PipelineEvent.ApplicationRelease });
+            pipeline.EventListeners.Add(new GitTagEventListener() { Event = PipelineEvent.PipelineComplete });
             // This relies on Production being the final stage in the list above; reordering the
             // stages would move the approval elsewhere.
             pipeline.Stages.Last().Gate.UserApprovals.Add(new UserApproval() { Name = "Administrator", Description = "Approved for Production" });
             pipeline.EventListeners.Add(new DeployReleaseEventListener()
             {
-                Event = PipelineEvent.PipelineStageApproved,
+                Event = PipelineEvent.StageDeploySuccess,
                 PipelineStageNames = ["Production"]
             });
 
@@ -432,7 +431,7 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
 
             pipeline.EventListeners.Add(new DeployReleaseEventListener
             {
-                Event = PipelineEvent.ApplicationRelease,
+                Event = PipelineEvent.PipelineComplete,
                 Reject = true,
                 Comments = "Submitted for pull request"
             });
@@ -473,7 +472,7 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
             );
             pipeline.EventListeners.Add(new DeployReleaseEventListener()
             {
-                Event = PipelineEvent.ApplicationRelease,
+                Event = PipelineEvent.PipelineComplete,
                 Reject = true
             });
 
@@ -492,7 +491,7 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
                 newStage("Testing", "Deploy"),
                 newStage("Production", "Deploy")
             );
-            pipeline.EventListeners.Add(new DeployReleaseEventListener() { Event = PipelineEvent.ApplicationRelease });
+            pipeline.EventListeners.Add(new DeployReleaseEventListener() { Event = PipelineEvent.PipelineComplete });
 
             return pipeline;
         }
@@ -510,8 +509,8 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
                 EnforceStageSequence = true,
                 EventListeners = new List<PipelineEventListener>
                 {
-                    new DeployReleaseEventListener() { Event = PipelineEvent.ApplicationRelease },
-                    new CreateReleaseEventListener() { Event = PipelineEvent.ApplicationRelease }
+                    new DeployReleaseEventListener() { Event = PipelineEvent.PipelineComplete },
+                    new CreateReleaseEventListener() { Event = PipelineEvent.PipelineComplete }
                 }
             };
         }
@@ -523,10 +522,10 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
                 newStage("Containerize", "BuildDockerImage"),
                 newStage("Integration", "Deploy"),
                 newStage("Testing", "Deploy"),
-                newStage("Production", TargetExecutionMode.Concurrently, newTarget("Tag"), newTarget("Deploy"))
+                newStage("Production", TargetExecutionMode.Parallel, newTarget("Tag"), newTarget("Deploy"))
             );
-            pipeline.EventListeners.Add(new DeployReleaseEventListener() { Event = PipelineEvent.ApplicationRelease });
-            pipeline.EventListeners.Add(new CreateReleaseEventListener() { Event = PipelineEvent.ApplicationRelease });
+            pipeline.EventListeners.Add(new DeployReleaseEventListener() { Event = PipelineEvent.PipelineComplete });
+            pipeline.EventListeners.Add(new CreateReleaseEventListener() { Event = PipelineEvent.PipelineComplete });
 
             return pipeline;
         }
@@ -540,7 +539,7 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
             return new PipelineStageTarget()
             {
                 ScriptId = scriptId,
-                DefaultServerContext = DefaultTargetServerContext.AllContexts
+                DefaultServerContext = DefaultTargetServerContext.AllActiveServersInEnvironment
             };
         }
 
@@ -550,7 +549,7 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
             {
                 ScriptId = scriptId,
                 ServerNames = new[] { serverName },
-                DefaultServerContext = DefaultTargetServerContext.Specific
+                DefaultServerContext = DefaultTargetServerContext.SpecificServersByName
             };
         }
 

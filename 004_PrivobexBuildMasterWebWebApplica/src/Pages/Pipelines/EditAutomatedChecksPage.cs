@@ -39,9 +39,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
             var checks = stage.Gate.AutomatedChecks;
 
             var ddlTests = new SelectList(
-                new SelectListItem("Unit tests not required to enter this stage", UnitTestRequirements.IgnoreUnitTests.ToString()),
-                new SelectListItem("All unit tests must strictly pass to enter this stage", UnitTestRequirements.EnforceTestPassage.ToString()),
-                new SelectListItem("No unit tests must fail (allows inconclusive)", UnitTestRequirements.EnforcePassOrInconclusive.ToString())
+                new SelectListItem("Unit tests not required to enter this stage", UnitTestRequirements.Ignore.ToString()),
+                new SelectListItem("All unit tests must strictly pass to enter this stage", UnitTestRequirements.Pass.ToString()),
+                new SelectListItem("No unit tests must fail (allows inconclusive)", UnitTestRequirements.NoneMustFail.ToString())
             );
             // Enum names are the option values, so the saved value maps straight back to a
             // selection.

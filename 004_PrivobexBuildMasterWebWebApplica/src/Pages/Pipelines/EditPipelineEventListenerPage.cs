@@ -140,7 +140,7 @@ internal sealed class EditPipelineEventListenerPage : PipelineEditorPage
 
             new SlimFormField("Stage:", ddlPipelineStageNames)
             {
-                Visible = instance.Event is PipelineEvent.Before or PipelineEvent.SuccessfulDeploy or PipelineEvent.FailedDeploy
+                Visible = instance.Event is PipelineEvent.BeforeStageDeploy or PipelineEvent.StageDeploySuccess or PipelineEvent.StageDeployFailure
             },
             editor.EditorControl,
             new SlimFormField("Run on server:", txtServerName)
@@ -158,11 +158,11 @@ internal sealed class EditPipelineEventListenerPage : PipelineEditorPage
     private static string Describe(Type type) => type.GetCustomAttribute<DisplayNameAttribute>()?.DisplayName ?? type.Name;
     private static string Describe(PipelineEvent @event) => @event switch
     {
-        PipelineEvent.Before => "Before Stage Deployment",
-        PipelineEvent.SuccessfulDeploy => "Stage Deployment Successful",
-        PipelineEvent.FailedDeploy => "Stage Deployment Failed",
-        PipelineEvent.Rejected => "Build Rejected from Pipeline",
-        PipelineEvent.BuildComplete => "Build Completed Pipeline",
+        PipelineEvent.BeforeStageDeploy => "Before Stage Deployment",
+        PipelineEvent.StageDeploySuccess => "Stage Deployment Successful",
+        PipelineEvent.StageDeployFailure => "Stage Deployment Failed",
+        PipelineEvent.PipelineRejected => "Build Rejected from Pipeline",
+        PipelineEvent.PipelineComplete => "Build Completed Pipeline",
         _ => "None",
     };
 
@@ -197,13 +197,13 @@ internal sealed class EditPipelineEventListenerPage : PipelineEditorPage
                 this.MainContent.Add(
                     new TwoColumnContainer(
                         new PickList2([
-                            fnc(PipelineEvent.Before, "Immediately before running deployment scripts on a stage. This is commonly used for setting variables."),
-                            fnc(PipelineEvent.FailedDeploy, "When there are errors deploying to a stage. This is commonly used for notifications."),
-                            fnc(PipelineEvent.SuccessfulDeploy, "When there was a successful deployment to a stage. This is common for notifications."),
+                            fnc(PipelineEvent.BeforeStageDeploy, "Immediately before running deployment scripts on a stage. This is commonly used for setting variables."),
+                            fnc(PipelineEvent.StageDeployFailure, "When there are errors deploying to a stage. This is commonly used for notifications."),
+                            fnc(PipelineEvent.StageDeploySuccess, "When there was a successful deployment to a stage. This is common for notifications."),
                         ]),
                         new PickList2([
-                            fnc(PipelineEvent.Rejected, "A rejected build will not complete the pipeline; this event is commonly used for tearing-down temporary environments/resources."),
-                            fnc(PipelineEvent.BuildComplete,"After a build has successfully been deployed to the final stage of the pipeline. This is commonly used to set statuses and create new releases."),
+                            fnc(PipelineEvent.PipelineRejected, "A rejected build will not complete the pipeline; this event is commonly used for tearing-down temporary environments/resources."),
+                            fnc(PipelineEvent.PipelineComplete,"After a build has successfully been deployed to the final stage of the pipeline. This is commonly used to set statuses and create new releases."),
                         ])
                         {
                             Visible = string.IsNullOrWhiteSpace(Stage) // only show these options for entire pipeline, not for stages
@@ -236,11 +236,11 @@ internal sealed class EditPipelineEventListenerPage : PipelineEditorPage
             {
                 var (emoji, color) = e switch
                 {
-                    PipelineEvent.SuccessfulDeploy => ("✔︎", "#28a745"),
-                    PipelineEvent.FailedDeploy => ("⛔︎", "#cb2431"),
-                    PipelineEvent.Before => ("⏳\uFE0E\uFE0E", "#48729d"),
-                    PipelineEvent.Rejected => ("🚫︎", ""),
-                    PipelineEvent.BuildComplete => ("🏁︎", ""),
+                    PipelineEvent.StageDeploySuccess => ("✔︎", "#28a745"),
+                    PipelineEvent.StageDeployFailure => ("⛔︎", "#cb2431"),
+                    PipelineEvent.BeforeStageDeploy => ("⏳\uFE0E\uFE0E", "#48729d"),
+                    PipelineEvent.PipelineRejected => ("🚫︎", ""),
+                    PipelineEvent.PipelineComplete => ("🏁︎", ""),
                     _ => ("?", ""),
                 };
 
@@ -259,13 +259,13 @@ internal sealed class EditPipelineEventListenerPage : PipelineEditorPage
         private bool isList(Type t)
         {
             if (t == typeof(CancelReleasesEventListener))
-                return this.Event! == PipelineEvent.BuildComplete;
+                return this.Event! == PipelineEvent.PipelineComplete;
 
             if (t == typeof(CreateReleaseEventListener))
-                return this.Event! == PipelineEvent.BuildComplete;
+                return this.Event! == PipelineEvent.PipelineComplete;
 
             if (t == typeof(DeployReleaseEventListener))
-                return this.Event! == PipelineEvent.BuildComplete;
+                return this.Event! == PipelineEvent.PipelineComplete;
 
             return true;
         }

@@ -77,11 +77,11 @@ internal sealed class EditTargetPage : PipelineEditorPage
 
         var ddlServerTargets = new Select(
             new Option("", DefaultTargetServerContext.NotSet.ToString()),
-            new Option("Specific servers by name", DefaultTargetServerContext.Specific.ToString()),
-            new Option("All servers in environment", DefaultTargetServerContext.AllInEnvironment.ToString()) { Class = "environment-option" },
-            new Option("Specify roles and environment", DefaultTargetServerContext.RolesAndEnvironment.ToString()) { Class = "environment-option" },
-            new Option("Specify roles", DefaultTargetServerContext.RolesAndEnvironment.ToString()) { Class = "non-environment-option" },
-            new Option("Use a single server from a server pool", DefaultTargetServerContext.UsePool.ToString()),
+            new Option("Specific servers by name", DefaultTargetServerContext.SpecificServersByName.ToString()),
+            new Option("All servers in environment", DefaultTargetServerContext.AllActiveServersInEnvironment.ToString()) { Class = "environment-option" },
+            new Option("Specify roles and environment", DefaultTargetServerContext.AllActiveServersWithRole.ToString()) { Class = "environment-option" },
+            new Option("Specify roles", DefaultTargetServerContext.AllActiveServersWithRole.ToString()) { Class = "non-environment-option" },
+            new Option("Use a single server from a server pool", DefaultTargetServerContext.ServerPool.ToString()),
             new Option("Custom server targeting (use \"for server\" in OtterScript)", DefaultTargetServerContext.DoNotModify.ToString())
         )
         {
@@ -200,14 +200,14 @@ internal sealed class EditTargetPage : PipelineEditorPage
             new Hideable(new SlimFormField("Server execution:", ddlTargetServerExecutionMode) { Category = "Parallel Options", HelpText = "This determines how execution will occur over servers in the targeted environment/role " }) {
                 // Server execution mode is offered only for contexts that target several servers;
                 // the block below shows the replacement note for every other context.
-                Hideable.ShowIf(ddlServerTargets, nameof(DefaultTargetServerContext.AllInEnvironment)), 
-                Hideable.ShowIf(ddlServerTargets, nameof(DefaultTargetServerContext.RolesAndEnvironment)),
-                Hideable.ShowIf(ddlServerTargets, nameof(DefaultTargetServerContext.Specific))
+                Hideable.ShowIf(ddlServerTargets, nameof(DefaultTargetServerContext.AllActiveServersInEnvironment)), 
+                Hideable.ShowIf(ddlServerTargets, nameof(DefaultTargetServerContext.AllActiveServersWithRole)),
+                Hideable.ShowIf(ddlServerTargets, nameof(DefaultTargetServerContext.SpecificServersByName))
             },
             new Hideable(new SlimFormField("Server execution:", new I("Not available for current Servers selection")) { Category = "Parallel Options", HelpText = "This determines how execution will occur over servers in the targeted environment/role " }) {
-                Hideable.HideIf(ddlServerTargets, nameof(DefaultTargetServerContext.AllInEnvironment)),
-                Hideable.HideIf(ddlServerTargets, nameof(DefaultTargetServerContext.RolesAndEnvironment)),
-                Hideable.HideIf(ddlServerTargets, nameof(DefaultTargetServerContext.Specific)) 
+                Hideable.HideIf(ddlServerTargets, nameof(DefaultTargetServerContext.AllActiveServersInEnvironment)),
+                Hideable.HideIf(ddlServerTargets, nameof(DefaultTargetServerContext.AllActiveServersWithRole)),
+                Hideable.HideIf(ddlServerTargets, nameof(DefaultTargetServerContext.SpecificServersByName)) 
             },
             new RenderJQueryDocReadyDelegator(w =>
             {
@@ -231,12 +231,12 @@ internal sealed class EditTargetPage : PipelineEditorPage
                     w.Write($@"$('#{ddlServerTargets.ID}').change(function() {{
     var c = $('#servers-container');
     var r = $('#roles-container');
-    if($(this).val() == '{DefaultTargetServerContext.Specific}')
+    if($(this).val() == '{DefaultTargetServerContext.SpecificServersByName}')
         c.show();
     else
         c.hide();
 
-    if($(this).val() == '{DefaultTargetServerContext.RolesAndEnvironment}' || $(this).val() == '{DefaultTargetServerContext.UsePool}')
+    if($(this).val() == '{DefaultTargetServerContext.AllActiveServersWithRole}' || $(this).val() == '{DefaultTargetServerContext.ServerPool}')
         r.show();
     else
         r.hide();
@@ -267,8 +267,8 @@ internal sealed class EditTargetPage : PipelineEditorPage
                         {
                             ScriptId = ddlScript.SelectedValue,
                             EnvironmentName = chEnvironmentPermissions.Checked ? txtEnvironment.Value : null,
-                            ServerNames = contextType == DefaultTargetServerContext.Specific ? [.. txtServers.SelectedTags] : [],
-                            ServerRoleNames = (contextType == DefaultTargetServerContext.RolesAndEnvironment || contextType == DefaultTargetServerContext.UsePool) ? [.. txtServerRoles.SelectedTags] : [],
+                            ServerNames = contextType == DefaultTargetServerContext.SpecificServersByName ? [.. txtServers.SelectedTags] : [],
+                            ServerRoleNames = (contextType == DefaultTargetServerContext.AllActiveServersWithRole || contextType == DefaultTargetServerContext.ServerPool) ? [.. txtServerRoles.SelectedTags] : [],
                             DefaultServerContext = contextType,
                             TargetServerExecutionMode = ddlTargetServerExecutionMode.SelectedValue == "Parallel" ? TargetExecutionMode.Parallel : null,
                             ParallelGrouping = int.TryParse(txtParallelGrouping.Value, out var parallelGrouping) && parallelGrouping > 0 && parallelGrouping < 100 ? parallelGrouping : null

@@ -84,9 +84,9 @@ internal sealed class ListAllPipelineVariablesPage : PipelineEditorPage
                     : variable.PipelineStageNames.Count == 1
                       ? variable.PipelineStageNames[0] + " Stage"
                       : "Multiple Stages (" + string.Join(", ", variable.PipelineStageNames) + ")"
-                  : variable.Usage == (TemplateVariableUsage.CreateRelease)
+                  : variable.Usage == (TemplateVariableUsage.Release)
                     ? "Create Release"
-                    : variable.Usage == (TemplateVariableUsage.CreateBuild)
+                    : variable.Usage == (TemplateVariableUsage.Build)
                       ? "Create Build"
                       : variable.Usage == (TemplateVariableUsage.Deploy)
                         ? variable.PipelineStageNames.Count == 0
@@ -99,12 +99,12 @@ internal sealed class ListAllPipelineVariablesPage : PipelineEditorPage
                 if (enabledDescription == null)
                 {
                     List<string> prompts = [];
-                    if (variable.Usage.HasFlag(TemplateVariableUsage.CreateRelease))
+                    if (variable.Usage.HasFlag(TemplateVariableUsage.Release))
                     {
                         prompts.Add("Release");
                     }
 
-                    if (variable.Usage.HasFlag(TemplateVariableUsage.CreateBuild))
+                    if (variable.Usage.HasFlag(TemplateVariableUsage.Build))
                     {
                         prompts.Add("Build");
                     }

@@ -1,5 +1,4 @@
 using System.Data;
-using Privobex.BuildMaster.Extensibility.Providers.Rafts;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;

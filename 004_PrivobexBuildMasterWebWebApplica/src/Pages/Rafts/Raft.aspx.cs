@@ -251,6 +251,6 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
         }
 
         void IPrivilegesValidator.ValidatePrivileges() =>
-            WebUserContext.ValidatePrivileges(this.RaftItemId.ItemType == RaftItemType.ServerOperations ? BuildMasterSecuredTask.Rafts_ManageRafts : BuildMasterSecuredTask.Rafts_ManageRafts, appId: (int?)this.ApplicationId);
+            WebUserContext.ValidatePrivileges(this.RaftItemId.ItemType == RaftItemType.ServerOperations ? BuildMasterSecuredTask.Rafts_ManageRafts : BuildMasterSecuredTask.Rafts_ManageRafts, applicationId: (int?)this.ApplicationId);
     }
 }

@@ -19,7 +19,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Editors;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Plugins;
 
 #nullable enable
 

@@ -10,7 +10,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Editors;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Plugins;
 
 #nullable enable
 

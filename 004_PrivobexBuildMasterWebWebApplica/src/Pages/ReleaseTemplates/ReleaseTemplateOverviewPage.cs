@@ -284,7 +284,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
 								}
 
 								object usage = variable.Usage.ToString();
-								if (variable.Usage.HasFlag(TemplateVariableUsage.DeploymentStage))
+								if (variable.Usage.HasFlag(TemplateVariableUsage.Deploy))
 								{
 									if (variable.PipelineStageNames.Count == 0)
 										usage += " (all stages)";

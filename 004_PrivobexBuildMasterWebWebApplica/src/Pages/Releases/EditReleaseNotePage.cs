@@ -76,20 +76,20 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                 target = this.ReleaseId != null ? note.Release_Name : "#" + note.Build_Number;
                 // Editing checks Releases_ManageRelease against the note's own application, while
                 // creating checks Releases_ManageRelease.
-                WebUserContext.ValidatePrivileges(PrivobexSdk.BuildMasterSecuredTask.Releases_ManageRelease, application_Id: note.Application_Id);
+                WebUserContext.ValidatePrivileges(PrivobexSdk.BuildMasterSecuredTask.Releases_ManageRelease, applicationId: note.Application_Id);
             }
             else if (this.ReleaseId != null)
             {
                 ddlBuild.SelectedValue = this.BuildId.ToString();
                 target = release!.Release_Name;
-                WebUserContext.ValidatePrivileges(PrivobexSdk.BuildMasterSecuredTask.Releases_ManageRelease, application_Id: release.Application_Id);
+                WebUserContext.ValidatePrivileges(PrivobexSdk.BuildMasterSecuredTask.Releases_ManageRelease, applicationId: release.Application_Id);
             }
             else
             {
                 // With neither ReleaseId nor BuildId in the query, BuildId.Value throws here.
                 var build = new BuildModel(this.BuildId!.Value).Build;
                 target = "#" + build.Build_Number;
-                WebUserContext.ValidatePrivileges(PrivobexSdk.BuildMasterSecuredTask.Releases_ManageRelease, application_Id: build.Application_Id);
+                WebUserContext.ValidatePrivileges(PrivobexSdk.BuildMasterSecuredTask.Releases_ManageRelease, applicationId: build.Application_Id);
             }
 
             var btnSave = new PostBackButtonLink("Save Note", () =>

@@ -55,7 +55,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
 
             // Computed once here and passed to the variables section; other sections read
             // model.CanManage instead, so the two checks can differ.
-            var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, this.ApplicationId);
+            var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: this.ApplicationId);
 
             this.Title = $"{r.Application_Name} {r.Release_Name}";
 
@@ -144,7 +144,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                 if (!model.ApplicationModel.ApplicationConfiguration.DisplayIssues)
                     return;
 
-                var allowManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Issues_ManageIssues, model.ApplicationModel.ApplicationId);
+                var allowManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Issues_ManageIssues, applicationId: model.ApplicationModel.ApplicationId);
                 var issueTable = new IssuesTable(model.Issues, false);
                 this.Controls.Add(
                     new TitledContainer(
@@ -362,7 +362,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                 var appId = DB.Releases_GetReleaseById(releaseId).Application_Id;
                 // Must run before the delete; it is expected to stop the call when the user lacks
                 // Releases_ManageRelease.
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Releases_ManageRelease, appId);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: appId);
                 DB.Variables_DeleteReleaseVariable(releaseId, variableName);
             }
         }
@@ -431,7 +431,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                     throw new InvalidOperationException("Release target not found for specified release.");
 
                 // The check comes after the existence lookup but before any change.
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Releases_ManageRelease, release.Application_Id);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: release.Application_Id);
 
                 DB.Releases_DeleteReleaseTargetDate(releaseTargetDateId);
             }
@@ -448,8 +448,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                 if (!releaseConfigFiles.Any())
                     return;
 
-                var canManageConfigFiles = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles, release.Application_Id);
-                var canDeployConfigFiles = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_DeployConfigurationFiles, release.Application_Id);
+                var canManageConfigFiles = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles, applicationId: release.Application_Id);
+                var canDeployConfigFiles = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_DeployConfigurationFiles, applicationId: release.Application_Id);
 
                 this.Controls.Add(
                     new TitledContainer(
@@ -517,8 +517,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
 
                         // The set link needs both Releases_ManageRelease and Releases_ManageRelease on the
                         // file's application.
-                        setLink.Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, cf.ConfigFile.Application_Id)
-                            && WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, cf.ConfigFile.Application_Id);
+                        setLink.Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: cf.ConfigFile.Application_Id)
+                            && WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: cf.ConfigFile.Application_Id);
 
                         row.Cells.Add(
                             new StyledTableCell(
@@ -546,7 +546,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                 {
                     table.Rows.Add(
                         new StyledTableRow(
-                            new A(ChangeScriptPage.BuildUrl(release.Application_Id, c.Script_Id), c.Script_Name) { Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.DatabaseChangeScripts_ViewChangeScripts, release.Application_Id) },
+                            new A(ChangeScriptPage.BuildUrl(release.Application_Id, c.Script_Id), c.Script_Name) { Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.DatabaseChangeScripts_ViewChangeScripts, applicationId: release.Application_Id) },
                             new StyledTableCell()
                         )
                     );

@@ -79,10 +79,10 @@ internal sealed class CreateGitRepositoryMonitorPage : BuildMasterSimplePage, IS
             this.MainContent.Add(
                 InfoBox.Info("Once a commit is detected, what action would you like triggered? You can change this later."),
                 new PickList(
-                    new PickListItem(this.CreatelUrl(TriggerAction.CreateBuild), "Create Build using a Pipeline", "A build will be created in the specified pipeline."),
-                    new PickListItem(this.CreatelUrl(TriggerAction.CreateBuildForRelease), "Create Build using a Release", "A build will be created on active releases that are associated with the commit's branch. You can optionally create a new release."),
-                    new PickListItem(this.CreatelUrl(TriggerAction.CreateBuildWithScript), "Create Build using a Script", "A build will be created without a pipeline. You can add it to a pipeline later."),
-                    new PickListItem(this.CreatelUrl(TriggerAction.RunScript), "Execute a Script", "Use this option if you want to specify advanced Build creation logic or run a general-purpose script.")
+                    new PickListItem(this.CreatelUrl(TriggerAction.DoBuildWithPipeline), "Create Build using a Pipeline", "A build will be created in the specified pipeline."),
+                    new PickListItem(this.CreatelUrl(TriggerAction.DoBuildInRelease), "Create Build using a Release", "A build will be created on active releases that are associated with the commit's branch. You can optionally create a new release."),
+                    new PickListItem(this.CreatelUrl(TriggerAction.DoBuildWithScript), "Create Build using a Script", "A build will be created without a pipeline. You can add it to a pipeline later."),
+                    new PickListItem(this.CreatelUrl(TriggerAction.DoCustomScript), "Execute a Script", "Use this option if you want to specify advanced Build creation logic or run a general-purpose script.")
                 ),
                 new ActionButtonContainer(
                     new CloseModalButtonLink()

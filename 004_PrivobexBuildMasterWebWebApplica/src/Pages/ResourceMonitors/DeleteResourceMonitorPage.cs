@@ -40,7 +40,7 @@ internal sealed class DeleteResourceMonitorPage : BuildMasterSimplePage, IPrivil
         }
         else
         {
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors, application: model.MonitorInfo.Application_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors, applicationId: model.MonitorInfo.Application_Id);
         }
 
         // Falls back to the raw id in the title when the monitor could not be loaded.

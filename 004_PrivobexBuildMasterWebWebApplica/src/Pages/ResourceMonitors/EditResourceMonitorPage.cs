@@ -128,7 +128,7 @@ internal class EditResourceMonitorPage : BuildMasterSimplePage, IPrivilegesValid
             }
             else
             {
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors, application: model.MonitorInfo.Application_Id);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors, applicationId: model.MonitorInfo.Application_Id);
             }
 
             // The resource name is shown only for global monitors.
@@ -172,7 +172,7 @@ internal class EditResourceMonitorPage : BuildMasterSimplePage, IPrivilegesValid
             }
             else
             {
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors, application: this.ApplicationId);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors, applicationId: this.ApplicationId);
             }
 
 

@@ -274,7 +274,7 @@ internal sealed class AddScriptPage : BuildMasterSimplePage, ISecuredByApplicati
                 yield break;
             }
 
-            if (app.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.AssetSource) && !hasImports)
+            if (app.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.Import) && !hasImports)
             {
                 yield return makeEditor<ImportArtifactsEditor>();
             }
@@ -282,7 +282,7 @@ internal sealed class AddScriptPage : BuildMasterSimplePage, ISecuredByApplicati
             // Build templates are suggested only for applications sourced from a repository that
             // have no script name starting with "build". Platforms not listed in the switch get
             // none.
-            if (app.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.Repository) && !hasBuilds)
+            if (app.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.GitRepository) && !hasBuilds)
             {
                 switch (app.ApplicationConfiguration.DevelopmentPlatform)
                 {

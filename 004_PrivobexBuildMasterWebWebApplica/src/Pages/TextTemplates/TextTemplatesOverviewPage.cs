@@ -49,7 +49,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.TextTemplates
             var appIdInContext = this.ApplicationId.IsGlobal || this.Global ? ApplicationId.Global : this.ApplicationId;
             // Permission is checked against the requested application, not the resolved scope, so
             // the Global tab follows the application's Scripts_ManageScripts right.
-            bool canManageScripts = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Scripts_ManageScripts, appId: this.ApplicationId);
+            bool canManageScripts = UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Scripts_ManageScripts, applicationId: this.ApplicationId);
 
             // "all" lifts the limit entirely; a missing or unparsable value falls back to 50, so
             // "abc" shows 50 rows.

@@ -28,7 +28,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Variables
     [PageTitle("System Variables")]
     internal sealed class EditJsonVariablesPage : BuildMasterSimplePage, IPrivilegesValidator
     {
-        public static string BuildUrl(IBuildMasterContext context)
+        public static string BuildUrl(Privobex.BuildMaster.Extensibility.IBuildMasterContext context)
         {
             return BuildUrl(context.EnvironmentId, context.ServerRoleId, context.ServerId, context.ApplicationGroupId, context.ApplicationId);
         }

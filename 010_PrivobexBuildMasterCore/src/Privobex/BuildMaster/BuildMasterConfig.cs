@@ -146,6 +146,7 @@ public static class BuildMasterConfig
     {
         public static string Key => Get<string>(nameof(Licensing), null);
         public static DateTime? KeyAddedDate => Get<DateTime?>(nameof(Licensing), null);
+        public static string ActivationCode { get => Get<string>(nameof(Licensing), null); set => Set(nameof(Licensing), value); }
 
         /// <summary>Stores a license key and when it was added; checking it is the license code's job.</summary>
         public static void SetKey(string key)
@@ -247,6 +248,7 @@ public static class BuildMasterConfig
     {
         public static string PrivobexNewsRss { get => Get(nameof(ServiceUrls), "https://privobex.com/blog/rss"); set => Set(nameof(ServiceUrls), value); }
         public static string ProductUpdates { get => Get(nameof(ServiceUrls), "https://my.privobex.com/api/updates"); set => Set(nameof(ServiceUrls), value); }
+        public static string LicenseServer { get => Get(nameof(ServiceUrls), "https://my.privobex.com/api/licensing"); set => Set(nameof(ServiceUrls), value); }
     }
 
     public static class Smtp

@@ -1,5 +1,7 @@
 using System;
 using System.Reflection;
+using System.Security.Claims;
+using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -30,6 +32,14 @@ namespace Privobex.Web
         protected virtual Task PostMapRequestHandlerAsync(AhHttpApplication app) => Task.CompletedTask;
         protected virtual Task EndRequestAsync(AhHttpApplication app) => Task.CompletedTask;
         protected virtual Task ErrorAsync(AhHttpApplication app) => Task.CompletedTask;
+
+        /// <summary>A signed-in principal of this name.</summary>
+        protected static IPrincipal MakePrincipal(string userName)
+            => new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.Name, userName)], AhAuthentication.Scheme));
+
+        /// <summary>True when the request carries a valid forms sign-in cookie; its user is then the request's user.</summary>
+        protected static bool AttemptFormsAuthentication(AhHttpContext context)
+            => context.User?.Identity is { IsAuthenticated: true, AuthenticationType: AhAuthentication.Scheme } identity && !string.IsNullOrEmpty(identity.Name);
 
         /// <summary>The user name of an integrated (Windows) logon, or null when it is not used.</summary>
         protected virtual string GetIntegratedAuthenticationUserName(AhHttpApplication app, string logonUser) => logonUser;

@@ -151,8 +151,8 @@ internal sealed class ListArtifactsPage : BuildMasterSimplePage
             ),
             new ContentContainer(
                 InfoBox.Info(
-                    new P("Artifacts are being hosted in a ProGet asset directory (", new SimpleHtml.A(ListSecureResourcesPage.BuildUrl(), BuildMasterConfig.Artifacts.AssetSourceId), ")."){ Visible = BuildMasterConfig.Artifacts.Mode == ArtifactStorageMode.ProGet },
-                    new P("Artifacts are being stored on disk (", new Element("code", BuildMasterConfig.Artifacts.BasePath), ")"){ Visible = BuildMasterConfig.Artifacts.Mode == ArtifactStorageMode.Disk },
+                    new P("Artifacts are being hosted in a ProGet asset directory (", new SimpleHtml.A(ListSecureResourcesPage.BuildUrl(), BuildMasterConfig.Artifacts.AssetSourceId), ")."){ Visible = BuildMasterConfig.Artifacts.Mode == ArtifactStorageMode.ProGetAssetDirectory },
+                    new P("Artifacts are being stored on disk (", new Element("code", BuildMasterConfig.Artifacts.BasePath), ")"){ Visible = BuildMasterConfig.Artifacts.Mode == ArtifactStorageMode.FileSystem },
                     new P("Artifacts are ", new SimpleHtml.B("disabled"), ", but previously-created artifacts are still accessible under ", new Element("code", BuildMasterConfig.Artifacts.BasePath)){ Visible = BuildMasterConfig.Artifacts.Mode == ArtifactStorageMode.ReadOnly},
                     new P("Note that these settings can be overridden at an application-level."),
                     new ActionButtonContainer(

@@ -28,7 +28,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
     [ModalPage(MinimumHeight = 500)]
     [PageTitle("Create Repository Monitor")]
     [CanonicalUrl("/administration/repository-monitors/edit")]
-    internal sealed class EditRepositoryMonitorPage : BuildMasterSimplePage, Security.IPrivilegesValidator
+    internal sealed class EditRepositoryMonitorPage : BuildMasterSimplePage, Privobex.BuildMaster.Web.Security.IPrivilegesValidator
     {
         /// <summary>
         /// Quartz cron syntax, seconds first: seconds 0, minutes 0, then every fourth minute, every
@@ -466,7 +466,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
         /// Intentionally empty for the page-level check. Privileges are validated inside
         /// CreateChildControlsAsync once the monitor's scope is known.
         /// </summary>
-        void Security.IPrivilegesValidator.ValidatePrivileges()
+        void Privobex.BuildMaster.Web.Security.IPrivilegesValidator.ValidatePrivileges()
         {
         }
 

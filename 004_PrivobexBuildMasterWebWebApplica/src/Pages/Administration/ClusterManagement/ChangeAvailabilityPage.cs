@@ -12,7 +12,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Plugins;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ClusterManagement;
 

@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Embedded;
-using Privobex.BuildMaster.Security;
 using Privobex.IO;
 using Privobex.Security;
 using Privobex.Web;

@@ -13,7 +13,6 @@ using Privobex.Web.Handlers.Json;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.Misc;
 using Privobex.Web.PageFree;
-using Privobex.Web.Plugins;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Database;
 

@@ -1,5 +1,4 @@
 using System;
-using Privobex.BuildMaster.Security;
 using Privobex.Diagnostics;
 using Privobex.Security;
 using Privobex.Web.Controls;

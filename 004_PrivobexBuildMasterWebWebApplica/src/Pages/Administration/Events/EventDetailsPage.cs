@@ -1,6 +1,5 @@
 using System.Linq;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Security;
 using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;

@@ -1,6 +1,5 @@
 using System.Linq;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Security;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls.Layout;
 using Privobex.Security;

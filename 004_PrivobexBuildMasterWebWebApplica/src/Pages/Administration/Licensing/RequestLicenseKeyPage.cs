@@ -78,7 +78,7 @@ internal sealed class RequestLicenseKeyPage : BuildMasterSimplePage
                         BuildMasterConfig.Licensing.SetKey(newKey);
                         // Cached user context is dropped after the key changes, so the next
                         // request sees the new licence.
-                        Security.WebUserContext.InvalidateCache();
+                        Privobex.BuildMaster.Web.Security.WebUserContext.InvalidateCache();
                     }
 
                     CloseModalWindow();

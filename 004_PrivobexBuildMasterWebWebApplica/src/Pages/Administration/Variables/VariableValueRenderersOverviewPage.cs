@@ -14,7 +14,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Rendering;
 using Tr = Privobex.Web.Controls.SimpleHtml.Tr;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Variables

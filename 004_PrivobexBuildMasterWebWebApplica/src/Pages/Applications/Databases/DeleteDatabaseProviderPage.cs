@@ -34,8 +34,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Databases
                 throw new ArgumentException("Invalid connection ID.");
             }
 
-            UserContext.Current.ValidatePrivileges(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts, provider.Application_Id);
-            UserContext.Current.ValidatePrivileges(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts, provider.Application_Id, provider.Environment_Id);
+            UserContext.Current.ValidatePrivileges(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts, applicationId: provider.Application_Id);
+            UserContext.Current.ValidatePrivileges(BuildMasterSecuredTask.DatabaseChangeScripts_ManageChangeScripts, applicationId: provider.Application_Id, environmentId: provider.Environment_Id);
 
             this.Title = "Delete " + provider.DatabaseConnection_Name;
 

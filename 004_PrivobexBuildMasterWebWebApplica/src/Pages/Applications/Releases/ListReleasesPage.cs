@@ -219,7 +219,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
 
             // Execution links are checked against the environment of that execution, so a user may
             // see the date as plain text without being able to open it.
-            bool canLink = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ViewExecution, applicationId: r.Application_Id, environmentId: r.Latest_Execution_Environment_Id, serverId: null, deploymentPlanId: null);
+            bool canLink = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ViewExecution, applicationId: r.Application_Id, environmentId: r.Latest_Execution_Environment_Id, serverId: null);
             var status = GetInfoBlockType(r);
             string statusName = WUtil.FormatUtcDateTime(r.Latest_Execution_Start_Date.Value);
             if (canLink)

@@ -120,7 +120,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                             new P("You must install the \"" + string.Join("\" extension and the \"", requiredExtensions) + "\" extension to use this template; this is usually done from Administration > Extensions."),
                             new P(template.Description,
                             "To select a different settings template, go to ", new SecuredLink() { Href = AdvancedApplicationSettingsPage.BuildUrl(this.applicationId), InnerText = "Advanced Settings", ApplicationId = this.applicationId, Tasks = new[] { BuildMasterSecuredTask.Applications_ManageApplication } } , "."),
-                            new ActionButtonContainer(new OpenModalButtonLink(Administration.Extensions.InstallExtensionsPage.BuildUrl(string.Join(",", requiredExtensions)), "Install " + string.Join(",", requiredExtensions) + " Extension") { RefreshOnClose = true }) { Visible = Security.WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ManageApplication) }
+                            new ActionButtonContainer(new OpenModalButtonLink(Administration.Extensions.InstallExtensionsPage.BuildUrl(string.Join(",", requiredExtensions)), "Install " + string.Join(",", requiredExtensions) + " Extension") { RefreshOnClose = true }) { Visible = Privobex.BuildMaster.Web.Security.WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ManageApplication) }
                         )
                     );
                 }

@@ -253,7 +253,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
 
             private static StyledTableRow CreateRow(BuildMasterVariable variable, VariableSummary62 parent, bool canEdit, ISimpleControl value, string? helpText)
             {
-                var showActionButtons = canEdit && !variable.HasMultipleScopes && variable.Scope != BuildMasterVariableScope.System;
+                var showActionButtons = canEdit && !variable.HasMultipleScopes && variable.Scope != BuildMasterVariableScope.Global;
 
                 var row = new StyledTableRow();
 

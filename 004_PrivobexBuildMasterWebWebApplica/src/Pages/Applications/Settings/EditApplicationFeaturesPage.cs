@@ -61,9 +61,9 @@ internal sealed class EditApplicationFeaturesPage : BuildMasterSimplePage, ISecu
         };
 
         var ddlReleaseSettings = new Select(
-            new Option("Required (builds must be created in a release)", nameof(ReleaseUsageSettings.ReleaseRequired)),
-            new Option("Optional (builds may be created without a release)", nameof(ReleaseUsageSettings.ReleaseOptional)),
-            new Option("Disabled (releases aren't used)", nameof(ReleaseUsageSettings.ReleasesDisabled))
+            new Option("Required (builds must be created in a release)", nameof(ReleaseUsageSettings.Required)),
+            new Option("Optional (builds may be created without a release)", nameof(ReleaseUsageSettings.Optional)),
+            new Option("Disabled (releases aren't used)", nameof(ReleaseUsageSettings.Disabled))
         )
         { SelectedValue = appConfig.ReleaseUsage.ToString() };
         var ctlReleaseScheme = new Select(
@@ -148,7 +148,7 @@ internal sealed class EditApplicationFeaturesPage : BuildMasterSimplePage, ISecu
             {
                 // The release number scheme is only hidden when releases are disabled; its value
                 // is never written back on save.
-                Hideable.HideIf(ddlReleaseSettings, nameof(ReleaseUsageSettings.ReleasesDisabled))
+                Hideable.HideIf(ddlReleaseSettings, nameof(ReleaseUsageSettings.Disabled))
             },
 
             new SlimFormField("Options:", new Div(chkDisplayIssuesTab), new Div(chkAllowInternalIssues)) { Category = "Issues features" },

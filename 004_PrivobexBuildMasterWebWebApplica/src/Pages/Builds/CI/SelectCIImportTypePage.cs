@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Privobex.BuildMaster.Extensibility.Providers;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.WebApplication.SimpleHandlers;
 using Privobex.Extensibility.RaftRepositories;

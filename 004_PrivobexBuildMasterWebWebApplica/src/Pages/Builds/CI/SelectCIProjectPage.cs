@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using Privobex.BuildMaster.Extensibility.Providers;
-using Privobex.BuildMaster.Extensions.Providers.ContinuousIntegrationServers;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 using Privobex.Security;
 using Privobex.Web.Controls;

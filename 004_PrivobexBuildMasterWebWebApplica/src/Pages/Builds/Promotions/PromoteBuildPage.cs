@@ -265,9 +265,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Promotions
 
             // OnCreateStart hooks are listed under "Before execution". The list name does not
             // describe what they do.
-            var invalidListeners = relevantListeners.Where(e => e.Event == PipelineEvent.OnCreateStart).ToList();
-            var successListeners = relevantListeners.Where(e => e.Event == PipelineEvent.OnCreateSuccess).ToList();
-            var failListeners = relevantListeners.Where(e => e.Event == PipelineEvent.OnCreateFail).ToList();
+            var invalidListeners = relevantListeners.Where(e => e.Event == PipelineEvent.BeforeStageDeploy).ToList();
+            var successListeners = relevantListeners.Where(e => e.Event == PipelineEvent.StageDeploySuccess).ToList();
+            var failListeners = relevantListeners.Where(e => e.Event == PipelineEvent.StageDeployFailure).ToList();
 
             if (invalidListeners.Any() || successListeners.Any() || failListeners.Any())
             {
@@ -332,7 +332,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Promotions
                 Element eList;
                 // An ordered list signals that targets run one at a time; any other mode shows an
                 // unordered list.
-                if (this.stage.TargetExecutionMode == TargetExecutionMode.OneAtATime)
+                if (this.stage.TargetExecutionMode == TargetExecutionMode.Sequential)
                     eList = new Ol();
                 else
                     eList = new Ul();
@@ -413,16 +413,16 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Promotions
 
             switch (target.DefaultServerContext)
             {
-                case DefaultTargetServerContext.Invalid:
+                case DefaultTargetServerContext.NotSet:
                     server = "(invalid target)";
                     break;
-                case DefaultTargetServerContext.Specific:
+                case DefaultTargetServerContext.SpecificServersByName:
                     server = "to " + string.Join(", ", target.ServerNames);
                     break;
-                case DefaultTargetServerContext.EntireEnvironment:
+                case DefaultTargetServerContext.AllActiveServersInEnvironment:
                     server = "to all servers in " + target.EnvironmentName;
                     break;
-                case DefaultTargetServerContext.ServerRoles:
+                case DefaultTargetServerContext.AllActiveServersWithRole:
                     server = "to " + string.Join(", ", target.ServerRoleNames) + " servers in " + target.EnvironmentName;
                     break;
                 default:

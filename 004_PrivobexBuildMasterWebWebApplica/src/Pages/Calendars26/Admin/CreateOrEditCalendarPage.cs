@@ -10,7 +10,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Plugins;
 using static Privobex.Web.Controls.AhControls;
 using static Privobex.Web.Controls.ButtonLinks;
 

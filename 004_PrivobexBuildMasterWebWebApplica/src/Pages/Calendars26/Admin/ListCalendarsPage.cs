@@ -11,14 +11,13 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Plugins;
 using static Privobex.Web.Controls.AhControls;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Calendars26.Admin;
 
 [CanonicalUrl("/calendars26/list")]
 [PageTitle("Calendars")]
-internal sealed class ListCalendarsPage : BuildMasterSimplePage, Security.IPrivilegesValidator
+internal sealed class ListCalendarsPage : BuildMasterSimplePage, Privobex.BuildMaster.Web.Security.IPrivilegesValidator
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ListCalendarsPage>();
 

@@ -40,7 +40,7 @@ internal sealed class CIProjectDetailsPage : BuildMasterSimplePage, IPrivilegesV
             credDescriptionElement = connection.CredentialDisplayName;
             // Users with Connections_ViewConnections on the application also get an edit link for the
             // credentials.
-            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Connections_ViewConnections, connection.ResourceInfo.Application_Id))
+            if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Connections_ViewConnections, applicationId: connection.ResourceInfo.Application_Id))
             {
                 credDescriptionElement = new SimplePageControl(
                     connection.CredentialDisplayName,

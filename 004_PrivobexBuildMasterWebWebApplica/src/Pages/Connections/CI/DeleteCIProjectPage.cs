@@ -2,7 +2,6 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Extensibility.CIServers;
 using Privobex.BuildMaster.Web.Security;
-using Privobex.BuildMaster.Web.Users.Pages.ReleaseProcessAuthorizations;
 using Privobex.Extensibility.CIServers;
 using Privobex.Security;
 using Privobex.Web.Controls;
@@ -42,7 +41,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.CI
             var resource = DB.SecureResources_GetSecureResource(this.SecureResourcelId);
             // The check runs before any content or postback handler is created, so a denied user
             // never reaches the delete action.
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Connections_ManageConnections, appId: resource.Application_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Connections_ManageConnections, applicationId: resource.Application_Id);
 
             this.MainContent.Add(
                 InfoBox.Error(

@@ -6,8 +6,6 @@ using Privobex.Diagnostics;
 using Privobex.Documentation;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Extensibility.ResourceReferences;
-using Privobex.BuildMaster.Extensibility.ResourceReferences.PersistedReferences;
 using Privobex.BuildMaster.Web.Controls.Extensions;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.Security;

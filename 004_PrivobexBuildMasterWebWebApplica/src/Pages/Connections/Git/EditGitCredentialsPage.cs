@@ -20,7 +20,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Rendering;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Git;
 
@@ -56,7 +55,7 @@ internal sealed class EditGitCredentialsPage() : BuildMasterSimplePage, IPrivile
             // scope the privilege check, and its XML gives the concrete credential type and so the
             // Git service.
             credentialInfo = DB.Credentials_GetCredential(this.CredentialId) ?? throw new ArgumentException($"Credential not found (ID={this.CredentialId}).");
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Credentials_ManageCredentials, appId: credentialInfo.Application_Id, envId: credentialInfo.Environment_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: credentialInfo.Application_Id, environmentId: credentialInfo.Environment_Id);
             credentials = Persistence.DeserializeFromPersistedObjectXml<GitServiceCredentials>(credentialInfo.Configuration_Xml);
             serviceInfo = GitConnection.GetServiceFromType(credentials.GetType()) ?? throw new InvalidOperationException("Unexpected error: type is not GitService");
             this.Title = $"Edit {credentialInfo.Credential_Name} Credentials";
@@ -66,7 +65,7 @@ internal sealed class EditGitCredentialsPage() : BuildMasterSimplePage, IPrivile
             // A new credential needs ServiceInfoType to know which service to build; without it
             // nothing can be created.
             if (this.ServiceInfoType == null) throw new ArgumentNullException(nameof(ServiceInfoType));
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Credentials_ManageCredentials, appId: this.ApplicationId);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: this.ApplicationId);
             credentialInfo = null;
             credentials = null;
             serviceInfo = Activator.CreateInstance(this.ServiceInfoType) as GitService ?? throw new InvalidOperationException("Unexpected error: type is not GitService");

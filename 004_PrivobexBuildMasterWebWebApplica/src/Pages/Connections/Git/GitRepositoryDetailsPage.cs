@@ -101,7 +101,7 @@ internal sealed class GitRepositoryDetailsPage : BuildMasterSimplePage, IPrivile
             else
             {
                 account = connection.CredentialDisplayName;
-                if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, connection.ResourceInfo.Application_Id))
+                if (WebUserContext.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: connection.ResourceInfo.Application_Id))
                 {
                     account = new SimplePageControl(
                         connection.CredentialDisplayName,

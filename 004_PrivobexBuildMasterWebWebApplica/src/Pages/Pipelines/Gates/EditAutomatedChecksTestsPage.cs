@@ -33,8 +33,8 @@ internal sealed class EditAutomatedChecksTestsPage : AutomatedChecksPageBase
         // Option values are the enum member names, so the selection converts back with Enum.Parse;
         // renaming a member changes the stored form value and these options together.
         var ddlTests = new Select(
-            new Option("Unit tests not required to enter this stage", nameof(UnitTestRequirements.NotRequired)),
-            new Option("All unit tests must strictly pass to enter this stage", nameof(UnitTestRequirements.AllMustPass)),
+            new Option("Unit tests not required to enter this stage", nameof(UnitTestRequirements.Ignore)),
+            new Option("All unit tests must strictly pass to enter this stage", nameof(UnitTestRequirements.Pass)),
             new Option("No unit tests must fail (allows inconclusive)", nameof(UnitTestRequirements.NoneMustFail))
         );
         // ToString on the enum yields its member name, which matches one of the option values

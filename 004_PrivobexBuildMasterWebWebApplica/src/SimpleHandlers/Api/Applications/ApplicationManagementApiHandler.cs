@@ -240,7 +240,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
 
             // The privilege is checked against the existing application, so update can also move
             // the application into a group the caller has no edit rights on.
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, existingApp.Application_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, applicationId: existingApp.Application_Id);
 
             var groupId = ParseApplicationGroup(a);
             // The existing configuration is taken as the base, and only properties the client sent
@@ -282,7 +282,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
                 throw new HttpException(400, "Missing required \"application\" parameter.");
 
             var appId = (await GetApplicationAsync(nameOrId)).Application_Id;
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, appId);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, applicationId: appId);
             // The purge uses its own context with an explicit 1000 timeout, not the default used
             // by the other calls.
             using (var db = new DB.Context { Timeout = 1000 })

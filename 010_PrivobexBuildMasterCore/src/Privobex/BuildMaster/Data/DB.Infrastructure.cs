@@ -24,7 +24,7 @@ partial class DB
             public List<ServerRoles_Extended> ServerRoles_Extended { get; init; }
             public List<EnvironmentServers_Extended> EnvironmentServers_Extended { get; init; }
             public List<ServerRoleServers> ServerRoleServers { get; init; }
-            public List<Variables> Variables { get; init; }
+            public List<Tables.Variables> Variables { get; init; }
         }
     }
 
@@ -40,7 +40,7 @@ partial class DB
             ServerRoles_Extended = sets.Read<ServerRoles_Extended>().ToList(),
             EnvironmentServers_Extended = sets.Read<EnvironmentServers_Extended>().ToList(),
             ServerRoleServers = sets.Read<ServerRoleServers>().ToList(),
-            Variables = sets.Read<Variables>().ToList()
+            Variables = sets.Read<Tables.Variables>().ToList()
         };
     }
 }

@@ -9,9 +9,9 @@ namespace Privobex.BuildMaster.Data;
 
 partial class DB
 {
-    public static List<Rafts> Rafts_GetRafts() => Context.Default.Rafts_GetRafts();
-    public static Task<List<Rafts>> Rafts_GetRaftsAsync() => Context.Default.Rafts_GetRaftsAsync();
-    public static Rafts Rafts_GetRaft(int? raftId, string raftName = null) => Context.Default.Rafts_GetRaft(raftId, raftName);
+    public static List<Tables.Rafts> Rafts_GetRafts() => Context.Default.Rafts_GetRafts();
+    public static Task<List<Tables.Rafts>> Rafts_GetRaftsAsync() => Context.Default.Rafts_GetRaftsAsync();
+    public static Tables.Rafts Rafts_GetRaft(int? raftId, string raftName = null) => Context.Default.Rafts_GetRaft(raftId, raftName);
     public static int? Rafts_CreateOrUpdateRaft(string raftName, int? environmentId = null, string raftConfiguration = null, int? raftId = null) => Context.Default.Rafts_CreateOrUpdateRaft(raftName, environmentId, raftConfiguration, raftId);
     public static void Rafts_DeleteRaft(int? raftId) => Context.Default.Rafts_DeleteRaft(raftId);
     public static void Rafts_DeleteRaftItemVersion(int? raftItemId, int versionNumber) => Context.Default.Rafts_DeleteRaftItemVersion(raftItemId, versionNumber);
@@ -20,10 +20,10 @@ partial class DB
     partial class Context
     {
         /// <summary>The Default raft first, then by name.</summary>
-        public List<Rafts> Rafts_GetRafts() => this.Rows<Rafts>("Rafts_GetRafts");
-        public Task<List<Rafts>> Rafts_GetRaftsAsync() => this.RowsAsync<Rafts>("Rafts_GetRafts");
+        public List<Tables.Rafts> Rafts_GetRafts() => this.Rows<Tables.Rafts>("Rafts_GetRafts");
+        public Task<List<Tables.Rafts>> Rafts_GetRaftsAsync() => this.RowsAsync<Tables.Rafts>("Rafts_GetRafts");
         /// <summary>By id, or by name (any case) when no id is given.</summary>
-        public Rafts Rafts_GetRaft(int? raftId, string raftName = null) => this.Rows<Rafts>("Rafts_GetRaft", raftId, raftName).FirstOrDefault();
+        public Tables.Rafts Rafts_GetRaft(int? raftId, string raftName = null) => this.Rows<Tables.Rafts>("Rafts_GetRaft", raftId, raftName).FirstOrDefault();
         /// <summary>A new raft when no id is given; returns its id. A duplicate name is refused by the unique key.</summary>
         public int? Rafts_CreateOrUpdateRaft(string raftName, int? environmentId = null, string raftConfiguration = null, int? raftId = null)
             => this.Scalar<int?>("Rafts_CreateOrUpdateRaft", raftName, environmentId, raftConfiguration, raftId);

@@ -86,6 +86,17 @@
             }
             return false;
         },
+        /* Called by a modal's page as it loads: sizes its window as the page's ModalPage attribute asks. */
+        Size: function (frameWindow, size) {
+            modals.forEach(function (overlay) {
+                if (overlay.find('iframe')[0].contentWindow !== frameWindow) return;
+                var w = overlay.find('.ah-modal-window');
+                w.css({
+                    width: size.width || Math.max(w.width(), size.minWidth || 0),
+                    height: size.height || Math.max(w.height(), size.minHeight || 0)
+                });
+            });
+        },
         CloseTop: function (result) {
             var overlay = modals.pop();
             var options = overlay ? overlay.data('ahModalOptions') : {};
@@ -139,4 +150,11 @@ jQuery(document).on('change', '[data-ah-filter-arg]', function () {
     var params = new URLSearchParams(window.location.search);
     params.set(this.getAttribute('data-ah-filter-arg'), jQuery(this).val());
     window.location.search = params.toString();
+});
+
+/* A modal's page asks its opener for the size that its ModalPage attribute names. */
+jQuery(function () {
+    var size = jQuery(document.body).data('ah-modal-size');
+    if (size && window.parent !== window && window.parent.AhModal && window.parent.AhModal.Size)
+        window.parent.AhModal.Size(window, size);
 });

@@ -45,9 +45,18 @@ namespace Privobex.Web.PageFree
     }
 
     /// <summary>The page opens in a modal window (no navigation; it closes with <see cref="SimplePageBase.CloseModalWindow(bool, string, object)"/>).</summary>
+    /// <remarks>The sizes are in pixels; 0 leaves the opener's size. The window is <see cref="Width"/> by <see cref="Height"/>
+    /// when set, and at least <see cref="MinimumWidth"/> by <see cref="MinimumHeight"/>.</remarks>
     [AttributeUsage(AttributeTargets.Class, Inherited = true)]
     public sealed class ModalPageAttribute : Attribute
     {
+        public int Width { get; set; }
+        public int Height { get; set; }
+        public int MinimumWidth { get; set; }
+        public int MinimumHeight { get; set; }
+
+        /// <summary>The sizes as the client script reads them from the modal page's body.</summary>
+        internal string ToClientSize() => $"{{\"width\":{this.Width},\"height\":{this.Height},\"minWidth\":{this.MinimumWidth},\"minHeight\":{this.MinimumHeight}}}";
     }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = true)]

@@ -24,6 +24,8 @@ namespace Privobex.Web.PageFree
             writer.Write("</head>");
             writer.WriteStartTag("body");
             writer.WriteClassAttribute(bodyClass, page.IsDarkModeEnabled ? "dark-mode" : null);
+            if (page.IsModal && System.Attribute.GetCustomAttribute(page.GetType(), typeof(ModalPageAttribute), true) is ModalPageAttribute modal)
+                writer.WriteAttribute("data-ah-modal-size", modal.ToClientSize());
             page.WriteFormStart(writer);
         }
 

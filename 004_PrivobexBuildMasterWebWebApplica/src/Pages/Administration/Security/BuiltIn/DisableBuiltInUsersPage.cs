@@ -25,7 +25,7 @@ internal sealed class DisableBuiltInUsersPage : BuildMasterSimplePage
     {
         // Free licenses and servers with only the built-in directory get a warning and a close
         // button, with no form.
-        if (LicensingInformation.Current.LicenseKey.LicenseType == BuildMasterLicenseType.BMFree)
+        if (LicensingInformation.Current.LicenseKey.LicenseType == BuildMasterLicenseType.Free)
         {
             this.MainContent.Add(
                 InfoBox.Warning(new P("BuildMaster Free does not support disabling Built-in User Sign-on."), new ActionButtonContainer(new CloseModalButtonLink()))

@@ -23,7 +23,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
     [CanonicalUrl("/administration/security/change-directory")]
     internal sealed class ChangeUserDirectoryPage : BuildMasterSimplePage
     {
-        private const BuildMasterLicenseType FreeLicenseType = BuildMasterLicenseType.Free1;
+        private const BuildMasterLicenseType FreeLicenseType = BuildMasterLicenseType.Free;
         internal const string ResetCommand = "bmservice.exe resetadminpassword";
 
         [QueryStringArgument]

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Extensibility.UserDirectories.Directories.Ldap;
 using Privobex.BuildMaster.Web;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Controls.Administration;

@@ -13,7 +13,6 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.IO;
-using Privobex.Web.Rendering;
 using Microsoft.AspNetCore.Http;
 
 namespace Privobex.BuildMaster.WebApplication.Controls

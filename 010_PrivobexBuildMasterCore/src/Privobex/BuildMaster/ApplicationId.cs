@@ -1,0 +1,43 @@
+using System;
+using System.Globalization;
+using Privobex.BuildMaster.Data;
+
+namespace Privobex.BuildMaster
+{
+    /// <summary>
+    /// Identifies an application, or the global scope (no application) when <see cref="Id"/> is 0.
+    /// </summary>
+    public readonly struct ApplicationId : IEquatable<ApplicationId>, IComparable<ApplicationId>, IComparable
+    {
+        private readonly string name;
+
+        public ApplicationId(int id, string name = null)
+        {
+            this.Id = id;
+            this.name = name;
+        }
+
+        public static ApplicationId Global => default;
+
+        public int Id { get; }
+        public bool IsGlobal => this.Id == 0;
+        public bool IsNotGlobal => this.Id != 0;
+        /// <summary>The application's name; null for the global scope.</summary>
+        public string Name => this.IsGlobal ? null : this.name ?? DB.Applications_GetApplication(this.Id)?.Application_Name;
+
+        public static explicit operator ApplicationId(int? id) => new(id ?? 0);
+        public static explicit operator int?(ApplicationId id) => id.IsGlobal ? null : id.Id;
+
+        public static bool operator ==(ApplicationId a, ApplicationId b) => a.Id == b.Id;
+        public static bool operator !=(ApplicationId a, ApplicationId b) => a.Id != b.Id;
+
+        public static ApplicationId Parse(string s) => string.IsNullOrEmpty(s) || s.Equals("global", StringComparison.OrdinalIgnoreCase) ? Global : new(int.Parse(s, CultureInfo.InvariantCulture));
+
+        public bool Equals(ApplicationId other) => this.Id == other.Id;
+        public override bool Equals(object obj) => obj is ApplicationId other && this.Equals(other);
+        public override int GetHashCode() => this.Id;
+        public int CompareTo(ApplicationId other) => this.Id.CompareTo(other.Id);
+        int IComparable.CompareTo(object obj) => obj is ApplicationId other ? this.CompareTo(other) : throw new ArgumentException();
+        public override string ToString() => this.Id.ToString(CultureInfo.InvariantCulture);
+    }
+}

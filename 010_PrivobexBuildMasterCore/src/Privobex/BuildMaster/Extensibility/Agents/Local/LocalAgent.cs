@@ -1,0 +1,24 @@
+using System;
+using System.ComponentModel;
+using Privobex.Documentation;
+using Privobex.Serialization;
+
+namespace Privobex.BuildMaster.Extensibility.Agents.Local
+{
+    /// <summary>The server that BuildMaster itself runs on; its services act directly on this machine.</summary>
+    [DisplayName("Local")]
+    public sealed class LocalAgent : BuildMasterAgent
+    {
+        /// <summary>A demonstration server: it is not scanned for the environment it runs in.</summary>
+        [Persistent]
+        public bool DemoMode { get; set; }
+
+        public override RichDescription GetDescription() => new("Local server");
+
+        /// <summary>
+        /// The local implementations of the agent services (file operations, processes…) are the agent
+        /// library's (Privobex.Agents); none of them is there yet, so nothing is offered.
+        /// </summary>
+        protected override object GetAgentServiceInternal(Type service) => null;
+    }
+}

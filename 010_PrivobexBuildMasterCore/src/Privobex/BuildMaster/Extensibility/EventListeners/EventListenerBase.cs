@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+
+namespace Privobex.BuildMaster.Extensibility.EventListeners
+{
+    /// <summary>
+    /// A global event listener, stored as persisted XML in the EventListeners table; the service runs it
+    /// for each occurrence of the events it listens to.
+    /// </summary>
+    public abstract class EventListenerBase
+    {
+        /// <summary>The user that owns the listener, set from its row before it runs.</summary>
+        public string OwnerUsername { get; set; }
+
+        /// <summary>The codes of the events the listener runs for.</summary>
+        public abstract IEnumerable<string> GetEventTypes();
+    }
+}

@@ -1,0 +1,155 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
+using System.Threading.Tasks;
+using Privobex.Diagnostics;
+using Privobex.Extensibility;
+using Privobex.Extensibility.Operations;
+
+namespace Privobex.BuildMaster.Extensibility
+{
+    /// <summary>
+    /// Loads the extensions: BuildMaster's own built-in components and every extension assembly found in
+    /// the configured folders. Loading runs in the background once the folders are set; callers that
+    /// need the components wait for it with <see cref="WaitForInitializationAsync"/>.
+    /// </summary>
+    public static class ExtensionsManager
+    {
+        private static readonly object syncLock = new();
+        private static string extensionsPath;
+        private static string builtInExtensionsPath;
+        private static Task<Catalog> initialization;
+
+        /// <summary>The major version of the extension SDK; only extensions of this major version load.</summary>
+        public static int SdkMajorVersion => typeof(ScriptAliasAttribute).Assembly.GetName().Version.Major;
+
+        /// <summary>
+        /// Sets the folders that extensions are loaded from and starts loading them. The common cache
+        /// path is where extension packages are unpacked; the assemblies are read from the two others.
+        /// </summary>
+        public static void SetEnvironmentConfiguration(string extensionsPath, string commonCachePath, string builtInExtensionsPath)
+        {
+            lock (syncLock)
+            {
+                ExtensionsManager.extensionsPath = extensionsPath;
+                ExtensionsManager.builtInExtensionsPath = builtInExtensionsPath;
+                initialization = Task.Run(Load);
+            }
+        }
+
+        /// <summary>Completes once the extensions are loaded; throws when no folders were configured.</summary>
+        public static Task WaitForInitializationAsync()
+        {
+            lock (syncLock)
+            {
+                return initialization ?? throw new InvalidOperationException("Extensions have not been configured; call SetEnvironmentConfiguration first.");
+            }
+        }
+
+        /// <summary>Loads the extensions again from the configured folders, picking up added and updated files.</summary>
+        public static void Reload()
+        {
+            lock (syncLock)
+            {
+                if (initialization == null)
+                    throw new InvalidOperationException("Extensions have not been configured; call SetEnvironmentConfiguration first.");
+                initialization = Task.Run(Load);
+            }
+        }
+
+        /// <summary>
+        /// The operation that OtterScript names <paramref name="name"/> in <paramref name="namespace"/>, or null
+        /// when none is loaded. Names ignore case; without a namespace, an alias that several namespaces use
+        /// resolves only to the one whose namespace prefers unqualified names.
+        /// </summary>
+        public static Type TryGetOperation(string @namespace, string name)
+        {
+            if (string.IsNullOrEmpty(name))
+                return null;
+
+            var matches = GetCatalog().Operations
+                .Where(o => o.Aliases.Contains(name, StringComparer.OrdinalIgnoreCase))
+                .Where(o => string.IsNullOrEmpty(@namespace) || string.Equals(o.Namespace, @namespace, StringComparison.OrdinalIgnoreCase))
+                .ToList();
+
+            if (matches.Count > 1 && string.IsNullOrEmpty(@namespace))
+                matches = matches.Where(o => o.PreferUnqualified).ToList();
+
+            return matches.Count == 1 ? matches[0].Type : null;
+        }
+
+        private static Catalog GetCatalog()
+        {
+            Task<Catalog> init;
+            lock (syncLock)
+            {
+                init = initialization ??= Task.Run(Load);
+            }
+
+            return init.GetAwaiter().GetResult();
+        }
+
+        private static Catalog Load()
+        {
+            var assemblies = new List<Assembly> { typeof(ExtensionsManager).Assembly };
+            // Each load has its own context, so a reload sees the files as they are now.
+            var context = new AssemblyLoadContext("Extensions " + DateTime.UtcNow.ToString("O"), true);
+            var folders = new[] { builtInExtensionsPath, extensionsPath }.Where(p => !string.IsNullOrEmpty(p) && Directory.Exists(p));
+            var loadedNames = new HashSet<string>(AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetName().Name), StringComparer.OrdinalIgnoreCase);
+            foreach (var file in folders.SelectMany(f => Directory.EnumerateFiles(f, "*.dll", SearchOption.AllDirectories)))
+            {
+                if (!loadedNames.Add(Path.GetFileNameWithoutExtension(file)))
+                    continue;
+
+                try
+                {
+                    assemblies.Add(context.LoadFromStream(new MemoryStream(File.ReadAllBytes(file))));
+                }
+                catch (Exception ex) when (ex is BadImageFormatException or FileLoadException)
+                {
+                    Logger.Warning($"The extension file {file} could not be loaded: {ex.Message}");
+                }
+            }
+
+            return new Catalog(assemblies);
+        }
+
+        private sealed class Catalog(IReadOnlyList<Assembly> assemblies)
+        {
+            private readonly Lazy<IReadOnlyList<OperationInfo>> operations = new(() => FindTypes<Operation>(assemblies).Select(t => new OperationInfo(t)).Where(o => o.Aliases.Length > 0).ToList());
+
+            public IReadOnlyList<OperationInfo> Operations => this.operations.Value;
+
+            private static IEnumerable<Type> FindTypes<TBase>(IEnumerable<Assembly> assemblies)
+            {
+                foreach (var assembly in assemblies)
+                {
+                    Type[] types;
+                    try
+                    {
+                        types = assembly.GetTypes();
+                    }
+                    catch (ReflectionTypeLoadException ex)
+                    {
+                        // An extension built against types that are not here still offers the rest.
+                        types = ex.Types.Where(t => t != null).ToArray();
+                    }
+
+                    foreach (var type in types.Where(t => t.IsClass && !t.IsAbstract && typeof(TBase).IsAssignableFrom(t)))
+                        yield return type;
+                }
+            }
+        }
+
+        private sealed class OperationInfo(Type type)
+        {
+            public Type Type { get; } = type;
+            public string[] Aliases { get; } = type.GetCustomAttributes<ScriptAliasAttribute>().Select(a => a.Alias).ToArray();
+            public string Namespace { get; } = ScriptNamespaceAttribute.GetScriptNamespace(type);
+            public bool PreferUnqualified { get; } = (type.GetCustomAttribute<ScriptNamespaceAttribute>() ?? type.Assembly.GetCustomAttribute<ScriptNamespaceAttribute>())?.PreferUnqualified ?? false;
+        }
+    }
+}

@@ -1,0 +1,70 @@
+using System;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Privobex.BuildMaster.Data.Tables;
+
+namespace Privobex.BuildMaster.Infrastructure
+{
+    /// <summary>
+    /// A variable's value as JSON: a plain string, or <c>{"value": ..., "sensitive": true}</c> for a sensitive one.
+    /// </summary>
+    [JsonConverter(typeof(Converter))]
+    public readonly struct VariableValueJsonModel : IEquatable<VariableValueJsonModel>
+    {
+        public VariableValueJsonModel(string value, bool sensitive = false)
+        {
+            this.Value = value;
+            this.Sensitive = sensitive;
+        }
+        public VariableValueJsonModel(Data.Tables.Variables row) : this(Decode(row.Variable_Value), row.Sensitive_Indicator) { }
+        public VariableValueJsonModel(ReleaseVariables row) : this(Decode(row.Variable_Value), row.Sensitive_Indicator) { }
+        public VariableValueJsonModel(BuildVariables row) : this(Decode(row.Variable_Value), row.Sensitive_Indicator) { }
+
+        public string Value { get; }
+        public bool Sensitive { get; }
+
+        public bool Equals(VariableValueJsonModel other) => this.Value == other.Value && this.Sensitive == other.Sensitive;
+        public override bool Equals(object obj) => obj is VariableValueJsonModel other && this.Equals(other);
+        public override int GetHashCode() => HashCode.Combine(this.Value, this.Sensitive);
+        public override string ToString() => this.Value;
+
+        private static string Decode(byte[] value) => value == null ? null : PrivobexLib.UTF8Encoding.GetString(value);
+
+        private sealed class Converter : JsonConverter<VariableValueJsonModel>
+        {
+            public override void WriteJson(JsonWriter writer, VariableValueJsonModel value, JsonSerializer serializer)
+            {
+                if (!value.Sensitive)
+                {
+                    writer.WriteValue(value.Value);
+                    return;
+                }
+                writer.WriteStartObject();
+                writer.WritePropertyName("value");
+                writer.WriteValue(value.Value);
+                writer.WritePropertyName("sensitive");
+                writer.WriteValue(true);
+                writer.WriteEndObject();
+            }
+
+            public override VariableValueJsonModel ReadJson(JsonReader reader, Type objectType, VariableValueJsonModel existingValue, bool hasExistingValue, JsonSerializer serializer)
+            {
+                var token = JToken.Load(reader);
+                switch (token.Type)
+                {
+                    case JTokenType.Null:
+                        return default;
+                    case JTokenType.Object:
+                        var obj = (JObject)token;
+                        var value = obj.GetValue("value", StringComparison.OrdinalIgnoreCase);
+                        var sensitive = obj.GetValue("sensitive", StringComparison.OrdinalIgnoreCase);
+                        return new VariableValueJsonModel(value?.Type == JTokenType.Null ? null : value?.ToString(), sensitive?.Type == JTokenType.Boolean && (bool)sensitive);
+                    case JTokenType.Array:
+                        throw new JsonSerializationException("A variable's value must be a string or an object with \"value\" and \"sensitive\".");
+                    default:
+                        return new VariableValueJsonModel(token.ToString());
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,14 @@
+namespace Privobex.Extensibility.Git
+{
+    /// <summary>
+    /// Where a repository is: the URL to clone it from, the page to browse it at (if any), and its default branch (if known).
+    /// </summary>
+    public interface IGitRepositoryInfo
+    {
+        string RepositoryUrl { get; }
+        string BrowseUrl { get; }
+        string DefaultBranch { get; }
+    }
+
+    public sealed record GitRepositoryInfo(string RepositoryUrl, string BrowseUrl = null, string DefaultBranch = null) : IGitRepositoryInfo;
+}
