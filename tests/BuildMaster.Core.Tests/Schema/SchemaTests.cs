@@ -99,7 +99,8 @@ public sealed class SchemaTests : IAsyncLifetime
             await using var cmd = new NpgsqlCommand($"SELECT * FROM \"{view}\"", conn);
             await using var reader = await cmd.ExecuteReaderAsync();
             var columns = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToList();
-            var properties = rowType.GetProperties().ToDictionary(p => p.Name);
+            // a column's member is a settable property of a plain type; the others are computed from the columns
+            var properties = rowType.GetProperties().Where(p => p.SetMethod?.IsPublic == true && IsColumnType(p.PropertyType)).ToDictionary(p => p.Name);
             problems.AddRange(properties.Keys.Except(columns).Select(p => $"{view}.{p}: no column"));
             for (int i = 0; i < columns.Count; i++)
             {
@@ -141,5 +142,11 @@ public sealed class SchemaTests : IAsyncLifetime
         Assert.Equal(1, rowsRead["BuildTestResults_TestGroupResults"]);
         Assert.Equal(1, rowsRead["ManualActionsInProgress_Extended"]);
         Assert.Equal(1, rowsRead["DatabaseInfo_Extended"]);
+    }
+
+    private static bool IsColumnType(Type type)
+    {
+        type = Nullable.GetUnderlyingType(type) ?? type;
+        return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(Guid) || type == typeof(byte[]) || type == typeof(YNIndicator);
     }
 }
