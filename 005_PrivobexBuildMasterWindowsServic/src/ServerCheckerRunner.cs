@@ -20,7 +20,6 @@ using Privobex.BuildMaster.Servers;
 using Privobex.BuildMaster.Windows.ServiceApplication.Agents;
 using Privobex.Diagnostics;
 using Privobex.Docker;
-using Privobex.Extensibility.Agents;
 using Privobex.Extensibility.VariableFunctions;
 using Privobex.IO;
 using Privobex.Serialization;

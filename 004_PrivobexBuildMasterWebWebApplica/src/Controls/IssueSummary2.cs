@@ -71,7 +71,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
         }
 
         [AjaxMethod]
-        private static async Task ProcessRequestAsync(HttpContext context)
+        private static async Task ProcessRequestAsync(AhHttpContext context)
         {
             int applicationId = int.Parse(context.Request.QueryString["ApplicationId"]);
             string releaseNumber = context.Request.QueryString["ReleaseNumber"];
@@ -83,7 +83,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
             }
 
         }
-        private static async Task<ISimpleControl> BuildContentAsync(HttpContext context, int applicationId, string releaseNumber)
+        private static async Task<ISimpleControl> BuildContentAsync(AhHttpContext context, int applicationId, string releaseNumber)
         {
             try
             {

@@ -36,10 +36,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
                     Class = "pipeline-block",
                     Style = string.IsNullOrEmpty(info.Pipeline.Color) ? null : $"background-color: {info.Pipeline.Color}; color: {info.Pipeline.Color.GetContrastingTextColor()}",
                     Href = PipelineOverviewPage.BuildUrl(info.PipelineId, context),
-                    Text = name,
+                    InnerText = name,
                     Tasks = new[] { Privobex.Security.BuildMasterSecuredTask.Pipelines_ManagePipeline, Privobex.Security.BuildMasterSecuredTask.Pipelines_ViewPipeline },
                     TaskMode = SecuredLink.TaskValidationMode.Any,
-                    ApplicationId = info.PipelineId.ApplicationId,
+                    ApplicationId = (int?)info.PipelineId.ApplicationId,
                     Visible = true
                 };
                 this.pipelineName = new Span(name) { Class = "pipeline-block", Style = string.IsNullOrEmpty(info.Pipeline.Color) ? null : $"background-color: {info.Pipeline.Color}; color: {info.Pipeline.Color.GetContrastingTextColor()}", Visible = false };

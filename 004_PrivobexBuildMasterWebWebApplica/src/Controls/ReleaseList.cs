@@ -57,8 +57,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
                 new StyledTableCell(
                         new SecuredLink
                         {
-                            Text = r.Application_Name,
-                            NavigateUrl = ApplicationOverviewPage.BuildUrl(r.Application_Id),
+                            InnerText = r.Application_Name,
+                            Href = ApplicationOverviewPage.BuildUrl(r.Application_Id),
                             Tasks = new[]
                             {
                             BuildMasterSecuredTask.Releases_ViewRelease
@@ -73,8 +73,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
                         new InfoBlock(
                             new SecuredLink
                             {
-                                Text = r.Release_Name,
-                                NavigateUrl = ReleaseOverviewPage.BuildUrl(r.Application_Id, r.Release_Id),
+                                InnerText = r.Release_Name,
+                                Href = ReleaseOverviewPage.BuildUrl(r.Application_Id, r.Release_Id),
                                 Tasks = new[]
                                 {
                                 BuildMasterSecuredTask.Releases_ViewRelease
@@ -98,8 +98,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
                             (IHtmlElement)new I("(none)") :
                             new SecuredLink
                             {
-                                Text = "#" + r.Latest_Build_Number,
-                                NavigateUrl = BuildOverviewPage.BuildUrl(r.Application_Id, r.Latest_Build_Id.Value),
+                                InnerText = "#" + r.Latest_Build_Number,
+                                Href = BuildOverviewPage.BuildUrl(r.Application_Id, r.Latest_Build_Id.Value),
                                 Tasks = new[]
                                 {
                                 BuildMasterSecuredTask.Releases_ViewRelease

@@ -836,11 +836,11 @@ internal sealed class GitLocalRepo : IDisposable
 
     private sealed class LilGitBackend : IGitRepoBackend<LilGitBackend>
     {
-        private readonly GitRepository repository;
+        private readonly LilGit.GitRepository repository;
         private readonly Lazy<FrozenDictionary<GitSha1ObjectId, string[]>> reverseTagLookup;
         private bool disposed;
 
-        private LilGitBackend(GitRepository repository)
+        private LilGitBackend(LilGit.GitRepository repository)
         {
             this.repository = repository;
             // Maps each commit id to all tag names pointing at it, built once per opened
@@ -858,16 +858,16 @@ internal sealed class GitLocalRepo : IDisposable
                 (current, total, _) => progressMessage($"Processing object {current}/{total}"),
                 progressMessage);
 
-            await GitRepository.CloneAsync(options, cancellationToken);
+            await LilGit.GitRepository.CloneAsync(options, cancellationToken);
         }
         /// <summary>
         /// A folder holding remote refs is not treated as a repository of this backend, so such a
         /// folder is cloned afresh instead of fetched.
         /// </summary>
-        public static bool IsRepository(string localPath) => GitRepository.IsRepository(localPath) && !GitRepository.HasRemoteRefs(localPath);
+        public static bool IsRepository(string localPath) => LilGit.GitRepository.IsRepository(localPath) && !LilGit.GitRepository.HasRemoteRefs(localPath);
         public static LilGitBackend Open(string localPath)
         {
-            var repo = new GitRepository(localPath);
+            var repo = new LilGit.GitRepository(localPath);
             return new LilGitBackend(repo);
         }
         public void Dispose()

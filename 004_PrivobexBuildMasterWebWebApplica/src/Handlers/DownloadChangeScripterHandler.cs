@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Handlers
         /// <summary>
         /// The handler binds the query arguments but writes no response body.
         /// </summary>
-        protected override void ProcessRequest(HttpContext context)
+        protected override void ProcessRequest(Privobex.Web.AhHttpContext context)
         {
         }
     }

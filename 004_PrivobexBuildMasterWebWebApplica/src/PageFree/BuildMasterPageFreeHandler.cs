@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Builds;
+using Privobex.Web;
 using Privobex.Web.Handlers;
 
 namespace Privobex.BuildMaster.Web.WebApplication.PageFree

@@ -9,7 +9,6 @@ using Privobex.BuildMaster.Web.WebApplication.Security;
 using Privobex.Diagnostics;
 using Privobex.Licensing;
 using Privobex.Web;
-using Privobex.Web.AhUtility;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

@@ -12,7 +12,6 @@ using Privobex.BuildMaster.Extensibility.Agents.PowerShell;
 using Privobex.BuildMaster.Extensibility.Agents.Tcp;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.Extensibility;
-using Privobex.Extensibility.Agents;
 using Privobex.IO;
 
 #nullable enable

@@ -17,6 +17,12 @@ namespace Privobex
     /// </summary>
     public static class SDK
     {
+        public static string ProductName => "BuildMaster";
+        /// <summary>
+        /// The version of the server's core.
+        /// </summary>
+        public static Version ProductVersion => typeof(SDK).Assembly.GetName().Version;
+
         /// <summary>
         /// The URL users reach the server at, without a trailing slash (the System.BaseUrl setting).
         /// </summary>
@@ -77,10 +83,34 @@ namespace Privobex
                    select new SdkSecureResource(r.SecureResource_Id, r.SecureResource_Name, r.Application_Id, r.Credential_Name, r.Configuration_Xml);
         }
 
+        /// <summary>
+        /// The secure resources that are package sources.
+        /// </summary>
+        public static IEnumerable<SdkResourceSource> GetPackageSources()
+            => GetSecureResources().Where(r => r.InstanceType != null && typeof(Extensions.PackageSources.IPackageSource).IsAssignableFrom(r.InstanceType)).Select(r => new SdkResourceSource(r));
+        /// <summary>
+        /// The secure resources that are container (Docker) repositories.
+        /// </summary>
+        public static IEnumerable<SdkResourceSource> GetContainerSources()
+            => GetSecureResources().Where(r => r.InstanceType != null && typeof(Extensions.SecureResources.DockerRepository).IsAssignableFrom(r.InstanceType)).Select(r => new SdkResourceSource(r));
+
+        /// <summary>
+        /// The servers that belong to the environment.
+        /// </summary>
+        public static IEnumerable<SdkServer> GetServersInEnvironment(int? environmentId)
+        {
+            return from s in DB.Environments_GetEnvironment(environmentId)?.Servers ?? []
+                   select new SdkServer(s.Server_Id, s.Server_Name, s.Active_Indicator);
+        }
+
         internal static string Qualify(string name, int? applicationId) => applicationId == null ? SecureCredentials.GlobalPrefix + name : name;
 
         internal static Type TryGetInstanceType<T>(string configurationXml) => Persistence.TryDeserializeFromPersistedObjectXml<T>(configurationXml, out var value, true) ? value.GetType() : null;
     }
+
+    public sealed record SdkResourceSource(SdkSecureResource ResourceInfo);
+
+    public sealed record SdkServer(int Id, string Name, bool Active);
 
     public sealed class HttpClientCreationOptions
     {

@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.Extensibility;
+using Privobex.Extensibility.Git;
 using Privobex.Extensibility.Operations;
 using Xunit;
 
@@ -32,6 +35,11 @@ public sealed class ExtensionsManagerTests : IDisposable
         Assert.Equal(typeof(Wave).FullName, ExtensionsManager.TryGetOperation(null, "Wave")?.FullName);
         Assert.Null(ExtensionsManager.TryGetOperation("TestOps", "Wave2"));
         Assert.Null(ExtensionsManager.TryGetOperation("Nowhere", "Say-Hello"));
+
+        // Services are made once per load, from the extension's types.
+        var git = Assert.Single(ExtensionsManager.GetGitServices(), s => s.ServiceName == "Test Git");
+        Assert.Same(git, Assert.Single(ExtensionsManager.GetGitServices(), s => s.ServiceName == "Test Git"));
+        Assert.NotEqual(typeof(TestGitService), git.GetType());
     }
 
     public void Dispose()
@@ -56,4 +64,13 @@ public sealed class OtherSayHello : Operation
 [ScriptNamespace("TestOps")]
 public sealed class Wave : Operation
 {
+}
+
+public sealed class TestGitService : GitService
+{
+    public override string ServiceName => "Test Git";
+    public override Type CredentialType => null;
+    public override Type RepositoryType => null;
+    public override IAsyncEnumerable<string> GetNamespacesAsync(GitServiceCredentials credentials, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    public override IAsyncEnumerable<string> GetRepositoryNamesAsync(GitServiceCredentials credentials, string serviceNamespace, CancellationToken cancellationToken = default) => throw new NotSupportedException();
 }

@@ -1,8 +1,6 @@
 #nullable disable
 
 using System.Threading.Tasks;
-using Privobex.UI.Web.Extensions;
-using Privobex.UI.Web.KnockoutSupport;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;

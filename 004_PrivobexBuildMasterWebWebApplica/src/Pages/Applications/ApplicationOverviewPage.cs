@@ -213,10 +213,10 @@ internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicat
             {
                 var link = new SecuredLink
                 {
-                    NavigateUrl = BuildOverviewPage.BuildUrl(execution),
+                    Href = BuildOverviewPage.BuildUrl(execution),
                     EnvironmentId = stageExecution.Environment_Id.GetValueOrDefault(),
                     Tasks = new[] { BuildMasterSecuredTask.Executions_ViewExecution },
-                    Text = WUtil.FormatUtcDateTime(stageExecution.Promoted_Date, DateTimeFormat.Short)
+                    InnerText = WUtil.FormatUtcDateTime(stageExecution.Promoted_Date, DateTimeFormat.Short)
                 };
 
                 // Unrecognized status names map to Inactive rather than failing.
@@ -717,8 +717,8 @@ internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicat
 
                     new SecuredLink()
                     {
-                        NavigateUrl = BuildOverviewPage.BuildUrl(execution),
-                        Text = execution.Release_Number + " #" + execution.Build_Number,
+                        Href = BuildOverviewPage.BuildUrl(execution),
+                        InnerText = execution.Release_Number + " #" + execution.Build_Number,
                         Tasks = new[] { BuildMasterSecuredTask.Applications_ViewApplication },
                     }
                 }
@@ -763,7 +763,7 @@ internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicat
                 {
                     (!string.IsNullOrEmpty(issue.IssueTracker_IssueUrl_Text) ? new Privobex.Web.Controls.SimpleHtml.A(issue.IssueTracker_IssueUrl_Text, issue.IssueTracker_IssueId_Text ?? $"#{issue.Issue_Id}") { Target = "_blank" } : new Privobex.Web.Controls.SimpleHtml.A(Pages.Issues.ViewIssuePage.BuildUrl(issue.Application_Id, issue.Issue_Id), issue.IssueTracker_IssueId_Text ?? $"#{issue.Issue_Id}").ToModalLink()),
                     new AhTableCell(
-                        new SecuredLink() { NavigateUrl = ReleaseOverviewPage.BuildUrl(this.ApplicationId, issue.Release_Id.GetValueOrDefault()), Tasks = new[] { BuildMasterSecuredTask.Applications_ViewApplication }, Text = issue.Release_Name ?? issue.Release_Number, Visible = issue.Release_Id != null },
+                        new SecuredLink() { Href = ReleaseOverviewPage.BuildUrl(this.ApplicationId, issue.Release_Id.GetValueOrDefault()), Tasks = new[] { BuildMasterSecuredTask.Applications_ViewApplication }, InnerText = issue.Release_Name ?? issue.Release_Number, Visible = issue.Release_Id != null },
                         issue.Release_Id == null ? "-" : ""),
                     issue.Type_Text,
                     issue.Title_Text,

@@ -6,7 +6,6 @@ using System.Runtime.Loader;
 using System.Security.Claims;
 using System.Threading.Tasks;
 using Privobex.AI;
-using Privobex.Annotations;
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
@@ -31,7 +30,6 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Razor;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
 {

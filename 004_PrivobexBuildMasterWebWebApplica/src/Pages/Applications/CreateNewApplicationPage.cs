@@ -85,7 +85,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
         private static readonly SemaphoreSlim DownloadPackageIcon_semaphore = new SemaphoreSlim(5, 5);
 
         [AjaxMethod]
-        private static async Task DownloadPackageIcon(HttpContext context)
+        private static async Task DownloadPackageIcon(AhHttpContext context)
         {
             await DownloadPackageIcon_semaphore.WaitAsync();
             try

@@ -14,6 +14,7 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web.PageFree;
 using System.Linq;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
 {

@@ -11,7 +11,6 @@ using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
-using Privobex.Web.Controls.SimpleLists;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 

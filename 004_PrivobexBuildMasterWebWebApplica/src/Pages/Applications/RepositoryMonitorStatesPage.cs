@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using Privobex.BuildMaster.Data;
-using System.Web.UI.WebControls;
 using Privobex.Extensibility.RepositoryMonitors;
 using Privobex.Serialization;
 using Privobex.Security;

@@ -6,7 +6,6 @@ using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.DataModels;
-using Privobex.BuildMaster.Extensibility.Providers.DockerRepositories;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Web.ApplicationPages;
 using Privobex.BuildMaster.Web.Controls;

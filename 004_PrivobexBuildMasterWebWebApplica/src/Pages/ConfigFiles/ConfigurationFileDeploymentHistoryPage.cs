@@ -14,6 +14,7 @@ using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Controls.Layout;
+using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
@@ -155,10 +156,10 @@ internal sealed class ConfigurationFileDeploymentHistoryPage : BuildMasterSimple
         {
             return new SecuredLink
             {
-                Text = deployment.Release_Name + " Build " + deployment.Build_Number,
+                InnerText = deployment.Release_Name + " Build " + deployment.Build_Number,
                 Tasks = new[] { BuildMasterSecuredTask.Releases_ViewRelease },
                 ApplicationId = deployment.Application_Id,
-                NavigateUrl = ExecutionDetailsPage.BuildUrl(deployment.Execution_Id.Value)
+                Href = ExecutionDetailsPage.BuildUrl(deployment.Execution_Id.Value)
             };
         }
 

@@ -10,7 +10,6 @@ using Privobex.BuildMaster.Extensibility.Agents;
 using Privobex.BuildMaster.Templates;
 using Privobex.BuildMaster.Web;
 using Privobex.BuildMaster.Web.Controls.AgentRemediation;
-using Privobex.BuildMaster.Web.Controls.SimpleHtml;
 using Privobex.BuildMaster.Web.WebApplication.Agents;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Git;

@@ -13,8 +13,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.BuildMaster.Data;
 using Privobex.Web.PageFree;
-using Privobex.Web.Controls.SimpleLists;
-using Privobex.Web.Controls.SlimForm;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 

@@ -10,11 +10,9 @@ using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
-using Privobex.Web.Controls.ScriptControls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Ui;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 

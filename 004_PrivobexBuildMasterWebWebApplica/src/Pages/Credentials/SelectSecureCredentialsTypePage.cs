@@ -15,7 +15,6 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.PageFree;
 using Privobex.Web.HttpArgs;
-using Privobex.Extensibility.ProGet;
 using Privobex.BuildMaster.Web.WebApplication.Pages.SecureResources;
 using Privobex.BuildMaster.Data;
 using Privobex.Web.Controls.Layout;

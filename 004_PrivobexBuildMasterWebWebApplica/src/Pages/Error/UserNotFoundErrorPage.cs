@@ -3,7 +3,6 @@ using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Pages;
 using Privobex.Licensing;
 using Privobex.Web;
-using Privobex.Web.AppIntegration.PageFree;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;

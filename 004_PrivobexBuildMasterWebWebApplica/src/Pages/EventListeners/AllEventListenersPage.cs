@@ -20,7 +20,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageFree.Controls;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.EventListeners
 {

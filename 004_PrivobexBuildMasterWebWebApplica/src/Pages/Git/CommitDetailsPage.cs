@@ -11,6 +11,7 @@ using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using A = Privobex.Web.Controls.SimpleHtml.A;
 using P = Privobex.Web.Controls.SimpleHtml.P;

@@ -9,7 +9,6 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Pages;
 using Privobex.Web.PageFree;
 using Privobex.Security;
 

@@ -18,7 +18,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Editors;
 using Privobex.Web.HttpArgs;
-using Privobex.Web.Pages;
 using Privobex.Web.PageFree;
 using Privobex.Security;
 

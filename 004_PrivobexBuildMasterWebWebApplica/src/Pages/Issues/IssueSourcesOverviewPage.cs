@@ -19,7 +19,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageFree.Pagers;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues;
 

@@ -7,7 +7,6 @@ using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
-using Privobex.Web.ConversionHandlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 

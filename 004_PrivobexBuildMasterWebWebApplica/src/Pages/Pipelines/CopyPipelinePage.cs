@@ -14,12 +14,10 @@ using Privobex.Extensibility.RaftRepositories;
 using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web;
-using Privobex.Web.CodeEditor;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.ConversionHandlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 

@@ -18,7 +18,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Editors;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageStorage;
 using static Privobex.Serialization.Persistence;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;

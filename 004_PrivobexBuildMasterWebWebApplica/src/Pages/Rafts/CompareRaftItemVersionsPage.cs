@@ -11,7 +11,6 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
-using Privobex.Web.HttpArgs.SimplePageFree;
 using Privobex.Web.PageFree;
 using Pre = Privobex.Web.Controls.SimpleHtml.Pre;
 

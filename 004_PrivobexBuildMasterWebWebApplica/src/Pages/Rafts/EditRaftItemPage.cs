@@ -16,7 +16,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageState;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts;
 

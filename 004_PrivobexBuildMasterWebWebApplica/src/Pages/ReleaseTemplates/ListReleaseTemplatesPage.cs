@@ -19,7 +19,6 @@ using Privobex.ExecutionEngine.RaftRepositories;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Security;
 using Privobex.Web;
-using Privobex.Web.AspNetCore;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

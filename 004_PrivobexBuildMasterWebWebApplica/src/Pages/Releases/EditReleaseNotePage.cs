@@ -8,6 +8,7 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.HttpArgs;
+using Privobex.Web.PageFree;
 using PrivobexSdk = Privobex.Security;
 
 #nullable enable

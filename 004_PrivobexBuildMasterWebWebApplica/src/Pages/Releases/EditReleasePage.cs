@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.DataModels;
-using Privobex.BuildMaster.Extensibility.CIServers;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.Security;

@@ -9,7 +9,6 @@ using Privobex.Serialization;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Handlers;
-using Privobex.Web.Scripting;
 using S = Privobex.Web.Controls.SimpleHtml;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases

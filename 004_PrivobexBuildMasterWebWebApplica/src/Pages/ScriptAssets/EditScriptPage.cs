@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using System.Web;
-using System.Web.UI;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Users;

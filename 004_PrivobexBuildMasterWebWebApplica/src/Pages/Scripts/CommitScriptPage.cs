@@ -5,7 +5,6 @@ using Privobex.BuildMaster.Users;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.PageFree;
-using Privobex.Web.RenderFlags;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Security;
 using Privobex.Web.ClientResources;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Web;
-using System.Web.UI;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Security;

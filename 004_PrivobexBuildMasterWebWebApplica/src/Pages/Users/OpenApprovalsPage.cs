@@ -48,8 +48,8 @@ internal sealed class OpenApprovalsPage : BuildMasterSimplePage, IPrivilegesVali
                     new StyledTableCell(
                         new SecuredLink
                         {
-                            Text = row.Build.Application_Name,
-                            NavigateUrl = ApplicationOverviewPage.BuildUrl(row.Build.Application_Id.GetValueOrDefault()),
+                            InnerText = row.Build.Application_Name,
+                            Href = ApplicationOverviewPage.BuildUrl(row.Build.Application_Id.GetValueOrDefault()),
                             HideIfUnauthorized = false,
                             ApplicationId = row.Build.Application_Id,
                             Tasks = [BuildMasterSecuredTask.Builds_ViewBuild],
@@ -65,8 +65,8 @@ internal sealed class OpenApprovalsPage : BuildMasterSimplePage, IPrivilegesVali
                     new Div(
                         new SecuredLink
                         {
-                            Text = row.Build.Release_Name,
-                            NavigateUrl = ReleaseOverviewPage.BuildUrl(row.Build.Application_Id.GetValueOrDefault(), row.Build.Release_Id.GetValueOrDefault()),
+                            InnerText = row.Build.Release_Name,
+                            Href = ReleaseOverviewPage.BuildUrl(row.Build.Application_Id.GetValueOrDefault(), row.Build.Release_Id.GetValueOrDefault()),
                             HideIfUnauthorized = false,
                             ApplicationId = row.Build.Application_Id,
                             Tasks = [BuildMasterSecuredTask.Builds_ViewBuild],
@@ -74,8 +74,8 @@ internal sealed class OpenApprovalsPage : BuildMasterSimplePage, IPrivilegesVali
                         },
                         new SecuredLink
                         {
-                            Text = "#" + row.Build.Build_Number,
-                            NavigateUrl = BuildOverviewPage.BuildUrl(row.Build),
+                            InnerText = "#" + row.Build.Build_Number,
+                            Href = BuildOverviewPage.BuildUrl(row.Build),
                             HideIfUnauthorized = false,
                             ApplicationId = row.Build.Application_Id,
                             Tasks = [BuildMasterSecuredTask.Builds_ViewBuild]

@@ -76,8 +76,8 @@ internal sealed class OpenTasksPage : BuildMasterSimplePage, IPrivilegesValidato
                             new StyledTableCell("Application"),
                             new SecuredLink
                             {
-                                Text = action.Application_Name,
-                                NavigateUrl = ApplicationOverviewPage.BuildUrl(action.Application_Id ?? 0),
+                                InnerText = action.Application_Name,
+                                Href = ApplicationOverviewPage.BuildUrl(action.Application_Id ?? 0),
                                 Tasks = [BuildMasterSecuredTask.Applications_ViewApplication],
                                 ApplicationId = action.Application_Id,
                                 Visible = action.Application_Id != null
@@ -87,8 +87,8 @@ internal sealed class OpenTasksPage : BuildMasterSimplePage, IPrivilegesValidato
                             new StyledTableCell("Release"),
                             new SecuredLink
                             {
-                                Text = action.Release_Name,
-                                NavigateUrl = ReleaseOverviewPage.BuildUrl((ApplicationId)(action.Application_Id ?? 0), action.Release_Id ?? 0),
+                                InnerText = action.Release_Name,
+                                Href = ReleaseOverviewPage.BuildUrl((ApplicationId)(action.Application_Id ?? 0), action.Release_Id ?? 0),
                                 Tasks = [BuildMasterSecuredTask.Applications_ViewApplication],
                                 ApplicationId = action.Application_Id,
                                 Visible = action.Release_Id != null
@@ -98,8 +98,8 @@ internal sealed class OpenTasksPage : BuildMasterSimplePage, IPrivilegesValidato
                             new StyledTableCell("Build"),
                             new SecuredLink
                             {
-                                Text = action.Build_Number,
-                                NavigateUrl = BuildOverviewPage.BuildUrl(action),
+                                InnerText = action.Build_Number,
+                                Href = BuildOverviewPage.BuildUrl(action),
                                 Tasks = [BuildMasterSecuredTask.Applications_ViewApplication],
                                 ApplicationId = action.Application_Id
                             }
@@ -108,8 +108,8 @@ internal sealed class OpenTasksPage : BuildMasterSimplePage, IPrivilegesValidato
                             new StyledTableCell("Execution"),
                             new SecuredLink
                             {
-                                Text = action.Execution_Id.ToString(),
-                                NavigateUrl = ExecutionInProgressPage.BuildUrl(action.Execution_Id),
+                                InnerText = action.Execution_Id.ToString(),
+                                Href = ExecutionInProgressPage.BuildUrl(action.Execution_Id),
                                 Tasks = [BuildMasterSecuredTask.Executions_ViewExecution],
                                 ApplicationId = action.Application_Id
                             }

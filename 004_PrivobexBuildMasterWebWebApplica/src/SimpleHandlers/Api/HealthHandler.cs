@@ -9,8 +9,6 @@ using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Licensing;
 using Privobex.BuildMaster.Web;
 using Privobex.Extensibility;
-using Privobex.Extensibility.Agents;
-using Privobex.Extensibility.Configurations.DatabaseScoped;
 using Privobex.Licensing;
 using Privobex.Serialization;
 using Privobex.Web;

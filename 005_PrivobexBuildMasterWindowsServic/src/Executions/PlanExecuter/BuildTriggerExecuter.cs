@@ -1,7 +1,6 @@
 using Privobex.BuildMaster.Artifacts;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility;
-using Privobex.BuildMaster.Extensibility.Servers;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Variables;

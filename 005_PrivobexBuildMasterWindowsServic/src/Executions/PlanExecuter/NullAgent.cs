@@ -1,8 +1,5 @@
 using System;
 using Privobex.BuildMaster.Extensibility.Agents;
-using Privobex.BuildMaster.Extensibility.AmbientClients;
-using Privobex.BuildMaster.Extensibility.Configurations;
-using Privobex.BuildMaster.Extensibility.Credentials;
 using Privobex.Documentation;
 
 namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecuter

@@ -24,7 +24,6 @@ using Privobex.ExecutionEngine.Parser;
 using Privobex.ExecutionEngine.Parser.Processor;
 using Privobex.ExecutionEngine.Variables;
 using Privobex.Extensibility;
-using Privobex.Extensibility.Agents;
 using Privobex.Extensibility.Artifacts;
 using Privobex.Extensibility.Credentials;
 using Privobex.Extensibility.Operations;

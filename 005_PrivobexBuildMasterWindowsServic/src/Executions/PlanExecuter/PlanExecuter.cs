@@ -3,7 +3,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Diagnostics;
-using Privobex.BuildMaster.Extensions.Operations;
 using Privobex.BuildMaster.Variables;
 using Privobex.BuildMaster.Windows.ServiceApplication.DependencyInjection;
 using Privobex.BuildMaster.Windows.WebApplication;

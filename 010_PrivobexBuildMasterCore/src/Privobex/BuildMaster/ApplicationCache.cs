@@ -25,6 +25,8 @@ namespace Privobex.BuildMaster
             returnInactive ? Current.Applications : Current.Applications.Where(a => a.Active_Indicator);
 
         public static Applications_Extended GetApplication(ApplicationId applicationId) => GetApplication(applicationId.Id);
+        public static Applications_Extended GetApplication(ApplicationId? applicationId) => applicationId is ApplicationId id ? GetApplication(id.Id) : null;
+        public static Applications_Extended GetApplication(int? applicationId) => applicationId is int id ? GetApplication(id) : null;
         public static Applications_Extended GetApplication(int applicationId) => Current.Applications.FirstOrDefault(a => a.Application_Id == applicationId);
         public static Applications_Extended GetApplication(string applicationName) =>
             Current.Applications.FirstOrDefault(a => string.Equals(a.Application_Name, applicationName, StringComparison.OrdinalIgnoreCase));

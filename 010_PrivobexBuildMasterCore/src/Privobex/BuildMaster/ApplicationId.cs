@@ -25,8 +25,11 @@ namespace Privobex.BuildMaster
         /// <summary>The application's name; null for the global scope.</summary>
         public string Name => this.IsGlobal ? null : this.name ?? DB.Applications_GetApplication(this.Id)?.Application_Name;
 
+        public static implicit operator ApplicationId(int id) => new(id);
+        /// <summary>No id (null) is the global scope.</summary>
         public static explicit operator ApplicationId(int? id) => new(id ?? 0);
-        public static explicit operator int?(ApplicationId id) => id.IsGlobal ? null : id.Id;
+        /// <summary>The global scope is no id (null).</summary>
+        public static implicit operator int?(ApplicationId id) => id.IsGlobal ? null : id.Id;
 
         public static bool operator ==(ApplicationId a, ApplicationId b) => a.Id == b.Id;
         public static bool operator !=(ApplicationId a, ApplicationId b) => a.Id != b.Id;

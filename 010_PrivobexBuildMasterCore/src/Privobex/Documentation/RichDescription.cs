@@ -10,19 +10,19 @@ namespace Privobex.Documentation
     /// </summary>
     public class RichDescription
     {
-        public RichDescription(params object[] contents) => this.Contents = contents?.Where(c => c != null).ToList() ?? [];
+        private readonly List<object> contents;
 
-        public IReadOnlyList<object> Contents { get; }
+        public RichDescription(params object[] contents) => this.contents = contents?.Where(c => c != null).ToList() ?? [];
 
         public string ToHtml()
         {
             var buffer = new StringBuilder();
-            foreach (var part in this.Contents)
+            foreach (var part in this.contents)
                 buffer.Append(part is Hilite hilite ? hilite.ToHtml() : part is RichDescription inner ? inner.ToHtml() : WebUtility.HtmlEncode(part.ToString()));
             return buffer.ToString();
         }
 
-        public override string ToString() => string.Concat(this.Contents);
+        public override string ToString() => string.Concat(this.contents);
     }
 
     /// <summary>

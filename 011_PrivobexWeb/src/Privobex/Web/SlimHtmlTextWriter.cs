@@ -142,6 +142,26 @@ namespace Privobex.Web
         public override string ToString() => this.IsValid ? "Valid" : this.Message;
     }
 
+    /// <summary>Input validation entry point that the page calls on postback.</summary>
+    internal interface IValidatingControl
+    {
+        System.Threading.Tasks.Task<ValidationResults> RunValidationAsync();
+    }
+
+    public enum ValidationType
+    {
+        None,
+        Number,
+        Int,
+        Integer,
+        PositiveNumber,
+        Digits,
+        Letters
+    }
+}
+
+namespace Privobex.Web.Controls
+{
     /// <summary>A control whose client-side ID must be rendered (scripts find it by that ID).</summary>
     public interface IMandatoryClientIdPolicyContainer
     {
@@ -166,22 +186,5 @@ namespace Privobex.Web
     public interface ISimpleEventProcessor
     {
         System.Threading.Tasks.Task ProcessEventAsync(string eventName, string eventArgument);
-    }
-
-    /// <summary>Input validation entry point that the page calls on postback.</summary>
-    internal interface IValidatingControl
-    {
-        System.Threading.Tasks.Task<ValidationResults> RunValidationAsync();
-    }
-
-    public enum ValidationType
-    {
-        None,
-        Number,
-        Int,
-        Integer,
-        PositiveNumber,
-        Digits,
-        Letters
     }
 }

@@ -4,6 +4,7 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
+using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
@@ -95,8 +96,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applicati
                            where a.ApplicationGroup_Id == groupId
                            select new SecuredLink
                            {
-                               Text = a.Application_Name,
-                               NavigateUrl = ApplicationOverviewPage.BuildUrl(a.Application_Id),
+                               InnerText = a.Application_Name,
+                               Href = ApplicationOverviewPage.BuildUrl(a.Application_Id),
                                ApplicationId = a.Application_Id,
                                Tasks = [BuildMasterSecuredTask.Applications_ManageApplication]
                            };

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Threading.Tasks;
-using Privobex.Annotations;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility.RepositoryMonitors;
 using Privobex.BuildMaster.Web.Security;

@@ -13,7 +13,6 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
-using Panel = Privobex.Web.Controls.Layout.Panel;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Calendars;
 

@@ -11,16 +11,14 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
-using Privobex.Web.Handlers.Json;
 using Privobex.Web.HttpArgs;
-using Privobex.Web.Misc;
 using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ClusterManagement;
 
-[PageFree.ModalPage]
-[PageFree.PageTitle("Manually Add Node")]
-[PageFree.CanonicalUrl("/administration/cluster/add-node")]
+[Privobex.Web.PageFree.ModalPage]
+[Privobex.Web.PageFree.PageTitle("Manually Add Node")]
+[Privobex.Web.PageFree.CanonicalUrl("/administration/cluster/add-node")]
 [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class AddManualNode : BuildMasterSimplePage
 {

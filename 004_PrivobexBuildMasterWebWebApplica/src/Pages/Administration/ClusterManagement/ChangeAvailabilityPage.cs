@@ -15,9 +15,9 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ClusterManagement;
 
-[PageFree.ModalPage(Width = 640, Height = 400)]
+[Privobex.Web.PageFree.ModalPage(Width = 640, Height = 400)]
 [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
-[PageFree.CanonicalUrl("/administration/high-availability/configure")]
+[Privobex.Web.PageFree.CanonicalUrl("/administration/high-availability/configure")]
 internal sealed class ChangeAvailabilityPage : BuildMasterSimplePage
 {
     /// <summary>

@@ -9,16 +9,14 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
-using Privobex.Web.Handlers.Json;
 using Privobex.Web.HttpArgs;
-using Privobex.Web.Misc;
 using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Database;
 
-[PageFree.ModalPage]
-[PageFree.PageTitle("Vacuum Freeze Database")]
-[PageFree.CanonicalUrl("/administration/database/vacuum-freeze")]
+[Privobex.Web.PageFree.ModalPage]
+[Privobex.Web.PageFree.PageTitle("Vacuum Freeze Database")]
+[Privobex.Web.PageFree.CanonicalUrl("/administration/database/vacuum-freeze")]
 [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class VacuumFreezeDatabasePage : BuildMasterSimplePage
 {

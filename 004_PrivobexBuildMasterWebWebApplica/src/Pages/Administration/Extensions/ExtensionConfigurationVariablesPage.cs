@@ -9,7 +9,6 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Variables;
 using Privobex.Data;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Handlers;
-using Privobex.Web.Pages;
 using Privobex.Web.PageFree;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Security;

@@ -7,7 +7,6 @@ using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Pages;
 using Privobex.Web.PageFree;
 #nullable enable
 

@@ -28,7 +28,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageStates;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Variables;
 

@@ -131,10 +131,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Executions
                             new InfoBlock(
                                 new SecuredLink
                                 {
-                                    NavigateUrl = BuildOverviewPage.BuildUrl(execution),
+                                    Href = BuildOverviewPage.BuildUrl(execution),
                                     EnvironmentId = execution.Environment_Id.GetValueOrDefault(),
                                     Tasks = new[] { BuildMasterSecuredTask.Builds_DeployBuild },
-                                    Text = WUtil.FormatUtcDateTime(execution.Promoted_Date),
+                                    InnerText = WUtil.FormatUtcDateTime(execution.Promoted_Date),
                                 }
                             )
                             {
@@ -183,9 +183,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Executions
                                     // The link is hidden when there is no release, and a dash is
                                     // shown in its place. GetValueOrDefault only keeps the URL
                                     // build from throwing.
-                                    NavigateUrl = ReleaseOverviewPage.BuildUrl(execution.Application_Id.Value, execution.Release_Id.GetValueOrDefault()),
+                                    Href = ReleaseOverviewPage.BuildUrl(execution.Application_Id.Value, execution.Release_Id.GetValueOrDefault()),
                                     Tasks = new[] { BuildMasterSecuredTask.Executions_ViewExecution },
-                                    Text = execution.Release_Number,
+                                    InnerText = execution.Release_Number,
                                     Visible = execution.Release_Id.HasValue,
                                 },
                                 execution.Release_Id.HasValue ? "" : "-"
@@ -193,18 +193,18 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Executions
                         ),
                         new SecuredLink
                         {
-                            NavigateUrl = BuildOverviewPage.BuildUrl(execution),
-                            Text = execution.Build_Number,
+                            Href = BuildOverviewPage.BuildUrl(execution),
+                            InnerText = execution.Build_Number,
                             Tasks = new[] { BuildMasterSecuredTask.Executions_ViewExecution }
                         },
                         new StyledTableCell(
                             new InfoBlock(
                                 new SecuredLink
                                 {
-                                    NavigateUrl = ExecutionDetailsPage.BuildUrl(execution.Execution_Id, null),
+                                    Href = ExecutionDetailsPage.BuildUrl(execution.Execution_Id, null),
                                     EnvironmentId = execution.Environment_Id.GetValueOrDefault(),
                                     Tasks = new[] { BuildMasterSecuredTask.Builds_DeployBuild },
-                                    Text = WUtil.FormatUtcDateTime(execution.ExecutionStart_Date)
+                                    InnerText = WUtil.FormatUtcDateTime(execution.ExecutionStart_Date)
                                 }
                             ) { BlockType = GetConflatedExecutionStatus(execution), Solid = false },
                             " in " + execution.PipelineStage_Name + "::" + execution.Environment_Name,

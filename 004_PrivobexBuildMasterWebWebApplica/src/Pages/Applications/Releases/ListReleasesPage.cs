@@ -26,6 +26,7 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
+using Privobex.Web.PageFree;
 #nullable enable
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases

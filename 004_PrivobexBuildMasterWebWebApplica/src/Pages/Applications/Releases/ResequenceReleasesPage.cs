@@ -110,8 +110,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
                             release.Release_Number,
                             new SecuredLink
                             {
-                                Text = release.Release_Number,
-                                NavigateUrl = ReleaseOverviewPage.BuildUrl(release.Application_Id, release.Release_Id),
+                                InnerText = release.Release_Number,
+                                Href = ReleaseOverviewPage.BuildUrl(release.Application_Id, release.Release_Id),
                                 Tasks = [BuildMasterSecuredTask.Releases_ViewRelease],
                                 ApplicationId = release.Application_Id
                             },

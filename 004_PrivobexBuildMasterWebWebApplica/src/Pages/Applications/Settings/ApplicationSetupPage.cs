@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Web.UI;
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
@@ -66,7 +65,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                             {
                                 Href = AdvancedApplicationSettingsPage.BuildUrl(ApplicationId),
                                 InnerText = "Advanced Settings",
-                                ApplicationId = this.ApplicationId,
+                                ApplicationId = (int?)this.ApplicationId,
                                 Tasks = new[] { BuildMasterSecuredTask.Applications_ManageApplication }
                             },
                             "."
@@ -327,7 +326,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
 
                 configuredMethodControl = new SecuredLink()
                 {
-                    Text = "Credentials",
+                    InnerText = "Credentials",
                     Tasks = new[] { BuildMasterSecuredTask.Applications_ManageApplication },
                     Href = Credentials.ListSecureCredentialsPage.BuildUrl(this.applicationId)
                 };
@@ -488,7 +487,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
 
                 configuredMethodControl = new SecuredLink()
                 {
-                    Text = "Pipelines",
+                    InnerText = "Pipelines",
                     Tasks = new[] { BuildMasterSecuredTask.Pipelines_ManagePipeline },
                     Href = Pipelines.ListPipelinesPage.BuildUrl(this.applicationId, includeInherited: false),
                     ApplicationId = this.applicationId
@@ -529,7 +528,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 {
                     settingNameControl = new SecuredLink()
                     {
-                        Text = settingName,
+                        InnerText = settingName,
                         Tasks = new[] { BuildMasterSecuredTask.Releases_ManageRelease },
                         Href = Pages.ReleaseTemplates.ReleaseTemplateOverviewPage.BuildUrl(this.applicationId, results.ReleaseTemplateId),
                         ApplicationId = this.applicationId

@@ -9,7 +9,6 @@ using Privobex.BuildMaster.Web.WebApplication;
 using Privobex.BuildMaster.Web.WebApplication.Builds;
 using Privobex.BuildMaster.Web.WebApplication.SimpleHandlers;
 using Privobex.Extensibility.RaftRepositories;
-using Privobex.Extensibility.Releases;
 using Privobex.Extensibility.ScriptLanguages;
 using Privobex.Security;
 using Privobex.Web;

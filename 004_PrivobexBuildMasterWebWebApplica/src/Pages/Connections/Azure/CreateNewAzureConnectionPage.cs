@@ -10,7 +10,6 @@ using Privobex.Data;
 using Privobex.Extensibility.Azure;
 using Privobex.Serialization;
 using Privobex.Web;
-using Privobex.Web.Conversion;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;

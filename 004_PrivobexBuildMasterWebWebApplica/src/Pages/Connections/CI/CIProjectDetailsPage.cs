@@ -6,7 +6,6 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.CI;
 using Privobex.Integrations.Common;
 using Privobex.Security;
 using Privobex.Web.Controls;
-using Privobex.Web.Controls.Ajax;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;

@@ -1,6 +1,5 @@
 using System.Runtime.Caching;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Extensibility.CIServers;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Onboarding;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
@@ -11,6 +10,7 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 
 #nullable enable

@@ -1,14 +1,13 @@
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility;
-using Privobex.BuildMaster.Extensibility.CIServers;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Extensibility.CIServers;
 using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
-using Privobex.Web.Controls.Data;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 
 #nullable enable

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Privobex.BuildMaster.Extensibility;
-using Privobex.BuildMaster.Extensibility.CIServers;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Onboarding;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Credentials;

@@ -9,15 +9,12 @@ using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web;
 using Privobex.Web.Controls;
-using Privobex.Web.Controls.Ajax;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.DependencyInjection;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using System.Collections.Concurrent;
-using Privobex.Web.RequestState;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Credentials;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Docker;

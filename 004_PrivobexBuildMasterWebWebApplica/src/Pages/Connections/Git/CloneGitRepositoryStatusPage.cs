@@ -11,7 +11,6 @@ using Privobex.BuildMaster.Web.Controls;
 using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.HtmlControls;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.BuildMaster.Web.Pages;

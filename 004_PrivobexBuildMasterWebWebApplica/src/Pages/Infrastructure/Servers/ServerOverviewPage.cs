@@ -355,7 +355,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
         }
 
         [Privobex.Web.Handlers.AjaxMethod, Privobex.Web.Handlers.WriteExceptionsAsText]
-        private static void GetCurrentServerStatuses(System.Web.HttpContext context)
+        private static void GetCurrentServerStatuses(Privobex.Web.AhHttpContext context)
         {
             context.Response.ContentType = "application/json";
             Privobex.PrivobexLib.Util.JavaScript.WriteJson(context.Response.Output,

@@ -9,7 +9,6 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.HttpArgs;
-using Privobex.Web.Options;
 using Privobex.Web.PageFree;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Extensibility.Actions;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.ExecutionEngine;
 using Privobex.Web.Controls;

@@ -8,9 +8,8 @@ using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.ExecutionEngine;
 using Privobex.IO;
 using Privobex.Web.Controls;
-using Privobex.Web.Controls.Hideable;
+using static Privobex.Web.Controls.Hideable;
 using Privobex.Web.Controls.SimpleHtml;
-using static Privobex.Web.Controls.SimpleHtml.HtmlTags;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
 {

@@ -52,6 +52,7 @@ namespace Privobex.BuildMaster.Applications
         /// <summary>The settings stored for the application, or null when it doesn't exist or has none.</summary>
         public static ApplicationConfiguration TryCreate(Applications_Extended application) => TryCreate(application?.ApplicationConfiguration_Xml);
         public static ApplicationConfiguration TryCreate(ApplicationId applicationId) => applicationId.IsGlobal ? null : TryCreate(ApplicationCache.GetApplication(applicationId));
+        public static ApplicationConfiguration TryCreate(int? applicationId) => applicationId is int id ? TryCreate(new ApplicationId(id)) : null;
         public static ApplicationConfiguration TryCreate(string xml) =>
             !string.IsNullOrWhiteSpace(xml) && Persistence.TryDeserializeFromPersistedObjectXml<ApplicationConfiguration>(xml, out var config) ? config : null;
 

@@ -29,9 +29,6 @@ namespace Privobex.BuildMaster.DataModels
             this.recent5BuildExecutions = new(() => this.db.Builds_GetBuildExecutions(applicationId.Id, count: 5));
             this.recent5StageExecutions = new(() => this.db.Builds_GetStageTargetExecutions(applicationId.Id, count: 5));
         }
-        public ApplicationModel(int applicationId, DB.Context db = null) : this(new ApplicationId(applicationId), db)
-        {
-        }
 
         public ApplicationId ApplicationId { get; }
         public Applications_Extended Application => this.application.Value;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 
@@ -47,5 +48,8 @@ namespace Privobex.BuildMaster.DataModels
         /// <summary>The deployments of the build's stage targets, latest first.</summary>
         public List<PipelineStageTargetExecutions_Extended> TargetExecutions => this.targetExecutions.Value;
         public List<BuildPromotionsScheduled_Extended> ScheduledBuildPromotions => this.scheduled.Value;
+
+        /// <summary>Marks the build, and its release, as deployed.</summary>
+        public static Task SetDeployedAsync(Builds_Extended build, DB.Context db = null) => (db ?? DB.Context.Default).Builds_DeployBuildAsync(build.Build_Id);
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -7,6 +8,9 @@ using System.Runtime.Loader;
 using System.Threading.Tasks;
 using Privobex.Diagnostics;
 using Privobex.Extensibility;
+using Privobex.Extensibility.CIServers;
+using Privobex.Extensibility.Git;
+using Privobex.Extensibility.IssueTrackers;
 using Privobex.Extensibility.Operations;
 
 namespace Privobex.BuildMaster.Extensibility
@@ -81,6 +85,13 @@ namespace Privobex.BuildMaster.Extensibility
             return matches.Count == 1 ? matches[0].Type : null;
         }
 
+        /// <summary>The git hosting services (one instance of each) that the loaded extensions offer.</summary>
+        public static IEnumerable<GitService> GetGitServices() => GetCatalog().Instances<GitService>();
+        /// <summary>The CI servers (one instance of each) that the loaded extensions offer.</summary>
+        public static IEnumerable<CIService> GetCIServerServices() => GetCatalog().Instances<CIService>();
+        /// <summary>The issue trackers (one instance of each) that the loaded extensions offer.</summary>
+        public static IEnumerable<IssueTrackerService> GetIssueTrackerServices() => GetCatalog().Instances<IssueTrackerService>();
+
         private static Catalog GetCatalog()
         {
             Task<Catalog> init;
@@ -120,8 +131,27 @@ namespace Privobex.BuildMaster.Extensibility
         private sealed class Catalog(IReadOnlyList<Assembly> assemblies)
         {
             private readonly Lazy<IReadOnlyList<OperationInfo>> operations = new(() => FindTypes<Operation>(assemblies).Select(t => new OperationInfo(t)).Where(o => o.Aliases.Length > 0).ToList());
+            private readonly ConcurrentDictionary<Type, object> instances = new();
 
             public IReadOnlyList<OperationInfo> Operations => this.operations.Value;
+
+            /// <summary>One instance of each concrete <typeparamref name="TBase"/>, made once for this load; a type that cannot be made is left out.</summary>
+            public IReadOnlyList<TBase> Instances<TBase>() => (IReadOnlyList<TBase>)this.instances.GetOrAdd(typeof(TBase), _ =>
+            {
+                var list = new List<TBase>();
+                foreach (var type in FindTypes<TBase>(assemblies))
+                {
+                    try
+                    {
+                        list.Add((TBase)Activator.CreateInstance(type));
+                    }
+                    catch (Exception ex) when (ex is MissingMethodException or TargetInvocationException or MemberAccessException)
+                    {
+                        Logger.Warning($"The extension component {type.FullName} could not be created: {ex.Message}");
+                    }
+                }
+                return list;
+            });
 
             private static IEnumerable<Type> FindTypes<TBase>(IEnumerable<Assembly> assemblies)
             {

@@ -22,6 +22,13 @@ namespace Privobex.BuildMaster.Infrastructure
 
         public string Value { get; }
         public bool Sensitive { get; }
+        /// <summary>The stored value type: V for a list "@(...)", M for a map "%(...)", else S.</summary>
+        public string TypeCode => this.Value switch
+        {
+            ['@', '(', .., ')'] => "V",
+            ['%', '(', .., ')'] => "M",
+            _ => "S"
+        };
 
         public bool Equals(VariableValueJsonModel other) => this.Value == other.Value && this.Sensitive == other.Sensitive;
         public override bool Equals(object obj) => obj is VariableValueJsonModel other && this.Equals(other);

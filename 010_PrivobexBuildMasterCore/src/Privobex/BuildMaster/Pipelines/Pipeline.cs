@@ -5,9 +5,11 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Extensibility.EventListeners;
 using Privobex.BuildMaster.Infrastructure;
 using Privobex.BuildMaster.Pipelines.Events;
 using Privobex.BuildMaster.Rafts;
+using Privobex.Extensibility.PromotionRequirements;
 
 namespace Privobex.BuildMaster.Pipelines
 {
@@ -18,7 +20,6 @@ namespace Privobex.BuildMaster.Pipelines
     {
         private static readonly JsonSerializerSettings JsonSettings = new()
         {
-            TypeNameHandling = TypeNameHandling.Auto,
             SerializationBinder = new ListenerBinder(),
             NullValueHandling = NullValueHandling.Ignore,
             Formatting = Formatting.Indented,
@@ -32,6 +33,7 @@ namespace Privobex.BuildMaster.Pipelines
         /// <summary>Builds must be deployed to the stages in order.</summary>
         public bool EnforceStageSequence { get; set; } = true;
         public List<PipelineStage> Stages { get; set; } = [];
+        [JsonProperty(ItemTypeNameHandling = TypeNameHandling.Auto)]
         public List<PipelineEventListener> EventListeners { get; set; } = [];
         public List<TemplateVariable> TemplateVariables { get; set; } = [];
         public Dictionary<string, VariableValueJsonModel> Variables { get; set; } = new(StringComparer.OrdinalIgnoreCase);
@@ -50,6 +52,25 @@ namespace Privobex.BuildMaster.Pipelines
             return index >= 0 && index + 1 < this.Stages.Count ? this.Stages[index + 1] : null;
         }
         public PipelineStage TryGetNextStage(PipelineStage stage) => this.TryGetNextStage(stage?.Name);
+
+        /// <summary>What a stage's target runs where, as "Deploy in Production on web1, web2"; null when there's no such target.</summary>
+        public string TryDescribeTarget(string stageName, int targetIndex)
+        {
+            var targets = this.TryGetStage(stageName)?.Targets;
+            if (targets == null || targetIndex < 0 || targetIndex >= targets.Count)
+                return null;
+
+            var target = targets[targetIndex];
+            var where = target.DefaultServerContext switch
+            {
+                DefaultTargetServerContext.SpecificServersByName => " on " + string.Join(", ", target.ServerNames ?? []),
+                DefaultTargetServerContext.AllActiveServersWithRole => " on " + string.Join(", ", target.ServerRoleNames ?? []) + " servers",
+                DefaultTargetServerContext.AllActiveServersInEnvironment => " on all servers",
+                DefaultTargetServerContext.ServerPool => " on a server from " + string.Join(", ", target.ServerRoleNames ?? []),
+                _ => string.Empty
+            };
+            return target.ScriptId + (string.IsNullOrEmpty(target.EnvironmentName) ? string.Empty : " in " + target.EnvironmentName) + where;
+        }
 
         public IEnumerable<TemplateVariable> GetReleaseVariables() => this.TemplateVariables.Where(v => v.Usage.HasFlag(TemplateVariableUsage.Release));
         public IEnumerable<TemplateVariable> GetBuildVariables() => this.TemplateVariables.Where(v => v.Usage.HasFlag(TemplateVariableUsage.Build));
@@ -154,21 +175,27 @@ namespace Privobex.BuildMaster.Pipelines
             return new PipelineValidationResults(errors, warnings);
         }
 
-        /// <summary>Writes event listeners' types by their short name, and reads only listener types of this assembly.</summary>
+        /// <summary>
+        /// Writes pipeline event listeners' types by their short name, and a stage's event listeners' and automatic approvals' by their full name;
+        /// reads no other types.
+        /// </summary>
         private sealed class ListenerBinder : ISerializationBinder
         {
             public void BindToName(Type serializedType, out string assemblyName, out string typeName)
             {
                 assemblyName = null;
-                typeName = serializedType.Name;
+                typeName = serializedType.IsSubclassOf(typeof(PipelineEventListener)) ? serializedType.Name : serializedType.FullName;
             }
 
             public Type BindToType(string assemblyName, string typeName)
             {
                 var type = typeof(PipelineEventListener).Assembly.GetType(typeof(PipelineEventListener).Namespace + "." + typeName);
-                if (type == null || !type.IsSubclassOf(typeof(PipelineEventListener)) || type.IsAbstract)
-                    throw new JsonSerializationException($"\"{typeName}\" is not a pipeline event listener.");
-                return type;
+                if (type != null && type.IsSubclassOf(typeof(PipelineEventListener)) && !type.IsAbstract)
+                    return type;
+                type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(typeName, false)).FirstOrDefault(t => t != null);
+                if (type != null && (type.IsSubclassOf(typeof(EventListenerBase)) || type.IsSubclassOf(typeof(PromotionRequirement))) && !type.IsAbstract)
+                    return type;
+                throw new JsonSerializationException($"\"{typeName}\" is not an event listener or promotion requirement.");
             }
         }
     }

@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json;
+using Privobex.BuildMaster.Extensibility.EventListeners;
 using Privobex.BuildMaster.Infrastructure;
-using Privobex.BuildMaster.Pipelines.Events;
+using Privobex.Documentation;
+using Privobex.Extensibility.PromotionRequirements;
 
 namespace Privobex.BuildMaster.Pipelines
 {
@@ -19,7 +20,8 @@ namespace Privobex.BuildMaster.Pipelines
         public bool AutoPromote { get; set; }
         public bool AllowMultipleActiveBuilds { get; set; }
         public PipelineStageGate Gate { get; set; } = new();
-        public List<PipelineEventListener> PostDeploymentEventListeners { get; set; } = [];
+        [JsonProperty(ItemTypeNameHandling = TypeNameHandling.Auto)]
+        public List<EventListenerBase> PostDeploymentEventListeners { get; set; } = [];
         public Dictionary<string, VariableValueJsonModel> Variables { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     }
 
@@ -43,12 +45,15 @@ namespace Privobex.BuildMaster.Pipelines
         public List<UserApproval> UserApprovals { get; set; } = [];
         public List<GroupApproval> GroupApprovals { get; set; } = [];
         public List<DeploymentWindow> DeploymentWindows { get; set; } = [];
+        /// <summary>Approvals that a check gives on its own (e.g. an issue tracker's or a CI server's status).</summary>
+        [JsonProperty(ItemTypeNameHandling = TypeNameHandling.Auto)]
+        public List<PromotionRequirement> AutomaticApprovals { get; set; } = [];
         public AutomatedChecks AutomatedChecks { get; set; } = new();
 
         [JsonIgnore]
         public bool HasManualApprovals => this.UserApprovals.Count > 0 || this.GroupApprovals.Count > 0;
         [JsonIgnore]
-        public bool HasApprovals => this.HasManualApprovals || this.AutomatedChecks.HasAutomatedChecks;
+        public bool HasApprovals => this.HasManualApprovals || this.AutomaticApprovals.Count > 0 || this.AutomatedChecks.HasAutomatedChecks;
     }
 
     /// <summary>An approval that one named user must give.</summary>
@@ -81,17 +86,9 @@ namespace Privobex.BuildMaster.Pipelines
         [JsonIgnore]
         public DateTime? End => ToUtcToday(this.EndTime);
 
-        /// <summary>Whether a deployment may start at the given moment.</summary>
-        public bool IsOpen(DateTime utc)
-        {
-            var local = utc.ToLocalTime();
-            if (this.Days?.Length > 0 && !this.Days.Contains(CultureInfo.CurrentCulture.DateTimeFormat.GetDayName(local.DayOfWeek), StringComparer.OrdinalIgnoreCase))
-                return false;
-            if (!TimeOnly.TryParse(this.StartTime, out var start) || !TimeOnly.TryParse(this.EndTime, out var end))
-                return true;
-            var now = TimeOnly.FromDateTime(local);
-            return start <= end ? now >= start && now <= end : now >= start || now <= end;
-        }
+        public RichDescription GetDescription() => new(
+            "from ", new Hilite(this.StartTime), " to ", new Hilite(this.EndTime),
+            this.Days?.Length > 0 ? " on " : " every day", this.Days?.Length > 0 ? new Hilite(string.Join(", ", this.Days)) : null);
 
         private static DateTime? ToUtcToday(string time) => TimeOnly.TryParse(time, out var t) ? DateTime.Today.Add(t.ToTimeSpan()).ToUniversalTime() : null;
     }

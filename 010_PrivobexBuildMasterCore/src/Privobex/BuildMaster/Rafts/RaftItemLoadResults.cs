@@ -7,7 +7,7 @@ namespace Privobex.BuildMaster.Rafts
     /// <summary>
     /// The outcome of looking up a raft item: the latest version when it exists, else just its id.
     /// </summary>
-    public sealed class RaftItemLoadResults
+    public sealed partial class RaftItemLoadResults
     {
         private const string ScriptTemplateHeader = "##AH:ScriptTemplate=";
 
@@ -36,6 +36,8 @@ namespace Privobex.BuildMaster.Rafts
         public Lazy<string> ScriptTemplateType { get; }
 
         public string ToAppRelativeId(ApplicationId context) => this.RaftItemId.ToAppRelativeId(context);
+        /// <summary>The name as the application refers to it (see <see cref="RaftItemId.ToAppRelativeId"/>).</summary>
+        public string GetScopedName(ApplicationId context) => this.RaftItemId.ToAppRelativeId(context);
 
         private string ReadScriptTemplateType()
         {

@@ -13,7 +13,7 @@ namespace Privobex.Extensibility.Credentials
         /// <summary>
         /// A name qualified with "global::" is looked up among the global credentials only.
         /// </summary>
-        public const string GlobalPrefix = "global::";
+        internal const string GlobalPrefix = "global::";
 
         public virtual RichDescription GetDescription() => new(this.GetType().Name);
 

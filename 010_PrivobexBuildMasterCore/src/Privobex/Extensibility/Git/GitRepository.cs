@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Privobex.Extensibility.Credentials;
@@ -21,6 +23,24 @@ namespace Privobex.Extensibility.Git
         /// The URL to clone from, with the page to browse it at and its default branch where the host tells them.
         /// </summary>
         public abstract ValueTask<IGitRepositoryInfo> GetRepositoryInfoAsync(ICredentialResolutionContext context, CancellationToken cancellationToken = default);
+
+        /// <summary>
+        /// The branches of the remote repository, read over http(s) with the resource's credentials.
+        /// </summary>
+        public async IAsyncEnumerable<GitRemoteBranch> GetRemoteBranchesAsync(ICredentialResolutionContext context, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+        {
+            var info = await this.GetRepositoryInfoAsync(context, cancellationToken).ConfigureAwait(false);
+            var (userName, password, ignoreCertificateErrors) = this.GetCredentials(context) switch
+            {
+                GitServiceCredentials g => (g.UserName, AH.Unprotect(g.Password), g.IgnoreCertificateCheck),
+                Extensions.Credentials.UsernamePasswordCredentials u => (u.UserName, AH.Unprotect(u.Password), false),
+                _ => (null, null, false)
+            };
+
+            var refs = await GitRemoteRefs.ReadAsync(info.RepositoryUrl, userName, password, ignoreCertificateErrors, cancellationToken).ConfigureAwait(false);
+            foreach (var branch in refs.Branches)
+                yield return branch;
+        }
     }
 
     /// <summary>
@@ -32,5 +52,10 @@ namespace Privobex.Extensibility.Git
         public string Namespace { get; set; }
         [Persistent]
         public string RepositoryName { get; set; }
+
+        /// <summary>
+        /// The repository's pull requests; the closed ones too with <paramref name="includeClosed"/>.
+        /// </summary>
+        public abstract IAsyncEnumerable<GitPullRequest> GetPullRequestsAsync(ICredentialResolutionContext context, bool includeClosed, CancellationToken cancellationToken = default);
     }
 }

@@ -23,9 +23,9 @@ namespace Privobex.Extensibility.SecureResources
     public abstract class SecureResource
     {
         /// <summary>
-        /// The name of the credentials used with this resource, resolved in the resource's context.
+        /// The name of the credentials used with this resource, resolved in the resource's context; kept in the
+        /// SecureResources table's Credential_Name column, not in the resource's XML.
         /// </summary>
-        [Persistent]
         public string CredentialName { get; set; }
 
         /// <summary>

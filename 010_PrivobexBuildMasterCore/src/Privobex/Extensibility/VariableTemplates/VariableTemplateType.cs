@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Threading;
 using Privobex.Documentation;
 
 namespace Privobex.Extensibility.VariableTemplates
@@ -32,5 +34,9 @@ namespace Privobex.Extensibility.VariableTemplates
     /// </summary>
     public abstract class DynamicListVariableType : VariableTemplateType
     {
+        /// <summary>
+        /// The values to choose from where the variable is prompted for.
+        /// </summary>
+        public abstract IAsyncEnumerable<string> EnumerateListValuesAsync(VariableTemplateContext context, CancellationToken cancellationToken = default);
     }
 }

@@ -22,7 +22,7 @@ namespace Privobex.Extensions.Credentials
         /// <summary>
         /// The name a ProGet connection is first given.
         /// </summary>
-        public const string DefaultName = "ProGet";
+        private const string DefaultName = "ProGet";
 
         [Persistent(Encrypted = true)]
         public string APIKey { get; set; }

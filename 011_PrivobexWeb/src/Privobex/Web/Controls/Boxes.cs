@@ -22,7 +22,8 @@ namespace Privobex.Web.Controls
         Exception,
         Blue,
         Blocking,
-        Blank
+        Blank,
+        OK
     }
 
     /// <summary>A box of content styled by its type (information, warning, error…).</summary>
@@ -77,7 +78,31 @@ namespace Privobex.Web.Controls
         Disabled,
         Canceled,
         SolidSuccess,
-        Yellow
+        Yellow,
+        XError,
+        XVal,
+        Working,
+        InProgress,
+        Wait,
+        PleaseWait,
+        Loading,
+        Queued,
+        Canceling,
+        Inconclusive,
+        OK,
+        Good,
+        Failure,
+        Danger,
+        SolidError,
+        ValidationWarning,
+        Neutral,
+        Common,
+        Comment,
+        Code,
+        Inline,
+        Help,
+        Binary,
+        Plain1
     }
 
     /// <summary>A small inline label styled by its type (a status, a tag).</summary>

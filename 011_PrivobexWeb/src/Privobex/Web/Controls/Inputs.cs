@@ -187,6 +187,19 @@ namespace Privobex.Web.Controls
         }
     }
 
+    /// <summary>A value that the page keeps in the form (often set by client script) and reads back on postback.</summary>
+    public class AhHiddenInput : AhInputBase
+    {
+        public AhHiddenInput() : base("hidden") { }
+        public AhHiddenInput(string value) : this() => this.Value = value;
+
+        public string Value
+        {
+            get => this.Attributes["value"];
+            set => this.Attributes["value"] = value;
+        }
+    }
+
     public class AhPasswordInput : AhTextInput
     {
         public AhPasswordInput() : base("password") => this.AllowBrowserAutoComplete = false;

@@ -47,6 +47,8 @@ namespace Privobex.Web.Handlers
         public bool Permanent { get; }
         /// <summary>A local URL keeps the query string of the request it redirects.</summary>
         public bool IsLocalUrl { get; }
+        /// <summary>The redirect's status in place of 301 or 302, when set.</summary>
+        internal int? StatusCode { get; init; }
 
         public override IHttpAsyncHandler GetHttpHandler(GetHandlerParams args) => this;
 
@@ -56,6 +58,8 @@ namespace Privobex.Web.Handlers
             if (this.IsLocalUrl)
                 url += context.Request.Url.Query;
             context.Response.Redirect(url, this.Permanent);
+            if (this.StatusCode is int status)
+                context.Response.StatusCode = status;
             return Task.CompletedTask;
         }
     }

@@ -11,12 +11,21 @@ namespace Privobex.Web.PageFree
         public string Url { get; }
     }
 
-    /// <summary>An older URL path that redirects to the canonical one, keeping the query string.</summary>
+    /// <summary>An older URL path that redirects to the canonical one, keeping the query string unless told not to.</summary>
     [AttributeUsage(AttributeTargets.Class, Inherited = false, AllowMultiple = true)]
     public sealed class AlternateUrlAttribute : Attribute
     {
         public AlternateUrlAttribute(string url) => this.Url = url;
         public string Url { get; }
+        public bool CopyQueryString { get; set; } = true;
+        public RedirectType RedirectType { get; set; } = RedirectType.MovedPermanently;
+    }
+
+    /// <summary>The HTTP status of a redirect from an alternate URL.</summary>
+    public enum RedirectType
+    {
+        MovedPermanently = 301,
+        Permanent = 308
     }
 
     /// <summary>

@@ -41,7 +41,7 @@ namespace Privobex.Web.PageFree
                     continue;
                 map[Normalize(canonical)] = new TypeHandlerFactory(type);
                 foreach (var alt in type.GetCustomAttributes<AlternateUrlAttribute>(false))
-                    map[Normalize(alt.Url)] = new RedirectFactory(canonical);
+                    map[Normalize(alt.Url)] = new RedirectFactory(canonical, alt);
             }
             return map;
         }
@@ -124,9 +124,9 @@ namespace Privobex.Web.PageFree
         {
             public override IHttpAsyncHandler Create() => (IHttpAsyncHandler)Activator.CreateInstance(type, true);
         }
-        private sealed class RedirectFactory(string url) : HandlerFactory
+        private sealed class RedirectFactory(string url, AlternateUrlAttribute alternate) : HandlerFactory
         {
-            public override IHttpAsyncHandler Create() => new RedirectHandler(url, true, true);
+            public override IHttpAsyncHandler Create() => new RedirectHandler(url, true, alternate.CopyQueryString) { StatusCode = (int)alternate.RedirectType };
         }
     }
 }

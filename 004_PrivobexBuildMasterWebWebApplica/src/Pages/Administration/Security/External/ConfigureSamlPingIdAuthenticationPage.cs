@@ -12,7 +12,6 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.BuildMasterExtensions.Web.WebApplication.Security;
 using Layout = Privobex.Web.Controls.Layout;
 using System;
 

@@ -6,7 +6,6 @@ using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.BuildMaster.Licensing;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
-using Privobex.BuildMasterExtensions.Web.WebApplication.Security;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.External
 {

@@ -6,7 +6,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.BuildMaster.Web.Security;
-using Privobex.BuildMasterExtensions.Web.WebApplication.Security;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.External;
 

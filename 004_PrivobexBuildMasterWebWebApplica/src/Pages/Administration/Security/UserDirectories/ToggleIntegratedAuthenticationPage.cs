@@ -8,8 +8,6 @@ using Privobex.BuildMaster.Web.Controls.Administration;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.Extensibility.UserDirectories;
-using Privobex.Extensibility.UserDirectories.Directories;
-using Privobex.Extensibility.UserDirectories.Directories.Ldap;
 using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web.Controls;

@@ -10,7 +10,6 @@ using Privobex.BuildMaster.Web.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Serialization.Json;
 using Privobex.Web.Controls;
-using Privobex.Web.Controls.Bootstrap;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.HttpArgs;

@@ -61,10 +61,10 @@ internal sealed class EditPowerShellAgentPage : EditAgentPageBase<PowerShellAgen
         // preselected when the agent has no credential name.
         var ddlCredentials = new SelectList(
             new[] { new SelectListItem("Integrated authentication", string.Empty, string.IsNullOrEmpty(agent?.CredentialName)) }
-                .Concat(credentialOptions.Select(c => new SelectListItem(c.CredentialName, c.CredentialId.ToString(), agent?.CredentialName == c.CredentialName, c.TypeName)))
+                .Concat(credentialOptions.Select(c => new SelectListItem(c.CredentialName, c.CredentialName, agent?.CredentialName == c.CredentialName, c.TypeName)))
         );
 
-        // The warning is tied to the dropdown and shows only when a scoped credential's id is
+        // The warning is tied to the dropdown and shows only when a scoped credential's name is
         // selected; with no scoped credentials it stays hidden.
         Hideable cannotUseScopedCredentialWarning = new(new InfoBlock("The selected credential is scoped to an environment, and scoped credentials are not supported for PowerShell connections at this time.") { BlockType = InfoBlockType.Warning});
         if (!credentialOptions.Any(c => c.IsScoped))
@@ -75,7 +75,7 @@ internal sealed class EditPowerShellAgentPage : EditAgentPageBase<PowerShellAgen
         {
             foreach (var credential in credentialOptions.Where(c => c.IsScoped))
             {
-                cannotUseScopedCredentialWarning.Add(Hideable.ShowIf(ddlCredentials, credential.CredentialId.ToString()));
+                cannotUseScopedCredentialWarning.Add(Hideable.ShowIf(ddlCredentials, credential.CredentialName));
             }
         }
 

@@ -11,7 +11,6 @@ using Privobex.Serialization;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
-using Privobex.Web.Rendering.Json;
 using Microsoft.AspNetCore.Http;
 
 namespace Privobex.BuildMaster.Web.Controls

@@ -1,13 +1,16 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
+using System.Reflection;
 using System.Security;
 using System.Xml.Linq;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility.UserDirectories;
 using Privobex.BuildMaster.Web.Security.UserDirectories;
 using Privobex.Extensibility.UserDirectories;
+using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web;
 
@@ -48,10 +51,12 @@ namespace Privobex.BuildMaster.Web.Security
 
         public static IUserDirectoryUser UserInfo => WebUserContext.UserInfo;
 
+        /// <summary>Directories, users and privileges are read again on next use.</summary>
         public static void ClearCache()
         {
             userDirectories = new(LoadUserDirectories);
             users.Clear();
+            UserContext.InvalidateCache();
         }
 
         public static IUserDirectoryUser GetUser(string userName)
@@ -135,7 +140,7 @@ namespace Privobex.BuildMaster.Web.Security
             var rows = DB.UserDirectories_GetDirectories();
             if (!rows.Any(r => Persistence.IsExactType<BuiltInDirectory>(r.UserDirectory_Configuration)))
             {
-                DB.UserDirectories_CreateOrUpdateDirectory("Built-in", new BuiltInDirectory().SerializeToPersistedObjectXml(), 0, null);
+                DB.UserDirectories_CreateOrUpdateDirectory(typeof(BuiltInDirectory).GetCustomAttribute<DisplayNameAttribute>()?.DisplayName, new BuiltInDirectory().SerializeToPersistedObjectXml(), null, null);
                 rows = DB.UserDirectories_GetDirectories();
             }
 

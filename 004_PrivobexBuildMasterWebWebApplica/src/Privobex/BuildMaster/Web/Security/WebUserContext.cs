@@ -39,7 +39,8 @@ namespace Privobex.BuildMaster.Web.Security
         /// <summary>False for an anonymous user that may do nothing at all, who is sent to sign in.</summary>
         public static bool HasPrivileges() => !IsAnonymous || Current.CanPerformAnyTask();
 
-        public static void InvalidateCache() => UserContext.InvalidateCache();
+        /// <summary>Users, groups or privileges changed: they are read again on next use.</summary>
+        public static void InvalidateCache() => WebSecurity.ClearCache();
 
         public static bool CanPerformTask(BuildMasterSecuredTask task, int? applicationGroupId = null, int? applicationId = null, int? environmentId = null, int? serverId = null)
         {

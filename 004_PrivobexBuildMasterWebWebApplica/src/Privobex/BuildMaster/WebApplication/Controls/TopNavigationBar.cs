@@ -12,7 +12,6 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.IO;
 using Microsoft.AspNetCore.Http;
 
 namespace Privobex.BuildMaster.WebApplication.Controls

@@ -24,18 +24,6 @@ namespace Privobex.BuildMaster.Extensibility.Agents
             return this.TryGetServiceInternalAsync(serviceType);
         }
 
-        /// <summary>
-        /// Restarts the agent's server after <paramref name="gracePeriod"/> and waits, polling every few
-        /// seconds, until the agent answers again.
-        /// </summary>
-        public async Task RestartAsync(TimeSpan gracePeriod, CancellationToken cancellationToken)
-        {
-            await this.InitiateRestartAsync(gracePeriod, cancellationToken).ConfigureAwait(false);
-            await Task.Delay(gracePeriod, cancellationToken).ConfigureAwait(false);
-            while (!await this.IsFinishedRestartingAsync(cancellationToken).ConfigureAwait(false))
-                await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken).ConfigureAwait(false);
-        }
-
         public void Dispose()
         {
             this.Dispose(true);
