@@ -11,6 +11,7 @@ namespace Privobex.Web.Tests
 {
     [CanonicalUrl("/test/greet")]
     [AlternateUrl("/test/hello")]
+    [AlternateUrl("/test/hi", CopyQueryString = false, RedirectType = RedirectType.Permanent)]
     [PageTitle("Greeting")]
     internal sealed class GreetPage : SimplePageBase
     {
@@ -48,7 +49,7 @@ namespace Privobex.Web.Tests
         }
     }
 
-    [ModalPage]
+    [ModalPage(MinimumWidth = 640, MinimumHeight = 480)]
     [CanonicalUrl("/test/modal")]
     internal sealed class ModalTestPage : SimplePageBase
     {

@@ -34,6 +34,10 @@ namespace Privobex.Web.Tests
             var response = await this.client.GetAsync("/test/hello?Name=Bo");
             Assert.Equal(HttpStatusCode.MovedPermanently, response.StatusCode);
             Assert.Equal("/test/greet?Name=Bo", response.Headers.Location.OriginalString);
+
+            response = await this.client.GetAsync("/test/hi?Name=Bo");
+            Assert.Equal(HttpStatusCode.PermanentRedirect, response.StatusCode);
+            Assert.Equal("/test/greet", response.Headers.Location.OriginalString);
         }
 
         [Fact]
@@ -61,6 +65,8 @@ namespace Privobex.Web.Tests
         {
             var page = await this.client.GetStringAsync("/test/modal");
             Assert.Contains("class=\"ah-modal\"", page);
+            // the window is sized as the ModalPage attribute asks
+            Assert.Contains("data-ah-modal-size=\"{&quot;width&quot;:0,&quot;height&quot;:0,&quot;minWidth&quot;:640,&quot;minHeight&quot;:480}\"", page);
             Assert.Contains("AhModal.Close({})", page);
 
             var button = Regex.Match(page, "<a [^>]*name=\"([^\"]+)\"[^>]*>Done</a>").Groups[1].Value;

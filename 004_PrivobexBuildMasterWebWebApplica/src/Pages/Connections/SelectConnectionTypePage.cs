@@ -21,7 +21,7 @@ internal sealed class SelectConnectionTypePage : BuildMasterSimplePage, ISecured
 {
     [IdQueryStringArgument]
     public ApplicationId? ApplicationId { get; set; }
-    ApplicationId? ISecuredByApplication.ApplicationId => this.ApplicationId;
+    ApplicationId ISecuredByApplication.ApplicationId => this.ApplicationId ?? default;
 
     public static string BuildUrl(ApplicationId? applicationId) => HttpArgumentProvider.BuildUrl<SelectConnectionTypePage>(Arg(nameof(ApplicationId), applicationId));
 

@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using Privobex.BuildMaster.Data;
 
 namespace Privobex.BuildMaster
 {
@@ -23,7 +22,7 @@ namespace Privobex.BuildMaster
         public bool IsGlobal => this.Id == 0;
         public bool IsNotGlobal => this.Id != 0;
         /// <summary>The application's name; null for the global scope.</summary>
-        public string Name => this.IsGlobal ? null : this.name ?? DB.Applications_GetApplication(this.Id)?.Application_Name;
+        public string Name => this.IsGlobal ? null : this.name ?? ApplicationCache.GetApplication(this.Id)?.Application_Name;
 
         public static implicit operator ApplicationId(int id) => new(id);
         /// <summary>No id (null) is the global scope.</summary>

@@ -338,7 +338,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
                     // Starts client-side status polling, passing the URL of the AJAX handler
                     // below.
                     w.Write("inedobm_serveroverview(");
-                    Privobex.PrivobexLib.Util.JavaScript.WriteJson(w, new { GetStatusesUrl = DynamicHttpHandling.GetProcessRequestDelegateUrl(GetCurrentServerStatuses) });
+                    Privobex.PrivobexLib.Util.JavaScript.WriteJson(w, new { GetStatusesUrl = Ajax.GetUrl(GetCurrentServerStatuses) });
                     w.Write(");");
                 })
             );

@@ -16,8 +16,8 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Local
         public override RichDescription GetDescription() => new("Local server");
 
         /// <summary>
-        /// The local implementations of the agent services (file operations, processes…) are the agent
-        /// library's (Privobex.Agents); none of them is there yet, so nothing is offered.
+        /// The services that act on this machine (file operations, processes…) are the local executers of
+        /// the agent library (Privobex.Agents), which does not hold them yet; until it does, no service is found.
         /// </summary>
         protected override object GetAgentServiceInternal(Type service) => null;
     }

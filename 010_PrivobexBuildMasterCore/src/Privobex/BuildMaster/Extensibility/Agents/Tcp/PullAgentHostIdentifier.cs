@@ -27,7 +27,5 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
             hash.AddBytes(this.uniqueId);
             return hash.ToHashCode();
         }
-        /// <summary>A short form for logs that does not give the secret away: the id's length and its first bytes.</summary>
-        public override string ToString() => $"{Convert.ToHexString(this.uniqueId, 0, Math.Min(4, this.uniqueId.Length))}… ({this.uniqueId.Length} bytes)";
     }
 }

@@ -19,7 +19,6 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
             {
                 UseShellExecute = false,
                 RedirectStandardError = true,
-                RedirectStandardOutput = true,
                 CreateNoWindow = true
             };
             // A planned restart (reason "application: maintenance").
