@@ -52,7 +52,7 @@ internal sealed class ExecutionDispatcherRunner : TaskRunnerWithSubtasks<int>
         // In high-availability mode the cleanup is limited to executions owned by this service's
         // id; otherwise null is passed.
         int? serviceId = BuildMasterConfig.Service.HighAvailabilityMode
-            ? await ClusterNodeConfiguration.GetOrUpdateServiceId(forReplacement: false)
+            ? await ClusterNodeConfiguration.GetOrUpdateServiceId(updateHeartbeat: false)
             : null;
 
         // clean out any executions left in process
@@ -155,7 +155,7 @@ internal sealed class ExecutionDispatcherRunner : TaskRunnerWithSubtasks<int>
         if (!BuildMasterConfig.Service.HighAvailabilityMode)
             return await DB.Executions_GetExecutionsToExecuteOrCancelAsync(null);
 
-        var connectionId = await ClusterNodeConfiguration.GetOrUpdateServiceId(forReplacement: false);
+        var connectionId = await ClusterNodeConfiguration.GetOrUpdateServiceId(updateHeartbeat: false);
 
         // A null service id in high-availability mode yields an empty list, so nothing is started
         // or cancelled on this pass.

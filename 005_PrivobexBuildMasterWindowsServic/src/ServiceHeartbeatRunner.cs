@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using Privobex.BuildMaster.ClusterManagement;
 using Privobex.Diagnostics;
 
@@ -11,7 +12,7 @@ internal sealed class ServiceHeartbeatRunner : TaskRunner
 
     protected override async Task RunAsync(object arguments, CancellationToken cancellationToken)
     {
-        await ClusterNodeConfiguration.GetOrUpdateServiceId(writeToDatabase: true);
+        await ClusterNodeConfiguration.GetOrUpdateServiceId(updateHeartbeat: true);
 
         // The Loupe.Enabled check keeps a repeat tick from enabling Loupe twice; the callback lets
         // Loupe re-read the setting later.

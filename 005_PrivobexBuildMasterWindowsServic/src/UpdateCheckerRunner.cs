@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Net.Http;
 using System.Xml.Linq;
 using Privobex.BuildMaster.Data;

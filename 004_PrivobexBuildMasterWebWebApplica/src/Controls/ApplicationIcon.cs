@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Web;
 using Privobex.BuildMaster.Data.Tables;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Settings;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;

@@ -9,6 +9,7 @@ using Privobex.Serialization;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Controls
 {

@@ -1,5 +1,6 @@
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Controls;
 

@@ -16,6 +16,7 @@ using Privobex.Security;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Controls
 {

@@ -27,7 +27,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Git
         /// through the callback.
         /// </summary>
         Task FetchAsync(string username, string password, bool ignoreCertificateCheck, Action<string> progressMessage, CancellationToken cancellationToken);
-        IEnumerable<(string BranchReference, GitCommitInfo Commit)> GetBranches();
+        IEnumerable<(string Name, GitCommitInfo Commit)> GetBranches();
         /// <summary>
         /// Commits from latest back to until, with optional skip and take for paging.
         /// </summary>

@@ -8,7 +8,6 @@ using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Licensing;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Users;
-using Privobex.BuildMaster.Web.Extensions;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Onboarding;

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.TableTypes;
 using Privobex.BuildMaster.Rafts;

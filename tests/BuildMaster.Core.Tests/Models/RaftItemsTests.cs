@@ -50,7 +50,6 @@ public sealed class RaftItemsTests : IAsyncLifetime
         Assert.Equal(["Broken", "Release"], RaftItems.GetItems(app, RaftItemType.Pipeline).Select(i => i.ItemName).OrderBy(n => n));
 
         RaftItems.DeleteItem(RaftItemId.Parse(RaftItemType.Pipeline, app, "Broken"));
-        PipelineCache.InvalidateApplication(app);
         Assert.Equal(["Release"], PipelineCache.GetApplicationPipelines(app, includeInvalid: true).Select(p => p.Name));
     }
 }

@@ -9,11 +9,8 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.BuildMaster.Web.FormControlExtenders;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Calendars;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Calendars;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Extensibility;
-using Privobex.BuildMaster.Web.WebApplication.SimpleHtmlExtensions;
 using Privobex.Utility; 
 using Microsoft.AspNetCore.Http;
 

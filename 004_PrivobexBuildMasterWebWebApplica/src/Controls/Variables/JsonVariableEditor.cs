@@ -11,14 +11,11 @@ using Privobex.Diagnostics;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Newtonsoft.Json;
-using Privobex.BuildMaster.Web.WebApplication.SimpleHtmlExtensions;
 using Privobex.Utility;
 using Privobex.BuildMaster.Infrastructure;
 using Privobex.ExecutionEngine;
 using Privobex.BuildMaster.Data.Maintenance;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Actions;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Extensibility;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Controls.Variables
 {

@@ -25,6 +25,7 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
+using Privobex.Web;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 

@@ -1,6 +1,6 @@
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
-using Privobex.BuildMaster.Web.WebApplication.Controls.ApplicationSettingsTabs;
+using static Privobex.BuildMaster.Web.WebApplication.Controls.ApplicationSettingsTabs;
 using Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using Privobex.BuildMaster.Web.Controls;
-using Privobex.BuildMaster.Web.Controls.Orchestrations;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Onboarding;
 using Privobex.BuildMaster.Web.WebApplication.PageFree;

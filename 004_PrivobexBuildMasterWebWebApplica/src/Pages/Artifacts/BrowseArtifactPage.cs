@@ -20,6 +20,7 @@ using A = Privobex.Web.Controls.SimpleHtml.A;
 using B = Privobex.Web.Controls.SimpleHtml.B;
 using Div = Privobex.Web.Controls.SimpleHtml.Div;
 using Span = Privobex.Web.Controls.SimpleHtml.Span;
+using Tables = Privobex.BuildMaster.Data.Tables;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Artifacts;
 

@@ -1,7 +1,6 @@
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Diagnostics;
 using Privobex.BuildMaster.Web;
-using Privobex.BuildMaster.Web.Controls.Extensions;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout;
 using Privobex.BuildMaster.Web.WebApplication.Git;

@@ -11,22 +11,14 @@ using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Variables;
 using Privobex.BuildMaster.Web.Controls;
-using Privobex.BuildMaster.Web.Controls.Extensions;
-using Privobex.BuildMaster.Web.Controls.PackageSources;
-using Privobex.BuildMaster.Web.Controls.Plans;
-using Privobex.BuildMaster.Web.Controls.Pipelines;
-using Privobex.BuildMaster.Web.Controls.Releases;
-using Privobex.BuildMaster.Web.Pages.Pipelines;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Builds.Promotions;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Containers;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Artifacts;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Deploy;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Promotions;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Variables;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Executions;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Packages;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Releases;
 using Privobex.Extensibility.Credentials;
@@ -48,7 +40,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
 {
     [BuildPageUrl("build")]
     [SecuredTaskRequired(BuildMasterSecuredTask.Builds_ViewBuild)]
-    [ApplicationNavigationCategory(CoreLayout.PrimaryApplicationNavigationCategory.Builds)]
+    [ApplicationNavigationCategory(Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout.PrimaryApplicationNavigationCategory.Builds)]
     internal sealed class BuildOverviewPage : BuildPageBase
     {
         private readonly Div divBuildOverview = new();

@@ -7,7 +7,6 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.DataModels;
 using Privobex.BuildMaster.Pipelines;
-using Privobex.BuildMaster.Web.ApplicationPages;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;

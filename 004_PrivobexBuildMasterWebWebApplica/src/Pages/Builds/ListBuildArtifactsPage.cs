@@ -3,7 +3,6 @@ using Privobex.BuildMaster.Artifacts;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Extensions;
-using Privobex.BuildMaster.Web.Assets;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Builds;
@@ -22,7 +21,7 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Default = Privobex.BuildMaster.Web.WebApplication.Controls.Default;
+using Tables = Privobex.BuildMaster.Data.Tables;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds;
 

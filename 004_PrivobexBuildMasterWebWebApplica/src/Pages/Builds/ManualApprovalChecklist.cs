@@ -9,6 +9,7 @@ using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds;
 

@@ -12,6 +12,7 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Handlers;
+using Privobex.Web;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 

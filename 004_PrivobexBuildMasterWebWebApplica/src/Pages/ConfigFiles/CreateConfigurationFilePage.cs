@@ -9,8 +9,6 @@ using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility.Agents;
 using Privobex.BuildMaster.Templates;
 using Privobex.BuildMaster.Web;
-using Privobex.BuildMaster.Web.Controls.AgentRemediation;
-using Privobex.BuildMaster.Web.WebApplication.Agents;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Git;
 using Privobex.BuildMaster.Web.WebApplication.Onboarding;
@@ -37,7 +35,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 /// </summary>
 [Privobex.Web.PageFree.ModalPage(Width = 640, MinimumHeight = 410)]
 [Privobex.Web.PageFree.CanonicalUrl(CreateConfigurationFilePage.UrlPath)]
-[Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles)]
+[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles)]
 internal sealed class CreateConfigurationFilePage : BuildMasterSimplePage, Privobex.BuildMaster.Web.Security.ISecuredByApplication
 {
     private const string UrlPath = "/applications/configuration-files/create";

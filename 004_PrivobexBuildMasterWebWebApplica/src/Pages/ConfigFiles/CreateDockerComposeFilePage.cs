@@ -1,9 +1,6 @@
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
-using Privobex.BuildMaster.Web.WebApplication.Controls.ConfigurationFiles;
-using Privobex.BuildMaster.Web.WebApplication.Controls.DecisionTree;
-using Privobex.BuildMaster.Web.WebApplication.Diagnostics;
 using Privobex.BuildMaster.Web.WebApplication.Onboarding;
 using Privobex.Data;
 using Privobex.Diagnostics;

@@ -7,7 +7,7 @@ using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Data;
-using Privobex.SDK;
+using static Privobex.SDK;
 using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

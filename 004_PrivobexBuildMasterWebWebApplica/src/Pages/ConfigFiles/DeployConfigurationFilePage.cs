@@ -33,7 +33,7 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
 using Privobex.Web.HttpArgs;
 using static Privobex.BuildMaster.Data.DB;
-using static WUtil;
+using static Privobex.BuildMaster.Web.WUtil;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 

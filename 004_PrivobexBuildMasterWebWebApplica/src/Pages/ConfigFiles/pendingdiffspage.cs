@@ -3,7 +3,7 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
-using Privobex.BuildMaster.Web.WebApplication.Resources.WebResources;
+using static Privobex.BuildMaster.Web.WebApplication.Resources.WebResources;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
@@ -13,6 +13,7 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using Tables = Privobex.BuildMaster.Data.Tables;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 

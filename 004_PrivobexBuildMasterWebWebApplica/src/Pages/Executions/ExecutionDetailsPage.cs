@@ -6,7 +6,6 @@ using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Executions;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Builds;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Scripting;
 using Privobex.BuildMaster.Web.WebApplication.Onboarding;
 using Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api;
 using Privobex.Web;
@@ -33,6 +32,7 @@ using Privobex.UPack;
 using static Privobex.PrivobexLib.Util;
 using static Privobex.BuildMaster.Web.WebApplication.Pages.Executions.ExecutionDetailsPageBase;
 using static Privobex.BuildMaster.Web.WebApplication.Pages.Executions.ExecutionDetailsPageBase.LogTree;
+using Tables = Privobex.BuildMaster.Data.Tables;
 
 #nullable enable
 

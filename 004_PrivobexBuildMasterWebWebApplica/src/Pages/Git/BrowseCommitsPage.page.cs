@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Web.Controls.Extensions;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Git;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Git;

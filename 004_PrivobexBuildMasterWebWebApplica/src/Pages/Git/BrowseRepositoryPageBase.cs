@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Privobex.BuildMaster.Web.WebApplication.Application;
 using Privobex.BuildMaster.Web.WebApplication.Controls.Layout;
 using Privobex.BuildMaster.Web.WebApplication.Git;
 using Privobex.BuildMaster.Web.WebApplication.Onboarding;

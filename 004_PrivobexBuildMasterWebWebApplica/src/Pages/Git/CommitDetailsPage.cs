@@ -24,7 +24,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Git;
 /// </summary>
 [PageTitle("Commit Detail")]
 [CanonicalUrl("/git/commit")]
-[Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.Connections_ViewConnections)]
+[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Connections_ViewConnections)]
 internal sealed class CommitDetailsPage : BrowseRepositoryPageBase
 {
     [QueryStringArgument]

@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Git;
 /// </summary>
 [PageTitle("Compare File")]
 [CanonicalUrl("/git/item/compare")]
-[Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.Connections_ViewConnections)]
+[Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.Connections_ViewConnections)]
 internal sealed class CompareItemVersionsPage : BuildMasterSimplePage, ISecuredByApplication
 {
     [IdQueryStringArgument]

@@ -9,7 +9,6 @@ using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Onboarding;
 using Privobex.BuildMaster.Web.WebApplication.PageFree;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Connections.IssueTracker;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Platform;
 using Privobex.Extensibility.IssueTrackers;
 using Privobex.Security;
 using Privobex.Web;

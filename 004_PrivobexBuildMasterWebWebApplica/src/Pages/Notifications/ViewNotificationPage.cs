@@ -1,5 +1,4 @@
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Web.Controls.CoreLayout;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.Security;
 using Privobex.Web;

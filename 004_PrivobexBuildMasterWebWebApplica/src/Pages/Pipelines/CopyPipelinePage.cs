@@ -4,8 +4,6 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.ExecutionEngine;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.Web.Controls.Applications;
-using Privobex.BuildMaster.Web.ExecutionEngine.ConversionHandlers;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Security;

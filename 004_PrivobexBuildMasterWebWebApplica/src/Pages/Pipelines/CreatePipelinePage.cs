@@ -24,7 +24,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using static Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ApplicationTemplatePage;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 

@@ -2,7 +2,6 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility.RaftRepositories;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.Web.Controls.ButtonLinks;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Data;
 using Privobex.Extensibility.RaftRepositories;

@@ -1,8 +1,6 @@
 using System.Linq;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.Web.Controls.ButtonLinks;
-using Privobex.BuildMaster.Web.Controls.Layout;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Security;
 using Privobex.Web.Controls;

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Extensibility.RaftRepositories;
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.Web.WebApplication.Pages.SimplePages;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Security;
 using Privobex.Web;

@@ -6,7 +6,6 @@ using Privobex.BuildMaster.Extensibility.RaftRepositories;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration;
-using Privobex.BuildMaster.Web.WebApplication.Pages.SimplePages;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Security;
 using Privobex.Web.Controls;

@@ -3,7 +3,6 @@ using System.Linq;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility.RaftRepositories;
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.Web.WebApplication.Pages.SimplePages;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Security;
 using Privobex.Serialization;

@@ -4,7 +4,6 @@ using System.Linq;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility.ResourceMonitors;
 using Privobex.BuildMaster.Pipelines;
-using Privobex.BuildMaster.Web.Controls.SDK;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;

@@ -19,8 +19,6 @@ using Privobex.Web.ClientResources;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Data;
 using Privobex.Security;
-using Privobex.BuildMaster.Web.WebApplication.Pages.AppAdmin;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Raft;
 using Privobex.Web.PageFree;
 using Privobex.Web.HttpArgs;
 using Privobex.BuildMaster.Extensibility;

@@ -3,7 +3,6 @@ using Privobex.BuildMaster.ExecutionEngine;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.OtterScriptEditor2;
 using Privobex.ExecutionEngine;
 using Privobex.Security;
 using Privobex.Web.Controls;

@@ -30,7 +30,7 @@ internal abstract class EditScriptPageBase : BuildMasterSimplePage, ISecuredByAp
     int? ISecuredByApplicationShim.ApplicationId => this.ApplicationId;
     protected int? ApplicationId => this.ScriptId.ApplicationId;
 
-    protected override Controls.FauxMasterPage FauxMasterPage => FauxMasterPages.PopupWindowPage;
+    protected override Privobex.Web.PageFree.FauxMasterPage FauxMasterPage => FauxMasterPages.PopupWindowPage;
 
     /// <summary>
     /// Manage rights are never granted in ReadOnly mode, even to a user who holds Scripts_ManageScripts.

@@ -10,7 +10,7 @@ using Privobex.BuildMaster.Web.Security;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.PageFree;
-using static Privobex.BuildMaster.Data.Tables;
+using Privobex.BuildMaster.Data.Tables;
 
 namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api;
 

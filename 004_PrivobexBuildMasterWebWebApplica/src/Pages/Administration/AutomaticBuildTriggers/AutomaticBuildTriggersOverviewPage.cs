@@ -1,9 +1,6 @@
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Models;
 using Privobex.BuildMaster.Extensibility.RepositoryMonitors;
-using Privobex.BuildMaster.Web.Controls.LegacyApplicationsTinyMCE;
-using Privobex.BuildMaster.Web.Controls.LegacyConfig;
-using Privobex.BuildMaster.Web.Controls.LegacyRelease;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.Documentation;
 using Privobex.ExecutionEngine;
@@ -46,7 +43,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
                     new AutomaticBuildTriggerTable(RefreshRepositoryMonitor) { IncludeInactive = true },
                     new ActionButtonContainer(
                         new OpenModalButtonLink(SelectBuildTriggerPage.BuildUrl(), "Create New Build Trigger") { RefreshOnClose = true },
-                        new OpenModalButtonLink(EditRepositoryMonitorPage.BuildUrl(typeof(ScheduledJobMonitor)), "Create New Scheduled Job") { RefreshOnClose = true }
+                        new OpenModalButtonLink(EditRepositoryMonitorPage.BuildUrl(typeof(Privobex.BuildMaster.Extensibility.ResourceMonitors.ScheduledJobMonitor)), "Create New Scheduled Job") { RefreshOnClose = true }
                     )
                 )
             );

@@ -6,7 +6,6 @@ using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Calendars;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Shared;
 using Privobex.Security;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;

@@ -2,7 +2,6 @@ using System;
 using Privobex.BuildMaster.ClusterManagement;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Models;
-using Privobex.BuildMaster.Web.WebApplication.Controls.Plugins;
 using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web;

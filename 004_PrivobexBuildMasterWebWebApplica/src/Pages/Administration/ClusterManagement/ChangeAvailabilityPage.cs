@@ -1,8 +1,7 @@
 using System.Threading;
-using Privobex.BuildMaster.BuildMasterConfig;
+using static Privobex.BuildMaster.BuildMasterConfig;
 using Privobex.BuildMaster.Licensing;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
-using Privobex.BuildMaster.Web.WebApplication.Controls.Plugins;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.ClientResources;

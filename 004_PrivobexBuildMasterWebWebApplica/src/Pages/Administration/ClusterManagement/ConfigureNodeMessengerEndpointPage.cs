@@ -1,7 +1,6 @@
 using System.Linq;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Tools;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

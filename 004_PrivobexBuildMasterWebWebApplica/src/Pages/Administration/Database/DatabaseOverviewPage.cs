@@ -1,9 +1,8 @@
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.DatabaseMan;
+using static Privobex.BuildMaster.Data.DatabaseMan;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Onboarding;
-using Privobex.BuildMaster.Web.WebApplication.Pages.ExecutionEngineSettings;
 using Privobex.Data;
 using Privobex.Security;
 using Privobex.Web.Controls;
@@ -12,6 +11,7 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using Privobex.Web;
 using Microsoft.Data.SqlClient;
 using Npgsql;
 

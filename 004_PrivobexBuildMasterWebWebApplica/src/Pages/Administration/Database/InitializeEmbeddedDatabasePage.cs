@@ -1,8 +1,6 @@
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Embedded;
 using Privobex.BuildMaster.SystemLogic;
-using Privobex.BuildMaster.Web.Controls.Configuration;
-using Privobex.BuildMaster.Web.Pages;
 using Privobex.BuildMaster.Web.WebApplication.Onboarding;
 using Privobex.Licensing;
 using Privobex.Security;

@@ -1,5 +1,4 @@
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Web.Pages;
 using Privobex.Licensing;
 using Privobex.Security;
 using Privobex.Web.Controls;

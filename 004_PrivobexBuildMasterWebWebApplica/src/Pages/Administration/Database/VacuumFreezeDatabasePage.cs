@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using Privobex.BuildMaster.Data.DatabaseMan;
-using Privobex.BuildMaster.Web.WebApplication.Controls.Plugins;
+using static Privobex.BuildMaster.Data.DatabaseMan;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

@@ -1,9 +1,8 @@
 using System;
 using System.Linq;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.DB.Outputs;
+using static Privobex.BuildMaster.Data.DB.Outputs;
 using Privobex.BuildMaster.Data.DB.Results;
-using Privobex.BuildMaster.Web.Controls.AdminMenu;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Executions;
 using Privobex.Security;

@@ -3,7 +3,6 @@ using System.Linq;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Executions;
-using Privobex.BuildMaster.Web.WebApplication.Pages.GettingStarted;
 using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;

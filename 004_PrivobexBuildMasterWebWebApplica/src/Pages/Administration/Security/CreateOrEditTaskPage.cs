@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
-using Privobex.BuildMaster.Web.WebApplication.Controls.Administration.Security;
 using static Privobex.PrivobexLib.Util;
 using Privobex.Security;
 using Privobex.Web.ClientResources;

@@ -17,7 +17,6 @@ using Privobex.Data.Tabular;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Web.Controls;
-using Privobex.BuildMaster.Web.ScriptForms;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security
 {

@@ -11,7 +11,7 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
 using Privobex.Web.Handlers;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
-using Privobex.BuildMaster.Data.DB.Outputs;
+using static Privobex.BuildMaster.Data.DB.Outputs;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security
 {

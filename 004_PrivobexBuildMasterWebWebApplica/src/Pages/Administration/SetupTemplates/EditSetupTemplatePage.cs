@@ -5,7 +5,6 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.SetupTemplates;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
-using Privobex.BuildMaster.Web.WebApplication.Models;
 using Privobex.IO;
 using Privobex.Security;
 using Privobex.Serialization;

@@ -2,7 +2,6 @@ using System.Linq;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.SetupTemplates;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
-using Privobex.BuildMaster.Web.WebApplication.Models;
 using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

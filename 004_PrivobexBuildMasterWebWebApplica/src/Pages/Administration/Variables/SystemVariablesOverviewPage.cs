@@ -8,15 +8,12 @@ using Privobex.BuildMaster.Variables;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
-using Privobex.BuildMaster.Web.WebApplication.Controls.ButtonLinks;
 using Privobex.BuildMaster.Web.WebApplication.Controls.Layout;
-using Privobex.BuildMaster.Web.WebApplication.Helpers;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applications;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extensions;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Variables;
-using Privobex.BuildMaster.Web.WebApplication.Templating;
 using Privobex.ExecutionEngine;
 using Privobex.Security;
 using Privobex.Web;
@@ -28,6 +25,7 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using Tables = Privobex.BuildMaster.Data.Tables;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Variables;
 

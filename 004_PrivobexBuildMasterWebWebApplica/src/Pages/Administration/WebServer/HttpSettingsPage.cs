@@ -70,8 +70,8 @@ internal sealed partial class HttpSettingsPage : BuildMasterSimplePage
         bool haLbEnabled = HaLbEnabled
             ?? (!LicensingInformation.IsEnterpriseEdition || BuildMasterConfig.Service.HighAvailabilityMode);
 
-        var httpBindings = SharedConfig.WebServerUrls23.Where(u => !u.IsHttps).ToList();
-        var httpsBindings = SharedConfig.WebServerUrls23.Where(u => u.IsHttps).ToList();
+        var httpBindings = SharedConfig.WebServerUrls.Where(u => !u.IsHttps).ToList();
+        var httpsBindings = SharedConfig.WebServerUrls.Where(u => u.IsHttps).ToList();
 
         // Never set to true here, so the self-signed warning and the self-signed titles below are
         // never shown.
@@ -174,7 +174,7 @@ internal sealed partial class HttpSettingsPage : BuildMasterSimplePage
         }
     }
 
-    private static object GetHttpBindingsCell(List<WebServerUrlInfo> httpBindings)
+    private static object GetHttpBindingsCell(List<WebServerBinding> httpBindings)
     {
         // With no HTTP binding, one cell spans both columns so the row does not look empty.
         if (httpBindings.Count == 0)
@@ -188,7 +188,7 @@ internal sealed partial class HttpSettingsPage : BuildMasterSimplePage
         return new AhTableCell(httpBindings.Select(b => new Div($"{b.Url}", new I(" (listen on any host name)") { Visible = b.HostName == "*" }, new I(" → HTTPS") { Visible = BuildMasterConfig.Web.UseHttpsRedirection })));
     }
 
-    private static object GetHttpsBindingsCell(List<WebServerUrlInfo> httpsBindings)
+    private static object GetHttpsBindingsCell(List<WebServerBinding> httpsBindings)
     {
         if (httpsBindings.Count == 0)
         {
@@ -198,7 +198,7 @@ internal sealed partial class HttpSettingsPage : BuildMasterSimplePage
         return new AhTableCell(httpsBindings.Select(b => new Div($"{b.Url}", new I(" (listen on any host name)") { Visible = b.HostName == "*" })));
     }
 
-    private static object GetCertificateCell(List<WebServerUrlInfo> httpsBindings, Element errors, bool certificateInvalid, bool certificateGeneratedByBuildMaster)
+    private static object GetCertificateCell(List<WebServerBinding> httpsBindings, Element errors, bool certificateInvalid, bool certificateGeneratedByBuildMaster)
     {
         // Only the first HTTPS binding decides how the certificate is shown.
         var binding = httpsBindings.FirstOrDefault();
@@ -281,7 +281,7 @@ internal sealed partial class HttpSettingsPage : BuildMasterSimplePage
     /// HA/load-balanced mode takes priority over the multiple-bindings notice, so only one of the
     /// two warnings appears.
     /// </summary>
-    private static Div GetBindingsContent(bool haLbEnabled, List<WebServerUrlInfo> httpBindings, List<WebServerUrlInfo> httpsBindings)
+    private static Div GetBindingsContent(bool haLbEnabled, List<WebServerBinding> httpBindings, List<WebServerBinding> httpsBindings)
     {
         var div = new Div();
         if (haLbEnabled)

@@ -1,7 +1,6 @@
 using System.Linq;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
-using Privobex.BuildMaster.Web.ResourceProtection;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Security;
 using Privobex.Web.Controls;

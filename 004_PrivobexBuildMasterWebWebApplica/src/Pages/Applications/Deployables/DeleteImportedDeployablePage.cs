@@ -1,6 +1,5 @@
 using System.Linq;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Web.ResourceProtection;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Security;
 using Privobex.Web.Controls;

@@ -7,7 +7,6 @@ using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Builds;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Executions;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Tests;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.ClientResources;

@@ -1,7 +1,6 @@
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Pipelines;
-using Privobex.BuildMaster.Web.Controls.AdminMasterPageControls;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Security;
 using Privobex.Serialization;

@@ -11,7 +11,6 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Executions;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Releases;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Scripts;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Servers;
 using Privobex.BuildMaster.Web.WebApplication.SimpleHandlers;
 using Privobex.Data;
 using Privobex.Diagnostics;

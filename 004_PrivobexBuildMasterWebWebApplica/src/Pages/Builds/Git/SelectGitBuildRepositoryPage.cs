@@ -1,5 +1,4 @@
 using Privobex.BuildMaster.Web.WebApplication;
-using Privobex.BuildMaster.Web.WebApplication.Builds;
 using Privobex.BuildMaster.Web.WebApplication.Git;
 using Privobex.Security;
 using Privobex.Web;

@@ -6,7 +6,6 @@ using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.WebApplication;
-using Privobex.BuildMaster.Web.WebApplication.Builds;
 using Privobex.BuildMaster.Web.WebApplication.SimpleHandlers;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.ScriptLanguages;

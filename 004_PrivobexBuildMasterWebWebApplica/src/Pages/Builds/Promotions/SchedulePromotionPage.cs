@@ -4,7 +4,6 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.DataModels;
 using Privobex.BuildMaster.Suggestions;
 using Privobex.BuildMaster.Web.WebApplication.Controls.Variables;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Reviews;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

@@ -2,7 +2,6 @@ using System.Linq;
 using Privobex.BuildMaster.Calendars;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web.Controls;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Common;
 using Privobex.Serialization;
 using Privobex.Web;
 using Privobex.Web.Controls;
@@ -11,7 +10,8 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using static Privobex.Web.Controls.AhControls;
-using static Privobex.Web.Controls.ButtonLinks;
+using Privobex.Web.Controls.ButtonLinks;
+using Tables = Privobex.BuildMaster.Data.Tables;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Calendars26.Admin;
 

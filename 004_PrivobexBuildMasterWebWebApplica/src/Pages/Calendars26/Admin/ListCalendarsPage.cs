@@ -12,6 +12,7 @@ using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using static Privobex.Web.Controls.AhControls;
+using Tables = Privobex.BuildMaster.Data.Tables;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Calendars26.Admin;
 

@@ -4,7 +4,6 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Models;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Web.Security;
-using Privobex.BuildMaster.Web.ViewModels.Shared;
 using Privobex.BuildMaster.Web.WebApplication.Onboarding;
 using Privobex.Data;
 using Privobex.Extensibility.Azure;

@@ -1,6 +1,5 @@
 using System.Net.Http.Headers;
 using System.Web;
-using Privobex.BuildMaster.Web.Controls.BuildMaster;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Extensions.Credentials;
 using Privobex.Extensions.SecureResources;

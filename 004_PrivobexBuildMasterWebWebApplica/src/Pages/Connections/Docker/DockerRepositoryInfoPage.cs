@@ -1,5 +1,4 @@
 using Privobex.BuildMaster.Web.Controls;
-using Privobex.BuildMaster.Web.Controls.BuildMaster;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Extensibility.Credentials;
 using Privobex.Extensions.Credentials;

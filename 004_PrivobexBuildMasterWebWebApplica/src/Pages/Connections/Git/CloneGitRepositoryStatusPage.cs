@@ -6,20 +6,17 @@ using Privobex.Diagnostics;
 using Privobex.Documentation;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Web.Controls.Extensions;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.BuildMaster.Web.Pages;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.BuildMaster.Web.WebApplication.Git;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.ClientResources;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Git;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Git
 {

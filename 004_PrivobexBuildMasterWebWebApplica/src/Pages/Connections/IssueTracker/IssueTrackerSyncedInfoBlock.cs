@@ -13,7 +13,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.IssueTracker
 
 internal sealed class IssueTrackerSyncedInfoBlock : SimplePageControl
 {
-    public IssueTrackerSyncedInfoBlock(ApplicationId applicationId, int? releaseId = null, IList<SecureResources> issueProjectInfos = null, Element elementToPartialRender = null)
+    public IssueTrackerSyncedInfoBlock(ApplicationId applicationId, int? releaseId = null, IList<Privobex.BuildMaster.Data.Tables.SecureResources> issueProjectInfos = null, Element elementToPartialRender = null)
     {
         // When no list is passed, every issue tracker project resource of the application is
         // loaded.
@@ -62,7 +62,7 @@ internal sealed class IssueTrackerSyncedInfoBlock : SimplePageControl
 
         protected override Task InitializeAsync() => this.onInitializeAsync();
 
-        public Inner(ApplicationId applicationId, bool syncIssues, int? releaseId, IList<SecureResources> issueProjectInfos)
+        public Inner(ApplicationId applicationId, bool syncIssues, int? releaseId, IList<Privobex.BuildMaster.Data.Tables.SecureResources> issueProjectInfos)
         {
             this.onInitializeAsync = async () =>
             {

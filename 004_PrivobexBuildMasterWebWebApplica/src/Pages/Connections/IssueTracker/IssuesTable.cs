@@ -3,6 +3,8 @@ using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Issues;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web;
+using Privobex.BuildMaster.Data.Tables;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.IssueTracker;
 

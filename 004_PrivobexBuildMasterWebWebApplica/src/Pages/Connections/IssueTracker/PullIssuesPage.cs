@@ -3,7 +3,6 @@ using System.Linq;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.IssueTracking;
-using Privobex.BuildMaster.Web.ApplicationFramework;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Extensibility.IssueTrackers;

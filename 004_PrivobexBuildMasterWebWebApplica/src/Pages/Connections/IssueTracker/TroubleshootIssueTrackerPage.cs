@@ -8,7 +8,6 @@ using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.IssueTracking;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Security;
-using Privobex.BuildMaster.Web.Pages;
 using Privobex.Diagnostics;
 using Privobex.Extensibility.IssueTrackers;
 using Privobex.Security;

@@ -97,7 +97,7 @@ internal sealed class EnvironmentPage : BuildMasterSimplePage, IPrivilegesValida
     /// Only a server whose agent configuration is exactly LocalAgent gets the primary-server icon;
     /// every other agent type, including ones derived from it, gets the plain icon.
     /// </summary>
-    private static string GetServerIconUrl(Servers server)
+    private static string GetServerIconUrl(Privobex.BuildMaster.Data.Tables.Servers server)
     {
         if (Persistence.IsExactType<LocalAgent>(server.Agent_Configuration))
         {

@@ -45,7 +45,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
             private AhTextInput txtPsTempPath;
             private AhTextInput txtInstanceId;
 
-            public FauxAgentEditor(Servers server, AhTextInput txtServerName)
+            public FauxAgentEditor(Privobex.BuildMaster.Data.Tables.Servers server, AhTextInput txtServerName)
             {
                 this.txtServerName = txtServerName;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Privobex.BuildMaster.Extensibility.Agents.Local;
-using Privobex.BuildMaster.Web.Controls.Extensions;
 using Privobex.BuildMaster.Web.WebApplication.Onboarding;
 using Privobex.Security;
 using Privobex.Serialization;

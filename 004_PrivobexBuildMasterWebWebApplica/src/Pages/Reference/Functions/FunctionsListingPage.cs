@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using Privobex.BuildMaster.Web.Controls;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Reference.Properties;
 using Privobex.Documentation;
 using Privobex.Extensibility;
 using Privobex.Extensibility.VariableFunctions;

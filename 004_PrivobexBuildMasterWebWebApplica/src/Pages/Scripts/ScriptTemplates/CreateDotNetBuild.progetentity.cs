@@ -9,8 +9,6 @@ using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.BuildMaster.Docker;
-using Privobex.BuildMaster.Web.Controls.Extensions;
-using Privobex.BuildMaster.Web.Controls.Scripting;
 using Privobex.IO;
 using Privobex.BuildMaster.Web.WebApplication.Pages.ProGet;
 using Privobex.Extensibility.Credentials;

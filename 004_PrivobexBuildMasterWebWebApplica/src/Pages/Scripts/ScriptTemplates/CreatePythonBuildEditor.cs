@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using Privobex.BuildMaster.Web.Controls.Scripts;
 using Privobex.ExecutionEngine;
 using Privobex.Extensibility.Credentials;
 using Privobex.Extensions.PackageSources;

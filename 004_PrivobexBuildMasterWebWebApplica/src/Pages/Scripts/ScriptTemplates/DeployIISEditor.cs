@@ -349,7 +349,7 @@ internal sealed class DeployIISEditor : ScriptTemplateEditor
     /// Start-AppPool. An empty list, a missing required step or a list that ends before
     /// Start-AppPool yields false, and controls already set by earlier steps keep those values.
     /// </summary>
-    public override bool BindToStatements(IReadOnlySpan<ActionStatement> statements)
+    public override bool BindToStatements(ReadOnlySpan<ActionStatement> statements)
     {
         // The span is never indexed before this check, because the later steps rely on Advance to
         // refuse running off the end.

@@ -3,7 +3,6 @@ using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.DataModels;
 using Privobex.BuildMaster.Extensibility;
-using Privobex.BuildMaster.Web.Variables;
 using Privobex.ExecutionEngine;
 using Privobex.Extensibility.VariableTemplates;
 using Privobex.Web.Controls;

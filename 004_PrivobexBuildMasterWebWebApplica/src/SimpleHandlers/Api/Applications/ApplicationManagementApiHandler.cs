@@ -10,7 +10,6 @@ using Privobex.Data;
 using System.IO;
 using System.Text;
 using Privobex.BuildMaster.Web;
-using Privobex.BuildMaster.Web.Handlers.Api;
 using Newtonsoft.Json;
 using Privobex.Security;
 using Privobex.Web.Handlers.Api;

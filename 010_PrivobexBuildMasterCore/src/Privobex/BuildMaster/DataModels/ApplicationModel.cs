@@ -4,6 +4,10 @@ using System.Linq;
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
+using Privobex.Extensibility.CIServers;
+using Privobex.Extensibility.Git;
+using Privobex.Extensibility.IssueTrackers;
+using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.DataModels
 {
@@ -17,6 +21,7 @@ namespace Privobex.BuildMaster.DataModels
         private readonly Lazy<List<Builds_Extended>> recent5ActiveBuilds;
         private readonly Lazy<List<BuildExecutions_Extended>> recent5BuildExecutions;
         private readonly Lazy<List<PipelineStageTargetExecutions_Extended>> recent5StageExecutions;
+        private readonly Lazy<List<SecureResources>> resources;
 
         public ApplicationModel(ApplicationId applicationId, DB.Context db = null)
         {
@@ -28,6 +33,7 @@ namespace Privobex.BuildMaster.DataModels
             this.recent5ActiveBuilds = new(() => this.db.Builds_GetBuilds(applicationId.Id, null, "Active", 5));
             this.recent5BuildExecutions = new(() => this.db.Builds_GetBuildExecutions(applicationId.Id, count: 5));
             this.recent5StageExecutions = new(() => this.db.Builds_GetStageTargetExecutions(applicationId.Id, count: 5));
+            this.resources = new(() => this.db.SecureResources_GetSecureResources(applicationId.Id).Where(r => r.Application_Id == applicationId.Id).ToList());
         }
 
         public ApplicationId ApplicationId { get; }
@@ -39,5 +45,33 @@ namespace Privobex.BuildMaster.DataModels
         public List<Builds_Extended> Recent5ActiveBuilds => this.recent5ActiveBuilds.Value;
         public List<BuildExecutions_Extended> Recent5BuildExecutions => this.recent5BuildExecutions.Value;
         public List<PipelineStageTargetExecutions_Extended> Recent5StageExecutions => this.recent5StageExecutions.Value;
+        /// <summary>The application's own Git repository connections.</summary>
+        public IEnumerable<SecureResources> GitResources => this.resources.Value.Where(r => r.Resource is GitRepository);
+        /// <summary>The application's own issue tracker projects.</summary>
+        public IEnumerable<IssueTrackerProject> IssueTrackers => this.resources.Value.Select(r => r.Resource).OfType<IssueTrackerProject>();
+
+        /// <summary>
+        /// Sets the Git and CI sources of the application's settings from the connections it has (they change when
+        /// connections are added or removed elsewhere), and stores the settings when they changed.
+        /// </summary>
+        public void EnsureCorrectSourcesValue()
+        {
+            var app = this.Application;
+            if (app == null)
+                return;
+
+            var config = app.ApplicationConfiguration;
+            var sources = config.Sources & ~(ApplicationSources.GitRepository | ApplicationSources.ContinuousIntegration);
+            if (this.GitResources.Any())
+                sources |= ApplicationSources.GitRepository;
+            if (this.resources.Value.Any(r => r.Resource is CIProject))
+                sources |= ApplicationSources.ContinuousIntegration;
+            if (sources == config.Sources)
+                return;
+
+            config.Sources = sources;
+            this.db.Applications_EditApplication(app.Application_Id, app.Application_Name, app.Application_Description, app.ApplicationGroup_Id, configuration_Xml: config.SerializeToPersistedObjectXml());
+            ApplicationCache.Invalidate();
+        }
     }
 }

@@ -72,6 +72,11 @@ namespace Privobex.BuildMaster.Pipelines
             return target.ScriptId + (string.IsNullOrEmpty(target.EnvironmentName) ? string.Empty : " in " + target.EnvironmentName) + where;
         }
 
+        /// <summary>Whether the pipeline uses the issue tracker: listeners that close versions or move issues, or a gate that checks issues.</summary>
+        public bool IsIssueTrackerInclused() =>
+            this.EventListeners.Any(l => l is CloseVersionEventListener or TransitionIssuesEventListener)
+            || this.Stages.Any(s => s.Gate.AutomatedChecks.Issues.Closed || s.Gate.AutomatedChecks.Issues.Statuses.Count > 0);
+
         public IEnumerable<TemplateVariable> GetReleaseVariables() => this.TemplateVariables.Where(v => v.Usage.HasFlag(TemplateVariableUsage.Release));
         public IEnumerable<TemplateVariable> GetBuildVariables() => this.TemplateVariables.Where(v => v.Usage.HasFlag(TemplateVariableUsage.Build));
         /// <summary>The variables prompted for when deploying to the stage: those for every stage, and those for it.</summary>

@@ -79,6 +79,7 @@ namespace Privobex.BuildMaster.Rafts
             var repository = await this.OpenAsync(id.RaftId, id.ApplicationId).ConfigureAwait(false);
             await repository.WriteRaftItemAsync(id.ItemType, id.ItemName, content, DateTimeOffset.UtcNow, modifiedByUser).ConfigureAwait(false);
             await repository.CommitAsync(null).ConfigureAwait(false);
+            Changed(id);
         }
 
         public async Task DeleteItemAsync(RaftItemId id)
@@ -86,6 +87,14 @@ namespace Privobex.BuildMaster.Rafts
             var repository = await this.OpenAsync(id.RaftId, id.ApplicationId).ConfigureAwait(false);
             await repository.DeleteRaftItemAsync(id.ItemType, id.ItemName).ConfigureAwait(false);
             await repository.CommitAsync(null).ConfigureAwait(false);
+            Changed(id);
+        }
+
+        /// <summary>A pipeline that changed is read again from its raft.</summary>
+        private static void Changed(RaftItemId id)
+        {
+            if (id.ItemType == RaftItemType.Pipeline)
+                Pipelines.PipelineCache.InvalidateApplication(id.ApplicationId);
         }
 
         public void Dispose()

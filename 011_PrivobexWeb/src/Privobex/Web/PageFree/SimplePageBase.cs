@@ -39,7 +39,7 @@ namespace Privobex.Web.PageFree
 
         public AhHttpContext Context { get; private set; }
         public string Title { get; set; }
-        public bool IsModal { get; set; }
+        public virtual bool IsModal { get; set; }
         public SimpleControlCollection MainContent { get; } = new();
         public SimpleControlCollection HeadContent { get; } = new();
         public bool IsPostBack => string.Equals(this.Context?.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase);

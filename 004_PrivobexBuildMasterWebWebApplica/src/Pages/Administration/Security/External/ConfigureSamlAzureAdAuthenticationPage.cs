@@ -1,5 +1,4 @@
 using Privobex.BuildMaster.Web.Controls;
-using Privobex.BuildMaster.Web.Controls.Extensions;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Security;

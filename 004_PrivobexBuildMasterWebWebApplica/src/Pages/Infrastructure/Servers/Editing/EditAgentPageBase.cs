@@ -3,7 +3,6 @@ using System.Linq;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility.Agents;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.AgentListener;
 using Privobex.Data;
 using Privobex.Serialization;
 using Privobex.Web;

@@ -65,6 +65,14 @@ namespace Privobex.BuildMaster.Web.Handlers
         /// Validates the URL, loads the output, then checks view rights for the execution's
         /// application and environment before any content is written.
         /// </summary>
+        static IHttpAsyncHandler IPageFreeRegexHandler.Create(Match match) => new BuildReportHandler();
+
+        Task IHttpAsyncHandler.ProcessRequestAsync(Privobex.Web.AhHttpContext context)
+        {
+            ((IHttpHandler)this).ProcessRequest(context);
+            return Task.CompletedTask;
+        }
+
         void IHttpHandler.ProcessRequest(Privobex.Web.AhHttpContext context)
         {
             var path = context.Request.Url.AbsolutePath;

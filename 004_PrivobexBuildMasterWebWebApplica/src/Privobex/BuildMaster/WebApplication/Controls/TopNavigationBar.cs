@@ -1,6 +1,4 @@
-using Privobex.Ajax;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Web.Controls.Plugins;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Data;
 using Privobex.Extensibility;

@@ -3,7 +3,6 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.DataModels;
 using Privobex.BuildMaster.Web;
-using Privobex.BuildMaster.Web.Controls.ProGet;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages;

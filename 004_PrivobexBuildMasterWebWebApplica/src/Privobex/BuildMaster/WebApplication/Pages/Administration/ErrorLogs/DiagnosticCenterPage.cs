@@ -17,6 +17,7 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using Privobex.Web;
 using MessageLevel = Privobex.Diagnostics.MessageLevel;
 
 namespace Privobex.BuildMaster.WebApplication.Pages.Administration.ErrorLogs;

@@ -1,0 +1,19 @@
+namespace Privobex.BuildMaster.Data.Tables
+{
+    partial class Builds_Extended : IBuildDataExtended;
+    partial class BuildArtifacts_Extended : IBuildData;
+    partial class BuildPromotions_Extended : IBuildData;
+    partial class BuildPromotionsScheduled_Extended : IBuildData;
+    partial class BuildExecutions_Extended : IBuildExecutionData;
+    partial class BuildCompletionExecutions_Extended : IBuildExecutionData;
+    partial class PipelineStageTargetExecutions_Extended : IBuildExecutionData;
+    partial class PipelineStageDeploymentExecutions_Extended : IBuildExecutionData;
+    partial class Applications_LatestEnvironmentExecutions : IBuildExecutionData;
+
+    partial class Releases_Slim : IReleaseData;
+    partial class Releases_Extended : IReleaseDataMini;
+
+    partial class Variables : IVariableData;
+    partial class ReleaseVariables : IVariableData;
+    partial class BuildVariables : IVariableData;
+}
