@@ -25,6 +25,11 @@ namespace Privobex.BuildMaster.Data
 
     public interface IBuildExecutionData : IBuildData
     {
+        int Execution_Id { get; }
+        /// <summary>null for an execution that ran in no environment.</summary>
+        int? Environment_Id { get; }
+        DateTime ExecutionStart_Date { get; }
+        DateTime? ExecutionEnded_Date { get; }
         string ExecutionRunState_Code { get; }
         string ExecutionStatus_Code { get; }
     }

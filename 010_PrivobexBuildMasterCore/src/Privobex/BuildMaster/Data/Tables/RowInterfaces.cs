@@ -4,10 +4,10 @@ namespace Privobex.BuildMaster.Data.Tables
     partial class BuildArtifacts_Extended : IBuildData;
     partial class BuildPromotions_Extended : IBuildData;
     partial class BuildPromotionsScheduled_Extended : IBuildData;
-    partial class BuildExecutions_Extended : IBuildExecutionData;
-    partial class BuildCompletionExecutions_Extended : IBuildExecutionData;
+    partial class BuildExecutions_Extended : IBuildExecutionData { int? IBuildExecutionData.Environment_Id => null; }
+    partial class BuildCompletionExecutions_Extended : IBuildExecutionData { int? IBuildExecutionData.Environment_Id => null; }
     partial class PipelineStageTargetExecutions_Extended : IBuildExecutionData;
-    partial class PipelineStageDeploymentExecutions_Extended : IBuildExecutionData;
+    partial class PipelineStageDeploymentExecutions_Extended : IBuildExecutionData { int? IBuildExecutionData.Environment_Id => null; }
     partial class Applications_LatestEnvironmentExecutions : IBuildExecutionData;
 
     partial class Releases_Slim : IReleaseData;
