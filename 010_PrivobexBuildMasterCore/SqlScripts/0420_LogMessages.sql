@@ -43,3 +43,11 @@ AS $$
     DELETE FROM "LogMessages"
      WHERE "LogMessage_Id" NOT IN (SELECT "LogMessage_Id" FROM "LogMessages" ORDER BY "LogMessage_Id" DESC LIMIT GREATEST(keepCount, 0));
 $$;
+
+-- A message written by the web application's error log (DatabaseErrorMessenger).
+CREATE OR REPLACE PROCEDURE "LogMessages_AddMessage"(categoryName VARCHAR, messageLevel INT, messageText TEXT, detailsBytes BYTEA, serverId INT, loggedDate TIMESTAMP)
+LANGUAGE sql
+AS $$
+    INSERT INTO "LogMessages" ("Category_Name", "Message_Level", "Message_Text", "Details_Bytes", "Server_Id", "Logged_Date")
+    VALUES (categoryName, messageLevel, messageText, detailsBytes, serverId, loggedDate);
+$$;

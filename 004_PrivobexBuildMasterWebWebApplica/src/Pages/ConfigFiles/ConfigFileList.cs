@@ -63,7 +63,7 @@ internal sealed class ConfigFileList : Element
                         containerId = container.ID,
                         filterConfigurationFileConfigTypeCode = this.ConfigurationFileConfigTypeCode,
                         canCreate = canCreate,
-                        canViewConfigurationFileDeployments = WebUserContext.CanPerformTask(SecurityTasks.DEPLOY_APPLICATION_CONFIG_FILE_VIEW_HISTORY)
+                        canViewConfigurationFileDeployments = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ViewConfigurationFiles)
                     }
             }
         );
@@ -72,7 +72,7 @@ internal sealed class ConfigFileList : Element
     public int ApplicationId { get; }
     public string? ConfigurationFileConfigTypeCode { get; set; }
 
-    private static bool CanCreate(int applicationId) => DB.Environments_GetEnvironments().Select(e => WebUserContext.CanPerformTask(SecurityTasks.CONFIGURATION_FILES_EDIT, applicationId: applicationId, environmentId: e.Environment_Id)).Any(t => t);
+    private static bool CanCreate(int applicationId) => DB.Environments_GetEnvironments().Select(e => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles, applicationId: applicationId, environmentId: e.Environment_Id)).Any(t => t);
 
     protected override IEnumerable<ClientResource> GetClientResources()
     {
@@ -154,7 +154,7 @@ internal sealed class ConfigFileList : Element
                     a => new
                     {
                         versionNumber = a.v.Version_Number,
-                        instanceChanges = a.versionChanges.OrderBy(i => i.Instance_Name).Select(i => new { i, environmentId = instanceIds.GetValueOrDefault(i.Instance_Name) }).Select(x => new { x, canView = a.v.Version_Number > 1 && WebUserContext.CanPerformTask(SecurityTasks.CONFIGURATION_FILES_VIEW, applicationId: configFile.Application_Id, environmentId: x.environmentId) }).Select(x => new { name = x.x.i.Instance_Name, url = x.canView ? CompareConfigurationFileVersionsPage.BuildUrl(a.v.ConfigurationFile_Id, x.x.i.Instance_Name, x.x.i.Version_Number - 1, x.x.i.Instance_Name, x.x.i.Version_Number) : null }),
+                        instanceChanges = a.versionChanges.OrderBy(i => i.Instance_Name).Select(i => new { i, environmentId = instanceIds.GetValueOrDefault(i.Instance_Name) }).Select(x => new { x, canView = a.v.Version_Number > 1 && WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ViewConfigurationFiles, applicationId: configFile.Application_Id, environmentId: x.environmentId) }).Select(x => new { name = x.x.i.Instance_Name, url = x.canView ? CompareConfigurationFileVersionsPage.BuildUrl(a.v.ConfigurationFile_Id, x.x.i.Instance_Name, x.x.i.Version_Number - 1, x.x.i.Instance_Name, x.x.i.Version_Number) : null }),
                         createDate = a.v.Version_CreatedOn_Date.FormatUtcDateTime(DateTimeFormat.DateAndMinutes),
                         createdBy = a.v.Version_CreatedBy_User_Name
                     }
@@ -186,8 +186,8 @@ internal sealed class ConfigFileList : Element
         public string name => i.Instance_Name;
         public bool isTemplate => i.Template_Indicator;
 
-        public bool CanView() => WebUserContext.CanPerformTask(SecurityTasks.CONFIGURATION_FILES_VIEW, applicationId: i.Application_Id, environmentId: i.Environment_Id);
-        public bool CanEdit() => WebUserContext.CanPerformTask(SecurityTasks.CONFIGURATION_FILES_EDIT, applicationId: i.Application_Id, environmentId: i.Environment_Id);
-        public bool CanDeploy() => WebUserContext.CanPerformTask(SecurityTasks.CONFIGURATION_FILES_DEPLOY, applicationId: i.Application_Id, environmentId: i.Environment_Id);
+        public bool CanView() => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ViewConfigurationFiles, applicationId: i.Application_Id, environmentId: i.Environment_Id);
+        public bool CanEdit() => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles, applicationId: i.Application_Id, environmentId: i.Environment_Id);
+        public bool CanDeploy() => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_DeployConfigurationFiles, applicationId: i.Application_Id, environmentId: i.Environment_Id);
     }
 }

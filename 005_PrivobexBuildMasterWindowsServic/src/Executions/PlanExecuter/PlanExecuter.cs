@@ -4,12 +4,8 @@ using System.Runtime.CompilerServices;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Diagnostics;
 using Privobex.BuildMaster.Variables;
-using Privobex.BuildMaster.Windows.ServiceApplication.DependencyInjection;
-using Privobex.BuildMaster.Windows.WebApplication;
 using Privobex.ExecutionEngine;
-using Privobex.ExecutionEngine.Adapters;
 using Privobex.ExecutionEngine.Executer;
-using Privobex.ExecutionEngine.Mocks;
 
 namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecuter
 {

@@ -17,7 +17,7 @@ internal sealed class ScopedLogger(OtterScriptExecuter executer, ScopeIdentifier
     public ScopedExecutionLog Scope { get; private set; }
 
     public void Log(IMessage message) => this.Scope?.Log(message);
-    public override void Log(LogLevel level, string message) => ((ILogSink)this).Log(level, message);
+    public override void Log(Privobex.ExecutionEngine.LogLevel level, string message) => ((ILogSink)this).Log(level, message);
     public override void BeginScope()
     {
         ScopedLogger parent = (ScopedLogger)this.Parent;

@@ -33,7 +33,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Promotions
         {
             var build = new BuildModel(this.BuildId);
             if (!build.CanPerformForce(this.StageName))
-                throw new SecuredTaskDeniedException(PE.ForceBuilds, Privobex.Security.UserContext.Current.UserInfo.Name);
+                throw new SecuredTaskDeniedException(BuildMasterSecuredTask.Builds_ManageBuild, Privobex.Security.UserContext.Current.UserInfo.Name);
 
             var txtComments = new AhTextInput
             {

@@ -32,7 +32,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Promotions
 
             var build = new BuildModel(promotion.Build_Id);
             if (!build.CanPerformForce(promotion.PipelineStage_Name))
-                throw new SecuredTaskDeniedException(PE.ForceBuilds, Privobex.Security.UserContext.Current.UserInfo.Name);
+                throw new SecuredTaskDeniedException(BuildMasterSecuredTask.Builds_ManageBuild, Privobex.Security.UserContext.Current.UserInfo.Name);
 
             var stage = build.Pipeline.TryGetStage(promotion.PipelineStage_Name);
 

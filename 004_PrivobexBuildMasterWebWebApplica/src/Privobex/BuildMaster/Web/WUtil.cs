@@ -83,7 +83,7 @@ namespace Privobex.BuildMaster.Web
         /// Black or white, whichever reads better on the given "#rrggbb" (or "#rgb") background; black when the color
         /// can't be read.
         /// </summary>
-        public static string GetContrastingTextColor(string backgroundColor)
+        public static string GetContrastingTextColor(this string backgroundColor)
         {
             var hex = backgroundColor?.Trim().TrimStart('#') ?? string.Empty;
             if (hex.Length == 3)

@@ -11,6 +11,7 @@ partial class DB
     public static List<LogMessages> LogMessages_GetCategories() => Context.Default.LogMessages_GetCategories();
     public static void LogMessages_DeleteMessages(int? logMessageId = null) => Context.Default.LogMessages_DeleteMessages(logMessageId);
     public static Task LogMessages_PurgeOldMessagesAsync(int keepCount) => Context.Default.LogMessages_PurgeOldMessagesAsync(keepCount);
+    public static void LogMessages_AddMessage(string categoryName, int messageLevel, string messageText, byte[] detailsBytes, int? serverId, System.DateTime loggedDate) => Context.Default.LogMessages_AddMessage(categoryName, messageLevel, messageText, detailsBytes, serverId, loggedDate);
 
     partial class Context
     {
@@ -23,5 +24,7 @@ partial class DB
         public void LogMessages_DeleteMessages(int? logMessageId = null) => this.Call("LogMessages_DeleteMessages", logMessageId);
         /// <summary>Keeps the newest <paramref name="keepCount"/> messages.</summary>
         public Task LogMessages_PurgeOldMessagesAsync(int keepCount) => this.CallAsync("LogMessages_PurgeOldMessages", keepCount);
+        public void LogMessages_AddMessage(string categoryName, int messageLevel, string messageText, byte[] detailsBytes, int? serverId, System.DateTime loggedDate)
+            => this.Call("LogMessages_AddMessage", categoryName, messageLevel, messageText, detailsBytes, serverId, loggedDate);
     }
 }

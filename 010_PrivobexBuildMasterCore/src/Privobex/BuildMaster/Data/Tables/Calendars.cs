@@ -1,3 +1,5 @@
+using System;
+
 namespace Privobex.BuildMaster.Data.Tables
 {
     /// <summary>A row of the table "Calendars".</summary>
@@ -7,5 +9,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Calendar_Name { get; set; }
         public string CalendarType_Code { get; set; }
         public string Principal_Name { get; set; }
+        public string ModifiedBy_User_Name { get; set; }
+        public DateTime? ModifiedOn_Date { get; set; }
     }
 }

@@ -15,6 +15,12 @@ namespace Privobex.Web.Controls.Layout
         public FlexActionButtonContainer(params object[] content) : base("div", content) => this.Classes.Add("action-button-container flex");
     }
 
+    /// <summary>A popup filling its window: the content grows, the button bar stays at the bottom.</summary>
+    public class FlexPopupEditor : Element
+    {
+        public FlexPopupEditor(params object[] content) : base("div", content) => this.Classes.Add("flex-popup-editor");
+    }
+
     public class ContentContainer : Element
     {
         public ContentContainer(params object[] content) : base("div", content) => this.Classes.Add("content-container");
