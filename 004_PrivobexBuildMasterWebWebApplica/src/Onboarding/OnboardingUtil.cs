@@ -1117,10 +1117,10 @@ internal sealed class OnboardingUtil
             this.model.ApplicationConfiguration.OnboardingComplete = true;
             DB.Applications_EditApplication(
                 this.model.Application.Application_Id,
-                this.model.Application.ApplicationGroup_Name,
+                this.model.Application.Application_Name,
                 this.model.Application.Application_Description,
                 this.model.Application.ApplicationGroup_Id,
-                persistedConfiguration: Persistence.SerializeToPersistedObjectXml(this.model.ApplicationConfiguration)
+                configuration_Xml: Persistence.SerializeToPersistedObjectXml(this.model.ApplicationConfiguration)
             );
 
             yield return new OnboardingInfoBox(false, "Congratulations! Your Application is Now Configured", "There's a lot more BuildMaster features to explore, but this is a great start. From here, the Onboarding Help will be hidden, but you could walk through these steps by just creating a new application again.", imageName: "congrats.svg");
