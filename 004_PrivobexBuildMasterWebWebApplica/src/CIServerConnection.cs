@@ -30,6 +30,7 @@ namespace Privobex.BuildMaster.Web.WebApplication
         public CIProject Project { get; }
         public CIService Service => this.serviceLazy.Value;
         public string ConnectionName => this.ResourceInfo.SecureResource_Name;
+        public string GetIconUrl() => GetIconUrl(this.Service?.ServiceName);
 
         public static CIServerConnection FromSecureResourceId(int resourceId)
         {

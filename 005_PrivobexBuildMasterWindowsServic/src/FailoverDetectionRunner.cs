@@ -2,6 +2,7 @@ using System.ComponentModel;
 using Privobex.BuildMaster.ClusterManagement;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web;
+using Privobex.Diagnostics;
 
 namespace Privobex.BuildMaster.Windows.ServiceApplication;
 

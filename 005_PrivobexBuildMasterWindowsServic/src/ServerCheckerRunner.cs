@@ -16,7 +16,6 @@ using Privobex.BuildMaster.Extensibility.Agents.PowerShell;
 using Privobex.BuildMaster.Extensibility.Agents.Ssh;
 using Privobex.BuildMaster.Extensibility.Agents.Tcp;
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.Servers;
 using Privobex.BuildMaster.Windows.ServiceApplication.Agents;
 using Privobex.Diagnostics;
 using Privobex.Docker;

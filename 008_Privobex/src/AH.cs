@@ -101,6 +101,9 @@ namespace Privobex
             static string Plural(int n, string unit) => n == 1 ? $"1 {unit}" : $"{n} {unit}s";
         }
 
+        public static SortedSet<T> ToSortedSet<T>(this IEnumerable<T> source) => new(source);
+        public static SortedSet<T> ToSortedSet<T>(this IEnumerable<T> source, IComparer<T> comparer) => new(source, comparer);
+
         public static SecureString CreateSecureString(this string value)
         {
             var secure = new SecureString();

@@ -10,6 +10,7 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Releases;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Controls;
 

@@ -6,6 +6,7 @@ using System.Text;
 using System.Web;
 using System.Xml;
 using System.Xml.XPath;
+using System.Xml.Linq;
 using Privobex.BuildMaster;
 using Privobex.Diagnostics;
 using Privobex.BuildMaster.Web;

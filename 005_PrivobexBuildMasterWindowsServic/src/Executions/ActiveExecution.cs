@@ -165,7 +165,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 
                     otterScript = new ScopedStatementBlock([
                         new LogStatement(
-                            LogLevel.Information,
+                            Privobex.ExecutionEngine.LogLevel.Information,
                             $"Pipeline stage \"{stage.Name}\" target #{stage.Targets.IndexOf(target)} "
                             + $"does not specify a target, so the \"{localServer.Server_Name}\" will be used. We recommend changing the targeting for this pipeline stage to explicitly deploy to {localServer.Server_Name}, "
                             + "use a role, etc."),
@@ -1164,7 +1164,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                     {
                         if (stage.TargetExecutionMode == TargetExecutionMode.Sequential)
                         {
-                            yield return new LogStatement(LogLevel.Debug, $"Executing {stage.Targets.Count} targets sequentially...");
+                            yield return new LogStatement(Privobex.ExecutionEngine.LogLevel.Debug, $"Executing {stage.Targets.Count} targets sequentially...");
 
                             // In sequential mode each target's index is its position in
                             // stage.Targets. This is the same index that ResolveTarget later reads
@@ -1186,9 +1186,9 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                                 ;
 
                             if (targetsGrouping.Count > 1)
-                                yield return new LogStatement(LogLevel.Debug, $"Executing {stage.Targets.Count} targets in parallel across {targetsGrouping.Count} groups ...");
+                                yield return new LogStatement(Privobex.ExecutionEngine.LogLevel.Debug, $"Executing {stage.Targets.Count} targets in parallel across {targetsGrouping.Count} groups ...");
                             else
-                                yield return new LogStatement(LogLevel.Debug, $"Executing {stage.Targets.Count} targets in parallel...");
+                                yield return new LogStatement(Privobex.ExecutionEngine.LogLevel.Debug, $"Executing {stage.Targets.Count} targets in parallel...");
 
                             foreach (var group in targetsGrouping)
                             {

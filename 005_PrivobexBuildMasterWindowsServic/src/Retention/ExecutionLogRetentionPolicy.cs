@@ -73,7 +73,7 @@ internal sealed partial class ExecutionLogRetentionPolicy(RetentionPolicies_Exte
     {
         try
         {
-            using var conn = new SqlConnection(ConfigurationManager.AppSettings["Core.DbConnectionString"] ?? SharedConfig.ConnectionString);
+            using var conn = new SqlConnection(System.Configuration.ConfigurationManager.AppSettings["Core.DbConnectionString"] ?? SharedConfig.ConnectionString);
             using var cmd = new SqlCommand("sp_spaceused", conn);
             await conn.OpenAsync();
 

@@ -3,8 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Linq;
+using System.Text;
 using Privobex.BuildMaster.Extensibility;
+using Privobex.BuildMaster.Rafts;
 using Privobex.Extensibility;
+using Privobex.Extensibility.Agents;
+using Privobex.Extensibility.RaftRepositories;
+using Privobex.Extensibility.ScriptLanguages;
 using Privobex.Extensibility.Git;
 using Privobex.Extensibility.Operations;
 using Xunit;
@@ -42,10 +48,79 @@ public sealed class ExtensionsManagerTests : IDisposable
         Assert.NotEqual(typeof(TestGitService), git.GetType());
     }
 
+    [Fact]
+    public async Task ExtensionsComponentsAndScriptLanguagesComeFromTheLoadedFiles()
+    {
+        Directory.CreateDirectory(this.folder);
+        File.Copy(typeof(ExtensionsManagerTests).Assembly.Location, Path.Combine(this.folder, "SampleExtension.dll"));
+        File.WriteAllText(Path.Combine(this.folder, "Broken.dll"), "not an assembly");
+        ExtensionsManager.SetEnvironmentConfiguration(this.folder, null, null);
+        await ExtensionsManager.WaitForInitializationAsync();
+
+        // The copy loads as an extension; a file that is no assembly is not one.
+        var extension = Assert.Single(ExtensionsManager.GetExtensions());
+        Assert.True(extension.LoadResult.Loaded);
+        Assert.Equal(Path.Combine(this.folder, "SampleExtension.dll"), extension.Path);
+
+        // Installed lists only the extensions' components, not the core's OtterScript.
+        var installed = Assert.Single(ExtensionsManager.GetComponentsByBaseClass<ScriptLanguage>(ExtensionComponentFilterOptions.Installed));
+        Assert.Equal("Test Language", installed.Name);
+        Assert.Contains(ExtensionsManager.GetComponentsByBaseClass<ScriptLanguage>(), c => c.ComponentType.Name == "OtterScriptLanguage");
+        // The stored name reads back as the extension's type, not the program's own copy.
+        var type = PrivobexExtensionsManager.GetPossiblyExtensibleType(installed.ComponentTypeNameAndAssembly);
+        Assert.Same(installed.ComponentType, type);
+        Assert.NotSame(typeof(TestScriptLanguage), type);
+
+        var otter = Scripting.GetScriptInfo(new TestItem("build.otter", ""));
+        Assert.Equal("OtterScript", otter.Language.LanguageName);
+        Assert.Null(otter.LoadError);
+        var script = Scripting.GetScriptInfo(new TestItem("deploy.TST", "# Deploys it\nparam Target\nparam Port"));
+        Assert.Equal("Deploys it", script.Summary);
+        Assert.Equal(["Target", "Port"], script.Parameters.Select(p => p.Name));
+        Assert.NotNull(Scripting.GetScriptInfo(new TestItem("notes.xyz", "")).LoadError);
+    }
+
+    [Fact]
+    public void AgentAnnouncesEachServiceRequest()
+    {
+        using var agent = new TestAgent();
+        var requested = new List<Type>();
+        agent.ServiceRequested += (_, e) => requested.Add(e.ServiceType);
+        Assert.Null(agent.TryGetService<IDisposable>());
+        Assert.Throws<NotSupportedException>(() => agent.GetService<IDisposable>());
+        Assert.Equal([typeof(IDisposable), typeof(IDisposable)], requested);
+    }
+
+    private sealed class TestAgent : Agent
+    {
+        protected override object GetAgentServiceInternal(Type service) => null;
+    }
+
+    private sealed class TestItem(string name, string text) : RaftItem2
+    {
+        public override RaftItemType ItemType => RaftItemType.Script;
+        public override string ItemName => name;
+        public override string ItemVersion => null;
+        public override DateTimeOffset LastWriteTime => DateTimeOffset.UnixEpoch;
+        public override string ModifiedByUser => null;
+        public override Stream OpenRead() => new MemoryStream(Encoding.UTF8.GetBytes(text));
+    }
+
     public void Dispose()
     {
         try { Directory.Delete(this.folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
+}
+
+[System.ComponentModel.DisplayName("Test Language")]
+public sealed class TestScriptLanguage : ScriptLanguage
+{
+    // A header of "# summary" and "param Name" lines.
+    public override ScriptLanguageInfo LanguageInfo { get; } = new("Test", ".tst", "test", typeof(SayHello), null, text =>
+    {
+        var lines = text.Split('\n');
+        return new ScriptHeader(lines.FirstOrDefault(l => l.StartsWith('#'))?.TrimStart('#', ' '), lines.Where(l => l.StartsWith("param ")).Select(l => new ScriptParameterInfo(l[6..])));
+    });
 }
 
 [ScriptAlias("Say-Hello")]

@@ -53,6 +53,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
 
         public static string BuildUrl(IBuildData buildData) => BuildUrl(new ApplicationId(buildData.Application_Id, buildData.Application_Name), buildData.Build_Id, buildData.Release_Number, buildData.Build_Number);
         public static string BuildUrl(ApplicationId applicationId, int buildId, string releaseNumber, string buildNumber) => BuildPageBuildUrl<BuildOverviewPage>(applicationId, buildId, releaseNumber, buildNumber);
+        public static string BuildUrl(ApplicationId applicationId, int buildId) => BuildPageBuildUrl<BuildOverviewPage>(applicationId, buildId);
 
         protected override async Task AddPageContentAsync(SimpleControlCollection pageContent)
         {

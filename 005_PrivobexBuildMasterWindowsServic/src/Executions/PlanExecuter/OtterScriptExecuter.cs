@@ -24,6 +24,7 @@ using Privobex.ExecutionEngine.Parser;
 using Privobex.ExecutionEngine.Parser.Processor;
 using Privobex.ExecutionEngine.Variables;
 using Privobex.Extensibility;
+using Privobex.Extensibility.Agents;
 using Privobex.Extensibility.Artifacts;
 using Privobex.Extensibility.Credentials;
 using Privobex.Extensibility.Operations;
@@ -324,12 +325,12 @@ internal sealed class OtterScriptExecuter : IExecutionHostEnvironment, IHasNames
                 var firstPositionalArg = actionStatement.PositionalArguments.FirstOrDefault();
                 if (firstPositionalArg != null && !firstPositionalArg.EndsWith(".ps1"))
                 {
-                    context.LogScope.Log(LogLevel.Warning, actionStatement.ActionName.Name + " " + actionStatement.PositionalArguments.FirstOrDefault() + " is improperly formatted: A file extension (.ps1) was expected, and a \"Parameters\" argument was expected. This may result in errors upon execution.");
+                    context.LogScope.Log(Privobex.ExecutionEngine.LogLevel.Warning, actionStatement.ActionName.Name + " " + actionStatement.PositionalArguments.FirstOrDefault() + " is improperly formatted: A file extension (.ps1) was expected, and a \"Parameters\" argument was expected. This may result in errors upon execution.");
                     actionStatement = new(
                         new(actionStatement.ActionName.Name + "1", actionStatement.ActionName.Namespace),
                         actionStatement.Arguments,
-                        actionStatement.PositionalArguments,
-                        actionStatement.OutArguments
+                        positionalArguments: actionStatement.PositionalArguments,
+                        namedReturn: actionStatement.OutArguments
                     );
                 }
             }
@@ -339,7 +340,7 @@ internal sealed class OtterScriptExecuter : IExecutionHostEnvironment, IHasNames
             var operationType = ExtensionsManager.TryGetOperation(actionStatement.ActionName.Namespace, actionStatement.ActionName.Name);
             if (operationType == null)
             {
-                context.LogScope.Log(LogLevel.Error, $"Unable to resolve operation \"{actionStatement.ActionName}\". A BuildMaster extension may be missing.");
+                context.LogScope.Log(Privobex.ExecutionEngine.LogLevel.Error, $"Unable to resolve operation \"{actionStatement.ActionName}\". A BuildMaster extension may be missing.");
                 return ExecutionStatus.Fault;
             }
 
@@ -576,7 +577,7 @@ internal sealed class OtterScriptExecuter : IExecutionHostEnvironment, IHasNames
 
     async Task<NamedTemplate> IHasNamespacedTemplates.TryGetGlobalTemplateAsync(QualifiedName templateName, IExecuterContext context)
     {
-        var item = await RaftItems.GetItemAsync(RaftItemType.Template, this.ApplicationId, templateName.FullName).ConfigureAwait(false);
+        var item = await Privobex.BuildMaster.Rafts.RaftItems.GetItemAsync(RaftItemType.Template, (ApplicationId)this.ApplicationId, templateName.FullName).ConfigureAwait(false);
         if (!item.Exists)
             throw new ExecutionFailureException($"Module \"{templateName}\" not found in raft: {item.Error}");
 
@@ -687,12 +688,12 @@ internal sealed class OtterScriptExecuter : IExecutionHostEnvironment, IHasNames
 
                 if (isolation && !bmAgent.SupportsIsolation)
                 {
-                    currentContext.LogScope.Log(LogLevel.Warning, "The server in context (\"" + current.ServerName + "\") is using an agent that does not support isolated execution (i.e. the \"isolation\" execution directive). To use this feature, you will need to upgrade/install the Privobex Agent (version 44+). Go to the Servers page to learn more.");
+                    currentContext.LogScope.Log(Privobex.ExecutionEngine.LogLevel.Warning, "The server in context (\"" + current.ServerName + "\") is using an agent that does not support isolated execution (i.e. the \"isolation\" execution directive). To use this feature, you will need to upgrade/install the Privobex Agent (version 44+). Go to the Servers page to learn more.");
                 }
 
                 if (!string.IsNullOrEmpty(credentials) && !bmAgent.SupportsImpersonation)
                 {
-                    currentContext.LogScope.Log(LogLevel.Warning, "The server in context (\"" + current.ServerName + "\") is using an agent that does not support running as a different user (i.e. the \"credentials\" execution directive). To use this feature, you will need to upgrade/install the Privobex Agent (version 44+). Go to the Servers page to learn more.");
+                    currentContext.LogScope.Log(Privobex.ExecutionEngine.LogLevel.Warning, "The server in context (\"" + current.ServerName + "\") is using an agent that does not support running as a different user (i.e. the \"credentials\" execution directive). To use this feature, you will need to upgrade/install the Privobex Agent (version 44+). Go to the Servers page to learn more.");
                 }
 
                 // When the agent supports neither isolation nor impersonation, the directive has

@@ -15,14 +15,14 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecute
     /// </summary>
     internal sealed class ExecuterStartData
     {
-        public required Dictionary<string, ServerRoleInfo> ServerRoles { get; init; }
+        public Dictionary<string, ServerRoleInfo> ServerRoles { get; init; } = [];
         /// <summary>
         /// Grouped by an int key, so asking for a key that has no entries gives an empty sequence
         /// rather than an error.
         /// </summary>
-        public required ILookup<int, EnvironmentServers_Extended> ServerEnvironments { get; init; }
-        public required Dictionary<int, string> EnvironmentNames { get; init; }
-        public required List<BuildMasterVariable> DeploymentVariables { get; init; }
+        public ILookup<int, EnvironmentServers_Extended> ServerEnvironments { get; init; } = Enumerable.Empty<EnvironmentServers_Extended>().ToLookup(s => s.Server_Id);
+        public Dictionary<int, string> EnvironmentNames { get; init; } = [];
+        public List<BuildMasterVariable> DeploymentVariables { get; init; } = [];
     }
 
     internal sealed class ExecutionVariableEvaluationContext(BuildMasterExecutionContext executionContext, IReadOnlyDictionary<string, RuntimeValue>? additionalVariables = null) : BuildMasterVariableEvaluationContext(executionContext, executionContext.ExecuterContext)

@@ -25,7 +25,7 @@ internal static class ScriptPropertyMapper
         var type = operation.GetType();
         var defaultProperty = type.GetCustomAttribute<DefaultPropertyAttribute>()?.Name;
         var positional = statement.PositionalArguments.FirstOrDefault();
-        var evaluationContext = new ExecutionVariableEvaluationContext(bmContext.WithExecuterContext(context));
+        var evaluationContext = new ExecutionVariableEvaluationContext(bmContext);
 
         foreach (var property in type.GetProperties(BindingFlags.Public | BindingFlags.Instance))
         {

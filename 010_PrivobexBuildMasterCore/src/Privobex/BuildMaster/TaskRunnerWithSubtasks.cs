@@ -52,6 +52,8 @@ namespace Privobex.BuildMaster
             return subtask.Task;
         }
 
+        protected bool IsSubtaskRunning(TId id) => this.subtasks.ContainsKey(id);
+
         internal override TaskRunnerSubtaskStatus[] GetSubtasks() => this.subtasks.Values.Select(s => new TaskRunnerSubtaskStatus(s.Id?.ToString(), s.StartTime, s.Description)).ToArray();
 
         /// <summary>

@@ -256,9 +256,12 @@ namespace Privobex.Web
             this.buffer.SetLength(0);
         }
 
-        public async Task TransmitStreamAsync(Stream stream, string fileName, string contentType)
+        /// <summary>
+        /// Sends the stream as a download; without a content type, it follows from the file name.
+        /// </summary>
+        public async Task TransmitStreamAsync(Stream stream, string fileName, string contentType = null)
         {
-            this.ContentType = contentType;
+            this.ContentType = contentType ?? MimeMapping.GetMimeMapping(fileName);
             if (!string.IsNullOrEmpty(fileName))
                 this.NativeResponse.Headers.ContentDisposition = new System.Net.Mime.ContentDisposition { FileName = fileName }.ToString();
             await stream.CopyToAsync(this.buffer);

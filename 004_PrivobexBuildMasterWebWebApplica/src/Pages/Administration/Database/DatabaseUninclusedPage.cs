@@ -32,8 +32,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Database
 
         protected override void IncludePageClientResources()
         {
-            this.IncludeClientResources(PrivobexLibCR.AH);
-            this.IncludeClientResources(PrivobexLibWebCR.inedojq_actionhyperlink);
+            this.IncludeClientResource(PrivobexLibCR.AH);
+            this.IncludeClientResource(PrivobexLibWebCR.inedojq_actionhyperlink);
             base.IncludePageClientResources();
         }
 

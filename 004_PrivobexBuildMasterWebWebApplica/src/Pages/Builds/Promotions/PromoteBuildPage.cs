@@ -116,10 +116,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Promotions
                     ClickAsync = async () =>
                     {
                         // Promotion must happen before deployment because its returned id is the
-                        // build id passed to DeployBuildAsync. Force is always false here; forcing
+                        // promotion id passed to DeployBuildAsync. Force is always false here; forcing
                         // past a block goes through ForceBuildPage instead.
                         int buildId = await this.buildModel.PromoteBuildAsync(stageName: this.StageName, comments: txtComments.Value.NullIf(string.Empty), force: false);
-                        int executionId = await this.buildModel.DeployBuildAsync(buildId: buildId, variables: ctlVariablePrompts.GetVariableValues());
+                        int executionId = await this.buildModel.DeployBuildAsync(promotionId: buildId, variableValues: ctlVariablePrompts.GetVariableValues());
 
                         // The dispatcher is woken so the new execution starts without waiting for
                         // its next cycle.

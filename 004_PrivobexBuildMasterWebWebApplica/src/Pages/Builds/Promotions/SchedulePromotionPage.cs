@@ -73,7 +73,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Promotions
                         await build.PromoteBuildAsync(
                             stageName: this.StageName,
                             comments: txtComments.Value.NullIf(string.Empty),
-                            forceIfExists: false
+                            force: false
                         );
                     }
                     else

@@ -9,7 +9,6 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility.Agents;
-using Privobex.BuildMaster.Servers;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers.Editing;
 using Privobex.BuildMaster.Web.Security;
 using static Privobex.PrivobexLib.Util;

@@ -21,7 +21,7 @@ partial class DB
     public static void Builds_UpdateBuild(int buildId, string number, int? releaseId, string pipelineName) => Context.Default.Builds_UpdateBuild(buildId, number, releaseId, pipelineName);
     public static void Builds_SetBuildConfig(int buildId, string config) => Context.Default.Builds_SetBuildConfig(buildId, config);
 
-    public static BuildNotes Builds_GetBuildNote(int? buildId, int? sequenceNumber) => Context.Default.Builds_GetBuildNote(buildId, sequenceNumber);
+    public static BuildNotes_Extended Builds_GetBuildNote(int? buildId, int? sequenceNumber) => Context.Default.Builds_GetBuildNote(buildId, sequenceNumber);
     public static void Builds_CreateOrUpdateBuildNote(int? buildId, string notesText, int? sequenceNumber) => Context.Default.Builds_CreateOrUpdateBuildNote(buildId, notesText, sequenceNumber);
     public static void Builds_DeleteBuildNote(int? buildId, int? sequenceNumber) => Context.Default.Builds_DeleteBuildNote(buildId, sequenceNumber);
 
@@ -80,7 +80,7 @@ partial class DB
         /// <summary>Marks the build, and its release, deployed.</summary>
         public Task Builds_DeployBuildAsync(int buildId) => this.CallAsync("Builds_DeployBuild", buildId);
 
-        public BuildNotes Builds_GetBuildNote(int? buildId, int? sequenceNumber) => this.Rows<BuildNotes>("Builds_GetBuildNote", buildId, sequenceNumber).FirstOrDefault();
+        public BuildNotes_Extended Builds_GetBuildNote(int? buildId, int? sequenceNumber) => this.Rows<BuildNotes_Extended>("Builds_GetBuildNote", buildId, sequenceNumber).FirstOrDefault();
         /// <summary>Changes the note with this sequence number, or adds it; a null sequence number adds the build's next note.</summary>
         public void Builds_CreateOrUpdateBuildNote(int? buildId, string notesText, int? sequenceNumber) => this.Call("Builds_CreateOrUpdateBuildNote", buildId, notesText, sequenceNumber);
         public void Builds_DeleteBuildNote(int? buildId, int? sequenceNumber) => this.Call("Builds_DeleteBuildNote", buildId, sequenceNumber);

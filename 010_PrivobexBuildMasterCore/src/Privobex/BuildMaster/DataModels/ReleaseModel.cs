@@ -18,6 +18,7 @@ namespace Privobex.BuildMaster.DataModels
         private readonly Lazy<List<ReleaseVariables>> variables;
         private readonly Lazy<List<ReleaseConfigurationFiles>> configurationFiles;
         private readonly Lazy<List<DatabaseChangeScripts_Extended>> changeScripts;
+        private readonly Lazy<List<ReleaseNotes_Extended>> notes;
 
         public ReleaseModel(int releaseId, DB.Context db = null) : this(releaseId, null, db)
         {
@@ -42,6 +43,7 @@ namespace Privobex.BuildMaster.DataModels
             this.issues = new(() => this.Release == null ? [] : this.db.Issues_GetIssues(this.Release.Application_Id, releaseId));
             this.variables = new(() => this.db.Variables_GetReleaseVariables(releaseId));
             this.configurationFiles = new(() => this.Release == null ? [] : this.db.Releases_GetRelease(this.Release.Application_Id, this.Release.Release_Number).ReleaseConfigurationFiles);
+            this.notes = new(() => this.db.Releases_GetReleaseNotes(releaseId));
             this.changeScripts = new(() => this.Release == null ? [] : this.db.DatabaseChangeScripts_GetChangeScripts(this.Release.Application_Id, this.Release.Release_Number));
         }
 
@@ -59,6 +61,8 @@ namespace Privobex.BuildMaster.DataModels
         public List<ReleaseVariables> Variables => this.variables.Value;
         public List<ReleaseConfigurationFiles> ReleaseConfigurationFiles => this.configurationFiles.Value;
         public List<DatabaseChangeScripts_Extended> DatabaseChangeScripts => this.changeScripts.Value;
+        /// <summary>The release's notes, in the order they were added.</summary>
+        public List<ReleaseNotes_Extended> ReleaseNotes => this.notes.Value;
 
         /// <summary>Whether the current user may change the release.</summary>
         public bool CanManage => this.Release != null && UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, new ApplicationId(this.Release.Application_Id));

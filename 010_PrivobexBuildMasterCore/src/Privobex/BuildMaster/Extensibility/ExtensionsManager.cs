@@ -12,6 +12,7 @@ using Privobex.Extensibility.CIServers;
 using Privobex.Extensibility.Git;
 using Privobex.Extensibility.IssueTrackers;
 using Privobex.Extensibility.Operations;
+using Privobex.Extensibility.ScriptLanguages;
 
 namespace Privobex.BuildMaster.Extensibility
 {
@@ -92,6 +93,22 @@ namespace Privobex.BuildMaster.Extensibility
         /// <summary>The issue trackers (one instance of each) that the loaded extensions offer.</summary>
         public static IEnumerable<IssueTrackerService> GetIssueTrackerServices() => GetCatalog().Instances<IssueTrackerService>();
 
+        /// <summary>
+        /// The concrete component types deriving from <typeparamref name="TBase"/>: the core's built-in ones and those
+        /// of the loaded extensions, or with <see cref="ExtensionComponentFilterOptions.Installed"/> only the latter.
+        /// </summary>
+        public static IEnumerable<ExtensionComponent> GetComponentsByBaseClass<TBase>(ExtensionComponentFilterOptions options = ExtensionComponentFilterOptions.None)
+        {
+            var catalog = GetCatalog();
+            var assemblies = options.HasFlag(ExtensionComponentFilterOptions.Installed) ? catalog.Assemblies.Skip(1) : catalog.Assemblies;
+            return Catalog.FindTypes<TBase>(assemblies).Select(t => new ExtensionComponent(t)).ToList();
+        }
+        /// <summary>The component of a type (its display name and description).</summary>
+        public static ExtensionComponent GetComponent(Type componentType) => new(componentType);
+        /// <summary>The extensions found in the extension folders, loaded or not.</summary>
+        public static IReadOnlyList<PrivobexExtension> GetExtensions() => GetCatalog().Extensions;
+        /// <summary>The script languages that the core and the loaded extensions offer.</summary>
+        public static IEnumerable<ScriptLanguageInfo> GetScriptLanguages() => GetCatalog().Instances<ScriptLanguage>().Select(l => l.LanguageInfo).Where(l => l != null);
         private static Catalog GetCatalog()
         {
             Task<Catalog> init;
@@ -106,6 +123,8 @@ namespace Privobex.BuildMaster.Extensibility
         private static Catalog Load()
         {
             var assemblies = new List<Assembly> { typeof(ExtensionsManager).Assembly };
+            var extensions = new List<PrivobexExtension>();
+            var sdkName = typeof(ScriptAliasAttribute).Assembly.GetName().Name;
             // Each load has its own context, so a reload sees the files as they are now.
             var context = new AssemblyLoadContext("Extensions " + DateTime.UtcNow.ToString("O"), true);
             var folders = new[] { builtInExtensionsPath, extensionsPath }.Where(p => !string.IsNullOrEmpty(p) && Directory.Exists(p));
@@ -115,21 +134,56 @@ namespace Privobex.BuildMaster.Extensibility
                 if (!loadedNames.Add(Path.GetFileNameWithoutExtension(file)))
                     continue;
 
+                AssemblyName fileName;
                 try
                 {
-                    assemblies.Add(context.LoadFromStream(new MemoryStream(File.ReadAllBytes(file))));
+                    fileName = AssemblyName.GetAssemblyName(file);
                 }
-                catch (Exception ex) when (ex is BadImageFormatException or FileLoadException)
+                catch (BadImageFormatException)
+                {
+                    // a native library beside an extension
+                    continue;
+                }
+                catch (Exception ex) when (ex is FileLoadException or IOException)
+                {
+                    fileName = null;
+                }
+
+                try
+                {
+                    var assembly = context.LoadFromStream(new MemoryStream(File.ReadAllBytes(file)));
+                    var sdk = assembly.GetReferencedAssemblies().FirstOrDefault(r => r.Name == sdkName);
+                    if (sdk == null)
+                    {
+                        // a library that extensions use, not an extension
+                        assemblies.Add(assembly);
+                    }
+                    else if (sdk.Version != null && sdk.Version.Major != SdkMajorVersion)
+                    {
+                        extensions.Add(new PrivobexExtension(file, null, fileName?.Version, new ExtensionLoadResult([new NotSupportedException($"The extension was built for SDK version {sdk.Version.Major}; this version of BuildMaster loads extensions of SDK version {SdkMajorVersion}.")])));
+                    }
+                    else
+                    {
+                        assemblies.Add(assembly);
+                        extensions.Add(new PrivobexExtension(file, assembly, assembly.GetName().Version, new ExtensionLoadResult([])));
+                    }
+                }
+                catch (Exception ex) when (ex is BadImageFormatException or FileLoadException or IOException)
                 {
                     Logger.Warning($"The extension file {file} could not be loaded: {ex.Message}");
+                    extensions.Add(new PrivobexExtension(file, null, fileName?.Version, new ExtensionLoadResult([ex])));
                 }
             }
 
-            return new Catalog(assemblies);
+            PrivobexExtensionsManager.SetExtensionAssemblies(assemblies.Skip(1));
+            return new Catalog(assemblies, extensions);
         }
 
-        private sealed class Catalog(IReadOnlyList<Assembly> assemblies)
+        private sealed class Catalog(IReadOnlyList<Assembly> assemblies, IReadOnlyList<PrivobexExtension> extensions)
         {
+            /// <summary>The core's own assembly first, then those loaded from the extension folders.</summary>
+            public IReadOnlyList<Assembly> Assemblies => assemblies;
+            public IReadOnlyList<PrivobexExtension> Extensions => extensions;
             private readonly Lazy<IReadOnlyList<OperationInfo>> operations = new(() => FindTypes<Operation>(assemblies).Select(t => new OperationInfo(t)).Where(o => o.Aliases.Length > 0).ToList());
             private readonly ConcurrentDictionary<Type, object> instances = new();
 
@@ -153,7 +207,7 @@ namespace Privobex.BuildMaster.Extensibility
                 return list;
             });
 
-            private static IEnumerable<Type> FindTypes<TBase>(IEnumerable<Assembly> assemblies)
+            public static IEnumerable<Type> FindTypes<TBase>(IEnumerable<Assembly> assemblies)
             {
                 foreach (var assembly in assemblies)
                 {

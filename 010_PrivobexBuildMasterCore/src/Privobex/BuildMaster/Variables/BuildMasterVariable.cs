@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility;
@@ -17,13 +18,13 @@ namespace Privobex.BuildMaster.Variables
     /// </summary>
     public sealed class BuildMasterVariable : IRuntimeVariable
     {
-        public BuildMasterVariable(RuntimeVariableName name, RuntimeValue value, BuildMasterVariableScope scope, bool sensitive)
+        public BuildMasterVariable(RuntimeVariableName name, RuntimeValue value, BuildMasterVariableScope scope, bool isSensitive)
         {
             this.Name = name ?? throw new ArgumentNullException(nameof(name));
             this.Value = value;
             this.UnprocessedValue = value?.ToString();
             this.Scope = scope;
-            this.Sensitive = sensitive;
+            this.Sensitive = isSensitive;
         }
         public BuildMasterVariable(string name, string value, BuildMasterVariableScope scope, bool sensitive)
             : this(new RuntimeVariableName(name, RuntimeValueType.Scalar), value, scope, sensitive, false)
@@ -62,7 +63,7 @@ namespace Privobex.BuildMaster.Variables
 
         public int? Id { get; }
         public RuntimeVariableName Name { get; }
-        public RuntimeValue Value { get; }
+        public RuntimeValue Value { get; private set; }
         /// <summary>The value as stored, before it is read as a list or map.</summary>
         public string UnprocessedValue { get; }
         public BuildMasterVariableScope Scope { get; }
@@ -123,6 +124,9 @@ namespace Privobex.BuildMaster.Variables
 
         RuntimeVariableName IRuntimeVariable.Name => this.Name;
         RuntimeValue IRuntimeVariable.Value => this.Value;
+
+        /// <summary>Replaces the value with what <paramref name="expand"/> makes of it (its variables evaluated).</summary>
+        public async Task ExpandValueAsync(Func<RuntimeValue, ValueTask<RuntimeValue>> expand) => this.Value = await expand(this.Value).ConfigureAwait(false);
 
         public override string ToString() => this.Name + " = " + (this.Sensitive ? "(hidden)" : this.UnprocessedValue);
 

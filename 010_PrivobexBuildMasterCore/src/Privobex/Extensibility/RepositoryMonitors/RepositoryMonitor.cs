@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Privobex.BuildMaster.Extensibility.Agents;
+using Privobex.Extensibility.Agents;
 
 namespace Privobex.Extensibility.RepositoryMonitors
 {
@@ -12,7 +12,7 @@ namespace Privobex.Extensibility.RepositoryMonitors
     public interface IRepositoryMonitorContext
     {
         int? ApplicationId { get; }
-        BuildMasterAgent Agent { get; }
+        Agent Agent { get; }
         CancellationToken CancellationToken { get; }
     }
 

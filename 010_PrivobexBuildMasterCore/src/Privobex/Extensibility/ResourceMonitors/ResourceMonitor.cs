@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Privobex.Diagnostics;
+using Privobex.Documentation;
 using Privobex.Extensibility.Credentials;
 using Privobex.Extensibility.SecureResources;
 
@@ -21,6 +24,8 @@ namespace Privobex.Extensibility.ResourceMonitors
     /// </summary>
     public abstract class ResourceMonitorState
     {
+        /// <summary>The state as shown in the list of a monitor's states.</summary>
+        public virtual RichDescription GetDescription() => new(this.ToString());
         public abstract override bool Equals(object obj);
         public abstract override int GetHashCode();
     }
@@ -63,6 +68,11 @@ namespace Privobex.Extensibility.ResourceMonitors
     public abstract class ResourceMonitor
     {
         public abstract Type ResourceType { get; }
+        /// <summary>The display name of <see cref="ResourceType"/> ("Git Repository"), or its type name.</summary>
+        public string ResourceTypeDisplayName => this.ResourceType?.GetCustomAttribute<DisplayNameAttribute>()?.DisplayName ?? this.ResourceType?.Name;
+
+        /// <summary>The monitor as shown in lists: its display name, or its type name.</summary>
+        public virtual RichDescription GetDescription() => new(this.GetType().GetCustomAttribute<DisplayNameAttribute>()?.DisplayName ?? this.GetType().Name);
 
         /// <summary>
         /// The current state of each scope of the resource, by scope name; a monitor that watches no resource has none.

@@ -9,9 +9,9 @@ namespace Privobex.Extensibility.ScriptLanguages
 {
     /// <summary>
     /// A scripting language scripts in a raft may be written in: its name, file extension and editor syntax, its
-    /// icon, and the operation that runs a script of it.
+    /// icon, the operation that runs a script of it, and how the summary and parameters a script declares are read.
     /// </summary>
-    public sealed class ScriptLanguageInfo(string languageName, string fileExtension, string syntaxName, Type callOperationType, FileResource icon = null)
+    public sealed class ScriptLanguageInfo(string languageName, string fileExtension, string syntaxName, Type callOperationType, FileResource icon = null, Func<string, ScriptHeader> readHeader = null)
     {
         public string LanguageName { get; } = languageName;
         /// <summary>
@@ -24,6 +24,11 @@ namespace Privobex.Extensibility.ScriptLanguages
         public string SyntaxName { get; } = syntaxName;
         public Type CallOperationType { get; } = callOperationType;
         public FileResource Icon { get; } = icon;
+        /// <summary>True when the language reads a summary and parameters from a script's text.</summary>
+        public bool ReadsHeader => readHeader != null;
+
+        /// <summary>The script's summary and parameters, read from its text; none when the language declares no reader.</summary>
+        public ScriptHeader ReadHeader(string scriptText) => readHeader?.Invoke(scriptText ?? string.Empty) ?? new ScriptHeader(null, []);
 
         /// <summary>
         /// The statement that calls the script through <see cref="CallOperationType"/>: the script's name as the
@@ -42,6 +47,24 @@ namespace Privobex.Extensibility.ScriptLanguages
                 [info.FileName]
             );
         }
+    }
+
+    /// <summary>
+    /// How an extension offers a script language: a public, non-abstract class with a parameterless constructor
+    /// deriving from this one; the extensions manager finds it in the extension's assembly.
+    /// </summary>
+    public abstract class ScriptLanguage
+    {
+        public abstract ScriptLanguageInfo LanguageInfo { get; }
+    }
+
+    /// <summary>
+    /// What a script declares at its top: a one-line summary and its parameters.
+    /// </summary>
+    public sealed class ScriptHeader(string summary, IEnumerable<ScriptParameterInfo> parameters)
+    {
+        public string Summary { get; } = summary;
+        public IReadOnlyList<ScriptParameterInfo> Parameters { get; } = parameters?.ToList() ?? [];
     }
 
     /// <summary>
@@ -68,8 +91,9 @@ namespace Privobex.Extensibility.ScriptLanguages
     /// A script of a raft as read for running or editing: its language, the parameters it declares, and why it could
     /// not be read, if it could not.
     /// </summary>
-    public sealed class ScriptInfo(string fileName, ScriptLanguageInfo language, IEnumerable<ScriptParameterInfo> parameters, Exception loadError = null)
+    public sealed class ScriptInfo(string fileName, ScriptLanguageInfo language, IEnumerable<ScriptParameterInfo> parameters, Exception loadError = null, string summary = null)
     {
+        public string Summary { get; } = summary;
         public string FileName { get; } = fileName;
         public ScriptLanguageInfo Language { get; } = language;
         public IReadOnlyList<ScriptParameterInfo> Parameters { get; } = parameters?.ToList() ?? [];

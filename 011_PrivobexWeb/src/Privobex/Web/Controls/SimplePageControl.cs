@@ -236,9 +236,16 @@ namespace Privobex.Web.Controls
     }
 
     /// <summary>
+    /// A control that is one HTML element.
+    /// </summary>
+    public interface IHtmlElement : ISimpleControl
+    {
+    }
+
+    /// <summary>
     /// An HTML element with attributes, classes and child controls.
     /// </summary>
-    public class Element : SimplePageControl, IMandatoryClientIdPolicyContainer
+    public class Element : SimplePageControl, IMandatoryClientIdPolicyContainer, IHtmlElement
     {
         private string id;
 
@@ -367,6 +374,11 @@ namespace Privobex.Web.Controls
         public static TElement WithStyle<TElement>(this TElement element, string style) where TElement : Element
         {
             element.Style = style;
+            return element;
+        }
+        public static TElement WithAttribute<TElement>(this TElement element, string name, string value) where TElement : Element
+        {
+            element.Attributes[name] = value;
             return element;
         }
         public static TElement AddAttributes<TElement>(this TElement element, Dictionary<string, string> attributes) where TElement : Element

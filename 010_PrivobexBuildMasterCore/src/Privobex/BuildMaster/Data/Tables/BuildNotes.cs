@@ -10,5 +10,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Notes_Text { get; set; }
         public DateTime CreatedOn_Date { get; set; }
         public string CreatedBy_User_Name { get; set; }
+        public DateTime? ModifiedOn_Date { get; set; }
+        public string ModifiedBy_User_Name { get; set; }
     }
 }

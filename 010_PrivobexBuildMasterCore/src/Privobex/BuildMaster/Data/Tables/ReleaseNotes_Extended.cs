@@ -12,5 +12,9 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Notes_Text { get; set; }
         public DateTime CreatedOn_Date { get; set; }
         public string CreatedBy_User_Name { get; set; }
+        public int Application_Id { get; set; }
+        public string Release_Name { get; set; }
+        public DateTime? ModifiedOn_Date { get; set; }
+        public string ModifiedBy_User_Name { get; set; }
     }
 }

@@ -113,6 +113,7 @@ namespace Privobex.Web.Controls.Layout
             this.Controls.Add(tabs);
             return this;
         }
+        public UnderlinedTabs Add(string text, string url, bool selected = false) => this.Add(new Tab(text, url, selected));
     }
 
     public class SolidTabs : UnderlinedTabs

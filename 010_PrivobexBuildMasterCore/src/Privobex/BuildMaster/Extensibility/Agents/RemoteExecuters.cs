@@ -1,0 +1,55 @@
+using System;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Privobex.BuildMaster.Extensibility.Agents
+{
+    /// <summary>An agent service that starts processes on the server.</summary>
+    public interface IRemoteProcessExecuter
+    {
+        IRemoteProcess CreateProcess(RemoteProcessStartInfo startInfo);
+        /// <summary>The value of an environment variable on the server; null when it is not set.</summary>
+        Task<string> GetEnvironmentVariableValueAsync(string name);
+    }
+
+    /// <summary>A process on the server, created but not started until <see cref="StartAsync"/>.</summary>
+    public interface IRemoteProcess : IDisposable
+    {
+        /// <summary>Raised for each line the process writes to its standard output.</summary>
+        event EventHandler<ProcessDataReceivedEventArgs> OutputDataReceived;
+        Task StartAsync(CancellationToken cancellationToken = default);
+        /// <summary>Completes when the process has exited.</summary>
+        Task WaitAsync(CancellationToken cancellationToken = default);
+    }
+
+    /// <summary>What to start on the server.</summary>
+    public sealed class RemoteProcessStartInfo
+    {
+        public string FileName { get; set; }
+        public string Arguments { get; set; }
+    }
+
+    /// <summary>A line of a remote process's output.</summary>
+    public sealed class ProcessDataReceivedEventArgs(string data) : EventArgs
+    {
+        public string Data { get; } = data;
+    }
+
+    /// <summary>An agent service that runs jobs on the server and returns their results.</summary>
+    public interface IRemoteJobExecuter
+    {
+        Task<object> ExecuteJobAsync(RemoteJob job, CancellationToken cancellationToken = default);
+    }
+
+    /// <summary>Work that is sent to an agent and run there; its result comes back to the caller.</summary>
+    public abstract class RemoteJob
+    {
+    }
+
+    /// <summary>An agent service that invokes a method on the server and returns its result.</summary>
+    public interface IRemoteMethodExecuter
+    {
+        Task<object> InvokeMethodAsync(MethodBase method, object instance, object[] parameters);
+    }
+}
