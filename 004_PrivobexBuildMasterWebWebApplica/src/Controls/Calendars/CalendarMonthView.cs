@@ -11,7 +11,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Calendars;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Calendars;
-using Privobex.Utility; 
 using Microsoft.AspNetCore.Http;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Controls.Calendars

@@ -114,7 +114,7 @@ internal sealed class EditCalendarPage : BuildMasterSimplePage, IPrivilegesValid
                 return;
 
             // A null CalendarId creates a new calendar; otherwise that calendar is updated.
-            DB.Calendars_CreateOrUpdateCalendar(txtName.Value, type, principal, this.CalendarId);
+            DB.Calendars_CreateOrUpdateCalendar(txtName.Value, type, principal, this.CalendarId, WebUserContext.UserInfo.Name);
             this.CloseModalWindow(true);
         });
 
