@@ -1,4 +1,4 @@
--- Calendars (the older kind): who changed a calendar last and when, and reading calendars and their views.
+-- Calendars: who changed a calendar last and when, and reading calendars (the older kind) and their views.
 
 ALTER TABLE "Calendars" ADD COLUMN IF NOT EXISTS "ModifiedOn_Date" TIMESTAMP NULL;
 ALTER TABLE "Calendars" ADD COLUMN IF NOT EXISTS "ModifiedBy_User_Name" VARCHAR(50) NULL;
@@ -62,4 +62,20 @@ AS $$
     UPDATE "Calendars" SET "ModifiedOn_Date" = now() AT TIME ZONE 'UTC'
      WHERE "Calendar_Id" = (SELECT "Calendar_Id" FROM "CalendarViews" WHERE "CalendarView_Id" = calendarViewId);
     DELETE FROM "CalendarViews" WHERE "CalendarView_Id" = calendarViewId;
+$$;
+
+-- Calendars (the newer kind): when a calendar was last changed.
+ALTER TABLE "Calendars26" ADD COLUMN IF NOT EXISTS "ModifiedOn_Date" TIMESTAMP NULL;
+
+CREATE OR REPLACE PROCEDURE "Calendars26_CreateOrUpdateCalendar"(calendarName VARCHAR, configuration TEXT, calendarId INT)
+LANGUAGE plpgsql
+AS $$
+BEGIN
+    IF calendarId IS NULL THEN
+        INSERT INTO "Calendars26" ("Calendar_Name", "Calendar_Configuration", "ModifiedOn_Date") VALUES (calendarName, configuration, now() AT TIME ZONE 'UTC');
+    ELSE
+        UPDATE "Calendars26" SET "Calendar_Name" = calendarName, "Calendar_Configuration" = configuration, "ModifiedOn_Date" = now() AT TIME ZONE 'UTC'
+         WHERE "Calendar_Id" = calendarId;
+    END IF;
+END;
 $$;

@@ -60,6 +60,8 @@ public sealed class BuildModelTests : IAsyncLifetime
         Assert.DoesNotContain(await DB.Promotions_GetScheduledAsync(DateTime.MaxValue), s => s.Build_Id == model.BuildId);
         await model.DeployBuildAsync(promotionId, new Dictionary<string, string> { ["V"] = "2" });
         Assert.Equal(promotionId, Assert.Single(new BuildModel(model.BuildId).StageExecutions).Promotion_Id);
+        Assert.Contains("Integration", (await new BuildModel(model.BuildId).CanPromoteAsync("Testing")).FailureReason);
+        DB.Builds_CompletePromotion(promotionId, "Completed");
 
         model = new BuildModel(model.BuildId);
         var stage = model.Pipeline.TryGetStage("Testing");

@@ -34,7 +34,7 @@ internal sealed class ViewCalendarPage : BuildMasterSimplePage, IPrivilegesValid
 
     protected override void CreateChildControls()
     {
-        var calendars = Calendar.EnumerateUserCalendars(UserContext.Current).ToList();
+        var calendars = Privobex.BuildMaster.Calendars.Calendar.EnumerateUserCalendars(UserContext.Current).ToList();
         // With no CalendarId the first visible calendar is chosen. An id that matches none of
         // them, or an empty list, gives null.
         var selectedCalendar = calendars.FirstOrDefault(c => this.CalendarId == null || this.CalendarId == c.Data.Calendar_Id);

@@ -288,7 +288,7 @@ internal sealed class CalendarOverview26Page : BuildMasterSimplePage
             foreach (var result in results)
             {
                 var pipeline = (result.Pipeline_Name != null)
-                    ? PipelineCache.GetPipeline(Rafts.RaftItemId.Parse(Extensibility.RaftRepositories.RaftItemType.Pipeline, result.Application_Id, result.Pipeline_Name))
+                    ? PipelineCache.GetPipeline(Rafts.RaftItemId.Parse(Privobex.Extensibility.RaftRepositories.RaftItemType.Pipeline, result.Application_Id, result.Pipeline_Name))
                     : default;
 
                 // With ShowOnlyLastStage on, only deployments to the pipeline's final stage are
@@ -327,7 +327,7 @@ internal sealed class CalendarOverview26Page : BuildMasterSimplePage
             foreach (var result in results)
             {
                 var pipeline = (result.Pipeline_Name != null)
-                    ? PipelineCache.GetPipeline(Rafts.RaftItemId.Parse(Extensibility.RaftRepositories.RaftItemType.Pipeline, result.Application_Id, result.Pipeline_Name))
+                    ? PipelineCache.GetPipeline(Rafts.RaftItemId.Parse(Privobex.Extensibility.RaftRepositories.RaftItemType.Pipeline, result.Application_Id, result.Pipeline_Name))
                     : default;
 
                 yield return new Calendar26Date
@@ -354,7 +354,7 @@ internal sealed class CalendarOverview26Page : BuildMasterSimplePage
             foreach (var result in results)
             {
                 var pipeline = (result.Pipeline_Name != null)
-                    ? PipelineCache.GetPipeline(Rafts.RaftItemId.Parse(Extensibility.RaftRepositories.RaftItemType.Pipeline, result.Application_Id, result.Pipeline_Name))
+                    ? PipelineCache.GetPipeline(Rafts.RaftItemId.Parse(Privobex.Extensibility.RaftRepositories.RaftItemType.Pipeline, result.Application_Id, result.Pipeline_Name))
                     : default;
 
                 yield return new Calendar26Date

@@ -37,7 +37,7 @@ internal sealed class DeleteCalendarPage : BuildMasterSimplePage, IPrivilegesVal
         // anything.
         var confirmButton = new PostBackButtonLink("Delete Calendar", () =>
         {
-            DB.Calendars_DeleteCalendar(this.CalendarId);
+            Privobex.BuildMaster.Data.DB.Calendars_DeleteCalendar(this.CalendarId);
             base.CloseModalWindow();
         })
         {

@@ -42,7 +42,7 @@ internal sealed class CreateOrEditCalendarPage : BuildMasterSimplePage
             this.Title = $"Edit Calendar {calendar.Calendar_Name}";
         }
 
-        var ddlApplications = new Select2(ApplicationCache.GetApplications(includeSystem: false).Select(a => new Option(a.Application_Name, a.Application_Id.ToString()))
+        var ddlApplications = new Select2(ApplicationCache.GetApplications(returnInactive: false).Select(a => new Option(a.Application_Name, a.Application_Id.ToString()))
             .ToArray())
         {
             AllowMultiple = true,

@@ -71,8 +71,8 @@ namespace Privobex.BuildMaster.DataModels
             => (db ?? DB.Context.Default).Builds_RejectBuildAsync(build.Build_Id, UserContext.Current.UserInfo.Name, comments);
 
         /// <summary>
-        /// Whether the build may be promoted to the stage now: it is active, the stage is in its pipeline and no later than the
-        /// one after the furthest stage it reached, and the stage's gate is met (approvals, checks, deployment windows).
+        /// Whether the build may be promoted to the stage now: it is active, the stage is in its pipeline, the build was deployed
+        /// to the stage before it (when the pipeline enforces the sequence), and the stage's gate is met (approvals, checks, deployment windows).
         /// </summary>
         public async Task<AnnotatedBool> CanPromoteAsync(string stageName)
         {
@@ -87,9 +87,13 @@ namespace Privobex.BuildMaster.DataModels
             if (index < 0)
                 return new AnnotatedBool(false, $"Stage {stageName} is not in pipeline {pipeline.Name}.");
 
-            var reached = this.BuildPromotions.Select(p => pipeline.Stages.FindIndex(s => string.Equals(s.Name, p.PipelineStage_Name, StringComparison.OrdinalIgnoreCase))).DefaultIfEmpty(-1).Max();
-            if (index > reached + 1)
-                return new AnnotatedBool(false, $"The build must first be promoted to {pipeline.Stages[reached + 1].Name}.");
+            if (pipeline.EnforceStageSequence && index > 0)
+            {
+                var previous = pipeline.Stages[index - 1].Name;
+                var last = this.BuildPromotions.LastOrDefault(p => string.Equals(p.PipelineStage_Name, previous, StringComparison.OrdinalIgnoreCase));
+                if (last?.PromotionStatus_Name != "Completed")
+                    return new AnnotatedBool(false, $"The build must first be deployed to {previous}.");
+            }
 
             var stage = pipeline.Stages[index];
             var windows = stage.Gate?.DeploymentWindows ?? [];

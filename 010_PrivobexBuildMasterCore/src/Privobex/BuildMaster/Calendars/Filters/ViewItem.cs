@@ -35,7 +35,7 @@ namespace Privobex.BuildMaster.Calendars.Filters
             => from d in DB.Calendars_GetDeployments(ExecutionRunState.Completed, From(range), To(range), view.Scope.ApplicationId)
                where view.Scope.Matches(d.Application_Id, d.Pipeline_Name, d.PipelineStage_Name)
                   && InEnvironment(view.Scope, d.Application_Id, d.Pipeline_Name, d.PipelineStage_Name)
-               select new Entry(view, Utc(d.Start_Date, d.End_Date), $"{d.Application_Name} {d.Release_Name} deployed to {d.PipelineStage_Name}");
+               select new Entry(view, Utc(d.Start_Date, d.End_Date ?? d.Start_Date), $"{d.Application_Name} {d.Release_Name} deployed to {d.PipelineStage_Name}");
     }
 
     internal sealed class ScheduledDeploymentsViewItem : ViewItem

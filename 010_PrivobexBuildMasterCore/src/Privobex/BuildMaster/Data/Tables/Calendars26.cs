@@ -1,3 +1,5 @@
+using System;
+
 namespace Privobex.BuildMaster.Data.Tables
 {
     /// <summary>A row of the table "Calendars26".</summary>
@@ -6,5 +8,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public int Calendar_Id { get; set; }
         public string Calendar_Name { get; set; }
         public string Calendar_Configuration { get; set; }
+        public DateTime? ModifiedOn_Date { get; set; }
     }
 }

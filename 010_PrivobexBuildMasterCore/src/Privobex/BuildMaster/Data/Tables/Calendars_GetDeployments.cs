@@ -12,6 +12,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Pipeline_Name { get; set; }
         public string PipelineStage_Name { get; set; }
         public DateTime Start_Date { get; set; }
-        public DateTime End_Date { get; set; }
+        public DateTime? End_Date { get; set; }
     }
 }
