@@ -436,3 +436,10 @@ LANGUAGE sql
 AS $$
     DELETE FROM "ImageBasedServices" WHERE "ImageBasedService_Id" = imageBasedServiceId;
 $$;
+
+CREATE OR REPLACE FUNCTION "ImageBasedServices_GetImageBasedServices"()
+RETURNS SETOF "ImageBasedServices"
+LANGUAGE sql STABLE
+AS $$
+    SELECT * FROM "ImageBasedServices" ORDER BY "ImageBasedService_Name";
+$$;

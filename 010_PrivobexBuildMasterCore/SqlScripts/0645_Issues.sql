@@ -70,3 +70,23 @@ LANGUAGE sql
 AS $$
     DELETE FROM "Issues" WHERE "Application_Id" = applicationId AND "Issue_Id" = issueId;
 $$;
+
+-- An issue pulled from an issue tracker: updates the release's issue with that tracker id, or adds it.
+CREATE OR REPLACE PROCEDURE "Issues_SyncIssueTrackerIssue"(applicationId INT, releaseId INT, issueIdText VARCHAR, titleText TEXT, statusText VARCHAR, issueUrlText TEXT)
+LANGUAGE plpgsql
+AS $$
+BEGIN
+    UPDATE "Issues"
+       SET "Title_Text" = titleText,
+           "IssueTracker_IssueStatus_Text" = statusText,
+           "IssueTracker_IssueUrl_Text" = issueUrlText,
+           "IssueTracker_LastSync_Date" = (now() AT TIME ZONE 'UTC')
+     WHERE "Application_Id" = applicationId AND "Release_Id" IS NOT DISTINCT FROM releaseId
+       AND "BuildMasterIssue_Indicator" = 'N' AND "IssueTracker_IssueId_Text" = issueIdText;
+    IF NOT FOUND THEN
+        INSERT INTO "Issues" ("Application_Id", "Release_Id", "Title_Text", "CreatedOn_Date", "BuildMasterIssue_Indicator",
+                              "IssueTracker_IssueId_Text", "IssueTracker_IssueStatus_Text", "IssueTracker_IssueUrl_Text", "IssueTracker_LastSync_Date")
+        VALUES (applicationId, releaseId, titleText, (now() AT TIME ZONE 'UTC'), 'N', issueIdText, statusText, issueUrlText, (now() AT TIME ZONE 'UTC'));
+    END IF;
+END;
+$$;

@@ -14,7 +14,6 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extensions;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Licensing;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Executions;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Users;
-using Privobex.ExecutionEngine.Extensibility;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Licensing;
 using Privobex.Security;

@@ -11,7 +11,6 @@ using Privobex.Diagnostics;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Newtonsoft.Json;
-using Privobex.Utility;
 using Privobex.BuildMaster.Infrastructure;
 using Privobex.ExecutionEngine;
 using Privobex.BuildMaster.Data.Maintenance;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading;
-using Privobex.BuildMaster.Configuration;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.Licensing;
 using Privobex.Security;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Runtime.Loader;
 using System.Security.Claims;
 using System.Threading.Tasks;
-using Privobex.AI;
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;

@@ -2,7 +2,6 @@ using System.Threading.Tasks;
 using Privobex.BuildMaster.Artifacts;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Domains;
-using Privobex.BuildMaster.Extensions;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Builds;

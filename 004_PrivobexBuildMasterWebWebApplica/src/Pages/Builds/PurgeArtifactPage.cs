@@ -1,7 +1,6 @@
 using System.Linq;
 using Privobex.BuildMaster.Artifacts;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.Models;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Builds;

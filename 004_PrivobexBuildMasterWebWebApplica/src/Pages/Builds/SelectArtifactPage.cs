@@ -1,7 +1,6 @@
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Artifacts;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.Container;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Builds;

@@ -1,5 +1,4 @@
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.Information;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Security;

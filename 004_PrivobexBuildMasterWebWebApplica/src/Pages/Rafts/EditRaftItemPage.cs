@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Privobex.AgentFileSystem;
 using Privobex.BuildMaster.Extensibility.RaftRepositories;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.WebApplication.Controls;

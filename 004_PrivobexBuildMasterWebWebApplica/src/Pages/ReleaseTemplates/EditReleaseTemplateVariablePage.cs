@@ -9,7 +9,6 @@ using Privobex.BuildMaster.Web.Controls;
 using Privobex.Documentation;
 using Privobex.Extensibility;
 using Privobex.Extensibility.VariableTemplates;
-using Privobex.ExecutionEngine.Serialization;
 using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web.Controls;

@@ -14,7 +14,6 @@ using Privobex.BuildMaster.Web.WebApplication.Controls.Layout;
 using Privobex.BuildMaster.Web.WebApplication.PageFree;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Rafts;
-using Privobex.ExecutionEngine.RaftRepositories;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Security;
 using Privobex.Web;

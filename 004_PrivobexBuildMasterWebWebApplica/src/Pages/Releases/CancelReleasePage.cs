@@ -1,5 +1,4 @@
 using System.Linq;
-using Privobex.ApplicationHosting;
 using Privobex.BuildMaster.Data;
 using Privobex.Web;
 using Privobex.Web.Controls;

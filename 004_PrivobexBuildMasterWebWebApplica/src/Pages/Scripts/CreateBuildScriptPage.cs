@@ -1,5 +1,4 @@
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.ExecutionEngine;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication;

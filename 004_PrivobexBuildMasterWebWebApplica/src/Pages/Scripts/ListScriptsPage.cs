@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility;
-using Privobex.BuildMaster.Misc;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Controls;

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
-using Privobex.Collections;
 using Privobex.Extensions.PackageSources;
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Artifacts;

@@ -1,5 +1,4 @@
 using System.Linq;
-using Privobex.BuildMaster.ApplicationConstraints;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Controls;

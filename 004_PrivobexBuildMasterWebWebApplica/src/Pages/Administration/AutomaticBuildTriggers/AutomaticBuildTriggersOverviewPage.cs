@@ -1,12 +1,10 @@
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.Models;
 using Privobex.BuildMaster.Extensibility.RepositoryMonitors;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.Documentation;
 using Privobex.ExecutionEngine;
 using Privobex.Extensibility.RepositoryMonitors;
 using Privobex.Serialization;
-using Privobex.Serialization.Xml;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

@@ -4,7 +4,6 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility.RepositoryMonitors;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Serialization;
-using Privobex.Serialization.Xml;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

@@ -4,7 +4,6 @@ using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
-using Privobex.Collections;
 using Privobex.ExecutionEngine;
 using Privobex.Security;
 using Privobex.Web;

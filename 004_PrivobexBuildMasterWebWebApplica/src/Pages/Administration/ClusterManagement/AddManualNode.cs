@@ -1,7 +1,6 @@
 using System;
 using Privobex.BuildMaster.ClusterManagement;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.Models;
 using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web;

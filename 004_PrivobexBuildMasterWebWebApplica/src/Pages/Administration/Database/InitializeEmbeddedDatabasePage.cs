@@ -1,6 +1,5 @@
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Embedded;
-using Privobex.BuildMaster.SystemLogic;
 using Privobex.BuildMaster.Web.WebApplication.Onboarding;
 using Privobex.Licensing;
 using Privobex.Security;

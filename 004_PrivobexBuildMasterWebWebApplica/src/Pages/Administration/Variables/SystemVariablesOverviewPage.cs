@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using Privobex.BuildMaster.Applications;
-using Privobex.BuildMaster.ApplicationSummaries;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;

@@ -7,7 +7,6 @@ using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.AutomaticBuildTriggers;
-using Privobex.Collections;
 using Privobex.Data;
 using Privobex.Security;
 using Privobex.Web;

@@ -5,7 +5,6 @@ using Privobex.BuildMaster.Web.WebApplication;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.PageFree;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.AutomaticBuildTriggers;
-using Privobex.Collections;
 using Privobex.Data;
 using Privobex.Security;
 using Privobex.Web;

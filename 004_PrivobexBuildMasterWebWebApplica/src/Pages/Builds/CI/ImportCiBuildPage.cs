@@ -5,7 +5,6 @@ using Privobex.BuildMaster.Applications;
 using static Privobex.BuildMaster.Data.DB;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.DataModels;
-using Privobex.BuildMaster.Extend;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
 using Privobex.Extensibility.RaftRepositories;

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.DataModels;
-using Privobex.BuildMaster.Suggestions;
 using Privobex.BuildMaster.Web.WebApplication.Controls.Variables;
 using Privobex.Security;
 using Privobex.Web;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Privobex.BuildMaster.ImageBuilds;
 using Privobex.ExecutionEngine;
 using Privobex.Extensions.PackageSources;
 using Privobex.Serialization;

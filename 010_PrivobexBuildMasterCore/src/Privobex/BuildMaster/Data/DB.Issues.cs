@@ -19,9 +19,13 @@ partial class DB
     public static void Issues_CloseIssue(int? applicationId, int? issueId) => Context.Default.Issues_CloseIssue(applicationId, issueId);
     public static void Issues_ReopenIssue(int? applicationId, int? issueId) => Context.Default.Issues_ReopenIssue(applicationId, issueId);
     public static void Issues_DeleteIssue(int? applicationId, int? issueId) => Context.Default.Issues_DeleteIssue(applicationId, issueId);
+    public static Task Issues_SyncIssueTrackerIssueAsync(int applicationId, int? releaseId, string issueIdText, string titleText, string statusText, string issueUrlText)
+        => Context.Default.Issues_SyncIssueTrackerIssueAsync(applicationId, releaseId, issueIdText, titleText, statusText, issueUrlText);
 
     partial class Context
     {
+        public Task Issues_SyncIssueTrackerIssueAsync(int applicationId, int? releaseId, string issueIdText, string titleText, string statusText, string issueUrlText)
+            => this.CallAsync("Issues_SyncIssueTrackerIssue", applicationId, releaseId, issueIdText, titleText, statusText, issueUrlText);
         public Issues_Extended Issues_GetIssue(int? applicationId, int? issueId) => this.Rows<Issues_Extended>("Issues_GetIssue", applicationId, issueId).FirstOrDefault();
         /// <summary>Open issues first, newest first; the release narrows the list.</summary>
         public List<Issues_Extended> Issues_GetIssues(int? applicationId, int? releaseId = null) => this.Rows<Issues_Extended>("Issues_GetIssues", applicationId, releaseId, null);

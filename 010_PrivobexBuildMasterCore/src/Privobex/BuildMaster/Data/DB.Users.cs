@@ -14,7 +14,7 @@ partial class DB
     public static Task<List<UserGroups>> Users_GetUserGroupsAsync(string User_Name = null) => Context.Default.Users_GetUserGroupsAsync(User_Name);
     public static List<Groups> Users_GetGroups() => Context.Default.Users_GetGroups();
     public static Task<List<Groups>> Users_GetGroupsAsync() => Context.Default.Users_GetGroupsAsync();
-    public static List<Users> Users_GetUsersInGroup(string Group_Name) => Context.Default.Users_GetUsersInGroup(Group_Name);
+    public static List<Tables.Users> Users_GetUsersInGroup(string Group_Name) => Context.Default.Users_GetUsersInGroup(Group_Name);
     public static void Users_CreateGroup(string Group_Name) => Context.Default.Users_CreateGroup(Group_Name);
     public static void Users_CreateOrUpdateUser(string User_Name, string Display_Name, string Email_Address, string Groups_Xml) => Context.Default.Users_CreateOrUpdateUser(User_Name, Display_Name, Email_Address, Groups_Xml);
     public static void Users_DeleteUser(string User_Name) => Context.Default.Users_DeleteUser(User_Name);
@@ -23,12 +23,12 @@ partial class DB
     partial class Outputs
     {
         /// <summary>The users (by name) and their group memberships; enumerating it gives the users.</summary>
-        public sealed class Users_GetUsers : IEnumerable<Users>
+        public sealed class Users_GetUsers : IEnumerable<Tables.Users>
         {
-            public List<Users> Users { get; init; }
+            public List<Tables.Users> Users { get; init; }
             public List<UserGroups> UserGroups { get; init; }
 
-            public IEnumerator<Users> GetEnumerator() => this.Users.GetEnumerator();
+            public IEnumerator<Tables.Users> GetEnumerator() => this.Users.GetEnumerator();
             IEnumerator IEnumerable.GetEnumerator() => this.GetEnumerator();
         }
     }
@@ -42,7 +42,7 @@ partial class DB
         public Task<List<UserGroups>> Users_GetUserGroupsAsync(string User_Name = null) => this.RowsAsync<UserGroups>("Users_GetUserGroups", User_Name);
         public List<Groups> Users_GetGroups() => this.Rows<Groups>("Users_GetGroups");
         public Task<List<Groups>> Users_GetGroupsAsync() => this.RowsAsync<Groups>("Users_GetGroups");
-        public List<Users> Users_GetUsersInGroup(string Group_Name) => this.Rows<Users>("Users_GetUsersInGroup", Group_Name);
+        public List<Tables.Users> Users_GetUsersInGroup(string Group_Name) => this.Rows<Tables.Users>("Users_GetUsersInGroup", Group_Name);
         public void Users_CreateGroup(string Group_Name) => this.Call("Users_CreateGroup", Group_Name);
 
         /// <summary>Adds or updates the user; its groups become those of Groups_Xml, &lt;groups&gt;&lt;group&gt;name&lt;/group&gt;…&lt;/groups&gt;.</summary>
@@ -52,7 +52,7 @@ partial class DB
 
         private static Outputs.Users_GetUsers ReadUsers(Privobex.Data.StrongDataReader sets) => new()
         {
-            Users = sets.Read<Users>().ToList(),
+            Users = sets.Read<Tables.Users>().ToList(),
             UserGroups = sets.Read<UserGroups>().ToList()
         };
     }

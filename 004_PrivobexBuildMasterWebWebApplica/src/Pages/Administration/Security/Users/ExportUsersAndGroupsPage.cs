@@ -6,7 +6,6 @@ using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Users;
 using Privobex.BuildMaster.Web.WebApplication.Security;
 using Privobex.Security;
-using Privobex.Serialization.Json;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

@@ -8,7 +8,6 @@ using Privobex.BuildMaster.Users;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Executions;
 using Privobex.BuildMaster.Web.WebApplication.Security;
 using Privobex.Security;
-using Privobex.Serialization.Json;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;

@@ -95,7 +95,7 @@ namespace Privobex.BuildMaster.Extensibility.UserDirectories
             }
         }
 
-        private static (Users row, IUserDirectoryUser user) Read(string userName)
+        private static (Data.Tables.Users row, IUserDirectoryUser user) Read(string userName)
         {
             if (string.IsNullOrEmpty(userName))
                 return default;
@@ -108,7 +108,7 @@ namespace Privobex.BuildMaster.Extensibility.UserDirectories
         private static byte[] Hash(string password, byte[] salt) => Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(password), salt, Iterations, HashAlgorithmName.SHA256, HashLength);
 
         /// <summary>A user of the built-in directory; besides its own groups it belongs to Everyone and Authenticated.</summary>
-        private sealed class BuiltInUser(Users row, IEnumerable<UserGroups> memberships) : IUserDirectoryUser
+        private sealed class BuiltInUser(Data.Tables.Users row, IEnumerable<UserGroups> memberships) : IUserDirectoryUser
         {
             private readonly string[] groups = memberships.Where(m => m.User_Name == row.User_Name).Select(m => m.Group_Name).ToArray();
 

@@ -12,7 +12,7 @@ namespace Privobex.BuildMaster.Users
     /// The roles with their tasks and the privileges that grant or deny them, as JSON for export and import;
     /// applications, groups and environments are named, so the file moves between installations.
     /// </summary>
-    internal sealed class AllPrivilegesJsonModel
+    public sealed class AllPrivilegesJsonModel
     {
         public AllPrivilegesJsonModel()
         {
