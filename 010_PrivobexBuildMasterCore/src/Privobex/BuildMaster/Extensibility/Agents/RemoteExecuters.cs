@@ -18,6 +18,10 @@ namespace Privobex.BuildMaster.Extensibility.Agents
     {
         /// <summary>Raised for each line the process writes to its standard output.</summary>
         event EventHandler<ProcessDataReceivedEventArgs> OutputDataReceived;
+        /// <summary>Raised for each line the process writes to its standard error.</summary>
+        event EventHandler<ProcessDataReceivedEventArgs> ErrorDataReceived;
+        /// <summary>The exit code once the process has exited; null before.</summary>
+        int? ExitCode { get; }
         Task StartAsync(CancellationToken cancellationToken = default);
         /// <summary>Completes when the process has exited.</summary>
         Task WaitAsync(CancellationToken cancellationToken = default);
