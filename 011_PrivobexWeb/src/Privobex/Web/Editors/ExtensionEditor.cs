@@ -33,7 +33,7 @@ namespace Privobex.Web.Editors
         {
             var control = new SimplePageControl();
             var properties = Persistence.GetPersistentProperties(this.InstanceType, false).GroupBy(p => p.DeclaringType).Reverse().SelectMany(g => g);
-            foreach (var property in properties.Where(p => p.CanWrite && p.GetSetMethod() != null))
+            foreach (var property in properties.Where(p => p.CanWrite && p.GetSetMethod() != null && this.ShowProperty(p)))
             {
                 var input = CreateInput(property);
                 if (input == null)
@@ -48,6 +48,9 @@ namespace Privobex.Web.Editors
                 control.Controls.Add(new P("There are no properties to edit."));
             return control;
         }
+
+        /// <summary>Whether the form has a field for <paramref name="property"/>; all of them by default.</summary>
+        protected virtual bool ShowProperty(PropertyInfo property) => true;
 
         /// <summary>Shows the instance's property values in the fields.</summary>
         public virtual void BindToInstance(object instance)
