@@ -67,23 +67,23 @@ namespace Privobex.BuildMaster.Extensibility.UserDirectories
             ArgumentNullException.ThrowIfNull(password);
 
             var salt = RandomNumberGenerator.GetBytes(SaltLength);
-            var hash = Hash(password, salt);
-
-            const string sql = "UPDATE \"Users\" SET \"Password_Bytes\" = $1, \"Salt_Bytes\" = $2 WHERE \"User_Name\" = $3";
-            int updated;
-            if (transaction != null)
-            {
-                updated = Update(transaction.Connection, transaction);
-            }
-            else
-            {
-                using var conn = new NpgsqlConnection(SharedConfig.PostgresConnectionString);
-                conn.Open();
-                updated = Update(conn, null);
-            }
-
-            if (updated == 0)
+            if (StorePasswordBytes(userName, Hash(password, salt), salt, transaction) == 0)
                 throw new ArgumentException($"There is no built-in user named {userName}.", nameof(userName));
+        }
+
+        /// <summary>
+        /// Stores a password hash and its salt as they are for the user of this name, within
+        /// <paramref name="transaction"/> when one is given; returns the number of users updated.
+        /// </summary>
+        internal static int StorePasswordBytes(string userName, byte[] hash, byte[] salt, NpgsqlTransaction transaction = null)
+        {
+            const string sql = "UPDATE \"Users\" SET \"Password_Bytes\" = $1, \"Salt_Bytes\" = $2 WHERE \"User_Name\" = $3";
+            if (transaction != null)
+                return Update(transaction.Connection, transaction);
+
+            using var conn = new NpgsqlConnection(SharedConfig.PostgresConnectionString);
+            conn.Open();
+            return Update(conn, null);
 
             int Update(NpgsqlConnection conn, NpgsqlTransaction tran)
             {

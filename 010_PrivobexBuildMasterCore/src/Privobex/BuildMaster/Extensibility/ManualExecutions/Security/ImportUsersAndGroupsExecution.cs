@@ -4,9 +4,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Newtonsoft.Json;
-using Npgsql;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.GeneralExecutions;
+using Privobex.BuildMaster.Extensibility.UserDirectories;
 using Privobex.BuildMaster.Users;
 using Privobex.Diagnostics;
 using Privobex.Serialization;
@@ -68,7 +68,7 @@ namespace Privobex.BuildMaster.Extensibility.ManualExecutions.Security
                 var groupsXml = new XElement("groups", groups.Select(g => new XElement("group", g))).ToString(SaveOptions.DisableFormatting);
                 DB.Users_CreateOrUpdateUser(user.Name, user.DisplayName, user.Email, groupsXml);
                 if (!samePassword)
-                    await SetPasswordBytesAsync(user.Name, user.PasswordBytes, user.SaltBytes);
+                    BuiltInDirectory.StorePasswordBytes(user.Name, user.PasswordBytes, user.SaltBytes);
             }
 
             if (this.Mirror)
@@ -91,18 +91,6 @@ namespace Privobex.BuildMaster.Extensibility.ManualExecutions.Security
             }
 
             log.LogInformation("Users and groups imported.");
-        }
-
-        /// <summary>Stores the exported hash and salt as they are, so the user keeps the password of the other installation.</summary>
-        private static async Task SetPasswordBytesAsync(string userName, byte[] passwordBytes, byte[] saltBytes)
-        {
-            await using var conn = new NpgsqlConnection(SharedConfig.PostgresConnectionString);
-            await conn.OpenAsync();
-            await using var cmd = new NpgsqlCommand("UPDATE \"Users\" SET \"Password_Bytes\" = $1, \"Salt_Bytes\" = $2 WHERE \"User_Name\" = $3", conn);
-            cmd.Parameters.Add(new NpgsqlParameter { Value = passwordBytes });
-            cmd.Parameters.Add(new NpgsqlParameter { Value = saltBytes });
-            cmd.Parameters.Add(new NpgsqlParameter { Value = userName });
-            await cmd.ExecuteNonQueryAsync();
         }
     }
 }
