@@ -253,7 +253,7 @@ namespace Privobex.BuildMaster.Web.WebApplication
             addHandler.Invoke(client, new object[] { handler });
         }
 
-        private static string? GetEndpoint(ClusterNodes node)
+        private static string? GetEndpoint(ClusterNodes_Extended node)
         {
             string? endpoint = node.GetMessengerEndpoint(false);
             if (string.IsNullOrWhiteSpace(endpoint))
@@ -294,7 +294,7 @@ namespace Privobex.BuildMaster.Web.WebApplication
         /// Returns true when some live node has no entry or some entry is no longer live; primaryId
         /// is the last live node flagged primary, or -1.
         /// </summary>
-        private bool UpdateNeeded(List<ClusterNodes> nodes, out List<ClusterNodes>? newNodes, out List<int>? deletedNodes, out int primaryId)
+        private bool UpdateNeeded(List<ClusterNodes_Extended> nodes, out List<ClusterNodes_Extended>? newNodes, out List<int>? deletedNodes, out int primaryId)
         {
             newNodes = null;
             deletedNodes = null;
@@ -304,7 +304,7 @@ namespace Privobex.BuildMaster.Web.WebApplication
             {
                 if (!this.connections.ContainsKey(node.ClusterNode_Id))
                 {
-                    newNodes ??= new List<ClusterNodes>();
+                    newNodes ??= new List<ClusterNodes_Extended>();
                     newNodes.Add(node);
                 }
 
@@ -324,7 +324,7 @@ namespace Privobex.BuildMaster.Web.WebApplication
             return newNodes != null || deletedNodes != null;
         }
 
-        private ServiceMessenger? TryCreateClient(ClusterNodes node)
+        private ServiceMessenger? TryCreateClient(ClusterNodes_Extended node)
         {
             var endpoint = GetEndpoint(node);
             if (!string.IsNullOrWhiteSpace(endpoint))

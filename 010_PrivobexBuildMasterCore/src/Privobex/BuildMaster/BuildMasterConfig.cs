@@ -231,6 +231,8 @@ public static class BuildMasterConfig
         public static int FailoverStaleTimer { get => Get(nameof(Service), 5); set => Set(nameof(Service), value); }
         public static bool HighAvailabilityMode { get => Get(nameof(Service), false); set => Set(nameof(Service), value); }
         public static string MessengerEndpoint { get => Get<string>(nameof(Service), null); set => Set(nameof(Service), value); }
+        /// <summary>The key (base64, 32 bytes) that the web application and the service encrypt their messages with; made on first use.</summary>
+        public static string MessengerEncryptionKey { get => Get<string>(nameof(Service), null); set => Set(nameof(Service), value); }
         public static string Name { get => Get<string>(nameof(Service), null); set => Set(nameof(Service), value); }
         public static int PlanExecuterThrottle { get => Get(nameof(Service), 5); set => Set(nameof(Service), value); }
         public static int PromotionRequirementVerifierThrottle { get => Get(nameof(Service), 60); set => Set(nameof(Service), value); }

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using Privobex.Agents;
 using Privobex.Documentation;
 using Privobex.Serialization;
 
@@ -15,10 +16,13 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Local
 
         public override RichDescription GetDescription() => new("Local server");
 
-        /// <summary>
-        /// The services that act on this machine (file operations, processes…) are the local executers of
-        /// the agent library (Privobex.Agents), which does not hold them yet; until it does, no service is found.
-        /// </summary>
-        protected override object GetAgentServiceInternal(Type service) => null;
+        /// <summary>The services that act on this machine: its file operations (the Linux ones only on Linux).</summary>
+        protected override object GetAgentServiceInternal(Type service)
+        {
+            if (service == typeof(IFileOperationsExecuter) || (service == typeof(ILinuxFileOperationsExecuter) && OperatingSystem.IsLinux()))
+                return new LocalFileOperationsExecuter();
+
+            return null;
+        }
     }
 }
