@@ -30,6 +30,13 @@ namespace Privobex.Web
         }
 
         public TextWriter InnerWriter { get; }
+
+        /// <summary>The inner writer, with any open start tag closed first, for code that writes plain text (such as JSON) to a TextWriter.</summary>
+        public static implicit operator TextWriter(SlimHtmlTextWriter writer)
+        {
+            writer.CloseStartTag();
+            return writer.InnerWriter;
+        }
         /// <summary>Kept for callers; the output is never indented.</summary>
         public bool DisableFormatting { get; set; }
 

@@ -8,11 +8,13 @@ namespace Privobex.Web.Controls;
 /// </summary>
 public static class SecuredLinkWrapperExtensions
 {
+#if false
     public static TElement ToSecuredLink<TElement>(this TElement element, ProGetSecuredTask securedTask, int? feedId = null, bool visible = true)
         where TElement : Element
     {
         return element.ToSecuredLink(new ScopedTask(securedTask, feedId), visible);
     }
+#endif
     public static TElement ToSecuredLink<TElement>(this TElement element, BuildMasterSecuredTask securedTask, int? applicationId = null, int? applicationGroupId = null, int? environmentId = null, bool visible = true)
         where TElement : Element
     {
