@@ -421,7 +421,7 @@ internal sealed class BuildMasterOverviewPage : BuildMasterSimplePage, IPrivileg
         catch (Exception ex)
         {
             // An error is rendered as a box inside the panel instead of failing the ajax request.
-            InfoBox.Error("Error: " + ex.Message).WriteHtml(new SlimHtmlTextWriter(context.Response.Output));
+            ((ISimpleControl)InfoBox.Error("Error: " + ex.Message)).WriteHtml(new SlimHtmlTextWriter(context.Response.Output));
         }
     }
     [AjaxMethod]

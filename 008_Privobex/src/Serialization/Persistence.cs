@@ -281,11 +281,11 @@ namespace Privobex.Serialization
         }
 
         /// <summary>
-        /// 32 random bytes kept in the user's local application data folder, made on first use and readable only by the user.
+        /// 32 random bytes kept in the file of <see cref="Security.EncryptionKey"/>, made on first use and readable only by the user who made it.
         /// </summary>
         private static readonly Lazy<byte[]> PersistenceKey = new(() =>
         {
-            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Privobex", "persistence.key");
+            var path = Security.EncryptionKey.KeyFilePath;
             if (File.Exists(path))
                 return File.ReadAllBytes(path);
 

@@ -48,7 +48,7 @@ internal sealed class OpenApprovalsPage : BuildMasterSimplePage, IPrivilegesVali
                         new SecuredLink
                         {
                             InnerText = row.Build.Application_Name,
-                            Href = ApplicationOverviewPage.BuildUrl(row.Build.Application_Id.GetValueOrDefault()),
+                            Href = ApplicationOverviewPage.BuildUrl(row.Build.Application_Id),
                             HideIfUnauthorized = false,
                             ApplicationId = row.Build.Application_Id,
                             Tasks = [BuildMasterSecuredTask.Builds_ViewBuild],
@@ -65,7 +65,7 @@ internal sealed class OpenApprovalsPage : BuildMasterSimplePage, IPrivilegesVali
                         new SecuredLink
                         {
                             InnerText = row.Build.Release_Name,
-                            Href = ReleaseOverviewPage.BuildUrl(row.Build.Application_Id.GetValueOrDefault(), row.Build.Release_Id.GetValueOrDefault()),
+                            Href = ReleaseOverviewPage.BuildUrl(row.Build.Application_Id, row.Build.Release_Id.GetValueOrDefault()),
                             HideIfUnauthorized = false,
                             ApplicationId = row.Build.Application_Id,
                             Tasks = [BuildMasterSecuredTask.Builds_ViewBuild],

@@ -12,7 +12,7 @@ namespace Privobex.Data
 
         private readonly bool value;
 
-        private YNIndicator(bool value) => this.value = value;
+        public YNIndicator(bool value) => this.value = value;
 
         public bool Value => this.value;
 
@@ -26,6 +26,16 @@ namespace Privobex.Data
             "Y" => Yes,
             "N" => No,
             _ => throw new FormatException($"\"{value}\" is not a Y/N indicator.")
+        };
+
+        /// <summary>
+        /// The indicator of a Y or N letter; null for anything else.
+        /// </summary>
+        public static YNIndicator? Parse(string value) => value?.Trim().ToUpperInvariant() switch
+        {
+            "Y" => Yes,
+            "N" => No,
+            _ => null
         };
 
         public static bool operator ==(YNIndicator a, YNIndicator b) => a.value == b.value;

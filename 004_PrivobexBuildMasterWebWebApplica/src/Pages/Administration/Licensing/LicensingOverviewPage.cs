@@ -12,6 +12,7 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using Layout = Privobex.Web.Controls.Layout;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Licensing;
 
@@ -64,11 +65,10 @@ internal sealed class LicensingOverviewPage : BuildMasterSimplePage
         this.MainContent.Add(
             new SimpleAdministrationBanner("Licensing & Activation"),
             new Layout.ContentContainer(
-                new InfoBox
+                new InfoBox(new P("One or more license key restrictions are invalid for the current license, see the properties below for more information."))
                 {
                     BoxType = InfoBoxType.Error,
-                    Visible = features.Any(p => !p.Compliant),
-                    new P("One or more license key restrictions are invalid for the current license, see the properties below for more information.")
+                    Visible = features.Any(p => !p.Compliant)
                 },
                 new Layout.TwoColumnContainer(
                     new Layout.TitledContainer("License Key Details",
@@ -115,7 +115,7 @@ internal sealed class LicensingOverviewPage : BuildMasterSimplePage
                         Style = "align-self: auto;"
                     },
                     new Layout.TitledContainer(
-                        new Layout.TitledContainerHeading(
+                        new TitledContainerHeading(
                             "Named Users",
                             new ActionHyperLink(ActionHandlerDirective.CreateAsync(ClearNamedUsers), "clear")
                             {

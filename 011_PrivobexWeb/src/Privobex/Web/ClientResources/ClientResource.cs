@@ -9,9 +9,12 @@ namespace Privobex.Web.ClientResources
     /// <summary>
     /// A script or stylesheet that a page or control needs, with the resources it needs first.
     /// One given with an assembly is a file embedded in that assembly, served at its path.
+    /// A plain ClientResource is such a file that a control reads (a template), with no tag of its own.
     /// </summary>
-    public abstract class ClientResource : IEquatable<ClientResource>
+    public class ClientResource : IEquatable<ClientResource>
     {
+        public ClientResource(Assembly assembly, string path) : this(assembly, path, null) { }
+
         protected ClientResource(Assembly assembly, string url, ClientResource[] dependencies)
         {
             this.Assembly = assembly;
@@ -26,12 +29,18 @@ namespace Privobex.Web.ClientResources
         /// <summary>The embedded file's content, or null when it is not embedded (or missing).</summary>
         public Stream Open(ClientResourceManager manager = null) => this.Assembly == null ? null : AhStaticResourceHandler.Open(this.Assembly, this.Url);
 
-        internal abstract void WriteHtml(SlimHtmlTextWriter writer);
+        internal virtual void WriteHtml(SlimHtmlTextWriter writer) { }
 
         public bool Equals(ClientResource other) => other != null && other.GetType() == this.GetType() && string.Equals(other.Url, this.Url, StringComparison.OrdinalIgnoreCase);
         public override bool Equals(object obj) => this.Equals(obj as ClientResource);
         public override int GetHashCode() => StringComparer.OrdinalIgnoreCase.GetHashCode(this.Url);
         public override string ToString() => this.Url;
+    }
+
+    /// <summary>Where a page's own files are embedded: the assembly of the page.</summary>
+    public sealed class ClientResourceContext(Assembly assembly)
+    {
+        public Assembly Assembly { get; } = assembly;
     }
 
     /// <summary>The resources that a page includes, in the order they are written.</summary>
@@ -45,6 +54,7 @@ namespace Privobex.Web.ClientResources
     {
         public JavascriptResource(string url, params ClientResource[] dependencies) : base(null, url, dependencies) { }
         public JavascriptResource(Assembly assembly, string path, params ClientResource[] dependencies) : base(assembly, path, dependencies) { }
+        public JavascriptResource(string path, ClientResourceContext context) : base(context?.Assembly, path, null) { }
 
         internal override void WriteHtml(SlimHtmlTextWriter writer)
         {
@@ -58,6 +68,7 @@ namespace Privobex.Web.ClientResources
     {
         public StylesheetResource(string url, params ClientResource[] dependencies) : base(null, url, dependencies) { }
         public StylesheetResource(Assembly assembly, string path, params ClientResource[] dependencies) : base(assembly, path, dependencies) { }
+        public StylesheetResource(string path, ClientResourceContext context) : base(context?.Assembly, path, null) { }
 
         internal override void WriteHtml(SlimHtmlTextWriter writer)
         {

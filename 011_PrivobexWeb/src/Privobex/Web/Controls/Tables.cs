@@ -242,6 +242,7 @@ namespace Privobex.Web.Controls
             this.Classes.Add("styled");
             this.Rows.AddRange(rows ?? []);
         }
+        public StyledTable(IEnumerable<StyledTableRow> rows) : this(rows?.ToArray()) { }
 
         public List<StyledTableRow> Rows { get; } = [];
 

@@ -140,6 +140,8 @@ namespace Privobex.Web.PageFree
 
         /// <summary>The client resources this page includes.</summary>
         public ClientResourceManager ClientResourceManager => new(this.clientResources);
+        /// <summary>The assembly that embeds this page's own scripts and stylesheets.</summary>
+        protected ClientResourceContext ClientResourceContext => new(this.GetType().Assembly);
 
         public virtual async Task ProcessRequestAsync(AhHttpContext context)
         {

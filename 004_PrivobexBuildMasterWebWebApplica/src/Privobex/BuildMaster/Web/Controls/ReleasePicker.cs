@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
+using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Releases;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Security;

@@ -11,6 +11,10 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Microsoft.AspNetCore.Http;
+using Privobex.BuildMaster.Web.WebApplication.Controls;
+using Privobex.BuildMaster.Web.WebApplication.Pages;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Administration;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Notifications;
 
 namespace Privobex.BuildMaster.WebApplication.Controls
 {
@@ -20,6 +24,32 @@ namespace Privobex.BuildMaster.WebApplication.Controls
     internal sealed class TopNavigationBar : Div
     {
         private ApplicationId? ApplicationId { get; } = WebUserContext.ActiveApplicationId;
+
+        /// <summary>
+        /// The bar at the top of every page: the home link, the application search, the main
+        /// sections and signing in or out.
+        /// </summary>
+        public TopNavigationBar(AhHttpContext context)
+        {
+            this.Classes.Add("top-navigation-bar");
+
+            var admin = new A(AdministrationOverviewPage.BuildUrl(), "Administration");
+            if (ShowAdminBadge())
+                admin.Controls.Add(new Span("!") { Class = "badge" });
+
+            this.Controls.Add(
+                new A(BuildMasterOverviewPage.BuildUrl(), "BuildMaster") { Class = "logo" },
+                new HeaderApplicationTab(this.ApplicationId),
+                new Ul(
+                    new Li(new A(AllApplicationsPage.BuildUrl(), "Applications")),
+                    new Li(admin) { Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Admin_ConfigureBuildMaster) },
+                    new Li(new A(NotificationsOverviewPage.BuildUrl(), "Notifications")) { Visible = !WebUserContext.IsAnonymous },
+                    WebUserContext.IsAnonymous
+                        ? new Li(new A(LogInPage.BuildUrl(context.Request.Url.PathAndQuery), "Log In"))
+                        : new Li(new A(LogOffPage.BuildUrl(), "Log Off"))
+                )
+            );
+        }
 
         /// <summary>
         /// The badge shows only for users who can manage server configuration and only when at

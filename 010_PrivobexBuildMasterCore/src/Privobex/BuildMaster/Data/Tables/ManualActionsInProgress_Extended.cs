@@ -20,5 +20,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Build_Number { get; set; }
         public int? Release_Id { get; set; }
         public string Release_Name { get; set; }
+        public string Release_Number { get; set; }
     }
 }

@@ -7,6 +7,7 @@ namespace Privobex.BuildMaster.Data.Tables
     partial class BuildExecutions_Extended : IBuildExecutionData { int? IBuildExecutionData.Environment_Id => null; }
     partial class BuildCompletionExecutions_Extended : IBuildExecutionData { int? IBuildExecutionData.Environment_Id => null; }
     partial class PipelineStageTargetExecutions_Extended : IBuildExecutionData;
+    partial class ManualActionsInProgress_Extended : IBuildData { int IBuildData.Application_Id => this.Application_Id ?? 0; int IBuildData.Build_Id => this.Build_Id ?? 0; }
     partial class PipelineStageDeploymentExecutions_Extended : IBuildExecutionData { int? IBuildExecutionData.Environment_Id => null; }
     partial class Applications_LatestEnvironmentExecutions : IBuildExecutionData;
 

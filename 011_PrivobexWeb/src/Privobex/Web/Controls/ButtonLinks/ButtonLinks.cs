@@ -105,6 +105,33 @@ namespace Privobex.Web.Controls.ButtonLinks
         }
     }
 
+    /// <summary>A plain link that posts the page back and runs its <see cref="Click"/>, without validating the page.</summary>
+    public class PostBackHyperLink : A, ISimplePostControl, ISimpleEventProcessor
+    {
+        public PostBackHyperLink(string text, Action postback) : base("#", text) => this.Click = postback;
+
+        public Action Click { get; set; }
+
+        string ISimplePostControl.Key
+        {
+            get => this.Attributes["name"];
+            set => this.Attributes["name"] = value;
+        }
+        void ISimplePostControl.SetValues(string[] values) { }
+
+        Task ISimpleEventProcessor.ProcessEventAsync(string eventName, string eventArgument)
+        {
+            this.Click?.Invoke();
+            return Task.CompletedTask;
+        }
+
+        protected internal override void WriteHtml(SlimHtmlTextWriter writer)
+        {
+            this.Attributes["onclick"] = "return AhValidation.TriggerBlockedPostBack(this, false, 'click');";
+            base.WriteHtml(writer);
+        }
+    }
+
     /// <summary>Closes the modal window it is in (the opener refreshes when <see cref="TriggerRefresh"/>).</summary>
     public class CloseModalButtonLink : ButtonLink
     {
@@ -278,6 +305,7 @@ namespace Privobex.Web.Controls
             return new ActionHandlerDirective(query.Length == 0 ? url : url + "?" + query);
         }
         public static ActionHandlerDirective Create<T>(Action<T> method, T arg) => Create((Delegate)method, arg);
+        public static ActionHandlerDirective Create<T1, T2>(Action<T1, T2> method, T1 arg1, T2 arg2) => Create((Delegate)method, arg1, arg2);
         public static ActionHandlerDirective CreateAsync(Delegate method, params object[] args) => Create(method, args);
 
         internal static string Script(ActionHandlerDirective handler, string confirmation, bool refresh, string redirect, PartialRenderDirective update)

@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+
+namespace Privobex.Web.Controls
+{
+    public static class SimpleControlExtensions
+    {
+        /// <summary>
+        /// The controls with a new separator from <paramref name="separator"/> between each two of them.
+        /// </summary>
+        public static IEnumerable<ISimpleControl> Interleave<T>(this IEnumerable<T> controls, Func<ISimpleControl> separator)
+            where T : ISimpleControl
+        {
+            bool first = true;
+            foreach (var control in controls)
+            {
+                if (!first)
+                    yield return separator();
+                first = false;
+                yield return control;
+            }
+        }
+    }
+}
