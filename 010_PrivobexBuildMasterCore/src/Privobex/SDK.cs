@@ -31,6 +31,13 @@ namespace Privobex
         public static HttpClient CreateHttpClient() => CreateHttpClient(null);
         public static HttpClient CreateHttpClient(HttpClientCreationOptions options)
         {
+            if (BuildMaster.PlanExecuter.BuildMasterSdkConfig.HttpClientFactory is { } factory && BuildMasterConfig.Proxy.UseDefault && options?.IgnoreServerCertificateErrors != true)
+            {
+                var pooled = factory.CreateClient();
+                pooled.DefaultRequestHeaders.UserAgent.ParseAdd("BuildMaster/" + typeof(SDK).Assembly.GetName().Version);
+                return pooled;
+            }
+
             var handler = new HttpClientHandler { AutomaticDecompression = DecompressionMethods.All };
             if (!BuildMasterConfig.Proxy.UseDefault)
             {

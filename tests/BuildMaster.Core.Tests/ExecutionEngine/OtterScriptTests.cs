@@ -25,6 +25,24 @@ public sealed class OtterScriptTests
     }
 
     [Fact]
+    public void GlobalPlanValidator_WarnsOfOperationsNoExtensionOffers()
+    {
+        Privobex.BuildMaster.PlanExecuter.GlobalBuildMasterPlanValidator.Initialize();
+        try
+        {
+            var output = Compiler.CompileText("if true\n{\n    Nowhere::Missing-Operation;\n}\n");
+
+            var warning = Assert.Single(output.Errors);
+            Assert.Equal(ScriptErrorLevel.Warning, warning.Level);
+            Assert.Contains("Nowhere::Missing-Operation", warning.Message);
+        }
+        finally
+        {
+            Compiler.Validator = null;
+        }
+    }
+
+    [Fact]
     public void ParseWriteParse_GivesTheSameTree()
     {
         const string plan = """

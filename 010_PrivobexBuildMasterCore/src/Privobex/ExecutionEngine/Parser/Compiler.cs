@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Privobex.ExecutionEngine.Parser.Processor;
@@ -15,5 +17,17 @@ public static class Compiler
         return CompileText(reader.ReadToEnd());
     }
 
-    public static ScriptProcessorOutput CompileText(string text) => new ScriptParser(text ?? string.Empty).Parse();
+    /// <summary>
+    /// Further checks of a parsed script (set by the host); their findings are added to the compile's errors.
+    /// </summary>
+    public static Func<ScopedStatementBlock, IEnumerable<ScriptErrorInfo>> Validator { get; set; }
+
+    public static ScriptProcessorOutput CompileText(string text)
+    {
+        var output = new ScriptParser(text ?? string.Empty).Parse();
+        if (Validator == null || output.Script == null)
+            return output;
+
+        return new ScriptProcessorOutput(output.Script, output.Errors.AddRange(Validator(output.Script)), output.AdditionalHeaders);
+    }
 }
