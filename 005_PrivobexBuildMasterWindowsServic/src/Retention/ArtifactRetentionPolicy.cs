@@ -332,7 +332,7 @@ internal sealed class ArtifactRetentionPolicy(RetentionPolicies_Extended policy)
 
                 // Add throws on a duplicate key, which is app, release and build compared
                 // case-insensitively. Duplicates therefore make the map build fail.
-                buildMap.Add(new LegacyBuildSpecifier(build.Application_Id!.Value, release, buildNumber), build.Build_Id);
+                buildMap.Add(new LegacyBuildSpecifier(build.Application_Id, release, buildNumber), build.Build_Id);
             }
         }
 

@@ -49,8 +49,8 @@ internal sealed class RaftAnalysisRunner : TaskRunner
         // A null application id selects the global items.
         async Task AnalyzeAsync(int? applicationId = null)
         {
-            var modules = await RaftItems.GetItemsAsync(applicationId, RaftItemTypes.BuildMasterModule);
-            var webServices = await RaftItems.GetItemsAsync(applicationId, RaftItemTypes.BuildMasterScript);
+            var modules = await RaftItems.GetItemsAsync((ApplicationId)applicationId, RaftItemType.Module);
+            var webServices = await RaftItems.GetItemsAsync((ApplicationId)applicationId, RaftItemType.Script);
             foreach (var module in modules)
             {
                 string description = null;
