@@ -1,0 +1,121 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using BuildMaster.Core.Tests;
+using Privobex;
+using Privobex.BuildMaster;
+using Privobex.BuildMaster.Artifacts;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Windows.ServiceApplication;
+using Privobex.BuildMaster.Windows.ServiceApplication.Retention;
+using Xunit;
+
+namespace BuildMaster.Tests.Maintenance;
+
+/// <summary>
+/// The retention policy runner queues an execution for each due policy; the execution purges what the policy names.
+/// The test's application has release 1.0 with builds 1–3 (1 and 2 rejected, 3 active).
+/// </summary>
+[Collection("Database")]
+public sealed class RetentionPolicyTests : IAsyncLifetime
+{
+    private readonly TestDatabase db = new();
+    private int app;
+    private int[] builds = [];
+
+    public async Task InitializeAsync()
+    {
+        await this.db.InitializeAsync();
+        await this.db.ApplyAllScriptsAsync();
+        this.app = (await DB.Applications_CreateApplicationAsync("App", "MajorMinor", "Sequential"))!.Value;
+        DB.Releases_CreateOrUpdateRelease(this.app, "1.0", "Rel", null);
+        using var ctx = new DB.Context();
+        for (int i = 0; i < 3; i++)
+            this.builds = [.. this.builds, await ctx.Builds_CreateBuildAsync(this.app, "1.0", null, "Rel", "Admin")];
+        await ctx.Builds_RejectBuildAsync(this.builds[0], "Admin", null);
+        await ctx.Builds_RejectBuildAsync(this.builds[1], "Admin", null);
+    }
+
+    public Task DisposeAsync() => this.db.DisposeAsync();
+
+    /// <summary>A policy made an hour ago (policies wait 30 minutes after a change).</summary>
+    private Task AddPolicyAsync(string type, int? size, bool orphans = false) => this.db.ExecuteAsync(
+        $"""
+        INSERT INTO "RetentionPolicies" ("RetentionPolicy_Name", "PurgeType_Code", "Retention_Size", "PurgeOrphanedArtifacts_Indicator", "CreatedOn_Date")
+        VALUES ('{type}', '{type}', {size?.ToString() ?? "NULL"}, '{(orphans ? "Y" : "N")}', now() AT TIME ZONE 'UTC' - interval '1 hour')
+        """);
+
+    /// <summary>Runs the dispatcher's timer job, waits for the execution it queues, and runs that execution.</summary>
+    private async Task RunPoliciesAsync()
+    {
+        await new RetentionPolicyRunner().RunOnceAsync();
+        long queued = 0;
+        for (int i = 0; i < 100 && queued == 0; i++, await Task.Delay(100))
+            queued = (long)await this.db.ScalarAsync("SELECT count(*) FROM \"RetentionPolicyExecutions\"");
+        Assert.Equal(1, queued);
+
+        var policy = Assert.Single(await DB.RetentionPolicies_GetRetentionPoliciesAsync(false));
+        await RetentionPolicyBase.CreateRetentionPolicy(policy).PurgeAsync(default);
+    }
+
+    [Fact]
+    public async Task BuildPolicyKeepsTheNewestFinishedBuilds()
+    {
+        await this.AddPolicyAsync("B", 1);
+
+        await this.RunPoliciesAsync();
+
+        Assert.Equal([this.builds[2], this.builds[1]], DB.Builds_GetBuilds(this.app).Select(b => b.Build_Id));
+    }
+
+    [Fact]
+    public async Task LogPolicyPurgesTheLogsOfFinishedBuildsAndASizeLimitWaitsOnPostgreSql()
+    {
+        using var ctx = new DB.Context();
+        var executions = new int[2];
+        foreach (var (build, i) in new[] { this.builds[0], this.builds[2] }.Select((b, i) => (b, i)))
+        {
+            executions[i] = await ctx.Builds_CreateBuildExecutionAsync(build, "Build", null, "Admin");
+            var scope = DB.Executions_CreateLogScope(executions[i], null, null, DateTime.UtcNow);
+            DB.Executions_AddLogEntry(executions[i], scope, 1, PrivobexLib.UTF8Encoding.GetBytes("built"), DateTime.UtcNow);
+            DB.Executions_CompleteExecution(executions[i], null);
+        }
+
+        // Only SQL Server reports the log table's size; elsewhere it counts as 0 MB, under any limit.
+        await this.AddPolicyAsync("L", 1);
+        Assert.False(await RetentionPolicyBase.CreateRetentionPolicy(Assert.Single(await DB.RetentionPolicies_GetRetentionPoliciesAsync(false))).ShouldRunAsync());
+        await this.db.ExecuteAsync("UPDATE \"RetentionPolicies\" SET \"Retention_Size\" = NULL");
+
+        await this.RunPoliciesAsync();
+
+        Assert.Empty(await DB.Executions_GetLogEntriesAsync(executions[0], null, null, true));
+        Assert.Single(await DB.Executions_GetLogEntriesAsync(executions[1], null, null, true));
+    }
+
+    [Fact]
+    public async Task ArtifactPolicyDeletesTheFilesOfFinishedBuildsAndOrphans()
+    {
+        var basePath = Path.Combine(this.db.DataDirectory, "artifacts");
+        BuildMasterConfig.Artifacts.BasePath = basePath;
+        BuildMasterConfig.Artifacts.Mode = ArtifactStorageMode.Database;
+        string File(int build, string name)
+        {
+            var path = Path.Combine(basePath, "A" + this.app, "R1", "B" + build, name + ".zip");
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            System.IO.File.WriteAllBytes(path, [1, 2, 3]);
+            return path;
+        }
+
+        var old = File(this.builds[0], "Web");
+        var active = File(this.builds[2], "Web");
+        var orphan = File(999, "Gone");
+        await DB.Artifacts_CreateOrUpdateArtifactAsync(this.builds[0], "Web", old, null);
+        await DB.Artifacts_CreateOrUpdateArtifactAsync(this.builds[2], "Web", active, null);
+        await this.AddPolicyAsync("A", null, orphans: true);
+
+        await this.RunPoliciesAsync();
+
+        Assert.Equal((false, true, false), (System.IO.File.Exists(old), System.IO.File.Exists(active), System.IO.File.Exists(orphan)));
+    }
+}
