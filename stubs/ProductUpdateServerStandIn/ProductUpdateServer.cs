@@ -4,14 +4,10 @@
 //   ProductUpdateServerStandIn --version 99.0.1 [--urls http://127.0.0.1:5056]
 //   point the server at it with the setting ServiceUrls.ProductUpdates = http://127.0.0.1:5056/ (the Configuration table)
 using System;
-using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace ProductUpdateServerStandIn;
 
@@ -26,7 +22,7 @@ public static class ProductUpdateServer
             return Task.CompletedTask;
         }
 
-        return Create(version, args.Where((_, i) => i != at && i != at + 1).ToArray()).RunAsync();
+        return Create(version, args).RunAsync();
     }
 
     /// <summary>The stand-in's web application, answering with <paramref name="version"/>; not yet started.</summary>
@@ -46,8 +42,4 @@ public static class ProductUpdateServer
         });
         return app;
     }
-
-    /// <summary>The address a started application listens on.</summary>
-    public static string GetAddress(this WebApplication app) =>
-        app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
 }

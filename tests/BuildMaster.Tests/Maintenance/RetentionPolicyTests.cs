@@ -70,6 +70,21 @@ public sealed class RetentionPolicyTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ReleasePolicyKeepsTheNewestFinishedReleasesWithTheirBuilds()
+    {
+        foreach (var release in new[] { "1.1", "2.0" })
+            DB.Releases_CreateOrUpdateRelease(this.app, release, "Rel", null);
+        DB.Releases_CancelRelease(this.app, "1.0", null);
+        DB.Releases_CancelRelease(this.app, "1.1", null);
+        await this.AddPolicyAsync("R", 1);
+
+        await this.RunPoliciesAsync();
+
+        Assert.Equal(["1.1", "2.0"], DB.Releases_GetReleases(this.app).Select(r => r.Release_Number).Order());
+        Assert.Empty(DB.Builds_GetBuilds(this.app));
+    }
+
+    [Fact]
     public async Task LogPolicyPurgesTheLogsOfFinishedBuildsAndASizeLimitWaitsOnPostgreSql()
     {
         using var ctx = new DB.Context();

@@ -29,7 +29,7 @@ public sealed class UpdateCheckerTests : IAsyncLifetime
     {
         await using var server = ProductUpdateServer.Create(served, "--urls", "http://127.0.0.1:0");
         await server.StartAsync();
-        BuildMasterConfig.ServiceUrls.ProductUpdates = server.GetAddress() + "/api/updates";
+        BuildMasterConfig.ServiceUrls.ProductUpdates = server.Urls.First() + "/api/updates";
         for (int i = 0; i < runs; i++)
             await new UpdateCheckerRunner().RunOnceAsync();
     }
