@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading.Tasks;
 using Privobex.Agents.Commands;
 using Privobex.Agents.Connections;
@@ -14,6 +13,13 @@ namespace Privobex.Agents
     internal sealed class AgentCommandDispatcher
     {
         private static readonly Lazy<AgentCommandDispatcher> metaAgentDispatcher = new Lazy<AgentCommandDispatcher>(GetMetaAgentCommandDispatcher);
+
+        private static readonly Lazy<AgentCommandDispatcher> productAgentDispatcher = new Lazy<AgentCommandDispatcher>(() => new AgentCommandDispatcher(
+            typeof(Commands.Product.GetAgentEnvironmentInfoCommand),
+            typeof(Commands.Product.GetHostedAgentStatusCommand),
+            typeof(Commands.Product.ExecuteProcessCommand),
+            typeof(Commands.Product.InvokeMethodCommand)
+        ));
 
         private readonly SortedList<int, Type> commandFactories;
         private readonly ConcurrentDictionary<Guid, AgentCommand> executingCommands = new ConcurrentDictionary<Guid, AgentCommand>();
@@ -30,30 +36,43 @@ namespace Privobex.Agents
         }
 
         public static AgentCommandDispatcher MetaDispatcher => metaAgentDispatcher.Value;
+        /// <summary>The commands of the BuildMaster agent that a server runs on its behalf.</summary>
+        public static AgentCommandDispatcher ProductDispatcher => productAgentDispatcher.Value;
+
+        public bool HasCommand(int code) => this.commandFactories.ContainsKey(code);
 
         public static void SerializeException(Exception exception, BinaryWriter writer)
         {
             writer.Write(exception.Message);
-            try
+            // the exception's kind, so the caller can raise the same one: its type name and reason or agent type
+            writer.Write(exception.GetType().FullName ?? string.Empty);
+            writer.Write(exception switch
             {
-                var formatter = new BinaryFormatter();
-                formatter.Serialize(writer.BaseStream, exception);
-            }
-            catch
-            {
-            }
+                AgentConnectionException ace => (int)ace.Reason,
+                AgentUnavailableException aue => (int)aue.AgentType,
+                _ => 0
+            });
             writer.Write(exception.ToString());
         }
 
         public Task<Stream?> ExecuteCommandAsync(int code, Stream data) => this.ExecuteCommandAsync(code, data, null);
         public Task<Stream?> ExecuteCommandAsync(AgentCommand command) => this.ExecuteCommandAsync(command, null);
-        public Task<Stream?> ExecuteCommandAsync(int code, Stream data, IClientConnection? connection)
+        public Task<Stream?> ExecuteCommandAsync(int code, Stream data, IClientConnection? connection) => this.ExecuteCommandAsync(code, data, connection, null);
+        /// <summary>
+        /// Runs the command; <paramref name="postData"/> sends what the command posts while it runs (with its id) to the caller.
+        /// </summary>
+        public Task<Stream?> ExecuteCommandAsync(int code, Stream data, IClientConnection? connection, Action<Guid, byte[]>? postData)
         {
             var command = this.GetCommand(code);
 
             try
             {
                 command.DeserializeInternal(data);
+                if (postData != null && command.Id != null)
+                {
+                    var id = command.Id.Value;
+                    command.PostDataInternal = d => postData(id, d);
+                }
             }
             catch (Exception ex) when (ex is not AgentConnectionException)
             {

@@ -10,6 +10,11 @@ namespace Privobex.Agents
         DestinationUnreachable = 5,
         ConnectionDropped = 6,
         UnknownCommand = 7,
-        SerializationError = 8
+        SerializationError = 8,
+        WrongServerType = 9,
+        CouldNotConnect = 10,
+        CredentialMismatch = 11,
+        FeatureDisabled = 12,
+        AgentUpdateFailed = 13
     }
 }

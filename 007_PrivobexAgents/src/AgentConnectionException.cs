@@ -82,6 +82,11 @@ namespace Privobex.Agents
             AgentConnectionError.ConnectionDropped => "The connection was dropped.",
             AgentConnectionError.UnknownCommand => "A command code was received that is not recognized.",
             AgentConnectionError.SerializationError => "A command or command response was not serialized or deserialized correctly.",
+            AgentConnectionError.WrongServerType => "The server is not an agent of the expected kind.",
+            AgentConnectionError.CouldNotConnect => "Could not connect to the agent.",
+            AgentConnectionError.CredentialMismatch => "The agent refused the user name or password.",
+            AgentConnectionError.FeatureDisabled => "The feature is disabled on the agent.",
+            AgentConnectionError.AgentUpdateFailed => "The agent could not be updated.",
             _ => "An unknown error occurred."
         };
     }

@@ -10,6 +10,8 @@ namespace Privobex.Agents
         BuildMaster = 2,
         [EditorBrowsable(EditorBrowsableState.Never)]
         [Obsolete]
-        Hedgehog = 3
+        Hedgehog = 3,
+        /// <summary>Whichever product agent the server hosts (BuildMaster or Otter).</summary>
+        Either = 4
     }
 }

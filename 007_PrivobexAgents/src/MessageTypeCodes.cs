@@ -23,5 +23,24 @@ namespace Privobex.Agents
         public const int GetMetaAgentEnvironmentInfo = 6;
         public const int CreateSession = 7;
         public const int TerminateSession = 8;
+        /// <summary>
+        /// Data that a running command posts to the caller: the command's id, then the data.
+        /// </summary>
+        public const int CommandData = 9;
+        /// <summary>
+        /// Data for a running command (such as a process's input): the command's id, then the data.
+        /// </summary>
+        public const int SubmitData = 10;
+        /// <summary>
+        /// Cancels a running command: the command's id.
+        /// </summary>
+        public const int CancelCommand = 11;
+
+        // the product agent's commands
+        public const int GetAgentEnvironmentInfo = 20;
+        public const int GetHostedAgentStatus = 21;
+        public const int ExecuteProcess = 22;
+        public const int InvokeMethod = 23;
+        public const int FileOperation = 24;
     }
 }

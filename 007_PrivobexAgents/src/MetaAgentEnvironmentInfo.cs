@@ -1,6 +1,6 @@
 namespace Privobex.Agents
 {
-    internal sealed class MetaAgentEnvironmentInfo
+    public sealed class MetaAgentEnvironmentInfo
     {
         public MetaAgentEnvironmentInfo(PrivobexAgentPlatform platform, PrivobexAgentFramework framework)
         {

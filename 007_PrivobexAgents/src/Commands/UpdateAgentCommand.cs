@@ -17,10 +17,12 @@ namespace Privobex.Agents.Commands
         public UpdateFile[]? Assemblies { get; internal set; }
         public UpdateFile[]? Extensions { get; internal set; }
         public string? InstanceId { get; internal set; }
+        /// <summary>The names of extension files to delete from the agent.</summary>
+        public string[]? DeleteExtensions { get; internal set; }
 
         public override Task ExecuteAsync()
         {
-            SlimHostedProcessManager.Instance.InstallAgentUpdate(this);
+            SlimHostedProcessManager.Instance.InstallAgentUpdate(this, this.Connection?.MetaAgentEnvironment?.GetAgentRootPath(this.AgentType));
             return Util.CompletedTask;
         }
 
@@ -45,6 +47,9 @@ namespace Privobex.Agents.Commands
             WriteFiles(writer, this.Assemblies);
             WriteFiles(writer, this.Extensions);
             writer.Write(InstanceId ?? string.Empty);
+            writer.Write(this.DeleteExtensions?.Length ?? 0);
+            foreach (var name in this.DeleteExtensions ?? [])
+                writer.Write(name);
         }
         protected override void Deserialize(Stream stream)
         {
@@ -58,6 +63,12 @@ namespace Privobex.Agents.Commands
                 this.InstanceId = reader.ReadString();
                 if (this.InstanceId == string.Empty)
                     this.InstanceId = null;
+            }
+            if (stream.Position < stream.Length)
+            {
+                this.DeleteExtensions = new string[reader.ReadInt32()];
+                for (int i = 0; i < this.DeleteExtensions.Length; i++)
+                    this.DeleteExtensions[i] = reader.ReadString();
             }
         }
         private static void WriteFiles(BinaryWriter writer, UpdateFile[]? files)

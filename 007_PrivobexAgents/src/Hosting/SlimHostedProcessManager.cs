@@ -22,14 +22,16 @@ namespace Privobex.Agents.Hosting
         public static SlimHostedProcessManager Instance => instance.Value;
 
         /// <summary>
-        /// Writes the update's assemblies to the agent's folder and its extensions to the agent's Extensions folder.
+        /// Writes the update's assemblies to the agent's folder (<paramref name="agentRootPath"/>, or the agent type's folder
+        /// under this program's when null) and its extensions to the agent's Extensions folder, where the extensions it
+        /// names for deletion are deleted.
         /// </summary>
-        public void InstallAgentUpdate(UpdateAgentCommand update)
+        public void InstallAgentUpdate(UpdateAgentCommand update, string? agentRootPath = null)
         {
             if (update == null)
                 throw new ArgumentNullException(nameof(update));
 
-            var agentPath = Path.Combine(this.rootPath, update.AgentType.ToString());
+            var agentPath = agentRootPath ?? Path.Combine(this.rootPath, update.AgentType.ToString());
             if (!string.IsNullOrEmpty(update.InstanceId))
                 agentPath = Path.Combine(agentPath, update.InstanceId);
 
@@ -37,6 +39,12 @@ namespace Privobex.Agents.Hosting
             {
                 WriteFiles(agentPath, update.Assemblies);
                 WriteFiles(Path.Combine(agentPath, "Extensions"), update.Extensions);
+                foreach (var name in update.DeleteExtensions ?? [])
+                {
+                    var path = Path.Combine(agentPath, "Extensions", Path.GetFileName(name));
+                    if (File.Exists(path))
+                        File.Delete(path);
+                }
             }
         }
 
