@@ -18,7 +18,8 @@ namespace Privobex.Agents
             typeof(Commands.Product.GetAgentEnvironmentInfoCommand),
             typeof(Commands.Product.GetHostedAgentStatusCommand),
             typeof(Commands.Product.ExecuteProcessCommand),
-            typeof(Commands.Product.InvokeMethodCommand)
+            typeof(Commands.Product.InvokeMethodCommand),
+            typeof(Commands.Product.ExecuteJobCommand)
         ));
 
         private readonly SortedList<int, Type> commandFactories;

@@ -9,7 +9,7 @@ namespace Privobex.Agents.Commands.Product
     [AgentCommand(MessageTypeCodes.GetAgentEnvironmentInfo)]
     internal sealed class GetAgentEnvironmentInfoCommand : AgentCommand<AgentEnvironmentInfo>
     {
-        public override Task<AgentEnvironmentInfo> GetResponseAsync() => AgentEnvironmentInfo.GetCurrentAsync(Path.GetTempPath());
+        public override Task<AgentEnvironmentInfo> GetResponseAsync() => AgentEnvironmentInfo.GetCurrentAsync(CleanTempDirectoryJob.AgentTempPath);
 
         public override void SerializeResponse(Stream stream, AgentEnvironmentInfo result) => result.Write(new BinaryWriter(stream, System.Text.Encoding.UTF8, true));
         public override AgentEnvironmentInfo DeserializeResponse(Stream stream) => AgentEnvironmentInfo.Read(new BinaryReader(stream, System.Text.Encoding.UTF8, true));

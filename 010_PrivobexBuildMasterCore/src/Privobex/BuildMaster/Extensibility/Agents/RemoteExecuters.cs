@@ -40,17 +40,6 @@ namespace Privobex.BuildMaster.Extensibility.Agents
         public string Data { get; } = data;
     }
 
-    /// <summary>An agent service that runs jobs on the server and returns their results.</summary>
-    public interface IRemoteJobExecuter
-    {
-        Task<object> ExecuteJobAsync(RemoteJob job, CancellationToken cancellationToken = default);
-    }
-
-    /// <summary>Work that is sent to an agent and run there; its result comes back to the caller.</summary>
-    public abstract class RemoteJob
-    {
-    }
-
     /// <summary>An agent service that invokes a method on the server and returns its result.</summary>
     public interface IRemoteMethodExecuter
     {
