@@ -53,11 +53,6 @@ namespace Privobex.Agents
             this.Log(MessageLevel.Information, $"Deleted {deleted} temporary files older than {this.Days} days from {root.FullName}.");
             return Task.FromResult<object?>(deleted);
         }
-
-        public override void Serialize(Stream stream) => stream.WriteInt32(this.Days);
-        public override void Deserialize(Stream stream) => this.Days = stream.ReadInt32();
-        public override void SerializeResponse(Stream stream, object? result) => stream.WriteInt32((int)result!);
-        public override object? DeserializeResponse(Stream stream) => stream.ReadInt32();
     }
 
     public static class RemoteJobExecuterExtensions

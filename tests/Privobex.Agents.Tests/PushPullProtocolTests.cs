@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -43,6 +44,17 @@ namespace Privobex.Agents.Tests
         {
             using (channel)
                 await channel.ProcessMessagesAsync(AgentCommandDispatcher.ProductDispatcher);
+        }
+    }
+
+    public sealed class SumJob : RemoteJob
+    {
+        public int[] Values { get; set; }
+        public string Name { get; set; }
+        public override Task<object> ExecuteAsync(CancellationToken cancellationToken)
+        {
+            this.Log(Privobex.Diagnostics.MessageLevel.Information, "summing " + this.Name);
+            return Task.FromResult<object>(this.Values.Sum());
         }
     }
 
@@ -98,6 +110,22 @@ namespace Privobex.Agents.Tests
             Assert.Equal(AgentType.Otter, unavailable.AgentType);
             var remote = await Assert.ThrowsAsync<RemoteAgentException>(() => connection.ExecuteCommandAsync(new ExecuteProcessCommand { FileName = "/no/such/program" }));
             Assert.Contains("Win32Exception", remote.RemoteTypeName);
+        }
+
+        [Fact]
+        public async Task JobRunsOnAgentWithItsSettingsAndLog()
+        {
+            var (listener, port) = await this.StartAgentAsync();
+            using var _ = listener;
+            using var connection = await PushAgentClientConnection.ConnectAsync(new AgentEndpoint("127.0.0.1", port, this.key), default);
+
+            var job = new SumJob { Values = [1, 2, 3], Name = "three" };
+            var logged = new List<string>();
+            job.MessageLogged += (_, e) => logged.Add(e.Message);
+            var command = new ExecuteJobCommand { Job = job };
+            command.ProcessData = command.OnData;
+            Assert.Equal(6, await connection.ExecuteCommandAsync(command));
+            Assert.Equal(["summing three"], logged);
         }
 
         [Fact]
