@@ -19,7 +19,8 @@ namespace Privobex.Agents
             typeof(Commands.Product.GetHostedAgentStatusCommand),
             typeof(Commands.Product.ExecuteProcessCommand),
             typeof(Commands.Product.InvokeMethodCommand),
-            typeof(Commands.Product.ExecuteJobCommand)
+            typeof(Commands.Product.ExecuteJobCommand),
+            typeof(Commands.Product.FileOperationCommand)
         ));
 
         private readonly SortedList<int, Type> commandFactories;

@@ -4,11 +4,16 @@
 // environment and installed agent, and installs the agent updates that BuildMaster sends (under --root).
 //   push (BuildMaster connects to it):   AgentStandIn --port 46336 [--address 127.0.0.1] [--key <32 or 64 hex>] [--root <dir>]
 //   pull (it dials BuildMaster's listener): AgentStandIn --pull 127.0.0.1:46337 --id <hex unique id> [--root <dir>]
+//   hosted (one command, as BuildMaster runs the agent it uploads over SSH or PowerShell):
+//                                          AgentStandIn --run-command <request file> <response file>
 // In push mode it prints "Listening on <address>:<port>" once it listens; in pull mode "Connected to <host>:<port>"
 // each time the listener accepts it.
 using System.Net;
 using Privobex.Agents;
 using Privobex.Agents.StandIn;
+
+if (args.Length == 3 && args[0] == "--run-command")
+    return await new HostedCommand(new StandInEnvironment(Path.Combine(AppContext.BaseDirectory, "Agents"))).RunAsync(args[1], args[2]);
 
 var options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 for (int i = 0; i + 1 < args.Length; i += 2)
@@ -32,3 +37,5 @@ else
     Console.WriteLine($"Listening on {address}:{port}");
     await listening;
 }
+
+return 0;

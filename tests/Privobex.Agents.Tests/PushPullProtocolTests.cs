@@ -129,6 +129,29 @@ namespace Privobex.Agents.Tests
         }
 
         [Fact]
+        public async Task FileOperationsWorkOnAgentFiles()
+        {
+            var (listener, port) = await this.StartAgentAsync();
+            using var _ = listener;
+            using var connection = await PushAgentClientConnection.ConnectAsync(new AgentEndpoint("127.0.0.1", port, this.key), default);
+            Task<object> Run(FileOperationCommand.FileOperation operation, string path, byte[] data = null) =>
+                connection.ExecuteCommandAsync(new FileOperationCommand { Operation = operation, Path = path, Data = data });
+
+            var dir = Path.Combine(this.root, "files", "sub");
+            await Run(FileOperationCommand.FileOperation.CreateDirectory, dir);
+            await Run(FileOperationCommand.FileOperation.WriteFile, Path.Combine(dir, "a.txt"), [1, 2, 3]);
+            Assert.True((bool)await Run(FileOperationCommand.FileOperation.FileExists, Path.Combine(dir, "a.txt")));
+            Assert.Equal(new byte[] { 1, 2, 3 }, await Run(FileOperationCommand.FileOperation.ReadFileBytes, Path.Combine(dir, "a.txt")));
+            var entries = (List<Privobex.IO.SlimFileSystemInfo>)await Run(FileOperationCommand.FileOperation.List, Path.GetDirectoryName(dir));
+            Assert.IsType<Privobex.IO.SlimDirectoryInfo>(Assert.Single(entries));
+            Assert.Equal(3, ((Privobex.IO.SlimFileInfo)Assert.Single((List<Privobex.IO.SlimFileSystemInfo>)await Run(FileOperationCommand.FileOperation.List, dir))).Size);
+
+            await Run(FileOperationCommand.FileOperation.DeleteDirectory, dir);
+            Assert.False(Directory.Exists(dir));
+            await Assert.ThrowsAsync<RemoteAgentException>(() => Run(FileOperationCommand.FileOperation.ReadFileBytes, Path.Combine(dir, "a.txt")));
+        }
+
+        [Fact]
         public async Task WrongKeyOrNoAgentFailsWithReason()
         {
             var (listener, port) = await this.StartAgentAsync();
