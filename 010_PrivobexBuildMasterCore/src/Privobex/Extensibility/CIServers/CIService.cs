@@ -37,6 +37,12 @@ namespace Privobex.Extensibility.CIServers
     public sealed record CIProjectInfo(string Id, string DisplayName);
 
     /// <summary>
+    /// A build as the CI server lists it: its id, number, scope (branch, build configuration...), page, date (UTC) and
+    /// status text.
+    /// </summary>
+    public sealed record CIBuildInfo(string Id, string Number, string Scope, string Url, DateTime? Date, string Status);
+
+    /// <summary>
     /// Credentials for a CI server (its API URL, a user name and a password or token).
     /// </summary>
     public abstract class CIServiceCredentials : ServiceCredentials
@@ -76,6 +82,10 @@ namespace Privobex.Extensibility.CIServers
         /// The project's scopes (branches, build configurations...) builds are grouped by.
         /// </summary>
         public abstract IAsyncEnumerable<string> GetScopesAsync(ICredentialResolutionContext context, CancellationToken cancellationToken = default);
+        /// <summary>
+        /// The project's recent builds, of all its scopes, that are synced into BuildMaster.
+        /// </summary>
+        public abstract IAsyncEnumerable<CIBuildInfo> GetBuildsAsync(ICredentialResolutionContext context, CancellationToken cancellationToken = default);
         public abstract IAsyncEnumerable<KeyValuePair<string, string>> GetBuildVariablesAsync(string buildId, ICredentialResolutionContext context, CancellationToken cancellationToken = default);
         /// <summary>
         /// The names of the artifacts a build kept.

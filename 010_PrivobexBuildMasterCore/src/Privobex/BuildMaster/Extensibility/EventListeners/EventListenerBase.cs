@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
+using Privobex.BuildMaster.Events;
 
 namespace Privobex.BuildMaster.Extensibility.EventListeners
 {
@@ -13,5 +15,8 @@ namespace Privobex.BuildMaster.Extensibility.EventListeners
 
         /// <summary>The codes of the events the listener runs for.</summary>
         public abstract IEnumerable<string> GetEventTypes();
+
+        /// <summary>Does the listener's work for an occurrence of one of its events.</summary>
+        public abstract Task EventOccurredAsync(BuildMasterEvent e);
     }
 }
