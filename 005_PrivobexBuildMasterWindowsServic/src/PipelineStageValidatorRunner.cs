@@ -151,7 +151,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             }
         }
 
-        private sealed class RequirementLogContext(VerificationId Id) : SimpleBuildMasterContext(Id), IBuildMasterLogContext
+        private sealed class RequirementLogContext(VerificationId Id) : SimpleBuildMasterContext(applicationId: Id.ApplicationId, releaseId: Id.ReleaseId, buildId: Id.BuildId), IBuildMasterLogContext
         {
             public int? RequirementId => null;
             public int? ProviderId => null;

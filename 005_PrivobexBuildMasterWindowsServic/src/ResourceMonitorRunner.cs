@@ -18,6 +18,7 @@ using Privobex.Extensibility.CIServers;
 using Privobex.Extensibility.Git;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.ResourceMonitors;
+using Quartz;
 
 #nullable enable
 

@@ -10,7 +10,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
         public VerificationId(Builds_Extended build, string stageName, int requirementId)
         {
             this.RequirementId = requirementId;
-            this.ApplicationId = build.Application_Id!.Value;
+            this.ApplicationId = build.Application_Id;
             this.BuildId = build.Build_Id;
             this.ReleaseId = build.Release_Id;
             this.ApplicationName = build.Application_Name;

@@ -1,0 +1,299 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using BuildMaster.Core.Tests;
+using Privobex.BuildMaster;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.DataModels;
+using Privobex.BuildMaster.Events;
+using Privobex.BuildMaster.Extensibility;
+using Privobex.BuildMaster.Extensibility.EventListeners;
+using Privobex.BuildMaster.Extensibility.ResourceMonitors;
+using Privobex.BuildMaster.Pipelines;
+using Privobex.BuildMaster.Rafts;
+using Privobex.BuildMaster.Windows.ServiceApplication;
+using Privobex.BuildMaster.ClusterManagement;
+using Privobex.Data;
+using Privobex.Documentation;
+using Privobex.Extensibility.PromotionRequirements;
+using Privobex.Extensibility.RaftRepositories;
+using Privobex.Extensions.Git;
+using Privobex.Serialization;
+using Xunit;
+
+namespace BuildMaster.Tests.Schedulers;
+
+/// <summary>The service's schedulers, each run by a task runner manager against a test database, as the service runs them.</summary>
+[Collection("Database")]
+public sealed class SchedulerRunnerTests : IAsyncLifetime
+{
+    private readonly TestDatabase db = new();
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "bmsched-" + Guid.NewGuid().ToString("N"));
+    private readonly Dispatcher dispatcher = new();
+    private Service service;
+
+    public async Task InitializeAsync()
+    {
+        await this.db.InitializeAsync();
+        await this.db.ApplyAllScriptsAsync();
+        Directory.CreateDirectory(this.folder);
+        ExtensionsManager.SetEnvironmentConfiguration(this.folder, null, null);
+        ApplicationCache.Invalidate();
+        RaftId.InvalidateCache();
+        PipelineCache.InvalidateAll();
+        await this.db.ExecuteAsync(
+            """
+            INSERT INTO "Applications" ("Application_Id", "Application_Name") VALUES (1, 'App');
+            INSERT INTO "Releases" ("Application_Id", "Release_Number", "Release_Sequence", "Pipeline_Name") VALUES (1, '1.0', 1, 'Rel');
+            """);
+    }
+
+    public async Task DisposeAsync()
+    {
+        this.service?.Dispose();
+        await this.db.DisposeAsync();
+        Directory.Delete(this.folder, true);
+    }
+
+    [Fact]
+    public async Task AScheduledDeploymentWaitsForItsApprovalAndRunsOnceItsTimeHasPassed()
+    {
+        WritePipeline(new PipelineStage { Name = "Integration", Gate = { UserApprovals = { new UserApproval { Name = "carol" } } } });
+        var build = await BuildModel.CreateBuildAsync(1, "1.0", null, null, null, null);
+        DB.Promotions_SchedulePromotion(build.BuildId, "Integration", DateTime.UtcNow.AddMinutes(5));
+        var runner = await this.StartAsync(new ScheduledPromotionRunner());
+
+        await this.RunAsync(runner);
+        DB.Promotions_SchedulePromotion(build.BuildId, "Integration", DateTime.UtcNow.AddSeconds(-1), null, """<Variables><Variable Name="Env" Value="Prod" /></Variables>""");
+        await this.RunAsync(runner);
+        Assert.Empty(new BuildModel(build.BuildId).BuildPromotions);
+        Assert.Single(await DB.Promotions_GetScheduledAsync(DateTime.UtcNow));
+
+        DB.Promotions_AddApproval(build.BuildId, "Integration", 0, "MW", "carol", "Approval from carol", null);
+        await this.RunAsync(runner);
+        var execution = Assert.Single(new BuildModel(build.BuildId).StageExecutions);
+        Assert.Contains("Prod", Assert.Single(new BuildModel(build.BuildId).BuildPromotions).Variables_Xml);
+        Assert.Empty(await DB.Promotions_GetScheduledAsync(DateTime.UtcNow));
+        Assert.Equal(execution.Promotion_Id, Assert.Single(new BuildModel(build.BuildId).BuildPromotions).Promotion_Id);
+        await Until(() => this.dispatcher.Runs.Contains(null));
+    }
+
+    [Fact]
+    public async Task TheStageValidatorRecordsEachAutomaticRequirement()
+    {
+        WritePipeline(new PipelineStage { Name = "Integration", Gate = { UserApprovals = { new UserApproval { Name = "carol" } }, AutomaticApprovals = { new Requirement { Pass = true }, new Requirement { Pass = false } } } });
+        var build = await BuildModel.CreateBuildAsync(1, "1.0", null, null, null, null);
+        var runner = await this.StartAsync(new PipelineStageValidatorRunner());
+
+        await this.RunAsync(runner, build.BuildId);
+        var statuses = await Until(async () => await this.db.ScalarAsync(
+            $"""SELECT string_agg("Requirement_Id" || ':' || "Met_Indicator" || ':' || "Status_Text", ',' ORDER BY "Requirement_Id") FROM "BuildPromotionRequirementStatuses" WHERE "Build_Id" = {build.BuildId}""") as string,
+            s => s?.Count(c => c == ',') == 1);
+        Assert.Equal("1:Y:passed,2:N:failed", statuses);
+    }
+
+    [Fact]
+    public async Task ACommitToAWatchedRepositoryCreatesAndDeploysABuild()
+    {
+        WritePipeline(new PipelineStage { Name = "Integration" });
+        using var git = new GitServer(this.folder);
+        git.Commit("first");
+        int resourceId = DB.SecureResources_CreateOrUpdateSecureResource("repo", null, 1, "R", new GenericGitRepository { RepositoryUrl = git.Url }.SerializeToPersistedObjectXml()).Value;
+        await DB.ResourceMonitors_CreateOrUpdateResourceMonitorAsync(new GitRepositoryMonitor().SerializeToPersistedObjectXml(),
+            new ResourceMonitorTrigger { TriggerAction = TriggerAction.DoBuildWithPipeline, PipelineFilter = "Rel" }.SerializeToPersistedObjectXml(), 1, resourceId, YNIndicator.No, null);
+        var runner = await this.StartAsync(new ResourceMonitorRunner());
+
+        await this.RunAsync(runner);
+        Assert.Empty(DB.Builds_GetBuilds(1));
+        await this.RunAsync(runner);
+        Assert.Empty(DB.Builds_GetBuilds(1));
+
+        var commit = git.Commit("second");
+        await this.RunAsync(runner);
+        var build = new BuildModel(Assert.Single(DB.Builds_GetBuilds(1)));
+        Assert.Equal(("Rel", "repo", "main", commit), (build.Build.Pipeline_Name, build.Build.GitRepository_Name, build.Build.GitBranch_Name, Convert.ToHexStringLower(build.Build.GitCommit_Hash)));
+        var execution = Assert.Single(build.StageExecutions);
+        await Until(() => this.dispatcher.Runs.Contains(execution.Execution_Id));
+    }
+
+    [Fact]
+    public async Task AScheduledJobRunsItsScriptWhenItsCronTimeComes()
+    {
+        int monitorId = (await DB.ResourceMonitors_CreateOrUpdateResourceMonitorAsync(new ScheduledJobMonitor { CronExpression = "0/2 * * * * ?" }.SerializeToPersistedObjectXml(),
+            new ResourceMonitorTrigger { TriggerAction = TriggerAction.DoCustomScript, ScriptName = "nightly" }.SerializeToPersistedObjectXml(), 1, null, YNIndicator.No, null)).Value;
+        var runner = await this.StartAsync(new ResourceMonitorRunner());
+
+        var asked = DateTime.UtcNow;
+        await this.RunAsync(runner);
+        var executionId = await Until(async () => await this.db.ScalarAsync($"""SELECT MAX("Execution_Id") FROM "BuildTriggerExecutions" WHERE "ResourceMonitor_Id" = {monitorId} AND "Plan_Name" = 'nightly'""") as int?, id => id != null);
+        Assert.InRange((DateTime)await this.db.ScalarAsync($"""SELECT "CreatedOn_Date" FROM "Executions" WHERE "Execution_Id" = {executionId}"""), asked.AddSeconds(-1), asked.AddSeconds(4));
+        await Until(() => this.dispatcher.Runs.Contains(executionId));
+    }
+
+    [Fact]
+    public async Task AnEventRaisedByADeploymentRunsItsListenersWithTheirVariablesExpanded()
+    {
+        WritePipeline(new PipelineStage { Name = "Integration" });
+        DB.Variables_CreateOrUpdateVariable("Target", "S", Encoding.UTF8.GetBytes("prod"), Application_Id: 1);
+        DB.EventListeners_CreateOrUpdateEventListener("Heard", new Listener { Note = "to $Target" }.SerializeToPersistedObjectXml(), "alice", true, "DeploymentEnded", "", "", "", "|||", null);
+        DB.EventListeners_CreateOrUpdateEventListener("Elsewhere", new Listener { Note = "other stage" }.SerializeToPersistedObjectXml(), "bob", true, "DeploymentEnded", "", "", "Production", "|||", null);
+        var build = await BuildModel.CreateBuildAsync(1, "1.0", null, null, null, null);
+        var executionId = await build.DeployBuildAsync(await build.PromoteBuildAsync("Integration"));
+        var runner = await this.StartAsync(new EventListenerRunner());
+        await this.RunAsync(runner);
+
+        await DB.Executions_BeginExecutionAsync(executionId);
+        DB.Executions_CompleteExecution(executionId, "S");
+        Listener.Heard.Clear();
+        await this.RunAsync(runner);
+        Assert.Equal([("DeploymentEnded", "Integration", "to prod")], Listener.Heard);
+        await this.RunAsync(runner);
+        Assert.Single(Listener.Heard);
+    }
+
+    private static void WritePipeline(PipelineStage stage) => RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Rel", new Pipeline { Stages = { stage } }.ToJson());
+
+    private async Task<TaskRunner> StartAsync(TaskRunner runner)
+    {
+        this.service = new Service(runner, this.dispatcher);
+        await BuildMasterServiceMessengerServer.InitializeAndStartServiceMessengerAsync(this.service);
+        this.service.Start();
+        return runner;
+    }
+
+    /// <summary>Asks the runner to run now, as the service does, and waits until that run is over.</summary>
+    private async Task RunAsync(TaskRunner runner, object arguments = null)
+    {
+        var asked = DateTimeOffset.Now;
+        await this.service.RunOnceAsync(runner.Name, arguments);
+        await Until(() => runner.LastRunTime >= asked && runner.NextRunTime != null);
+    }
+
+    private static Task Until(Func<bool> done) => Until(() => Task.FromResult(done()), d => d);
+
+    private static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> done)
+    {
+        var watch = Stopwatch.StartNew();
+        while (true)
+        {
+            var value = await read();
+            if (done(value) || watch.Elapsed > TimeSpan.FromSeconds(30))
+                return done(value) ? value : throw new TimeoutException("Gave up waiting; last seen: " + value);
+            await Task.Delay(100);
+        }
+    }
+
+    private sealed class Service(params TaskRunner[] runners) : TaskRunnerManager(runners);
+
+    /// <summary>Takes the execution dispatcher's place: notes what it is asked to run.</summary>
+    [DisplayName("Execution Dispatcher")]
+    private sealed class Dispatcher : TaskRunner
+    {
+        public readonly ConcurrentBag<object> Runs = [];
+        public override TimeSpan TimedInterval => TimeSpan.FromHours(1);
+        public override TimeSpan StartupDelay => TimeSpan.FromHours(1);
+
+        protected override Task RunAsync(object arguments, CancellationToken cancellationToken)
+        {
+            this.Runs.Add(arguments);
+            return Task.CompletedTask;
+        }
+    }
+
+    public sealed class Requirement : PromotionRequirement
+    {
+        public bool Pass { get; set; }
+        public override RichDescription GetDescription() => new("test requirement");
+        public override Task<PromotionRequirementStatus> GetStatusAsync(PromotionContext context)
+            => Task.FromResult(new PromotionRequirementStatus(this.Pass ? PromotionRequirementState.Met : PromotionRequirementState.Unsatisfied, new(this.Pass ? "passed" : "failed")));
+    }
+
+    public sealed class Listener : EventListenerBase
+    {
+        public static readonly ConcurrentQueue<(string, string, string)> Heard = new();
+        [Persistent]
+        public string Note { get; set; }
+        public override IEnumerable<string> GetEventTypes() => ["DeploymentEnded"];
+        public override Task EventOccurredAsync(BuildMasterEvent e)
+        {
+            Heard.Enqueue((e.EventCode, e.GetDetail("PipelineStage_Name"), this.Note));
+            return Task.CompletedTask;
+        }
+    }
+
+    /// <summary>A bare repository on disk, served over git's smart HTTP protocol on 127.0.0.1 (ref advertisement only).</summary>
+    private sealed class GitServer : IDisposable
+    {
+        private readonly HttpListener listener = new();
+        private readonly string bare, work;
+
+        public GitServer(string folder)
+        {
+            this.bare = Path.Combine(folder, "repo.git");
+            this.work = Path.Combine(folder, "work");
+            Git(folder, "init", "--bare", "-b", "main", this.bare);
+            Git(folder, "init", "-b", "main", this.work);
+            int port = FreePort();
+            this.Url = $"http://127.0.0.1:{port}/repo.git";
+            this.listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            this.listener.Start();
+            _ = this.ServeAsync();
+        }
+
+        public string Url { get; }
+
+        /// <summary>Commits a file in a clone and pushes it to the bare repository; gives the new commit's hash.</summary>
+        public string Commit(string text)
+        {
+            File.WriteAllText(Path.Combine(this.work, "file.txt"), text);
+            Git(this.work, "add", "file.txt");
+            Git(this.work, "-c", "user.name=t", "-c", "user.email=t@example", "commit", "-m", text);
+            Git(this.work, "push", this.bare, "main");
+            return Git(this.work, "rev-parse", "HEAD").Trim();
+        }
+
+        private async Task ServeAsync()
+        {
+            while (this.listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await this.listener.GetContextAsync(); }
+                catch (Exception) { return; }
+                var refs = Encoding.UTF8.GetBytes("001e# service=git-upload-pack\n0000" + Git(this.bare, "upload-pack", "--stateless-rpc", "--advertise-refs", this.bare));
+                context.Response.ContentType = "application/x-git-upload-pack-advertisement";
+                await context.Response.OutputStream.WriteAsync(refs);
+                context.Response.Close();
+            }
+        }
+
+        private static string Git(string directory, params string[] args)
+        {
+            var info = new ProcessStartInfo("git") { WorkingDirectory = directory, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var a in args)
+                info.ArgumentList.Add(a);
+            using var process = Process.Start(info);
+            var output = process.StandardOutput.ReadToEnd();
+            var error = process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            return process.ExitCode == 0 ? output : throw new InvalidOperationException("git " + string.Join(' ', args) + ": " + error);
+        }
+
+        private static int FreePort()
+        {
+            using var socket = new TcpListener(IPAddress.Loopback, 0);
+            socket.Start();
+            return ((IPEndPoint)socket.LocalEndpoint).Port;
+        }
+
+        public void Dispose() => this.listener.Close();
+    }
+}
