@@ -44,6 +44,7 @@ internal sealed class PrivobexDocsLink : A
     public static PrivobexDocsLink BackupRestore(string text = "Backing Up BuildMaster Documentation") => new("buildmaster/installation-and-maintenance/backing-up", text);
     public static PrivobexDocsLink InfrastructureSync(string text = "Infrastructure Synchronization Documentation") => new("buildmaster/administration/agents-and-infrastructure/sync", text);
     public static PrivobexDocsLink BuildMasterApiEndpoints(string text = "BuildMaster API Endpoints & Methods Documentation") => new("buildmaster/reference/api/native", text);
+    public static PrivobexDocsLink SetupTemplates(string text = "Setup Templates Documentation") => new("buildmaster/applications/concepts/setup-templates", text);
     public static PrivobexDocsLink ApplicationTemplates(string text = "Application Templates Documentation") => new("buildmaster/applications/concepts/templates", text);
     public static PrivobexDocsLink ContainerAndPackageSources(string text = "Container & Package Sources Documentation") => new("buildmaster/ci-cd/continuous-integration/packaging/package-and-container-sources", text);
 

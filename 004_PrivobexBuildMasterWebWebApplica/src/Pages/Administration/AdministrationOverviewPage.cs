@@ -63,8 +63,8 @@ internal sealed partial class AdministrationOverviewPage : BuildMasterSimplePage
                             new AdminBlockLink("Application Groups", Applications.GroupsOverviewPage.BuildUrl(), BuildMasterSecuredTask.Admin_ManageSecurity),
                             new AdminBlockLink(
                                 BuildMasterSecuredTask.Applications_ManageApplication,
-                                ("Deactivate", Applications.PurgeApplicationPage.BuildUrl(purgeDependentObjects: true), true),
-                                ("Purge", Applications.PurgeApplicationPage.BuildUrl(purgeDependentObjects: false), true)
+                                ("Deactivate", Applications.PurgeApplicationPage.BuildUrl(deactivate: true), true),
+                                ("Purge", Applications.PurgeApplicationPage.BuildUrl(deactivate: false), true)
                             ),
                             new AdminBlockLink(
                                 BuildMasterSecuredTask.Admin_ManageSecurity,
@@ -350,6 +350,18 @@ internal sealed partial class AdministrationOverviewPage : BuildMasterSimplePage
         // The stylesheet path is built from this source file's name. Renaming the file without
         // updating this path would drop the page styles.
         this.IncludeClientResource(new StylesheetResource("/pages/administration/administrationoverviewpage.cs.css"));
+    }
+
+    /// <summary>
+    /// A titled block of links, drawn as the notifications block is.
+    /// </summary>
+    private sealed class AdminBlock : Div
+    {
+        public AdminBlock(string title, params AdminBlockLink[] links)
+        {
+            this.Classes.Add("admin-block");
+            this.Controls.AddRange(new H2(title), new Ul(links));
+        }
     }
 
     /// <summary>

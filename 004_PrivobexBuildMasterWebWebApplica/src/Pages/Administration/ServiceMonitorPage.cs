@@ -35,7 +35,7 @@ internal sealed class ServiceMonitorPage : BuildMasterSimplePage
 
         // This stays null unless high-availability mode is on and a node is both live and primary.
         // The cluster notice below is hidden whenever it is null.
-        ClusterNodes primaryNode = null;
+        ClusterNodes_Extended primaryNode = null;
         if (BuildMasterConfig.Service.HighAvailabilityMode)
             primaryNode = DB.ClusterNodes_GetNodes("S").FirstOrDefault(n => n.Live_Indicator && n.Primary_Indicator);
 

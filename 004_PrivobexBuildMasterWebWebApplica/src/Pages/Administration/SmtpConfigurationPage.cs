@@ -91,7 +91,7 @@ internal sealed class SmtpConfigurationPage : BuildMasterSimplePage
             // The cache is invalidated after all fields are written, so later reads pick up the
             // new SMTP settings together.
             BuildMasterConfig.InvalidateCache();
-            this.CloseModalWindow(savePerformed: false);
+            this.CloseModalWindow(refreshParent: false);
         };
 
         this.MainContent.Add(

@@ -40,7 +40,7 @@ internal sealed class UpdatesPage : BuildMasterSimplePage
                         // The selected value is stored as-is, with no validation step before
                         // saving. No cache is invalidated here, unlike on the SMTP page.
                         BuildMasterConfig.Updates.CheckPolicy = ddlPolicy.SelectedValue;
-                        this.CloseModalWindow(savePerformed: true);
+                        this.CloseModalWindow(refreshParent: true);
                     }
                 ),
                 new CloseModalButtonLink()

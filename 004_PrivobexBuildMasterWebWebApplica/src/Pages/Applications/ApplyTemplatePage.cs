@@ -143,10 +143,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                     new SlimFormField("Template:", ddlPackages),
                     overrides,
                     new LeftAlignedButtonContainer(
-                            new ButtonLinks.ButtonLink(BuildUrl(this.ApplicationId, this.PackageSourceId, true), "Advanced...") { Class = "button", Visible = !(this.ShowAdvanced ?? false) }
+                            new ButtonLink(BuildUrl(this.ApplicationId, this.PackageSourceId, true), "Advanced...") { Class = "button", Visible = !(this.ShowAdvanced ?? false) }
                     ),
                     new ActionButtonContainer(
-                        new ButtonLinks.PostBackButtonLink
+                        new PostBackButtonLink
                         {
                             InnerText = "Apply Template",
                             ClickAsync = async () =>

@@ -92,7 +92,7 @@ namespace Privobex.UPack
     /// <summary>
     /// A package's group (which may hold slashes, or be empty) and name.
     /// </summary>
-    public sealed class UniversalPackageId : IEquatable<UniversalPackageId>
+    public sealed class UniversalPackageId : IEquatable<UniversalPackageId>, IComparable<UniversalPackageId>
     {
         public UniversalPackageId(string group, string name)
         {
@@ -116,6 +116,17 @@ namespace Privobex.UPack
         public bool Equals(UniversalPackageId other) => other is not null && string.Equals(this.Group, other.Group, StringComparison.OrdinalIgnoreCase) && string.Equals(this.Name, other.Name, StringComparison.OrdinalIgnoreCase);
         public override bool Equals(object obj) => this.Equals(obj as UniversalPackageId);
         public override int GetHashCode() => HashCode.Combine(this.Group.ToUpperInvariant(), this.Name.ToUpperInvariant());
+
+        /// <summary>
+        /// Orders by group, then name, ignoring case (as feeds list packages).
+        /// </summary>
+        public int CompareTo(UniversalPackageId other)
+        {
+            if (other is null)
+                return 1;
+            int diff = StringComparer.OrdinalIgnoreCase.Compare(this.Group, other.Group);
+            return diff != 0 ? diff : StringComparer.OrdinalIgnoreCase.Compare(this.Name, other.Name);
+        }
 
         public override string ToString() => this.Group.Length == 0 ? this.Name : this.Group + "/" + this.Name;
     }

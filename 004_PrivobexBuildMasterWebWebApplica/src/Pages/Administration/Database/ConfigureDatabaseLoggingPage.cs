@@ -49,7 +49,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Database
                                 // Only the setting changes; the message on the collector view says
                                 // no database restart is needed once the collector is on.
                                 DatabaseMan.ConfigurePostgresLogging(false);
-                                this.CloseModalWindow(refreshParentPage: true);
+                                this.CloseModalWindow(refreshParent: true);
                             }
                         ),
                         new ButtonLink(
@@ -84,7 +84,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Database
                             () =>
                             {
                                 DatabaseMan.ConfigurePostgresLogging(true);
-                                this.CloseModalWindow(refreshParentPage: true);
+                                this.CloseModalWindow(refreshParent: true);
                             }
                         )
                         {

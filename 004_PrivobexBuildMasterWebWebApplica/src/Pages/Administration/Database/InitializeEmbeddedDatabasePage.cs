@@ -99,7 +99,7 @@ internal sealed class InitializeEmbeddedDatabasePage : BuildMasterSimplePage
                 new CuteInfoBox(
                     "Let's Initialize the PostgreSQL Backend",
                     new SimplePageControl("Clicking the Initialize button below will launch the embedded database engine process (PostgreSQL), connect to it, and then create an empty database file. Once complete, you'll be able to migrate data."),
-                    imgName: "migrate-sql.svg"
+                    imageName: "migrate-sql.svg"
                 ),
                 new ActionButtonContainer(
                     new PostBackButtonLink(
@@ -187,7 +187,7 @@ internal sealed class InitializeEmbeddedDatabasePage : BuildMasterSimplePage
             // the hidden error controls.
             switch (await EmbeddedDatabaseMan.GetDatabaseStatusAsync())
             {
-                case EmbeddedDatabaseStatus.Online:
+                case EmbeddedDatabaseStatus.Running:
                     this.MainContent.Add(
                         InfoBox.Success("Embedded database is online."),
                         new ActionButtonContainer(

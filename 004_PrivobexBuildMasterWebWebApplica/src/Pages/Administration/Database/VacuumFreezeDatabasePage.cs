@@ -22,7 +22,7 @@ internal sealed class VacuumFreezeDatabasePage : BuildMasterSimplePage
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<VacuumFreezeDatabasePage>();
     protected override async Task CreateChildControlsAsync()
     {
-        var stats = await DatabaseManager.GetDatabaseInfoAsync(this.Context.CancellationToken);
+        var stats = await GetDatabaseInfoAsync(this.Context.CancellationToken);
         // A null stats result gives an age of 0, so the page then shows the "normal" note rather
         // than failing.
         var age = stats?.TransactionIdAge ?? 0;
@@ -44,7 +44,7 @@ internal sealed class VacuumFreezeDatabasePage : BuildMasterSimplePage
                 {
                     // No cancellation token is passed here, unlike the stats query, so this call
                     // is not tied to the request's cancellation.
-                    await DatabaseManager.VacuumFreezeAsync();
+                    await VacuumFreezeAsync();
                     // This is reached only after the vacuum completes; if it throws, the modal is
                     // not closed.
                     this.CloseModalWindow(true);

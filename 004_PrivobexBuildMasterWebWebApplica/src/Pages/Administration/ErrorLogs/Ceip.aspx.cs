@@ -30,7 +30,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ErrorLogs
             // and 1 line up with an entry in the list.
             ddlCeip.SelectedValue = BuildMasterConfig.Diagnostics.CeipEnabled.ToString();
 
-            var btnSave = new ButtonLinks.PostBackButtonLink(
+            var btnSave = new Privobex.Web.Controls.ButtonLinks.PostBackButtonLink(
                 "Save CEIP Enrollment Setting", 
                 () => {
                     // The list offers only "0", "-1" and "1", so the selected value always parses
@@ -53,7 +53,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ErrorLogs
                 new SimpleAdministrationBanner("Customer Experience & Improvement"),
                 new ContentContainer(
                     new UnderlinedTabs(
-                        new Tab("Log Messages", ErrorLogPage.BuildUrl(), false),
+                        new Tab("Log Messages", DiagnosticCenterPage.BuildUrl(), false),
                         new Tab("Customer Experience & Improvement", CeipPage.BuildUrl(), true)
                     ),
                     CreateInfoBox(),

@@ -46,7 +46,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ErrorLogs
                                 // Runs the service heartbeat job right away so the change takes
                                 // effect before the next scheduled heartbeat.
                                 BuildMasterServiceMessenger.RunExecuter("Service Heartbeat");
-                                this.CloseModalWindow(refreshParentPage: true);
+                                this.CloseModalWindow(refreshParent: true);
                             })
                         { 
                             // Red colouring marks disabling as the action this view offers.
@@ -86,7 +86,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ErrorLogs
                                 // The heartbeat tells the service process to pick up the new
                                 // expiry as well.
                                 BuildMasterServiceMessenger.RunExecuter("Service Heartbeat");
-                                this.CloseModalWindow(refreshParentPage: true);
+                                this.CloseModalWindow(refreshParent: true);
                             }
                         ),
                         new CloseModalButtonLink()

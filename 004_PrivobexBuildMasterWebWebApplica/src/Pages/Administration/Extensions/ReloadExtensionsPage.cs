@@ -43,7 +43,7 @@ internal sealed class ReloadExtensionsPage : BuildMasterSimplePage
 
                         // Refreshing the opener lets the page behind the dialog show the reloaded
                         // extension list.
-                        this.CloseModalWindow(refreshOpener: true);
+                        this.CloseModalWindow(refreshParent: true);
                     }
                 ), new CloseModalButtonLink()
             )

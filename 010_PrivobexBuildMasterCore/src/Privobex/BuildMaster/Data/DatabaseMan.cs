@@ -80,6 +80,16 @@ public static class DatabaseMan
     }
 
     /// <summary>
+    /// VACUUM FREEZE of the whole database, which resets the transaction id age.
+    /// </summary>
+    public static async Task VacuumFreezeAsync(CancellationToken cancellationToken = default)
+    {
+        await using var conn = await OpenAsync(cancellationToken);
+        await using var cmd = new NpgsqlCommand("VACUUM (FREEZE)", conn) { CommandTimeout = 0 };
+        await cmd.ExecuteNonQueryAsync(cancellationToken);
+    }
+
+    /// <summary>
     /// The age of the oldest unfrozen transaction id and the statistics of each table; null when
     /// the database is not PostgreSQL or cannot be read.
     /// </summary>
@@ -129,7 +139,7 @@ public static class DatabaseMan
         return (string)cmd.ExecuteScalar();
     }
 
-    private static async Task<NpgsqlConnection> OpenAsync(CancellationToken cancellationToken)
+    internal static async Task<NpgsqlConnection> OpenAsync(CancellationToken cancellationToken)
     {
         if (string.IsNullOrEmpty(SharedConfig.PostgresConnectionString))
             throw new InvalidOperationException("No PostgreSQL connection string is configured.");

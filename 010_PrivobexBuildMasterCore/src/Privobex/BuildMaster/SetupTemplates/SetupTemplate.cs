@@ -46,6 +46,33 @@ namespace Privobex.BuildMaster.SetupTemplates
             return template;
         }
 
+        /// <summary>
+        /// The template as JSON that <see cref="CreateFromJson"/> reads back: each setting with its kind in "type".
+        /// </summary>
+        public string ToJson()
+        {
+            var settings = this.Settings;
+            this.Settings = null;
+            JObject obj;
+            try
+            {
+                obj = JObject.FromObject(this);
+            }
+            finally
+            {
+                this.Settings = settings;
+            }
+
+            obj.Remove("Settings");
+            obj["Settings"] = new JArray((settings ?? []).Select(s =>
+            {
+                var setting = JObject.FromObject(s);
+                setting.AddFirst(new JProperty("type", s.GetType().Name[..^"Setting".Length]));
+                return setting;
+            }));
+            return obj.ToString(Formatting.Indented);
+        }
+
         private static SetupTemplateSetting ToSetting(JObject obj)
         {
             var kind = obj.GetValue("type", StringComparison.OrdinalIgnoreCase)?.ToString();

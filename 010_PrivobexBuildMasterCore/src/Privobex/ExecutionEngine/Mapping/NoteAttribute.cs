@@ -9,4 +9,8 @@ namespace Privobex.ExecutionEngine.Mapping;
 public sealed class NoteAttribute(string text) : Attribute
 {
     public string Text { get; } = text;
+    /// <summary>
+    /// What the note is headed with in the reference; "Note" when none is given.
+    /// </summary>
+    public string Heading { get; set; }
 }

@@ -135,6 +135,34 @@ namespace Privobex.UPack.Net
         }
 
         /// <summary>
+        /// The newest version of each package whose group or name holds the term (every package for an empty term),
+        /// in name order: over http GET search?term=, or from a local folder's metadata.
+        /// </summary>
+        public async Task<IReadOnlyList<RemoteUniversalPackageVersion>> SearchPackagesAsync(string term, CancellationToken cancellationToken = default)
+        {
+            IEnumerable<RemoteUniversalPackageVersion> versions;
+            if (this.endpoint.Uri != null)
+            {
+                using var client = this.transport.CreateHttpClient(this.endpoint.Uri);
+                using var response = await client.GetAsync(new Uri(this.endpoint.Uri, "search?term=" + Uri.EscapeDataString(term ?? string.Empty)), cancellationToken).ConfigureAwait(false);
+                response.EnsureSuccessStatusCode();
+                var array = JsonNode.Parse(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false)) as JsonArray ?? [];
+                versions = array.OfType<JsonObject>().Select(RemoteUniversalPackageVersion.TryRead).Where(v => v != null);
+            }
+            else
+            {
+                versions = this.ReadLocalVersions(cancellationToken)
+                    .Where(v => string.IsNullOrEmpty(term) || v.FullName.ToString().Contains(term, StringComparison.OrdinalIgnoreCase));
+            }
+
+            return versions
+                .GroupBy(v => v.FullName)
+                .Select(g => g.MaxBy(v => v.Version))
+                .OrderBy(v => v.FullName)
+                .ToList();
+        }
+
+        /// <summary>
         /// Every package version of the feed, in the feed's order.
         /// </summary>
         public async IAsyncEnumerable<RemoteUniversalPackageVersion> EnumeratePackageVersionsAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
