@@ -85,7 +85,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
         /// </summary>
         private static int? GetApplicationId()
         {
-            var request = HttpContext.Current.Request;
+            var request = Privobex.Web.AhHttpContext.Current.Request;
             var match = ApplicationIdRegex.Match(request.Url.AbsolutePath);
             if (match.Success)
                 return int.Parse(match.Groups[1].Value);

@@ -115,8 +115,8 @@ internal sealed class ApplicationAddPrivilegePage : BuildMasterSimplePage, IAppl
                 // "U" and "G" expand to the names picked in the matching box. Any other value is
                 // itself the name of a built-in principal, so the result is a one-element array.
                 var principals = AH.Switch<string, string[]>(ddlUserGroup.SelectedValue)
-                    .Case("U", ddlUser.SelectedValues)
-                    .Case("G", ddlGroup.SelectedValues)
+                    .Case("U", ddlUser.SelectedValues.ToArray())
+                    .Case("G", ddlGroup.SelectedValues.ToArray())
                     .Default(new[] { ddlUserGroup.SelectedValue })
                     .End();
 

@@ -66,7 +66,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                         application.Application_Name,
                         txtDescription.Value.NullIf(""),
                         ddlApplicationGroup.GetOrCreateApplicationGroup(db),
-                        configuration: Persistence.SerializeToPersistedObjectXml(application.ApplicationConfiguration));
+                        configuration_Xml: Persistence.SerializeToPersistedObjectXml(application.ApplicationConfiguration));
 
                     db.CommitTransaction();
 

@@ -62,7 +62,7 @@ internal sealed class GitSettingsPage : BuildMasterSimplePage, IApplicationHandl
             new SlimFormField(
                 "Options:",
                 BuildMasterConfig.Web.UseNewGitBackend
-                ? new InfoBlock((InfoBlockType)MessageClass.Information, "Use new git library is forced at the system level")
+                ? new InfoBlock(InfoBlockType.Information, "Use new git library is forced at the system level")
                 {
                     Solid = false,
                     Title = "Configured at system-level"

@@ -33,7 +33,7 @@ internal sealed class PromptedVariableInfoPage : BuildMasterSimplePage, IApplica
     {
         // Only pipelines of the common scripts item type are handled; any other item closes the
         // modal before a title or buttons are added.
-        if (this.ItemId.ItemType == Extensibility.RaftRepositories.RaftItemType.CommonScriptsPipeline)
+        if (this.ItemId.ItemType == Privobex.Extensibility.RaftRepositories.RaftItemType.CommonScriptsPipeline)
         {
             var result = PipelineCache.GetPipeline(this.ItemId);
             // A missing pipeline, blank name or no matching template variable all yield null here,

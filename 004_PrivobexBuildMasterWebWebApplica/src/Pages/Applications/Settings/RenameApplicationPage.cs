@@ -56,7 +56,7 @@ internal sealed class RenameApplicationPage : BuildMasterSimplePage, ISecuredByA
                    txtApplicationName.Value,
                    application.Application_Description,
                    application.ApplicationGroup_Id,
-                   ApplicationConfiguration_Xml: application.ApplicationConfiguration_Xml
+                   configuration_Xml: application.ApplicationConfiguration_Xml
                );
 
                // Both caches are cleared after the save so later reads of the application and user

@@ -13,15 +13,15 @@ partial class DB
         string createdByUserName = null, DateTime? createdDate = null, string modifiedByUserName = null, DateTime? modifiedDate = null,
         string applicationDescription = null, string taskConfigurationXml = null, string raftName = null, string notes = null)
         => Context.Default.Applications_CreateApplicationAsync(applicationName, releaseNumberSchemeName, buildNumberSchemeName, applicationGroupId, createdByUserName, createdDate, modifiedByUserName, modifiedDate, applicationDescription, taskConfigurationXml, raftName, notes);
-    public static void Applications_EditApplication(int ApplicationId, string ApplicationName, string ApplicationDescription, int? ApplicationGroupId,
+    public static void Applications_EditApplication(int? ApplicationId, string ApplicationName, string ApplicationDescription, int? ApplicationGroupId,
         string releaseNumberSchemeName = null, string buildNumberSchemeName = null, string configuration_Xml = null, string raftName = null)
         => Context.Default.Applications_EditApplication(ApplicationId, ApplicationName, ApplicationDescription, ApplicationGroupId, releaseNumberSchemeName, buildNumberSchemeName, configuration_Xml, raftName);
-    public static Task Applications_EditApplicationAsync(int ApplicationId, string ApplicationName, string ApplicationDescription, int? ApplicationGroupId,
+    public static Task Applications_EditApplicationAsync(int? ApplicationId, string ApplicationName, string ApplicationDescription, int? ApplicationGroupId,
         string releaseNumberSchemeName = null, string buildNumberSchemeName = null, string configuration_Xml = null, string raftName = null)
         => Context.Default.Applications_EditApplicationAsync(ApplicationId, ApplicationName, ApplicationDescription, ApplicationGroupId, releaseNumberSchemeName, buildNumberSchemeName, configuration_Xml, raftName);
-    public static void Applications_DeactivateApplication(int applicationId) => Context.Default.Applications_DeactivateApplication(applicationId);
-    public static void Applications_ReactivateApplication(int applicationId) => Context.Default.Applications_ReactivateApplication(applicationId);
-    public static Task Applications_ReactivateApplicationAsync(int applicationId) => Context.Default.Applications_ReactivateApplicationAsync(applicationId);
+    public static void Applications_DeactivateApplication(int? applicationId) => Context.Default.Applications_DeactivateApplication(applicationId);
+    public static void Applications_ReactivateApplication(int? applicationId) => Context.Default.Applications_ReactivateApplication(applicationId);
+    public static Task Applications_ReactivateApplicationAsync(int? applicationId) => Context.Default.Applications_ReactivateApplicationAsync(applicationId);
     public static void Applications_PurgeApplicationData(int applicationId) => Context.Default.Applications_PurgeApplicationData(applicationId);
 
     public static Applications_Extended Applications_GetApplication(int? applicationId = null, string newName = null) => Context.Default.Applications_GetApplication(applicationId, newName);
@@ -46,29 +46,29 @@ partial class DB
     partial class Context
     {
         /// <summary>
-        /// Creates an application and returns its id; a duplicate name is refused. Who created or
-        /// changed it and when are not kept: the table holds neither.
+        /// Creates an application and returns its id; a duplicate name is refused. The user and date
+        /// given (modified, else created) are kept as who last changed it and when.
         /// </summary>
         public int? Applications_CreateApplication(string applicationName, string releaseNumberSchemeName, string buildNumberSchemeName, int? applicationGroupId = null,
             string createdByUserName = null, DateTime? createdDate = null, string modifiedByUserName = null, DateTime? modifiedDate = null,
             string applicationDescription = null, string taskConfigurationXml = null, string raftName = null, string notes = null)
-            => this.Scalar<int?>("Applications_CreateApplication", applicationName, releaseNumberSchemeName, buildNumberSchemeName, applicationGroupId, applicationDescription, taskConfigurationXml, raftName, notes);
+            => this.Scalar<int?>("Applications_CreateApplication", applicationName, releaseNumberSchemeName, buildNumberSchemeName, applicationGroupId, modifiedByUserName ?? createdByUserName, modifiedDate ?? createdDate, applicationDescription, taskConfigurationXml, raftName, notes);
         public Task<int?> Applications_CreateApplicationAsync(string applicationName, string releaseNumberSchemeName, string buildNumberSchemeName, int? applicationGroupId = null,
             string createdByUserName = null, DateTime? createdDate = null, string modifiedByUserName = null, DateTime? modifiedDate = null,
             string applicationDescription = null, string taskConfigurationXml = null, string raftName = null, string notes = null)
-            => this.ScalarAsync<int?>("Applications_CreateApplication", applicationName, releaseNumberSchemeName, buildNumberSchemeName, applicationGroupId, applicationDescription, taskConfigurationXml, raftName, notes);
+            => this.ScalarAsync<int?>("Applications_CreateApplication", applicationName, releaseNumberSchemeName, buildNumberSchemeName, applicationGroupId, modifiedByUserName ?? createdByUserName, modifiedDate ?? createdDate, applicationDescription, taskConfigurationXml, raftName, notes);
 
         /// <summary>Name, description and group are set as given; a null number scheme, configuration or raft keeps the stored one.</summary>
-        public void Applications_EditApplication(int ApplicationId, string ApplicationName, string ApplicationDescription, int? ApplicationGroupId,
+        public void Applications_EditApplication(int? ApplicationId, string ApplicationName, string ApplicationDescription, int? ApplicationGroupId,
             string releaseNumberSchemeName = null, string buildNumberSchemeName = null, string configuration_Xml = null, string raftName = null)
             => this.Call("Applications_EditApplication", ApplicationId, ApplicationName, ApplicationDescription, ApplicationGroupId, releaseNumberSchemeName, buildNumberSchemeName, configuration_Xml, raftName);
-        public Task Applications_EditApplicationAsync(int ApplicationId, string ApplicationName, string ApplicationDescription, int? ApplicationGroupId,
+        public Task Applications_EditApplicationAsync(int? ApplicationId, string ApplicationName, string ApplicationDescription, int? ApplicationGroupId,
             string releaseNumberSchemeName = null, string buildNumberSchemeName = null, string configuration_Xml = null, string raftName = null)
             => this.CallAsync("Applications_EditApplication", ApplicationId, ApplicationName, ApplicationDescription, ApplicationGroupId, releaseNumberSchemeName, buildNumberSchemeName, configuration_Xml, raftName);
 
-        public void Applications_DeactivateApplication(int applicationId) => this.Call("Applications_DeactivateApplication", applicationId);
-        public void Applications_ReactivateApplication(int applicationId) => this.Call("Applications_ReactivateApplication", applicationId);
-        public Task Applications_ReactivateApplicationAsync(int applicationId) => this.CallAsync("Applications_ReactivateApplication", applicationId);
+        public void Applications_DeactivateApplication(int? applicationId) => this.Call("Applications_DeactivateApplication", applicationId);
+        public void Applications_ReactivateApplication(int? applicationId) => this.Call("Applications_ReactivateApplication", applicationId);
+        public Task Applications_ReactivateApplicationAsync(int? applicationId) => this.CallAsync("Applications_ReactivateApplication", applicationId);
         public void Applications_PurgeApplicationData(int applicationId) => this.Call("Applications_PurgeApplicationData", applicationId);
         public Task Applications_PurgeApplicationDataAsync(int applicationId) => this.CallAsync("Applications_PurgeApplicationData", applicationId);
 

@@ -1,3 +1,4 @@
+using System;
 using Privobex.Data;
 
 namespace Privobex.BuildMaster.Data.Tables
@@ -16,5 +17,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public string ReleaseNumber_Scheme_Name { get; set; }
         public string ApplicationConfiguration_Xml { get; set; }
         public YNIndicator Active_Indicator { get; set; }
+        public DateTime? ModifiedOn_Date { get; set; }
+        public string ModifiedBy_User_Name { get; set; }
     }
 }
