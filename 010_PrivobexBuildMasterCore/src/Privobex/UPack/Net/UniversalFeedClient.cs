@@ -163,6 +163,83 @@ namespace Privobex.UPack.Net
         }
 
         /// <summary>
+        /// The package file of the version: over http GET download/group/name/version, or the .upack file of a local
+        /// folder whose metadata names it; null when the feed has no such version.
+        /// </summary>
+        public async Task<Stream> GetPackageStreamAsync(UniversalPackageId id, UniversalPackageVersion version, CancellationToken cancellationToken = default)
+        {
+            ArgumentNullException.ThrowIfNull(id);
+            ArgumentNullException.ThrowIfNull(version);
+            if (this.endpoint.Uri != null)
+            {
+                using var client = this.transport.CreateHttpClient(this.endpoint.Uri);
+                var path = "download/" + string.Join("/", id.ToString().Split('/').Select(Uri.EscapeDataString)) + "/" + Uri.EscapeDataString(version.ToString());
+                var response = await client.GetAsync(new Uri(this.endpoint.Uri, path), cancellationToken).ConfigureAwait(false);
+                if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+                {
+                    response.Dispose();
+                    return null;
+                }
+
+                response.EnsureSuccessStatusCode();
+                var buffer = new MemoryStream();
+                await response.Content.CopyToAsync(buffer, cancellationToken).ConfigureAwait(false);
+                response.Dispose();
+                buffer.Position = 0;
+                return buffer;
+            }
+
+            var file = this.FindLocalFile(id, version, cancellationToken);
+            return file == null ? null : File.OpenRead(file);
+        }
+
+        /// <summary>
+        /// Adds a package file to the feed: over http PUT upload, or copied into a local folder as group.name.version.upack.
+        /// </summary>
+        public async Task UploadPackageAsync(Stream package, CancellationToken cancellationToken = default)
+        {
+            ArgumentNullException.ThrowIfNull(package);
+            if (this.endpoint.Uri != null)
+            {
+                using var client = this.transport.CreateHttpClient(this.endpoint.Uri);
+                using var content = new StreamContent(package);
+                using var response = await client.PutAsync(new Uri(this.endpoint.Uri, "upload"), content, cancellationToken).ConfigureAwait(false);
+                response.EnsureSuccessStatusCode();
+                return;
+            }
+
+            var buffer = new MemoryStream();
+            await package.CopyToAsync(buffer, cancellationToken).ConfigureAwait(false);
+            RemoteUniversalPackageVersion metadata;
+            using (var zip = new ZipArchive(new MemoryStream(buffer.ToArray()), ZipArchiveMode.Read))
+            {
+                using var stream = zip.GetEntry("upack.json")?.Open() ?? throw new InvalidDataException("The package has no upack.json.");
+                metadata = (JsonNode.Parse(stream) is JsonObject o ? RemoteUniversalPackageVersion.TryRead(o) : null)
+                    ?? throw new InvalidDataException("The package's upack.json names no package or no valid version.");
+            }
+
+            Directory.CreateDirectory(this.endpoint.LocalPath);
+            var name = (metadata.Group.Length > 0 ? metadata.Group.Replace('/', '.') + "." : "") + metadata.Name + "." + metadata.Version + ".upack";
+            await File.WriteAllBytesAsync(Path.Combine(this.endpoint.LocalPath, name), buffer.ToArray(), cancellationToken).ConfigureAwait(false);
+        }
+
+        private string FindLocalFile(UniversalPackageId id, UniversalPackageVersion version, CancellationToken cancellationToken)
+        {
+            if (!Directory.Exists(this.endpoint.LocalPath))
+                return null;
+
+            foreach (var file in Directory.EnumerateFiles(this.endpoint.LocalPath, "*.upack"))
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                var v = ReadLocalFile(file);
+                if (v != null && v.FullName.Equals(id) && v.Version.Equals(version))
+                    return file;
+            }
+
+            return null;
+        }
+
+        /// <summary>
         /// Every package version of the feed, in the feed's order.
         /// </summary>
         public async IAsyncEnumerable<RemoteUniversalPackageVersion> EnumeratePackageVersionsAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
@@ -190,23 +267,27 @@ namespace Privobex.UPack.Net
             foreach (var file in Directory.EnumerateFiles(this.endpoint.LocalPath, "*.upack"))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                RemoteUniversalPackageVersion version = null;
-                try
-                {
-                    using var zip = ZipFile.OpenRead(file);
-                    var entry = zip.GetEntry("upack.json");
-                    if (entry != null)
-                    {
-                        using var stream = entry.Open();
-                        version = JsonNode.Parse(stream) is JsonObject metadata ? RemoteUniversalPackageVersion.TryRead(metadata) : null;
-                    }
-                }
-                catch (Exception ex) when (ex is InvalidDataException or JsonException or IOException)
-                {
-                }
-
+                var version = ReadLocalFile(file);
                 if (version != null)
                     yield return version;
+            }
+        }
+
+        private static RemoteUniversalPackageVersion ReadLocalFile(string file)
+        {
+            try
+            {
+                using var zip = ZipFile.OpenRead(file);
+                var entry = zip.GetEntry("upack.json");
+                if (entry == null)
+                    return null;
+
+                using var stream = entry.Open();
+                return JsonNode.Parse(stream) is JsonObject metadata ? RemoteUniversalPackageVersion.TryRead(metadata) : null;
+            }
+            catch (Exception ex) when (ex is InvalidDataException or JsonException or IOException)
+            {
+                return null;
             }
         }
     }
