@@ -36,11 +36,11 @@ namespace Privobex.BuildMaster.Applications
             {
                 var template = CreateFromJson(item.Item.ReadAllText());
                 template.Name ??= item.ItemName;
-                return new ReleaseTemplateLoadResults(item.RaftItemId, template, true);
+                return new ReleaseTemplateLoadResults(item.RaftItemId, template, true, item: item);
             }
             catch (JsonException ex)
             {
-                return new ReleaseTemplateLoadResults(item.RaftItemId, null, true, ex.Message);
+                return new ReleaseTemplateLoadResults(item.RaftItemId, null, true, ex.Message, item);
             }
         }
     }
@@ -55,8 +55,10 @@ namespace Privobex.BuildMaster.Applications
 
     public sealed class ReleaseTemplateLoadResults
     {
-        public ReleaseTemplateLoadResults(RaftItemId raftItemId, ReleaseTemplate releaseTemplate, bool exists, string error = null)
+        public ReleaseTemplateLoadResults(RaftItemId raftItemId, ReleaseTemplate releaseTemplate, bool exists, string error = null, RaftItemLoadResults item = null)
         {
+            this.LastWriteTime = item?.LastWriteTime ?? default;
+            this.ModifiedByUser = item?.ModifiedByUser;
             this.RaftItemId = raftItemId;
             this.ReleaseTemplate = releaseTemplate;
             this.Exists = exists;
@@ -69,5 +71,8 @@ namespace Privobex.BuildMaster.Applications
         public string Error { get; }
         public bool Valid => this.Exists && this.ReleaseTemplate != null;
         public string Name => this.RaftItemId.ItemName;
+        /// <summary>When the raft item was last written; the default value for a template that isn't stored.</summary>
+        public DateTimeOffset LastWriteTime { get; }
+        public string ModifiedByUser { get; }
     }
 }

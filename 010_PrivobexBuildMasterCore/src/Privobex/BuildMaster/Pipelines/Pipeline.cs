@@ -32,6 +32,8 @@ namespace Privobex.BuildMaster.Pipelines
         public string Color { get; set; }
         /// <summary>Builds must be deployed to the stages in order.</summary>
         public bool EnforceStageSequence { get; set; } = true;
+        /// <summary>An inactive pipeline is kept but marked as no longer used.</summary>
+        public bool Active { get; set; } = true;
         public List<PipelineStage> Stages { get; set; } = [];
         [JsonProperty(ItemTypeNameHandling = TypeNameHandling.Auto)]
         public List<PipelineEventListener> EventListeners { get; set; } = [];
@@ -43,6 +45,18 @@ namespace Privobex.BuildMaster.Pipelines
         public PostDeploymentOptions PostDeploymentOptions { get; set; } = new();
 
         public PipelineStage TryGetStage(string stageName) => this.Stages.TryGetStage(stageName);
+
+        /// <summary>Moves the stage to the position (0 is first); a position past the end makes it last.</summary>
+        public void ResequenceStage(PipelineStage stage, int newIndex) => Resequence(this.Stages, stage, newIndex);
+        /// <summary>Moves the target within its stage to the position (0 is first); a position past the end makes it last.</summary>
+        public void ResequenceTarget(PipelineStage stage, PipelineStageTarget target, int newIndex) => Resequence(stage.Targets, target, newIndex);
+
+        private static void Resequence<T>(List<T> items, T item, int newIndex)
+        {
+            if (!items.Remove(item))
+                throw new ArgumentException("The item is not in the list.", nameof(item));
+            items.Insert(Math.Clamp(newIndex, 0, items.Count), item);
+        }
         /// <summary>The stage after the named one (the first stage when no name is given), or null.</summary>
         public PipelineStage TryGetNextStage(string stageName)
         {

@@ -7,12 +7,14 @@ namespace Privobex.BuildMaster.Pipelines
     /// <summary>A pipeline as read from its raft item: missing, unreadable (with the error), or loaded.</summary>
     public sealed class PipelineLoadResults
     {
-        public PipelineLoadResults(RaftItemId pipelineId, Pipeline pipeline, bool exists, string error = null)
+        public PipelineLoadResults(RaftItemId pipelineId, Pipeline pipeline, bool exists, string error = null, RaftItemLoadResults item = null)
         {
             this.PipelineId = pipelineId;
             this.Pipeline = pipeline;
             this.Exists = exists;
             this.Error = error;
+            this.LastWriteTime = item?.LastWriteTime ?? default;
+            this.ModifiedByUser = item?.ModifiedByUser;
         }
 
         public RaftItemId PipelineId { get; }
@@ -22,6 +24,9 @@ namespace Privobex.BuildMaster.Pipelines
         public string Error { get; }
         public bool Valid => this.Exists && this.Pipeline != null;
         public string Name => this.PipelineId.ItemName;
+        /// <summary>When the raft item was last written; the default value for a pipeline that isn't stored.</summary>
+        public DateTimeOffset LastWriteTime { get; }
+        public string ModifiedByUser { get; }
 
         /// <summary>The pipeline's name as its own application refers to it.</summary>
         public string ToAppRelativeId() => this.PipelineId.ToAppRelativeId(this.PipelineId.ApplicationId);
@@ -48,11 +53,11 @@ namespace Privobex.BuildMaster.Pipelines
                 return new PipelineLoadResults(item.RaftItemId, null, false);
             try
             {
-                return new PipelineLoadResults(item.RaftItemId, CreateFromJson(item.RaftItemId, item.Item.ReadAllText()), true);
+                return new PipelineLoadResults(item.RaftItemId, CreateFromJson(item.RaftItemId, item.Item.ReadAllText()), true, item: item);
             }
             catch (Exception ex) when (ex is Newtonsoft.Json.JsonException or FormatException or InvalidOperationException)
             {
-                return new PipelineLoadResults(item.RaftItemId, null, true, ex.Message);
+                return new PipelineLoadResults(item.RaftItemId, null, true, ex.Message, item);
             }
         }
     }

@@ -18,10 +18,14 @@ namespace Privobex.BuildMaster.Pipelines
         public TargetExecutionMode TargetExecutionMode { get; set; }
         /// <summary>Promote to the next stage on its own once deployment here succeeds.</summary>
         public bool AutoPromote { get; set; }
-        public bool AllowMultipleActiveBuilds { get; set; }
+        /// <summary>Null when the pipeline doesn't say (the same as false).</summary>
+        public bool? AllowMultipleActiveBuilds { get; set; }
         public PipelineStageGate Gate { get; set; } = new();
         [JsonProperty(ItemTypeNameHandling = TypeNameHandling.Auto)]
         public List<EventListenerBase> PostDeploymentEventListeners { get; set; } = [];
+        /// <summary>OtterScript run before deploying to the stage (see <see cref="PrePostScript"/>).</summary>
+        public List<string> PreDeploymentSteps { get; set; } = [];
+        public List<PostDeploymentStep> PostDeploymentSteps { get; set; } = [];
         public Dictionary<string, VariableValueJsonModel> Variables { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     }
 

@@ -29,7 +29,8 @@ namespace Privobex.BuildMaster.Rafts
         public ApplicationId ApplicationId => this.RaftItemId.ApplicationId;
         public string ItemName => this.RaftItemId.ItemName;
         public string Name => this.RaftItemId.ItemName;
-        public DateTimeOffset? LastWriteTime => this.Item?.LastWriteTime;
+        /// <summary>The default value when the item doesn't exist.</summary>
+        public DateTimeOffset LastWriteTime => this.Item?.LastWriteTime ?? default;
         public string ModifiedByUser => this.Item?.ModifiedByUser;
 
         /// <summary>The basic editor a script was made with: the name on its "##AH:ScriptTemplate=" first line, if any.</summary>
