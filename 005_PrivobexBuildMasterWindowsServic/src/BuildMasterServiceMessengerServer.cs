@@ -1,12 +1,15 @@
 using Privobex.BuildMaster.ClusterManagement;
+using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Execution;
 using Privobex.BuildMaster.Messaging;
+using Privobex.ServiceMessaging;
 
 namespace Privobex.BuildMaster.Windows.ServiceApplication
 {
     /// <summary>
     /// Receives service messages through a database queue in high availability mode, or through the
-    /// in-process queue in single process mode. Otherwise no handler is attached.
+    /// in-process queue in single process mode; a web application in another process, or on another
+    /// node, sends them over a service messenger that listens on the messenger endpoint.
     /// </summary>
     internal sealed class BuildMasterServiceMessengerServer
     {
@@ -14,13 +17,14 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
 
         private readonly TaskRunnerManager executerManager;
         private readonly DatabaseMessageQueue? dbQueue;
+        private readonly ServiceMessenger? messenger;
 
         /// <summary>
         /// Throws until InitializeAndStartServiceMessengerAsync has completed.
         /// </summary>
         private static BuildMasterServiceMessengerServer Instance => instance ?? throw new InvalidOperationException($"{nameof(BuildMasterServiceMessengerServer)} has not been successfully initialized.");
 
-        private BuildMasterServiceMessengerServer(TaskRunnerManager executerManager, int? clusterNodeId)
+        private BuildMasterServiceMessengerServer(TaskRunnerManager executerManager, int? clusterNodeId, string? endpoint)
         {
             this.executerManager = executerManager;
 
@@ -33,6 +37,16 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             else if (RestartMan.SingleProcessMode)
             {
                 InternalMessageQueue.Instance.HandleServiceMessage = this.HandleMessageAsync;
+            }
+
+            if (!string.IsNullOrEmpty(endpoint))
+            {
+                this.messenger = ServiceMessenger.CreateServer(endpoint, MessengerConfig.GetKey);
+                this.messenger.AddHandler<RunExecuterMessage, object>(m => this.HandleMessageAsync(m!).GetAwaiter().GetResult());
+                this.messenger.AddHandler<GetExecutionStatusMessage, object>(m => this.HandleMessageAsync(m!).GetAwaiter().GetResult());
+                this.messenger.AddHandler<GetExecuterStatusMessage, object>(m => this.HandleMessageAsync(m!).GetAwaiter().GetResult());
+                this.messenger.AddHandler<RestartServiceMessage, object>(m => this.HandleMessageAsync(m!).GetAwaiter().GetResult());
+                this.messenger.Start();
             }
         }
 
@@ -64,11 +78,16 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
         public static async Task InitializeAndStartServiceMessengerAsync(TaskRunnerManager executerManager)
         {
             int? clusterNodeId = null;
+            // the web application reaches a service in its own process through the in-process queue
+            string? endpoint = RestartMan.SingleProcessMode ? null : MessengerConfig.Endpoint;
 
             if (BuildMasterConfig.Service.HighAvailabilityMode)
+            {
                 clusterNodeId = await ClusterNodeConfiguration.GetOrUpdateServiceId(updateHeartbeat: false).ConfigureAwait(false);
+                endpoint = (await DB.ClusterNodes_GetNodesAsync("S").ConfigureAwait(false)).FirstOrDefault(n => n.ClusterNode_Id == clusterNodeId)?.GetMessengerEndpoint(false);
+            }
 
-            instance = new BuildMasterServiceMessengerServer(executerManager, clusterNodeId);
+            instance = new BuildMasterServiceMessengerServer(executerManager, clusterNodeId, endpoint);
         }
 
         public static void RunTaskRunner(string executerName, object arguments = null)

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.Models;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Execution;
 using Privobex.BuildMaster.Extensibility;
@@ -29,7 +28,6 @@ using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.ScriptLanguages;
 using Privobex.Extensibility.VariableTemplates;
 using Privobex.Serialization;
-using Privobex.Text;
 
 namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 {
@@ -327,7 +325,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                 {
                     using (var source = raftItemSource.Acquire())
                     {
-                        var scriptItem = await source.Value.GetItemAsync(RaftItemType.OtterScript, triggerExec.Application_Id, triggerExec.Plan_Name).ConfigureAwait(false);
+                        var scriptItem = await source.Value.GetItemAsync(RaftItemType.OtterScript, (ApplicationId)triggerExec.Application_Id, triggerExec.Plan_Name).ConfigureAwait(false);
 
                         if (!scriptItem.Exists)
                             return FailedExecution(triggerExec, $"Could not find \"{triggerExec.Plan_Name}\" OtterScript script specified in \"{triggerExec.RepositoryMonitor_Name}\" repository monitor.");
@@ -420,7 +418,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                 // A missing retention policy throws instead of producing a failed execution,
                 // unlike the script and pipeline checks.
                 if (retentionPolicy == null)
-                    throw new InvalidOperationException($"Retention policy execution {exec.Execution_Id} has an invalid retention policy (ID={retentionPolicyExecution.RetentionPolicy_Id?.ToString() ?? "null"}).");
+                    throw new InvalidOperationException($"Retention policy execution {exec.Execution_Id} has an invalid retention policy (ID={retentionPolicyExecution.RetentionPolicy_Id}).");
 
                 return new ActiveRetentionPolicyExecution(retentionPolicyExecution, retentionPolicy);
             }
@@ -1002,7 +1000,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
         {
             var deploymentVariables = new List<BuildMasterVariable>();
 
-            IDictionary<int, string> environmentNames;
+            Dictionary<int, string> environmentNames;
             ILookup<int, EnvironmentServers_Extended> serverEnvironments;
 
             using (var db = new DB.Context())
@@ -1028,7 +1026,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                 [
                     new SetContextStatement(
                         "server", 
-                        serverEnvironments[execution.Server_Id].First().Server_Name, 
+                        serverEnvironments[execution.Server_Id.Value].First().Server_Name, 
                         plan
                     )
                 ]

@@ -7,7 +7,6 @@ using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecuter;
 using Privobex.Extensibility.RaftRepositories;
 using ExecutionStatus = Privobex.ExecutionEngine.Executer.ExecutionStatus;
-using Privobex.BuildMaster.Caching;
 
 #nullable enable
 
@@ -104,7 +103,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                     return;
 
                 await db.Releases_GetReleaseSlimByIdAsync(promotion.Release_Id).ConfigureAwait(false);
-                var app = ApplicationCache.GetApplication(promotion.Application_Id!.Value);
+                var app = ApplicationCache.GetApplication(promotion.Application_Id);
                 var pipeline = (await Pipeline.LoadFromRaftAsync(RaftItemId.TryParse(RaftItemType.Pipeline, (ApplicationId)promotion.Application_Id, promotion.Pipeline_Name)).ConfigureAwait(false)).Pipeline;
                 var stage = pipeline.TryGetStage(promotion.PipelineStage_Name);
 

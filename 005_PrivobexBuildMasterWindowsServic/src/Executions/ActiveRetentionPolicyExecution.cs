@@ -28,7 +28,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
         /// </summary>
         private volatile bool running;
 
-        public ActiveRetentionPolicyExecution(RetentionPolicyExecutions retentionPolicyExecution, RetentionPolicies_Extended dbPolicy)
+        public ActiveRetentionPolicyExecution(RetentionPolicyExecutions_Extended retentionPolicyExecution, RetentionPolicies_Extended dbPolicy)
         {
             this.policy = RetentionPolicyBase.CreateRetentionPolicy(dbPolicy);
             // Throws if the indicator is null, before any execution starts.

@@ -12,6 +12,7 @@ using Privobex.ExecutionEngine.Executer;
 using Privobex.Extensibility.Credentials;
 using Privobex.Extensions.Credentials;
 using Privobex.IO;
+using LogLevel = Privobex.ExecutionEngine.LogLevel;
 
 namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecuter;
 

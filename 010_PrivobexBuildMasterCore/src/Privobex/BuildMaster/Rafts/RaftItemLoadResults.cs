@@ -23,6 +23,8 @@ namespace Privobex.BuildMaster.Rafts
         /// <summary>The latest version; null when the item doesn't exist.</summary>
         public RaftItem2 Item { get; }
         public bool Exists => this.Item != null;
+        /// <summary>Why the item can't be used; null when it exists.</summary>
+        public string Error => this.Exists ? null : $"{this.RaftItemId} does not exist.";
         /// <summary>Whether the item's raft keeps earlier versions.</summary>
         public bool SupportsVersioning { get; }
 

@@ -50,6 +50,11 @@ namespace Privobex.BuildMaster.Variables
             : this(new RuntimeVariableName(row.Variable_Name, TypeOf(row.ValueType_Code)), Decode(row.Variable_Value), BuildMasterVariableScope.Instance, row.Sensitive_Indicator, row.EvaluateVariables_Indicator)
         {
         }
+        /// <summary>A variable given to one execution when it was queued.</summary>
+        public BuildMasterVariable(DeploymentVariables row)
+            : this(new RuntimeVariableName(row.Variable_Name, TypeOf(row.ValueType_Code)), Decode(row.Variable_Value), BuildMasterVariableScope.DeploymentMerge, row.Sensitive_Indicator, row.EvaluateVariables_Indicator)
+        {
+        }
 
         private BuildMasterVariable(RuntimeVariableName name, string value, BuildMasterVariableScope scope, bool sensitive, bool evaluate)
         {

@@ -15,5 +15,8 @@ namespace Privobex.BuildMaster.Data.Tables
         public string ExecutionStatus_Code { get; set; }
         public DateTime Start_Date { get; set; }
         public DateTime? End_Date { get; set; }
+        /// <summary>The server that the connection runs its scripts on.</summary>
+        public int? Server_Id { get; set; }
+        public string Server_Name { get; set; }
     }
 }

@@ -1,0 +1,220 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using BuildMaster.Core.Tests;
+using Privobex.BuildMaster;
+using Privobex.BuildMaster.ClusterManagement;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.DataModels;
+using Privobex.BuildMaster.Extensibility;
+using Privobex.BuildMaster.Extensibility.Agents.Local;
+using Privobex.BuildMaster.Pipelines;
+using Privobex.BuildMaster.Rafts;
+using Privobex.BuildMaster.Web.WebApplication;
+using Privobex.BuildMaster.Windows.ServiceApplication;
+using Privobex.Extensibility.RaftRepositories;
+using Npgsql;
+using Privobex.Diagnostics;
+using Privobex.Extensibility.DatabaseConnections;
+using Privobex.Security;
+using Privobex.Serialization;
+using Xunit;
+
+namespace BuildMaster.Tests.Executions;
+
+/// <summary>
+/// The execution dispatcher as the service runs it: pending executions in a test database, picked up
+/// by the dispatcher and run on the local agent.
+/// </summary>
+[Collection("Database")]
+public sealed class ExecutionDispatcherTests : IAsyncLifetime
+{
+    private readonly TestDatabase db = new();
+    private Runners runners;
+    private int serverId;
+
+    public async Task InitializeAsync()
+    {
+        await this.db.InitializeAsync();
+        await this.db.ApplyAllScriptsAsync();
+        ApplicationCache.Invalidate();
+        RaftId.InvalidateCache();
+        PipelineCache.InvalidateAll();
+        UserContext.InvalidateCache();
+        var extensions = Path.Combine(this.db.DataDirectory, "Extensions");
+        Directory.CreateDirectory(extensions);
+        ExtensionsManager.SetEnvironmentConfiguration(extensions, Path.Combine(this.db.DataDirectory, "Cache"), null);
+        BuildMasterConfig.System.ServiceTempPath = Path.Combine(this.db.DataDirectory, "Temp");
+
+        await this.db.ExecuteAsync("INSERT INTO \"Applications\" (\"Application_Id\", \"Application_Name\") VALUES (1, 'App');");
+        RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Main", new Pipeline { Stages = { new PipelineStage { Name = "Integration" } } }.ToJson());
+        int environmentId = DB.Environments_CreateOrUpdateEnvironment("Integration", null, null, null, null).Value;
+        this.serverId = DB.Servers_CreateOrUpdateServer("localhost", new LocalAgent().SerializeToPersistedObjectXml(), true, false, $"{environmentId}", null, null, null).Value;
+
+        this.runners = new Runners(new ExecutionDispatcherRunner(), new EventListenerRunner(), new ScheduledPromotionRunner(), new PipelineStageValidatorRunner(), new ServerCheckerRunner());
+        await BuildMasterServiceMessengerServer.InitializeAndStartServiceMessengerAsync(this.runners);
+        this.runners.Start();
+    }
+
+    public async Task DisposeAsync()
+    {
+        this.runners.Dispose();
+        await this.db.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task BuildScriptRunsOnTheLocalAgentAndItsLogAndStatusAreRecorded()
+    {
+        var executionId = await this.RunBuildScriptAsync("Log-Information \"hello from the build\";");
+
+        Assert.Equal("S", DB.Executions_GetExecution(executionId).ExecutionStatus_Code);
+        Assert.Contains("hello from the build", await this.GetLogTextAsync(executionId));
+    }
+
+    [Fact]
+    public async Task FailingScriptRecordsErrorWithTheFailingLine()
+    {
+        var executionId = await this.RunBuildScriptAsync("Log-Information \"first\";\nLog-Error \"the step that failed\";\nLog-Information \"after\";");
+
+        Assert.Equal("E", DB.Executions_GetExecution(executionId).ExecutionStatus_Code);
+        Assert.Contains("the step that failed", await this.GetLogTextAsync(executionId));
+    }
+
+    [Fact]
+    public async Task CanceledExecutionStops()
+    {
+        var executionId = await this.CreateBuildExecutionAsync(LongScript);
+        BuildMasterServiceMessengerServer.RunTaskRunner("Execution Dispatcher");
+        await WaitForAsync(async () => (await this.GetLogTextAsync(executionId)).Contains("waiting"));
+
+        await new DB.Context().Executions_CancelExecutionAsync(executionId);
+        BuildMasterServiceMessengerServer.RunTaskRunner("Execution Dispatcher");
+        await WaitForAsync(() => Task.FromResult(DB.Executions_GetExecution(executionId).ExecutionRunState_Code == "C"));
+
+        Assert.DoesNotContain("not reached", await this.GetLogTextAsync(executionId));
+    }
+
+    [Fact]
+    public async Task WebApplicationRunsTheDispatcherOverTheMessengerAndGetsTheExecutionStatus()
+    {
+        // a cluster node: the web application reaches the service over TCP
+        BuildMasterConfig.Service.HighAvailabilityMode = true;
+        BuildMasterConfig.Service.MessengerEndpoint = "tcp://127.0.0.1:" + (47000 + Random.Shared.Next(1000));
+        await BuildMasterServiceMessengerServer.InitializeAndStartServiceMessengerAsync(this.runners);
+        var nodeId = (await ClusterNodeConfiguration.GetOrUpdateServiceId()).Value;
+        await DB.ClusterNodes_ClaimPrimaryAsync(nodeId);
+        await ((AggregateServiceMessengerClient)BuildMasterServiceMessenger.Messenger).UpdateAsync(true);
+
+        var executionId = await this.CreateBuildExecutionAsync(LongScript);
+        BuildMasterServiceMessenger.RunExecuter("Execution Dispatcher");
+        await WaitForAsync(async () => (await this.GetLogTextAsync(executionId)).Contains("waiting"));
+
+        var status = await BuildMasterServiceMessenger.GetExecutionStatusAsync(executionId, nodeId);
+        Assert.NotNull(status.CurrentOperation);
+        Assert.Equal(ExtendedServiceStatus.Running, (await BuildMasterServiceMessenger.GetStatusAsync()).Status);
+
+        await new DB.Context().Executions_CancelExecutionAsync(executionId);
+        BuildMasterServiceMessenger.RunExecuter("Execution Dispatcher");
+        await WaitForAsync(() => Task.FromResult(DB.Executions_GetExecution(executionId).ExecutionRunState_Code == "C"));
+    }
+
+    [Fact]
+    public async Task ChangeScriptsRunAgainstTheDatabaseUntilOneFails()
+    {
+        var configuration = new PostgresChangeScriptConnection { ConnectionString = this.db.ConnectionString }.SerializeToPersistedObjectXml();
+        int connectionId = DB.DatabaseConnections_CreateOrUpdateConnection("Main", null, configuration, this.serverId, 1, null, false, null).Value;
+        DB.DatabaseChangeScripts_CreateOrUpdateChangeScript(1, "", "1 create", "CREATE TABLE \"Widgets\" (\"Id\" INT)", true, null, null);
+        DB.DatabaseChangeScripts_CreateOrUpdateChangeScript(1, "", "2 broken", "CREATE TABLE", true, null, null);
+        var scriptIds = string.Join(",", DB.DatabaseChangeScripts_GetChangeScripts(1).Select(s => s.Script_Id));
+
+        int executionId = DB.DatabaseChangeScripts_CreateExecution(connectionId, scriptIds).Value;
+        BuildMasterServiceMessengerServer.RunTaskRunner("Execution Dispatcher");
+        await WaitForAsync(() => Task.FromResult(DB.Executions_GetExecution(executionId).ExecutionRunState_Code == "C"));
+
+        Assert.Equal("E", DB.Executions_GetExecution(executionId).ExecutionStatus_Code);
+        Assert.Equal(0L, await this.db.ScalarAsync("SELECT COUNT(*) FROM \"Widgets\""));
+        Assert.Contains("2 broken failed", await this.GetLogTextAsync(executionId));
+    }
+
+    private static string LongScript
+    {
+        get
+        {
+            var items = string.Join(",", Enumerable.Range(1, 3000));
+            return $"Log-Information \"waiting\";\nforeach $a in @({items}) {{ foreach $b in @({items}) {{ set $x = $b; }} }}\nLog-Information \"not reached\";";
+        }
+    }
+
+    private async Task<int> RunBuildScriptAsync(string script)
+    {
+        var executionId = await this.CreateBuildExecutionAsync(script);
+        BuildMasterServiceMessengerServer.RunTaskRunner("Execution Dispatcher");
+        await WaitForAsync(() => Task.FromResult(DB.Executions_GetExecution(executionId).ExecutionRunState_Code == "C"));
+        return executionId;
+    }
+
+    private async Task<int> CreateBuildExecutionAsync(string script)
+    {
+        RaftItems.WriteItem(RaftItemType.OtterScript, 1, "Build", script);
+        var build = await BuildModel.CreateBuildAsync(1, null, null, "Main", new Dictionary<string, string>(), null);
+        return await new DB.Context().Builds_CreateBuildExecutionAsync(build.BuildId, "Build", this.serverId, "alice");
+    }
+
+    private async Task<string> GetLogTextAsync(int executionId)
+    {
+        var entries = await DB.Executions_GetLogEntriesAsync(executionId, null, null, true);
+        return string.Join("\n", entries.Select(e => Encoding.UTF8.GetString(e.LogEntry_Text ?? [])));
+    }
+
+    private static async Task WaitForAsync(Func<Task<bool>> condition)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until; await Task.Delay(200))
+        {
+            if (await condition())
+                return;
+        }
+
+        Assert.Fail("Timed out.");
+    }
+
+    private sealed class Runners(params TaskRunner[] runners) : TaskRunnerManager(runners);
+}
+
+/// <summary>A database connection to PostgreSQL, as an extension would give one, that keeps its record of run scripts in a table.</summary>
+internal sealed class PostgresChangeScriptConnection : DatabaseConnection
+{
+    public override async Task InitializeDatabaseAsync(CancellationToken cancellationToken)
+    {
+        await this.ExecuteAsync("CREATE TABLE IF NOT EXISTS \"__ChangeScripts\" (\"Script_Guid\" UUID PRIMARY KEY, \"Script_Name\" TEXT)", cancellationToken);
+    }
+
+    public override async Task<IReadOnlyCollection<Guid>> GetExecutedChangeScriptsAsync(CancellationToken cancellationToken)
+    {
+        await using var connection = new NpgsqlConnection(this.ConnectionString);
+        await connection.OpenAsync(cancellationToken);
+        await using var reader = await new NpgsqlCommand("SELECT \"Script_Guid\" FROM \"__ChangeScripts\"", connection).ExecuteReaderAsync(cancellationToken);
+        var guids = new List<Guid>();
+        while (await reader.ReadAsync(cancellationToken))
+            guids.Add(reader.GetGuid(0));
+        return guids;
+    }
+
+    public override async Task ExecuteChangeScriptAsync(Guid scriptGuid, int scriptId, string scriptName, string scriptText, ILogSink log, CancellationToken cancellationToken)
+    {
+        await this.ExecuteAsync(scriptText, cancellationToken);
+        await using var connection = new NpgsqlConnection(this.ConnectionString);
+        await connection.OpenAsync(cancellationToken);
+        await new NpgsqlCommand("INSERT INTO \"__ChangeScripts\" VALUES ($1, $2)", connection) { Parameters = { new() { Value = scriptGuid }, new() { Value = scriptName } } }.ExecuteNonQueryAsync(cancellationToken);
+    }
+
+    private async Task ExecuteAsync(string sql, CancellationToken cancellationToken)
+    {
+        await using var connection = new NpgsqlConnection(this.ConnectionString);
+        await connection.OpenAsync(cancellationToken);
+        await new NpgsqlCommand(sql, connection).ExecuteNonQueryAsync(cancellationToken);
+    }
+}
