@@ -12,7 +12,10 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.DataModels;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Extensibility.Agents.Local;
+using Privobex.BuildMaster.Extensibility.ManualExecutions;
+using Privobex.BuildMaster.Infrastructure;
 using Privobex.BuildMaster.Pipelines;
+using Privobex.BuildMaster.Pipelines.Events;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.WebApplication;
 using Privobex.BuildMaster.Windows.ServiceApplication;
@@ -69,19 +72,19 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
     [Fact]
     public async Task BuildScriptRunsOnTheLocalAgentAndItsLogAndStatusAreRecorded()
     {
-        var executionId = await this.RunBuildScriptAsync("Log-Information \"hello from the build\";");
+        var execution = await this.DispatchAsync(await this.CreateBuildExecutionAsync("Log-Information \"hello from the build\";"));
 
-        Assert.Equal("S", DB.Executions_GetExecution(executionId).ExecutionStatus_Code);
-        Assert.Contains("hello from the build", await this.GetLogTextAsync(executionId));
+        Assert.Equal("S", execution.ExecutionStatus_Code);
+        Assert.Contains("hello from the build", await this.GetLogTextAsync(execution.Execution_Id));
     }
 
     [Fact]
     public async Task FailingScriptRecordsErrorWithTheFailingLine()
     {
-        var executionId = await this.RunBuildScriptAsync("Log-Information \"first\";\nLog-Error \"the step that failed\";\nLog-Information \"after\";");
+        var execution = await this.DispatchAsync(await this.CreateBuildExecutionAsync("Log-Information \"first\";\nLog-Error \"the step that failed\";\nLog-Information \"after\";"));
 
-        Assert.Equal("E", DB.Executions_GetExecution(executionId).ExecutionStatus_Code);
-        Assert.Contains("the step that failed", await this.GetLogTextAsync(executionId));
+        Assert.Equal("E", execution.ExecutionStatus_Code);
+        Assert.Contains("the step that failed", await this.GetLogTextAsync(execution.Execution_Id));
     }
 
     [Fact]
@@ -92,10 +95,94 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
         await WaitForAsync(async () => (await this.GetLogTextAsync(executionId)).Contains("waiting"));
 
         await new DB.Context().Executions_CancelExecutionAsync(executionId);
-        BuildMasterServiceMessengerServer.RunTaskRunner("Execution Dispatcher");
-        await WaitForAsync(() => Task.FromResult(DB.Executions_GetExecution(executionId).ExecutionRunState_Code == "C"));
+        await this.DispatchAsync(executionId);
 
         Assert.DoesNotContain("not reached", await this.GetLogTextAsync(executionId));
+    }
+
+    [Fact]
+    public async Task PipelineStageTargetRunsItsScriptOnTheTargetServer()
+    {
+        var target = new PipelineStageTarget { ScriptId = "Build", EnvironmentName = "Integration", DefaultServerContext = DefaultTargetServerContext.SpecificServersByName, ServerNames = ["localhost"] };
+        RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Main", new Pipeline { Stages = { new PipelineStage { Name = "Integration", Targets = { target } } } }.ToJson());
+        RaftItems.WriteItem(RaftItemType.OtterScript, 1, "Build", "Log-Information \"deployed\";");
+        var promotionId = await this.PromoteNewBuildAsync();
+        var executionId = await this.CreateExecutionAsync("B", $"INSERT INTO \"PipelineStageTargetExecutions\" VALUES ({{0}}, {promotionId}, NULL, 0, 'Build')");
+
+        Assert.Equal("S", (await this.DispatchAsync(executionId)).ExecutionStatus_Code);
+        Assert.Contains("deployed", await this.GetLogTextAsync(executionId));
+    }
+
+    [Fact]
+    public async Task StageDeploymentCompletesThePromotion()
+    {
+        var promotionId = await this.PromoteNewBuildAsync();
+        var executionId = await new DB.Context().Builds_CreateStageExecutionAsync(promotionId, null, null, "alice");
+
+        Assert.Equal("S", (await this.DispatchAsync(executionId)).ExecutionStatus_Code);
+        await WaitForAsync(() => Task.FromResult(DB.Builds_GetPromotion(promotionId).PromotionStatus_Name == "Completed"));
+    }
+
+    [Fact]
+    public async Task BuildCompletionRunsTheListenersOfARejectedBuild()
+    {
+        var pipeline = new Pipeline { Stages = { new PipelineStage { Name = "Integration" } } };
+        pipeline.EventListeners.Add(new SetVariableEventListener { Event = PipelineEvent.PipelineComplete, Name = "Done", Value = "yes", BuildVariable = true });
+        RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Main", pipeline.ToJson());
+        var build = await BuildModel.CreateBuildAsync(1, null, null, "Main", new Dictionary<string, string>(), null);
+        var executionId = await this.CreateExecutionAsync("P", $"INSERT INTO \"BuildCompletionExecutions\" VALUES ({{0}}, {build.BuildId}, 'Rejected')");
+
+        await this.DispatchAsync(executionId);
+
+        Assert.Contains("Set-BuildVariable", await this.GetLogTextAsync(executionId));
+    }
+
+    [Fact]
+    public async Task BuildTriggerRunsItsScript()
+    {
+        RaftItems.WriteItem(RaftItemType.OtterScript, 1, "Trigger", "Log-Information \"triggered\";");
+        var executionId = (await new DB.Context().Executions_CreateBuildTriggerExecutionAsync("Trigger", 1, null, false)).Value;
+
+        Assert.Equal("S", (await this.DispatchAsync(executionId)).ExecutionStatus_Code);
+        Assert.Contains("triggered", await this.GetLogTextAsync(executionId));
+    }
+
+    [Fact]
+    public async Task EventListenerRunsItsPlanForTheOccurrence()
+    {
+        var occurrenceId = await this.db.ScalarAsync("INSERT INTO \"EventOccurences\" (\"Event_Code\", \"Occurence_Date\", \"Application_Id\") VALUES ('DEPLOY', now(), 1) RETURNING \"EventOccurence_Id\"");
+        var executionId = await this.CreateExecutionAsync("E", $"INSERT INTO \"EventListenerExecutions\" VALUES ({{0}}, NULL, {occurrenceId}, convert_to('Log-Information \"heard\";', 'UTF8'))");
+
+        Assert.Equal("S", (await this.DispatchAsync(executionId)).ExecutionStatus_Code);
+        Assert.Contains("heard", await this.GetLogTextAsync(executionId));
+    }
+
+    [Fact]
+    public async Task ManualExecutionRunsItsGeneralExecution()
+    {
+        var json = new StringWriter();
+        new AllInfrastructureJsonModel(DB.Infrastructure_GetInfrastructure()).Write(json, false);
+        DB.Environments_CreateOrUpdateEnvironment("Other", null, null, null, null);
+        var import = new ImportInfrastructureExecution { InfrastructureJson = Encoding.UTF8.GetBytes(json.ToString()), Mirror = true };
+        var executionId = DB.Executions_CreateManualExecution("Import Infrastructure", import.SerializeToPersistedObjectXml()).Value;
+
+        await this.DispatchAsync(executionId);
+
+        Assert.DoesNotContain(DB.Infrastructure_GetInfrastructure().Environments_Extended, e => e.Environment_Name == "Other");
+    }
+
+    [Fact]
+    public async Task RetentionPolicySimulationPurgesNothing()
+    {
+        var policyId = await this.db.ScalarAsync("INSERT INTO \"RetentionPolicies\" (\"RetentionPolicy_Name\", \"PurgeType_Code\", \"Retention_Size\", \"CreatedOn_Date\") VALUES ('B', 'B', 0, now()) RETURNING \"RetentionPolicy_Id\"");
+        var build = await BuildModel.CreateBuildAsync(1, null, null, "Main", new Dictionary<string, string>(), null);
+        await new DB.Context().Builds_RejectBuildAsync(build.BuildId, "alice", null);
+        var executionId = (await DB.Executions_CreateRetentionPolicyExecutionAsync((int)policyId, true, false)).Value;
+
+        await this.DispatchAsync(executionId);
+
+        Assert.Contains("simulated purge", await this.GetLogTextAsync(executionId));
+        Assert.Single(DB.Builds_GetBuilds(1));
     }
 
     [Fact]
@@ -132,10 +219,8 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
         var scriptIds = string.Join(",", DB.DatabaseChangeScripts_GetChangeScripts(1).Select(s => s.Script_Id));
 
         int executionId = DB.DatabaseChangeScripts_CreateExecution(connectionId, scriptIds).Value;
-        BuildMasterServiceMessengerServer.RunTaskRunner("Execution Dispatcher");
-        await WaitForAsync(() => Task.FromResult(DB.Executions_GetExecution(executionId).ExecutionRunState_Code == "C"));
 
-        Assert.Equal("E", DB.Executions_GetExecution(executionId).ExecutionStatus_Code);
+        Assert.Equal("E", (await this.DispatchAsync(executionId)).ExecutionStatus_Code);
         Assert.Equal(0L, await this.db.ScalarAsync("SELECT COUNT(*) FROM \"Widgets\""));
         Assert.Contains("2 broken failed", await this.GetLogTextAsync(executionId));
     }
@@ -149,12 +234,26 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
         }
     }
 
-    private async Task<int> RunBuildScriptAsync(string script)
+    /// <summary>Wakes the dispatcher and waits until it has run the execution to its end.</summary>
+    private async Task<Privobex.BuildMaster.Data.Tables.Executions_Extended> DispatchAsync(int executionId)
     {
-        var executionId = await this.CreateBuildExecutionAsync(script);
         BuildMasterServiceMessengerServer.RunTaskRunner("Execution Dispatcher");
         await WaitForAsync(() => Task.FromResult(DB.Executions_GetExecution(executionId).ExecutionRunState_Code == "C"));
+        return DB.Executions_GetExecution(executionId);
+    }
+
+    /// <summary>A pending execution of the mode, with its row made by <paramref name="insertRow"/> ({0} is the execution's id).</summary>
+    private async Task<int> CreateExecutionAsync(string mode, string insertRow)
+    {
+        var executionId = (int)await this.db.ScalarAsync($"SELECT \"__Executions_Create\"('{mode}', 1, 'N', NULL)");
+        await this.db.ExecuteAsync(string.Format(insertRow, executionId));
         return executionId;
+    }
+
+    private async Task<int> PromoteNewBuildAsync()
+    {
+        var build = await BuildModel.CreateBuildAsync(1, null, null, "Main", new Dictionary<string, string>(), null);
+        return await new DB.Context().Builds_PromoteBuildAsync(build.BuildId, "Integration", "alice", false, null);
     }
 
     private async Task<int> CreateBuildExecutionAsync(string script)
