@@ -301,14 +301,22 @@ internal sealed class GitLocalRepo : IDisposable
 
         public override async Task FetchOrCloneAsync(string url, string localPath, string? username, string? password, bool ignoreCertificateCheck, CancellationToken cancellationToken)
         {
-            if (TRepo.IsRepository(localPath))
+            this.SyncInProgress = true;
+            try
             {
-                using var repo = TRepo.Open(localPath);
-                await repo.FetchAsync(username, password, ignoreCertificateCheck, this.HandleProgress, cancellationToken);
+                if (TRepo.IsRepository(localPath))
+                {
+                    using var repo = TRepo.Open(localPath);
+                    await repo.FetchAsync(username, password, ignoreCertificateCheck, this.HandleProgress, cancellationToken);
+                }
+                else
+                {
+                    await TRepo.CloneAsync( url, localPath, username, password, ignoreCertificateCheck, this.HandleProgress, cancellationToken);
+                }
             }
-            else
+            finally
             {
-                await TRepo.CloneAsync( url, localPath, username, password, ignoreCertificateCheck, this.HandleProgress, cancellationToken);
+                this.SyncInProgress = false;
             }
         }
 
@@ -412,7 +420,7 @@ internal sealed class GitLocalRepo : IDisposable
 
         public static Task CloneAsync(string url, string localPath, string? username, string? password, bool ignoreCertificateCheck, Action<string> progressMessage, CancellationToken cancellationToken)
         {
-            var credentials = String.IsNullOrEmpty(username)
+            Credentials credentials = String.IsNullOrEmpty(username)
                 ? new DefaultCredentials()
                 : new UsernamePasswordCredentials { Username = username, Password = password };
 
@@ -457,7 +465,7 @@ internal sealed class GitLocalRepo : IDisposable
         }
         public Task FetchAsync(string? username, string? password, bool ignoreCertificateCheck, Action<string> progressMessage, CancellationToken cancellationToken)
         {
-            var credentials = String.IsNullOrEmpty(username)
+            Credentials credentials = String.IsNullOrEmpty(username)
                 ? new DefaultCredentials()
                 : new UsernamePasswordCredentials { Username = username, Password = password };
 

@@ -41,6 +41,6 @@ internal sealed record TreeEntryChange(string Path, GitTreeItem CurrentEntry, Gi
             return null;
         // The target id is kept as text, and the item counts as a directory when its file mode has
         // the Directory flag.
-        return new GitTreeItem(entry.Target.ToString(), entry.Name, entry.FileMode.HasFlag(GitFileMode.Directory));
+        return new GitTreeItem(entry.Target.ToString(), entry.Name, entry.FileMode.HasFlag(GitFileMode.Directory), null);
     }
 }

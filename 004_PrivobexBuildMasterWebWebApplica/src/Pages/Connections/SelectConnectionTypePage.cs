@@ -28,17 +28,17 @@ internal sealed class SelectConnectionTypePage : BuildMasterSimplePage, ISecured
     protected override void CreateChildControls()
     {
         this.MainContent.Add(
-            new PickList2(
-                new PickListItem2(SelectGitConnectionPage.BuildUrl(ApplicationId), "Git Repository", "Connect to a service like GitLab, AzureDevOps, BitBucket, etc. to build and monitor branches, " +
+            new PickList2([
+                new PickListItem2(SelectGitConnectionPage.BuildUrl(ApplicationId ?? default), "Git Repository", "Connect to a service like GitLab, AzureDevOps, BitBucket, etc. to build and monitor branches, " +
                     "as well as tag releases after deployment."),
-                new PickListItem2(SelectCIConnectionPage.BuildUrl(ApplicationId), "CI Project", "Connect to a CI tool like Jenkins or TeamCity to import build artifacts, monitor new builds, " +
+                new PickListItem2(SelectCIConnectionPage.BuildUrl(ApplicationId ?? default), "CI Project", "Connect to a CI tool like Jenkins or TeamCity to import build artifacts, monitor new builds, " +
                     "and deploy those artifacts to different environments."),
-                new PickListItem2(NewIssueTrackerConnectionPage.BuildUrl(ApplicationId), "Issue Tracker Project", "Connect to an Issue Tracker like Jira, AzureDevOps, GitHub, or YouTrack to pull issues and gate deploys."),
-                new PickListItem2(CreateDockerRepositoryPage.BuildUrl(ApplicationId), "Docker Repository", "Connect to a docker repository to push, pull, and tag container images.")
-            ),
+                new PickListItem2(NewIssueTrackerConnectionPage.BuildUrl(ApplicationId ?? default), "Issue Tracker Project", "Connect to an Issue Tracker like Jira, AzureDevOps, GitHub, or YouTrack to pull issues and gate deploys."),
+                new PickListItem2(CreateDockerRepositoryPage.BuildUrl(ApplicationId ?? default), "Docker Repository", "Connect to a docker repository to push, pull, and tag container images.")
+            ]),
             new ActionButtonContainer(
                 new LeftAlignedButtonContainer(
-                    new ButtonLink(SelectSecureResourceTypePage.BuildUrl(ApplicationId), "Show Others...") { Color = ButtonColor.Gray, Solid = false }
+                    new ButtonLink(SelectSecureResourceTypePage.BuildUrl(ApplicationId ?? default), "Show Others...") { Color = ButtonColor.Gray, Solid = false }
                 ),
                 new CloseModalButtonLink()
             )

@@ -47,7 +47,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
         {
             return BuildUrlBase<EditSecureCredentialsPage>(Arg("CredentialId", credentialId));
         }
-        public static string BuildUrl(Type type, ApplicationId applicationId, string returnUrl)
+        public static string BuildUrl(Type type, ApplicationId applicationId, string returnUrl = null)
         {
             return BuildUrlBase<EditSecureCredentialsPage>(Arg("Type", type), Arg("ApplicationId", applicationId), Arg("ReturnUrl", returnUrl));
         }
@@ -73,7 +73,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
 
                 // Replace the query-string scope with the stored scope, so the privilege check and
                 // the option lists below use the credential's real application and environment.
-                this.ApplicationId = rowCred.Application_Id;
+                this.ApplicationId = (ApplicationId)rowCred.Application_Id;
                 EnvironmentId = rowCred.Environment_Id;
             }
 

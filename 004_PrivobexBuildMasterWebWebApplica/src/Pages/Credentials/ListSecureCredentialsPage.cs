@@ -268,7 +268,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
                         new ActionButtonContainer(
                             new MultiButtonLink(
                                 new A(SelectServiceAccountTypePage.BuildUrl(this.ApplicationId), "Add Service Account").ToModalLink(table),
-                                new A(CreatePrivateKeyPage.BuildUrl(this.ApplicationId), "Add Private Key").ToModalLink(table),
+                                new A(EditSecureCredentialsPage.BuildUrl(typeof(PrivateKeyCredentials), this.ApplicationId), "Add Private Key").ToModalLink(table),
                                 new A(EditSecureCredentialsPage.BuildUrl(typeof(UsernamePasswordCredentials), this.ApplicationId), "Add User/Pass").ToModalLink(table),
                                 new A(EditSecureCredentialsPage.BuildUrl(typeof(TokenCredentials), this.ApplicationId), "Add Token / API Key").ToModalLink(table)
                             )

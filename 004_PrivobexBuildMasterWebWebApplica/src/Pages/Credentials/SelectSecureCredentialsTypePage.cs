@@ -116,7 +116,7 @@ internal sealed class SelectSecureCredentialsTypePage : BuildMasterSimplePage
         {
             if (typ == typeof(PrivateKeyCredentials))
             {
-                return CreatePrivateKeyPage.BuildUrl(this.ApplicationId);
+                return EditSecureCredentialsPage.BuildUrl(typeof(PrivateKeyCredentials), this.ApplicationId ?? default, this.ReturnUrl);
             }
             if (typ.IsAssignableTo(typeof(ProGetServiceCredentials)))
             {
@@ -124,7 +124,7 @@ internal sealed class SelectSecureCredentialsTypePage : BuildMasterSimplePage
             }
             if (typ.FullName == "Privobex.Extensions.Azure.Credentials.AzureServicePrincipal")
             {
-                return CreateNewAzureConnectionPage.BuildUrl(this.ApplicationId);
+                return CreateNewAzureConnectionPage.BuildUrl(this.ApplicationId ?? default);
             }
 
             try
@@ -134,7 +134,7 @@ internal sealed class SelectSecureCredentialsTypePage : BuildMasterSimplePage
                     var ciService = CIServerConnection.GetServiceFromType(typ);
                     if (ciService != null)
                     {
-                        return EditCICredentialsPage.BuildUrl(ciService.GetType(), ApplicationId);
+                        return EditCICredentialsPage.BuildUrl(ciService.GetType(), ApplicationId ?? default);
                     }
                 }
                 if (typ.IsAssignableTo(typeof(GitServiceCredentials)))
@@ -142,7 +142,7 @@ internal sealed class SelectSecureCredentialsTypePage : BuildMasterSimplePage
                     var gitService = GitConnection.GetServiceFromType(typ);
                     if (gitService != null)
                     {
-                        return EditGitCredentialsPage.BuildUrl(gitService.GetType(), ApplicationId);
+                        return EditGitCredentialsPage.BuildUrl(gitService.GetType(), ApplicationId ?? default);
                     }
                 }
             }
@@ -151,7 +151,7 @@ internal sealed class SelectSecureCredentialsTypePage : BuildMasterSimplePage
                 // ignore any errors when creating creds, we'll assume service not installed
             }
 
-            return EditSecureCredentialsPage.BuildUrl(typ, ApplicationId, this.ReturnUrl);
+            return EditSecureCredentialsPage.BuildUrl(typ, ApplicationId ?? default, this.ReturnUrl);
         }
     }
 }

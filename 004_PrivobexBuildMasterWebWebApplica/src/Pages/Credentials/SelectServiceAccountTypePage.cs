@@ -35,7 +35,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
             // intended.
             this.MainContent.Add(
 
-                new PickList2(
+                new PickList2([
                     new PickListItem2(
                         SelectSecureCredentialsTypePage.BuildUrl(ApplicationId, "git"),
                         "Git Service Account", 
@@ -52,7 +52,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
                         "Connect to a cloud service like Azure or AWS to perform cloud-based deployments."
                     )
 
-                ),
+                ]),
                 new ActionButtonContainer(
                    new LeftAlignedButtonContainer(
                        new ButtonLink(SelectSecureCredentialsTypePage.BuildUrl(ApplicationId), "Show Others...") { Color = ButtonColor.Border, Solid = false }

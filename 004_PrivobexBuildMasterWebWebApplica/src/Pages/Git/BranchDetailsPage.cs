@@ -53,7 +53,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Git
                 // Ten commits are read while the local repository is open; the commit enumeration
                 // is consumed inside this using block by RenderCommitsTable, so it must not be
                 // moved outside it.
-                var commits = repo.GetCommits(new(GitBrowseTargetType.Branch, branch), limit: 10);
+                var commits = repo.GetCommits(new(GitBrowseTargetType.Branch, branch), take: 10);
                 var recentCommit = commits.FirstOrDefault();
 
                 // Only the five most recent builds for this branch are loaded; the same list feeds
@@ -94,7 +94,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Git
                         new TitledContainer(
                             new TitledContainerHeading(
                                 "Recent Builds",
-                                new A(CreateGitBuildPage.BuildUrl(this.ApplicationId, branch, connectionId: connection.ResourceInfo.SecureResource_Id), "create").ToModalLink(true)
+                                new A(CreateGitBuildPage.BuildUrl(this.ApplicationId, branch, secureResourceId: connection.ResourceInfo.SecureResource_Id), "create").ToModalLink(true)
                             ),
                             new AhTable(
                                 (from b in builds
@@ -151,7 +151,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Git
                         // no links, because there were no triggers, so add a "create new" link
                         var link = new A(CreateGitRepositoryMonitorPage.BuildUrl(
                             this.ApplicationId,
-                            connectionId: connection.ResourceInfo.SecureResource_Id,
+                            secureResourceId: connection.ResourceInfo.SecureResource_Id,
                             branch
                         ), "[create]")
                         {
@@ -191,7 +191,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Git
                             new AhTableCell(c.Tags.Select(t => new GitTagBlock(t, BrowseCommitsPage.BuildUrl(this.ApplicationId, this.Repository, branch, t.Name)))),
                             commitBuild is not null ? (object)new BuildHyperlink(commitBuild) : new I("no build"),
                             new AhTableCell(
-                                new A(CreateGitBuildPage.BuildUrl(this.ApplicationId, branch, c.Hash, connectionId: connection.ResourceInfo.SecureResource_Id), string.Empty)
+                                new A(CreateGitBuildPage.BuildUrl(this.ApplicationId, branch, c.Hash, secureResourceId: connection.ResourceInfo.SecureResource_Id), string.Empty)
                                 {
                                     Class = "icon run",
                                     Title = "Create new build"

@@ -63,7 +63,7 @@ internal sealed class BrowseCommitsPage : BrowseRepositoryPageBase
 
                 // Skip and Take come from the table's paging; without them the first 50 commits
                 // are shown.
-                foreach (var c in repository.GetCommits(target, skip: input.Skip ?? 0, count: input.Take ?? 50))
+                foreach (var c in repository.GetCommits(target, skip: input.Skip ?? 0, take: input.Take ?? 50))
                 {
                     // Commit hashes are compared ignoring case. When several builds share the same
                     // commit, LastOrDefault takes the last match in the order the query returned

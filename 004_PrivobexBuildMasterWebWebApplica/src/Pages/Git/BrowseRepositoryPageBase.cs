@@ -112,7 +112,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Git
                     )
                 );
             }
-            else if (connection.AhCache.ConnectionStatus == GitConnectionStatus.None)
+            else if (connection.AhCache.ConnectionStatus == GitConnectionStatus.Unknown)
             {
                 mainContent.Controls.Add(
                     InfoBox.Warning(

@@ -145,7 +145,7 @@ internal sealed class CommitDetailsPage : BrowseRepositoryPageBase
                 )
             ),
             new TitledContainer(
-                new TitledContainerHeading("Commit Changes", new A(BrowseFilesPage.BuildUrl(this.ApplicationId, branch: this.Branch, repository: this.Repository, target: this.Commit), "view all files")),
+                new TitledContainerHeading("Commit Changes", new A(BrowseFilesPage.BuildUrl(this.ApplicationId, branch: this.Branch, repository: this.Repository, commit: this.Commit), "view all files")),
                 new AhTable((from c in changes ?? [] select c.Status == TreeEntryChangeStatus.Modified ? new AhTableRow(
                     new PopupHyperlink(CompareItemVersionsPage.BuildUrl(connection, c.CurrentEntry.Id, c.OldEntry.Id, c.Path), c.Path),
                     c.Additions > 0 && c.Deletions > 0 ? $"{ c.Additions } additions, { c.Deletions } deletions" : "Modified"

@@ -70,7 +70,7 @@ internal sealed class EditSecureResourcePage : BuildMasterSimplePage, ISecuredBy
                 return;
             }
             this.Title = "Edit " + secureResource.SecureResource_Name + " Secure Resource";
-            this.ApplicationId = secureResource.Application_Id;
+            this.ApplicationId = (ApplicationId)secureResource.Application_Id;
         }
 
         var instance = secureResource == null ? null : Persistence.DeserializeFromPersistedObjectXml<SecureResource>(secureResource.Configuration_Xml, true);

@@ -52,7 +52,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Git
             var ddlGenericGitCredentials = new Privobex.Web.Controls.SimpleHtml.Select(
                 DB.Credentials_GetCredentials()
                     .Where(r => r.Application_Id is null || r.Application_Id == this.ApplicationId.Id)
-                    .Where(r => r.Configuration_Xml.IsExactType<UsernamePasswordCredentials>())
+                    .Where(r => Persistence.IsExactType<UsernamePasswordCredentials>(r.Configuration_Xml))
                     .OrderBy(r => r.Credential_Name)
                     .Select(r => new Privobex.Web.Controls.SimpleHtml.Option(r.QualifiedName, r.QualifiedName)),
                 new Privobex.Web.Controls.SimpleHtml.Option("Create new...", "new...")
@@ -130,7 +130,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Git
                     // Listing remote references checks both the URL and the credentials before
                     // anything is saved. Only the first reference is read, which is enough to
                     // force the connection.
-                    _ = LibGit2Sharp.Repository.ListRemoteReferences(txtRemoteUrl.Value, credentialsHandler).FirstOrDefault();
+                    LibGit2Sharp.Repository.ListRemoteReferences(txtRemoteUrl.Value, credentialsHandler).FirstOrDefault();
                     return true;
                 }
                 catch (Exception ex)
@@ -205,19 +205,18 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Git
                     // The returned id is needed after the commit to start the clone and to build
                     // the redirect URL.
                     int secureResourceId = (await context.SecureResources_CreateOrUpdateSecureResourceAsync(
-                        SecureResourceName: txtRepositoryName.Value,
-                        Description: null,
-                        ApplicationId: this.ApplicationId.Id,
-                        SecureResourceType_Code: "R",
-                        Configuration_Xml: Persistence.SerializeToPersistedObjectXml(new GenericGitRepository
+                        secureResourceName: txtRepositoryName.Value,
+                        description: null,
+                        applicationId: this.ApplicationId.Id,
+                        secureResourceType_Code: "R",
+                        configuration_Xml: Persistence.SerializeToPersistedObjectXml(new GenericGitRepository
                         {
                             RepositoryUrl = txtRemoteUrl.Value,
                             SyncLocal = chkClone.Checked,
                         }),
-                        Credential_Name: (ddlGenericGitCredentials.SelectedValue == "new...")
+                        credentialName: (ddlGenericGitCredentials.SelectedValue == "new...")
                             ? (chkShared.Checked ? "global::" : "") + AH.CoalesceString(txtCredentialName.Value, "Git-" + txtUsername.Value)
-                            : ddlGenericGitCredentials.SelectedValue,
-                        PrivilegesEnforced_Indicator: null)).Value;
+                            : ddlGenericGitCredentials.SelectedValue)).Value;
 
                     // The commit happens before the sync starts, because the sync loads the
                     // connection by id and needs the saved row.

@@ -233,11 +233,12 @@ internal sealed class CreateGitRepositoryPage : BuildMasterSimplePage, ISecuredB
             // duplicate detection would miss.
             var optionName = repo.Namespace + "/" + repo.RepositoryName;
             var newGitId = DB.SecureResources_CreateOrUpdateSecureResource(
-                SecureResource_Name: optionName,
-                Application_Id: this.ApplicationId,
-                SecureResource_Type_Code: "R",
-                Data_Xml: Persistence.SerializeToPersistedObjectXml(repo),
-                Configuration_Xml: credentialInfo.QualifiedName
+                secureResourceName: optionName,
+                description: null,
+                applicationId: this.ApplicationId,
+                secureResourceType_Code: "R",
+                configuration_Xml: Persistence.SerializeToPersistedObjectXml(repo),
+                credentialName: credentialInfo.QualifiedName
             ).Value;
             
             if (chkClone.Checked)

@@ -53,7 +53,7 @@ internal sealed class DeleteGitRepositoryPage : BuildMasterSimplePage, IPrivileg
 
                         // A soft reload refreshes the parent page so the removed repository
                         // disappears from it.
-                        this.CloseModalWindow(softReload: true);
+                        this.CloseModalWindow(refreshParent: true);
                     }
                 ),
                 new CloseModalButtonLink()

@@ -121,8 +121,8 @@ internal sealed class EditGitCredentialsPage() : BuildMasterSimplePage, IPrivile
                 .Where(e =>
                     UserContext.Current.CanPerformTask(
                         BuildMasterSecuredTask.Credentials_ManageCredentials,
-                        appId: credentialInfo?.Application_Id ?? this.ApplicationId,
-                        envId: e.Environment_Id
+                        applicationId: credentialInfo?.Application_Id ?? this.ApplicationId,
+                        environmentId: e.Environment_Id
                     )
                 )
                 .Select(e => new Option(e.Environment_Name, e.Environment_Id.ToString()))
@@ -252,13 +252,13 @@ internal sealed class EditGitCredentialsPage() : BuildMasterSimplePage, IPrivile
         {
             int? credentialId = this.CredentialId;
             return DB.Credentials_CreateOrUpdateCredential(
-                Credential_Name: AH.CoalesceString(txtCredentialName.Value, txtCredentialName.Placeholder),
-                Environment_Id: AH.ParseInt(ddlEnvironment.SelectedValue),
-                Application_Id: chkShared.Checked ? null : (credentialInfo?.Application_Id ?? this.ApplicationId),
-                Server_Id: null,
-                Configuration_Xml: Persistence.SerializeToPersistedObjectXml(GetGitCredentials()),
-                AllowFunctionAccess_Indicator: chkAllowFunctionAccess.Checked,
-                Credential_Id: credentialId
+                credentialName: AH.CoalesceString(txtCredentialName.Value, txtCredentialName.Placeholder),
+                environmentId: AH.ParseInt(ddlEnvironment.SelectedValue),
+                applicationId: chkShared.Checked ? null : (credentialInfo?.Application_Id ?? this.ApplicationId),
+                credentialType: null,
+                configurationXml: Persistence.SerializeToPersistedObjectXml(GetGitCredentials()),
+                allowFunctionAccess: chkAllowFunctionAccess.Checked,
+                credentialId: credentialId
             ).GetValueOrDefault();
         }
 

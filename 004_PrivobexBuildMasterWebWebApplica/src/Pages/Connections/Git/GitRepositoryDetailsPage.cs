@@ -188,9 +188,9 @@ internal sealed class GitRepositoryDetailsPage : BuildMasterSimplePage, IPrivile
                     syncRepositoryText,
                     async () =>
                     {
-                        // With rethrowOnError false, a failed sync start does not throw here; the
-                        // loop below reads the outcome from the local status.
-                        await connection.BeginSyncAsync(rethrowOnError: false);
+                        // A failed sync start does not throw here; the loop below reads the outcome
+                        // from the local status.
+                        await connection.BeginSyncAsync();
 
                         // Polls once a second for up to 10 seconds. A cached result closes the
                         // modal, an error reloads this page to show it, and a timeout sends the

@@ -177,7 +177,7 @@ internal sealed class SelectGitConnectionPage : BuildMasterSimplePage, ISecuredB
                     new PickListItem2(
                         href: CreateGitRepositoryPage.BuildUrl(credsInfo.Id, this.ApplicationId),
                         heading: displayName,
-                        content: "Connect with username: " + gitServiceCreds.UserName,
+                        description: "Connect with username: " + gitServiceCreds.UserName,
                         iconUrl: Giiit.GetIconUrl(gitService)
                     )
                 );

@@ -8,6 +8,12 @@ namespace Privobex.Extensibility.Git
         string RepositoryUrl { get; }
         string BrowseUrl { get; }
         string DefaultBranch { get; }
+
+        /// <summary>
+        /// The page that shows the repository at a branch, tag or commit; a repository that knows no such page for a
+        /// target gives its own browse page.
+        /// </summary>
+        string GetBrowseUrlForTarget(GitBrowseTarget target) => this.BrowseUrl;
     }
 
     public sealed record GitRepositoryInfo(string RepositoryUrl, string BrowseUrl = null, string DefaultBranch = null) : IGitRepositoryInfo;

@@ -115,7 +115,7 @@ namespace Privobex.Web.Controls
     {
         public void Add(params object[] content) => this.AddObject(content);
 
-        public void AddRange(IEnumerable content) => this.AddObject(content);
+        public void AddRange(params object[] content) => this.AddObject(content);
 
         public void AddLiteral(string html, bool encode = false) => this.Add(new LiteralHtml(html, encode));
 

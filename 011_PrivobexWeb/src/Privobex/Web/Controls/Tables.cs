@@ -104,11 +104,13 @@ namespace Privobex.Web.Controls
         public List<AhTableRow> Rows { get; } = [];
     }
 
-    /// <summary>The ordering asked for in the query string (<c>orderBy</c>, <c>desc</c>).</summary>
+    /// <summary>The ordering and page asked for in the query string (<c>orderBy</c>, <c>desc</c>, <c>skip</c>, <c>take</c>).</summary>
     public sealed class AhTableFilter
     {
         public string OrderBy { get; set; }
         public bool Descending { get; set; }
+        public int? Skip { get; set; }
+        public int? Take { get; set; }
     }
 
     /// <summary>
@@ -161,7 +163,13 @@ namespace Privobex.Web.Controls
             if (this.GetRowsAsync != null)
             {
                 var query = this.Page?.Context?.Request.QueryString;
-                var filter = new AhTableFilter { OrderBy = query?["orderBy"], Descending = query?["desc"] == "true" };
+                var filter = new AhTableFilter
+                {
+                    OrderBy = query?["orderBy"],
+                    Descending = query?["desc"] == "true",
+                    Skip = int.TryParse(query?["skip"], out var skip) ? skip : null,
+                    Take = int.TryParse(query?["take"], out var take) ? take : null
+                };
                 var token = this.Page?.Context?.CancellationToken ?? CancellationToken.None;
                 await foreach (var row in this.GetRowsAsync(filter, token).ConfigureAwait(false))
                     this.Body.Rows.Add(row);

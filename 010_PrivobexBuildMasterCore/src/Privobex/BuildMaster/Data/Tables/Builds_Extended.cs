@@ -25,6 +25,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public string GitRepository_Name { get; set; }
         public string GitBranch_Name { get; set; }
         public byte[] GitCommit_Hash { get; set; }
+        public Privobex.Extensibility.Git.GitObjectId? GitCommit => this.GitCommit_Hash is null ? null : new Privobex.Extensibility.Git.GitObjectId(this.GitCommit_Hash);
         public string CIProject_Name { get; set; }
         public string CIBuild_Id { get; set; }
         public string DockerRepository_Name { get; set; }

@@ -218,6 +218,7 @@ namespace Privobex.Web.Controls.ButtonLinks
     {
         public PickListItem(string href, string heading, string description = null, string iconUrl = null) : base("li")
         {
+            this.Href = href;
             var a = new A(href);
             if (iconUrl != null)
                 a.Controls.Add(new Img(iconUrl));
@@ -226,6 +227,9 @@ namespace Privobex.Web.Controls.ButtonLinks
                 a.Controls.Add(new P(description));
             this.Controls.Add(a);
         }
+
+        /// <summary>Where the item leads.</summary>
+        public string Href { get; }
     }
 
     /// <summary>Writes script through a delegate, inside a script tag.</summary>
