@@ -1,5 +1,5 @@
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.WebApplication.Pages.Plans.Editor;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Scripts;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
@@ -67,7 +67,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
             // time; Enabled switches between them.
             this.planLink = new PopupHyperlink
             {
-                Href = PlanEditorPage.BuildUrl(raftItemId),
+                Href = EditScriptPage2.BuildUrl(raftItemId),
                 InnerText = name,
                 Visible = true
             };

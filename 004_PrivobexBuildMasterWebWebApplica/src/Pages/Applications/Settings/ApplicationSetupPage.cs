@@ -582,12 +582,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 {
                     if (AH.ParseInt(results.ItemVersion) == 0 && requiresEdit)
                     {
-                        settingNameControl = new InfoBlock(new PopupHyperlink(BuildMaster.WebApplication.Pages.Plans.Editor.PlanEditorPage.BuildUrl(results), settingName)) { Solid = false, BlockType = InfoBlockType.Warning };
+                        settingNameControl = new InfoBlock(new PopupHyperlink(Scripts.EditScriptPage2.BuildUrl(results.RaftItemId), settingName)) { Solid = false, BlockType = InfoBlockType.Warning };
                         description = $"The \"{planName}\" OtterScript script must be edited{settingPurpose}.";
                     }
                     else
                     {
-                        settingNameControl = new PopupHyperlink(BuildMaster.WebApplication.Pages.Plans.Editor.PlanEditorPage.BuildUrl(results), settingName);
+                        settingNameControl = new PopupHyperlink(Scripts.EditScriptPage2.BuildUrl(results.RaftItemId), settingName);
                         description = $"The \"{planName}\" OtterScript script is used{settingPurpose}.";
                         exists = true;
                     }
