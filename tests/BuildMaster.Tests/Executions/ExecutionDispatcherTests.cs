@@ -103,10 +103,7 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
     [Fact]
     public async Task PipelineStageTargetRunsItsScriptOnTheTargetServer()
     {
-        var target = new PipelineStageTarget { ScriptId = "Build", EnvironmentName = "Integration", DefaultServerContext = DefaultTargetServerContext.SpecificServersByName, ServerNames = ["localhost"] };
-        RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Main", new Pipeline { Stages = { new PipelineStage { Name = "Integration", Targets = { target } } } }.ToJson());
-        RaftItems.WriteItem(RaftItemType.OtterScript, 1, "Build", "Log-Information \"deployed\";");
-        var promotionId = await this.PromoteNewBuildAsync();
+        var promotionId = await this.PromoteNewBuildAsync(deploysTarget: true);
         var executionId = await this.CreateExecutionAsync("B", $"INSERT INTO \"PipelineStageTargetExecutions\" VALUES ({{0}}, {promotionId}, NULL, 0, 'Build')");
 
         Assert.Equal("S", (await this.DispatchAsync(executionId)).ExecutionStatus_Code);
@@ -114,12 +111,14 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task StageDeploymentCompletesThePromotion()
+    public async Task StageDeploymentDeploysItsTargetsAndCompletesThePromotion()
     {
-        var promotionId = await this.PromoteNewBuildAsync();
+        var promotionId = await this.PromoteNewBuildAsync(deploysTarget: true);
         var executionId = await new DB.Context().Builds_CreateStageExecutionAsync(promotionId, null, null, "alice");
 
         Assert.Equal("S", (await this.DispatchAsync(executionId)).ExecutionStatus_Code);
+        var targetExecutionId = (int)await this.db.ScalarAsync($"SELECT \"Execution_Id\" FROM \"PipelineStageTargetExecutions\" WHERE \"PipelineStageDeploymentExecution_Id\" = {executionId}");
+        Assert.Contains("deployed", await this.GetLogTextAsync(targetExecutionId));
         await WaitForAsync(() => Task.FromResult(DB.Builds_GetPromotion(promotionId).PromotionStatus_Name == "Completed"));
     }
 
@@ -250,8 +249,16 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
         return executionId;
     }
 
-    private async Task<int> PromoteNewBuildAsync()
+    /// <summary>A new build promoted to the pipeline's stage, whose one target (with <paramref name="deploysTarget"/>) runs the Build script on the local server.</summary>
+    private async Task<int> PromoteNewBuildAsync(bool deploysTarget = false)
     {
+        if (deploysTarget)
+        {
+            var target = new PipelineStageTarget { ScriptId = "Build", EnvironmentName = "Integration", DefaultServerContext = DefaultTargetServerContext.SpecificServersByName, ServerNames = ["localhost"] };
+            RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Main", new Pipeline { Stages = { new PipelineStage { Name = "Integration", Targets = { target } } } }.ToJson());
+            RaftItems.WriteItem(RaftItemType.OtterScript, 1, "Build", "Log-Information \"deployed\";");
+        }
+
         var build = await BuildModel.CreateBuildAsync(1, null, null, "Main", new Dictionary<string, string>(), null);
         return await new DB.Context().Builds_PromoteBuildAsync(build.BuildId, "Integration", "alice", false, null);
     }
