@@ -91,7 +91,7 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
     public async Task CanceledExecutionStops()
     {
         var executionId = await this.CreateBuildExecutionAsync(LongScript);
-        BuildMasterServiceMessengerServer.RunTaskRunner("Execution Dispatcher");
+        BuildMasterServiceMessenger.RunExecuter("Execution Dispatcher");
         await WaitForAsync(async () => (await this.GetLogTextAsync(executionId)).Contains("waiting"));
 
         await new DB.Context().Executions_CancelExecutionAsync(executionId);
@@ -233,10 +233,10 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
         }
     }
 
-    /// <summary>Wakes the dispatcher and waits until it has run the execution to its end.</summary>
+    /// <summary>Wakes the dispatcher, as the web application does, and waits until it has run the execution to its end.</summary>
     private async Task<Privobex.BuildMaster.Data.Tables.Executions_Extended> DispatchAsync(int executionId)
     {
-        BuildMasterServiceMessengerServer.RunTaskRunner("Execution Dispatcher");
+        BuildMasterServiceMessenger.RunExecuter("Execution Dispatcher");
         await WaitForAsync(() => Task.FromResult(DB.Executions_GetExecution(executionId).ExecutionRunState_Code == "C"));
         return DB.Executions_GetExecution(executionId);
     }
