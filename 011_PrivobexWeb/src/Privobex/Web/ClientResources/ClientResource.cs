@@ -18,7 +18,9 @@ namespace Privobex.Web.ClientResources
         protected ClientResource(Assembly assembly, string url, ClientResource[] dependencies)
         {
             this.Assembly = assembly;
-            this.Url = url ?? throw new ArgumentNullException(nameof(url));
+            ArgumentNullException.ThrowIfNull(url);
+            // "~/x" is the application's own path "/x"
+            this.Url = url.StartsWith("~/", StringComparison.Ordinal) ? url[1..] : url;
             this.Dependencies = dependencies ?? [];
         }
 
