@@ -19,6 +19,18 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TheUserPreferencesTurnOnDarkModeForTheUser()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await TestHost.PostBackAsync(client, "/users/preferences", "Save", "", "checked");
+
+            Assert.Contains("darkmode.buildmaster.css", await client.GetStringAsync("/"));
+            await TestHost.PostBackAsync(client, "/users/preferences", "Save", "", "");
+            Assert.DoesNotContain("darkmode.buildmaster.css", await client.GetStringAsync("/"));
+        }
+
+        [Fact]
         public async Task TheNotificationsPageRendersForTheSignedInUser()
         {
             using var client = host.CreateBehindLicenceCheckClient();

@@ -80,11 +80,11 @@ namespace BuildMaster.WebApplication.Tests
             return client;
         }
 
-        /// <summary>Loads the page, fills its inputs (by name) and presses the link with the text <paramref name="button"/>.</summary>
+        /// <summary>Loads the page, fills its text, password and checkbox inputs in order and presses the link with the text <paramref name="button"/>.</summary>
         public static async Task<HttpResponseMessage> PostBackAsync(HttpClient client, string url, string button, params string[] inputValues)
         {
             var page = await client.GetStringAsync(url);
-            var inputs = Regex.Matches(page, "<input type=\"(?:text|password)\" [^>]*name=\"([^\"]+)\"").Select(m => m.Groups[1].Value).ToList();
+            var inputs = Regex.Matches(page, "<input type=\"(?:text|password|checkbox)\" [^>]*name=\"([^\"]+)\"").Select(m => m.Groups[1].Value).ToList();
             var fields = inputs.Zip(inputValues).ToDictionary(p => p.First, p => p.Second);
             fields["__AhEventTarget"] = Regex.Match(page, "<a [^>]*name=\"([^\"]+)\"[^>]*>" + Regex.Escape(button) + "</a>").Groups[1].Value;
             var token = Regex.Match(page, "name=\"__AhCsrf\" value=\"([^\"]+)\"");
