@@ -19,6 +19,7 @@ using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Windows.ServiceApplication.Agents;
 using Privobex.Diagnostics;
 using Privobex.Docker;
+using Privobex.Extensibility.Agents;
 using Privobex.Extensibility.VariableFunctions;
 using Privobex.IO;
 using Privobex.Serialization;

@@ -11,6 +11,7 @@ namespace Privobex.Agents
         {
         }
         public AgentConnectionException(AgentConnectionError reason)
+            : base(GetDefaultMessage(reason))
         {
             this.Reason = reason;
         }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Threading.Tasks;
 using Privobex.IO;
 
@@ -26,6 +27,9 @@ namespace Privobex.Agents
         Task DeleteDirectoryAsync(string path);
         Task<bool> FileExistsAsync(string path);
         Task<byte[]> ReadFileBytesAsync(string path);
+        /// <summary>Writes <paramref name="contents"/> to the file, replacing it when it exists.</summary>
+        Task WriteFileAsync(string path, Stream contents);
+        Task DeleteFileAsync(string path);
     }
 
     /// <summary>The file operations of a Linux server (the agents that serve Linux offer this type as well).</summary>

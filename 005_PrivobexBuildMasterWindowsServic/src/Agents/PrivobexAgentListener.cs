@@ -33,7 +33,8 @@ internal sealed class PrivobexAgentListener : PrivobexPullAgentServer
     public override void Log(IMessage message) => Logger.Log(message, logTemplate);
 
     /// <summary>
-    /// Looks up the certificate in the local machine store by thumbprint, ignoring case; a blank
+    /// Looks up the certificate in the local machine store (on Linux, where .NET has no machine
+    /// store of personal certificates, the service user's) by thumbprint, ignoring case; a blank
     /// setting or no match throws.
     /// </summary>
     protected override X509Certificate GetCertificate()
@@ -42,7 +43,7 @@ internal sealed class PrivobexAgentListener : PrivobexPullAgentServer
         if (string.IsNullOrWhiteSpace(thumbprint))
             throw new InvalidOperationException("ListenerCertificateThumbprint configuration value is not set.");
 
-        using var storeWrapper = new X509StoreWrapper(new X509Store(StoreLocation.LocalMachine));
+        using var storeWrapper = new X509StoreWrapper(new X509Store(OperatingSystem.IsWindows() ? StoreLocation.LocalMachine : StoreLocation.CurrentUser));
         storeWrapper.Value.Open(OpenFlags.OpenExistingOnly);
 
         foreach (var cert in storeWrapper.Value.Certificates)

@@ -74,7 +74,7 @@ namespace Privobex.BuildMaster
             }
 
             public TId Id { get; }
-            public string Description { get; }
+            public string Description { get; set; }
             /// <summary>What the subtask concerns (a server, a requirement's log context…), as its starter gave it.</summary>
             public object Context { get; }
             public CancellationToken CancellationToken { get; }

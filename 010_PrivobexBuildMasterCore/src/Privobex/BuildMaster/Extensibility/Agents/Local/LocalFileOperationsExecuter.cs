@@ -41,5 +41,17 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Local
         public Task<bool> FileExistsAsync(string path) => Task.FromResult(File.Exists(path));
 
         public Task<byte[]> ReadFileBytesAsync(string path) => File.ReadAllBytesAsync(path);
+
+        public async Task WriteFileAsync(string path, Stream contents)
+        {
+            await using var file = File.Create(path);
+            await contents.CopyToAsync(file).ConfigureAwait(false);
+        }
+
+        public Task DeleteFileAsync(string path)
+        {
+            File.Delete(path);
+            return Task.CompletedTask;
+        }
     }
 }

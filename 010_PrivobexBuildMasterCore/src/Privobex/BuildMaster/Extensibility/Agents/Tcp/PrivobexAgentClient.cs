@@ -98,6 +98,9 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
             return this.Channel.ExecuteCommandAsync(InvokeMethodCommand.Create(method, instance, parameters));
         }
 
+        /// <summary>Sends a command of the product agent and returns its response.</summary>
+        internal Task<object> ExecuteCommandAsync(AgentCommand command, CancellationToken cancellationToken = default) => this.Channel.ExecuteCommandAsync(command, cancellationToken);
+
         public void Dispose()
         {
             if (this.disposed)

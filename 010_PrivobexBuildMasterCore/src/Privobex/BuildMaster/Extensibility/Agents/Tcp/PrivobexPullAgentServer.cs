@@ -130,7 +130,15 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
                     await channel.ProcessMessagesAsync().ConfigureAwait(false);
                     server.agents.TryRemove(new(new PullAgentHostIdentifier(channel.UniqueId), wrapper));
                     this.connections.TryRemove(channel, out _);
-                    server.OnDisconnected(wrapper);
+                    try
+                    {
+                        server.OnDisconnected(wrapper);
+                    }
+                    catch (Exception ex)
+                    {
+                        // this runs on the listener's own task, where nothing else would see the error
+                        server.Log(new LogMessageEventArgs(MessageLevel.Error, $"Error recording the disconnection of {channel.TcpEndPoint}: {ex.Message}", exception: ex));
+                    }
                 }
             }
         }
