@@ -15,6 +15,7 @@ using Privobex.BuildMaster.ClusterManagement;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility.Agents;
+using Privobex.BuildMaster.Extensibility.Agents.PowerShell;
 using Privobex.BuildMaster.Extensibility.Agents.Ssh;
 using Privobex.BuildMaster.Extensibility.Agents.Tcp;
 using Privobex.BuildMaster.Windows.ServiceApplication;
@@ -46,6 +47,7 @@ public sealed class ServerCheckerRunnerTests : IAsyncLifetime
         AgentConnectionFactory.Register<TcpAgent>(PrivobexAgentConnection.CreateAsync);
         AgentConnectionFactory.Register<PullTcpAgent>(PrivobexAgentConnection.CreateAsync);
         AgentConnectionFactory.Register<SshAgent>(SshAgentConnection.CreateAsync);
+        AgentConnectionFactory.Register<PowerShellAgent>(PowerShellAgentConnection.CreateAsync);
 
         // the agent packages: the stand-in agent, its files shared with the server's; on Linux a script starts it
         var dotnet = Path.GetFullPath(Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "../../../dotnet"));
@@ -101,13 +103,18 @@ public sealed class ServerCheckerRunnerTests : IAsyncLifetime
         int silent = this.CreateServer("silent", new TcpAgent { HostName = "127.0.0.1", Port = AgentHosts.FreePort() });
         var sshTemp = Path.Combine(this.folder, "ssh-agent");
         int ssh = this.CreateServer("ssh", new SshAgent { AgentHostName = "127.0.0.1", Port = sshPort, AgentTempPath = sshTemp, CredentialName = "ssh-key" });
+        // sshd's own host key is no key that it lets log in
+        DB.Credentials_CreateOrUpdateCredential("ssh-wrong-key", null, null, "PrivateKey", Persistence.SerializeToPersistedObjectXml(new PrivateKeyCredentials { UserName = Environment.UserName, PrivateKey = Secure(File.ReadAllText(Path.Combine(this.folder, "sshd", "host_key"))) }));
+        int sshWrongKey = this.CreateServer("ssh-wrong-key", new SshAgent { AgentHostName = "127.0.0.1", Port = sshPort, AgentTempPath = sshTemp, CredentialName = "ssh-wrong-key" });
+        // WSMan remoting, which this machine lacks
+        int powerShell = this.CreateServer("powershell", new PowerShellAgent { ServerName = "127.0.0.1", TimeoutMinutes = 1 });
 
         var since = DateTime.UtcNow.AddSeconds(-1);
         using var manager = new Manager(new ServerCheckerRunner());
         manager.Start();
-        var servers = await WaitForScanAsync(since, push, wrongKey, silent, ssh);
+        var servers = await WaitForScanAsync(since, push, wrongKey, silent, ssh, sshWrongKey, powerShell);
 
-        Assert.Equal(["READY", "ERROR", "ERROR", "READY"], servers.Select(s => s.ServerStatus_Code));
+        Assert.Equal(["READY", "ERROR", "ERROR", "READY", "ERROR", "ERROR"], servers.Select(s => s.ServerStatus_Code));
         Assert.Equal(RuntimeInformation.OSDescription, OperatingSystemOf(servers[0]));
         Assert.Equal(typeof(AgentType).Assembly.GetName().Version!.ToString(3), servers[0].Agent_Version);
         // the stand-in was brought up to date with the server's Linux agent package
@@ -117,6 +124,8 @@ public sealed class ServerCheckerRunnerTests : IAsyncLifetime
 
         Assert.Contains(Capture.Messages, m => m.Exception is AgentConnectionException { Reason: AgentConnectionError.BadEncryptionKey });
         Assert.Contains(Capture.Messages, m => m.Exception is AgentConnectionException { Reason: AgentConnectionError.CouldNotConnect });
+        Assert.Contains(Capture.Messages, m => m.Exception is Renci.SshNet.Common.SshAuthenticationException);
+        Assert.Contains(Capture.Messages, m => m.Message?.StartsWith("Error scanning PowerShell agent") == true);
     }
 
     [Fact]
@@ -187,6 +196,28 @@ public sealed class ServerCheckerRunnerTests : IAsyncLifetime
         await files.WriteFileAsync(Path.Combine(dir, "a.txt"), new MemoryStream([7, 8]));
         Assert.Equal(new byte[] { 7, 8 }, await files.ReadFileBytesAsync(Path.Combine(dir, "a.txt")));
         Assert.Equal("a.txt", Assert.Single(await files.GetFileSystemInfosAsync(dir)).Name);
+    }
+
+    [Fact]
+    public async Task MethodRunsInAgentUploadedOverSsh()
+    {
+        var (sshd, sshPort, privateKey) = await AgentHosts.StartSshdAsync(Directory.CreateDirectory(Path.Combine(this.folder, "sshd")).FullName);
+        this.sshd = sshd;
+        DB.Credentials_CreateOrUpdateCredential("ssh-key", null, null, "PrivateKey", Persistence.SerializeToPersistedObjectXml(new PrivateKeyCredentials { UserName = Environment.UserName, PrivateKey = Secure(privateKey) }));
+        int serverId = this.CreateServer("ssh", new SshAgent { AgentHostName = "127.0.0.1", Port = sshPort, AgentTempPath = Path.Combine(this.folder, "ssh-agent"), CredentialName = "ssh-key" });
+
+        using var agent = BuildMasterAgent.Create(serverId);
+        var methods = agent.GetService<IRemoteMethodExecuter>();
+        Assert.Equal(Environment.GetEnvironmentVariable("HOME"), await RemoteMethodExecuter.InvokeFuncAsync(methods, Environment.GetEnvironmentVariable, "HOME"));
+        var jobs = agent.GetService<IRemoteJobExecuter>();
+        var logged = new ConcurrentQueue<string>();
+        await jobs.CleanTempDirectoryAsync(new LogTo(logged), 30, default);
+        Assert.Contains(logged, m => m.StartsWith("Deleted "));
+    }
+
+    private sealed class LogTo(ConcurrentQueue<string> messages) : ILogSink
+    {
+        public void Log(IMessage message) => messages.Enqueue(message.Message);
     }
 
     private static string OperatingSystemOf(Servers server) => Persistence.DeserializeFromPersistedObjectXml<ServerInformation>(server.ServerInformation_Xml).OperatingSystem;
