@@ -19,11 +19,9 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
     public abstract class PrivobexPullAgentServer : IDisposable
     {
         private readonly Listener listener;
-        private readonly ConcurrentDictionary<PullAgentHostIdentifier, PullConnection> agents = new();
+        private readonly ConcurrentDictionary<PullAgentHostIdentifier, PullAgentServerConnection> agents = new();
 
         protected PrivobexPullAgentServer(IPAddress address, int port) => this.listener = new Listener(this, address, port);
-
-        public bool IsStarted => this.listener.IsStarted;
 
         /// <summary>Starts listening; connections are handled in the background until the server is disposed.</summary>
         public void Start()
@@ -37,12 +35,12 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
         public PrivobexAgentClient GetAgent(AgentType agentType, PullAgentHostIdentifier hostIdentifier)
         {
             var connection = this.GetConnection(hostIdentifier);
-            var endPoint = connection.EndPoint as IPEndPoint;
-            var endpoint = new AgentEndpoint(endPoint?.Address.ToString() ?? "<listener>", endPoint?.Port ?? 1, null, connection.Inner.UniqueId);
-            return new PrivobexAgentClient(agentType, connection.Inner, endpoint, null);
+            var endPoint = connection.TcpEndPoint as IPEndPoint;
+            var endpoint = new AgentEndpoint(endPoint?.Address.ToString() ?? "<listener>", endPoint?.Port ?? 1, null, connection.UniqueId);
+            return new PrivobexAgentClient(agentType, connection, endpoint, null);
         }
         /// <summary>A client of the meta agent of the connected agent <paramref name="hostIdentifier"/>.</summary>
-        public MetaAgentClient GetMetaAgent(PullAgentHostIdentifier hostIdentifier) => new(this.GetConnection(hostIdentifier).Inner.GetChannel(0));
+        public MetaAgentClient GetMetaAgent(PullAgentHostIdentifier hostIdentifier) => new(this.GetConnection(hostIdentifier).GetChannel(0));
 
         public abstract void Log(IMessage message);
 
@@ -50,7 +48,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
         {
             this.listener.Dispose();
             foreach (var agent in this.agents.Values)
-                agent.Inner.Dispose();
+                agent.Dispose();
             GC.SuppressFinalize(this);
         }
 
@@ -65,15 +63,16 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
         {
         }
 
-        private PullConnection GetConnection(PullAgentHostIdentifier hostIdentifier)
+        private PullAgentServerConnection GetConnection(PullAgentHostIdentifier hostIdentifier)
         {
             ArgumentNullException.ThrowIfNull(hostIdentifier);
-            if (this.agents.TryGetValue(hostIdentifier, out var connection) && connection.Inner.IsConnected)
+            if (this.agents.TryGetValue(hostIdentifier, out var connection) && connection.IsConnected)
                 return connection;
 
             throw new AgentConnectionException(AgentConnectionError.CouldNotConnect, "The agent is not connected to the agent listener.");
         }
 
+        /// <summary>The listener's view of a connection; the values it keeps are the connection's own.</summary>
         private sealed class PullConnection(PullAgentServerConnection inner) : IPullConnection
         {
             public PullAgentServerConnection Inner { get; } = inner;
@@ -84,8 +83,6 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
 
         private sealed class Listener(PrivobexPullAgentServer server, IPAddress address, int port) : AgentListener<PullAgentServerConnection>(address, port)
         {
-            private readonly ConcurrentDictionary<PullAgentServerConnection, PullConnection> connections = new();
-
             public override TimeSpan HandshakeTimeout => TimeSpan.FromSeconds(30);
             public override int MaxConcurrentHandshakes => 50;
 
@@ -96,43 +93,36 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
             protected override PullAgentServerConnection CreateConnection(TcpClient tcpClient)
             {
                 var connection = new PullAgentServerConnection(tcpClient, server.GetCertificate);
-                var wrapper = new PullConnection(connection);
-                this.connections[connection] = wrapper;
-                connection.Disconnected += (_, _) => this.connections.TryRemove(connection, out _);
-                server.OnConnectionReceived(wrapper);
+                server.OnConnectionReceived(new PullConnection(connection));
                 return connection;
             }
             protected override async Task OnHandshakeReceivedAsync(PullAgentServerConnection channel, CancellationToken cancellationToken)
             {
-                var wrapper = this.connections[channel];
                 var hostIdentifier = new PullAgentHostIdentifier(channel.UniqueId);
                 try
                 {
-                    await server.ValidateConnectionAsync(hostIdentifier, wrapper, cancellationToken).ConfigureAwait(false);
+                    await server.ValidateConnectionAsync(hostIdentifier, new PullConnection(channel), cancellationToken).ConfigureAwait(false);
                 }
                 catch
                 {
-                    this.connections.TryRemove(channel, out _);
                     await channel.RefuseAsync(AgentConnectionError.ConnectionRefused).ConfigureAwait(false);
                     throw;
                 }
 
                 await channel.AcceptAsync(cancellationToken).ConfigureAwait(false);
-                if (server.agents.TryGetValue(hostIdentifier, out var older) && older != wrapper)
-                    older.Inner.Dispose();
-                server.agents[hostIdentifier] = wrapper;
+                if (server.agents.TryGetValue(hostIdentifier, out var older) && older != channel)
+                    older.Dispose();
+                server.agents[hostIdentifier] = channel;
             }
             protected override async Task ProcessIncomingMessagesAsync(PullAgentServerConnection channel)
             {
-                var wrapper = this.connections[channel];
                 using (channel)
                 {
                     await channel.ProcessMessagesAsync().ConfigureAwait(false);
-                    server.agents.TryRemove(new(new PullAgentHostIdentifier(channel.UniqueId), wrapper));
-                    this.connections.TryRemove(channel, out _);
+                    server.agents.TryRemove(new(new PullAgentHostIdentifier(channel.UniqueId), channel));
                     try
                     {
-                        server.OnDisconnected(wrapper);
+                        server.OnDisconnected(new PullConnection(channel));
                     }
                     catch (Exception ex)
                     {
