@@ -24,7 +24,11 @@ namespace Privobex.Agents
         /// <summary>A client of the agent that listens at <paramref name="endpoint"/>.</summary>
         public MetaAgentClient(AgentEndpoint endpoint) => this.endpoint = endpoint ?? throw new ArgumentNullException(nameof(endpoint));
         /// <summary>A client of an agent reached over <paramref name="channel"/> (the meta session of a pull connection).</summary>
-        internal MetaAgentClient(IAgentCommandChannel channel) => this.channel = channel;
+        internal MetaAgentClient(IAgentCommandChannel channel, Version? agentVersion)
+        {
+            this.channel = channel;
+            this.MetaServerVersion = agentVersion;
+        }
 
         /// <summary>The version of the agent program, once connected; null when the connection does not tell it.</summary>
         public Version? MetaServerVersion { get; private set; }

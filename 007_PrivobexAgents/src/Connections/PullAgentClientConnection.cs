@@ -61,6 +61,10 @@ namespace Privobex.Agents.Connections
                 handshake.WriteInt32(AgentProtocolVersions.PullAgent1);
                 handshake.WriteInt32(uniqueId.Length);
                 handshake.Write(uniqueId);
+                var version = typeof(PullAgentClientConnection).Assembly.GetName().Version!;
+                handshake.WriteInt32(version.Major);
+                handshake.WriteInt32(version.Minor);
+                handshake.WriteInt32(Math.Max(version.Build, 0));
                 await ssl.WriteAsync(handshake.ToArray(), cancellationToken).ConfigureAwait(false);
                 await ssl.FlushAsync(cancellationToken).ConfigureAwait(false);
 

@@ -157,6 +157,7 @@ public sealed class ServerCheckerRunnerTests : IAsyncLifetime
         var server = (await WaitForScanAsync(since, pull)).Single();
         Assert.Equal("READY", server.ServerStatus_Code);
         Assert.Equal(RuntimeInformation.OSDescription, OperatingSystemOf(server));
+        Assert.Equal(typeof(AgentType).Assembly.GetName().Version!.ToString(3), server.Agent_Version);
         try
         {
             for (int i = 0; i < 60 && (long)await this.db.ScalarAsync("SELECT count(*) FROM \"AgentConnections\" WHERE \"ConnectionStatus_Code\" = 'R'") == 0; i++)

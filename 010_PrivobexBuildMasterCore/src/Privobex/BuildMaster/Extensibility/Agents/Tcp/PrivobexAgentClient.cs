@@ -70,6 +70,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
                 await this.EndSessionAsync().ConfigureAwait(false);
                 this.sessionId = (int)await this.pullConnection.GetChannel(0).ExecuteCommandAsync(new CreateSessionCommand { Product = this.agentType, InstanceId = this.instanceId, Isolated = isolated, UserName = userName, Password = password }, cancellationToken).ConfigureAwait(false);
                 this.channel = this.pullConnection.GetChannel(this.sessionId);
+                this.MetaServerVersion = this.pullConnection.AgentVersion;
                 this.ProtocolVersion = AgentProtocolVersions.PullAgent1;
             }
 

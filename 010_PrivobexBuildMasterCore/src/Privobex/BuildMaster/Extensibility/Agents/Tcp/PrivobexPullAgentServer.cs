@@ -40,7 +40,11 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
             return new PrivobexAgentClient(agentType, connection, endpoint, null);
         }
         /// <summary>A client of the meta agent of the connected agent <paramref name="hostIdentifier"/>.</summary>
-        public MetaAgentClient GetMetaAgent(PullAgentHostIdentifier hostIdentifier) => new(this.GetConnection(hostIdentifier).GetChannel(0));
+        public MetaAgentClient GetMetaAgent(PullAgentHostIdentifier hostIdentifier)
+        {
+            var connection = this.GetConnection(hostIdentifier);
+            return new(connection.GetChannel(0), connection.AgentVersion);
+        }
 
         public abstract void Log(IMessage message);
 
