@@ -55,7 +55,9 @@ internal static class AgentHosts
         if (!File.Exists(sshd))
             throw new InvalidOperationException("sshd is missing: apt-get install -y openssh-server");
 
-        Directory.CreateDirectory("/run/sshd");
+        // sshd started by root wants its privilege separation folder
+        if (Environment.UserName == "root")
+            Directory.CreateDirectory("/run/sshd");
         foreach (var key in new[] { "host_key", "user_key" })
             await RunAsync("ssh-keygen", "-q", "-t", "ed25519", "-N", "", "-f", Path.Combine(folder, key));
         File.Copy(Path.Combine(folder, "user_key.pub"), Path.Combine(folder, "authorized_keys"));
