@@ -70,6 +70,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
                 await this.EndSessionAsync().ConfigureAwait(false);
                 this.sessionId = (int)await this.pullConnection.GetChannel(0).ExecuteCommandAsync(new CreateSessionCommand { Product = this.agentType, InstanceId = this.instanceId, Isolated = isolated, UserName = userName, Password = password }, cancellationToken).ConfigureAwait(false);
                 this.channel = this.pullConnection.GetChannel(this.sessionId);
+                this.MetaServerVersion = this.pullConnection.AgentVersion;
                 this.ProtocolVersion = AgentProtocolVersions.PullAgent1;
             }
 
@@ -97,6 +98,9 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
             ArgumentNullException.ThrowIfNull(method);
             return this.Channel.ExecuteCommandAsync(InvokeMethodCommand.Create(method, instance, parameters));
         }
+
+        /// <summary>Sends a command of the product agent and returns its response.</summary>
+        internal Task<object> ExecuteCommandAsync(AgentCommand command, CancellationToken cancellationToken = default) => this.Channel.ExecuteCommandAsync(command, cancellationToken);
 
         public void Dispose()
         {
