@@ -110,6 +110,10 @@ public sealed class SchedulerRunnerTests : IAsyncLifetime
         int resourceId = DB.SecureResources_CreateOrUpdateSecureResource("repo", null, 1, "R", new GenericGitRepository { RepositoryUrl = git.Url }.SerializeToPersistedObjectXml()).Value;
         await DB.ResourceMonitors_CreateOrUpdateResourceMonitorAsync(new GitRepositoryMonitor().SerializeToPersistedObjectXml(),
             new ResourceMonitorTrigger { TriggerAction = TriggerAction.DoBuildWithPipeline, PipelineFilter = "Rel" }.SerializeToPersistedObjectXml(), 1, resourceId, YNIndicator.No, null);
+        await DB.ResourceMonitors_CreateOrUpdateResourceMonitorAsync(new GitRepositoryMonitor().SerializeToPersistedObjectXml(), new ResourceMonitorTrigger
+        {
+            TriggerAction = TriggerAction.DoBuildInRelease, ReleaseMatching = ReleaseMatching.ByNumber, ReleaseMatchNumber = "2.*", NewReleaseNumberPattern = "2.*", NewReleasePipeline = "Rel"
+        }.SerializeToPersistedObjectXml(), 1, resourceId, YNIndicator.No, null);
         var runner = await this.StartAsync(new ResourceMonitorRunner());
 
         await this.RunAsync(runner);
@@ -119,10 +123,12 @@ public sealed class SchedulerRunnerTests : IAsyncLifetime
 
         var commit = git.Commit("second");
         await this.RunAsync(runner);
-        var build = new BuildModel(Assert.Single(DB.Builds_GetBuilds(1)));
-        Assert.Equal(("Rel", "repo", "main", commit), (build.Build.Pipeline_Name, build.Build.GitRepository_Name, build.Build.GitBranch_Name, Convert.ToHexStringLower(build.Build.GitCommit_Hash)));
-        var execution = Assert.Single(build.StageExecutions);
-        await Until(() => this.dispatcher.Runs.Contains(execution.Execution_Id));
+        var builds = DB.Builds_GetBuilds(1).Select(b => new BuildModel(b)).OrderBy(b => b.Build.Release_Number).ToList();
+        Assert.Equal([(null, "Rel", "repo", "main", commit), ("2.1", "Rel", "repo", "main", commit)],
+            builds.Select(b => (b.Build.Release_Number, b.Build.Pipeline_Name, b.Build.GitRepository_Name, b.Build.GitBranch_Name, Convert.ToHexStringLower(b.Build.GitCommit_Hash))));
+        Assert.Equal(("repo", "main"), (DB.Releases_GetReleaseSlim(1, "2.1").GitRepository_Name, DB.Releases_GetReleaseSlim(1, "2.1").GitBranch_Name));
+        foreach (var build in builds)
+            await Until(() => this.dispatcher.Runs.Contains(Assert.Single(build.StageExecutions).Execution_Id));
     }
 
     [Fact]
