@@ -103,6 +103,15 @@ namespace Privobex
 
         public static SortedSet<T> ToSortedSet<T>(this IEnumerable<T> source) => new(source);
         public static SortedSet<T> ToSortedSet<T>(this IEnumerable<T> source, IComparer<T> comparer) => new(source, comparer);
+        /// <summary>The items keyed (and ordered) by the key; a key given twice throws.</summary>
+        public static SortedList<TKey, T> ToSortedList<T, TKey>(this IEnumerable<T> source, Func<T, TKey> keySelector) => source.ToSortedList(keySelector, v => v);
+        public static SortedList<TKey, TValue> ToSortedList<T, TKey, TValue>(this IEnumerable<T> source, Func<T, TKey> keySelector, Func<T, TValue> valueSelector)
+        {
+            var list = new SortedList<TKey, TValue>();
+            foreach (var item in source)
+                list.Add(keySelector(item), valueSelector(item));
+            return list;
+        }
 
         public static SecureString CreateSecureString(this string value)
         {

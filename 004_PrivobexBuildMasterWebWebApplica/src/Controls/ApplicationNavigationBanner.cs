@@ -107,12 +107,12 @@ internal sealed class ApplicationNavigationBanner : SimplePageControl, IEnumerab
         if (exec.ExecutionMode_Code is "B" or "T" or "S" or "H")
         {
             if (exec.Release_Id != null)
-                this.BreadcrumbBanner.Add("Release " + exec.Release_Name, ReleaseOverviewPage.BuildUrl(exec.Application_Id, exec.Release_Id.Value));
+                this.BreadcrumbBanner.Add("Release " + exec.Release_Name, ReleaseOverviewPage.BuildUrl((ApplicationId)exec.Application_Id, exec.Release_Id.Value));
 
             // The build crumbs are skipped for executions that have no build.
             if (exec.Build_Id != null)
             {
-                this.BreadcrumbBanner.Add("Builds", ListBuildsPage.BuildUrl(exec.Application_Id));
+                this.BreadcrumbBanner.Add("Builds", ListBuildsPage.BuildUrl((ApplicationId)exec.Application_Id));
                 this.BreadcrumbBanner.Add("Build " + exec.Build_Number, BuildOverviewPage.BuildUrl(exec));
                 this.BreadcrumbBanner.Add("Executions", ListBuildExecutionsPage.BuildUrl(exec));
             }
@@ -129,7 +129,7 @@ internal sealed class ApplicationNavigationBanner : SimplePageControl, IEnumerab
     public ApplicationNavigationBanner(int applicationId, string bannerTitle, DatabaseChangeScriptExecutions_Extended exec)
        : this(applicationId, exec.Application_Name, bannerTitle, [])
     {
-        this.Add("Change Scripts", ChangeScriptsOverviewPage.BuildUrl(exec.Application_Id));
+        this.Add("Change Scripts", ChangeScriptsOverviewPage.BuildUrl(exec.Application_Id.Value));
     }
 
     public BreadcrumbBanner BreadcrumbBanner { get; }

@@ -48,7 +48,7 @@ internal sealed class ApplicationPicker : SimplePageControl
     public ApplicationId SelectedApplicationId
     {
         // Relies on a conversion from int? to ApplicationId; the "0" global value parses as id 0.
-        get => AH.ParseInt(ddlApplications.SelectedValue);
+        get => (ApplicationId)AH.ParseInt(ddlApplications.SelectedValue);
         set => ddlApplications.SelectedValue = value.Id.ToString();
     }
 }

@@ -45,7 +45,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
             this.Controls.Add(
                 new SolidTabs(
                     new Tab(new A(ApplicationSetupPage.BuildUrl(this.applicationId), "Application Setup"), this.selectedTab == SelectedTab.SetUp) { Visible = !string.IsNullOrEmpty(config?.QuickSettingsTemplateName) },
-                    new Tab(new A(ApplicationBasicSettingsPage.BuildUrl(this.applicationId), "Basic Settings"), this.selectedTab == SelectedTab.Basic),
+                    new Tab(new A(Pages.Applications.ApplicationAllSettingsPage.BuildUrl(this.applicationId), "Basic Settings"), this.selectedTab == SelectedTab.Basic),
                     new Tab(new A(ApplicationVariablesPage.BuildUrl(this.applicationId), "Variables"), this.selectedTab == SelectedTab.Variables),
                     new Tab(new A(DeployablesOverviewPage.BuildUrl(this.applicationId), "Deployables"), this.selectedTab == SelectedTab.Deployables) { Visible = BuildMasterConfig.Legacy.Deployables },
                     new Tab(new A(ListSecureCredentialsPage.BuildUrl(this.applicationId), "Credentials"), this.selectedTab == SelectedTab.Credentials),

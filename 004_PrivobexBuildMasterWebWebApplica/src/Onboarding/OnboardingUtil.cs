@@ -178,7 +178,7 @@ internal sealed class OnboardingUtil
         }
         else if (pageinContext is ISecuredByApplicationShim shim)
         {
-            return new OnboardingUtil(pageinContext, shim.ApplicationId);
+            return new OnboardingUtil(pageinContext, (ApplicationId)shim.ApplicationId);
         }
         else
         {

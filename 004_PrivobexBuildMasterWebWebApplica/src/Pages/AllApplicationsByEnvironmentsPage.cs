@@ -205,7 +205,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages
                                 if (!string.IsNullOrEmpty(env.Execution.Build_Number))
                                 {
                                     var buildLink = CreateSecuredLink("Bld " + env.Execution.Build_Number, BuildOverviewPage.BuildUrl(env.Execution), BuildMasterSecuredTask.Applications_ViewApplication, item.Application.Application_Id);
-                                    var releaseLink = CreateSecuredLink(env.Execution.Release_Name, ReleaseOverviewPage.BuildUrl(env.Execution.Application_Id, env.Execution.Release_Id), BuildMasterSecuredTask.Applications_ViewApplication, item.Application.Application_Id);
+                                    var releaseLink = CreateSecuredLink(env.Execution.Release_Name, ReleaseOverviewPage.BuildUrl(env.Execution.Application_Id, env.Execution.Release_Id.Value), BuildMasterSecuredTask.Applications_ViewApplication, item.Application.Application_Id);
                                     // Viewing the execution requires Executions_ViewExecution, while the
                                     // build and release links require Applications_ViewApplication. Any link
                                     // the user lacks permission for is rendered as plain text.

@@ -58,7 +58,7 @@ internal sealed class AllApplicationsPage : BuildMasterSimplePage, IPrivilegesVa
         ApplicationCache.Invalidate();
         // Deleted applications are counted here, so the empty-state banner shows only when no
         // application rows exist at all.
-        var applications = ApplicationCache.GetApplications(includeDeleted: true);
+        var applications = ApplicationCache.GetApplications(returnInactive: true);
         if (applications.Count == 0)
         {
             this.MainContent.Add(
@@ -134,7 +134,7 @@ internal sealed class AllApplicationsPage : BuildMasterSimplePage, IPrivilegesVa
         var builds = DB.Applications_GetLatestPipelineBuilds(this.ApplicationGroupId)
             .ToLookup(b => b.Application_Id);
 
-        var appGroups = ApplicationCache.GetApplications(includeDeleted: false)
+        var appGroups = ApplicationCache.GetApplications(returnInactive: false)
             .Where(a => !this.ApplicationGroupId.HasValue || ApplicationCache.IsMemberOfGroup(a, this.ApplicationGroupId.Value))
             .GroupBy(a => a.ApplicationGroup_Id.HasValue ? ApplicationCache.GetGroup(a.ApplicationGroup_Id.Value)?.NameWithParentGroups : null);
 

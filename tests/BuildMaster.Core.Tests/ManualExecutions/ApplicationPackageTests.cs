@@ -8,6 +8,7 @@ using Privobex.BuildMaster.Applications.ImportExport;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Execution;
 using Privobex.BuildMaster.GeneralExecutions;
+using Privobex.BuildMaster.Extensibility.ManualExecutions;
 using Privobex.BuildMaster.Packages;
 using Privobex.BuildMaster.Rafts;
 using Privobex.Extensibility.RaftRepositories;

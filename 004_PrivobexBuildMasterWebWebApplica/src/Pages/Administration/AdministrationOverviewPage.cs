@@ -360,7 +360,7 @@ internal sealed partial class AdministrationOverviewPage : BuildMasterSimplePage
         public AdminBlock(string title, params AdminBlockLink[] links)
         {
             this.Classes.Add("admin-block");
-            this.Controls.AddRange(new H2(title), new Ul(links));
+            this.Controls.AddRange(new H2(title), new Ul((IEnumerable<Li>)links));
         }
     }
 

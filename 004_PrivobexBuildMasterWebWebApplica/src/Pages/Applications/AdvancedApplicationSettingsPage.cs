@@ -178,13 +178,13 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                         new ModalHyperLink(EditPageDescriptionsPage.BuildUrl(this.ApplicationId), "Edit Build Page Description")
                     ) { HelpText = "Customize which options you wish displayed to users of the application." },
                     new SlimFormField("Artifact hosting:",
-                        (appConfig.ArtifactStorageMode == null) ? $"{BuildMasterConfig.Artifacts.Mode} (system-level configuration)" : $"{appConfig.ArtifactStorageMode} (overridden) {appConfig.ArtifactStorageResourceName}", " ", new A(ConfigureApplicationArtifactSettingsPage.BuildUrl(this.ApplicationId), "[change]").ToModalLink()
+                        (appConfig.ArtifactStorageMode == null) ? $"{BuildMasterConfig.Artifacts.Mode} (system-level configuration)" : $"{appConfig.ArtifactStorageMode} (overridden) {appConfig.ArtifactAssetSourceId}", " ", new A(ConfigureApplicationArtifactSettingsPage.BuildUrl(this.ApplicationId), "[change]").ToModalLink()
                     ),
                     new SlimFormField("Raft:", ddlRafts) { Visible = (ddlRafts.Items.Count > 1), HelpText = "Updating an application's raft will not move contents to the new raft; change with caution." },
                     new SlimFormField("Imported from:",
                         new Div($"{appConfig.ImportedPackageName} v{appConfig.ImportedPackageVersion}") { Visible = !string.IsNullOrEmpty(appConfig.ImportedPackageName) },
                         new Div("Not imported from an application template") { Visible = string.IsNullOrEmpty(appConfig.ImportedPackageName) },
-                        new Div(new ModalHyperLink(ExportTemplatePage.BuildUrl(this.ApplicationId, false), "Export as Application Template...")),
+                        new Div(new ModalHyperLink(ExportTemplatePage.BuildUrl(this.ApplicationId), "Export as Application Template...")),
                         new Div(new ModalHyperLink(ApplyTemplatePage.BuildUrl(this.ApplicationId), "Apply Template..."))
                     ),
                     new ActionButtonContainer(

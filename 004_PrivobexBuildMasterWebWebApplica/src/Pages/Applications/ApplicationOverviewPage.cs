@@ -492,7 +492,7 @@ internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicat
                     row.Cells.Add(
                         new StyledTableCell(
                             new ActionButtonContainer(
-                                new A(ListDeploysPage.BuildUrl(build.Application_Id.Value, build.Release_Number, build.Build_Number), "view deployments")
+                                new A(ListDeploysPage.BuildUrl(build.Application_Id, build.Release_Number, build.Build_Number), "view deployments")
                                     .ToSecuredLink(BuildMasterSecuredTask.Executions_ViewExecution, build.Application_Id)
                             )
                         )
@@ -626,7 +626,7 @@ internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicat
         }
 
         // Lists only releases in the Deployed state, at most five.
-        var results = DB.Releases_GetReleases(this.ApplicationId, "Deployed", null, 5);
+        var results = DB.Releases_GetReleases(this.ApplicationId, "Deployed", null, maxCount: 5);
 
         return new TitledContainer(
                     new TitledContainerHeading(

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Applications.ImportExport;
@@ -67,7 +68,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
             {
                 this.MainContent.Add(
                     InfoBox.Error(
-                        new P("You don't have a ", new A(ListSecureResourcesPage.BuildUrl(default(ApplicationId), null), "Templates package source"), " configured. You won't be able to apply applications templates from Fabrikam's freely available template library, or use your own internal templates."),
+                        new P("You don't have a ", new A(ListSecureResourcesPage.BuildUrl(default(ApplicationId)), "Templates package source"), " configured. You won't be able to apply applications templates from Fabrikam's freely available template library, or use your own internal templates."),
                         new P("See our ", PrivobexDocsLink.ApplicationTemplates("Application Templates Documentation"), " to learn more about how reusable application templates.")
                     )
                 );
@@ -85,7 +86,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                 // descending before grouping makes FirstOrDefault the newest version of each
                 // package.
                 versions = (from a in versions
-                            let packageTags = (a.Tags ?? string.Empty).Split((char[])null, StringSplitOptions.RemoveEmptyEntries)
+                            let packageTags = a.Tags
                             where
                                 (
                                 packageTags.Contains("template", StringComparer.OrdinalIgnoreCase)

@@ -139,7 +139,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                             // from the text box.
                             nugetBuidEditor.PackageId = txtPackageName.Value;
 
-                            RaftItems.WriteItem(
+                            Privobex.BuildMaster.Rafts.RaftItems.WriteItem(
                                 new RaftItemId(application.RaftId, this.ApplicationId, RaftItemType.Script, "Build"),
                                 nugetBuidEditor.CreateScript()
                             );
@@ -147,16 +147,16 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                             // Deploy-RC expects the Build script to have produced a "-ci.<build>"
                             // version, so the labels here must match the ones the build editor
                             // uses.
-                            RaftItems.WriteItem(
+                            Privobex.BuildMaster.Rafts.RaftItems.WriteItem(
                                 new RaftItemId(application.RaftId, this.ApplicationId, RaftItemType.Script, "Deploy-RC"),
                                 RepackageAction("ci", "rc")
                             );
-                            RaftItems.WriteItem(
+                            Privobex.BuildMaster.Rafts.RaftItems.WriteItem(
                                 new RaftItemId(application.RaftId, this.ApplicationId, RaftItemType.Script, "Deploy"),
                                 RepackageAction("rc", null)
                             );
 
-                            RaftItems.WriteItem(
+                            Privobex.BuildMaster.Rafts.RaftItems.WriteItem(
                                 new RaftItemId(application.RaftId, this.ApplicationId, RaftItemType.Pipeline, "Release"),
                                 Templates.ProGetPackage().ToJson()
                             );

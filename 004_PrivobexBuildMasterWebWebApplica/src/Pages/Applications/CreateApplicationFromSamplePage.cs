@@ -201,7 +201,7 @@ internal sealed class CreateApplicationFromSamplePage : BuildMasterSimplePage
                             var id = await DB.Executions_CreateManualExecutionAsync("Import Application", execution.SerializeToPersistedObjectXml(), BuildMaster.BuildMasterConfig.Service.HighAvailabilityMode);
                             BuildMasterServiceMessenger.RunExecuter("Execution Dispatcher");
 
-                            this.CloseModalWindow(Executions.ExecutionInProgressPage.BuildUrl(id.Value));
+                            this.CloseModalWindow(Pages.Executions.ExecutionInProgressPage.BuildUrl(id.Value));
                         }
                     },
                     new CloseModalButtonLink()

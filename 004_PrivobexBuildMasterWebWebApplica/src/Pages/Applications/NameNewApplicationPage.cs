@@ -270,7 +270,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                                 var secureResource = new ProGetDockerRepository { RepositoryName = txtRepositoryName.Value, FeedName = args[1], CredentialName = args[0] };
                                 var resourceId = await DB.SecureResources_CreateOrUpdateSecureResourceAsync(
                                     txtRepositoryName.Value.Replace("/", "_"),
-                                    secureResourceName: null,
+                                    description: null,
                                     applicationId: this.ApplicationId,
                                     secureResourceType_Code: "D",
                                     configuration_Xml: secureResource.SerializeToPersistedObjectXml(),

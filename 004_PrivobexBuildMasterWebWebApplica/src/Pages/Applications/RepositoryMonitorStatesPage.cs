@@ -37,7 +37,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
 
         public static string BuildUrl(int repositoryMonitorId)
         {
-            return BuildUrl<RepositoryMonitorStatesPage>(Arg(nameof(RepositoryMonitorId), repositoryMonitorId));
+            return BuildUrlBase<RepositoryMonitorStatesPage>(Arg(nameof(RepositoryMonitorId), repositoryMonitorId));
         }
 
         [QueryStringArgument]
@@ -52,7 +52,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
             // An unknown monitor id closes the modal instead of rendering an empty page.
             if (monitor == null)
             {
-                _ = this.CloseModalWindow();
+                this.CloseModalWindow();
                 return;
             }
 

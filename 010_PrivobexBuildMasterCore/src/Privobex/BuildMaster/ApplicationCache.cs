@@ -21,8 +21,8 @@ namespace Privobex.BuildMaster
 
         public static void Invalidate() => current = null;
 
-        public static IEnumerable<Applications_Extended> GetApplications(bool returnInactive = false) =>
-            returnInactive ? Current.Applications : Current.Applications.Where(a => a.Active_Indicator);
+        public static IReadOnlyList<Applications_Extended> GetApplications(bool returnInactive = false) =>
+            (returnInactive ? Current.Applications : Current.Applications.Where(a => a.Active_Indicator)).ToList();
 
         public static Applications_Extended GetApplication(ApplicationId applicationId) => GetApplication(applicationId.Id);
         public static Applications_Extended GetApplication(ApplicationId? applicationId) => applicationId is ApplicationId id ? GetApplication(id.Id) : null;

@@ -16,6 +16,22 @@ namespace Privobex.BuildMaster
             this.name = name;
         }
 
+        /// <summary>Identifies an application by its name, or by its id written as a number; an unknown name is the global scope.</summary>
+        public ApplicationId(string nameOrId)
+        {
+            if (int.TryParse(nameOrId, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int id))
+            {
+                this.Id = id;
+                this.name = null;
+            }
+            else
+            {
+                var app = ApplicationCache.GetApplication(nameOrId);
+                this.Id = app?.Application_Id ?? 0;
+                this.name = app?.Application_Name;
+            }
+        }
+
         public static ApplicationId Global => default;
 
         public int Id { get; }

@@ -112,6 +112,7 @@ namespace Privobex.Web
             this.InnerWriter.Write(c);
         }
         public void Write(object value) => this.Write(Convert.ToString(value, CultureInfo.CurrentCulture));
+        public void Write(ReadOnlySpan<char> text) => this.Write(text.ToString());
         public void Write(string format, params object[] args) => this.Write(string.Format(format, args));
         public void WriteLine() => this.Write(Environment.NewLine);
         public void WriteLine(string html)

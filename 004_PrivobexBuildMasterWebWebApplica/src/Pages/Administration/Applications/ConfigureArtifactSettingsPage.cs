@@ -38,7 +38,7 @@ internal sealed class ConfigureArtifactSettingsPage : BuildMasterSimplePage
             new Option("ProGet Asset Directory", ArtifactStorageMode.ProGetAssetDirectory.ToString())
         ) { SelectedValue = BuildMasterConfig.Artifacts.Mode.ToString() };
 
-        var resources = await SDK.AssetSourceId.GetAllAssetSourcesAsync(cancellationToken: Context.CancellationToken).Select(s => new Option(s.ToString())).ToListAsync(Context.CancellationToken);
+        var resources = await Privobex.Extensions.PackageSources.AssetSourceId.GetAllAssetSourcesAsync(cancellationToken: Context.CancellationToken).Select(s => new Option(s.ToString())).ToListAsync(Context.CancellationToken);
         var ddlResource = new Privobex.Web.Controls.SimpleHtml.Select(resources) { SelectedValue = BuildMasterConfig.Artifacts.AssetSourceId! };
         ddlResource.Visible = ddlResource.Items.Count > 0;
         var divAssetsMissing = new InfoBox(

@@ -6,6 +6,7 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
+using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;

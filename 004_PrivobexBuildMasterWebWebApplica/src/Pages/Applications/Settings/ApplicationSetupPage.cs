@@ -564,7 +564,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 ISimpleControl configuredMethodControl;
                 string description;
 
-                var results = RaftItems.GetItem(RaftItemType.Plan, this.applicationId, planName, null);
+                var results = Privobex.BuildMaster.Rafts.RaftItems.GetItem(RaftItemType.Plan, this.applicationId, planName, null);
                 if (!results.Exists)
                 {
                     if (optional)
@@ -771,7 +771,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 string description;
                 bool exists;
 
-                var results = RaftItems.GetItem(RaftItemType.TextTemplate, this.applicationId, textTemplateName, null);
+                var results = Privobex.BuildMaster.Rafts.RaftItems.GetItem(RaftItemType.TextTemplate, this.applicationId, textTemplateName, null);
                 if (!results.Exists)
                 {
                     var resourceName = $" named \"{textTemplateName}\"";

@@ -47,6 +47,8 @@ namespace Privobex.BuildMaster.DataModels
         public List<PipelineStageTargetExecutions_Extended> Recent5StageExecutions => this.recent5StageExecutions.Value;
         /// <summary>The application's own Git repository connections.</summary>
         public IEnumerable<SecureResources> GitResources => this.resources.Value.Where(r => r.Resource is GitRepository);
+        /// <summary>The application's own CI project connections.</summary>
+        public IEnumerable<SecureResources> CIResources => this.resources.Value.Where(r => r.Resource is CIProject);
         /// <summary>The application's own issue tracker projects.</summary>
         public IEnumerable<IssueTrackerProject> IssueTrackers => this.resources.Value.Select(r => r.Resource).OfType<IssueTrackerProject>();
 

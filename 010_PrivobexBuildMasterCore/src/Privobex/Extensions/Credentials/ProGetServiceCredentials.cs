@@ -55,6 +55,11 @@ namespace Privobex.Extensions.Credentials
         }
 
         /// <summary>
+        /// A client of the server's API that logs in with these credentials.
+        /// </summary>
+        public ProGet.ProGetApiClient GetClient() => new(this.ServiceUrl, this.APIKey, this.UserName, this.Password);
+
+        /// <summary>
         /// Asks the server's health endpoint with these credentials; any answer other than success is logged and fails.
         /// </summary>
         public override async ValueTask<bool> ValidateAsync(CancellationToken cancellationToken = default)

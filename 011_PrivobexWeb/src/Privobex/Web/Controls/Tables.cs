@@ -119,6 +119,7 @@ namespace Privobex.Web.Controls
     {
         public AhTable() : base("table") => this.Classes.Add("ah-table");
         public AhTable(params AhTableRow[] rows) : this() => this.Body.Rows.AddRange(rows ?? []);
+        public AhTable(IEnumerable<AhTableRow> rows) : this(rows?.ToArray()) { }
         /// <summary>A table with a header row and the rows given, singly or as sequences.</summary>
         public AhTable(AhTableHeaderRow headerRow, params object[] rows) : this()
         {
@@ -243,6 +244,7 @@ namespace Privobex.Web.Controls
             this.Rows.AddRange(rows ?? []);
         }
         public StyledTable(IEnumerable<StyledTableRow> rows) : this(rows?.ToArray()) { }
+        public StyledTable(StyledTableHeaderRow headerRow, IEnumerable<StyledTableRow> rows, params StyledTableRow[] moreRows) : this([headerRow, .. rows ?? [], .. moreRows ?? []]) { }
 
         public List<StyledTableRow> Rows { get; } = [];
 

@@ -20,6 +20,10 @@ namespace Privobex.Web.Controls.Layout
         {
             this.Classes.Insert(0, "item-pick-list");
         }
+        public PickList2(params PickListItem2[] listItems)
+            : this((IEnumerable<PickListItem2>)listItems)
+        {
+        }
     }
 
     /// <summary>Renders a listing of icons, titles, and descriptions.</summary>

@@ -81,28 +81,6 @@ namespace Privobex.BuildMaster.Applications.ImportExport
     }
 
     /// <summary>
-    /// Copies an application, its raft items included, under a new name.
-    /// </summary>
-    public sealed class CloneApplicationExecution : GeneralExecution, IApplicationGeneralExecution
-    {
-        private IUserDirectoryUser createdByUser;
-        private string createdByUserName;
-
-        [Persistent] public int? ApplicationId { get; set; }
-        [Persistent] public string NewApplicationName { get; set; }
-        [Persistent] public string RaftName { get; set; }
-        public IUserDirectoryUser CreatedByUser { get => this.createdByUser; set { this.createdByUser = value; this.createdByUserName = value?.Name; } }
-        [Persistent] public string CreatedByUserName { get => this.createdByUserName; set => this.createdByUserName = value; }
-
-        public override async Task ExecuteAsync(IGeneralExecutionContext context)
-        {
-            var package = await ApplicationPackage.ReadApplicationAsync(this.ApplicationId ?? throw new InvalidOperationException("No application to clone is given."), false).ConfigureAwait(false);
-            var id = await package.ImportAsync(this.NewApplicationName, this.RaftName, OverwriteBehavior.Fail, false, this.CreatedByUserName, context.Log, context.CancellationToken).ConfigureAwait(false);
-            context.Log.Log(MessageLevel.Information, $"Application {package.Name} cloned as {this.NewApplicationName} (id {id}).");
-        }
-    }
-
-    /// <summary>
     /// The package sources and versions that application packages come from.
     /// </summary>
     internal static partial class ApplicationPackageFeed

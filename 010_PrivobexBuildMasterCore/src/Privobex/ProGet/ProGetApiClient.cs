@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Privobex.ProGet
+{
+    /// <summary>
+    /// A feed of a ProGet server, as its management API lists it.
+    /// </summary>
+    public sealed record ProGetFeed(string Name, string FeedType);
+
+    /// <summary>
+    /// Calls a ProGet server's HTTP API with an API key (X-ApiKey), or a user name and password (basic), or anonymously.
+    /// </summary>
+    public sealed class ProGetApiClient
+    {
+        private readonly Uri baseUri;
+        private readonly string apiKey;
+        private readonly string userName;
+        private readonly string password;
+
+        public ProGetApiClient(string serviceUrl, string apiKey = null, string userName = null, string password = null)
+        {
+            ArgumentException.ThrowIfNullOrWhiteSpace(serviceUrl);
+            this.baseUri = new Uri(serviceUrl.EndsWith('/') ? serviceUrl : serviceUrl + "/");
+            this.apiKey = apiKey;
+            this.userName = userName;
+            this.password = password;
+        }
+
+        /// <summary>
+        /// The server's feeds (GET api/management/feeds/list).
+        /// </summary>
+        public async IAsyncEnumerable<ProGetFeed> ListFeedsAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
+        {
+            using var client = SDK.CreateHttpClient();
+            using var request = this.CreateRequest(HttpMethod.Get, "api/management/feeds/list");
+            using var response = await client.SendAsync(request, cancellationToken).ConfigureAwait(false);
+            response.EnsureSuccessStatusCode();
+            var feeds = JsonNode.Parse(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false)) as JsonArray ?? [];
+            foreach (var feed in feeds)
+            {
+                if (feed is JsonObject o && (string)o["name"] is string name)
+                    yield return new ProGetFeed(name, (string)o["feedType"]);
+            }
+        }
+
+        /// <summary>
+        /// The server's Docker feeds.
+        /// </summary>
+        public async IAsyncEnumerable<ProGetFeed> ListDockerFeedsAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
+        {
+            await foreach (var feed in this.ListFeedsAsync(cancellationToken).ConfigureAwait(false))
+            {
+                if (string.Equals(feed.FeedType, "docker", StringComparison.OrdinalIgnoreCase))
+                    yield return feed;
+            }
+        }
+
+        private HttpRequestMessage CreateRequest(HttpMethod method, string path)
+        {
+            var request = new HttpRequestMessage(method, new Uri(this.baseUri, path));
+            if (!string.IsNullOrEmpty(this.apiKey))
+                request.Headers.Add("X-ApiKey", this.apiKey);
+            else if (!string.IsNullOrEmpty(this.userName))
+                request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(this.userName + ":" + this.password)));
+            return request;
+        }
+    }
+}
