@@ -175,7 +175,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                         new Div(chkDisplayScripts),
                         new Div(chkDisplayConfigurationFiles),
                         new Div(chkDisplayDatabases),
-                        new ModalHyperLink(EditPageDescriptionsPage.BuildUrl(this.ApplicationId), "Edit Build Page Description")
+                        new ModalHyperLink(LegacySettingsPage.BuildUrl(this.ApplicationId), "Edit Build Page Description")
                     ) { HelpText = "Customize which options you wish displayed to users of the application." },
                     new SlimFormField("Artifact hosting:",
                         (appConfig.ArtifactStorageMode == null) ? $"{BuildMasterConfig.Artifacts.Mode} (system-level configuration)" : $"{appConfig.ArtifactStorageMode} (overridden) {appConfig.ArtifactAssetSourceId}", " ", new A(ConfigureApplicationArtifactSettingsPage.BuildUrl(this.ApplicationId), "[change]").ToModalLink()

@@ -213,7 +213,7 @@ internal sealed partial class ApplicationAllSettingsPage : BuildMasterSimplePage
             );
         }
 
-        if (table.Body.Controls.Count <= 0)
+        if (table.Body.Rows.Count <= 0)
             table.AddRow(new AhTableCell("This application has no resource monitors") { ColumnSpan = 2 });
 
         return Task.FromResult(table);
@@ -249,9 +249,9 @@ internal sealed partial class ApplicationAllSettingsPage : BuildMasterSimplePage
                 null
             );
 
-            var appGroups = new ApplicationGroupChain(Context.Default.ApplicationGroups_GetApplicationGroups());
+            var appGroups = new ApplicationGroupChain(DB.Context.Default.ApplicationGroups_GetApplicationGroups());
 
-            var canEdit = Variables.UserCanManage(context) // must be able to manage variables
+            var canEdit = Util.Variables.UserCanManage(context) // must be able to manage variables
                 && (!BuildMasterConfig.InfrastructureSync.Enabled // unless infrastructure sync is enabled
                     || context.ApplicationGroupId != null || context.ApplicationId != null); // and we are not in the scope of an application or group
 
@@ -339,7 +339,7 @@ internal sealed partial class ApplicationAllSettingsPage : BuildMasterSimplePage
 
             row.Cells.Add(new AhTableCell(
                 new ActionButtonContainer(
-                    new SmallDeleteActionButton(ActionHandlerDirective.Create<int>(DeleteVariable, variable.Id), "Deleting a variable may affect plan executions. Are you sure you want to delete this variable?") { Visible = showEditLink, UpdateOnClose = parent },
+                    new SmallDeleteActionButton(ActionHandlerDirective.Create<int>(DeleteVariable, (int)variable.Id), "Deleting a variable may affect plan executions. Are you sure you want to delete this variable?") { Visible = showEditLink, UpdateOnClose = parent },
                     disabledIcon
                 )
             ));
@@ -372,6 +372,7 @@ internal sealed partial class ApplicationAllSettingsPage : BuildMasterSimplePage
             public string PrefixedVariableName { get; }
             public RuntimeVariableName VariableName { get; }
             public string TemplateName => this.pipelinelr.Name;
+            public RaftItemId PipelineId => this.pipelinelr.PipelineId;
 
             private static string EnsurePrefix(string v)
             {
@@ -479,7 +480,7 @@ internal sealed partial class ApplicationAllSettingsPage : BuildMasterSimplePage
                     }
                 );
             }
-            else if (resource is CIServers.CIProject ciResource)
+            else if (resource is Privobex.Extensibility.CIServers.CIProject ciResource)
             {
                 var prodRepo = new CIServerConnection(resourceInfo, ciResource);
 
@@ -563,7 +564,7 @@ internal sealed partial class ApplicationAllSettingsPage : BuildMasterSimplePage
                     }
                 );
             }
-            else if (resource is Extensibility.IssueTrackers.IssueTrackerProject project)
+            else if (resource is Privobex.Extensibility.IssueTrackers.IssueTrackerProject project)
             {
                 var toolTip = project.LastSync == null
                     ? InfoBlock.Warning("Not yet synced")

@@ -16,6 +16,20 @@ namespace Privobex.Extensibility
         public string Description => this.ComponentType.GetCustomAttribute<DescriptionAttribute>()?.Description;
         /// <summary>"Full.Type.Name,AssemblyName": the form stored in settings and read back by <see cref="PrivobexExtensionsManager.GetPossiblyExtensibleType"/>.</summary>
         public string ComponentTypeNameAndAssembly => this.ComponentType.FullName + "," + this.ComponentType.Assembly.GetName().Name;
+        /// <summary>
+        /// The kind of component: the first base class from outside the component's own assembly (an extension's
+        /// operation derives from the SDK's Operation), or the topmost base class below object.
+        /// </summary>
+        public Type ComponentBaseType
+        {
+            get
+            {
+                var type = this.ComponentType;
+                while (type.BaseType != null && type.BaseType != typeof(object) && type.Assembly == this.ComponentType.Assembly)
+                    type = type.BaseType;
+                return type;
+            }
+        }
     }
 
     /// <summary>Which components a listing includes.</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace Privobex.Extensibility
@@ -38,6 +39,15 @@ namespace Privobex.Extensibility
         /// <summary>The loaded assembly; null when the extension did not load.</summary>
         public Assembly Assembly { get; }
         public ExtensionLoadResult LoadResult { get; }
+        /// <summary>
+        /// The components the extension offers: its public classes that derive from a class of another assembly (the SDK's
+        /// operations, resources, credentials, services...); none when it did not load.
+        /// </summary>
+        public IEnumerable<ExtensionComponent> AllComponents =>
+            this.Assembly == null ? [] :
+            from t in this.Assembly.GetExportedTypes()
+            where t.IsClass && !t.IsAbstract && t.BaseType != null && t.BaseType != typeof(object) && new ExtensionComponent(t).ComponentBaseType.Assembly != this.Assembly
+            select new ExtensionComponent(t);
     }
 
     /// <summary>Whether an extension loaded, and what kept it from loading.</summary>

@@ -59,7 +59,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extension
             {
                 // The provider type is instantiated by reflection, so it needs a public
                 // parameterless constructor.
-                var provider = (ISuggestionProvider)Activator.CreateInstance(variableInfo.SuggestionProvider)!;
+                var provider = (Privobex.Extensibility.ISuggestionProvider)Activator.CreateInstance(variableInfo.SuggestionProvider)!;
                 autoCompleteItems = await provider.GetSuggestionsAsync(new Config()).ToListAsync();
             }
 

@@ -270,7 +270,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                     }
                 );
 
-                var deleteButton = new SmallDeleteActionButton(ActionHandlerDirective.Create<int>(DeleteVariable, variable.Id),
+                var deleteButton = new SmallDeleteActionButton(ActionHandlerDirective.Create<int>(DeleteVariable, (int)variable.Id),
                     "Deleting a variable may affect plan executions. Are you sure you want to delete this variable?")
                 {
                     Visible = showActionButtons,

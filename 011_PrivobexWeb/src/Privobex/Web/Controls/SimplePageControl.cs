@@ -360,6 +360,9 @@ namespace Privobex.Web.Controls
         /// <summary>The link opens its href in a modal window; on close the page reloads when <paramref name="refreshOnClose"/>.</summary>
         public static TElement ToModalLink<TElement>(this TElement element, bool refreshOnClose) where TElement : Element
             => SetModal(element, refreshOnClose ? "{\"refreshOnClose\":true}" : "{}");
+        /// <summary>The link opens its href in a modal window; on close the page goes to <paramref name="redirectToOnClose"/>.</summary>
+        public static TElement ToModalLink<TElement>(this TElement element, string redirectToOnClose) where TElement : Element
+            => SetModal(element, ButtonLinks.ModalOptions.Build(null, redirectToOnClose, null));
         /// <summary>The link opens its href in a modal window; on close the given elements are rendered again.</summary>
         public static TElement ToModalLink<TElement>(this TElement element, params Element[] updateOnClose) where TElement : Element
             => element.ToModalLink(new PartialRenderDirective(updateOnClose));

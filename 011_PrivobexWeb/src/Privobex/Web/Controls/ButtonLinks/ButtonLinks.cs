@@ -321,6 +321,7 @@ namespace Privobex.Web.Controls
         public ModalHyperLink() { }
         public ModalHyperLink(string href, params object[] content) : base(href, content) { }
         public ModalHyperLink(ISimpleControl content) : base((object)content) { }
+        public ModalHyperLink(object content) : base(content) { }
 
         public int? ModalWidth { get; set; }
         public int? ModalHeight { get; set; }
