@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
@@ -61,6 +62,41 @@ namespace Privobex.ProGet
                 if (string.Equals(feed.FeedType, "docker", StringComparison.OrdinalIgnoreCase))
                     yield return feed;
             }
+        }
+
+        /// <summary>
+        /// The build of the project (GET api/sca/builds?project=&amp;version=); null when the server has no such build.
+        /// </summary>
+        public async Task<ProGetBuild> GetBuildAsync(string project, string version, CancellationToken cancellationToken = default)
+        {
+            var node = await this.GetJsonAsync($"api/sca/builds?project={Uri.EscapeDataString(project)}&version={Uri.EscapeDataString(version)}", cancellationToken).ConfigureAwait(false);
+            return node is JsonObject o ? ProGetBuild.Read(o) : null;
+        }
+
+        /// <summary>
+        /// The issues the server raised on the packages of the build (GET api/sca/issues?project=&amp;version=).
+        /// </summary>
+        public async IAsyncEnumerable<ProGetBuildIssue> ListBuildIssuesAsync(string project, string version, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+        {
+            var node = await this.GetJsonAsync($"api/sca/issues?project={Uri.EscapeDataString(project)}&version={Uri.EscapeDataString(version)}", cancellationToken).ConfigureAwait(false);
+            foreach (var issue in (node as JsonArray ?? []).OfType<JsonObject>())
+                yield return ProGetBuildIssue.Read(issue);
+        }
+
+        /// <summary>
+        /// The server's page of the package.
+        /// </summary>
+        public string GetPackageViewUrl(string purl) => new Uri(this.baseUri, "purl?purl=" + Uri.EscapeDataString(purl ?? string.Empty)).ToString();
+
+        private async Task<JsonNode> GetJsonAsync(string path, CancellationToken cancellationToken)
+        {
+            using var client = SDK.CreateHttpClient();
+            using var request = this.CreateRequest(HttpMethod.Get, path);
+            using var response = await client.SendAsync(request, cancellationToken).ConfigureAwait(false);
+            if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+                return null;
+            response.EnsureSuccessStatusCode();
+            return JsonNode.Parse(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
         }
 
         private HttpRequestMessage CreateRequest(HttpMethod method, string path)
