@@ -48,6 +48,7 @@ public sealed class ApplicationPackageTests : IAsyncLifetime
 
         var beta = await DB.Applications_GetApplicationAsync(applicationName: "Beta");
         Assert.Equal("first", beta.Application_Description);
+        Assert.Equal(("Alpha", "2512.7.5"), (beta.ApplicationConfiguration.ImportedPackageName, beta.ApplicationConfiguration.ImportedPackageVersion));
         Assert.Equal("{\"Stages\":[]}", RaftItems.GetItem(RaftItemType.Pipeline, beta.Application_Id, "Main").Item.ReadAllText());
         Assert.Equal("1.0.0", Assert.Single(DB.Releases_GetReleases(beta.Application_Id)).Release_Number);
     }

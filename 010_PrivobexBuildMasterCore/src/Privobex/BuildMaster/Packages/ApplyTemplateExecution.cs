@@ -71,6 +71,7 @@ namespace Privobex.BuildMaster.Packages
             };
 
             await applied.ImportAsync(app.Application_Name, null, OverwriteBehavior.Merge, false, this.CreatedByUserName, context.Log, context.CancellationToken).ConfigureAwait(false);
+            await ApplicationPackage.RecordImportedPackageAsync(this.ApplicationId, this.PackageName, template.PackageVersion).ConfigureAwait(false);
             context.Log.Log(MessageLevel.Information, $"Applied template {this.PackageName} {this.PackageVersion} to {app.Application_Name} ({applied.RaftItems.Count} raft items).");
         }
     }

@@ -20,4 +20,20 @@ namespace Privobex.Extensions.PackageSources
 
         public string GetViewPackageUrl(string packageName, string version) => null;
     }
+
+    /// <summary>
+    /// A NuGet feed: the URL of its service index (v3) or API (v2), or a local folder of .nupkg files.
+    /// </summary>
+    [DisplayName("NuGet Feed")]
+    public sealed class NuGetPackageSource : SecureResource, INuGetPackageSource
+    {
+        [Persistent]
+        public string FeedUrl { get; set; }
+
+        public PackageSourceId SourceId => new(this.FeedUrl);
+
+        public override RichDescription GetDescription() => new("NuGet packages at ", new Hilite(this.FeedUrl));
+
+        public string GetViewPackageUrl(string packageName, string version) => null;
+    }
 }

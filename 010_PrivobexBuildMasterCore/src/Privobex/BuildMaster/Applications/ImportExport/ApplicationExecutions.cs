@@ -36,6 +36,7 @@ namespace Privobex.BuildMaster.Applications.ImportExport
         {
             var package = await ApplicationPackageFeed.DownloadAsync(this.PackageSourceId, this.PackageName, this.PackageVersion, context).ConfigureAwait(false);
             var id = await package.ImportAsync(this.ApplicationName, this.RaftName, this.OverwriteBehavior, this.ImportHistory, this.CreatedByUserName, context.Log, context.CancellationToken).ConfigureAwait(false);
+            await ApplicationPackage.RecordImportedPackageAsync(id, this.PackageName, package.PackageVersion).ConfigureAwait(false);
             context.Log.Log(MessageLevel.Information, $"Application {package.Name} imported (id {id}).");
         }
     }
@@ -100,7 +101,9 @@ namespace Privobex.BuildMaster.Applications.ImportExport
                 throw new InvalidOperationException($"The package source has no package {id} {version}.");
 
             context.Log.Log(MessageLevel.Information, $"Downloaded {id} {packageVersion}.");
-            return ApplicationPackage.Read(stream);
+            var package = ApplicationPackage.Read(stream);
+            package.PackageVersion = packageVersion.ToString();
+            return package;
         }
 
         /// <summary>

@@ -40,6 +40,8 @@ namespace Privobex.BuildMaster.Applications.ImportExport
         public IReadOnlyList<(RaftItemType Type, string Name, string Content)> RaftItems { get; init; } = [];
         /// <summary>(number, pipeline, name) of each release; null when the package holds no history.</summary>
         public IReadOnlyList<(string Number, string Pipeline, string Name)> Releases { get; init; }
+        /// <summary>The version of the package it was read from; null when it was not read from a feed.</summary>
+        public string PackageVersion { get; internal set; }
 
         /// <summary>
         /// Reads the application's stored data, its own raft items and (with history) its releases.
@@ -209,6 +211,20 @@ namespace Privobex.BuildMaster.Applications.ImportExport
             }
 
             return applicationId;
+        }
+
+        /// <summary>
+        /// Records in the application's settings the package (a template or backup) it was imported from.
+        /// </summary>
+        internal static async Task RecordImportedPackageAsync(int applicationId, string packageName, string packageVersion)
+        {
+            ApplicationCache.Invalidate();
+            var app = await DB.Applications_GetApplicationAsync(applicationId).ConfigureAwait(false);
+            var config = app.ApplicationConfiguration ?? new ApplicationConfiguration();
+            config.ImportedPackageName = packageName;
+            config.ImportedPackageVersion = packageVersion;
+            await DB.Applications_EditApplicationAsync(applicationId, app.Application_Name, app.Application_Description, app.ApplicationGroup_Id, configuration_Xml: config.SerializeToPersistedObjectXml()).ConfigureAwait(false);
+            ApplicationCache.Invalidate();
         }
 
         /// <summary>
