@@ -82,7 +82,7 @@ namespace Privobex.Serialization
         /// <summary>
         /// The [Persistent] properties of the type and its base types, the most derived first.
         /// </summary>
-        public static IEnumerable<PropertyInfo> GetPersistentProperties(Type type, bool includeNonPublic = true)
+        public static IEnumerable<PropertyInfo> GetPersistentProperties(this Type type, bool includeNonPublic = true)
         {
             var flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly | (includeNonPublic ? BindingFlags.NonPublic : 0);
             var names = new HashSet<string>();

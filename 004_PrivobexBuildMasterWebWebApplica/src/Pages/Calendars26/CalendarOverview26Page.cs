@@ -222,7 +222,7 @@ internal sealed class CalendarOverview26Page : BuildMasterSimplePage
                 if (pipeline.ReleaseIterationDays == null)
                     continue;
 
-                var releases = DB.Releases_GetReleases(applicationId, null, pipeline.Name, 10);
+                var releases = DB.Releases_GetReleases(applicationId, null, pipeline.Name, maxCount: 10);
                 // This leaves the whole pipeline loop, not just the current pipeline, so any
                 // pipelines after the first one that has no releases are skipped.
                 if (releases.Count <= 0)
@@ -288,7 +288,7 @@ internal sealed class CalendarOverview26Page : BuildMasterSimplePage
             foreach (var result in results)
             {
                 var pipeline = (result.Pipeline_Name != null)
-                    ? PipelineCache.GetPipeline(Rafts.RaftItemId.Parse(Privobex.Extensibility.RaftRepositories.RaftItemType.Pipeline, result.Application_Id, result.Pipeline_Name))
+                    ? PipelineCache.GetPipeline(BuildMaster.Rafts.RaftItemId.Parse(Privobex.Extensibility.RaftRepositories.RaftItemType.Pipeline, result.Application_Id, result.Pipeline_Name))
                     : default;
 
                 // With ShowOnlyLastStage on, only deployments to the pipeline's final stage are
@@ -312,7 +312,7 @@ internal sealed class CalendarOverview26Page : BuildMasterSimplePage
                     EndDate = result.End_Date ?? result.Start_Date,
                     Color = pipeline.Pipeline?.Color ?? "#059669",
                     IsGenerated = false,
-                    Url = ReleaseOverviewPage.BuildUrl(result.Application_Id, result.Release_Id),
+                    Url = result.Release_Id is int releaseId ? ReleaseOverviewPage.BuildUrl(result.Application_Id, releaseId) : null,
                     ApplicationIcon = new ApplicationIcon(applicationId, ApplicationIconSize.Icon16).ToString(),
                     IsModal = false
                 };
@@ -327,7 +327,7 @@ internal sealed class CalendarOverview26Page : BuildMasterSimplePage
             foreach (var result in results)
             {
                 var pipeline = (result.Pipeline_Name != null)
-                    ? PipelineCache.GetPipeline(Rafts.RaftItemId.Parse(Privobex.Extensibility.RaftRepositories.RaftItemType.Pipeline, result.Application_Id, result.Pipeline_Name))
+                    ? PipelineCache.GetPipeline(BuildMaster.Rafts.RaftItemId.Parse(Privobex.Extensibility.RaftRepositories.RaftItemType.Pipeline, result.Application_Id, result.Pipeline_Name))
                     : default;
 
                 yield return new Calendar26Date
@@ -341,7 +341,7 @@ internal sealed class CalendarOverview26Page : BuildMasterSimplePage
                     EndDate = result.PromoteOn_Date,
                     Color = pipeline.Pipeline?.Color ?? "#059669",
                     IsGenerated = false,
-                    Url = ReleaseOverviewPage.BuildUrl(result.Application_Id, result.Release_Id),
+                    Url = result.Release_Id is int releaseId ? ReleaseOverviewPage.BuildUrl(result.Application_Id, releaseId) : null,
                     ApplicationIcon = new ApplicationIcon(result.Application_Id, ApplicationIconSize.Icon16).ToString(),
                     IsModal = true
                 };
@@ -354,7 +354,7 @@ internal sealed class CalendarOverview26Page : BuildMasterSimplePage
             foreach (var result in results)
             {
                 var pipeline = (result.Pipeline_Name != null)
-                    ? PipelineCache.GetPipeline(Rafts.RaftItemId.Parse(Privobex.Extensibility.RaftRepositories.RaftItemType.Pipeline, result.Application_Id, result.Pipeline_Name))
+                    ? PipelineCache.GetPipeline(BuildMaster.Rafts.RaftItemId.Parse(Privobex.Extensibility.RaftRepositories.RaftItemType.Pipeline, result.Application_Id, result.Pipeline_Name))
                     : default;
 
                 yield return new Calendar26Date
@@ -368,7 +368,7 @@ internal sealed class CalendarOverview26Page : BuildMasterSimplePage
                     EndDate = result.End_Date,
                     Color = pipeline.Pipeline?.Color ?? "#059669",
                     IsGenerated = false,
-                    Url = ReleaseOverviewPage.BuildUrl(result.Application_Id, result.Release_Id),
+                    Url = result.Release_Id is int releaseId ? ReleaseOverviewPage.BuildUrl(result.Application_Id, releaseId) : null,
                     ApplicationIcon = new ApplicationIcon(result.Application_Id, ApplicationIconSize.Icon16).ToString(),
                     IsModal = false
                 };

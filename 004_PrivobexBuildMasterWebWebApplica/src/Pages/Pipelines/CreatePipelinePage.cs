@@ -14,6 +14,7 @@ using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.VariableTemplates;
 using Privobex.Extensions.PackageSources;
 using Privobex.Security;
+using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
@@ -102,7 +103,7 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
         var missingScripts = pipeline.Stages
             .SelectMany(s => s.Targets)
             .Select(t => (t, id: RaftItemId.TryParse(RaftItemType.Script, this.ApplicationId, t.ScriptId)))
-            .Where(a => a.id != null && !RaftItems.GetItem(a.id).Exists)
+            .Where(a => a.id != null && !BuildMaster.Rafts.RaftItems.GetItem(a.id).Exists)
             .Select(a => a.t.ScriptId)
             .ToHashSet();
 
@@ -132,7 +133,7 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
                 if (PipelineCache.GetPipeline(newId).Exists)
                     return new ValidationResults(false, val + " already exists");
 
-                return ValidationResults.Valid;
+                return Privobex.Web.ValidationResults.Valid;
             }
         };
         var txtDescription = new AhTextArea
@@ -202,7 +203,7 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
             if (chkCreateMissingScripts.Checked)
             {
                 foreach (var missingScript in missingScripts)
-                    RaftItems.WriteItem(RaftItemType.Script, id.ApplicationId, missingScript, GenerateScript(missingScript));
+                    BuildMaster.Rafts.RaftItems.WriteItem(RaftItemType.Script, id.ApplicationId, missingScript, GenerateScript(missingScript));
             }
 
             this.CloseModalWindow(PipelineOverviewPage.BuildUrl(id, this.ApplicationId));
@@ -212,7 +213,7 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
         {
             using var sw = new StringWriter();
             var writer = new ScriptWriter(sw);
-            new LogStatement(LogLevel.Info, $"This script was auto-generated on {DateTime.Now}; you may visit the Scripts page to modify it.").Write(writer);
+            new LogStatement(LogLevel.Information, $"This script was auto-generated on {DateTime.Now}; you may visit the Scripts page to modify it.").Write(writer);
             // Generated content depends only on the script name; names not listed here, such as
             // Tag or BuildDockerImage, get just the header log line.
             if (scriptName == "Import")
@@ -547,7 +548,7 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
             return new PipelineStageTarget()
             {
                 ScriptId = scriptId,
-                ServerNames = new[] { serverName },
+                ServerNames = [serverName],
                 DefaultServerContext = DefaultTargetServerContext.SpecificServersByName
             };
         }
@@ -557,7 +558,7 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
             return new PipelineStage
             {
                 Name = stageName,
-                Targets = new[] { newTarget(scriptId, serverName) }
+                Targets = [newTarget(scriptId, serverName)]
             };
         }
 
@@ -566,7 +567,7 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
             return new PipelineStage
             {
                 Name = stageName,
-                Targets = new[] { newTarget(scriptId: scriptId) }
+                Targets = [newTarget(scriptId: scriptId)]
             };
         }
 
@@ -575,7 +576,7 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
             return new PipelineStage
             {
                 Name = stageName,
-                Targets = targets,
+                Targets = [.. targets],
                 TargetExecutionMode = executionMode
             };
         }
@@ -585,7 +586,7 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
             return new Pipeline
             {
                 Name = name,
-                Stages = stages
+                Stages = [.. stages]
             };
         }
     }

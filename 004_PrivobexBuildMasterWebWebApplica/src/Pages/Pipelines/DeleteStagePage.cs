@@ -1,3 +1,4 @@
+using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.Security;

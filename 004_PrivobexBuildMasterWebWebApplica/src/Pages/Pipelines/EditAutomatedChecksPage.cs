@@ -88,7 +88,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
 
                     gate.AutomatedChecks = new AutomatedChecks
                     {
-                        Issues = new Issues
+                        Issues = new BuildMaster.Pipelines.Issues
                         {
                             Closed = ddlIssues.SelectedValue == "1",
                             Statuses = txtIssueStatuses.Value.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
@@ -122,7 +122,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
                 },
                 new ActionButtonContainer(
                     new LeftAlignedButtonContainer(
-                        new ButtonLink(SelectPromotionRequirementPage.BuildUrl(this.PipelineId, stage.Name), "Custom Requirements") { Class = "button solid grey"}
+                        new ButtonLink(Gates.SelectStageRequirementPage.BuildUrl(this.PipelineId, stage.Name), "Custom Requirements") { Class = "button solid grey"}
                     ),
                     saveButton,
                     new CloseModalButtonLink()

@@ -32,7 +32,7 @@ internal sealed class EditPipelineTemplateVariablePage : PipelineEditorPage
     [QueryStringArgument(IsOptional = true)]
     public int? VariableIndex { get; set; }
 
-    public static string BuildUrl(BuildMaster.Rafts.RaftItemId pipelineId, string? stageName)
+    public static string BuildUrl(BuildMaster.Rafts.RaftItemId pipelineId, string? stageName = null)
     {
         return BuildUrlBase<EditPipelineTemplateVariablePage>(pipelineId.ApplicationId, Arg("PipelineId", pipelineId), Arg("StageName", stageName));
     }
@@ -55,10 +55,10 @@ internal sealed class EditPipelineTemplateVariablePage : PipelineEditorPage
                 )
             );
             this.MainContent.Add(
-                new PickList2(
+                new PickList2([
                     new PickListItem2(PromptPage.BuildUrl(this.PipelineId, this.StageName, this.VariableIndex), "Prompt for Input", "Use a textbox, dropdown, or checkbox input to allow a user to input a value prior to deployment."),
                     new PickListItem2(ConstantPage.BuildUrl(this.PipelineId, this.StageName, this.VariableIndex), "Set a Constant Value", "Create a constant variable/value that will be passed to your scripts at deployment time.")
-                )
+                ])
             );
 
             this.MainContent.Add(

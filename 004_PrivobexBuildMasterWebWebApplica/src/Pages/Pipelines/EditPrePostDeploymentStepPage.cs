@@ -72,7 +72,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
                 // The id must be rendered as given, because the jQuery script below selects the
                 // list with "#ddlAction".
                 IsIdRequired = true,
-                ID = nameof(ddlAction),
+                ID = "ddlAction",
                 SelectedValue = step is SetVariableStep
                 ? "divVariable"
                 : step is PsExecStep
@@ -91,7 +91,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
 
             var txtPowerShell = new SimpleCodeEditor
             {
-                ID = nameof(txtPowerShell),
+                ID = "txtPowerShell",
                 Mode = "powershell",
                 Width = 400,
                 Height = 400,
@@ -101,7 +101,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
             };
             var txtOtterScript = new AhTextArea
             {
-                ID = nameof(txtOtterScript),
+                ID = "txtOtterScript",
                 Rows = 10,
                 Value = (step as CustomOtterScriptStep)?.OtterScript
             };

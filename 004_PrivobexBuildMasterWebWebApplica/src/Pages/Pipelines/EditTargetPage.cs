@@ -244,7 +244,7 @@ internal sealed class EditTargetPage : PipelineEditorPage
             }),
             new ActionButtonContainer(
                 new LeftAlignedButtonContainer(
-                    new ButtonLink(EditPipelineEventListenerPage.BuildUrl(this.PipelineId, stageName: this.StageName), "Create Pre/Post-Step...")
+                    new ButtonLink(EditPipelineEventListenerPage.BuildUrl(this.PipelineId, stage: this.StageName), "Create Pre/Post-Step...")
                     {
                         Color = ButtonColor.Gray,
                         Solid = false,

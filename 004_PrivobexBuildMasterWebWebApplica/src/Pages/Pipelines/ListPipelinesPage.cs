@@ -12,6 +12,7 @@ using Privobex.BuildMaster.Web.WebApplication.Onboarding;
 using Privobex.BuildMaster.Web.WebApplication.PageFree;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Rafts;
+using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;

@@ -14,7 +14,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 
 [AllowGlobalAccess]
-internal abstract class PipelineEditorPage : BuildMasterSimplePage, ISecuredByApplication
+internal abstract class PipelineEditorPage : BuildMasterSimplePage, ISecuredByApplication, IApplicationHandler
 {
     private readonly Lazy<PipelineLoadResults> pipelineInfo;
     private readonly Lazy<Pipeline?> workingPipeline;

@@ -83,7 +83,7 @@ internal sealed class PipelineJsonPage : PipelineEditorPage
             Height = 375 + 100,
             Width = 950,
             ReadOnly = !this.CanManage,
-            DarkMode = Users.UserConfig.DarkMode
+            DarkMode = BuildMaster.Users.UserConfig.DarkMode
         };
 
         var btnValidate = new PostBackButtonLink("Validate JSON", () =>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Privobex.BuildMaster.Extensibility.DeployTargets;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Pipelines.Events;
 using Privobex.BuildMaster.Rafts;
@@ -578,22 +577,22 @@ internal sealed class PipelineOverviewPage : PipelineEditorPage
                 object serverLabel;
                 switch (target.DefaultServerContext)
                 {
-                    case TargetServerContext.LocalHost:
+                    case DefaultTargetServerContext.NotSet:
                         serverLabel = new InfoBlock(InfoBlockType.Help, "to localhost (default)") { Title = "No pipeline target has been set, which means this will target the local BuildMaster server.", Solid = false };
                         break;
-                    case TargetServerContext.AnyServerInEnvironment:
+                    case DefaultTargetServerContext.ServerPool:
                         serverLabel = new SimplePageControl("to any " + target.ServerRoleNames.FirstOrDefault() + " server", new I(" (in " + target.EnvironmentName + ")") { Visible = !string.IsNullOrWhiteSpace(target.EnvironmentName) });
                         break;
-                    case TargetServerContext.AllServersWithRole:
+                    case DefaultTargetServerContext.SpecificServersByName:
                         serverLabel = new SimplePageControl("to " + string.Join(", ", target.ServerNames.Take(3)), new LiteralHtml(", ...") { Visible = target.ServerNames.Count > 3 }, new I(" (in " + target.EnvironmentName + ")") { Visible = !string.IsNullOrWhiteSpace(target.EnvironmentName) });
                         break;
-                    case TargetServerContext.AllServersInEnvironment:
+                    case DefaultTargetServerContext.AllActiveServersInEnvironment:
                         serverLabel = "to all servers in " + target.EnvironmentName;
                         break;
-                    case TargetServerContext.AllServersWithMultipleRoles:
+                    case DefaultTargetServerContext.AllActiveServersWithRole:
                         serverLabel = new SimplePageControl("to all " + string.Join(", ", target.ServerRoleNames) + " servers", new I(" (in " + target.EnvironmentName + ")") { Visible = !string.IsNullOrWhiteSpace(target.EnvironmentName) });
                         break;
-                    case TargetServerContext.Custom:
+                    case DefaultTargetServerContext.DoNotModify:
                     default:
                         serverLabel = new SimplePageControl("with custom targeting", new I(" (in " + target.EnvironmentName + ")") { Visible = !string.IsNullOrWhiteSpace(target.EnvironmentName) });
                         break;
@@ -848,7 +847,7 @@ internal sealed class PipelineOverviewPage : PipelineEditorPage
     {
         // Resetting to "not closed, no statuses" makes the check inactive, which matches the
         // condition used to display it.
-        EditWorkingPipelineStage(id, stageName, s => s.Gate.AutomatedChecks.Issues = new Issues() { Closed = false, Statuses = [] });
+        EditWorkingPipelineStage(id, stageName, s => s.Gate.AutomatedChecks.Issues = new BuildMaster.Pipelines.Issues() { Closed = false, Statuses = [] });
     }
     [AjaxMethod]
     private static void DeleteTestsCheck(string id, string stageName)

@@ -131,8 +131,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Deploy
                     return new PickListItem2(
                         BuildUrl(this.BuildId, i.RaftItemId),
                         "Run \"" + (scriptInfo?.FileName ?? i.Name) + "\" Script",
-                        (AH.NullIf(scriptInfo?.Summary + ". ", ". ") ?? "") + "This will not use a pipeline or a release, but you can select one later.",
-                        null)
+                        (AH.NullIf(scriptInfo?.Summary + ". ", ". ") ?? "") + "This will not use a pipeline or a release, but you can select one later.")
                     {
                         // A script whose language has no icon uses the container icon if the item
                         // is a container, otherwise no icon.

@@ -8,6 +8,7 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines.Gates;
@@ -24,7 +25,7 @@ internal sealed class EditAutomatedChecksIssuesPage : AutomatedChecksPageBase
 {
     public static string BuildUrl(RaftItemId pipelineId, string stageName)
     {
-        return HttpArgs.HttpArgumentProvider.BuildUrl<EditAutomatedChecksIssuesPage>(
+        return HttpArgumentProvider.BuildUrl<EditAutomatedChecksIssuesPage>(
             Arg(nameof(PipelineId), pipelineId),
             Arg(nameof(StageName), stageName)
         );
@@ -64,7 +65,7 @@ internal sealed class EditAutomatedChecksIssuesPage : AutomatedChecksPageBase
                 // Closed is true only for option "1". Statuses are always taken from the text
                 // area, even when it is hidden, so text left there with option "0" or "1" is still
                 // saved.
-                var issues = new Issues
+                var issues = new BuildMaster.Pipelines.Issues
                 {
                     Closed = ddlIssues.SelectedValue == "1",
                     Statuses = txtIssueStatuses.Value.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)

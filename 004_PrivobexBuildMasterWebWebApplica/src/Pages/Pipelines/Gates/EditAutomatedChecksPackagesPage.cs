@@ -6,6 +6,7 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines.Gates;
@@ -22,7 +23,7 @@ internal sealed class EditAutomatedChecksPackagesPage : AutomatedChecksPageBase
 {
     public static string BuildUrl(RaftItemId pipelineId, string stageName)
     {
-        return HttpArgs.HttpArgumentProvider.BuildUrl<EditAutomatedChecksPackagesPage>(
+        return HttpArgumentProvider.BuildUrl<EditAutomatedChecksPackagesPage>(
             Arg(nameof(PipelineId), pipelineId),
             Arg(nameof(StageName), stageName)
         );

@@ -7,6 +7,7 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines.Gates;
@@ -22,7 +23,7 @@ internal sealed class EditAutomatedChecksTestsPage : AutomatedChecksPageBase
 {
     public static string BuildUrl(RaftItemId pipelineId, string stageName)
     {
-        return HttpArgs.HttpArgumentProvider.BuildUrl<EditAutomatedChecksTestsPage>(
+        return HttpArgumentProvider.BuildUrl<EditAutomatedChecksTestsPage>(
             Arg(nameof(PipelineId), pipelineId),
             Arg(nameof(StageName), stageName)
         );

@@ -6,6 +6,7 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines.Gates;
@@ -21,7 +22,7 @@ internal sealed class EditAutomatedChecksVariablesPage : AutomatedChecksPageBase
 {
     public static string BuildUrl(RaftItemId pipelineId, string stageName)
     {
-        return HttpArgs.HttpArgumentProvider.BuildUrl<EditAutomatedChecksVariablesPage>(
+        return HttpArgumentProvider.BuildUrl<EditAutomatedChecksVariablesPage>(
             Arg(nameof(PipelineId), pipelineId),
             Arg(nameof(StageName), stageName)
         );

@@ -83,7 +83,7 @@ internal sealed class EditManualApprovalPage : PipelineEditorPage
                 new("Member of group...", "group", groupApproval != null && groupApproval.Name != Privobex.Extensibility.UserDirectories.UserDirectory.EveryoneGroup.Name),
             })
         {
-            ID = nameof(ddlType)
+            ID = "ddlType"
         };
 
         var ddlUser = new Select2

@@ -30,9 +30,9 @@ internal sealed class SelectStageRequirementPage : AutomatedChecksPageBase
     protected override void CreateChildControls()
     {
         // Manual approval comes first, before the plug-in requirements.
-        var pickList = new PickList2(
+        var pickList = new PickList2([
             new PickListItem2(EditManualApprovalPage.BuildUrl(this.PipelineId, this.StageName), "Add Manual Approval", "Requires a user or member of a group to approve and enter a comment.")
-        );
+        ]);
 
         // One item per installed PromotionRequirement extension, sorted by name; Index is passed
         // as null so the editor appends a new entry of that component type.

@@ -49,7 +49,7 @@ namespace Privobex.Extensibility.VariableTemplates
                 var list = new Select2 { AllowMultiple = variable.ListMultiple, AllowOptionCreation = !variable.ListRestrict, Required = variable.Required };
                 if (type is DynamicListVariableType dynamicList)
                 {
-                    list.GetOptionsAsync = async term => (await dynamicList.EnumerateListValuesAsync(context).ToListAsync().ConfigureAwait(false))
+                    list.GetOptionsAsync = (term, _) => dynamicList.EnumerateListValuesAsync(context)
                         .Where(v => string.IsNullOrEmpty(term) || v.Contains(term, StringComparison.OrdinalIgnoreCase))
                         .Select(v => new Option(v));
                 }

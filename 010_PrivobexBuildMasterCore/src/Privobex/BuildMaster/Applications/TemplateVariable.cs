@@ -17,6 +17,8 @@ namespace Privobex.BuildMaster.Applications
         [JsonConverter(typeof(TypeConverter))]
         public VariableTemplateType Type { get; set; } = VariableTemplateType.Text;
         public string InitialValue { get; set; }
+        /// <summary>For a checkbox, the value the variable gets when it is checked; "true" when not set.</summary>
+        public string ValueWhenChecked { get; set; }
         public bool Sensitive { get; set; }
         public string CustomRenderer { get; set; }
         public string[] ListValues { get; set; }

@@ -175,9 +175,9 @@ namespace Privobex.BuildMaster.Pipelines
                         if (!role.Contains('$') && !externalData.ServerRoles.Contains(role))
                             errors.Add($"Stage {stage.Name} targets server role {role}, which does not exist.");
                     }
-                    if (target.DefaultServerContext == DefaultTargetServerContext.SpecificServersByName && (target.ServerNames == null || target.ServerNames.Length == 0))
+                    if (target.DefaultServerContext == DefaultTargetServerContext.SpecificServersByName && (target.ServerNames == null || target.ServerNames.Count == 0))
                         warnings.Add($"A target in stage {stage.Name} targets specific servers but names none.");
-                    if (target.DefaultServerContext == DefaultTargetServerContext.AllActiveServersWithRole && (target.ServerRoleNames == null || target.ServerRoleNames.Length == 0))
+                    if (target.DefaultServerContext == DefaultTargetServerContext.AllActiveServersWithRole && (target.ServerRoleNames == null || target.ServerRoleNames.Count == 0))
                         warnings.Add($"A target in stage {stage.Name} targets server roles but names none.");
                 }
             }

@@ -35,8 +35,8 @@ namespace Privobex.BuildMaster.Pipelines
         public string ScriptId { get; set; }
         public string EnvironmentName { get; set; }
         public DefaultTargetServerContext DefaultServerContext { get; set; }
-        public string[] ServerNames { get; set; } = [];
-        public string[] ServerRoleNames { get; set; } = [];
+        public List<string> ServerNames { get; set; } = [];
+        public List<string> ServerRoleNames { get; set; } = [];
         /// <summary>Parallel across servers when set to <see cref="TargetExecutionMode.Parallel"/>; otherwise one server at a time.</summary>
         public TargetExecutionMode? TargetServerExecutionMode { get; set; }
         /// <summary>Targets with the same positive grouping run side by side in a sequential stage.</summary>

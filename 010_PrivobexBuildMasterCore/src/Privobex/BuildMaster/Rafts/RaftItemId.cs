@@ -109,6 +109,8 @@ namespace Privobex.BuildMaster.Rafts
             return prefix + this.ItemName;
         }
         public string ToAppRelativeId(int? context) => this.ToAppRelativeId((ApplicationId)context);
+        /// <summary>The id as its own application refers to it.</summary>
+        public string ToAppRelativeId() => this.ToAppRelativeId(this.ApplicationId);
 
         public bool Equals(RaftItemId other) => other is not null && this.RaftId == other.RaftId && this.ApplicationId == other.ApplicationId
             && this.ItemType == other.ItemType && string.Equals(this.ItemName, other.ItemName, StringComparison.OrdinalIgnoreCase);

@@ -464,8 +464,8 @@ namespace Privobex.Web.Controls
         public bool AllowOptionCreation { get; set; }
         internal override bool AcceptsUnlistedValues => this.AllowOptionCreation || this.GetOptionsAsync != null;
         public string PlaceHolder { get; set; }
-        /// <summary>Options looked up as the user types (the search text is given), instead of the listed items.</summary>
-        public Func<string, Task<IEnumerable<Option>>> GetOptionsAsync { get; set; }
+        /// <summary>Options looked up as the user types (the search text and the request are given), instead of the listed items.</summary>
+        public Func<string, AhHttpContext, IAsyncEnumerable<Option>> GetOptionsAsync { get; set; }
 
         public IEnumerable<string> SelectedValues
         {
@@ -499,7 +499,7 @@ namespace Privobex.Web.Controls
                 var get = this.GetOptionsAsync;
                 var url = Ajax.GetUrl(new Func<AhHttpContext, Task>(async ctx =>
                 {
-                    var found = await get(ctx.Request.QueryString["term"]).ConfigureAwait(false);
+                    var found = await get(ctx.Request.QueryString["term"], ctx).ToListAsync().ConfigureAwait(false);
                     ctx.Response.ContentType = "application/json";
                     ctx.Response.Write(Newtonsoft.Json.JsonConvert.SerializeObject(new { results = found.Select(o => new { id = o.Value, text = o.InnerText }) }));
                 }));

@@ -29,8 +29,12 @@ namespace Privobex.Web.Controls
 
         public SimpleControlCollection Controls { get; } = new();
 
-        /// <summary>Adds child controls (also what a collection initializer calls).</summary>
-        public void Add(params object[] content) => this.Controls.Add(content);
+        /// <summary>Adds child controls (also what a collection initializer calls); gives the control back, so a control is made and filled in one expression.</summary>
+        public SimplePageControl Add(params object[] content)
+        {
+            this.Controls.Add(content);
+            return this;
+        }
         public IEnumerator<ISimpleControl> GetEnumerator() => this.Controls.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => this.GetEnumerator();
         public bool Visible { get; set; } = true;

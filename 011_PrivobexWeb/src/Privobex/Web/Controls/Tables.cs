@@ -243,6 +243,8 @@ namespace Privobex.Web.Controls
             this.Rows.AddRange(rows ?? []);
         }
         public StyledTable(IEnumerable<StyledTableRow> rows) : this(rows?.ToArray()) { }
+        /// <summary>A header row, the rows, and rows after them (e.g. one shown when there are none).</summary>
+        public StyledTable(StyledTableRow header, IEnumerable<StyledTableRow> rows, params StyledTableRow[] after) : this([header, .. rows ?? [], .. after ?? []]) { }
 
         public List<StyledTableRow> Rows { get; } = [];
 

@@ -53,6 +53,10 @@ namespace Privobex.Web.HttpArgs
     public static class HttpArgumentProvider
     {
         public static string BuildUrl<THandler>(params KeyValuePair<string, object>[] args) => BuildUrl(typeof(THandler), args);
+        /// <summary>The URL of the handler with these arguments, written after them: <c>Arg("A", a).WithArg("B", b).BuildUrl&lt;T&gt;()</c>.</summary>
+        public static string BuildUrl<THandler>(this IEnumerable<KeyValuePair<string, object>> args) => BuildUrl(typeof(THandler), args.ToArray());
+        public static KeyValuePair<string, object>[] WithArg(this KeyValuePair<string, object> arg, string name, object value) => [arg, new(name, value)];
+        public static KeyValuePair<string, object>[] WithArg(this KeyValuePair<string, object>[] args, string name, object value) => [.. args, new(name, value)];
 
         /// <summary>The handler's canonical URL with the arguments in its query string; null values are left out.</summary>
         public static string BuildUrl(Type handlerType, params KeyValuePair<string, object>[] args)

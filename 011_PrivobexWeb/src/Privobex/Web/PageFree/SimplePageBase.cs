@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
+using Privobex.Web.HttpArgs;
 using Privobex.Web.Security;
 
 namespace Privobex.Web.PageFree
@@ -55,6 +56,8 @@ namespace Privobex.Web.PageFree
         internal IReadOnlyList<ClientResource> IncludedClientResources => this.clientResources;
 
         public static KeyValuePair<string, object> Arg(string name, object value) => new(name, value);
+        /// <summary>The URL of a page or handler with the arguments in its query string (see <see cref="HttpArgumentProvider.BuildUrl{THandler}"/>).</summary>
+        protected static string BuildUrl<THandler>(params KeyValuePair<string, object>[] args) => HttpArgumentProvider.BuildUrl<THandler>(args);
 
         /// <summary>True when the client asked only for parts of the page to be rendered again.</summary>
         public bool IsPartialRender() => this.Context?.Request.Headers.ContainsKey(PartialRenderHeader) == true;
