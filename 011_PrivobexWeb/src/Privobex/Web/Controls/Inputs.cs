@@ -44,7 +44,7 @@ namespace Privobex.Web.Controls
             set => this.Attributes["disabled"] = value ? "disabled" : null;
         }
 
-        string ISimplePostControl.Key
+        public string Key
         {
             get => this.Attributes["name"];
             set => this.Attributes["name"] = value;
@@ -413,7 +413,7 @@ namespace Privobex.Web.Controls
             }
         }
 
-        string ISimplePostControl.Key
+        public string Key
         {
             get => this.Attributes["name"];
             set => this.Attributes["name"] = value;
@@ -499,7 +499,7 @@ namespace Privobex.Web.Controls
                 var get = this.GetOptionsAsync;
                 var url = Ajax.GetUrl(new Func<AhHttpContext, Task>(async ctx =>
                 {
-                    var found = await get(ctx.Request.QueryString["term"], ctx).ToListAsync().ConfigureAwait(false);
+                    var found = await get(ctx.Request.QueryString["term"], ctx).ToListAsync(ctx.CancellationToken).ConfigureAwait(false);
                     ctx.Response.ContentType = "application/json";
                     ctx.Response.Write(Newtonsoft.Json.JsonConvert.SerializeObject(new { results = found.Select(o => new { id = o.Value, text = o.InnerText }) }));
                 }));

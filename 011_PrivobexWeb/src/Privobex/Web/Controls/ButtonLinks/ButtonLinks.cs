@@ -245,6 +245,7 @@ namespace Privobex.Web.Controls.ButtonLinks
     {
         public PickListItem(string href, string heading, string description = null, string iconUrl = null) : base("li")
         {
+            this.Href = href;
             var a = new A(href);
             if (iconUrl != null)
                 a.Controls.Add(new Img(iconUrl));
@@ -253,6 +254,9 @@ namespace Privobex.Web.Controls.ButtonLinks
                 a.Controls.Add(new P(description));
             this.Controls.Add(a);
         }
+
+        /// <summary>Where the item leads.</summary>
+        public string Href { get; }
     }
 
     /// <summary>Writes script through a delegate, inside a script tag.</summary>
@@ -307,6 +311,7 @@ namespace Privobex.Web.Controls
         public static ActionHandlerDirective Create<T>(Action<T> method, T arg) => Create((Delegate)method, arg);
         public static ActionHandlerDirective Create<T1, T2>(Action<T1, T2> method, T1 arg1, T2 arg2) => Create((Delegate)method, arg1, arg2);
         public static ActionHandlerDirective CreateAsync(Delegate method, params object[] args) => Create(method, args);
+        public static ActionHandlerDirective CreateAsync<T>(Func<T, Task> method, T arg) => Create((Delegate)method, arg);
 
         internal static string Script(ActionHandlerDirective handler, string confirmation, bool refresh, string redirect, PartialRenderDirective update)
         {
