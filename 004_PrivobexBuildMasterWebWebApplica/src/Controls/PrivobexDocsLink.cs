@@ -40,6 +40,7 @@ internal sealed class PrivobexDocsLink : A
 
     public static PrivobexDocsLink BackingUpRestoringApplications(string text = "Backing Up & Restoring Applications Documentation") => new("buildmaster/administration/applications/backup-restore", text);
     public static PrivobexDocsLink Rafts(string text = "Rafts Documentation") => new("buildmaster/administration/rafts", text);
+    public static PrivobexDocsLink Deployables(string text = "Deployables Documentation") => new("buildmaster/legacy/deployables", text);
     public static PrivobexDocsLink Artifacts(string text = "BuildMaster-hosted Artifacts Documentation") => new("buildmaster/ci-cd/continuous-integration/packaging/artifacts", text);
     public static PrivobexDocsLink BackupRestore(string text = "Backing Up BuildMaster Documentation") => new("buildmaster/installation-and-maintenance/backing-up", text);
     public static PrivobexDocsLink InfrastructureSync(string text = "Infrastructure Synchronization Documentation") => new("buildmaster/administration/agents-and-infrastructure/sync", text);

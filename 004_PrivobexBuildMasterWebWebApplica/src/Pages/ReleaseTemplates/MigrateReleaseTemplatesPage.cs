@@ -79,7 +79,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
 
             try
             {
-                info = ReleaseTemplate.Migrate(this.ApplicationIds, this.Global, dryRun: false, deleteTemplates: true, false, null);
+                info = ReleaseTemplate.Migrate(this.ApplicationIds, this.Global, dryRun: true, deleteTemplates: true, false, null);
             }
             catch (Exception ex)
             {

@@ -275,7 +275,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
 									Type variableType = variable.Type.GetType();
 									if (Serialization.Persistence.GetPersistentProperties(variableType).Any())
 									{
-										typeDescription = new ModalHyperLink(typeDescription)
+										typeDescription = new ModalHyperLink(null, typeDescription)
 										{
 											Href = EditReleaseTemplateVariableSourcePage.BuildUrl(this.ApplicationId, this.TemplateId, index),
 											UpdateOnClose = this.Update(this.divVariables)

@@ -94,7 +94,7 @@ internal sealed class ListExecutionsPage : BuildMasterSimplePage, IPrivilegesVal
             {
                 // A code the mode domain doesn't know makes GetName throw, so the row shows
                 // "Unknown (code)" instead of failing the page.
-                return Domains.ExecutionMode.GetName(e.ExecutionMode_Code);
+                return Data.Domains.ExecutionMode.GetName(e.ExecutionMode_Code);
             }
             catch
             {
@@ -134,9 +134,9 @@ internal sealed class ListExecutionsPage : BuildMasterSimplePage, IPrivilegesVal
         // Each option's text is its value, so picking "100" sends Count=100; the first option
         // sends an empty value.
         Select countSelect = new Select(new Option("25", ""), from i in new[] { 100, 250, 500, 1000 } select new Option(i.ToString()));
-        Select runStateSelect = new Select(new Option("any run state", ""), from v in Domains.ExecutionRunState.GetValues() select new Option(Domains.ExecutionRunState.GetName(v), v));
-        Select statusSelect = new Select(new Option("any status", ""), from v in Domains.ExecutionStatus.GetValues() select new Option(Domains.ExecutionStatus.GetName(v), v));
-        Select modeSelect = new Select(new Option("any mode", ""), from v in Domains.ExecutionMode.GetValues() select new Option(Domains.ExecutionMode.GetName(v), v));
+        Select runStateSelect = new Select(new Option("any run state", ""), from v in Data.Domains.ExecutionRunState.GetValues() select new Option(Data.Domains.ExecutionRunState.GetName(v), v));
+        Select statusSelect = new Select(new Option("any status", ""), from v in Data.Domains.ExecutionStatus.GetValues() select new Option(Data.Domains.ExecutionStatus.GetName(v), v));
+        Select modeSelect = new Select(new Option("any mode", ""), from v in Data.Domains.ExecutionMode.GetValues() select new Option(Data.Domains.ExecutionMode.GetName(v), v));
         // The table is built before the filter so the same control can be handed to SimpleFilter
         // and placed in the page body.
         var executionsTable = BuildTable();

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Applications;
+using Privobex.BuildMaster.Data;
 using static Privobex.BuildMaster.Data.DB;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.DataModels;
@@ -45,7 +46,7 @@ internal sealed class ImportCiBuildPage : CreateBuildPageBase
 
     public static string BuildUrl(CIServerBuilds_Extended build)
     {
-        return BuildUrl(build.Application_Id, build.SecureResource_Id, build.CIBuild_Id);
+        return BuildUrl((ApplicationId)build.Application_Id, build.SecureResource_Id, build.CIBuild_Id);
     }
     public static string BuildUrl(ApplicationId applicationId, int? secureResourceId = null, string buildNumber = null, RaftItemId pipelineId = null, RaftItemId buildScriptId = null, int? releaseId = null)
     {
@@ -364,7 +365,7 @@ internal sealed class ImportCiBuildPage : CreateBuildPageBase
         }
         else if (this.BuildScriptId != null)
         {
-            buildScript = RaftItems.GetItem(this.BuildScriptId);
+            buildScript = BuildMaster.Rafts.RaftItems.GetItem(this.BuildScriptId);
             if (!buildScript.Exists)
                 throw new ArgumentOutOfRangeException(nameof(this.BuildScriptId));
         }

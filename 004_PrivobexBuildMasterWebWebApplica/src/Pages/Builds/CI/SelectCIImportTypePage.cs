@@ -67,7 +67,7 @@ internal sealed class SelectCIImportTypePage : CreateBuildPageBase
             new PickList2(importTypes.Select(this.GetPickListItem)),
             new ActionButtonContainer(
                 new LeftAlignedButtonContainer(
-                    new ButtonLink(CreateBuildPage.BuildUrl(this.ApplicationId.Id, unsafeClassicMode: true), "Use Classic (v7) UI...") { Color = ButtonColor.Gray, Solid = false }
+                    new ButtonLink(CreateBuildPage.BuildUrl(this.ApplicationId.Id, doNotRedirect: true), "Use Classic (v7) UI...") { Color = ButtonColor.Gray, Solid = false }
                 ),
                 new CloseModalButtonLink()
             )
@@ -93,7 +93,7 @@ internal sealed class SelectCIImportTypePage : CreateBuildPageBase
             };
         }
 
-        if (o is Pipelines.PipelineLoadResults pipeline && pipeline.Valid)
+        if (o is BuildMaster.Pipelines.PipelineLoadResults pipeline && pipeline.Valid)
         {
             return new PickListItem2(
                 ImportCiBuildPage.BuildUrl(this.ApplicationId, this.SecureResourceId, this.CIBuildId, pipelineId: pipeline.PipelineId),
@@ -112,7 +112,7 @@ internal sealed class SelectCIImportTypePage : CreateBuildPageBase
             var scriptInfo = script.Item.ItemType == RaftItemType.Script ? Scripting.GetScriptInfo(script.RaftItemId) : null;
 
             return new PickListItem2(
-                ImportCiBuildPage.BuildUrl(this.ApplicationId, this.SecureResourceId, this.CIBuildId, scriptId: script.RaftItemId),
+                ImportCiBuildPage.BuildUrl(this.ApplicationId, this.SecureResourceId, this.CIBuildId, buildScriptId: script.RaftItemId),
                 $"Run \"{scriptInfo?.FileName ?? script.Name}\" Script",
                 (scriptInfo?.Summary + ". ").NullIf(". ") + "This will not use a pipeline or a release, but you can select one later."
             )

@@ -146,7 +146,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Git
                 var scriptInfo = Scripting.GetScriptInfo(buildScript.Item);
                 if (scriptInfo != null && scriptInfo.Parameters.Count > 0)
                 {
-                    ctlVariables = new VariablePrompts(Applications.TemplateVariable.FromScriptParameterInfos(scriptInfo.Parameters), new Privobex.Extensibility.VariableTemplates.VariableTemplateContext(this.ApplicationId.Id));
+                    ctlVariables = new VariablePrompts(BuildMaster.Applications.TemplateVariable.FromScriptParameterInfos(scriptInfo.Parameters), new Privobex.Extensibility.VariableTemplates.VariableTemplateContext(this.ApplicationId.Id));
                     this.MainContent.Add(ctlVariables);
                 }
             }
@@ -337,7 +337,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Git
                 }
                 else if (this.BuildScriptId != null)
                 {
-                    buildScript = RaftItems.GetItem(this.BuildScriptId, null);
+                    buildScript = BuildMaster.Rafts.RaftItems.GetItem(this.BuildScriptId, null);
                     if (!buildScript.Exists)
                         throw new ArgumentOutOfRangeException(nameof(BuildScriptId));
                 }

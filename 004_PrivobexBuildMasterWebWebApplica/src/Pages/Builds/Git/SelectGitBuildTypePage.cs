@@ -130,7 +130,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Git
                 var si = sc.Item.ItemType == RaftItemType.Script ? Scripting.GetScriptInfo(sc.RaftItemId) : null;
 
                 return new PickListItem2(
-                    CreateGitBuildPage.BuildUrl(this.ApplicationId, this.Branch, this.Commit, secureResourceId: this.SecureResourceId, scriptId: sc.RaftItemId),
+                    CreateGitBuildPage.BuildUrl(this.ApplicationId, this.Branch, this.Commit, secureResourceId: this.SecureResourceId, buildScriptId: sc.RaftItemId),
                     "Run \"" + (si?.FileName ?? sc.Name) + "\" Script",
                     AH.NullIf(si?.Summary + ". ", ". ") + "This will not use a pipeline or a release, but you can select one later."
                 )

@@ -16,6 +16,10 @@ namespace Privobex.BuildMaster.Applications
         public bool RestrictOverridePipeline { get; set; }
         public List<TemplateVariable> TemplateVariables { get; set; } = [];
         public List<ReleaseDeployableTemplate> Deployables { get; set; } = [];
+        /// <summary>Which deployables (and versions) a release made from the template starts with.</summary>
+        public DefaultDeployableOption DefaultDeployableOption { get; set; }
+        /// <summary>Releases made from the template can't have variables other than the template's.</summary>
+        public bool RestrictVariables { get; set; }
 
         public string ToJson() => JsonConvert.SerializeObject(this, Formatting.Indented, new Newtonsoft.Json.Converters.StringEnumConverter());
 

@@ -26,7 +26,7 @@ namespace Privobex.BuildMaster.Applications
         public bool ListRestrict { get; set; }
         public TemplateVariableUsage Usage { get; set; }
         /// <summary>The stages it is prompted for at deployment; none means every stage.</summary>
-        public List<string> PipelineStageNames { get; set; } = [];
+        public IList<string> PipelineStageNames { get; set; } = [];
 
         /// <summary>Prompts for a script's parameters, each with its default value.</summary>
         public static IEnumerable<TemplateVariable> FromScriptParameterInfos(IEnumerable<ScriptParameterInfo> parameters) =>

@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web;
+using Privobex.BuildMaster.Web.Security;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.PageFree;

@@ -10,7 +10,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Script_Name { get; set; }
         public int? Server_Id { get; set; }
         public string Build_Number { get; set; }
-        public int Application_Id { get; set; }
+        public int? Application_Id { get; set; }
         public string Application_Name { get; set; }
         public int? Release_Id { get; set; }
         public string Release_Number { get; set; }

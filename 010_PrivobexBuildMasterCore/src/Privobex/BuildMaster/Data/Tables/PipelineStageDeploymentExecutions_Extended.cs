@@ -12,7 +12,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public int Build_Id { get; set; }
         public string Build_Number { get; set; }
         public string Pipeline_Name { get; set; }
-        public int Application_Id { get; set; }
+        public int? Application_Id { get; set; }
         public string Application_Name { get; set; }
         public int? Release_Id { get; set; }
         public string Release_Number { get; set; }

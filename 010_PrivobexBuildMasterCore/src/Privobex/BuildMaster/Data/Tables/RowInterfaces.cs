@@ -4,11 +4,11 @@ namespace Privobex.BuildMaster.Data.Tables
     partial class BuildArtifacts_Extended : IBuildData;
     partial class BuildPromotions_Extended : IBuildData;
     partial class BuildPromotionsScheduled_Extended : IBuildData;
-    partial class BuildExecutions_Extended : IBuildExecutionData { int? IBuildExecutionData.Environment_Id => null; }
+    partial class BuildExecutions_Extended : IBuildExecutionData { int? IBuildExecutionData.Environment_Id => null; int IBuildData.Application_Id => this.Application_Id ?? 0; }
     partial class BuildCompletionExecutions_Extended : IBuildExecutionData { int? IBuildExecutionData.Environment_Id => null; }
-    partial class PipelineStageTargetExecutions_Extended : IBuildExecutionData;
+    partial class PipelineStageTargetExecutions_Extended : IBuildExecutionData { int IBuildData.Application_Id => this.Application_Id ?? 0; }
     partial class ManualActionsInProgress_Extended : IBuildData { int IBuildData.Application_Id => this.Application_Id ?? 0; int IBuildData.Build_Id => this.Build_Id ?? 0; }
-    partial class PipelineStageDeploymentExecutions_Extended : IBuildExecutionData { int? IBuildExecutionData.Environment_Id => null; }
+    partial class PipelineStageDeploymentExecutions_Extended : IBuildExecutionData { int? IBuildExecutionData.Environment_Id => null; int IBuildData.Application_Id => this.Application_Id ?? 0; }
     partial class Applications_LatestEnvironmentExecutions : IBuildExecutionData;
 
     partial class Releases_Slim : IReleaseData;

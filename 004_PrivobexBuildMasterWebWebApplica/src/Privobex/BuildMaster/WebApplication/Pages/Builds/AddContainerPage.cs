@@ -4,6 +4,7 @@ using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Builds;
 using Privobex.BuildMaster.Web.WebApplication.Pages.SecureResources;
 using Privobex.Data;
 using Privobex.Extensions.SecureResources;
