@@ -238,7 +238,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
 							)
 						)
 						{
-							Visible = this.WorkingTemplate.DefaultDeployableOption == DefaultDeployableOption.UseList
+							Visible = this.WorkingTemplate.DefaultDeployableOption == DefaultDeployableOption.SpecificVersions
 						}
 					)
 				)

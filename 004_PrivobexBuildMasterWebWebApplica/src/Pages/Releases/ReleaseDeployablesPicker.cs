@@ -32,7 +32,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
         /// Used for an existing release: its saved deployables become the prefilled choices, and
         /// nothing is taken from a template.
         /// </summary>
-        public ReleaseDeployablesPicker(Releases_Slim release, IEnumerable<ReleaseDeployables_Extended> releaseDeployables)
+        public ReleaseDeployablesPicker(Releases_Extended release, IEnumerable<ReleaseDeployables_Extended> releaseDeployables)
         {
             using (var context = new Data.DB.Context())
             {
@@ -56,7 +56,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                 deployables = context.Applications_GetDeployables(applicationId).ToList();
                 importedDeployables = context.Applications_GetImportedDeployables(applicationId).ToList();
 
-                if (template?.DefaultDeployableOption == Applications.DefaultDeployableOption.ReleaseTemplate)
+                if (template?.DefaultDeployableOption == BuildMaster.Applications.DefaultDeployableOption.SpecificVersions)
                 {
                     // Create returns null when a template name matches no deployable. Those nulls
                     // stay in the list, so a later pass over releaseDeployables has to tolerate
@@ -67,7 +67,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                     this.InitializeCommon(applicationId, releaseDeployables, deployables, importedDeployables);
                     return;
                 }
-                else if (template?.DefaultDeployableOption == Applications.DefaultDeployableOption.LastDeployedRelease)
+                else if (template?.DefaultDeployableOption == BuildMaster.Applications.DefaultDeployableOption.FromPreviousReleaseWithTemplate)
                 {
                     // The first release whose template name matches, ignoring case, is taken as
                     // the last deployed one, so this depends on the order Releases_GetReleasesSlim
@@ -119,15 +119,15 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
             this.Controls.Add(this.dp, this.ctlDeployablesXml);
         }
 
-        public IEnumerable<ReleaseDeployable> GetReleaseDeployables()
+        public IEnumerable<API.Releases.ReleaseDeployable> GetReleaseDeployables()
         {
             // An empty or whitespace value means the script posted nothing, so the release gets no
             // deployables.
             if (string.IsNullOrWhiteSpace(this.ctlDeployablesXml.Value))
-                return Enumerable.Empty<ReleaseDeployable>();
+                return Enumerable.Empty<API.Releases.ReleaseDeployable>();
             // Referenced_Application_Id and Referenced_Release_Number may be absent and then read
             // as null. Deployable_Id is required; the int cast throws if it is missing.
-            return XDocument.Parse(this.ctlDeployablesXml.Value).Descendants("ReleaseDeployable").Select(d => new ReleaseDeployable(
+            return XDocument.Parse(this.ctlDeployablesXml.Value).Descendants("ReleaseDeployable").Select(d => new API.Releases.ReleaseDeployable(
                 deployableId: (int)d.Attribute("Deployable_Id"),
                 referencedApplicationId: (int?)d.Attribute("Referenced_Application_Id"),
                 referencedReleaseNumber: (string)d.Attribute("Referenced_Release_Number")

@@ -464,7 +464,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                 );
             }
 
-            private IEnumerable<StyledTableRow> EnumerateRows(Releases_Slim release, IEnumerable<ReleaseConfigurationFiles> releaseConfigFiles)
+            private IEnumerable<StyledTableRow> EnumerateRows(Releases_Extended release, IEnumerable<ReleaseConfigurationFiles> releaseConfigFiles)
             {
                 // A group join keeps every configuration file of the application, matched or not;
                 // ReleaseConfigFile is null when the release has no version pinned for that file.

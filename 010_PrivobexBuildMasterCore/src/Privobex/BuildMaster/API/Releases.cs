@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Pipelines;
 
@@ -38,6 +41,41 @@ namespace Privobex.BuildMaster.API
 
             context.Releases_CreateOrUpdateRelease(applicationId, number, pipelineName, string.IsNullOrWhiteSpace(releaseName) ? null : releaseName.Trim());
             return number;
+        }
+
+        /// <summary>
+        /// Creates the release as <see cref="CreateRelease(int, string, string, string, DB.Context)"/> does, with the variables
+        /// (plain text values) and the target dates (by name; a date prompt left empty is not set); gives its number.
+        /// </summary>
+        public static string CreateRelease(int applicationId, string pipelineName, string releaseNumber, string releaseName, IDictionary<string, string> variables, IDictionary<string, (DateTime? StartDate, DateTime? EndDate)> dates, DB.Context context = null)
+        {
+            context ??= DB.Context.Default;
+            var number = CreateRelease(applicationId, pipelineName, releaseNumber, releaseName, context);
+            var releaseId = context.Releases_GetReleaseSlim(applicationId, number).Release_Id;
+            foreach (var (name, value) in variables ?? new Dictionary<string, string>())
+                context.Variables_CreateOrUpdateReleaseVariable(releaseId, name, "S", PrivobexLib.UTF8Encoding.GetBytes(value ?? string.Empty));
+            foreach (var (name, (start, end)) in dates ?? new Dictionary<string, (DateTime?, DateTime?)>())
+            {
+                if (start is DateTime s && end is DateTime e)
+                    context.Releases_CreateOrUpdateReleaseTargetDate(releaseId, name, s, e, null);
+            }
+            return number;
+        }
+
+        /// <summary>A deployable that a release includes, or (for another application's) references at a release of that application.</summary>
+        public sealed class ReleaseDeployable(int deployableId, int? referencedApplicationId, string referencedReleaseNumber)
+        {
+            public int DeployableId { get; } = deployableId;
+            public int? ReferencedApplicationId { get; } = referencedApplicationId;
+            public string ReferencedReleaseNumber { get; } = referencedReleaseNumber;
+        }
+
+        /// <summary>The release's deployables become these (a deployable given twice counts once).</summary>
+        public static void UpdateReleaseDeployables(int applicationId, string releaseNumber, IEnumerable<ReleaseDeployable> deployables, DB.Context context = null)
+        {
+            context ??= DB.Context.Default;
+            var release = context.Releases_GetReleaseSlim(applicationId, releaseNumber) ?? throw new ArgumentException($"The application has no release {releaseNumber}.", nameof(releaseNumber));
+            context.Releases_SetReleaseDeployables(release.Release_Id, JsonSerializer.Serialize((deployables ?? []).Select(d => new { Deployable_Id = d.DeployableId, Referenced_Release_Number = d.ReferencedReleaseNumber })));
         }
     }
 }

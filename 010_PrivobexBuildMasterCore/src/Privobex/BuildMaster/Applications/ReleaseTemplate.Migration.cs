@@ -15,11 +15,11 @@ namespace Privobex.BuildMaster.Applications
     /// <summary>Which deployables a release made from a template starts with.</summary>
     public enum DefaultDeployableOption
     {
-        /// <summary>The deployables listed in the template.</summary>
-        UseList,
+        /// <summary>Those of the application's latest release.</summary>
         FromPreviousRelease,
+        /// <summary>Those of the latest release made from the same template.</summary>
         FromPreviousReleaseWithTemplate,
-        /// <summary>The listed deployables, at the referenced release of each imported one.</summary>
+        /// <summary>The deployables listed in the template, at the referenced release of each imported one.</summary>
         SpecificVersions
     }
 

@@ -23,6 +23,7 @@ partial class DB
     public static Task<Releases_Extended> Releases_GetReleaseByIdAsync(int? releaseId) => Context.Default.Releases_GetReleaseByIdAsync(releaseId);
     public static Outputs.Releases_GetRelease Releases_GetRelease(int? applicationId, string releaseNumber) => Context.Default.Releases_GetRelease(applicationId, releaseNumber);
     public static List<ReleaseDeployables_Extended> Releases_GetReleaseDeployables(int? applicationId, int? releaseId = null) => Context.Default.Releases_GetReleaseDeployables(applicationId, releaseId);
+    public static void Releases_SetReleaseDeployables(int releaseId, string deployables) => Context.Default.Releases_SetReleaseDeployables(releaseId, deployables);
 
     public static void Releases_CreateOrUpdateRelease(int? ApplicationId, string Release_Number, string Pipeline_Name, string Release_Name) => Context.Default.Releases_CreateOrUpdateRelease(ApplicationId, Release_Number, Pipeline_Name, Release_Name);
     public static void Releases_CancelRelease(int? applicationId, string releaseNumber, string reason) => Context.Default.Releases_CancelRelease(applicationId, releaseNumber, reason);
@@ -85,6 +86,8 @@ partial class DB
         /// <summary>The deployables of every release of the application, or of the one release given.</summary>
         public List<ReleaseDeployables_Extended> Releases_GetReleaseDeployables(int? applicationId, int? releaseId = null) => this.Rows<ReleaseDeployables_Extended>("Releases_GetReleaseDeployables", applicationId, releaseId);
         public Task<List<ReleaseDeployables_Extended>> Releases_GetReleaseDeployablesAsync(int? applicationId, int? releaseId = null) => this.RowsAsync<ReleaseDeployables_Extended>("Releases_GetReleaseDeployables", applicationId, releaseId);
+        /// <summary>The release's deployables become those of the JSON array of {Deployable_Id, Referenced_Release_Number}.</summary>
+        public void Releases_SetReleaseDeployables(int releaseId, string deployables) => this.Call("Releases_SetReleaseDeployables", releaseId, deployables);
 
         /// <summary>A new release (next sequence, Active) or, for an existing number, its pipeline and name.</summary>
         public void Releases_CreateOrUpdateRelease(int? ApplicationId, string Release_Number, string Pipeline_Name, string Release_Name) => this.Call("Releases_CreateOrUpdateRelease", ApplicationId, Release_Number, Pipeline_Name, Release_Name);

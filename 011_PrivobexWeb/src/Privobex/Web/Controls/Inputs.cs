@@ -391,9 +391,15 @@ namespace Privobex.Web.Controls
     }
 
     /// <summary>A drop-down list of <see cref="SelectListItem"/>s.</summary>
-    public class SelectList : Element, ISimplePostControl, IValidatingControl
+    public class SelectList : Element, ISimplePostControl, IValidatingControl, ISimpleEventProcessor
     {
         private ValidationResults validation;
+
+        /// <summary>Choosing another item posts the page back (without validating it) and runs <see cref="SelectedValueChangedAsync"/>.</summary>
+        public bool AutoPostBack { get; set; }
+        public Func<Task> SelectedValueChangedAsync { get; set; }
+
+        Task ISimpleEventProcessor.ProcessEventAsync(string eventName, string eventArgument) => this.SelectedValueChangedAsync?.Invoke() ?? Task.CompletedTask;
 
         public SelectList() : base("select") { }
         public SelectList(params SelectListItem[] items) : this((IEnumerable<SelectListItem>)items) { }
@@ -447,6 +453,8 @@ namespace Privobex.Web.Controls
 
         protected internal override void WriteHtml(SlimHtmlTextWriter writer)
         {
+            if (this.AutoPostBack)
+                this.Attributes["onchange"] = "AhValidation.TriggerBlockedPostBack(this, false, 'change');";
             base.WriteHtml(writer);
             InputValidation.WriteMessage(writer, this.validation);
         }
