@@ -22,7 +22,8 @@ namespace Privobex.BuildMaster.Pipelines
                     case AssignVariableStatement a when a.VariableName.Type == RuntimeValueType.Scalar:
                         return new SetVariableStep(a.VariableName.Name, a.VariableValue);
                     case ActionStatement a when a.PositionalArguments.Count == 0 && a.OutArguments.Count == 0:
-                        string arg(string name) => a.Arguments.TryGetValue(name, out var v) ? v : null;
+                        // values are kept as written; the quotes that writing escaped are given back
+                        string arg(string name) => a.Arguments.TryGetValue(name, out var v) ? v.Replace("`\"", "\"") : null;
                         if (string.Equals(a.ActionName.FullName, SendEmailStep.OperationName, System.StringComparison.OrdinalIgnoreCase) && a.Arguments.Count == 3 && arg("To") != null && arg("Subject") != null && arg("Text") != null)
                             return new SendEmailStep(arg("To"), arg("Subject"), arg("Text"));
                         if (string.Equals(a.ActionName.FullName, PsExecStep.OperationName, System.StringComparison.OrdinalIgnoreCase) && a.Arguments.Count == 1 && arg("Text") != null)
