@@ -103,6 +103,15 @@ namespace Privobex
 
         public static SortedSet<T> ToSortedSet<T>(this IEnumerable<T> source) => new(source);
         public static SortedSet<T> ToSortedSet<T>(this IEnumerable<T> source, IComparer<T> comparer) => new(source, comparer);
+        /// <summary>The items keyed and ordered by the key selected from each; a key that comes twice throws.</summary>
+        public static SortedList<TKey, TSource> ToSortedList<TSource, TKey>(this IEnumerable<TSource> source, Func<TSource, TKey> keySelector) => source.ToSortedList(keySelector, s => s);
+        public static SortedList<TKey, TElement> ToSortedList<TSource, TKey, TElement>(this IEnumerable<TSource> source, Func<TSource, TKey> keySelector, Func<TSource, TElement> elementSelector)
+        {
+            var list = new SortedList<TKey, TElement>();
+            foreach (var item in source)
+                list.Add(keySelector(item), elementSelector(item));
+            return list;
+        }
 
         public static SecureString CreateSecureString(this string value)
         {

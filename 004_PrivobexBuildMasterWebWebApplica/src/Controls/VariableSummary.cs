@@ -88,7 +88,7 @@ internal sealed class VariableSummary : Div
             (
                 new StyledTableCell(
                     new ActionButtonContainer(
-                        new SmallDeleteActionButton(ActionHandlerDirective.Create<int>(DeleteVariable, variable.Id), "Deleting a variable may affect deployments and your scripts. Are you sure you want to delete this variable?")
+                        new SmallDeleteActionButton(ActionHandlerDirective.Create<int>(DeleteVariable, (int)variable.Id), "Deleting a variable may affect deployments and your scripts. Are you sure you want to delete this variable?")
                         {
                             Visible = allowEditing,
                             UpdateOnClose = parent

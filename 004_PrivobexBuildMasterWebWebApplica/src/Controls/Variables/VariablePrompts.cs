@@ -68,8 +68,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls.Variables
 
             templateVars.AddRange(buildModel.Pipeline?.GetDeployVariables(stageName) ?? []);
 
-            // Application_Id must be set here; the null-forgiving operator throws if it is null.
-            var context = new VariableTemplateContext(buildModel.Build.Application_Id!.Value, buildModel.Build.Release_Id, buildModel.Build.Build_Id, stageName);
+            var context = new VariableTemplateContext(buildModel.Build.Application_Id, buildModel.Build.Release_Id, buildModel.Build.Build_Id, stageName);
             return new VariablePrompts(templateVars, context);
         }
     }

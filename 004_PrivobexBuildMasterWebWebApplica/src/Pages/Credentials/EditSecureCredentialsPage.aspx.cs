@@ -47,7 +47,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
         {
             return BuildUrlBase<EditSecureCredentialsPage>(Arg("CredentialId", credentialId));
         }
-        public static string BuildUrl(Type type, ApplicationId applicationId, string returnUrl = null)
+        public static string BuildUrl(Type type, ApplicationId applicationId = default, string returnUrl = null)
         {
             return BuildUrlBase<EditSecureCredentialsPage>(Arg("Type", type), Arg("ApplicationId", applicationId), Arg("ReturnUrl", returnUrl));
         }

@@ -73,7 +73,7 @@ internal class EditResourceMonitorPage : BuildMasterSimplePage, IPrivilegesValid
             if (model.Monitor is ScheduledJobMonitor)
             {
                 this.Context.Response.Redirect(
-                    EditScheduledJobPage.BuildUrl(this.MonitorId.Value)
+                    EditScheduledJobPage.BuildUrl(this.MonitorId.Value, null)
                 );
                 return;
             }
@@ -147,7 +147,7 @@ internal class EditResourceMonitorPage : BuildMasterSimplePage, IPrivilegesValid
             ArgumentNullException.ThrowIfNull(this.MonitorType);
 
             monitorType = this.MonitorType;
-            SecureResources? resource = null;
+            Data.Tables.SecureResources? resource = null;
             if (this.ResourceId != null)
             {
                 resource = DB.SecureResources_GetSecureResource(this.ResourceId)

@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ResourceMonitors
         /// Edits an existing trigger in the monitor's own application; no initial action is given.
         /// </summary>
         public ResourceMonitorTriggerEditor(ResourceMonitorModel model)
-            : this(model, model.MonitorInfo.Application_Id, null)
+            : this(model, (ApplicationId)model.MonitorInfo.Application_Id, null)
         {
         }
         /// <summary>

@@ -97,7 +97,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Variables
                     DB.Variables_CreateOrUpdateVariable(
                         Variable_Name: parsedVar.Name.Name,
                         ValueType_Code: parsedVar.VariableTypeCode,
-                        Value_Text: parsedVar.Value,
+                        Variable_Value: parsedVar.Value,
                         Environment_Id: jsonVariable.environmentId,
                         ServerRole_Id: jsonVariable.roleId,
                         Server_Id: jsonVariable.serverId,

@@ -68,7 +68,7 @@ internal sealed class ExportInfrastructurePage : BuildMasterSimplePage
             // empty file.
             buffer.Position = 0;
 
-            await context.Response.TransmitStreamAsync(buffer, "BuildMasterInfrastructure.json", "application/json", null);
+            await context.Response.TransmitStreamAsync(buffer, "BuildMasterInfrastructure.json", "application/json");
         }
     }
 }

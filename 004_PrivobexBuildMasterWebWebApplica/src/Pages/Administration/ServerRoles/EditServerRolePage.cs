@@ -53,7 +53,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRol
                 }
             };
 
-            var txtServers = new MultipleServerSelector(includeNoServerRole: true);
+            var txtServers = new MultipleServerSelector();
             if (serverRole != null)
             {
                 // Preselects the servers that currently hold this role, so saving without changes

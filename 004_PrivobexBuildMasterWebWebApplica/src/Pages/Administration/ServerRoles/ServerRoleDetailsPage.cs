@@ -1,4 +1,5 @@
 using System;
+using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure;
@@ -45,7 +46,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRol
 
             // The variables summary is keyed on the role id; IsIdRequired makes the wrapper render
             // its id so the panel can be addressed by it.
-            var sideBar = new Div(new VariableSummary(roleId: role.ServerRole_Id) { ID = "role-vars" }) { IsIdRequired = true };
+            var sideBar = new Div(new VariableSummary(new SimpleBuildMasterContext(serverRoleId: role.ServerRole_Id)) { ID = "role-vars" }) { IsIdRequired = true };
 
             // The breadcrumb returns to the unfiltered list, since this page does not carry the
             // environment filter.

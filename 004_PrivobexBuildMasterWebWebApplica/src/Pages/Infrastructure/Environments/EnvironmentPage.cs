@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility.Agents.Local;
@@ -75,7 +76,7 @@ internal sealed class EnvironmentPage : BuildMasterSimplePage, IPrivilegesValida
                         new P("There are no servers associated with this environment.") { Visible = environmentSet.Servers.Count == 0 }
                     ),
                     new Div(
-                        new VariableSummary(environmentRow.Environment_Id)
+                        new VariableSummary(new SimpleBuildMasterContext(environmentId: environmentRow.Environment_Id))
                     )
                 ),
                 new ActionButtonContainer

@@ -278,7 +278,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
                             "Credentials:",
                             new Div(this.ddlSshCredentials) { Style = "width: 80%; display: inline-block;" },
                             " ",
-                            new A(SelectSecureCredentialsTypePage.BuildUrl(ApplicationId.Global, null, CreateOrEditServerPage.BuildUrl(server?.Server_Id)), "create...")
+                            new A(SelectSecureCredentialsTypePage.BuildUrlForSshhhhh(CreateOrEditServerPage.BuildUrl(server?.Server_Id)), "create...")
                         )
                         {
                             Classes = { "ssh" }
@@ -294,7 +294,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
                             "Credentials:",
                             new Div(this.ddlPsCredentials) { Style = "width: 80%; display: inline-block;" },
                             " ",
-                            new A(EditCredentialPage.BuildUrl(null, typeof(UsernamePasswordCredentials), null, null, null, false), "create...")
+                            new A(EditSecureCredentialsPage.BuildUrl(typeof(UsernamePasswordCredentials), ApplicationId.Global), "create...")
                         )
                         {
                             Classes = { "ps" }

@@ -106,18 +106,16 @@ internal sealed class InstallDockerPage : BuildMasterSimplePage
                     ),
                     "install-docker.svg"
                 ),
-                new PickList2(
+                new PickList2([
                     new PickListItem2(
                         InstallDockerForWindowsPage.BuildUrl(this.ServerId),
                         "Install Docker for Windows",
-                        "This will allow you build and run Windows-based containers on this server. However, you won't be able to build or run Linux-based containers.",
-                        null),
+                        "This will allow you build and run Windows-based containers on this server. However, you won't be able to build or run Linux-based containers."),
                     new PickListItem2(
                         InstallDockerOnWslPage.BuildUrl(this.ServerId),
                         "Install Docker on WSL (Unstable)",
-                        "This will allow you to build and run Linux-based containers on this server, but it's more complex  and Microsoft does not support it in production environments.",
-                        null)
-                )
+                        "This will allow you to build and run Linux-based containers on this server, but it's more complex  and Microsoft does not support it in production environments.")
+                ])
             );
         }
         else if (isLocalAgent)

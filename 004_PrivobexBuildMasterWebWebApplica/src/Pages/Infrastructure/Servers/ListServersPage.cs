@@ -345,7 +345,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
                             }
                         }
                     }
-                    if (ddlRoles.SelectedValues.Length > 0)
+                    if (ddlRoles.SelectedValues.Any())
                     {
                         if (!ddlRoles.SelectedValues.All(r => r == ""))
                         {
@@ -376,7 +376,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
                                     {
                                         var role = await db.ServerRoles_GetServerRoleAsync(serverId);
                                         var servers = new List<int>();
-                                        servers.AddRange(db.Servers_SearchServers(roleId: role.ServerRole_Id).Servers.Select(s => s.Server_Id));
+                                        servers.AddRange(db.Servers_SearchServers(serverRoleId: role.ServerRole_Id).Servers.Select(s => s.Server_Id));
                                         servers.AddRange(permittedServerIds);
                                         var s = servers.ToArray();
                                         await db.ServerRoles_CreateOrUpdateServerRoleAsync(role.ServerRole_Name, AH.NullIf(string.Join(",", s.Distinct()), ""), serverId: serverId);

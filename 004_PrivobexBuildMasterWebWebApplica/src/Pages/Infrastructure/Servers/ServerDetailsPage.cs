@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility.Agents;
@@ -94,7 +95,7 @@ internal sealed class ServerDetailsPage : BuildMasterSimplePage, IPrivilegesVali
         }));
 
         var dockerVersionText = (object)server.ServerInformation.DockerVersion 
-            ?? AH.NullIf(server.ServerInformation.WslDockerVersion + " (WSL)", " (WSL)")
+            ?? (object)AH.NullIf(server.ServerInformation.WslDockerVersion + " (WSL)", " (WSL)")
             ?? new SimplePageControl(new I("Not available"), " ", new A(InstallDockerPage.BuildUrl(this.ServerId), "[install Docker]").ToModalLink());
 
         if (dockerVersionText is string)
@@ -146,7 +147,7 @@ internal sealed class ServerDetailsPage : BuildMasterSimplePage, IPrivilegesVali
             new InfrastructureSyncWarningBox(),
             new TwoColumnContainer(
                 serverDetails, 
-                new Div(new VariableSummary(serverId: server.Server_Id))
+                new Div(new VariableSummary(new SimpleBuildMasterContext(serverId: server.Server_Id)))
             ),
             roles,
             new TitledContainer("Server Errors", errorTable) { Visible = canManage }

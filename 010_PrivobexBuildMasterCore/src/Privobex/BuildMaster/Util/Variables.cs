@@ -1,5 +1,7 @@
 using System;
+using Privobex.BuildMaster.Extensibility;
 using Privobex.ExecutionEngine;
+using Privobex.Security;
 
 namespace Privobex.BuildMaster.Util
 {
@@ -47,5 +49,34 @@ namespace Privobex.BuildMaster.Util
 
             return new VariableInputParseResult(parsed, value);
         }
+
+        /// <summary>
+        /// Whether the current user may add, change or delete variables at the context's scope: an application's or
+        /// group's variables need the right to manage that application (or group), every other scope (global,
+        /// environment, server, server role) the right to manage global variables, in the context's environment.
+        /// </summary>
+        public static bool UserCanManage(IBuildMasterContext context)
+        {
+            var user = UserContext.Current;
+            if (context.ApplicationId != null || context.ApplicationGroupId != null)
+                return user.CanPerformTask(BuildMasterSecuredTask.Applications_ManageApplication, context.ApplicationGroupId, context.ApplicationId, context.EnvironmentId);
+
+            return user.CanPerformTask(BuildMasterSecuredTask.Variables_ManageGlobalVariables, environmentId: context.EnvironmentId);
+        }
+
+        /// <exception cref="SecuredTaskDeniedException">The current user may not manage variables at the context's scope.</exception>
+        public static void ValidateManagePermissions(IBuildMasterContext context)
+        {
+            if (!UserCanManage(context))
+            {
+                var task = context.ApplicationId != null || context.ApplicationGroupId != null ? BuildMasterSecuredTask.Applications_ManageApplication : BuildMasterSecuredTask.Variables_ManageGlobalVariables;
+                throw new SecuredTaskDeniedException(task, UserContext.Current.UserInfo?.Name);
+            }
+        }
+
+        /// <exception cref="SecuredTaskDeniedException">The current user may not manage variables at the variable's own scope.</exception>
+        public static void ValidateManagePermissions(Data.Tables.Variables variable) => ValidateManagePermissions(
+            new SimpleBuildMasterContext(variable.ApplicationGroup_Id, variable.Application_Id, variable.Deployable_Id, variable.Environment_Id, variable.Server_Id, serverRoleId: variable.ServerRole_Id)
+        );
     }
 }

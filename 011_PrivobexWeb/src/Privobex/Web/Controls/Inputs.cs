@@ -520,7 +520,7 @@ namespace Privobex.Web.Controls
         {
             this.Tags = tags;
             if (selectedTags != null)
-                this.SelectedTags = selectedTags.ToList();
+                this.SelectedValues = selectedTags;
         }
 
         public bool AllowTagCreation
@@ -544,10 +544,42 @@ namespace Privobex.Web.Controls
                 this.SelectedValues = selected;
             }
         }
-        public IList<string> SelectedTags
+        /// <summary>The chosen tags; adding or removing one here selects or unselects it in the box.</summary>
+        public TagList SelectedTags => new(this);
+
+        public sealed class TagList : System.Collections.ObjectModel.Collection<string>
         {
-            get => this.SelectedValues.ToList();
-            set => this.SelectedValues = value;
+            private readonly TagTextBox owner;
+
+            internal TagList(TagTextBox owner) : base(owner.SelectedValues.ToList()) => this.owner = owner;
+
+            public void AddRange(IEnumerable<string> tags)
+            {
+                foreach (var tag in tags)
+                    this.Items.Add(tag);
+                this.owner.SelectedValues = this.Items;
+            }
+
+            protected override void InsertItem(int index, string item)
+            {
+                base.InsertItem(index, item);
+                this.owner.SelectedValues = this.Items;
+            }
+            protected override void SetItem(int index, string item)
+            {
+                base.SetItem(index, item);
+                this.owner.SelectedValues = this.Items;
+            }
+            protected override void RemoveItem(int index)
+            {
+                base.RemoveItem(index);
+                this.owner.SelectedValues = this.Items;
+            }
+            protected override void ClearItems()
+            {
+                base.ClearItems();
+                this.owner.SelectedValues = this.Items;
+            }
         }
     }
 

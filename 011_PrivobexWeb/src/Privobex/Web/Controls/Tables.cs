@@ -250,6 +250,17 @@ namespace Privobex.Web.Controls
             this.Classes.Add("styled");
             this.Rows.AddRange(rows ?? []);
         }
+        /// <summary>A table of the rows given, singly or as sequences.</summary>
+        public StyledTable(params object[] rows) : this(Flatten(rows).ToArray())
+        {
+        }
+
+        private static IEnumerable<StyledTableRow> Flatten(object rows) => rows switch
+        {
+            StyledTableRow r => [r],
+            System.Collections.IEnumerable e => e.Cast<object>().SelectMany(Flatten),
+            _ => []
+        };
 
         public List<StyledTableRow> Rows { get; } = [];
 

@@ -9,5 +9,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public int? Parent_Environment_Id { get; set; }
         public string Parent_Environment_Name { get; set; }
         public int? Display_Sequence { get; set; }
+        public int Servers_Count { get; set; }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Privobex.Documentation;
 
 namespace Privobex.BuildMaster.Extensibility.EventListeners
 {
@@ -13,5 +14,8 @@ namespace Privobex.BuildMaster.Extensibility.EventListeners
 
         /// <summary>The codes of the events the listener runs for.</summary>
         public abstract IEnumerable<string> GetEventTypes();
+
+        /// <summary>What the listener does, as the listener type tells it; null when the type gives no description of its own.</summary>
+        public virtual RichDescription GetCustomDescription() => null;
     }
 }

@@ -283,6 +283,7 @@ namespace Privobex.Web.Controls
         }
         public static ActionHandlerDirective Create<T>(Action<T> method, T arg) => Create((Delegate)method, arg);
         public static ActionHandlerDirective CreateAsync(Delegate method, params object[] args) => Create(method, args);
+        public static ActionHandlerDirective CreateAsync<T>(Func<T, Task> method, T arg) => Create((Delegate)method, arg);
 
         internal static string Script(ActionHandlerDirective handler, string confirmation, bool refresh, string redirect, PartialRenderDirective update)
         {
