@@ -261,6 +261,7 @@ namespace Privobex.Web.Controls
             System.Collections.IEnumerable e => e.Cast<object>().SelectMany(Flatten),
             _ => []
         };
+        public StyledTable(IEnumerable<StyledTableRow> rows) : this(rows?.ToArray()) { }
 
         public List<StyledTableRow> Rows { get; } = [];
 
