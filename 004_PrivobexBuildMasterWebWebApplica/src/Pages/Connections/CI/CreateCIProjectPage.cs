@@ -6,6 +6,7 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 using Privobex.Extensibility.CIServers;
 using Privobex.Security;
 using Privobex.Serialization;
+using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
@@ -197,13 +198,12 @@ internal sealed class CreateCIProjectPage : BuildMasterSimplePage, ISecuredByApp
                 // This is a create-or-update keyed on name, application and type, so a race past
                 // validation overwrites the link rather than duplicating it.
                 var planId = DB.SecureResources_CreateOrUpdateSecureResource(
-                    secureResource_Name: resourceKey,
-                    environment_Id: null,
-                    application_Id: this.ApplicationId,
-                    secureResource_Type_Code: "C",
+                    secureResourceName: resourceKey,
+                    description: null,
+                    applicationId: this.ApplicationId,
+                    secureResourceType_Code: "C",
                     configuration_Xml: Persistence.SerializeToPersistedObjectXml(planCreationInfo),
-                    credentials_Name: credentialInfo?.QualifiedName,
-                    extensionConfigurer_EPath: null).Value;
+                    credentialName: credentialInfo?.QualifiedName).Value;
 
                 var connection = CIServerConnection.FromSecureResourceId(planId);
                 //syncs job and build history information

@@ -5,6 +5,7 @@ using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Onboarding;
+using Privobex.Data;
 using Privobex.Extensibility;
 using Privobex.Extensibility.CIServers;
 using Privobex.Extensibility.Credentials;

@@ -292,6 +292,20 @@ namespace Privobex.Web.Controls
         }
     }
 
+    /// <summary>Writes HTML through a delegate, as the delegate writes it (nothing is encoded).</summary>
+    public class RenderDelegator : ISimpleControl
+    {
+        private readonly Action<System.IO.TextWriter> render;
+        public RenderDelegator(Action<System.IO.TextWriter> render) => this.render = render;
+
+        public void WriteHtml(SlimHtmlTextWriter writer)
+        {
+            var w = new System.IO.StringWriter();
+            this.render(w);
+            writer.Write(w.ToString());
+        }
+    }
+
     /// <summary>A server action: an AJAX method with the arguments to call it with.</summary>
     public sealed class ActionHandlerDirective
     {
