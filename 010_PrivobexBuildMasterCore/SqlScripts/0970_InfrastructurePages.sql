@@ -10,3 +10,9 @@ SELECT e."Environment_Id",
        (SELECT COUNT(*)::INT FROM "EnvironmentServers" es WHERE es."Environment_Id" = e."Environment_Id") AS "Servers_Count"
   FROM "Environments" e
   LEFT JOIN "Environments" p ON p."Environment_Id" = e."Parent_Environment_Id";
+
+-- A variable value renderer is deleted by its id.
+CREATE OR REPLACE PROCEDURE "VariableValueRenderers_DeleteVariableValueRenderer"(variableValueRendererId INT)
+LANGUAGE sql AS $$
+    DELETE FROM "VariableValueRenderers" WHERE "VariableValueRenderer_Id" = variableValueRendererId;
+$$;

@@ -112,9 +112,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Variables
                 Rows = 5
             };
 
-            // Users without global rights get allowAllApps set, the opposite of canChangeScope;
-            // the picker decides what that flag shows.
-            var ddlApplicationsAndGroups = await ApplicationAndGroupPicker.CreateAsync(allowAllApps: !canChangeScope);
+            // Users without global rights get the picker locked to what they may manage, without
+            // the "all" entry.
+            var ddlApplicationsAndGroups = await ApplicationAndGroupPicker.CreateAsync(lockApplications: !canChangeScope);
 
             // An application, from the renderer or the query string, takes precedence; the group
             // is selected only when neither has an application.
@@ -172,7 +172,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Variables
 
                                 await DB.Variables_CreateOrUpdateVariableAsync(
                                     Variable_Name: data.Name.Name,
-                                    Variable_TypeCode: data.VariableTypeCode,
+                                    ValueType_Code: data.VariableTypeCode,
                                     Variable_Value: data.Value,
                                     Application_Id: this.ApplicationId
                                 );
@@ -191,7 +191,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Variables
 
                         // Only when opened for a specific application does the close event bubble
                         // to the opening page.
-                        this.CloseModalWindow(bubbleClientEvent: this.ApplicationId != null);
+                        this.CloseModalWindow(refreshParent: this.ApplicationId != null);
                     }
                 },
                 new CloseModalButtonLink()

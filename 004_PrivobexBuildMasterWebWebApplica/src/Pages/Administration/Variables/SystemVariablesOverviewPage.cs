@@ -114,6 +114,7 @@ internal sealed partial class SystemVariablesOverviewPage : BuildMasterSimplePag
         public string PrefixedVariableName { get; }
         public RuntimeVariableName? VariableName { get; }
         public string? TemplateName => this.pipelinelr.Pipeline.Name;
+        public RaftItemId PipelineId => this.pipelinelr.PipelineId;
 
         private static string EnsurePrefix(string v) => (!v.StartsWith("@") && !v.StartsWith("%") && !v.StartsWith("$")) ? $"${v}" : v;
     }
@@ -216,7 +217,7 @@ internal sealed partial class SystemVariablesOverviewPage : BuildMasterSimplePag
             {
                 // Pipelines that fail to load are skipped. Each template variable gives one row,
                 // so a name prompted by two pipelines is listed twice.
-                var promptedVars = s.GetItems(this.ApplicationId, Extensibility.RaftRepositories.RaftItemType.Pipeline)
+                var promptedVars = s.GetItems(this.ApplicationId, Privobex.Extensibility.RaftRepositories.RaftItemType.Pipeline)
                     .Select(item => new { item, pipelinelr = PipelineCache.GetPipeline(item.RaftItemId) })
                     .Where(a => a.pipelinelr.Valid)
                     .Select(a => new { bsb = a, pipeline = a.pipelinelr.Pipeline })

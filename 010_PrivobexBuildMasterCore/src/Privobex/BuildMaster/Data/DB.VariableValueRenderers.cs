@@ -12,6 +12,7 @@ partial class DB
     public static Task<List<VariableValueRenderers_Extended>> VariableValueRenderers_GetVariableValueRenderersAsync() => Context.Default.VariableValueRenderers_GetVariableValueRenderersAsync();
     public static Task VariableValueRenderers_CreateOrUpdateVariableValueRendererAsync(string VariableName, string Render, int? ApplicationId = null, int? ApplicationGroupId = null, int? VariableValueRendererId = null)
         => Context.Default.VariableValueRenderers_CreateOrUpdateVariableValueRendererAsync(VariableName, Render, ApplicationId, ApplicationGroupId, VariableValueRendererId);
+    public static Task VariableValueRenderers_DeleteVariableValueRendererAsync(int VariableValueRendererId) => Context.Default.VariableValueRenderers_DeleteVariableValueRendererAsync(VariableValueRendererId);
 
     partial class Context
     {
@@ -27,5 +28,7 @@ partial class DB
         /// <summary>Creates (no id) or updates the renderer.</summary>
         public Task VariableValueRenderers_CreateOrUpdateVariableValueRendererAsync(string VariableName, string Render, int? ApplicationId = null, int? ApplicationGroupId = null, int? VariableValueRendererId = null)
             => this.CallAsync("VariableValueRenderers_CreateOrUpdateVariableValueRenderer", VariableValueRendererId, VariableName, Render, ApplicationId, ApplicationGroupId);
+        public Task VariableValueRenderers_DeleteVariableValueRendererAsync(int VariableValueRendererId)
+            => this.CallAsync("VariableValueRenderers_DeleteVariableValueRenderer", VariableValueRendererId);
     }
 }
