@@ -622,19 +622,17 @@ internal sealed class GitLocalRepo : IDisposable
             {
                 // Once every candidate name is settled the remaining history cannot change any
                 // result, so the walk stops early.
-                if (falsePositives.Count >= candidateFiles.Count)
+                if (candidateFiles.Keys.All(falsePositives.Contains))
                 {
                     break;
                 }
 
-                // A commit in which the folder does not exist still advances foundCommit, so an
-                // item whose folder appears later keeps being pushed back until a differing tree
-                // is met.
+                // A commit in which the folder does not exist is older than every item still
+                // unsettled, so those items appeared in foundCommit and the walk stops there.
                 var historyTree = String.IsNullOrEmpty(path) ? commit.Tree : commit[path]?.Target as Tree;
                 if (historyTree == null)
                 {
-                    foundCommit = commit;
-                    continue;
+                    break;
                 }
 
                 foreach (var entry in historyTree)
@@ -652,8 +650,7 @@ internal sealed class GitLocalRepo : IDisposable
                     if (!candidateFiles.TryGetValue(entry.Name, out var v))
                     {
                         // A name that is not a candidate is marked settled so it is not looked up
-                        // again; this also counts towards the early-stop check, which compares
-                        // counts rather than names.
+                        // again.
                         falsePositives.Add(entry.Name);
                     }
                     else
@@ -665,6 +662,16 @@ internal sealed class GitLocalRepo : IDisposable
                             v.Commit = foundCommit;
                             falsePositives.Add(entry.Name);
                         }
+                    }
+                }
+
+                // A candidate missing from this older tree was added in the newer commit.
+                foreach (var v in candidateFiles.Values)
+                {
+                    if (!falsePositives.Contains(v.Name) && historyTree[v.Name] == null)
+                    {
+                        v.Commit = foundCommit;
+                        falsePositives.Add(v.Name);
                     }
                 }
                 // foundCommit always trails the loop by one, holding the newest commit older than
@@ -699,17 +706,17 @@ internal sealed class GitLocalRepo : IDisposable
             {
                 GitTreeItem? old = null;
                 GitTreeItem? @new = null;
-                if (change.OldOid != null)
+                if (change.Status != ChangeKind.Added)
                 {
                     old = new GitTreeItem(change.OldOid.ToString(), change.Path, change.Mode == Mode.Directory, null);
                 }
 
-                if (change.Oid != null)
+                if (change.Status != ChangeKind.Deleted)
                 {
                     @new = new GitTreeItem(change.Oid.ToString(), change.Path, change.Mode == Mode.Directory, null);
                 }
 
-                yield return new TreeEntryChange(change.Path, old, @new, change.AddedLines.Count, change.DeletedLines.Count);
+                yield return new TreeEntryChange(change.Path, @new, old, change.AddedLines.Count, change.DeletedLines.Count);
             }
         }
         public GitTreeItem? GetTreeItem(string objectId, string branch)
