@@ -103,13 +103,13 @@ namespace Privobex
 
         public static SortedSet<T> ToSortedSet<T>(this IEnumerable<T> source) => new(source);
         public static SortedSet<T> ToSortedSet<T>(this IEnumerable<T> source, IComparer<T> comparer) => new(source, comparer);
-        /// <summary>The items keyed and ordered by the key selected from each; a key that comes twice throws.</summary>
-        public static SortedList<TKey, TSource> ToSortedList<TSource, TKey>(this IEnumerable<TSource> source, Func<TSource, TKey> keySelector) => source.ToSortedList(keySelector, s => s);
-        public static SortedList<TKey, TElement> ToSortedList<TSource, TKey, TElement>(this IEnumerable<TSource> source, Func<TSource, TKey> keySelector, Func<TSource, TElement> elementSelector)
+        /// <summary>The items keyed (and ordered) by the key; a key given twice throws.</summary>
+        public static SortedList<TKey, T> ToSortedList<T, TKey>(this IEnumerable<T> source, Func<T, TKey> keySelector) => source.ToSortedList(keySelector, v => v);
+        public static SortedList<TKey, TValue> ToSortedList<T, TKey, TValue>(this IEnumerable<T> source, Func<T, TKey> keySelector, Func<T, TValue> valueSelector)
         {
-            var list = new SortedList<TKey, TElement>();
+            var list = new SortedList<TKey, TValue>();
             foreach (var item in source)
-                list.Add(keySelector(item), elementSelector(item));
+                list.Add(keySelector(item), valueSelector(item));
             return list;
         }
 

@@ -121,6 +121,7 @@ namespace Privobex.Web.Controls
     {
         public AhTable() : base("table") => this.Classes.Add("ah-table");
         public AhTable(params AhTableRow[] rows) : this() => this.Body.Rows.AddRange(rows ?? []);
+        public AhTable(IEnumerable<AhTableRow> rows) : this(rows?.ToArray()) { }
         /// <summary>A table with a header row and the rows given, singly or as sequences.</summary>
         public AhTable(AhTableHeaderRow headerRow, params object[] rows) : this()
         {
@@ -262,6 +263,7 @@ namespace Privobex.Web.Controls
             _ => []
         };
         public StyledTable(IEnumerable<StyledTableRow> rows) : this(rows?.ToArray()) { }
+        public StyledTable(StyledTableHeaderRow headerRow, IEnumerable<StyledTableRow> rows, params StyledTableRow[] moreRows) : this([headerRow, .. rows ?? [], .. moreRows ?? []]) { }
 
         public List<StyledTableRow> Rows { get; } = [];
 
