@@ -251,6 +251,17 @@ namespace Privobex.Web.Controls
             this.Classes.Add("styled");
             this.Rows.AddRange(rows ?? []);
         }
+        /// <summary>A table of the rows given, singly or as sequences.</summary>
+        public StyledTable(params object[] rows) : this(Flatten(rows).ToArray())
+        {
+        }
+
+        private static IEnumerable<StyledTableRow> Flatten(object rows) => rows switch
+        {
+            StyledTableRow r => [r],
+            System.Collections.IEnumerable e => e.Cast<object>().SelectMany(Flatten),
+            _ => []
+        };
         public StyledTable(IEnumerable<StyledTableRow> rows) : this(rows?.ToArray()) { }
         /// <summary>A header row, the rows, and rows after them (e.g. one shown when there are none).</summary>
         public StyledTable(StyledTableRow header, IEnumerable<StyledTableRow> rows, params StyledTableRow[] after) : this([header, .. rows ?? [], .. after ?? []]) { }
