@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Events;
+using Privobex.Documentation;
 
 namespace Privobex.BuildMaster.Extensibility.EventListeners
 {
@@ -18,5 +19,8 @@ namespace Privobex.BuildMaster.Extensibility.EventListeners
 
         /// <summary>Does the listener's work for an occurrence of one of its events.</summary>
         public abstract Task EventOccurredAsync(BuildMasterEvent e);
+
+        /// <summary>What the listener does, as the listener type tells it; null when the type gives no description of its own.</summary>
+        public virtual RichDescription GetCustomDescription() => null;
     }
 }
