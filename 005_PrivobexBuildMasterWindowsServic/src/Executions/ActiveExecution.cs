@@ -104,7 +104,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 
                 using (var source = raftItemSource.Acquire())
                 {
-                    var scriptItem = await source.Value.GetItemAsync(RaftItemType.OtterScript, buildExec.Application_Id, buildExec.Plan_Name).ConfigureAwait(false);
+                    var scriptItem = await source.Value.GetItemAsync(RaftItemType.OtterScript, (ApplicationId)buildExec.Application_Id, buildExec.Plan_Name).ConfigureAwait(false);
 
                     // OtterScript raft items are tried first. Otherwise the name is looked up as a
                     // general script and handed to CompileOtterScript, which can wrap
@@ -123,7 +123,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                     }
                     else
                     {
-                        var ironOtterScript = await source.Value.GetItemAsync(RaftItemType.Script, buildExec.Application_Id, buildExec.Plan_Name);
+                        var ironOtterScript = await source.Value.GetItemAsync(RaftItemType.Script, (ApplicationId)buildExec.Application_Id, buildExec.Plan_Name);
 
                         if (!ironOtterScript.Exists)
                         {
@@ -467,7 +467,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 
                 using (var source = raftItemSource.Acquire())
                 {
-                    var scriptItem = await source.Value.GetItemAsync(RaftItemType.OtterScript, buildExec.Application_Id, buildExec.Script_Name).ConfigureAwait(false);
+                    var scriptItem = await source.Value.GetItemAsync(RaftItemType.OtterScript, (ApplicationId)buildExec.Application_Id, buildExec.Script_Name).ConfigureAwait(false);
 
                     if (scriptItem.Exists)
                     {
@@ -480,7 +480,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                     }
                     else
                     {
-                        var ironOtterScript = await source.Value.GetItemAsync(RaftItemType.Script, buildExec.Application_Id, buildExec.Script_Name);
+                        var ironOtterScript = await source.Value.GetItemAsync(RaftItemType.Script, (ApplicationId)buildExec.Application_Id, buildExec.Script_Name);
 
                         if (!ironOtterScript.Exists)
                         {

@@ -8,7 +8,6 @@ namespace Privobex.BuildMaster.Data.Tables
     partial class PipelineStageTargetExecutions_Extended : IExecutionData
     {
         string IExecutionData.ExecutionMode_Code => "B";
-        int? IExecutionData.Application_Id => this.Application_Id;
         int? IExecutionData.Build_Id => this.Build_Id;
         int? IExecutionData.Promotion_Id => this.Promotion_Id;
     }
@@ -17,7 +16,6 @@ namespace Privobex.BuildMaster.Data.Tables
     {
         string IExecutionData.ExecutionMode_Code => "H";
         int? IExecutionData.ApplicationGroup_Id => null;
-        int? IExecutionData.Application_Id => this.Application_Id;
         int? IExecutionData.Build_Id => this.Build_Id;
         int? IExecutionData.Environment_Id => null;
         int? IExecutionData.Promotion_Id => null;
@@ -29,7 +27,6 @@ namespace Privobex.BuildMaster.Data.Tables
     {
         string IExecutionData.ExecutionMode_Code => "S";
         int? IExecutionData.ApplicationGroup_Id => null;
-        int? IExecutionData.Application_Id => this.Application_Id;
         int? IExecutionData.Build_Id => this.Build_Id;
         int? IExecutionData.Environment_Id => null;
         int? IExecutionData.Promotion_Id => this.Promotion_Id;
