@@ -1,9 +1,5 @@
-using System;
-using System.Diagnostics;
-using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Privobex.BuildMaster;
 using Xunit;
@@ -40,56 +36,16 @@ namespace BuildMaster.WebApplication.Tests
         [Fact]
         public async Task AKeyRequestIsRefusedByTheLicenceServer()
         {
-            var port = FreePort();
-            var output = new DirectoryInfo(AppContext.BaseDirectory);
-            var root = output;
-            while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "LicenseServerStandIn")))
-                root = root.Parent;
-            var standIn = Path.Combine(root.FullName, "stubs", "LicenseServerStandIn", "bin", output.Parent.Name, output.Name, "LicenseServerStandIn.dll");
-            using var server = Process.Start(new ProcessStartInfo("dotnet", [standIn, "--urls", $"http://127.0.0.1:{port}"]) { RedirectStandardOutput = true });
-            try
-            {
-                await WaitForAsync(port);
-                BuildMasterConfig.ServiceUrls.LicenseServer = $"http://127.0.0.1:{port}";
-                var keyBefore = BuildMasterConfig.Licensing.Key;
-                using var client = await host.SignInAdministratorAsync();
+            using var server = await StandIn.StartAsync("LicenseServerStandIn");
+            Assert.Equal(HttpStatusCode.Forbidden, (await new HttpClient().GetAsync(server.Url)).StatusCode);
+            BuildMasterConfig.ServiceUrls.LicenseServer = server.Url;
+            var keyBefore = BuildMasterConfig.Licensing.Key;
+            using var client = await host.SignInAdministratorAsync();
 
-                var response = await TestHost.PostBackAsync(client, "/administration/licensing/request-license-key", "Request a License Key", "admin@example.test", "Ada Admin");
+            var response = await TestHost.PostBackAsync(client, "/administration/licensing/request-license-key", "Request a License Key", "admin@example.test", "Ada Admin");
 
-                Assert.Contains("Unable to request a license key", await response.Content.ReadAsStringAsync());
-                Assert.Equal(keyBefore, BuildMasterConfig.Licensing.Key);
-            }
-            finally
-            {
-                server.Kill();
-            }
-        }
-
-        private static int FreePort()
-        {
-            using var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            return ((IPEndPoint)listener.LocalEndpoint).Port;
-        }
-
-        /// <summary>Waits until the stand-in answers, and sees that it refuses.</summary>
-        private static async Task WaitForAsync(int port)
-        {
-            using var http = new HttpClient();
-            for (int i = 0; i < 100; i++)
-            {
-                try
-                {
-                    Assert.Equal(HttpStatusCode.Forbidden, (await http.GetAsync($"http://127.0.0.1:{port}/")).StatusCode);
-                    return;
-                }
-                catch (HttpRequestException)
-                {
-                    await Task.Delay(100);
-                }
-            }
-
-            Assert.Fail("The licence server stand-in did not start.");
+            Assert.Contains("Unable to request a license key", await response.Content.ReadAsStringAsync());
+            Assert.Equal(keyBefore, BuildMasterConfig.Licensing.Key);
         }
     }
 }
