@@ -391,9 +391,15 @@ namespace Privobex.Web.Controls
     }
 
     /// <summary>A drop-down list of <see cref="SelectListItem"/>s.</summary>
-    public class SelectList : Element, ISimplePostControl, IValidatingControl
+    public class SelectList : Element, ISimplePostControl, IValidatingControl, ISimpleEventProcessor
     {
         private ValidationResults validation;
+
+        /// <summary>Choosing another item posts the page back (without validating it) and runs <see cref="SelectedValueChangedAsync"/>.</summary>
+        public bool AutoPostBack { get; set; }
+        public Func<Task> SelectedValueChangedAsync { get; set; }
+
+        Task ISimpleEventProcessor.ProcessEventAsync(string eventName, string eventArgument) => this.SelectedValueChangedAsync?.Invoke() ?? Task.CompletedTask;
 
         public SelectList() : base("select") { }
         public SelectList(params SelectListItem[] items) : this((IEnumerable<SelectListItem>)items) { }
@@ -447,6 +453,8 @@ namespace Privobex.Web.Controls
 
         protected internal override void WriteHtml(SlimHtmlTextWriter writer)
         {
+            if (this.AutoPostBack)
+                this.Attributes["onchange"] = "AhValidation.TriggerBlockedPostBack(this, false, 'change');";
             base.WriteHtml(writer);
             InputValidation.WriteMessage(writer, this.validation);
         }
@@ -520,7 +528,7 @@ namespace Privobex.Web.Controls
         {
             this.Tags = tags;
             if (selectedTags != null)
-                this.SelectedTags = selectedTags.ToList();
+                this.SelectedValues = selectedTags;
         }
 
         public bool AllowTagCreation
@@ -544,10 +552,42 @@ namespace Privobex.Web.Controls
                 this.SelectedValues = selected;
             }
         }
-        public IList<string> SelectedTags
+        /// <summary>The chosen tags; adding or removing one here selects or unselects it in the box.</summary>
+        public TagList SelectedTags => new(this);
+
+        public sealed class TagList : System.Collections.ObjectModel.Collection<string>
         {
-            get => this.SelectedValues.ToList();
-            set => this.SelectedValues = value;
+            private readonly TagTextBox owner;
+
+            internal TagList(TagTextBox owner) : base(owner.SelectedValues.ToList()) => this.owner = owner;
+
+            public void AddRange(IEnumerable<string> tags)
+            {
+                foreach (var tag in tags)
+                    this.Items.Add(tag);
+                this.owner.SelectedValues = this.Items;
+            }
+
+            protected override void InsertItem(int index, string item)
+            {
+                base.InsertItem(index, item);
+                this.owner.SelectedValues = this.Items;
+            }
+            protected override void SetItem(int index, string item)
+            {
+                base.SetItem(index, item);
+                this.owner.SelectedValues = this.Items;
+            }
+            protected override void RemoveItem(int index)
+            {
+                base.RemoveItem(index);
+                this.owner.SelectedValues = this.Items;
+            }
+            protected override void ClearItems()
+            {
+                base.ClearItems();
+                this.owner.SelectedValues = this.Items;
+            }
         }
     }
 

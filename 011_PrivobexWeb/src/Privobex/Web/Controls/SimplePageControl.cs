@@ -29,8 +29,12 @@ namespace Privobex.Web.Controls
 
         public SimpleControlCollection Controls { get; } = new();
 
-        /// <summary>Adds child controls (also what a collection initializer calls).</summary>
-        public void Add(params object[] content) => this.Controls.Add(content);
+        /// <summary>Adds child controls (also what a collection initializer calls); gives the control back, so a control is made and filled in one expression.</summary>
+        public SimplePageControl Add(params object[] content)
+        {
+            this.Controls.Add(content);
+            return this;
+        }
         public IEnumerator<ISimpleControl> GetEnumerator() => this.Controls.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => this.GetEnumerator();
         public bool Visible { get; set; } = true;
@@ -360,6 +364,9 @@ namespace Privobex.Web.Controls
         /// <summary>The link opens its href in a modal window; on close the page reloads when <paramref name="refreshOnClose"/>.</summary>
         public static TElement ToModalLink<TElement>(this TElement element, bool refreshOnClose) where TElement : Element
             => SetModal(element, refreshOnClose ? "{\"refreshOnClose\":true}" : "{}");
+        /// <summary>The link opens its href in a modal window; on close the page goes to <paramref name="redirectToOnClose"/>.</summary>
+        public static TElement ToModalLink<TElement>(this TElement element, string redirectToOnClose) where TElement : Element
+            => SetModal(element, ButtonLinks.ModalOptions.Build(null, redirectToOnClose, null));
         /// <summary>The link opens its href in a modal window; on close the given elements are rendered again.</summary>
         public static TElement ToModalLink<TElement>(this TElement element, params Element[] updateOnClose) where TElement : Element
             => element.ToModalLink(new PartialRenderDirective(updateOnClose));

@@ -121,6 +121,7 @@ namespace Privobex.Web.Controls
     {
         public AhTable() : base("table") => this.Classes.Add("ah-table");
         public AhTable(params AhTableRow[] rows) : this() => this.Body.Rows.AddRange(rows ?? []);
+        public AhTable(IEnumerable<AhTableRow> rows) : this(rows?.ToArray()) { }
         /// <summary>A table with a header row and the rows given, singly or as sequences.</summary>
         public AhTable(AhTableHeaderRow headerRow, params object[] rows) : this()
         {
@@ -250,7 +251,20 @@ namespace Privobex.Web.Controls
             this.Classes.Add("styled");
             this.Rows.AddRange(rows ?? []);
         }
+        /// <summary>A table of the rows given, singly or as sequences.</summary>
+        public StyledTable(params object[] rows) : this(Flatten(rows).ToArray())
+        {
+        }
+
+        private static IEnumerable<StyledTableRow> Flatten(object rows) => rows switch
+        {
+            StyledTableRow r => [r],
+            System.Collections.IEnumerable e => e.Cast<object>().SelectMany(Flatten),
+            _ => []
+        };
         public StyledTable(IEnumerable<StyledTableRow> rows) : this(rows?.ToArray()) { }
+        /// <summary>A header row, the rows, and rows after them (e.g. one shown when there are none).</summary>
+        public StyledTable(StyledTableRow header, IEnumerable<StyledTableRow> rows, params StyledTableRow[] after) : this([header, .. rows ?? [], .. after ?? []]) { }
 
         public List<StyledTableRow> Rows { get; } = [];
 
