@@ -32,7 +32,8 @@ namespace Privobex.Agents.Connections
         public IMetaAgentEnvironment MetaAgentEnvironment { get; }
         public int ProtocolVersion { get; private set; }
 
-        public string? GetDefaultInstanceId() => (this.MetaAgentEnvironment as IConnectionContext)?.InstanceId;
+        /// <summary>Null: the server names the instance in each command that needs one.</summary>
+        public string? GetDefaultInstanceId() => null;
 
         public async Task ReceiveHandshakeAsync(CancellationToken cancellationToken)
         {
