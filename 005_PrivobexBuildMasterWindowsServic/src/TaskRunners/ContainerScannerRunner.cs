@@ -67,7 +67,7 @@ internal sealed class ContainerScannerRunner : TaskRunnerWithSubtasks<int>
         // is never listed twice.
         if (!containers.Any() && !string.IsNullOrEmpty(server.ServerInformation.WslDockerVersion))
         {
-            var wslContainers = await new DockerClient(agentInfo, DockerClientType.Windows).GetContainersAsync(context.CancellationToken);
+            var wslContainers = await new DockerClient(agentInfo, DockerClientType.Wsl).GetContainersAsync(context.CancellationToken);
             context.LogInformation($"Found {wslContainers.Count} Windows containers on {server.Server_Name}.");
             containers = containers.Concat(wslContainers);
         }
