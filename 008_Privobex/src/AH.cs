@@ -55,6 +55,10 @@ namespace Privobex
         /// Starts a switch on <paramref name="value"/>; finish it with <see cref="Switcher{TIn, TOut}.End"/>.
         /// </summary>
         public static Switcher<TIn, TOut> Switch<TIn, TOut>(TIn value, IEqualityComparer<TIn> comparer = null) => new(value, comparer ?? EqualityComparer<TIn>.Default);
+        /// <summary>
+        /// Starts a switch on the value whose result type its first case gives: <c>value.Switch().Case(match, result)…End()</c>.
+        /// </summary>
+        public static Switcher<TIn> Switch<TIn>(this TIn value, IEqualityComparer<TIn> comparer = null) => new(value, comparer ?? EqualityComparer<TIn>.Default);
 
         /// <summary>
         /// Formats a byte count with the largest unit that keeps the number at least 1, e.g. "1.5 MB".
@@ -130,6 +134,20 @@ namespace Privobex
             {
                 Marshal.ZeroFreeGlobalAllocUnicode(ptr);
             }
+        }
+
+        public sealed class Switcher<TIn>
+        {
+            private readonly TIn value;
+            private readonly IEqualityComparer<TIn> comparer;
+
+            internal Switcher(TIn value, IEqualityComparer<TIn> comparer)
+            {
+                this.value = value;
+                this.comparer = comparer;
+            }
+
+            public Switcher<TIn, TOut> Case<TOut>(TIn match, TOut result) => new Switcher<TIn, TOut>(this.value, this.comparer).Case(match, result);
         }
 
         public sealed class Switcher<TIn, TOut>

@@ -17,6 +17,9 @@ namespace Privobex
 
         public static class Util
         {
+            /// <summary>The values joined, when none of them is null or empty; otherwise an empty string (e.g. <c>ConcatNE(" (", env, ")")</c>).</summary>
+            public static string ConcatNE(params string[] values) => Array.Exists(values, string.IsNullOrEmpty) ? string.Empty : string.Concat(values);
+
             /// <summary>
             /// JSON for script blocks and AJAX responses; &lt;, &gt;, &amp; and quotes come out escaped, so the
             /// text is safe inside a &lt;script&gt; element.

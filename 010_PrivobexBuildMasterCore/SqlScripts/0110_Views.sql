@@ -649,7 +649,7 @@ SELECT ba."Build_Id",
        ba."Artifact_Path",
        ba."Deployable_Id",
        d."Deployable_Name",
-       ba."AddedToBuildIn_Execution_Id",
+       ba."AddedToBuildIn_Execution_Id" AS "Execution_Id",
        ba."Created_Date"
   FROM "BuildArtifacts" ba
   JOIN "Builds" b ON b."Build_Id" = ba."Build_Id"

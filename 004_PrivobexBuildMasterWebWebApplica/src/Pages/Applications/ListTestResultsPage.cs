@@ -58,7 +58,7 @@ internal sealed class ListTestResultsPage : BuildMasterSimplePage, IApplicationH
             // A result with no release shows "-" and links nowhere; otherwise Release_Id is read
             // with .Value, so a row with a release number is expected to carry its id.
             table.Rows.Add(new StyledTableRow(
-                (item.Release_Number == null) ? "-" : new SimpleHtml.A(ReleaseOverviewPage.BuildUrl(item.Application_Id, item.Release_Id.Value), item.Release_Number),
+                (item.Release_Number == null) ? "-" : new SimpleHtml.A(ReleaseOverviewPage.BuildUrl((ApplicationId)item.Application_Id, item.Release_Id.Value), item.Release_Number),
                 new SimpleHtml.A(BuildOverviewPage.BuildUrl(item), item.Build_Number),
                 item.Group_Name,
                 new MiniProgressBar(

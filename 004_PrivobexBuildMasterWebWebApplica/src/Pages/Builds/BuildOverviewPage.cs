@@ -59,7 +59,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
         {
             var model = this.Model;
             var build = model.Build;
-            var application = ApplicationCache.GetApplication(build.Application_Id.Value);
+            var application = ApplicationCache.GetApplication(build.Application_Id);
             this.Title = $"{build.Application_Name} {build.Release_Name} Build {build.Build_Number}";
 
             // The sections are built before being placed on the page. The pre-deployment checks
@@ -293,7 +293,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                 this.divPipelineProgress.Controls.Add(
                     InfoBox.Info(
                         new P("Build #" + this.Build.Build_Number + " is active and eligible for deployment. You can also ", new A(EditBuildStatusPage.BuildUrl(this.Build.Build_Id), "change the status").ToModalLink(), " to Deployed or Rejected to prevent further deployments on the build."),
-                        new ActionButtonContainer(new ButtonLink(DeployBuildPage.BuildUrl(this.Model.Build), ApplicationCache.GetApplication(this.ApplicationId).ApplicationConfiguration.Target == ApplicationTarget.DockerContainer ? "Build Image" : "Deploy Build").ToModalLink())
+                        new ActionButtonContainer(new ButtonLink(Deploy.DeployBuildPage.BuildUrl(this.Model.Build), ApplicationCache.GetApplication(this.ApplicationId).ApplicationConfiguration.Target == ApplicationTarget.DockerContainer ? "Build Image" : "Deploy Build").ToModalLink())
                     )
                 );
                 return;
@@ -593,7 +593,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                     object containerName = " " + c.Repository_Name + ":" + (c.Tag_Name ?? DockerRepositoryConnection.ToHashString(c.Image_Digest));
                     try
                     {
-                        var rConn = DockerRepositoryConnection.FromSecureResourceName(this.Page.Model.Build.Application_Id!.Value, c.SecureResource_Name);
+                        var rConn = DockerRepositoryConnection.FromSecureResourceName(this.Page.Model.Build.Application_Id, c.SecureResource_Name);
                         // A ProGet repository with a known service gets a link to its tag overview
                         // page. Trailing slashes are trimmed from the service URL and feed name so
                         // the path has no double slashes.
@@ -1069,7 +1069,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                     // The prefix is $ for value type "S", @ for "V", and % for anything else.
                     char varType = v.ValueType_Code == "S" ? '$' : (v.ValueType_Code == "V" ? '@' : '%');
 
-                    var valueCtrl = default(SimpleControl);
+                    var valueCtrl = default(ISimpleControl);
                     try
                     {
                         valueCtrl = renderFactory.CreateRenderer(v);

@@ -156,14 +156,14 @@ internal abstract class BuildPageBase : BuildMasterSimplePage, ISecuredByApplica
     protected virtual ApplicationNavigationBanner GetBanner(BuildPageTabs tabs)
     {
         // The banner title is the name of the tab for the current page type.
-        var banner = new ApplicationNavigationBanner(this.Build.Application_Id.Value, tabs.Items.FirstOrDefault(p => p.IsCurrent).Name);
+        var banner = new ApplicationNavigationBanner(this.Build.Application_Id, tabs.Items.FirstOrDefault(p => p.IsCurrent).Name);
 
         // Builds with a release link back to that release; others link to the application's build
         // list.
         if (this.Build.Release_Id != null)
             banner.Add("Release " + this.Build.Release_Name, ReleaseOverviewPage.BuildUrl(this.Build.Application_Id, this.Build.Release_Id.Value));
         else
-            banner.Add("Builds", ListBuildsPage.BuildUrl(this.Build.Application_Id.Value));
+            banner.Add("Builds", ListBuildsPage.BuildUrl(this.Build.Application_Id));
 
         banner.Add("Build " + this.Build.Build_Number, BuildOverviewPage.BuildUrl(this.Build.Application_Id, this.BuildId, this.ReleaseNumber, this.BuildNumber));
 

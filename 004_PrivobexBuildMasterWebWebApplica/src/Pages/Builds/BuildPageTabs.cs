@@ -37,7 +37,7 @@ internal sealed class BuildPageTabs : SimplePageControl
     /// Requires the execution to have a build id; the Value access throws otherwise.
     /// </summary>
     public BuildPageTabs(ExecutionDetailsPage page)
-        : this(page, page.ExecutionInfo.ApplicationId, page.ExecutionInfo.BuildId!.Value, page.ExecutionInfo.ReleaseNumber, page.ExecutionInfo.BuildNumber)
+        : this(page, (ApplicationId)page.ExecutionInfo.ApplicationId, page.ExecutionInfo.BuildId!.Value, page.ExecutionInfo.ReleaseNumber, page.ExecutionInfo.BuildNumber)
     {
     }
     public List<(string Name, string Url, bool IsCurrent)> Items { get; set; } = [];

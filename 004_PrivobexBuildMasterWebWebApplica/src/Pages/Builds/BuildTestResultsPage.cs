@@ -73,7 +73,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                 // Rows with no release show "-" instead of a link; Release_Id is only read when
                 // Release_Number is present.
                 table.Rows.Add(new StyledTableRow(
-                    result.Release_Number != null ? (object)new A(Privobex.BuildMaster.Web.WebApplication.Pages.Releases.ReleaseOverviewPage.BuildUrl(result.Application_Id, result.Release_Id.Value), result.Release_Number) : "-",
+                    result.Release_Number != null ? (object)new A(Privobex.BuildMaster.Web.WebApplication.Pages.Releases.ReleaseOverviewPage.BuildUrl((ApplicationId)result.Application_Id, result.Release_Id.Value), result.Release_Number) : "-",
                     new A(BuildOverviewPage.BuildUrl(result), result.Build_Number),
                     result.Group_Name,
                     new MiniProgressBar(

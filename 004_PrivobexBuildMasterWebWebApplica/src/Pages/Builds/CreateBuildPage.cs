@@ -160,7 +160,7 @@ internal sealed class CreateBuildPage(): BuildMasterSimplePage, ISecuredByApplic
 
                 // The pipeline of the newest build is preferred, so repeated builds keep using the
                 // same pipeline by default.
-                var mostRecentBuild = DB.Builds_GetBuilds(this.ApplicationId, releaseNumber: null, treeNumber: null, 1).FirstOrDefault();
+                var mostRecentBuild = DB.Builds_GetBuilds(this.ApplicationId, releaseNumber: null, buildStatus: null, 1).FirstOrDefault();
                 if (mostRecentBuild != null)
                 {
                     this.selectedPipeline = PipelineCache.GetPipeline(this.ApplicationId, mostRecentBuild.Pipeline_Name!);

@@ -48,7 +48,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                 // A build with no application goes back to the global overview, since there is no
                 // application page to return to.
                 if (build.Application_Id != null)
-                    this.CloseModalWindow(ApplicationOverviewPage.BuildUrl(build.Application_Id.Value));
+                    this.CloseModalWindow(ApplicationOverviewPage.BuildUrl(build.Application_Id));
                 else
                     this.CloseModalWindow(BuildMasterOverviewPage.BuildUrl());
             };

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Controls.Layout;
+using Privobex.BuildMaster.Web.WebApplication.PageFree;
 using Privobex.BuildMaster.Web.WebApplication.Onboarding;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Builds.CI;
 using Privobex.Data;
@@ -23,7 +24,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.CI
     /// </summary>
     [CanonicalUrl("/ci/builds")]
     [SecuredTaskRequired(BuildMasterSecuredTask.Connections_ManageConnections)]
-    internal sealed class ListCIServerBuildsPage : BuildMasterSimplePage
+    internal sealed class ListCIServerBuildsPage : BuildMasterSimplePage, IApplicationHandler
     {
         /// <summary>
         /// Set in CreateChildControls and run in InitializeAsync, so the build rows are queried

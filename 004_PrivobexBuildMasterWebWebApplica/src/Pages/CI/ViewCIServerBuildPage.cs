@@ -4,6 +4,7 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Controls.Layout;
+using Privobex.BuildMaster.Web.WebApplication.PageFree;
 using Privobex.BuildMaster.Web.WebApplication.Onboarding;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Builds.CI;
 using Privobex.Extensibility.Credentials;
@@ -22,7 +23,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.CI
     /// </summary>
     [CanonicalUrl("/ci/builds/detail")]
     [SecuredTaskRequired(BuildMasterSecuredTask.Connections_ManageConnections)]
-    internal sealed class ViewCIServerBuildPage : BuildMasterSimplePage
+    internal sealed class ViewCIServerBuildPage : BuildMasterSimplePage, IApplicationHandler
     {
         [QueryStringArgument]
         public int SecureResourceId { get; set; }
@@ -87,7 +88,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.CI
                                         "Project:",
                                         connection.Project.ProjectDisplayName ?? connection.Project.ProjectId
                                     ),
-                                    new AhTableRow(connection.Service.ScopeDisplayName + ":", ciBuild.Scope_Text ?? new I("not set"))
+                                    new AhTableRow(connection.Service.ScopeDisplayName + ":", (object)ciBuild.Scope_Text ?? new I("not set"))
                                     {
                                         Visible = connection.Service.ScopeDisplayName != null
                                     },

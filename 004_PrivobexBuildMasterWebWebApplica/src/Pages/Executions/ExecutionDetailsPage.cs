@@ -164,7 +164,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
                 // Both inserts go to index 0, so the onboarding controls end up above the build
                 // tabs.
                 container.Controls.Insert(0, new BuildPageTabs(this));
-                container.Controls.Insert(0, new OnboardingUtil(this, this.ExecutionInfo.ApplicationId).CreateOnboardingControls());
+                container.Controls.Insert(0, new OnboardingUtil(this, (ApplicationId)this.ExecutionInfo.ApplicationId).CreateOnboardingControls());
             }
 
             if (!this.ExecutionInfo.CanViewDebugLogs)

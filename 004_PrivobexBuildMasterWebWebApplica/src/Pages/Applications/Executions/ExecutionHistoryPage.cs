@@ -63,7 +63,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Executions
 
             var releaseSelect = new Select(
                 new Option("any", ""),
-                from r in DB.Releases_GetReleasesSlim(Application_Id: this.ApplicationId, Status: null, EnvironmentId: null)
+                from r in DB.Releases_GetReleasesSlim(this.ApplicationId, releaseStatus: null, environmentId: null)
                 select new Option(r.Release_Name, r.Release_Number)
             );
 

@@ -207,7 +207,7 @@ internal sealed class TestResultsPage : BuildMasterSimplePage, ISecuredByApplica
                 new BannerSection("Test status:", testStatusSelect)
             ),
             new ContentContainer(
-                new OnboardingUtil(this, this.ApplicationId).CreateOnboardingControls(),
+                new OnboardingUtil(this, (ApplicationId)this.ApplicationId).CreateOnboardingControls(),
                 new TitledContainer("Unit Test Details", summaryTable),
                 testResultsDiv
             )

@@ -212,16 +212,16 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
                 var ajaxIsRequired = (string.IsNullOrEmpty(this.AjaxData) == false);
                 if (ajaxIsRequired)
                 {
-                    options = Util.ConcatNE(options, ",");
+                    options = PrivobexLib.Util.ConcatNE(options, ",");
                     options += "ajaxData: {" + this.AjaxData + "}";
                 }
 
-                options = Util.ConcatNE(options, ",");
+                options = PrivobexLib.Util.ConcatNE(options, ",");
                 options += "items: 'tbody tr:has(td)" + (this.ExcludeLastRow ? ":not(:last-child)" : "") + "'";
 
                 if (this.HandleSelector != null)
                 {
-                    options = Util.ConcatNE(options, ",");
+                    options = PrivobexLib.Util.ConcatNE(options, ",");
                     options += string.Format("handle: '{0}'", this.HandleSelector);
                 }
 

@@ -38,7 +38,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Promotions
 
             if (promotion.BuildStatus_Name != "Active" || promotion.PromotionStatus_Name == "Completed" || stage == null)
             {
-                this.CloseModalWindow(isReload: true);
+                this.CloseModalWindow(refreshParent: true);
                 return;
             }
 
@@ -51,7 +51,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Promotions
             var btnForce = new PostBackButtonLink("Override Deployment as Completed", () =>
             {
                 DB.Builds_CompletePromotion(promotion.Promotion_Id, "Completed", txtOverrideReason.Value.Trim().CoalesceString(txtOverrideReason.Placeholder));
-                this.CloseModalWindow(isReload: true);
+                this.CloseModalWindow(refreshParent: true);
             })
             {
                 Class = "button solid orange"

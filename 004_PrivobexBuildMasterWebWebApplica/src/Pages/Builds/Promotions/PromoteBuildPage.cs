@@ -97,7 +97,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Promotions
 
             var trDeployment = new StyledTableRow("Deploy to:", this.StageName, "");
             if (!string.IsNullOrEmpty(this.stage?.Description))
-                trDeployment.Controls[1].Controls.Add(new Div(new I(this.stage.Description)));
+                trDeployment.Cells[1].Controls.Add(new Div(new I(this.stage.Description)));
 
             this.CreateStatusRow();
             this.CreateDateRow();

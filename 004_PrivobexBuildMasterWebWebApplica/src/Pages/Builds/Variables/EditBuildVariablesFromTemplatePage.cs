@@ -61,7 +61,7 @@ internal sealed class EditBuildVariablesFromTemplatePage : BuildMasterSimplePage
             }
         }
 
-        var ctlVariablePrompts = new VariablePrompts(templates, new VariableTemplateContext(build.Build.Application_Id ?? 0, build.Build.Release_Id ?? 0));
+        var ctlVariablePrompts = new VariablePrompts(templates, new VariableTemplateContext(build.Build.Application_Id, build.Build.Release_Id ?? 0));
 
         var btnSaveVariables = new PostBackButtonLink(
             "Save Variables",

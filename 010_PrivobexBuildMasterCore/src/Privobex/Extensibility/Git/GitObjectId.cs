@@ -39,6 +39,8 @@ namespace Privobex.Extensibility.Git
         public static bool operator !=(GitObjectId a, GitObjectId b) => !a.Equals(b);
 
         public override string ToString() => Convert.ToHexStringLower(this.bytes ?? new byte[Length]);
+        /// <summary>"s" gives the short form (the first 7 hex digits); any other format the full 40.</summary>
+        public string ToString(string format) => format == "s" ? this.ToString()[..7] : this.ToString();
 
         private static byte[] TryParseBytes(string s)
         {

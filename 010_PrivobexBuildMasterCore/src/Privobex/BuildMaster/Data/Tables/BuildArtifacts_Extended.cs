@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Artifact_Path { get; set; }
         public int? Deployable_Id { get; set; }
         public string Deployable_Name { get; set; }
-        public int? AddedToBuildIn_Execution_Id { get; set; }
+        public int? Execution_Id { get; set; }
         public DateTime Created_Date { get; set; }
     }
 }

@@ -10,6 +10,12 @@ namespace Privobex.BuildMaster.Data.Tables
     partial class ManualActionsInProgress_Extended : IBuildData { int IBuildData.Application_Id => this.Application_Id ?? 0; int IBuildData.Build_Id => this.Build_Id ?? 0; }
     partial class PipelineStageDeploymentExecutions_Extended : IBuildExecutionData { int? IBuildExecutionData.Environment_Id => null; int IBuildData.Application_Id => this.Application_Id ?? 0; }
     partial class Applications_LatestEnvironmentExecutions : IBuildExecutionData;
+    partial class BuildTestResults_TestGroupResults : IBuildData
+    {
+        int IBuildData.Application_Id => this.Application_Id ?? 0;
+        string IBuildData.Application_Name => ApplicationCache.GetApplication(this.Application_Id)?.Application_Name;
+        int IBuildData.Build_Id => this.Build_Id ?? 0;
+    }
 
     partial class Releases_Slim : IReleaseData;
     partial class Releases_Extended : IReleaseDataMini;
