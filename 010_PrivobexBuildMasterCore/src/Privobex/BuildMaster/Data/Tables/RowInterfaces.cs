@@ -13,8 +13,8 @@ namespace Privobex.BuildMaster.Data.Tables
     partial class BuildTestResults_TestGroupResults : IBuildData
     {
         int IBuildData.Application_Id => this.Application_Id ?? 0;
-        string IBuildData.Application_Name => ApplicationCache.GetApplication(this.Application_Id)?.Application_Name;
         int IBuildData.Build_Id => this.Build_Id ?? 0;
+        string IBuildData.Application_Name => ApplicationCache.GetApplication(this.Application_Id)?.Application_Name;
     }
 
     partial class Releases_Slim : IReleaseData;
