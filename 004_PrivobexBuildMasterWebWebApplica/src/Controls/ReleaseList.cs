@@ -130,7 +130,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
                         new ActionButtonContainer(
                             new A(ResequenceReleasesPage.BuildUrl(this.ApplicationId.GetValueOrDefault()), "resequence"),
                             " | ",
-                            new ModalHyperLink(SelectReleaseTemplatePage.BuildUrl(this.ApplicationId.GetValueOrDefault()), "create")
+                            new ModalHyperLink(CreateReleasePage.BuildUrl(this.ApplicationId.GetValueOrDefault()), "create")
                         )
                         {
                             Visible = this.ApplicationId != null && WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: this.ApplicationId),

@@ -41,7 +41,7 @@ internal sealed class ReleaseStagesTimeline : Timeline4
                 {
                     var repoResource = GitConnection.FromSecureResourceName(model.Release.Application_Id, model.Release.GitRepository_Name);
                     if (repoResource != null)
-                        createBuildUrl = CreateGitBuildPage.BuildUrl(model.Release.Application_Id, model.Release.GitBranch_Name, repoResourceId: repoResource.ResourceInfo.SecureResource_Id, releaseId: model.ReleaseId);
+                        createBuildUrl = CreateGitBuildPage.BuildUrl(model.Release.Application_Id, model.Release.GitBranch_Name, secureResourceId: repoResource.ResourceInfo.SecureResource_Id, releaseId: model.ReleaseId);
                 }
                 this.Add(
                     new Timeline4Item(

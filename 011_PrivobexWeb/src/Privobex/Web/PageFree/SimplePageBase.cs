@@ -79,6 +79,16 @@ namespace Privobex.Web.PageFree
                 this.clientResources.Add(resource);
         }
 
+        public void IncludeClientResources(params ClientResource[] resources)
+        {
+            foreach (var resource in resources ?? [])
+                this.IncludeClientResource(resource);
+        }
+
+        /// <summary>Adds the page assembly's resource at the path as a resource of that kind (a stylesheet or script).</summary>
+        public void IncludeClientResource<TResource>(string path) where TResource : ClientResource =>
+            this.IncludeClientResource((TResource)Activator.CreateInstance(typeof(TResource), "/" + path.TrimStart('/'), new ClientResourceContext(this.GetType().Assembly)));
+
         /// <summary>Adds a stylesheet (a URL ending in .css) or script by its URL.</summary>
         public void IncludeClientResource(string url) => this.IncludeClientResource(url.EndsWith(".css", StringComparison.OrdinalIgnoreCase) ? new StylesheetResource(url) : new JavascriptResource(url));
 

@@ -19,5 +19,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public YNIndicator Active_Indicator { get; set; }
         public DateTime? LatestDeployment_DeployedOn_Date { get; set; }
         public string LatestDeployment_Server_Name { get; set; }
+        public int? LatestVersion_Version_Number { get; set; }
     }
 }

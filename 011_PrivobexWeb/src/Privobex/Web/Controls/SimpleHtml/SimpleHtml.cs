@@ -13,6 +13,7 @@ namespace Privobex.Web.Controls.SimpleHtml
         public Ul(object content) : base("ul", content) { }
         public Ul(params object[] content) : base("ul", content) { }
         public Ul(IEnumerable<Li> items) : base("ul", items) { }
+        public Ul(params Li[] items) : base("ul", items) { }
     }
 
     public class A : Element
