@@ -131,7 +131,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Variables
                 var differences = new PackageVariableDifferences();
 
                 var original = DB.Variables_GetBuildVariables(this.PackageId);
-                var modified = JsonConvert.DeserializeObject<VariableDictionary>(this.txtJson.Text);
+                var modified = JsonConvert.DeserializeObject<BuildMaster.Infrastructure.VariableDictionary>(this.txtJson.Text);
 
                 foreach (var v in original)
                 {
@@ -184,7 +184,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Variables
         {
             public PackageVariableDifferences()
             {
-                this.Added = new VariableDictionary();
+                this.Added = new BuildMaster.Infrastructure.VariableDictionary();
                 this.Updated = new Dictionary<Privobex.BuildMaster.Data.Tables.BuildVariables, VariableValueJsonModel>();
                 this.Deleted = new List<Privobex.BuildMaster.Data.Tables.BuildVariables>();
             }

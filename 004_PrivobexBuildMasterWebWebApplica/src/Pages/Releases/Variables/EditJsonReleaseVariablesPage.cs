@@ -125,7 +125,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases.Variables
                 var currentVariables = DB.Variables_GetReleaseVariables(this.ReleaseId);
                 // Text that parses to the JSON literal null gives a null dictionary, and the
                 // lookup below then throws, which the save handler reports as an error.
-                var proposedVariables = JsonConvert.DeserializeObject<VariableDictionary>(this.txtJson.Text);
+                var proposedVariables = JsonConvert.DeserializeObject<BuildMaster.Infrastructure.VariableDictionary>(this.txtJson.Text);
 
                 foreach (var current in currentVariables)
                 {
@@ -187,7 +187,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases.Variables
         {
             public ReleaseVariableDifferences()
             {
-                this.Added = new VariableDictionary();
+                this.Added = new BuildMaster.Infrastructure.VariableDictionary();
                 this.Updated = new Dictionary<Privobex.BuildMaster.Data.Tables.ReleaseVariables, VariableValueJsonModel>();
                 this.Deleted = new List<Privobex.BuildMaster.Data.Tables.ReleaseVariables>();
             }

@@ -28,5 +28,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Plan_Name { get; set; }
         public string ManualExecutionType_Name { get; set; }
         public string ManualExecution_Configuration { get; set; }
+        public string Release_Number { get; set; }
     }
 }
