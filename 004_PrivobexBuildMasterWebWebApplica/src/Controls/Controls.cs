@@ -37,7 +37,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
     }
 
 }
-namespace Privobex.BuildMaster.Web.WebApplication.Controls.__ToPrivobexLib
+namespace Privobex.BuildMaster.Web.WebApplication.Controls
 {
     /// <summary>
     /// Provides a border box.
