@@ -28,7 +28,7 @@ public sealed partial class VariableValueRendererFactory
     public VariableValueRendererFactory(BuildModel build)
         : this(
             new VariableTemplateContext(
-                build.Build.Application_Id!.Value,
+                build.Build.Application_Id,
                 build.Build.Release_Id,
                 build.Build.Build_Id,
                 null,
@@ -59,7 +59,7 @@ public sealed partial class VariableValueRendererFactory
             {
             }
         }
-        else if (variable.Value.ValueType == RuntimeValueType.Dictionary)
+        else if (variable.Value.ValueType == RuntimeValueType.Map)
         {
             return RenderDictionary(variable.Value.AsDictionary());
         }
@@ -85,7 +85,7 @@ public sealed partial class VariableValueRendererFactory
             var comma = (runtimeValue.Key == dic.Last().Key) ? "" : ",";
             // Nested dictionaries are rendered recursively as their own bracketed blocks. Every
             // other value type is shown through ToString.
-            object value = runtimeValue.Value.ValueType != RuntimeValueType.Dictionary ? runtimeValue.Value.ToString() : RenderDictionary(runtimeValue.Value.AsDictionary());
+            object value = runtimeValue.Value.ValueType != RuntimeValueType.Map ? runtimeValue.Value.ToString() : RenderDictionary(runtimeValue.Value.AsDictionary());
             code.Controls.Add(
                 new Div(runtimeValue.Key, ": ", value, comma) { Class = "value" }
             );
