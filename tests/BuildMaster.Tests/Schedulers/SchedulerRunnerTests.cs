@@ -152,17 +152,20 @@ public sealed class SchedulerRunnerTests : IAsyncLifetime
         DB.Variables_CreateOrUpdateVariable("Target", "S", Encoding.UTF8.GetBytes("prod"), Application_Id: 1);
         DB.EventListeners_CreateOrUpdateEventListener("Heard", new Listener { Note = "to $Target" }.SerializeToPersistedObjectXml(), "alice", true, "DeploymentEnded", "", "", "", "|||", null);
         DB.EventListeners_CreateOrUpdateEventListener("Elsewhere", new Listener { Note = "other stage" }.SerializeToPersistedObjectXml(), "bob", true, "DeploymentEnded", "", "", "Production", "|||", null);
+        var listeners = new EventListenerRunner();
+        this.service = new Service(new ExecutionDispatcherRunner(), listeners);
+        await BuildMasterServiceMessengerServer.InitializeAndStartServiceMessengerAsync(this.service);
+        this.service.Start();
+        await this.RunAsync(listeners);
+        Listener.Heard.Clear();
+
         var build = await BuildModel.CreateBuildAsync(1, "1.0", null, null, null, null);
         var executionId = await build.DeployBuildAsync(await build.PromoteBuildAsync("Integration"));
-        var runner = await this.StartAsync(new EventListenerRunner());
-        await this.RunAsync(runner);
-
-        await DB.Executions_BeginExecutionAsync(executionId);
-        DB.Executions_CompleteExecution(executionId, "S");
-        Listener.Heard.Clear();
-        await this.RunAsync(runner);
+        ExecutionDispatcherRunner.Run();
+        await Until(() => !Listener.Heard.IsEmpty);
+        Assert.Equal("C", DB.Executions_GetExecution(executionId).ExecutionRunState_Code);
         Assert.Equal([("DeploymentEnded", "Integration", "to prod")], Listener.Heard);
-        await this.RunAsync(runner);
+        await this.RunAsync(listeners);
         Assert.Single(Listener.Heard);
     }
 
