@@ -50,14 +50,20 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
-        public async Task TheNotificationsPageRendersForTheSignedInUser()
+        public async Task TheNotificationsPageListsNotificationsAndMarksThemRead()
         {
+            DB.Notifications_AddNotification("Disk space is low", "Below 1 GB.");
+            DB.Notifications_SetReadIndicator(DB.Notifications_GetNotifications(1, false)[0].Notification_Id, true);
+            DB.Notifications_AddNotification("An agent is lost", "Not seen for an hour.");
             using var client = host.CreateBehindLicenceCheckClient();
 
-            var response = await client.GetAsync("/notifications");
+            var page = await client.GetStringAsync("/notifications");
+            Assert.Contains("Disk space is low", page);
+            Assert.Matches("<td class=\"unread\"><a [^>]*>An agent is lost</a>", page);
+            Assert.DoesNotContain("Disk space is low", await client.GetStringAsync("/notifications?HideRead=true"));
 
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Contains("Notifications", await response.Content.ReadAsStringAsync());
+            await TestHost.PostBackAsync(client, "/notifications", "mark all as read");
+            Assert.DoesNotContain("class=\"unread\"", await client.GetStringAsync("/notifications"));
         }
     }
 }

@@ -53,9 +53,9 @@ internal sealed class NotificationsOverviewPage : BuildMasterSimplePage
         // The "true"/"false" values bind back to the bool? HideRead argument. A null HideRead
         // shows as "show".
         var selHideRead = new Select(new Option("show", "false"), new Option("hide", "true")) { SelectedValue = this.HideRead == true ? "true" : "false" };
-        // The second argument is the inverse of HideRead: true includes read items. So a null
+        // The second argument is unreadOnly: only HideRead hides the read items, so a null
         // HideRead lists everything.
-        var selectedNotifs = DB.Notifications_GetNotifications(Count ?? 50, this.HideRead != true);
+        var selectedNotifs = DB.Notifications_GetNotifications(Count ?? 50, this.HideRead == true);
 
         var tbl = new AhTable(new AhTableHeaderRow("Notification", "Time", string.Empty));
         foreach (var n in selectedNotifs)
