@@ -21,12 +21,6 @@ namespace Privobex.Web.Controls.Layout
         public FlexPopupEditor(params object[] content) : base("div", content) => this.Classes.Add("flex-popup-editor");
     }
 
-    /// <summary>A bordered box around its content (the framework's copy of the web application's __ToPrivobexLib BorderBox, which no page names).</summary>
-    public sealed class BorderBox : Element
-    {
-        public BorderBox(params object[] content) : base("div", content) => this.Classes.Add("border-box");
-    }
-
     public class ContentContainer : Element
     {
         public ContentContainer(params object[] content) : base("div", content) => this.Classes.Add("content-container");
