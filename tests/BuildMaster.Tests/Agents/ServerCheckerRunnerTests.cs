@@ -49,14 +49,7 @@ public sealed class ServerCheckerRunnerTests : IAsyncLifetime
         AgentConnectionFactory.Register<SshAgent>(SshAgentConnection.CreateAsync);
         AgentConnectionFactory.Register<PowerShellAgent>(PowerShellAgentConnection.CreateAsync);
 
-        // the agent packages: the stand-in agent, its files shared with the server's; on Linux a script starts it
-        var dotnet = Path.GetFullPath(Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "../../../dotnet"));
-        foreach (var platform in new[] { "linux-x64", "win-x64" })
-        {
-            var package = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "agents", platform)).FullName;
-            File.WriteAllLines(Path.Combine(package, AgentUpdatePackage.SharedFilesListName), ["AgentStandIn.dll", "AgentStandIn.runtimeconfig.json", "Privobex.Agents.dll", "Privobex.dll"]);
-        }
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "agents", "linux-x64", "BuildMaster.Agent"), $"#!/bin/sh\nexec {dotnet} \"$(dirname \"$0\")/AgentStandIn.dll\" \"$@\"\n");
+        AgentHosts.EnsureAgentPackages();
     }
 
     public async Task DisposeAsync()

@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using BuildMaster.Core.Tests;
+using Privobex.Agents;
+using Privobex.BuildMaster;
+using Privobex.BuildMaster.ClusterManagement;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.DataModels;
+using Privobex.BuildMaster.Extensibility;
+using Privobex.BuildMaster.Extensibility.Agents;
+using Privobex.BuildMaster.Pipelines;
+using Privobex.BuildMaster.Rafts;
+using Privobex.BuildMaster.Web.WebApplication;
+using Privobex.BuildMaster.Windows.ServiceApplication;
+using Privobex.BuildMaster.Windows.ServiceApplication.Agents;
+using Privobex.BuildMaster.Windows.ServiceApplication.Executions.PlanExecuter;
+using Privobex.Diagnostics;
+using Privobex.Extensibility;
+using Privobex.Extensibility.Operations;
+using Privobex.Extensibility.RaftRepositories;
+using Privobex.Serialization;
+using Xunit;
+
+namespace BuildMaster.Tests.Agents;
+
+/// <summary>A build's script that runs a command on a server whose agent is the stand-in remote agent.</summary>
+[Collection("Database")]
+public sealed class BuildOnAgentTests : IAsyncLifetime
+{
+    private readonly TestDatabase db = new();
+    private readonly byte[] key = RandomNumberGenerator.GetBytes(32);
+    private Process standIn;
+    private Runners runners;
+
+    public async Task InitializeAsync()
+    {
+        await this.db.InitializeAsync();
+        await this.db.ApplyAllScriptsAsync();
+        ApplicationCache.Invalidate();
+        RaftId.InvalidateCache();
+        PipelineCache.InvalidateAll();
+        // this test assembly, copied under another name, stands as the extension with the operation
+        var extensions = Directory.CreateDirectory(Path.Combine(this.db.DataDirectory, "Extensions")).FullName;
+        File.Copy(typeof(BuildOnAgentTests).Assembly.Location, Path.Combine(extensions, "AgentTestOperations.dll"));
+        ExtensionsManager.SetEnvironmentConfiguration(extensions, Path.Combine(this.db.DataDirectory, "Cache"), null);
+        await ExtensionsManager.WaitForInitializationAsync();
+        AgentConnectionFactory.Register<TcpAgent>(PrivobexAgentConnection.CreateAsync);
+        AgentHosts.EnsureAgentPackages();
+    }
+
+    public async Task DisposeAsync()
+    {
+        this.runners?.Dispose();
+        AgentHosts.Stop(this.standIn);
+        await this.db.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task BuildScriptRunsCommandOnStandInAgent()
+    {
+        int port = AgentHosts.FreePort();
+        this.standIn = await AgentHosts.StartStandInAsync("Listening on", "--port", port.ToString(), "--key", AgentEndpoint.FormatEncryptionKey(this.key), "--root", Path.Combine(this.db.DataDirectory, "agent"));
+
+        await this.db.ExecuteAsync("INSERT INTO \"Applications\" (\"Application_Id\", \"Application_Name\") VALUES (1, 'App');");
+        RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Main", new Pipeline { Stages = { new PipelineStage { Name = "Integration" } } }.ToJson());
+        int environmentId = DB.Environments_CreateOrUpdateEnvironment("Integration", null, null, null, null).Value;
+        int serverId = DB.Servers_CreateOrUpdateServer("remote", new TcpAgent { HostName = "127.0.0.1", Port = port, EncryptionKey = this.key }.SerializeToPersistedObjectXml(), true, false, $"{environmentId}", null, null, null).Value;
+        RaftItems.WriteItem(RaftItemType.OtterScript, 1, "Build", "AgentTests::Run-Command (FileName: /bin/echo, Arguments: ran on the agent);");
+        var build = await BuildModel.CreateBuildAsync(1, null, null, "Main", new Dictionary<string, string>(), null);
+        int executionId = await new DB.Context().Builds_CreateBuildExecutionAsync(build.BuildId, "Build", serverId, "alice");
+
+        // executions wait for their server's first scan, and finished ones wake the event listener and promotion runners
+        this.runners = new Runners(new ExecutionDispatcherRunner(), new ServerCheckerRunner(), new EventListenerRunner(), new ScheduledPromotionRunner());
+        await BuildMasterServiceMessengerServer.InitializeAndStartServiceMessengerAsync(this.runners);
+        this.runners.Start();
+        BuildMasterServiceMessenger.RunExecuter("Execution Dispatcher");
+        for (var until = DateTime.UtcNow.AddSeconds(60); DB.Executions_GetExecution(executionId).ExecutionRunState_Code != "C" && DateTime.UtcNow < until;)
+            await Task.Delay(200);
+
+        var log = string.Join("\n", (await DB.Executions_GetLogEntriesAsync(executionId, null, null, true)).Select(e => Encoding.UTF8.GetString(e.LogEntry_Text ?? [])));
+        Assert.Equal("S", DB.Executions_GetExecution(executionId).ExecutionStatus_Code);
+        Assert.Contains("ran on the agent", log);
+        Assert.Contains("exit code 0", log);
+    }
+
+    private sealed class Runners(params TaskRunner[] runners) : TaskRunnerManager(runners);
+}
+
+/// <summary>Runs a program on the execution's server through its agent, logging each line it writes.</summary>
+[ScriptAlias("Run-Command")]
+[ScriptNamespace("AgentTests")]
+public sealed class RunCommandOperation : Operation, IExecutingOperation
+{
+    public string FileName { get; set; }
+    public string Arguments { get; set; }
+
+    public async Task ExecuteAsync(IOperationExecutionContext context)
+    {
+        var processes = await ((BuildMasterExecutionContext)context).Agent.GetServiceAsync<IRemoteProcessExecuter>();
+        using var process = processes.CreateProcess(new RemoteProcessStartInfo { FileName = this.FileName, Arguments = this.Arguments });
+        process.OutputDataReceived += (_, e) => this.LogInformation(e.Data);
+        await process.StartAsync();
+        await process.WaitAsync();
+        this.LogInformation("exit code " + process.ExitCode);
+    }
+
+    public ExecutingOperationProgress GetProgress() => null;
+}
