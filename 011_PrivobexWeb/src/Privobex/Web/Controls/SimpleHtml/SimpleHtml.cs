@@ -17,8 +17,16 @@ namespace Privobex.Web.Controls.SimpleHtml
 
     public class A : Element
     {
+        /// <summary>The text of <see cref="A(string)"/>, until the link gets another href or content.</summary>
+        private string singleText;
+
         public A() : base("a") { }
-        public A(string href) : base("a") => this.Href = href;
+        /// <summary>A link to <paramref name="hrefOrText"/>; when an href is then set and the link has no content, the text is its content.</summary>
+        public A(string hrefOrText) : base("a")
+        {
+            this.Href = hrefOrText;
+            this.singleText = hrefOrText;
+        }
         public A(string href, object content) : base("a", content) => this.Href = href;
         public A(string href, params object[] content) : base("a", content) => this.Href = href;
         public A(params object[] content) : base("a", content) { }
@@ -26,7 +34,13 @@ namespace Privobex.Web.Controls.SimpleHtml
         public string Href
         {
             get => this.Attributes["href"];
-            set => this.Attributes["href"] = value;
+            set
+            {
+                if (this.singleText != null && value != this.singleText && this.Controls.Count == 0)
+                    this.Controls.Add(this.singleText);
+                this.singleText = null;
+                this.Attributes["href"] = value;
+            }
         }
         public string Target
         {
