@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using System.Threading.Tasks;
+using Privobex.BuildMaster;
+using Privobex.BuildMaster.Data;
+using Privobex.Web.Handlers;
+using Xunit;
+
+namespace BuildMaster.WebApplication.Tests
+{
+    /// <summary>The administration pages behind the licence check: settings, diagnostics and setup templates.</summary>
+    [Collection("WebApplication")]
+    public sealed class AdministrationPagesTests(TestHost host)
+    {
+        [Fact]
+        public async Task AdvancedSettingsAreChangedByNameAndAnInvalidValueIsRefused()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+            var page = typeof(Privobex.BuildMaster.Web.WebApplication.BuildMasterHttpModule).Assembly.GetType("Privobex.BuildMaster.Web.WebApplication.Pages.Administration.AllSettingsPage");
+            var change = Ajax.GetUrl((Func<string, object, object>)page.GetMethod("ChangeSetting", BindingFlags.NonPublic | BindingFlags.Static).CreateDelegate(typeof(Func<string, object, object>)));
+
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/administration/all-settings")).StatusCode);
+            var saved = await client.PostAsync(change, Form(("name", "Proxy.Port"), ("newValue", "3128")));
+            var savedHost = await client.PostAsync(change, Form(("name", "Proxy.Host"), ("newValue", "proxy.local")));
+            var refused = await client.PostAsync(change, Form(("name", "Proxy.Port"), ("newValue", "eighty")));
+            BuildMasterConfig.InvalidateCache();
+
+            Assert.True(saved.IsSuccessStatusCode && savedHost.IsSuccessStatusCode);
+            Assert.False(refused.IsSuccessStatusCode);
+            Assert.Equal((3128, "proxy.local"), (BuildMasterConfig.Proxy.Port, BuildMasterConfig.Proxy.Host));
+        }
+
+        [Fact]
+        public async Task TheDiagnosticCenterListsLogMessagesAndOneOpensWithItsDetails()
+        {
+            DB.LogMessages_AddMessage("Tests", 30, "First logged problem", "first details"u8.ToArray(), null, DateTime.UtcNow);
+            DB.LogMessages_AddMessage("Tests", 20, "Second logged warning", null, null, DateTime.UtcNow);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var list = await client.GetStringAsync("/administration/logs");
+            var id = DB.Context.Default.LogMessages_GetMessages(10, null, "Tests").Single(m => m.Message_Text == "First logged problem").LogMessage_Id;
+            var entry = await client.GetStringAsync("/administration/error-log/entry?MessageId=" + id);
+
+            Assert.Contains("First logged problem", list);
+            Assert.Contains("Second logged warning", list);
+            Assert.Contains("first details", entry);
+        }
+
+        [Fact]
+        public async Task TheDatabaseExtensionsAndReferencePagesRender()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            foreach (var url in new[] { "/administration/database", "/administration/database/tables", "/administration/extensions", "/reference", "/reference/api" })
+                Assert.Equal(HttpStatusCode.OK, (await client.GetAsync(url)).StatusCode);
+            Assert.Contains("Applications", await client.GetStringAsync("/administration/database/tables"));
+        }
+
+        private static FormUrlEncodedContent Form(params (string Name, string Value)[] fields) => new(fields.Select(f => new KeyValuePair<string, string>(f.Name, f.Value)));
+    }
+}

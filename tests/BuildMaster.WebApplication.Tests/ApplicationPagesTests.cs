@@ -1,0 +1,112 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Privobex.BuildMaster;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Execution;
+using Privobex.BuildMaster.GeneralExecutions;
+using Privobex.Serialization;
+using Xunit;
+
+namespace BuildMaster.WebApplication.Tests
+{
+    /// <summary>The application pages behind the licence check: browsing, cloning, backing up and restoring.</summary>
+    [Collection("WebApplication")]
+    public sealed class ApplicationPagesTests(TestHost host)
+    {
+        [Fact]
+        public async Task BrowsingListsActiveApplicationsAndTheInactiveTabTheDeactivatedOnes()
+        {
+            await DB.Applications_CreateApplicationAsync("Browse One", null, null);
+            var two = (await DB.Applications_CreateApplicationAsync("Browse Two", null, null, modifiedByUserName: "Admin")).Value;
+            DB.Applications_DeactivateApplication(two);
+            ApplicationCache.Invalidate();
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var all = await client.GetStringAsync("/all-applications");
+            var inactive = await client.GetStringAsync("/all-applications/inactive");
+
+            Assert.Contains("Browse One", all);
+            Assert.DoesNotContain("Browse Two", all);
+            Assert.Contains("Browse Two", inactive);
+            Assert.DoesNotContain("Browse One", inactive);
+        }
+
+        [Fact]
+        public async Task CloningQueuesAnExecutionThatCopiesTheApplicationAndATakenNameIsRefused()
+        {
+            var source = (await DB.Applications_CreateApplicationAsync("Clone Source", null, null)).Value;
+            await DB.Applications_CreateApplicationAsync("Clone Taken", null, null);
+            ApplicationCache.Invalidate();
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var refused = await PostFormAsync(client, "/administration/applications/clone", "Clone Application", source.ToString(), "Clone Taken");
+            Assert.DoesNotContain(await QueuedAsync("Clone Application"), m => m.Execution_Configuration.Contains("Clone Taken"));
+            await PostFormAsync(client, "/administration/applications/clone", "Clone Application", source.ToString(), "Clone Copy");
+            await RunQueuedAsync("Clone Application");
+
+            Assert.NotNull(await DB.Applications_GetApplicationAsync(applicationName: "Clone Copy"));
+        }
+
+        [Fact]
+        public async Task BackupThenRestoreOverTheSameNameIsRefusedAndRestoringUnderANewNameCreatesIt()
+        {
+            var source = new Privobex.Extensions.PackageSources.UniversalPackageSource { FeedUrl = System.IO.Path.Combine(host.Database.DataDirectory, "backups") };
+            var sourceId = DB.SecureResources_CreateOrUpdateSecureResource("Backups", null, null, "G", source.SerializeToPersistedObjectXml()).Value.ToString();
+            await DB.Applications_CreateApplicationAsync("Bravo", null, null, applicationDescription: "backed up");
+            ApplicationCache.Invalidate();
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await PostFormAsync(client, "/backup-all-applications", "Backup Applications", sourceId);
+            await RunQueuedAsync("Backup Application");
+            var refused = await (await PostFormAsync(client, "/restore-application", "Restore", sourceId, "Bravo", "", "checked", "None")).Content.ReadAsStringAsync();
+            await PostFormAsync(client, "/restore-application", "Restore", sourceId, "Bravo", "", "checked", "RenameRestored");
+            await RunQueuedAsync("Restore Application");
+
+            Assert.Contains("application already exists and overwrite behavior is set to default", refused);
+            Assert.Equal("backed up", (await DB.Applications_GetApplicationAsync(applicationName: "Bravo (2)")).Application_Description);
+        }
+
+        /// <summary>Loads the page, fills its text, password and checkbox inputs and its selects in order, and presses the link <paramref name="button"/>.</summary>
+        internal static async Task<HttpResponseMessage> PostFormAsync(HttpClient client, string url, string button, params string[] values)
+        {
+            var page = await client.GetStringAsync(url);
+            var names = Regex.Matches(page, "<(?:input type=\"(?:text|password|checkbox)\"|select|textarea) [^>]*name=\"([^\"]+)\"").Select(m => m.Groups[1].Value).ToList();
+            var fields = names.Zip(values).ToDictionary(p => p.First, p => p.Second);
+            fields["__AhEventTarget"] = Regex.Match(page, "<a [^>]*name=\"([^\"]+)\"[^>]*>" + Regex.Escape(button) + "</a>").Groups[1].Value;
+            var token = Regex.Match(page, "name=\"__AhCsrf\" value=\"([^\"]+)\"");
+            if (token.Success)
+                fields["__AhCsrf"] = token.Groups[1].Value;
+            return await client.PostAsync(url, new FormUrlEncodedContent(fields));
+        }
+
+        /// <summary>Runs the manual executions of the type that pages queued and the service has not run, as its dispatcher would.</summary>
+        internal static async Task RunQueuedAsync(string executionType)
+        {
+            foreach (var m in await QueuedAsync(executionType))
+            {
+                using var log = ScopedExecutionLog.Create(m.Execution_Id);
+                await m.Execution_Configuration.DeserializeFromPersistedObjectXml<GeneralExecution>(true).ExecuteAsync(new Context(m.Execution_Id, log));
+                await log.CompleteAllAsync();
+                DB.Executions_CompleteExecution(m.Execution_Id, "S");
+            }
+        }
+
+        /// <summary>The manual executions of the type waiting to run.</summary>
+        internal static async Task<List<Privobex.BuildMaster.Data.Tables.ManualExecutions_Extended>> QueuedAsync(string executionType) =>
+            (await DB.Executions_GetExecutionsToExecuteOrCancelAsync(null))
+                .Select(e => DB.Executions_GetManualExecution(e.Execution_Id))
+                .Where(m => m != null && m.ExecutionType_Name == executionType)
+                .ToList();
+
+        private sealed class Context(int executionId, ScopedExecutionLog log) : IGeneralExecutionContext
+        {
+            public int ExecutionId { get; } = executionId;
+            public CancellationToken CancellationToken => default;
+            public ScopedExecutionLog Log { get; } = log;
+        }
+    }
+}
