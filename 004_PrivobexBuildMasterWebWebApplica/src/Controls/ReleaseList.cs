@@ -13,6 +13,7 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Executions;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Releases;
 using Privobex.BuildMaster.Web.WebApplication.Resources;
 using Privobex.Security;
+using Privobex.Web.Controls.Layout;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
@@ -129,7 +130,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
                         new ActionButtonContainer(
                             new A(ResequenceReleasesPage.BuildUrl(this.ApplicationId.GetValueOrDefault()), "resequence"),
                             " | ",
-                            new ModalHyperLink(SelectReleaseTemplatePage.BuildUrl(this.ApplicationId.GetValueOrDefault()), "create")
+                            new ModalHyperLink(CreateReleasePage.BuildUrl(this.ApplicationId.GetValueOrDefault()), "create")
                         )
                         {
                             Visible = this.ApplicationId != null && WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: this.ApplicationId),

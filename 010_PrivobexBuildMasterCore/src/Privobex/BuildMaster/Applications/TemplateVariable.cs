@@ -17,6 +17,8 @@ namespace Privobex.BuildMaster.Applications
         [JsonConverter(typeof(TypeConverter))]
         public VariableTemplateType Type { get; set; } = VariableTemplateType.Text;
         public string InitialValue { get; set; }
+        /// <summary>For a checkbox, the value the variable gets when it is checked; "true" when not set.</summary>
+        public string ValueWhenChecked { get; set; }
         public bool Sensitive { get; set; }
         public string CustomRenderer { get; set; }
         public string[] ListValues { get; set; }
@@ -24,7 +26,7 @@ namespace Privobex.BuildMaster.Applications
         public bool ListRestrict { get; set; }
         public TemplateVariableUsage Usage { get; set; }
         /// <summary>The stages it is prompted for at deployment; none means every stage.</summary>
-        public List<string> PipelineStageNames { get; set; } = [];
+        public IList<string> PipelineStageNames { get; set; } = [];
 
         /// <summary>Prompts for a script's parameters, each with its default value.</summary>
         public static IEnumerable<TemplateVariable> FromScriptParameterInfos(IEnumerable<ScriptParameterInfo> parameters) =>

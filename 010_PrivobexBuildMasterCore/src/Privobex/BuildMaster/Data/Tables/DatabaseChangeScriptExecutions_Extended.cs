@@ -9,11 +9,14 @@ namespace Privobex.BuildMaster.Data.Tables
         public int DatabaseConnection_Id { get; set; }
         public string DatabaseConnection_Name { get; set; }
         public string ScriptIds_Csv { get; set; }
-        public int? Application_Id { get; set; }
+        public int Application_Id { get; set; }
         public string Application_Name { get; set; }
         public string ExecutionRunState_Code { get; set; }
         public string ExecutionStatus_Code { get; set; }
         public DateTime Start_Date { get; set; }
         public DateTime? End_Date { get; set; }
+        /// <summary>The server that the connection runs its scripts on.</summary>
+        public int? Server_Id { get; set; }
+        public string Server_Name { get; set; }
     }
 }

@@ -1,0 +1,326 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using BuildMaster.Core.Tests;
+using Privobex.BuildMaster;
+using Privobex.BuildMaster.ClusterManagement;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.DataModels;
+using Privobex.BuildMaster.Extensibility;
+using Privobex.BuildMaster.Extensibility.Agents.Local;
+using Privobex.BuildMaster.Extensibility.ManualExecutions;
+using Privobex.BuildMaster.Infrastructure;
+using Privobex.BuildMaster.Pipelines;
+using Privobex.BuildMaster.Pipelines.Events;
+using Privobex.BuildMaster.Rafts;
+using Privobex.BuildMaster.Web.WebApplication;
+using Privobex.BuildMaster.Windows.ServiceApplication;
+using Privobex.Extensibility.RaftRepositories;
+using Npgsql;
+using Privobex.Diagnostics;
+using Privobex.Extensibility.DatabaseConnections;
+using Privobex.Security;
+using Privobex.Serialization;
+using Xunit;
+
+namespace BuildMaster.Tests.Executions;
+
+/// <summary>
+/// The execution dispatcher as the service runs it: pending executions in a test database, picked up
+/// by the dispatcher and run on the local agent.
+/// </summary>
+[Collection("Database")]
+public sealed class ExecutionDispatcherTests : IAsyncLifetime
+{
+    private readonly TestDatabase db = new();
+    private Runners runners;
+    private int serverId;
+
+    public async Task InitializeAsync()
+    {
+        await this.db.InitializeAsync();
+        await this.db.ApplyAllScriptsAsync();
+        ApplicationCache.Invalidate();
+        RaftId.InvalidateCache();
+        PipelineCache.InvalidateAll();
+        UserContext.InvalidateCache();
+        var extensions = Path.Combine(this.db.DataDirectory, "Extensions");
+        Directory.CreateDirectory(extensions);
+        ExtensionsManager.SetEnvironmentConfiguration(extensions, Path.Combine(this.db.DataDirectory, "Cache"), null);
+        BuildMasterConfig.System.ServiceTempPath = Path.Combine(this.db.DataDirectory, "Temp");
+
+        await this.db.ExecuteAsync("INSERT INTO \"Applications\" (\"Application_Id\", \"Application_Name\") VALUES (1, 'App');");
+        RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Main", new Pipeline { Stages = { new PipelineStage { Name = "Integration" } } }.ToJson());
+        int environmentId = DB.Environments_CreateOrUpdateEnvironment("Integration", null, null, null, null).Value;
+        this.serverId = DB.Servers_CreateOrUpdateServer("localhost", new LocalAgent().SerializeToPersistedObjectXml(), true, false, $"{environmentId}", null, null, null).Value;
+
+        this.runners = new Runners(new ExecutionDispatcherRunner(), new EventListenerRunner(), new ScheduledPromotionRunner(), new PipelineStageValidatorRunner(), new ServerCheckerRunner());
+        await BuildMasterServiceMessengerServer.InitializeAndStartServiceMessengerAsync(this.runners);
+        this.runners.Start();
+    }
+
+    public async Task DisposeAsync()
+    {
+        this.runners.Dispose();
+        await this.db.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task BuildScriptRunsOnTheLocalAgentAndItsLogAndStatusAreRecorded()
+    {
+        var execution = await this.DispatchAsync(await this.CreateBuildExecutionAsync("Log-Information \"hello from the build\";"));
+
+        Assert.Equal("S", execution.ExecutionStatus_Code);
+        Assert.Contains("hello from the build", await this.GetLogTextAsync(execution.Execution_Id));
+    }
+
+    [Fact]
+    public async Task FailingScriptRecordsErrorWithTheFailingLine()
+    {
+        var execution = await this.DispatchAsync(await this.CreateBuildExecutionAsync("Log-Information \"first\";\nLog-Error \"the step that failed\";\nLog-Information \"after\";"));
+
+        Assert.Equal("E", execution.ExecutionStatus_Code);
+        Assert.Contains("the step that failed", await this.GetLogTextAsync(execution.Execution_Id));
+    }
+
+    [Fact]
+    public async Task CanceledExecutionStops()
+    {
+        var executionId = await this.CreateBuildExecutionAsync(LongScript);
+        BuildMasterServiceMessenger.RunExecuter("Execution Dispatcher");
+        await WaitForAsync(async () => (await this.GetLogTextAsync(executionId)).Contains("waiting"));
+
+        await new DB.Context().Executions_CancelExecutionAsync(executionId);
+        await this.DispatchAsync(executionId);
+
+        Assert.DoesNotContain("not reached", await this.GetLogTextAsync(executionId));
+    }
+
+    [Fact]
+    public async Task PipelineStageTargetRunsItsScriptOnTheTargetServer()
+    {
+        var promotionId = await this.PromoteNewBuildAsync(deploysTarget: true);
+        var executionId = await this.CreateExecutionAsync("B", $"INSERT INTO \"PipelineStageTargetExecutions\" VALUES ({{0}}, {promotionId}, NULL, 0, 'Build')");
+
+        Assert.Equal("S", (await this.DispatchAsync(executionId)).ExecutionStatus_Code);
+        Assert.Contains("deployed", await this.GetLogTextAsync(executionId));
+    }
+
+    [Fact]
+    public async Task StageDeploymentDeploysItsTargetsAndCompletesThePromotion()
+    {
+        var promotionId = await this.PromoteNewBuildAsync(deploysTarget: true);
+        var executionId = await new DB.Context().Builds_CreateStageExecutionAsync(promotionId, null, null, "alice");
+
+        Assert.Equal("S", (await this.DispatchAsync(executionId)).ExecutionStatus_Code);
+        var targetExecutionId = (int)await this.db.ScalarAsync($"SELECT \"Execution_Id\" FROM \"PipelineStageTargetExecutions\" WHERE \"PipelineStageDeploymentExecution_Id\" = {executionId}");
+        Assert.Contains("deployed", await this.GetLogTextAsync(targetExecutionId));
+        await WaitForAsync(() => Task.FromResult(DB.Builds_GetPromotion(promotionId).PromotionStatus_Name == "Completed"));
+    }
+
+    [Fact]
+    public async Task BuildCompletionRunsTheListenersOfARejectedBuild()
+    {
+        var pipeline = new Pipeline { Stages = { new PipelineStage { Name = "Integration" } } };
+        pipeline.EventListeners.Add(new SetVariableEventListener { Event = PipelineEvent.PipelineComplete, Name = "Done", Value = "yes", BuildVariable = true });
+        RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Main", pipeline.ToJson());
+        var build = await BuildModel.CreateBuildAsync(1, null, null, "Main", new Dictionary<string, string>(), null);
+        var executionId = await this.CreateExecutionAsync("P", $"INSERT INTO \"BuildCompletionExecutions\" VALUES ({{0}}, {build.BuildId}, 'Rejected')");
+
+        await this.DispatchAsync(executionId);
+
+        Assert.Contains("Set-BuildVariable", await this.GetLogTextAsync(executionId));
+    }
+
+    [Fact]
+    public async Task BuildTriggerRunsItsScript()
+    {
+        RaftItems.WriteItem(RaftItemType.OtterScript, 1, "Trigger", "Log-Information \"triggered\";");
+        var executionId = (await new DB.Context().Executions_CreateBuildTriggerExecutionAsync("Trigger", 1, null, false)).Value;
+
+        Assert.Equal("S", (await this.DispatchAsync(executionId)).ExecutionStatus_Code);
+        Assert.Contains("triggered", await this.GetLogTextAsync(executionId));
+    }
+
+    [Fact]
+    public async Task EventListenerRunsItsPlanForTheOccurrence()
+    {
+        var occurrenceId = await this.db.ScalarAsync("INSERT INTO \"EventOccurences\" (\"Event_Code\", \"Occurence_Date\", \"Application_Id\") VALUES ('DEPLOY', now(), 1) RETURNING \"EventOccurence_Id\"");
+        var executionId = await this.CreateExecutionAsync("E", $"INSERT INTO \"EventListenerExecutions\" VALUES ({{0}}, NULL, {occurrenceId}, convert_to('Log-Information \"heard\";', 'UTF8'))");
+
+        Assert.Equal("S", (await this.DispatchAsync(executionId)).ExecutionStatus_Code);
+        Assert.Contains("heard", await this.GetLogTextAsync(executionId));
+    }
+
+    [Fact]
+    public async Task ManualExecutionRunsItsGeneralExecution()
+    {
+        var json = new StringWriter();
+        new AllInfrastructureJsonModel(DB.Infrastructure_GetInfrastructure()).Write(json, false);
+        DB.Environments_CreateOrUpdateEnvironment("Other", null, null, null, null);
+        var import = new ImportInfrastructureExecution { InfrastructureJson = Encoding.UTF8.GetBytes(json.ToString()), Mirror = true };
+        var executionId = DB.Executions_CreateManualExecution("Import Infrastructure", import.SerializeToPersistedObjectXml()).Value;
+
+        await this.DispatchAsync(executionId);
+
+        Assert.DoesNotContain(DB.Infrastructure_GetInfrastructure().Environments_Extended, e => e.Environment_Name == "Other");
+    }
+
+    [Fact]
+    public async Task RetentionPolicySimulationPurgesNothing()
+    {
+        var policyId = await this.db.ScalarAsync("INSERT INTO \"RetentionPolicies\" (\"RetentionPolicy_Name\", \"PurgeType_Code\", \"Retention_Size\", \"CreatedOn_Date\") VALUES ('B', 'B', 0, now()) RETURNING \"RetentionPolicy_Id\"");
+        var build = await BuildModel.CreateBuildAsync(1, null, null, "Main", new Dictionary<string, string>(), null);
+        await new DB.Context().Builds_RejectBuildAsync(build.BuildId, "alice", null);
+        var executionId = (await DB.Executions_CreateRetentionPolicyExecutionAsync((int)policyId, true, false)).Value;
+
+        await this.DispatchAsync(executionId);
+
+        Assert.Contains("simulated purge", await this.GetLogTextAsync(executionId));
+        Assert.Single(DB.Builds_GetBuilds(1));
+    }
+
+    [Fact]
+    public async Task WebApplicationRunsTheDispatcherOverTheMessengerAndGetsTheExecutionStatus()
+    {
+        // a cluster node: the web application reaches the service over TCP
+        BuildMasterConfig.Service.HighAvailabilityMode = true;
+        BuildMasterConfig.Service.MessengerEndpoint = "tcp://127.0.0.1:" + (47000 + Random.Shared.Next(1000));
+        await BuildMasterServiceMessengerServer.InitializeAndStartServiceMessengerAsync(this.runners);
+        var nodeId = (await ClusterNodeConfiguration.GetOrUpdateServiceId()).Value;
+        await DB.ClusterNodes_ClaimPrimaryAsync(nodeId);
+        await ((AggregateServiceMessengerClient)BuildMasterServiceMessenger.Messenger).UpdateAsync(true);
+
+        var executionId = await this.CreateBuildExecutionAsync(LongScript);
+        BuildMasterServiceMessenger.RunExecuter("Execution Dispatcher");
+        await WaitForAsync(async () => (await this.GetLogTextAsync(executionId)).Contains("waiting"));
+
+        var status = await BuildMasterServiceMessenger.GetExecutionStatusAsync(executionId, nodeId);
+        Assert.NotNull(status.CurrentOperation);
+        Assert.Equal(ExtendedServiceStatus.Running, (await BuildMasterServiceMessenger.GetStatusAsync()).Status);
+
+        await new DB.Context().Executions_CancelExecutionAsync(executionId);
+        BuildMasterServiceMessenger.RunExecuter("Execution Dispatcher");
+        await WaitForAsync(() => Task.FromResult(DB.Executions_GetExecution(executionId).ExecutionRunState_Code == "C"));
+    }
+
+    [Fact]
+    public async Task ChangeScriptsRunAgainstTheDatabaseUntilOneFails()
+    {
+        var configuration = new PostgresChangeScriptConnection { ConnectionString = this.db.ConnectionString }.SerializeToPersistedObjectXml();
+        int connectionId = DB.DatabaseConnections_CreateOrUpdateConnection("Main", null, configuration, this.serverId, 1, null, false, null).Value;
+        DB.DatabaseChangeScripts_CreateOrUpdateChangeScript(1, "", "1 create", "CREATE TABLE \"Widgets\" (\"Id\" INT)", true, null, null);
+        DB.DatabaseChangeScripts_CreateOrUpdateChangeScript(1, "", "2 broken", "CREATE TABLE", true, null, null);
+        var scriptIds = string.Join(",", DB.DatabaseChangeScripts_GetChangeScripts(1).Select(s => s.Script_Id));
+
+        int executionId = DB.DatabaseChangeScripts_CreateExecution(connectionId, scriptIds).Value;
+
+        Assert.Equal("E", (await this.DispatchAsync(executionId)).ExecutionStatus_Code);
+        Assert.Equal(0L, await this.db.ScalarAsync("SELECT COUNT(*) FROM \"Widgets\""));
+        Assert.Contains("2 broken failed", await this.GetLogTextAsync(executionId));
+    }
+
+    private static string LongScript
+    {
+        get
+        {
+            var items = string.Join(",", Enumerable.Range(1, 3000));
+            return $"Log-Information \"waiting\";\nforeach $a in @({items}) {{ foreach $b in @({items}) {{ set $x = $b; }} }}\nLog-Information \"not reached\";";
+        }
+    }
+
+    /// <summary>Wakes the dispatcher, as the web application does, and waits until it has run the execution to its end.</summary>
+    private async Task<Privobex.BuildMaster.Data.Tables.Executions_Extended> DispatchAsync(int executionId)
+    {
+        BuildMasterServiceMessenger.RunExecuter("Execution Dispatcher");
+        await WaitForAsync(() => Task.FromResult(DB.Executions_GetExecution(executionId).ExecutionRunState_Code == "C"));
+        return DB.Executions_GetExecution(executionId);
+    }
+
+    /// <summary>A pending execution of the mode, with its row made by <paramref name="insertRow"/> ({0} is the execution's id).</summary>
+    private async Task<int> CreateExecutionAsync(string mode, string insertRow)
+    {
+        var executionId = (int)await this.db.ScalarAsync($"SELECT \"__Executions_Create\"('{mode}', 1, 'N', NULL)");
+        await this.db.ExecuteAsync(string.Format(insertRow, executionId));
+        return executionId;
+    }
+
+    /// <summary>A new build promoted to the pipeline's stage, whose one target (with <paramref name="deploysTarget"/>) runs the Build script on the local server.</summary>
+    private async Task<int> PromoteNewBuildAsync(bool deploysTarget = false)
+    {
+        if (deploysTarget)
+        {
+            var target = new PipelineStageTarget { ScriptId = "Build", EnvironmentName = "Integration", DefaultServerContext = DefaultTargetServerContext.SpecificServersByName, ServerNames = ["localhost"] };
+            RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Main", new Pipeline { Stages = { new PipelineStage { Name = "Integration", Targets = { target } } } }.ToJson());
+            RaftItems.WriteItem(RaftItemType.OtterScript, 1, "Build", "Log-Information \"deployed\";");
+        }
+
+        var build = await BuildModel.CreateBuildAsync(1, null, null, "Main", new Dictionary<string, string>(), null);
+        return await new DB.Context().Builds_PromoteBuildAsync(build.BuildId, "Integration", "alice", false, null);
+    }
+
+    private async Task<int> CreateBuildExecutionAsync(string script)
+    {
+        RaftItems.WriteItem(RaftItemType.OtterScript, 1, "Build", script);
+        var build = await BuildModel.CreateBuildAsync(1, null, null, "Main", new Dictionary<string, string>(), null);
+        return await new DB.Context().Builds_CreateBuildExecutionAsync(build.BuildId, "Build", this.serverId, "alice");
+    }
+
+    private async Task<string> GetLogTextAsync(int executionId)
+    {
+        var entries = await DB.Executions_GetLogEntriesAsync(executionId, null, null, true);
+        return string.Join("\n", entries.Select(e => Encoding.UTF8.GetString(e.LogEntry_Text ?? [])));
+    }
+
+    private static async Task WaitForAsync(Func<Task<bool>> condition)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until; await Task.Delay(200))
+        {
+            if (await condition())
+                return;
+        }
+
+        Assert.Fail("Timed out.");
+    }
+
+    private sealed class Runners(params TaskRunner[] runners) : TaskRunnerManager(runners);
+}
+
+/// <summary>A database connection to PostgreSQL, as an extension would give one, that keeps its record of run scripts in a table.</summary>
+internal sealed class PostgresChangeScriptConnection : DatabaseConnection
+{
+    public override async Task InitializeDatabaseAsync(CancellationToken cancellationToken)
+    {
+        await this.ExecuteAsync("CREATE TABLE IF NOT EXISTS \"__ChangeScripts\" (\"Script_Guid\" UUID PRIMARY KEY, \"Script_Name\" TEXT)", cancellationToken);
+    }
+
+    public override async Task<IReadOnlyCollection<Guid>> GetExecutedChangeScriptsAsync(CancellationToken cancellationToken)
+    {
+        await using var connection = new NpgsqlConnection(this.ConnectionString);
+        await connection.OpenAsync(cancellationToken);
+        await using var reader = await new NpgsqlCommand("SELECT \"Script_Guid\" FROM \"__ChangeScripts\"", connection).ExecuteReaderAsync(cancellationToken);
+        var guids = new List<Guid>();
+        while (await reader.ReadAsync(cancellationToken))
+            guids.Add(reader.GetGuid(0));
+        return guids;
+    }
+
+    public override async Task ExecuteChangeScriptAsync(Guid scriptGuid, int scriptId, string scriptName, string scriptText, ILogSink log, CancellationToken cancellationToken)
+    {
+        await this.ExecuteAsync(scriptText, cancellationToken);
+        await using var connection = new NpgsqlConnection(this.ConnectionString);
+        await connection.OpenAsync(cancellationToken);
+        await new NpgsqlCommand("INSERT INTO \"__ChangeScripts\" VALUES ($1, $2)", connection) { Parameters = { new() { Value = scriptGuid }, new() { Value = scriptName } } }.ExecuteNonQueryAsync(cancellationToken);
+    }
+
+    private async Task ExecuteAsync(string sql, CancellationToken cancellationToken)
+    {
+        await using var connection = new NpgsqlConnection(this.ConnectionString);
+        await connection.OpenAsync(cancellationToken);
+        await new NpgsqlCommand(sql, connection).ExecuteNonQueryAsync(cancellationToken);
+    }
+}
