@@ -7,7 +7,6 @@ using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 using Privobex.Security;
 using Privobex.Web;
-using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;

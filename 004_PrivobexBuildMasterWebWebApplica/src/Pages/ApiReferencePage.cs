@@ -6,7 +6,6 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Data;
-using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.HttpArgs;

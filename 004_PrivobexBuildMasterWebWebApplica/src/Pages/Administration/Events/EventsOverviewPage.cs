@@ -3,7 +3,6 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls.Layout;
 using Privobex.Security;
-using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.PageFree;
