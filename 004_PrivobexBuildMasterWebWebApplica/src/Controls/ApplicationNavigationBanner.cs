@@ -129,7 +129,7 @@ internal sealed class ApplicationNavigationBanner : SimplePageControl, IEnumerab
     public ApplicationNavigationBanner(int applicationId, string bannerTitle, DatabaseChangeScriptExecutions_Extended exec)
        : this(applicationId, exec.Application_Name, bannerTitle, [])
     {
-        this.Add("Change Scripts", ChangeScriptsOverviewPage.BuildUrl(exec.Application_Id.Value));
+        this.Add("Change Scripts", ChangeScriptsOverviewPage.BuildUrl((int)exec.Application_Id));
     }
 
     public BreadcrumbBanner BreadcrumbBanner { get; }
