@@ -166,7 +166,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.CI
                 {
                     LoadingContent = InfoBox.Info(new P("Synchronizing " + connection.Service.ServiceName + " Builds..."))
                 };
-                this.HeadContent.Add(new PartialRenderSetRegistration(tblCIBuilds, syncedBlock));
+                this.HeadContent.Add(new PartialRenderSetRegistration(tblCIBuilds, (Element)syncedBlock));
             }
             else
             {

@@ -15,5 +15,13 @@ namespace Privobex.BuildMaster.Data.Tables
         public DateTime? CIBuild_Date { get; set; }
         public string Status_Text { get; set; }
         public int? LastImported_Build_Id { get; set; }
+        public string Application_Name { get; set; }
+        public int? Build_Id { get; set; }
+        public string Build_Number { get; set; }
+        public string Release_Number { get; set; }
+        public string Release_Name { get; set; }
+        public string BuildStatus_Name { get; set; }
+        public DateTime? CreatedOn_Date { get; set; }
+        public string Latest_Execution_Status_Code { get; set; }
     }
 }

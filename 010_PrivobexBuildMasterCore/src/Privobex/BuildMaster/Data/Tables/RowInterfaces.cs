@@ -10,6 +10,7 @@ namespace Privobex.BuildMaster.Data.Tables
     partial class ManualActionsInProgress_Extended : IBuildData { int IBuildData.Application_Id => this.Application_Id ?? 0; int IBuildData.Build_Id => this.Build_Id ?? 0; }
     partial class PipelineStageDeploymentExecutions_Extended : IBuildExecutionData { int? IBuildExecutionData.Environment_Id => null; int IBuildData.Application_Id => this.Application_Id ?? 0; }
     partial class Applications_LatestEnvironmentExecutions : IBuildExecutionData;
+    partial class CIServerBuilds_Extended : IBuildDataExtended { int IBuildData.Application_Id => this.Application_Id ?? 0; int IBuildData.Build_Id => this.Build_Id ?? 0; }
     partial class Executions_Related : IBuildData { int IBuildData.Application_Id => this.Application_Id ?? 0; int IBuildData.Build_Id => this.Build_Id ?? 0; }
     partial class BuildTestResults_TestGroupResults : IBuildData
     {
