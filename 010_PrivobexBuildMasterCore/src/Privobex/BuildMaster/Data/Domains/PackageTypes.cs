@@ -1,3 +1,6 @@
+using System;
+using Privobex.Extensions.PackageSources;
+
 namespace Privobex.BuildMaster.Data.Domains
 {
     /// <summary>
@@ -15,5 +18,17 @@ namespace Privobex.BuildMaster.Data.Domains
 
         public static string[] GetValues() => values.GetValues();
         public static string GetName(string value) => values.GetName(value);
+
+        /// <summary>The code of the kind of package the source holds.</summary>
+        public static string FromPackageSource(IPackageSource source) => source switch
+        {
+            INuGetPackageSource => NuGet,
+            INpmPackageSource => Npm,
+            IMavenPackageSource => Maven,
+            IPyPiPackageSource => PyPI,
+            IUniversalPackageSource => Universal,
+            null => throw new ArgumentNullException(nameof(source)),
+            _ => throw new ArgumentException($"Package source {source.SourceId} holds no kind of package that can be attached to a build.", nameof(source))
+        };
     }
 }
