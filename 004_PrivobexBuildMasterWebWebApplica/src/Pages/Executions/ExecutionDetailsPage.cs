@@ -118,7 +118,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
             }
             else if (dcsExecution != null)
             {
-                this.MainContent.Add(new ApplicationNavigationBanner(dcsExecution.Application_Id, $"Execution #{dcsExecution.Execution_Id}", dcsExecution));
+                this.MainContent.Add(new ApplicationNavigationBanner(dcsExecution.Application_Id.Value, $"Execution #{dcsExecution.Execution_Id}", dcsExecution));
             }
             else if (manualExecution != null)
             {

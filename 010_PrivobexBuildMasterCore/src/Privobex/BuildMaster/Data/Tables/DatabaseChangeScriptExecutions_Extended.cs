@@ -9,7 +9,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public int DatabaseConnection_Id { get; set; }
         public string DatabaseConnection_Name { get; set; }
         public string ScriptIds_Csv { get; set; }
-        public int Application_Id { get; set; }
+        public int? Application_Id { get; set; }
         public string Application_Name { get; set; }
         public string ExecutionRunState_Code { get; set; }
         public string ExecutionStatus_Code { get; set; }
