@@ -65,7 +65,7 @@ internal sealed class EditRaftPage : BuildMasterSimplePage
                 // A raft with no stored configuration is treated as a database raft. Database
                 // rafts are saved with null configuration, so this holds both ways.
                 ri = (raft.Raft_Configuration is null) 
-                    ? new DatabaseRaftRepository2() 
+                    ? new DatabaseRaftRepository2(this.RaftId.Id) 
                     : Persistence.DeserializeFromPersistedObjectXml<RaftRepository2>(raft.Raft_Configuration, true);
                 // On edit, the stored type overrides any RaftType in the query string.
                 this.RaftType = ri.GetType();

@@ -160,7 +160,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
                 // Basic header whose user holds that task, or they get 400, 401 or 403.
                 if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Rafts_ManageRafts))
                 {
-                    var authorization = context.Request.Headers["Authorization"]
+                    var authorization = (string)context.Request.Headers["Authorization"]
                         ?? string.Empty;
 
                     if (authorization.StartsWith("Basic "))

@@ -41,6 +41,8 @@ namespace Privobex.BuildMaster.Rafts
 
         public int Id { get; }
         public bool Valid => this.Id > 0;
+        /// <summary>The raft's id; null for a raft id that names no raft.</summary>
+        public static implicit operator int?(RaftId raftId) => raftId.Valid ? raftId.Id : null;
         public bool IsDefault => this.Id == DefaultId;
         public string Name
         {

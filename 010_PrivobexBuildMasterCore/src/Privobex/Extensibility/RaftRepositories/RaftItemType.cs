@@ -61,6 +61,8 @@ namespace Privobex.Extensibility.RaftRepositories
         ContainerBuild = 54,
         CommonScriptsPipeline = 55,
         Artifacts = 56,
-        Application = 57
+        Application = 57,
+        ReleaseTemplates = 58,
+        ServerOperations = 59
     }
 }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Privobex.Documentation;
 using Privobex.Extensibility.UserDirectories;
 
 namespace Privobex.Extensibility.RaftRepositories
@@ -28,6 +29,15 @@ namespace Privobex.Extensibility.RaftRepositories
         protected internal const string ProjectsFolder = "$Projects";
 
         public string RaftName { get; set; }
+
+        /// <summary>
+        /// Where the raft keeps its items, as the raft lists show it; by default the kind of raft (its display name).
+        /// </summary>
+        public virtual RichDescription GetDescription()
+        {
+            var type = this.GetType();
+            return new RichDescription(new Hilite((System.Reflection.CustomAttributeExtensions.GetCustomAttribute<System.ComponentModel.DisplayNameAttribute>(type))?.DisplayName ?? type.Name));
+        }
 
         /// <summary>
         /// The latest version of every item at this scope.
