@@ -6,7 +6,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls;
 /// <summary>
 /// Commit link that adds its CSS class at render time.
 /// </summary>
-internal sealed class GitCommitHyperlink : A
+internal sealed partial class GitCommitHyperlink : A
 {
     protected override void WriteHtml(SlimHtmlTextWriter writer)
     {

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Linq;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;

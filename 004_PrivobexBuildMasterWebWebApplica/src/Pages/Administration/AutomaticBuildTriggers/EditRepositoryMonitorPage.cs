@@ -1,3 +1,4 @@
+using System.Reflection;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -100,7 +101,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
                     // it can keep its own name. On create, RepositoryMonitorId is null, so no
                     // existing row is excluded.
                     bool isNameTaken = repositoryMonitors.Any(m => m.RepositoryMonitor_Id != this.RepositoryMonitorId && string.Equals(m.RepositoryMonitor_Name, v, StringComparison.OrdinalIgnoreCase));
-                    return !isNameTaken ? ValidationResults.Valid : new ValidationResults(false, "Repository monitor names must be unique.");
+                    return !isNameTaken ? Privobex.Web.ValidationResults.Valid : new ValidationResults(false, "Repository monitor names must be unique.");
                 }
             };
 
@@ -124,14 +125,14 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
                     // When "default" is selected the cron text is ignored on save, so whatever it
                     // holds is not validated.
                     if (ddlSchedule.SelectedValue == "default")
-                        return ValidationResults.Valid;
+                        return Privobex.Web.ValidationResults.Valid;
 
                     try
                     {
                         // Trimmed here and again on save, so surrounding whitespace never fails
                         // validation or gets stored.
                         CronExpression.ValidateExpression(v.Trim());
-                        return ValidationResults.Valid;
+                        return Privobex.Web.ValidationResults.Valid;
                     }
                     catch (Exception ex)
                     {
@@ -157,7 +158,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
             {
                 IsIdRequired = true,
                 ServerValidateIfNullOrEmpty = true,
-                ServerValidate = s => ddlSchedule.SelectedValue != "weekly" || !string.IsNullOrEmpty(s) ? ValidationResults.Valid : new ValidationResults(false, "At least one weekday must be selected.")
+                ServerValidate = s => ddlSchedule.SelectedValue != "weekly" || !string.IsNullOrEmpty(s) ? Privobex.Web.ValidationResults.Valid : new ValidationResults(false, "At least one weekday must be selected.")
             };
             var fldScheduleWeekly = new SlimFormField("Run on days:", ddlScheduleWeekdays) { IsIdRequired = true };
 
@@ -233,19 +234,20 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
 
             // Autocomplete offers scripts visible in the monitor's scope, as IDs relative to that
             // application, so names match what the plan field expects.
-            async Task<IEnumerable<string>> getPlanNames(string val, HttpContext ctx)
+            async IAsyncEnumerable<string> getPlanNames(string val, AhHttpContext ctx)
             {
                 using (var raftItems = new RaftItemSource(false))
                 {
                     var planinfos = await raftItems.GetAllItemsForContextAsync(appInContext, RaftItemType.ExecutionPlan);
-                    return planinfos.Select(i => i.RaftItemId.ToAppRelativeId(appInContext)).ToList();
+                    foreach (var i in planinfos)
+                        yield return i.RaftItemId.ToAppRelativeId(appInContext);
                 }
             }
             this.txtPlan = new AhTextInput
             {
                 GetAutoCompleteValues = getPlanNames,
                 ServerValidateIfNullOrEmpty = true,
-                ServerValidate = s => string.IsNullOrEmpty(s) && this.ddlAction.SelectedValue == "plan" ? new ValidationResults(false, "Script name is required.") : ValidationResults.Valid
+                ServerValidate = s => string.IsNullOrEmpty(s) && this.ddlAction.SelectedValue == "plan" ? new ValidationResults(false, "Script name is required.") : Privobex.Web.ValidationResults.Valid
             };
             this.fldActionPlan = new SlimFormField("Script:", this.txtPlan)
             {
@@ -262,12 +264,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
                     // A blank filter means all branches. Anything else must compile as a .NET
                     // regular expression, and the parser message is shown as the validation error.
                     if (string.IsNullOrWhiteSpace(v))
-                        return ValidationResults.Valid;
+                        return Privobex.Web.ValidationResults.Valid;
 
                     try
                     {
                         new Regex(v);
-                        return ValidationResults.Valid;
+                        return Privobex.Web.ValidationResults.Valid;
                     }
                     catch (Exception ex)
                     {
