@@ -47,7 +47,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
         public BreadcrumbBanner(PipelineStageTargetExecutions_Extended exec) : this()
         {
             if (exec.Application_Id != null)
-                this.Add(exec.Application_Name, ApplicationOverviewPage.BuildUrl(exec.Application_Id));
+                this.Add(exec.Application_Name, ApplicationOverviewPage.BuildUrl(exec.Application_Id.Value));
 
             if (exec.Release_Id != null)
             {
@@ -64,8 +64,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
 
         public BreadcrumbBanner(DatabaseChangeScriptExecutions_Extended exec) : this()
         {
-            this.Add(exec.Application_Name, ApplicationOverviewPage.BuildUrl((int)exec.Application_Id));
-            this.Add("Change Scripts", ChangeScriptsOverviewPage.BuildUrl((int)exec.Application_Id));
+            this.Add(exec.Application_Name, ApplicationOverviewPage.BuildUrl(exec.Application_Id));
+            this.Add("Change Scripts", ChangeScriptsOverviewPage.BuildUrl(exec.Application_Id));
             this.Add("Execution #" + exec.Execution_Id);
         }
 
