@@ -60,6 +60,21 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Applications", await client.GetStringAsync("/administration/database/tables"));
         }
 
+        [Fact]
+        public async Task ASetupTemplateIsCreatedFromJsonAndInvalidJsonIsRefused()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var refused = await (await ApplicationPagesTests.PostFormAsync(client, "/administration/setup-templates/edit", "Create New", "Broken", "{ not json")).Content.ReadAsStringAsync();
+            await ApplicationPagesTests.PostFormAsync(client, "/administration/setup-templates/edit", "Create New", "Web Setup", "{\"Title\":\"Web Application Setup\",\"Settings\":[]}");
+
+            Assert.Contains("There were errors saving the setup template", refused);
+            var saved = DB.SetupTemplates_GetSetupTemplates();
+            Assert.DoesNotContain(saved, t => t.SetupTemplate_Name == "Broken");
+            Assert.Equal("Web Application Setup", Privobex.BuildMaster.SetupTemplates.SetupTemplate.TryCreate(saved.Single(t => t.SetupTemplate_Name == "Web Setup")).Title);
+            Assert.Contains("Web Setup", await client.GetStringAsync("/administration/setup-templates"));
+        }
+
         private static FormUrlEncodedContent Form(params (string Name, string Value)[] fields) => new(fields.Select(f => new KeyValuePair<string, string>(f.Name, f.Value)));
     }
 }

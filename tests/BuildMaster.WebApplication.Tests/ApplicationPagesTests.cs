@@ -70,6 +70,42 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal("backed up", (await DB.Applications_GetApplicationAsync(applicationName: "Bravo (2)")).Application_Description);
         }
 
+        [Fact]
+        public async Task ApplyingATemplateWritesItsItemsIntoTheApplicationAndNoChoiceAppliesNothing()
+        {
+            var folder = System.IO.Path.Combine(host.Database.DataDirectory, "templates");
+            var source = new Privobex.Extensions.PackageSources.UniversalPackageSource { FeedUrl = folder };
+            DB.SecureResources_CreateOrUpdateSecureResource("Templates", null, null, "G", source.SerializeToPersistedObjectXml());
+            WriteTemplate(folder, new Privobex.BuildMaster.Applications.ImportExport.ApplicationPackage
+            {
+                Name = "Web Template",
+                RaftItems = [(Privobex.Extensibility.RaftRepositories.RaftItemType.OtterScript, "Build", "Log-Information built;")]
+            });
+            var target = (await DB.Applications_CreateApplicationAsync("Template Target", null, null)).Value;
+            ApplicationCache.Invalidate();
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await PostFormAsync(client, "/apply-template?applicationId=" + target, "Apply Template", "");
+            Assert.Empty(await QueuedAsync("Apply Application Template"));
+            await PostFormAsync(client, "/apply-template?applicationId=" + target, "Apply Template", "web-template:2.0.1");
+            await RunQueuedAsync("Apply Application Template");
+
+            Assert.Equal("Log-Information built;", Privobex.BuildMaster.Rafts.RaftItems.GetItem(Privobex.Extensibility.RaftRepositories.RaftItemType.OtterScript, target, "Build").Item.ReadAllText());
+        }
+
+        /// <summary>Writes the application package into the folder as a template (tagged "template") at version 2.0.1.</summary>
+        private static void WriteTemplate(string folder, Privobex.BuildMaster.Applications.ImportExport.ApplicationPackage package)
+        {
+            System.IO.Directory.CreateDirectory(folder);
+            using var file = System.IO.File.Create(System.IO.Path.Combine(folder, "web-template.upack"));
+            package.Write(file, "web-template", Privobex.UPack.UniversalPackageVersion.Parse("2.0.1"));
+            file.Position = 0;
+            using var zip = new System.IO.Compression.ZipArchive(file, System.IO.Compression.ZipArchiveMode.Update);
+            zip.GetEntry("upack.json").Delete();
+            using var writer = new System.IO.StreamWriter(zip.CreateEntry("upack.json").Open());
+            writer.Write("{\"name\":\"web-template\",\"version\":\"2.0.1\",\"title\":\"Web Template\",\"tags\":[\"template\"]}");
+        }
+
         /// <summary>Loads the page, fills its text, password and checkbox inputs and its selects in order, and presses the link <paramref name="button"/>.</summary>
         internal static async Task<HttpResponseMessage> PostFormAsync(HttpClient client, string url, string button, params string[] values)
         {
