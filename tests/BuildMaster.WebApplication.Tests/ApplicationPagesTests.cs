@@ -106,6 +106,23 @@ namespace BuildMaster.WebApplication.Tests
             writer.Write("{\"name\":\"web-template\",\"version\":\"2.0.1\",\"title\":\"Web Template\",\"tags\":[\"template\"]}");
         }
 
+        [Fact]
+        public async Task GroupsAreCreatedAndListedAndAGroupWithoutANameIsRefused()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await PostFormAsync(client, "/administration/applications/groups/edit", "Create Group", "", "no name", "");
+            await PostFormAsync(client, "/administration/applications/groups/edit", "Create Group", "Web Group", "web things", "");
+            var parent = DB.ApplicationGroups_GetApplicationGroups().Single(g => g.ApplicationGroup_Name == "Web Group").ApplicationGroup_Id;
+            await PostFormAsync(client, "/administration/applications/groups/edit", "Create Group", "Web Child", "", parent.ToString());
+
+            Assert.DoesNotContain(DB.ApplicationGroups_GetApplicationGroups(), g => g.ApplicationGroup_Description == "no name");
+            Assert.Equal(parent, DB.ApplicationGroups_GetApplicationGroups().Single(g => g.ApplicationGroup_Name == "Web Child").Parent_ApplicationGroup_Id);
+            var list = await client.GetStringAsync("/administration/applications/groups");
+            Assert.Contains("Web Group", list);
+            Assert.Contains("Web Child", list);
+        }
+
         /// <summary>Loads the page, fills its text, password and checkbox inputs and its selects in order, and presses the link <paramref name="button"/>.</summary>
         internal static async Task<HttpResponseMessage> PostFormAsync(HttpClient client, string url, string button, params string[] values)
         {

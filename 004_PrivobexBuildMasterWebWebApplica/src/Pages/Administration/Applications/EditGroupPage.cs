@@ -99,7 +99,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applicati
                 {
                     HelpText = "Assigning a parent group will display this application group beneath the parent in the navigation menu and will also apply user permissions of any ancestor groups to this group. Permissions assigned directly to this group or closer ancestors will take precedence over privileges assigned to further ancestors."
                 },
-                new VariableSummary(applicationGroupId: this.ApplicationGroupId) { Visible = this.ApplicationGroupId != null },
+                new VariableSummary(new SimpleBuildMasterContext(applicationGroupId: this.ApplicationGroupId)) { Visible = this.ApplicationGroupId != null },
                 new ActionButtonContainer(
                     ctlConfirm,
                     new CloseModalButtonLink()
