@@ -530,7 +530,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                     {
                         InnerText = settingName,
                         Tasks = new[] { BuildMasterSecuredTask.Releases_ManageRelease },
-                        Href = Pages.ReleaseTemplates.ReleaseTemplateOverviewPage.BuildUrl(this.applicationId, results.ReleaseTemplateId),
+                        Href = Pages.ReleaseTemplates.ReleaseTemplateOverviewPage.BuildUrl(this.applicationId, results.RaftItemId),
                         ApplicationId = this.applicationId
                     };
 

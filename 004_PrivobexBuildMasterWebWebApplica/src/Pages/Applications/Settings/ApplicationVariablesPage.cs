@@ -176,7 +176,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 {
                     unusedRenderers.RemoveWhere(r => unusedPromptedVariable.VariableName.Name == r.VariableName.Name);
 
-                    IList<Tr> rows = tblVariables.Rows;
+                    var rows = tblVariables.Rows;
                     rows.Add(new StyledTableRow(
                         new ModalHyperLink((object)unusedPromptedVariable.VariableName ?? InfoBlock.Error(unusedPromptedVariable.PrefixedVariableName))
                         {
@@ -318,6 +318,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 public string PrefixedVariableName { get; }
                 public RuntimeVariableName? VariableName { get; }
                 public string TemplateName => templatelr.ReleaseTemplate.Name;
+                public RaftItemId TemplateId => templatelr.RaftItemId;
                 private static string EnsurePrefix(string v) => (v.StartsWith("@") || v.StartsWith("%") || v.StartsWith("$")) ? v : "$" + v;
             }
         }
