@@ -596,9 +596,9 @@ internal sealed partial class ApplicationAllSettingsPage : BuildMasterSimplePage
 
                     label = esLink;
                 }
-                else if (name != project.FullProjectName())
+                else if (name != IssueTracking.IssuesUtil.FullProjectName(project))
                 {
-                    label = new SimplePageControl(label, hasDuplicateName ? " (Issue Tracker)" : String.Empty, $" ({project.FullProjectName()})");
+                    label = new SimplePageControl(label, hasDuplicateName ? " (Issue Tracker)" : String.Empty, $" ({IssueTracking.IssuesUtil.FullProjectName(project)})");
                 }
 
                 table.AddRow(

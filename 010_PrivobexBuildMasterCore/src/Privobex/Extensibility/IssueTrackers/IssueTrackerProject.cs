@@ -59,8 +59,6 @@ namespace Privobex.Extensibility.IssueTrackers
         public string Namespace { get; set; }
         [Persistent]
         public string ProjectName { get; set; }
-        /// <summary>"namespace/project", or the project's name alone when it has no namespace.</summary>
-        public string FullProjectName() => string.IsNullOrEmpty(this.Namespace) ? this.ProjectName : this.Namespace + "/" + this.ProjectName;
         /// <summary>
         /// The version a release maps to, as an expression of release variables ($ReleaseNumber, $ReleaseName...).
         /// </summary>
