@@ -1,0 +1,82 @@
+using System.Linq;
+using System.Threading.Tasks;
+using Privobex.BuildMaster;
+using Privobex.BuildMaster.Applications;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Pipelines;
+using Privobex.BuildMaster.Rafts;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Releases;
+using Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates;
+using Privobex.Extensibility.RaftRepositories;
+using Xunit;
+using ApplicationId = Privobex.BuildMaster.ApplicationId;
+
+namespace BuildMaster.WebApplication.Tests
+{
+    /// <summary>The pipeline, release and release template pages behind the licence check.</summary>
+    [Collection("WebApplication")]
+    public sealed class PipelineAndReleasePagesTests(TestHost host)
+    {
+        private static ApplicationId CreateApplication(string name, params string[] pipelines)
+        {
+            var app = new ApplicationId(new DB.Context().Applications_CreateApplication(name, "MajorMinor", "Sequential").Value);
+            ApplicationCache.Invalidate();
+            foreach (var pipeline in pipelines)
+                RaftItems.WriteItem(RaftItemType.Pipeline, app, pipeline, new Pipeline { Stages = { new() { Name = "Integration" }, new() { Name = "Production" } } }.ToJson());
+            PipelineCache.InvalidateAll();
+            return app;
+        }
+
+        [Fact]
+        public async Task TwoPipelinesAreListedAndTheOverviewShowsTheStagesOfOne()
+        {
+            var app = CreateApplication("Pipelines App", "Alpha", "Beta");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var list = await client.GetStringAsync(ListPipelinesPage.BuildUrl(app));
+            var overview = await client.GetStringAsync(PipelineOverviewPage.BuildUrl(RaftItemId.Parse(RaftItemType.Pipeline, app, "Alpha"), null));
+
+            Assert.Contains("Alpha", list);
+            Assert.Contains("Beta", list);
+            Assert.Contains("Integration Stage", overview);
+            Assert.Contains("Production Stage", overview);
+        }
+
+        [Fact]
+        public async Task TwoReleasesAreListedAndEachOpensItsOverview()
+        {
+            var app = CreateApplication("Releases App", "Rel");
+            Privobex.BuildMaster.API.Releases.CreateRelease(app.Id, "Rel", "1.0", "First");
+            var second = Privobex.BuildMaster.API.Releases.CreateRelease(app.Id, "Rel", "1.0", "Second");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var list = await client.GetStringAsync(ListReleasesPage.BuildUrl(app));
+            var overview = await client.GetStringAsync(ReleaseOverviewPage.BuildUrl(app, DB.Releases_GetReleaseSlim(app.Id, second).Release_Id));
+
+            Assert.Equal("1.1", second);
+            Assert.Contains("First", list);
+            Assert.Contains("Second", list);
+            Assert.Contains("Second", overview);
+        }
+
+        [Fact]
+        public async Task TheMigrationPageCountsTemplatesAndTheirConflictsWithoutMergingThem()
+        {
+            var app = CreateApplication("Templates App", "Rel");
+            RaftItems.WriteItem(RaftItemType.ReleaseTemplate, app, "Plain", new ReleaseTemplate { Pipeline = "Rel", TemplateVariables = [new() { Name = "Ticket" }] }.ToJson());
+            var pipeline = Pipeline.LoadFromRaft(RaftItemId.Parse(RaftItemType.Pipeline, app, "Rel")).Pipeline;
+            pipeline.TemplateVariables.Add(new TemplateVariable { Name = "Env", Description = "where" });
+            RaftItems.WriteItem(RaftItemType.Pipeline, app, "Rel", pipeline.ToJson());
+            RaftItems.WriteItem(RaftItemType.ReleaseTemplate, app, "Odd", new ReleaseTemplate { Pipeline = "Rel", TemplateVariables = [new() { Name = "Env", Description = "elsewhere" }] }.ToJson());
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(MigrateReleaseTemplatesPage.BuildUrl());
+
+            Assert.Contains("Release Templates may have conflicting variables", page);
+            Assert.Equal(["Odd", "Plain"], RaftItems.GetItems(app, RaftItemType.ReleaseTemplate).Select(i => i.ItemName).Order());
+            Assert.DoesNotContain(Pipeline.LoadFromRaft(RaftItemId.Parse(RaftItemType.Pipeline, app, "Rel")).Pipeline.TemplateVariables, v => v.Name == "Ticket");
+        }
+    }
+}
