@@ -3,9 +3,12 @@ using System.Threading.Tasks;
 using Privobex.BuildMaster;
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.DataModels;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Artifacts;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Builds;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Releases;
 using Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates;
@@ -59,6 +62,24 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("First", list);
             Assert.Contains("Second", list);
             Assert.Contains("Second", overview);
+        }
+
+        [Fact]
+        public async Task TwoBuildsAreListedAndAMissingArtifactIsNotFound()
+        {
+            var app = CreateApplication("Builds App");
+            var first = await BuildModel.CreateAdHocBuildAsync(app.Id, null, null, null);
+            var second = await BuildModel.CreateAdHocBuildAsync(app.Id, null, null, null);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var list = await client.GetStringAsync(ListBuildsPage.BuildUrl(app));
+            var overview = await client.GetAsync(BuildOverviewPage.BuildUrl(app, second.BuildId));
+            var download = await client.GetAsync(ArtifactDownloadHandler.BuildUrl(app.Id, null, first.Build.Build_Number, "missing"));
+
+            Assert.Contains("#" + first.Build.Build_Number, list);
+            Assert.Contains("#" + second.Build.Build_Number, list);
+            Assert.Equal(System.Net.HttpStatusCode.OK, overview.StatusCode);
+            Assert.Equal(System.Net.HttpStatusCode.NotFound, download.StatusCode);
         }
 
         [Fact]
