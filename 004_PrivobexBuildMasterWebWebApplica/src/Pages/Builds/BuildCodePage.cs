@@ -194,7 +194,7 @@ internal sealed class BuildCodePage : BuildPageBase
             // including the oldest. A root commit has no parent and yields one entry, which is
             // then itself.
             var compCommit2 = repo
-                .GetCommits(new GitBrowseTarget(GitBrowseTargetType.Commit, compCommit1.Last().Hash.ToString()), perPage: 2)
+                .GetCommits(new GitBrowseTarget(GitBrowseTargetType.Commit, compCommit1.Last().Hash.ToString()), take: 2)
                 .ToList();
 
             // Changes are taken from the parent-side commit to this build's commit, so additions
