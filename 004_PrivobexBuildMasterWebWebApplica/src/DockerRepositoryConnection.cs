@@ -1,6 +1,7 @@
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.Extensibility.Credentials;
+using Privobex.Extensions.Credentials;
 using Privobex.Extensions.SecureResources;
 using Privobex.Serialization;
 
@@ -24,6 +25,17 @@ namespace Privobex.BuildMaster.Web.WebApplication
         /// The repository's full name, resolved with the resource's application; null when the resource names none.
         /// </summary>
         public string Repository => this.DockerRepository.GetRepository(new CredentialResolutionContext(this.ResourceInfo.Application_Id, null));
+        /// <summary>
+        /// The ProGet server (its URL and login) of a ProGet repository; null for other repositories or when its credentials are missing.
+        /// </summary>
+        public ProGetServiceCredentials ProGetService => this.DockerRepository is ProGetDockerRepository
+            ? this.DockerRepository.GetCredentials(new CredentialResolutionContext(this.ResourceInfo.Application_Id, null)) as ProGetServiceCredentials
+            : null;
+        /// <summary>
+        /// The build containers pushed through this resource.
+        /// </summary>
+        public IEnumerable<BuildContainers> AttachedContainers => DB.Containers_GetContainers(this.ResourceInfo.Application_Id)
+            .Where(c => string.Equals(c.SecureResource_Name, this.ConnectionName, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>
         /// The application's resources (its own and the global ones) whose stored configuration is a Docker repository.

@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
         {
             RaftItemLoadResults getItemNoFetch(RaftItemId raftItemId)
             {
-                using var source = new RaftItemSource(fetch: false);
+                using var source = new RaftItemSource();
                 return source.GetItem(raftItemId);
             }
 

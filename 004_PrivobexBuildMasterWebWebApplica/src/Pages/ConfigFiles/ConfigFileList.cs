@@ -111,7 +111,7 @@ internal sealed class ConfigFileList : Element
     {
         string via;
         if (deployment.Execution_Id == null)
-            via = "Manually" + Util.ConcatNE(" by ", deployment.DeployedBy_User_Name);
+            via = "Manually" + PrivobexLib.Util.ConcatNE(" by ", deployment.DeployedBy_User_Name);
         else
             via = deployment.Release_Name + " Build " + deployment.Build_Number;
 
@@ -128,7 +128,7 @@ internal sealed class ConfigFileList : Element
             this.name = configFile.ConfigurationFile_Name ?? configFile.FilePath_Text;
             this.description = configFile.Description_Text;
             this.active = configFile.Active_Indicator;
-            this.applicationId = configFile.Application_Id;
+            this.applicationId = configFile.Application_Id.Value;
             this.deployedDate = configFile.LatestDeployment_DeployedOn_Date.FormatUtcDateTime();
             this.deployedServer = configFile.LatestDeployment_Server_Name;
 

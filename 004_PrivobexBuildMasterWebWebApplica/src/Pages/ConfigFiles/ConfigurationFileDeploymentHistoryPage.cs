@@ -133,7 +133,7 @@ internal sealed class ConfigurationFileDeploymentHistoryPage : BuildMasterSimple
                 new StyledTableCell(
                     deployment.DeployedTo_Path,
                     new LiteralHtml("<br/>"),
-                    "on " + deployment.Server_Name + Util.ConcatNE(" (", deployment.Environment_Name, ")")
+                    "on " + deployment.Server_Name + PrivobexLib.Util.ConcatNE(" (", deployment.Environment_Name, ")")
                 ),
                 GetDeployedByControl(deployment),
                 WUtil.FormatUtcDateTime(deployment.DeployedOn_Date)

@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using System.Xml;
 using Privobex.Agents;
+using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility.Agents;
@@ -17,6 +18,7 @@ using Privobex.Extensibility.Git;
 using Privobex.IO;
 using Privobex.Serialization;
 using Privobex.Web;
+using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
@@ -131,7 +133,7 @@ internal sealed class CreateConfigurationFilePage : BuildMasterSimplePage, Privo
 
                 break;
             case Steps.SelectType:
-                this.ShowStepSelectType();
+                ShowStepSelectType();
                 break;
             case Steps.ImportGit:
                 ShowStepImportGit();
@@ -144,7 +146,7 @@ internal sealed class CreateConfigurationFilePage : BuildMasterSimplePage, Privo
                 ShowCreateFilePage();
                 break;
             default:
-                this.CloseModalWindow(createdSuccessfully: true);
+                this.CloseModalWindow(refreshParent: true);
                 break;
         }
 
@@ -217,7 +219,7 @@ internal sealed class CreateConfigurationFilePage : BuildMasterSimplePage, Privo
                     new SimpleHtml.Div(
                         new SlimFormField("Git Repository:", ddlGitRepository) { Visible = connections.Count > 1 },
                         new SlimFormField("Git Branch:", ddlGitBranch),
-                        new SlimFormField("Config File:", ddlConfigFile, new Privobex.Web.Controls.SimpleServerValidator(() =>
+                        new SlimFormField("Config File:", ddlConfigFile, new SimpleHtml.SimpleServerValidator(() =>
                             {
                                 // A file is required only when importing from Git is checked;
                                 // unchecked, the user may continue without one.
@@ -336,7 +338,7 @@ internal sealed class CreateConfigurationFilePage : BuildMasterSimplePage, Privo
                 new SlimFormField(
                     "Instances:",
                     ttbInstances,
-                    new Privobex.Web.Controls.SimpleServerValidator(() => ttbInstances.SelectedTags.Count <= 0 ? new Privobex.Web.ValidationResults(false, "You must add one or more instances.") : true) { Solid = false }
+                    new SimpleHtml.SimpleServerValidator(() => ttbInstances.SelectedTags.Count <= 0 ? new Privobex.Web.ValidationResults(false, "You must add one or more instances.") : true) { Solid = false }
                 ),
                 new Privobex.Web.Controls.Layout.ActionButtonContainer(
                     new LeftAlignedButtonContainer(new ButtonLink(this.BuildUrl(Steps.SelectType), "All options...") { Color = ButtonColor.Stone, Solid = false }) { Visible = this.ConfigType != "D" && this.Step != Steps.EnterInstancesForGit },
@@ -354,7 +356,7 @@ internal sealed class CreateConfigurationFilePage : BuildMasterSimplePage, Privo
                     new PostBackButtonLink("Cancel", () =>
                     {
                         this.DeleteConfig();
-                        this.CloseModalWindow(createdSuccessfully: true);
+                        this.CloseModalWindow(refreshParent: true);
                     })
                     {
                         CausesValidation = false,
@@ -644,7 +646,7 @@ internal sealed class CreateConfigurationFilePage : BuildMasterSimplePage, Privo
     private void DeleteConfigAndCloseModal()
     {
         this.DeleteConfig();
-        this.CloseModalWindow(createdSuccessfully: true);
+        this.CloseModalWindow(refreshParent: true);
     }
 
     /// <summary>

@@ -101,7 +101,7 @@ internal sealed class CreateDockerComposeFilePage : BuildMasterSimplePage, Privo
                         "  See our ", PrivobexDocsLink.DockerComposeFile("Docker Compose File Documentation"), " for more information."
                     )
                 ),
-                imageUrl: "create-docker-runconfig.svg"
+                imageName: "create-docker-runconfig.svg"
             ),
             new ActionButtonContainer(
                 new PostBackButtonLink(
@@ -143,7 +143,7 @@ internal sealed class CreateDockerComposeFilePage : BuildMasterSimplePage, Privo
                     ),
                     new P("You can add or delete instances later.")
                 ),
-                imageUrl: "set-remediation.svg"
+                imageName: "set-remediation.svg"
             ),
             new SlimFormField(
                 "Instances:",
@@ -186,7 +186,7 @@ internal sealed class CreateDockerComposeFilePage : BuildMasterSimplePage, Privo
                     new P("Last but not least, enter a name for the configuration. This name will be used in the Docker Compose operations later"),
                     new P("You can also configure instance security and other deployment options now, or you can do that later.")
                 ),
-                imageUrl: "name-application.svg"
+                imageName: "name-application.svg"
             )
         );
 

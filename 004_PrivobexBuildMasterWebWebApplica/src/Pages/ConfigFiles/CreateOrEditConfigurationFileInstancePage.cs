@@ -202,7 +202,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
                         );
 
                         // Active is sent as true and TransformType as empty, whatever was saved.
-                        this.CloseModalWindow(true, returnValue: new
+                        this.CloseModalWindow(true, result: new
                         {
                             InstanceName = txtInstanceName.Value,
                             Template = isTemplate,
@@ -227,7 +227,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
                             ddlEditorType.SelectedValue
                         );
 
-                        this.CloseModalWindow(true, returnValue: new
+                        this.CloseModalWindow(true, result: new
                         {
                             Environment_Id = AH.ParseInt(ddlEnvironment.SelectedValue),
                             Environment_Name = ddlEnvironment.SelectedValue,

@@ -54,6 +54,9 @@ internal sealed class DeployConfigurationFilePage : BuildMasterSimplePage, IPriv
     private string Path { get; set; }
     private string BuidUrl(int? serverId, string path) => HttpArgumentProvider.BuildUrl<DeployConfigurationFilePage>(Arg("ConfigurationFileId", this.ConfigurationFileId), Arg("InstanceName", this.InstanceName), Arg("VersionNumber", this.VersionNumber), Arg("ServerId", serverId), Arg("Path", path));
 
+    private ConfigurationFileVersions_Extended version;
+    private Servers server;
+
     protected override void IncludePageClientResources()
     {
         base.IncludePageClientResources();
@@ -82,9 +85,9 @@ internal sealed class DeployConfigurationFilePage : BuildMasterSimplePage, IPriv
 
             this.MainContent.Add(
                 new CuteInfoBox(
-                    title: "Let's Deploy an Application Configuration File",
-                    text: $"First, select the instance of {configFile.ConfigurationFile_Name ?? configFile.FilePath_Text}  that you'd like to deploy. If you'd like to deploy an older version of the configuration file, click \"Deploy Older Version\" in the bottom left corner of this window.",
-                    image: "config-file-deploy.svg"),
+                    headingText: "Let's Deploy an Application Configuration File",
+                    bodyText: $"First, select the instance of {configFile.ConfigurationFile_Name ?? configFile.FilePath_Text}  that you'd like to deploy. If you'd like to deploy an older version of the configuration file, click \"Deploy Older Version\" in the bottom left corner of this window.",
+                    imageName: "config-file-deploy.svg"),
                 ddlInstances,
                 new ActionButtonContainer(
                     new LeftAlignedButtonContainer(new ButtonLink(this.BuildUrl("__ahselect", null), "Deploy Older Version")
@@ -99,9 +102,9 @@ internal sealed class DeployConfigurationFilePage : BuildMasterSimplePage, IPriv
         else if (this.InstanceName == "__ahselect")
         {
             this.MainContent.Add(new CuteInfoBox(
-                                     title: "Select an Instance and Version to Deploy",
-                                     text: "Note that the list of versions below will only contain instances that were modified.",
-                                     image: "template.svg"
+                                     headingText: "Select an Instance and Version to Deploy",
+                                     bodyText: "Note that the list of versions below will only contain instances that were modified.",
+                                     imageName: "template.svg"
                                      )
                 );
 
@@ -147,14 +150,14 @@ internal sealed class DeployConfigurationFilePage : BuildMasterSimplePage, IPriv
             }
 
             var ddlDeployments = new PickList2(
-                recentDeployments.Take(10).Select(d => new PickListItem2(this.BuidUrl(d.Server_Id, d.DeployedTo_Path), d.Server_Name, $"{d.DeployedTo_Path} (last deployed {FormatUtcDateTime(d.DeployedOn_Date)})"))
+                recentDeployments.Take(10).Select(d => new PickListItem2(this.BuidUrl(d.Server_Id, d.DeployedTo_Path), d.Server_Name, $"{d.DeployedTo_Path} (last deployed {d.DeployedOn_Date.FormatUtcDateTime()})"))
             );
 
             this.MainContent.Add(
                 new CuteInfoBox(
-                    title: "Select a Deployment Target",
-                    text: "The list below contains the recent deployment servers/paths for this instance. If you'd like to deploy to a different server or path, click \"Select Other Target\" in the bottom left corner of this window. ",
-                    image: "add-server.svg"),
+                    headingText: "Select a Deployment Target",
+                    bodyText: "The list below contains the recent deployment servers/paths for this instance. If you'd like to deploy to a different server or path, click \"Select Other Target\" in the bottom left corner of this window. ",
+                    imageName: "add-server.svg"),
                 ddlDeployments,
                 new ActionButtonContainer(
                     new LeftAlignedButtonContainer(new ButtonLink(this.BuidUrl(null, "__ahselect"), "Select Other Target")
@@ -190,9 +193,9 @@ internal sealed class DeployConfigurationFilePage : BuildMasterSimplePage, IPriv
 
             this.MainContent.Add(
                 new CuteInfoBox(
-                    title: "Enter a Deployment Target",
-                    text: "Select the server, directory, and file name that will be deployed. ",
-                    image: "add-server.svg"),
+                    headingText: "Enter a Deployment Target",
+                    bodyText: "Select the server, directory, and file name that will be deployed. ",
+                    imageName: "add-server.svg"),
                 new SlimFormField("Deploy to Server:", ddlServer),
                 new SlimFormField("Deploy to Directory:", txtDirectory),
                 new SlimFormField("Filename create:", txtFile),
@@ -204,14 +207,14 @@ internal sealed class DeployConfigurationFilePage : BuildMasterSimplePage, IPriv
         }
         else
         {
-            var version = ConfigurationFiles_GetConfigurationFileVersion(this.ConfigurationFileId, this.InstanceName, this.VersionNumber).First();
-            var server = Servers_GetServer(this.ServerId).Servers.First();
+            version = ConfigurationFiles_GetConfigurationFileVersion(this.ConfigurationFileId, this.InstanceName, this.VersionNumber).First();
+            server = Servers_GetServer(this.ServerId).Servers.First();
 
             this.MainContent.Add(
                     new CuteInfoBox(
-                        title: "Ready to Deploy Configuration File",
-                        text: "Select the server, directory, and file name that will be deployed. ",
-                        image: "run-config.svg"),
+                        headingText: "Ready to Deploy Configuration File",
+                        bodyText: "Select the server, directory, and file name that will be deployed. ",
+                        imageName: "run-config.svg"),
                     new SlimFormField("Configuration file:", configFile.ConfigurationFile_Name.CoalesceString(configFile.FilePath_Text)),
                     new SlimFormField("Version to deploy:", $"{this.InstanceName} (Modified {FormatFriendlyUserActionTime(version.CreatedBy_User_Name, version.CreatedOn_Date)})"),
                     new SlimFormField("Deploy to server:", server.Server_Name),
@@ -260,7 +263,7 @@ internal sealed class DeployConfigurationFilePage : BuildMasterSimplePage, IPriv
                                     """),
                             new SlimFormField(
                                     "Existing file:",
-                                    new InfoBlock($"Last modified {FormatUtcDateTime(file.LastWriteTimeUtc)}") { Solid = false, BlockType = InfoBlockType.Warning },
+                                    new InfoBlock($"Last modified {(file as SlimFileInfo)?.LastWriteTimeUtc.FormatUtcDateTime()}") { Solid = false, BlockType = InfoBlockType.Warning },
                                     " ",
                                     new A(DeployDiffsPage.BuildUrl(this.ConfigurationFileId, this.InstanceName, version.Version_Number, true)).ToPopUpLink("[preview changes to file]")
                                 )
@@ -280,7 +283,7 @@ internal sealed class DeployConfigurationFilePage : BuildMasterSimplePage, IPriv
             }
 
             this.MainContent.Add(new ActionButtonContainer(
-                                        new PostBackButtonLink("Deploy Configuration File", this.Deploy),
+                                        new PostBackButtonLink("Deploy Configuration File", Deploy),
                                         new CloseModalButtonLink())
             );
         }
@@ -328,7 +331,7 @@ internal sealed class DeployConfigurationFilePage : BuildMasterSimplePage, IPriv
                 null);
 
             this.CloseModalWindow(
-                ExecutionInProgressPage.BuildUrl(newId.Value, ConfigurationFileOverviewPage.BuildUrl(configFile.Application_Id))
+                ExecutionInProgressPage.BuildUrl(newId.Value, ConfigurationFileOverviewPage.BuildUrl(configFile.Application_Id.Value))
             );
         }
 

@@ -3,6 +3,7 @@ using static Privobex.BuildMaster.Data.DB.Outputs;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Users;
 using Privobex.BuildMaster.Web.Security;
+using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Resources;
 using Privobex.Data;
 using Privobex.Security;

@@ -2,6 +2,7 @@ using System.Text;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Security;
+using Privobex.Data;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using static Privobex.BuildMaster.Web.WebApplication.Resources.WebResources;
 using Privobex.Security;

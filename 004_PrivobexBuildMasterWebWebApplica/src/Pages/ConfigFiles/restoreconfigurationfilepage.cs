@@ -1,6 +1,7 @@
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Security;
+using Privobex.Data;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

@@ -33,8 +33,8 @@ internal sealed class CreateOrEditImageBasedServicePage : BuildMasterSimplePage
 
     protected override void CreateChildControls()
     {
-        var ibs = default(Docker.ImageBasedService);
-        if (!Docker.ImageBasedService.TryGetImageBasedService(this.Name, out ibs))
+        var ibs = default(BuildMaster.Docker.ImageBasedService);
+        if (!BuildMaster.Docker.ImageBasedService.TryGetImageBasedService(this.Name, out ibs))
         {
             // this will be a new service, so let's update the Title.
             this.Title = "Add Custom Image-based Service";
@@ -126,11 +126,11 @@ internal sealed class CreateOrEditImageBasedServicePage : BuildMasterSimplePage
         string[] capabilitySelectedOptions() =>
             (ibs?.capabilities ?? string.Empty).Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase)
-                .Select(Docker.ImageBasedService.GetCapabilityDisplay)
+                .Select(BuildMaster.Docker.ImageBasedService.GetCapabilityDisplay)
                 .ToArray();
 
         // Display tags go back to stored values joined by commas; no selection becomes null rather
         // than an empty string.
-        string captilitySelectedValue() => AH.NullIf(string.Join(',', ttbCaps.SelectedTags?.Select(Docker.ImageBasedService.GetCapabilityValue) ?? Array.Empty<string>()).Trim(), string.Empty);
+        string captilitySelectedValue() => AH.NullIf(string.Join(',', ttbCaps.SelectedTags?.Select(BuildMaster.Docker.ImageBasedService.GetCapabilityValue) ?? Array.Empty<string>()).Trim(), string.Empty);
     }
 }

@@ -30,7 +30,7 @@ internal sealed class DeleteImageBasedServicePage : BuildMasterSimplePage
     {
         // Unknown names and built-ins without a stored Id render an empty page, because there is
         // nothing to delete.
-        if (!Docker.ImageBasedService.TryGetImageBasedService(this.Name, out var ibs) || ibs.Id == null)
+        if (!BuildMaster.Docker.ImageBasedService.TryGetImageBasedService(this.Name, out var ibs) || ibs.Id == null)
             return;
 
         this.MainContent.Add(

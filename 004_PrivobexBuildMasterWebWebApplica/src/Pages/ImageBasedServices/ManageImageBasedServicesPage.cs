@@ -179,7 +179,7 @@ internal sealed class ManageImageBasedServicesPage : BuildMasterSimplePage
                 new TitledContainer(
                     new TitledContainerHeading(
                         "Registered Image-based Services",
-                        new A(CreateOrEditImageBasedServicePage.BuildUrl(), "add custom service").ToModalLink(@new: true)
+                        new A(CreateOrEditImageBasedServicePage.BuildUrl(), "add custom service").ToModalLink(refreshOnClose: true)
                     ),
                     imageBasedServicesTable
                 )

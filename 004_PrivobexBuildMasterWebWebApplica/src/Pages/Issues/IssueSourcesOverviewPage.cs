@@ -70,7 +70,7 @@ internal sealed class IssueSourcesOverviewPage : BuildMasterSimplePage, IPrivile
             .Select(
                 s => new StyledTableRow(
                     s.Source != null && canManage ? new ModalHyperLink(EditIssueSourcePage.BuildUrl(issueSourceId: s.Data.IssueSource_Id), s.Data.IssueSource_Name) : s.Data.IssueSource_Name,
-                    s.Source?.GetDescription() ?? new InfoBlock(s.Exception?.Message ?? "Unknown type") { Solid = false, BlockType = InfoBlockType.Error },
+                    (object)s.Source?.GetDescription() ?? new InfoBlock(s.Exception?.Message ?? "Unknown type") { Solid = false, BlockType = InfoBlockType.Error },
                     GetScope(s.Data),
                     new InlineButtonContainer(
                         new SmallDeleteActionButton(

@@ -201,6 +201,30 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
 
             return tblRaftItems;
         }
+
+        /// <summary>
+        /// The items of the types at the scope (an application's own, or the global ones) under the path, in the raft
+        /// (in every raft when the id is not valid).
+        /// </summary>
+        public static IEnumerable<RaftItemLoadResults> LoadRaftItems(ApplicationId scope, RaftId raftId, string path, params RaftItemType[] types)
+        {
+            var basePath = string.IsNullOrEmpty(path) ? "" : path.Trim('/') + '/';
+            return RaftItems.GetItems(scope, types)
+                .Where(i => !raftId.Valid || i.RaftItemId.RaftId == raftId)
+                .Where(i => i.ItemName.StartsWith(basePath, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The items at the scope whose names match the pattern (* for any part of a name), whatever their type, but
+        /// those of <paramref name="listedType"/>, which a list takes by type already.
+        /// </summary>
+        public static IEnumerable<RaftItemLoadResults> LoadRaftItemsByPath(ApplicationId scope, RaftId raftId, string pattern, RaftItemType listedType)
+        {
+            var regex = new System.Text.RegularExpressions.Regex("^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace("\\*", ".*") + "$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            return RaftItems.GetItems(scope)
+                .Where(i => !raftId.Valid || i.RaftItemId.RaftId == raftId)
+                .Where(i => i.RaftItemId.ItemType != listedType && regex.IsMatch(i.ItemName));
+        }
     }
 
     [ModalPage]

@@ -85,7 +85,7 @@ internal sealed class CommitScriptPage : EditScriptPageBase
         this.IncludeClientResource(new StylesheetResource("~/pages/scripts/commitscriptpage.cs.css"));
         this.IncludeClientResource(new JavascriptResource("~/pages/scripts/commitscriptpage.cs.js"));
 
-        if (BuildMasterSimplePage.IsDarkModeEnabled)
+        if (this.IsDarkModeEnabled)
         {
             this.IncludeClientResource(new StylesheetResource("~/pages/scripts/commitscriptpage.cs.darkmode.css"));
         }

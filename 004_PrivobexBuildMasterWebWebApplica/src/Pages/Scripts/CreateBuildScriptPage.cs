@@ -14,7 +14,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts;
 
 internal sealed class CreateBuildScriptPage
 {
-    internal static string BuildUrl(BM applicationId) => AddScriptPage.BuildUrl(null, applicationId: applicationId);
+    internal static string BuildUrl(BM applicationId) => AddScriptPage.BuildUrl(null, default, applicationId: applicationId);
 }
 
 [ModalPage]

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
-using Privobex.BuildMaster.ApplicationManagement;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.WebApplication.Pages.OtterScriptEditor;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates;
@@ -148,12 +147,12 @@ internal sealed class EditScriptTemplatePage : BuildMasterSimplePage, ISecuredBy
 
             this.Title = (this.RaftItemId == null ? "Create" : "Edit") + " \"" + editorDisplayName + "\" Script Template";
             var scriptNameControl = this.RaftItemId != null
-                ? (SimplePageControl)
-                [
+                ? new SimplePageControl
+                (
                     this.RaftItemId.ItemName + " [",
                     new A(RenameScriptPage.BuildUrl(this.RaftItemId), "rename"),
                     "]"
-                ]
+                )
                 : txtName;
 
             this.MainContent.Add(
@@ -228,7 +227,7 @@ internal sealed class EditScriptTemplatePage : BuildMasterSimplePage, ISecuredBy
     private bool TryGetGitConnection([NotNullWhen(true)] out WebApplication.Git.GitConnection? conn)
     {
         // Only the first connection with a cached default branch is used.
-        conn = Git.GitConnection.GetConnections(this.ApplicationId).Where(c => c.AhCache?.DefaultBranch != null).FirstOrDefault();
+        conn = WebApplication.Git.GitConnection.GetConnections(this.ApplicationId).Where(c => c.AhCache?.DefaultBranch != null).FirstOrDefault();
         return conn != null;
     }
 

@@ -191,9 +191,9 @@ internal sealed class ListScriptsPage : BuildMasterSimplePage, IApplicationHandl
             // file. The filter keeps every item that is not a text file. Text files are kept only
             // when their name ends with the selected Type. With no Type selected, EndsWith
             // receives null.
-            return RaftItemsUtil.LoadRaftItems(this.RaftId, this.Path, RaftItemType.OtterScript, RaftItemType.OtterScriptModule, RaftItemType.OtterScriptDeployment, RaftItemType.OtterScriptTemplate, RaftItemType.BinaryFile, RaftItemType.OtterScriptOrchestration)
+            return RaftItemsUtil.LoadRaftItems(this.Global ? ApplicationId.Global : this.ApplicationId, this.RaftId, this.Path, RaftItemType.OtterScript, RaftItemType.OtterScriptModule, RaftItemType.OtterScriptDeployment, RaftItemType.OtterScriptTemplate, RaftItemType.BinaryFile, RaftItemType.OtterScriptOrchestration)
                 // Unknown types of raft items (e.g. Docker templates, docker-compose files, etc.) must be identified manually
-                .Concat(RaftItemsUtil.LoadRaftItemsByPath(this.RaftId, "*/Dockerfile", RaftItemType.BinaryFile))
+                .Concat(RaftItemsUtil.LoadRaftItemsByPath(this.Global ? ApplicationId.Global : this.ApplicationId, this.RaftId, "*/Dockerfile", RaftItemType.BinaryFile))
                 .Where(i => i.RaftItemId.ItemType != RaftItemType.TextFile || i.Name.EndsWith(this.Type!));
         }
         AhTableRow scriptRow(RaftItemLoadResults script, string basePath, AhTable tblRaftItems)

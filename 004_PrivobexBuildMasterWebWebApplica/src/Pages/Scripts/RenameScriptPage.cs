@@ -42,7 +42,7 @@ internal sealed class RenameScriptPage : BuildMasterSimplePage, ISecuredByApplic
 
     protected override FauxMasterPage FauxMasterPage => FauxMasterPages.PopupWindowPage;
     public int? ApplicationId => ScriptId.ApplicationId;
-    ApplicationId ISecuredByApplication.ApplicationId => this.ApplicationId;
+    ApplicationId ISecuredByApplication.ApplicationId => this.ScriptId.ApplicationId;
 
     protected override async Task CreateChildControlsAsync()
     {
@@ -88,7 +88,7 @@ internal sealed class RenameScriptPage : BuildMasterSimplePage, ISecuredByApplic
 
                 // A name already taken by the same item type in the same scope is rejected, so the
                 // write below never overwrites another item.
-                var existingRaftItemInfo = RaftItems.GetItem(ScriptId.ItemType, this.ApplicationId, val);
+                var existingRaftItemInfo = RaftItems.GetItem(ScriptId.ItemType, ScriptId.ApplicationId, val);
                 if (existingRaftItemInfo?.Exists == true)
                     return new ValidationResults(false, $"A {ScriptId.ItemType} with that name already exists.");
 

@@ -45,7 +45,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts
             this.MainContent.Add(
                 new PickList(
                     new PickListItem(
-                        CreateScriptPage.BuildUrl(RaftItemType.DeploymentPlan, this.ApplicationId),
+                        CreateScriptPage.BuildUrl(RaftItemType.DeploymentPlan, null, default, (ApplicationId)this.ApplicationId),
                         "OtterScript",
                         "Build and deployment scripts written in OtterScript describe the steps, operations, or tasks used to build or deploy your applications."
                     )
@@ -53,7 +53,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts
                         Visible = canUseBuilding
                     },
                     new PickListItem(
-                        CreateScriptPage.BuildUrl(RaftItemType.Module, this.ApplicationId),
+                        CreateScriptPage.BuildUrl(RaftItemType.Module, null, default, (ApplicationId)this.ApplicationId),
                         "OtterScript Module",
                         "Modules are reusable, parameterized OtterScript functions that can be called from any other OtterScript plan or module."
                     )
@@ -61,7 +61,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts
                         Visible = canUseBuilding
                     },
                     new PickListItem(
-                        CreateScriptPage.BuildUrl(RaftItemType.Script, this.ApplicationId, ".ps1"),
+                        CreateScriptPage.BuildUrl(RaftItemType.Script, null, default, (ApplicationId)this.ApplicationId, ".ps1"),
                         "PowerShell Script Asset",
                         "PowerShell script assets are PowerShell scripts (similar to PowerShell Modules) that can be executed via the PsCall operation in OtterScript."
                     )
@@ -69,7 +69,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts
                         Visible = canUseStandard
                     },
                     new PickListItem(
-                        CreateScriptPage.BuildUrl(RaftItemType.Script, this.ApplicationId, ".sh"),
+                        CreateScriptPage.BuildUrl(RaftItemType.Script, null, default, (ApplicationId)this.ApplicationId, ".sh"),
                         "Shell Script Asset",
                         "Shell script assets are Bash/sh scripts that can be executed via the ShCall operation in OtterScript."
                     )

@@ -59,7 +59,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
             var app = ApplicationCache.GetApplication(changeScript.Application_Id);
 
             var detailsTable = new StyledTable(
-                new StyledTableRow("Release", new A(ReleaseOverviewPage.BuildUrl(changeScript.Application_Id, changeScript.Release_Id), changeScript.Release_Name)),
+                new StyledTableRow("Release", new A(ReleaseOverviewPage.BuildUrl(changeScript.Application_Id, changeScript.Release_Id.GetValueOrDefault()), changeScript.Release_Name)),
                 new StyledTableRow("Group", changeScript.Group_Name ),
                 new StyledTableRow("Status", (bool)changeScript.Active_Indicator ? "Active" : "Inactive"),
                 new StyledTableRow("Modified", WUtil.FormatFriendlyUserActionTime(changeScript.ModifiedBy_User_Name, changeScript.ModifiedOn_Date))
@@ -103,7 +103,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
 
             this.MainContent.Add(
                 new ApplicationNavigationBanner(this.ApplicationId, changeScript.Script_Name.Length > 50 ? changeScript.Script_Name.Substring(0, 50) + "..." : changeScript.Script_Name)
-                    .Add("Database Change Scripts", ChangeScriptsOverviewPage.BuildUrl(this.ApplicationId.Id)),
+                    { { "Database Change Scripts", ChangeScriptsOverviewPage.BuildUrl(this.ApplicationId.Id) } },
                 new ContentContainer(
                     detailsContainer,
                     scriptContainer,

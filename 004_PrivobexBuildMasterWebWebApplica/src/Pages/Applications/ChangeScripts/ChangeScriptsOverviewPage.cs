@@ -237,7 +237,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
                             new Span(cfg.Script_Name) { Visible = !allowView }
                         ),
                         new StyledTableCell(cfg.Group_Name),
-                        new StyledTableCell(new A(ReleaseOverviewPage.BuildUrl((ApplicationId)appId, cfg.Release_Id), cfg.Release_Name)) { Attributes = { { "data-sort-value", cfg.Numeric_Release_Number.ToString()} } },
+                        new StyledTableCell(new A(ReleaseOverviewPage.BuildUrl((ApplicationId)appId, cfg.Release_Id.GetValueOrDefault()), cfg.Release_Name)) { Attributes = { { "data-sort-value", cfg.Numeric_Release_Number.ToString()} } },
                         new StyledTableCell(WUtil.FormatFriendlyUserActionTime(cfg.ModifiedBy_User_Name, cfg.ModifiedOn_Date)) { Attributes = { { "data-sort-value", cfg.ModifiedOn_Date.ToString("s")} } },
                         new ActionButtonContainer(
                             new ModalHyperLink(

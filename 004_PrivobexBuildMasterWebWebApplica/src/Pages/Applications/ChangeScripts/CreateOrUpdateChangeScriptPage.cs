@@ -119,7 +119,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
                 Width = 670,
                 Height = 300,
                 Mode = "sqlserver",
-                DarkMode = Users.UserConfig.DarkMode
+                DarkMode = BuildMaster.Users.UserConfig.DarkMode
             };
 
             // Group is not prefilled here, so an edit saves whatever is typed in the group box.

@@ -119,7 +119,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
                 new SlimFormField("Group:", script.Group_Name),
                 new TitledContainer(
                     "Script Text",
-                    new SimpleHtml.Div(new SimpleCodeEditor() { Text = script.Script_Text, ReadOnly = true, Mode = "sqlserver", Width = CssUnit.Percentage(100), Height = 200, DarkMode = Users.UserConfig.DarkMode })
+                    new SimpleHtml.Div(new SimpleCodeEditor() { Text = script.Script_Text, ReadOnly = true, Mode = "sqlserver", Width = CssUnit.Percentage(100), Height = 200, DarkMode = BuildMaster.Users.UserConfig.DarkMode })
                     {
                         // Script text is shown only to users who may download the package; others
                         // see a notice instead.

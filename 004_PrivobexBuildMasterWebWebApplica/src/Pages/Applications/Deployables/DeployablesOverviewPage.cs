@@ -31,7 +31,7 @@ internal sealed class DeployablesOverviewPage : BuildMasterSimplePage, IApplicat
     protected override void CreateChildControls()
     {
         var application = DB.Applications_GetApplication(this.ApplicationId);
-        var appResult = application.Applications_Extended.FirstOrDefault();
+        var appResult = application;
         // The lookup returns no extended row for an unknown application ID, so the page cannot
         // build its title and fails instead.
         if (appResult == null)
@@ -50,7 +50,7 @@ internal sealed class DeployablesOverviewPage : BuildMasterSimplePage, IApplicat
         // application.
         var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ManageApplication, applicationId: this.ApplicationId);
 
-        foreach (var dep in application.Deployables_Extended.OrderBy(d => d.Deployable_Name))
+        foreach (var dep in DB.Applications_GetDeployables(this.ApplicationId).OrderBy(d => d.Deployable_Name))
         {
             grid.Rows.Add(
                 new StyledTableRow(

@@ -144,11 +144,11 @@ internal sealed class EditDeployablePage : BuildMasterSimplePage, ISecuredByAppl
                 var existing = variables.FirstOrDefault(v => v.Variable_Name.Equals(parts[0], StringComparison.OrdinalIgnoreCase));
 
                 DB.Variables_CreateOrUpdateVariable(
-                    VariableName: parts[0],
-                    ValueType: "S",
-                    VariableValue: PrivobexLib.UTF8Encoding.GetBytes(parts[1]),
-                    DeployableId: this.DeployableId,
-                    Original_Variable_Id: existing?.Variable_Id
+                    Variable_Name: parts[0],
+                    ValueType_Code: "S",
+                    Variable_Value: PrivobexLib.UTF8Encoding.GetBytes(parts[1]),
+                    Deployable_Id: this.DeployableId,
+                    Variable_Id: existing?.Variable_Id
                 );
             }
 

@@ -104,7 +104,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
         {
             // Only container services tagged for maven are offered, sorted by name, after the
             // "None" option whose empty value means no container.
-            foreach (var ibs in Docker.ImageBasedService.GetImageBasedServices(["maven"]).OrderBy(s => s.Name))
+            foreach (var ibs in BuildMaster.Docker.ImageBasedService.GetImageBasedServices(["maven"]).OrderBy(s => s.Name))
             {
                 this.ddlIbs.Items.Add(new Option(ibs.Name, ibs.Name));
             }

@@ -106,6 +106,10 @@ internal abstract class ScriptTemplateEditor
         return writer.ToString();
     }
 
+    /// <summary>The script beside the editor's source file (Foo.cs.js), loaded after jQuery.</summary>
+    protected ClientResource GetSideBySideJavaScriptResource([System.Runtime.CompilerServices.CallerFilePath] string? sourceFile = null)
+        => new JavascriptResource(this.GetType().Assembly, SimplePageControl.SideBySidePath(sourceFile, ".js"), PrivobexLibCR.jquery);
+
     public Task InitializeAsync(BuildMasterSimplePage page, GitConnection conn) => this.InitializeAsync(page, conn, null);
     public Task InitializeAsync(BuildMasterSimplePage page, ApplicationId applicationId) => this.InitializeAsync(page, null, applicationId);
     /// <summary>
@@ -213,7 +217,7 @@ internal abstract class ScriptTemplateEditor
             return true;
         }
 
-        var branch = repo.GetBranches().FirstOrDefault();
+        var branch = repo.GetBranches(null).FirstOrDefault();
         if (branch == null)
             yield break;
 

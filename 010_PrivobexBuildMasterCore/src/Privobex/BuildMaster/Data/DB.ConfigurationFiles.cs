@@ -28,6 +28,8 @@ partial class DB
     public static Task ConfigurationFiles_UpdateConfigurationFileInstanceAsync(int? configurationFileId, string instanceName, int? environmentId, YNIndicator? active, string templateInstanceName, string templateFormat, string configType)
         => Context.Default.ConfigurationFiles_UpdateConfigurationFileInstanceAsync(configurationFileId, instanceName, environmentId, active, templateInstanceName, templateFormat, configType);
     public static void ConfigurationFiles_CreateConfigurationFileVersions(int? configurationFileId, string versionsXml, string releaseNumbers = null) => Context.Default.ConfigurationFiles_CreateConfigurationFileVersions(configurationFileId, versionsXml, releaseNumbers);
+    public static Task ConfigurationFiles_RecordDeploymentAsync(int? configurationFileId, string instanceName, int? versionNumber, int? executionId, int? serverId, int? environmentId, string deployedToPath)
+        => Context.Default.ConfigurationFiles_RecordDeploymentAsync(configurationFileId, instanceName, versionNumber, executionId, serverId, environmentId, deployedToPath);
     public static void ConfigurationFiles_PurgeConfigurationFile(int? configurationFileId) => Context.Default.ConfigurationFiles_PurgeConfigurationFile(configurationFileId);
     public static void ConfigurationFiles_PurgeConfigurationFileInstance(int? configurationFileId, string instanceName, YNIndicator? purgeVersions) => Context.Default.ConfigurationFiles_PurgeConfigurationFileInstance(configurationFileId, instanceName, purgeVersions);
 
@@ -113,6 +115,9 @@ partial class DB
         /// </summary>
         public void ConfigurationFiles_CreateConfigurationFileVersions(int? configurationFileId, string versionsXml, string releaseNumbers = null)
             => this.Call("ConfigurationFiles_CreateConfigurationFileVersions", configurationFileId, versionsXml, releaseNumbers);
+        /// <summary>Adds a deployment of the version to the file's deployment history, dated now.</summary>
+        public Task ConfigurationFiles_RecordDeploymentAsync(int? configurationFileId, string instanceName, int? versionNumber, int? executionId, int? serverId, int? environmentId, string deployedToPath)
+            => this.CallAsync("ConfigurationFiles_RecordDeployment", configurationFileId, instanceName, versionNumber, executionId, serverId, environmentId, deployedToPath);
         public void ConfigurationFiles_PurgeConfigurationFile(int? configurationFileId) => this.Call("ConfigurationFiles_PurgeConfigurationFile", configurationFileId);
         /// <summary>purgeVersions Yes removes the instance with its versions; otherwise it is deactivated.</summary>
         public void ConfigurationFiles_PurgeConfigurationFileInstance(int? configurationFileId, string instanceName, YNIndicator? purgeVersions)

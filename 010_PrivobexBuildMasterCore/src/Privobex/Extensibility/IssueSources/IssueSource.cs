@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using Privobex.Documentation;
+using Privobex.Serialization;
 
 namespace Privobex.Extensibility.IssueSources
 {
@@ -10,5 +12,10 @@ namespace Privobex.Extensibility.IssueSources
     public abstract class IssueSource
     {
         public virtual IReadOnlyCollection<Type> CompatibleResources => [];
+        /// <summary>The qualified name of the secure resource it reads through; null for none.</summary>
+        [Persistent]
+        public string ResourceName { get; set; }
+
+        public abstract RichDescription GetDescription();
     }
 }

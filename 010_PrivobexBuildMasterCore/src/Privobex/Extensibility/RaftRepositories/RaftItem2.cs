@@ -27,6 +27,8 @@ namespace Privobex.Extensibility.RaftRepositories
         /// <summary>
         /// The content as UTF-8 text (a byte order mark is honoured).
         /// </summary>
+        public TextReader OpenTextReader() => new StreamReader(this.OpenRead(), Encoding.UTF8);
+
         public string ReadAllText()
         {
             using var reader = new StreamReader(this.OpenRead(), Encoding.UTF8);

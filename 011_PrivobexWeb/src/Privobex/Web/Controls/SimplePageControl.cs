@@ -97,7 +97,7 @@ namespace Privobex.Web.Controls
         protected ClientResource GetSideBySideJavaScriptResource([CallerFilePath] string sourceFile = null) => new JavascriptResource(this.GetType().Assembly, SideBySidePath(sourceFile, ".js"), PrivobexLibCR.jquery);
 
         /// <summary>The resource path of a file beside a source file: the path below its project's src folder, with the suffix.</summary>
-        internal static string SideBySidePath(string sourceFile, string suffix)
+        public static string SideBySidePath(string sourceFile, string suffix)
         {
             var path = (sourceFile ?? string.Empty).Replace('\\', '/');
             int src = path.LastIndexOf("/src/", StringComparison.Ordinal);
@@ -399,6 +399,20 @@ namespace Privobex.Web.Controls
         public static TElement ToPopUpLink<TElement>(this TElement element) where TElement : Element
         {
             element.Attributes["onclick"] = "window.open(this.href, '_blank', 'width=900,height=700,scrollbars=yes,resizable=yes'); return false;";
+            return element;
+        }
+        /// <summary>The link, showing <paramref name="text"/>, opens in a new browser window.</summary>
+        public static TElement ToPopUpLink<TElement>(this TElement element, string text) where TElement : Element
+        {
+            element.InnerText = text;
+            return element.ToPopUpLink();
+        }
+        /// <summary>The link opens in a new browser window; with <paramref name="closeModal"/>, the modal window it is in closes as it opens.</summary>
+        public static TElement ToPopUpLink<TElement>(this TElement element, bool closeModal) where TElement : Element
+        {
+            element.ToPopUpLink();
+            if (closeModal)
+                element.Attributes["onclick"] = element.Attributes["onclick"].Replace(" return false;", " AhModal.Close(); return false;");
             return element;
         }
 

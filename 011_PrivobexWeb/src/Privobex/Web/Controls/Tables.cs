@@ -102,6 +102,8 @@ namespace Privobex.Web.Controls
     public sealed class AhTableBody
     {
         public List<AhTableRow> Rows { get; } = [];
+        /// <summary>The attributes of the table's tbody element.</summary>
+        public AttributeCollection Attributes { get; } = new();
     }
 
     /// <summary>The ordering and page asked for in the query string (<c>orderBy</c>, <c>desc</c>, <c>skip</c>, <c>take</c>).</summary>
@@ -202,7 +204,8 @@ namespace Privobex.Web.Controls
                     this.Header.Cells.RemoveAt(0);
                 writer.Write("</thead>");
             }
-            writer.Write("<tbody>");
+            writer.WriteStartTag("tbody");
+            writer.WriteAttributes(this.Body.Attributes);
             foreach (var row in this.Body.Rows)
             {
                 if (this.AllowSelecting)
@@ -217,7 +220,7 @@ namespace Privobex.Web.Controls
                 writer.WriteEncodedText(this.EmptyRowMessage);
                 writer.Write("</td></tr>");
             }
-            writer.Write("</tbody>");
+            writer.WriteEndTag();
         }
     }
 

@@ -84,6 +84,7 @@ namespace Privobex.Web.PageFree
             foreach (var resource in resources ?? [])
                 this.IncludeClientResource(resource);
         }
+        public void IncludeClientResources(IEnumerable<ClientResource> resources) => this.IncludeClientResources(resources?.ToArray());
 
         /// <summary>Adds the page assembly's resource at the path as a resource of that kind (a stylesheet or script).</summary>
         public void IncludeClientResource<TResource>(string path) where TResource : ClientResource =>

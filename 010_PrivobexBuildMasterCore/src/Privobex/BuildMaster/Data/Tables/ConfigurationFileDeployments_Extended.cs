@@ -22,5 +22,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public string DeployedTo_Path { get; set; }
         public DateTime DeployedOn_Date { get; set; }
         public string DeployedBy_User_Name { get; set; }
+        public int? Application_Id { get; set; }
     }
 }

@@ -25,5 +25,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public string LatestVersion_VersionNotes_Text { get; set; }
         public DateTime? LatestVersion_CreatedOn_Date { get; set; }
         public string LatestVersion_CreatedByUser_Name { get; set; }
+        public int? Display_Sequence { get; set; }
     }
 }

@@ -16,5 +16,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public int? Application_Id { get; set; }
         public int? ApplicationGroup_Id { get; set; }
         public int? Environment_Id { get; set; }
+        public string FilePath_Text { get; set; }
     }
 }
