@@ -38,7 +38,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
             // The application comes from the explicit context first, then from the loaded item,
             // then falls back to global.
             var id = appContext ?? loadResults?.ApplicationId ?? ApplicationId.Global;
-            var raftItemId = loadResults?.RaftItemId ?? RaftItemId.TryParse(RaftItemType.Plan, id, planName);
+            var raftItemId = loadResults?.RaftItemId ?? RaftItemId.TryParse(RaftItemType.OtterScript, id, planName);
             // The name is shown relative to the chosen application, with the raw plan name used
             // when it does not parse.
             var name = raftItemId?.ToAppRelativeId(id) ?? planName;

@@ -24,7 +24,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Plans
         /// The argument binding restricts the id to plan items, so other raft types cannot be
         /// passed in.
         /// </summary>
-        [RaftItemIdQueryStringArgument(ItemType = RaftItemType.Plan)]
+        [RaftItemIdQueryStringArgument(ItemType = RaftItemType.OtterScript)]
         public Privobex.BuildMaster.Rafts.RaftItemId PlanId { get; set; }
 
         /// <summary>

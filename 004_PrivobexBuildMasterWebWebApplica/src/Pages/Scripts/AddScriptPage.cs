@@ -144,7 +144,7 @@ internal sealed class AddScriptPage : BuildMasterSimplePage, ISecuredByApplicati
 
         IEnumerable<EditorItem> GetBasicEditors()
         {
-            yield return new EditorItem(CreateScriptPage.BuildUrl(RaftItemType.DeploymentPlan, folder, raftId, (ApplicationId)applicationId, null), "OtterScript", null, null, "otterscript");
+            yield return new EditorItem(CreateScriptPage.BuildUrl(RaftItemType.OtterScript, folder, raftId, (ApplicationId)applicationId, null), "OtterScript", null, null, "otterscript");
 
             // OtterScript is listed separately above as a deployment plan, so the .otter language
             // is skipped here to avoid a duplicate entry.

@@ -52,7 +52,7 @@ internal sealed class CreateScriptPage : BuildMasterSimplePage, ISecuredByApplic
     protected override void CreateChildControls()
     {
         string selectedScryptType = null;
-        if (this.ItemType == Privobex.Extensibility.RaftRepositories.RaftItemType.DeploymentScript)
+        if (this.ItemType == Privobex.Extensibility.RaftRepositories.RaftItemType.OtterScript)
         {
             this.Title = "Create a Blank OtterScript";
             selectedScryptType = this.ItemType.ToString();
@@ -62,12 +62,12 @@ internal sealed class CreateScriptPage : BuildMasterSimplePage, ISecuredByApplic
             this.Title = "Create a Blank OtterScript Module";
             selectedScryptType = this.ItemType.ToString();
         }
-        else if (this.ItemType == Privobex.Extensibility.RaftRepositories.RaftItemType.TextFile)
+        else if (this.ItemType == Privobex.Extensibility.RaftRepositories.RaftItemType.TextTemplate)
         {
             this.Title = "Create a Blank Text Template";
             selectedScryptType = this.ItemType.ToString();
         }
-        else if (this.ItemType == Privobex.Extensibility.RaftRepositories.RaftItemType.PersistedConfigurer)
+        else if (this.ItemType == Privobex.Extensibility.RaftRepositories.RaftItemType.Dockerfile)
         {
             this.Title = "Create a Blank " + this.ScriptExtension;
             selectedScryptType = this.ScriptExtension;
@@ -90,9 +90,9 @@ internal sealed class CreateScriptPage : BuildMasterSimplePage, ISecuredByApplic
         var ddlType = new Privobex.Web.Controls.SimpleHtml.Select(
             new Privobex.Web.Controls.SimpleHtml.Option(),
             scriptLanguages.Where(l => l.FileExtension != ".otter").Select(l => new Privobex.Web.Controls.SimpleHtml.Option(l.LanguageName, l.FileExtension)),
-            new Privobex.Web.Controls.SimpleHtml.Option("Text Template", "TextFile"),
+            new Privobex.Web.Controls.SimpleHtml.Option("Text Template", "TextTemplate"),
             new Privobex.Web.Controls.SimpleHtml.Option("Dockerfile", "Dockerfile"),
-            new Privobex.Web.Controls.SimpleHtml.Option("OtterScript", "DeploymentScript"),
+            new Privobex.Web.Controls.SimpleHtml.Option("OtterScript", "OtterScript"),
             new Privobex.Web.Controls.SimpleHtml.Option("OtterScript Module", Privobex.Extensibility.RaftRepositories.RaftItemType.Module.ToString())
         )
         {
@@ -109,7 +109,7 @@ internal sealed class CreateScriptPage : BuildMasterSimplePage, ISecuredByApplic
                 if (string.IsNullOrEmpty(ddlType.SelectedValue))
                     return new Privobex.Web.ValidationResults(false, "Type is required");
 
-                var existingItem = global::Privobex.BuildMaster.Rafts.RaftItems.GetItem(new RaftItemId(RaftId.DefaultRaftId, this.ApplicationId, ddlType.SelectedValue == "Dockerfile" ? Privobex.Extensibility.RaftRepositories.RaftItemType.PersistedConfigurer : Enum.TryParse<Privobex.Extensibility.RaftRepositories.RaftItemType>(ddlType.SelectedValue, out var value) ? value : Privobex.Extensibility.RaftRepositories.RaftItemType.Script, val));
+                var existingItem = global::Privobex.BuildMaster.Rafts.RaftItems.GetItem(new RaftItemId(RaftId.DefaultRaftId, this.ApplicationId, ddlType.SelectedValue == "Dockerfile" ? Privobex.Extensibility.RaftRepositories.RaftItemType.Dockerfile : Enum.TryParse<Privobex.Extensibility.RaftRepositories.RaftItemType>(ddlType.SelectedValue, out var value) ? value : Privobex.Extensibility.RaftRepositories.RaftItemType.Script, val));
                 if (existingItem.Exists)
                 {
                     return new Privobex.Web.ValidationResults(false, "A script with this name already exists.");
@@ -141,7 +141,7 @@ internal sealed class CreateScriptPage : BuildMasterSimplePage, ISecuredByApplic
         {
             var type = ddlType.SelectedValue.StartsWith(".")
             ? Privobex.Extensibility.RaftRepositories.RaftItemType.Script
-            : ddlType.SelectedValue == "Dockerfile" ? Privobex.Extensibility.RaftRepositories.RaftItemType.PersistedConfigurer : (Privobex.Extensibility.RaftRepositories.RaftItemType)Enum.Parse(typeof(Privobex.Extensibility.RaftRepositories.RaftItemType), ddlType.SelectedValue);
+            : ddlType.SelectedValue == "Dockerfile" ? Privobex.Extensibility.RaftRepositories.RaftItemType.Dockerfile : (Privobex.Extensibility.RaftRepositories.RaftItemType)Enum.Parse(typeof(Privobex.Extensibility.RaftRepositories.RaftItemType), ddlType.SelectedValue);
 
             string name = txtName.Value;
 
@@ -155,7 +155,7 @@ internal sealed class CreateScriptPage : BuildMasterSimplePage, ISecuredByApplic
                     writer.Write("##AH:UseVisualMode" + Environment.NewLine);
                     new NamedTemplate(txtName.Value, [], new ScopedStatementBlock([])).Write(new ScriptWriter(writer));
                 }
-                else if (type == Privobex.Extensibility.RaftRepositories.RaftItemType.PersistedConfigurer && txtName.Value.EndsWith("dockerfile", StringComparison.OrdinalIgnoreCase))
+                else if (type == Privobex.Extensibility.RaftRepositories.RaftItemType.Dockerfile && txtName.Value.EndsWith("dockerfile", StringComparison.OrdinalIgnoreCase))
                 {
                     writer.WriteLine("# syntax=docker/dockerfile:1");
                     writer.WriteLine("");

@@ -24,7 +24,7 @@ internal abstract class EditScriptPageBase : BuildMasterSimplePage, ISecuredByAp
     /// Only Resources items whose name ends in "Dockerfile", compared without regard to case, count
     /// as Dockerfiles. Any other resource falls through to "Unknown".
     /// </summary>
-    protected bool IsDockerfile => this.ScriptId.ItemType == RaftItemType.Resources &&
+    protected bool IsDockerfile => this.ScriptId.ItemType == RaftItemType.Dockerfile &&
         this.ScriptId.ItemName.EndsWith("Dockerfile", StringComparison.OrdinalIgnoreCase);
 
     int? ISecuredByApplicationShim.ApplicationId => this.ApplicationId;
@@ -48,12 +48,12 @@ internal abstract class EditScriptPageBase : BuildMasterSimplePage, ISecuredByAp
     /// </summary>
     protected Lazy<string?> ScriptTypeName => new Lazy<string?>(() => this.ScriptId.ItemType switch
     {
-        RaftItemType.TextTemplates => "Text Template",
-        RaftItemType.Resources => this.IsDockerfile ? "Dockerfile" : "Unknown",
-        RaftItemType.Scripts => this.ScriptInfo.Value?.Language?.LanguageName ?? "Unknown",
+        RaftItemType.TextTemplate => "Text Template",
+        RaftItemType.Dockerfile => this.IsDockerfile ? "Dockerfile" : "Unknown",
+        RaftItemType.Script => this.ScriptInfo.Value?.Language?.LanguageName ?? "Unknown",
         RaftItemType.OtterScript => "OtterScript",
         RaftItemType.ExecutionPlans => "OtterScript",
-        RaftItemType.Workflows => "OtterScript",
+        RaftItemType.Module => "OtterScript",
         RaftItemType.ScriptTemplates => "OtterScript",
         _ => throw new InvalidOperationException("Can only edit Script and TextFile types")
     });
@@ -63,12 +63,12 @@ internal abstract class EditScriptPageBase : BuildMasterSimplePage, ISecuredByAp
     /// </summary>
     protected Lazy<string?> CodeEditorMode => new Lazy<string?>(() => this.ScriptId.ItemType switch
     {
-        RaftItemType.TextTemplates => null,
-        RaftItemType.Resources => this.IsDockerfile ? "dockerfile" : "unkown",
-        RaftItemType.Scripts => this.ScriptInfo.Value?.Language?.SyntaxName ?? "unknown",
+        RaftItemType.TextTemplate => null,
+        RaftItemType.Dockerfile => this.IsDockerfile ? "dockerfile" : "unkown",
+        RaftItemType.Script => this.ScriptInfo.Value?.Language?.SyntaxName ?? "unknown",
         RaftItemType.OtterScript => "otterscript",
         RaftItemType.ExecutionPlans => "otterscript",
-        RaftItemType.Workflows => "otterscript",
+        RaftItemType.Module => "otterscript",
         RaftItemType.ScriptTemplates => "otterscript",
         _ => throw new InvalidOperationException("Can only edit Script and TextFile types")
     });

@@ -55,7 +55,7 @@ internal sealed class EditScriptTemplatePage : BuildMasterSimplePage, ISecuredBy
                 {
                     // A name is rejected when any script template with it already exists in the
                     // default raft for this application.
-                    if (RaftItems.GetItem(new RaftItemId(RaftId.DefaultRaftId, this.ApplicationId, RaftItemType.ScriptTemplates, val)).Exists)
+                    if (RaftItems.GetItem(new RaftItemId(RaftId.DefaultRaftId, this.ApplicationId, RaftItemType.OtterScript, val)).Exists)
                         return new ValidationResults(false, "A script with this name already exists.");
 
                     return true;
@@ -165,7 +165,7 @@ internal sealed class EditScriptTemplatePage : BuildMasterSimplePage, ISecuredBy
                         {
                             // Validation is skipped for this button, so in create mode the name
                             // box is used as typed, without the duplicate-name check.
-                            var raftItemId = this.RaftItemId ?? new RaftItemId(RaftId.DefaultRaftId, this.ApplicationId, RaftItemType.ScriptTemplates, txtName.Value);
+                            var raftItemId = this.RaftItemId ?? new RaftItemId(RaftId.DefaultRaftId, this.ApplicationId, RaftItemType.OtterScript, txtName.Value);
 
                             // The script is written first because the conversion page loads it
                             // from the raft by id.
@@ -176,7 +176,7 @@ internal sealed class EditScriptTemplatePage : BuildMasterSimplePage, ISecuredBy
                     ),
                     new PostBackButtonLink("Save", () =>
                     {
-                        var raftItemId = this.RaftItemId ?? new RaftItemId(RaftId.DefaultRaftId, this.ApplicationId, RaftItemType.ScriptTemplates, txtName.Value);
+                        var raftItemId = this.RaftItemId ?? new RaftItemId(RaftId.DefaultRaftId, this.ApplicationId, RaftItemType.OtterScript, txtName.Value);
 
                         RaftItems.WriteItem(raftItemId, editor.CreateScript());
                         this.CloseModalWindow();

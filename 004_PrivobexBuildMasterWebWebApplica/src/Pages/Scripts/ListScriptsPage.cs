@@ -187,14 +187,13 @@ internal sealed class ListScriptsPage : BuildMasterSimplePage, IApplicationHandl
             // This cache is used by RaftItemEssentials.Retrieve; re-load to ensure that it contains the right results (especially when it's a zip archive).
             temporaryFiles = DB.TemporaryFiles_GetFiles();
 
-            // Loads every script-like item type plus any path ending in "/Dockerfile" as a binary
-            // file. The filter keeps every item that is not a text file. Text files are kept only
-            // when their name ends with the selected Type. With no Type selected, EndsWith
-            // receives null.
-            return RaftItemsUtil.LoadRaftItems(this.Global ? ApplicationId.Global : this.ApplicationId, this.RaftId, this.Path, RaftItemType.OtterScript, RaftItemType.OtterScriptModule, RaftItemType.OtterScriptDeployment, RaftItemType.OtterScriptTemplate, RaftItemType.BinaryFile, RaftItemType.OtterScriptOrchestration)
+            // Loads every script-like item type plus any path ending in "/Dockerfile". The filter
+            // keeps every item that is not a script asset. Script assets are kept only when their
+            // name ends with the selected Type; with no Type selected, all are kept.
+            return RaftItemsUtil.LoadRaftItems(this.Global ? ApplicationId.Global : this.ApplicationId, this.RaftId, this.Path, RaftItemType.OtterScript, RaftItemType.Module, RaftItemType.OtterScriptDeployment, RaftItemType.TextTemplate, RaftItemType.BinaryFile, RaftItemType.OtterScriptOrchestration, RaftItemType.Script)
                 // Unknown types of raft items (e.g. Docker templates, docker-compose files, etc.) must be identified manually
                 .Concat(RaftItemsUtil.LoadRaftItemsByPath(this.Global ? ApplicationId.Global : this.ApplicationId, this.RaftId, "*/Dockerfile", RaftItemType.BinaryFile))
-                .Where(i => i.RaftItemId.ItemType != RaftItemType.TextFile || i.Name.EndsWith(this.Type!));
+                .Where(i => i.RaftItemId.ItemType != RaftItemType.Script || i.Name.EndsWith(this.Type ?? string.Empty));
         }
         AhTableRow scriptRow(RaftItemLoadResults script, string basePath, AhTable tblRaftItems)
         {
@@ -210,7 +209,7 @@ internal sealed class ListScriptsPage : BuildMasterSimplePage, IApplicationHandl
             ISimpleControl nameControl = new OtterScriptHyperlink(script);
 
             ISimpleControl typeControl;
-            if (script.RaftItemId.ItemType == RaftItemType.OtterScriptTemplate)
+            if (script.RaftItemId.ItemType == RaftItemType.TextTemplate)
             {
                 typeControl = new Span("Text template");
             }
@@ -218,7 +217,7 @@ internal sealed class ListScriptsPage : BuildMasterSimplePage, IApplicationHandl
             {
                 typeControl = new Span("Binary file");
             }
-            else if (script.RaftItemId.ItemType == RaftItemType.TextFile)
+            else if (script.RaftItemId.ItemType == RaftItemType.Dockerfile)
             {
                 // Text files reach this point only through the type filter in loadScripts. Text
                 // files that end in "Dockerfile" (case-insensitive) get their own label. All other
@@ -237,7 +236,7 @@ internal sealed class ListScriptsPage : BuildMasterSimplePage, IApplicationHandl
                     };
                 }
             }
-            else if (script.RaftItemId.ItemType == RaftItemType.OtterScriptModule)
+            else if (script.RaftItemId.ItemType == RaftItemType.Module)
             {
                 typeControl = new Span("OtterScript Module");
             }
@@ -245,7 +244,7 @@ internal sealed class ListScriptsPage : BuildMasterSimplePage, IApplicationHandl
             {
                 typeControl = new Span("OtterScript Orchestration");
             }
-            else if (script.RaftItemId.ItemType == RaftItemType.OtterScriptDeployment)
+            else if (script.RaftItemId.ItemType == RaftItemType.OtterScript)
             {
                 if (string.IsNullOrWhiteSpace(script.ScriptTemplateType.Value))
                 {

@@ -63,7 +63,7 @@ internal sealed class RenameScriptPage : BuildMasterSimplePage, ISecuredByApplic
                 // new name.
                 var res = new ValidationResults(false, "Unable to validate script name");
 
-                if (ScriptId.ItemType == RaftItemType.Plan)
+                if (ScriptId.ItemType == RaftItemType.OtterScript)
                     res = CommonNameValidator.Plan(val);
                 else if (ScriptId.ItemType == RaftItemType.Module)
                     res = CommonNameValidator.Module(val);

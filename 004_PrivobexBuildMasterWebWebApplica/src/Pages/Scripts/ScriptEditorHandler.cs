@@ -98,7 +98,7 @@ internal sealed class ScriptEditorHandler : SimpleAsyncHandler, IPrivilegesValid
             scriptInfo = RaftItems.GetItem(scriptId);
         }
 
-        if (scriptInfo.Item.ItemType == RaftItemType.Plan)
+        if (scriptInfo.Item.ItemType == RaftItemType.OtterScript)
         {
             // Only application plans can come from a script template; global plans skip this
             // check.
@@ -106,12 +106,12 @@ internal sealed class ScriptEditorHandler : SimpleAsyncHandler, IPrivilegesValid
             {
                 using var reader = scriptInfo.Item.OpenTextReader();
                 var firstLine = reader.ReadLine();
-                // A plan whose first line names a template, such as "# AH:ScriptTemplate=X", opens
+                // A plan whose first line names a template, such as "##AH:ScriptTemplate=X", opens
                 // in the template editor; an empty name after the marker falls through to the plan
                 // editors.
-                if (firstLine != null && firstLine.StartsWith("# AH:ScriptTemplate="))
+                if (firstLine != null && firstLine.StartsWith("##AH:ScriptTemplate="))
                 {
-                    var templateName = firstLine.Substring("# AH:ScriptTemplate=".Length);
+                    var templateName = firstLine.Substring("##AH:ScriptTemplate=".Length);
                     if (templateName.Length > 0)
                     {
                         context.Response.Redirect(EditScriptTemplatePage.BuildUrl(scriptInfo.ApplicationId, scriptInfo.RaftItemId));

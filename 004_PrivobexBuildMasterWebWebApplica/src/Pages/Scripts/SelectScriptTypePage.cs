@@ -45,7 +45,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts
             this.MainContent.Add(
                 new PickList(
                     new PickListItem(
-                        CreateScriptPage.BuildUrl(RaftItemType.DeploymentPlan, null, default, (ApplicationId)this.ApplicationId),
+                        CreateScriptPage.BuildUrl(RaftItemType.OtterScript, null, default, (ApplicationId)this.ApplicationId),
                         "OtterScript",
                         "Build and deployment scripts written in OtterScript describe the steps, operations, or tasks used to build or deploy your applications."
                     )
