@@ -1,0 +1,146 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using Privobex.BuildMaster;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Extensibility.Agents.Local;
+using Privobex.BuildMaster.Rafts;
+using Privobex.BuildMaster.Web.WebApplication.Pages.OtterScriptEditor;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Scripts;
+using Privobex.Extensibility.RaftRepositories;
+using Privobex.Serialization;
+using Xunit;
+
+namespace BuildMaster.WebApplication.Tests
+{
+    /// <summary>The script, text template, configuration file, change script and issue source pages behind the licence check.</summary>
+    [Collection("WebApplication")]
+    public sealed class ScriptPagesTests(TestHost host)
+    {
+        [Fact]
+        public async Task AScriptIsCreatedListedRenamedAndDeletedAndATakenNameIsRefused()
+        {
+            var app = await CreateApplicationAsync("Scripts App");
+            using var client = host.CreateBehindLicenceCheckClient();
+            var create = CreateScriptPage.BuildUrl(RaftItemType.OtterScript, null, default, app);
+
+            await ApplicationPagesTests.PostFormAsync(client, create, "Create a Blank OtterScript", "Build");
+            await ApplicationPagesTests.PostFormAsync(client, create, "Create a Blank OtterScript", "Deploy");
+            var refused = await (await ApplicationPagesTests.PostFormAsync(client, create, "Create a Blank OtterScript", "Build")).Content.ReadAsStringAsync();
+            Assert.Contains("A script with this name already exists.", refused);
+            var list = await client.GetStringAsync(ListScriptsPage.BuildUrl(app));
+            Assert.Contains("Build", list);
+            Assert.Contains("Deploy", list);
+
+            var build = new RaftItemId(RaftId.DefaultRaftId, app, RaftItemType.OtterScript, "Build");
+            await ApplicationPagesTests.PostFormAsync(client, RenameScriptPage.BuildUrl(build), "Rename Script", "Package");
+            Assert.False(RaftItems.GetItem(build).Exists);
+            var package = new RaftItemId(RaftId.DefaultRaftId, app, RaftItemType.OtterScript, "Package");
+            Assert.True(RaftItems.GetItem(package).Exists);
+
+            await ApplicationPagesTests.PostFormAsync(client, DeleteScriptPage.BuildUrl(package), "Delete Script");
+            Assert.False(RaftItems.GetItem(package).Exists);
+        }
+
+        [Fact]
+        public async Task APlanWithASyntaxErrorShowsTheLineOfTheErrorInBothEditors()
+        {
+            var app = await CreateApplicationAsync("Broken Plan App");
+            var id = new RaftItemId(RaftId.DefaultRaftId, app, RaftItemType.OtterScript, "Broken");
+            RaftItems.WriteItem(id, "Log-Information one;\nif $x == {\n");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var text = await client.GetStringAsync(EditScriptPage2.BuildUrl(id));
+            var visual = await client.GetStringAsync(VisualPlanEditor2Page.BuildUrl(id));
+
+            Assert.Contains("Line 2: ", text);
+            Assert.Contains("Line 2: ", visual);
+        }
+
+        [Fact]
+        public async Task TheVisualEditorShowsEachStatementAsABlockAndRemovesOne()
+        {
+            var app = await CreateApplicationAsync("Visual App");
+            var id = new RaftItemId(RaftId.DefaultRaftId, app, RaftItemType.OtterScript, "Visual");
+            RaftItems.WriteItem(id, "Log-Information first;\nforeach $x in @(a, b)\n{\n    Log-Information $x;\n}\n");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(VisualPlanEditor2Page.BuildUrl(id));
+            Assert.Contains("data-osve-type=\"LogStatement\"", page);
+            Assert.Contains("data-osve-type=\"ForEachBlock\"", page);
+
+            await ApplicationPagesTests.PostFormAsync(client, VisualPlanEditor2Page.BuildUrl(id), "remove");
+            page = await client.GetStringAsync(VisualPlanEditor2Page.BuildUrl(id));
+            Assert.DoesNotContain("data-osve-type=\"LogStatement\"", page);
+            Assert.Contains("data-osve-type=\"ForEachBlock\"", page);
+        }
+
+        [Fact]
+        public async Task ATextTemplateIsCreatedAndListed()
+        {
+            var app = await CreateApplicationAsync("Templates App");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await ApplicationPagesTests.PostFormAsync(client, "/text-templates/create?ApplicationId=" + app, "Create Text Template", "welcome-mail");
+
+            Assert.True(RaftItems.GetItem(RaftItemType.TextTemplate, app, "welcome-mail").Exists);
+            Assert.Contains("welcome-mail", await client.GetStringAsync("/text-templates?applicationId=" + app));
+        }
+
+        [Fact]
+        public async Task AConfigurationFileVersionIsDeployedToAServerThroughTheDeployPage()
+        {
+            var app = await CreateApplicationAsync("Config App");
+            var fileId = (await DB.ConfigurationFiles_CreateConfigurationFileAsync(app, "web.config")).Value;
+            await DB.ConfigurationFiles_CreateConfigurationFileInstanceAsync(fileId, "Test", null, fileContents: "<config a=\"1\"/>");
+            await DB.ConfigurationFiles_CreateConfigurationFileInstanceAsync(fileId, "Prod", null, fileContents: "<config a=\"2\"/>");
+            var serverId = DB.Servers_CreateOrUpdateServer("config-local", Persistence.SerializeToPersistedObjectXml(new LocalAgent())).Value;
+            var path = Path.Combine(host.Database.DataDirectory, "config-deploy", "web.config");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            Assert.Contains("Prod", await client.GetStringAsync($"/configuration-files/all-versions?ConfigurationFileId={fileId}"));
+            await ApplicationPagesTests.PostFormAsync(client, $"/configuration-files/deploy?ConfigurationFileId={fileId}&InstanceName=Prod&VersionNumber=2&ServerId={serverId}&Path={Uri.EscapeDataString(path)}", "Deploy Configuration File");
+            await ApplicationPagesTests.RunQueuedAsync("Deploy Configuration File");
+
+            Assert.Equal("<config a=\"2\"/>", File.ReadAllText(path));
+            Assert.Contains("config-local", await client.GetStringAsync($"/configuration-files/deployment-history?applicationId={app}&ConfigurationFileId={fileId}"));
+        }
+
+        [Fact]
+        public async Task AChangeScriptIsSavedForARelease()
+        {
+            var app = await CreateApplicationAsync("Change App");
+            RaftItems.WriteItem(RaftItemType.Pipeline, app, "Main", "{\"Stages\":[]}");
+            DB.Releases_CreateOrUpdateRelease(app, "1.0.0", "Main", null);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await ApplicationPagesTests.PostFormAsync(client, CreateOrUpdateChangeScriptUrl(app), "Save Change Script", "1.0.0", "", "01 create table", "CREATE TABLE t (id INT);");
+
+            var script = Assert.Single(DB.DatabaseChangeScripts_GetChangeScripts(app, "1.0.0", true));
+            Assert.Equal("01 create table", script.Script_Name);
+        }
+
+        [Fact]
+        public async Task AnIssueSourceWhoseTypeCannotBeLoadedIsListedWithItsError()
+        {
+            DB.IssueSources_CreateOrUpdateIssueSource("Lost Tracker", null, null, "<Missing.IssueSourceType, Missing.Assembly />", null);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync("/administration/issue-sources");
+
+            Assert.Contains("Lost Tracker", page);
+            Assert.DoesNotContain("/administration/issue-sources/edit?IssueSourceId", page);
+        }
+
+        private static string CreateOrUpdateChangeScriptUrl(int applicationId) => "/change-scripts/edit?ApplicationId=" + applicationId;
+
+        private static async Task<int> CreateApplicationAsync(string name)
+        {
+            var id = (await DB.Applications_CreateApplicationAsync(name, null, null)).Value;
+            ApplicationCache.Invalidate();
+            return id;
+        }
+    }
+}
