@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
-using Privobex.BuildMaster.ApplicationManagement;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.WebApplication.Pages.OtterScriptEditor;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates;
@@ -56,7 +55,7 @@ internal sealed class EditScriptTemplatePage : BuildMasterSimplePage, ISecuredBy
                 {
                     // A name is rejected when any script template with it already exists in the
                     // default raft for this application.
-                    if (RaftItems.GetItem(new RaftItemId(RaftId.DefaultRaftId, this.ApplicationId, RaftItemType.ScriptTemplates, val)).Exists)
+                    if (RaftItems.GetItem(new RaftItemId(RaftId.DefaultRaftId, this.ApplicationId, RaftItemType.OtterScript, val)).Exists)
                         return new ValidationResults(false, "A script with this name already exists.");
 
                     return true;
@@ -148,12 +147,12 @@ internal sealed class EditScriptTemplatePage : BuildMasterSimplePage, ISecuredBy
 
             this.Title = (this.RaftItemId == null ? "Create" : "Edit") + " \"" + editorDisplayName + "\" Script Template";
             var scriptNameControl = this.RaftItemId != null
-                ? (SimplePageControl)
-                [
+                ? new SimplePageControl
+                (
                     this.RaftItemId.ItemName + " [",
                     new A(RenameScriptPage.BuildUrl(this.RaftItemId), "rename"),
                     "]"
-                ]
+                )
                 : txtName;
 
             this.MainContent.Add(
@@ -166,7 +165,7 @@ internal sealed class EditScriptTemplatePage : BuildMasterSimplePage, ISecuredBy
                         {
                             // Validation is skipped for this button, so in create mode the name
                             // box is used as typed, without the duplicate-name check.
-                            var raftItemId = this.RaftItemId ?? new RaftItemId(RaftId.DefaultRaftId, this.ApplicationId, RaftItemType.ScriptTemplates, txtName.Value);
+                            var raftItemId = this.RaftItemId ?? new RaftItemId(RaftId.DefaultRaftId, this.ApplicationId, RaftItemType.OtterScript, txtName.Value);
 
                             // The script is written first because the conversion page loads it
                             // from the raft by id.
@@ -177,7 +176,7 @@ internal sealed class EditScriptTemplatePage : BuildMasterSimplePage, ISecuredBy
                     ),
                     new PostBackButtonLink("Save", () =>
                     {
-                        var raftItemId = this.RaftItemId ?? new RaftItemId(RaftId.DefaultRaftId, this.ApplicationId, RaftItemType.ScriptTemplates, txtName.Value);
+                        var raftItemId = this.RaftItemId ?? new RaftItemId(RaftId.DefaultRaftId, this.ApplicationId, RaftItemType.OtterScript, txtName.Value);
 
                         RaftItems.WriteItem(raftItemId, editor.CreateScript());
                         this.CloseModalWindow();
@@ -228,7 +227,7 @@ internal sealed class EditScriptTemplatePage : BuildMasterSimplePage, ISecuredBy
     private bool TryGetGitConnection([NotNullWhen(true)] out WebApplication.Git.GitConnection? conn)
     {
         // Only the first connection with a cached default branch is used.
-        conn = Git.GitConnection.GetConnections(this.ApplicationId).Where(c => c.AhCache?.DefaultBranch != null).FirstOrDefault();
+        conn = WebApplication.Git.GitConnection.GetConnections(this.ApplicationId).Where(c => c.AhCache?.DefaultBranch != null).FirstOrDefault();
         return conn != null;
     }
 
