@@ -1,5 +1,7 @@
 using System.Net;
 using System.Threading.Tasks;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Extensibility.UserDirectories;
 using Xunit;
 
 namespace BuildMaster.WebApplication.Tests
@@ -33,6 +35,24 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Contains(message, await response.Content.ReadAsStringAsync());
             Assert.Equal(HttpStatusCode.Redirect, (await client.GetAsync("/")).StatusCode);
+            Assert.StartsWith("/log-in", (await client.GetAsync("/")).Headers.Location?.OriginalString);
+        }
+
+        [Fact]
+        public async Task ASignedInUserWhoNoLongerExistsIsToldSoAndCanClearTheSignIn()
+        {
+            DB.Users_CreateOrUpdateUser("Bob", "Bob", null, "<groups />");
+            BuiltInDirectory.SetPassword("Bob", "secret");
+            using var client = host.CreateClient();
+            await TestHost.PostBackAsync(client, "/log-in", "Log In", "Bob", "secret");
+            DB.Users_DeleteUser("Bob");
+
+            var response = await client.GetAsync("/");
+            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+            Assert.Equal("/errors/user-not-found?UserName=Bob", response.Headers.Location?.OriginalString);
+
+            var cleared = await TestHost.PostBackAsync(client, response.Headers.Location.OriginalString, "Clear Authentication Cookies");
+            Assert.Contains(cleared.Headers.GetValues("Set-Cookie"), c => c.StartsWith("AH_AUTH=;"));
             Assert.StartsWith("/log-in", (await client.GetAsync("/")).Headers.Location?.OriginalString);
         }
 

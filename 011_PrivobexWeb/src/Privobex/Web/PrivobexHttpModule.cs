@@ -76,7 +76,8 @@ namespace Privobex.Web
                 {
                     context.Error = ex;
                     await this.ErrorAsync(app).ConfigureAwait(false);
-                    if (context.Error != null)
+                    // an error that the module answered with a redirect (or ended otherwise) is handled
+                    if (context.Error != null && !context.Response.IsCompleted)
                     {
                         if (nativeContext.Response.HasStarted)
                             throw;
