@@ -46,6 +46,8 @@ namespace BuildMaster.WebApplication.Tests
 
             Assert.Contains("Unable to request a license key", await response.Content.ReadAsStringAsync());
             Assert.Equal(keyBefore, BuildMasterConfig.Licensing.Key);
+            // the web application's error log (in the database) says why
+            Assert.Equal(1L, await host.Database.ScalarAsync("SELECT count(*) FROM \"LogMessages\" WHERE \"Category_Name\" = 'Licensing' AND \"Message_Text\" LIKE '%refused the request (403)%'"));
         }
     }
 }
