@@ -64,8 +64,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
 
         public BreadcrumbBanner(DatabaseChangeScriptExecutions_Extended exec) : this()
         {
-            this.Add(exec.Application_Name, ApplicationOverviewPage.BuildUrl(exec.Application_Id));
-            this.Add("Change Scripts", ChangeScriptsOverviewPage.BuildUrl(exec.Application_Id));
+            this.Add(exec.Application_Name, ApplicationOverviewPage.BuildUrl(exec.Application_Id.Value));
+            this.Add("Change Scripts", ChangeScriptsOverviewPage.BuildUrl(exec.Application_Id.Value));
             this.Add("Execution #" + exec.Execution_Id);
         }
 
