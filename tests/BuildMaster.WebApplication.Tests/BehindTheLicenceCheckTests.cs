@@ -17,7 +17,9 @@ namespace BuildMaster.WebApplication.Tests
             var response = await client.GetAsync("/");
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Contains("<title>System Overview", await response.Content.ReadAsStringAsync());
+            var page = await response.Content.ReadAsStringAsync();
+            Assert.Contains("<title>System Overview", page);
+            Assert.Contains(TestHost.NewsTitle, page);
         }
 
         [Fact]

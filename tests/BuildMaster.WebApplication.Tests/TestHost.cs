@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -12,6 +13,7 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Privobex.BuildMaster;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility.UserDirectories;
 using Privobex.BuildMaster.Web.Security;
@@ -26,13 +28,17 @@ namespace BuildMaster.WebApplication.Tests
     /// <summary>
     /// The one host of 004's tests: Kestrel on 127.0.0.1 serving the web application through its own
     /// <see cref="BuildMasterHttpModule"/>, on a throwaway database with the schema applied and a built-in
-    /// administrator (Admin/Admin). Without a licence key, licensed pages send the user to the licensing page;
+    /// administrator (Admin/Admin), and the home page's news from the news feed's stand-in. Without a licence key, licensed pages send the user to the licensing page;
     /// a test that needs to be behind that check asks for it with <see cref="CreateBehindLicenceCheckClient"/>.
     /// </summary>
     public sealed class TestHost : IAsyncLifetime
     {
         private const string BehindLicenceCheckHeader = "X-Test-Behind-Licence-Check";
         private Microsoft.AspNetCore.Builder.WebApplication app;
+        private StandIn newsFeed;
+
+        /// <summary>The one item of the news feed's stand-in, which the home page shows.</summary>
+        public const string NewsTitle = "Deployment windows in the new year";
 
         public TestDatabase Database { get; } = new();
         public Uri BaseAddress { get; private set; }
@@ -42,6 +48,11 @@ namespace BuildMaster.WebApplication.Tests
             await this.Database.InitializeAsync();
             await this.Database.ApplyAllScriptsAsync();
             CreateAdministrator();
+
+            var news = Path.Combine(this.Database.DataDirectory, "news.txt");
+            File.WriteAllText(news, "2026-12-01|" + NewsTitle + "|http://127.0.0.1/news/1");
+            this.newsFeed = await StandIn.StartAsync("NewsFeedStandIn", "--items", news);
+            BuildMasterConfig.ServiceUrls.PrivobexNewsRss = this.newsFeed.Url + "/";
 
             var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder();
             builder.WebHost.UseUrls("http://127.0.0.1:0");
@@ -63,6 +74,7 @@ namespace BuildMaster.WebApplication.Tests
         {
             await this.app.StopAsync();
             await this.app.DisposeAsync();
+            this.newsFeed.Dispose();
             await this.Database.DisposeAsync();
         }
 
