@@ -94,10 +94,9 @@ internal sealed class ArtifactRetentionPolicy(RetentionPolicies_Extended policy)
                     }
                     else
                     {
-                        fi.Delete();
-                        // FileInfo keeps the length it cached before Delete, so reading Length
-                        // after the file is gone still returns the size.
+                        // The length is read first: once the file is gone, reading it throws.
                         sizeToDelete -= fi.Length;
+                        fi.Delete();
                     }
 
                     // Checked only after a file is actually deleted. Missing files and failed

@@ -46,17 +46,15 @@ public sealed class RetentionPolicyTests : IAsyncLifetime
         VALUES ('{type}', '{type}', {size?.ToString() ?? "NULL"}, '{(orphans ? "Y" : "N")}', now() AT TIME ZONE 'UTC' - interval '1 hour')
         """);
 
-    /// <summary>Runs the dispatcher's timer job, waits for the execution it queues, and runs that execution.</summary>
+    /// <summary>Runs the retention policy dispatcher; the execution dispatcher then runs the policy's execution.</summary>
     private async Task RunPoliciesAsync()
     {
-        await new RetentionPolicyRunner().RunOnceAsync();
-        long queued = 0;
-        for (int i = 0; i < 100 && queued == 0; i++, await Task.Delay(100))
-            queued = (long)await this.db.ScalarAsync("SELECT count(*) FROM \"RetentionPolicyExecutions\"");
-        Assert.Equal(1, queued);
+        using var service = await Service.StartAsync(this.db.DataDirectory, new RetentionPolicyRunner());
+        await service.RunOnceAsync("Retention Policy Dispatcher", null);
+        var executionId = await this.db.WaitForExecutionIdAsync("SELECT \"Execution_Id\" FROM \"RetentionPolicyExecutions\"");
 
-        var policy = Assert.Single(await DB.RetentionPolicies_GetRetentionPoliciesAsync(false));
-        await RetentionPolicyBase.CreateRetentionPolicy(policy).PurgeAsync(default);
+        await service.RunOnceAsync("Execution Dispatcher", null);
+        Assert.Equal("S", (await Runner.WaitForExecutionAsync(executionId)).ExecutionStatus_Code);
     }
 
     [Fact]
