@@ -40,10 +40,10 @@ public sealed class RetentionPolicyTests : IAsyncLifetime
     public Task DisposeAsync() => this.db.DisposeAsync();
 
     /// <summary>A policy made an hour ago (policies wait 30 minutes after a change).</summary>
-    private Task AddPolicyAsync(string type, int? size, bool orphans = false) => this.db.ExecuteAsync(
+    private Task AddPolicyAsync(string type, int? size, bool orphans = false, string age = "1 hour", char active = 'Y') => this.db.ExecuteAsync(
         $"""
-        INSERT INTO "RetentionPolicies" ("RetentionPolicy_Name", "PurgeType_Code", "Retention_Size", "PurgeOrphanedArtifacts_Indicator", "CreatedOn_Date")
-        VALUES ('{type}', '{type}', {size?.ToString() ?? "NULL"}, '{(orphans ? "Y" : "N")}', now() AT TIME ZONE 'UTC' - interval '1 hour')
+        INSERT INTO "RetentionPolicies" ("RetentionPolicy_Name", "PurgeType_Code", "Retention_Size", "PurgeOrphanedArtifacts_Indicator", "CreatedOn_Date", "Active_Indicator")
+        VALUES ('{type}', '{type}', {size?.ToString() ?? "NULL"}, '{(orphans ? "Y" : "N")}', now() AT TIME ZONE 'UTC' - interval '{age}', '{active}')
         """);
 
     /// <summary>Runs the retention policy dispatcher; the execution dispatcher then runs the policy's execution.</summary>
@@ -55,6 +55,21 @@ public sealed class RetentionPolicyTests : IAsyncLifetime
 
         await service.RunOnceAsync("Execution Dispatcher", null);
         Assert.Equal("S", (await Runner.WaitForExecutionAsync(executionId)).ExecutionStatus_Code);
+    }
+
+    [Fact]
+    public async Task EachDueActivePolicyIsQueuedInTurn()
+    {
+        await this.AddPolicyAsync("R", 1, age: "10 minutes");
+        await this.AddPolicyAsync("B", 1);
+        await this.AddPolicyAsync("L", null);
+        await this.AddPolicyAsync("A", null, active: 'N');
+
+        // one policy at a time: the changed one first (it waits), then the two due ones
+        await new RetentionPolicyRunner().RunOnceAsync();
+        await this.db.WaitForExecutionIdAsync("SELECT max(\"Execution_Id\") FROM \"RetentionPolicyExecutions\" HAVING count(*) = 2");
+
+        Assert.Equal("B,L", await this.db.ScalarAsync("SELECT string_agg(p.\"PurgeType_Code\", ',' ORDER BY p.\"RetentionPolicy_Id\") FROM \"RetentionPolicyExecutions\" x JOIN \"RetentionPolicies\" p USING (\"RetentionPolicy_Id\")"));
     }
 
     [Fact]
