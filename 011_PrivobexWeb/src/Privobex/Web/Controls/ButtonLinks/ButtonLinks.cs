@@ -246,7 +246,7 @@ namespace Privobex.Web.Controls.ButtonLinks
         public PickListItem(string href, string heading, string description = null, string iconUrl = null) : base("li")
         {
             this.Href = href;
-            var a = new A(href);
+            var a = new A { Href = href };
             if (iconUrl != null)
                 a.Controls.Add(new Img(iconUrl));
             a.Controls.Add(new H3(heading));

@@ -18,7 +18,8 @@ namespace Privobex.Web.Controls.SimpleHtml
     public class A : Element
     {
         public A() : base("a") { }
-        public A(string href) : base("a") => this.Href = href;
+        /// <summary>A link with the text given; its address is set apart (<c>new A("text") { Href = url }</c>).</summary>
+        public A(string text) : base("a", text) { }
         public A(string href, object content) : base("a", content) => this.Href = href;
         public A(string href, params object[] content) : base("a", content) => this.Href = href;
         public A(params object[] content) : base("a", content) { }
