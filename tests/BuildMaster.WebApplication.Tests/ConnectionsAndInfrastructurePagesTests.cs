@@ -1,11 +1,22 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Privobex.BuildMaster;
+using ApplicationId = Privobex.BuildMaster.ApplicationId;
 using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Web.WebApplication.Git;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Git;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Credentials;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Git;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Environments;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers;
+using Privobex.BuildMaster.Web.WebApplication.Pages.ResourceMonitors;
 using Privobex.Extensions.Credentials;
 using Privobex.Extensions.Git;
 using Xunit;
@@ -47,6 +58,98 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Deployer", list);
             Assert.Contains("Reader", list);
             Assert.Equal(["Deployer", "Reader"], DB.Credentials_GetCredentials().Select(c => c.Credential_Name).Where(n => n is "Deployer" or "Reader" or "").Order());
+        }
+
+        [Fact]
+        public async Task ServersAreCreatedWithTheirAgentTypeAndADuplicateNameIsRefused()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await FormAsync(client, CreateOrEditServerPage.BuildUrl(), "Save Server", "web1", "local");
+            await FormAsync(client, CreateOrEditServerPage.BuildUrl(), "Save Server", "web2", "local");
+            var duplicate = await (await FormAsync(client, CreateOrEditServerPage.BuildUrl(), "Save Server", "WEB1", "local")).Content.ReadAsStringAsync();
+
+            Assert.Contains("Servers must have a unique name.", duplicate);
+            Assert.Equal(["web1", "web2"], DB.Servers_GetServers().Select(s => s.Server_Name).Where(n => n.StartsWith("web", StringComparison.OrdinalIgnoreCase)).Order());
+            var list = await client.GetStringAsync(ListServersPage.BuildUrl());
+            Assert.Contains("web2", list);
+            Assert.Contains("Local", list);
+        }
+
+        [Fact]
+        public async Task AScheduledJobWithABadCronExpressionIsRefused()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var response = await FormAsync(client, EditScheduledJobPage.BuildUrl(null, null), "Save", "Custom", null, null, "every day at noon", "", "Build", "localhost");
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("Illegal characters", await response.Content.ReadAsStringAsync(), StringComparison.OrdinalIgnoreCase);
+        }
+
+        [Fact]
+        public async Task AGitRepositoryIsConnectedClonedAndBrowsedAndAUrlThatDoesNotAnswerIsRefused()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+            int app = (int)await host.Database.ScalarAsync("INSERT INTO \"Applications\" (\"Application_Name\") VALUES ('GitApp') RETURNING \"Application_Id\"");
+            ApplicationCache.Invalidate();
+            BuildMasterConfig.System.WebTempPath = Path.Combine(host.Database.DataDirectory, "web");
+            var remote = MakeRemote(Path.Combine(host.Database.DataDirectory, "pages-git"));
+            var create = CreateGenericGitRepositoryPage.BuildUrl(typeof(Privobex.Extensions.Git.GenericGitRepository), app);
+
+            var refused = await (await TestHost.PostBackAsync(client, create, "Save Repository", remote + "-missing", "Missing")).Content.ReadAsStringAsync();
+            var created = await TestHost.PostBackAsync(client, create, "Save Repository", remote, "Shop", "", "", "", "checked", "", "checked");
+
+            Assert.Contains("Error connecting to repository", refused);
+            Assert.Equal(HttpStatusCode.Redirect, created.StatusCode);
+            var resource = DB.SecureResources_GetSecureResourceByName("Shop", app, "R");
+            for (int i = 0; i < 100 && GitConnection.FromSecureResourceId(resource.SecureResource_Id).AhCache.ConnectionStatus != GitConnectionStatus.OK; i++)
+                await Task.Delay(100);
+            var branches = await client.GetStringAsync(ListBranchesPage.BuildUrl(app, "Shop"));
+            Assert.Contains("develop", branches);
+            Assert.Contains("master", branches);
+            Assert.Contains("second", await client.GetStringAsync(BranchDetailsPage.BuildUrl(app, "Shop", "master")));
+        }
+
+        /// <summary>A bare repository with master (two commits) and develop (one more).</summary>
+        private static string MakeRemote(string folder)
+        {
+            var work = Path.Combine(folder, "work");
+            Directory.CreateDirectory(work);
+            void git(string dir, string arguments)
+            {
+                using var p = Process.Start(new ProcessStartInfo("git", "-c user.name=Tester -c user.email=tester@example.invalid " + arguments) { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true });
+                p.WaitForExit();
+                Assert.True(p.ExitCode == 0, p.StandardError.ReadToEnd());
+            }
+            git(work, "init -q -b master");
+            File.WriteAllText(Path.Combine(work, "a.txt"), "one\n");
+            git(work, "add -A");
+            git(work, "commit -q -m first");
+            File.WriteAllText(Path.Combine(work, "a.txt"), "one\ntwo\n");
+            git(work, "commit -q -am second");
+            git(work, "checkout -q -b develop");
+            git(work, "commit -q --allow-empty -m third");
+            git(work, "checkout -q master");
+            git(folder, "clone -q --bare work remote.git");
+            return Path.Combine(folder, "remote.git");
+        }
+
+        /// <summary>Loads the page, fills its text, password and checkbox inputs and its selects in order (null leaves one as it is) and presses the link with the text <paramref name="button"/>.</summary>
+        private static async Task<HttpResponseMessage> FormAsync(HttpClient client, string url, string button, params string[] values)
+        {
+            var page = await client.GetStringAsync(url);
+            var fields = new Dictionary<string, string>();
+            foreach (var (match, value) in Regex.Matches(page, "<(?:input type=\"(?:text|password|checkbox)\"|select) [^>]*name=\"([^\"]+)\"").Zip(values))
+            {
+                if (value != null)
+                    fields[match.Groups[1].Value] = value;
+            }
+            fields["__AhEventTarget"] = Regex.Match(page, "<a [^>]*name=\"([^\"]+)\"[^>]*>" + Regex.Escape(button) + "</a>").Groups[1].Value;
+            var token = Regex.Match(page, "name=\"__AhCsrf\" value=\"([^\"]+)\"");
+            if (token.Success)
+                fields["__AhCsrf"] = token.Groups[1].Value;
+            return await client.PostAsync(url, new FormUrlEncodedContent(fields));
         }
     }
 }
