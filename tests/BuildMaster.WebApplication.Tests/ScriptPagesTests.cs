@@ -7,8 +7,11 @@ using Privobex.BuildMaster;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility.Agents.Local;
 using Privobex.BuildMaster.Rafts;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScripts;
+using Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 using Privobex.BuildMaster.Web.WebApplication.Pages.OtterScriptEditor;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Scripts;
+using Privobex.BuildMaster.Web.WebApplication.Pages.TextTemplates;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Serialization;
 using Xunit;
@@ -83,10 +86,10 @@ namespace BuildMaster.WebApplication.Tests
             var app = await CreateApplicationAsync("Templates App");
             using var client = host.CreateBehindLicenceCheckClient();
 
-            await ApplicationPagesTests.PostFormAsync(client, "/text-templates/create?ApplicationId=" + app, "Create Text Template", "welcome-mail");
+            await ApplicationPagesTests.PostFormAsync(client, CreateTextTemplatePage.BuildUrl(app), "Create Text Template", "welcome-mail");
 
             Assert.True(RaftItems.GetItem(RaftItemType.TextTemplate, app, "welcome-mail").Exists);
-            Assert.Contains("welcome-mail", await client.GetStringAsync("/text-templates?applicationId=" + app));
+            Assert.Contains("welcome-mail", await client.GetStringAsync(TextTemplatesOverviewPage.BuildUrl(app)));
         }
 
         [Fact]
@@ -100,12 +103,12 @@ namespace BuildMaster.WebApplication.Tests
             var path = Path.Combine(host.Database.DataDirectory, "config-deploy", "web.config");
             using var client = host.CreateBehindLicenceCheckClient();
 
-            Assert.Contains("Prod", await client.GetStringAsync($"/configuration-files/all-versions?ConfigurationFileId={fileId}"));
+            Assert.Contains("Prod", await client.GetStringAsync(AllConfigurationFileVersionsPage.BuildUrl(app, fileId)));
             await ApplicationPagesTests.PostFormAsync(client, $"/configuration-files/deploy?ConfigurationFileId={fileId}&InstanceName=Prod&VersionNumber=2&ServerId={serverId}&Path={Uri.EscapeDataString(path)}", "Deploy Configuration File");
             await ApplicationPagesTests.RunQueuedAsync("Deploy Configuration File");
 
             Assert.Equal("<config a=\"2\"/>", File.ReadAllText(path));
-            Assert.Contains("config-local", await client.GetStringAsync($"/configuration-files/deployment-history?applicationId={app}&ConfigurationFileId={fileId}"));
+            Assert.Contains("config-local", await client.GetStringAsync(ConfigurationFileDeploymentHistoryPage.BuildUrl(app, fileId)));
         }
 
         [Fact]
@@ -116,7 +119,7 @@ namespace BuildMaster.WebApplication.Tests
             DB.Releases_CreateOrUpdateRelease(app, "1.0.0", "Main", null);
             using var client = host.CreateBehindLicenceCheckClient();
 
-            await ApplicationPagesTests.PostFormAsync(client, CreateOrUpdateChangeScriptUrl(app), "Save Change Script", "1.0.0", "", "01 create table", "CREATE TABLE t (id INT);");
+            await ApplicationPagesTests.PostFormAsync(client, CreateOrUpdateChangeScriptPage.BuildUrl(app), "Save Change Script", "1.0.0", "", "01 create table", "CREATE TABLE t (id INT);");
 
             var script = Assert.Single(DB.DatabaseChangeScripts_GetChangeScripts(app, "1.0.0", true));
             Assert.Equal("01 create table", script.Script_Name);
@@ -133,8 +136,6 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Lost Tracker", page);
             Assert.DoesNotContain("/administration/issue-sources/edit?IssueSourceId", page);
         }
-
-        private static string CreateOrUpdateChangeScriptUrl(int applicationId) => "/change-scripts/edit?ApplicationId=" + applicationId;
 
         private static async Task<int> CreateApplicationAsync(string name)
         {
