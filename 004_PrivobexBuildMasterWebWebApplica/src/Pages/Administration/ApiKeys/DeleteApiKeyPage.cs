@@ -29,7 +29,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ApiKeys
             // closes and the list refreshes instead of showing a confirmation.
             if (key == null)
             {
-                this.CloseModalWindow(refreshParentPage: true);
+                this.CloseModalWindow(refreshParent: true);
                 return;
             }
 
@@ -37,7 +37,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ApiKeys
             {
                 // The delete uses the id from the query string, not the key loaded above.
                 DB.ApiKeys_DeleteApiKey(this.ApiKeyId);
-                this.CloseModalWindow(refreshParentPage: true);
+                this.CloseModalWindow(refreshParent: true);
             })
             {
                 Class = "button solid red"

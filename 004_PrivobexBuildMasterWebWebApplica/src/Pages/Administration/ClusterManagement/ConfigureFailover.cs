@@ -32,7 +32,7 @@ internal sealed class ConfigureFailOver : BuildMasterSimplePage
             BuildMasterConfig.Service.FailoverHeartbeat = AH.ParseInt(txtHeartbeat.Value) ?? 30;
 
             // Refreshes the parent page so it shows the saved timer values.
-            this.CloseModalWindow(refreshParentPage: true);
+            this.CloseModalWindow(refreshParent: true);
         });
 
         this.MainContent.Add(

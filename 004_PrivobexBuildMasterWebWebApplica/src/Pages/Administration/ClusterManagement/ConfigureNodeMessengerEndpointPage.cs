@@ -57,7 +57,7 @@ internal sealed class ConfigureNodeMessengerEndpointPage : BuildMasterSimplePage
                         if (BuildMasterServiceMessenger.Messenger is AggregateServiceMessengerClient aggregateMessenger)
                             await aggregateMessenger.UpdateAsync(true);
 
-                        this.CloseModalWindow(refreshOpener: true);
+                        this.CloseModalWindow(refreshParent: true);
                     }
                 ),
                 new CloseModalButtonLink()

@@ -127,7 +127,7 @@ internal sealed class AddPrivilegePage : BuildMasterSimplePage
             var envId = AH.ParseInt(ddlEnvironment.SelectedValue);
             // "U" and "G" take the names picked in the matching search box; any other value is
             // itself the name of a built-in audience, so it becomes a one-item list.
-            var usernames = AH.Switch<string, string[]>
+            var usernames = AH.Switch<string, IEnumerable<string>>
             (
                 ddlUserGroup.SelectedValue
             )

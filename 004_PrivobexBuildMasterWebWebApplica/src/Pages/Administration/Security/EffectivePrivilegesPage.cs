@@ -6,6 +6,7 @@ using Privobex.BuildMaster.Web.Security;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Security;
 using Privobex.Web;
+using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;

@@ -1,9 +1,13 @@
 using System.Collections.Generic;
 using System.Linq;
+using Privobex.BuildMaster.Extensibility.UserDirectories;
+using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ApiKeys;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.UserDirectories;
 using Privobex.Web;
+using Privobex.Extensibility.UserDirectories;
 using Privobex.Web.Controls;
+using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
@@ -26,7 +30,7 @@ internal abstract class SecurityPageBase : BuildMasterSimplePage
         List<(string Text, string Url, bool IsSelected)> tabs =
         [
             ("Domains / User Directories", ManageUserDirectoriesPage.BuildUrl(), this is ManageUserDirectoriesPage),
-            ("Built-In Users & Groups", BuiltInUsersAndGroupsPage.BuildUrl(), this is BuiltInUsersAndGroupsPage),
+            ("Built-In Users & Groups", UsersPage.BuildUrl(), this is UsersPage),
             ("API Keys", ApiKeysOverviewPage.BuildUrl(), this is ApiKeysOverviewPage),
             ("Tasks / Permissions", TasksPage.BuildUrl(), this is TasksPage)
         ];
@@ -71,6 +75,17 @@ internal abstract class SecurityPageBase : BuildMasterSimplePage
         // The banner is added before the content, so it renders above the tabs.
         this.MainContent.Add(banner, mainContent);
     }
+
+    /// <summary>
+    /// The directory whose users a page shows: the built-in one, since the pages' URLs carry no directory.
+    /// </summary>
+    protected UserDirectory UserDirectory => WebSecurity.UserDirectories.Value.First(d => d.Item2 is BuiltInDirectory).Item2;
+
+    protected ISimpleControl CreateTestPrivilegesButton() => new OpenModalButtonLink(EffectivePrivilegesPage.BuildUrl(null), "Test Privileges");
+
+    protected ISimpleControl CreateHybridDirectoryNotice() => InfoBox.Info("Users and groups come from several directories; they are managed in those directories.");
+
+    protected ISimpleControl CreateDirectoryNotice(string directoryName) => InfoBox.Info($"Users and groups come from the {directoryName} directory and are managed there.");
 
     protected virtual MultiButtonLink? GetTopRightMultiButtonLink() => null;
 

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Privobex.Data;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
+using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
@@ -26,7 +28,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security
     {
         public const string PageTitle = "Tasks / Permissions";
 
-        public static string BuildUrl() => HttpArgumentProvider.BuildUrl<TasksPage>();
+        public static string BuildUrl(int? userDirectoryId = null) => BuildUrlBase<TasksPage>(userDirectoryId);
 
         protected override MultiButtonLink GetTopRightMultiButtonLink()
         {
@@ -47,6 +49,33 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security
         {
             await DB.Security_RemovePrivilegeAsync(privilegeId);
             WebSecurity.ClearCache();
+        }
+
+        protected override void AddMainContent(IList<ISimpleControl> mainContent)
+        {
+            var table = new StyledTable(new StyledTableHeaderRow("Task", "Scope", "Permitted", "Restricted")) { ID = "tblPrivileges" };
+
+            // One row per task and scope; the grants and the restrictions of that scope sit side by side.
+            var rows = DB.Security_GetPrivileges()
+                .GroupBy(p => (p.Role_Name, Scope: $"{p.ApplicationGroup_Name ?? p.Application_Name ?? "(all applications)"} / {p.Environment_Name ?? "(all environments)"}"))
+                .OrderBy(g => g.Key.Role_Name).ThenBy(g => g.Key.Scope);
+            foreach (var row in rows)
+            {
+                table.Rows.Add(new StyledTableRow(
+                    row.Key.Role_Name,
+                    row.Key.Scope,
+                    new Div(row.Where(p => p.PrivilegeType_Code != "D").Select(p => ToSpan(table, p))),
+                    new Div(row.Where(p => p.PrivilegeType_Code == "D").Select(p => ToSpan(table, p)))
+                ));
+            }
+
+            mainContent.Add(
+                table,
+                new ActionButtonContainer(
+                    new OpenModalButtonLink(AddPrivilegePage.BuildUrl(), "Add Permission") { UpdateOnClose = table },
+                    new OpenModalButtonLink(AddPrivilegePage.BuildUrl(true), "Add Restriction") { UpdateOnClose = table }
+                )
+            );
         }
 
         protected override void AddSideBySideResources()

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Privobex.BuildMaster.Extensibility.UserDirectories;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.BuiltIn;
 using Privobex.Extensibility.UserDirectories;
@@ -26,6 +27,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security
         /// wins over it.
         /// </summary>
         internal static IEnumerable<string> ReservedUserNames { get; } = new[] { UserDirectory.AnonymousUser.Name, UserDirectory.ApiKeyUser.Name };
+        /// <summary>
+        /// Names of the groups every directory shares; no stored user or group may take them.
+        /// </summary>
+        internal static IEnumerable<string> ReservedGroupNames { get; } = new[] { UserDirectory.EveryoneGroup.Name, UserDirectory.AuthenticatedGroup.Name };
 
         /// <summary>
         /// Called from the row's delete button through the AJAX handler; the name comes straight
@@ -77,7 +82,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security
 
                 // Group names are checked too, because a user sharing a reserved group's name can
                 // be confused with that group during privilege checks.
-                if (GroupsPage.ReservedGroupNames.Contains(user.User_Name, StringComparer.OrdinalIgnoreCase))
+                if (ReservedGroupNames.Contains(user.User_Name, StringComparer.OrdinalIgnoreCase))
                     row.Controls.Add(InfoBox.Error("This is a reserved group name. A user with this name may cause hard-to-diagnose issues."));
 
                 table.Rows.Add(
@@ -103,24 +108,58 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security
             return table;
         }
 
-        protected override void AddMainContent(ContentContainer mainContent)
+        private static StyledTable CreateGroupsTable()
+        {
+            var members = Privobex.BuildMaster.Data.DB.Users_GetUsers().UserGroups.ToLookup(g => g.Group_Name, StringComparer.OrdinalIgnoreCase);
+            var table = new StyledTable(
+                new StyledTableHeaderRow("Group", "Members", new StyledTableHeaderCell() { Width = 50 })
+            )
+            {
+                ID = "tblGroups"
+            };
+
+            foreach (var group in Privobex.BuildMaster.Data.DB.Users_GetGroups().OrderBy(g => g.Group_Name))
+            {
+                var users = members[group.Group_Name].Select(m => m.User_Name).OrderBy(n => n).ToList();
+                table.Rows.Add(
+                    new StyledTableRow(
+                        new UserGroupButtonLink(group.Group_Name) { UpdateOnClose = table },
+                        users.Count > 0 ? string.Join(", ", users) : new I("none"),
+                        new ActionButtonContainer(
+                            new ModalHyperLink(Users.DeleteGroupPage.BuildUrl(group.Group_Name), "delete") { UpdateOnClose = table }
+                        )
+                    )
+                );
+            }
+
+            return table;
+        }
+
+        protected override void AddMainContent(IList<ISimpleControl> mainContent)
         {
             // Only the built-in directory stores its users in this database, so only it gets the
             // editable table and Create User button.
             if (this.UserDirectory is BuiltInDirectory)
             {
                 var table = CreateUsersTable();
-                mainContent.Controls.Add(
+                var groupsTable = CreateGroupsTable();
+                mainContent.Add(
                     table,
                     new ActionButtonContainer(
                         this.CreateTestPrivilegesButton(),
                         new Privobex.Web.Controls.ButtonLinks.OpenModalButtonLink(CreateOrEditUserPage.BuildUrl(), "Create User") { UpdateOnClose = table }
+                    ),
+                    groupsTable,
+                    new ActionButtonContainer(
+                        new Privobex.Web.Controls.ButtonLinks.OpenModalButtonLink(CreateOrEditGroupPage.BuildUrl(), "Create Group") { UpdateOnClose = groupsTable },
+                        new Privobex.Web.Controls.ButtonLinks.OpenModalButtonLink(Users.ExportUsersAndGroupsPage.BuildUrl(), "Export"),
+                        new Privobex.Web.Controls.ButtonLinks.OpenModalButtonLink(Users.ImportUsersAndGroupsPage.BuildUrl(), "Import")
                     )
                 );
             }
             else if (this.UserDirectory is Privobex.Extensions.UserDirectories.HybridUserDirectory)
             {
-                mainContent.Controls.Add(
+                mainContent.Add(
                     this.CreateHybridDirectoryNotice(),
                     new ActionButtonContainer(this.CreateTestPrivilegesButton())
                 );
@@ -132,7 +171,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security
                 var name = this.UserDirectory.GetType().GetCustomAttribute<System.ComponentModel.DisplayNameAttribute>()?.DisplayName
                     ?? this.UserDirectory.GetType().Name;
 
-                mainContent.Controls.Add(
+                mainContent.Add(
                     this.CreateDirectoryNotice(name),
                     new ActionButtonContainer(this.CreateTestPrivilegesButton())
                 );

@@ -305,6 +305,26 @@ internal sealed partial class ChangeCertificatePage : BuildMasterSimplePage
     /// "*" is the wildcard host. Any other host name counts as a hostname binding.
     /// </summary>
     private static bool HasHostnameBinding() => SharedConfig.WebServerUrls.Any(b => b.HostName != "*");
+    /// <summary>
+    /// Makes a certificate for this machine's name, valid for five years, signed by itself, and puts it with its key in
+    /// the CurrentUser\My store under the subject BuildMasterSelfSigned.
+    /// </summary>
+    private static void GenerateSelfSignedCertificate()
+    {
+        using var rsa = System.Security.Cryptography.RSA.Create(2048);
+        var request = new CertificateRequest("CN=BuildMasterSelfSigned", rsa, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName(GetFQDN() ?? Dns.GetHostName());
+        names.AddDnsName("localhost");
+        request.CertificateExtensions.Add(names.Build());
+        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new System.Security.Cryptography.Oid("1.3.6.1.5.5.7.3.1")], false));
+        using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
+        // Exported and loaded again so that the store keeps the private key.
+        using var certificate = X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(certificate);
+    }
     protected override void AddSideBySideResources()
     {
         this.IncludeClientResource(

@@ -332,4 +332,52 @@ internal sealed partial class HttpSettingsPage : BuildMasterSimplePage
 
         return info;
     }
+
+    /// <summary>
+    /// Loads the configured certificate as the web server does and tells whether it cannot serve HTTPS: missing, without
+    /// its private key, out of its dates, or (unless invalid ones are allowed) untrusted; <paramref name="errors"/> says why.
+    /// </summary>
+    private static bool CertificateInvalid(out Element errors)
+    {
+        var config = SharedConfig.WebServerCertificate;
+        string problem;
+        try
+        {
+            System.Security.Cryptography.X509Certificates.X509Certificate2 certificate;
+            if (!string.IsNullOrWhiteSpace(config.Subject))
+            {
+                using var store = new System.Security.Cryptography.X509Certificates.X509Store(AH.NullIf(config.Store, string.Empty) ?? "My", config.Location);
+                store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadOnly);
+                certificate = store.Certificates.Find(System.Security.Cryptography.X509Certificates.X509FindType.FindBySubjectName, config.Subject, false).FirstOrDefault();
+            }
+            else if (!string.IsNullOrWhiteSpace(config.CertFile))
+            {
+                certificate = string.IsNullOrWhiteSpace(config.KeyFile)
+                    ? System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12FromFile(config.CertFile, config.Password)
+                    : System.Security.Cryptography.X509Certificates.X509Certificate2.CreateFromPemFile(config.CertFile, config.KeyFile);
+            }
+            else
+            {
+                certificate = null;
+            }
+
+            if (certificate == null)
+                problem = "The configured certificate was not found.";
+            else if (!certificate.HasPrivateKey)
+                problem = "The certificate has no private key.";
+            else if (certificate.NotAfter < DateTime.Now || certificate.NotBefore > DateTime.Now)
+                problem = $"The certificate is valid only from {certificate.NotBefore} to {certificate.NotAfter}.";
+            else if (!config.AllowInvalid && !certificate.Verify())
+                problem = "The certificate is not trusted by this machine.";
+            else
+                problem = null;
+        }
+        catch (Exception ex)
+        {
+            problem = "The certificate could not be loaded: " + ex.Message;
+        }
+
+        errors = problem == null ? null : new P(problem);
+        return problem != null;
+    }
 }

@@ -20,5 +20,17 @@ namespace Privobex.Web.Controls
                 yield return control;
             }
         }
+
+        /// <summary>
+        /// Adds content to a list of controls as <see cref="SimpleControlCollection.Add"/> does: controls as they are, strings as
+        /// encoded text, sequences item by item; nulls are skipped.
+        /// </summary>
+        public static void Add(this ICollection<ISimpleControl> controls, params object[] content)
+        {
+            var converted = new SimpleControlCollection();
+            converted.AddRange(content);
+            foreach (var control in converted)
+                controls.Add(control);
+        }
     }
 }

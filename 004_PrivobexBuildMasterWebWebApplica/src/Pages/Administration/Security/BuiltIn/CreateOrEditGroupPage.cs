@@ -46,9 +46,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
                 // existing user name, ignoring case.
                 txtGroupName.ServerValidate = value =>
                 {
-                    if (BuiltInUsersAndGroupsPage.ReservedGroupNames.Contains(value, StringComparer.OrdinalIgnoreCase))
+                    if (UsersPage.ReservedGroupNames.Contains(value, StringComparer.OrdinalIgnoreCase))
                         return new ValidationResults(false, "This group name is reserved.");
-                    var userNames = BuiltInUsersAndGroupsPage.ReservedUserNames.Concat(DB.Users_GetUsers().Select(u => u.User_Name));
+                    var userNames = UsersPage.ReservedUserNames.Concat(DB.Users_GetUsers().Select(u => u.User_Name));
                     if (userNames.Contains(value, StringComparer.OrdinalIgnoreCase))
                         return new ValidationResults(false, "A group cannot have the same name as a user.");
                     return true;

@@ -56,12 +56,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
                 // names.
                 txtUserName.ServerValidate = value =>
                 {
-                    if (BuiltInUsersAndGroupsPage.ReservedUserNames.Contains(value, StringComparer.OrdinalIgnoreCase))
+                    if (UsersPage.ReservedUserNames.Contains(value, StringComparer.OrdinalIgnoreCase))
                         return new ValidationResults(false, "This user name is reserved.");
                     var userNames = DB.Users_GetUsers().Select(g => g.User_Name);
                     if (userNames.Contains(value, StringComparer.OrdinalIgnoreCase))
                         return new ValidationResults(false, "This user name already exists.");
-                    var reservedGroupNames = BuiltInUsersAndGroupsPage.ReservedGroupNames.Concat(DB.Users_GetGroups().Select(g => g.Group_Name));
+                    var reservedGroupNames = UsersPage.ReservedGroupNames.Concat(DB.Users_GetGroups().Select(g => g.Group_Name));
                     if (reservedGroupNames.Contains(value, StringComparer.OrdinalIgnoreCase))
                         return new ValidationResults(false, "A user cannot have the same name as a group.");
                     return true;

@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
 [ModalPage, SecuredTaskRequired(BuildMasterSecuredTask.Admin_ManageSecurity), PageTitle("Disable Built-in User Sign-On"), CanonicalUrl("/administration/security/disable-builtin-users")]
 internal sealed class DisableBuiltInUsersPage : BuildMasterSimplePage
 {
-    public static string BuildUrl() => HttpArgs.HttpArgumentProvider.BuildUrl<DisableBuiltInUsersPage>();
+    public static string BuildUrl() => Privobex.Web.HttpArgs.HttpArgumentProvider.BuildUrl<DisableBuiltInUsersPage>();
 
     protected override void CreateChildControls()
     {

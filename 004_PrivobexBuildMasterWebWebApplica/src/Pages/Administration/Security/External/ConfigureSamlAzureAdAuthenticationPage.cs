@@ -55,7 +55,7 @@ internal sealed class ConfigureSamlAzureAdAuthenticationPage : BuildMasterSimple
         var rendered = new List<ISimpleControl>();
 
         // The page still lets the settings be saved without the license; only the warning differs.
-        if (!Licensing.LicensingInformation.IsSamlInclused)
+        if (!Privobex.BuildMaster.Licensing.LicensingInformation.IsSamlInclused)
             rendered.Add(InfoBox.Warning("SAML & Single Sign-on is a BuildMaster Enterprise feature, which means you can still be configure it, but it won't actually be used to authenticate users at log-in. "));
 
         var metadataUrl = GetBaseUrl() + "saml-acs-callback";

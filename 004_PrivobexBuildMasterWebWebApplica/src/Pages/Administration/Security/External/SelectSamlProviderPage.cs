@@ -32,7 +32,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
 			var list = new PickList(
 				new PickListItem(ConfigureSamlAzureAdAuthenticationPage.BuildUrl(), "Entra ID (Azure AD) SAML Provider", "Configure BuildMaster to use Azure AD Single Sign-On."),
 				new PickListItem(ConfigureSamlPingIdAuthenticationPage.BuildUrl(), "PingID SAML Provider", "Configure BuildMaster to use PingID Single Sign-On."),
-				new PickListItem(ConfigureSamlAuthenticationPage.BuildUrl(returnToProviderPage: true), "Custom/Other SAML Provider", "Enable a custom SAML provider."),
+				new PickListItem(ConfigureSamlAuthenticationPage.BuildUrl(), "Custom/Other SAML Provider", "Enable a custom SAML provider."),
 				new PickListItem(ToggleSamlAuthenticationPage.BuildUrl(), "Enable Existing SAML Provider", "Re-enable existing SAML provider.")
 				{
 					Visible = !BuildMasterConfig.Web.SAMLAuthenticationEnabled && !string.IsNullOrWhiteSpace(BuildMasterConfig.Saml.SSOEndpoint)

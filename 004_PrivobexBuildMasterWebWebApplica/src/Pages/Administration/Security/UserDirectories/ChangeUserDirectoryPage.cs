@@ -124,15 +124,15 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
                     }
 
                     // Order matters: the config is written first, then the modal is closed, the
-                    // current forms ticket is dropped and the app domain restarts so the new
+                    // sign-in cookie is dropped and the cached directories are reloaded so the new
                     // directory takes effect on the next request.
                     BuildMasterConfig.Web.UserDirectoryId = this.DirectoryId;
                     // Integrated authentication is turned off because it belonged to the previous
                     // directory's sign-in.
                     BuildMasterConfig.Web.IntegratedAuthenticationEnabled = false;
                     this.CloseModalWindow(true);
-                    System.Web.Security.FormsAuthentication.SignOut();
-                    System.Web.Hosting.HostingEnvironment.InitiateShutdown();
+                    Privobex.Web.Security.AhAuthentication.SignOut();
+                    WebSecurity.ClearCache();
                 }
             );
 

@@ -151,7 +151,7 @@ internal sealed class ManageUserDirectoriesPage : SecurityPageBase
                         new Li(
                             new B("The default, built-in administration account (Admin/Admin) still exists. "),
                             "You can change this on the ",
-                            new A(BuiltInUsersAndGroupsPage.BuildUrl(), "built-in users & groups"),
+                            new A(UsersPage.BuildUrl(), "built-in users & groups"),
                             " page.")
                         {
                             Visible = defaultAccountDangerEnabled
@@ -184,7 +184,7 @@ internal sealed class ManageUserDirectoriesPage : SecurityPageBase
                     new TitledContainer(
                         "Built-in User Sign-on",
                         InfoBox.Info(
-                            new P(new B($"Built-in User Sign-on is {(WebSecurity.BuiltInActive ? "Enabled" : "Disabled")}"), $", which means users {(WebSecurity.BuiltInActive ? "can" : "cannot")} log-in with the username/passwords defined on the ", new A(BuiltInUsersAndGroupsPage.BuildUrl(), "built-in users & groups"), " page."),
+                            new P(new B($"Built-in User Sign-on is {(WebSecurity.BuiltInActive ? "Enabled" : "Disabled")}"), $", which means users {(WebSecurity.BuiltInActive ? "can" : "cannot")} log-in with the username/passwords defined on the ", new A(UsersPage.BuildUrl(), "built-in users & groups"), " page."),
                             new ActionButtonContainer(
                                 new ButtonLink(Pages.Administration.Security.BuiltIn.DisableBuiltInUsersPage.BuildUrl(),"Disable Built-in User Sign-on")
                                 {
