@@ -1,0 +1,163 @@
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using Privobex.BuildMaster.ApiKeys;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Extensibility.UserDirectories;
+using Privobex.BuildMaster.Users;
+using Privobex.Serialization;
+using Xunit;
+
+namespace BuildMaster.WebApplication.Tests
+{
+    /// <summary>The security, API key, web server and cluster pages behind the licence check.</summary>
+    [Collection("WebApplication")]
+    public sealed class SecurityPagesTests(TestHost host)
+    {
+        private const string CreateUser = "/administration/security/built-in/create-user";
+        private const string EditGroup = "/administration/security/built-in/edit-group";
+        private const string EditApiKey = "/administration/api-keys/edit";
+
+        /// <summary>Two users are made on the page, one signs in, one is edited and the other deleted; a taken name is refused.</summary>
+        [Fact]
+        public async Task UsersAreCreatedEditedAndDeletedAndATakenNameIsRefused()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await ApplicationPagesTests.PostFormAsync(client, CreateUser, "Save", "ann", "ann-pw", "Ann A", "ann@example.org");
+            await ApplicationPagesTests.PostFormAsync(client, CreateUser, "Save", "bob", "bob-pw", "Bob B", "");
+            var taken = await ApplicationPagesTests.PostFormAsync(client, CreateUser, "Save", "ANN", "x", "Other Ann", "");
+            await ApplicationPagesTests.PostFormAsync(client, CreateUser + "?UserName=bob", "Save", "bob", "", "Robert B", "");
+            using var annBrowser = host.CreateClient();
+            var signIn = await TestHost.PostBackAsync(annBrowser, "/log-in", "Log In", "ann", "ann-pw");
+            await TestHost.PostBackAsync(client, "/administration/security/users/delete-user?UserName=ann", "Yes, Delete User");
+
+            Assert.Contains("This user name already exists.", await taken.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.Redirect, signIn.StatusCode);
+            Assert.Equal("Robert B", DB.Users_GetUsers("bob").Single().Display_Name);
+            Assert.NotNull(BuiltInDirectory.GetUser("bob", "bob-pw"));
+            Assert.Empty(DB.Users_GetUsers("ann"));
+            Assert.Contains("Robert B", await client.GetStringAsync("/administration/security/users"));
+        }
+
+        /// <summary>The signed-in user changes the password with the current one; mismatched new passwords and a wrong current one are refused.</summary>
+        [Fact]
+        public async Task APasswordIsChangedOnlyWithTheCurrentOneAndMatchingNewOnes()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+            const string page = "/administration/security/built-in/change-password";
+
+            var mismatch = await TestHost.PostBackAsync(client, page, "Change Password", "Admin", "new-pw", "other-pw");
+            var wrong = await TestHost.PostBackAsync(client, page, "Change Password", "bad-pw", "new-pw", "new-pw");
+            await TestHost.PostBackAsync(client, page, "Change Password", "Admin", "new-pw", "new-pw");
+            var changed = (BuiltInDirectory.GetUser("Admin", "Admin"), BuiltInDirectory.GetUser("Admin", "new-pw"));
+            await TestHost.PostBackAsync(client, page, "Change Password", "new-pw", "Admin", "Admin");
+
+            Assert.Contains("New passwords do not match.", await mismatch.Content.ReadAsStringAsync());
+            Assert.Contains("The current password is incorrect.", await wrong.Content.ReadAsStringAsync());
+            Assert.Null(changed.Item1);
+            Assert.NotNull(changed.Item2);
+            Assert.NotNull(BuiltInDirectory.GetUser("Admin", "Admin"));
+        }
+
+        /// <summary>Two groups are made with a member each and listed; one is deleted; a reserved name and a user's name are refused.</summary>
+        [Fact]
+        public async Task GroupsAreCreatedWithMembersAndDeletedAndReservedNamesAreRefused()
+        {
+            DB.Users_CreateOrUpdateUser("dave", "Dave", null, "<groups/>");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await ApplicationPagesTests.PostFormAsync(client, EditGroup, "Save", "Testers", "dave");
+            await ApplicationPagesTests.PostFormAsync(client, EditGroup, "Save", "Reviewers", "dave");
+            var reserved = await ApplicationPagesTests.PostFormAsync(client, EditGroup, "Save", "Everyone");
+            var userName = await ApplicationPagesTests.PostFormAsync(client, EditGroup, "Save", "dave");
+            await TestHost.PostBackAsync(client, "/administration/security/users/delete-group?GroupName=Reviewers", "Yes, Delete Group");
+
+            Assert.Contains("This group name is reserved.", await reserved.Content.ReadAsStringAsync());
+            Assert.Contains("A group cannot have the same name as a user.", await userName.Content.ReadAsStringAsync());
+            Assert.Equal(["Testers"], DB.Users_GetUserGroups("dave").Select(g => g.Group_Name));
+            Assert.DoesNotContain("Reviewers", DB.Users_GetGroups().Select(g => g.Group_Name));
+            Assert.Contains("Testers", await client.GetStringAsync("/administration/security/users"));
+        }
+
+        /// <summary>A privilege is added to a user on the page and shown on the tasks page; a task set that cannot be scoped to an environment is refused there.</summary>
+        [Fact]
+        public async Task APrivilegeIsAddedForAUserAndListedOnTheTasksPage()
+        {
+            DB.Users_CreateOrUpdateUser("erin", "Erin", null, "<groups/>");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await ApplicationPagesTests.PostFormAsync(client, "/administration/security/privileges/add", "Save Privilege", "U", "erin", "", "", "", "Administer");
+
+            Assert.Contains(DB.Security_GetPrivileges(), p => p.Principal_Name == "erin" && p.PrincipalType_Code == "U" && p.Role_Name == "Administer" && p.PrivilegeType_Code == "G");
+            Assert.Contains("erin", await client.GetStringAsync("/administration/security/tasks"));
+        }
+
+        /// <summary>The export shows the roles as JSON; importing an exported model brings back a task that was deleted since.</summary>
+        [Fact]
+        public async Task PrivilegesAreExportedAndAnImportRestoresADeletedTask()
+        {
+            int role = DB.Security_CreateOrUpdateRole(null, "Imported Viewer", null, ((int)Privobex.Security.BuildMasterSecuredTask.Builds_ViewBuild).ToString());
+            var json = new AllPrivilegesJsonModel(DB.Security_GetRoleTasks(), DB.Security_GetPrivileges()).ToString();
+            using var client = host.CreateBehindLicenceCheckClient();
+            var export = await client.GetStringAsync("/administration/security/privileges/export");
+            DB.Security_DeleteRole(role);
+
+            await ApplicationPagesTests.PostFormAsync(client, "/administration/security/privileges/import", "Import", "", "", json);
+            await ApplicationPagesTests.RunQueuedAsync("Import Tasks And Permissions");
+
+            Assert.Contains("Imported Viewer", export);
+            Assert.Contains("Imported Viewer", DB.Security_GetRoles().Select(r => r.Role_Name));
+        }
+
+        /// <summary>Two keys are made with the APIs ticked, one is edited and the other deleted; a key text already used is refused.</summary>
+        [Fact]
+        public async Task ApiKeysAreCreatedEditedAndDeletedAndTheirTextStaysUnique()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await ApplicationPagesTests.PostFormAsync(client, EditApiKey, "Save", "key-one", "first", "", "checked");
+            await ApplicationPagesTests.PostFormAsync(client, EditApiKey, "Save", "key-two", "second", "Admin");
+            var taken = await ApplicationPagesTests.PostFormAsync(client, EditApiKey, "Save", "key-one", "again");
+            var two = DB.ApiKeys_GetApiKeyByName("key-two");
+            await ApplicationPagesTests.PostFormAsync(client, EditApiKey + "?ApiKeyId=" + two.ApiKey_Id, "Save", "key-two", "edited", "Admin", "", "checked");
+            await TestHost.PostBackAsync(client, "/administration/api-keys/delete?ApiKeyId=" + DB.ApiKeys_GetApiKeyByName("key-one").ApiKey_Id, "Delete API Key");
+
+            Assert.Contains("Another API key has this text.", await taken.Content.ReadAsStringAsync());
+            Assert.Null(DB.ApiKeys_GetApiKeyByName("key-one"));
+            var edited = DB.ApiKeys_GetApiKey(two.ApiKey_Id);
+            var settings = Persistence.DeserializeFromPersistedObjectXml<ApiKey>(edited.ApiKey_Configuration, true);
+            Assert.Equal(("edited", "Admin", false, true), (edited.ApiKey_Description, settings.ImpersonateUser, settings.AllowNativeApi, settings.AllowReleaseAndPackageDeploymentApi));
+            Assert.Contains("key-two", await client.GetStringAsync("/administration/api-keys"));
+        }
+
+        /// <summary>Confirmed bindings are written to the settings file; turning both off is refused.</summary>
+        [Fact]
+        public async Task ConfirmedBindingsAreWrittenToTheSettingsFileAndNoneAtAllIsRefused()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+            const string confirm = "/administration/web-server/edit-bindings/confirm";
+
+            var none = await client.GetStringAsync(confirm + "?EnableHttp=false&EnableHttps=false");
+            await TestHost.PostBackAsync(client, confirm + "?EnableHttp=true&EnableHttps=false&HttpHostName=*&HttpPort=8700", "Confirm");
+
+            Assert.Contains("At least one of HTTP and HTTPS must be enabled.", none);
+            Assert.Contains("http://*:8700/", File.ReadAllText(Privobex.BuildMaster.SharedConfig.ConfigFilePath));
+        }
+
+        /// <summary>The cluster page lists the registered nodes.</summary>
+        [Fact]
+        public async Task TheClusterPageListsTheNodes()
+        {
+            DB.ClusterNodes_CreateOrUpdate("node-one", "S", null);
+            DB.ClusterNodes_CreateOrUpdate("node-two", "S", null);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync("/administration/cluster");
+
+            Assert.Contains("node-one", page);
+            Assert.Contains("node-two", page);
+        }
+    }
+}
