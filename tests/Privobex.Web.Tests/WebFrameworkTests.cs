@@ -130,7 +130,7 @@ namespace Privobex.Web.Tests
             request.Headers.Add("X-ApiKey", "k1");
             var response = await this.client.SendAsync(request);
             Assert.Equal("as bob", await response.Content.ReadAsStringAsync());
-            Assert.Contains(KeyedApiHandler.Logged, l => l.ApiKey == "k1" && l.RequestBody == "payload" && l.ResponseBody == "as bob" && l.ResponseStatusCode == 200);
+            Assert.Contains(KeyedApiHandler.Logged, l => l.ApiKey == "k1" && System.Text.Encoding.UTF8.GetString(l.RequestBody) == "payload" && System.Text.Encoding.UTF8.GetString(l.ResponseBody) == "as bob" && l.ResponseStatusCode == 200);
 
             response = await this.client.PostAsync("/test/api?key=nope", null);
             Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);

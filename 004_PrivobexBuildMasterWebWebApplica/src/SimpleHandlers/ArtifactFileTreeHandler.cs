@@ -57,7 +57,7 @@ internal sealed class ArtifactFileTreeHandler : SimpleAsyncHandler
 
         if (!fileExists)
         {
-            throw new IO.FileNotFoundException("Artifact could not be found on disk.");
+            throw new System.IO.FileNotFoundException("Artifact could not be found on disk.");
         }
 
         DirectoryEntryInfo entryInfo;

@@ -38,7 +38,7 @@ internal sealed partial class JsonApiHandler : JsonApiHandlerBase, IPageFreeRege
     /// <summary>
     /// Each call opens a new database context to read the stored procedure metadata.
     /// </summary>
-    protected override NativeApiData GetNativeApiData() => new(typeof(DB.Outputs), typeof(Tables), new DbContext().GetStoredProcInfo());
+    protected override NativeApiData GetNativeApiData() => new(typeof(DB.Outputs), typeof(Privobex.BuildMaster.Data.Tables.ApiKeys), new DbContext().GetStoredProcInfo());
 
     static IHttpAsyncHandler IPageFreeRegexHandler.Create(Match match)
     {

@@ -10,4 +10,5 @@ public readonly struct VarBinaryInput
     public byte[] Bytes { get; }
 
     public static explicit operator VarBinaryInput(byte[] bytes) => new(bytes);
+    public static implicit operator byte[](VarBinaryInput value) => value.Bytes;
 }

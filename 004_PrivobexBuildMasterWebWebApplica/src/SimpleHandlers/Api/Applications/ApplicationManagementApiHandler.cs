@@ -22,7 +22,6 @@ using Privobex.BuildMaster.Applications.ImportExport;
 using Privobex.Serialization;
 using System.Text.RegularExpressions;
 using Privobex.Web;
-using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Applications

@@ -193,13 +193,13 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Variables
                                     v.Name,
                                     v.ValueTypeCode,
                                     v.ValueBytes,
-                                    environmentId: null,
-                                    serverRoleId: null,
-                                    serverId: null,
-                                    applicationGroupId: null,
-                                    applicationId: null,
-                                    sensitiveIndicator: v.Sensitive,
-                                    evaluateIndicator: v.Evaluate
+                                    Environment_Id: null,
+                                    ServerRole_Id: null,
+                                    Server_Id: null,
+                                    ApplicationGroup_Id: null,
+                                    Application_Id: null,
+                                    Sensitive_Indicator: v.Sensitive,
+                                    EvaluateVariables_Indicator: v.Evaluate
                                 );
 
                             // delete variables not included in request body
@@ -533,13 +533,13 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Variables
                                     v.Name,
                                     v.ValueTypeCode,
                                     v.ValueBytes,
-                                    environmentId: environmentId,
-                                    serverRoleId: roleId,
-                                    serverId: serverId,
-                                    applicationGroupId: applicationGroupId,
-                                    applicationId: applicationId,
-                                    sensitiveIndicator: v.Sensitive,
-                                    evaluateIndicator: v.Evaluate
+                                    Environment_Id: environmentId,
+                                    ServerRole_Id: roleId,
+                                    Server_Id: serverId,
+                                    ApplicationGroup_Id: applicationGroupId,
+                                    Application_Id: applicationId,
+                                    Sensitive_Indicator: v.Sensitive,
+                                    EvaluateVariables_Indicator: v.Evaluate
                                 );
 
                             // delete variables not included in request body
@@ -578,13 +578,13 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Variables
                             v.Name,
                             v.ValueTypeCode,
                             v.ValueBytes,
-                            environmentId: environmentId,
-                            serverRoleId: roleId,
-                            serverId: serverId,
-                            applicationGroupId: applicationGroupId,
-                            applicationId: applicationId,
-                            sensitiveIndicator: v.Sensitive,
-                            evaluateIndicator: v.Evaluate
+                            Environment_Id: environmentId,
+                            ServerRole_Id: roleId,
+                            Server_Id: serverId,
+                            ApplicationGroup_Id: applicationGroupId,
+                            Application_Id: applicationId,
+                            Sensitive_Indicator: v.Sensitive,
+                            EvaluateVariables_Indicator: v.Evaluate
                         );
                     }
                     else if (httpMethod == "DELETE")

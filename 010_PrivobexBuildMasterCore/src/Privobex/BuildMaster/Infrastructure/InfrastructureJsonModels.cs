@@ -253,6 +253,22 @@ namespace Privobex.BuildMaster.Infrastructure
             }
         }
 
+        /// <summary>Fills the agent settings that the JSON left out from an existing server's model.</summary>
+        public void SetDefaultAgentConfig(ServerJsonModel server)
+        {
+            if (server == null)
+                return;
+
+            this.ServerType ??= server.ServerType;
+            this.HostName ??= server.HostName;
+            this.Port ??= server.Port;
+            this.EncryptionKey ??= server.EncryptionKey;
+            this.RequireSsl ??= server.RequireSsl;
+            this.CredentialsName ??= server.CredentialsName;
+            this.TempPath ??= server.TempPath;
+            this.WSManUrl ??= server.WSManUrl;
+        }
+
         /// <summary>The agent configuration to store for the server; null when no server type is given.</summary>
         public string GetAgentXml()
         {

@@ -29,13 +29,6 @@ namespace Privobex.Web.Handlers.Api
         public Task ProcessRequestAsync(AhHttpContext context) => this.ProcessRequestInternalAsync(context);
     }
 
-    /// <summary>A stored API key: its text and its persisted settings (<see cref="Handlers.ApiKey"/> XML).</summary>
-    public interface IApiKeyData
-    {
-        string ApiKey_Text { get; }
-        string ApiKey_Configuration { get; }
-    }
-
     /// <summary>The key a request gave (<see cref="KeyText"/>) and its settings, or null when no such key is stored.</summary>
     public sealed class WrappedApiKey
     {
@@ -57,9 +50,9 @@ namespace Privobex.Web.Handlers.Api
         public string RequestUrl { get; init; }
         public string RequestMethod { get; init; }
         public string RequestIpAddress { get; init; }
-        public string RequestBody { get; init; }
+        public byte[] RequestBody { get; init; }
         public int ResponseStatusCode { get; init; }
-        public string ResponseBody { get; init; }
+        public byte[] ResponseBody { get; init; }
     }
 
     /// <summary>The response body, keeping the first bytes written so that they can be logged.</summary>
@@ -73,7 +66,7 @@ namespace Privobex.Web.Handlers.Api
 
         /// <summary>Leaves the response out of the log (for frequent calls with large answers).</summary>
         public bool SkipLoggingResponse { get; set; }
-        internal string LoggedText => this.SkipLoggingResponse ? null : Encoding.UTF8.GetString(this.logged.GetBuffer(), 0, (int)this.logged.Length);
+        internal byte[] LoggedBytes => this.SkipLoggingResponse ? null : this.logged.ToArray();
 
         public override void Write(byte[] buffer, int offset, int count)
         {
@@ -136,13 +129,13 @@ namespace Privobex.Web.Handlers.Api
             if (!string.IsNullOrEmpty(keyText) && this.TryGetApiKey(keyText, out var data))
                 key = data.ApiKey_Configuration.DeserializeFromPersistedObjectXml<ApiKey>(true) ?? new ApiKey();
 
-            string requestBody = null;
+            byte[] requestBody = null;
             if (key != null)
             {
                 context.NativeContext.Request.EnableBuffering();
                 var buffer = new byte[LoggedResponseStream.MaxLogged];
                 int read = await context.Request.InputStream.ReadAtLeastAsync(buffer, buffer.Length, false, context.CancellationToken).ConfigureAwait(false);
-                requestBody = Encoding.UTF8.GetString(buffer, 0, read);
+                requestBody = buffer[..read];
                 context.Request.InputStream.Position = 0;
             }
 
@@ -171,7 +164,7 @@ namespace Privobex.Web.Handlers.Api
                         RequestIpAddress = context.Request.UserHostAddress,
                         RequestBody = requestBody,
                         ResponseStatusCode = status,
-                        ResponseBody = output.LoggedText
+                        ResponseBody = output.LoggedBytes
                     }).ConfigureAwait(false);
                 }
             }

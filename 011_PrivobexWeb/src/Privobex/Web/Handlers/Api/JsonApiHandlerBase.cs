@@ -35,6 +35,7 @@ namespace Privobex.Web.Handlers.Api
         }
 
         public Type OutputsType { get; }
+        /// <summary>A row class of the data layer; the row classes share its namespace.</summary>
         public Type TablesType { get; }
         public IReadOnlyList<StoredProcInfo> StoredProcs { get; }
         internal Type DataType => this.OutputsType.DeclaringType ?? this.OutputsType;
