@@ -23,6 +23,16 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task RobotsAreKeptFromTheAjaxMethodsAndTheApi()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var robots = await client.GetStringAsync("/robots.txt");
+
+            Assert.Equal("User-agent: *\nDisallow: /0x44/\nDisallow: /api/\n", robots.ReplaceLineEndings("\n"));
+        }
+
+        [Fact]
         public async Task TheUserPreferencesTurnOnDarkModeForTheUser()
         {
             using var client = host.CreateBehindLicenceCheckClient();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Privobex.Web.Handlers;
 
 namespace Privobex.Web.PageFree
@@ -103,7 +104,7 @@ namespace Privobex.Web.PageFree
             {
                 types = ex.Types.Where(t => t != null).ToArray();
             }
-            return types.Where(t => !t.IsAbstract && typeof(IHttpAsyncHandler).IsAssignableFrom(t));
+            return types.Where(t => !t.IsAbstract && (typeof(IHttpAsyncHandler).IsAssignableFrom(t) || typeof(IHttpHandler).IsAssignableFrom(t)));
         }
 
         private static string Normalize(string url)
@@ -122,7 +123,20 @@ namespace Privobex.Web.PageFree
         }
         private sealed class TypeHandlerFactory(Type type) : HandlerFactory
         {
-            public override IHttpAsyncHandler Create() => (IHttpAsyncHandler)Activator.CreateInstance(type, true);
+            public override IHttpAsyncHandler Create() => Activator.CreateInstance(type, true) switch
+            {
+                IHttpAsyncHandler handler => handler,
+                var handler => new SynchronousHandler((IHttpHandler)handler)
+            };
+        }
+        /// <summary>A handler that writes its response synchronously (<see cref="IHttpHandler"/>), run as the others are.</summary>
+        private sealed class SynchronousHandler(IHttpHandler handler) : IHttpAsyncHandler
+        {
+            public Task ProcessRequestAsync(AhHttpContext context)
+            {
+                handler.ProcessRequest(context);
+                return Task.CompletedTask;
+            }
         }
         private sealed class RedirectFactory(string url, AlternateUrlAttribute alternate) : HandlerFactory
         {
