@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ProGet;
 [ModalPage]
 internal sealed class ProGetInfoPage : BuildMasterSimplePage, IPrivilegesValidator
 {
-    public static string BuildUrl() => HttpArgs.HttpArgumentProvider.BuildUrl<ProGetInfoPage>();
+    public static string BuildUrl() => Privobex.Web.HttpArgs.HttpArgumentProvider.BuildUrl<ProGetInfoPage>();
 
     protected override void CreateChildControls()
     {
@@ -74,7 +74,7 @@ internal sealed class ProGetInfoPage : BuildMasterSimplePage, IPrivilegesValidat
 [SecuredTaskRequired(BuildMasterSecuredTask.Credentials_ManageCredentials)]
 internal sealed class ProGetConnectionsOverviewPage : BuildMasterSimplePage
 {
-    public static string BuildUrl() => HttpArgs.HttpArgumentProvider.BuildUrl<ProGetConnectionsOverviewPage>();
+    public static string BuildUrl() => Privobex.Web.HttpArgs.HttpArgumentProvider.BuildUrl<ProGetConnectionsOverviewPage>();
 
     protected override void CreateChildControls()
     {

@@ -14,7 +14,13 @@ namespace Privobex.ProGet
     /// <summary>
     /// A feed of a ProGet server, as its management API lists it.
     /// </summary>
-    public sealed record ProGetFeed(string Name, string FeedType);
+    public sealed record ProGetFeed(string Name, string FeedType, bool? CanPublish = null);
+
+    /// <summary>What the server's health endpoint tells of it.</summary>
+    public sealed record ProGetInstanceHealth(string ApplicationName, string VersionNumber, string ServiceStatus);
+
+    /// <summary>Whether the credentials may read the server's SCA (projects, builds and their packages).</summary>
+    public sealed record ProGetScaPermissions(bool CanView);
 
     /// <summary>
     /// Calls a ProGet server's HTTP API with an API key (X-ApiKey), or a user name and password (basic), or anonymously.
@@ -48,8 +54,41 @@ namespace Privobex.ProGet
             foreach (var feed in feeds)
             {
                 if (feed is JsonObject o && (string)o["name"] is string name)
-                    yield return new ProGetFeed(name, (string)o["feedType"]);
+                    yield return new ProGetFeed(name, (string)o["feedType"], (bool?)o["canPublish"]);
             }
+        }
+
+        /// <summary>
+        /// The server's health (GET health): its name, version and service status; failing when it can't be reached or refuses.
+        /// </summary>
+        public async Task<ProGetInstanceHealth> GetInstanceHealthAsync(CancellationToken cancellationToken = default)
+        {
+            var o = await this.GetJsonAsync("health", cancellationToken).ConfigureAwait(false) as JsonObject
+                ?? throw new HttpRequestException("The server has no health endpoint.");
+            return new ProGetInstanceHealth((string)o["applicationName"], (string)o["versionNumber"], (string)o["serviceStatus"]);
+        }
+
+        /// <summary>
+        /// The server's feeds of packages and containers: every feed but asset directories.
+        /// </summary>
+        public IAsyncEnumerable<ProGetFeed> ListPackageAndDockerFeedsAsync(CancellationToken cancellationToken = default) =>
+            this.ListFeedsAsync(cancellationToken).Where(f => !string.Equals(f.FeedType, "asset", StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>
+        /// The server's asset directories.
+        /// </summary>
+        public IAsyncEnumerable<ProGetFeed> ListAssetFeedsAsync(CancellationToken cancellationToken = default) =>
+            this.ListFeedsAsync(cancellationToken).Where(f => string.Equals(f.FeedType, "asset", StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>
+        /// Whether the credentials may read the SCA API: it answers its project list (GET api/sca/projects) rather than refusing.
+        /// </summary>
+        public async Task<ProGetScaPermissions> GetScaPermissionsAsync(CancellationToken cancellationToken = default)
+        {
+            using var client = SDK.CreateHttpClient();
+            using var request = this.CreateRequest(HttpMethod.Get, "api/sca/projects");
+            using var response = await client.SendAsync(request, cancellationToken).ConfigureAwait(false);
+            return new ProGetScaPermissions(response.IsSuccessStatusCode);
         }
 
         /// <summary>

@@ -148,6 +148,7 @@ namespace Privobex.Web
 
         public static implicit operator ValidationResults(bool isValid) => isValid ? Valid : new ValidationResults(false, "Invalid value.");
         public static explicit operator bool(ValidationResults results) => results.IsValid;
+        public static bool operator !(ValidationResults results) => !results.IsValid;
         public override string ToString() => this.IsValid ? "Valid" : this.Message;
     }
 

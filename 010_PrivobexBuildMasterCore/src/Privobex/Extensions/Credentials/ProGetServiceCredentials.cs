@@ -55,6 +55,11 @@ namespace Privobex.Extensions.Credentials
         }
 
         /// <summary>
+        /// The connection in words: the server and how it logs in.
+        /// </summary>
+        public string GetServiceDescription() => this.GetDescription().ToString();
+
+        /// <summary>
         /// A client of the server's API that logs in with these credentials.
         /// </summary>
         public ProGet.ProGetApiClient GetClient() => new(this.ServiceUrl, this.APIKey, this.UserName, this.Password);
