@@ -70,9 +70,9 @@ internal sealed class ApplicationNavigationBanner : SimplePageControl, IEnumerab
         // Crumbs are appended after the base constructor's group and application crumbs, giving
         // group, app, release, builds, build, executions.
         if (exec.Release_Id != null)
-            this.BreadcrumbBanner.Add("Release " + exec.Release_Name, ReleaseOverviewPage.BuildUrl(exec.Application_Id, exec.Release_Id.Value));
+            this.BreadcrumbBanner.Add("Release " + exec.Release_Name, ReleaseOverviewPage.BuildUrl((ApplicationId)exec.Application_Id, exec.Release_Id.Value));
 
-        this.BreadcrumbBanner.Add("Builds", ListBuildsPage.BuildUrl(exec.Application_Id));
+        this.BreadcrumbBanner.Add("Builds", ListBuildsPage.BuildUrl((ApplicationId)exec.Application_Id));
         this.BreadcrumbBanner.Add("Build " + exec.Build_Number, BuildOverviewPage.BuildUrl(exec));
         this.BreadcrumbBanner.Add("Executions", ListBuildExecutionsPage.BuildUrl(exec));
     }
@@ -81,9 +81,9 @@ internal sealed class ApplicationNavigationBanner : SimplePageControl, IEnumerab
        : this(applicationId, exec.Application_Name, bannerTitle, sections)
     {
         if (exec.Release_Id != null)
-            this.BreadcrumbBanner.Add("Release " + exec.Release_Name, ReleaseOverviewPage.BuildUrl(exec.Application_Id, exec.Release_Id.Value));
+            this.BreadcrumbBanner.Add("Release " + exec.Release_Name, ReleaseOverviewPage.BuildUrl((ApplicationId)exec.Application_Id, exec.Release_Id.Value));
 
-        this.BreadcrumbBanner.Add("Builds", ListBuildsPage.BuildUrl(exec.Application_Id));
+        this.BreadcrumbBanner.Add("Builds", ListBuildsPage.BuildUrl((ApplicationId)exec.Application_Id));
         this.BreadcrumbBanner.Add("Build " + exec.Build_Number, BuildOverviewPage.BuildUrl(exec));
         this.BreadcrumbBanner.Add("Executions", ListBuildExecutionsPage.BuildUrl(exec));
     }
@@ -92,9 +92,9 @@ internal sealed class ApplicationNavigationBanner : SimplePageControl, IEnumerab
         : this(applicationId, exec.Application_Name, bannerTitle, sections)
     {
         if (exec.Release_Id != null)
-            this.BreadcrumbBanner.Add("Release " + exec.Release_Name, ReleaseOverviewPage.BuildUrl(exec.Application_Id, exec.Release_Id.Value));
+            this.BreadcrumbBanner.Add("Release " + exec.Release_Name, ReleaseOverviewPage.BuildUrl((ApplicationId)exec.Application_Id, exec.Release_Id.Value));
 
-        this.BreadcrumbBanner.Add("Builds", ListBuildsPage.BuildUrl(exec.Application_Id));
+        this.BreadcrumbBanner.Add("Builds", ListBuildsPage.BuildUrl((ApplicationId)exec.Application_Id));
         this.BreadcrumbBanner.Add("Build " + exec.Build_Number, BuildOverviewPage.BuildUrl(exec));
         this.BreadcrumbBanner.Add("Executions", ListBuildExecutionsPage.BuildUrl(exec));
     }
