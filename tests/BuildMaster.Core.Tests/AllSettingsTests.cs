@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BuildMaster.Core.Tests;
 
-/// <summary>The settings the advanced settings page lists and changes by name.</summary>
+/// <summary>The settings the advanced settings page lists and changes by name, and the tables the database pages list.</summary>
 [Collection("Database")]
 public sealed class AllSettingsTests : IAsyncLifetime
 {
@@ -43,5 +43,17 @@ public sealed class AllSettingsTests : IAsyncLifetime
         Assert.DoesNotContain(AllSettings.GetAllSettings(false), s => s.Name == "Licensing.Key");
         Assert.Contains(AllSettings.GetAllSettings(true), s => s.Name == "Licensing.Key");
         Assert.Null(AllSettings.GetSetting("No.Such"));
+    }
+
+    [Fact]
+    public async Task TablesTheSchemaScriptsNoLongerCreateAreListedAsLegacy()
+    {
+        await this.db.ExecuteAsync("CREATE TABLE \"OldStuff\" (\"Id\" INT)");
+        using var man = Privobex.BuildMaster.Data.DbCleanupMan.Create();
+
+        var tables = await man.GetAllTableRowsAsync();
+
+        Assert.True(tables.Single(t => t.Name == "OldStuff").Legacy);
+        Assert.False(tables.Single(t => t.Name == "Configuration").Legacy);
     }
 }
