@@ -17,6 +17,8 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Git;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Environments;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers;
 using Privobex.BuildMaster.Web.WebApplication.Pages.ResourceMonitors;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Variables;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Variables;
 using Privobex.Extensions.Credentials;
 using Privobex.Extensions.Git;
 using Xunit;
@@ -81,7 +83,7 @@ namespace BuildMaster.WebApplication.Tests
         {
             using var client = host.CreateBehindLicenceCheckClient();
 
-            var response = await FormAsync(client, EditScheduledJobPage.BuildUrl(null, null), "Save", "Custom", null, null, "every day at noon", "", "Build", "localhost");
+            var response = await FormAsync(client, EditScheduledJobPage.BuildUrl(null, null), "Save", [], "Custom", null, null, "every day at noon", "", "Build", "localhost");
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Contains("Illegal characters", await response.Content.ReadAsStringAsync(), StringComparison.OrdinalIgnoreCase);
@@ -111,6 +113,23 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("second", await client.GetStringAsync(BranchDetailsPage.BuildUrl(app, "Shop", "master")));
         }
 
+        [Fact]
+        public async Task VariablesAreCreatedAndListedAndAnIllegalNameIsRefused()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+            Task<HttpResponseMessage> save(string name, string value) => FormAsync(client, CreateOrEditVariablePage.BuildUrl(), "Save Variable", new Dictionary<string, string> { ["ctlJsonResult"] = $$"""{"name":"{{name}}","value":"{{value}}","sensitive":false,"evaluateVariables":false}""" });
+
+            await save("ReleaseChannel", "stable");
+            await save("Replicas", "3");
+            var refused = await (await save("not a name!", "x")).Content.ReadAsStringAsync();
+
+            Assert.Contains("There was an error saving the variable", refused);
+            var list = await client.GetStringAsync(SystemVariablesOverviewPage.BuildUrl());
+            Assert.Contains("ReleaseChannel", list);
+            Assert.Contains("Replicas", list);
+            Assert.DoesNotContain(DB.Variables_GetVariables(), v => v.Variable_Name.StartsWith("not"));
+        }
+
         /// <summary>A bare repository with master (two commits) and develop (one more).</summary>
         private static string MakeRemote(string folder)
         {
@@ -136,10 +155,10 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         /// <summary>Loads the page, fills its text, password and checkbox inputs and its selects in order (null leaves one as it is) and presses the link with the text <paramref name="button"/>.</summary>
-        private static async Task<HttpResponseMessage> FormAsync(HttpClient client, string url, string button, params string[] values)
+        private static Task<HttpResponseMessage> FormAsync(HttpClient client, string url, string button, params string[] values) => FormAsync(client, url, button, [], values);
+        private static async Task<HttpResponseMessage> FormAsync(HttpClient client, string url, string button, Dictionary<string, string> fields, params string[] values)
         {
             var page = await client.GetStringAsync(url);
-            var fields = new Dictionary<string, string>();
             foreach (var (match, value) in Regex.Matches(page, "<(?:input type=\"(?:text|password|checkbox)\"|select) [^>]*name=\"([^\"]+)\"").Zip(values))
             {
                 if (value != null)
