@@ -1,5 +1,7 @@
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Privobex.BuildMaster.Data;
 using Xunit;
 
 namespace BuildMaster.WebApplication.Tests
@@ -15,7 +17,9 @@ namespace BuildMaster.WebApplication.Tests
             var response = await client.GetAsync("/");
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Contains("<title>System Overview", await response.Content.ReadAsStringAsync());
+            var page = await response.Content.ReadAsStringAsync();
+            Assert.Contains("<title>System Overview", page);
+            Assert.Contains(TestHost.NewsTitle, page);
         }
 
         [Fact]
@@ -31,14 +35,37 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
-        public async Task TheNotificationsPageRendersForTheSignedInUser()
+        public async Task AManualTaskOfTheUserIsListedUntilMarkedComplete()
         {
+            var executionId = (int)await host.Database.ScalarAsync("INSERT INTO \"Executions\" (\"ExecutionMode_Code\", \"ExecutionRunState_Code\", \"CreatedOn_Date\", \"Start_Date\") VALUES ('M', 'X', now(), now()) RETURNING \"Execution_Id\"");
+            DB.Executions_CreateOrUpdateManualAction(executionId, null, "Check the smoke detectors", "Before the deploy.", "Admin", null);
             using var client = host.CreateBehindLicenceCheckClient();
 
-            var response = await client.GetAsync("/notifications");
+            var page = await client.GetStringAsync("/users/open-tasks");
+            Assert.Contains("Check the smoke detectors", page);
+            var complete = WebUtility.HtmlDecode(Regex.Match(page, "AhWeb.Action\\(&quot;(.+?)&quot;").Groups[1].Value);
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsync(complete, null)).StatusCode);
 
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Contains("Notifications", await response.Content.ReadAsStringAsync());
+            page = await client.GetStringAsync("/users/open-tasks");
+            Assert.DoesNotContain("Check the smoke detectors", page);
+            Assert.Contains("There are no manual actions requiring your attention at this time.", page);
+        }
+
+        [Fact]
+        public async Task TheNotificationsPageListsNotificationsAndMarksThemRead()
+        {
+            DB.Notifications_AddNotification("Disk space is low", "Below 1 GB.");
+            DB.Notifications_SetReadIndicator(DB.Notifications_GetNotifications(1, false)[0].Notification_Id, true);
+            DB.Notifications_AddNotification("An agent is lost", "Not seen for an hour.");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync("/notifications");
+            Assert.Contains("Disk space is low", page);
+            Assert.Matches("<td class=\"unread\"><a [^>]*>An agent is lost</a>", page);
+            Assert.DoesNotContain("Disk space is low", await client.GetStringAsync("/notifications?HideRead=true"));
+
+            await TestHost.PostBackAsync(client, "/notifications", "mark all as read");
+            Assert.DoesNotContain("class=\"unread\"", await client.GetStringAsync("/notifications"));
         }
     }
 }
