@@ -111,6 +111,8 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("develop", branches);
             Assert.Contains("master", branches);
             Assert.Contains("second", await client.GetStringAsync(BranchDetailsPage.BuildUrl(app, "Shop", "master")));
+            Assert.Contains("first", await client.GetStringAsync(BrowseCommitsPage.BuildUrl(app, "Shop", "master", null)));
+            Assert.Contains("a.txt", await client.GetStringAsync(BrowseFilesPage.BuildUrl(app, "develop", "Shop")));
         }
 
         [Fact]
