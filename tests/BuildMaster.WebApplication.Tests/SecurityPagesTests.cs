@@ -94,6 +94,23 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("erin", await client.GetStringAsync("/administration/security/tasks"));
         }
 
+        /// <summary>The effective privileges of a group are its own tasks; a user the directory lacks has none.</summary>
+        [Fact]
+        public async Task EffectivePrivilegesOfAGroupAreItsTasks()
+        {
+            DB.Users_CreateGroup("Watchers");
+            int view = DB.Security_CreateOrUpdateRole(null, "Watch Builds", null, ((int)Privobex.Security.BuildMasterSecuredTask.Builds_ViewBuild).ToString());
+            DB.Security_AddPrivilege(null, "Watchers", "G", view, null, null, null, "G");
+            using var client = host.CreateBehindLicenceCheckClient();
+            const string page = "/administration/security/privileges/view-effective";
+
+            var group = await ApplicationPagesTests.PostFormAsync(client, page, "View Privileges", "G", "", "Watchers", "", "");
+            var nobody = await ApplicationPagesTests.PostFormAsync(client, page, "View Privileges", "U", "nobody-here", "", "", "");
+
+            Assert.Contains("Builds_ViewBuild", await group.Content.ReadAsStringAsync());
+            Assert.Contains("No privileges for the specified context.", await nobody.Content.ReadAsStringAsync());
+        }
+
         /// <summary>The export shows the roles as JSON; importing an exported model brings back a task that was deleted since.</summary>
         [Fact]
         public async Task PrivilegesAreExportedAndAnImportRestoresADeletedTask()
