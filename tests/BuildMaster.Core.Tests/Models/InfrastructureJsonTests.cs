@@ -33,4 +33,17 @@ public class InfrastructureJsonTests
         copy.Servers[0].ServerType = "telnet";
         Assert.Throws<InvalidOperationException>(() => copy.Servers[0].GetAgentXml());
     }
+
+    [Fact]
+    public void AnUpdatedServerKeepsWhatItsJsonGivesAndTakesTheRestFromTheExistingServer()
+    {
+        var existing = new ServerJsonModel { ServerType = "ssh", HostName = "10.0.0.5", Port = 22, CredentialsName = "deploy", TempPath = "/tmp/bm" };
+        var update = new ServerJsonModel { Name = "web1", HostName = "10.0.0.6" };
+
+        update.SetDefaultAgentConfig(existing);
+
+        Assert.Equal("10.0.0.6", update.HostName);
+        Assert.Equal(("ssh", (int?)22, "deploy", "/tmp/bm"), (update.ServerType, update.Port, update.CredentialsName, update.TempPath));
+        Assert.Contains("SshAgent", update.GetAgentXml());
+    }
 }

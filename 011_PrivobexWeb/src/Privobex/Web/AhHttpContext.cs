@@ -122,7 +122,8 @@ namespace Privobex.Web
         public Uri UrlReferrer => Uri.TryCreate(this.NativeRequest.Headers.Referer, UriKind.Absolute, out var u) ? u : null;
         public Stream InputStream => this.NativeRequest.Body;
         public Encoding ContentEncoding => Encoding.UTF8;
-        public string ContentType => this.NativeRequest.ContentType;
+        /// <summary>The request's content type; empty when it has none.</summary>
+        public string ContentType => this.NativeRequest.ContentType ?? string.Empty;
         public bool IsSecureConnection => this.NativeRequest.IsHttps;
         public IHeaderDictionary Headers => this.NativeRequest.Headers;
         public IRequestCookieCollection Cookies => this.NativeRequest.Cookies;

@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Privobex.BuildMaster;
+using Privobex.BuildMaster.ApiKeys;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Pipelines;
+using Privobex.BuildMaster.Rafts;
+using Privobex.Extensibility.RaftRepositories;
+using Privobex.Serialization;
+using Xunit;
+using ApplicationId = Privobex.BuildMaster.ApplicationId;
+
+namespace BuildMaster.WebApplication.Tests
+{
+    /// <summary>The HTTP APIs, called with keys stored through the API-key routines.</summary>
+    [Collection("WebApplication")]
+    public sealed class ApiTests(TestHost host)
+    {
+        /// <summary>A stored key (a fresh text each call) that runs as the administrator, with the settings given.</summary>
+        private static string CreateKey(Action<ApiKey> configure)
+        {
+            var key = new ApiKey { ImpersonateUser = "Admin" };
+            configure(key);
+            var text = Guid.NewGuid().ToString("N");
+            DB.ApiKeys_CreateOrUpdateApiKey(null, text, "test", key.SerializeToPersistedObjectXml());
+            return text;
+        }
+
+        private HttpClient Client(string key)
+        {
+            var client = host.CreateBehindLicenceCheckClient();
+            if (key != null)
+                client.DefaultRequestHeaders.Add("X-ApiKey", key);
+            return client;
+        }
+
+        private static FormUrlEncodedContent Form(params (string Name, string Value)[] fields) => new(fields.Select(f => new KeyValuePair<string, string>(f.Name, f.Value)));
+
+        private static StringContent Json(string json)
+        {
+            var content = new StringContent(json);
+            content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+            return content;
+        }
+
+        [Fact]
+        public async Task ApplicationsApiCreatesTwoApplicationsAndListsThemRefusesOtherKeysAndUnknownBuildSchemes()
+        {
+            using var client = this.Client(CreateKey(k => k.AllowApplicationManagementApi = true));
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/applications/create", Form(("name", "Api App One"), ("buildNumberScheme", "Unique")))).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/applications/create", Form(("name", "Api App Two")))).StatusCode);
+            var list = await client.GetStringAsync("/api/applications/list");
+            Assert.Contains("Api App One", list);
+            Assert.Contains("Api App Two", list);
+
+            var bad = await client.PostAsync("/api/applications/create", Form(("name", "Api App Three"), ("buildNumberScheme", "Roman")));
+            Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
+            Assert.Contains("Sequential, Unique, DateTimeBased", await bad.Content.ReadAsStringAsync());
+
+            using var other = this.Client(CreateKey(k => k.AllowCIBadgeApi = true));
+            Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("/api/applications/list")).StatusCode);
+            using var none = this.Client(null);
+            Assert.Equal(HttpStatusCode.Forbidden, (await none.GetAsync("/api/applications/list")).StatusCode);
+        }
+
+        [Fact]
+        public async Task InfrastructureApiCreatesTwoRolesAndListsThemRefusesAViewOnlyKeyAndADuplicate()
+        {
+            using var client = this.Client(CreateKey(k => { k.CanViewInfrastructure = true; k.CanUpdateInfrastructure = true; }));
+            Assert.Equal(HttpStatusCode.Created, (await client.PostAsync("/api/infrastructure/roles/create/api-web", Json("{}"))).StatusCode);
+            Assert.Equal(HttpStatusCode.Created, (await client.PostAsync("/api/infrastructure/roles/create/api-db", Json("{}"))).StatusCode);
+            var roles = JArray.Parse(await client.GetStringAsync("/api/infrastructure/roles/list"));
+            Assert.Contains(roles, r => (string)r["name"] == "api-web");
+            Assert.Contains(roles, r => (string)r["name"] == "api-db");
+
+            Assert.Equal((HttpStatusCode)422, (await client.PostAsync("/api/infrastructure/roles/create/api-web", Json("{}"))).StatusCode);
+
+            using var viewer = this.Client(CreateKey(k => k.CanViewInfrastructure = true));
+            Assert.Equal(HttpStatusCode.Forbidden, (await viewer.PostAsync("/api/infrastructure/roles/create/api-app", Json("{}"))).StatusCode);
+        }
+
+        [Fact]
+        public async Task VariablesApiSetsTwoGlobalVariablesAndListsThemRefusesOtherKeysAndADeleteWithoutName()
+        {
+            using var client = this.Client(CreateKey(k => k.AllowVariablesManagementApi = true));
+            Assert.True((await client.PutAsync("/api/variables/global/ApiVarOne", new StringContent("one"))).IsSuccessStatusCode);
+            Assert.True((await client.PutAsync("/api/variables/global/ApiVarTwo", new StringContent("two"))).IsSuccessStatusCode);
+            var all = JObject.Parse(await client.GetStringAsync("/api/variables/global"));
+            Assert.Equal("one", (string)all["ApiVarOne"]);
+            Assert.Equal("two", (string)all["ApiVarTwo"]);
+
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.DeleteAsync("/api/variables/global")).StatusCode);
+
+            using var other = this.Client(CreateKey(k => k.AllowApplicationManagementApi = true));
+            Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("/api/variables/global")).StatusCode);
+        }
+
+        [Fact]
+        public async Task CIBadgeApiDrawsTheUnknownBadgeCompressedOrNotRefusesAnUnknownKeyAndAnUnknownEndpoint()
+        {
+            var key = CreateKey(k => k.AllowCIBadgeApi = true);
+            using var client = this.Client(key);
+            var plain = await client.GetAsync("/api/ci-badges/image?$ApplicationName=NoSuchApp");
+            Assert.Equal("image/svg+xml", plain.Content.Headers.ContentType.MediaType);
+            Assert.Contains("build: unknown", await plain.Content.ReadAsStringAsync());
+
+            using var brotli = new HttpRequestMessage(HttpMethod.Get, "/api/ci-badges/image?$ApplicationName=NoSuchApp");
+            brotli.Headers.AcceptEncoding.ParseAdd("br");
+            var compressed = await client.SendAsync(brotli);
+            Assert.Equal("br", compressed.Content.Headers.ContentEncoding.Single());
+
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/api/ci-badges/picture")).StatusCode);
+            using var unknown = this.Client("not-a-stored-key");
+            Assert.Equal(HttpStatusCode.Forbidden, (await unknown.GetAsync("/api/ci-badges/image")).StatusCode);
+        }
+
+        [Fact]
+        public async Task NativeApiCallsARoutineAndLogsTheCallRefusesAKeyWithoutItAndAnUnknownRoutine()
+        {
+            var key = CreateKey(k => k.AllowNativeApi = true);
+            using var client = host.CreateClient();
+            var row = JObject.Parse(await client.GetStringAsync("/api/json/ApiKeys_GetApiKeyByName?key=" + key + "&ApiKey_Text=" + key));
+            Assert.Equal(key, (string)row["ApiKey_Text"]);
+            var id = (int)row["ApiKey_Id"];
+            Assert.Contains(DB.ApiKeys_GetAccessLogs(id, 10), l => l.Request_Url.StartsWith("/api/json/ApiKeys_GetApiKeyByName") && l.Response_StatusCode == 200);
+
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/json/NoSuchRoutine?key=" + key)).StatusCode);
+            var other = CreateKey(k => k.AllowVariablesManagementApi = true);
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/api/json/ApiKeys_GetApiKeyByName?key=" + other)).StatusCode);
+        }
+
+        [Fact]
+        public async Task ReleaseApiCreatesTwoReleasesABuildAndDeploysItRefusesOtherKeysAndAReleaseWithoutPipeline()
+        {
+            var app = new ApplicationId(new DB.Context().Applications_CreateApplication("Api Releases App", "MajorMinor", "Sequential").Value);
+            ApplicationCache.Invalidate();
+            RaftItems.WriteItem(RaftItemType.Pipeline, app, "Rel", new Pipeline { Stages = { new() { Name = "Integration" }, new() { Name = "Production" } } }.ToJson());
+            PipelineCache.InvalidateAll();
+            using var client = this.Client(CreateKey(k => k.AllowReleaseAndPackageDeploymentApi = true));
+
+            foreach (var number in new[] { "1.0", "2.0" })
+                Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/releases/create", Form(("applicationName", "Api Releases App"), ("releaseNumber", number), ("pipelineName", "Rel")))).StatusCode);
+            var releases = JArray.Parse(await client.GetStringAsync("/api/releases?applicationName=Api%20Releases%20App"));
+            Assert.Equal(["1.0", "2.0"], releases.Select(r => (string)r["number"]).OrderBy(n => n));
+
+            var build = JObject.Parse(await (await client.PostAsync("/api/releases/builds/create", Form(("applicationId", app.Id.ToString()), ("releaseNumber", "1.0"), ("$Color", "blue")))).Content.ReadAsStringAsync());
+            Assert.Equal("active", (string)build["status"]);
+            var deployment = JObject.Parse(await (await client.PostAsync("/api/releases/builds/deploy", Form(("buildId", (string)build["id"]), ("toStage", "Integration")))).Content.ReadAsStringAsync());
+            Assert.Equal("pending", (string)deployment["status"]);
+            Assert.Equal("Integration", (string)deployment["pipelineStageName"]);
+
+            var noPipeline = await client.PostAsync("/api/releases/create", Form(("applicationName", "Api Releases App"), ("releaseNumber", "3.0")));
+            Assert.Equal(HttpStatusCode.BadRequest, noPipeline.StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/api/releases/create", Form(("applicationName", "Api Releases App"), ("releaseNumber", "1.0"), ("pipelineName", "Rel")))).StatusCode);
+
+            using var other = this.Client(CreateKey(k => k.AllowNativeApi = true));
+            Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("/api/releases")).StatusCode);
+        }
+
+        [Fact]
+        public async Task WebhookApiAnswersAnUnknownHookWithNotFound()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+            Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync("/api/hooks/no-such-hook", Json("{}"))).StatusCode);
+        }
+    }
+}
