@@ -46,6 +46,9 @@ namespace Privobex.Web
 
         public async Task ProcessRequestAsync(HttpContext nativeContext)
         {
+            // pages, handlers and the API models read and write the body synchronously, as the framework's handlers always could
+            if (nativeContext.Features.Get<IHttpBodyControlFeature>() is { } body)
+                body.AllowSynchronousIO = true;
             var context = new AhHttpContext(nativeContext);
             AhHttpContext.Current = context;
             var app = new AhHttpApplication(context);
@@ -168,12 +171,7 @@ namespace Privobex.Web
                 AhHostingEnvironment.StopToken = lifetime.ApplicationStopping;
 
             app.UseAuthentication();
-            app.Run(ctx =>
-            {
-                if (ctx.Features.Get<IHttpBodyControlFeature>() is { } body)
-                    body.AllowSynchronousIO = true;
-                return module.ProcessRequestAsync(ctx);
-            });
+            app.Run(module.ProcessRequestAsync);
             return app;
         }
     }
