@@ -5,8 +5,10 @@ using System.Text.Json;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Pipelines;
 
-namespace Privobex.BuildMaster.API
+namespace Privobex.BuildMaster
 {
+    public static partial class API
+    {
     /// <summary>Creating releases and working out their numbers by the application's release number scheme.</summary>
     public static class Releases
     {
@@ -78,4 +80,5 @@ namespace Privobex.BuildMaster.API
             context.Releases_SetReleaseDeployables(release.Release_Id, JsonSerializer.Serialize((deployables ?? []).Select(d => new { Deployable_Id = d.DeployableId, Referenced_Release_Number = d.ReferencedReleaseNumber })));
         }
     }
+}
 }
