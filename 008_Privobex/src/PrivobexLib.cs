@@ -12,8 +12,8 @@ namespace Privobex
     {
         public static UTF8Encoding UTF8Encoding { get; } = new UTF8Encoding(false);
         public static Task CompletedTask => Task.CompletedTask;
-        public static string ApplicationName { get; } = (Assembly.GetEntryAssembly() ?? typeof(PrivobexLib).Assembly).GetName().Name;
-        public static Version ApplicationVersion { get; } = (Assembly.GetEntryAssembly() ?? typeof(PrivobexLib).Assembly).GetName().Version;
+        public static string ApplicationName { get; set; } = (Assembly.GetEntryAssembly() ?? typeof(PrivobexLib).Assembly).GetName().Name;
+        public static Version ApplicationVersion { get; set; } = (Assembly.GetEntryAssembly() ?? typeof(PrivobexLib).Assembly).GetName().Version;
 
         public static class Util
         {
