@@ -128,6 +128,35 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Imported Viewer", DB.Security_GetRoles().Select(r => r.Role_Name));
         }
 
+        /// <summary>SAML sign-on is configured from the identity provider's metadata (its stand-in's); metadata that is no XML is refused and changes nothing.</summary>
+        [Fact]
+        public async Task SamlIsConfiguredFromTheProvidersMetadataAndBadMetadataIsRefused()
+        {
+            using var idp = await StandIn.StartAsync("SamlIdentityProviderStandIn", "--acs", new System.Uri(host.BaseAddress, "/saml-acs-callback").ToString());
+            using var http = new System.Net.Http.HttpClient();
+            var metadata = await http.GetStringAsync(idp.Url + "/metadata");
+            using var client = host.CreateBehindLicenceCheckClient();
+            const string page = "/administration/security/external/configure-saml-authentication?StartOver=true";
+            try
+            {
+                var before = Privobex.BuildMaster.BuildMasterConfig.Saml.SSOEndpoint;
+                var bad = await ApplicationPagesTests.PostFormAsync(client, page, "Save", "bm-issuer", "not xml", "DisplayName");
+                var afterBad = Privobex.BuildMaster.BuildMasterConfig.Saml.SSOEndpoint;
+                await ApplicationPagesTests.PostFormAsync(client, page, "Save", "bm-issuer", metadata, "DisplayName");
+                Privobex.BuildMaster.BuildMasterConfig.InvalidateCache();
+
+                Assert.Contains("There was an error configuring SAML authentication", await bad.Content.ReadAsStringAsync());
+                Assert.Equal(before, afterBad);
+                Assert.StartsWith(idp.Url, Privobex.BuildMaster.BuildMasterConfig.Saml.SSOEndpoint);
+                Assert.Equal(("bm-issuer", "DisplayName", true), (Privobex.BuildMaster.BuildMasterConfig.Saml.Issuer, Privobex.BuildMaster.BuildMasterConfig.Saml.DisplayNameAttribute, Privobex.BuildMaster.BuildMasterConfig.Web.SAMLAuthenticationEnabled));
+                Assert.NotEmpty(Privobex.BuildMaster.BuildMasterConfig.Saml.X509Certificates);
+            }
+            finally
+            {
+                Privobex.BuildMaster.BuildMasterConfig.Web.SAMLAuthenticationEnabled = false;
+            }
+        }
+
         /// <summary>Two keys are made with the APIs ticked, one is edited and the other deleted; a key text already used is refused.</summary>
         [Fact]
         public async Task ApiKeysAreCreatedEditedAndDeletedAndTheirTextStaysUnique()
