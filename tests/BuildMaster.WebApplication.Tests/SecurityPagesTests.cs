@@ -192,18 +192,31 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("http://*:8700/", File.ReadAllText(Privobex.BuildMaster.SharedConfig.ConfigFilePath));
         }
 
-        /// <summary>The cluster page lists the registered nodes.</summary>
+        /// <summary>The cluster page lists the registered nodes; the availability switch turns high availability on and the page says so.</summary>
         [Fact]
-        public async Task TheClusterPageListsTheNodes()
+        public async Task TheClusterPageListsTheNodesAndHighAvailabilityIsSwitchedOn()
         {
             DB.ClusterNodes_CreateOrUpdate("node-one", "S", null);
             DB.ClusterNodes_CreateOrUpdate("node-two", "S", null);
             using var client = host.CreateBehindLicenceCheckClient();
+            var page = typeof(Privobex.BuildMaster.Web.WebApplication.BuildMasterHttpModule).Assembly.GetType("Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ClusterManagement.ChangeAvailabilityPage");
+            var change = Privobex.Web.Handlers.Ajax.GetUrl((System.Func<bool, bool, object>)page.GetMethod("ChangeMode", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).CreateDelegate(typeof(System.Func<bool, bool, object>)));
+            try
+            {
+                var nodes = await client.GetStringAsync("/administration/cluster");
+                var switched = await client.PostAsync(change, new System.Net.Http.FormUrlEncodedContent(new System.Collections.Generic.Dictionary<string, string> { ["highAvailability"] = "true", ["enabled"] = "true" }));
+                Privobex.BuildMaster.BuildMasterConfig.InvalidateCache();
 
-            var page = await client.GetStringAsync("/administration/cluster");
-
-            Assert.Contains("node-one", page);
-            Assert.Contains("node-two", page);
+                Assert.Contains("node-one", nodes);
+                Assert.Contains("node-two", nodes);
+                Assert.True(switched.IsSuccessStatusCode);
+                Assert.True(Privobex.BuildMaster.BuildMasterConfig.Service.HighAvailabilityMode);
+                Assert.Contains("High availability is on", await client.GetStringAsync("/administration/cluster"));
+            }
+            finally
+            {
+                Privobex.BuildMaster.BuildMasterConfig.Service.HighAvailabilityMode = false;
+            }
         }
     }
 }
