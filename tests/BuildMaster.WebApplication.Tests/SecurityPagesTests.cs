@@ -41,6 +41,26 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Robert B", await client.GetStringAsync("/administration/security/users"));
         }
 
+        /// <summary>The export lists the users; importing an exported model brings back a deleted user with the password and group it had.</summary>
+        [Fact]
+        public async Task UsersAreExportedAndAnImportRestoresADeletedUserWithItsPassword()
+        {
+            DB.Users_CreateGroup("Importers");
+            DB.Users_CreateOrUpdateUser("ivan", "Ivan", null, "<groups><group>Importers</group></groups>");
+            BuiltInDirectory.SetPassword("ivan", "ivan-pw");
+            var json = new AllUsersJsonModel(DB.Users_GetUsers(), DB.Users_GetUserGroups(), DB.Users_GetGroups(), false).ToString();
+            using var client = host.CreateBehindLicenceCheckClient();
+            var export = await client.GetStringAsync("/administration/security/users/export");
+            DB.Users_DeleteUser("ivan");
+
+            await ApplicationPagesTests.PostFormAsync(client, "/administration/security/users/import", "Import", "", "", json);
+            await ApplicationPagesTests.RunQueuedAsync("Import Users And Groups");
+
+            Assert.Contains("ivan", export);
+            Assert.NotNull(BuiltInDirectory.GetUser("ivan", "ivan-pw"));
+            Assert.Equal(["Importers"], DB.Users_GetUserGroups("ivan").Select(g => g.Group_Name));
+        }
+
         /// <summary>The signed-in user changes the password with the current one; mismatched new passwords and a wrong current one are refused.</summary>
         [Fact]
         public async Task APasswordIsChangedOnlyWithTheCurrentOneAndMatchingNewOnes()
