@@ -196,6 +196,8 @@ namespace BuildMaster.WebApplication.Tests
             var settings = Persistence.DeserializeFromPersistedObjectXml<ApiKey>(edited.ApiKey_Configuration, true);
             Assert.Equal(("edited", "Admin", false, true), (edited.ApiKey_Description, settings.ImpersonateUser, settings.AllowNativeApi, settings.AllowReleaseAndPackageDeploymentApi));
             Assert.Contains("key-two", await client.GetStringAsync("/administration/api-keys"));
+            await DB.ApiKeys_LogRequestAsync("key-two", System.DateTime.UtcNow, "/api/logged-call", "GET", "127.0.0.1", 200, null, null);
+            Assert.Contains("/api/logged-call", await client.GetStringAsync("/administration/api-keys/access-logs?ApiKeyId=" + two.ApiKey_Id));
         }
 
         /// <summary>Confirmed bindings are written to the settings file; turning both off is refused.</summary>
