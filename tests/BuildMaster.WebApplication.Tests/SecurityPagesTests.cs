@@ -101,6 +101,20 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Testers", await client.GetStringAsync("/administration/security/users"));
         }
 
+        /// <summary>Testing the user directories finds the administrator with the right password and not with a wrong one.</summary>
+        [Fact]
+        public async Task TheDirectoriesTestFindsAUserOnlyWithItsPassword()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+            const string page = "/administration/security/test-user-directories";
+
+            var found = await TestHost.PostBackAsync(client, page, "Test", "Admin", "Admin");
+            var wrong = await TestHost.PostBackAsync(client, page, "Test", "Admin", "nope");
+
+            Assert.Contains("found Admin", await found.Content.ReadAsStringAsync());
+            Assert.Contains("user not found or password wrong", await wrong.Content.ReadAsStringAsync());
+        }
+
         /// <summary>A privilege is added to a user on the page and shown on the tasks page; a task set that cannot be scoped to an environment is refused there.</summary>
         [Fact]
         public async Task APrivilegeIsAddedForAUserAndListedOnTheTasksPage()
