@@ -18,6 +18,10 @@ namespace Privobex.BuildMaster.Extensibility.RaftRepositories
     /// </summary>
     public sealed class DatabaseRaftRepository2 : RaftRepository2
     {
+        /// <summary>A database raft that is not stored yet, as the raft pages create one before it has an id.</summary>
+        public DatabaseRaftRepository2() : this(0)
+        {
+        }
         public DatabaseRaftRepository2(int raftId, int? applicationId = null)
         {
             this.RaftId = raftId;
