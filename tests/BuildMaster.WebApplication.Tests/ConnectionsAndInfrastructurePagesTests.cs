@@ -17,7 +17,9 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Git;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Environments;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers;
 using Privobex.BuildMaster.Web.WebApplication.Pages.ResourceMonitors;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRoles;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Variables;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Rafts;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Variables;
 using Privobex.Extensions.Credentials;
 using Privobex.Extensions.Git;
@@ -130,6 +132,26 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("ReleaseChannel", list);
             Assert.Contains("Replicas", list);
             Assert.DoesNotContain(DB.Variables_GetVariables(), v => v.Variable_Name.StartsWith("not"));
+        }
+
+        [Fact]
+        public async Task ServerRolesAndRaftsAreCreatedAndDuplicateNamesRefused()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+            var databaseRaft = typeof(Privobex.BuildMaster.Extensibility.RaftRepositories.DatabaseRaftRepository2);
+
+            await TestHost.PostBackAsync(client, EditServerRolePage.BuildUrl(), "Save Server Role", "Web");
+            await TestHost.PostBackAsync(client, EditServerRolePage.BuildUrl(), "Save Server Role", "Db");
+            var role = await (await TestHost.PostBackAsync(client, EditServerRolePage.BuildUrl(), "Save Server Role", "web")).Content.ReadAsStringAsync();
+            await TestHost.PostBackAsync(client, EditRaftPage.BuildUrl(databaseRaft), "Save", "Shared");
+            await TestHost.PostBackAsync(client, EditRaftPage.BuildUrl(databaseRaft), "Save", "Ops");
+            var raft = await (await TestHost.PostBackAsync(client, EditRaftPage.BuildUrl(databaseRaft), "Save", "ops")).Content.ReadAsStringAsync();
+
+            Assert.Contains("Server roles must have a unique name", role);
+            Assert.Contains("Another raft with that name exists.", raft);
+            Assert.Equal(["Db", "Web"], DB.ServerRoles_GetServerRoles().Select(r => r.ServerRole_Name).Where(n => n is "Db" or "Web" or "web").Order());
+            Assert.Contains("Ops", await client.GetStringAsync(ListRaftsPage.BuildUrl()));
+            Assert.Single(DB.Rafts_GetRafts(), r => r.Raft_Name.Equals("ops", StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>A bare repository with master (two commits) and develop (one more).</summary>
