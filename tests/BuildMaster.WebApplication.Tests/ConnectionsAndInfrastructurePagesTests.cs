@@ -100,6 +100,7 @@ namespace BuildMaster.WebApplication.Tests
             BuildMasterConfig.System.WebTempPath = Path.Combine(host.Database.DataDirectory, "web");
             var remote = MakeRemote(Path.Combine(host.Database.DataDirectory, "pages-git"));
             var create = CreateGenericGitRepositoryPage.BuildUrl(typeof(Privobex.Extensions.Git.GenericGitRepository), app);
+            Assert.Contains("Git Repository", await client.GetStringAsync(Privobex.BuildMaster.Web.WebApplication.Pages.Connections.SelectConnectionTypePage.BuildUrl(app)));
 
             var refused = await (await TestHost.PostBackAsync(client, create, "Save Repository", remote + "-missing", "Missing")).Content.ReadAsStringAsync();
             var created = await TestHost.PostBackAsync(client, create, "Save Repository", remote, "Shop", "", "", "", "checked", "", "checked");

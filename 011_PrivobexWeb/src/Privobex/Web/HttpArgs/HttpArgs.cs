@@ -22,7 +22,8 @@ namespace Privobex.Web.HttpArgs
         protected virtual object ConvertFromString(Type targetType, string value) => HttpArgumentProvider.ConvertFromString(value, targetType);
         protected virtual string ConvertToString(object value) => HttpArgumentProvider.ConvertToString(value);
 
-        internal object FromString(Type targetType, string value) => this.ConvertFromString(targetType, value);
+        /// <summary>An argument of a nullable type is read as its underlying type.</summary>
+        internal object FromString(Type targetType, string value) => this.ConvertFromString(Nullable.GetUnderlyingType(targetType) ?? targetType, value);
         internal string ToQueryString(object value) => this.ConvertToString(value);
     }
 
