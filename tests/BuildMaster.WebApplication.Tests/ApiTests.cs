@@ -167,7 +167,9 @@ namespace BuildMaster.WebApplication.Tests
         public async Task WebhookApiAnswersAnUnknownHookWithNotFound()
         {
             using var client = host.CreateBehindLicenceCheckClient();
-            Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync("/api/hooks/no-such-hook", Json("{}"))).StatusCode);
+            var response = await client.PostAsync("/api/hooks/no-such-hook", Json("{}"));
+            Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+            Assert.Contains("Webhook no-such-hook not found.", await response.Content.ReadAsStringAsync());
         }
     }
 }
