@@ -164,6 +164,36 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task ReleaseApiCancelsAndRestoresAReleaseRejectsABuildAndListsBuildsAndDeployments()
+        {
+            var app = new ApplicationId(new DB.Context().Applications_CreateApplication("Api Cancel App", "MajorMinor", "Sequential").Value);
+            ApplicationCache.Invalidate();
+            RaftItems.WriteItem(RaftItemType.Pipeline, app, "Rel", new Pipeline { Stages = { new() { Name = "Integration" } } }.ToJson());
+            PipelineCache.InvalidateAll();
+            using var client = this.Client(CreateKey(k => k.AllowReleaseAndPackageDeploymentApi = true));
+            var release = ("applicationId", app.Id.ToString());
+            await client.PostAsync("/api/releases/create", Form(release, ("releaseNumber", "1.0"), ("pipelineName", "Rel")));
+
+            var canceled = JObject.Parse(await (await client.PostAsync("/api/releases/cancel", Form(release, ("releaseNumber", "1.0"), ("reason", "superseded")))).Content.ReadAsStringAsync());
+            Assert.Equal("cancelled", (string)canceled["status"]);
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/api/releases/builds/create", Form(release, ("releaseNumber", "1.0")))).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/api/releases/cancel", Form(release, ("releaseNumber", "1.0")))).StatusCode);
+            var restored = JObject.Parse(await (await client.PostAsync("/api/releases/restore", Form(release, ("releaseNumber", "1.0")))).Content.ReadAsStringAsync());
+            Assert.Equal("active", (string)restored["status"]);
+
+            await client.PostAsync("/api/releases/builds/create", Form(release, ("releaseNumber", "1.0")));
+            var second = JObject.Parse(await (await client.PostAsync("/api/releases/builds/create", Form(release, ("releaseNumber", "1.0")))).Content.ReadAsStringAsync());
+            await client.PostAsync("/api/releases/builds/deploy", Form(("buildId", (string)second["id"])));
+            var rejected = JObject.Parse(await (await client.PostAsync("/api/releases/builds/reject", Form(release, ("releaseNumber", "1.0"), ("buildNumber", (string)second["number"])))).Content.ReadAsStringAsync());
+            Assert.Equal("rejected", (string)rejected["status"]);
+
+            var builds = JArray.Parse(await client.GetStringAsync($"/api/releases/builds?applicationId={app.Id}&releaseNumber=1.0"));
+            Assert.Equal(["active", "rejected"], builds.Select(b => (string)b["status"]).OrderBy(s => s));
+            var deployments = JArray.Parse(await client.GetStringAsync($"/api/releases/deployments?applicationId={app.Id}"));
+            Assert.Equal(("Integration", (string)second["number"]), ((string)deployments.Single()["pipelineStageName"], (string)deployments.Single()["buildNumber"]));
+        }
+
+        [Fact]
         public async Task WebhookApiAnswersAnUnknownHookWithNotFound()
         {
             using var client = host.CreateBehindLicenceCheckClient();

@@ -222,12 +222,27 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Releases
                 environmentId = (await DB.Context.Default.Environments_GetEnvironmentsAsync()).FirstOrDefault(e => string.Equals(e.Environment_Name, filter.EnvironmentName, StringComparison.OrdinalIgnoreCase))?.Environment_Id
                     ?? throw new HttpException(400, $"Environment {filter.EnvironmentName} was not found.");
 
-            var executions = await DB.Context.Default.Builds_GetStageTargetExecutionsAsync(appId, releaseNumber, filter.BuildNumber, filter.BuildId == 0 ? null : filter.BuildId, filter.PipelineStageName, environmentId: environmentId);
-            return executions
-                .Where(e => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_ViewBuild, null, e.Application_Id))
-                .Where(e => filter.Id == 0 || e.Execution_Id == filter.Id)
-                .Where(e => filter.PipelineName == null || string.Equals(e.Pipeline_Name, filter.PipelineName, StringComparison.OrdinalIgnoreCase))
-                .Select(e => new DeploymentJsonModel(e) { EnvironmentId = e.Environment_Id, EnvironmentName = e.Environment_Name })
+            IEnumerable<DeploymentJsonModel> deployments;
+            if (environmentId != null)
+            {
+                // an environment is a target of a stage: its deployments are the stage's executions on its targets
+                var executions = await DB.Context.Default.Builds_GetStageTargetExecutionsAsync(appId, releaseNumber, filter.BuildNumber, filter.BuildId == 0 ? null : filter.BuildId, filter.PipelineStageName, environmentId: environmentId);
+                deployments = executions.Select(e => new DeploymentJsonModel(e) { EnvironmentId = e.Environment_Id, EnvironmentName = e.Environment_Name });
+            }
+            else
+            {
+                var builds = filter.BuildId != 0 ? [await DB.Builds_GetBuildByIdAsync(filter.BuildId) ?? throw new HttpException(400, $"Build {filter.BuildId} was not found.")]
+                    : (await DB.Context.Default.Builds_GetBuildsAsync(appId, releaseNumber)).Where(b => filter.BuildNumber == null || string.Equals(b.Build_Number, filter.BuildNumber, StringComparison.OrdinalIgnoreCase)).ToList();
+                deployments = builds
+                    .SelectMany(b => DB.Builds_GetStageExecutions(b.Build_Id))
+                    .Where(e => filter.PipelineStageName == null || string.Equals(e.PipelineStage_Name, filter.PipelineStageName, StringComparison.OrdinalIgnoreCase))
+                    .Select(e => new DeploymentJsonModel(e));
+            }
+
+            return deployments
+                .Where(d => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_ViewBuild, null, d.ApplicationId))
+                .Where(d => filter.Id == 0 || d.Id == filter.Id)
+                .Where(d => filter.PipelineName == null || string.Equals(d.PipelineName, filter.PipelineName, StringComparison.OrdinalIgnoreCase))
                 .Where(d => filter.Status == null || string.Equals(d.Status, filter.Status, StringComparison.OrdinalIgnoreCase))
                 .ToList();
         }
