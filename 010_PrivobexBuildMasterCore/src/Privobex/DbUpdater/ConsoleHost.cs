@@ -104,9 +104,9 @@ public static class ConsoleHost
 
             output.WriteLine($"{count} script(s) executed, {scripts.Count - count} already applied.");
 
-            // The version of the program that ran the update is kept as the schema version, which
-            // the program compares with its own at start-up.
-            var version = Assembly.GetEntryAssembly()?.GetName().Version;
+            // The version of the program that ran the update (the one it sets at start, by default its
+            // entry assembly's) is kept as the schema version, which the program compares with its own.
+            var version = PrivobexLib.ApplicationVersion;
             await using var hasSetter = new NpgsqlCommand("SELECT to_regprocedure('\"Configuration_SetValue\"(varchar,text)') IS NOT NULL", conn);
             if (version is not null && (bool)(await hasSetter.ExecuteScalarAsync())!)
             {
