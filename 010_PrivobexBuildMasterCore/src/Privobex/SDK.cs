@@ -115,7 +115,13 @@ namespace Privobex
         internal static Type TryGetInstanceType<T>(string configurationXml) => Persistence.TryDeserializeFromPersistedObjectXml<T>(configurationXml, out var value, true) ? value.GetType() : null;
     }
 
-    public sealed record SdkResourceSource(SdkSecureResource ResourceInfo);
+    public sealed record SdkResourceSource(SdkSecureResource ResourceInfo)
+    {
+        /// <summary>For a container source, the full name of its repository (registry host included); otherwise null.</summary>
+        public string RegistryPrefix => Persistence.TryDeserializeFromPersistedObjectXml<Extensions.SecureResources.DockerRepository>(this.ResourceInfo.Configuration, out var repository, true)
+            ? repository.GetRepository(new CredentialResolutionContext(this.ResourceInfo.ApplicationId))
+            : null;
+    }
 
     public sealed record SdkServer(int Id, string Name, bool Active);
 

@@ -445,7 +445,7 @@ internal sealed partial class ApplicationAllSettingsPage : BuildMasterSimplePage
                             Title = WUtil.FormatUtcDateTime(repo.AhCache.LastCached, DateTimeFormat.Utc),
                         };
                         break;
-                    case GitConnectionStatus.NotSynced:
+                    case GitConnectionStatus.Unknown:
                         toolTip = repo.Repository is { SyncLocal: true }
                             ? InfoBlock.Warning("Not Synced")
                             : InfoBlock.Info("Remote-only");

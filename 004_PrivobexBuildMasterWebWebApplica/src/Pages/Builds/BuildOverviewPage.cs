@@ -590,7 +590,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                 {
                     // When there is no tag, the image digest is shown instead. The link built
                     // below still uses Tag_Name.
-                    object containerName = " " + c.Repository_Name + ":" + (c.Tag_Name ?? DockerRepositoryConnection.ToHashString(c.Image_Digest));
+                    object containerName = " " + c.Repository_Name + ":" + (c.Tag_Name ?? DockerRepositoryConnection.ToHashString(c.Image_Digest, 12));
                     try
                     {
                         var rConn = DockerRepositoryConnection.FromSecureResourceName(this.Page.Model.Build.Application_Id, c.SecureResource_Name);

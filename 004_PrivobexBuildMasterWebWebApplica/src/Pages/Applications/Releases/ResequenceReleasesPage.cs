@@ -33,7 +33,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
         {
             this.MainContent.Add(
                 new ApplicationNavigationBanner(this.ApplicationId.Id, this.Title)
-                    .Add("Releases", ListReleasesPage.BuildUrl(this.ApplicationId, null, null)),
+                    { { "Releases", ListReleasesPage.BuildUrl(this.ApplicationId, null, null) } },
                 new ContentContainer(
                     InfoBox.Warning(
                         new P(

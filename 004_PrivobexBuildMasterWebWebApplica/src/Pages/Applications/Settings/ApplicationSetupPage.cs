@@ -312,9 +312,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 {
                     try
                     {
-                        settingNameControl = new SecuredModalHyperLink() { Tasks = new[] { BuildMasterSecuredTask.Applications_ManageApplication }, Href = Credentials.EditCredentialPage.BuildUrl(match.Credential_Id, null, match.Application_Id, null, null, true), InnerText = settingName };
+                        settingNameControl = new SecuredModalHyperLink() { Tasks = new[] { BuildMasterSecuredTask.Applications_ManageApplication }, Href = Credentials.EditSecureCredentialsPage.BuildUrl(match.Credential_Id), InnerText = settingName };
 
-                        var cred = ResourceCredentials.TryCreate(match.LegacyResourceCredentialType_Name, match.Credential_Name, match.Environment_Id, match.Application_Id, true);
+                        var cred = SecureCredentials.TryCreate(match.Credential_Name, new CredentialResolutionContext(match.Application_Id, match.Environment_Id));
                         description = $"The \"{match.Credential_Name}\" resource credential is configured ({cred?.GetDescription()?.ToString() ?? "«unknown»"}){settingPurpose}.";
                     }
                     catch (Exception ex)
@@ -489,7 +489,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 {
                     InnerText = "Pipelines",
                     Tasks = new[] { BuildMasterSecuredTask.Pipelines_ManagePipeline },
-                    Href = Pipelines.ListPipelinesPage.BuildUrl(this.applicationId, includeInherited: false),
+                    Href = Pipelines.ListPipelinesPage.BuildUrl(this.applicationId, global: false),
                     ApplicationId = this.applicationId
                 };
 
@@ -539,7 +539,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                     exists = true;
                 }
 
-                configuredMethodControl = new A(Pages.ReleaseTemplates.ListReleaseTemplatesPage.BuildUrl(this.applicationId, includeInherited: false), "Release Templates");
+                configuredMethodControl = new A(Pages.ReleaseTemplates.ListReleaseTemplatesPage.BuildUrl(this.applicationId, global: false), "Release Templates");
 
                 return (new StyledTableRow(
                     settingNameControl,
@@ -580,7 +580,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 }
                 else
                 {
-                    if (AH.ParseInt(results.ItemVersion) == 0 && requiresEdit)
+                    if (AH.ParseInt(results.Item.ItemVersion) == 0 && requiresEdit)
                     {
                         settingNameControl = new InfoBlock(new PopupHyperlink(Scripts.EditScriptPage2.BuildUrl(results.RaftItemId), settingName)) { Solid = false, BlockType = InfoBlockType.Warning };
                         description = $"The \"{planName}\" OtterScript script must be edited{settingPurpose}.";
@@ -644,7 +644,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                         settingNameControl = new SecuredModalHyperLink
                         {
                             InnerText = settingName,
-                            Href = Administration.AutomaticBuildTriggers.EditWebhookPage.BuildUrl(matchWebhook.Webhook_Id),
+                            Href = ResourceMonitors.EditWebhookPage.BuildUrl(matchWebhook.Webhook_Id),
                             Tasks = new[] { BuildMasterSecuredTask.Applications_ManageApplication },
                             ApplicationId = this.applicationId
                         };
@@ -700,7 +700,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                     exists = true;
                 }
 
-                configuredMethodControl = new A(Issues.IssuesOverviewPage.BuildUrl(this.applicationId), "Issues");
+                configuredMethodControl = new A(Issues.ListIssuesPage.BuildUrl(this.applicationId), "Issues");
                 return (new StyledTableRow(
                     settingNameControl,
                     description,

@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.SetupTemplates
         [Persistent] public string Description { get; set; }
         [Persistent] public string NextStepsTitle { get; set; }
         /// <summary>Extensions the template's settings need.</summary>
-        [Persistent] public string[] ExtensionsRequired { get; set; }
+        [Persistent] public RequiredExtension[] ExtensionsRequired { get; set; }
         [Persistent] public string[] RequiredExtensions { get; set; }
         [Persistent] public SetupTemplateSetting[] Settings { get; set; } = [];
         /// <summary>Application settings the template expects; null leaves them all as they are.</summary>
@@ -81,5 +81,18 @@ namespace Privobex.BuildMaster.SetupTemplates
                 throw new JsonSerializationException($"\"{kind}\" is not a kind of setup template setting.");
             return (SetupTemplateSetting)obj.ToObject(type);
         }
+    }
+
+    /// <summary>
+    /// An extension a template needs, for the product versions from <see cref="MinimumVersion"/> to <see cref="MaximumVersion"/> (either end open when null).
+    /// </summary>
+    public sealed class RequiredExtension
+    {
+        [Persistent] public string Name { get; set; }
+        [Persistent] public string MinimumVersion { get; set; }
+        [Persistent] public string MaximumVersion { get; set; }
+
+        public bool VersionInRange(Version version) =>
+            (this.MinimumVersion == null || version >= Version.Parse(this.MinimumVersion)) && (this.MaximumVersion == null || version <= Version.Parse(this.MaximumVersion));
     }
 }

@@ -183,7 +183,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Builds.Prom
                             {
                                 Target = "_top"
                             }
-                            .ToSecuredLink(BuildMasterSecuredTask.Executions_ViewExecution, appId, null, x.EnvironmentId, excludeFullControl: true),
+                            .ToSecuredLink(BuildMasterSecuredTask.Executions_ViewExecution, appId, null, x.EnvironmentId),
                             CreateExecutionStatusBlock(x.RunState, x.Status)
                         ))
                     ) { Visible = executions.Count > 0 }
