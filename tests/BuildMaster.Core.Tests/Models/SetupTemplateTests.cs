@@ -1,3 +1,4 @@
+using System.Linq;
 using Newtonsoft.Json;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.SetupTemplates;
@@ -27,5 +28,17 @@ public class SetupTemplateTests
 
         Assert.Throws<JsonSerializationException>(() => SetupTemplate.CreateFromJson("""{"Settings":[{"Type":"Nothing"}]}"""));
         Assert.Null(SetupTemplate.TryCreate(new SetupTemplates { SetupTemplate_Configuration = "<not xml" }));
+    }
+
+    [Fact]
+    public void RequiredExtensionsAreStoredAndApplyOnlyInTheirVersionRange()
+    {
+        var template = SetupTemplate.CreateFromJson("""{"ExtensionsRequired":[{"Name":"Docker","MinimumVersion":"7.0"},{"Name":"Old","MaximumVersion":"6.2.5"}]}""");
+        var stored = SetupTemplate.TryCreate(new SetupTemplates { SetupTemplate_Configuration = template.SerializeToPersistedObjectXml() });
+
+        var version = new System.Version(7, 1);
+        Assert.Equal(["Docker"], stored.ExtensionsRequired.Where(e => e.VersionInRange(version)).Select(e => e.Name));
+        Assert.True(stored.ExtensionsRequired[1].VersionInRange(new System.Version(6, 2, 5)));
+        Assert.False(stored.ExtensionsRequired[0].VersionInRange(new System.Version(6, 9)));
     }
 }

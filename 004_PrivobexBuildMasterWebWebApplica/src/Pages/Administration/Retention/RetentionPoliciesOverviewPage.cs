@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.RetentionPolicies;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.Security;
 using Privobex.Web.Controls;
@@ -26,8 +27,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Retention
 
             var table = new StyledTable(
                 new StyledTableHeaderRow("Name", "Purges", "Environment", "Keep", "Active"),
-                policies.OrderBy(p => p.RetentionPolicy_Name).Select(p => new StyledTableRow(
-                    p.RetentionPolicy_Name,
+                policies.OrderBy(p => p.GetFriendlyName()).Select(p => new StyledTableRow(
+                    p.GetFriendlyName(),
                     p.PurgeType_Code,
                     p.PurgeIn_Environment_Name ?? "(any)",
                     p.Retention_Size?.ToString() ?? "(all)",
