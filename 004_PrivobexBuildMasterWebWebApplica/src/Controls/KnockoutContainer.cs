@@ -86,6 +86,8 @@ internal class KnockoutContainer : Element, IMandatoryClientIdPolicyContainer
         writer.Write("$(function(){");
         var jsonOptions = new JsonSerializerOptions
         {
+            // the pages pass tuples as arguments, whose items are fields
+            IncludeFields = true,
             Converters = { new YNIndicatorConverter() }
         };
         if (!string.IsNullOrEmpty(this.EntryPoint))
