@@ -72,7 +72,7 @@ internal sealed class EditIssueTrackerProjectPage : BuildMasterSimplePage, IPriv
         var fullProjectName = IssuesUtil.FullProjectName(project);
         // Three states: no LastSync means never synced; a sync with no error text is OK; otherwise
         // the error text is shown as the block's title.
-        Element statusBlock = !project.LastSync.HasValue ?
+        SimplePageControl statusBlock = !project.LastSync.HasValue ?
             new InfoBlock(InfoBlockType.Warning, "Never synchronized") :
             (string.IsNullOrEmpty(project.LastSyncError) ?
                 new InfoBlock(InfoBlockType.OK, "Synchronized " + WUtil.FormatUtcDateTime(project.LastSync)) :

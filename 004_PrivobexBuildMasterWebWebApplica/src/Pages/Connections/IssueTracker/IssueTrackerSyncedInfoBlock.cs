@@ -126,7 +126,7 @@ internal sealed class IssueTrackerSyncedInfoBlock : SimplePageControl
                     this.BoxType = InfoBoxType.Warning;
                     this.Controls.Add(
                         errordProjects.Select(p => new P("Error pulling issues on " + p.ProjectName + ": " + p.LastSyncError)),
-                        new ActionButtonContainer(AhControls.ToModalLink(new ButtonLink(PullIssuesPage.BuildUrl(applicationId), "Manually Pull"), alwaysColored: true)
+                        new ActionButtonContainer(AhControls.ToModalLink(new ButtonLink(PullIssuesPage.BuildUrl(applicationId), "Manually Pull"), refreshOnClose: true)
                         )
                     );
                 }

@@ -101,7 +101,7 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
             IIssueTrackerServiceCredentials? credential;
             try
             {
-                credential = Persistence.DeserializeFromPersistedObjectXml(c.Configuration) as IIssueTrackerServiceCredentials;
+                credential = Persistence.DeserializeFromPersistedObjectXml<object>(c.Configuration) as IIssueTrackerServiceCredentials;
             }
             catch
             {
@@ -552,7 +552,7 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
                         // Passing the existing SecureResource_Id updates this resource in place,
                         // keeping its name, description, application and credential.
                         DB.SecureResources_CreateOrUpdateSecureResource(projectInfo.SecureResource_Name, projectInfo.SecureResource_Description, projectInfo.Application_Id, projectInfo.ResourceType_Code, Persistence.SerializeToPersistedObjectXml(project), projectInfo.Credential_Name, projectInfo.SecureResource_Id);
-                        this.CloseModalWindow(Issues.ListIssuesPage.BuildUrl(projectInfo.Application_Id));
+                        this.CloseModalWindow(Issues.ListIssuesPage.BuildUrl((Privobex.BuildMaster.ApplicationId)projectInfo.Application_Id));
                     }),
                     new CloseModalButtonLink()
                 )
@@ -583,7 +583,7 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
             // credentials, whose application is null, are allowed.
             if (credentialInfo.Application_Id != null && credentialInfo.Application_Id != this.ApplicationId)
                 throw new ArgumentException(nameof(this.SecureCredentialId));
-            var credentials = Persistence.DeserializeFromPersistedObjectXml(credentialInfo.Configuration_Xml) as IIssueTrackerServiceCredentials ?? throw new InvalidOperationException();
+            var credentials = Persistence.DeserializeFromPersistedObjectXml<object>(credentialInfo.Configuration_Xml) as IIssueTrackerServiceCredentials ?? throw new InvalidOperationException();
             var serviceInfo = IssuesUtil.GetServiceFromType(credentials.GetType()) ?? throw new InvalidOperationException("Unknown ServiceType");
 
             string[] namespaceNames;
@@ -890,7 +890,7 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
             if (issueTackerInfo.Resource is not IVersionFieldProvider issueTacker)
                 throw new ArgumentException($"Issue Tracker \"{issueTackerInfo.SecureResource_Name}\" is not a {nameof(IVersionFieldProvider)}.", nameof(this.SecureResourceId));
 
-            var service = IssuesUtil.GetService(issueTacker);
+            var service = IssuesUtil.GetService((IssueTrackerProject)issueTacker);
 
             var app = ApplicationCache.GetApplication(issueTackerInfo.Application_Id!) ?? throw new InvalidOperationException($"Application ID={issueTackerInfo.Application_Id} not found");
             WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Issues_ManageIssues, applicationId: app.Application_Id);

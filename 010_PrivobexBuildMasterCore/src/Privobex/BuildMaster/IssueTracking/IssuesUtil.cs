@@ -40,7 +40,7 @@ namespace Privobex.BuildMaster.IssueTracking
         }
 
         /// <summary>"namespace/project", or the project name alone when it has no namespace.</summary>
-        public static string FullProjectName(IssueTrackerProject project)
+        public static string FullProjectName(this IssueTrackerProject project)
         {
             ArgumentNullException.ThrowIfNull(project);
             return string.IsNullOrEmpty(project.Namespace) ? project.ProjectName : project.Namespace + "/" + project.ProjectName;
@@ -63,7 +63,7 @@ namespace Privobex.BuildMaster.IssueTracking
             try
             {
                 var filter = await project.CreateQueryFilterAsync(new BuildMasterVariableEvaluationContext(context)).ConfigureAwait(false);
-                await foreach (var issue in project.EnumerateIssuesAsync(new IssuesEnumerationContext(filter), cancellationToken).ConfigureAwait(false))
+                await foreach (var issue in project.EnumerateIssuesAsync(new IssuesEnumerationContext(filter, context), cancellationToken).ConfigureAwait(false))
                 {
                     await DB.Issues_SyncIssueTrackerIssueAsync(applicationId, context.ReleaseId, issue.Id, issue.Title, issue.Status, null).ConfigureAwait(false);
                     count++;
@@ -83,10 +83,12 @@ namespace Privobex.BuildMaster.IssueTracking
 
             return count;
         }
+    }
 
-        private sealed class IssuesEnumerationContext(IssueTrackerQueryFilter filter) : IIssuesEnumerationContext
-        {
-            public IssueTrackerQueryFilter Filter { get; } = filter;
-        }
+    /// <summary>The issues that a filter selects, read or changed for an application's release.</summary>
+    public sealed class IssuesEnumerationContext(IssueTrackerQueryFilter filter, IBuildMasterContext context) : IIssuesEnumerationContext
+    {
+        public IssueTrackerQueryFilter Filter { get; } = filter;
+        public IBuildMasterContext Context { get; } = context;
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
+using Privobex.Documentation;
 
 namespace Privobex.Extensibility.IssueTrackers
 {
@@ -16,6 +17,7 @@ namespace Privobex.Extensibility.IssueTrackers
         SecureString Password { get; set; }
 
         ValueTask<bool> ValidateAsync(CancellationToken cancellationToken = default);
+        RichDescription GetCredentialDescription();
     }
 
     /// <summary>
@@ -42,6 +44,10 @@ namespace Privobex.Extensibility.IssueTrackers
         public virtual string NamespaceDisplayName => "Namespace";
         public virtual string ProjectDisplayName => "Project";
         public virtual string VersionDisplayName => "Version";
+        /// <summary>
+        /// The label of the option that marks a version closed (released).
+        /// </summary>
+        public virtual string VersionClosedDescription => this.VersionDisplayName + " is closed";
         /// <summary>
         /// The issue field that ties issues to a version, unless a project names another.
         /// </summary>

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Extensibility.Agents.Tcp;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.AgentListener;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

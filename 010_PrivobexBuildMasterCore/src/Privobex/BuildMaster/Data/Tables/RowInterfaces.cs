@@ -21,6 +21,7 @@ namespace Privobex.BuildMaster.Data.Tables
 
     partial class Releases_Slim : IReleaseData;
     partial class Releases_Extended : IReleaseDataMini;
+    partial class Issues_Extended : IReleaseDataMini { int IReleaseDataMini.Release_Id => this.Release_Id ?? 0; string IReleaseDataMini.Pipeline_Name => null; }
 
     partial class Variables : IVariableData;
     partial class ReleaseVariables : IVariableData;
