@@ -1,3 +1,5 @@
+using System.Linq;
+
 namespace Privobex.BuildMaster.Data.Tables
 {
     partial class Builds_Extended : IBuildDataExtended;
@@ -21,7 +23,7 @@ namespace Privobex.BuildMaster.Data.Tables
 
     partial class Releases_Slim : IReleaseData;
     partial class Releases_Extended : IReleaseDataMini;
-    partial class Issues_Extended : IReleaseDataMini { int IReleaseDataMini.Release_Id => this.Release_Id ?? 0; string IReleaseDataMini.Pipeline_Name => null; }
+    partial class Issues_Extended : IReleaseDataMini { int IReleaseDataMini.Release_Id => this.Release_Id ?? 0; string IReleaseDataMini.Pipeline_Name => DB.Releases_GetRelease(this.Application_Id, this.Release_Number)?.Releases_Extended?.FirstOrDefault()?.Pipeline_Name; }
 
     partial class Variables : IVariableData;
     partial class ReleaseVariables : IVariableData;
