@@ -41,6 +41,26 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Robert B", await client.GetStringAsync("/administration/security/users"));
         }
 
+        /// <summary>The export lists the users; importing an exported model brings back a deleted user with the password and group it had.</summary>
+        [Fact]
+        public async Task UsersAreExportedAndAnImportRestoresADeletedUserWithItsPassword()
+        {
+            DB.Users_CreateGroup("Importers");
+            DB.Users_CreateOrUpdateUser("ivan", "Ivan", null, "<groups><group>Importers</group></groups>");
+            BuiltInDirectory.SetPassword("ivan", "ivan-pw");
+            var json = new AllUsersJsonModel(DB.Users_GetUsers(), DB.Users_GetUserGroups(), DB.Users_GetGroups(), false).ToString();
+            using var client = host.CreateBehindLicenceCheckClient();
+            var export = await client.GetStringAsync("/administration/security/users/export");
+            DB.Users_DeleteUser("ivan");
+
+            await ApplicationPagesTests.PostFormAsync(client, "/administration/security/users/import", "Import", "", "", json);
+            await ApplicationPagesTests.RunQueuedAsync("Import Users And Groups");
+
+            Assert.Contains("ivan", export);
+            Assert.NotNull(BuiltInDirectory.GetUser("ivan", "ivan-pw"));
+            Assert.Equal(["Importers"], DB.Users_GetUserGroups("ivan").Select(g => g.Group_Name));
+        }
+
         /// <summary>The signed-in user changes the password with the current one; mismatched new passwords and a wrong current one are refused.</summary>
         [Fact]
         public async Task APasswordIsChangedOnlyWithTheCurrentOneAndMatchingNewOnes()
@@ -79,6 +99,20 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal(["Testers"], DB.Users_GetUserGroups("dave").Select(g => g.Group_Name));
             Assert.DoesNotContain("Reviewers", DB.Users_GetGroups().Select(g => g.Group_Name));
             Assert.Contains("Testers", await client.GetStringAsync("/administration/security/users"));
+        }
+
+        /// <summary>Testing the user directories finds the administrator with the right password and not with a wrong one.</summary>
+        [Fact]
+        public async Task TheDirectoriesTestFindsAUserOnlyWithItsPassword()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+            const string page = "/administration/security/test-user-directories";
+
+            var found = await TestHost.PostBackAsync(client, page, "Test", "Admin", "Admin");
+            var wrong = await TestHost.PostBackAsync(client, page, "Test", "Admin", "nope");
+
+            Assert.Contains("found Admin", await found.Content.ReadAsStringAsync());
+            Assert.Contains("user not found or password wrong", await wrong.Content.ReadAsStringAsync());
         }
 
         /// <summary>A privilege is added to a user on the page and shown on the tasks page; a task set that cannot be scoped to an environment is refused there.</summary>
@@ -128,6 +162,35 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Imported Viewer", DB.Security_GetRoles().Select(r => r.Role_Name));
         }
 
+        /// <summary>SAML sign-on is configured from the identity provider's metadata (its stand-in's); metadata that is no XML is refused and changes nothing.</summary>
+        [Fact]
+        public async Task SamlIsConfiguredFromTheProvidersMetadataAndBadMetadataIsRefused()
+        {
+            using var idp = await StandIn.StartAsync("SamlIdentityProviderStandIn", "--acs", new System.Uri(host.BaseAddress, "/saml-acs-callback").ToString());
+            using var http = new System.Net.Http.HttpClient();
+            var metadata = await http.GetStringAsync(idp.Url + "/metadata");
+            using var client = host.CreateBehindLicenceCheckClient();
+            const string page = "/administration/security/external/configure-saml-authentication?StartOver=true";
+            try
+            {
+                var before = Privobex.BuildMaster.BuildMasterConfig.Saml.SSOEndpoint;
+                var bad = await ApplicationPagesTests.PostFormAsync(client, page, "Save", "bm-issuer", "not xml", "DisplayName");
+                var afterBad = Privobex.BuildMaster.BuildMasterConfig.Saml.SSOEndpoint;
+                await ApplicationPagesTests.PostFormAsync(client, page, "Save", "bm-issuer", metadata, "DisplayName");
+                Privobex.BuildMaster.BuildMasterConfig.InvalidateCache();
+
+                Assert.Contains("There was an error configuring SAML authentication", await bad.Content.ReadAsStringAsync());
+                Assert.Equal(before, afterBad);
+                Assert.StartsWith(idp.Url, Privobex.BuildMaster.BuildMasterConfig.Saml.SSOEndpoint);
+                Assert.Equal(("bm-issuer", "DisplayName", true), (Privobex.BuildMaster.BuildMasterConfig.Saml.Issuer, Privobex.BuildMaster.BuildMasterConfig.Saml.DisplayNameAttribute, Privobex.BuildMaster.BuildMasterConfig.Web.SAMLAuthenticationEnabled));
+                Assert.NotEmpty(Privobex.BuildMaster.BuildMasterConfig.Saml.X509Certificates);
+            }
+            finally
+            {
+                Privobex.BuildMaster.BuildMasterConfig.Web.SAMLAuthenticationEnabled = false;
+            }
+        }
+
         /// <summary>Two keys are made with the APIs ticked, one is edited and the other deleted; a key text already used is refused.</summary>
         [Fact]
         public async Task ApiKeysAreCreatedEditedAndDeletedAndTheirTextStaysUnique()
@@ -147,6 +210,8 @@ namespace BuildMaster.WebApplication.Tests
             var settings = Persistence.DeserializeFromPersistedObjectXml<ApiKey>(edited.ApiKey_Configuration, true);
             Assert.Equal(("edited", "Admin", false, true), (edited.ApiKey_Description, settings.ImpersonateUser, settings.AllowNativeApi, settings.AllowReleaseAndPackageDeploymentApi));
             Assert.Contains("key-two", await client.GetStringAsync("/administration/api-keys"));
+            await DB.ApiKeys_LogRequestAsync("key-two", System.DateTime.UtcNow, "/api/logged-call", "GET", "127.0.0.1", 200, null, null);
+            Assert.Contains("/api/logged-call", await client.GetStringAsync("/administration/api-keys/access-logs?ApiKeyId=" + two.ApiKey_Id));
         }
 
         /// <summary>Confirmed bindings are written to the settings file; turning both off is refused.</summary>
@@ -163,18 +228,31 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("http://*:8700/", File.ReadAllText(Privobex.BuildMaster.SharedConfig.ConfigFilePath));
         }
 
-        /// <summary>The cluster page lists the registered nodes.</summary>
+        /// <summary>The cluster page lists the registered nodes; the availability switch turns high availability on and the page says so.</summary>
         [Fact]
-        public async Task TheClusterPageListsTheNodes()
+        public async Task TheClusterPageListsTheNodesAndHighAvailabilityIsSwitchedOn()
         {
             DB.ClusterNodes_CreateOrUpdate("node-one", "S", null);
             DB.ClusterNodes_CreateOrUpdate("node-two", "S", null);
             using var client = host.CreateBehindLicenceCheckClient();
+            var page = typeof(Privobex.BuildMaster.Web.WebApplication.BuildMasterHttpModule).Assembly.GetType("Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ClusterManagement.ChangeAvailabilityPage");
+            var change = Privobex.Web.Handlers.Ajax.GetUrl((System.Func<bool, bool, object>)page.GetMethod("ChangeMode", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).CreateDelegate(typeof(System.Func<bool, bool, object>)));
+            try
+            {
+                var nodes = await client.GetStringAsync("/administration/cluster");
+                var switched = await client.PostAsync(change, new System.Net.Http.FormUrlEncodedContent(new System.Collections.Generic.Dictionary<string, string> { ["highAvailability"] = "true", ["enabled"] = "true" }));
+                Privobex.BuildMaster.BuildMasterConfig.InvalidateCache();
 
-            var page = await client.GetStringAsync("/administration/cluster");
-
-            Assert.Contains("node-one", page);
-            Assert.Contains("node-two", page);
+                Assert.Contains("node-one", nodes);
+                Assert.Contains("node-two", nodes);
+                Assert.True(switched.IsSuccessStatusCode);
+                Assert.True(Privobex.BuildMaster.BuildMasterConfig.Service.HighAvailabilityMode);
+                Assert.Contains("High availability is on", await client.GetStringAsync("/administration/cluster"));
+            }
+            finally
+            {
+                Privobex.BuildMaster.BuildMasterConfig.Service.HighAvailabilityMode = false;
+            }
         }
     }
 }
