@@ -67,7 +67,7 @@ internal abstract class BuildPageBase : BuildMasterSimplePage, ISecuredByApplica
     BuildMaster.ApplicationId IApplicationHandler.ApplicationId { get; set; }
 
     protected static string BuildPageBuildUrl<TPage>(BuildMaster.ApplicationId applicationId, int buildId) where TPage : BuildPageBase, new()
-        => BuildUrlBase<TPage>(applicationId, Arg("BuildId", buildId));
+        => BuildPageBuildUrl<TPage>(applicationId, buildId, null, null);
     protected static string BuildPageBuildUrl<TPage>(BuildMaster.ApplicationId applicationId, int buildId, string releaseNumber, string buildNumber, params KeyValuePair<string, object?>[]? args) where TPage : BuildPageBase, new()
     {
         // A page type without the attribute yields a null fragment, so the URL ends at "builds/".
