@@ -17,7 +17,7 @@ namespace BuildMaster.WebApplication.Tests
     [Collection("WebApplication")]
     public sealed class ApplicationPagesTests(TestHost host)
     {
-        [Fact(Skip = "passes alone; with the other classes' data on the one host /all-applications answers 500: open")]
+        [Fact]
         public async Task BrowsingListsActiveApplicationsAndTheInactiveTabTheDeactivatedOnes()
         {
             await DB.Applications_CreateApplicationAsync("Browse One", null, null);

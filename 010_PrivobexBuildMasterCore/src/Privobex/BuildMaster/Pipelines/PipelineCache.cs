@@ -18,11 +18,11 @@ namespace Privobex.BuildMaster.Pipelines
         public static PipelineLoadResults GetPipeline(RaftItemId pipelineId)
         {
             if (pipelineId == null)
-                return null;
+                return new PipelineLoadResults(null, null, false);
             return GetScope(pipelineId.ApplicationId).FirstOrDefault(p => p.PipelineId == pipelineId)
                 ?? new PipelineLoadResults(pipelineId, null, false);
         }
-        /// <summary>The pipeline by the name the application stores (see <see cref="RaftItemId.ToAppRelativeId"/>); null when the name isn't valid.</summary>
+        /// <summary>The pipeline by the name the application stores (see <see cref="RaftItemId.ToAppRelativeId"/>); one that doesn't exist when the name isn't valid (a build of no pipeline).</summary>
         public static PipelineLoadResults GetPipeline(ApplicationId applicationId, string pipelineName) => GetPipeline(RaftItemId.TryParse(RaftItemType.Pipeline, applicationId, pipelineName));
         public static PipelineLoadResults GetPipeline(int? applicationId, string pipelineName) => GetPipeline((ApplicationId)applicationId, pipelineName);
 
