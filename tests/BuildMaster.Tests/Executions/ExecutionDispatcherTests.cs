@@ -184,7 +184,7 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
         Assert.Single(DB.Builds_GetBuilds(1));
     }
 
-    [Fact(Skip = "on this machine the execution in high-availability mode now never logs past the server checker's scan of localhost: open")]
+    [Fact(Skip = "times out on this machine since the agents and service came in (it passed before): open")]
     public async Task WebApplicationRunsTheDispatcherOverTheMessengerAndGetsTheExecutionStatus()
     {
         // a cluster node: the web application reaches the service over TCP
