@@ -101,7 +101,7 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("/api/variables/global")).StatusCode);
         }
 
-        [Fact(Skip = "an unknown badge endpoint answers 500 where the handler means 400: open")]
+        [Fact]
         public async Task CIBadgeApiDrawsTheUnknownBadgeCompressedOrNotRefusesAnUnknownKeyAndAnUnknownEndpoint()
         {
             var key = CreateKey(k => k.AllowCIBadgeApi = true);

@@ -177,7 +177,7 @@ internal sealed partial class CIBadgeApiHandler : BuildMasterApiKeySecuredHandle
         var buildPipeline = PipelineCache.GetPipeline((ApplicationId)build.Application_Id, build.Pipeline_Name);
         // Only the first stage of the build's pipeline is looked at. If the pipeline has no
         // stages, there is no execution to report.
-        var buildExecutionStageName = buildPipeline.Pipeline.Stages.FirstOrDefault()?.Name;
+        var buildExecutionStageName = buildPipeline.Pipeline?.Stages.FirstOrDefault()?.Name;
         if (buildExecutionStageName is null)
             return null;
 
