@@ -82,7 +82,7 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal(System.Net.HttpStatusCode.NotFound, download.StatusCode);
         }
 
-        [Fact(Skip = "on the one host the page counts every application's templates and does not show the conflict line: open")]
+        [Fact]
         public async Task TheMigrationPageCountsTemplatesAndTheirConflictsWithoutMergingThem()
         {
             var app = CreateApplication("Migration App", "Rel");
@@ -93,7 +93,7 @@ namespace BuildMaster.WebApplication.Tests
             RaftItems.WriteItem(RaftItemType.ReleaseTemplate, app, "Odd", new ReleaseTemplate { Pipeline = "Rel", TemplateVariables = [new() { Name = "Env", Description = "elsewhere" }] }.ToJson());
             using var client = host.CreateBehindLicenceCheckClient();
 
-            var page = await client.GetStringAsync(MigrateReleaseTemplatesPage.BuildUrl());
+            var page = await client.GetStringAsync(MigrateReleaseTemplatesPage.BuildUrl() + "?HideInfo=true");
 
             Assert.Contains("Release Templates may have conflicting variables", page);
             Assert.Equal(["Odd", "Plain"], RaftItems.GetItems(app, RaftItemType.ReleaseTemplate).Select(i => i.ItemName).Order());
