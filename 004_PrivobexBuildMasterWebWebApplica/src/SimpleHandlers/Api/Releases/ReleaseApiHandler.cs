@@ -128,14 +128,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Releases
         {
             StandardApiHandler.EnsureMethod(context, "GET", "POST");
             var filter = BuildJsonModel.FromRequest(context.Request);
-            int? appId = GetApplicationIdOrNull(filter.ApplicationId, filter.ApplicationName);
-            var releaseNumber = filter.ReleaseNumber;
-            if (filter.ReleaseId is int rid && rid != 0 || filter.ReleaseName != null)
-            {
-                var release = await GetReleaseAsync(appId, filter.ReleaseId, filter.ReleaseNumber, filter.ReleaseName);
-                appId = release.Application_Id;
-                releaseNumber = release.Release_Number;
-            }
+            var (appId, releaseNumber) = await GetReleaseScopeAsync(GetApplicationIdOrNull(filter.ApplicationId, filter.ApplicationName), filter.ReleaseId, filter.ReleaseNumber, filter.ReleaseName);
 
             var builds = await DB.Context.Default.Builds_GetBuildsAsync(appId, releaseNumber, filter.Status);
             return builds
@@ -209,14 +202,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Releases
         {
             StandardApiHandler.EnsureMethod(context, "GET", "POST");
             var filter = DeploymentJsonModel.FromRequest(context.Request);
-            int? appId = GetApplicationIdOrNull(filter.ApplicationId, filter.ApplicationName);
-            var releaseNumber = filter.ReleaseNumber;
-            if (filter.ReleaseId is int rid && rid != 0 || filter.ReleaseName != null)
-            {
-                var release = await GetReleaseAsync(appId, filter.ReleaseId, filter.ReleaseNumber, filter.ReleaseName);
-                appId = release.Application_Id;
-                releaseNumber = release.Release_Number;
-            }
+            var (appId, releaseNumber) = await GetReleaseScopeAsync(GetApplicationIdOrNull(filter.ApplicationId, filter.ApplicationName), filter.ReleaseId, filter.ReleaseNumber, filter.ReleaseName);
             int? environmentId = filter.EnvironmentId;
             if (environmentId == null && filter.EnvironmentName != null)
                 environmentId = (await DB.Context.Default.Environments_GetEnvironmentsAsync()).FirstOrDefault(e => string.Equals(e.Environment_Name, filter.EnvironmentName, StringComparison.OrdinalIgnoreCase))?.Environment_Id
@@ -258,6 +244,18 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Releases
         private static int? GetApplicationIdOrNull(int? id, string name) => id is int i && i != 0 || name != null ? GetApplicationId(id, name) : null;
 
         /// <summary>The release by id, or by number or name within the application; 400 when it can't be found.</summary>
+        /// <summary>The application and release number that a list is filtered by; a release id or name is looked up, and names its application.</summary>
+        private static async Task<(int? ApplicationId, string ReleaseNumber)> GetReleaseScopeAsync(int? applicationId, int? releaseId, string number, string name)
+        {
+            if (releaseId is int rid && rid != 0 || name != null)
+            {
+                var release = await GetReleaseAsync(applicationId, releaseId, number, name);
+                return (release.Application_Id, release.Release_Number);
+            }
+
+            return (applicationId, number);
+        }
+
         private static async Task<Releases_Extended> GetReleaseAsync(int? applicationId, int? releaseId, string number, string name)
         {
             Releases_Extended release;
