@@ -158,8 +158,6 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Variables
 
             protected override async Task InitializeAsync()
             {
-                await base.InitializeAsync();
-
                 var original = DB.Variables_GetBuildVariables(this.PackageId)
                     .ToDictionary(v => v.Variable_Name, v => new VariableValueJsonModel(v));
 
@@ -175,6 +173,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Variables
                 this.Controls.Add(new Div(
                     this.txtJson
                 ));
+                // the editor is a child from here on, so the base registers it for the posted JSON
+                await base.InitializeAsync();
             }
 
             public static readonly LiteralHtml HelpText = new LiteralHtml("For information on the JSON format, visit the " + DocLink, false);

@@ -159,8 +159,6 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases.Variables
 
             protected override async Task InitializeAsync()
             {
-                await base.InitializeAsync();
-
                 // Each stored variable becomes one JSON property keyed by its name; ToDictionary
                 // throws if two names are equal under its default ordinal comparison.
                 var releaseVariabes = DB.Variables_GetReleaseVariables(this.ReleaseId).ToDictionary(v => v.Variable_Name, v => new VariableValueJsonModel(v));
@@ -174,6 +172,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases.Variables
                     DarkMode = UserConfig.DarkMode
                 };
                 this.Controls.Add(new Div(this.txtJson));
+                // the editor is a child from here on, so the base registers it for the posted JSON
+                await base.InitializeAsync();
             }
 
             public static LiteralHtml HelpText = new LiteralHtml("For information on the JSON format, visit the " + DocLink, false);

@@ -18,11 +18,11 @@ namespace Privobex.BuildMaster.Data.Domains
         public static string GetName(string value) => values.GetName(value);
 
         /// <summary>
-        /// Throws <see cref="ArgumentException"/> unless <paramref name="value"/> is a build status.
+        /// Throws <see cref="ArgumentException"/> unless <paramref name="value"/> is a build status or empty (no status chosen).
         /// </summary>
         public static void Validate(string value)
         {
-            if (!values.Contains(value))
+            if (!string.IsNullOrEmpty(value) && !values.Contains(value))
                 throw new ArgumentException($"\"{value}\" is not a valid build status.", nameof(value));
         }
     }
