@@ -137,7 +137,7 @@ internal sealed class CreateBuildPage(): BuildMasterSimplePage, ISecuredByApplic
 
         // The pipeline comes from the release when there is one; otherwise from the query string
         // or, failing that, from the most recent build.
-        this.selectedPipeline = default;
+        this.selectedPipeline = PipelineCache.GetPipeline(null);
         if (release == null)
         {
             if (string.IsNullOrEmpty(this.PipelineName))

@@ -346,7 +346,7 @@ internal sealed class ImportCiBuildPage : CreateBuildPageBase
     private bool TryGetRelease(out ReleaseModel release, out PipelineLoadResults pipeline, out RaftItemLoadResults buildScript)
     {
         release = null;
-        pipeline = default;
+        pipeline = PipelineCache.GetPipeline(null);
         buildScript = null;
 
         if (this.ReleaseId != null)

@@ -319,7 +319,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Git
             bool TryGetReleaseOrPipelineOrScript(out ReleaseModel release, out PipelineLoadResults pipeline, out RaftItemLoadResults buildScript)
             {
                 release = null;
-                pipeline = default;
+                pipeline = PipelineCache.GetPipeline(null);
                 buildScript = null;
 
                 if (this.ReleaseId.HasValue)

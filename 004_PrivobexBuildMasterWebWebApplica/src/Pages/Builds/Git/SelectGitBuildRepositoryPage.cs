@@ -31,9 +31,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Git
             this.MainContent.Add(
                 new PickList2(
                     from c in GitConnection.GetConnections(this.ApplicationId)
-                    select new PickListItem2(CreateGitBuildPage.BuildUrl(this.ApplicationId, secureResourceId: c.ResourceInfo.SecureResource_Id), c.ConnectionName, $"A {c.Service.ServiceName} {c.Service.RepositoryDisplayName}.")
+                    select new PickListItem2(CreateGitBuildPage.BuildUrl(this.ApplicationId, secureResourceId: c.ResourceInfo.SecureResource_Id), c.ConnectionName, $"A {c.Service?.ServiceName ?? "Git"} {c.Service?.RepositoryDisplayName ?? "Repository"}.")
                     {
-                        // The icon tolerates a null Service and is then left unset.
+                        // A generic repository has no Service: it is named as Git, and the icon is left unset.
                         IconUrl = c.Service?.GetIconUrl()
                     }
                 ),

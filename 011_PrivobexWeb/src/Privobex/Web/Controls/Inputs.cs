@@ -513,7 +513,7 @@ namespace Privobex.Web.Controls
                 }));
                 ajax = ",ajax:{url:" + Newtonsoft.Json.JsonConvert.SerializeObject(url) + ",dataType:'json'}";
             }
-            writer.Write($"<script type=\"text/javascript\">$(function(){{$('#{this.ID}').select2($.extend({Newtonsoft.Json.JsonConvert.SerializeObject(options)}{{{ajax.TrimStart(',')}}}));}});</script>");
+            writer.Write($"<script type=\"text/javascript\">$(function(){{$('#{this.ID}').select2($.extend({Newtonsoft.Json.JsonConvert.SerializeObject(options)},{{{ajax.TrimStart(',')}}}));}});</script>");
         }
     }
 
