@@ -65,6 +65,22 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TheListShowsTwentyFiveBuildsUnlessAllAreAsked()
+        {
+            var app = CreateApplication("Build Pages Many");
+            for (int i = 0; i < 26; i++)
+                await CreateBuildAsync(app);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var some = await client.GetStringAsync("/builds?ApplicationId=" + app.Id);
+            var all = await client.GetStringAsync("/builds?ApplicationId=" + app.Id + "&Count=all");
+
+            Assert.DoesNotContain("#1<", some);
+            Assert.Contains("#26<", some);
+            Assert.Contains("#1<", all);
+        }
+
+        [Fact]
         public async Task ABuildIsNumberedByTheApplicationsScheme()
         {
             var perRelease = CreateApplication("Build Pages Sequential");

@@ -46,7 +46,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
 
             this.Title = (!@global ? this.ApplicationId.Name + " Builds" : "All Builds");
 
-            var builds = DB.Builds_GetBuilds((int?)this.ApplicationId, ReleaseNumber, Status, AH.ParseInt(Count) ?? 25);
+            var builds = DB.Builds_GetBuilds((int?)this.ApplicationId, ReleaseNumber, Status, Count == "all" ? null : AH.ParseInt(Count) ?? 25);
             var content = new BuildHistory(builds, @global);
 
             var ddlCount = new Select(
