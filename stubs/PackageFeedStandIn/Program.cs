@@ -5,6 +5,11 @@
 //   PackageFeedStandIn --folder <dir> [--urls http://127.0.0.1:5056]
 //   point a package source at it: a "Universal Package Feed" secure resource (named Templates for the templates) with
 //   FeedUrl http://127.0.0.1:5056/
+// With --sca <dir> it also stands in for the package server's SCA API, which the build's Packages & Dependencies tab
+// asks through ProGet credentials whose URL is the stand-in's: a build of a project is <dir>/<project>/<version>.json
+// (project, version, viewBuildUrl, packages: [{purl, compliance: {result, detail}}]), its issues
+// <dir>/<project>/<version>.issues.json ([{purl, number, title, resolved}]).
+//   GET api/sca/projects   GET api/sca/builds?project=&version=   GET api/sca/issues?project=&version=
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -55,7 +60,19 @@ app.MapPut("/upload", async (HttpContext context) =>
     }
 });
 
+var sca = builder.Configuration["sca"];
+app.MapGet("/api/sca/projects", () => sca == null ? Results.NotFound()
+    : Results.Text(new JsonArray(System.IO.Directory.GetDirectories(sca).Select(d => (JsonNode)new JsonObject { ["name"] = System.IO.Path.GetFileName(d) }).ToArray()).ToJsonString(), "application/json"));
+app.MapGet("/api/sca/builds", (string project, string version) => ScaFile(project, version + ".json"));
+app.MapGet("/api/sca/issues", (string project, string version) => ScaFile(project, version + ".issues.json"));
+
 app.Run();
+
+IResult ScaFile(string project, string name)
+{
+    var path = sca == null ? null : System.IO.Path.Combine(sca, System.IO.Path.GetFileName(project), System.IO.Path.GetFileName(name));
+    return path != null && System.IO.File.Exists(path) ? Results.Text(System.IO.File.ReadAllText(path), "application/json") : Results.NotFound();
+}
 
 static string ToJson(IEnumerable<RemoteUniversalPackageVersion> versions) => new JsonArray(versions.Select(v => (JsonNode)new JsonObject
 {

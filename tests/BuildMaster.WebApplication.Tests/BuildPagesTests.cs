@@ -226,10 +226,19 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
-        public async Task ThePackagesTabAsksForAProGetConnectionThenForAScanThenForTheBuildOnTheServer()
+        public async Task ThePackagesTabAsksForAProGetConnectionThenForAScanThenListsTheBuildsPackagesFromTheServer()
         {
             var app = CreateApplication("Build Pages Dependencies");
             var build = await CreateBuildAsync(app);
+            var sca = Path.Combine(host.Database.DataDirectory, "build-pages-sca");
+            Directory.CreateDirectory(Path.Combine(sca, "proj"));
+            File.WriteAllText(Path.Combine(sca, "proj", "1.0.json"), """
+                {"project": "proj", "version": "1.0", "viewBuildUrl": "http://127.0.0.1/builds/proj/1.0", "packages": [
+                  {"purl": "pkg:nuget/Good.Lib@2.0.0", "compliance": {"result": "Compliant"}},
+                  {"purl": "pkg:npm/left-pad@1.0.0-beta", "compliance": {"result": "Noncompliant", "detail": "licence not allowed"}}]}
+                """);
+            File.WriteAllText(Path.Combine(sca, "proj", "1.0.issues.json"), """[{"purl": "pkg:npm/left-pad@1.0.0-beta", "number": "PGI-1", "title": "licence", "resolved": false}]""");
+            using var server = await StandIn.StartAsync("PackageFeedStandIn", "--folder", sca, "--sca", sca);
             using var client = host.CreateBehindLicenceCheckClient();
             async Task<string> TabAsync()
             {
@@ -239,17 +248,22 @@ namespace BuildMaster.WebApplication.Tests
             }
 
             var withoutConnection = await TabAsync();
-            // the tests' host answers no ProGet API: it has no such build
-            var proGet = DB.Credentials_CreateOrUpdateCredential("ProGet", null, null, null, new Privobex.Extensions.Credentials.ProGetServiceCredentials { ServiceUrl = host.BaseAddress.ToString() }.SerializeToPersistedObjectXml()).Value;
+            var proGet = DB.Credentials_CreateOrUpdateCredential("ProGet", null, null, null, new Privobex.Extensions.Credentials.ProGetServiceCredentials { ServiceUrl = server.Url }.SerializeToPersistedObjectXml()).Value;
             try
             {
                 var notScanned = await TabAsync();
+                await PostAsync(client, EditBuildPage.BuildUrl(build), "Save", "1", "", "Standard", "", "", "", "", "", "", "", "proj", "2.0", "2026-12-01");
+                var notOnServer = await TabAsync();
                 await PostAsync(client, EditBuildPage.BuildUrl(build), "Save", "1", "", "Standard", "", "", "", "", "", "", "", "proj", "1.0", "2026-12-01");
                 var scanned = await TabAsync();
 
                 Assert.Contains("ProGet Connection Required", withoutConnection);
                 Assert.Contains("Dependencies Not Yet Published", notScanned);
-                Assert.Contains("The build &quot;proj 1.0&quot; was not found", scanned);
+                Assert.Contains("The build &quot;proj 2.0&quot; was not found", notOnServer);
+                Assert.Contains("This Build is Noncompliant", scanned);
+                Assert.Contains("1 noncompliant package", scanned);
+                Assert.Contains("Good.Lib 2.0.0", scanned);
+                Assert.Contains("Prerelease Version", scanned);
             }
             finally
             {
