@@ -65,6 +65,20 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TheFirstActiveReleaseIsPreselectedByItsNumberWhenUnnamedAndTheBuildGoesIntoIt()
+        {
+            var app = CreateApplication("Build Pages Release");
+            Privobex.BuildMaster.API.Releases.CreateRelease(app.Id, "Standard", "1.0");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(CreateBuildPage.BuildUrl(app.Id));
+            await PostAsync(client, CreateBuildPage.BuildUrl(app.Id), "Create Build", "1.0", "", "");
+
+            Assert.Contains("data-wfnam=\"Standard\" selected=\"selected\">1.0</option>", page);
+            Assert.Equal("1.0", DB.Builds_GetBuilds(app.Id, null, null, 10).Single().Release_Number);
+        }
+
+        [Fact]
         public async Task TheListShowsTwentyFiveBuildsUnlessAllAreAsked()
         {
             var app = CreateApplication("Build Pages Many");
@@ -322,7 +336,7 @@ namespace BuildMaster.WebApplication.Tests
             => string.Join(",", variables.OrderBy(v => v.Variable_Name).Select(v => v.Variable_Name + "=" + Encoding.UTF8.GetString(v.Variable_Value) + (v.Sensitive_Indicator ? "*" : "")));
 
         [Fact]
-        public async Task BuildVariablesAreSavedOneByOneThenReplacedInBulkAndBadJsonIsRefused()
+        public async Task BuildVariablesAreSavedOneByOneReplacedInBulkAndDeletedOnTheOverviewAndBadJsonIsRefused()
         {
             var app = CreateApplication("Build Pages Variables");
             var build = await CreateBuildAsync(app);
@@ -333,9 +347,10 @@ namespace BuildMaster.WebApplication.Tests
             var single = Values(DB.Variables_GetBuildVariables(build));
             await PostAsync(client, EditJsonBuildVariablesPage.BuildUrl(build), "Save", "{\"Colour\": \"green\", \"Shape\": \"round\"}");
             var bad = await PostAsync(client, EditJsonBuildVariablesPage.BuildUrl(build), "Save", "{not json");
+            await client.PostAsync("/0x44/BuildMaster.WebApplication/Privobex.BuildMaster.Web.WebApplication.Pages.Builds.BuildOverviewPage+BuildVariables2/DeleteBuildVariable?buildId=" + build + "&variableName=Shape", null);
 
             Assert.Equal("Colour=blue,Size=large*", single);
-            Assert.Equal("Colour=green,Shape=round", Values(DB.Variables_GetBuildVariables(build)));
+            Assert.Equal("Colour=green", Values(DB.Variables_GetBuildVariables(build)));
             Assert.Contains("There was an error saving the variables JSON", bad);
         }
 

@@ -198,7 +198,7 @@ internal sealed class CreateBuildPage(): BuildMasterSimplePage, ISecuredByApplic
             OnlyActiveReleases = true,
             ShowCreateOption = true,
             ShowNoReleaseOption = this.appConfiguration.ReleaseUsage == ReleaseUsageSettings.Optional,
-            SelectedReleaseNumber = this.ReleaseNumber
+            SelectedReleaseNumber = release?.Release.Release_Number
         };
         this.txtReleaseNumber.AutoPostBack = true;
         // Changing the release reloads the page with the pipeline cleared, so the release's own
