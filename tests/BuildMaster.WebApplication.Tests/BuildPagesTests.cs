@@ -170,6 +170,23 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task WithoutAPipelineAGitBuildRunsTheBuildScriptOnTheServerChosen()
+        {
+            var app = new ApplicationId(new DB.Context().Applications_CreateApplication("Build Pages Script", "MajorMinor", "Sequential").Value);
+            ApplicationCache.Invalidate();
+            RaftItems.WriteItem(RaftItemType.Script, app, "BuildIt.otter", "Log-Information built;");
+            var server = DB.Servers_CreateOrUpdateServer("build-pages-local", new Privobex.BuildMaster.Extensibility.Agents.Local.LocalAgent().SerializeToPersistedObjectXml()).Value;
+            await this.CreateRepositoryAsync(app, "BuildPagesScriptRepo");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var started = await PostAsync(client, Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Git.CreateGitBuildPage.BuildUrl(app), "Create Build", "master", server.ToString());
+
+            Assert.Contains("/executions/execution-in-progress?ExecutionId=", started);
+            var build = DB.Builds_GetBuilds(app.Id, null, null, 10).Single();
+            Assert.Equal(("master", null), (build.GitBranch_Name, build.Pipeline_Name));
+        }
+
+        [Fact]
         public async Task WithTwoRepositoriesTheRepositoryIsChosenFirst()
         {
             var app = CreateApplication("Build Pages Two Repositories");
