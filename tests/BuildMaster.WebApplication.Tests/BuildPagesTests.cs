@@ -161,12 +161,14 @@ namespace BuildMaster.WebApplication.Tests
             var builds = DB.Builds_GetBuilds(app.Id, null, null, 10).OrderBy(b => b.Build_Id).ToList();
             var code = await client.GetStringAsync(BuildCodePage.BuildUrl(builds[1], builds[0].Build_Id));
             var select = await client.GetStringAsync(SelectBuildComparisonPage.BuildUrl(builds[1].Build_Id));
+            var others = await client.GetStringAsync(System.Text.RegularExpressions.Regex.Match(select, "ajax:\\{url:\"([^\"]+)\"").Groups[1].Value);
 
             Assert.StartsWith("/projects/builds/create", gitPage);
             Assert.Equal([("master", heads["master"]), ("develop", heads["develop"])], builds.Select(b => (b.GitBranch_Name, b.GitCommit.ToString())));
             Assert.Contains(heads["develop"][..7], code);
             Assert.Contains("third", code);
             Assert.Contains("},{ajax:", select);
+            Assert.Contains("\"text\":\"Build 1 (Commit: " + heads["master"][..7] + ")\"", others);
         }
 
         [Fact]
