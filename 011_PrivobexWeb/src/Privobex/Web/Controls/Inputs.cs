@@ -375,10 +375,9 @@ namespace Privobex.Web.Controls
         public SelectListItem() : base("option") { }
         public SelectListItem(string text, string value) : this(text, value, false) { }
         public SelectListItem(string text) : this(text, text, false) { }
-        /// <remarks>An item without text shows its value.</remarks>
         public SelectListItem(string text, string value, bool selected, string optionGroup = null) : base("option")
         {
-            this.Text = text ?? value;
+            this.Text = text;
             this.Value = value;
             this.Selected = selected;
             this.OptionGroup = optionGroup;

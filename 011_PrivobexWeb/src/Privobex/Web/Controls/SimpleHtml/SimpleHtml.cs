@@ -233,10 +233,9 @@ namespace Privobex.Web.Controls.SimpleHtml
     {
         public Option() : base("option") { }
         public Option(string text) : this(text, text) { }
-        /// <remarks>An option without text shows its value.</remarks>
         public Option(string text, string value) : base("option")
         {
-            this.InnerText = text ?? value;
+            this.InnerText = text;
             this.Value = value;
         }
         public Option(string text, string value, bool selected) : this(text, value) => this.Selected = selected;
