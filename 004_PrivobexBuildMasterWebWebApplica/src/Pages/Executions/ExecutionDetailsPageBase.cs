@@ -79,14 +79,14 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
         }
 
         /// <summary>
-        /// The scopes arranged under the root scope (the one without a parent), each level in sequence order.
+        /// The scopes arranged as a tree under a root without data, whose children are the scopes without a parent,
+        /// each level in sequence order.
         /// </summary>
         public sealed class LogTree
         {
             public LogTree(ILookup<int?, ScopedExecutionLogData> scopesByParent)
             {
-                var rootData = scopesByParent[null].OrderBy(s => s.seq).First();
-                this.root = Build(rootData);
+                this.root = new(null, scopesByParent[null].OrderBy(s => s.seq).Select(Build).ToList());
 
                 LogTreeNode Build(ScopedExecutionLogData data) => new(data, scopesByParent[data.seq].OrderBy(s => s.seq).Select(Build).ToList());
             }

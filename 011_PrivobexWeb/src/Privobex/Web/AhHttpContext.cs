@@ -192,7 +192,7 @@ namespace Privobex.Web
     /// </summary>
     public sealed class AhHttpResponse
     {
-        private MemoryStream buffer = new();
+        private MemoryStream buffer = new ResponseBuffer();
         private TextWriter output;
 
         internal AhHttpResponse(HttpResponse response) => this.NativeResponse = response;
@@ -277,6 +277,14 @@ namespace Privobex.Web
             {
                 this.buffer.Position = 0;
                 await this.buffer.CopyToAsync(this.NativeResponse.Body);
+            }
+        }
+
+        /// <summary>The buffer stays open when a handler disposes the output stream it wrote to, as the response is sent after.</summary>
+        private sealed class ResponseBuffer : MemoryStream
+        {
+            protected override void Dispose(bool disposing)
+            {
             }
         }
     }
