@@ -176,6 +176,21 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task CancellingAPendingDeploymentFromItsProgressEndsItAndReturnsToTheBuild()
+        {
+            var (app, build, _) = await CreateTwoBuildsAsync("Cancel App");
+            var executionId = await build.DeployBuildAsync(await build.PromoteBuildAsync("Integration"));
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var response = await client.GetAsync($"{Ajax(nameof(ExecutionInProgressPage), "CancelExecution")}?executionId={executionId}");
+
+            var execution = DB.Executions_GetExecution(executionId);
+            Assert.Equal(Privobex.BuildMaster.Web.WebApplication.Pages.Builds.BuildOverviewPage.BuildUrl(app, build.BuildId), response.Headers.Location?.OriginalString);
+            Assert.Equal(("C", "E"), (execution.ExecutionRunState_Code, execution.ExecutionStatus_Code));
+            Assert.NotNull(execution.CanceledOn_Date);
+        }
+
+        [Fact]
         public async Task WithNoServiceTheMessengerReportsTheServiceStopped()
         {
             var status = await BuildMasterServiceMessenger.GetStatusAsync();
