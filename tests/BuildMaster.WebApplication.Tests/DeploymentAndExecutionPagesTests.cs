@@ -112,24 +112,27 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
-        public async Task ASchedulePromotesLaterAndARedeployScheduledLaterOpensOnItsDetails()
+        public async Task ASchedulePromotesLaterARedeployLaterOpensOnItsDetailsAndOneNowOnItsProgress()
         {
             var (_, build, other) = await CreateTwoBuildsAsync("Schedule App");
             var promotionId = await other.PromoteBuildAsync("Integration");
             var tomorrow = DateTime.Now.AddDays(1).ToString("yyyy-MM-dd");
             using var client = host.CreateBehindLicenceCheckClient();
+            using var service = new ServiceListener();
 
             await SubmitAsync(client, SchedulePromotionPage.BuildUrl(build.BuildId, "Integration"), "Schedule Promotion", ("date0", tomorrow), ("time0", "09:30"), ("text0", "at nine"));
             var promote = await client.GetStringAsync(PromoteBuildPage.BuildUrl(build.BuildId, "Integration"));
             var closed = await SubmitAsync(client, ScheduleExecutionPage.BuildUrl(promotionId), "Deploy to Integration", ("select0", "later"), ("date0", tomorrow), ("time0", "10:00"));
             var executionId = DB.Builds_GetStageExecutions(other.BuildId).Single().Execution_Id;
             var progress = await client.GetAsync(ExecutionInProgressPage.BuildUrl(executionId));
+            var now = await SubmitAsync(client, ScheduleExecutionPage.BuildUrl(promotionId), "Deploy to Integration", ("select0", "now"), ("time0", "00:00"));
 
             Assert.Equal(("Integration", "at nine"), new BuildModel(build.BuildId).ScheduledBuildPromotions.Select(p => (p.PipelineStage_Name, p.Comments_Text)).Single());
             Assert.Contains("cancel</a>", promote);
             Assert.Contains("AhModal.Close", closed);
             Assert.Equal(DateTime.Parse(tomorrow + " 10:00").ToUniversalTime(), DB.Executions_GetExecution(executionId).Start_Date);
             Assert.Equal(ExecutionDetailsPage.BuildUrl(executionId), progress.Headers.Location?.OriginalString);
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync(ExecutionInProgressPage.BuildUrl(ExecutionIdIn(now)))).StatusCode);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 // The execution in progress: shows the state of the execution and those related to it, appends its log lines
-// as they come (polling the page's update handler from the last line seen) and stops polling once they have all ended.
+// as they come (polling the page's update handler from the last line seen); once they have all ended, it goes on to the
+// page they lead to unless one failed, whose log then stays in view.
 var ExecutionInProgressPage = {
     Init: function (args) {
         var vm = {
@@ -49,6 +50,8 @@ var ExecutionInProgressPage = {
                     apply(data);
                     if (!vm.ended())
                         setTimeout(poll, 2000);
+                    else if (!data.AnyExecutionsFailed && vm.redirectUrl())
+                        window.location.href = vm.redirectUrl();
                 })
                 .fail(function () { vm.serviceError(true); setTimeout(poll, 5000); });
         }

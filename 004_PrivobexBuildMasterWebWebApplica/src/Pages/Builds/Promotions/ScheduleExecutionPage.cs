@@ -86,13 +86,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Promotions
                 InnerText = "Deploy to " + stageName,
                 ClickAsync = async () =>
                 {
-                    // The scheduled date is always computed and passed, even for "now", since the
-                    // date and time inputs are filled with the current local time. It is read as
-                    // local time and then converted to UTC.
+                    // "now" starts the execution at once; "later" reads the date and time as local
+                    // time and converts them to UTC.
                     var executionId = await buildModel.DeployBuildAsync(
                         promotionId: promotion.Promotion_Id,
                         variableValues: ctlVariablePrompts.GetVariableValues(),
-                        scheduledDate: txtPromotionDate.Value?.ToDateTime(txtPromotionTime.Time ?? TimeOnly.MinValue).ToUniversalTime()
+                        scheduledDate: ddlOptions.SelectedValue == "now" ? null : txtPromotionDate.Value?.ToDateTime(txtPromotionTime.Time ?? TimeOnly.MinValue).ToUniversalTime()
                     );
 
                     // For "now" the dispatcher is started so the new execution runs without
