@@ -9,6 +9,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Privobex.BuildMaster;
+using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.DataModels;
 using Privobex.BuildMaster.Extensibility.Agents.Local;
@@ -63,7 +64,7 @@ namespace BuildMaster.WebApplication.Tests
             using var service = new ServiceListener();
 
             var blocked = await client.GetStringAsync(PromoteBuildPage.BuildUrl(build.BuildId, "Production"));
-            var closed = await SubmitAsync(client, ForceBuildPage.BuildUrl(build.BuildId, "Production"), "Force Promotion", ("text0", "hotfix"));
+            var closed = await SubmitAsync(client, ForceBuildPage.BuildUrl(build.BuildId, "Production"), "Force Promotion", ("text0", "hotfix"), ("text1", "T-1"));
 
             Assert.Contains("The build must first be deployed to Integration.", blocked);
             Assert.DoesNotContain("Deploy to Production</a>", blocked);
@@ -91,7 +92,7 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
-        public async Task AManualApprovalGivenOnThePageIsListedAndUnblocksTheStage()
+        public async Task AManualApprovalGivenBeforeTheStagesVariablesIsListedAndUnblocksTheStage()
         {
             var (_, build, _) = await CreateTwoBuildsAsync("Approval App");
             var promotionId = await build.PromoteBuildAsync("Integration");
@@ -103,11 +104,13 @@ namespace BuildMaster.WebApplication.Tests
             var index = Regex.Match(await client.GetStringAsync(url), "<input type=\"hidden\" name=\"(ahc\\d+)\"").Groups[1].Value;
             await SubmitAsync(client, url, null, ("__AhEventTarget", index), (index, "0"), ("__AhEventName", "add"), ("__AhEventArgument", "looks good"));
             var page = await client.GetStringAsync(url);
-            var closed = await SubmitAsync(client, url, "Deploy to Production");
-            var details = await client.GetStringAsync(PromotionDetailsPage.BuildUrl(DB.Executions_GetPipelineStageDeploymentExecution(ExecutionIdIn(closed)).Promotion_Id));
+            var closed = await SubmitAsync(client, url, "Deploy to Production", ("text2", "T-7"));
+            var promotion = DB.Builds_GetPromotion(DB.Executions_GetPipelineStageDeploymentExecution(ExecutionIdIn(closed)).Promotion_Id);
+            var details = await client.GetStringAsync(PromotionDetailsPage.BuildUrl(promotion.Promotion_Id));
 
             Assert.Contains("Ready for Deployment to Production", page);
             Assert.Contains("looks good", details);
+            Assert.Equal("<Variables><Variable Name=\"Ticket\" Value=\"T-7\" /></Variables>", promotion.Variables_Xml);
             Assert.Equal(["Scheduled Promotion Dispatcher", "Execution Dispatcher"], service.Runners);
         }
 
@@ -289,12 +292,13 @@ namespace BuildMaster.WebApplication.Tests
             return app;
         }
 
-        /// <summary>Two builds of an application whose pipeline deploys the Deploy script to Integration, then needs Admin's approval for Production.</summary>
+        /// <summary>Two builds of an application whose pipeline deploys the Deploy script to Integration, then needs Admin's approval and a ticket for Production.</summary>
         private static async Task<(ApplicationId App, BuildModel First, BuildModel Second)> CreateTwoBuildsAsync(string name)
         {
             var app = CreateApplication(name);
             var target = new PipelineStageTarget { ScriptId = "Deploy", EnvironmentName = "Integration", DefaultServerContext = DefaultTargetServerContext.SpecificServersByName, ServerNames = ["localhost"] };
             var pipeline = new Pipeline { Stages = { new() { Name = "Integration", Targets = { target } }, new() { Name = "Production", Gate = new() { UserApprovals = { new() { Name = "Admin" } } } } } };
+            pipeline.TemplateVariables.Add(new TemplateVariable { Name = "Ticket", Required = true, Usage = TemplateVariableUsage.Deploy, PipelineStageNames = ["Production"] });
             RaftItems.WriteItem(RaftItemType.Pipeline, app, "Main", pipeline.ToJson());
             PipelineCache.InvalidateAll();
             return (app, await BuildModel.CreateBuildAsync(app.Id, null, null, "Main", null, null), await BuildModel.CreateBuildAsync(app.Id, null, null, "Main", null, null));

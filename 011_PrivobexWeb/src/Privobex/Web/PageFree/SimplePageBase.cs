@@ -211,7 +211,7 @@ namespace Privobex.Web.PageFree
             if (processor == null)
                 return;
 
-            if ((processor as ICausesValidation)?.CausesValidation ?? true)
+            if ((processor as ICausesValidation)?.CausesValidation ?? false)
             {
                 foreach (var v in this.validatingControls)
                     this.validationResults.Add(await v.RunValidationAsync().ConfigureAwait(false));
