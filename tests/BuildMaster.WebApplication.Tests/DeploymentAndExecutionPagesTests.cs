@@ -175,6 +175,7 @@ namespace BuildMaster.WebApplication.Tests
 
             Assert.Contains("ExecutionInProgressPage.Init(", page);
             Assert.Contains("copying files", page);
+            Assert.DoesNotContain("\"Execution\":", page);
             Assert.Contains("No executions can occur when the BuildMaster service is not running.", page);
             Assert.Contains("{\"Message\":\"a later line\",\"Class\":\"error\"}", update);
             Assert.DoesNotContain("copying files", update);

@@ -76,11 +76,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
         public IReadOnlyList<LogEntry> Log { get; }
         public int? MaxLogSequence { get; }
 
-        [JsonIgnore]
+        [JsonIgnore, System.Text.Json.Serialization.JsonIgnore]
         public bool ServiceError { get; }
 
         //raw data
-        [JsonIgnore]
+        [JsonIgnore, System.Text.Json.Serialization.JsonIgnore]
         public Executions_Related Execution { get; }
 
         /// <summary>
