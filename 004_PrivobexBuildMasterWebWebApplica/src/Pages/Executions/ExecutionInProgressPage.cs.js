@@ -39,8 +39,8 @@ var ExecutionInProgressPage = {
                 };
             }));
             vm.serviceError(!!data.ServiceError);
-            if (data.RedirectUrl)
-                vm.redirectUrl(data.RedirectUrl);
+            if (!vm.redirectUrl())
+                vm.redirectUrl(data.RedirectUrl || null);
             vm.ended(!!data.ExecutionsEnded);
         }
 
