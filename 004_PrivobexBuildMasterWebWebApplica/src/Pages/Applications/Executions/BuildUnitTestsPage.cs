@@ -45,10 +45,10 @@ internal sealed class BuildUnitTestsPage : BuildPageBase
             return;
         }
 
-        foreach (var testGroup in testGroupResults)
+        foreach (var testGroup in testGroupResults.DistinctBy(g => g.Execution_Id))
         {
-            // Only groups belonging to this build are shown, one stage section per group's
-            // execution; a missing stage execution is skipped quietly.
+            // Only groups belonging to this build are shown, one stage section per execution (it
+            // shows all of the execution's groups); a missing stage execution is skipped quietly.
             if (testGroup.Build_Id == this.BuildId)
             {
                 var stageExecution = await DB.Builds_GetPipelineStageTargetExecutionAsync(testGroup.Execution_Id);
@@ -188,9 +188,8 @@ internal sealed class BuildUnitTestsPage : BuildPageBase
     {
         // Despite its name this value is total seconds, e.g. 90,500 ms gives 90.5.
         var ms = duration.TotalMilliseconds / 1000;
-        // With 90.5 seconds this gives "2min 30.50s", since the minutes format rounds 1.508 rather
-        // than truncating it.
-        return $"{ms / 60:0}min {ms % 60:0.00}s";
+        // With 90.5 seconds this gives "1min 30.50s": the whole minutes, then the seconds left.
+        return $"{Math.Floor(ms / 60):0}min {ms % 60:0.00}s";
     }
 
     protected override void AddSideBySideResources()

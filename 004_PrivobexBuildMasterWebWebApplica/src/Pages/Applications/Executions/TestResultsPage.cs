@@ -185,9 +185,9 @@ internal sealed class TestResultsPage : BuildMasterSimplePage, ISecuredByApplica
                 );
             }
 
-            // When the row count is still one after the loop, a placeholder row spanning the three
-            // columns is added.
-            if (table.Rows.Count == 1)
+            // When no row was added in the loop, a placeholder row spanning the three columns is
+            // added.
+            if (table.Rows.Count == 0)
             {
                 table.Rows.Add(new StyledTableRow(new StyledTableCell("No unit tests to display.") { ColumnSpan = 3 }));
             }
@@ -220,7 +220,7 @@ internal sealed class TestResultsPage : BuildMasterSimplePage, ISecuredByApplica
     private static string GetFormattedTime(DateTime start, TimeSpan duration)
     {
         var durationSeconds = duration.TotalMilliseconds / 1000;
-        return $"{durationSeconds / 60:0}min {durationSeconds % 60:0.00}s";
+        return $"{Math.Floor(durationSeconds / 60):0}min {durationSeconds % 60:0.00}s";
     }
 
     private sealed class TestResults : Div
