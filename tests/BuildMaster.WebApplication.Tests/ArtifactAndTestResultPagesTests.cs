@@ -91,17 +91,20 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
-        public async Task UploadingAgainUnderTheNameOfALockedArtifactIsRefusedAndKeepsTheFirstFile()
+        public async Task UploadsUnderTheNameOfALockedArtifactOrANameThatIsNoFileNameAreRefused()
         {
             var build = await CreateBuildAsync(CreateApplication("Artifacts Locked"));
             using var client = this.host.CreateBehindLicenceCheckClient();
 
             await UploadAsync(client, build.Build_Id, "Web", "web.zip", Zip("first.txt"));
             var again = await UploadAsync(client, build.Build_Id, "Web", "web.zip", Zip("second.txt"));
+            var outside = await UploadAsync(client, build.Build_Id, "../Web", "web.zip", Zip("third.txt"));
             using var zip = await (await Artifact.GetArtifactAsync(build.Build_Id, "Web")).OpenZipAsync();
 
             Assert.Contains("is locked and cannot be replaced", again);
             Assert.Equal("first.txt", Assert.Single(zip.Entries).FullName);
+            Assert.Contains("is not a valid artifact name", outside);
+            Assert.Null(await DB.Artifacts_GetArtifactByBuildIdAsync(build.Build_Id, "../Web"));
         }
 
         [Fact]
