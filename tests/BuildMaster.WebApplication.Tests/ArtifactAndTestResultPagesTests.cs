@@ -213,7 +213,7 @@ namespace BuildMaster.WebApplication.Tests
 
         /// <summary>
         /// An application (with the slug that the new-application pages give it) whose two builds each ran a deployment that recorded
-        /// unit tests: Adds passed both times, Divides passed in the first and failed in the second, where Waits (group Slow) took 90.5 s.
+        /// unit tests: Adds passed both times, Divides passed in the first and failed in the second, where Waits (in no group) took 90.5 s.
         /// </summary>
         private async Task<(ApplicationId App, Builds_Extended[] Builds, int[] Executions)> RecordTestRunsAsync(string name)
         {
@@ -233,7 +233,7 @@ namespace BuildMaster.WebApplication.Tests
                 await this.host.Database.ExecuteAsync(
                     $"INSERT INTO \"BuildTestResults\" VALUES ({executions[i]}, 1, 'Unit', 'Adds', 'P', 'adds', '2026-12-01 10:00', '2026-12-01 10:00:02'), " +
                     $"({executions[i]}, 2, 'Unit', 'Divides', '{(i == 0 ? 'P' : 'F')}', 'divided by zero in run {i}', '2026-12-01 10:00:02', '2026-12-01 10:00:05')" +
-                    (i == 1 ? $", ({executions[i]}, 3, 'Slow', 'Waits', 'I', 'waited', '2026-12-01 10:00', '2026-12-01 10:01:30.5')" : ""));
+                    (i == 1 ? $", ({executions[i]}, 3, NULL, 'Waits', 'I', 'waited', '2026-12-01 10:00', '2026-12-01 10:01:30.5')" : ""));
             }
             return (app, builds, executions);
         }
@@ -301,7 +301,7 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
-        public async Task ATestsLogShowsItsOutputAndAnUnknownTestClosesTheWindow()
+        public async Task ATestsLogShowsItsOutputInAGroupOrInNoneAndAnUnknownTestClosesTheWindow()
         {
             var (_, _, executions) = await this.RecordTestRunsAsync("Tests Log");
             using var client = this.host.CreateBehindLicenceCheckClient();
@@ -311,6 +311,7 @@ namespace BuildMaster.WebApplication.Tests
 
             Assert.Contains("divided by zero in run 1", log);
             Assert.Contains("Failed", log);
+            Assert.Contains("waited", await client.GetStringAsync(ViewTestLogPage.BuildUrl(executions[1], null, 3)));
             Assert.DoesNotContain("<main", unknown);
             Assert.Contains("AhModal.Close", unknown);
         }

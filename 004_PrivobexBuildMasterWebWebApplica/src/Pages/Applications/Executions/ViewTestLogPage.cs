@@ -26,7 +26,7 @@ internal sealed class ViewTestLogPage : BuildMasterSimplePage, ISecuredByApplica
 {
     [QueryStringArgument]
     public int ExecutionId { get; set; }
-    [QueryStringArgument]
+    [QueryStringArgument(IsOptional = true)]
     public string GroupName { get; set; }
     [QueryStringArgument]
     public int TestSequence { get; set; }
