@@ -162,6 +162,24 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AnAdHocBuildIsAddedToTheReleaseOrThePipelineChosenOnTheDeployPage()
+        {
+            var (app, _, _) = await CreateTwoBuildsAsync("Ad Hoc Pipeline App");
+            RaftItems.WriteItem(RaftItemType.Pipeline, app, "Other", new Pipeline { Stages = { new() { Name = "Test" } } }.ToJson());
+            PipelineCache.InvalidateAll();
+            Privobex.BuildMaster.API.Releases.CreateRelease(app.Id, "Other", "1.0", "First");
+            var toPipeline = await BuildModel.CreateAdHocBuildAsync(app.Id, null, null, null);
+            var toRelease = await BuildModel.CreateAdHocBuildAsync(app.Id, null, null, null);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await SubmitAsync(client, DeployBuildPage.BuildUrl(toPipeline.Build), "<img src=\"/resources/images/icons/22/pipeline.png\" /><h3>Add to &quot;Main&quot; Pipeline");
+            await SubmitAsync(client, DeployBuildPage.BuildUrl(toRelease.Build), "<img src=\"/resources/images/icons/22/release.png\" /><h3>Add Build to Release First (1.0)");
+
+            Assert.Equal(("Main", null), (DB.Builds_GetBuildById(toPipeline.BuildId).Pipeline_Name, DB.Builds_GetBuildById(toPipeline.BuildId).Release_Number));
+            Assert.Equal(("Other", "1.0"), (DB.Builds_GetBuildById(toRelease.BuildId).Pipeline_Name, DB.Builds_GetBuildById(toRelease.BuildId).Release_Number));
+        }
+
+        [Fact]
         public async Task AnExecutionInProgressShowsItsLogAndAsksOnlyForLinesAfterTheLastOneSeen()
         {
             var (_, build, _) = await CreateTwoBuildsAsync("Progress App");
@@ -358,12 +376,13 @@ namespace BuildMaster.WebApplication.Tests
                     fields[name] = given.GetValueOrDefault(key, value);
             }
             if (button != null)
-                fields["__AhEventTarget"] = Regex.Match(page, "<a [^>]*name=\"([^\"]+)\"[^>]*>" + Regex.Escape(button) + "</a>").Groups[1].Value;
+                (fields["__AhEventName"], fields["__AhEventTarget"]) = ("click",  Regex.Match(page, "<a [^>]*name=\"([^\"]+)\"[^>]*>" + Regex.Escape(button) + "(</a>|<)").Groups[1].Value);
             foreach (var (field, value) in values.Where(v => !Regex.IsMatch(v.Field, "^[a-z]+\\d+$") || v.Field.StartsWith("ahc")))
                 fields[field] = value;
             var response = await client.PostAsync(url, new FormUrlEncodedContent(fields));
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            return await response.Content.ReadAsStringAsync();
+            var body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.StatusCode == HttpStatusCode.OK, body);
+            return body;
         }
 
         /// <summary>The tests' own listener in place of the service in this process: it takes the messages that the pages send.</summary>
