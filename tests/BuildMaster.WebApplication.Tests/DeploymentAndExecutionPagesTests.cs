@@ -115,7 +115,7 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
-        public async Task ASchedulePromotesLaterARedeployLaterOpensOnItsDetailsAndOneNowOnItsProgress()
+        public async Task AScheduleWaitsUntilCancelledARedeployLaterOpensOnItsDetailsAndOneNowOnItsProgress()
         {
             var (_, build, other) = await CreateTwoBuildsAsync("Schedule App");
             var promotionId = await other.PromoteBuildAsync("Integration");
@@ -129,8 +129,11 @@ namespace BuildMaster.WebApplication.Tests
             var executionId = DB.Builds_GetStageExecutions(other.BuildId).Single().Execution_Id;
             var progress = await client.GetAsync(ExecutionInProgressPage.BuildUrl(executionId));
             var now = await SubmitAsync(client, ScheduleExecutionPage.BuildUrl(promotionId), "Deploy to Integration", ("select0", "now"), ("time0", "00:00"));
+            var scheduled = new BuildModel(build.BuildId).ScheduledBuildPromotions.Select(p => (p.PipelineStage_Name, p.Comments_Text)).Single();
+            await client.PostAsync($"{Ajax<PromoteBuildPage>("CancelSchedulePromotion")}?buildId={build.BuildId}&stageName=Integration", null);
 
-            Assert.Equal(("Integration", "at nine"), new BuildModel(build.BuildId).ScheduledBuildPromotions.Select(p => (p.PipelineStage_Name, p.Comments_Text)).Single());
+            Assert.Equal(("Integration", "at nine"), scheduled);
+            Assert.Empty(new BuildModel(build.BuildId).ScheduledBuildPromotions);
             Assert.Contains("cancel</a>", promote);
             Assert.Contains("AhModal.Close", closed);
             Assert.Equal(DateTime.Parse(tomorrow + " 10:00").ToUniversalTime(), DB.Executions_GetExecution(executionId).Start_Date);
@@ -188,7 +191,7 @@ namespace BuildMaster.WebApplication.Tests
 
             var page = await client.GetStringAsync(ExecutionInProgressPage.BuildUrl(executionId));
             DB.Executions_AddLogEntry(executionId, 1, (int)MessageLevel.Error, Encoding.UTF8.GetBytes("a later line"), DateTime.UtcNow);
-            var update = await client.GetStringAsync($"{Ajax(nameof(ExecutionInProgressPage), "GetProgress")}?executionId={executionId}&nextLogSequence=3&showDebug=true");
+            var update = await client.GetStringAsync($"{Ajax<ExecutionInProgressPage>("GetProgress")}?executionId={executionId}&nextLogSequence=3&showDebug=true");
             var missing = await client.GetAsync(ExecutionInProgressPage.BuildUrl(int.MaxValue));
 
             Assert.Contains("ExecutionInProgressPage.Init(", page);
@@ -207,7 +210,7 @@ namespace BuildMaster.WebApplication.Tests
             var executionId = await build.DeployBuildAsync(await build.PromoteBuildAsync("Integration"));
             using var client = host.CreateBehindLicenceCheckClient();
 
-            var response = await client.GetAsync($"{Ajax(nameof(ExecutionInProgressPage), "CancelExecution")}?executionId={executionId}");
+            var response = await client.GetAsync($"{Ajax<ExecutionInProgressPage>("CancelExecution")}?executionId={executionId}");
 
             var execution = DB.Executions_GetExecution(executionId);
             Assert.Equal(Privobex.BuildMaster.Web.WebApplication.Pages.Builds.BuildOverviewPage.BuildUrl(app, build.BuildId), response.Headers.Location?.OriginalString);
@@ -235,7 +238,7 @@ namespace BuildMaster.WebApplication.Tests
 
             var details = await client.GetStringAsync(ExecutionDetailsPage.BuildUrl(executionId));
             var text = await client.GetStringAsync(ExecutionLogHandler.BuildUrl(executionId));
-            var scope = await client.GetStringAsync($"{Ajax(nameof(ExecutionDetailsPage), "GetLogEntries")}?executionId={executionId}&scopeSequence=2");
+            var scope = await client.GetStringAsync($"{Ajax<ExecutionDetailsPage>("GetLogEntries")}?executionId={executionId}&scopeSequence=2");
 
             Assert.Contains("Succeeded with warnings", details);
             Assert.Contains("copying files", details);
@@ -349,7 +352,7 @@ namespace BuildMaster.WebApplication.Tests
             return executionId;
         }
 
-        private static string Ajax(string page, string method) => $"/0x44/BuildMaster.WebApplication/Privobex.BuildMaster.Web.WebApplication.Pages.Executions.{page}/{method}";
+        private static string Ajax<TPage>(string method) => $"/0x44/BuildMaster.WebApplication/{typeof(TPage).FullName}/{method}";
 
         /// <summary>The execution whose progress page a closed modal window opens.</summary>
         private static int ExecutionIdIn(string closedModal) => int.Parse(Regex.Match(closedModal, "AhModal\\.Close\\(.*ExecutionId=(\\d+)").Groups[1].Value);
