@@ -154,7 +154,7 @@ AS $$
 $$;
 
 -- Completes the execution; without a status, the highest level logged decides it (MessageLevel:
--- 2 warning, 3 error). The locks it still holds are let go.
+-- 20 warning, 30 error). The locks it still holds are let go.
 CREATE OR REPLACE PROCEDURE "Executions_CompleteExecution"(executionId INT, statusCode VARCHAR)
 LANGUAGE sql
 AS $$
@@ -162,7 +162,7 @@ AS $$
        SET "ExecutionRunState_Code" = 'C',
            "End_Date" = now() AT TIME ZONE 'UTC',
            "ExecutionStatus_Code" = COALESCE(statusCode,
-               (SELECT CASE WHEN MAX(l."LogEntry_Level") >= 3 THEN 'E' WHEN MAX(l."LogEntry_Level") = 2 THEN 'W' ELSE 'S' END
+               (SELECT CASE WHEN MAX(l."LogEntry_Level") >= 30 THEN 'E' WHEN MAX(l."LogEntry_Level") >= 20 THEN 'W' ELSE 'S' END
                   FROM "ExecutionLogEntries" l WHERE l."Execution_Id" = executionId))
      WHERE "Execution_Id" = executionId;
     DELETE FROM "ExclusiveLocks" WHERE "Execution_Id" = executionId;

@@ -13,7 +13,7 @@ AS $$
     SELECT XMLELEMENT(NAME "Alerts",
         XMLATTRIBUTES(
             COALESCE((SELECT lower("Value_Text") IN ('true', '1') FROM "Configuration" WHERE "Key_Name" = 'Web.IgnoreServiceWarning'), FALSE) AS "IgnoreServiceWarning",
-            EXISTS (SELECT 1 FROM "LogMessages" WHERE "Message_Level" >= 3) AS "ErrorsInLog",
+            EXISTS (SELECT 1 FROM "LogMessages" WHERE "Message_Level" >= 30) AS "ErrorsInLog",
             (SELECT COUNT(*) FROM "Servers" WHERE "Deleted_Indicator" = 'N' AND "Active_Indicator" = 'Y' AND "ServerStatus_Code" = 'ERROR') AS "ServersInErrorStatus",
             (SELECT COUNT(*) FROM "Servers" WHERE "Deleted_Indicator" = 'N' AND "Active_Indicator" = 'Y') AS "TotalServers"),
         (SELECT XMLAGG(XMLELEMENT(NAME "ManualAction", XMLATTRIBUTES(m."AssignedTo_Principal_Name" AS "AssignedTo_Principal_Name")))

@@ -2,9 +2,9 @@ namespace Privobex.Diagnostics
 {
     public enum MessageLevel
     {
-        Debug,
-        Information,
-        Warning,
-        Error
+        Debug = 0,
+        Information = 10,
+        Warning = 20,
+        Error = 30
     }
 }

@@ -39,7 +39,7 @@ public sealed class ScopedExecutionLogTests : IAsyncLifetime
 
         using var ctx = new DB.Context();
         var scopes = ctx.Executions_GetExecutionLogScopes(id);
-        Assert.Equal([(1, (int?)null, (int?)1), (2, 1, 3)], scopes.Select(s => (s.Scope_Sequence, s.Parent_Scope_Sequence, s.HighestLogEntry_Level)));
+        Assert.Equal([(1, (int?)null, (int?)10), (2, 1, 30)], scopes.Select(s => (s.Scope_Sequence, s.Parent_Scope_Sequence, s.HighestLogEntry_Level)));
         Assert.NotNull(scopes[1].End_Date);
         var entries = ctx.Executions_GetLogEntries(id, null, null, true);
         Assert.Equal(["starting", "careful", "failed" + Environment.NewLine + "details"], entries.Select(e => System.Text.Encoding.UTF8.GetString(e.LogEntry_Text)));

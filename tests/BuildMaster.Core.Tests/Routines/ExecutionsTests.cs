@@ -49,13 +49,13 @@ public sealed class ExecutionsTests : IAsyncLifetime
         int root = DB.Executions_CreateLogScope(id, [], null, DateTime.UtcNow).Value;
         int child = DB.Executions_CreateLogScope(id, Encoding.UTF8.GetBytes("step"), root, DateTime.UtcNow).Value;
         DB.Executions_AddLogEntry(id, child, 0, Encoding.UTF8.GetBytes("debug"), DateTime.UtcNow);
-        DB.Executions_AddLogEntry(id, child, 2, Encoding.UTF8.GetBytes("careful"), DateTime.UtcNow);
+        DB.Executions_AddLogEntry(id, child, 20, Encoding.UTF8.GetBytes("careful"), DateTime.UtcNow);
         DB.Executions_CompleteLogScope(id, child, DateTime.UtcNow);
         await DB.Executions_CompleteExecutionAsync(id, null);
 
         using var ctx = new DB.Context();
         var scopes = ctx.Executions_GetExecutionLogScopes(id);
-        Assert.Equal([(1, (int?)null, (int?)null), (2, 1, 2)], scopes.Select(s => (s.Scope_Sequence, s.Parent_Scope_Sequence, s.HighestLogEntry_Level)));
+        Assert.Equal([(1, (int?)null, (int?)null), (2, 1, 20)], scopes.Select(s => (s.Scope_Sequence, s.Parent_Scope_Sequence, s.HighestLogEntry_Level)));
         Assert.Equal(["careful"], ctx.Executions_GetLogEntries(id, child, null, false).Select(e => Encoding.UTF8.GetString(e.LogEntry_Text)));
         Assert.Equal(2, (await DB.Executions_GetLogEntriesAsync(id, null, null, true)).Count);
         Assert.Equal([2], (await ctx.Executions_GetPartialExecutionLogAsync(id, 1, true, 500)).Select(e => e.LogEntry_Sequence));

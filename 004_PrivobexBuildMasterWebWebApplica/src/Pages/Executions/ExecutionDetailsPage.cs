@@ -436,15 +436,15 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
                 }
 
                 // Only the root scope's entries are loaded in full; from every other scope only
-                // entries at warning level or higher are preloaded, so warnings and errors show without
+                // entries at level 20 or higher are preloaded, so warnings and errors show without
                 // a round trip. The root is filtered out here so its entries are not added twice.
-                entries.AddRange(db.Executions_GetLogEntries(this.ExecutionId, null, (int)MessageLevel.Warning, this.ExecutionInfo!.CanViewDebugLogs).Where(e => e.Scope_Sequence != rootScope.Scope_Sequence));
+                entries.AddRange(db.Executions_GetLogEntries(this.ExecutionId, null, 20, this.ExecutionInfo!.CanViewDebugLogs).Where(e => e.Scope_Sequence != rootScope.Scope_Sequence));
                 forcedExpandedScopes.Add(rootScope.Scope_Sequence);
                 foreach (var scope in allScopes)
                 {
-                    // Every scope that holds an entry at warning level or higher has all of its
+                    // Every scope that holds an entry at level 20 or higher has all of its
                     // ancestors forced open, so the problem entry is visible when the page loads.
-                    if (scope.HighestLogEntry_Level >= (int)MessageLevel.Warning)
+                    if (scope.HighestLogEntry_Level >= 20)
                     {
                         int? currentId = scope.Parent_Scope_Sequence;
                         while (currentId.HasValue)
