@@ -136,6 +136,18 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TheJsonEditorReplacesAScopesVariables()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Json Variables App", "MajorMinor", "Sequential").Value;
+            DB.Variables_CreateOrUpdateVariable("Old", "S", "1"u8.ToArray(), Application_Id: app);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await ApplicationPagesTests.PostFormAsync(client, EditJsonVariablesPage.BuildUrl(applicationId: app), "Save", "{\"Region\": {\"value\": \"north\"}, \"Tier\": {\"value\": \"gold\"}}");
+
+            Assert.Equal(["Region", "Tier"], DB.Context.Default.Variables_GetVariablesForScope(null, null, null, null, app).Select(v => v.Variable_Name).Order());
+        }
+
+        [Fact]
         public async Task ServerRolesAndRaftsAreCreatedAndDuplicateNamesRefused()
         {
             using var client = host.CreateBehindLicenceCheckClient();

@@ -79,8 +79,6 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls.Variables
 
         protected override async Task InitializeAsync()
         {
-            await base.InitializeAsync();
-
             // The editor is filled from the same scope query that GetVariableDifferences compares
             // against, so unchanged text produces no differences.
             var currentVariables = DB.Context.Default.Variables_GetVariablesForScope(this.EnvironmentId, this.ServerRoleId, this.ServerId, this.ApplicationGroupId, this.ApplicationId);
@@ -103,6 +101,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls.Variables
             this.Controls.Add(
                 new Div(this.txtJson)
             );
+            // the editor is a child from here on, so the base registers it for the posted JSON
+            await base.InitializeAsync();
         }
     }
 
