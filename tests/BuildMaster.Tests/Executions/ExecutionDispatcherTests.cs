@@ -184,14 +184,15 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
         Assert.Single(DB.Builds_GetBuilds(1));
     }
 
-    [Fact(Skip = "times out on this machine since the agents and service came in (it passed before): open")]
+    [Fact]
     public async Task WebApplicationRunsTheDispatcherOverTheMessengerAndGetsTheExecutionStatus()
     {
-        // a cluster node: the web application reaches the service over TCP
+        // a cluster node: the web application reaches the service over TCP; the node is registered in this
+        // test's database (as the heartbeat does) before any runner looks for it, not taken from another test's
+        var nodeId = (await ClusterNodeConfiguration.GetOrUpdateServiceId(updateHeartbeat: true)).Value;
         BuildMasterConfig.Service.HighAvailabilityMode = true;
         BuildMasterConfig.Service.MessengerEndpoint = "tcp://127.0.0.1:" + (47000 + Random.Shared.Next(1000));
         await BuildMasterServiceMessengerServer.InitializeAndStartServiceMessengerAsync(this.runners);
-        var nodeId = (await ClusterNodeConfiguration.GetOrUpdateServiceId()).Value;
         await DB.ClusterNodes_ClaimPrimaryAsync(nodeId);
         await ((AggregateServiceMessengerClient)BuildMasterServiceMessenger.Messenger).UpdateAsync(true);
 

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using Privobex.Agents;
@@ -18,13 +19,15 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Local
 
         public override RichDescription GetDescription() => new("Local server");
 
-        /// <summary>The services that act on this machine: its file operations (the Linux ones only on Linux) and jobs run in this process.</summary>
+        /// <summary>The services that act on this machine: its file operations (the Linux ones only on Linux), its processes and jobs run in this process.</summary>
         protected override object GetAgentServiceInternal(Type service)
         {
             if (service == typeof(IFileOperationsExecuter) || (service == typeof(ILinuxFileOperationsExecuter) && OperatingSystem.IsLinux()))
                 return new LocalFileOperationsExecuter();
             if (service == typeof(IRemoteJobExecuter))
                 return new LocalJobExecuter();
+            if (service == typeof(IRemoteProcessExecuter))
+                return new LocalProcessExecuter();
 
             return null;
         }
@@ -36,6 +39,59 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Local
             {
                 job.SetLogger(job.OnMessageLogged);
                 return job.ExecuteAsync(cancellationToken);
+            }
+        }
+
+        /// <summary>Starts processes on this machine.</summary>
+        private sealed class LocalProcessExecuter : IRemoteProcessExecuter
+        {
+            public IRemoteProcess CreateProcess(RemoteProcessStartInfo startInfo) => new LocalProcess(startInfo);
+            public Task<string> GetEnvironmentVariableValueAsync(string name) => Task.FromResult(Environment.GetEnvironmentVariable(name));
+        }
+
+        /// <summary>A process of this machine whose output lines are raised while it runs; disposing it stops it if it still runs.</summary>
+        private sealed class LocalProcess : IRemoteProcess
+        {
+            private readonly Process process;
+
+            public LocalProcess(RemoteProcessStartInfo startInfo)
+            {
+                this.process = new Process { StartInfo = new ProcessStartInfo(startInfo.FileName, startInfo.Arguments ?? string.Empty) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true } };
+                this.process.OutputDataReceived += (s, e) => { if (e.Data != null) this.OutputDataReceived?.Invoke(this, new ProcessDataReceivedEventArgs(e.Data)); };
+                this.process.ErrorDataReceived += (s, e) => { if (e.Data != null) this.ErrorDataReceived?.Invoke(this, new ProcessDataReceivedEventArgs(e.Data)); };
+            }
+
+            public event EventHandler<ProcessDataReceivedEventArgs> OutputDataReceived;
+            public event EventHandler<ProcessDataReceivedEventArgs> ErrorDataReceived;
+
+            public int? ExitCode { get; private set; }
+
+            public Task StartAsync(CancellationToken cancellationToken = default)
+            {
+                this.process.Start();
+                this.process.BeginOutputReadLine();
+                this.process.BeginErrorReadLine();
+                return Task.CompletedTask;
+            }
+            public async Task WaitAsync(CancellationToken cancellationToken = default)
+            {
+                await this.process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
+                this.ExitCode = this.process.ExitCode;
+            }
+
+            public void Dispose()
+            {
+                try
+                {
+                    if (!this.process.HasExited)
+                        this.process.Kill(true);
+                }
+                catch (InvalidOperationException)
+                {
+                    // never started, or already exited
+                }
+
+                this.process.Dispose();
             }
         }
     }
