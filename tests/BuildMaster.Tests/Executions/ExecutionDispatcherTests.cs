@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -191,7 +193,11 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
         // test's database (as the heartbeat does) before any runner looks for it, not taken from another test's
         var nodeId = (await ClusterNodeConfiguration.GetOrUpdateServiceId(updateHeartbeat: true)).Value;
         BuildMasterConfig.Service.HighAvailabilityMode = true;
-        BuildMasterConfig.Service.MessengerEndpoint = "tcp://127.0.0.1:" + (47000 + Random.Shared.Next(1000));
+        // a port that is free now: a random one in the ephemeral range may be some connection's local port
+        var probe = new TcpListener(IPAddress.Any, 0);
+        probe.Start();
+        BuildMasterConfig.Service.MessengerEndpoint = "tcp://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
         await BuildMasterServiceMessengerServer.InitializeAndStartServiceMessengerAsync(this.runners);
         await DB.ClusterNodes_ClaimPrimaryAsync(nodeId);
         await ((AggregateServiceMessengerClient)BuildMasterServiceMessenger.Messenger).UpdateAsync(true);
