@@ -60,12 +60,12 @@ namespace Privobex.BuildMaster.Web.WebApplication
 
         private static bool InProcess => RestartMan.SingleProcessMode && !BuildMasterConfig.Service.HighAvailabilityMode;
 
-        /// <summary>Asks the service to run the named task runner now; does not wait for the run.</summary>
+        /// <summary>Asks the service to run the named task runner now; does not wait for the run, and a stopped service misses the call as one in another process does.</summary>
         public static void RunExecuter(string name, object? arguments = null)
         {
             var message = new RunExecuterMessage { Name = name, Arguments = arguments };
             if (InProcess)
-                _ = GetInternalHandler()(message);
+                _ = InternalMessageQueue.Instance.HandleServiceMessage?.Invoke(message);
             else
                 Messenger!.SendMessage(message);
         }

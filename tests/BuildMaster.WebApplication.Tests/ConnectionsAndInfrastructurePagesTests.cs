@@ -139,6 +139,7 @@ namespace BuildMaster.WebApplication.Tests
         public async Task TheJsonEditorReplacesAScopesVariables()
         {
             var app = new DB.Context().Applications_CreateApplication("Json Variables App", "MajorMinor", "Sequential").Value;
+            Privobex.BuildMaster.ApplicationCache.Invalidate();
             DB.Variables_CreateOrUpdateVariable("Old", "S", "1"u8.ToArray(), Application_Id: app);
             using var client = host.CreateBehindLicenceCheckClient();
 

@@ -219,14 +219,18 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
-        public async Task WithNoServiceTheMessengerReportsTheServiceStopped()
+        public async Task WithNoServiceADeployIsStillQueuedAndTheMessengerReportsTheServiceStopped()
         {
+            var (_, build, _) = await CreateTwoBuildsAsync("No Service App");
+            using var client = host.CreateBehindLicenceCheckClient();
+            var closed = await SubmitAsync(client, PromoteBuildPage.BuildUrl(build.BuildId, "Integration"), "Deploy to Integration");
             var status = await BuildMasterServiceMessenger.GetStatusAsync();
             var executionStatus = await Record.ExceptionAsync(() => BuildMasterServiceMessenger.GetExecutionStatusAsync(1, null));
 
             Assert.Equal(ExtendedServiceStatus.Stopped, status.Status);
             Assert.Equal("The service is not running in this process.", status.ErrorText);
             Assert.IsType<InvalidOperationException>(executionStatus);
+            Assert.Equal("P", DB.Executions_GetExecution(ExecutionIdIn(closed)).ExecutionRunState_Code);
         }
 
         [Fact]
