@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Collections.Generic;
 using System.IO;
 using Privobex.ExecutionEngine;
@@ -15,7 +16,7 @@ namespace Privobex.BuildMaster.Pipelines
         public static PrePostScript Parse(string script)
         {
             var output = Compiler.CompileText(script);
-            if (output.Errors.Length == 0 && output.Script.Templates.Count == 0 && output.Script.Statements.Count == 1)
+            if (!output.Errors.Any(e => e.Level == ScriptErrorLevel.Error) && output.Script.Templates.Count == 0 && output.Script.Statements.Count == 1)
             {
                 switch (output.Script.Statements[0])
                 {
