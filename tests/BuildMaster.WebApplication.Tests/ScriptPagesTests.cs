@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Privobex.BuildMaster;
 using Privobex.BuildMaster.Data;
@@ -109,6 +110,28 @@ namespace BuildMaster.WebApplication.Tests
 
             Assert.Equal("<config a=\"2\"/>", File.ReadAllText(path));
             Assert.Contains("config-local", await client.GetStringAsync(ConfigurationFileDeploymentHistoryPage.BuildUrl(app, fileId)));
+        }
+
+        [Fact]
+        public async Task AnInstancesVersionOpensComparedWithItsVersionBeforeASaveThatLeftItOut()
+        {
+            var app = await CreateApplicationAsync("Compare App");
+            var fileId = (await DB.ConfigurationFiles_CreateConfigurationFileAsync(app, "app.config")).Value;
+            await DB.ConfigurationFiles_CreateConfigurationFileInstanceAsync(fileId, "Test", null);
+            await DB.ConfigurationFiles_CreateConfigurationFileInstanceAsync(fileId, "Prod", null);
+            string save(params string[] instances) => "<ConfigFiles>" + string.Concat(instances.Select(i => $"<Version Instance_Name=\"{i.Split('=')[0]}\" File_Bytes=\"{Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(i.Split('=')[1]))}\"/>")) + "</ConfigFiles>";
+            DB.ConfigurationFiles_CreateConfigurationFileVersions(fileId, save("Test=test-one", "Prod=prod-one"));
+            DB.ConfigurationFiles_CreateConfigurationFileVersions(fileId, save("Test=test-two"));
+            DB.ConfigurationFiles_CreateConfigurationFileVersions(fileId, save("Prod=prod-three"));
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var versions = await client.GetStringAsync(AllConfigurationFileVersionsPage.BuildUrl(app, fileId));
+            var compare = await client.GetAsync(WebUtility.HtmlDecode(Regex.Match(versions, "href=\"([^\"]*/compare\\?[^\"]*TargetVersion=3)\"").Groups[1].Value));
+            var latest = await client.GetStringAsync(ViewConfigurationFilePage.BuildUrl(fileId, "Test"));
+
+            Assert.Equal(HttpStatusCode.OK, compare.StatusCode);
+            Assert.Contains("prod-one", await compare.Content.ReadAsStringAsync());
+            Assert.Contains("test-two", latest);
         }
 
         [Fact]
