@@ -81,6 +81,18 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task ANewServerOpensItsDetailsAsUnknownBeforeItIsChecked()
+        {
+            var server = DB.Servers_CreateOrUpdateServer("unchecked-ssh", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.BuildMaster.Extensibility.Agents.Ssh.SshAgent())).Value;
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var details = await client.GetAsync(ServerDetailsPage.BuildUrl(server));
+
+            Assert.Equal(HttpStatusCode.OK, details.StatusCode);
+            Assert.Contains("Unknown", await details.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
         public async Task AScheduledJobWithABadCronExpressionIsRefused()
         {
             using var client = host.CreateBehindLicenceCheckClient();
