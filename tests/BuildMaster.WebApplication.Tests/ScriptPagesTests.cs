@@ -135,6 +135,19 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AClassicConfigurationFileIsCreatedOnItsPageWithTheTemplatingHelp()
+        {
+            var app = await CreateApplicationAsync("Classic Config App");
+            using var client = host.CreateBehindLicenceCheckClient();
+            var create = CreateOrEditConfigurationFilePage.BuildUrl(app);
+
+            Assert.Contains("Key/value pairs", await client.GetStringAsync(create));
+            await ApplicationPagesTests.PostFormAsync(client, create, "Save", "settings.json");
+
+            Assert.Equal("settings.json", Assert.Single(DB.ConfigurationFiles_GetConfigurationFiles(app).ConfigurationFiles_Extended).FilePath_Text);
+        }
+
+        [Fact]
         public async Task AChangeScriptIsSavedForARelease()
         {
             var app = await CreateApplicationAsync("Change App");
