@@ -81,6 +81,21 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task EnvironmentsAreResequencedAndReparentedOnTheirPage()
+        {
+            int first = DB.Environments_CreateOrUpdateEnvironment("Reseq First", null, null, null, null).Value;
+            int second = DB.Environments_CreateOrUpdateEnvironment("Reseq Second", null, null, null, null).Value;
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            Assert.Contains("resequence-environments", await client.GetStringAsync(ResequenceEnvironmentsPage.BuildUrl()));
+            await FormAsync(client, ResequenceEnvironmentsPage.BuildUrl(), "Save Environments", new Dictionary<string, string> { ["environment-tree-data"] = $"[{{\"id\":{second},\"parentId\":null}},{{\"id\":{first},\"parentId\":{second}}}]" });
+
+            var environments = DB.Environments_GetEnvironments().ToDictionary(e => e.Environment_Id);
+            Assert.Equal(second, environments[first].Parent_Environment_Id);
+            Assert.True(environments[second].Display_Sequence < environments[first].Display_Sequence);
+        }
+
+        [Fact]
         public async Task ANewServerOpensItsDetailsAsUnknownBeforeItIsChecked()
         {
             var server = DB.Servers_CreateOrUpdateServer("unchecked-ssh", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.BuildMaster.Extensibility.Agents.Ssh.SshAgent())).Value;
