@@ -49,6 +49,20 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AScriptIsUploadedThroughTheUploadPage()
+        {
+            var app = await CreateApplicationAsync("Upload App");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync($"/scripts/upload-scripts?ApplicationId={app}");
+            var endpoint = System.Text.RegularExpressions.Regex.Match(page, "FineUploaderControl.Init\\(\\{\"endpoint\":\"([^\"]+)\"").Groups[1].Value;
+            var answer = await client.PostAsync($"{endpoint}?qqfilename=hello.sh&ApplicationId={app}", new System.Net.Http.ByteArrayContent("echo hello\n"u8.ToArray()));
+
+            Assert.Contains("\"success\":true", await answer.Content.ReadAsStringAsync());
+            Assert.Contains("hello.sh", await client.GetStringAsync(ListScriptsPage.BuildUrl(app)));
+        }
+
+        [Fact]
         public async Task APlanWithASyntaxErrorShowsTheLineOfTheErrorInBothEditors()
         {
             var app = await CreateApplicationAsync("Broken Plan App");

@@ -81,7 +81,8 @@ namespace Privobex.BuildMaster.Extensibility.RaftRepositories
         }
         public override async Task<RaftRepository2> GetProjectScopedRaftRepositoryAsync(string project, CancellationToken cancellationToken = default)
         {
-            var application = (await this.GetProjectRowsAsync(cancellationToken).ConfigureAwait(false)).FirstOrDefault(p => string.Equals(p.Application_Name, project, StringComparison.OrdinalIgnoreCase))
+            // any application is a project of the raft, so an application without items yet can have its first written
+            var application = await (this.DbContext ?? DB.Context.Default).Applications_GetApplicationAsync(applicationName: project).ConfigureAwait(false)
                 ?? throw new ArgumentException($"The raft has no project {project}.", nameof(project));
             return new DatabaseRaftRepository2(this.RaftId, application.Application_Id) { RaftName = this.RaftName, DbContext = this.DbContext };
         }
