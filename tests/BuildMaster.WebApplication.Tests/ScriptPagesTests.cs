@@ -63,6 +63,22 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TheAddScriptPickerListsTheEditorsThatMatchTheSearch()
+        {
+            var app = await CreateApplicationAsync("Add Script App");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(AddScriptPage.BuildUrl(null, default, applicationId: app));
+            var script = await client.GetStringAsync("/pages/scripts/addscriptpage.cs.js");
+            var results = Regex.Match(page, "AddScript.Init\\('[^']*', '[^']*', '([^']+)'").Groups[1].Value;
+            var found = await client.GetStringAsync(results + "?SearchString=template&applicationId=" + app);
+
+            Assert.Contains("AddScript", script);
+            Assert.Contains("Text Template", found);
+            Assert.DoesNotContain("OtterScript Module", found);
+        }
+
+        [Fact]
         public async Task APlanWithASyntaxErrorShowsTheLineOfTheErrorInBothEditors()
         {
             var app = await CreateApplicationAsync("Broken Plan App");
