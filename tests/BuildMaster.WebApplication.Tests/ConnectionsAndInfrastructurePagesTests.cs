@@ -108,6 +108,20 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TheServersListRefreshesTheStatusesItsMethodAnswers()
+        {
+            var server = DB.Servers_CreateOrUpdateServer("refreshed-ssh", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.BuildMaster.Extensibility.Agents.Ssh.SshAgent())).Value;
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(ListServersPage.BuildUrl());
+            var script = await client.GetStringAsync(Regex.Match(page, "src=\"([^\"]*inedobm_serveroverview.js)\"").Groups[1].Value);
+            var statuses = await client.GetStringAsync(Regex.Match(page, "inedobm_serveroverview\\(\\{\"url\":\"([^\"]+)\"").Groups[1].Value);
+
+            Assert.Contains("function inedobm_serveroverview", script);
+            Assert.Contains($"{{\"ID\":{server},\"Status\":\"secondary\",\"StatusText\":\"Unknown\"}}", statuses);
+        }
+
+        [Fact]
         public async Task AScheduledJobWithABadCronExpressionIsRefused()
         {
             using var client = host.CreateBehindLicenceCheckClient();
