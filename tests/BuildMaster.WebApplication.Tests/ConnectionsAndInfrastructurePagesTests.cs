@@ -96,15 +96,20 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
-        public async Task ANewServerOpensItsDetailsAsUnknownBeforeItIsChecked()
+        public async Task ANewServerShowsItsStatusAsUnknownOnItsDetailsAndTheirRefresh()
         {
             var server = DB.Servers_CreateOrUpdateServer("unchecked-ssh", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.BuildMaster.Extensibility.Agents.Ssh.SshAgent())).Value;
             using var client = host.CreateBehindLicenceCheckClient();
 
             var details = await client.GetAsync(ServerDetailsPage.BuildUrl(server));
+            var page = await details.Content.ReadAsStringAsync();
+            var script = await client.GetStringAsync(Regex.Match(page, "src=\"([^\"]*serverdetailspage.cs.js)\"").Groups[1].Value);
+            var refreshed = await client.GetStringAsync(Regex.Match(page, "ServerDetailsPage.Init\\(\\{\"url\":\"([^\"]+)\"").Groups[1].Value);
 
             Assert.Equal(HttpStatusCode.OK, details.StatusCode);
-            Assert.Contains("Unknown", await details.Content.ReadAsStringAsync());
+            Assert.Contains("Unknown", page);
+            Assert.Contains("var ServerDetailsPage", script);
+            Assert.Contains("Unknown", refreshed);
         }
 
         [Fact]
