@@ -127,6 +127,20 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AProGetDockerRepositoryWithoutItsCredentialsIsOfferedByItsName()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Unlinked Docker App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            DB.SecureResources_CreateOrUpdateSecureResource("unlinked-images", null, app, "R", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.Extensions.SecureResources.ProGetDockerRepository { FeedName = "images", RepositoryName = "web" }));
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var response = await client.GetAsync(EditScheduledJobPage.BuildUrl(null, new ApplicationId(app)));
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains(">unlinked-images</option>", await response.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
         public async Task AScheduledJobWithABadCronExpressionIsRefused()
         {
             using var client = host.CreateBehindLicenceCheckClient();

@@ -58,12 +58,12 @@ namespace Privobex.Extensions.SecureResources
         public override RichDescription GetDescription() => new("ProGet Docker repository ", new Hilite(this.FeedName + "/" + this.RepositoryName));
 
         /// <summary>
-        /// host[:port]/feed/repository, the host being the ProGet server's.
+        /// host[:port]/feed/repository, the host being the ProGet server's; null without ProGet credentials, whose server names the host.
         /// </summary>
         public override string GetRepository(ICredentialResolutionContext context)
         {
-            var credentials = this.GetCredentials(context) as ProGetServiceCredentials
-                ?? throw new InvalidOperationException($"Credentials \"{this.CredentialName}\" are not ProGet credentials.");
+            if (this.GetCredentials(context) is not ProGetServiceCredentials credentials)
+                return null;
             var serviceUri = new Uri(credentials.ServiceUrl);
             return serviceUri.Authority + "/" + this.FeedName?.Trim('/') + "/" + this.RepositoryName;
         }
