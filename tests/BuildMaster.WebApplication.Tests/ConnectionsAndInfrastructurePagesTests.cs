@@ -141,6 +141,21 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task GitRepositoryMonitorsAreCreatedWithTheirTriggersOptionalFieldsLeftEmpty()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Monitored App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            var repository = DB.SecureResources_CreateOrUpdateSecureResource("monitored", null, app, "R", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new GenericGitRepository { RepositoryUrl = "/monitored.git" })).Value;
+            using var client = host.CreateBehindLicenceCheckClient();
+            var create = EditResourceMonitorPage.BuildUrl(typeof(Privobex.BuildMaster.Extensibility.ResourceMonitors.GitRepositoryMonitor), new ApplicationId(app), (int?)repository);
+
+            await FormAsync(client, create, "Save", [], null, "*", null, "", "*", "", "", "", "", "", "checked");
+            await FormAsync(client, create, "Save", [], null, "release-*", null, "", "*", "", "", "", "", "", "checked");
+
+            Assert.Equal(2, DB.ResourceMonitors_GetResourceMonitors(app).ResourceMonitors_Extended.Count);
+        }
+
+        [Fact]
         public async Task AScheduledJobWithABadCronExpressionIsRefused()
         {
             using var client = host.CreateBehindLicenceCheckClient();

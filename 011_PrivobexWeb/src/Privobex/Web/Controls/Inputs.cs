@@ -100,7 +100,7 @@ namespace Privobex.Web.Controls
         public Func<string, AhHttpContext, IAsyncEnumerable<string>> GetAutoCompleteValues { get; set; }
         public Func<string, ValidationResults> ServerValidate { get; set; }
         public Func<string, Task<ValidationResults>> ServerValidateAsync { get; set; }
-        /// <summary>Runs <see cref="ServerValidate"/> for an empty value too (it gets null).</summary>
+        /// <summary>Runs <see cref="ServerValidate"/> for an empty value too (it gets the empty string).</summary>
         public bool ServerValidateIfNullOrEmpty { get; set; }
 
         protected override async Task<ValidationResults> ValidateAsync()
@@ -120,9 +120,9 @@ namespace Privobex.Web.Controls
             }
             if (value != null || this.ServerValidateIfNullOrEmpty)
             {
-                if (this.ServerValidate != null && this.ServerValidate(value) is { IsValid: false } r)
+                if (this.ServerValidate != null && this.ServerValidate(value ?? string.Empty) is { IsValid: false } r)
                     return r;
-                if (this.ServerValidateAsync != null && await this.ServerValidateAsync(value).ConfigureAwait(false) is { IsValid: false } ra)
+                if (this.ServerValidateAsync != null && await this.ServerValidateAsync(value ?? string.Empty).ConfigureAwait(false) is { IsValid: false } ra)
                     return ra;
             }
             return ValidationResults.Valid;
