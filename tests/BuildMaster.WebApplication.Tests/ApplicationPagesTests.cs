@@ -123,6 +123,41 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Web Child", list);
         }
 
+        [Fact]
+        public async Task TheCalendarDrawsItsGridWithTheScriptThatItsEntryPointNames()
+        {
+            DB.Calendars26_CreateOrUpdateCalendar("Release Days", null, null);
+            var id = DB.Calendars26_GetCalendars().Single(c => c.Calendar_Name == "Release Days").Calendar_Id;
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync("/calendar26?CalendarId=" + id);
+            var script = await client.GetStringAsync(Regex.Match(page, "src=\"(/Pages/Calendars26/CalendarOverview26Page.cs.js[^\"]*)\"").Groups[1].Value);
+
+            Assert.Contains("<table class=\"calendar\"", page);
+            Assert.Contains("CalendarOverview2Page.Init(", page);
+            Assert.Contains("var CalendarOverview2Page", script);
+        }
+
+        [Fact]
+        public async Task ReleasesAreResequencedByTheDragScriptThatThePageNames()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Resequence App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            Privobex.BuildMaster.Rafts.RaftItems.WriteItem(Privobex.Extensibility.RaftRepositories.RaftItemType.Pipeline, new ApplicationId(app), "Rel", new Privobex.BuildMaster.Pipelines.Pipeline().ToJson());
+            Privobex.BuildMaster.Pipelines.PipelineCache.InvalidateAll();
+            Privobex.BuildMaster.API.Releases.CreateRelease(app, "Rel", "1.0");
+            Privobex.BuildMaster.API.Releases.CreateRelease(app, "Rel", "1.1");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync("/applications/" + app + "/releases/resequence");
+            var script = await client.GetAsync(Regex.Match(page, "src=\"([^\"]*inedobm_sortableex.js)\"").Groups[1].Value);
+            var url = Regex.Match(page, "inedobm_sortableex\\('([^']+)'").Groups[1].Value;
+            await client.PostAsync(url, new FormUrlEncodedContent(new Dictionary<string, string> { ["applicationId"] = app.ToString(), ["id"] = "1.1", ["swappedId"] = "1.0", ["idx"] = "1" }));
+
+            Assert.Contains("$.fn.inedobm_sortableex", await script.Content.ReadAsStringAsync());
+            Assert.Equal(["1.0", "1.1"], DB.Releases_GetReleases(app, null, null, null).OrderByDescending(r => r.Release_Sequence).Select(r => r.Release_Number));
+        }
+
         /// <summary>Loads the page, fills its text, password and checkbox inputs and its selects in order, and presses the link <paramref name="button"/>.</summary>
         internal static async Task<HttpResponseMessage> PostFormAsync(HttpClient client, string url, string button, params string[] values)
         {

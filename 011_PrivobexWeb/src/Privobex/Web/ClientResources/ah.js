@@ -105,6 +105,12 @@
         }
     };
 
+    /* The older name of the modal window: $.inedojq_frameddialog(url, { refreshOnClose, width, height }). */
+    $.inedojq_frameddialog = function (url, options) {
+        options = options || {};
+        return AhModal.Create(url, { refreshOnClose: options.refreshOnClose }, { width: options.width, height: options.height });
+    };
+
     window.AhTable = {
         /* The values of the selected rows of a table, comma-separated and URL-encoded. */
         GetValues: function (id) {
