@@ -158,6 +158,46 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal(["1.0", "1.1"], DB.Releases_GetReleases(app, null, null, null).OrderByDescending(r => r.Release_Sequence).Select(r => r.Release_Number));
         }
 
+        [Fact]
+        public async Task ABuildsTestsTabOfAnApplicationWithoutASlugOpensThatBuildsTests()
+        {
+            var app = new DB.Context().Applications_CreateApplication("No Slug App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            var build = await Privobex.BuildMaster.DataModels.BuildModel.CreateAdHocBuildAsync(app, null, null, null);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var tab = await client.GetStringAsync($"/applications/{app}/builds/unit-tests?buildId={build.BuildId}");
+
+            Assert.Contains("No unit tests were run for this build.", tab);
+        }
+
+        [Fact]
+        public async Task AnApplicationNamedWithADigitFirstIsReachedByTheSlugItIsGiven()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await PostFormAsync(client, "/administration/applications/create-blank", "Create", "2nd Storefront", "", "checked", "checked");
+            ApplicationCache.Invalidate();
+            var slug = ApplicationCache.GetApplication("2nd Storefront").ApplicationConfiguration.Slug;
+
+            Assert.Contains("2nd Storefront", await client.GetStringAsync($"/applications/{slug}/overview"));
+        }
+
+        [Fact]
+        public async Task ACloneDoesNotTakeTheSlugOfItsSource()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+            await PostFormAsync(client, "/administration/applications/create-blank", "Create", "Slug Source", "", "checked", "checked");
+            ApplicationCache.Invalidate();
+            var source = ApplicationCache.GetApplication("Slug Source");
+
+            await PostFormAsync(client, "/administration/applications/clone", "Clone Application", source.Application_Id.ToString(), "Slug Copy");
+            await RunQueuedAsync("Clone Application");
+            ApplicationCache.Invalidate();
+
+            Assert.Equal("slug-copy", ApplicationCache.GetApplication("Slug Copy").ApplicationConfiguration.Slug);
+        }
+
         /// <summary>Loads the page, fills its text, password and checkbox inputs and its selects in order, and presses the link <paramref name="button"/>.</summary>
         internal static async Task<HttpResponseMessage> PostFormAsync(HttpClient client, string url, string button, params string[] values)
         {

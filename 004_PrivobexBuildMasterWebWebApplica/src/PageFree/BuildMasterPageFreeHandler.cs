@@ -33,7 +33,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.PageFree
             var handler = this.pageFree.GetHttpHandler(args);
             var appHandler = handler as IApplicationHandler;
 
-            if (handler != null && appHandler == null)
+            // A build's tab of an application without a slug ("/applications/5/builds/unit-tests?buildId=9") has the
+            // path of an application's page; its buildId names the build's page, found below.
+            if (handler != null && appHandler == null && !(handler is Pages.Applications.ApplicationSimplePageBase && args.Context.Request.QueryString["buildId"] != null))
             {
                 // not an application handler (often static file or other generic handler), so just redirect to original PageFree implementation
                 return handler;

@@ -56,7 +56,7 @@ namespace Privobex.BuildMaster.Applications
         public static ApplicationConfiguration TryCreate(string xml) =>
             !string.IsNullOrWhiteSpace(xml) && Persistence.TryDeserializeFromPersistedObjectXml<ApplicationConfiguration>(xml, out var config) ? config : null;
 
-        /// <summary>A name for URLs: lowercase letters, digits and single dashes.</summary>
+        /// <summary>A name for URLs: lowercase letters, digits and single dashes, starting with a letter (an application URL that starts with a digit names its id).</summary>
         public static string GenerateSlug(string name)
         {
             var buffer = new StringBuilder();
@@ -67,7 +67,7 @@ namespace Privobex.BuildMaster.Applications
                 else if (buffer.Length > 0 && buffer[^1] != '-')
                     buffer.Append('-');
             }
-            return buffer.ToString().Trim('-');
+            return buffer.ToString().TrimStart("0123456789-".ToCharArray()).TrimEnd('-');
         }
     }
 }

@@ -165,8 +165,15 @@ namespace Privobex.BuildMaster.Applications.ImportExport
             if (existing == null)
             {
                 int? groupId = string.IsNullOrEmpty(this.GroupName) ? null : DB.Context.Default.ApplicationGroups_GetOrCreateApplicationGroup(this.GroupName);
+                // under another name (a clone, a renamed restore) the application's URL slug is made from its own name, not the source's
+                var configurationXml = this.ConfigurationXml;
+                if (name != this.Name && ApplicationConfiguration.TryCreate(configurationXml) is { Slug.Length: > 0 } configuration)
+                {
+                    configuration.Slug = ApplicationConfiguration.GenerateSlug(name);
+                    configurationXml = configuration.SerializeToPersistedObjectXml();
+                }
                 applicationId = (await DB.Applications_CreateApplicationAsync(name, this.ReleaseNumberScheme, this.BuildNumberScheme, groupId, userName, DateTime.UtcNow, null, null,
-                    this.Description, this.ConfigurationXml, string.IsNullOrEmpty(raftName) ? null : raftName).ConfigureAwait(false)).Value;
+                    this.Description, configurationXml, string.IsNullOrEmpty(raftName) ? null : raftName).ConfigureAwait(false)).Value;
                 log?.Log(MessageLevel.Information, $"Created application {name}.");
             }
             else if (overwrite is OverwriteBehavior.Merge or OverwriteBehavior.DeleteRelatedData)
