@@ -198,6 +198,38 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal("slug-copy", ApplicationCache.GetApplication("Slug Copy").ApplicationConfiguration.Slug);
         }
 
+        [Fact]
+        public async Task IssuesAreCreatedInTheChosenReleaseOrUnassigned()
+        {
+            var config = new Privobex.BuildMaster.Applications.ApplicationConfiguration { AllowBuildMasterIssues = true, Slug = "issue-app" };
+            var app = new DB.Context().Applications_CreateApplication("Issue App", "MajorMinor", "Sequential", taskConfigurationXml: config.SerializeToPersistedObjectXml()).Value;
+            ApplicationCache.Invalidate();
+            DB.Releases_CreateOrUpdateRelease(app, "1.0", "Main", null);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await PostFormAsync(client, "/applications/issue-app/issues/edit", "Create Issue", "1.0", "Bug", "Login fails", "");
+            await PostFormAsync(client, "/applications/issue-app/issues/edit", "Create Issue", "", "Task", "Tidy up", "");
+
+            Assert.Equal(["Login fails@1.0", "Tidy up@"], DB.Issues_GetIssues(app).Select(i => i.Title_Text + "@" + i.Release_Number).Order());
+        }
+
+        [Fact]
+        public async Task AChangeScriptNameIsRefusedOnlyWhereItsReleaseHasItAlready()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Script Names App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            DB.Releases_CreateOrUpdateRelease(app, "1.0", "Main", null);
+            DB.Releases_CreateOrUpdateRelease(app, "1.1", "Main", null);
+            using var client = host.CreateBehindLicenceCheckClient();
+            var url = "/change-scripts/edit?ApplicationId=" + app;
+
+            await PostFormAsync(client, url, "Save Change Script", "1.0", "", "01 init", "SELECT 1;");
+            await PostFormAsync(client, url, "Save Change Script", "1.1", "", "01 init", "SELECT 2;");
+            await PostFormAsync(client, url, "Save Change Script", "1.0", "", "01 INIT", "SELECT 3;");
+
+            Assert.Equal(["1.0:SELECT 1;", "1.1:SELECT 2;"], DB.DatabaseChangeScripts_GetChangeScripts(app).Select(c => c.Release_Number + ":" + c.Script_Text).Order());
+        }
+
         /// <summary>Loads the page, fills its text, password and checkbox inputs and its selects in order, and presses the link <paramref name="button"/>.</summary>
         internal static async Task<HttpResponseMessage> PostFormAsync(HttpClient client, string url, string button, params string[] values)
         {

@@ -90,7 +90,7 @@ internal sealed class CreateOrEditIssuePage : BuildMasterSimplePage, IApplicatio
         btnSave.Click = () =>
         {
             // The release is looked up by number within this application on every save.
-            var releaseId = DB.Releases_GetReleaseSlim(this.ApplicationId, ctlRelease.SelectedReleaseNumber).Release_Id;
+            var releaseId = DB.Releases_GetReleaseSlim(this.ApplicationId, ctlRelease.SelectedValue)?.Release_Id;
 
             // IssueId decides between update and create, the same test that chose the button text.
             if (this.IssueId != null)

@@ -95,7 +95,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
 
                 // Checks the release chosen in the picker on this postback, so moving a script to
                 // another release is checked against that release's names.
-                var scripts = DB.DatabaseChangeScripts_GetChangeScripts(this.ApplicationId, ddlReleaseNumber.SelectedReleaseNumber, true);
+                var scripts = DB.DatabaseChangeScripts_GetChangeScripts(this.ApplicationId, ddlReleaseNumber.SelectedValue, true);
                 return !scripts.Any(scr => string.Equals(scr.Script_Name, txtName.Value, StringComparison.OrdinalIgnoreCase));
             };
 
