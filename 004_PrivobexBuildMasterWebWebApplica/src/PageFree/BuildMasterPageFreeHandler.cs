@@ -95,7 +95,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.PageFree
                     args.PathTranslated
                 );
 
-                appHandler = this.pageFree.GetHttpHandler(args) as IApplicationHandler;
+                var inner = this.pageFree.GetHttpHandler(args);
+                // a plain handler under the prefix reads the application from the path itself (the change script downloads)
+                if (inner != null && inner is not IApplicationHandler)
+                    return inner;
+                appHandler = (IApplicationHandler?)inner;
             }
 
             if (appHandler == null)

@@ -25,7 +25,7 @@ namespace Privobex.Extensions.Scripting
         {
             foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic))
             {
-                var name = assembly.GetManifestResourceNames().FirstOrDefault(n => n.Equals(fileName, StringComparison.OrdinalIgnoreCase) || n.EndsWith("." + fileName, StringComparison.OrdinalIgnoreCase));
+                var name = assembly.GetManifestResourceNames().FirstOrDefault(n => n.Equals(fileName, StringComparison.OrdinalIgnoreCase) || n.EndsWith("." + fileName, StringComparison.OrdinalIgnoreCase) || n.EndsWith("/" + fileName, StringComparison.OrdinalIgnoreCase));
                 if (name != null)
                     return (assembly, name);
             }
