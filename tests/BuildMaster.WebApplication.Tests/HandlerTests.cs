@@ -2,6 +2,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Privobex.BuildMaster;
 using Privobex.BuildMaster.Applications;
@@ -9,6 +10,7 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.WebApplication.Handlers;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScripts;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Scripts;
 using Privobex.BuildMaster.Web.WebApplication.SimpleHandlers;
 using Privobex.Extensibility.RaftRepositories;
 using Xunit;
@@ -79,6 +81,27 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal("otterscript.svg", otter.Content.Headers.ContentDisposition.FileName);
             Assert.Equal(HttpStatusCode.OK, unknown.StatusCode);
             Assert.Equal("asset-file.svg", unknown.Content.Headers.ContentDisposition.FileName);
+        }
+
+        [Fact]
+        public async Task TheUploadPagesFilesAreStoredAsItemsOfTheApplicationOrAsGlobalOnes()
+        {
+            var app = new ApplicationId(new DB.Context().Applications_CreateApplication("Handler Upload", "MajorMinor", "Sequential").Value);
+            ApplicationCache.Invalidate();
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(UploadScriptsPage.BuildUrl("sub", RaftId.DefaultRaftId, app.Id));
+            var library = await client.GetAsync("/Resources/Scripts/fine-uploader/fine-uploader.js");
+            var first = await client.PostAsync($"/handlers/fine-uploader?Path=sub&RaftId=1&ApplicationId={app.Id}&qqfilename=one.txt", new StringContent("one"));
+            await client.PostAsync("/handlers/fine-uploader?Path=&RaftId=1&qqfilename=handler-global.txt", new StringContent("two"));
+            var unnamed = await client.PostAsync($"/handlers/fine-uploader?RaftId=1&ApplicationId={app.Id}", new StringContent("three"));
+
+            Assert.Contains("FineUploaderControl.Init({\"endpoint\":\"/handlers/fine-uploader\"", page);
+            Assert.Equal(HttpStatusCode.OK, library.StatusCode);
+            Assert.Equal("{\"success\":true}", await first.Content.ReadAsStringAsync());
+            Assert.Equal("one", RaftItems.GetItem(RaftItemType.BinaryFile, app, "sub/one.txt").Item.ReadAllText());
+            Assert.Equal("two", RaftItems.GetItem(RaftItemType.BinaryFile, default(ApplicationId), "handler-global.txt").Item.ReadAllText());
+            Assert.Equal(HttpStatusCode.BadRequest, unnamed.StatusCode);
         }
 
         [Fact]

@@ -81,9 +81,12 @@ namespace Privobex.BuildMaster.Extensibility.RaftRepositories
         }
         public override async Task<RaftRepository2> GetProjectScopedRaftRepositoryAsync(string project, CancellationToken cancellationToken = default)
         {
-            var application = (await this.GetProjectRowsAsync(cancellationToken).ConfigureAwait(false)).FirstOrDefault(p => string.Equals(p.Application_Name, project, StringComparison.OrdinalIgnoreCase))
-                ?? throw new ArgumentException($"The raft has no project {project}.", nameof(project));
-            return new DatabaseRaftRepository2(this.RaftId, application.Application_Id) { RaftName = this.RaftName, DbContext = this.DbContext };
+            // no project is the raft's global items; an application without items in the raft yet is found by its name
+            var applicationId = string.IsNullOrEmpty(project) ? (int?)null
+                : (await this.GetProjectRowsAsync(cancellationToken).ConfigureAwait(false)).FirstOrDefault(p => string.Equals(p.Application_Name, project, StringComparison.OrdinalIgnoreCase))?.Application_Id
+                    ?? ApplicationCache.GetApplication(project)?.Application_Id
+                    ?? throw new ArgumentException($"The raft has no project {project}.", nameof(project));
+            return new DatabaseRaftRepository2(this.RaftId, applicationId) { RaftName = this.RaftName, DbContext = this.DbContext };
         }
 
         private async Task<List<ProjectRow>> GetProjectRowsAsync(CancellationToken cancellationToken)
