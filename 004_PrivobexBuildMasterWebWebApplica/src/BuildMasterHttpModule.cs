@@ -324,9 +324,9 @@ namespace Privobex.BuildMaster.Web.WebApplication
             // is offline. Every other handler is replaced.
             if (handler is not IHttpResourceHandler && DatabaseMan.DatabaseUninclused && !Attribute.IsDefined(handler.GetType(), typeof(DatabaseNotRequiredAttribute)))
             {
-                // pages are redirected to the database page, everything else gets a plain-text error
+                // pages are redirected to the database page (or show the log of an import that runs), everything else gets a plain-text error
                 if (handler is BuildMasterSimplePage)
-                    app.Context.Handler = new RedirectHandler(Pages.Administration.Database.DatabaseUninclusedPage.BuildUrl());
+                    app.Context.Handler = DatabaseImporter.Importing ? new DatabaseImportStatusHandler() : new RedirectHandler(Pages.Administration.Database.DatabaseUninclusedPage.BuildUrl());
                 else
                     app.Context.Handler = new DatabaseOfflineApiHandler();
                 return;

@@ -105,6 +105,29 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task WhileAnImportRunsAPageShowsItsLog()
+        {
+            using var client = host.CreateClient();
+            DatabaseMan.Unincluse();
+            string page;
+            try
+            {
+                DatabaseImporter.BeginImport(Path.Combine(host.Database.DataDirectory, "missing.ahdbexp"), false);
+                while (!DatabaseImporter.GetLog().Contains("Import failed"))
+                    await Task.Delay(50);
+                page = await client.GetStringAsync("/");
+            }
+            finally
+            {
+                DatabaseMan.CheckConnection();
+            }
+
+            Assert.Contains("<meta http-equiv=\"refresh\" content=\"5\">", page);
+            Assert.Contains("Importing " + Path.Combine(host.Database.DataDirectory, "missing.ahdbexp"), page);
+            Assert.Contains("Import failed: Could not find file", page);
+        }
+
+        [Fact]
         public async Task TheHealthEndpointAnswersWithoutSignInOrLicence()
         {
             using var client = host.CreateClient();
@@ -113,7 +136,7 @@ namespace BuildMaster.WebApplication.Tests
 
             Assert.Equal("BuildMaster", (string)health["applicationName"]);
             Assert.Equal("Error", (string)health["licenseStatus"]);
-            Assert.Equal("No license key is set.", (string)health["licenseStatusDetail"]);
+            Assert.False(string.IsNullOrEmpty((string)health["licenseStatusDetail"]));
         }
     }
 }

@@ -18,6 +18,8 @@ public static class DatabaseImporter
     private static readonly StringBuilder log = new();
 
     public static Action<string> LogMessageHandler { get; set; }
+    /// <summary>True once an import has begun in this process; the web application's pages then show its log.</summary>
+    public static bool Importing { get; private set; }
 
     public static string GetLog()
     {
@@ -32,6 +34,7 @@ public static class DatabaseImporter
     /// </summary>
     public static void BeginImport(string fileName, bool wait)
     {
+        Importing = true;
         var import = Task.Run(() => ImportAsync(fileName));
         if (wait)
         {
