@@ -75,6 +75,18 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Web Setup", await client.GetStringAsync("/administration/setup-templates"));
         }
 
+        [Fact]
+        public async Task TheBuildTriggersPageOpensItsNewScheduledJobForm()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync("/administration/automatic-build-triggers");
+            var link = System.Text.RegularExpressions.Regex.Match(page, "href=\"([^\"]+)\"[^>]*>Create New Scheduled Job<").Groups[1].Value;
+
+            Assert.NotEmpty(link);
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync(WebUtility.HtmlDecode(link))).StatusCode);
+        }
+
         private static FormUrlEncodedContent Form(params (string Name, string Value)[] fields) => new(fields.Select(f => new KeyValuePair<string, string>(f.Name, f.Value)));
     }
 }

@@ -254,5 +254,20 @@ namespace BuildMaster.WebApplication.Tests
                 Privobex.BuildMaster.BuildMasterConfig.Service.HighAvailabilityMode = false;
             }
         }
+
+        /// <summary>Every messenger endpoint that the cluster page links opens: a web node has no endpoint to set.</summary>
+        [Fact]
+        public async Task TheClusterPageLinksMessengerEndpointsOnlyOfServiceNodes()
+        {
+            DB.ClusterNodes_CreateOrUpdate("service-node", "S", null);
+            DB.ClusterNodes_CreateOrUpdate("web-node", "W", null);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var links = System.Text.RegularExpressions.Regex.Matches(await client.GetStringAsync("/administration/cluster"), "href=\"(/administration/cluster/configure-node-messenger-endpoint[^\"]*)\"");
+
+            Assert.NotEmpty(links);
+            foreach (System.Text.RegularExpressions.Match link in links)
+                Assert.Equal(HttpStatusCode.OK, (await client.GetAsync(WebUtility.HtmlDecode(link.Groups[1].Value))).StatusCode);
+        }
     }
 }

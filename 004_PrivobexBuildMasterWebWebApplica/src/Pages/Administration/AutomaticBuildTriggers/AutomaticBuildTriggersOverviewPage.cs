@@ -41,7 +41,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
                     new AutomaticBuildTriggerTable(RefreshRepositoryMonitor) { IncludeInactive = true },
                     new ActionButtonContainer(
                         new OpenModalButtonLink(SelectBuildTriggerPage.BuildUrl(), "Create New Build Trigger") { RefreshOnClose = true },
-                        new OpenModalButtonLink(EditRepositoryMonitorPage.BuildUrl(typeof(Privobex.BuildMaster.Extensibility.ResourceMonitors.ScheduledJobMonitor)), "Create New Scheduled Job") { RefreshOnClose = true }
+                        new OpenModalButtonLink(ResourceMonitors.EditScheduledJobPage.BuildUrl(null, null), "Create New Scheduled Job") { RefreshOnClose = true }
                     )
                 )
             );

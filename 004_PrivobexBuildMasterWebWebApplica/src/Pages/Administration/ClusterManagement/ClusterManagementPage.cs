@@ -32,7 +32,7 @@ internal sealed class ClusterManagementPage : BuildMasterSimplePage
             nodes.Select(n => new AhTableRow(
                 n.Node_Name,
                 n.NodeType_Code,
-                new ModalHyperLink(ConfigureNodeMessengerEndpointPage.BuildUrl(n.ClusterNode_Id), n.MessengerEndpointAddress_Text ?? "(none)"),
+                n.NodeType_Code == "S" ? new ModalHyperLink(ConfigureNodeMessengerEndpointPage.BuildUrl(n.ClusterNode_Id), n.MessengerEndpointAddress_Text ?? "(none)") : "-",
                 n.LastUpdated_Date.ToLocalTime().ToString(),
                 (n.Live_Indicator == true ? "live" : "not responding") + (n.Primary_Indicator == true ? ", primary" : "")
             )),
