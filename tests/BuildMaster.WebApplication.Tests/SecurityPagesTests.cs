@@ -269,5 +269,20 @@ namespace BuildMaster.WebApplication.Tests
             foreach (System.Text.RegularExpressions.Match link in links)
                 Assert.Equal(HttpStatusCode.OK, (await client.GetAsync(WebUtility.HtmlDecode(link.Groups[1].Value))).StatusCode);
         }
+
+        /// <summary>The SAML wizards of Azure AD and PingID load their tab script and their own entry point.</summary>
+        [Fact]
+        public async Task TheSamlWizardsLoadTheScriptsTheyName()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            foreach (var wizard in new[] { "/administration/security/external/configure-saml-azure-ad", "/administration/security/external/configure-saml-ping-id" })
+            {
+                var scripts = System.Text.RegularExpressions.Regex.Matches(await client.GetStringAsync(wizard), "<script src=\"([^\"]+)\"").Select(m => m.Groups[1].Value).ToList();
+                Assert.Contains(scripts, s => s.Contains("TabbedContainer"));
+                foreach (var script in scripts)
+                    Assert.True((await client.GetAsync(script)).IsSuccessStatusCode, script);
+            }
+        }
     }
 }

@@ -227,5 +227,5 @@ internal sealed class ConfigureSamlAzureAdAuthenticationPage : BuildMasterSimple
         return baseUrl;
     }
 
-    protected override void AddSideBySideResources() => this.IncludeClientResource<JavascriptResource>("pages/administration/security/external/configure-saml-azure-ad-authentication-page.ts");
+    protected override void AddSideBySideResources() => this.IncludeClientResource<JavascriptResource>("pages/administration/security/external/ConfigureSamlAzureAdAuthenticationPage.cs.js");
 }

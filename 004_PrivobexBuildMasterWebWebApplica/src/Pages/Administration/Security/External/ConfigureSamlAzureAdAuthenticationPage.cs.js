@@ -1,0 +1,8 @@
+// The Azure AD wizard: "Next" on the instructions goes to the configuration tab.
+var ConfigureSamlAzureAdAuthenticationPage = {
+    Init: function () {
+        $(function () {
+            $('#btnStep1OfTheNext').on('click', function () { $('#step2_tab a').click(); return false; });
+        });
+    }
+};
