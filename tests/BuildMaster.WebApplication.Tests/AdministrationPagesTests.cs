@@ -87,6 +87,32 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync(WebUtility.HtmlDecode(link))).StatusCode);
         }
 
+        [Fact]
+        public async Task AnInfrastructureImportCreatesItsServersAndInvalidJsonIsRefused()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+            const string import = "/administration/infrastructure/import";
+
+            var refused = await (await ApplicationPagesTests.PostFormAsync(client, import, "Import", "", "", "", "{ not json")).Content.ReadAsStringAsync();
+            await ApplicationPagesTests.PostFormAsync(client, import, "Import", "", "", "", "{\"servers\":[{\"name\":\"imported-web\",\"roles\":[\"imported-role\"]}],\"roles\":[{\"name\":\"imported-role\"}]}");
+            await ApplicationPagesTests.RunQueuedAsync("Import Infrastructure");
+
+            Assert.Contains("Validation failed", refused);
+            Assert.Contains(DB.Servers_GetServers(), s => s.Server_Name == "imported-web");
+        }
+
+        [Fact]
+        public async Task TheServiceMonitorWritesTheServiceOutputIntoItsOutputBox()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync("/administration/service-status");
+            var script = await client.GetStringAsync("/pages/administration/servicemonitorpage.cs.js");
+
+            Assert.Contains("class=\"live-output\"", page);
+            Assert.Contains("$('.live-output')", script);
+        }
+
         private static FormUrlEncodedContent Form(params (string Name, string Value)[] fields) => new(fields.Select(f => new KeyValuePair<string, string>(f.Name, f.Value)));
     }
 }

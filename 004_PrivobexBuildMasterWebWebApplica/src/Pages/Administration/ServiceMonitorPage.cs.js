@@ -2,7 +2,7 @@
    the subtasks running) and the output written since the last poll, which goes to the "Local Service Output" box. */
 function BmServiceMonitorPage(args) {
     var $root = $('.service-monitor');
-    var $output = $('.service-output').length ? $('.service-output') : $('<pre class="service-output" />').insertAfter($root);
+    var $output = $('.live-output');
     function poll() {
         $.getJSON(args.statusUrl).done(function (s) {
             $root.find('.service-status').text(s.ServiceStatus || 'unknown');

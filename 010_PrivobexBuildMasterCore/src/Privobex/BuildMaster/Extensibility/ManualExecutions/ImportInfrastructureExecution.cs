@@ -93,7 +93,7 @@ namespace Privobex.BuildMaster.Extensibility.ManualExecutions
                 serverIds[server.Name] = (await db.Servers_CreateOrUpdateServerAsync(
                     server.Name,
                     server.GetAgentXml(),
-                    server.Active is bool active ? (YNIndicator)active : null,
+                    server.Active is bool active ? (YNIndicator)active : (YNIndicator?)null,
                     null,
                     server.Environments == null ? null : string.Join(",", server.Environments.Select(n => environmentIds[n])),
                     server.Roles == null ? null : string.Join(",", server.Roles.Select(n => roleIds[n])),
