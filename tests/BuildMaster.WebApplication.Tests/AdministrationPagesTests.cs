@@ -113,6 +113,23 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("$('.live-output')", script);
         }
 
+        [Fact]
+        public async Task ANotificationIsShownWithItsMarkdownScriptAndThenCountsAsRead()
+        {
+            DB.Notifications_AddNotification("Upgrade ready", "See **what's new**");
+            var id = DB.Notifications_GetNotifications(10, false).First(n => n.Subject_Text == "Upgrade ready").Notification_Id;
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync("/notifications/view?NotificationId=" + id);
+            var scripts = System.Text.RegularExpressions.Regex.Matches(page, "<script src=\"([^\"]+)\"").Select(m => m.Groups[1].Value).ToList();
+
+            Assert.Contains("See **what&#39;s new**", page);
+            Assert.Contains(scripts, s => s.Contains("marked"));
+            foreach (var script in scripts)
+                Assert.True((await client.GetAsync(script)).IsSuccessStatusCode, script);
+            Assert.DoesNotContain("Upgrade ready", await client.GetStringAsync("/notifications?HideRead=true"));
+        }
+
         private static FormUrlEncodedContent Form(params (string Name, string Value)[] fields) => new(fields.Select(f => new KeyValuePair<string, string>(f.Name, f.Value)));
     }
 }
