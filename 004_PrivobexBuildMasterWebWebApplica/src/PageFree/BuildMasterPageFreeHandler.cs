@@ -33,7 +33,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.PageFree
             var handler = this.pageFree.GetHttpHandler(args);
             var appHandler = handler as IApplicationHandler;
 
-            if (handler != null && appHandler == null)
+            // A build's tab of an application without a slug ("/applications/5/builds/unit-tests?buildId=9") has the
+            // path of an application's page; its buildId names the build's page, found below.
+            if (handler != null && appHandler == null && !(handler is Pages.Applications.ApplicationSimplePageBase && args.Context.Request.QueryString["buildId"] != null))
             {
                 // not an application handler (often static file or other generic handler), so just redirect to original PageFree implementation
                 return handler;
@@ -95,7 +97,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.PageFree
                     args.PathTranslated
                 );
 
-                appHandler = this.pageFree.GetHttpHandler(args) as IApplicationHandler;
+                var inner = this.pageFree.GetHttpHandler(args);
+                // a plain handler under the prefix reads the application from the path itself (the change script downloads)
+                if (inner != null && inner is not IApplicationHandler)
+                    return inner;
+                appHandler = (IApplicationHandler?)inner;
             }
 
             if (appHandler == null)
