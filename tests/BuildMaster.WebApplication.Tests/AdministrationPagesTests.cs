@@ -61,6 +61,17 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TheReferenceIsDownloadedAsAnArchiveAtItsZipAddress()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var response = await client.GetAsync("/reference/operations.zip");
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("application/zip", response.Content.Headers.ContentType?.MediaType);
+        }
+
+        [Fact]
         public async Task ASetupTemplateIsCreatedFromJsonAndInvalidJsonIsRefused()
         {
             using var client = host.CreateBehindLicenceCheckClient();

@@ -10,7 +10,8 @@ using Privobex.Web.PageFree;
 namespace Privobex.Web.Tests
 {
     [CanonicalUrl("/test/greet")]
-    [AlternateUrl("/test/hello")]
+    [AlternateUrl("/test/hello", RedirectType = RedirectType.MovedPermanently)]
+    [AlternateUrl("/test/greeting")]
     [AlternateUrl("/test/hi", CopyQueryString = false, RedirectType = RedirectType.Permanent)]
     [PageTitle("Greeting")]
     internal sealed class GreetPage : SimplePageBase

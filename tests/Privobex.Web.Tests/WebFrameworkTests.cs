@@ -29,8 +29,10 @@ namespace Privobex.Web.Tests
         }
 
         [Fact]
-        public async Task AlternateUrlRedirectsToTheCanonicalOne()
+        public async Task AlternateUrlRedirectsToTheCanonicalOneOrServesInPlace()
         {
+            Assert.Contains("Hello Bo", await this.client.GetStringAsync("/test/greeting?Name=Bo"));
+
             var response = await this.client.GetAsync("/test/hello?Name=Bo");
             Assert.Equal(HttpStatusCode.MovedPermanently, response.StatusCode);
             Assert.Equal("/test/greet?Name=Bo", response.Headers.Location.OriginalString);

@@ -18,12 +18,13 @@ namespace Privobex.Web.PageFree
         public AlternateUrlAttribute(string url) => this.Url = url;
         public string Url { get; }
         public bool CopyQueryString { get; set; } = true;
-        public RedirectType RedirectType { get; set; } = RedirectType.MovedPermanently;
+        public RedirectType RedirectType { get; set; }
     }
 
-    /// <summary>The HTTP status of a redirect from an alternate URL.</summary>
+    /// <summary>The HTTP status of a redirect from an alternate URL; with none, the alternate URL serves the handler as the canonical one does.</summary>
     public enum RedirectType
     {
+        None = 0,
         MovedPermanently = 301,
         Permanent = 308
     }

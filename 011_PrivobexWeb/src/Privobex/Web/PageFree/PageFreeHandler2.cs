@@ -42,7 +42,7 @@ namespace Privobex.Web.PageFree
                     continue;
                 map[Normalize(canonical)] = new TypeHandlerFactory(type);
                 foreach (var alt in type.GetCustomAttributes<AlternateUrlAttribute>(false))
-                    map[Normalize(alt.Url)] = new RedirectFactory(canonical, alt);
+                    map[Normalize(alt.Url)] = alt.RedirectType == RedirectType.None ? new TypeHandlerFactory(type) : new RedirectFactory(canonical, alt);
             }
             return map;
         }
