@@ -50,6 +50,8 @@ namespace BuildMaster.WebApplication.Tests
             var unknown = await client.GetAsync(DownloadChangeScriptsHandler.BuildUrl(99999));
 
             Assert.Contains(DownloadChangeScriptsHandler.BuildUrl(one.Id), overview);
+            // the sorting script of its table comes with it
+            Assert.True((await client.GetAsync("/Resources/jQuery/stupidtable.js")).IsSuccessStatusCode);
             Assert.Equal(["1.0.0/01 create.sql", "1.1.0/02 alter.sql"], Entries(zip));
             Assert.Equal(2, Entries(other).Length);
             Assert.Contains("Invalid application ID.", await unknown.Content.ReadAsStringAsync());
