@@ -48,6 +48,19 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task ThePipelinesPageScriptThatItStartsIsServed()
+        {
+            var app = CreateApplication("Pipeline Script App", "Alpha");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var overview = await client.GetStringAsync(PipelineOverviewPage.BuildUrl(RaftItemId.Parse(RaftItemType.Pipeline, app, "Alpha"), null));
+            var script = await client.GetAsync(System.Text.RegularExpressions.Regex.Match(overview, "<script src=\"(/pages/pipelines/[^\"]+\\.js)\"").Groups[1].Value);
+
+            Assert.Contains("PipelineOverviewPage.Init();", overview);
+            Assert.Contains("var PipelineOverviewPage = {", await script.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
         public async Task TwoReleasesAreListedAndEachOpensItsOverview()
         {
             var app = CreateApplication("Releases App", "Rel");
@@ -98,6 +111,20 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Release Templates may have conflicting variables", page);
             Assert.Equal(["Odd", "Plain"], RaftItems.GetItems(app, RaftItemType.ReleaseTemplate).Select(i => i.ItemName).Order());
             Assert.DoesNotContain(Pipeline.LoadFromRaft(RaftItemId.Parse(RaftItemType.Pipeline, app, "Rel")).Pipeline.TemplateVariables, v => v.Name == "Ticket");
+        }
+
+        [Fact]
+        public async Task TheMigrationsTargetLinkKeepsTheChosenApplications()
+        {
+            var app = CreateApplication("Migration Target App", "Rel");
+            RaftItems.WriteItem(RaftItemType.ReleaseTemplate, app, "Plain", new ReleaseTemplate { Pipeline = "Rel" }.ToJson());
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(MigrateReleaseTemplatesPage.BuildUrl() + $"?HideInfo=true&ApplicationIds=[{app.Id}]");
+            var change = await client.GetStringAsync(System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(page, "href=\"([^\"]+)\">\\[change\\]").Groups[1].Value));
+
+            Assert.Contains("Applications: Migration Target App", page);
+            Assert.Contains("<option value=\"specific\" selected", change);
         }
     }
 }

@@ -114,6 +114,7 @@ namespace Privobex.Web.HttpArgs
                 Enum e => e.ToString(),
                 DateTime d => d.ToString("o", CultureInfo.InvariantCulture),
                 IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
+                Array a => Newtonsoft.Json.JsonConvert.SerializeObject(a),
                 _ => value.ToString()
             };
         }
