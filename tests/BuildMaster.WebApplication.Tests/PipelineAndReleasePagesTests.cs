@@ -61,6 +61,19 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task APipelineCreatedFromATemplateOpensWithTheTemplatesEventListeners()
+        {
+            var app = CreateApplication("Pipeline Template App");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await TestHost.PostBackAsync(client, $"/pipelines/create?ApplicationId={app.Id}&TemplateName=NoTemplate", "Create Pipeline", "Blank");
+            var overview = await client.GetStringAsync(PipelineOverviewPage.BuildUrl(RaftItemId.Parse(RaftItemType.Pipeline, app, "Blank"), null));
+
+            Assert.Contains("Cancel Create", overview);
+            Assert.Contains("When build Completes Pipeline", overview);
+        }
+
+        [Fact]
         public async Task TwoReleasesAreListedAndEachOpensItsOverview()
         {
             var app = CreateApplication("Releases App", "Rel");

@@ -171,9 +171,7 @@ internal sealed class PipelineOverviewPage : PipelineEditorPage
         {
             var listener = this.WorkingPipeline.EventListeners[i];
             // Only listeners with no stage names are listed here. Stage-scoped listeners are shown
-            // inside each stage's deployment steps table. If PipelineStageNames is null, this
-            // comparison throws, even though the stage description above guards against null with
-            // ?.
+            // inside each stage's deployment steps table.
             if (listener.PipelineStageNames.Count <= 0)
             {
                 table.Visible = true;

@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Pipelines.Events
     {
         public PipelineEvent Event { get; set; }
         /// <summary>The stages it applies to; none means every stage.</summary>
-        public List<string> PipelineStageNames { get; set; }
+        public List<string> PipelineStageNames { get; set; } = [];
         /// <summary>The server that statements run on; the local server when not set.</summary>
         public string RunOnServer { get; set; }
 
