@@ -91,6 +91,21 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task SavingAReleaseWithNoTargetDateKeepsItsPipelineAndSetsNoDate()
+        {
+            var app = CreateApplication("Release Edit App", "Alpha", "Beta");
+            Privobex.BuildMaster.API.Releases.CreateRelease(app.Id, "Beta", "1.0", null);
+            var release = DB.Releases_GetReleaseSlim(app.Id, "1.0").Release_Id;
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var saved = await TestHost.PostBackAsync(client, EditReleasePage.BuildUrl(app.Id, release), "Save Release", "First");
+
+            Assert.Equal(System.Net.HttpStatusCode.OK, saved.StatusCode);
+            Assert.Equal(("Beta", "First"), (DB.Releases_GetReleaseSlim(app.Id, "1.0").Pipeline_Name, DB.Releases_GetReleaseSlim(app.Id, "1.0").Release_Name));
+            Assert.Empty(DB.Releases_GetReleaseTargetDates(release));
+        }
+
+        [Fact]
         public async Task TwoBuildsAreListedAndAMissingArtifactIsNotFound()
         {
             var app = CreateApplication("Builds App");

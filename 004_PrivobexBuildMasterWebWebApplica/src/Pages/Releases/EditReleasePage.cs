@@ -149,7 +149,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                     Value = release.Release_Name.Equals(release.Release_Number) ? string.Empty : release.Release_Name
                 };
 
-                var txtPipeline = new PipelinePicker(this.ApplicationId, RaftItemId.TryParse(RaftItemType.Pipelines, this.ApplicationId, release.Pipeline_Name));
+                var txtPipeline = new PipelinePicker(this.ApplicationId, RaftItemId.TryParse(RaftItemType.Pipeline, this.ApplicationId, release.Pipeline_Name));
 
                 var chkRestoreActive = new AhCheckboxInput()
                 {
