@@ -10,6 +10,7 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Artifacts;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Builds;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Rafts;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Releases;
 using Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates;
 using Privobex.Extensibility.RaftRepositories;
@@ -153,6 +154,23 @@ namespace BuildMaster.WebApplication.Tests
 
             Assert.Contains("Applications: Migration Target App", page);
             Assert.Contains("<option value=\"specific\" selected", change);
+        }
+
+        [Fact]
+        public async Task TwoVersionsOfARaftItemAreComparedInTheCodeEditorThatThePageLoads()
+        {
+            var app = CreateApplication("Raft Compare App");
+            RaftItems.WriteItem(RaftItemType.Script, app, "Deploy.otter", "Log-Information one;");
+            RaftItems.WriteItem(RaftItemType.Script, app, "Deploy.otter", "Log-Information two;");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(CompareRaftItemVersionsPage.BuildUrl(RaftItemId.Parse(RaftItemType.Script, app, "Deploy.otter"), "1", "2"));
+            var loader = await client.GetAsync(System.Text.RegularExpressions.Regex.Match(page, "<script src=\"([^\"]+/loader\\.js)\"").Groups[1].Value);
+            var editor = await client.GetAsync(System.Text.RegularExpressions.Regex.Match(page, "paths: \\{ vs: '([^']+)'").Groups[1].Value + "/editor/editor.main.js");
+
+            Assert.Contains("createModel('Log-Information one;'", page);
+            Assert.Equal(System.Net.HttpStatusCode.OK, loader.StatusCode);
+            Assert.Equal(System.Net.HttpStatusCode.OK, editor.StatusCode);
         }
     }
 }
