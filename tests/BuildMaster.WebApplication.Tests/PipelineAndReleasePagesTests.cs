@@ -75,6 +75,20 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TheStepPageOffersTheApplicationsScripts()
+        {
+            var app = CreateApplication("Pipeline Step App", "Alpha");
+            RaftItems.WriteItem(RaftItemType.Script, app, "Deploy", "Log-Information deploying;");
+            RaftItems.WriteItem(RaftItemType.Script, app, "Smoke-Test", "Log-Information testing;");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(EditTargetPage.BuildUrl(RaftItemId.Parse(RaftItemType.Pipeline, app, "Alpha"), "Integration"));
+
+            Assert.Contains("<option value=\"Deploy\">Deploy</option>", page);
+            Assert.Contains("<option value=\"Smoke-Test\">Smoke-Test</option>", page);
+        }
+
+        [Fact]
         public async Task TwoReleasesAreListedAndEachOpensItsOverview()
         {
             var app = CreateApplication("Releases App", "Rel");
