@@ -89,6 +89,19 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task ThePipelineDetailsColourBoxHasTheChooserItStarts()
+        {
+            var app = CreateApplication("Pipeline Colour App", "Alpha");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(EditPipelineDetailsPage.BuildUrl(RaftItemId.Parse(RaftItemType.Pipeline, app, "Alpha")));
+            var script = await client.GetAsync(System.Text.RegularExpressions.Regex.Match(page, "<script src=\"(/Controls/ColorPicker[^\"]+)\"").Groups[1].Value);
+
+            Assert.Contains("').ColorPicker();", page);
+            Assert.Contains("$.fn.ColorPicker = function", await script.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
         public async Task TwoReleasesAreListedAndEachOpensItsOverview()
         {
             var app = CreateApplication("Releases App", "Rel");
