@@ -75,6 +75,61 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Web Setup", await client.GetStringAsync("/administration/setup-templates"));
         }
 
+        [Fact]
+        public async Task TheBuildTriggersPageOpensItsNewScheduledJobForm()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync("/administration/automatic-build-triggers");
+            var link = System.Text.RegularExpressions.Regex.Match(page, "href=\"([^\"]+)\"[^>]*>Create New Scheduled Job<").Groups[1].Value;
+
+            Assert.NotEmpty(link);
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync(WebUtility.HtmlDecode(link))).StatusCode);
+        }
+
+        [Fact]
+        public async Task AnInfrastructureImportCreatesItsServersAndInvalidJsonIsRefused()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+            const string import = "/administration/infrastructure/import";
+
+            var refused = await (await ApplicationPagesTests.PostFormAsync(client, import, "Import", "", "", "", "{ not json")).Content.ReadAsStringAsync();
+            await ApplicationPagesTests.PostFormAsync(client, import, "Import", "", "", "", "{\"servers\":[{\"name\":\"imported-web\",\"roles\":[\"imported-role\"]}],\"roles\":[{\"name\":\"imported-role\"}]}");
+            await ApplicationPagesTests.RunQueuedAsync("Import Infrastructure");
+
+            Assert.Contains("Validation failed", refused);
+            Assert.Contains(DB.Servers_GetServers(), s => s.Server_Name == "imported-web");
+        }
+
+        [Fact]
+        public async Task TheServiceMonitorWritesTheServiceOutputIntoItsOutputBox()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync("/administration/service-status");
+            var script = await client.GetStringAsync("/pages/administration/servicemonitorpage.cs.js");
+
+            Assert.Contains("class=\"live-output\"", page);
+            Assert.Contains("$('.live-output')", script);
+        }
+
+        [Fact]
+        public async Task ANotificationIsShownWithItsMarkdownScriptAndThenCountsAsRead()
+        {
+            DB.Notifications_AddNotification("Upgrade ready", "See **what's new**");
+            var id = DB.Notifications_GetNotifications(10, false).First(n => n.Subject_Text == "Upgrade ready").Notification_Id;
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync("/notifications/view?NotificationId=" + id);
+            var scripts = System.Text.RegularExpressions.Regex.Matches(page, "<script src=\"([^\"]+)\"").Select(m => m.Groups[1].Value).ToList();
+
+            Assert.Contains("See **what&#39;s new**", page);
+            Assert.Contains(scripts, s => s.Contains("marked"));
+            foreach (var script in scripts)
+                Assert.True((await client.GetAsync(script)).IsSuccessStatusCode, script);
+            Assert.DoesNotContain("Upgrade ready", await client.GetStringAsync("/notifications?HideRead=true"));
+        }
+
         private static FormUrlEncodedContent Form(params (string Name, string Value)[] fields) => new(fields.Select(f => new KeyValuePair<string, string>(f.Name, f.Value)));
     }
 }

@@ -123,6 +123,113 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Web Child", list);
         }
 
+        [Fact]
+        public async Task TheCalendarDrawsItsGridWithTheScriptThatItsEntryPointNames()
+        {
+            DB.Calendars26_CreateOrUpdateCalendar("Release Days", null, null);
+            var id = DB.Calendars26_GetCalendars().Single(c => c.Calendar_Name == "Release Days").Calendar_Id;
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync("/calendar26?CalendarId=" + id);
+            var script = await client.GetStringAsync(Regex.Match(page, "src=\"(/Pages/Calendars26/CalendarOverview26Page.cs.js[^\"]*)\"").Groups[1].Value);
+
+            Assert.Contains("<table class=\"calendar\"", page);
+            Assert.Contains("CalendarOverview2Page.Init(", page);
+            Assert.Contains("var CalendarOverview2Page", script);
+        }
+
+        [Fact]
+        public async Task ReleasesAreResequencedByTheDragScriptThatThePageNames()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Resequence App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            Privobex.BuildMaster.Rafts.RaftItems.WriteItem(Privobex.Extensibility.RaftRepositories.RaftItemType.Pipeline, new ApplicationId(app), "Rel", new Privobex.BuildMaster.Pipelines.Pipeline().ToJson());
+            Privobex.BuildMaster.Pipelines.PipelineCache.InvalidateAll();
+            Privobex.BuildMaster.API.Releases.CreateRelease(app, "Rel", "1.0");
+            Privobex.BuildMaster.API.Releases.CreateRelease(app, "Rel", "1.1");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync("/applications/" + app + "/releases/resequence");
+            var script = await client.GetAsync(Regex.Match(page, "src=\"([^\"]*inedobm_sortableex.js)\"").Groups[1].Value);
+            var url = Regex.Match(page, "inedobm_sortableex\\('([^']+)'").Groups[1].Value;
+            await client.PostAsync(url, new FormUrlEncodedContent(new Dictionary<string, string> { ["applicationId"] = app.ToString(), ["id"] = "1.1", ["swappedId"] = "1.0", ["idx"] = "1" }));
+
+            Assert.Contains("$.fn.inedobm_sortableex", await script.Content.ReadAsStringAsync());
+            Assert.Equal(["1.0", "1.1"], DB.Releases_GetReleases(app, null, null, null).OrderByDescending(r => r.Release_Sequence).Select(r => r.Release_Number));
+        }
+
+        [Fact]
+        public async Task ABuildsTestsTabOfAnApplicationWithoutASlugOpensThatBuildsTests()
+        {
+            var app = new DB.Context().Applications_CreateApplication("No Slug App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            var build = await Privobex.BuildMaster.DataModels.BuildModel.CreateAdHocBuildAsync(app, null, null, null);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var tab = await client.GetStringAsync($"/applications/{app}/builds/unit-tests?buildId={build.BuildId}");
+
+            Assert.Contains("No unit tests were run for this build.", tab);
+        }
+
+        [Fact]
+        public async Task AnApplicationNamedWithADigitFirstIsReachedByTheSlugItIsGiven()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await PostFormAsync(client, "/administration/applications/create-blank", "Create", "2nd Storefront", "", "checked", "checked");
+            ApplicationCache.Invalidate();
+            var slug = ApplicationCache.GetApplication("2nd Storefront").ApplicationConfiguration.Slug;
+
+            Assert.Contains("2nd Storefront", await client.GetStringAsync($"/applications/{slug}/overview"));
+        }
+
+        [Fact]
+        public async Task ACloneDoesNotTakeTheSlugOfItsSource()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+            await PostFormAsync(client, "/administration/applications/create-blank", "Create", "Slug Source", "", "checked", "checked");
+            ApplicationCache.Invalidate();
+            var source = ApplicationCache.GetApplication("Slug Source");
+
+            await PostFormAsync(client, "/administration/applications/clone", "Clone Application", source.Application_Id.ToString(), "Slug Copy");
+            await RunQueuedAsync("Clone Application");
+            ApplicationCache.Invalidate();
+
+            Assert.Equal("slug-copy", ApplicationCache.GetApplication("Slug Copy").ApplicationConfiguration.Slug);
+        }
+
+        [Fact]
+        public async Task IssuesAreCreatedInTheChosenReleaseOrUnassigned()
+        {
+            var config = new Privobex.BuildMaster.Applications.ApplicationConfiguration { AllowBuildMasterIssues = true, Slug = "issue-app" };
+            var app = new DB.Context().Applications_CreateApplication("Issue App", "MajorMinor", "Sequential", taskConfigurationXml: config.SerializeToPersistedObjectXml()).Value;
+            ApplicationCache.Invalidate();
+            DB.Releases_CreateOrUpdateRelease(app, "1.0", "Main", null);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await PostFormAsync(client, "/applications/issue-app/issues/edit", "Create Issue", "1.0", "Bug", "Login fails", "");
+            await PostFormAsync(client, "/applications/issue-app/issues/edit", "Create Issue", "", "Task", "Tidy up", "");
+
+            Assert.Equal(["Login fails@1.0", "Tidy up@"], DB.Issues_GetIssues(app).Select(i => i.Title_Text + "@" + i.Release_Number).Order());
+        }
+
+        [Fact]
+        public async Task AChangeScriptNameIsRefusedOnlyWhereItsReleaseHasItAlready()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Script Names App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            DB.Releases_CreateOrUpdateRelease(app, "1.0", "Main", null);
+            DB.Releases_CreateOrUpdateRelease(app, "1.1", "Main", null);
+            using var client = host.CreateBehindLicenceCheckClient();
+            var url = "/change-scripts/edit?ApplicationId=" + app;
+
+            await PostFormAsync(client, url, "Save Change Script", "1.0", "", "01 init", "SELECT 1;");
+            await PostFormAsync(client, url, "Save Change Script", "1.1", "", "01 init", "SELECT 2;");
+            await PostFormAsync(client, url, "Save Change Script", "1.0", "", "01 INIT", "SELECT 3;");
+
+            Assert.Equal(["1.0:SELECT 1;", "1.1:SELECT 2;"], DB.DatabaseChangeScripts_GetChangeScripts(app).Select(c => c.Release_Number + ":" + c.Script_Text).Order());
+        }
+
         /// <summary>Loads the page, fills its text, password and checkbox inputs and its selects in order, and presses the link <paramref name="button"/>.</summary>
         internal static async Task<HttpResponseMessage> PostFormAsync(HttpClient client, string url, string button, params string[] values)
         {

@@ -148,15 +148,16 @@ namespace BuildMaster.WebApplication.Tests
             var app = CreateApplication("Artifacts Download");
             var first = await CreateBuildAsync(app);
             var second = await CreateBuildAsync(app);
+            var (zipOne, zipTwo) = (Zip("one.txt"), Zip("two.txt", "three.txt"));
             using var client = this.host.CreateBehindLicenceCheckClient();
-            await UploadAsync(client, first.Build_Id, "Web", "web.zip", Zip("one.txt"));
-            await UploadAsync(client, second.Build_Id, "Web", "web.zip", Zip("two.txt", "three.txt"));
+            await UploadAsync(client, first.Build_Id, "Web", "web.zip", zipOne);
+            await UploadAsync(client, second.Build_Id, "Web", "web.zip", zipTwo);
 
             var one = await client.GetByteArrayAsync(ArtifactDownloadHandler.BuildUrl(app.Id, null, first.Build_Number, "Web"));
             var two = await client.GetByteArrayAsync(ArtifactDownloadHandler.BuildUrl(app.Id, null, second.Build_Number, "Web"));
 
-            Assert.Equal(Zip("one.txt"), one);
-            Assert.Equal(Zip("two.txt", "three.txt"), two);
+            Assert.Equal(zipOne, one);
+            Assert.Equal(zipTwo, two);
         }
 
         [Fact]
