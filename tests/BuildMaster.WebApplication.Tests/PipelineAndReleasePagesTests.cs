@@ -10,6 +10,7 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Artifacts;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Builds;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Rafts;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Releases;
 using Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates;
 using Privobex.Extensibility.RaftRepositories;
@@ -48,6 +49,59 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task ThePipelinesPageScriptThatItStartsIsServed()
+        {
+            var app = CreateApplication("Pipeline Script App", "Alpha");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var overview = await client.GetStringAsync(PipelineOverviewPage.BuildUrl(RaftItemId.Parse(RaftItemType.Pipeline, app, "Alpha"), null));
+            var script = await client.GetAsync(System.Text.RegularExpressions.Regex.Match(overview, "<script src=\"(/pages/pipelines/[^\"]+\\.js)\"").Groups[1].Value);
+
+            Assert.Contains("PipelineOverviewPage.Init();", overview);
+            Assert.Contains("var PipelineOverviewPage = {", await script.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task APipelineCreatedFromATemplateOpensWithTheTemplatesEventListeners()
+        {
+            var app = CreateApplication("Pipeline Template App");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await TestHost.PostBackAsync(client, $"/pipelines/create?ApplicationId={app.Id}&TemplateName=NoTemplate", "Create Pipeline", "Blank");
+            var overview = await client.GetStringAsync(PipelineOverviewPage.BuildUrl(RaftItemId.Parse(RaftItemType.Pipeline, app, "Blank"), null));
+
+            Assert.Contains("Cancel Create", overview);
+            Assert.Contains("When build Completes Pipeline", overview);
+        }
+
+        [Fact]
+        public async Task TheStepPageOffersTheApplicationsScripts()
+        {
+            var app = CreateApplication("Pipeline Step App", "Alpha");
+            RaftItems.WriteItem(RaftItemType.Script, app, "Deploy", "Log-Information deploying;");
+            RaftItems.WriteItem(RaftItemType.Script, app, "Smoke-Test", "Log-Information testing;");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(EditTargetPage.BuildUrl(RaftItemId.Parse(RaftItemType.Pipeline, app, "Alpha"), "Integration"));
+
+            Assert.Contains("<option value=\"Deploy\">Deploy</option>", page);
+            Assert.Contains("<option value=\"Smoke-Test\">Smoke-Test</option>", page);
+        }
+
+        [Fact]
+        public async Task ThePipelineDetailsColourBoxHasTheChooserItStarts()
+        {
+            var app = CreateApplication("Pipeline Colour App", "Alpha");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(EditPipelineDetailsPage.BuildUrl(RaftItemId.Parse(RaftItemType.Pipeline, app, "Alpha")));
+            var script = await client.GetAsync(System.Text.RegularExpressions.Regex.Match(page, "<script src=\"(/Controls/ColorPicker[^\"]+)\"").Groups[1].Value);
+
+            Assert.Contains("').ColorPicker();", page);
+            Assert.Contains("$.fn.ColorPicker = function", await script.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
         public async Task TwoReleasesAreListedAndEachOpensItsOverview()
         {
             var app = CreateApplication("Releases App", "Rel");
@@ -62,6 +116,21 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("First", list);
             Assert.Contains("Second", list);
             Assert.Contains("Second", overview);
+        }
+
+        [Fact]
+        public async Task SavingAReleaseWithNoTargetDateKeepsItsPipelineAndSetsNoDate()
+        {
+            var app = CreateApplication("Release Edit App", "Alpha", "Beta");
+            Privobex.BuildMaster.API.Releases.CreateRelease(app.Id, "Beta", "1.0", null);
+            var release = DB.Releases_GetReleaseSlim(app.Id, "1.0").Release_Id;
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var saved = await TestHost.PostBackAsync(client, EditReleasePage.BuildUrl(app.Id, release), "Save Release", "First");
+
+            Assert.Equal(System.Net.HttpStatusCode.OK, saved.StatusCode);
+            Assert.Equal(("Beta", "First"), (DB.Releases_GetReleaseSlim(app.Id, "1.0").Pipeline_Name, DB.Releases_GetReleaseSlim(app.Id, "1.0").Release_Name));
+            Assert.Empty(DB.Releases_GetReleaseTargetDates(release));
         }
 
         [Fact]
@@ -98,6 +167,37 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Release Templates may have conflicting variables", page);
             Assert.Equal(["Odd", "Plain"], RaftItems.GetItems(app, RaftItemType.ReleaseTemplate).Select(i => i.ItemName).Order());
             Assert.DoesNotContain(Pipeline.LoadFromRaft(RaftItemId.Parse(RaftItemType.Pipeline, app, "Rel")).Pipeline.TemplateVariables, v => v.Name == "Ticket");
+        }
+
+        [Fact]
+        public async Task TheMigrationsTargetLinkKeepsTheChosenApplications()
+        {
+            var app = CreateApplication("Migration Target App", "Rel");
+            RaftItems.WriteItem(RaftItemType.ReleaseTemplate, app, "Plain", new ReleaseTemplate { Pipeline = "Rel" }.ToJson());
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(MigrateReleaseTemplatesPage.BuildUrl() + $"?HideInfo=true&ApplicationIds=[{app.Id}]");
+            var change = await client.GetStringAsync(System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(page, "href=\"([^\"]+)\">\\[change\\]").Groups[1].Value));
+
+            Assert.Contains("Applications: Migration Target App", page);
+            Assert.Contains("<option value=\"specific\" selected", change);
+        }
+
+        [Fact]
+        public async Task TwoVersionsOfARaftItemAreComparedInTheCodeEditorThatThePageLoads()
+        {
+            var app = CreateApplication("Raft Compare App");
+            RaftItems.WriteItem(RaftItemType.Script, app, "Deploy.otter", "Log-Information one;");
+            RaftItems.WriteItem(RaftItemType.Script, app, "Deploy.otter", "Log-Information two;");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(CompareRaftItemVersionsPage.BuildUrl(RaftItemId.Parse(RaftItemType.Script, app, "Deploy.otter"), "1", "2"));
+            var loader = await client.GetAsync(System.Text.RegularExpressions.Regex.Match(page, "<script src=\"([^\"]+/loader\\.js)\"").Groups[1].Value);
+            var editor = await client.GetAsync(System.Text.RegularExpressions.Regex.Match(page, "paths: \\{ vs: '([^']+)'").Groups[1].Value + "/editor/editor.main.js");
+
+            Assert.Contains("createModel('Log-Information one;'", page);
+            Assert.Equal(System.Net.HttpStatusCode.OK, loader.StatusCode);
+            Assert.Equal(System.Net.HttpStatusCode.OK, editor.StatusCode);
         }
     }
 }
