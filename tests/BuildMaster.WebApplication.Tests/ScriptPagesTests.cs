@@ -164,6 +164,22 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TheDeploymentPreviewNamesTheScriptThatFillsItFromTheDeployPage()
+        {
+            var app = await CreateApplicationAsync("Preview App");
+            var fileId = (await DB.ConfigurationFiles_CreateConfigurationFileAsync(app, "preview.config")).Value;
+            await DB.ConfigurationFiles_CreateConfigurationFileInstanceAsync(fileId, "Prod", null, fileContents: "<preview/>");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(DeployDiffsPage.BuildUrl(fileId, "Prod", 1, true));
+            var script = await client.GetStringAsync(Regex.Match(page, "src=\"([^\"]*deploydiffspage.cs.js)\"").Groups[1].Value);
+
+            Assert.Contains("BmDeployDiffsPage_Init({\"instanceName\":\"Prod\",\"showDiff\":true})", page);
+            Assert.Contains("function BmDeployDiffsPage_Init", script);
+            Assert.Contains("getNewConfigText", script);
+        }
+
+        [Fact]
         public async Task AChangeScriptIsSavedForARelease()
         {
             var app = await CreateApplicationAsync("Change App");
