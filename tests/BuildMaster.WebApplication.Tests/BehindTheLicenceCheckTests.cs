@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -42,6 +43,21 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("darkmode.buildmaster.css", await client.GetStringAsync("/"));
             await TestHost.PostBackAsync(client, "/users/preferences", "Save", "", "");
             Assert.DoesNotContain("darkmode.buildmaster.css", await client.GetStringAsync("/"));
+        }
+
+        [Fact]
+        public async Task TheStylesheetsThatPagesNameAreServedWhereTheyAsk()
+        {
+            DB.Calendars26_CreateOrUpdateCalendar("Default", null, null);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync("/calendar26");
+            var stylesheets = Regex.Matches(page, "<link rel=\"stylesheet\" href=\"([^\"]+)\"").Select(m => m.Groups[1].Value).ToList();
+
+            Assert.Contains("table.calendar", await client.GetStringAsync(Assert.Single(stylesheets, s => s.EndsWith("calendaroverview26page.cs.css"))));
+            var baseStylesheet = await client.GetStringAsync(Assert.Single(stylesheets, s => s.EndsWith("/buildmaster.css")));
+            Assert.Contains(".application-image.Icon16 {", baseStylesheet);
+            Assert.Contains(".simple-filter {", baseStylesheet);
         }
 
         [Fact]
