@@ -446,9 +446,9 @@ namespace Privobex.BuildMaster.Web.WebApplication
             }
 
             // A license is checked by default unless the handler is ILicenseable and reports
-            // otherwise, or the type or the AJAX method carries LicenseNotRequired.
+            // otherwise, or the type, the AJAX method or the page that declares it carries LicenseNotRequired.
             var checkLicense = (handler as ILicenseable)?.LicenseRequired ?? true;
-            if (Attribute.IsDefined(handler.GetType(), typeof(LicenseNotRequiredAttribute)) || (handler is IDelegatingHttpHandler del && Attribute.IsDefined(del.Method, typeof(LicenseNotRequiredAttribute))))
+            if (Attribute.IsDefined(handler.GetType(), typeof(LicenseNotRequiredAttribute)) || (handler is IDelegatingHttpHandler del && (Attribute.IsDefined(del.Method, typeof(LicenseNotRequiredAttribute)) || Attribute.IsDefined(del.Method.DeclaringType, typeof(LicenseNotRequiredAttribute)))))
             {
                 checkLicense = false;
             }

@@ -35,6 +35,20 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AnAdvancedSettingIsChangedWithoutALicenceKey()
+        {
+            using var client = await host.SignInAdministratorAsync();
+            var page = typeof(Privobex.BuildMaster.Web.WebApplication.BuildMasterHttpModule).Assembly.GetType("Privobex.BuildMaster.Web.WebApplication.Pages.Administration.AllSettingsPage");
+            var change = Ajax.GetUrl((Func<string, object, object>)page.GetMethod("ChangeSetting", BindingFlags.NonPublic | BindingFlags.Static).CreateDelegate(typeof(Func<string, object, object>)));
+
+            var saved = await client.PostAsync(change, Form(("name", "Proxy.Port"), ("newValue", "8081")));
+            BuildMasterConfig.InvalidateCache();
+
+            Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+            Assert.Equal(8081, BuildMasterConfig.Proxy.Port);
+        }
+
+        [Fact]
         public async Task TheDiagnosticCenterListsLogMessagesAndOneOpensWithItsDetails()
         {
             DB.LogMessages_AddMessage("Tests", 30, "First logged problem", "first details"u8.ToArray(), null, DateTime.UtcNow);

@@ -214,6 +214,37 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task BlankApplicationsOpenRightAfterTheyAreMadeAndATakenNameIsRefused()
+        {
+            ApplicationCache.GetApplications();
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            foreach (var name in new[] { "Fresh One", "Fresh Two" })
+            {
+                var created = await (await PostFormAsync(client, "/administration/applications/create-blank", "Create", name, "", "", "")).Content.ReadAsStringAsync();
+                var overview = await client.GetAsync(Regex.Match(created, "/applications/[^/\"']+/overview").Value);
+                Assert.Contains(name, await overview.Content.ReadAsStringAsync());
+            }
+            var taken = await PostFormAsync(client, "/administration/applications/create-blank", "Create", "Fresh One", "", "", "");
+
+            Assert.Contains("Application names must be unique", await taken.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task IssuesAreCreatedRightAfterTheyAreEnabled()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Issues Later", "MajorMinor", "Sequential", taskConfigurationXml: new Privobex.BuildMaster.Applications.ApplicationConfiguration { Slug = "issues-later" }.SerializeToPersistedObjectXml()).Value;
+            ApplicationCache.Invalidate();
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await PostFormAsync(client, "/administration/settings/application-features?ApplicationId=" + app, "Save",
+                "Sequential", "", "", "", "", "Optional", "", "MajorMinor", "checked", "checked", "Other", "General");
+            await PostFormAsync(client, "/applications/issues-later/issues/edit", "Create Issue", "", "Task", "Tidy up", "");
+
+            Assert.Equal(["Tidy up"], DB.Issues_GetIssues(app).Select(i => i.Title_Text));
+        }
+
+        [Fact]
         public async Task AChangeScriptNameIsRefusedOnlyWhereItsReleaseHasItAlready()
         {
             var app = new DB.Context().Applications_CreateApplication("Script Names App", "MajorMinor", "Sequential").Value;

@@ -50,5 +50,25 @@ namespace BuildMaster.WebApplication.Tests
                 BuildMasterConfig.Web.SAMLAuthenticationEnabled = false;
             }
         }
+
+        [Fact]
+        public async Task AnAnonymousBrowserReachesTheSignInPageAndTheCallbackWhichStopAtTheLicensingPage()
+        {
+            BuildMasterConfig.Web.SAMLAuthenticationEnabled = true;
+            try
+            {
+                using var client = host.CreateClient();
+
+                var signIn = await client.GetAsync("/saml-login");
+                var callback = await client.PostAsync("/saml-acs-callback", new FormUrlEncodedContent(new Dictionary<string, string> { ["SAMLResponse"] = "PHNhbWw+", ["RelayState"] = "/" }));
+
+                Assert.Equal("/administration/licensing", signIn.Headers.Location?.OriginalString);
+                Assert.Equal("/administration/licensing", callback.Headers.Location?.OriginalString);
+            }
+            finally
+            {
+                BuildMasterConfig.Web.SAMLAuthenticationEnabled = false;
+            }
+        }
     }
 }

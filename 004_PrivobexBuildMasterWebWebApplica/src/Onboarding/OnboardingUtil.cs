@@ -1122,6 +1122,7 @@ internal sealed class OnboardingUtil
                 this.model.Application.ApplicationGroup_Id,
                 configuration_Xml: Persistence.SerializeToPersistedObjectXml(this.model.ApplicationConfiguration)
             );
+            ApplicationCache.Invalidate();
 
             yield return new OnboardingInfoBox(false, "Congratulations! Your Application is Now Configured", "There's a lot more BuildMaster features to explore, but this is a great start. From here, the Onboarding Help will be hidden, but you could walk through these steps by just creating a new application again.", imageName: "congrats.svg");
         }

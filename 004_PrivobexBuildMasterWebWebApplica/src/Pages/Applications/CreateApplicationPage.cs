@@ -105,6 +105,7 @@ internal sealed class CreateApplicationPage : BuildMasterSimplePage
             db.Applications_DeactivateApplication(draftApp);
 
             db.CommitTransaction();
+            ApplicationCache.Invalidate();
 
             return draftApp;
         }
@@ -308,6 +309,7 @@ internal sealed class CreateApplicationPage : BuildMasterSimplePage
                                     }
 
                                     db.CommitTransaction();
+                                    ApplicationCache.Invalidate();
 
                                     // A file-based raft is committed only after the database
                                     // commit succeeds. If any earlier step throws, nothing is

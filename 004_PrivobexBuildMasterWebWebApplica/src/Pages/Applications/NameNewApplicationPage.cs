@@ -537,6 +537,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                         application.ApplicationGroup_Id,
                         configuration_Xml: application.ApplicationConfiguration.SerializeToPersistedObjectXml()
                     );
+                    ApplicationCache.Invalidate();
 
                     this.Context.Response.Redirect(SelectDeployToDockerPage.BuildUrl(this.ApplicationId, this.SecureResourceId));
                 }

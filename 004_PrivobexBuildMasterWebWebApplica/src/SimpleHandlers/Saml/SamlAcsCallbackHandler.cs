@@ -21,6 +21,7 @@ using Privobex.Web.Security;
 namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Saml
 {
     [CanonicalUrl("/saml-acs-callback")]
+    [AuthenticationNotRequired]
     internal sealed class SamlAcsCallbackHandler : SimpleAsyncHandler
     {
         protected override Task ProcessRequestAsync(AhHttpContext context)

@@ -184,6 +184,7 @@ internal sealed class ConfigureApplicationArtifactSettingsPage : BuildMasterSimp
                     // An empty raft selection keeps the current raft. Changing the raft does not
                     // move existing contents, as the help text warns.
                     Data.DB.Applications_EditApplication(this.ApplicationId, currentApplication.Application_Name, currentApplication.Application_Description, currentApplication.ApplicationGroup_Id, null, currentApplication.BuildNumber_Scheme_Name, appConfig.SerializeToPersistedObjectXml(), AH.NullIf(ddlRafts.SelectedValue, string.Empty) ?? currentApplication.Raft_Name);
+                    ApplicationCache.Invalidate();
                     this.CloseModalWindow();
                 }),
                 new CloseModalButtonLink()

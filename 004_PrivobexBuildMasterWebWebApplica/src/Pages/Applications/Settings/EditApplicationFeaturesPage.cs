@@ -121,6 +121,7 @@ internal sealed class EditApplicationFeaturesPage : BuildMasterSimplePage, ISecu
                 // above must be assigned before this line; name, description and group are passed
                 // through unchanged.
                 Data.DB.Applications_EditApplication(this.ApplicationId, application.Application_Name, application.Application_Description, application.ApplicationGroup_Id, null, application.BuildNumber_Scheme_Name, Persistence.SerializeToPersistedObjectXml(appConfig), null);
+                ApplicationCache.Invalidate();
 
                 this.CloseModalWindow(true);
             }

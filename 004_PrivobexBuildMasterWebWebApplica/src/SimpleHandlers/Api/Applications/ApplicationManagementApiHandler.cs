@@ -104,6 +104,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
                 cfg.SerializeToPersistedObjectXml(),
                 a.Raft
             )).Value;
+            ApplicationCache.Invalidate();
 
             var created = await DB.Applications_GetApplicationAsync(applicationId: appId);
             context.Response.ContentType = "application/json";
@@ -265,6 +266,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
                 DB.Applications_ReactivateApplication(existingApp.Application_Id);
             else if (a.Active == false && (bool)existingApp.Active_Indicator)
                 DB.Applications_DeactivateApplication(existingApp.Application_Id);
+            ApplicationCache.Invalidate();
 
             context.Response.ContentType = "application/json";
             using (var writer = new JsonTextWriter(new StreamWriter(output, Privobex.PrivobexLib.UTF8Encoding, 16, true)))

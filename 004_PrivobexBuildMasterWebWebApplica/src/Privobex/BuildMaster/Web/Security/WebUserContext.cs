@@ -36,8 +36,15 @@ namespace Privobex.BuildMaster.Web.Security
                 AhHttpContext.Current.Items[ItemKey] = context;
         }
 
-        /// <summary>False for an anonymous user that may do nothing at all, who is sent to sign in.</summary>
-        public static bool HasPrivileges() => !IsAnonymous || Current.CanPerformAnyTask();
+        /// <summary>
+        /// False for an anonymous user that may do nothing at all, who is sent to sign in; a handler that needs no
+        /// authentication is reached by anyone.
+        /// </summary>
+        public static bool HasPrivileges() => !IsAnonymous || Current.CanPerformAnyTask() || !AuthenticationRequired(AhHttpContext.Current?.Handler);
+
+        private static bool AuthenticationRequired(object handler) => handler is IAuthenticationRequired auth
+            ? auth.AuthenticationRequired
+            : handler is null || !System.Attribute.IsDefined(handler.GetType(), typeof(AuthenticationNotRequiredAttribute));
 
         /// <summary>Users, groups or privileges changed: they are read again on next use.</summary>
         public static void InvalidateCache() => WebSecurity.ClearCache();
