@@ -86,6 +86,20 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task InfrastructureApiCreatesAndUpdatesServersWithoutTheActiveFlag()
+        {
+            using var client = this.Client(CreateKey(k => { k.CanViewInfrastructure = true; k.CanUpdateInfrastructure = true; }));
+            foreach (var name in new[] { "api-local-1", "api-local-2" })
+            {
+                Assert.Equal(HttpStatusCode.Created, (await client.PostAsync("/api/infrastructure/servers/create/" + name, Json("{\"serverType\":\"local\"}"))).StatusCode);
+                Assert.True((await client.PostAsync("/api/infrastructure/servers/update/" + name, Json("{\"serverType\":\"local\"}"))).IsSuccessStatusCode);
+            }
+
+            var servers = JArray.Parse(await client.GetStringAsync("/api/infrastructure/servers/list"));
+            Assert.All(new[] { "api-local-1", "api-local-2" }, n => Assert.True((bool)servers.Single(s => (string)s["name"] == n)["active"]));
+        }
+
+        [Fact]
         public async Task VariablesApiSetsTwoGlobalVariablesAndListsThemRefusesOtherKeysAndADeleteWithoutName()
         {
             using var client = this.Client(CreateKey(k => k.AllowVariablesManagementApi = true));
@@ -133,6 +147,18 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/json/NoSuchRoutine?key=" + key)).StatusCode);
             var other = CreateKey(k => k.AllowVariablesManagementApi = true);
             Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/api/json/ApiKeys_GetApiKeyByName?key=" + other)).StatusCode);
+        }
+
+        [Fact]
+        public async Task NativeApiCallsRoutinesThatTheDataLayerOffersOnlyAsAsync()
+        {
+            var key = CreateKey(k => k.AllowNativeApi = true);
+            using var client = host.CreateClient();
+
+            var id = (int)JToken.Parse(await (await client.PostAsync("/api/json/Applications_CreateApplication?key=" + key, Form(("applicationName", "Native App")))).Content.ReadAsStringAsync());
+            var all = JArray.Parse(await client.GetStringAsync("/api/json/Applications_GetApplications?key=" + key));
+
+            Assert.Contains(all, a => (int)a["Application_Id"] == id && (string)a["Application_Name"] == "Native App");
         }
 
         [Fact]

@@ -140,5 +140,13 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal("Error", (string)health["licenseStatus"]);
             Assert.False(string.IsNullOrEmpty((string)health["licenseStatusDetail"]));
         }
+
+        [Fact]
+        public async Task ARaftThatDoesNotExistIsNotFound()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/rafts/download?RaftId=4242")).StatusCode);
+        }
     }
 }

@@ -195,7 +195,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
 
                 using var sourceRaft = await Factory.CreateRaftAsync(this.RaftId);
                 if (sourceRaft == null)
-                    throw new InvalidOperationException("Raft not found.");
+                    throw new HttpException(404, "Raft not found.");
 
                 // Headers are set before any body bytes are written, since they cannot change once
                 // output starts.

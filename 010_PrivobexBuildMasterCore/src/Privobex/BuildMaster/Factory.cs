@@ -15,11 +15,13 @@ namespace Privobex.BuildMaster
     {
         /// <summary>
         /// The raft's repository, scoped to its global items: the type stored in the raft's configuration,
-        /// or the database when it has none.
+        /// or the database when it has none; null when there is no such raft.
         /// </summary>
         public static RaftRepository2 CreateRaft(RaftId raftId)
         {
-            var raft = DB.Rafts_GetRaft(raftId.Id) ?? throw new ArgumentException($"There is no raft with id {raftId.Id}.", nameof(raftId));
+            var raft = DB.Rafts_GetRaft(raftId.Id);
+            if (raft == null)
+                return null;
             var repository = string.IsNullOrWhiteSpace(raft.Raft_Configuration) || Persistence.IsTypeOrSubclass<DatabaseRaftRepository2>(raft.Raft_Configuration)
                 ? new DatabaseRaftRepository2(raft.Raft_Id)
                 : Persistence.DeserializeFromPersistedObjectXml<RaftRepository2>(raft.Raft_Configuration, true);
@@ -42,7 +44,7 @@ namespace Privobex.BuildMaster
         /// </summary>
         internal static async Task<RaftRepository2> CreateScopedRaftAsync(RaftId raftId, ApplicationId applicationId, string applicationName)
         {
-            var raft = await CreateRaftAsync(raftId).ConfigureAwait(false);
+            var raft = await CreateRaftAsync(raftId).ConfigureAwait(false) ?? throw new ArgumentException($"There is no raft with id {raftId.Id}.", nameof(raftId));
             if (applicationId.IsGlobal)
                 return raft;
 

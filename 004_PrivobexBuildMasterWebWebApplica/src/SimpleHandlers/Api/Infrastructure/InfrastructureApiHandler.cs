@@ -446,7 +446,7 @@ internal sealed partial class InfrastructureApiHandler : BuildMasterApiKeySecure
                 data.Id = (await this.db.Servers_CreateOrUpdateServerAsync(
                     data?.Name ?? this.Name,
                     data.GetAgentXml(),
-                    data.Active is bool active ? (Privobex.Data.YNIndicator)active : null,
+                    data.Active is bool active ? (Privobex.Data.YNIndicator)active : (Privobex.Data.YNIndicator?)null,
                     null,
                     GetEnvironmentsCsv(),
                     GetRolesCsv(),
@@ -476,7 +476,7 @@ internal sealed partial class InfrastructureApiHandler : BuildMasterApiKeySecure
                 await this.db.Servers_CreateOrUpdateServerAsync(
                     data?.Name ?? this.Name,
                     data.GetAgentXml(),
-                    data.Active is bool active ? (Privobex.Data.YNIndicator)active : null,
+                    data.Active is bool active ? (Privobex.Data.YNIndicator)active : (Privobex.Data.YNIndicator?)null,
                     null,
                     GetEnvironmentsCsv(),
                     GetRolesCsv(),

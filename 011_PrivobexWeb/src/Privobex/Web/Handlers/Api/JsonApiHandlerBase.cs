@@ -23,7 +23,7 @@ namespace Privobex.Web.Handlers.Api
 
     /// <summary>
     /// What the native API serves: the procedures (those not internal) and the types of the data layer, whose
-    /// static methods of the same names (on the class that declares <see cref="OutputsType"/>) call them.
+    /// static methods of the same names, or of those names with Async (on the class that declares <see cref="OutputsType"/>), call them.
     /// </summary>
     public sealed class NativeApiData
     {
@@ -60,7 +60,9 @@ namespace Privobex.Web.Handlers.Api
             var name = context.Request.Path.TrimEnd('/').Split('/').Last();
             var data = this.GetNativeApiData();
             var proc = data.StoredProcs.FirstOrDefault(p => !p.Internal_Indicator && string.Equals(p.StoredProc_Name, name, StringComparison.OrdinalIgnoreCase));
-            var method = proc == null ? null : data.DataType.GetMethods(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(m => m.Name == proc.StoredProc_Name);
+            // a routine that the data layer offers only as ...Async is called through that method
+            var method = proc == null ? null : data.DataType.GetMethods(BindingFlags.Public | BindingFlags.Static)
+                .Where(m => m.Name == proc.StoredProc_Name || m.Name == proc.StoredProc_Name + "Async").OrderBy(m => m.Name.Length).FirstOrDefault();
             if (method == null)
                 throw new HttpException(404, $"There is no API method {name}.");
 
