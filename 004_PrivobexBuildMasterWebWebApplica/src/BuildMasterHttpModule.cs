@@ -87,6 +87,7 @@ namespace Privobex.BuildMaster.Web.WebApplication
                     BuildMasterConfig.Extensions.CommonCachePath,
                     BuildMasterConfig.Extensions.BuiltInExtensionsPath
                 );
+                QualifiedTypeQueryStringArgumentAttribute.FindLoadedType = Privobex.Extensibility.PrivobexExtensionsManager.GetPossiblyExtensibleType;
             }
 
             // Runs whether or not the database is reachable, before the wait on extension

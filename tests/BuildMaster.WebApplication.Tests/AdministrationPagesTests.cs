@@ -1,12 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Threading.Tasks;
 using Privobex.BuildMaster;
 using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Data.Tables;
+using Privobex.BuildMaster.Extensibility;
+using Privobex.BuildMaster.Webhooks;
+using Privobex.Web;
 using Privobex.Web.Handlers;
 using Xunit;
 
@@ -46,6 +52,36 @@ namespace BuildMaster.WebApplication.Tests
 
             Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
             Assert.Equal(8081, BuildMasterConfig.Proxy.Port);
+        }
+
+        [Fact]
+        public async Task AWebhookOfALoadedExtensionIsCreatedThroughItsPage()
+        {
+            // the extension: an assembly of one webhook type, made here
+            var folder = Path.Combine(host.Database.DataDirectory, "extensions-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var assembly = new PersistedAssemblyBuilder(new AssemblyName("PingHooks"), typeof(object).Assembly);
+            var type = assembly.DefineDynamicModule("PingHooks").DefineType("PingHooks.PingWebhook", TypeAttributes.Public, typeof(Webhook));
+            type.DefineDefaultConstructor(MethodAttributes.Public);
+            var process = type.DefineMethod(nameof(Webhook.ProcessRequestAsync), MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig, typeof(Task), [typeof(AhHttpContext), typeof(Webhooks_Extended)]).GetILGenerator();
+            process.Emit(OpCodes.Call, typeof(Task).GetProperty(nameof(Task.CompletedTask)).GetMethod);
+            process.Emit(OpCodes.Ret);
+            type.CreateType();
+            assembly.Save(Path.Combine(folder, "PingHooks.dll"));
+            ExtensionsManager.SetEnvironmentConfiguration(folder, null, null);
+            try
+            {
+                await ExtensionsManager.WaitForInitializationAsync();
+                using var client = host.CreateBehindLicenceCheckClient();
+
+                await ApplicationPagesTests.PostFormAsync(client, "/administration/webhooks/edit?WebhookType=PingHooks.PingWebhook,PingHooks", "Save", "ping-hook", "", "secret", "build");
+
+                Assert.Contains("PingHooks.PingWebhook", Assert.Single(DB.Webhooks_GetWebhooks(true), h => h.Webhook_Name == "ping-hook").Webhook_Configuration);
+            }
+            finally
+            {
+                ExtensionsManager.SetEnvironmentConfiguration(BuildMasterConfig.Extensions.ExtensionsPath, BuildMasterConfig.Extensions.CommonCachePath, BuildMasterConfig.Extensions.BuiltInExtensionsPath);
+            }
         }
 
         [Fact]

@@ -37,7 +37,10 @@ namespace Privobex.Web.HttpArgs
     /// <summary>A <see cref="Type"/> argument written as its assembly-qualified name.</summary>
     public sealed class QualifiedTypeQueryStringArgumentAttribute : QueryStringArgumentAttribute
     {
-        protected override object ConvertFromString(Type targetType, string value) => Type.GetType(value, true);
+        /// <summary>Finds a type by name where the program loaded it (its extensions too), or null; set by the program at start.</summary>
+        public static Func<string, Type> FindLoadedType { get; set; }
+
+        protected override object ConvertFromString(Type targetType, string value) => FindLoadedType?.Invoke(value) ?? Type.GetType(value, true);
         protected override string ConvertToString(object value) => (value as Type)?.AssemblyQualifiedName;
     }
 
