@@ -87,6 +87,7 @@ namespace Privobex.BuildMaster.Web.WebApplication
                     BuildMasterConfig.Extensions.CommonCachePath,
                     BuildMasterConfig.Extensions.BuiltInExtensionsPath
                 );
+                QualifiedTypeQueryStringArgumentAttribute.FindLoadedType = Privobex.Extensibility.PrivobexExtensionsManager.GetPossiblyExtensibleType;
             }
 
             // Runs whether or not the database is reachable, before the wait on extension
@@ -446,9 +447,9 @@ namespace Privobex.BuildMaster.Web.WebApplication
             }
 
             // A license is checked by default unless the handler is ILicenseable and reports
-            // otherwise, or the type or the AJAX method carries LicenseNotRequired.
+            // otherwise, or the type, the AJAX method or the page that declares it carries LicenseNotRequired.
             var checkLicense = (handler as ILicenseable)?.LicenseRequired ?? true;
-            if (Attribute.IsDefined(handler.GetType(), typeof(LicenseNotRequiredAttribute)) || (handler is IDelegatingHttpHandler del && Attribute.IsDefined(del.Method, typeof(LicenseNotRequiredAttribute))))
+            if (Attribute.IsDefined(handler.GetType(), typeof(LicenseNotRequiredAttribute)) || (handler is IDelegatingHttpHandler del && (Attribute.IsDefined(del.Method, typeof(LicenseNotRequiredAttribute)) || Attribute.IsDefined(del.Method.DeclaringType, typeof(LicenseNotRequiredAttribute)))))
             {
                 checkLicense = false;
             }
