@@ -24,7 +24,7 @@ public sealed class ExecuterThread
     private readonly AnonymousBlockStatement root;
     private readonly IExecutionHostEnvironment host;
     private readonly CancellationTokenSource cancellation = new();
-    private readonly ConcurrentDictionary<RuntimeVariableName, RuntimeValue> globals = new();
+    private readonly ConcurrentDictionary<(object context, RuntimeVariableName name), RuntimeValue> globals = new();
     private readonly ConcurrentDictionary<string, SemaphoreSlim> locks = new(StringComparer.OrdinalIgnoreCase);
     private readonly Strand mainStrand = new(null);
 
@@ -376,7 +376,7 @@ public sealed class ExecuterThread
 
     /// <summary>
     /// Evaluates a value in the frame. Variables that no block has set are first read from the
-    /// host, and kept for the rest of the run.
+    /// host, and kept for the rest of the run in the frame's context (each server's pass reads its own).
     /// </summary>
     private async ValueTask<RuntimeValue> EvaluateAsync(string source, Frame frame)
     {
@@ -392,7 +392,7 @@ public sealed class ExecuterThread
             {
                 var global = await this.host.TryGetGlobalVariableAsync(name, frame);
                 if (global?.Value != null)
-                    this.globals[name] = global.Value;
+                    this.globals[(frame.ExternalContext, name)] = global.Value;
             }
         }
     }
@@ -514,7 +514,7 @@ public sealed class ExecuterThread
                     return value;
             }
 
-            return thread.globals.TryGetValue(variableName, out var global) ? global : null;
+            return thread.globals.TryGetValue((this.ExternalContext, variableName), out var global) ? global : null;
         }
         public void SetVariableValue(RuntimeVariableName variableName, RuntimeValue value)
         {

@@ -15,7 +15,7 @@ public interface IExecuterContext
 
     /// <summary>
     /// Looks a variable up through the enclosing blocks, then among the host's variables already
-    /// read by this run; null when neither has it.
+    /// read by this run in the same context; null when neither has it.
     /// </summary>
     RuntimeValue TryGetVariableValue(RuntimeVariableName variableName);
     /// <summary>
