@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
@@ -1061,24 +1062,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                 }
             }
 
-            // Constant pipeline template variables apply when they list no stages, or when one
-            // listed stage matches the current stage ignoring case. They are added before the
-            // database variables.
-            deploymentVariables.AddRange(
-                pipeline.TemplateVariables
-                .Where(v => v.Usage == TemplateVariableUsage.Pipeline)
-                .Where(v => v.Type == VariableTemplateType.Constant)
-                .Select(v => new
-                {
-                    v,
-                    stage = pipeline.Stages.TryGetStage(execution.PipelineStage_Name)
-                })
-                .Where(a =>
-                    a.v.PipelineStageNames.Count == 0
-                    || a.v.PipelineStageNames.Any(name => name.Equals(a.stage?.Name, StringComparison.OrdinalIgnoreCase))
-                )
-                .Select(a => new BuildMasterVariable(a.v.Name, a.v.InitialValue, BuildMasterVariableScope.PipelineStage, a.v.Sensitive))
-            );
+            // The pipeline's constants come before the database variables.
+            deploymentVariables.AddRange(GetPipelineConstants(pipeline, execution.PipelineStage_Name));
 
             using (var db = new DB.Context())
             {
@@ -1086,6 +1071,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                 {
                     deploymentVariables.Add(new BuildMasterVariable(v));
                 }
+                deploymentVariables.AddRange(GetPromotionVariables((await db.Builds_GetPromotionAsync(execution.Promotion_Id))?.Variables_Xml));
 
                 var envs = await db.Environments_GetEnvironmentsAndServersAsync(testServersOnly: false);
                 var serverEnvironments = envs.EnvironmentServers_Extended
@@ -1105,6 +1091,41 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                 var planExec = new PlanExecuter.OtterScriptExecuter(execution, plan, startData);
                 return planExec;
             }
+        }
+
+        /// <summary>
+        /// Constant pipeline template variables (which the pipeline's page saves with Deploy usage) apply when
+        /// they list no stages, or when one listed stage matches the stage ignoring case.
+        /// </summary>
+        private static IEnumerable<BuildMasterVariable> GetPipelineConstants(Pipeline pipeline, string stageName)
+        {
+            return pipeline.TemplateVariables
+                .Where(v => v.Usage == TemplateVariableUsage.Deploy)
+                .Where(v => v.Type == VariableTemplateType.Constant)
+                .Select(v => new
+                {
+                    v,
+                    stage = pipeline.Stages.TryGetStage(stageName)
+                })
+                .Where(a =>
+                    a.v.PipelineStageNames.Count == 0
+                    || a.v.PipelineStageNames.Any(name => name.Equals(a.stage?.Name, StringComparison.OrdinalIgnoreCase))
+                )
+                .Select(a => new BuildMasterVariable(a.v.Name, a.v.InitialValue, BuildMasterVariableScope.PipelineStage, a.v.Sensitive));
+        }
+
+        /// <summary>
+        /// The values prompted for when the promotion was deployed, as BuildModel.DeployBuildAsync stores them
+        /// with the promotion (&lt;Variables&gt;&lt;Variable Name="..." Value="..." /&gt;&lt;/Variables&gt;).
+        /// </summary>
+        private static IEnumerable<BuildMasterVariable> GetPromotionVariables(string variablesXml)
+        {
+            if (string.IsNullOrWhiteSpace(variablesXml))
+                return [];
+
+            return XElement.Parse(variablesXml)
+                .Elements("Variable")
+                .Select(e => new BuildMasterVariable((string)e.Attribute("Name"), (string)e.Attribute("Value"), BuildMasterVariableScope.DeploymentMerge, false));
         }
 
         private static PlanExecuter.OtterScriptExecuter CreatePipelineStageExecuter(PipelineStageDeploymentExecutions_Extended execution, Pipeline pipeline, ILogSink log)
@@ -1128,7 +1149,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                 return null;
             }
 
-            return new PlanExecuter.OtterScriptExecuter(execution, otterScript);
+            var deploymentVariables = GetPipelineConstants(pipeline, stage.Name).Concat(GetPromotionVariables(DB.Builds_GetPromotion(execution.Promotion_Id)?.Variables_Xml)).ToList();
+            return new PlanExecuter.OtterScriptExecuter(execution, otterScript, new PlanExecuter.ExecuterStartData { DeploymentVariables = deploymentVariables });
 
             ScopedStatementBlock buildPipelineStageOtterScript(ILogSink logger)
             {

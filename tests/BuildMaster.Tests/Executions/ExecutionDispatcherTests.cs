@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BuildMaster.Core.Tests;
 using Privobex.BuildMaster;
+using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.ClusterManagement;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.DataModels;
@@ -22,6 +23,7 @@ using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.WebApplication;
 using Privobex.BuildMaster.Windows.ServiceApplication;
 using Privobex.Extensibility.RaftRepositories;
+using Privobex.Extensibility.VariableTemplates;
 using Npgsql;
 using Privobex.Diagnostics;
 using Privobex.Extensibility.DatabaseConnections;
@@ -122,6 +124,33 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
         var targetExecutionId = (int)await this.db.ScalarAsync($"SELECT \"Execution_Id\" FROM \"PipelineStageTargetExecutions\" WHERE \"PipelineStageDeploymentExecution_Id\" = {executionId}");
         Assert.Contains("deployed", await this.GetLogTextAsync(targetExecutionId));
         await WaitForAsync(() => Task.FromResult(DB.Builds_GetPromotion(promotionId).PromotionStatus_Name == "Completed"));
+    }
+
+    [Fact]
+    public async Task StageScriptSeesPipelineConstantPromptedValueReleaseVariableAndEachServersOwnVariable()
+    {
+        var environmentId = DB.Environments_GetEnvironments().Single(e => e.Environment_Name == "Integration").Environment_Id;
+        var secondId = DB.Servers_CreateOrUpdateServer("second", new LocalAgent().SerializeToPersistedObjectXml(), true, false, $"{environmentId}", null, null, null).Value;
+        DB.Variables_CreateOrUpdateVariable("probe", "S", Encoding.UTF8.GetBytes("probe-localhost"), Server_Id: this.serverId);
+        DB.Variables_CreateOrUpdateVariable("probe", "S", Encoding.UTF8.GetBytes("probe-second"), Server_Id: secondId);
+        var target = new PipelineStageTarget { ScriptId = "Build", EnvironmentName = "Integration", DefaultServerContext = DefaultTargetServerContext.SpecificServersByName, ServerNames = ["localhost", "second"] };
+        var pipeline = new Pipeline { Stages = { new PipelineStage { Name = "Integration", Targets = { target } } } };
+        pipeline.TemplateVariables.Add(new TemplateVariable { Name = "Tier", Type = VariableTemplateType.Constant, Usage = TemplateVariableUsage.Deploy, InitialValue = "gold" });
+        RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Main", pipeline.ToJson());
+        RaftItems.WriteItem(RaftItemType.OtterScript, 1, "Build", "Log-Information \"$Tier $Ticket $Codename $probe\";");
+        DB.Releases_CreateOrUpdateRelease(1, "1.0", "Main", null);
+        DB.Variables_CreateOrUpdateReleaseVariable(DB.Releases_GetReleaseSlim(1, "1.0").Release_Id, "Codename", "S", Encoding.UTF8.GetBytes("otter"));
+
+        foreach (var ticket in new[] { "T-1", "T-2" })
+        {
+            var build = await BuildModel.CreateBuildAsync(1, "1.0", null, null, new Dictionary<string, string>(), null);
+            var executionId = await build.DeployBuildAsync(await build.PromoteBuildAsync("Integration"), new Dictionary<string, string> { ["Ticket"] = ticket });
+
+            Assert.Equal("S", (await this.DispatchAsync(executionId)).ExecutionStatus_Code);
+            var log = await this.GetLogTextAsync((int)await this.db.ScalarAsync($"SELECT \"Execution_Id\" FROM \"PipelineStageTargetExecutions\" WHERE \"PipelineStageDeploymentExecution_Id\" = {executionId}"));
+            Assert.Contains($"gold {ticket} otter probe-localhost", log);
+            Assert.Contains($"gold {ticket} otter probe-second", log);
+        }
     }
 
     [Fact]
