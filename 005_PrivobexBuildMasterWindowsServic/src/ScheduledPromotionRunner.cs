@@ -66,7 +66,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
                     continue;
                 }
 
-                var promotionId = await build.PromoteBuildAsync(promotion.PipelineStage_Name, null, false);
+                var promotionId = await build.PromoteBuildAsync(promotion.PipelineStage_Name, promotion.Comments_Text, false);
                 LogSink.LogDebug(this, $"Promoted {promotionDesc} (Promotion ID={promotionId}); initiating execution...");
 
                 // The build is already promoted by this point, so a missing stage leaves the

@@ -154,6 +154,18 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ScheduledPromotionKeepsItsComment()
+    {
+        var build = await BuildModel.CreateBuildAsync(1, null, null, "Main", new Dictionary<string, string>(), null);
+        DB.Promotions_SchedulePromotion(build.BuildId, "Integration", DateTime.UtcNow.AddMinutes(-1), "ship it");
+
+        ScheduledPromotionRunner.Run();
+
+        await WaitForAsync(async () => (await new DB.Context().Builds_GetPromotionsAsync(build.BuildId)).Count > 0);
+        Assert.Equal("ship it", Assert.Single(await new DB.Context().Builds_GetPromotionsAsync(build.BuildId)).Comments_Text);
+    }
+
+    [Fact]
     public async Task BuildCompletionRunsTheListenersOfARejectedBuild()
     {
         var pipeline = new Pipeline { Stages = { new PipelineStage { Name = "Integration" } } };
