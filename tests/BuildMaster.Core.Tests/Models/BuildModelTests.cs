@@ -82,6 +82,21 @@ public sealed class BuildModelTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task RequiredVariableValueGateIsMetOnlyWhenTheVariableHasThatValue()
+    {
+        UserContext.Current = new UserContext(new TestUser("alice"));
+        var pipeline = new Pipeline { Stages = { new PipelineStage { Name = "Integration" } } };
+        pipeline.Stages[0].Gate.AutomatedChecks.Variables = "$QAReady=yes";
+        RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Rel", pipeline.ToJson());
+        var model = await BuildModel.CreateBuildAsync(1, "1.0", null, null, new Dictionary<string, string> { ["QAReady"] = "no" }, null);
+
+        Assert.Contains("$QAReady must be yes", (await model.CanPromoteAsync("Integration")).FailureReason);
+
+        DB.Variables_CreateOrUpdateBuildVariable(model.BuildId, "QAReady", "S", System.Text.Encoding.UTF8.GetBytes("yes"));
+        Assert.True(await new BuildModel(model.BuildId).CanPromoteAsync("Integration"));
+    }
+
+    [Fact]
     public async Task BuildsAreNumberedInSequenceAndNotesListed()
     {
         var first = await BuildModel.CreateAdHocBuildAsync(1, null, null, null);

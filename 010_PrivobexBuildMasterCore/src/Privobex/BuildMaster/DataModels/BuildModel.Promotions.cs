@@ -221,11 +221,17 @@ namespace Privobex.BuildMaster.DataModels
             if (!string.IsNullOrWhiteSpace(checks.Variables))
             {
                 var releaseVariables = this.ReleaseModel?.Variables ?? [];
-                foreach (var name in checks.Variables.Split('\n').Select(n => n.Trim().TrimStart('$')).Where(n => n.Length > 0))
+                // Each line is $Name (it must have a value) or $Name=value (it must have that value).
+                foreach (var line in checks.Variables.Split('\n').Select(n => n.Trim().TrimStart('$')).Where(n => n.Length > 0))
                 {
-                    var has = this.BuildVariables.Any(v => string.Equals(v.Variable_Name, name, StringComparison.OrdinalIgnoreCase) && v.Variable_Value?.Length > 0)
-                        || releaseVariables.Any(v => string.Equals(v.Variable_Name, name, StringComparison.OrdinalIgnoreCase) && v.Variable_Value?.Length > 0);
-                    list.Add(new RequirementStatus(has ? PromotionRequirementState.Met : PromotionRequirementState.NotMet, $"Variable ${name} must have a value"));
+                    var equals = line.IndexOf('=');
+                    var name = equals < 0 ? line : line[..equals].Trim();
+                    var required = equals < 0 ? null : line[(equals + 1)..].Trim();
+                    var value = this.BuildVariables.Where(v => string.Equals(v.Variable_Name, name, StringComparison.OrdinalIgnoreCase)).Select(v => v.Variable_Value)
+                        .Concat(releaseVariables.Where(v => string.Equals(v.Variable_Name, name, StringComparison.OrdinalIgnoreCase)).Select(v => v.Variable_Value))
+                        .FirstOrDefault(v => v?.Length > 0);
+                    var has = value != null && (required == null || Encoding.UTF8.GetString(value) == required);
+                    list.Add(new RequirementStatus(has ? PromotionRequirementState.Met : PromotionRequirementState.NotMet, required == null ? $"Variable ${name} must have a value" : $"Variable ${name} must be {required}"));
                 }
             }
             if (checks.PackageOpenIssues)

@@ -102,7 +102,7 @@ namespace Privobex.BuildMaster.Pipelines
     {
         public UnitTestRequirements Tests { get; set; }
         public Issues Issues { get; set; } = new();
-        /// <summary>Variables that must have a value, one per line.</summary>
+        /// <summary>Variables that must have a value ($Name) or a given value ($Name=value), one per line.</summary>
         public string Variables { get; set; }
         public bool PackageOpenIssues { get; set; }
         public bool PackageUnstable { get; set; }
