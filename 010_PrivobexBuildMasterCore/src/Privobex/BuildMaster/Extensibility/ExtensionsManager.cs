@@ -7,12 +7,14 @@ using System.Reflection;
 using System.Runtime.Loader;
 using System.Threading.Tasks;
 using Privobex.Diagnostics;
+using Privobex.ExecutionEngine;
 using Privobex.Extensibility;
 using Privobex.Extensibility.CIServers;
 using Privobex.Extensibility.Git;
 using Privobex.Extensibility.IssueTrackers;
 using Privobex.Extensibility.Operations;
 using Privobex.Extensibility.ScriptLanguages;
+using Privobex.Extensibility.VariableFunctions;
 
 namespace Privobex.BuildMaster.Extensibility
 {
@@ -84,6 +86,25 @@ namespace Privobex.BuildMaster.Extensibility
                 matches = matches.Where(o => o.PreferUnqualified).ToList();
 
             return matches.Count == 1 ? matches[0].Type : null;
+        }
+
+        /// <summary>
+        /// The variable function that OtterScript calls <paramref name="name"/> (ignoring case) with the sigil of
+        /// <paramref name="type"/>: a scalar function for $, a vector function for @; null when none is loaded.
+        /// </summary>
+        public static Type TryGetVariableFunction(string name, RuntimeValueType type)
+        {
+            var baseType = type switch
+            {
+                RuntimeValueType.Scalar => typeof(ScalarVariableFunction),
+                RuntimeValueType.Vector => typeof(VectorVariableFunction),
+                _ => null
+            };
+            if (string.IsNullOrEmpty(name) || baseType == null)
+                return null;
+
+            // an extension loaded later shadows a function of the same name loaded before it
+            return GetCatalog().Functions.LastOrDefault(f => baseType.IsAssignableFrom(f.Type) && f.Aliases.Contains(name, StringComparer.OrdinalIgnoreCase))?.Type;
         }
 
         /// <summary>The git hosting services (one instance of each) that the loaded extensions offer.</summary>
@@ -185,9 +206,12 @@ namespace Privobex.BuildMaster.Extensibility
             public IReadOnlyList<Assembly> Assemblies => assemblies;
             public IReadOnlyList<PrivobexExtension> Extensions => extensions;
             private readonly Lazy<IReadOnlyList<OperationInfo>> operations = new(() => FindTypes<Operation>(assemblies).Select(t => new OperationInfo(t)).Where(o => o.Aliases.Length > 0).ToList());
+            private readonly Lazy<IReadOnlyList<OperationInfo>> functions = new(() => FindTypes<VariableFunction>(assemblies).Select(t => new OperationInfo(t)).Where(f => f.Aliases.Length > 0).ToList());
             private readonly ConcurrentDictionary<Type, object> instances = new();
 
             public IReadOnlyList<OperationInfo> Operations => this.operations.Value;
+            /// <summary>The variable functions, named by their script aliases as operations are.</summary>
+            public IReadOnlyList<OperationInfo> Functions => this.functions.Value;
 
             /// <summary>One instance of each concrete <typeparamref name="TBase"/>, made once for this load; a type that cannot be made is left out.</summary>
             public IReadOnlyList<TBase> Instances<TBase>() => (IReadOnlyList<TBase>)this.instances.GetOrAdd(typeof(TBase), _ =>

@@ -1,5 +1,9 @@
 using System;
+using System.Collections;
+using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
+using Privobex.ExecutionEngine;
 
 namespace Privobex.Extensibility.VariableFunctions
 {
@@ -22,6 +26,8 @@ namespace Privobex.Extensibility.VariableFunctions
     /// </summary>
     public abstract class VariableFunction
     {
+        /// <summary>The function's value in <paramref name="context"/>; its parameter properties hold the arguments.</summary>
+        public abstract ValueTask<RuntimeValue> EvaluateAsync(IVariableFunctionContext context);
     }
 
     /// <summary>
@@ -29,6 +35,10 @@ namespace Privobex.Extensibility.VariableFunctions
     /// </summary>
     public abstract class ScalarVariableFunction : VariableFunction
     {
+        public override ValueTask<RuntimeValue> EvaluateAsync(IVariableFunctionContext context) => new(new RuntimeValue(this.EvaluateScalar(context)?.ToString()));
+
+        /// <summary>The value, written as text (null as the empty text).</summary>
+        protected abstract object EvaluateScalar(IVariableFunctionContext context);
     }
 
     /// <summary>
@@ -36,6 +46,11 @@ namespace Privobex.Extensibility.VariableFunctions
     /// </summary>
     public abstract class VectorVariableFunction : VariableFunction
     {
+        public override ValueTask<RuntimeValue> EvaluateAsync(IVariableFunctionContext context)
+            => new(new RuntimeValue((this.EvaluateVector(context) ?? Array.Empty<object>()).Cast<object>().Select(i => i as RuntimeValue ?? new RuntimeValue(i?.ToString()))));
+
+        /// <summary>The items, each a <see cref="RuntimeValue"/> or written as text.</summary>
+        protected abstract IEnumerable EvaluateVector(IVariableFunctionContext context);
     }
 
     /// <summary>
