@@ -128,14 +128,51 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
     public async Task BuildCompletionRunsTheListenersOfARejectedBuild()
     {
         var pipeline = new Pipeline { Stages = { new PipelineStage { Name = "Integration" } } };
-        pipeline.EventListeners.Add(new SetVariableEventListener { Event = PipelineEvent.PipelineComplete, Name = "Done", Value = "yes", BuildVariable = true });
+        pipeline.EventListeners.Add(new SetVariableEventListener { Event = PipelineEvent.PipelineComplete, Name = "Done", Value = "yes" });
         RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Main", pipeline.ToJson());
-        var build = await BuildModel.CreateBuildAsync(1, null, null, "Main", new Dictionary<string, string>(), null);
+        DB.Releases_CreateOrUpdateRelease(1, "1.0", "Main", null);
+        var build = await BuildModel.CreateBuildAsync(1, "1.0", null, "Main", new Dictionary<string, string>(), null);
         var executionId = await this.CreateExecutionAsync("P", $"INSERT INTO \"BuildCompletionExecutions\" VALUES ({{0}}, {build.BuildId}, 'Rejected')");
 
         await this.DispatchAsync(executionId);
 
-        Assert.Contains("Set-BuildVariable", await this.GetLogTextAsync(executionId));
+        var variable = Assert.Single(DB.Variables_GetReleaseVariables(DB.Builds_GetBuildById(build.BuildId).Release_Id));
+        Assert.Equal(("Done", "yes"), (variable.Variable_Name, Encoding.UTF8.GetString(variable.Variable_Value)));
+    }
+
+    [Fact]
+    public async Task BuildCreatesItsArtifactAndTheStageDeploysItWithTheContextFunctionsLogged()
+    {
+        var source = Directory.CreateDirectory(Path.Combine(this.db.DataDirectory, "out", "lib")).Parent.FullName;
+        File.WriteAllText(Path.Combine(source, "index.html"), "home");
+        File.WriteAllText(Path.Combine(source, "lib", "app.dll"), "code");
+        File.WriteAllText(Path.Combine(source, "lib", "app.pdb"), "symbols");
+        BuildMasterConfig.Artifacts.BasePath = Path.Combine(this.db.DataDirectory, "artifacts");
+        DB.Releases_CreateOrUpdateRelease(1, "1.2", "Main", null);
+        var buildExecutionId = await this.CreateBuildExecutionAsync($"Create-Artifact(Name: Web, From: \"{source}\", Exclude: \"**.pdb\");", "1.2");
+        Assert.Equal("S", (await this.DispatchAsync(buildExecutionId)).ExecutionStatus_Code);
+        var build = Assert.Single(DB.Builds_GetBuilds(1, "1.2"));
+        Assert.Contains(DB.Artifacts_GetArtifacts(1), a => a.Artifact_Name == "Web" && a.Build_Id == build.Build_Id);
+
+        var site = Path.Combine(this.db.DataDirectory, "site");
+        var log = await this.DeployAsync(build.Build_Id, $"Deploy-Artifact(Name: Web, To: \"{site}\");\nLog-Information \"release $ReleaseNumber build $BuildNumber stage $PipelineStageName\";");
+
+        Assert.Equal("code", File.ReadAllText(Path.Combine(site, "lib", "app.dll")));
+        Assert.False(File.Exists(Path.Combine(site, "lib", "app.pdb")));
+        Assert.Contains($"release 1.2 build {build.Build_Number} stage Integration", log);
+    }
+
+    [Fact]
+    public async Task ConfigurationFileDeploysWithTheEnvironmentsNameInIt()
+    {
+        int fileId = (await DB.ConfigurationFiles_CreateConfigurationFileAsync(1, "app.config")).Value;
+        await DB.ConfigurationFiles_CreateConfigurationFileInstanceAsync(fileId, "Integration", null, fileContents: "environment=$EnvironmentName");
+        var build = await BuildModel.CreateBuildAsync(1, null, null, "Main", new Dictionary<string, string>(), null);
+        var folder = Path.Combine(this.db.DataDirectory, "config");
+
+        await this.DeployAsync(build.BuildId, $"Deploy-ConfigFile(ConfigFileName: app.config, Instance: $PipelineStageName, To: \"{folder}/\");");
+
+        Assert.Equal("environment=Integration", File.ReadAllText(Path.Combine(folder, "app.config")));
     }
 
     [Fact]
@@ -270,11 +307,27 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
         return await new DB.Context().Builds_PromoteBuildAsync(build.BuildId, "Integration", "alice", false, null);
     }
 
-    private async Task<int> CreateBuildExecutionAsync(string script)
+    private async Task<int> CreateBuildExecutionAsync(string script, string releaseNumber = null)
     {
         RaftItems.WriteItem(RaftItemType.OtterScript, 1, "Build", script);
-        var build = await BuildModel.CreateBuildAsync(1, null, null, "Main", new Dictionary<string, string>(), null);
+        var build = await BuildModel.CreateBuildAsync(1, releaseNumber, null, "Main", new Dictionary<string, string>(), null);
         return await new DB.Context().Builds_CreateBuildExecutionAsync(build.BuildId, "Build", this.serverId, "alice");
+    }
+
+    /// <summary>Deploys the build to the pipeline's stage, whose one target runs <paramref name="script"/> on the local server; the target's log.</summary>
+    private async Task<string> DeployAsync(int buildId, string script)
+    {
+        var target = new PipelineStageTarget { ScriptId = "Deploy", EnvironmentName = "Integration", DefaultServerContext = DefaultTargetServerContext.SpecificServersByName, ServerNames = ["localhost"] };
+        RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Main", new Pipeline { Stages = { new PipelineStage { Name = "Integration", Targets = { target } } } }.ToJson());
+        RaftItems.WriteItem(RaftItemType.OtterScript, 1, "Deploy", script);
+        var promotionId = await new DB.Context().Builds_PromoteBuildAsync(buildId, "Integration", "alice", false, null);
+        var executionId = await new DB.Context().Builds_CreateStageExecutionAsync(promotionId, null, null, "alice");
+
+        await this.DispatchAsync(executionId);
+        var targetExecutionId = (int)await this.db.ScalarAsync($"SELECT \"Execution_Id\" FROM \"PipelineStageTargetExecutions\" WHERE \"PipelineStageDeploymentExecution_Id\" = {executionId}");
+        var log = await this.GetLogTextAsync(targetExecutionId);
+        Assert.True(DB.Executions_GetExecution(targetExecutionId).ExecutionStatus_Code == "S", log);
+        return log;
     }
 
     private async Task<string> GetLogTextAsync(int executionId)
