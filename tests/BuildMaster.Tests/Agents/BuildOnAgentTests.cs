@@ -64,6 +64,28 @@ public sealed class BuildOnAgentTests : IAsyncLifetime
     [Fact]
     public async Task BuildScriptRunsCommandOnStandInAgent()
     {
+        var log = await this.RunBuildOnStandInAsync("AgentTests::Run-Command (FileName: /bin/echo, Arguments: ran on the agent);");
+
+        Assert.Contains("ran on the agent", log);
+        Assert.Contains("exit code 0", log);
+    }
+
+    [Fact]
+    public async Task BuildCreatesAnArtifactFromTheAgentsFilesAndDeploysItToAFolderThere()
+    {
+        var source = Directory.CreateDirectory(Path.Combine(this.db.DataDirectory, "remote-out")).FullName;
+        File.WriteAllText(Path.Combine(source, "index.html"), "served by the agent");
+        BuildMasterConfig.Artifacts.BasePath = Path.Combine(this.db.DataDirectory, "artifacts");
+        var site = Path.Combine(this.db.DataDirectory, "remote-site");
+
+        await this.RunBuildOnStandInAsync($"Create-Artifact(From: \"{source}\");\nDeploy-Artifact(To: \"{site}\");");
+
+        Assert.Equal("served by the agent", File.ReadAllText(Path.Combine(site, "index.html")));
+    }
+
+    /// <summary>Runs <paramref name="script"/> as a build's script on a server whose agent is the stand-in; its log, once it succeeded.</summary>
+    private async Task<string> RunBuildOnStandInAsync(string script)
+    {
         int port = AgentHosts.FreePort();
         this.standIn = await AgentHosts.StartStandInAsync("Listening on", "--port", port.ToString(), "--key", AgentEndpoint.FormatEncryptionKey(this.key), "--root", Path.Combine(this.db.DataDirectory, "agent"));
 
@@ -71,7 +93,7 @@ public sealed class BuildOnAgentTests : IAsyncLifetime
         RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Main", new Pipeline { Stages = { new PipelineStage { Name = "Integration" } } }.ToJson());
         int environmentId = DB.Environments_CreateOrUpdateEnvironment("Integration", null, null, null, null).Value;
         int serverId = DB.Servers_CreateOrUpdateServer("remote", new TcpAgent { HostName = "127.0.0.1", Port = port, EncryptionKey = this.key }.SerializeToPersistedObjectXml(), true, false, $"{environmentId}", null, null, null).Value;
-        RaftItems.WriteItem(RaftItemType.OtterScript, 1, "Build", "AgentTests::Run-Command (FileName: /bin/echo, Arguments: ran on the agent);");
+        RaftItems.WriteItem(RaftItemType.OtterScript, 1, "Build", script);
         var build = await BuildModel.CreateBuildAsync(1, null, null, "Main", new Dictionary<string, string>(), null);
         int executionId = await new DB.Context().Builds_CreateBuildExecutionAsync(build.BuildId, "Build", serverId, "alice");
 
@@ -84,9 +106,8 @@ public sealed class BuildOnAgentTests : IAsyncLifetime
             await Task.Delay(200);
 
         var log = string.Join("\n", (await DB.Executions_GetLogEntriesAsync(executionId, null, null, true)).Select(e => Encoding.UTF8.GetString(e.LogEntry_Text ?? [])));
-        Assert.Equal("S", DB.Executions_GetExecution(executionId).ExecutionStatus_Code);
-        Assert.Contains("ran on the agent", log);
-        Assert.Contains("exit code 0", log);
+        Assert.True(DB.Executions_GetExecution(executionId).ExecutionStatus_Code == "S", log);
+        return log;
     }
 
     private sealed class Runners(params TaskRunner[] runners) : TaskRunnerManager(runners);
