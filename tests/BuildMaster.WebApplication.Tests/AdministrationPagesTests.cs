@@ -61,6 +61,18 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TheFunctionsReferenceListsTheProgramsOwnFunctionsWithTheirArguments()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync("/reference/functions");
+
+            Assert.Contains("$ReleaseNumber", page);
+            Assert.Contains("$EnvironmentName", page);
+            Assert.Contains("$CredentialProperty(CredentialName, PropertyName)", page);
+        }
+
+        [Fact]
         public async Task TheReferenceIsDownloadedAsAnArchiveAtItsZipAddress()
         {
             using var client = host.CreateBehindLicenceCheckClient();

@@ -1,11 +1,20 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using Privobex;
 using Privobex.BuildMaster;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Variables;
 using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Variables;
+using Privobex.Extensibility;
+using Privobex.Extensibility.VariableFunctions;
+using Privobex.Extensions.Credentials;
+using Privobex.Serialization;
 using Xunit;
 
 namespace BuildMaster.Core.Tests.Variables;
@@ -34,4 +43,45 @@ public sealed class VariableEvaluationContextTests : IAsyncLifetime
         Assert.Equal("http://web1:8080/", (await ProcessedString.Parse("http://$Target:$Port/").EvaluateValueAsync(context)).AsString());
         Assert.Null(context.TryGetVariableValue(new RuntimeVariableName("Target", RuntimeValueType.Vector)));
     }
+
+    [Fact]
+    public async Task FunctionsOfALoadedExtensionTakeTheirArgumentsAndAnUnknownOneFailsWithTheEnginesMessage()
+    {
+        // this test assembly, copied under another name, stands as the extension with the function
+        var folder = Directory.CreateDirectory(Path.Combine(this.db.DataDirectory, "Extensions")).FullName;
+        File.Copy(typeof(RepeatFunction).Assembly.Location, Path.Combine(folder, "FunctionTests.dll"));
+        ExtensionsManager.SetEnvironmentConfiguration(folder, null, null);
+        await ExtensionsManager.WaitForInitializationAsync();
+        var context = new BuildMasterVariableEvaluationContext(new SimpleBuildMasterContext());
+
+        Assert.Equal("@(ab, ab, ab)", (await ProcessedString.Parse("@Repeat(ab, 3)").EvaluateValueAsync(context)).AsString());
+        Assert.Equal("@(ab, ab)", (await ProcessedString.Parse("@Repeat(ab)").EvaluateValueAsync(context)).AsString());
+        var unknown = await Assert.ThrowsAsync<VariableEvaluationException>(() => ProcessedString.Parse("x $Repeat(ab)").EvaluateValueAsync(context).AsTask());
+        Assert.Equal("Could not resolve function $Repeat.", unknown.Message);
+    }
+
+    [Fact]
+    public async Task CredentialPropertyReadsAnEncryptedPropertyOnlyWhereTheCredentialAllowsIt()
+    {
+        var xml = new UsernamePasswordCredentials { UserName = "deploy", Password = "s3cret".CreateSecureString() }.SerializeToPersistedObjectXml();
+        DB.Credentials_CreateOrUpdateCredential("Open", null, null, "UsernamePassword", xml, true);
+        DB.Credentials_CreateOrUpdateCredential("Closed", null, null, "UsernamePassword", xml, false);
+        var context = new BuildMasterVariableEvaluationContext(new SimpleBuildMasterContext());
+
+        Assert.Equal("deploy s3cret", (await ProcessedString.Parse("$CredentialProperty(Closed, UserName) $CredentialProperty(Open, Password)").EvaluateValueAsync(context)).AsString());
+        var refused = await Assert.ThrowsAsync<VariableEvaluationException>(() => ProcessedString.Parse("$CredentialProperty(Closed, Password)").EvaluateValueAsync(context).AsTask());
+        Assert.Contains("do not allow encrypted properties", refused.Message);
+    }
+}
+
+/// <summary>Its text argument as many times as asked (twice when not asked).</summary>
+[ScriptAlias("Repeat")]
+public sealed class RepeatFunction : VectorVariableFunction
+{
+    [VariableFunctionParameter(0)]
+    public string Text { get; set; }
+    [VariableFunctionParameter(1, Optional = true)]
+    public int Count { get; set; } = 2;
+
+    protected override IEnumerable EvaluateVector(IVariableFunctionContext context) => Enumerable.Repeat(this.Text, this.Count);
 }

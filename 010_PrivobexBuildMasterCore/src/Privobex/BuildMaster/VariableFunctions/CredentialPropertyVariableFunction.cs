@@ -21,11 +21,9 @@ namespace Privobex.BuildMaster.VariableFunctions
     public sealed class CredentialPropertyVariableFunction : ScalarVariableFunction
     {
         [VariableFunctionParameter(0)]
-        [DisplayName("credential")]
         [Description("The name of the credential (global::name for a global one).")]
         public string CredentialName { get; set; }
         [VariableFunctionParameter(1)]
-        [DisplayName("property")]
         [Description("The name of the property, e.g. UserName.")]
         public string PropertyName { get; set; }
 
