@@ -67,7 +67,17 @@ public sealed class CreateArtifactOperation : Operation, IExecutingOperation
             this.LogWarning($"No files in {source} were taken; the artifact is empty.");
 
         buffer.Position = 0;
-        await using (var stream = await Artifact.CreateArtifactAsync((IBuildMasterContext)context, name, buffer.Length).ConfigureAwait(false))
+        Stream stream;
+        try
+        {
+            stream = await Artifact.CreateArtifactAsync((IBuildMasterContext)context, name, buffer.Length).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
+        {
+            // no build in context, storage that takes no files, a locked artifact or a name that is no file name
+            throw new ExecutionFailureException(ex.Message);
+        }
+        await using (stream)
             await buffer.CopyToAsync(stream).ConfigureAwait(false);
 
         this.LogInformation($"Artifact {name} created with {count} file(s).");
