@@ -108,7 +108,6 @@ namespace BuildMaster.WebApplication.Tests
         public sealed class Repositories : IAsyncLifetime
         {
             private readonly TestDatabase database = new();
-            private int dates;
             private string Folder => Path.Combine(this.database.DataDirectory, "git");
             public string Remote => Path.Combine(this.Folder, "remote.git");
 
@@ -159,8 +158,8 @@ namespace BuildMaster.WebApplication.Tests
 
             public void Git(string folder, string arguments)
             {
-                // each commit a day later than the one before, so that history sorted by time is in commit order
-                var date = new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddDays(this.dates++).ToString("yyyy-MM-ddTHH:mm:ssZ");
+                // every commit in the same second, so that only the repository's order tells them apart
+                var date = "2024-01-01T00:00:00Z";
                 var start = new ProcessStartInfo("git", arguments) { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
                 start.Environment["GIT_AUTHOR_DATE"] = date;
                 start.Environment["GIT_COMMITTER_DATE"] = date;

@@ -562,7 +562,7 @@ internal sealed class GitLocalRepo : IDisposable
             {
                 IncludeReachableFrom = latestCommit,
                 ExcludeReachableFrom = until == null ? null : Convert(until.Value),
-                SortBy = CommitSortStrategies.Time,
+                SortBy = CommitSortStrategies.Topological | CommitSortStrategies.Time,
                 FirstParentOnly = true
             });
 
@@ -613,7 +613,7 @@ internal sealed class GitLocalRepo : IDisposable
             var history = repository.Commits.QueryBy(new CommitFilter
             {
                 IncludeReachableFrom = latestCommit,
-                SortBy = CommitSortStrategies.Time
+                SortBy = CommitSortStrategies.Topological | CommitSortStrategies.Time
             });
 
             var foundCommit = latestCommit;
