@@ -21,6 +21,7 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRoles;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Variables;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Rafts;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Variables;
+using Privobex.Extensibility.Git;
 using Privobex.Extensions.Credentials;
 using Privobex.Extensions.Git;
 using Xunit;
@@ -191,6 +192,26 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("second", await client.GetStringAsync(BranchDetailsPage.BuildUrl(app, "Shop", "master")));
             Assert.Contains("first", await client.GetStringAsync(BrowseCommitsPage.BuildUrl(app, "Shop", "master", null)));
             Assert.Contains("a.txt", await client.GetStringAsync(BrowseFilesPage.BuildUrl(app, "develop", "Shop")));
+        }
+
+        [Fact]
+        public async Task DownloadingAGitFileSendsTheFileAlone()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Git Download App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            BuildMasterConfig.System.WebTempPath = Path.Combine(host.Database.DataDirectory, "web");
+            var repository = new GenericGitRepository { RepositoryUrl = MakeRemote(Path.Combine(host.Database.DataDirectory, "download-git")), SyncLocal = true };
+            var connection = GitConnection.FromSecureResourceId(DB.SecureResources_CreateOrUpdateSecureResource("Download", null, app, "R", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(repository)).Value);
+            await connection.BeginSyncAsync(waitForCompletion: true);
+            string blob;
+            using (var repo = await connection.GetLocalRepositoryAsync())
+                blob = repo.GetTree(new(GitBrowseTargetType.Branch, "master")).Single(t => t.Name == "a.txt").Id;
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var response = await client.GetAsync(ViewFilePage.BuildUrl(connection, blob, "a.txt", true));
+
+            Assert.Equal("text/plain", response.Content.Headers.ContentType.MediaType);
+            Assert.Equal("one\ntwo\n", await response.Content.ReadAsStringAsync());
         }
 
         [Fact]

@@ -72,7 +72,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Git
         }
         public override async Task ProcessRequestAsync(AhHttpContext context)
         {
-            // After sending the file, processing still continues into the base page handling.
+            // The sent file completes the response, so the base page handling then renders nothing.
             if (this.Download)
             {
                 using var stream = await GetContentStreamAsync(context.CancellationToken);

@@ -258,7 +258,7 @@ namespace Privobex.Web
         }
 
         /// <summary>
-        /// Sends the stream as a download; without a content type, it follows from the file name.
+        /// Sends the stream as a download, which is then the whole response; without a content type, it follows from the file name.
         /// </summary>
         public async Task TransmitStreamAsync(Stream stream, string fileName, string contentType = null)
         {
@@ -266,6 +266,7 @@ namespace Privobex.Web
             if (!string.IsNullOrEmpty(fileName))
                 this.NativeResponse.Headers.ContentDisposition = new System.Net.Mime.ContentDisposition { FileName = fileName }.ToString();
             await stream.CopyToAsync(this.buffer);
+            this.IsCompleted = true;
         }
 
         internal async Task FlushToClientAsync()
