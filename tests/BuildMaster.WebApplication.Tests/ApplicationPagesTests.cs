@@ -71,6 +71,33 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TheRestorePagesPickersSuggestTheNamesAndVersionsOfTheSourceInTheFormThatTheirScriptPosts()
+        {
+            var folder = System.IO.Path.Combine(host.Database.DataDirectory, "picker-feed");
+            System.IO.Directory.CreateDirectory(folder);
+            foreach (var version in new[] { "1.0.0", "1.1.0" })
+            {
+                using var zip = System.IO.Compression.ZipFile.Open(System.IO.Path.Combine(folder, "widget-" + version + ".upack"), System.IO.Compression.ZipArchiveMode.Create);
+                using var writer = new System.IO.StreamWriter(zip.CreateEntry("upack.json").Open());
+                writer.Write("{\"group\":\"acme\",\"name\":\"widget\",\"version\":\"" + version + "\"}");
+            }
+            var sourceId = DB.SecureResources_CreateOrUpdateSecureResource("Picker Feed", null, null, "G", new Privobex.Extensions.PackageSources.UniversalPackageSource { FeedUrl = folder }.SerializeToPersistedObjectXml()).Value.ToString();
+            using var client = host.CreateBehindLicenceCheckClient();
+            var page = await client.GetStringAsync("/restore-application");
+            var source = Regex.Match(page, "<select [^>]*name=\"([^\"]+)\"").Groups[1].Value;
+            var boxes = Regex.Matches(page, "<input [^>]*data-ah-autocomplete[^>]*>").Select(m => (Name: Regex.Match(m.Value, "name=\"([^\"]+)\"").Groups[1].Value, Url: System.Net.WebUtility.HtmlDecode(Regex.Match(m.Value, "data-ah-autocomplete=\"([^\"]+)\"").Groups[1].Value))).ToList();
+            // as ah.js asks: the typed term in the query string, the page's form posted
+            async Task<string> SuggestAsync(string url, string term, Dictionary<string, string> form) =>
+                await (await client.PostAsync(url + (url.Contains('?') ? "&" : "?") + "term=" + term, new FormUrlEncodedContent(form))).Content.ReadAsStringAsync();
+
+            var names = await SuggestAsync(boxes[0].Url, "wid", new() { [source] = sourceId });
+            var versions = await SuggestAsync(boxes[1].Url, "", new() { [source] = sourceId, [boxes[0].Name] = "acme/widget" });
+
+            Assert.Equal("[\"acme/widget\"]", names);
+            Assert.Equal("[\"1.1.0\",\"1.0.0\"]", versions);
+        }
+
+        [Fact]
         public async Task ApplyingATemplateWritesItsItemsIntoTheApplicationAndNoChoiceAppliesNothing()
         {
             var folder = System.IO.Path.Combine(host.Database.DataDirectory, "templates");

@@ -142,10 +142,10 @@ jQuery(document).on('input', 'input[data-ah-filter]', function () {
     });
 });
 
-/* Suggestions for inputs that ask the server as the user types. */
+/* Suggestions for inputs that ask the server as the user types: the typed term in the query string, the form posted (the server may read other fields). */
 jQuery(document).on('input', 'input[data-ah-autocomplete]', function () {
-    var input = this;
-    jQuery.getJSON(input.getAttribute('data-ah-autocomplete'), { term: input.value }).done(function (values) {
+    var input = this, url = input.getAttribute('data-ah-autocomplete');
+    jQuery.ajax({ url: url + (url.indexOf('?') < 0 ? '?' : '&') + jQuery.param({ term: input.value }), type: 'POST', data: jQuery(input.form).serialize(), dataType: 'json' }).done(function (values) {
         var list = document.getElementById(input.getAttribute('list'));
         if (list) list.innerHTML = values.map(function (v) { return '<option value="' + jQuery('<i>').text(v).html().replace(/"/g, '&quot;') + '"></option>'; }).join('');
     });
