@@ -287,6 +287,8 @@ internal sealed class ResourceMonitorRunner : TaskRunnerWithSubtasks<int>
         }
 
         await MaybeCreateExecutionAsync(monitorInfo.MonitorInfo.ResourceMonitor_Id, monitorInfo.Trigger, resourceName: null, monitorInfo.MonitorInfo.Application_Id, state: null, stateScope: null);
+        // A scheduled job keeps no states; this records the run's date.
+        await DB.ResourceMonitors_UpdateStatesAsync(monitorInfo.MonitorInfo.ResourceMonitor_Id, [], null, null);
     }
     private static DateTimeOffset? GetNextRunTime(ScheduledJobMonitor smon, TimeSpan interval)
     {

@@ -168,6 +168,18 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AScheduledJobsRunAtTimeFieldHidesForACustomSchedule()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(EditScheduledJobPage.BuildUrl(null, null));
+
+            Assert.DoesNotContain("HideableDirective", page);
+            var field = Regex.Match(page, "<div ([^>]*)><label[^>]*>Run at time:").Groups[1].Value;
+            Assert.Contains("&quot;show&quot;:false,&quot;values&quot;:[&quot;Custom&quot;]", field);
+        }
+
+        [Fact]
         public async Task AGitRepositoryIsConnectedClonedAndBrowsedAndAUrlThatDoesNotAnswerIsRefused()
         {
             using var client = host.CreateBehindLicenceCheckClient();

@@ -132,7 +132,7 @@ public sealed class SchedulerRunnerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task AScheduledJobRunsItsScriptWhenItsCronTimeComes()
+    public async Task AScheduledJobRunsItsScriptWhenItsCronTimeComesAndRecordsTheRun()
     {
         int monitorId = (await DB.ResourceMonitors_CreateOrUpdateResourceMonitorAsync(new ScheduledJobMonitor { CronExpression = "0/2 * * * * ?" }.SerializeToPersistedObjectXml(),
             new ResourceMonitorTrigger { TriggerAction = TriggerAction.DoCustomScript, ScriptName = "nightly" }.SerializeToPersistedObjectXml(), 1, null, YNIndicator.No, null)).Value;
@@ -143,6 +143,7 @@ public sealed class SchedulerRunnerTests : IAsyncLifetime
         var executionId = await Until(async () => await this.db.ScalarAsync($"""SELECT MAX("Execution_Id") FROM "BuildTriggerExecutions" WHERE "ResourceMonitor_Id" = {monitorId} AND "Plan_Name" = 'nightly'""") as int?, id => id != null);
         Assert.InRange((DateTime)await this.db.ScalarAsync($"""SELECT "CreatedOn_Date" FROM "Executions" WHERE "Execution_Id" = {executionId}"""), asked.AddSeconds(-1), asked.AddSeconds(4));
         await Until(() => this.dispatcher.Runs.Contains(executionId));
+        await Until(() => DB.ResourceMonitors_GetResourceMonitors(1).ResourceMonitors_Extended.Single().LastRun_Date != null);
     }
 
     [Fact]

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Newtonsoft.Json;
 using Privobex.Web.Controls.SimpleHtml;
 
 namespace Privobex.Web.Controls
@@ -191,15 +190,7 @@ namespace Privobex.Web.Controls
     /// </summary>
     public class Hideable : Element, IEnumerable<Hideable.HideableDirective>
     {
-        private readonly List<HideableDirective> directives = [];
-
         public Hideable(params object[] content) : base("div", content) { }
-
-        public Hideable Add(HideableDirective directive)
-        {
-            this.directives.Add(directive ?? throw new System.ArgumentNullException(nameof(directive)));
-            return this;
-        }
 
         public static HideableDirective ShowIf(Element control, params object[] values) => new(control, true, values, null, false);
         public static HideableDirective HideIf(Element control, params object[] values) => new(control, false, values, null, false);
@@ -208,14 +199,14 @@ namespace Privobex.Web.Controls
         /// <summary>While the control has one of the values, the content's inputs need no value.</summary>
         public static HideableDirective NotRequiredIf(Element control, params object[] values) => new(control, true, values, null, true);
 
-        IEnumerator<HideableDirective> IEnumerable<HideableDirective>.GetEnumerator() => this.directives.GetEnumerator();
+        IEnumerator<HideableDirective> IEnumerable<HideableDirective>.GetEnumerator() => this.Directives.GetEnumerator();
 
         protected internal override System.Threading.Tasks.Task InitializeAsync()
         {
             if (this.Page != null && this.Page.IsPostBack)
             {
                 var form = this.Page.Context.Request.Form;
-                if (this.directives.Any(d => d.NotRequired && d.Values.Contains(form[d.Control.ID])))
+                if (this.Directives.Any(d => d.NotRequired && d.Values.Contains(form[d.Control.ID])))
                     MakeOptional(this);
             }
             return base.InitializeAsync();
@@ -232,17 +223,6 @@ namespace Privobex.Web.Controls
                 if (c is SimplePageControl s)
                     MakeOptional(s);
             }
-        }
-
-        protected internal override void WriteHtml(SlimHtmlTextWriter writer)
-        {
-            var shown = this.directives.Where(d => !d.NotRequired).ToList();
-            if (shown.Count > 0)
-            {
-                this.Attributes["data-ah-conditions"] = JsonConvert.SerializeObject(shown.Select(c => new { id = c.Control.ID, show = c.Show, values = c.Values, @checked = c.Checked }),
-                    new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-            }
-            base.WriteHtml(writer);
         }
 
         /// <summary>A condition on another input: show (or hide) while it has one of the values, or while it is checked.</summary>

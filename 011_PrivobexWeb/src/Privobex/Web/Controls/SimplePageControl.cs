@@ -5,6 +5,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Privobex.Web.ClientResources;
 using Privobex.Web.PageFree;
 
@@ -261,6 +262,14 @@ namespace Privobex.Web.Controls
         public string TagName { get; }
         public AttributeCollection Attributes { get; } = new();
         public List<string> Classes { get; } = [];
+        /// <summary>The show/hide directives added to the element: a <see cref="Hideable"/>, or any element given one in its collection initializer.</summary>
+        internal List<Hideable.HideableDirective> Directives { get; } = [];
+
+        public Element Add(Hideable.HideableDirective directive)
+        {
+            this.Directives.Add(directive ?? throw new ArgumentNullException(nameof(directive)));
+            return this;
+        }
 
         /// <summary>The element's ID; reading it gives the element one, and then it is written.</summary>
         public string ID
@@ -330,6 +339,12 @@ namespace Privobex.Web.Controls
                 attributes["id"] = this.ID;
             if (this.Classes.Count > 0)
                 attributes["class"] = string.Join(" ", this.Classes.Distinct());
+            var shown = this.Directives.Where(d => !d.NotRequired).ToList();
+            if (shown.Count > 0)
+            {
+                attributes["data-ah-conditions"] = JsonConvert.SerializeObject(shown.Select(c => new { id = c.Control.ID, show = c.Show, values = c.Values, @checked = c.Checked }),
+                    new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+            }
             this.AttributeMunge?.Invoke(this, new AttributeMungeEventArgs(attributes));
             if (!this.Visible)
                 return;
