@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Privobex.BuildMaster;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Execution;
+using Privobex.BuildMaster.Extensibility.ResourceMonitors;
 using Privobex.BuildMaster.GeneralExecutions;
 using Privobex.Serialization;
 using Xunit;
@@ -95,6 +96,29 @@ namespace BuildMaster.WebApplication.Tests
 
             Assert.Equal("[\"acme/widget\"]", names);
             Assert.Equal("[\"1.1.0\",\"1.0.0\"]", versions);
+        }
+
+        [Fact]
+        public async Task TheTriggersTabListsTheApplicationsGitMonitorAndScheduledJobAndRunsTheMonitorNow()
+        {
+            var app = (await DB.Applications_CreateApplicationAsync("Triggered", null, null)).Value;
+            ApplicationCache.Invalidate();
+            var repository = DB.SecureResources_CreateOrUpdateSecureResource("triggered-repo", null, app, "R", new Privobex.Extensions.Git.GenericGitRepository { RepositoryUrl = "/triggered.git" }.SerializeToPersistedObjectXml()).Value;
+            var monitor = (await DB.ResourceMonitors_CreateOrUpdateResourceMonitorAsync(new GitRepositoryMonitor().SerializeToPersistedObjectXml(),
+                new ResourceMonitorTrigger { TriggerAction = TriggerAction.DoBuildWithPipeline, PipelineFilter = "Rel" }.SerializeToPersistedObjectXml(), app, repository, Privobex.Data.YNIndicator.No, null)).Value;
+            await DB.ResourceMonitors_CreateOrUpdateResourceMonitorAsync(new ScheduledJobMonitor { CronExpression = "0 0 12 * * ?" }.SerializeToPersistedObjectXml(),
+                new ResourceMonitorTrigger { TriggerAction = TriggerAction.DoCustomScript, ScriptName = "nightly", ServerName = "localhost" }.SerializeToPersistedObjectXml(), app, null, Privobex.Data.YNIndicator.No, null);
+            using var client = host.CreateBehindLicenceCheckClient();
+            using var service = new DeploymentAndExecutionPagesTests.ServiceListener();
+
+            var page = System.Net.WebUtility.HtmlDecode(await client.GetStringAsync(Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ApplicationAutomaticBuildTriggersPage.BuildUrl(app)));
+            var runNow = Regex.Matches(page, "\"(/0x44/[^\"]+RefreshResourceMonitor\\?resourceMonitorId=(\\d+))\"").Single();
+            await client.PostAsync(runNow.Groups[1].Value, null);
+
+            Assert.Contains("Git Repository Monitor (triggered-repo)", page);
+            Assert.Contains("Execute script nightly on localhost", page);
+            Assert.Equal(monitor.ToString(), runNow.Groups[2].Value);
+            Assert.Equal(["Resource Monitor"], service.Runners);
         }
 
         [Fact]

@@ -393,7 +393,7 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         /// <summary>The tests' own listener in place of the service in this process: it takes the messages that the pages send.</summary>
-        private sealed class ServiceListener : IDisposable
+        internal sealed class ServiceListener : IDisposable
         {
             public ServiceListener() => InternalMessageQueue.Instance.HandleServiceMessage = m =>
             {

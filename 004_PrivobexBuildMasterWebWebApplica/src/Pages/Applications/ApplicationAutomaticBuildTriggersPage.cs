@@ -36,7 +36,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                         new Tab("Deployments", ExecutionHistoryPage.BuildUrl(this.ApplicationId)),
                         new Tab("Unit Tests", BuildTestResultsPage.BuildUrl(this.ApplicationId))
                     ),
-                    new AutomaticBuildTriggerTable(RefreshRepositoryMonitor)
+                    new AutomaticBuildTriggerTable(RefreshResourceMonitor)
                     {
                         ApplicationId = this.ApplicationId,
                         HideScope = true,
@@ -55,12 +55,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
         }
 
         [AjaxMethod]
-        public static void RefreshRepositoryMonitor(int repositoryMonitorId)
+        public static void RefreshResourceMonitor(int resourceMonitorId)
         {
-            var rm = DB.RepositoryMonitors_GetRepositoryMonitor(repositoryMonitorId).RepositoryMonitors_Extended.FirstOrDefault();
+            var rm = DB.ResourceMonitors_GetResourceMonitors().ResourceMonitors_Extended.FirstOrDefault(m => m.ResourceMonitor_Id == resourceMonitorId);
 
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, rm?.ApplicationGroup_Id, rm?.Application_Id);
-            BuildMasterServiceMessenger.RunRepositoryMonitorExecuter(repositoryMonitorId);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, null, rm?.Application_Id);
+            BuildMasterServiceMessenger.RunResourceMonitorExecuter(resourceMonitorId);
         }
     }
 }

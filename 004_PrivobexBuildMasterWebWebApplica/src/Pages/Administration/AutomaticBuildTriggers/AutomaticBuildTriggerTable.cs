@@ -2,9 +2,11 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Extensibility.ResourceMonitors;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 using Privobex.BuildMaster.Web.WebApplication.Pages.ResourceMonitors;
+using Privobex.Data;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
@@ -13,15 +15,15 @@ using Privobex.Web.Controls.SimpleHtml;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.AutomaticBuildTriggers
 {
     /// <summary>
-    /// The automatic build triggers: repository monitors (with their branches, a link that runs the monitor now
-    /// through the given AJAX method, and delete) and webhooks, of one application when <see cref="ApplicationId"/>
-    /// is set, else of every application and the system.
+    /// The automatic build triggers: resource monitors and scheduled jobs (with their states, a link that runs a
+    /// resource monitor now through the given AJAX method, and delete) and webhooks, of one application when
+    /// <see cref="ApplicationId"/> is set, else of every application and the system.
     /// </summary>
     internal sealed class AutomaticBuildTriggerTable : SimplePageControl
     {
-        private readonly Action<int> refreshRepositoryMonitor;
+        private readonly Action<int> refreshResourceMonitor;
 
-        public AutomaticBuildTriggerTable(Action<int> refreshRepositoryMonitor) => this.refreshRepositoryMonitor = refreshRepositoryMonitor;
+        public AutomaticBuildTriggerTable(Action<int> refreshResourceMonitor) => this.refreshResourceMonitor = refreshResourceMonitor;
 
         public ApplicationId? ApplicationId { get; set; }
         /// <summary>Leaves out the column that tells the application (or "global") a trigger belongs to.</summary>
@@ -31,26 +33,28 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
         protected override async Task InitializeAsync()
         {
             var applicationId = (int?)this.ApplicationId;
-            var monitors = (await DB.RepositoryMonitors_GetRepositoryMonitorsAsync(this.IncludeInactive))
-                .Where(m => applicationId == null || m.Application_Id == applicationId)
-                .OrderBy(m => m.RepositoryMonitor_Name, StringComparer.OrdinalIgnoreCase);
+            var (monitors, states) = DB.ResourceMonitors_GetResourceMonitors(applicationId);
+            var stateLookup = states.ToLookup(s => s.ResourceMonitor_Id);
             var webhooks = DB.Webhooks_GetWebhooks(this.IncludeInactive)
                 .Where(w => applicationId == null || w.Application_Id == applicationId)
                 .OrderBy(w => w.Webhook_Name, StringComparer.OrdinalIgnoreCase);
 
             var table = new AhTable(new AhTableHeaderRow(this.Row("Name", "Type", "Application", "Last Run", "")), []) { EmptyRowMessage = "There are no automatic build triggers." };
 
-            foreach (var m in monitors)
+            foreach (var m in monitors.Where(m => this.IncludeInactive || m.Inactive_Indicator != YNIndicator.Yes))
             {
+                // named by what it does, typed by what it watches; a scheduled job runs on its schedule, the others
+                // run now with a pass of the service's resource monitor runner
+                var model = ResourceMonitorModel.TryCreate(m, stateLookup[m.ResourceMonitor_Id], null);
                 table.AddRow(this.Row(
-                    new A(EditRepositoryMonitorPage.BuildUrl(m.RepositoryMonitor_Id), m.RepositoryMonitor_Name).ToModalLink(true),
-                    new A(RepositoryMonitorStatesPage.BuildUrl(m.RepositoryMonitor_Id), "Repository monitor").ToModalLink(),
+                    new A(EditResourceMonitorPage.BuildUrl(m.ResourceMonitor_Id), model?.Trigger.GetDescription().ToString() ?? "(error loading)").ToModalLink(true),
+                    new A(ListResourceMonitorStatesPage.BuildUrl(m.ResourceMonitor_Id), model?.Monitor.GetDescription() + (m.SecureResource_Name == null ? null : " (" + m.SecureResource_Name + ")")).ToModalLink(),
                     m.Application_Name ?? "global",
                     m.LastRun_Date is DateTime lastRun ? WUtil.FormatUtcDateTime(lastRun, DateTimeFormat.Composed) : "never",
                     new Span(
-                        new ActionHyperLink(ActionHandlerDirective.Create(this.refreshRepositoryMonitor, m.RepositoryMonitor_Id), "run now"),
+                        model?.Monitor is ScheduledJobMonitor ? null : new ActionHyperLink(ActionHandlerDirective.Create(this.refreshResourceMonitor, m.ResourceMonitor_Id), "run now"),
                         " ",
-                        new SmallDeleteButton { Href = DeleteRepositoryMonitorPage.BuildUrl(m.RepositoryMonitor_Id) }
+                        new SmallDeleteButton { Href = DeleteResourceMonitorPage.BuildUrl(m.ResourceMonitor_Id) }
                     )
                 ));
             }

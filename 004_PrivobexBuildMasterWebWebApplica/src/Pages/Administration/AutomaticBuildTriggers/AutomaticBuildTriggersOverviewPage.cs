@@ -38,7 +38,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
                     {this.Title, string.Empty}
                 },
                 new ContentContainer(
-                    new AutomaticBuildTriggerTable(RefreshRepositoryMonitor) { IncludeInactive = true },
+                    new AutomaticBuildTriggerTable(RefreshResourceMonitor) { IncludeInactive = true },
                     new ActionButtonContainer(
                         new OpenModalButtonLink(SelectBuildTriggerPage.BuildUrl(), "Create New Build Trigger") { RefreshOnClose = true },
                         new OpenModalButtonLink(ResourceMonitors.EditScheduledJobPage.BuildUrl(null, null), "Create New Scheduled Job") { RefreshOnClose = true }
@@ -52,12 +52,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
         /// than relying on the page attribute.
         /// </summary>
         [AjaxMethod]
-        public static void RefreshRepositoryMonitor(int repositoryMonitorId)
+        public static void RefreshResourceMonitor(int resourceMonitorId)
         {
             Web.Security.WebUserContext.ValidatePrivileges(Privobex.Security.BuildMasterSecuredTask.Monitors_ManageMonitors);
             // This only asks the service to run the monitor. The page does not wait for or report
             // the result.
-            BuildMasterServiceMessenger.RunRepositoryMonitorExecuter(repositoryMonitorId);
+            BuildMasterServiceMessenger.RunResourceMonitorExecuter(resourceMonitorId);
         }
 
     }
