@@ -227,6 +227,26 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AGitRepositorysUsernamePasswordCredentialIsEditedOnTheCredentialPage()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Git Credential App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            BuildMasterConfig.System.WebTempPath = Path.Combine(host.Database.DataDirectory, "web");
+            DB.Credentials_CreateOrUpdateCredential("git-login", null, app, null, Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new UsernamePasswordCredentials { UserName = "tester" }));
+            var repository = new GenericGitRepository { RepositoryUrl = MakeRemote(Path.Combine(host.Database.DataDirectory, "credential-git")), SyncLocal = true };
+            var id = DB.SecureResources_CreateOrUpdateSecureResource("Credited", null, app, "R", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(repository), "git-login").Value;
+            await GitConnection.FromSecureResourceId(id).BeginSyncAsync(waitForCompletion: true);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(GitRepositoryDetailsPage.BuildUrl(id));
+            var edit = WebUtility.HtmlDecode(Regex.Match(page, "<a href=\"([^\"]+)\"[^>]*>edit</a>").Groups[1].Value);
+            var response = await client.GetAsync(edit);
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("tester", await response.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
         public async Task VariablesAreCreatedAndListedAndAnIllegalNameIsRefused()
         {
             using var client = host.CreateBehindLicenceCheckClient();

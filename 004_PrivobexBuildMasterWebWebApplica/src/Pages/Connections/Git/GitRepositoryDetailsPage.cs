@@ -106,7 +106,9 @@ internal sealed class GitRepositoryDetailsPage : BuildMasterSimplePage, IPrivile
                     account = new SimplePageControl(
                         connection.CredentialDisplayName,
                         " [",
-                        new A(EditGitCredentialsPage.BuildUrl(connection.CredentialInfo.Credential_Id), "edit"),
+                        new A(Serialization.Persistence.TryDeserializeFromPersistedObjectXml<GitServiceCredentials>(connection.CredentialInfo.Configuration_Xml, out _, true)
+                            ? EditGitCredentialsPage.BuildUrl(connection.CredentialInfo.Credential_Id)
+                            : Pages.Credentials.EditSecureCredentialsPage.BuildUrl(connection.CredentialInfo.Credential_Id), "edit"),
                         "]"
                     );
                 }
