@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Privobex.BuildMaster;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Execution;
+using Privobex.BuildMaster.Extensibility.ResourceMonitors;
 using Privobex.BuildMaster.GeneralExecutions;
 using Privobex.Serialization;
 using Xunit;
@@ -68,6 +69,56 @@ namespace BuildMaster.WebApplication.Tests
 
             Assert.Contains("application already exists and overwrite behavior is set to default", refused);
             Assert.Equal("backed up", (await DB.Applications_GetApplicationAsync(applicationName: "Bravo (2)")).Application_Description);
+        }
+
+        [Fact]
+        public async Task TheRestorePagesPickersSuggestTheNamesAndVersionsOfTheSourceInTheFormThatTheirScriptPosts()
+        {
+            var folder = System.IO.Path.Combine(host.Database.DataDirectory, "picker-feed");
+            System.IO.Directory.CreateDirectory(folder);
+            foreach (var version in new[] { "1.0.0", "1.1.0" })
+            {
+                using var zip = System.IO.Compression.ZipFile.Open(System.IO.Path.Combine(folder, "widget-" + version + ".upack"), System.IO.Compression.ZipArchiveMode.Create);
+                using var writer = new System.IO.StreamWriter(zip.CreateEntry("upack.json").Open());
+                writer.Write("{\"group\":\"acme\",\"name\":\"widget\",\"version\":\"" + version + "\"}");
+            }
+            var sourceId = DB.SecureResources_CreateOrUpdateSecureResource("Picker Feed", null, null, "G", new Privobex.Extensions.PackageSources.UniversalPackageSource { FeedUrl = folder }.SerializeToPersistedObjectXml()).Value.ToString();
+            using var client = host.CreateBehindLicenceCheckClient();
+            var page = await client.GetStringAsync("/restore-application");
+            var source = Regex.Match(page, "<select [^>]*name=\"([^\"]+)\"").Groups[1].Value;
+            var boxes = Regex.Matches(page, "<input [^>]*data-ah-autocomplete[^>]*>").Select(m => (Name: Regex.Match(m.Value, "name=\"([^\"]+)\"").Groups[1].Value, Url: System.Net.WebUtility.HtmlDecode(Regex.Match(m.Value, "data-ah-autocomplete=\"([^\"]+)\"").Groups[1].Value))).ToList();
+            // as ah.js asks: the typed term in the query string, the page's form posted
+            async Task<string> SuggestAsync(string url, string term, Dictionary<string, string> form) =>
+                await (await client.PostAsync(url + (url.Contains('?') ? "&" : "?") + "term=" + term, new FormUrlEncodedContent(form))).Content.ReadAsStringAsync();
+
+            var names = await SuggestAsync(boxes[0].Url, "wid", new() { [source] = sourceId });
+            var versions = await SuggestAsync(boxes[1].Url, "", new() { [source] = sourceId, [boxes[0].Name] = "acme/widget" });
+
+            Assert.Equal("[\"acme/widget\"]", names);
+            Assert.Equal("[\"1.1.0\",\"1.0.0\"]", versions);
+        }
+
+        [Fact]
+        public async Task TheTriggersTabListsTheApplicationsGitMonitorAndScheduledJobAndRunsTheMonitorNow()
+        {
+            var app = (await DB.Applications_CreateApplicationAsync("Triggered", null, null)).Value;
+            ApplicationCache.Invalidate();
+            var repository = DB.SecureResources_CreateOrUpdateSecureResource("triggered-repo", null, app, "R", new Privobex.Extensions.Git.GenericGitRepository { RepositoryUrl = "/triggered.git" }.SerializeToPersistedObjectXml()).Value;
+            var monitor = (await DB.ResourceMonitors_CreateOrUpdateResourceMonitorAsync(new GitRepositoryMonitor().SerializeToPersistedObjectXml(),
+                new ResourceMonitorTrigger { TriggerAction = TriggerAction.DoBuildWithPipeline, PipelineFilter = "Rel" }.SerializeToPersistedObjectXml(), app, repository, Privobex.Data.YNIndicator.No, null)).Value;
+            await DB.ResourceMonitors_CreateOrUpdateResourceMonitorAsync(new ScheduledJobMonitor { CronExpression = "0 0 12 * * ?" }.SerializeToPersistedObjectXml(),
+                new ResourceMonitorTrigger { TriggerAction = TriggerAction.DoCustomScript, ScriptName = "nightly", ServerName = "localhost" }.SerializeToPersistedObjectXml(), app, null, Privobex.Data.YNIndicator.No, null);
+            using var client = host.CreateBehindLicenceCheckClient();
+            using var service = new DeploymentAndExecutionPagesTests.ServiceListener();
+
+            var page = System.Net.WebUtility.HtmlDecode(await client.GetStringAsync(Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ApplicationAutomaticBuildTriggersPage.BuildUrl(app)));
+            var runNow = Regex.Matches(page, "\"(/0x44/[^\"]+RefreshResourceMonitor\\?resourceMonitorId=(\\d+))\"").Single();
+            await client.PostAsync(runNow.Groups[1].Value, null);
+
+            Assert.Contains("Git Repository Monitor (triggered-repo)", page);
+            Assert.Contains("Execute script nightly on localhost", page);
+            Assert.Equal(monitor.ToString(), runNow.Groups[2].Value);
+            Assert.Equal(["Resource Monitor"], service.Runners);
         }
 
         [Fact]

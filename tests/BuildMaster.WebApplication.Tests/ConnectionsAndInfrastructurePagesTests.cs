@@ -21,6 +21,7 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRoles;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Variables;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Rafts;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Variables;
+using Privobex.Extensibility.Git;
 using Privobex.Extensions.Credentials;
 using Privobex.Extensions.Git;
 using Xunit;
@@ -167,6 +168,18 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AScheduledJobsRunAtTimeFieldHidesForACustomSchedule()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(EditScheduledJobPage.BuildUrl(null, null));
+
+            Assert.DoesNotContain("HideableDirective", page);
+            var field = Regex.Match(page, "<div ([^>]*)><label[^>]*>Run at time:").Groups[1].Value;
+            Assert.Contains("&quot;show&quot;:false,&quot;values&quot;:[&quot;Custom&quot;]", field);
+        }
+
+        [Fact]
         public async Task AGitRepositoryIsConnectedClonedAndBrowsedAndAUrlThatDoesNotAnswerIsRefused()
         {
             using var client = host.CreateBehindLicenceCheckClient();
@@ -191,6 +204,46 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("second", await client.GetStringAsync(BranchDetailsPage.BuildUrl(app, "Shop", "master")));
             Assert.Contains("first", await client.GetStringAsync(BrowseCommitsPage.BuildUrl(app, "Shop", "master", null)));
             Assert.Contains("a.txt", await client.GetStringAsync(BrowseFilesPage.BuildUrl(app, "develop", "Shop")));
+        }
+
+        [Fact]
+        public async Task DownloadingAGitFileSendsTheFileAlone()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Git Download App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            BuildMasterConfig.System.WebTempPath = Path.Combine(host.Database.DataDirectory, "web");
+            var repository = new GenericGitRepository { RepositoryUrl = MakeRemote(Path.Combine(host.Database.DataDirectory, "download-git")), SyncLocal = true };
+            var connection = GitConnection.FromSecureResourceId(DB.SecureResources_CreateOrUpdateSecureResource("Download", null, app, "R", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(repository)).Value);
+            await connection.BeginSyncAsync(waitForCompletion: true);
+            string blob;
+            using (var repo = await connection.GetLocalRepositoryAsync())
+                blob = repo.GetTree(new(GitBrowseTargetType.Branch, "master")).Single(t => t.Name == "a.txt").Id;
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var response = await client.GetAsync(ViewFilePage.BuildUrl(connection, blob, "a.txt", true));
+
+            Assert.Equal("text/plain", response.Content.Headers.ContentType.MediaType);
+            Assert.Equal("one\ntwo\n", await response.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task AGitRepositorysUsernamePasswordCredentialIsEditedOnTheCredentialPage()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Git Credential App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            BuildMasterConfig.System.WebTempPath = Path.Combine(host.Database.DataDirectory, "web");
+            DB.Credentials_CreateOrUpdateCredential("git-login", null, app, null, Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new UsernamePasswordCredentials { UserName = "tester" }));
+            var repository = new GenericGitRepository { RepositoryUrl = MakeRemote(Path.Combine(host.Database.DataDirectory, "credential-git")), SyncLocal = true };
+            var id = DB.SecureResources_CreateOrUpdateSecureResource("Credited", null, app, "R", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(repository), "git-login").Value;
+            await GitConnection.FromSecureResourceId(id).BeginSyncAsync(waitForCompletion: true);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(GitRepositoryDetailsPage.BuildUrl(id));
+            var edit = WebUtility.HtmlDecode(Regex.Match(page, "<a href=\"([^\"]+)\"[^>]*>edit</a>").Groups[1].Value);
+            var response = await client.GetAsync(edit);
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("tester", await response.Content.ReadAsStringAsync());
         }
 
         [Fact]
