@@ -89,7 +89,7 @@ namespace Privobex.Extensions.RaftRepositories
                     continue;
 
                 var path = entry.FullName[this.Prefix.Length..].Split('/', 2);
-                if (path.Length == 2 && !path[1].Contains('/') && Enum.TryParse<RaftItemType>(path[0], out var type) && !int.TryParse(path[0], out _))
+                if (path.Length == 2 && Enum.TryParse<RaftItemType>(path[0], out var type) && !int.TryParse(path[0], out _))
                 {
                     using var stream = entry.Open();
                     using var buffer = new MemoryStream();
