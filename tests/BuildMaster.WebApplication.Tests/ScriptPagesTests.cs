@@ -49,6 +49,24 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TwoUploadedAssetsAreListedAndDownloadAsTheyWereUploaded()
+        {
+            var app = await CreateApplicationAsync("Assets App");
+            using var client = host.CreateBehindLicenceCheckClient();
+            var assets = new[] { ("logo.png", new byte[] { 0x89, 0x50, 0x4E, 0x47, 0, 255, 13, 10 }), ("tools.zip", new byte[] { 0x50, 0x4B, 3, 4, 0, 1, 2 }) };
+
+            foreach (var (name, bytes) in assets)
+                await client.PostAsync($"/handlers/fine-uploader?ApplicationId={app}&qqfilename={name}", new System.Net.Http.ByteArrayContent(bytes));
+            var list = await client.GetStringAsync(ListScriptsPage.BuildUrl(app));
+
+            foreach (var (name, bytes) in assets)
+            {
+                var link = WebUtility.HtmlDecode(Regex.Match(list, "href=\"(/scripts/edit-script[^\"]*" + name + "[^\"]*)\"").Groups[1].Value);
+                Assert.Equal(bytes, await client.GetByteArrayAsync(link));
+            }
+        }
+
+        [Fact]
         public async Task TheAddScriptPickerListsTheEditorsThatMatchTheSearch()
         {
             var app = await CreateApplicationAsync("Add Script App");

@@ -110,7 +110,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
                 );
             }
 
-            if (script.RaftItemId.ItemType == RaftItemType.File)
+            if (script.RaftItemId.ItemType == RaftItemType.BinaryFile)
             {
                 return new Span(
                     new Span { Class = "script-icon", }.AddClass("file"), fullScriptName

@@ -39,7 +39,7 @@ internal sealed class ScriptEditorHandler : SimpleAsyncHandler, IPrivilegesValid
     {
         // File items are not editable here; they are streamed back as a binary download under
         // their own name.
-        if (ScriptId.ItemType == RaftItemType.File)
+        if (ScriptId.ItemType == RaftItemType.BinaryFile)
         {
             var scriptInfo = RaftItems.GetItem(ScriptId);
             if (!scriptInfo.Exists)

@@ -35,7 +35,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
             {
                 // Only application assets and files are queried. Files are kept only when the name
                 // ends in "dockerfile", ignoring case. For example "app.Dockerfile" is kept.
-                var assets = await RaftItems.GetAllItemsForContextAsync(context.ApplicationId, RaftItemType.ApplicationAsset, new[] { RaftItemType.File });
+                var assets = await RaftItems.GetAllItemsForContextAsync(context.ApplicationId, RaftItemType.ApplicationAsset, new[] { RaftItemType.BinaryFile });
                 foreach (var asset in assets)
                 {
                     if (asset.RaftItemId.ItemType == RaftItemType.ApplicationAsset)
@@ -44,7 +44,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
                             new Option(asset.ItemName, asset.RaftItemId.ToAppRelativeId(context.ApplicationId))
                             );
                     }
-                    else if (asset.RaftItemId.ItemType == RaftItemType.File && asset.ItemName.EndsWith("dockerfile", System.StringComparison.OrdinalIgnoreCase))
+                    else if (asset.RaftItemId.ItemType == RaftItemType.BinaryFile && asset.ItemName.EndsWith("dockerfile", System.StringComparison.OrdinalIgnoreCase))
                     {
                         ddlDockerFile.Items.Add(
                             new Option(asset.ItemName, asset.RaftItemId.ToAppRelativeId(context.ApplicationId))
