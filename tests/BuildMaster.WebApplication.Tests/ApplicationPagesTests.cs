@@ -184,6 +184,22 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task ABlankApplicationsStarterScriptsAreListedAsTheOtterScriptsThatItsBuildRuns()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await PostFormAsync(client, "/administration/applications/create-blank", "Create", "Starter Scripts", "", "checked", "checked");
+            ApplicationCache.Invalidate();
+            var app = ApplicationCache.GetApplication("Starter Scripts").Application_Id;
+            var list = await client.GetStringAsync(Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ListScriptsPage.BuildUrl(new ApplicationId(app)));
+
+            Assert.DoesNotContain("No scripts have been created yet", list);
+            Assert.Contains(">Deploy<", list);
+            var build = Privobex.BuildMaster.Rafts.RaftItems.GetItem(Privobex.Extensibility.RaftRepositories.RaftItemType.OtterScript, app, "Build");
+            Assert.NotNull(Privobex.ExecutionEngine.Parser.Compiler.CompileText(build.Item.ReadAllText()).Script);
+        }
+
+        [Fact]
         public async Task ACloneDoesNotTakeTheSlugOfItsSource()
         {
             using var client = host.CreateBehindLicenceCheckClient();

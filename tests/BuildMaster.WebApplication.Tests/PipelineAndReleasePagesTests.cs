@@ -78,14 +78,26 @@ namespace BuildMaster.WebApplication.Tests
         public async Task TheStepPageOffersTheApplicationsScripts()
         {
             var app = CreateApplication("Pipeline Step App", "Alpha");
-            RaftItems.WriteItem(RaftItemType.Script, app, "Deploy", "Log-Information deploying;");
-            RaftItems.WriteItem(RaftItemType.Script, app, "Smoke-Test", "Log-Information testing;");
+            RaftItems.WriteItem(RaftItemType.OtterScript, app, "Deploy", "Log-Information deploying;");
+            RaftItems.WriteItem(RaftItemType.Script, app, "smoke-test.sh", "echo testing");
             using var client = host.CreateBehindLicenceCheckClient();
 
             var page = await client.GetStringAsync(EditTargetPage.BuildUrl(RaftItemId.Parse(RaftItemType.Pipeline, app, "Alpha"), "Integration"));
 
             Assert.Contains("<option value=\"Deploy\">Deploy</option>", page);
-            Assert.Contains("<option value=\"Smoke-Test\">Smoke-Test</option>", page);
+            Assert.Contains("<option value=\"smoke-test.sh\">smoke-test.sh</option>", page);
+        }
+
+        [Fact]
+        public async Task APipelineFromATemplateWritesTheScriptsItLacksAsOtterScriptsThatItsTargetsRun()
+        {
+            var app = CreateApplication("Pipeline Scripts App");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await TestHost.PostBackAsync(client, $"/pipelines/create?ApplicationId={app.Id}&TemplateName=MainBranch", "Create Pipeline", "Release", "checked");
+
+            foreach (var name in new[] { "Build", "Deploy" })
+                Assert.NotNull(Privobex.ExecutionEngine.Parser.Compiler.CompileText(RaftItems.GetItem(RaftItemType.OtterScript, app, name).Item.ReadAllText()).Script);
         }
 
         [Fact]

@@ -41,7 +41,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
             }
             else
             {
-                id = loadResults?.RaftItemId ?? RaftItemId.TryParse(RaftItemType.Test, appContext.Value, scriptName) ?? new RaftItemId(RaftId.DefaultRaftId, appContext.Value, RaftItemType.Test, scriptName);
+                id = loadResults?.RaftItemId ?? RaftItemId.TryParse(RaftItemType.OtterScript, appContext.Value, scriptName) ?? new RaftItemId(RaftId.DefaultRaftId, appContext.Value, RaftItemType.OtterScript, scriptName);
             }
 
             string scriptNameDisplay = id?.ToAppRelativeId(appContext) ?? scriptName;

@@ -770,7 +770,7 @@ internal sealed class OnboardingUtil
                 {
                     return ApplicationSetupStage.NoSuccessfulDeploys;
                 }
-                else if (this.model.AllRaftItems.Any(r => r.RaftItemId.ItemType == RaftItemType.Script && r.ItemName == "Deploy"))
+                else if (this.model.AllRaftItems.Any(r => r.RaftItemId.ItemType == RaftItemType.OtterScript && r.ItemName == "Deploy"))
                 {
                     return ApplicationSetupStage.NoDeploys;
                 }
@@ -846,7 +846,7 @@ internal sealed class OnboardingUtil
 
             // A script named exactly "Build" existing but never run means the next step is running
             // a build.
-            if (this.model.AllRaftItems.Any(r => r.RaftItemId.ItemType == RaftItemType.Script && r.ItemName == "Build"))
+            if (this.model.AllRaftItems.Any(r => r.RaftItemId.ItemType == RaftItemType.OtterScript && r.ItemName == "Build"))
             {
                 return ApplicationSetupStage.NoBuilds;
             }

@@ -140,7 +140,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                             nugetBuidEditor.PackageId = txtPackageName.Value;
 
                             Privobex.BuildMaster.Rafts.RaftItems.WriteItem(
-                                new RaftItemId(application.RaftId, this.ApplicationId, RaftItemType.Script, "Build"),
+                                new RaftItemId(application.RaftId, this.ApplicationId, RaftItemType.OtterScript, "Build"),
                                 nugetBuidEditor.CreateScript()
                             );
 
@@ -148,11 +148,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                             // version, so the labels here must match the ones the build editor
                             // uses.
                             Privobex.BuildMaster.Rafts.RaftItems.WriteItem(
-                                new RaftItemId(application.RaftId, this.ApplicationId, RaftItemType.Script, "Deploy-RC"),
+                                new RaftItemId(application.RaftId, this.ApplicationId, RaftItemType.OtterScript, "Deploy-RC"),
                                 RepackageAction("ci", "rc")
                             );
                             Privobex.BuildMaster.Rafts.RaftItems.WriteItem(
-                                new RaftItemId(application.RaftId, this.ApplicationId, RaftItemType.Script, "Deploy"),
+                                new RaftItemId(application.RaftId, this.ApplicationId, RaftItemType.OtterScript, "Deploy"),
                                 RepackageAction("rc", null)
                             );
 

@@ -88,7 +88,7 @@ internal abstract class CreateBuildPageBase : BuildMasterSimplePage, ISecuredByA
         if (returnAll || !hasPipelineType)
         {
             using var raftSource = new RaftItemSource(false);
-            foreach (var job in raftSource.GetItems(applicationId, RaftItemType.Script, RaftItemType.DeploymentPlan))
+            foreach (var job in raftSource.GetItems(applicationId, RaftItemType.Script, RaftItemType.OtterScript))
             {
                 // Name prefix match ignores case; names starting "BuildDockerImage" are excluded
                 // even though they also start with "Build".

@@ -102,7 +102,7 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
         // is generated once.
         var missingScripts = pipeline.Stages
             .SelectMany(s => s.Targets)
-            .Select(t => (t, id: RaftItemId.TryParse(RaftItemType.Script, this.ApplicationId, t.ScriptId)))
+            .Select(t => (t, id: RaftItemId.TryParse(RaftItemType.OtterScript, this.ApplicationId, t.ScriptId)))
             .Where(a => a.id != null && !BuildMaster.Rafts.RaftItems.GetItem(a.id).Exists)
             .Select(a => a.t.ScriptId)
             .ToHashSet();
@@ -203,7 +203,7 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
             if (chkCreateMissingScripts.Checked)
             {
                 foreach (var missingScript in missingScripts)
-                    BuildMaster.Rafts.RaftItems.WriteItem(RaftItemType.Script, id.ApplicationId, missingScript, GenerateScript(missingScript));
+                    BuildMaster.Rafts.RaftItems.WriteItem(RaftItemType.OtterScript, id.ApplicationId, missingScript, GenerateScript(missingScript));
             }
 
             this.CloseModalWindow(PipelineOverviewPage.BuildUrl(id, this.ApplicationId));

@@ -453,9 +453,9 @@ internal sealed class EditPipelineEventListenerPage : PipelineEditorPage
                 // Reads the pipeline from the page at request time, since this callback runs
                 // during autocomplete, after the editor was built.
                 var pipelineId = ((EditPipelineEventListenerPage)txtScriptName.Page).PipelineId;
-                var items = (await RaftItems.GetItemsAsync(pipelineId.ApplicationId, RaftItemType.Script, RaftItemType.DeploymentPlan)).ToList();
+                var items = (await RaftItems.GetItemsAsync(pipelineId.ApplicationId, RaftItemType.Script, RaftItemType.OtterScript)).ToList();
                 if (pipelineId.ApplicationId.IsNotGlobal)
-                    items.AddRange(await RaftItems.GetItemsAsync(ApplicationId.Global, RaftItemType.Script, RaftItemType.DeploymentPlan));
+                    items.AddRange(await RaftItems.GetItemsAsync(ApplicationId.Global, RaftItemType.Script, RaftItemType.OtterScript));
 
                 // The modules captured when the form was built are reused here instead of being
                 // read again.
@@ -472,7 +472,7 @@ internal sealed class EditPipelineEventListenerPage : PipelineEditorPage
                            // type: deployment plans for OSCall, modules for Invoke-Module, and
                            // scripts whose language maps to the same call alias. Any other item
                            // kind is dropped.
-                           RaftItemType.DeploymentPlan => selectedType.Equals("OSCall", StringComparison.OrdinalIgnoreCase),
+                           RaftItemType.OtterScript => selectedType.Equals("OSCall", StringComparison.OrdinalIgnoreCase),
                            RaftItemType.Module => selectedType.Equals("Invoke-Module", StringComparison.OrdinalIgnoreCase),
                            RaftItemType.Script => selectedType.Equals(itemOperation, StringComparison.OrdinalIgnoreCase),
                            _ => false,

@@ -62,7 +62,7 @@ internal sealed class EditTargetPage : PipelineEditorPage
         // Scripts are listed as ids relative to the pipeline's application, and typed entries are
         // accepted too.
         var ddlScript = new Select2(new[] { new Option("Select a script...", string.Empty) }
-            .Concat(scriptSource.GetAllItemsForContext(this.PipelineId.ApplicationId, RaftItemType.Script)
+            .Concat(scriptSource.GetAllItemsForContext(this.PipelineId.ApplicationId, RaftItemType.OtterScript, RaftItemType.Script)
                 .Select(i => new Option(i.RaftItemId.ToAppRelativeId(this.PipelineId.ApplicationId)))))
         {
             AllowOptionCreation = true,

@@ -90,7 +90,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ResourceMonitors
                 using var raftItemSource = new RaftItemSource(false);
                 // Plans are listed for the page's ApplicationId and returned as ids relative to
                 // it, so autocomplete matches the scope the hook will run in.
-                foreach (var item in await raftItemSource.GetAllItemsForContextAsync((ApplicationId)this.ApplicationId, RaftItemType.DeploymentPlan))
+                foreach (var item in await raftItemSource.GetAllItemsForContextAsync((ApplicationId)this.ApplicationId, RaftItemType.OtterScript))
                     yield return item.RaftItemId.ToAppRelativeId((ApplicationId)this.ApplicationId);
             }
 

@@ -238,7 +238,7 @@ internal sealed class AddScriptPage : BuildMasterSimplePage, ISecuredByApplicati
             if (applicationId == null)
                 yield break;
 
-            var rafts = RaftItems.GetItems((ApplicationId)applicationId, RaftItemType.DeploymentPlan, RaftItemType.Script);
+            var rafts = RaftItems.GetItems((ApplicationId)applicationId, RaftItemType.OtterScript, RaftItemType.Script);
 
             var hasImports = rafts.Any(s => s.ItemName.StartsWith("import", StringComparison.OrdinalIgnoreCase));
             // Names starting with "BuildDockerImage" also start with "build". They are excluded

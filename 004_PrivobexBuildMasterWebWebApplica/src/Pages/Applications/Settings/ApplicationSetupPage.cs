@@ -564,7 +564,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 ISimpleControl configuredMethodControl;
                 string description;
 
-                var results = Privobex.BuildMaster.Rafts.RaftItems.GetItem(RaftItemType.Plan, this.applicationId, planName, null);
+                var results = Privobex.BuildMaster.Rafts.RaftItems.GetItem(RaftItemType.OtterScript, this.applicationId, planName, null);
                 if (!results.Exists)
                 {
                     if (optional)
