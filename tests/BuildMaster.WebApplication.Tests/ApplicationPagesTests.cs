@@ -74,8 +74,7 @@ namespace BuildMaster.WebApplication.Tests
         public async Task ApplyingATemplateWritesItsItemsIntoTheApplicationAndNoChoiceAppliesNothing()
         {
             var folder = System.IO.Path.Combine(host.Database.DataDirectory, "templates");
-            var source = new Privobex.Extensions.PackageSources.UniversalPackageSource { FeedUrl = folder };
-            DB.SecureResources_CreateOrUpdateSecureResource("Templates", null, null, "G", source.SerializeToPersistedObjectXml());
+            UseTemplatesSource(folder);
             WriteTemplate(folder, new Privobex.BuildMaster.Applications.ImportExport.ApplicationPackage
             {
                 Name = "Web Template",
@@ -93,17 +92,70 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal("Log-Information built;", Privobex.BuildMaster.Rafts.RaftItems.GetItem(Privobex.Extensibility.RaftRepositories.RaftItemType.OtterScript, target, "Build").Item.ReadAllText());
         }
 
-        /// <summary>Writes the application package into the folder as a template (tagged "template") at version 2.0.1.</summary>
-        private static void WriteTemplate(string folder, Privobex.BuildMaster.Applications.ImportExport.ApplicationPackage package)
+        [Fact]
+        public async Task TwoApplicationsAreCreatedFromTwoTemplatesOfTheTemplatesSourceEachWithItsItemsAndItsOwnSlug()
+        {
+            var folder = System.IO.Path.Combine(host.Database.DataDirectory, "sample-feed");
+            using var feed = await StandIn.StartAsync("PackageFeedStandIn", "--folder", folder);
+            UseTemplatesSource(feed.Url + "/");
+            foreach (var name in new[] { "Shop", "Blog" })
+                WriteTemplate(folder, new() { Name = name, ConfigurationXml = new Privobex.BuildMaster.Applications.ApplicationConfiguration { Slug = "sample" }.SerializeToPersistedObjectXml(), RaftItems = [(Privobex.Extensibility.RaftRepositories.RaftItemType.OtterScript, "Build", "Log-Information " + name + ";")] },
+                    name.ToLowerInvariant() + "-sample", "\"privobex\",\"sample2022\"");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync("/administration/applications/new/from-sample");
+            var samples = await client.GetStringAsync(Regex.Match(page, "/0x44/[^\"']*GetSamples").Value);
+            Assert.Contains("Shop", samples);
+            Assert.Contains("Blog", samples);
+            foreach (var name in new[] { "Shop", "Blog" })
+                await PostFormAsync(client, $"/administration/applications/create/from-template?PackageName={name.ToLowerInvariant()}-sample&PackageVersion=2.0.1&PackageTitle={name}", "Create Application", "My " + name);
+            await RunQueuedAsync("Import Application");
+            ApplicationCache.Invalidate();
+
+            foreach (var name in new[] { "Shop", "Blog" })
+            {
+                var app = ApplicationCache.GetApplication("My " + name);
+                Assert.Equal("Log-Information " + name + ";", Privobex.BuildMaster.Rafts.RaftItems.GetItem(Privobex.Extensibility.RaftRepositories.RaftItemType.OtterScript, app.Application_Id, "Build").Item.ReadAllText());
+                Assert.Equal("my-" + name.ToLowerInvariant(), app.ApplicationConfiguration.Slug);
+            }
+        }
+
+        [Fact]
+        public async Task ApplyingATemplateKeepsTheApplicationsOwnSlug()
+        {
+            var folder = System.IO.Path.Combine(host.Database.DataDirectory, "slug-templates");
+            UseTemplatesSource(folder);
+            var config = new Privobex.BuildMaster.Applications.ApplicationConfiguration { Slug = "template-slug", AllowBuildMasterIssues = true };
+            WriteTemplate(folder, new() { Name = "Slug Template", ConfigurationXml = config.SerializeToPersistedObjectXml() }, "slug-template");
+            var target = new DB.Context().Applications_CreateApplication("Own Slug", "MajorMinor", "Sequential", taskConfigurationXml: new Privobex.BuildMaster.Applications.ApplicationConfiguration { Slug = "own-slug" }.SerializeToPersistedObjectXml()).Value;
+            ApplicationCache.Invalidate();
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await PostFormAsync(client, "/apply-template?applicationId=" + target, "Apply Template", "slug-template:2.0.1");
+            await RunQueuedAsync("Apply Application Template");
+            ApplicationCache.Invalidate();
+
+            var applied = ApplicationCache.GetApplication(target).ApplicationConfiguration;
+            Assert.Equal("own-slug", applied.Slug);
+            Assert.True(applied.AllowBuildMasterIssues);
+        }
+
+        /// <summary>Points the global "Templates" package source at the feed (a URL or a folder).</summary>
+        private static void UseTemplatesSource(string feedUrl) =>
+            DB.SecureResources_CreateOrUpdateSecureResource("Templates", null, null, "G", new Privobex.Extensions.PackageSources.UniversalPackageSource { FeedUrl = feedUrl }.SerializeToPersistedObjectXml(),
+                secureResourceId: DB.SecureResources_GetSecureResourceByName("Templates")?.SecureResource_Id);
+
+        /// <summary>Writes the application package into the folder as a template (tagged "template", or <paramref name="tags"/>) at version 2.0.1.</summary>
+        private static void WriteTemplate(string folder, Privobex.BuildMaster.Applications.ImportExport.ApplicationPackage package, string name = "web-template", string tags = "\"template\"")
         {
             System.IO.Directory.CreateDirectory(folder);
-            using var file = System.IO.File.Create(System.IO.Path.Combine(folder, "web-template.upack"));
-            package.Write(file, "web-template", Privobex.UPack.UniversalPackageVersion.Parse("2.0.1"));
+            using var file = System.IO.File.Create(System.IO.Path.Combine(folder, name + ".upack"));
+            package.Write(file, name, Privobex.UPack.UniversalPackageVersion.Parse("2.0.1"));
             file.Position = 0;
             using var zip = new System.IO.Compression.ZipArchive(file, System.IO.Compression.ZipArchiveMode.Update);
             zip.GetEntry("upack.json").Delete();
             using var writer = new System.IO.StreamWriter(zip.CreateEntry("upack.json").Open());
-            writer.Write("{\"name\":\"web-template\",\"version\":\"2.0.1\",\"title\":\"Web Template\",\"tags\":[\"template\"]}");
+            writer.Write("{\"name\":\"" + name + "\",\"version\":\"2.0.1\",\"title\":\"" + package.Name + "\",\"tags\":[" + tags + "]}");
         }
 
         [Fact]
@@ -188,7 +240,8 @@ namespace BuildMaster.WebApplication.Tests
         {
             using var client = host.CreateBehindLicenceCheckClient();
 
-            await PostFormAsync(client, "/administration/applications/create-blank", "Create", "Starter Scripts", "", "checked", "checked");
+            // the group field, shown once other tests made groups, comes before the options; the scripts' box is the last
+            await PostFormAsync(client, "/administration/applications/create-blank", "Create", "Starter Scripts", "", "", "checked", "checked");
             ApplicationCache.Invalidate();
             var app = ApplicationCache.GetApplication("Starter Scripts").Application_Id;
             var list = await client.GetStringAsync(Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ListScriptsPage.BuildUrl(new ApplicationId(app)));

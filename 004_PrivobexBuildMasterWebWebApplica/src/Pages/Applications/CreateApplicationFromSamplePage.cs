@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Packages;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages.SecureResources;
 using Privobex.Security;
@@ -38,10 +39,9 @@ internal sealed class CreateApplicationFromSamplePage : BuildMasterSimplePage
     {
         var container = new SimplePageControl();
 
-        var client = CreateFeedClient();
-
         try
         {
+            var client = await CreateFeedClientAsync();
             var versions = await client.ListPackageVersionsAsync(new UniversalPackageId("*", string.Empty), default, null, default);
             // C# && binds tighter than ||, so each tag test pairs only with its own two version
             // checks; the "template" test ignores case while "sample" and "sample2022" are matched
@@ -188,6 +188,7 @@ internal sealed class CreateApplicationFromSamplePage : BuildMasterSimplePage
                             var execution = new BuildMaster.Applications.ImportExport.ImportApplicationExecution()
                             {
                                 ApplicationName = txtApplicationName.Value.Trim(),
+                                PackageSourceId = (await ProGetClient.TryCreateTemplatesSourceAsync())?.PackageSourceData.ResourceInfo.Id,
                                 PackageName = this.PackageName,
                                 PackageVersion = this.PackageVersion,
                                 RaftName = ddlRafts.SelectedValue,
@@ -221,15 +222,10 @@ internal sealed class CreateApplicationFromSamplePage : BuildMasterSimplePage
     /// </summary>
     private static readonly ConcurrentDictionary<string, byte> PackageIconUrls = new(StringComparer.Ordinal);
 
-    private static UniversalFeedClient CreateFeedClient()
+    private static async Task<UniversalFeedClient> CreateFeedClientAsync()
     {
-        return new UniversalFeedClient(
-            new UniversalFeedEndpoint("https://packages.example/upack/BuildMasterTemplates/"),
-            new DefaultApiTransport()
-            {
-                HttpClientFactory = _ => SDK.CreateHttpClient()
-            }
-        );
+        return (await ProGetClient.TryCreateTemplatesSourceAsync())?.UpackFeed
+            ?? throw new InvalidOperationException("there is no global \"Templates\" source of universal packages.");
     }
 
     private static async Task<bool> IsPackageIconAsync(string iconUrl)
@@ -239,7 +235,7 @@ internal sealed class CreateApplicationFromSamplePage : BuildMasterSimplePage
         if (PackageIconUrls.ContainsKey(iconUrl))
             return true;
 
-        var versions = await CreateFeedClient().ListPackageVersionsAsync(new UniversalPackageId("*", string.Empty), default, null, default);
+        var versions = await (await CreateFeedClientAsync()).ListPackageVersionsAsync(new UniversalPackageId("*", string.Empty), default, null, default);
         foreach (var packageVersion in versions)
         {
             if (packageVersion.Icon?.StartsWith("http") == true)

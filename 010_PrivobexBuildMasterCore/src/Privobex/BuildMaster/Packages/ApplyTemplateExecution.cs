@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
+using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Applications.ImportExport;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.GeneralExecutions;
@@ -59,6 +60,13 @@ namespace Privobex.BuildMaster.Packages
             var app = await DB.Applications_GetApplicationAsync(this.ApplicationId).ConfigureAwait(false)
                 ?? throw new InvalidOperationException($"There is no application with id {this.ApplicationId}.");
             var template = await ApplicationPackageFeed.DownloadAsync(this.PackageSourceId, this.PackageName, this.PackageVersion, context).ConfigureAwait(false);
+            // the application keeps its own URL slug, not the template's
+            var configurationXml = template.ConfigurationXml;
+            if (ApplicationConfiguration.TryCreate(configurationXml) is { } configuration)
+            {
+                configuration.Slug = app.ApplicationConfiguration.Slug;
+                configurationXml = configuration.SerializeToPersistedObjectXml();
+            }
             var applied = new ApplicationPackage
             {
                 Name = app.Application_Name,
@@ -66,7 +74,7 @@ namespace Privobex.BuildMaster.Packages
                 GroupName = app.ApplicationGroup_Name,
                 ReleaseNumberScheme = overrides.Settings ? template.ReleaseNumberScheme : null,
                 BuildNumberScheme = overrides.Settings ? template.BuildNumberScheme : null,
-                ConfigurationXml = overrides.Settings ? template.ConfigurationXml : null,
+                ConfigurationXml = overrides.Settings ? configurationXml : null,
                 RaftItems = template.RaftItems.Where(i => overrides.Applies(i.Type)).ToList()
             };
 
