@@ -140,6 +140,25 @@ namespace BuildMaster.WebApplication.Tests
             Assert.True(applied.AllowBuildMasterIssues);
         }
 
+        [Fact]
+        public async Task AnApplicationExportedAsATemplateIsAppliedToAnotherAndATakenTemplateNameIsRefused()
+        {
+            UseTemplatesSource(System.IO.Path.Combine(host.Database.DataDirectory, "exported-templates"));
+            var source = (await DB.Applications_CreateApplicationAsync("Export Source", null, null)).Value;
+            var target = (await DB.Applications_CreateApplicationAsync("Export Target", null, null)).Value;
+            ApplicationCache.Invalidate();
+            Privobex.BuildMaster.Rafts.RaftItems.WriteItem(Privobex.Extensibility.RaftRepositories.RaftItemType.OtterScript, source, "Deploy", "Log-Information exported;");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await PostFormAsync(client, "/export-sample-template?applicationId=" + source, "Export Template", "exported", "2.0");
+            var taken = await (await PostFormAsync(client, "/export-sample-template?applicationId=" + source, "Export Template", "exported", "2.0")).Content.ReadAsStringAsync();
+            await PostFormAsync(client, "/apply-template?applicationId=" + target, "Apply Template", "exported:2.0.0");
+            await RunQueuedAsync("Apply Application Template");
+
+            Assert.Contains("There is already a template named exported", taken);
+            Assert.Equal("Log-Information exported;", Privobex.BuildMaster.Rafts.RaftItems.GetItem(Privobex.Extensibility.RaftRepositories.RaftItemType.OtterScript, target, "Deploy").Item.ReadAllText());
+        }
+
         /// <summary>Points the global "Templates" package source at the feed (a URL or a folder).</summary>
         private static void UseTemplatesSource(string feedUrl) =>
             DB.SecureResources_CreateOrUpdateSecureResource("Templates", null, null, "G", new Privobex.Extensions.PackageSources.UniversalPackageSource { FeedUrl = feedUrl }.SerializeToPersistedObjectXml(),

@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using Privobex.BuildMaster.Applications.ImportExport;
+using Privobex.BuildMaster.Packages;
 using Privobex.BuildMaster.Web.Controls;
+using Privobex.BuildMaster.Web.WebApplication.Pages.SecureResources;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Security;
 using Privobex.Web;
@@ -11,6 +16,7 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using Privobex.UPack;
 
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
@@ -25,6 +31,57 @@ internal sealed class ExportTemplatePage : BuildMasterSimplePage, ISecuredByAppl
     public ApplicationId ApplicationId { get; set; }
     int? ISecuredByApplicationShim.ApplicationId => ApplicationId;
     public static string BuildUrl(ApplicationId applicationId) => HttpArgumentProvider.BuildUrl<ExportTemplatePage>(SimplePageBase.Arg(nameof(ApplicationId), applicationId));
+
+    /// <summary>
+    /// Writes the application as a template package (tagged "template", at the chosen compatibility level's version)
+    /// to the "Templates" package source, which apply-template and create-from-template read.
+    /// </summary>
+    protected override async Task CreateChildControlsAsync()
+    {
+        var client = await ProGetClient.TryCreateTemplatesSourceAsync();
+        if (client == null)
+        {
+            this.MainContent.Add(InfoBox.Error(new P("You don't have a ", new A(ListSecureResourcesPage.BuildUrl(default(ApplicationId)), "Templates package source"), " configured to export the template to.")));
+            return;
+        }
+
+        var txtName = new AhTextInput { Required = true };
+        var ddlLevel = new SelectList(BuildApplicationTemplateCompatabilityLevels());
+        var ctlError = new InfoBox { BoxType = InfoBoxType.Error, Visible = false };
+
+        this.MainContent.Add(
+            ctlError,
+            new SlimFormField("Template name:", txtName),
+            new SlimFormField("Compatibility level:", ddlLevel),
+            new ActionButtonContainer(
+                new PostBackButtonLink
+                {
+                    InnerText = "Export Template",
+                    ClickAsync = async () =>
+                    {
+                        if (!this.IsValid)
+                            return;
+
+                        var name = txtName.Value.Trim();
+                        if ((await client.UpackFeed.ListPackageVersionsAsync(UniversalPackageId.Parse(name))).Count > 0)
+                        {
+                            ctlError.Visible = true;
+                            ctlError.Controls.Add(new P($"There is already a template named {name} in the Templates package source."));
+                            return;
+                        }
+
+                        var package = await ApplicationPackage.ReadApplicationAsync(this.ApplicationId.Id, false);
+                        using var buffer = new MemoryStream();
+                        package.Write(buffer, name, UniversalPackageVersion.Parse(ddlLevel.SelectedValue + ".0"), "template");
+                        buffer.Position = 0;
+                        await client.UpackFeed.UploadPackageAsync(buffer);
+                        this.CloseModalWindow(true);
+                    }
+                },
+                new CloseModalButtonLink()
+            )
+        );
+    }
     /// <summary>
     /// Maps each template version to the lowest BuildMaster version that can read it. The first
     /// entry is treated as the current template version, so new versions must be added at the top.

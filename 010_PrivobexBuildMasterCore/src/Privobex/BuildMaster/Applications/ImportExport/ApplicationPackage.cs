@@ -71,9 +71,10 @@ namespace Privobex.BuildMaster.Applications.ImportExport
         }
 
         /// <summary>
-        /// Writes the package: a package named <paramref name="packageName"/> (the application's name when null) at the version.
+        /// Writes the package: a package named <paramref name="packageName"/> (the application's name when null) at the version,
+        /// tagged <paramref name="tag"/> ("template" for an application template).
         /// </summary>
-        public void Write(Stream output, string packageName, UniversalPackageVersion version)
+        public void Write(Stream output, string packageName, UniversalPackageVersion version, string tag = "application")
         {
             using var zip = new ZipArchive(output, ZipArchiveMode.Create, true);
             Add(zip, "upack.json", new JsonObject
@@ -82,7 +83,7 @@ namespace Privobex.BuildMaster.Applications.ImportExport
                 ["version"] = version.ToString(),
                 ["title"] = this.Name,
                 ["description"] = this.Description,
-                ["tags"] = new JsonArray("application")
+                ["tags"] = new JsonArray(tag)
             }.ToJsonString());
             Add(zip, ApplicationFile, new JsonObject
             {
