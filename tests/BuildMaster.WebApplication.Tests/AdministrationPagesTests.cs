@@ -111,6 +111,18 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TheExtensionsPageNamesNoRequiredExtensionMissing()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+            await ExtensionsManager.WaitForInitializationAsync();
+
+            var page = await client.GetStringAsync("/administration/extensions");
+
+            Assert.DoesNotContain("Required Extensions Missing", page);
+            Assert.Equal(["PrivobexCore", "Scripting", "Windows"], ExtensionsManager.GetExtensions().Where(e => e.LoadResult.Loaded).Select(e => e.Name).Order());
+        }
+
+        [Fact]
         public async Task TheFunctionsReferenceListsTheProgramsOwnFunctionsWithTheirArguments()
         {
             using var client = host.CreateBehindLicenceCheckClient();

@@ -121,7 +121,7 @@ public static class BuildMasterConfig
 
     public static class Extensions
     {
-        public static string BuiltInExtensionsPath { get => Get<string>(nameof(Extensions), null); set => Set(nameof(Extensions), value); }
+        public static string BuiltInExtensionsPath { get => Get(nameof(Extensions), global::System.IO.Path.Combine(AppContext.BaseDirectory, "Extensions")); set => Set(nameof(Extensions), value); }
         public static string CommonCachePath { get => Get<string>(nameof(Extensions), null); set => Set(nameof(Extensions), value); }
         public static string ExtensionsPath { get => Get<string>(nameof(Extensions), null); set => Set(nameof(Extensions), value); }
         public static string UpdateFeedUrl { get => Get(nameof(Extensions), "https://proget.privobex.com/upack/Extensions/"); set => Set(nameof(Extensions), value); }
