@@ -16,6 +16,7 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Credentials;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Git;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Environments;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers.Editing;
 using Privobex.BuildMaster.Web.WebApplication.Pages.ResourceMonitors;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRoles;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Variables;
@@ -78,6 +79,23 @@ namespace BuildMaster.WebApplication.Tests
             var list = await client.GetStringAsync(ListServersPage.BuildUrl());
             Assert.Contains("web2", list);
             Assert.Contains("Local", list);
+        }
+
+        [Fact]
+        public async Task ServersGetEnvironmentsFromTheirPageAndFromBulkEdit()
+        {
+            string env = DB.Environments_CreateOrUpdateEnvironment("Select Env", null, null, null, null).Value.ToString();
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await FormAsync(client, EditLocalAgentPage.BuildUrl(false), "Save", "env-page", env);
+            int onPage = DB.Servers_GetServers().Single(s => s.Server_Name == "env-page").Server_Id;
+            int bulk = DB.Servers_CreateOrUpdateServer("env-bulk", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.BuildMaster.Extensibility.Agents.Local.LocalAgent())).Value;
+            var bulkPage = await client.GetStringAsync(ListServersPage.BulkEditServerPage.BuildUrl());
+            await FormAsync(client, ListServersPage.BulkEditServerPage.BuildUrl(), "Save", new Dictionary<string, string> { [Regex.Match(bulkPage, "<input type=\"hidden\" [^>]*name=\"([^\"]+)\"[^>]*id=\"ids\"").Groups[1].Value] = bulk.ToString() }, env);
+
+            Assert.Equal(env, DB.Servers_GetServer(onPage).Environments_Extended.Single().Environment_Id.ToString());
+            Assert.Equal(env, DB.Servers_GetServer(bulk).Environments_Extended.Single().Environment_Id.ToString());
+            Assert.Matches($"<option [^>]*value=\"{env}\" selected", await client.GetStringAsync(EditLocalAgentPage.BuildUrl(onPage)));
         }
 
         [Fact]
@@ -191,6 +209,23 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("second", await client.GetStringAsync(BranchDetailsPage.BuildUrl(app, "Shop", "master")));
             Assert.Contains("first", await client.GetStringAsync(BrowseCommitsPage.BuildUrl(app, "Shop", "master", null)));
             Assert.Contains("a.txt", await client.GetStringAsync(BrowseFilesPage.BuildUrl(app, "develop", "Shop")));
+        }
+
+        [Fact]
+        public async Task AConfigurationFileImportedFromGitListsTheRepositorysFilesOnItsDefaultBranch()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+            var app = new ApplicationId(new DB.Context().Applications_CreateApplication("Git Config App", "MajorMinor", "Sequential").Value);
+            BuildMasterConfig.System.WebTempPath ??= Path.Combine(host.Database.DataDirectory, "web");
+            var repository = new GenericGitRepository { RepositoryUrl = MakeRemote(Path.Combine(host.Database.DataDirectory, "config-git")), SyncLocal = true };
+            await GitConnection.FromSecureResourceId(DB.SecureResources_CreateOrUpdateSecureResource("ConfigRepo", null, app.Id, "R", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(repository)).Value).BeginSyncAsync(waitForCompletion: true);
+
+            var page = await client.GetStringAsync(Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles.CreateConfigurationFilePage.BuildUrl(app) + "&Step=ImportGit");
+            var files = await client.GetAsync(Regex.Matches(page, "ajax:\\{url:\"([^\"]+)\"")[1].Groups[1].Value + "?term=a.txt");
+
+            Assert.Matches("<option value=\"master\" selected", page);
+            Assert.Equal(HttpStatusCode.OK, files.StatusCode);
+            Assert.Contains("\"text\":\"a.txt\"", await files.Content.ReadAsStringAsync());
         }
 
         [Fact]

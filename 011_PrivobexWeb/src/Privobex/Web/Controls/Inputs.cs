@@ -477,13 +477,13 @@ namespace Privobex.Web.Controls
 
         public IEnumerable<string> SelectedValues
         {
-            get => this.Items.Where(o => o.Selected).Select(o => o.Value);
+            get => this.Options.Where(o => o.Selected).Select(o => o.Value);
             set
             {
                 var values = (value ?? []).ToList();
-                foreach (var v in values.Where(v => this.Items.All(o => o.Value != v)))
+                foreach (var v in values.Where(v => this.Options.All(o => o.Value != v)))
                     this.Items.Add(new Option(v, v));
-                foreach (var o in this.Items)
+                foreach (var o in this.Options)
                     o.Selected = values.Contains(o.Value);
             }
         }

@@ -163,6 +163,10 @@ namespace Privobex.Web.Controls.SimpleHtml
         };
 
         public List<Option> Items { get; } = [];
+        /// <summary>The options: the items, and options added as child controls.</summary>
+        internal IEnumerable<Option> Options => this.Items.Concat(this.Controls.OfType<Option>());
+        /// <summary>The value set last, kept while it is not (yet) an option.</summary>
+        private string presetValue;
 
         public void Add(Option option) => this.Items.Add(option);
 
@@ -172,10 +176,11 @@ namespace Privobex.Web.Controls.SimpleHtml
 
         public string SelectedValue
         {
-            get => (this.Items.FirstOrDefault(o => o.Selected) ?? this.Items.FirstOrDefault())?.Value;
+            get => this.Options.FirstOrDefault(o => o.Selected)?.Value ?? this.presetValue ?? this.Options.FirstOrDefault()?.Value;
             set
             {
-                foreach (var o in this.Items)
+                this.presetValue = value;
+                foreach (var o in this.Options)
                     o.Selected = o.Value == value;
             }
         }
@@ -190,9 +195,10 @@ namespace Privobex.Web.Controls.SimpleHtml
 
         void ISimplePostControl.SetValues(string[] values)
         {
+            this.presetValue = null;
             if (this.AcceptsUnlistedValues)
-                this.Items.AddRange(values.Where(v => !string.IsNullOrEmpty(v) && this.Items.All(o => o.Value != v)).Select(v => new Option(v, v)));
-            foreach (var o in this.Items)
+                this.Items.AddRange(values.Where(v => !string.IsNullOrEmpty(v) && this.Options.All(o => o.Value != v)).Select(v => new Option(v, v)));
+            foreach (var o in this.Options)
                 o.Selected = values.Contains(o.Value);
         }
 
@@ -207,6 +213,13 @@ namespace Privobex.Web.Controls.SimpleHtml
 
         protected internal override void WriteInnerHtml(SlimHtmlTextWriter writer)
         {
+            if (this.presetValue != null && !this.Options.Any(o => o.Selected))
+            {
+                if (this.AcceptsUnlistedValues && this.Options.All(o => o.Value != this.presetValue))
+                    this.Items.Add(new Option(this.presetValue, this.presetValue));
+                foreach (var o in this.Options)
+                    o.Selected = o.Value == this.presetValue;
+            }
             foreach (var group in this.Items.GroupBy(o => o.OptGroup))
             {
                 if (group.Key != null)
