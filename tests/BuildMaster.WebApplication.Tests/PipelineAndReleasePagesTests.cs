@@ -119,6 +119,24 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task APipelineIsRenamedWithItsReleasesAndATakenNameIsRefused()
+        {
+            var app = CreateApplication("Rename Pipeline App", "Alpha", "Beta");
+            Privobex.BuildMaster.API.Releases.CreateRelease(app.Id, "Alpha", "1.0", null);
+            var rename = RenamePipelinePage.BuildUrl(RaftItemId.Parse(RaftItemType.Pipeline, app, "Alpha"));
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var taken = await TestHost.PostBackAsync(client, rename, "Rename Pipeline", "Beta", "checked", "checked");
+            var renamed = await TestHost.PostBackAsync(client, rename, "Rename Pipeline", "Gamma", "checked", "checked");
+
+            Assert.Contains("Beta already exists", await taken.Content.ReadAsStringAsync());
+            Assert.Equal(System.Net.HttpStatusCode.OK, renamed.StatusCode);
+            Assert.Equal("Gamma", DB.Releases_GetReleaseSlim(app.Id, "1.0").Pipeline_Name);
+            Assert.True(PipelineCache.GetPipeline(RaftItemId.Parse(RaftItemType.Pipeline, app, "Gamma")).Exists);
+            Assert.False(PipelineCache.GetPipeline(RaftItemId.Parse(RaftItemType.Pipeline, app, "Alpha")).Exists);
+        }
+
+        [Fact]
         public async Task SavingAReleaseWithNoTargetDateKeepsItsPipelineAndSetsNoDate()
         {
             var app = CreateApplication("Release Edit App", "Alpha", "Beta");

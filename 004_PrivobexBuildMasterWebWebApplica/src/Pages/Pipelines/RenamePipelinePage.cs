@@ -60,12 +60,12 @@ internal sealed class RenamePipelinePage : PipelineEditorPage
 
                 // Global pipelines are looked up under a "global::" prefix, so the candidate name
                 // gets the same prefix before the existence check.
-                if (this.ApplicationId.IsGlobal)
+                if (this.PipelineId.ApplicationId.IsGlobal)
                     val = "global::" + val;
 
                 // A name can pass the common validator and still fail to parse as an item id; null
                 // is reported as invalid rather than thrown.
-                var piplineId = RaftItemId.TryParse(RaftItemType.Pipeline, this.ApplicationId, val);
+                var piplineId = RaftItemId.TryParse(RaftItemType.Pipeline, this.PipelineId.ApplicationId, val);
                 if (piplineId == null)
                     return new ValidationResults(false, "invalid pipeline name");
 
@@ -113,7 +113,7 @@ internal sealed class RenamePipelinePage : PipelineEditorPage
                     // the procedure receives both flags separately.
                     if (chkUpdateActiveReleases.Checked || chkUpdateInactiveReleases.Checked)
                     {
-                        await dbraft.DbContext.Pipelines_RenamePipelineAsync(
+                        await (dbraft.DbContext ?? DB.Context.Default).Pipelines_RenamePipelineAsync(
                             this.PipelineId.ItemName,
                             txtName.Value,
                             this.PipelineId.ApplicationId,
