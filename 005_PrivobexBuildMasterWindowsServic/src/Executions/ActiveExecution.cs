@@ -1310,14 +1310,14 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 
                     var statement = new SetContextStatement("server", server, new ScopedStatementBlock([l.ToStatement()]));
 
-                    if (e.Event == PipelineEvent.PipelineComplete)
+                    if (e.Event == PipelineEvent.PipelineRejected)
                     {
                         if (execution.BuildStatus_Name == "Rejected")
                         {
                             statements.Add(statement);
                         }
                     }
-                    else if (e.Event == PipelineEvent.BuildCompletionFailed)
+                    else if (e.Event == PipelineEvent.PipelineComplete)
                     {
                         if (execution.BuildStatus_Name != "Rejected")
                         {

@@ -128,14 +128,18 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
     public async Task BuildCompletionRunsTheListenersOfARejectedBuild()
     {
         var pipeline = new Pipeline { Stages = { new PipelineStage { Name = "Integration" } } };
-        pipeline.EventListeners.Add(new SetVariableEventListener { Event = PipelineEvent.PipelineComplete, Name = "Done", Value = "yes", BuildVariable = true });
+        pipeline.EventListeners.Add(new OsExecEventListener { Event = PipelineEvent.PipelineRejected, OtterScript = "Log-Information \"on reject\";" });
+        pipeline.EventListeners.Add(new OsExecEventListener { Event = PipelineEvent.PipelineComplete, OtterScript = "Log-Information \"on complete\";" });
         RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Main", pipeline.ToJson());
         var build = await BuildModel.CreateBuildAsync(1, null, null, "Main", new Dictionary<string, string>(), null);
-        var executionId = await this.CreateExecutionAsync("P", $"INSERT INTO \"BuildCompletionExecutions\" VALUES ({{0}}, {build.BuildId}, 'Rejected')");
 
+        await BuildModel.RejectAsync(build.Build, "bad");
+        var executionId = Assert.Single(DB.Builds_GetBuildCompletionExecutions(buildId: build.BuildId)).Execution_Id;
         await this.DispatchAsync(executionId);
 
-        Assert.Contains("Set-BuildVariable", await this.GetLogTextAsync(executionId));
+        var log = await this.GetLogTextAsync(executionId);
+        Assert.Contains("on reject", log);
+        Assert.DoesNotContain("on complete", log);
     }
 
     [Fact]

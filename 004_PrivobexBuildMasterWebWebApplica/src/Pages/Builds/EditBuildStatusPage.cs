@@ -89,7 +89,7 @@ internal sealed class EditBuildStatusPage : BuildMasterSimplePage, ISecuredByApp
                 }
                 else if (ddlStatus.SelectedValue == BuildStatus.Rejected)
                 {
-                    await BuildModel.HandleBuildCompletionAsync(build, null, PipelineEvent.BuildCompletionFailed);
+                    await BuildModel.HandleBuildCompletionAsync(build, null, PipelineEvent.PipelineRejected);
                 }
 
                 DB.AdminEdit_UpdateBuildStatus(build.Build_Id, ddlStatus.SelectedValue);

@@ -33,5 +33,8 @@ partial class DB
         public Task<int> Builds_CreateBuildExecutionAsync(int buildId, string scriptName, int? serverId, string userName)
             => this.ScalarAsync<int>("Builds_CreateBuildExecution", buildId, scriptName, serverId, userName);
         public Task Builds_RejectBuildAsync(int buildId, string userName, string rejectionNotes) => this.CallAsync("Builds_RejectBuild", buildId, userName, rejectionNotes);
+        /// <summary>A new pending execution of the pipeline's OtterScript listeners for the build that left it with the status; returns its id.</summary>
+        public Task<int> Builds_CreateBuildCompletionExecutionAsync(int buildId, string buildStatusName)
+            => this.ScalarAsync<int>("Builds_CreateBuildCompletionExecution", buildId, buildStatusName);
     }
 }

@@ -66,9 +66,12 @@ namespace Privobex.BuildMaster.DataModels
             return new BuildModel(buildId, context);
         }
 
-        /// <summary>Rejects an active build; a rejected build can't be promoted any more.</summary>
-        public static Task RejectAsync(Builds_Extended build, string comments, DB.Context db = null)
-            => (db ?? DB.Context.Default).Builds_RejectBuildAsync(build.Build_Id, UserContext.Current.UserInfo.Name, comments);
+        /// <summary>Rejects an active build and runs its pipeline's rejection listeners; a rejected build can't be promoted any more.</summary>
+        public static async Task RejectAsync(Builds_Extended build, string comments, DB.Context db = null)
+        {
+            await (db ?? DB.Context.Default).Builds_RejectBuildAsync(build.Build_Id, UserContext.Current.UserInfo.Name, comments).ConfigureAwait(false);
+            await HandleBuildCompletionAsync(build, db, Pipelines.Events.PipelineEvent.PipelineRejected).ConfigureAwait(false);
+        }
 
         /// <summary>
         /// Whether the build may be promoted to the stage now: it is active, the stage is in its pipeline, the build was deployed

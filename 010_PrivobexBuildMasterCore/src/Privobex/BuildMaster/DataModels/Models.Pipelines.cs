@@ -70,7 +70,10 @@ namespace Privobex.BuildMaster.DataModels
 {
     partial class BuildModel
     {
-        /// <summary>Runs the build's pipeline's listeners for the event (see <see cref="Pipeline.HandleEventAsync"/>); nothing when the pipeline can't be loaded.</summary>
+        /// <summary>
+        /// Runs the build's pipeline's listeners for the event (see <see cref="Pipeline.HandleEventAsync"/>); nothing when the pipeline can't be loaded.
+        /// A rejected build has no deployment whose execution runs the OtterScript listeners: a build-completion execution runs them.
+        /// </summary>
         public static async System.Threading.Tasks.Task HandleBuildCompletionAsync(Data.Tables.Builds_Extended build, DB.Context db, Pipelines.Events.PipelineEvent pipelineEvent)
         {
             if (build?.Pipeline_Name == null)
@@ -78,6 +81,8 @@ namespace Privobex.BuildMaster.DataModels
             var pipeline = (await Pipeline.LoadFromRaftAsync(RaftItemId.TryParse(global::Privobex.Extensibility.RaftRepositories.RaftItemType.Pipeline, build.Application_Id, build.Pipeline_Name)).ConfigureAwait(false))?.Pipeline;
             if (pipeline != null)
                 await pipeline.HandleEventAsync(build, pipelineEvent, db).ConfigureAwait(false);
+            if (pipelineEvent == Pipelines.Events.PipelineEvent.PipelineRejected && pipeline?.EventListeners.Any(l => l.Event == pipelineEvent && l is Pipelines.Events.RunStatementEventListener) == true)
+                await (db ?? DB.Context.Default).Builds_CreateBuildCompletionExecutionAsync(build.Build_Id, Data.Domains.BuildStatus.Rejected).ConfigureAwait(false);
         }
     }
 }

@@ -7,7 +7,6 @@ namespace Privobex.BuildMaster.Pipelines.Events
         StageDeploySuccess,
         StageDeployFailure,
         PipelineRejected,
-        PipelineComplete,
-        BuildCompletionFailed
+        PipelineComplete
     }
 }
