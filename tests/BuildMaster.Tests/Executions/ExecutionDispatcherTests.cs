@@ -125,6 +125,24 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AScheduledDeploymentWaitsForItsTimeAndOneCancelledBeforeNeverRuns()
+    {
+        var at = DateTime.UtcNow.AddSeconds(3);
+        var scheduled = await new DB.Context().Builds_CreateStageExecutionAsync(await this.PromoteNewBuildAsync(deploysTarget: true), null, at, "alice");
+        var cancelled = await new DB.Context().Builds_CreateStageExecutionAsync(await this.PromoteNewBuildAsync(), null, at, "alice");
+        await new DB.Context().Executions_CancelExecutionAsync(cancelled);
+
+        Assert.DoesNotContain(await DB.Executions_GetExecutionsToExecuteOrCancelAsync(null), e => e.Execution_Id == scheduled);
+        await Task.Delay(TimeSpan.FromSeconds(3));
+        var started = await this.DispatchAsync(scheduled);
+
+        Assert.Equal("S", started.ExecutionStatus_Code);
+        Assert.True(started.Start_Date >= at.AddSeconds(-1));
+        Assert.Equal(("C", "E"), (DB.Executions_GetExecution(cancelled).ExecutionRunState_Code, DB.Executions_GetExecution(cancelled).ExecutionStatus_Code));
+        Assert.Empty(await DB.Executions_GetLogEntriesAsync(cancelled, null, null, true));
+    }
+
+    [Fact]
     public async Task BuildCompletionRunsTheListenersOfARejectedBuild()
     {
         var pipeline = new Pipeline { Stages = { new PipelineStage { Name = "Integration" } } };
