@@ -129,6 +129,25 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AKeyValueConfigurationFileCreatedOnItsPageDeploysThroughItsTemplate()
+        {
+            var app = await CreateApplicationAsync("Key Value App");
+            var serverId = DB.Servers_CreateOrUpdateServer("kv-local", Persistence.SerializeToPersistedObjectXml(new LocalAgent())).Value;
+            var path = Path.Combine(host.Database.DataDirectory, "kv-deploy", "db.conf");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var instances = await ApplicationPagesTests.PostFormAsync(client, CreateConfigurationFilePage.BuildUrl(app) + "&Step=EnterInstances&ConfigType=K", "Set File Options &#187;", "Prod");
+            await ApplicationPagesTests.PostFormAsync(client, instances.Headers.Location.OriginalString, "Create Configuration File", "db.conf");
+            var fileId = Assert.Single(DB.ConfigurationFiles_GetConfigurationFiles(app).ConfigurationFiles_Extended).ConfigurationFile_Id;
+            string version(string instance, string text) => $"<Version Instance_Name=\"{instance}\" File_Bytes=\"{Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(text))}\"/>";
+            DB.ConfigurationFiles_CreateConfigurationFileVersions(fileId, "<ConfigFiles>" + version("Template", "server=$Host:${Port}") + version("Prod", "Host=db1\nPort=5432") + "</ConfigFiles>");
+            await ApplicationPagesTests.PostFormAsync(client, $"/configuration-files/deploy?ConfigurationFileId={fileId}&InstanceName=Prod&ServerId={serverId}&Path={Uri.EscapeDataString(path)}", "Deploy Configuration File");
+            await ApplicationPagesTests.RunQueuedAsync("Deploy Configuration File");
+
+            Assert.Equal("server=db1:5432", File.ReadAllText(path));
+        }
+
+        [Fact]
         public async Task AnInstancesVersionOpensComparedWithItsVersionBeforeASaveThatLeftItOut()
         {
             var app = await CreateApplicationAsync("Compare App");

@@ -504,7 +504,7 @@ internal sealed class CreateConfigurationFilePage : BuildMasterSimplePage, Privo
                         if (this.ConfigType == "K")
                         {
                             // create a template instance restricted to no environment
-                            await DB.ConfigurationFiles_CreateConfigurationFileInstanceAsync(configId, "Template", null, restrictConfigToEnvironment: YNIndicator.Yes, templateFormat: "K", configType: "T");
+                            await DB.ConfigurationFiles_CreateConfigurationFileInstanceAsync(configId, "Template", null, template: YNIndicator.Yes, templateFormat: "K", configType: "T");
                         }
 
                         // create the instances
@@ -518,7 +518,7 @@ internal sealed class CreateConfigurationFilePage : BuildMasterSimplePage, Privo
                             // The "(any environment)" option posts an empty value. Instance type
                             // is "K" for key/value files, "C" for Docker run configs and "T" for
                             // everything else.
-                            await DB.ConfigurationFiles_CreateConfigurationFileInstanceAsync(configId, instance, AH.ParseInt(cb.SelectedValue), restrictConfigToEnvironment: YNIndicator.No, fileContents: this.ConfigType == "K" ? "Template" : null, configType: this.ConfigType == "K" ? "K" : this.ConfigType == "D" ? "C" : "T");
+                            await DB.ConfigurationFiles_CreateConfigurationFileInstanceAsync(configId, instance, AH.ParseInt(cb.SelectedValue), template: YNIndicator.No, templateInstanceName: this.ConfigType == "K" ? "Template" : null, configType: this.ConfigType == "K" ? "K" : this.ConfigType == "D" ? "C" : "T");
                         }
 
                         // only import file from git if it was selected

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility;
@@ -50,6 +51,7 @@ namespace Privobex.BuildMaster.ConfigurationFiles
             }
 
             var text = version.File_Bytes == null ? string.Empty : PrivobexLib.UTF8Encoding.GetString(version.File_Bytes);
+            text = this.ApplyTemplate(version.Instance_Name, text);
             switch (this.options.VariableReplacementCode)
             {
                 case "N":
@@ -74,6 +76,25 @@ namespace Privobex.BuildMaster.ConfigurationFiles
                     }
                     break;
             }
+        }
+
+        /// <summary>
+        /// An instance made from a key/value template is the template's text (as of the version deployed) with its
+        /// placeholders ($Key or ${Key}) filled from the instance's Key=Value lines; other instances are their own text.
+        /// </summary>
+        private string ApplyTemplate(string instanceName, string text)
+        {
+            var instances = DB.ConfigurationFiles_GetConfigurationFile(this.options.ConfigurationFileId, Privobex.Data.YNIndicator.No).ConfigurationFileInstances_Extended;
+            var templateName = instances.FirstOrDefault(i => string.Equals(i.Instance_Name, instanceName, StringComparison.OrdinalIgnoreCase))?.Template_Instance_Name;
+            var template = instances.FirstOrDefault(i => string.Equals(i.Instance_Name, templateName, StringComparison.OrdinalIgnoreCase));
+            if (template?.TransformType_Code != Data.Domains.ConfigurationFileTransformTypeCodes.KeyValuePairs)
+                return text;
+
+            var templateVersion = DB.ConfigurationFiles_GetConfigurationFileVersion(this.options.ConfigurationFileId, template.Instance_Name, this.options.VersionNumber).FirstOrDefault();
+            var pairs = text.Split('\n').Select(l => l.Split('=', 2)).Where(p => p.Length == 2 && p[0].Trim().Length > 0)
+                .GroupBy(p => p[0].Trim(), StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.Last()[1].TrimEnd('\r'), StringComparer.OrdinalIgnoreCase);
+            var templateText = templateVersion?.File_Bytes == null ? string.Empty : PrivobexLib.UTF8Encoding.GetString(templateVersion.File_Bytes);
+            return Regex.Replace(templateText, @"\$(?:\{(\w+)\}|(\w+))", m => pairs.TryGetValue(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value, out var value) ? value : m.Value);
         }
     }
 }
