@@ -176,7 +176,8 @@ namespace Privobex.Web.Controls.SimpleHtml
 
         public string SelectedValue
         {
-            get => this.Options.FirstOrDefault(o => o.Selected)?.Value ?? this.presetValue ?? this.Options.FirstOrDefault()?.Value;
+            get => (this.Options.FirstOrDefault(o => o.Selected) ?? this.Options.FirstOrDefault(o => o.Value == this.presetValue))?.Value
+                ?? (this.AcceptsUnlistedValues ? this.presetValue : null) ?? this.Options.FirstOrDefault()?.Value;
             set
             {
                 this.presetValue = value;
@@ -215,7 +216,7 @@ namespace Privobex.Web.Controls.SimpleHtml
         {
             if (this.presetValue != null && !this.Options.Any(o => o.Selected))
             {
-                if (this.AcceptsUnlistedValues && this.Options.All(o => o.Value != this.presetValue))
+                if (this.AcceptsUnlistedValues && this.presetValue != string.Empty && this.Options.All(o => o.Value != this.presetValue))
                     this.Items.Add(new Option(this.presetValue, this.presetValue));
                 foreach (var o in this.Options)
                     o.Selected = o.Value == this.presetValue;
