@@ -199,6 +199,26 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AReleaseSchemeChosenOnTheFeaturesPageNumbersTheNextRelease()
+        {
+            var app = new ApplicationId(new DB.Context().Applications_CreateApplication("Scheme App", "MajorMinor", "Sequential").Value);
+            using var client = host.CreateBehindLicenceCheckClient();
+            var features = Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings.EditApplicationFeaturesPage.BuildUrl(app);
+            var page = await client.GetStringAsync(features);
+            var scheme = Regex.Match(page, "<select name=\"([^\"]+)\"[^>]*>(?:(?!</select>).)*value=\"MajorMinorRevision\"", RegexOptions.Singleline).Groups[1].Value;
+
+            await client.PostAsync(features, new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                [scheme] = "MajorMinorRevision",
+                ["__AhEventTarget"] = Regex.Match(page, "<a [^>]*name=\"([^\"]+)\"[^>]*>Save</a>").Groups[1].Value,
+                ["__AhCsrf"] = Regex.Match(page, "name=\"__AhCsrf\" value=\"([^\"]+)\"").Groups[1].Value
+            }));
+
+            Assert.Equal("MajorMinorRevision", DB.Applications_GetApplication(app.Id).ReleaseNumber_Scheme_Name);
+            Assert.Contains("value=\"1.0.0\"", await client.GetStringAsync(Privobex.BuildMaster.Web.WebApplication.Pages.Releases.CreateReleasePage.BuildUrl(app)));
+        }
+
+        [Fact]
         public async Task IssuesAreCreatedInTheChosenReleaseOrUnassigned()
         {
             var config = new Privobex.BuildMaster.Applications.ApplicationConfiguration { AllowBuildMasterIssues = true, Slug = "issue-app" };

@@ -120,7 +120,8 @@ internal sealed class EditApplicationFeaturesPage : BuildMasterSimplePage, ISecu
                 // The whole configuration is serialized and saved in one call, so every field set
                 // above must be assigned before this line; name, description and group are passed
                 // through unchanged.
-                Data.DB.Applications_EditApplication(this.ApplicationId, application.Application_Name, application.Application_Description, application.ApplicationGroup_Id, null, application.BuildNumber_Scheme_Name, Persistence.SerializeToPersistedObjectXml(appConfig), null);
+                Data.DB.Applications_EditApplication(this.ApplicationId, application.Application_Name, application.Application_Description, application.ApplicationGroup_Id, ctlReleaseScheme.SelectedValue, application.BuildNumber_Scheme_Name, Persistence.SerializeToPersistedObjectXml(appConfig), null);
+                ApplicationCache.Invalidate();
 
                 this.CloseModalWindow(true);
             }
@@ -145,8 +146,7 @@ internal sealed class EditApplicationFeaturesPage : BuildMasterSimplePage, ISecu
             new SlimFormField("Default pipeline:", txtDefaultPipelineName) { Category = "Release features" },
             new Hideable(new SlimFormField("Release Number Scheme:", ctlReleaseScheme) { Category = "Release features" })
             {
-                // The release number scheme is only hidden when releases are disabled; its value
-                // is never written back on save.
+                // The release number scheme is only hidden when releases are disabled.
                 Hideable.HideIf(ddlReleaseSettings, nameof(ReleaseUsageSettings.Disabled))
             },
 
