@@ -120,8 +120,10 @@ namespace BuildMaster.WebApplication.Tests
             var path = Path.Combine(host.Database.DataDirectory, "config-deploy", "web.config");
             using var client = host.CreateBehindLicenceCheckClient();
 
+            var deploy = $"/configuration-files/deploy?ConfigurationFileId={fileId}&InstanceName=Prod&VersionNumber=2&ServerId={serverId}&Path={Uri.EscapeDataString(path)}";
             Assert.Contains("Prod", await client.GetStringAsync(AllConfigurationFileVersionsPage.BuildUrl(app, fileId)));
-            await ApplicationPagesTests.PostFormAsync(client, $"/configuration-files/deploy?ConfigurationFileId={fileId}&InstanceName=Prod&VersionNumber=2&ServerId={serverId}&Path={Uri.EscapeDataString(path)}", "Deploy Configuration File");
+            Assert.Contains("does not exist on config-local", await client.GetStringAsync(deploy));
+            await ApplicationPagesTests.PostFormAsync(client, deploy, "Deploy Configuration File");
             await ApplicationPagesTests.RunQueuedAsync("Deploy Configuration File");
 
             Assert.Equal("<config a=\"2\"/>", File.ReadAllText(path));

@@ -223,7 +223,7 @@ internal sealed class DeployConfigurationFilePage : BuildMasterSimplePage, IPriv
 
             try
             {
-                var files = await GetServerFileSystemInfosAsync(server.Server_Id, PathEx.GetDirectoryName(this.Path), true);
+                var files = await ServerFileExistsAsync(server.Server_Id, this.Path) ? await GetServerFileSystemInfosAsync(server.Server_Id, PathEx.GetDirectoryName(this.Path), true) : [];
                 var file = files.FirstOrDefault(f => string.Equals(f.FullName, this.Path, StringComparison.OrdinalIgnoreCase));
 
                 var newConfigText = await GetConfigurationText();
@@ -299,6 +299,14 @@ internal sealed class DeployConfigurationFilePage : BuildMasterSimplePage, IPriv
 
             var files = await fileOps.GetFileSystemInfosAsync(path ?? string.Empty);
             return files.Where(e => incluseFiles || e is SlimDirectoryInfo).ToArray();
+        }
+
+        /// <summary>Whether the file is on the server; a file in a folder that does not exist yet is not.</summary>
+        static async Task<bool> ServerFileExistsAsync(int serverId, string path)
+        {
+            using var agent = BuildMasterAgent.Create(serverId);
+            var fileOps = agent.GetService<IFileOperationsExecuter>();
+            return fileOps != null && await fileOps.FileExistsAsync(path);
         }
 
         static async Task<byte[]> GetServerFileContentsAsync(int serverId, string path)
