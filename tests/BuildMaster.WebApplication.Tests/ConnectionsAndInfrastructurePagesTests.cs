@@ -216,6 +216,7 @@ namespace BuildMaster.WebApplication.Tests
         {
             using var client = host.CreateBehindLicenceCheckClient();
             var app = new ApplicationId(new DB.Context().Applications_CreateApplication("Git Config App", "MajorMinor", "Sequential").Value);
+            ApplicationCache.Invalidate();
             BuildMasterConfig.System.WebTempPath ??= Path.Combine(host.Database.DataDirectory, "web");
             var repository = new GenericGitRepository { RepositoryUrl = MakeRemote(Path.Combine(host.Database.DataDirectory, "config-git")), SyncLocal = true };
             await GitConnection.FromSecureResourceId(DB.SecureResources_CreateOrUpdateSecureResource("ConfigRepo", null, app.Id, "R", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(repository)).Value).BeginSyncAsync(waitForCompletion: true);
