@@ -166,17 +166,41 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AScheduledDeploymentWaitsForItsTimeAndOneCancelledBeforeNeverRuns()
+    {
+        var at = DateTime.UtcNow.AddSeconds(3);
+        var scheduled = await new DB.Context().Builds_CreateStageExecutionAsync(await this.PromoteNewBuildAsync(deploysTarget: true), null, at, "alice");
+        var cancelled = await new DB.Context().Builds_CreateStageExecutionAsync(await this.PromoteNewBuildAsync(), null, at, "alice");
+        await new DB.Context().Executions_CancelExecutionAsync(cancelled);
+
+        Assert.DoesNotContain(await DB.Executions_GetExecutionsToExecuteOrCancelAsync(null), e => e.Execution_Id == scheduled);
+        await Task.Delay(TimeSpan.FromSeconds(3));
+        var started = await this.DispatchAsync(scheduled);
+
+        Assert.Equal("S", started.ExecutionStatus_Code);
+        Assert.True(started.Start_Date >= at.AddSeconds(-1));
+        Assert.Equal(("C", "E"), (DB.Executions_GetExecution(cancelled).ExecutionRunState_Code, DB.Executions_GetExecution(cancelled).ExecutionStatus_Code));
+        Assert.Empty(await DB.Executions_GetLogEntriesAsync(cancelled, null, null, true));
+    }
+
+    [Fact]
     public async Task BuildCompletionRunsTheListenersOfARejectedBuild()
     {
         var pipeline = new Pipeline { Stages = { new PipelineStage { Name = "Integration" } } };
-        pipeline.EventListeners.Add(new SetVariableEventListener { Event = PipelineEvent.PipelineComplete, Name = "Done", Value = "yes" });
+        pipeline.EventListeners.Add(new SetVariableEventListener { Event = PipelineEvent.PipelineRejected, Name = "Done", Value = "yes" });
+        pipeline.EventListeners.Add(new OsExecEventListener { Event = PipelineEvent.PipelineRejected, OtterScript = "Log-Information \"on reject\";" });
+        pipeline.EventListeners.Add(new OsExecEventListener { Event = PipelineEvent.PipelineComplete, OtterScript = "Log-Information \"on complete\";" });
         RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Main", pipeline.ToJson());
         DB.Releases_CreateOrUpdateRelease(1, "1.0", "Main", null);
         var build = await BuildModel.CreateBuildAsync(1, "1.0", null, "Main", new Dictionary<string, string>(), null);
-        var executionId = await this.CreateExecutionAsync("P", $"INSERT INTO \"BuildCompletionExecutions\" VALUES ({{0}}, {build.BuildId}, 'Rejected')");
 
+        await BuildModel.RejectAsync(build.Build, "bad");
+        var executionId = Assert.Single(DB.Builds_GetBuildCompletionExecutions(buildId: build.BuildId)).Execution_Id;
         await this.DispatchAsync(executionId);
 
+        var log = await this.GetLogTextAsync(executionId);
+        Assert.Contains("on reject", log);
+        Assert.DoesNotContain("on complete", log);
         var variable = Assert.Single(DB.Variables_GetReleaseVariables(DB.Builds_GetBuildById(build.BuildId).Release_Id));
         Assert.Equal(("Done", "yes"), (variable.Variable_Name, Encoding.UTF8.GetString(variable.Variable_Value)));
     }
