@@ -796,6 +796,7 @@ public sealed partial class Program : IConsoleCommandContainer
                 var builder = Program.CreateHostBuilder();
                 if (mode != WebServerMode.WebOnly)
                 {
+                    SupervisorService.Mode = mode.ToString().ToLowerInvariant();
                     builder.Services.AddHostedService<SupervisorService>();
                 }
                 await builder.Build().RunAsync(cancellationToken);

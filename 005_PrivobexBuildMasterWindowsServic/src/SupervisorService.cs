@@ -13,6 +13,9 @@ internal sealed partial class SupervisorService : BackgroundService
     private static bool importDatabaseRequested;
     private static Task? monitorPostgresTask;
 
+    /// <summary>The --mode that the supervisor was started with; its child runs in it.</summary>
+    internal static string Mode = "both";
+
     private static async Task<ServiceState> RunBuildMasterAsync(CancellationToken stoppingToken)
     {
         var startTime = DateTime.UtcNow;
@@ -135,6 +138,7 @@ internal sealed partial class SupervisorService : BackgroundService
 
         startInfo.ArgumentList.Add("run");
         startInfo.ArgumentList.Add("--unsupervised");
+        startInfo.ArgumentList.Add("--mode=" + Mode);
         // The child receives this process's id in its arguments.
         startInfo.ArgumentList.Add("--supervisorPid=" + Environment.ProcessId);
 
