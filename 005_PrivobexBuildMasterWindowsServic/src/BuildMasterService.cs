@@ -72,11 +72,6 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
 
             BuildMasterSdkConfig.Initialize(httpClientFactory);
 
-            Privobex.BuildMaster.Extensibility.Agents.AgentConnectionFactory.Register<Privobex.BuildMaster.Extensibility.Agents.TcpAgent>(Privobex.BuildMaster.Windows.ServiceApplication.Agents.PrivobexAgentConnection.CreateAsync);
-            Privobex.BuildMaster.Extensibility.Agents.AgentConnectionFactory.Register<Privobex.BuildMaster.Extensibility.Agents.Tcp.PullTcpAgent>(Privobex.BuildMaster.Windows.ServiceApplication.Agents.PrivobexAgentConnection.CreateAsync);
-            Privobex.BuildMaster.Extensibility.Agents.AgentConnectionFactory.Register<Privobex.BuildMaster.Extensibility.Agents.PowerShell.PowerShellAgent>(Privobex.BuildMaster.Windows.ServiceApplication.Agents.PowerShellAgentConnection.CreateAsync);
-            Privobex.BuildMaster.Extensibility.Agents.AgentConnectionFactory.Register<Privobex.BuildMaster.Extensibility.Agents.Ssh.SshAgent>(Privobex.BuildMaster.Windows.ServiceApplication.Agents.SshAgentConnection.CreateAsync);
-
             BuildMasterConfig.Proxy.ConfigureProxy();
 
             // The manager must exist before the messenger server, which keeps it to answer run and

@@ -858,6 +858,12 @@ public sealed partial class Program : IConsoleCommandContainer
                 DatabaseImporter.BeginImport(databaseImportFile!, false);
             }
 
+            // The service's runners and the web application's pages both reach remote servers through these.
+            Privobex.BuildMaster.Extensibility.Agents.AgentConnectionFactory.Register<Privobex.BuildMaster.Extensibility.Agents.TcpAgent>(Privobex.BuildMaster.Windows.ServiceApplication.Agents.PrivobexAgentConnection.CreateAsync);
+            Privobex.BuildMaster.Extensibility.Agents.AgentConnectionFactory.Register<Privobex.BuildMaster.Extensibility.Agents.Tcp.PullTcpAgent>(Privobex.BuildMaster.Windows.ServiceApplication.Agents.PrivobexAgentConnection.CreateAsync);
+            Privobex.BuildMaster.Extensibility.Agents.AgentConnectionFactory.Register<Privobex.BuildMaster.Extensibility.Agents.PowerShell.PowerShellAgent>(Privobex.BuildMaster.Windows.ServiceApplication.Agents.PowerShellAgentConnection.CreateAsync);
+            Privobex.BuildMaster.Extensibility.Agents.AgentConnectionFactory.Register<Privobex.BuildMaster.Extensibility.Agents.Ssh.SshAgent>(Privobex.BuildMaster.Windows.ServiceApplication.Agents.SshAgentConnection.CreateAsync);
+
             var builder = Program.CreateHostBuilder();
 
             builder.Services.AddHttpClient();

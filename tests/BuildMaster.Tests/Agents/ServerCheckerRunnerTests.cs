@@ -43,13 +43,11 @@ public sealed class ServerCheckerRunnerTests : IAsyncLifetime
         await this.db.ApplyAllScriptsAsync();
         Logger.TryAddMessenger<Capture>();
 
-        // as the service registers them at start-up
+        // as the program registers them at start-up
         AgentConnectionFactory.Register<TcpAgent>(PrivobexAgentConnection.CreateAsync);
         AgentConnectionFactory.Register<PullTcpAgent>(PrivobexAgentConnection.CreateAsync);
         AgentConnectionFactory.Register<SshAgent>(SshAgentConnection.CreateAsync);
         AgentConnectionFactory.Register<PowerShellAgent>(PowerShellAgentConnection.CreateAsync);
-
-        AgentHosts.EnsureAgentPackages();
     }
 
     public async Task DisposeAsync()
