@@ -41,6 +41,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
 
             if (!string.IsNullOrEmpty(endpoint))
             {
+                // the key exists before the endpoint listens, so a client that connects reads the same one
+                MessengerConfig.GetKey();
                 this.messenger = ServiceMessenger.CreateServer(endpoint, MessengerConfig.GetKey);
                 this.messenger.AddHandler<RunExecuterMessage, object>(m => this.HandleMessageAsync(m!).GetAwaiter().GetResult());
                 this.messenger.AddHandler<GetExecutionStatusMessage, object>(m => this.HandleMessageAsync(m!).GetAwaiter().GetResult());

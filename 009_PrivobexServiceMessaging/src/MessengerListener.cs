@@ -27,7 +27,7 @@ namespace Privobex.ServiceMessaging
 
             lock (this.clients)
             {
-                foreach (var client in this.clients)
+                foreach (var client in this.clients.ToArray())
                 {
                     async Task sendAsync()
                     {
@@ -77,6 +77,9 @@ namespace Privobex.ServiceMessaging
         {
             lock (this.clients)
                 this.clients.Remove((MessengerClient)sender);
+
+            // closes the connection, so that its other end connects again
+            ((MessengerClient)sender).Dispose();
         }
 
         protected virtual void Dispose(bool disposing)

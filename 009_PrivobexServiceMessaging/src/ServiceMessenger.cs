@@ -401,9 +401,9 @@ namespace Privobex.ServiceMessaging
 
                     try
                     {
-                        this.client = new MessengerClient(channel, this.getKey?.Invoke()?.Data);
-                        this.client.DataReceived += this.HandleDataReceived;
-                        _ = Task.Run(() => this.client.ReadIncomingMessagesAsync(default));
+                        var client = this.client = new MessengerClient(channel, this.getKey?.Invoke()?.Data);
+                        client.DataReceived += this.HandleDataReceived;
+                        _ = Task.Run(() => client.ReadIncomingMessagesAsync(default));
                     }
                     catch
                     {

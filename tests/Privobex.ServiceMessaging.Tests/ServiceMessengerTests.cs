@@ -66,6 +66,27 @@ namespace Privobex.ServiceMessaging.Tests
         }
 
         [Fact]
+        public async Task AConnectionWithTheWrongKeyIsClosedAndTheNextCallConnectsAgain()
+        {
+            var endpoint = "pipe://privobex-test-" + Guid.NewGuid().ToString("N");
+            var serverKey = EncryptionKey.Generate();
+            var clientKey = EncryptionKey.Generate();
+            using var server = ServiceMessenger.CreateServer(endpoint, () => serverKey);
+            server.AddHandler<EchoMessage, object>(m => m.Text.ToUpperInvariant());
+            server.Start();
+            await Task.Delay(300);
+            using var client = ServiceMessenger.CreateClient(endpoint, () => clientKey);
+            client.Start();
+
+            using (var cts = new CancellationTokenSource(2000))
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.SendMessageWithResponseAsync(new EchoMessage { Text = "x" }, cts.Token));
+
+            // the key as it now reads, on a new connection
+            clientKey = serverKey;
+            Assert.Equal("HELLO", await client.SendMessageWithResponseAsync(new EchoMessage { Text = "hello" }));
+        }
+
+        [Fact]
         public async Task HandlerFailuresComeBackAsRemoteMessageException()
         {
             using var server = ServiceMessenger.CreateInternalServer();
