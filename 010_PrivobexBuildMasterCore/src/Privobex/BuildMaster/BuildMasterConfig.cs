@@ -13,7 +13,7 @@ namespace Privobex.BuildMaster;
 /// <summary>
 /// The server's settings, kept as text in the database's configuration table under
 /// "Section.Name" keys, read through Configuration_GetValue and cached until
-/// <see cref="InvalidateCache"/>. A missing value gives the setting's default.
+/// <see cref="InvalidateCache"/> (when service and web application share this process). A missing value gives the setting's default.
 /// </summary>
 public static class BuildMasterConfig
 {
@@ -21,7 +21,8 @@ public static class BuildMasterConfig
 
     public static void InvalidateCache() => cache.Clear();
 
-    private static string GetText(string key) => cache.GetOrAdd(key, k => DB.Configuration_GetValue(k)?.Value_Text);
+    // a process that runs only the service or only the web application misses the other's changes, so it reads each time
+    private static string GetText(string key) => RestartMan.SingleProcessMode ? cache.GetOrAdd(key, k => DB.Configuration_GetValue(k)?.Value_Text) : DB.Configuration_GetValue(key)?.Value_Text;
 
     private static void SetText(string key, string value)
     {
