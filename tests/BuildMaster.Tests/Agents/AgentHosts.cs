@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using Privobex.Agents;
 using System.Threading.Tasks;
 
 namespace BuildMaster.Tests.Agents;
@@ -45,21 +43,6 @@ internal static class AgentHosts
         if (process is { HasExited: false })
             process.Kill(true);
         process?.Dispose();
-    }
-
-    /// <summary>
-    /// Lays out the agent packages that the server sends to its agents (agents/linux-x64 and agents/win-x64 beside the
-    /// program): the stand-in agent, its files shared with the server's; on Linux a script starts it.
-    /// </summary>
-    public static void EnsureAgentPackages()
-    {
-        var dotnet = Path.GetFullPath(Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "../../../dotnet"));
-        foreach (var platform in new[] { "linux-x64", "win-x64" })
-        {
-            var package = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "agents", platform)).FullName;
-            File.WriteAllLines(Path.Combine(package, AgentUpdatePackage.SharedFilesListName), ["AgentStandIn.dll", "AgentStandIn.runtimeconfig.json", "Privobex.Agents.dll", "Privobex.dll"]);
-        }
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "agents", "linux-x64", "BuildMaster.Agent"), $"#!/bin/sh\nexec {dotnet} \"$(dirname \"$0\")/AgentStandIn.dll\" \"$@\"\n");
     }
 
     /// <summary>

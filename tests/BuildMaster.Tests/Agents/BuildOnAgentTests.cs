@@ -51,7 +51,6 @@ public sealed class BuildOnAgentTests : IAsyncLifetime
         ExtensionsManager.SetEnvironmentConfiguration(extensions, Path.Combine(this.db.DataDirectory, "Cache"), null);
         await ExtensionsManager.WaitForInitializationAsync();
         AgentConnectionFactory.Register<TcpAgent>(PrivobexAgentConnection.CreateAsync);
-        AgentHosts.EnsureAgentPackages();
     }
 
     public async Task DisposeAsync()
