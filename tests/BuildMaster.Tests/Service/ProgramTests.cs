@@ -110,7 +110,8 @@ public sealed class ProgramTests : IAsyncLifetime
         var leftRunning = await this.db.ScalarAsync("INSERT INTO \"Executions\" (\"ExecutionMode_Code\", \"ExecutionRunState_Code\", \"CreatedOn_Date\", \"Start_Date\") VALUES ('M', 'X', now(), now()) RETURNING \"Execution_Id\"");
         using var supervisor = Process.Start("sleep", "30");
 
-        var run = RunAsync("run", "serviceonly", "--unsupervised", "--supervisorPid=" + supervisor.Id);
+        // run blocks its caller until the host stops once nothing before it waits (the schema is current)
+        var run = Task.Run(() => RunAsync("run", "serviceonly", "--unsupervised", "--supervisorPid=" + supervisor.Id));
         var query = $"SELECT \"ExecutionRunState_Code\" FROM \"Executions\" WHERE \"Execution_Id\" = {leftRunning}";
         for (int i = 0; i < 200 && (string)await this.db.ScalarAsync(query) != "C"; i++)
             await Task.Delay(100);

@@ -120,7 +120,7 @@ public sealed class SplitTests : IAsyncLifetime
         // nothing registered before this run
         ((IDictionary)typeof(AgentConnectionFactory).GetField("factories", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Clear();
         using var supervisor = Process.Start("sleep", "60");
-        var run = Program.Main(["run", "--mode=webonly", "--unsupervised", "--supervisorPid=" + supervisor.Id]);
+        var run = Task.Run(() => Program.Main(["run", "--mode=webonly", "--unsupervised", "--supervisorPid=" + supervisor.Id]));
         try
         {
             using var http = new HttpClient { BaseAddress = new Uri(SharedConfig.WebServerUrls[0].Url) };
