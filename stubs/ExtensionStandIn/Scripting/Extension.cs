@@ -1,7 +1,6 @@
-// Stands in for the built-in Scripting extension: its script namespace and description. It offers the shell script language
-// (.sh assets, called with SHCall and run by bash).
+// Stands in for the built-in Scripting extension: its description. It offers the script languages of script assets (shell
+// scripts .sh, called with SHCall and run by bash; PowerShell scripts .ps1, called with PSCall) and the operations that run
+// programs and scripts on the server in context (Exec, SHCall, PSExec, PSCall).
 using System.Reflection;
-using Privobex.Extensibility;
 
-[assembly: ScriptNamespace("Scripting")]
-[assembly: AssemblyDescription("Script languages: shell scripts run by bash (a stand-in).")]
+[assembly: AssemblyDescription("Script languages and processes: shell scripts run by bash, PowerShell scripts, programs (a stand-in).")]

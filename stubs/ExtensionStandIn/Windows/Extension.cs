@@ -1,7 +1,7 @@
-// Stands in for the built-in Windows extension: its script namespace and description. Its operations: IIS::*, Windows::Stop-Service
-// and Start-Service (plain stand-ins: no IIS or Windows service control here), PSExec and PSCall (failing with the reason, as there is no PowerShell host).
+// Stands in for the built-in Windows extension: its script namespace and description. Its operations, IIS::* and
+// Windows::Stop-Service and Start-Service, are plain stand-ins: these machines have no IIS and no Windows service control.
 using System.Reflection;
 using Privobex.Extensibility;
 
 [assembly: ScriptNamespace("Windows")]
-[assembly: AssemblyDescription("Windows: IIS, Windows services and PowerShell (a stand-in).")]
+[assembly: AssemblyDescription("Windows: IIS and Windows services (a stand-in).")]

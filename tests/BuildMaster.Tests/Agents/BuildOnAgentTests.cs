@@ -48,7 +48,7 @@ public sealed class BuildOnAgentTests : IAsyncLifetime
         // this test assembly, copied under another name, stands as the extension with the operation
         var extensions = Directory.CreateDirectory(Path.Combine(this.db.DataDirectory, "Extensions")).FullName;
         File.Copy(typeof(BuildOnAgentTests).Assembly.Location, Path.Combine(extensions, "AgentTestOperations.dll"));
-        ExtensionsManager.SetEnvironmentConfiguration(extensions, Path.Combine(this.db.DataDirectory, "Cache"), null);
+        ExtensionsManager.SetEnvironmentConfiguration(extensions, Path.Combine(this.db.DataDirectory, "Cache"), BuildMasterConfig.Extensions.BuiltInExtensionsPath);
         await ExtensionsManager.WaitForInitializationAsync();
         AgentConnectionFactory.Register<TcpAgent>(PrivobexAgentConnection.CreateAsync);
         AgentHosts.EnsureAgentPackages();
@@ -83,8 +83,24 @@ public sealed class BuildOnAgentTests : IAsyncLifetime
         Assert.Equal("served by the agent", File.ReadAllText(Path.Combine(site, "index.html")));
     }
 
+    [Fact]
+    public async Task AShellScriptAssetRunsOnTheLocalServerAndOnTheAgentsServer()
+    {
+        var local = Directory.CreateDirectory(Path.Combine(this.db.DataDirectory, "local-work")).FullName;
+        var remote = Path.Combine(this.db.DataDirectory, "remote-work");
+        DB.Servers_CreateOrUpdateServer("localhost", new Privobex.BuildMaster.Extensibility.Agents.Local.LocalAgent().SerializeToPersistedObjectXml(), true, false, null, null, null, null);
+
+        var log = await this.RunBuildOnStandInAsync(
+            $"set $Here = \"{remote}\";\nfor directory $Here {{ SHCall where (Arguments: agent); }}\nfor server localhost {{ for directory \"{local}\" {{ SHCall where.sh (Arguments: local); }} }}",
+            () => RaftItems.WriteItem(RaftItemType.Script, 1, "where.sh", "echo \"$1 in $(pwd)\" > ran.txt\ncat ran.txt\n"));
+
+        Assert.Equal($"agent in {remote}", File.ReadAllText(Path.Combine(remote, "ran.txt")).Trim());
+        Assert.Equal($"local in {local}", File.ReadAllText(Path.Combine(local, "ran.txt")).Trim());
+        Assert.Contains($"agent in {remote}", log);
+    }
+
     /// <summary>Runs <paramref name="script"/> as a build's script on a server whose agent is the stand-in; its log, once it succeeded.</summary>
-    private async Task<string> RunBuildOnStandInAsync(string script)
+    private async Task<string> RunBuildOnStandInAsync(string script, Action beforeBuild = null)
     {
         int port = AgentHosts.FreePort();
         this.standIn = await AgentHosts.StartStandInAsync("Listening on", "--port", port.ToString(), "--key", AgentEndpoint.FormatEncryptionKey(this.key), "--root", Path.Combine(this.db.DataDirectory, "agent"));
@@ -94,6 +110,7 @@ public sealed class BuildOnAgentTests : IAsyncLifetime
         int environmentId = DB.Environments_CreateOrUpdateEnvironment("Integration", null, null, null, null).Value;
         int serverId = DB.Servers_CreateOrUpdateServer("remote", new TcpAgent { HostName = "127.0.0.1", Port = port, EncryptionKey = this.key }.SerializeToPersistedObjectXml(), true, false, $"{environmentId}", null, null, null).Value;
         RaftItems.WriteItem(RaftItemType.OtterScript, 1, "Build", script);
+        beforeBuild?.Invoke();
         var build = await BuildModel.CreateBuildAsync(1, null, null, "Main", new Dictionary<string, string>(), null);
         int executionId = await new DB.Context().Builds_CreateBuildExecutionAsync(build.BuildId, "Build", serverId, "alice");
 

@@ -28,6 +28,10 @@ using Npgsql;
 using Privobex.Diagnostics;
 using Privobex.Extensibility.DatabaseConnections;
 using Privobex.Security;
+using System.Reflection;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates;
+using Privobex.ExecutionEngine;
+using Privobex.Web.Controls;
 using Privobex.Serialization;
 using Xunit;
 
@@ -54,7 +58,7 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
         UserContext.InvalidateCache();
         var extensions = Path.Combine(this.db.DataDirectory, "Extensions");
         Directory.CreateDirectory(extensions);
-        ExtensionsManager.SetEnvironmentConfiguration(extensions, Path.Combine(this.db.DataDirectory, "Cache"), null);
+        ExtensionsManager.SetEnvironmentConfiguration(extensions, Path.Combine(this.db.DataDirectory, "Cache"), BuildMasterConfig.Extensions.BuiltInExtensionsPath);
         BuildMasterConfig.System.ServiceTempPath = Path.Combine(this.db.DataDirectory, "Temp");
 
         await this.db.ExecuteAsync("INSERT INTO \"Applications\" (\"Application_Id\", \"Application_Name\") VALUES (1, 'App');");
@@ -214,6 +218,65 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
         await this.DeployAsync(build.BuildId, $"Deploy-ConfigFile(ConfigFileName: app.config, Instance: $PipelineStageName, To: \"{folder}/\");");
 
         Assert.Equal("environment=Integration", File.ReadAllText(Path.Combine(folder, "app.config")));
+    }
+
+    [Fact]
+    public async Task TheDeployWindowsServiceTemplatesScriptRunsThroughItsStandIns()
+    {
+        var source = Directory.CreateDirectory(Path.Combine(this.db.DataDirectory, "service-out")).FullName;
+        File.WriteAllText(Path.Combine(source, "ledger.dll"), "service");
+        BuildMasterConfig.Artifacts.BasePath = Path.Combine(this.db.DataDirectory, "artifacts");
+        Assert.Equal("S", (await this.DispatchAsync(await this.CreateBuildExecutionAsync($"Create-Artifact(From: \"{source}\");"))).ExecutionStatus_Code);
+        var site = Path.Combine(this.db.DataDirectory, "service");
+        var editor = new DeployServiceEditor();
+        foreach (var (field, value) in new[] { ("txtServiceName", "Ledger"), ("txtServicePath", site) })
+            ((AhTextInput)typeof(DeployServiceEditor).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(editor)).Value = value;
+        var script = new StringWriter();
+        foreach (var statement in editor.GetStatements())
+            statement.Write(new ScriptWriter(script));
+
+        var log = await this.DeployAsync(Assert.Single(DB.Builds_GetBuilds(1)).Build_Id, script.ToString());
+
+        Assert.Equal("service", File.ReadAllText(Path.Combine(site, "ledger.dll")));
+        Assert.Contains("Windows::Stop-Service (Name: Ledger)", log);
+        Assert.Contains("Windows::Start-Service (Name: Ledger)", log);
+    }
+
+    [Fact]
+    public async Task TheMailOfASendEmailListenerLandsInTheSmtpStandIn()
+    {
+        var mail = Path.Combine(this.db.DataDirectory, "mail");
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var stop = new CancellationTokenSource();
+        _ = SmtpServerStandIn.MailFolderServer.Create(mail, port).StartAsync(stop.Token);
+        (BuildMasterConfig.Smtp.Host, BuildMasterConfig.Smtp.Port, BuildMasterConfig.Smtp.FromAddress) = ("127.0.0.1", port, "buildmaster@example.org");
+        var pipeline = new Pipeline { Stages = { new PipelineStage { Name = "Integration" } } };
+        pipeline.EventListeners.Add(new SendEmailEventListener { Event = PipelineEvent.PipelineComplete, To = "team@example.org", Subject = "Release $ReleaseNumber", Body = "It is done." });
+        RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Main", pipeline.ToJson());
+        DB.Releases_CreateOrUpdateRelease(1, "2.5", "Main", null);
+        var build = await BuildModel.CreateBuildAsync(1, "2.5", null, "Main", new Dictionary<string, string>(), null);
+
+        await this.DispatchAsync(await this.CreateExecutionAsync("P", $"INSERT INTO \"BuildCompletionExecutions\" VALUES ({{0}}, {build.BuildId}, 'Rejected')"));
+
+        await WaitForAsync(() => Task.FromResult(Directory.Exists(mail) && Directory.GetFiles(mail, "*.eml").Length > 0));
+        var message = File.ReadAllText(Assert.Single(Directory.GetFiles(mail, "*.eml")));
+        Assert.Contains("To: team@example.org", message);
+        Assert.Contains("Subject: Release 2.5", message);
+        Assert.Contains("It is done.", message);
+    }
+
+    [Fact]
+    public async Task AnOperationThatNoExtensionHasFailsWithTheEnginesMessage()
+    {
+        var execution = await this.DispatchAsync(await this.CreateBuildExecutionAsync("Sleep 0;\nFrobnicate-Widget (Name: x);"));
+
+        var log = await this.GetLogTextAsync(execution.Execution_Id);
+        Assert.NotEqual("S", execution.ExecutionStatus_Code);
+        Assert.DoesNotContain("\"Sleep\"", log);
+        Assert.Contains("Unable to resolve operation \"Frobnicate-Widget\". A BuildMaster extension may be missing.", log);
     }
 
     [Fact]

@@ -143,10 +143,10 @@ namespace Privobex.Agents.PowerShell
 
                 cancellationToken.Register(this.cancellation.Cancel);
                 this.running = client.InvokeAsync(
-                    "param($file, $arguments) $psi = New-Object System.Diagnostics.ProcessStartInfo $file, $arguments; $psi.UseShellExecute = $false; $psi.RedirectStandardOutput = $true; $psi.RedirectStandardError = $true; " +
+                    "param($file, $arguments, $directory) $psi = New-Object System.Diagnostics.ProcessStartInfo $file, $arguments; if ($directory) { $psi.WorkingDirectory = $directory }; $psi.UseShellExecute = $false; $psi.RedirectStandardOutput = $true; $psi.RedirectStandardError = $true; " +
                     "$p = [System.Diagnostics.Process]::Start($psi); $err = $p.StandardError.ReadToEndAsync(); while (($line = $p.StandardOutput.ReadLine()) -ne $null) { Write-Output $line }; $p.WaitForExit(); " +
                     "foreach ($l in ($err.Result -split \"`r?`n\")) { if ($l) { Write-Error $l } }; \"`0exit:\" + $p.ExitCode",
-                    new Dictionary<string, object> { ["file"] = startInfo.FileName, ["arguments"] = startInfo.Arguments ?? string.Empty },
+                    new Dictionary<string, object> { ["file"] = startInfo.FileName, ["arguments"] = startInfo.Arguments ?? string.Empty, ["directory"] = startInfo.WorkingDirectory },
                     this.cancellation.Token,
                     line =>
                     {

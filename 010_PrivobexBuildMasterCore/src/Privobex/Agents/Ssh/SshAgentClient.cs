@@ -72,7 +72,7 @@ namespace Privobex.Agents.Ssh
         public IRemoteProcess CreateProcess(RemoteProcessStartInfo startInfo)
         {
             ArgumentNullException.ThrowIfNull(startInfo);
-            return new SshRemoteProcess(this.ssh, QuoteArgument(startInfo.FileName) + (string.IsNullOrEmpty(startInfo.Arguments) ? string.Empty : " " + startInfo.Arguments));
+            return new SshRemoteProcess(this.ssh, (string.IsNullOrEmpty(startInfo.WorkingDirectory) ? string.Empty : "cd " + QuoteArgument(startInfo.WorkingDirectory) + " && ") + QuoteArgument(startInfo.FileName) + (string.IsNullOrEmpty(startInfo.Arguments) ? string.Empty : " " + startInfo.Arguments));
         }
 
         public async Task<string> GetEnvironmentVariableValueAsync(string name)

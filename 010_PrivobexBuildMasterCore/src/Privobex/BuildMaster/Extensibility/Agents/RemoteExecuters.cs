@@ -32,6 +32,8 @@ namespace Privobex.BuildMaster.Extensibility.Agents
     {
         public string FileName { get; set; }
         public string Arguments { get; set; }
+        /// <summary>The directory it starts in; the agent's own when not given.</summary>
+        public string WorkingDirectory { get; set; }
     }
 
     /// <summary>A line of a remote process's output.</summary>

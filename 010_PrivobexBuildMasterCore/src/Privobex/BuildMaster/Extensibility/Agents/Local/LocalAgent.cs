@@ -56,7 +56,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Local
 
             public LocalProcess(RemoteProcessStartInfo startInfo)
             {
-                this.process = new Process { StartInfo = new ProcessStartInfo(startInfo.FileName, startInfo.Arguments ?? string.Empty) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true } };
+                this.process = new Process { StartInfo = new ProcessStartInfo(startInfo.FileName, startInfo.Arguments ?? string.Empty) { WorkingDirectory = startInfo.WorkingDirectory ?? string.Empty, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true } };
                 this.process.OutputDataReceived += (s, e) => { if (e.Data != null) this.OutputDataReceived?.Invoke(this, new ProcessDataReceivedEventArgs(e.Data)); };
                 this.process.ErrorDataReceived += (s, e) => { if (e.Data != null) this.ErrorDataReceived?.Invoke(this, new ProcessDataReceivedEventArgs(e.Data)); };
             }

@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
         {
             ArgumentNullException.ThrowIfNull(startInfo);
             this.channel = channel;
-            this.command = new ExecuteProcessCommand { FileName = startInfo.FileName, Arguments = startInfo.Arguments };
+            this.command = new ExecuteProcessCommand { FileName = startInfo.FileName, Arguments = startInfo.Arguments, WorkingDirectory = startInfo.WorkingDirectory };
             this.command.ProcessData = data =>
             {
                 var (isError, text) = ExecuteProcessCommand.ReadLine(data);
