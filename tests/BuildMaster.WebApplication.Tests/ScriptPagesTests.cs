@@ -80,6 +80,21 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task ShellAndPowerShellScriptAssetsAreCreatedOnTheirPagesAndAnUploadedShellScriptIsAScript()
+        {
+            var app = await CreateApplicationAsync("Shell Scripts App");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var powerShell = await client.GetStringAsync(CreateScriptPage.BuildUrl(RaftItemType.Script, null, default, app, ".ps1"));
+            await ApplicationPagesTests.PostFormAsync(client, CreateScriptPage.BuildUrl(RaftItemType.Script, null, default, app, ".sh"), "Create a Blank Shell Script", "hello");
+            await client.PostAsync($"/handlers/fine-uploader?Path=&RaftId=1&ApplicationId={app}&qqfilename=deploy.sh", new System.Net.Http.StringContent("echo deployed"));
+
+            Assert.Contains(">Create a Blank PowerShell Script</a>", powerShell);
+            Assert.True(RaftItems.GetItem(RaftItemType.Script, app, "hello.sh").Exists);
+            Assert.Equal("echo deployed", RaftItems.GetItem(RaftItemType.Script, app, "deploy.sh").Item?.ReadAllText());
+        }
+
+        [Fact]
         public async Task TheVisualEditorShowsEachStatementAsABlockAndRemovesOne()
         {
             var app = await CreateApplicationAsync("Visual App");

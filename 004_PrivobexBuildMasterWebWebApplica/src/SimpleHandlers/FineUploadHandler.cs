@@ -76,7 +76,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers
             var extension = fileName.Substring(i);
 
             if (Scripting.GetLanguageInfo(extension) != null)
-                return RaftItemType.ScriptFile;
+                return RaftItemType.Script;
 
             return RaftItemType.BinaryFile;
         }
