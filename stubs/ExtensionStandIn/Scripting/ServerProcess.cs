@@ -28,7 +28,7 @@ internal static class ServerProcess
         directory ??= context.WorkingDirectory;
         await fileOps.CreateDirectoryAsync(directory).ConfigureAwait(false);
 
-        operation.LogDebug($"Running {fileName} {arguments} in {directory}...");
+        operation.LogDebug($"Running {fileName}{(string.IsNullOrEmpty(arguments) ? string.Empty : " " + arguments)} in {directory}...");
         using var process = processes.CreateProcess(new RemoteProcessStartInfo { FileName = fileName, Arguments = arguments, WorkingDirectory = directory });
         process.OutputDataReceived += (_, e) => operation.LogInformation(e.Data);
         process.ErrorDataReceived += (_, e) => operation.LogError(e.Data);
