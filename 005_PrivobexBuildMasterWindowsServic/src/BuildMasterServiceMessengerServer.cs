@@ -52,7 +52,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
 
         /// <summary>
         /// Run requests are started without waiting and answered with null. Unknown message types
-        /// also get null. Restart requests are ignored outside high availability mode.
+        /// also get null. A restart request restarts this process, which loads the extensions again.
         /// </summary>
         private Task<object> HandleMessageAsync(object message)
         {
@@ -66,8 +66,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
                 case GetExecuterStatusMessage getExecuterStatusMessage:
                     return Task.FromResult<object>(HandleGetExecuterStatus(getExecuterStatusMessage));
                 case RestartServiceMessage _:
-                    if (BuildMasterConfig.Service.HighAvailabilityMode)
-                        RestartMan.RestartProcess();
+                    RestartMan.RestartProcess();
 
                     break;
             }

@@ -81,6 +81,29 @@ public sealed class ExtensionsManagerTests : IDisposable
     }
 
     [Fact]
+    public async Task AnExtensionPackageFromTheFeedLoadsFromWhereItIsUnpackedInTheCachePath()
+    {
+        // the package as the feed client saves it: upack.json and the extension under package/
+        Directory.CreateDirectory(this.folder);
+        var package = Path.Combine(this.folder, "SampleExtension.upack");
+        using (var zip = System.IO.Compression.ZipFile.Open(package, System.IO.Compression.ZipArchiveMode.Create))
+        {
+            using (var writer = new StreamWriter(zip.CreateEntry("upack.json").Open()))
+                writer.Write("{\"name\":\"SampleExtension\",\"version\":\"1.0.0\"}");
+            System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zip, typeof(ExtensionsManagerTests).Assembly.Location, "package/SampleExtension.dll");
+        }
+        var cache = Path.Combine(this.folder, "..", Path.GetFileName(this.folder) + "-cache");
+        ExtensionsManager.SetEnvironmentConfiguration(this.folder, cache, null);
+        await ExtensionsManager.WaitForInitializationAsync();
+
+        var extension = Assert.Single(ExtensionsManager.GetExtensions());
+        Assert.Equal((package, true), (extension.Path, extension.LoadResult.Loaded));
+        Assert.Equal(typeof(SayHello).FullName, ExtensionsManager.TryGetOperation("TestOps", "say-hello")?.FullName);
+        Assert.Single(Directory.GetFiles(cache, "SampleExtension.dll", SearchOption.AllDirectories));
+        Directory.Delete(cache, true);
+    }
+
+    [Fact]
     public void AgentAnnouncesEachServiceRequest()
     {
         using var agent = new TestAgent();

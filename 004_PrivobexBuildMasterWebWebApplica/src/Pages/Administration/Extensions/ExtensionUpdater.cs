@@ -61,9 +61,9 @@ internal sealed class ExtensionUpdater : ILogger
             var extensions = (await client.GetExtensionsAsync(includePreviewVersions: false, latestVersionOnly: true).ConfigureAwait(false))
                 .Where(e => this.extensionsToBeInstalled.ContainsKey(e.Name) && this.extensionsToBeInstalled[e.Name] != null && e.Version == this.extensionsToBeInstalled[e.Name]);
 
-            // for some extensions, we don't know the specific version, in that case we need all versions so we can grab the latest
+            // for some extensions, we don't know the specific version, in that case we take the latest
             if (this.extensionsToBeInstalled.Any(e => e.Value == null))
-                extensions = extensions.Concat((await client.GetExtensionsAsync(includePreviewVersions: false, latestVersionOnly: false).ConfigureAwait(false)).Where(e => this.extensionsToBeInstalled.ContainsKey(e.Name) && this.extensionsToBeInstalled[e.Name] == null));
+                extensions = extensions.Concat((await client.GetExtensionsAsync(includePreviewVersions: false, latestVersionOnly: true).ConfigureAwait(false)).Where(e => this.extensionsToBeInstalled.ContainsKey(e.Name) && this.extensionsToBeInstalled[e.Name] == null));
 
             var targetDirectory = ExtensionsPath;
 

@@ -45,7 +45,7 @@ internal sealed class ExtensionsOverviewPage : BuildMasterSimplePage
         try
         {
             var denClient = new PrivobexDenClient(ExtensionsUrl);
-            var availableExtensionsList = await denClient.GetExtensionsAsync(false, false, CancellationToken.None);
+            var availableExtensionsList = await denClient.GetExtensionsAsync(false, true, CancellationToken.None);
             // ToDictionary throws if two titles are equal under the space- and case-insensitive
             // comparer. The empty catch then leaves the dictionary empty, so the page still
             // renders, just without latest versions, update flags or available extensions.
@@ -240,7 +240,7 @@ internal sealed class ExtensionsOverviewPage : BuildMasterSimplePage
                 .Where(e => !CoreExtensionNames.Contains(e.Name))
                 .Select(e => e.Name)
                 .ToHashSet(ExtensionNameComparer.IgnoreSpaces);
-            var availableExtensionsList = await denClient.GetExtensionsAsync(false, false, CancellationToken.None);
+            var availableExtensionsList = await denClient.GetExtensionsAsync(false, true, CancellationToken.None);
             var availableExtensions = availableExtensionsList.ToDictionary(e => e.Title, ExtensionNameComparer.IgnoreSpaces);
 
             var installed = Privobex.BuildMaster.Extensibility.ExtensionsManager.GetExtensions()

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Loader;
@@ -25,6 +26,7 @@ namespace Privobex.BuildMaster.Extensibility
     {
         private static readonly object syncLock = new();
         private static string extensionsPath;
+        private static string commonCachePath;
         private static string builtInExtensionsPath;
         private static Task<Catalog> initialization;
 
@@ -33,13 +35,15 @@ namespace Privobex.BuildMaster.Extensibility
 
         /// <summary>
         /// Sets the folders that extensions are loaded from and starts loading them. The common cache
-        /// path is where extension packages are unpacked; the assemblies are read from the two others.
+        /// path is where extension packages (.upack) are unpacked; the assemblies are read from the two
+        /// others and from the packages unpacked there.
         /// </summary>
         public static void SetEnvironmentConfiguration(string extensionsPath, string commonCachePath, string builtInExtensionsPath)
         {
             lock (syncLock)
             {
                 ExtensionsManager.extensionsPath = extensionsPath;
+                ExtensionsManager.commonCachePath = commonCachePath;
                 ExtensionsManager.builtInExtensionsPath = builtInExtensionsPath;
                 initialization = Task.Run(Load);
             }
@@ -54,13 +58,16 @@ namespace Privobex.BuildMaster.Extensibility
             }
         }
 
-        /// <summary>Loads the extensions again from the configured folders, picking up added and updated files.</summary>
+        /// <summary>Loads the extensions again from the folders configured now, picking up added and updated files.</summary>
         public static void Reload()
         {
             lock (syncLock)
             {
                 if (initialization == null)
                     throw new InvalidOperationException("Extensions have not been configured; call SetEnvironmentConfiguration first.");
+                extensionsPath = BuildMasterConfig.Extensions.ExtensionsPath;
+                commonCachePath = BuildMasterConfig.Extensions.CommonCachePath;
+                builtInExtensionsPath = BuildMasterConfig.Extensions.BuiltInExtensionsPath;
                 initialization = Task.Run(Load);
             }
         }
@@ -128,8 +135,28 @@ namespace Privobex.BuildMaster.Extensibility
             // Each load has its own context, so a reload sees the files as they are now.
             var context = new AssemblyLoadContext("Extensions " + DateTime.UtcNow.ToString("O"), true);
             var folders = new[] { builtInExtensionsPath, extensionsPath }.Where(p => !string.IsNullOrEmpty(p) && Directory.Exists(p));
-            var loadedNames = new HashSet<string>(AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetName().Name), StringComparer.OrdinalIgnoreCase);
-            foreach (var file in folders.SelectMany(f => Directory.EnumerateFiles(f, "*.dll", SearchOption.AllDirectories)))
+            // The program's own assemblies are not loaded again; those of earlier loads are.
+            var loadedNames = new HashSet<string>(AssemblyLoadContext.Default.Assemblies.Select(a => a.GetName().Name), StringComparer.OrdinalIgnoreCase);
+            // An extension package's assemblies load from where it is unpacked; the package stands as the extension's file.
+            var files = new List<(string file, string source)>();
+            foreach (var folder in folders)
+            {
+                files.AddRange(Directory.EnumerateFiles(folder, "*.dll", SearchOption.AllDirectories).Select(f => (f, f)));
+                foreach (var package in Directory.EnumerateFiles(folder, "*.upack", SearchOption.AllDirectories))
+                {
+                    try
+                    {
+                        files.AddRange(Directory.EnumerateFiles(Unpack(package), "*.dll", SearchOption.AllDirectories).Select(f => (f, package)));
+                    }
+                    catch (Exception ex) when (ex is InvalidDataException or IOException or UnauthorizedAccessException)
+                    {
+                        Logger.Warning($"The extension package {package} could not be unpacked: {ex.Message}");
+                        extensions.Add(new PrivobexExtension(package, null, null, new ExtensionLoadResult([ex])));
+                    }
+                }
+            }
+
+            foreach (var (file, source) in files)
             {
                 if (!loadedNames.Add(Path.GetFileNameWithoutExtension(file)))
                     continue;
@@ -160,23 +187,50 @@ namespace Privobex.BuildMaster.Extensibility
                     }
                     else if (sdk.Version != null && sdk.Version.Major != SdkMajorVersion)
                     {
-                        extensions.Add(new PrivobexExtension(file, null, fileName?.Version, new ExtensionLoadResult([new NotSupportedException($"The extension was built for SDK version {sdk.Version.Major}; this version of BuildMaster loads extensions of SDK version {SdkMajorVersion}.")])));
+                        extensions.Add(new PrivobexExtension(source, null, fileName?.Version, new ExtensionLoadResult([new NotSupportedException($"The extension was built for SDK version {sdk.Version.Major}; this version of BuildMaster loads extensions of SDK version {SdkMajorVersion}.")])));
                     }
                     else
                     {
                         assemblies.Add(assembly);
-                        extensions.Add(new PrivobexExtension(file, assembly, assembly.GetName().Version, new ExtensionLoadResult([])));
+                        extensions.Add(new PrivobexExtension(source, assembly, assembly.GetName().Version, new ExtensionLoadResult([])));
                     }
                 }
                 catch (Exception ex) when (ex is BadImageFormatException or FileLoadException or IOException)
                 {
                     Logger.Warning($"The extension file {file} could not be loaded: {ex.Message}");
-                    extensions.Add(new PrivobexExtension(file, null, fileName?.Version, new ExtensionLoadResult([ex])));
+                    extensions.Add(new PrivobexExtension(source, null, fileName?.Version, new ExtensionLoadResult([ex])));
                 }
             }
 
             PrivobexExtensionsManager.SetExtensionAssemblies(assemblies.Skip(1));
             return new Catalog(assemblies, extensions);
+        }
+
+        /// <summary>
+        /// The folder in the common cache path (or the temporary folder) where this version of the package file is
+        /// unpacked; a package that changes is unpacked beside the older copy, so a process still reading that one is
+        /// not disturbed.
+        /// </summary>
+        private static string Unpack(string package)
+        {
+            var cache = string.IsNullOrEmpty(commonCachePath) ? Path.Combine(Path.GetTempPath(), "BuildMaster", "ExtensionsCache") : commonCachePath;
+            var target = Path.Combine(cache, Path.GetFileNameWithoutExtension(package), File.GetLastWriteTimeUtc(package).Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            if (!Directory.Exists(target))
+            {
+                var temp = target + "." + Guid.NewGuid().ToString("N");
+                ZipFile.ExtractToDirectory(package, temp);
+                try
+                {
+                    Directory.Move(temp, target);
+                }
+                catch (IOException) when (Directory.Exists(target))
+                {
+                    // another process unpacked it first
+                    Directory.Delete(temp, true);
+                }
+            }
+
+            return target;
         }
 
         private sealed class Catalog(IReadOnlyList<Assembly> assemblies, IReadOnlyList<PrivobexExtension> extensions)
