@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
+using Privobex.Diagnostics;
 using Privobex.Licensing;
 using Privobex.Security;
 using Privobex.Web.ClientResources;
@@ -76,6 +77,15 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration
         [AjaxMethod]
         private static object Restart()
         {
+            // a service in another process (or on other nodes) restarts too; one that can't be reached doesn't keep this one from restarting
+            try
+            {
+                BuildMasterServiceMessenger.RestartNodes();
+            }
+            catch (Exception ex)
+            {
+                Logger.Warning("The service could not be told to restart; restart it by hand. The error is: " + ex.Message);
+            }
             RestartMan.RestartProcess();
             // The one-second pause holds the response back after the restart is requested, before
             // the client is told it succeeded.

@@ -73,6 +73,15 @@ internal sealed class ServiceMonitorPage : BuildMasterSimplePage
     [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
     private static void RestartWebApp()
     {
+        // a service in another process (or on other nodes) restarts too; one that can't be reached doesn't keep this one from restarting
+        try
+        {
+            BuildMasterServiceMessenger.RestartNodes();
+        }
+        catch (Exception ex)
+        {
+            Logger.Warning("The service could not be told to restart; restart it by hand. The error is: " + ex.Message);
+        }
         RestartMan.RestartProcess();
     }
 
