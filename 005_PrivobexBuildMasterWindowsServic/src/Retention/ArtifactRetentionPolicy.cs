@@ -97,6 +97,7 @@ internal sealed class ArtifactRetentionPolicy(RetentionPolicies_Extended policy)
                         // The length is read first: once the file is gone, reading it throws.
                         sizeToDelete -= fi.Length;
                         fi.Delete();
+                        await DB.Artifacts_DeleteArtifactAsync(artifact.BuildId, artifact.Name);
                     }
 
                     // Checked only after a file is actually deleted. Missing files and failed
@@ -187,8 +188,8 @@ internal sealed class ArtifactRetentionPolicy(RetentionPolicies_Extended policy)
 
     protected override ValueTask<bool> IsReadyToRunAsync()
     {
-        // Returns false when Mode is anything other than Database.
-        if (BuildMasterConfig.Artifacts.Mode != ArtifactStorageMode.Database)
+        // Returns false when Mode is anything other than FileSystem (artifacts kept under the base path).
+        if (BuildMasterConfig.Artifacts.Mode != ArtifactStorageMode.FileSystem)
         {
             this.LogWarning("Artifact retention policy doesn not currently support externally stored artifacts.");
             return new ValueTask<bool>(false);

@@ -122,11 +122,11 @@ public sealed class RetentionPolicyTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task ArtifactPolicyDeletesTheFilesOfFinishedBuildsAndOrphans()
+    public async Task ArtifactPolicyDeletesTheFilesAndRowsOfFinishedBuildsAndOrphans()
     {
         var basePath = Path.Combine(this.db.DataDirectory, "artifacts");
         BuildMasterConfig.Artifacts.BasePath = basePath;
-        BuildMasterConfig.Artifacts.Mode = ArtifactStorageMode.Database;
+        BuildMasterConfig.Artifacts.Mode = ArtifactStorageMode.FileSystem;
         string File(int build, string name)
         {
             var path = Path.Combine(basePath, "A" + this.app, "R1", "B" + build, name + ".zip");
@@ -136,14 +136,17 @@ public sealed class RetentionPolicyTests : IAsyncLifetime
         }
 
         var old = File(this.builds[0], "Web");
+        var older = File(this.builds[1], "Web");
         var active = File(this.builds[2], "Web");
         var orphan = File(999, "Gone");
         await DB.Artifacts_CreateOrUpdateArtifactAsync(this.builds[0], "Web", old, null);
+        await DB.Artifacts_CreateOrUpdateArtifactAsync(this.builds[1], "Web", older, null);
         await DB.Artifacts_CreateOrUpdateArtifactAsync(this.builds[2], "Web", active, null);
         await this.AddPolicyAsync("A", null, orphans: true);
 
         await this.RunPoliciesAsync();
 
-        Assert.Equal((false, true, false), (System.IO.File.Exists(old), System.IO.File.Exists(active), System.IO.File.Exists(orphan)));
+        Assert.Equal((false, false, true, false), (System.IO.File.Exists(old), System.IO.File.Exists(older), System.IO.File.Exists(active), System.IO.File.Exists(orphan)));
+        Assert.Equal([this.builds[2]], DB.Artifacts_GetArtifacts(this.app).Select(a => a.Build_Id));
     }
 }
