@@ -81,6 +81,22 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AnOperationOfAnExtensionPackageInstalledNowRunsInABuild()
+    {
+        // the package as the feed gives it, with this assembly as the extension, put in the extensions folder and reloaded
+        var extensions = Path.Combine(this.db.DataDirectory, "Extensions");
+        using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(extensions, "PackagedOps.upack"), System.IO.Compression.ZipArchiveMode.Create))
+            System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zip, typeof(PackagedHello).Assembly.Location, "package/PackagedOps.dll");
+        (BuildMasterConfig.Extensions.ExtensionsPath, BuildMasterConfig.Extensions.CommonCachePath) = (extensions, Path.Combine(this.db.DataDirectory, "Cache"));
+        ExtensionsManager.Reload();
+
+        var execution = await this.DispatchAsync(await this.CreateBuildExecutionAsync("PackagedOps::Packaged-Hello;"));
+
+        Assert.Equal("S", execution.ExecutionStatus_Code);
+        Assert.Contains("hello from the package", await this.GetLogTextAsync(execution.Execution_Id));
+    }
+
+    [Fact]
     public async Task FailingScriptRecordsErrorWithTheFailingLine()
     {
         var execution = await this.DispatchAsync(await this.CreateBuildExecutionAsync("Log-Information \"first\";\nLog-Error \"the step that failed\";\nLog-Information \"after\";"));
@@ -295,6 +311,20 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
     }
 
     private sealed class Runners(params TaskRunner[] runners) : TaskRunnerManager(runners);
+}
+
+/// <summary>The operation of the extension package that a test installs.</summary>
+[Privobex.Extensibility.ScriptAlias("Packaged-Hello")]
+[Privobex.Extensibility.ScriptNamespace("PackagedOps")]
+public sealed class PackagedHello : Privobex.Extensibility.Operations.Operation, Privobex.Extensibility.Operations.IExecutingOperation
+{
+    public Task ExecuteAsync(Privobex.Extensibility.Operations.IOperationExecutionContext context)
+    {
+        this.LogInformation("hello from the package");
+        return Task.CompletedTask;
+    }
+
+    public Privobex.Extensibility.Operations.ExecutingOperationProgress GetProgress() => null;
 }
 
 /// <summary>A database connection to PostgreSQL, as an extension would give one, that keeps its record of run scripts in a table.</summary>
