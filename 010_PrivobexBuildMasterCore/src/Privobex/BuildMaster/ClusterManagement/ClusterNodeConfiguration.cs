@@ -38,8 +38,8 @@ namespace Privobex.BuildMaster.ClusterManagement
         public static ClusterNodeConfiguration Current => current.Value;
 
         /// <summary>
-        /// The cluster node id of this machine's service, registering it when it is not yet known; with
-        /// <paramref name="updateHeartbeat"/> the registration (and so its last-updated time) is written again.
+        /// The cluster node id of this machine's service, registering it (as live now) the first time this process
+        /// asks; with <paramref name="updateHeartbeat"/> the registration (and so its last-updated time) is written again.
         /// </summary>
         public static async Task<int?> GetOrUpdateServiceId(bool updateHeartbeat = false) => serviceId = await GetOrUpdateIdAsync("S", serviceId, updateHeartbeat).ConfigureAwait(false);
         /// <summary>The same as <see cref="GetOrUpdateServiceId"/>, for the web application's node.</summary>
@@ -51,14 +51,6 @@ namespace Privobex.BuildMaster.ClusterManagement
                 return knownId;
 
             var name = Environment.MachineName;
-            if (knownId == null)
-            {
-                var existing = (await DB.ClusterNodes_GetNodesAsync(nodeTypeCode).ConfigureAwait(false))
-                    .FirstOrDefault(n => string.Equals(n.Node_Name, name, StringComparison.OrdinalIgnoreCase));
-                if (existing != null && !updateHeartbeat)
-                    return existing.ClusterNode_Id;
-            }
-
             DB.ClusterNodes_CreateOrUpdate(name, nodeTypeCode, Persistence.SerializeToPersistedObjectXml(Current));
             return (await DB.ClusterNodes_GetNodesAsync(nodeTypeCode).ConfigureAwait(false))
                 .FirstOrDefault(n => string.Equals(n.Node_Name, name, StringComparison.OrdinalIgnoreCase))?.ClusterNode_Id;
