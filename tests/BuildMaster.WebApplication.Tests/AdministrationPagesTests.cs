@@ -7,6 +7,9 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Privobex.BuildMaster;
 using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Messaging;
+using Privobex.BuildMaster.Web.WebApplication;
+using Privobex.ServiceMessaging;
 using Privobex.Web.Handlers;
 using Xunit;
 
@@ -139,6 +142,37 @@ namespace BuildMaster.WebApplication.Tests
             foreach (var script in scripts)
                 Assert.True((await client.GetAsync(script)).IsSuccessStatusCode, script);
             Assert.DoesNotContain("Upgrade ready", await client.GetStringAsync("/notifications?HideRead=true"));
+        }
+
+        [Fact]
+        public async Task RestartServiceAlsoRestartsTheServiceNodes()
+        {
+            // a service node of a cluster, in another process: a messenger server at the node's endpoint that takes the restart
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            var endpoint = "tcp://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var restarted = new TaskCompletionSource();
+            using var node = ServiceMessenger.CreateServer(endpoint, MessengerConfig.GetKey);
+            node.AddHandler<RestartServiceMessage, object>(_ => { restarted.TrySetResult(); return null; });
+            node.Start();
+            await host.Database.ExecuteAsync($"INSERT INTO \"ClusterNodes\" (\"Node_Name\", \"NodeType_Code\", \"LastUpdated_Date\", \"MessengerEndpointAddress_Text\", \"Primary_Indicator\") VALUES ('restart-node', 'S', now() AT TIME ZONE 'UTC', '{endpoint}', 'Y')");
+            BuildMasterConfig.Service.HighAvailabilityMode = true;
+            try
+            {
+                await ((AggregateServiceMessengerClient)BuildMasterServiceMessenger.Messenger).UpdateAsync(true);
+                using var client = host.CreateBehindLicenceCheckClient();
+                var page = typeof(BuildMasterHttpModule).Assembly.GetType("Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServiceMonitorPage");
+                var restart = Ajax.GetUrl((Action)page.GetMethod("RestartWebApp", BindingFlags.NonPublic | BindingFlags.Static).CreateDelegate(typeof(Action)));
+
+                Assert.True((await client.PostAsync(restart, Form())).IsSuccessStatusCode);
+                await restarted.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            }
+            finally
+            {
+                BuildMasterConfig.Service.HighAvailabilityMode = false;
+                await host.Database.ExecuteAsync("DELETE FROM \"ClusterNodes\" WHERE \"Node_Name\" = 'restart-node'");
+            }
         }
 
         private static FormUrlEncodedContent Form(params (string Name, string Value)[] fields) => new(fields.Select(f => new KeyValuePair<string, string>(f.Name, f.Value)));
