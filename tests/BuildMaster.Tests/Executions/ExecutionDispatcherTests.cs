@@ -299,7 +299,7 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
         DB.Releases_CreateOrUpdateRelease(1, "2.5", "Main", null);
         var build = await BuildModel.CreateBuildAsync(1, "2.5", null, "Main", new Dictionary<string, string>(), null);
 
-        await this.DispatchAsync(await this.CreateExecutionAsync("P", $"INSERT INTO \"BuildCompletionExecutions\" VALUES ({{0}}, {build.BuildId}, 'Rejected')"));
+        await this.DispatchAsync(await this.CreateExecutionAsync("P", $"INSERT INTO \"BuildCompletionExecutions\" VALUES ({{0}}, {build.BuildId}, 'Deployed')"));
 
         await WaitForAsync(() => Task.FromResult(Directory.Exists(mail) && Directory.GetFiles(mail, "*.eml").Length > 0));
         var message = File.ReadAllText(Assert.Single(Directory.GetFiles(mail, "*.eml")));
