@@ -119,7 +119,7 @@ namespace BuildMaster.WebApplication.Tests
             var page = await client.GetStringAsync("/administration/extensions");
 
             Assert.DoesNotContain("Required Extensions Missing", page);
-            Assert.Equal(["PrivobexCore", "Scripting", "Windows"], ExtensionsManager.GetExtensions().Where(e => e.LoadResult.Loaded).Select(e => e.Name).Order());
+            Assert.Equal(["PrivobexCore", "PrivobexCore.Webhooks", "Scripting", "Windows"], ExtensionsManager.GetExtensions().Where(e => e.LoadResult.Loaded).Select(e => e.Name).Order());
         }
 
         [Fact]

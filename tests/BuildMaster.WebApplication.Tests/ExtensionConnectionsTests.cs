@@ -1,8 +1,14 @@
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Privobex.BuildMaster;
 using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Pipelines;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.AutomaticBuildTriggers;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Builds.CI;
 using Privobex.BuildMaster.Web.WebApplication.Pages.CI;
@@ -27,6 +33,7 @@ namespace BuildMaster.WebApplication.Tests
             }
             using var ci = await StandIn.StartAsync("CIServerStandIn", "--folder", folder, "--user", "ci", "--password", "pw");
             var app = new ApplicationId((await DB.Applications_CreateApplicationAsync("CI Shop", null, null)).Value);
+            ApplicationCache.Invalidate();
             RaftItems.WriteItem(RaftItemType.OtterScript, app, "Import", "CIServer::Import-Artifacts;");
             using var client = host.CreateBehindLicenceCheckClient();
 
@@ -44,6 +51,33 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("#41", list);
             Assert.Contains("#42", list);
             Assert.Equal("42", Assert.Single(DB.CIServerBuilds_GetBuilds(resource, null), b => b.LastImported_Build_Id != null).CIBuild_Id);
+        }
+    
+        [Fact]
+        public async Task APushToAWebhookMakesABuildOfTheBranchAndAnUnknownHookIsNotFound()
+        {
+            var app = new ApplicationId(new DB.Context().Applications_CreateApplication("Hooked App", "MajorMinor", "Sequential").Value);
+            ApplicationCache.Invalidate();
+            RaftItems.WriteItem(RaftItemType.Pipeline, app, "Rel", new Pipeline { Stages = { new() { Name = "Integration" } } }.ToJson());
+            PipelineCache.InvalidateAll();
+            Privobex.BuildMaster.API.Releases.CreateRelease(app.Id, "Rel", "1.0");
+            using var client = host.CreateBehindLicenceCheckClient();
+            var types = await client.GetStringAsync(SelectBuildTriggerPage.BuildUrl(app.Id));
+            var create = WebUtility.HtmlDecode(types.Split("href=\"").Select(h => h.Split('"')[0]).First(h => h.Contains("GitPushWebhook")));
+            await ApplicationPagesTests.PostFormAsync(client, create, "Save", "push-hook", "tok", "build", "checked");
+
+            using var git = host.CreateBehindLicenceCheckClient();
+            HttpRequestMessage Push(string hook, string token) => new(HttpMethod.Post, "/api/hooks/" + hook) { Headers = { { "X-Hook-Token", token } }, Content = new StringContent("{\"ref\": \"refs/heads/feature-1\", \"after\": \"abc123\"}", Encoding.UTF8, "application/json") };
+            var pushed = await git.SendAsync(Push("push-hook", "tok"));
+            var wrongToken = await git.SendAsync(Push("push-hook", "nope"));
+            var unknown = await git.SendAsync(Push("no-such-hook", "tok"));
+
+            Assert.Equal(HttpStatusCode.OK, pushed.StatusCode);
+            var build = DB.Builds_GetBuildById((int)JObject.Parse(await pushed.Content.ReadAsStringAsync())["buildId"]);
+            Assert.Equal((app.Id, "1.0"), (build.Application_Id, build.Release_Number));
+            Assert.Equal("feature-1", Encoding.UTF8.GetString(DB.Variables_GetBuildVariables(build.Build_Id).Single(v => v.Variable_Name == "Branch").Variable_Value));
+            Assert.Equal(HttpStatusCode.Forbidden, wrongToken.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
         }
     }
 }
