@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -10,7 +11,10 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.AutomaticBuildTriggers;
 using Privobex.BuildMaster.Rafts;
+using Privobex.BuildMaster.Web.WebApplication.Git;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Builds.CI;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Git;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Git;
 using Privobex.BuildMaster.Web.WebApplication.Pages.CI;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Connections.CI;
 using Privobex.Extensibility.RaftRepositories;
@@ -78,6 +82,38 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal("feature-1", Encoding.UTF8.GetString(DB.Variables_GetBuildVariables(build.Build_Id).Single(v => v.Variable_Name == "Branch").Variable_Value));
             Assert.Equal(HttpStatusCode.Forbidden, wrongToken.StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+        }
+    
+        [Fact]
+        public async Task ARepositoryOfTheGitHostingStandInIsConnectedAndBuilt()
+        {
+            var folder = Path.Combine(host.Database.DataDirectory, "git-" + System.Guid.NewGuid().ToString("N"));
+            var work = Path.Combine(folder, "work");
+            Directory.CreateDirectory(work);
+            File.WriteAllText(Path.Combine(work, "a.txt"), "one\n");
+            foreach (var args in new[] { "init -q -b main", "add .", "-c user.name=t -c user.email=t@t commit -q -m first", $"clone -q --bare . {Path.Combine(folder, "repos", "team", "shop.git")}" })
+                Process.Start(new ProcessStartInfo("git", args) { WorkingDirectory = work }).WaitForExit();
+            using var gitHost = await StandIn.StartAsync("GitHostingStandIn", "--folder", Path.Combine(folder, "repos"), "--user", "dev", "--password", "pw");
+            BuildMasterConfig.System.WebTempPath ??= Path.Combine(host.Database.DataDirectory, "web");
+            var app = new ApplicationId((await DB.Applications_CreateApplicationAsync("Git Shop", null, null)).Value);
+            ApplicationCache.Invalidate();
+            RaftItems.WriteItem(RaftItemType.OtterScript, app, "Build", "Log-Information built;");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var services = await client.GetStringAsync(SelectGitConnectionPage.BuildUrl(app) + "&SelectService=true");
+            var create = WebUtility.HtmlDecode(services.Split("href=\"").Select(h => h.Split('"')[0]).First(h => h.Contains("StandInGitService")));
+            await ApplicationPagesTests.PostFormAsync(client, create, "Select Git Hosting Stand-In Repository &#187;", gitHost.Url, "dev", "pw", "Shop Git");
+            var credential = DB.Credentials_GetCredentials().Single(c => c.Credential_Name == "Shop Git").Credential_Id;
+            await ApplicationPagesTests.PostFormAsync(client, CreateGitRepositoryPage.BuildUrl(credential, app), "Save Repository", "team", "shop", "checked");
+            var connection = GitConnection.FromSecureResourceName(app, "team/shop");
+            await connection.BeginSyncAsync(waitForCompletion: true);
+            var server = DB.Servers_CreateOrUpdateServer("git-build", null).Value.ToString();
+            await ApplicationPagesTests.PostFormAsync(client, CreateGitBuildPage.BuildUrl(app, "main", secureResourceId: connection.ResourceInfo.SecureResource_Id, buildScriptId: RaftItemId.Parse(RaftItemType.OtterScript, app, "Build")), "Create Build", server);
+
+            Assert.Equal(["main"], (await connection.GetBranchesAsync().ToListAsync()).Select(b => b.Name));
+            var build = Assert.Single(DB.Builds_GetBuilds(app.Id));
+            Assert.Equal(("team/shop", "main"), (build.GitRepository_Name, build.GitBranch_Name));
+            Assert.Equal((await connection.GetBranchesAsync().SingleAsync()).Commit.Hash, System.Convert.ToHexStringLower(build.GitCommit_Hash));
         }
     }
 }
