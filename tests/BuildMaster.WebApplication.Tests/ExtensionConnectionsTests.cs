@@ -41,9 +41,9 @@ namespace BuildMaster.WebApplication.Tests
             RaftItems.WriteItem(RaftItemType.OtterScript, app, "Import", "CIServer::Import-Artifacts;");
             using var client = host.CreateBehindLicenceCheckClient();
 
-            Assert.Contains("CI Server Stand-In", await client.GetStringAsync(SelectCIConnectionPage.BuildUrl(app) + "&SelectService=true"));
-            var service = (await client.GetStringAsync(SelectCIConnectionPage.BuildUrl(app) + "&SelectService=true")).Split("href=\"").Select(h => h.Split('"')[0]).First(h => h.Contains("edit-credentials"));
-            await ApplicationPagesTests.PostFormAsync(client, System.Net.WebUtility.HtmlDecode(service), "Select CI Server Stand-In Project &#187;", ci.Url, "ci", "pw", "CI Shop Server");
+            var services = await client.GetStringAsync(SelectCIConnectionPage.BuildUrl(app) + "&SelectService=true");
+            var create = WebUtility.HtmlDecode(services.Split("href=\"").Select(h => h.Split('"')[0]).First(h => h.Contains("StandInCIService")));
+            await ApplicationPagesTests.PostFormAsync(client, create, "Select CI Server Stand-In Project &#187;", ci.Url, "ci", "pw", "CI Shop Server");
             var credential = DB.Credentials_GetCredentials().Single(c => c.Credential_Name == "CI Shop Server").Credential_Id;
             await ApplicationPagesTests.PostFormAsync(client, CreateCIProjectPage.BuildUrl(credential, app), "Save Project", "Shop");
             var list = await client.GetStringAsync(ListCIServerBuildsPage.BuildUrl(app));
@@ -56,7 +56,7 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("#42", list);
             Assert.Equal("42", Assert.Single(DB.CIServerBuilds_GetBuilds(resource, null), b => b.LastImported_Build_Id != null).CIBuild_Id);
         }
-    
+
         [Fact]
         public async Task APushToAWebhookMakesABuildOfTheBranchAndAnUnknownHookIsNotFound()
         {
@@ -83,7 +83,7 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal(HttpStatusCode.Forbidden, wrongToken.StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
         }
-    
+
         [Fact]
         public async Task ARepositoryOfTheGitHostingStandInIsConnectedAndBuilt()
         {
