@@ -24,8 +24,6 @@ using Privobex.BuildMaster.Web.WebApplication;
 using Privobex.BuildMaster.Windows.ServiceApplication;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.VariableTemplates;
-using Npgsql;
-using Privobex.Diagnostics;
 using Privobex.Extensibility.DatabaseConnections;
 using Privobex.Security;
 using Privobex.Serialization;
@@ -294,19 +292,36 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task ChangeScriptsRunAgainstTheDatabaseUntilOneFails()
+    public async Task ChangeScriptsRunOnTheExtensionsPostgreSqlConnectionAndABrokenOneFailsWithTheDatabasesError()
     {
-        var configuration = new PostgresChangeScriptConnection { ConnectionString = this.db.ConnectionString }.SerializeToPersistedObjectXml();
-        int connectionId = DB.DatabaseConnections_CreateOrUpdateConnection("Main", null, configuration, this.serverId, 1, null, false, null).Value;
-        DB.DatabaseChangeScripts_CreateOrUpdateChangeScript(1, "", "1 create", "CREATE TABLE \"Widgets\" (\"Id\" INT)", true, null, null);
-        DB.DatabaseChangeScripts_CreateOrUpdateChangeScript(1, "", "2 broken", "CREATE TABLE", true, null, null);
-        var scriptIds = string.Join(",", DB.DatabaseChangeScripts_GetChangeScripts(1).Select(s => s.Script_Id));
+        // a throwaway database of its own for the scripts (not made current, as InitializeAsync would make it)
+        var target = new TestDatabase();
+        await this.db.ExecuteAsync($"CREATE DATABASE \"{target.Name}\"");
+        try
+        {
+            ExtensionsManager.SetEnvironmentConfiguration(Path.Combine(this.db.DataDirectory, "Extensions"), Path.Combine(this.db.DataDirectory, "Cache"), Path.Combine(AppContext.BaseDirectory, "Extensions"));
+            await ExtensionsManager.WaitForInitializationAsync();
+            var connection = (DatabaseConnection)Activator.CreateInstance(ExtensionsManager.GetComponentsByBaseClass<DatabaseConnection>().Single(c => c.Name == "PostgreSQL").ComponentType);
+            connection.ConnectionString = target.ConnectionString;
+            int connectionId = DB.DatabaseConnections_CreateOrUpdateConnection("Main", null, connection.SerializeToPersistedObjectXml(), this.serverId, 1, null, false, null).Value;
+            DB.DatabaseChangeScripts_CreateOrUpdateChangeScript(1, "", "1 widgets", "CREATE TABLE \"Widgets\" (\"Id\" INT)", true, null, null);
+            DB.DatabaseChangeScripts_CreateOrUpdateChangeScript(1, "", "2 gadgets", "CREATE TABLE \"Gadgets\" (\"Id\" INT)", true, null, null);
+            DB.DatabaseChangeScripts_CreateOrUpdateChangeScript(1, "", "3 broken", "CREATE TABLE", true, null, null);
+            var ids = DB.DatabaseChangeScripts_GetChangeScripts(1).OrderBy(s => s.Script_Name).Select(s => s.Script_Id).ToList();
 
-        int executionId = DB.DatabaseChangeScripts_CreateExecution(connectionId, scriptIds).Value;
+            var run = await this.DispatchAsync(DB.DatabaseChangeScripts_CreateExecution(connectionId, $"{ids[0]},{ids[1]}").Value);
+            int brokenId = DB.DatabaseChangeScripts_CreateExecution(connectionId, $"{ids[2]}").Value;
+            var broken = await this.DispatchAsync(brokenId);
 
-        Assert.Equal("E", (await this.DispatchAsync(executionId)).ExecutionStatus_Code);
-        Assert.Equal(0L, await this.db.ScalarAsync("SELECT COUNT(*) FROM \"Widgets\""));
-        Assert.Contains("2 broken failed", await this.GetLogTextAsync(executionId));
+            Assert.Equal(("S", "E"), (run.ExecutionStatus_Code, broken.ExecutionStatus_Code));
+            Assert.Equal(0L, await target.ScalarAsync("SELECT COUNT(*) FROM \"Widgets\" JOIN \"Gadgets\" USING (\"Id\")"));
+            Assert.Equal("1 widgets,2 gadgets", await target.ScalarAsync("SELECT string_agg(\"Script_Name\", ',' ORDER BY \"Script_Name\") FROM \"__ChangeScripts\""));
+            Assert.Contains("3 broken failed: 42601: syntax error at end of input", await this.GetLogTextAsync(brokenId));
+        }
+        finally
+        {
+            await this.db.ExecuteAsync($"DROP DATABASE \"{target.Name}\" WITH (FORCE)");
+        }
     }
 
     private static string LongScript
@@ -389,39 +404,4 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
     }
 
     private sealed class Runners(params TaskRunner[] runners) : TaskRunnerManager(runners);
-}
-
-/// <summary>A database connection to PostgreSQL, as an extension would give one, that keeps its record of run scripts in a table.</summary>
-internal sealed class PostgresChangeScriptConnection : DatabaseConnection
-{
-    public override async Task InitializeDatabaseAsync(CancellationToken cancellationToken)
-    {
-        await this.ExecuteAsync("CREATE TABLE IF NOT EXISTS \"__ChangeScripts\" (\"Script_Guid\" UUID PRIMARY KEY, \"Script_Name\" TEXT)", cancellationToken);
-    }
-
-    public override async Task<IReadOnlyCollection<Guid>> GetExecutedChangeScriptsAsync(CancellationToken cancellationToken)
-    {
-        await using var connection = new NpgsqlConnection(this.ConnectionString);
-        await connection.OpenAsync(cancellationToken);
-        await using var reader = await new NpgsqlCommand("SELECT \"Script_Guid\" FROM \"__ChangeScripts\"", connection).ExecuteReaderAsync(cancellationToken);
-        var guids = new List<Guid>();
-        while (await reader.ReadAsync(cancellationToken))
-            guids.Add(reader.GetGuid(0));
-        return guids;
-    }
-
-    public override async Task ExecuteChangeScriptAsync(Guid scriptGuid, int scriptId, string scriptName, string scriptText, ILogSink log, CancellationToken cancellationToken)
-    {
-        await this.ExecuteAsync(scriptText, cancellationToken);
-        await using var connection = new NpgsqlConnection(this.ConnectionString);
-        await connection.OpenAsync(cancellationToken);
-        await new NpgsqlCommand("INSERT INTO \"__ChangeScripts\" VALUES ($1, $2)", connection) { Parameters = { new() { Value = scriptGuid }, new() { Value = scriptName } } }.ExecuteNonQueryAsync(cancellationToken);
-    }
-
-    private async Task ExecuteAsync(string sql, CancellationToken cancellationToken)
-    {
-        await using var connection = new NpgsqlConnection(this.ConnectionString);
-        await connection.OpenAsync(cancellationToken);
-        await new NpgsqlCommand(sql, connection).ExecuteNonQueryAsync(cancellationToken);
-    }
 }
