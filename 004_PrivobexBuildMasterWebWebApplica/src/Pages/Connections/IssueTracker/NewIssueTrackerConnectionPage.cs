@@ -101,7 +101,7 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
             IIssueTrackerServiceCredentials? credential;
             try
             {
-                credential = Persistence.DeserializeFromPersistedObjectXml<object>(c.Configuration) as IIssueTrackerServiceCredentials;
+                credential = Persistence.DeserializeFromPersistedObjectXml<object>(c.Configuration, true) as IIssueTrackerServiceCredentials;
             }
             catch
             {
@@ -583,7 +583,7 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
             // credentials, whose application is null, are allowed.
             if (credentialInfo.Application_Id != null && credentialInfo.Application_Id != this.ApplicationId)
                 throw new ArgumentException(nameof(this.SecureCredentialId));
-            var credentials = Persistence.DeserializeFromPersistedObjectXml<object>(credentialInfo.Configuration_Xml) as IIssueTrackerServiceCredentials ?? throw new InvalidOperationException();
+            var credentials = Persistence.DeserializeFromPersistedObjectXml<object>(credentialInfo.Configuration_Xml, true) as IIssueTrackerServiceCredentials ?? throw new InvalidOperationException();
             var serviceInfo = IssuesUtil.GetServiceFromType(credentials.GetType()) ?? throw new InvalidOperationException("Unknown ServiceType");
 
             string[] namespaceNames;

@@ -6,6 +6,8 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.Diagnostics;
+using Privobex.ExecutionEngine.Variables;
+using Privobex.Extensibility.Credentials;
 using Privobex.Extensibility.IssueTrackers;
 using Privobex.Serialization;
 
@@ -82,6 +84,55 @@ namespace Privobex.BuildMaster.IssueTracking
                 projectInfo.ResourceType_Code, project.SerializeToPersistedObjectXml(), projectInfo.Credential_Name, projectInfo.SecureResource_Id).ConfigureAwait(false);
 
             return count;
+        }
+
+        /// <summary>
+        /// Closes the version that the build's release maps to in the application's issue tracker project named
+        /// <paramref name="resourceName"/> (its only one when no name is given), as the "Close version" listener does.
+        /// </summary>
+        public static Task CloseVersionAsync(string resourceName, Builds_Extended build, CancellationToken cancellationToken = default)
+            => RunListenerAsync(resourceName, build, async (project, context) =>
+            {
+                var version = (await ProcessedString.Parse(AH.CoalesceString(project.SimpleVersionMappingExpression, "$ReleaseNumber")).EvaluateValueAsync(new BuildMasterVariableEvaluationContext(context)).ConfigureAwait(false)).AsString();
+                await project.EnsureVersionAsync(new IssueTrackerVersion(version, true), new CredentialResolutionContext(context.ApplicationId), cancellationToken).ConfigureAwait(false);
+            });
+
+        /// <summary>
+        /// Moves the issues of the build's release from one status (any, when none is given) to another in the application's
+        /// issue tracker project named <paramref name="resourceName"/> (its only one when no name is given), as the "Transition issues" listener does.
+        /// </summary>
+        public static Task TransitionIssuesAsync(string resourceName, string fromStatus, string toStatus, string comment, Builds_Extended build, CancellationToken cancellationToken = default)
+            => RunListenerAsync(resourceName, build, async (project, context) =>
+            {
+                var filter = await project.CreateQueryFilterAsync(new BuildMasterVariableEvaluationContext(context)).ConfigureAwait(false);
+                await project.TransitionIssuesAsync(AH.NullIf(fromStatus, string.Empty), toStatus, AH.NullIf(comment, string.Empty), new IssuesEnumerationContext(filter, context), cancellationToken).ConfigureAwait(false);
+            });
+
+        /// <summary>Runs a listener's work on the project; a failure is logged and kept as the project's LastSyncError, as a failed pull is.</summary>
+        private static async Task RunListenerAsync(string resourceName, Builds_Extended build, Func<IssueTrackerProject, IBuildMasterContext, Task> work)
+        {
+            var projects = DB.SecureResources_GetSecureResources(build.Application_Id).Where(r => r.ResourceType_Code == "I" && r.Resource is IssueTrackerProject).ToList();
+            var projectInfo = string.IsNullOrEmpty(resourceName)
+                ? (projects.Count == 1 ? projects[0] : null)
+                : projects.FirstOrDefault(r => string.Equals(r.SecureResource_Name, resourceName, StringComparison.OrdinalIgnoreCase));
+            if (projectInfo == null)
+            {
+                Logger.Error($"No issue tracker project {(string.IsNullOrEmpty(resourceName) ? "was named, and the application does not have exactly one" : "named " + resourceName + " is connected to the application")}.");
+                return;
+            }
+
+            var project = (IssueTrackerProject)projectInfo.Resource;
+            try
+            {
+                await work(project, new SimpleBuildMasterContext(null, build.Application_Id, null, null, null, null, null, build.Release_Id, build.Build_Id)).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                project.LastSyncError = ex.Message;
+                Logger.Error($"Error updating {FullProjectName(project)}: {ex.Message}");
+                await DB.SecureResources_CreateOrUpdateSecureResourceAsync(projectInfo.SecureResource_Name, projectInfo.SecureResource_Description, projectInfo.Application_Id,
+                    projectInfo.ResourceType_Code, project.SerializeToPersistedObjectXml(), projectInfo.Credential_Name, projectInfo.SecureResource_Id).ConfigureAwait(false);
+            }
         }
     }
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
+using Privobex.BuildMaster.IssueTracking;
 using Privobex.BuildMaster.Pipelines.Events;
 
 namespace Privobex.BuildMaster.Pipelines
@@ -12,7 +13,8 @@ namespace Privobex.BuildMaster.Pipelines
     {
         /// <summary>
         /// Runs the release listeners of the event for the build (those that change releases and builds in the
-        /// database); listeners that run as OtterScript are run by the deployment's execution instead.
+        /// database, and those that update the release's issue tracker); listeners that run as OtterScript are run by
+        /// the deployment's execution instead.
         /// </summary>
         public async Task HandleEventAsync(Builds_Extended build, PipelineEvent pipelineEvent, DB.Context db)
         {
@@ -41,6 +43,14 @@ namespace Privobex.BuildMaster.Pipelines
                         var current = db.Releases_GetReleaseSlimById(build.Release_Id);
                         foreach (var earlier in db.Releases_GetReleasesSlim(build.Application_Id, "Active").Where(r => r.Release_Sequence < current.Release_Sequence))
                             db.Releases_CancelRelease(build.Application_Id, earlier.Release_Number, $"Cancelled when release {current.Release_Number} completed the {this.Name} pipeline.");
+                        break;
+
+                    case CloseVersionEventListener close when build.Release_Id != null:
+                        await IssuesUtil.CloseVersionAsync(close.ResourceName, build).ConfigureAwait(false);
+                        break;
+
+                    case TransitionIssuesEventListener transition when build.Release_Id != null:
+                        await IssuesUtil.TransitionIssuesAsync(transition.ResourceName, transition.FromStatus, transition.ToStatus, transition.Comment, build).ConfigureAwait(false);
                         break;
                 }
             }
