@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Privobex.BuildMaster;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility;
@@ -12,6 +13,7 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Connections.IssueTracker;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Databases;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Issues;
 using Privobex.Extensibility.DatabaseConnections;
+using Privobex.Extensibility.IssueSources;
 using Privobex.Extensibility.IssueTrackers;
 using Privobex.Serialization;
 using Xunit;
@@ -38,7 +40,7 @@ namespace BuildMaster.WebApplication.Tests
         {
             using var client = host.CreateBehindLicenceCheckClient();
             await ExtensionsManager.WaitForInitializationAsync();
-            var app = new ApplicationId((await DB.Applications_CreateApplicationAsync("Db Connection App", null, null)).Value);
+            var app = await CreateApplicationAsync("Db Connection App");
             int environment = DB.Environments_CreateOrUpdateEnvironment("Db Connection Env", null, null, null, null).Value;
             int server = DB.Servers_CreateOrUpdateServer("db-connection-local", new Privobex.BuildMaster.Extensibility.Agents.Local.LocalAgent().SerializeToPersistedObjectXml()).Value;
             var type = ExtensionsManager.GetComponentsByBaseClass<DatabaseConnection>().ToList().FindIndex(c => c.Name == "PostgreSQL");
@@ -58,7 +60,7 @@ namespace BuildMaster.WebApplication.Tests
             using var tracker = await StandIn.StartAsync("IssueTrackerStandIn", "--data", data, "--user", "ann", "--password", "pw");
             using var client = host.CreateBehindLicenceCheckClient();
             await ExtensionsManager.WaitForInitializationAsync();
-            var app = new ApplicationId((await DB.Applications_CreateApplicationAsync("Tracked App", null, null)).Value);
+            var app = await CreateApplicationAsync("Tracked App");
             DB.Releases_CreateOrUpdateRelease(app, "1.0", "Main", null);
             var service = ExtensionsManager.GetIssueTrackerServices().Single();
 
@@ -79,11 +81,27 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AnIssueSourceIsSavedWithTheTrackerProjectChosenOnItsPage()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+            await ExtensionsManager.WaitForInitializationAsync();
+            var app = await CreateApplicationAsync("Issue Source App");
+            var project = (IssueTrackerProject)System.Activator.CreateInstance(ExtensionsManager.GetIssueTrackerServices().Single().ProjectType);
+            DB.SecureResources_CreateOrUpdateSecureResource("Team/Api", null, app, "I", Persistence.SerializeToPersistedObjectXml(project), null, null);
+            var type = ExtensionsManager.GetComponentsByBaseClass<IssueSource>().Single().ComponentType;
+
+            await ApplicationPagesTests.PostFormAsync(client, EditIssueSourcePage.BuildUrl(type: type, applicationId: app), "Save Issue Source", "", "Team/Api");
+
+            var source = DB.IssueSources_GetIssueSources(null).Single(s => s.Application_Id == app);
+            Assert.Equal("Team/Api", Persistence.DeserializeFromPersistedObjectXml<IssueSource>(source.IssueSource_Configuration, true).ResourceName);
+        }
+
+        [Fact]
         public async Task AWrongTrackerAddressFailsTheTroubleshootingTestWithItsReason()
         {
             using var client = host.CreateBehindLicenceCheckClient();
             await ExtensionsManager.WaitForInitializationAsync();
-            var app = new ApplicationId((await DB.Applications_CreateApplicationAsync("Unreachable Tracker App", null, null)).Value);
+            var app = await CreateApplicationAsync("Unreachable Tracker App");
             var service = ExtensionsManager.GetIssueTrackerServices().Single();
             var credentials = (IIssueTrackerServiceCredentials)System.Activator.CreateInstance(service.CredentialType);
             (credentials.ServiceUrl, credentials.UserName) = ("http://127.0.0.1:9/", "ann");
@@ -95,6 +113,13 @@ namespace BuildMaster.WebApplication.Tests
             var page = await (await ApplicationPagesTests.PostFormAsync(client, TroubleshootIssueTrackerPage.BuildUrl(resource), "Test", "list-versions")).Content.ReadAsStringAsync();
 
             Assert.Contains("[Error] An error occured while ensuring Version from Team/Web: Connection refused (127.0.0.1:9)", page);
+        }
+
+        private static async Task<ApplicationId> CreateApplicationAsync(string name)
+        {
+            var app = new ApplicationId((await DB.Applications_CreateApplicationAsync(name, null, null)).Value);
+            ApplicationCache.Invalidate();
+            return app;
         }
 
         /// <summary>Pulls the issues of the application's tracker project into its active releases on the manual sync page.</summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using Privobex.Extensibility.IssueSources;
 
 namespace Privobex.Web.Editors
@@ -19,6 +20,15 @@ namespace Privobex.Web.Editors
                 throw new ArgumentException($"{sourceType.Name} is not an issue source.", nameof(sourceType));
 
             return new IssueSourceEditor(sourceType, getResourceName);
+        }
+
+        /// <summary>The properties the source type adds; its resource is the one chosen on the page (<see cref="GetResourceName"/>).</summary>
+        protected override bool ShowProperty(PropertyInfo property) => !property.DeclaringType.IsAssignableFrom(typeof(IssueSource));
+
+        public override void WriteToInstance(object instance)
+        {
+            base.WriteToInstance(instance);
+            ((IssueSource)instance).ResourceName = AH.NullIf(this.GetResourceName(), string.Empty);
         }
     }
 }
