@@ -284,5 +284,112 @@ namespace BuildMaster.WebApplication.Tests
                     Assert.True((await client.GetAsync(script)).IsSuccessStatusCode, script);
             }
         }
+
+        /// <summary>
+        /// The user directories page offers the LDAP directory; added on its form against an OpenLDAP server, a user of the directory
+        /// signs in with the directory password and gets the privileges of its directory group, and a wrong password is refused.
+        /// </summary>
+        [Fact]
+        public async Task AnLdapUserSignsInWithItsDirectoryPasswordAndItsGroupsPrivileges()
+        {
+            using var slapd = Slapd.Start();
+            using var admin = host.CreateBehindLicenceCheckClient();
+            var create = System.Text.RegularExpressions.Regex.Match(await admin.GetStringAsync("/administration/security/create-new-directory"), "href=\"(/administration/security/[^\"]*LdapDirectory[^\"]*)\"");
+            int role = DB.Security_CreateOrUpdateRole(null, "Deploy Watchers", null, ((int)Privobex.Security.BuildMasterSecuredTask.Builds_ViewBuild).ToString());
+            DB.Security_AddPrivilege(null, "deployers", "G", role, null, null, null, "G");
+            try
+            {
+                await ApplicationPagesTests.PostFormAsync(admin, WebUtility.HtmlDecode(create.Groups[1].Value), "Save", "Directory", "127.0.0.1", slapd.Port.ToString(), "dc=example,dc=org");
+                using var client = host.CreateClient();
+
+                var wrong = await TestHost.PostBackAsync(client, "/log-in", "Log In", "dana", "wrong");
+                var signIn = await TestHost.PostBackAsync(client, "/log-in", "Log In", "dana", "dana-pass");
+                var effective = await ApplicationPagesTests.PostFormAsync(admin, "/administration/security/privileges/view-effective", "View Privileges", "U", "dana", "", "", "");
+
+                Assert.Contains("Your login attempt was not successful.", await wrong.Content.ReadAsStringAsync());
+                Assert.Equal("/", signIn.Headers.Location?.OriginalString);
+                Assert.Contains("Builds_ViewBuild", await effective.Content.ReadAsStringAsync());
+            }
+            finally
+            {
+                foreach (var directory in DB.UserDirectories_GetDirectories().Where(d => d.UserDirectory_Name == "Directory"))
+                    DB.UserDirectories_DeleteDirectory(directory.UserDirectory_Id);
+                Privobex.BuildMaster.Web.Security.WebSecurity.ClearCache();
+            }
+        }
+
+        /// <summary>Debian's OpenLDAP server on a free port of 127.0.0.1, with its own configuration and a user dana (password dana-pass) in the group deployers.</summary>
+        private sealed class Slapd : System.IDisposable
+        {
+            private readonly System.Diagnostics.Process process;
+            private readonly string folder = Path.Combine(Path.GetTempPath(), "slapd-" + System.Guid.NewGuid().ToString("N"));
+
+            private Slapd()
+            {
+                Directory.CreateDirectory(Path.Combine(this.folder, "db"));
+                File.WriteAllText(Path.Combine(this.folder, "slapd.conf"), $"""
+                    include /etc/ldap/schema/core.schema
+                    include /etc/ldap/schema/cosine.schema
+                    include /etc/ldap/schema/inetorgperson.schema
+                    modulepath /usr/lib/ldap
+                    moduleload back_mdb
+                    database mdb
+                    suffix "dc=example,dc=org"
+                    directory {this.folder}/db
+                    """);
+                File.WriteAllText(Path.Combine(this.folder, "data.ldif"), """
+                    dn: dc=example,dc=org
+                    objectClass: dcObject
+                    objectClass: organization
+                    o: Example
+                    dc: example
+
+                    dn: uid=dana,dc=example,dc=org
+                    objectClass: inetOrgPerson
+                    uid: dana
+                    cn: Dana Lee
+                    sn: Lee
+                    userPassword: dana-pass
+
+                    dn: cn=deployers,dc=example,dc=org
+                    objectClass: groupOfNames
+                    cn: deployers
+                    member: uid=dana,dc=example,dc=org
+                    """);
+                System.Diagnostics.Process.Start("/usr/sbin/slapadd", ["-f", Path.Combine(this.folder, "slapd.conf"), "-l", Path.Combine(this.folder, "data.ldif")]).WaitForExit();
+                using (var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0))
+                {
+                    listener.Start();
+                    this.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                }
+                this.process = System.Diagnostics.Process.Start("/usr/sbin/slapd", ["-f", Path.Combine(this.folder, "slapd.conf"), "-h", $"ldap://127.0.0.1:{this.Port}/", "-d", "0"]);
+                for (int i = 0; i < 100 && !this.Listening(); i++)
+                    System.Threading.Thread.Sleep(100);
+            }
+
+            public int Port { get; }
+
+            public static Slapd Start() => new();
+
+            private bool Listening()
+            {
+                try
+                {
+                    using var client = new System.Net.Sockets.TcpClient("127.0.0.1", this.Port);
+                    return true;
+                }
+                catch (System.Net.Sockets.SocketException)
+                {
+                    return false;
+                }
+            }
+
+            public void Dispose()
+            {
+                this.process.Kill();
+                this.process.WaitForExit();
+                Directory.Delete(this.folder, true);
+            }
+        }
     }
 }
