@@ -170,6 +170,48 @@ public sealed class SchedulerRunnerTests : IAsyncLifetime
         Assert.Single(Listener.Heard);
     }
 
+    [Fact]
+    public async Task AStandInListenerRunsItsOtterScriptOnADeploymentAndAnotherMails()
+    {
+        await LoadStandInExtensionAsync();
+        using var smtp = new SmtpServer();
+        (BuildMasterConfig.Smtp.Host, BuildMasterConfig.Smtp.Port, BuildMasterConfig.Smtp.FromAddress) = ("127.0.0.1", smtp.Port, "buildmaster@example.org");
+        WritePipeline(new PipelineStage { Name = "Integration" });
+        DB.EventListeners_CreateOrUpdateEventListener("Script", StandIn<EventListenerBase>("ScriptEventListener", l => l.Script = new[] { "Set-BuildVariable(Name: Heard, Value: $PipelineStageName);" }).SerializeToPersistedObjectXml(), "alice", true, "DeploymentEnded", "", "", "", "|||", null);
+        DB.EventListeners_CreateOrUpdateEventListener("Mail", StandIn<EventListenerBase>("EmailEventListener", l => { l.EmailAddresses = new[] { "ops@example.org" }; l.Subject = "Deployed to $PipelineStageName"; }).SerializeToPersistedObjectXml(), "alice", true, "DeploymentEnded", "", "", "", "|||", null);
+        var listeners = new EventListenerRunner();
+        this.service = new Service(new ExecutionDispatcherRunner(), listeners);
+        await BuildMasterServiceMessengerServer.InitializeAndStartServiceMessengerAsync(this.service);
+        this.service.Start();
+        await this.RunAsync(listeners);
+
+        var build = await BuildModel.CreateBuildAsync(1, "1.0", null, null, null, null);
+        var executionId = await build.DeployBuildAsync(await build.PromoteBuildAsync("Integration"));
+        ExecutionDispatcherRunner.Run();
+        await Until(() => DB.Executions_GetExecution(executionId).ExecutionRunState_Code == "C");
+        await this.RunAsync(listeners);
+        ExecutionDispatcherRunner.Run();
+
+        await Until(() => DB.Variables_GetBuildVariables(build.BuildId).Any(v => v.Variable_Name == "Heard" && Encoding.UTF8.GetString(v.Variable_Value) == "Integration"));
+        Assert.Contains("Subject: Deployed to Integration", Assert.Single(smtp.Messages));
+        Assert.Contains("To: ops@example.org", Assert.Single(smtp.Messages));
+    }
+
+    /// <summary>Loads the stand-in extensions that the build lays out beside the tests.</summary>
+    private async Task LoadStandInExtensionAsync()
+    {
+        ExtensionsManager.SetEnvironmentConfiguration(this.folder, null, Path.Combine(AppContext.BaseDirectory, "Extensions"));
+        await ExtensionsManager.WaitForInitializationAsync();
+    }
+
+    /// <summary>A component of the stand-in extensions by its type name, with its properties set.</summary>
+    private static TBase StandIn<TBase>(string typeName, Action<dynamic> set)
+    {
+        dynamic component = Activator.CreateInstance(ExtensionsManager.GetComponentsByBaseClass<TBase>().Single(c => c.ComponentType.Name == typeName).ComponentType);
+        set(component);
+        return (TBase)component;
+    }
+
     private static void WritePipeline(PipelineStage stage) => RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Rel", new Pipeline { Stages = { stage } }.ToJson());
 
     private async Task<TaskRunner> StartAsync(TaskRunner runner)
@@ -238,6 +280,58 @@ public sealed class SchedulerRunnerTests : IAsyncLifetime
             Heard.Enqueue((e.EventCode, e.GetDetail("PipelineStage_Name"), this.Note));
             return Task.CompletedTask;
         }
+    }
+
+    /// <summary>An SMTP server on a free port of 127.0.0.1 that accepts every mail and keeps its text.</summary>
+    private sealed class SmtpServer : IDisposable
+    {
+        private readonly TcpListener listener = new(IPAddress.Loopback, 0);
+        public readonly ConcurrentQueue<string> Messages = new();
+
+        public SmtpServer()
+        {
+            this.listener.Start();
+            _ = this.ServeAsync();
+        }
+
+        public int Port => ((IPEndPoint)this.listener.LocalEndpoint).Port;
+
+        private async Task ServeAsync()
+        {
+            while (true)
+            {
+                TcpClient client;
+                try { client = await this.listener.AcceptTcpClientAsync(); }
+                catch (Exception) { return; }
+                using (client)
+                {
+                    var reader = new StreamReader(client.GetStream());
+                    var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                    await writer.WriteLineAsync("220 test");
+                    StringBuilder data = null;
+                    for (var line = await reader.ReadLineAsync(); line != null && !line.StartsWith("QUIT"); line = await reader.ReadLineAsync())
+                    {
+                        if (data == null && line.StartsWith("DATA"))
+                            (data, line) = (new StringBuilder(), "354 go on");
+                        else if (data != null && line != ".")
+                            (data, line) = (data.AppendLine(line), null);
+                        else
+                            (data, line) = (null, data == null ? "250 OK" : this.Keep(data));
+                        if (line != null)
+                            await writer.WriteLineAsync(line);
+                    }
+                    await writer.WriteLineAsync("221 bye");
+                }
+            }
+        }
+
+        private string Keep(StringBuilder data)
+        {
+            this.Messages.Enqueue(data.ToString());
+            return "250 kept";
+        }
+
+        public void Dispose() => this.listener.Stop();
     }
 
     /// <summary>A bare repository on disk, served over git's smart HTTP protocol on 127.0.0.1 (ref advertisement only).</summary>

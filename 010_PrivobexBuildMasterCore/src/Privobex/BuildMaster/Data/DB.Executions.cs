@@ -25,6 +25,8 @@ partial class DB
         => Context.Default.Executions_CreateManualExecutionAsync(executionTypeName, configuration, highAvailability, overriddenByExecutionId);
     public static Task<int?> Executions_CreateRetentionPolicyExecutionAsync(int retentionPolicyId, YNIndicator simulation, YNIndicator highAvailability, int? overriddenByExecutionId = null)
         => Context.Default.Executions_CreateRetentionPolicyExecutionAsync(retentionPolicyId, simulation, highAvailability, overriddenByExecutionId);
+    public static Task<int?> Executions_CreateEventListenerExecutionAsync(int? eventListenerId, int eventOccurrenceId, byte[] planText, int? applicationId, YNIndicator highAvailability = default)
+        => Context.Default.Executions_CreateEventListenerExecutionAsync(eventListenerId, eventOccurrenceId, planText, applicationId, highAvailability);
 
     public static Task<List<Executions_Extended>> Executions_GetExecutionsToExecuteOrCancelAsync(int? clusterNodeId) => Context.Default.Executions_GetExecutionsToExecuteOrCancelAsync(clusterNodeId);
     public static Task Executions_BeginExecutionAsync(int executionId) => Context.Default.Executions_BeginExecutionAsync(executionId);
@@ -68,6 +70,9 @@ partial class DB
             => this.Scalar<int?>("Executions_CreateManualExecution", executionTypeName, configuration, highAvailability, overriddenByExecutionId);
         public Task<int?> Executions_CreateManualExecutionAsync(string executionTypeName, string configuration, YNIndicator highAvailability = default, int? overriddenByExecutionId = null)
             => this.ScalarAsync<int?>("Executions_CreateManualExecution", executionTypeName, configuration, highAvailability, overriddenByExecutionId);
+        /// <summary>A new pending execution of an event listener's OtterScript for the event occurrence; returns its id.</summary>
+        public Task<int?> Executions_CreateEventListenerExecutionAsync(int? eventListenerId, int eventOccurrenceId, byte[] planText, int? applicationId, YNIndicator highAvailability = default)
+            => this.ScalarAsync<int?>("Executions_CreateEventListenerExecution", eventListenerId, eventOccurrenceId, planText, applicationId, highAvailability);
         /// <summary>A new pending build trigger execution of a repository monitor; returns its id.</summary>
         public Task<int?> Executions_CreateBuildTriggerExecutionAsync(string planName, int? applicationId, int? repositoryMonitorId, int? resourceMonitorId, YNIndicator highAvailability, string branchName)
             => this.ScalarAsync<int?>("Executions_CreateBuildTriggerExecution", planName, applicationId, repositoryMonitorId, resourceMonitorId, highAvailability, branchName);
