@@ -211,5 +211,23 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal(System.Net.HttpStatusCode.OK, loader.StatusCode);
             Assert.Equal(System.Net.HttpStatusCode.OK, editor.StatusCode);
         }
+
+        /// <summary>The listener, gate requirement and template variable pages offer the stand-in extension's listeners, requirement and dynamic list.</summary>
+        [Fact]
+        public async Task TheListenerGateAndVariablePagesOfferTheStandInExtensionsTypes()
+        {
+            var pipeline = RaftItemId.Parse(RaftItemType.Pipeline, CreateApplication("Extension Types App", "Alpha"), "Alpha");
+            using var client = host.CreateBehindLicenceCheckClient();
+            await Privobex.BuildMaster.Extensibility.ExtensionsManager.WaitForInitializationAsync();
+
+            var listeners = await client.GetStringAsync("/event/listeners/new");
+            var requirements = await client.GetStringAsync(Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines.Gates.SelectStageRequirementPage.BuildUrl(pipeline, "Integration"));
+            var variable = await client.GetStringAsync(EditPipelineTemplateVariablePage.PromptPage.BuildUrl(pipeline, null, null));
+
+            Assert.Contains("Run OtterScript", listeners);
+            Assert.Contains("Send Email", listeners);
+            Assert.Contains("Artifact Exists", requirements);
+            Assert.Matches("<optgroup label=\"Git\">\\s*<option value=\"[^\"]*GitBranchListVariableType,PrivobexCore\"", variable);
+        }
     }
 }

@@ -26,6 +26,7 @@ using Privobex.Data;
 using Privobex.Documentation;
 using Privobex.Extensibility.PromotionRequirements;
 using Privobex.Extensibility.RaftRepositories;
+using Privobex.Extensibility.VariableTemplates;
 using Privobex.Extensions.Git;
 using Privobex.Serialization;
 using Xunit;
@@ -195,6 +196,34 @@ public sealed class SchedulerRunnerTests : IAsyncLifetime
         await Until(() => DB.Variables_GetBuildVariables(build.BuildId).Any(v => v.Variable_Name == "Heard" && Encoding.UTF8.GetString(v.Variable_Value) == "Integration"));
         Assert.Contains("Subject: Deployed to Integration", Assert.Single(smtp.Messages));
         Assert.Contains("To: ops@example.org", Assert.Single(smtp.Messages));
+    }
+
+    [Fact]
+    public async Task AStandInGateRequirementBlocksABuildUntilItHasTheArtifact()
+    {
+        await LoadStandInExtensionAsync();
+        WritePipeline(new PipelineStage { Name = "Integration", Gate = { AutomaticApprovals = { StandIn<PromotionRequirement>("ArtifactRequirement", r => r.ArtifactName = "app.zip") } } });
+        var build = await BuildModel.CreateBuildAsync(1, "1.0", null, null, null, null);
+        var runner = await this.StartAsync(new PipelineStageValidatorRunner());
+        var met = $"""SELECT "Met_Indicator" || ':' || "Status_Text" FROM "BuildPromotionRequirementStatuses" WHERE "Build_Id" = {build.BuildId}""";
+
+        await this.RunAsync(runner, build.BuildId);
+        Assert.Equal("N:Build 1 has no artifact app.zip yet.", await Until(async () => await this.db.ScalarAsync(met) as string, s => s != null));
+        await DB.Artifacts_CreateOrUpdateArtifactAsync(build.BuildId, "app.zip", "app.zip", null);
+        await this.RunAsync(runner, build.BuildId);
+        await Until(async () => await this.db.ScalarAsync(met) as string, s => s == "Y:Build 1 has artifact app.zip.");
+    }
+
+    [Fact]
+    public async Task AStandInDynamicListOffersTheBranchesOfTheApplicationsGitRepository()
+    {
+        await LoadStandInExtensionAsync();
+        using var git = new GitServer(this.folder);
+        git.Commit("first");
+        DB.SecureResources_CreateOrUpdateSecureResource("repo", null, 1, "R", new GenericGitRepository { RepositoryUrl = git.Url }.SerializeToPersistedObjectXml());
+        var list = (DynamicListVariableType)Activator.CreateInstance(ExtensionsManager.GetComponentsByBaseClass<VariableTemplateType>().Single(c => c.Name == "Git Branches").ComponentType);
+
+        Assert.Equal(["main"], await list.EnumerateListValuesAsync(new VariableTemplateContext(1)).ToListAsync());
     }
 
     /// <summary>Loads the stand-in extensions that the build lays out beside the tests.</summary>
