@@ -149,7 +149,7 @@ namespace Privobex.BuildMaster.Extensibility
             // Each load has its own context, so a reload sees the files as they are now.
             var context = new AssemblyLoadContext("Extensions " + DateTime.UtcNow.ToString("O"), true);
             var folders = new[] { builtInExtensionsPath, extensionsPath }.Where(p => !string.IsNullOrEmpty(p) && Directory.Exists(p));
-            var loadedNames = new HashSet<string>(AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetName().Name), StringComparer.OrdinalIgnoreCase);
+            var loadedNames = new HashSet<string>(AssemblyLoadContext.Default.Assemblies.Select(a => a.GetName().Name), StringComparer.OrdinalIgnoreCase);
             foreach (var file in folders.SelectMany(f => Directory.EnumerateFiles(f, "*.dll", SearchOption.AllDirectories)))
             {
                 if (!loadedNames.Add(Path.GetFileNameWithoutExtension(file)))
