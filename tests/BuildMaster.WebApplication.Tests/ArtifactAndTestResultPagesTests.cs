@@ -230,7 +230,7 @@ namespace BuildMaster.WebApplication.Tests
                 var deployment = await db.Builds_CreateStageExecutionAsync(await db.Builds_PromoteBuildAsync(build.BuildId, "Integration", "Admin", false, null), null, null, "Admin");
                 executions[i] = await db.Builds_CreatePipelineStageTargetExecutionAsync(deployment, 0, "Deploy", null);
                 builds[i] = DB.Builds_GetBuildById(build.BuildId);
-                // nothing in the program writes unit test results yet (no operation records them), so the rows that an execution would write go in here
+                // the rows that an execution's test operations (DotNet::Test, Python::Execute-PyUnit) would record go in here
                 await this.host.Database.ExecuteAsync(
                     $"INSERT INTO \"BuildTestResults\" VALUES ({executions[i]}, 1, 'Unit', 'Adds', 'P', 'adds', '2026-12-01 10:00', '2026-12-01 10:00:02'), " +
                     $"({executions[i]}, 2, 'Unit', 'Divides', '{(i == 0 ? 'P' : 'F')}', 'divided by zero in run {i}', '2026-12-01 10:00:02', '2026-12-01 10:00:05')" +

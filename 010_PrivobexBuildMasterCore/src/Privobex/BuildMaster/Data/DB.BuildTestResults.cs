@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data.Tables;
@@ -14,6 +15,8 @@ partial class DB
     public static List<BuildTestResults_Extended> BuildTestResults_GetTestLog(int executionId, string groupName, int testSequence) => Context.Default.BuildTestResults_GetTestLog(executionId, groupName, testSequence);
     public static List<BuildTestResults_Extended> BuildTestResults_GetTestResults(int executionId, string groupName = null) => Context.Default.BuildTestResults_GetTestResults(executionId, groupName);
     public static Task<List<BuildTestResults_Extended>> BuildTestResults_GetTestResultsAsync(int executionId, string groupName = null) => Context.Default.BuildTestResults_GetTestResultsAsync(executionId, groupName);
+    public static Task BuildTestResults_RecordTestResultAsync(int executionId, string groupName, string testName, string testStatusCode, string testResultText, DateTime testStartedDate, DateTime testEndedDate)
+        => Context.Default.BuildTestResults_RecordTestResultAsync(executionId, groupName, testName, testStatusCode, testResultText, testStartedDate, testEndedDate);
 
     partial class Context
     {
@@ -35,5 +38,9 @@ partial class DB
         /// <summary>The execution's test results (of the group, where given) in the order they were recorded.</summary>
         public List<BuildTestResults_Extended> BuildTestResults_GetTestResults(int executionId, string groupName = null) => this.Rows<BuildTestResults_Extended>("BuildTestResults_GetTestResults", executionId, groupName);
         public Task<List<BuildTestResults_Extended>> BuildTestResults_GetTestResultsAsync(int executionId, string groupName = null) => this.RowsAsync<BuildTestResults_Extended>("BuildTestResults_GetTestResults", executionId, groupName);
+
+        /// <summary>Records a test's result (P passed, F failed, I inconclusive) as the execution's next one.</summary>
+        public Task BuildTestResults_RecordTestResultAsync(int executionId, string groupName, string testName, string testStatusCode, string testResultText, DateTime testStartedDate, DateTime testEndedDate)
+            => this.CallAsync("BuildTestResults_RecordTestResult", executionId, groupName, testName, testStatusCode, testResultText, testStartedDate, testEndedDate);
     }
 }
