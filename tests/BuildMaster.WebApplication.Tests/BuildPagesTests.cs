@@ -117,7 +117,7 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Matches("^20[0-9]{12}$", date);
         }
 
-        private static void Git(string folder, string arguments)
+        internal static void Git(string folder, string arguments)
         {
             using var git = Process.Start(new ProcessStartInfo("git", "-c user.name=Tester -c user.email=tester@example.invalid " + arguments) { WorkingDirectory = folder, RedirectStandardError = true });
             git.WaitForExit();

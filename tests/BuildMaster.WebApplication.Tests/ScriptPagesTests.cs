@@ -8,6 +8,7 @@ using Privobex.BuildMaster;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility.Agents.Local;
 using Privobex.BuildMaster.Rafts;
+using Privobex.BuildMaster.Web.WebApplication.Git;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScripts;
 using Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 using Privobex.BuildMaster.Web.WebApplication.Pages.OtterScriptEditor;
@@ -221,6 +222,29 @@ namespace BuildMaster.WebApplication.Tests
 
             Assert.Contains("Lost Tracker", page);
             Assert.DoesNotContain("/administration/issue-sources/edit?IssueSourceId", page);
+        }
+
+        [Fact]
+        public async Task TheDotNetBuildTemplateOffersTheRepositorysProjectsAndWritesTheScriptThatTestsOne()
+        {
+            var app = await CreateApplicationAsync("Scripts DotNet Template");
+            var work = Directory.CreateDirectory(Path.Combine(host.Database.DataDirectory, "dotnet-template-repo")).FullName;
+            Directory.CreateDirectory(Path.Combine(work, "Calc.Tests"));
+            File.WriteAllText(Path.Combine(work, "Calc.csproj"), "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup></Project>");
+            File.WriteAllText(Path.Combine(work, "Calc.Tests", "Calc.Tests.csproj"), "<Project Sdk=\"Microsoft.NET.Sdk\"><ItemGroup><PackageReference Include=\"Microsoft.NET.Test.Sdk\" Version=\"18.0.1\" /></ItemGroup></Project>");
+            BuildPagesTests.Git(work, "init -q -b main");
+            BuildPagesTests.Git(work, "add -A");
+            BuildPagesTests.Git(work, "commit -q -m projects");
+            BuildMasterConfig.System.WebTempPath ??= Path.Combine(host.Database.DataDirectory, "web");
+            var repository = new Privobex.Extensions.Git.GenericGitRepository { RepositoryUrl = work, SyncLocal = true };
+            await GitConnection.FromSecureResourceId(DB.SecureResources_CreateOrUpdateSecureResource("dotnet-template-repo", null, app, "R", repository.SerializeToPersistedObjectXml()).Value).BeginSyncAsync(waitForCompletion: true);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await ApplicationPagesTests.PostFormAsync(client, EditScriptTemplatePage.BuildUrl(app, "CreateDotNetBuildEditor"), "Save", "Build", "Calc.csproj", "__ahnull", "", "", "Release", "Calc.Tests/Calc.Tests.csproj");
+
+            var script = RaftItems.GetItem(RaftItemType.OtterScript, app, "Build").Item.ReadAllText();
+            Assert.Contains("Project: Calc.csproj", script);
+            Assert.Contains("DotNet::Test\n(\n    Project: Calc.Tests/Calc.Tests.csproj", script.ReplaceLineEndings("\n"));
         }
 
         private static async Task<int> CreateApplicationAsync(string name)

@@ -19,7 +19,7 @@ internal abstract partial class CreateDotNetEditorBase : ScriptTemplateEditor
         var projects = new List<ProjectInfo>();
 
         repo.TraverseTree(
-            new GitBrowseTarget(GitBrowseTargetType.CommitId, commitId),
+            new GitBrowseTarget(GitBrowseTargetType.Commit, commitId),
             new TraverseGitTreeFile(
                 (path, objectId, openBlob) =>
                 {

@@ -4,8 +4,7 @@ namespace Privobex.Extensibility.Git
     {
         Branch,
         Tag,
-        Commit,
-        CommitId
+        Commit
     }
 
     /// <summary>
