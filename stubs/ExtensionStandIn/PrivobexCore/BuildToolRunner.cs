@@ -120,7 +120,12 @@ internal static class BuildToolRunner
         foreach (var result in results)
         {
             await DB.BuildTestResults_RecordTestResultAsync(executionId, groupName, result.Name, result.StatusCode, result.Text, result.Started, result.Ended).ConfigureAwait(false);
-            _ = result.StatusCode switch { "P" => passed++, "F" => failed++, _ => other++ };
+            if (result.StatusCode == "P")
+                passed++;
+            else if (result.StatusCode == "F")
+                failed++;
+            else
+                other++;
         }
 
         operation.LogInformation($"Recorded {groupName} test results: {passed} passed, {failed} failed{(other > 0 ? $", {other} inconclusive" : string.Empty)}.");

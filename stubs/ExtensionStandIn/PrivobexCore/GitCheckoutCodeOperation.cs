@@ -36,7 +36,8 @@ public sealed class GitCheckoutCodeOperation : Operation, IExecutingOperation
         var resourceContext = new ResourceResolutionContext(bmContext.ApplicationId, bmContext.EnvironmentId);
         if (SecureResource.TryCreate(SecureResourceType.Any, build.GitRepository_Name, resourceContext) is not GitRepositoryResource resource)
             throw new ExecutionFailureException($"There is no Git repository {build.GitRepository_Name}.");
-        var url = (await resource.GetRepositoryInfoAsync(resourceContext, bmContext.CancellationToken).ConfigureAwait(false)).RepositoryUrl;
+        var info = await resource.GetRepositoryInfoAsync(resourceContext, bmContext.CancellationToken).ConfigureAwait(false);
+        var url = info.RepositoryUrl;
         var (userName, password) = resource.GetCredentials(resourceContext) switch
         {
             Privobex.Extensibility.Git.GitServiceCredentials g => (g.UserName, AH.Unprotect(g.Password)),
@@ -55,11 +56,18 @@ public sealed class GitCheckoutCodeOperation : Operation, IExecutingOperation
                 if (!string.IsNullOrEmpty(userName))
                     fetchOptions.CredentialsProvider = (_, _, _) => new UsernamePasswordCredentials { Username = userName, Password = password };
                 repository.Network.Remotes.Add("origin", url);
-                Commands.Fetch(repository, "origin", ["+refs/heads/*:refs/remotes/origin/*"], fetchOptions, null);
+                try
+                {
+                    Commands.Fetch(repository, "origin", ["+refs/heads/*:refs/remotes/origin/*"], fetchOptions, null);
+                }
+                catch (LibGit2SharpException ex)
+                {
+                    throw new ExecutionFailureException($"{url} could not be fetched: {ex.Message}");
+                }
 
                 var commit = build.GitCommit_Hash is { Length: > 0 } hash
-                    ? repository.Lookup<Commit>(Convert.ToHexString(hash).ToLowerInvariant())
-                    : repository.Branches["origin/" + AH.CoalesceString(build.GitBranch_Name, "main")]?.Tip;
+                    ? repository.Lookup<Commit>(Convert.ToHexStringLower(hash))
+                    : repository.Branches["origin/" + AH.CoalesceString(build.GitBranch_Name, info.DefaultBranch, "main")]?.Tip;
                 if (commit == null)
                     throw new ExecutionFailureException($"The repository has no commit {(build.GitCommit_Hash is { Length: > 0 } ? Convert.ToHexString(build.GitCommit_Hash) : "at branch " + build.GitBranch_Name)}.");
 
