@@ -17,7 +17,10 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Git;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Git;
 using Privobex.BuildMaster.Web.WebApplication.Pages.CI;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Connections.CI;
+using Privobex.BuildMaster.Extensibility;
+using Privobex.Extensibility.Git;
 using Privobex.Extensibility.RaftRepositories;
+using Privobex.Serialization;
 using Xunit;
 
 namespace BuildMaster.WebApplication.Tests
@@ -26,6 +29,19 @@ namespace BuildMaster.WebApplication.Tests
     [Collection("WebApplication")]
     public sealed class ExtensionConnectionsTests(TestHost host)
     {
+        [Fact]
+        public async Task AStoredCredentialOfAnExtensionIsReadAsTheTypeOfTheExtensionsLoadedNow()
+        {
+            await ExtensionsManager.WaitForInitializationAsync();
+            var xml = Persistence.SerializeToPersistedObjectXml(System.Activator.CreateInstance(ExtensionsManager.GetGitServices().Single().CredentialType));
+            ExtensionsManager.Reload();
+            await ExtensionsManager.WaitForInitializationAsync();
+
+            var credentials = Persistence.DeserializeFromPersistedObjectXml<GitServiceCredentials>(xml, true);
+
+            Assert.Same(ExtensionsManager.GetGitServices().Single().CredentialType, credentials.GetType());
+        }
+
         [Fact]
         public async Task TheBuildsOfACIStandInProjectAreListedAndOneIsImported()
         {

@@ -27,6 +27,12 @@ namespace Privobex.Serialization
         private const string AssemblyAttribute = "Assembly";
         private const string ItemElement = "Item";
 
+        /// <summary>
+        /// Finds a loaded type by "Full.Type.Name,AssemblyName" for safe mode (the extension loader sets it, so that an extension
+        /// loaded again shadows its earlier load); without it, the first loaded assembly of the name is read.
+        /// </summary>
+        public static Func<string, Type> FindLoadedType { get; set; }
+
         public static string SerializeToPersistedObjectXml(this object obj) => obj == null ? null : WriteObject(XmlConvert.EncodeLocalName(obj.GetType().FullName), obj).ToString(SaveOptions.DisableFormatting);
 
         /// <summary>
@@ -198,7 +204,7 @@ namespace Privobex.Serialization
             if (!inSafeMode)
                 return Type.GetType(typeName + ", " + assemblyName, false);
 
-            return AppDomain.CurrentDomain.GetAssemblies()
+            return FindLoadedType?.Invoke(typeName + "," + assemblyName) ?? AppDomain.CurrentDomain.GetAssemblies()
                 .Where(a => a.GetName().Name == assemblyName)
                 .Select(a => a.GetType(typeName, false))
                 .FirstOrDefault(t => t != null);

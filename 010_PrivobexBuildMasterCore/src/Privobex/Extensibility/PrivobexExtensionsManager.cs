@@ -11,7 +11,11 @@ namespace Privobex.Extensibility
         private static volatile Assembly[] extensionAssemblies = [];
 
         /// <summary>Set by the loader each time the extensions are (re)loaded.</summary>
-        internal static void SetExtensionAssemblies(IEnumerable<Assembly> assemblies) => extensionAssemblies = [.. assemblies];
+        internal static void SetExtensionAssemblies(IEnumerable<Assembly> assemblies)
+        {
+            extensionAssemblies = [.. assemblies];
+            Privobex.Serialization.Persistence.FindLoadedType = GetPossiblyExtensibleType;
+        }
 
         /// <summary>
         /// The type of a name as stored ("Full.Type.Name,AssemblyName" or an assembly-qualified name), looked up in
