@@ -1,4 +1,5 @@
-// Stands in for the operations of the PrivobexCore extension on hosts that these machines lack (Azure, Docker, the package server):
+// Stands in for the operations of the PrivobexCore and Windows extensions on hosts that these machines lack (Azure, Docker, the
+// package server; IIS, Windows service control), compiled into both:
 // each says what it was asked to do, and where, and succeeds without doing it.
 using System.Reflection;
 using System.Security;
@@ -6,12 +7,12 @@ using Privobex.Diagnostics;
 using Privobex.Extensibility;
 using Privobex.Extensibility.Operations;
 
-namespace ExtensionStandIn.PrivobexCore;
+namespace ExtensionStandIn;
 
 /// <summary>An operation on a host that this machine lacks: it logs its name and the values it was given, and changes nothing.</summary>
 public abstract class HostStandInOperation : Operation, IExecutingOperation
 {
-    /// <summary>What would do the work (Azure, Docker, the package server).</summary>
+    /// <summary>What would do the work (Azure, IIS...).</summary>
     protected abstract string Host { get; }
 
     public Task ExecuteAsync(IOperationExecutionContext context)
