@@ -403,6 +403,12 @@ namespace Privobex.ServiceMessaging
                     {
                         var client = this.client = new MessengerClient(channel, this.getKey?.Invoke()?.Data);
                         client.DataReceived += this.HandleDataReceived;
+                        // a connection that the other end closed is given up, so that the next call connects again
+                        client.Disconnected += (_, _) =>
+                        {
+                            if (Interlocked.CompareExchange(ref this.client, null, client) == client)
+                                client.Dispose();
+                        };
                         _ = Task.Run(() => client.ReadIncomingMessagesAsync(default));
                     }
                     catch
