@@ -395,6 +395,10 @@ namespace Privobex.ServiceMessaging
                     await this.clientLock.WaitAsync().ConfigureAwait(false);
                 try
                 {
+                    // a call made right after Start may have connected first
+                    if (this.client != null)
+                        return;
+
                     var channel = await this.connect().ConfigureAwait(false);
                     if (channel == null)
                         return;
