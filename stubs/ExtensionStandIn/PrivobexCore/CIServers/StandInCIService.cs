@@ -3,11 +3,8 @@
 // build's variables and artifacts from a folder, as the application's CI pages, CI builds pages and the service's
 // resource monitor ask for them.
 using System.ComponentModel;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
-using System.Text;
-using Privobex;
 using Privobex.Extensibility.CIServers;
 using Privobex.Extensibility.Credentials;
 
@@ -83,22 +80,7 @@ public sealed class StandInCIProject : CIProject
 
 internal static class StandInCIClient
 {
-    public static HttpClient Create(CIServiceCredentials credentials)
-    {
-        if (string.IsNullOrEmpty(credentials.ServiceUrl))
-            throw new InvalidOperationException("The CI server's API URL is not set.");
+    public static HttpClient Create(CIServiceCredentials credentials) => StandInServiceClient.Create(credentials, credentials.UserName, credentials.Password, "CI server");
 
-        var client = SDK.CreateHttpClient();
-        client.BaseAddress = new Uri(credentials.ServiceUrl.TrimEnd('/') + "/");
-        if (!string.IsNullOrEmpty(credentials.UserName))
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials.UserName + ":" + AH.Unprotect(credentials.Password))));
-        return client;
-    }
-
-    public static async IAsyncEnumerable<T> GetAsync<T>(CIServiceCredentials credentials, string path, [EnumeratorCancellation] CancellationToken cancellationToken)
-    {
-        using var client = Create(credentials);
-        foreach (var item in await client.GetFromJsonAsync<T[]>(path, cancellationToken).ConfigureAwait(false))
-            yield return item;
-    }
+    public static IAsyncEnumerable<T> GetAsync<T>(CIServiceCredentials credentials, string path, CancellationToken cancellationToken) => StandInServiceClient.GetAsync<T>(() => Create(credentials), path, cancellationToken);
 }

@@ -3,11 +3,8 @@
 // repositories, serves the repositories over git's smart HTTP protocol and keeps their pull requests, as the Git
 // connection pages, the Git repository pages and the service's resource monitor ask for them.
 using System.ComponentModel;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
-using System.Text;
-using Privobex;
 using Privobex.Extensibility.Credentials;
 using Privobex.Extensibility.Git;
 
@@ -82,22 +79,7 @@ public sealed class StandInGitRepository : GitServiceRepository
 
 internal static class StandInGitClient
 {
-    public static HttpClient Create(GitServiceCredentials credentials)
-    {
-        if (string.IsNullOrEmpty(credentials.ServiceUrl))
-            throw new InvalidOperationException("The Git hosting service's API URL is not set.");
+    public static HttpClient Create(GitServiceCredentials credentials) => StandInServiceClient.Create(credentials, credentials.UserName, credentials.Password, "Git hosting service", credentials.IgnoreCertificateCheck);
 
-        var client = SDK.CreateHttpClient(new HttpClientCreationOptions { IgnoreServerCertificateErrors = credentials.IgnoreCertificateCheck });
-        client.BaseAddress = new Uri(credentials.ServiceUrl.TrimEnd('/') + "/");
-        if (!string.IsNullOrEmpty(credentials.UserName))
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials.UserName + ":" + AH.Unprotect(credentials.Password))));
-        return client;
-    }
-
-    public static async IAsyncEnumerable<T> GetAsync<T>(GitServiceCredentials credentials, string path, [EnumeratorCancellation] CancellationToken cancellationToken)
-    {
-        using var client = Create(credentials);
-        foreach (var item in await client.GetFromJsonAsync<T[]>(path, cancellationToken).ConfigureAwait(false))
-            yield return item;
-    }
+    public static IAsyncEnumerable<T> GetAsync<T>(GitServiceCredentials credentials, string path, CancellationToken cancellationToken) => StandInServiceClient.GetAsync<T>(() => Create(credentials), path, cancellationToken);
 }
