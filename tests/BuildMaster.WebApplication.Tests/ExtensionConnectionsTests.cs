@@ -17,7 +17,9 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Git;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Git;
 using Privobex.BuildMaster.Web.WebApplication.Pages.CI;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Connections.CI;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Connections.Azure;
 using Privobex.BuildMaster.Extensibility;
+using Privobex.Extensibility.Azure;
 using Privobex.Extensibility.Git;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Serialization;
@@ -25,7 +27,7 @@ using Xunit;
 
 namespace BuildMaster.WebApplication.Tests
 {
-    /// <summary>The CI server, Git service and webhook types of the stand-in extension, through the connection pages.</summary>
+    /// <summary>The CI server, Git service, webhook and Azure credentials types of the stand-in extension, through the connection pages.</summary>
     [Collection("WebApplication")]
     public sealed class ExtensionConnectionsTests(TestHost host)
     {
@@ -98,6 +100,19 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal("feature-1", Encoding.UTF8.GetString(DB.Variables_GetBuildVariables(build.Build_Id).Single(v => v.Variable_Name == "Branch").Variable_Value));
             Assert.Equal(HttpStatusCode.Forbidden, wrongToken.StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+        }
+
+        [Fact]
+        public async Task AnAzureConnectionIsMadeOnItsPageInTwoSteps()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var tenantStep = await ApplicationPagesTests.PostFormAsync(client, CreateNewAzureConnectionPage.BuildUrl(default), "Enter Azure Service Principal &#187;", "tenant-1");
+            await ApplicationPagesTests.PostFormAsync(client, tenantStep.Headers.Location.OriginalString, "Create Azure Service Principal", "app-1", "s3cret", "Azure Shop", "", "checked");
+
+            var credential = DB.Credentials_GetCredentials().Single(c => c.Credential_Name == "Azure Shop");
+            var principal = Assert.IsAssignableFrom<AzureServiceCredentials>(credential.SecureCredentials);
+            Assert.Equal(("Privobex.Extensions.Azure.Credentials.AzureServicePrincipal", "tenant-1", "app-1", "s3cret", null), (principal.GetType().FullName, principal.ServiceUrl, principal.ApplicationId, Privobex.AH.Unprotect(principal.Secret), credential.Application_Id));
         }
 
         [Fact]
