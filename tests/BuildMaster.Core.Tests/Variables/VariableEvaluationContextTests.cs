@@ -7,11 +7,15 @@ using System.Threading.Tasks;
 using Privobex;
 using Privobex.BuildMaster;
 using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.DataModels;
 using Privobex.BuildMaster.Extensibility;
+using Privobex.BuildMaster.Pipelines;
+using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Variables;
 using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Variables;
 using Privobex.Extensibility;
+using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.VariableFunctions;
 using Privobex.Extensions.Credentials;
 using Privobex.Serialization;
@@ -71,6 +75,25 @@ public sealed class VariableEvaluationContextTests : IAsyncLifetime
         Assert.Equal("deploy s3cret", (await ProcessedString.Parse("$CredentialProperty(Closed, UserName) $CredentialProperty(Open, Password)").EvaluateValueAsync(context)).AsString());
         var refused = await Assert.ThrowsAsync<VariableEvaluationException>(() => ProcessedString.Parse("$CredentialProperty(Closed, Password)").EvaluateValueAsync(context).AsTask());
         Assert.Contains("do not allow encrypted properties", refused.Message);
+    }
+
+    [Fact]
+    public async Task TheDockerRunDefaultsAreTheBuildsRepositoryResourceAndItsNewestImageTagThere()
+    {
+        await this.db.ExecuteAsync("""
+            INSERT INTO "Applications" ("Application_Id", "Application_Name") VALUES (1, 'App');
+            INSERT INTO "Releases" ("Application_Id", "Release_Number", "Release_Sequence", "Pipeline_Name") VALUES (1, '1.0', 1, 'Rel');
+            """);
+        RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Rel", new Pipeline { Stages = { new PipelineStage { Name = "Integration" } } }.ToJson());
+        var build = await BuildModel.CreateBuildAsync(1, "1.0", null, null, null, null);
+        var context = new BuildMasterVariableEvaluationContext(new SimpleBuildMasterContext(applicationId: 1, buildId: build.BuildId));
+        new DB.Context().Builds_SetDockerInfo(build.BuildId, "shop");
+        var untagged = await Assert.ThrowsAsync<VariableEvaluationException>(() => ProcessedString.Parse("$DockerTag").EvaluateValueAsync(context).AsTask());
+        foreach (var (resource, tag) in new[] { ("shop", "1.0-pre.1"), ("shop", "1.0"), ("other", "latest") })
+            await DB.Containers_CreateContainerAsync(resource, resource, tag, build.BuildId, null);
+
+        Assert.Equal("shop:1.0", (await ProcessedString.Parse("$DockerRepositoryResource:$DockerTag").EvaluateValueAsync(context)).AsString());
+        Assert.Contains("no Docker image tag", untagged.Message);
     }
 }
 

@@ -73,6 +73,25 @@ namespace Privobex.BuildMaster.VariableFunctions
         protected override object Evaluate(IBuildMasterContext context) => Require(GetBuild(context), "build").Build_Number;
     }
 
+    [ScriptAlias("DockerRepositoryResource")]
+    [Description("The name of the container (Docker) repository resource of the build in context.")]
+    public sealed class DockerRepositoryResourceVariableFunction : ContextVariableFunction
+    {
+        protected override object Evaluate(IBuildMasterContext context) => Require(GetBuild(context)?.DockerRepository_Name, "Docker repository");
+    }
+
+    [ScriptAlias("DockerTag")]
+    [Description("The tag of the newest image attached to the build in context from its container (Docker) repository resource.")]
+    public sealed class DockerTagVariableFunction : ContextVariableFunction
+    {
+        protected override object Evaluate(IBuildMasterContext context)
+        {
+            var build = Require(GetBuild(context), "build");
+            return Require(DB.Containers_GetContainers(build.Application_Id)
+                .FirstOrDefault(c => c.Build_Id == build.Build_Id && c.Active_Indicator && string.Equals(c.SecureResource_Name, build.DockerRepository_Name, StringComparison.OrdinalIgnoreCase))?.Tag_Name, "Docker image tag");
+        }
+    }
+
     [ScriptAlias("PipelineStageName")]
     [Description("The name of the pipeline stage in context.")]
     public sealed class PipelineStageNameVariableFunction : ContextVariableFunction
