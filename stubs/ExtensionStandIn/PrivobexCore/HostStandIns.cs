@@ -3,7 +3,13 @@
 // Image, Build Docker Image, Deploy Docker Compose) and the package server's assets and scans (Deploy as Asset, the .NET
 // and Python builds). Each says what it was asked to do and succeeds.
 using System.ComponentModel;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Extensibility;
+using Privobex.Diagnostics;
 using Privobex.Extensibility;
+using Privobex.Extensibility.Credentials;
+using Privobex.Extensibility.Operations;
+using Privobex.Extensions.SecureResources;
 
 namespace ExtensionStandIn.PrivobexCore;
 
@@ -55,12 +61,27 @@ public sealed class DockerLogoutOperation : DockerStandInOperation;
 [ScriptAlias("Build-Image")]
 [ScriptNamespace("Docker")]
 [Description("Builds a container image.")]
-public sealed class BuildImageOperation : DockerStandInOperation
+public sealed class BuildImageOperation : DockerStandInOperation, IExecutingOperation
 {
     public string Tag { get; set; }
     public string DockerfileAsset { get; set; }
     public string AdditionalArguments { get; set; }
     public string TemplateArguments { get; set; }
+
+    /// <summary>Says what it was asked; in a build made with a container repository resource, the image's tag is attached
+    /// to the build from it (no digest: no image was made), as the build's containers and $DockerTag read it.</summary>
+    public new async Task ExecuteAsync(IOperationExecutionContext context)
+    {
+        await base.ExecuteAsync(context);
+        var build = context is IBuildMasterContext { BuildId: int buildId } ? DB.Builds_GetBuildById(buildId) : null;
+        var resource = build?.DockerRepository_Name is string name
+            ? DB.SecureResources_GetSecureResources(build.Application_Id).FirstOrDefault(r => string.Equals(r.SecureResource_Name, name, StringComparison.OrdinalIgnoreCase))
+            : null;
+        if (resource?.Resource is not DockerRepository repository || string.IsNullOrEmpty(this.Tag))
+            return;
+        await DB.Containers_CreateContainerAsync(repository.GetRepository(new CredentialResolutionContext(build.Application_Id, null)), resource.SecureResource_Name, this.Tag, build.Build_Id, null);
+        this.LogInformation($"Attached {resource.SecureResource_Name}:{this.Tag} to the build.");
+    }
 }
 
 [ScriptAlias("Run-Container")]
