@@ -1,4 +1,4 @@
-// Stands in for the PrivobexCore extension's way of running tools (dotnet, python3) for its operations: the program is started on
+// Stands in for the PrivobexCore extension's way of running tools (dotnet, python3, npm, mvn) for its operations: the program is started on
 // the execution's server through the execution context's agent, each line it writes logged, and its exit code returned.
 using Privobex.Agents;
 using Privobex.BuildMaster.Data;
@@ -21,25 +21,35 @@ internal static class BuildToolRunner
     public static IFileOperationsExecuter GetFileOperations(IOperationExecutionContext context)
         => (context.Agent ?? throw new ExecutionFailureException("There is no server in context.")).GetService<IFileOperationsExecuter>();
 
-    /// <summary>Runs <paramref name="fileName"/> on the server in context, logging what it writes (standard error as warnings); its exit code.</summary>
-    public static async Task<int> RunAsync(Operation operation, IOperationExecutionContext context, string fileName, string arguments)
+    /// <summary>
+    /// Runs <paramref name="fileName"/> on the server in context (in <paramref name="directory"/> when given), logging what it writes
+    /// (standard error as warnings); its exit code. A program that cannot be started fails the operation with the reason.
+    /// </summary>
+    public static async Task<int> RunAsync(Operation operation, IOperationExecutionContext context, string fileName, string arguments, string directory = null)
     {
         var processes = await (context.Agent ?? throw new ExecutionFailureException("There is no server in context.")).GetServiceAsync<IRemoteProcessExecuter>().ConfigureAwait(false)
             ?? throw new ExecutionFailureException("The server's agent does not run processes.");
         operation.LogDebug($"Running {fileName} {arguments}");
-        using var process = processes.CreateProcess(new RemoteProcessStartInfo { FileName = fileName, Arguments = arguments });
+        using var process = processes.CreateProcess(new RemoteProcessStartInfo { FileName = fileName, Arguments = arguments, WorkingDirectory = directory });
         process.OutputDataReceived += (_, e) => operation.LogInformation(e.Data);
         process.ErrorDataReceived += (_, e) => operation.LogWarning(e.Data);
         var cancellationToken = context.ExecuterContext?.CancellationToken ?? default;
-        await process.StartAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await process.StartAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException and not ExecutionFailureException)
+        {
+            throw new ExecutionFailureException($"{fileName} could not be run on the server (is it installed there?): {ex.Message}");
+        }
         await process.WaitAsync(cancellationToken).ConfigureAwait(false);
         return process.ExitCode ?? -1;
     }
 
     /// <summary>Runs the program and fails the operation when it exits with another code than 0.</summary>
-    public static async Task RunOrFailAsync(Operation operation, IOperationExecutionContext context, string fileName, string arguments)
+    public static async Task RunOrFailAsync(Operation operation, IOperationExecutionContext context, string fileName, string arguments, string directory = null)
     {
-        int exitCode = await RunAsync(operation, context, fileName, arguments).ConfigureAwait(false);
+        int exitCode = await RunAsync(operation, context, fileName, arguments, directory).ConfigureAwait(false);
         if (exitCode != 0)
             throw new ExecutionFailureException($"{fileName} exited with code {exitCode}.");
     }

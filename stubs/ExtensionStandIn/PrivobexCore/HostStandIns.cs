@@ -1,7 +1,8 @@
 // Stands in for the operations of the PrivobexCore extension on hosts that these machines lack, which the script templates
 // write with these properties: Azure web apps (Deploy to Azure Web App), Docker (docker is not installed: Create Docker
-// Image, Build Docker Image, Deploy Docker Compose) and the package server's assets and scans (Deploy as Asset, the .NET
-// and Python builds). Each says what it was asked to do and succeeds.
+// Image, Build Docker Image, Deploy Docker Compose, the new Docker application's Tag script) and the package server's assets,
+// scans and repackaging (Deploy as Asset, the .NET and Python builds, the package pipelines' Deploy scripts). Each says
+// what it was asked to do and succeeds.
 using System.ComponentModel;
 using Privobex.Extensibility;
 
@@ -111,6 +112,14 @@ public sealed class ComposeUpOperation : DockerStandInOperation
     public string AddArgs { get; set; }
 }
 
+[ScriptAlias("Tag")]
+[ScriptNamespace("Docker")]
+[Description("Tags a container image with a new tag.")]
+public sealed class TagOperation : DockerStandInOperation
+{
+    public string NewTag { get; set; }
+}
+
 public abstract class PackageServerStandInOperation : HostStandInOperation
 {
     protected override string Host => "package server to send to";
@@ -135,4 +144,15 @@ public sealed class ScanOperation : PackageServerStandInOperation
 {
     public string Project { get; set; }
     public string ProjectType { get; set; }
+}
+
+[ScriptAlias("Repackage")]
+[ScriptNamespace("ProGet")]
+[Description("Repackages a package of the package server with a new version.")]
+public sealed class RepackageOperation : PackageServerStandInOperation
+{
+    public string PackageSource { get; set; }
+    public string Name { get; set; }
+    public string Version { get; set; }
+    public string NewVersion { get; set; }
 }

@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using BuildMaster.Core.Tests;
 using Privobex.BuildMaster;
+using Privobex.BuildMaster.Artifacts;
 using Privobex.BuildMaster.ClusterManagement;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.DataModels;
@@ -25,7 +26,7 @@ namespace BuildMaster.Tests.Executions;
 
 /// <summary>
 /// Scripts as the .NET and Python build templates write them, run by the service's runners with the stand-in extensions as the program
-/// lays them out: a build of a local Git repository's small project, one of whose tests fails.
+/// lays them out: a build of a local Git repository's small project, one of whose tests fails, or whose npm build writes a file.
 /// </summary>
 [Collection("Database")]
 public sealed class BuildTemplateScriptTests : IAsyncLifetime
@@ -122,12 +123,48 @@ public sealed class BuildTemplateScriptTests : IAsyncLifetime
         Assert.Contains("AssertionError: 5 != 4", results.Single(r => r.TestStatus_Code == "F").TestResult_Text);
     }
 
+    [Fact]
+    public async Task TheDotNetTemplatesNpmStepsInstallAndBuildTheNpmProjectAndWhatItsBuildWritesIsInTheArtifact()
+    {
+        var (buildId, executionId, log) = await this.RunBuildAsync(
+            """
+            ##AH:ScriptTemplate=CreateDotNetBuildEditor
+            {
+                Git::Checkout-Code;
+                npm::Install(SourceDirectory: web);
+                npm::Build(SourceDirectory: web, AdditionalArguments: "-- release");
+                Create-Artifact(Name: Default, From: web/dist);
+            }
+            """,
+            ("web/package.json", """{ "name": "web", "version": "1.0.0", "private": true, "scripts": { "build": "node build.js" } }"""),
+            ("web/build.js", "const fs = require('fs'); fs.mkdirSync('dist'); fs.writeFileSync('dist/site.txt', 'built for ' + process.argv[2]);"));
+
+        Assert.True(DB.Executions_GetExecution(executionId).ExecutionStatus_Code == "S", string.Join("\n", log));
+        Assert.Contains(log, l => l.Contains("node build.js release"));
+        using var zip = await (await Artifact.GetArtifactAsync(buildId, "Default")).OpenZipAsync();
+        using var reader = new StreamReader(Assert.Single(zip.Entries, e => e.FullName == "site.txt").Open());
+        Assert.Equal("built for release", reader.ReadToEnd());
+    }
+
     /// <summary>
-    /// Commits the files to a local Git repository of the application, creates a build of its main branch and deploys it to the pipeline's
-    /// Build stage, whose target runs <paramref name="script"/>; once its failing test has failed it, the target's execution and log,
-    /// after checking that the build's Tests tab (which lists the test results of the build's stage executions) finds them.
+    /// Runs <paramref name="script"/> as <see cref="RunBuildAsync"/> does; once its failing test has failed it, the target's execution
+    /// and log, after checking that the build's Tests tab (which lists the test results of the build's stage executions) finds them.
     /// </summary>
     private async Task<(int ExecutionId, List<string> Log)> BuildAsync(string script, params (string Path, string Text)[] files)
+    {
+        var (buildId, executionId, log) = await this.RunBuildAsync(script, files);
+        Assert.True(log.Any(l => l.Contains("1 failed.")) && DB.Executions_GetExecution(executionId).ExecutionStatus_Code == "E", string.Join("\n", log));
+        var tab = Assert.Single(await DB.BuildTestResults_GetTestGroupResultsForApplicationAsync(1, null), g => g.Build_Id == buildId);
+        Assert.Equal((1, 1), (tab.Passed_Tests, tab.Failed_Tests));
+        Assert.NotNull(await DB.Builds_GetPipelineStageTargetExecutionAsync(tab.Execution_Id));
+        return (executionId, log);
+    }
+
+    /// <summary>
+    /// Commits the files to a local Git repository of the application, creates a build of its main branch and deploys it to the pipeline's
+    /// Build stage, whose target runs <paramref name="script"/>; once that has run, the build and the target's execution and log.
+    /// </summary>
+    private async Task<(int BuildId, int ExecutionId, List<string> Log)> RunBuildAsync(string script, params (string Path, string Text)[] files)
     {
         var repository = Path.Combine(this.db.DataDirectory, "repo");
         Git(this.db.DataDirectory, "init", "-b", "main", repository);
@@ -150,11 +187,7 @@ public sealed class BuildTemplateScriptTests : IAsyncLifetime
 
         var executionId = (int)await this.db.ScalarAsync($"SELECT \"Execution_Id\" FROM \"PipelineStageTargetExecutions\" WHERE \"PipelineStageDeploymentExecution_Id\" = {deployment}");
         var log = (await DB.Executions_GetLogEntriesAsync(executionId, null, null, true)).Select(e => Encoding.UTF8.GetString(e.LogEntry_Text ?? [])).ToList();
-        Assert.True(log.Any(l => l.Contains("1 failed.")) && DB.Executions_GetExecution(executionId).ExecutionStatus_Code == "E", string.Join("\n", log));
-        var tab = Assert.Single(await DB.BuildTestResults_GetTestGroupResultsForApplicationAsync(1, null), g => g.Build_Id == build.BuildId);
-        Assert.Equal((1, 1), (tab.Passed_Tests, tab.Failed_Tests));
-        Assert.NotNull(await DB.Builds_GetPipelineStageTargetExecutionAsync(tab.Execution_Id));
-        return (executionId, log);
+        return (build.BuildId, executionId, log);
     }
 
     private static void Git(string directory, params string[] args)
