@@ -7,13 +7,17 @@ using System.Threading.Tasks;
 using Privobex.BuildMaster;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility.Agents.Local;
+using Privobex.BuildMaster.PlanExecuter;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.WebApplication.Git;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScripts;
 using Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 using Privobex.BuildMaster.Web.WebApplication.Pages.OtterScriptEditor;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Scripts;
 using Privobex.BuildMaster.Web.WebApplication.Pages.TextTemplates;
+using Privobex.ExecutionEngine.Parser;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Serialization;
 using Xunit;
@@ -281,6 +285,38 @@ namespace BuildMaster.WebApplication.Tests
             var script = RaftItems.GetItem(RaftItemType.OtterScript, app, "Build").Item.ReadAllText();
             Assert.Contains("Project: Calc.csproj", script);
             Assert.Contains("DotNet::Test\n(\n    Project: Calc.Tests/Calc.Tests.csproj", script.ReplaceLineEndings("\n"));
+        }
+
+        [Fact]
+        public async Task TheScriptsThatTheBuildTemplatesThePackagePipelineAndTheNewDockerApplicationWriteUseOnlyLoadedOperations()
+        {
+            var app = await CreateApplicationAsync("Scripts Template Operations");
+            var work = Directory.CreateDirectory(Path.Combine(host.Database.DataDirectory, "operations-template-repo")).FullName;
+            File.WriteAllText(Path.Combine(work, "Calc.csproj"), "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup></Project>");
+            File.WriteAllText(Path.Combine(work, "pom.xml"), "<project />");
+            BuildPagesTests.Git(work, "init -q -b main");
+            BuildPagesTests.Git(work, "add -A");
+            BuildPagesTests.Git(work, "commit -q -m projects");
+            BuildMasterConfig.System.WebTempPath ??= Path.Combine(host.Database.DataDirectory, "web");
+            var repository = new Privobex.Extensions.Git.GenericGitRepository { RepositoryUrl = work, SyncLocal = true };
+            await GitConnection.FromSecureResourceId(DB.SecureResources_CreateOrUpdateSecureResource("operations-template-repo", null, app, "R", repository.SerializeToPersistedObjectXml()).Value).BeginSyncAsync(waitForCompletion: true);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            // each with "Build npm project: Yes" (and the version set from the project's)
+            await ApplicationPagesTests.PostFormAsync(client, EditScriptTemplatePage.BuildUrl(app, "CreateDotNetBuildEditor"), "Save", "DotNetBuild", "Calc.csproj", "__ahnull", "", "", "Release", "", "", "checked", "", "DotNet::Build", "", "", "", "", "", "", "", bool.TrueString, "__ahnull", "", "", "web", "", "A");
+            await ApplicationPagesTests.PostFormAsync(client, EditScriptTemplatePage.BuildUrl(app, "CreateMavenBuildEditor"), "Save", "MavenBuild", "", "", "", "", "checked", "", "__ahnull", "__ahnull", "__ahnull", "", "", bool.TrueString, "__ahnull", "", "web", "", "A");
+            await ApplicationPagesTests.PostFormAsync(client, CreatePipelinePage.BuildUrl(app, false) + "&TemplateName=ProGetPackage", "Create Pipeline", "Package", "", "checked", "feed", "Calc");
+
+            var scripts = new[] { "DotNetBuild", "MavenBuild", "Deploy", "Deploy-RC" }.Select(n => RaftItems.GetItem(RaftItemType.OtterScript, app, n).Item.ReadAllText())
+                .Append(NameNewApplicationPage.CreateDockerRepositoryPage.GetCreateScript()).ToList();
+            Assert.Contains(scripts, s => s.Contains("npm::Build") && s.Contains("DotNet::Build"));
+            Assert.Contains(scripts, s => s.Contains("npm::Install") && s.Contains("Java::Maven"));
+            Assert.Contains(scripts, s => s.Contains("ProGet::Repackage"));
+            foreach (var script in scripts)
+            {
+                var compiled = Compiler.CompileText(script);
+                Assert.True(compiled.Errors.IsEmpty && !GlobalBuildMasterPlanValidator.Validate(compiled.Script).Any(), script);
+            }
         }
 
         private static async Task<int> CreateApplicationAsync(string name)
