@@ -19,6 +19,7 @@ using Privobex.BuildMaster.Web.WebApplication;
 using Privobex.BuildMaster.Windows.ServiceApplication;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensions.Git;
+using Privobex.Extensions.SecureResources;
 using Privobex.Serialization;
 using Xunit;
 
@@ -146,6 +147,23 @@ public sealed class BuildTemplateScriptTests : IAsyncLifetime
         Assert.Equal("built for release", reader.ReadToEnd());
     }
 
+    [Fact]
+    public async Task AnImageThatTheDockerBuildMakesIsAttachedToTheBuildAndTheRunTemplatesDefaultsDeployIt()
+    {
+        DB.SecureResources_CreateOrUpdateSecureResource("shop", null, 1, "D", new GenericDockerRepository { Repository = "registry.local/shop" }.SerializeToPersistedObjectXml());
+        var (buildId, executionId, log) = await this.RunBuildAsync(
+            """
+            Docker::Build-Image(Tag: 1.0-pre.$BuildNumber);
+            Docker::Run-Container(Repository: $DockerRepositoryResource, Tag: $DockerTag);
+            """,
+            ("Dockerfile", "FROM scratch"));
+
+        Assert.True(DB.Executions_GetExecution(executionId).ExecutionStatus_Code == "S", string.Join("\n", log));
+        var container = Assert.Single(DB.Containers_GetContainers(1), c => c.Build_Id == buildId);
+        Assert.Equal(("registry.local/shop", "shop", "1.0-pre.1"), (container.Repository_Name, container.SecureResource_Name, container.Tag_Name));
+        Assert.Contains(log, l => l.Contains("Repository: shop, Tag: 1.0-pre.1"));
+    }
+
     /// <summary>
     /// Runs <paramref name="script"/> as <see cref="RunBuildAsync"/> does; once its failing test has failed it, the target's execution
     /// and log, after checking that the build's Tests tab (which lists the test results of the build's stage executions) finds them.
@@ -179,6 +197,8 @@ public sealed class BuildTemplateScriptTests : IAsyncLifetime
         RaftItems.WriteItem(RaftItemType.OtterScript, 1, "Build", script);
         var build = await BuildModel.CreateBuildAsync(1, null, null, "Main", new Dictionary<string, string>(), null);
         await new DB.Context().Builds_SetGitInfoAsync(build.BuildId, "repo", "main", null);
+        if (DB.SecureResources_GetSecureResources(1).Any(r => r.SecureResource_Name == "shop"))
+            new DB.Context().Builds_SetDockerInfo(build.BuildId, "shop");
 
         var deployment = await new DB.Context().Builds_CreateStageExecutionAsync(await new DB.Context().Builds_PromoteBuildAsync(build.BuildId, "Build", "alice", false, null), null, null, "alice");
         BuildMasterServiceMessenger.RunExecuter("Execution Dispatcher");
