@@ -1,14 +1,10 @@
-using System.Configuration;
-using System.Data;
-using System.Text.RegularExpressions;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.Diagnostics;
-using Microsoft.Data.SqlClient;
 
 namespace Privobex.BuildMaster.Windows.ServiceApplication.Retention;
 
-internal sealed partial class ExecutionLogRetentionPolicy(RetentionPolicies_Extended policy) : RetentionPolicyBase(policy)
+internal sealed class ExecutionLogRetentionPolicy(RetentionPolicies_Extended policy) : RetentionPolicyBase(policy)
 {
     public override async Task PurgeAsync(CancellationToken cancellationToken)
     {
@@ -65,29 +61,14 @@ internal sealed partial class ExecutionLogRetentionPolicy(RetentionPolicies_Exte
     }
 
     /// <summary>
-    /// Reads the data size of the ScopedExecutionLogEntries table from sp_spaceused, which reports
-    /// values like "20480 KB". Any failure returns 0, which disables size-based purging for that
-    /// check.
+    /// Reads the size of the execution logs from the program's database. Any failure returns 0, which disables
+    /// size-based purging for that check.
     /// </summary>
     private async Task<long> GetLogTableSizeMbAsync()
     {
         try
         {
-            using var conn = new SqlConnection(System.Configuration.ConfigurationManager.AppSettings["Core.DbConnectionString"] ?? SharedConfig.ConnectionString);
-            using var cmd = new SqlCommand("sp_spaceused", conn);
-            await conn.OpenAsync();
-
-            cmd.CommandType = CommandType.StoredProcedure;
-            cmd.Parameters.Add(new SqlParameter("objname", "ScopedExecutionLogEntries"));
-            using var reader = await cmd.ExecuteReaderAsync();
-            if (await reader.ReadAsync())
-            {
-                var data = reader["data"].ToString()!;
-                var m = SizeRegex().Match(data);
-                if (m.Success)
-                    return long.Parse(m.Groups[1].Value) / 1024;
-                this.LogWarning("Could not match log file size from data: " + data);
-            }
+            return await DB.Context.Default.ExecutionLogs_GetSizeAsync() / (1024 * 1024);
         }
         catch (Exception ex)
         {
@@ -96,7 +77,4 @@ internal sealed partial class ExecutionLogRetentionPolicy(RetentionPolicies_Exte
 
         return 0;
     }
-
-    [GeneratedRegex(@"^(?<1>[0-9]+)\s+[Kk][Bb]$")]
-    private static partial Regex SizeRegex();
 }

@@ -98,27 +98,29 @@ public sealed class RetentionPolicyTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task LogPolicyPurgesTheLogsOfFinishedBuildsAndASizeLimitWaitsOnPostgreSql()
+    public async Task LogPolicyPurgesTheOldestLogsOfFinishedBuildsUntilTheLogsAreUnderItsSize()
     {
         using var ctx = new DB.Context();
-        var executions = new int[2];
-        foreach (var (build, i) in new[] { this.builds[0], this.builds[2] }.Select((b, i) => (b, i)))
+        var executions = new int[3];
+        foreach (var (build, i) in this.builds.Select((b, i) => (b, i)))
         {
             executions[i] = await ctx.Builds_CreateBuildExecutionAsync(build, "Build", null, "Admin");
             var scope = DB.Executions_CreateLogScope(executions[i], null, null, DateTime.UtcNow);
-            DB.Executions_AddLogEntry(executions[i], scope, 1, PrivobexLib.UTF8Encoding.GetBytes("built"), DateTime.UtcNow);
+            var text = new byte[700 * 1024];
+            Random.Shared.NextBytes(text);
+            DB.Executions_AddLogEntry(executions[i], scope, 1, text, DateTime.UtcNow);
             DB.Executions_CompleteExecution(executions[i], null);
         }
 
-        // Only SQL Server reports the log table's size; elsewhere it counts as 0 MB, under any limit.
-        await this.AddPolicyAsync("L", 1);
+        // 2.1 MB of logs: a policy keeping 3 MB waits, one keeping 2 MB purges the oldest finished build's until under it
+        await this.AddPolicyAsync("L", 3);
         Assert.False(await RetentionPolicyBase.CreateRetentionPolicy(Assert.Single(await DB.RetentionPolicies_GetRetentionPoliciesAsync(false))).ShouldRunAsync());
-        await this.db.ExecuteAsync("UPDATE \"RetentionPolicies\" SET \"Retention_Size\" = NULL");
+        await this.db.ExecuteAsync("UPDATE \"RetentionPolicies\" SET \"Retention_Size\" = 2");
 
         await this.RunPoliciesAsync();
 
-        Assert.Empty(await DB.Executions_GetLogEntriesAsync(executions[0], null, null, true));
-        Assert.Single(await DB.Executions_GetLogEntriesAsync(executions[1], null, null, true));
+        var left = await Task.WhenAll(executions.Select(async e => (await DB.Executions_GetLogEntriesAsync(e, null, null, true)).Count));
+        Assert.Equal([0, 1, 1], left);
     }
 
     [Fact]

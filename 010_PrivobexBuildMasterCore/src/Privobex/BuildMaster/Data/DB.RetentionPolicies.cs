@@ -33,5 +33,7 @@ partial class DB
         public Task<List<Builds_Extended>> RetentionPolicies_GetBuildsWithLogsToPurgeAsync(int retentionPolicyId) => this.RowsAsync<Builds_Extended>("RetentionPolicies_GetBuildsWithLogsToPurge", retentionPolicyId);
         /// <summary>Artifacts of deployed or rejected builds, oldest first.</summary>
         public Task<List<BuildArtifacts_Extended>> RetentionPolicies_GetArtifactsToPurgeAsync(int retentionPolicyId) => this.RowsAsync<BuildArtifacts_Extended>("RetentionPolicies_GetArtifactsToPurge", retentionPolicyId);
+        /// <summary>The size in bytes of the execution logs there are now (entries and scopes).</summary>
+        public Task<long> ExecutionLogs_GetSizeAsync() => this.ScalarAsync<long>("ExecutionLogs_GetSize");
     }
 }
