@@ -67,6 +67,19 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task ACredentialSavedWithItsPasswordBoxEmptyKeepsItsPassword()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+            var id = DB.Credentials_CreateOrUpdateCredential("Keeper", null, null, null, Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new UsernamePasswordCredentials { UserName = "keeper", Password = Privobex.AH.CreateSecureString("secret1") })).Value;
+            string password() => Privobex.AH.Unprotect(((UsernamePasswordCredentials)Privobex.Extensibility.Credentials.SecureCredentials.Create("Keeper", null)).Password);
+
+            await TestHost.PostBackAsync(client, EditSecureCredentialsPage.BuildUrl(id), "Save Credential", "keeper2", "", "Keeper");
+            Assert.Equal("secret1", password());
+            await TestHost.PostBackAsync(client, EditSecureCredentialsPage.BuildUrl(id), "Save Credential", "keeper2", "secret2", "Keeper");
+            Assert.Equal("secret2", password());
+        }
+
+        [Fact]
         public async Task ServersAreCreatedWithTheirAgentTypeAndADuplicateNameIsRefused()
         {
             using var client = host.CreateBehindLicenceCheckClient();

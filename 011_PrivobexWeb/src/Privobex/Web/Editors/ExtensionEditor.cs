@@ -88,11 +88,14 @@ namespace Privobex.Web.Editors
             _ = this.EditorControl;
             foreach (var (property, input) in this.fields)
             {
+                // A password box left empty (it is never written into the page) keeps the value the instance has.
+                if (input is AhPasswordInput { PasswordValue: null or "" })
+                    continue;
                 var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
                 object value = input switch
                 {
                     AhCheckboxInput c => c.Checked,
-                    AhPasswordInput p => type == typeof(string) ? p.PasswordValue : string.IsNullOrEmpty(p.PasswordValue) ? null : p.Password,
+                    AhPasswordInput p => type == typeof(string) ? p.PasswordValue : p.Password,
                     SelectList l => string.IsNullOrEmpty(l.SelectedValue) ? null : Enum.Parse(type, l.SelectedValue),
                     AhTextArea a => type == typeof(string) ? a.Value : (a.Value ?? string.Empty).Split('\n').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray(),
                     AhTextInput t => string.IsNullOrEmpty(t.Value) ? null : type == typeof(string) ? t.Value : Convert.ChangeType(t.Value, type, CultureInfo.CurrentCulture),
