@@ -81,6 +81,19 @@ public sealed class BuildsTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task DateTimeBasedBuildsCreatedInOneSecondEachGetANumber()
+    {
+        await this.db.ExecuteAsync("""UPDATE "Applications" SET "BuildNumber_Scheme_Name" = 'DateTimeBased' WHERE "Application_Id" = 2; ALTER TABLE "Builds" ALTER "Build_Id" RESTART WITH 5""");
+        using var context = new DB.Context();
+        await context.BeginTransactionAsync(); // one transaction: both are created at the same now()
+        int first = await context.Builds_CreateBuildAsync(2, null, null, null, "Admin"), second = await context.Builds_CreateBuildAsync(2, null, null, null, "Admin");
+        await context.CommitTransactionAsync();
+
+        var numbers = DB.Builds_GetBuilds(2).Where(b => b.Build_Id == first || b.Build_Id == second).Select(b => b.Build_Number).Distinct();
+        Assert.Equal(2, numbers.Count(n => System.Text.RegularExpressions.Regex.IsMatch(n, "^20[0-9]{12}$")));
+    }
+
+    [Fact]
     public async Task ExecutionsPromotionsAndTestResultsAreReadAndFiltered()
     {
         var context = new DB.Context();
