@@ -207,6 +207,23 @@ public sealed class ServerCheckerRunnerTests : IAsyncLifetime
         Assert.Contains(logged, m => m.StartsWith("Deleted "));
     }
 
+    [Fact]
+    public async Task FileBrowsersDriveNamesComeFromPushAndSshAgents()
+    {
+        int port = await this.StartPushAgentAsync();
+        var (sshd, sshPort, privateKey) = await AgentHosts.StartSshdAsync(Directory.CreateDirectory(Path.Combine(this.folder, "sshd")).FullName);
+        this.sshd = sshd;
+        DB.Credentials_CreateOrUpdateCredential("ssh-key", null, null, "PrivateKey", Persistence.SerializeToPersistedObjectXml(new PrivateKeyCredentials { UserName = Environment.UserName, PrivateKey = Secure(privateKey) }));
+        int push = this.CreateServer("push", new TcpAgent { HostName = "127.0.0.1", Port = port, EncryptionKey = this.key });
+        int ssh = this.CreateServer("ssh", new SshAgent { AgentHostName = "127.0.0.1", Port = sshPort, AgentTempPath = Path.Combine(this.folder, "ssh-agent"), CredentialName = "ssh-key" });
+
+        foreach (var serverId in new[] { push, ssh })
+        {
+            using var agent = BuildMasterAgent.Create(serverId);
+            Assert.Contains("/", await RemoteMethodExecuter.InvokeFuncAsync(agent.GetService<IRemoteMethodExecuter>(), Privobex.BuildMaster.Files.SystemEntryInfo.GetDriveNames));
+        }
+    }
+
     private sealed class LogTo(ConcurrentQueue<string> messages) : ILogSink
     {
         public void Log(IMessage message) => messages.Enqueue(message.Message);
