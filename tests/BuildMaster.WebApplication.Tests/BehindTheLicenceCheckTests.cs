@@ -61,6 +61,18 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TheTopBarsApplicationSearchGetsTheSelect2BuildThatTakesItsHiddenInput()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync("/");
+            var select2 = Regex.Match(page, "<script src=\"([^\"]*/select2[^\"]*\\.js)\"").Groups[1].Value;
+
+            Assert.Contains("<input type=\"hidden\" id=\"privobex-bm-appnav\" />", page);
+            Assert.Contains("select2/compat/inputData", await client.GetStringAsync(select2));
+        }
+
+        [Fact]
         public async Task AManualTaskOfTheUserIsListedUntilMarkedComplete()
         {
             var executionId = (int)await host.Database.ScalarAsync("INSERT INTO \"Executions\" (\"ExecutionMode_Code\", \"ExecutionRunState_Code\", \"CreatedOn_Date\", \"Start_Date\") VALUES ('M', 'X', now(), now()) RETURNING \"Execution_Id\"");

@@ -1,30 +1,27 @@
 /* The application search of the top bar: a Select2 box whose choices come from the server
-   (applications in their groups) and the user's favorites; choosing one opens the application. */
+   (applications in their groups) and the user's favorites; choosing one opens the application.
+   On the header's hidden input, Select2 (its full build's compat input) searches only the choices it is given, not
+   an ajax source: the applications are read from the server once and given to it. */
 (function ($) {
     $.fn.inedobm_appnav = function (options) {
         var $input = this;
         var favorites = options.favorites ? [{ text: 'Favorites', children: options.favorites }] : [];
-        $input.select2({
-            placeholder: options.placeholder,
-            allowClear: false,
-            minimumInputLength: 0,
-            ajax: {
-                url: options.search_url,
-                type: 'POST',
-                dataType: 'json',
-                delay: 200,
-                data: function (params) { return { searchTerm: params.term || '' }; },
-                processResults: function (data) { return { results: favorites.concat(data || []) }; }
-            },
-            templateResult: function (item) {
-                if (!item.id || !item.icon) return item.text;
-                return $('<span></span>').append($(item.icon)).append(document.createTextNode(' ' + item.text));
-            }
+        $.ajax({ url: options.search_url, type: 'POST', dataType: 'json', data: { searchTerm: '' } }).done(function (data) {
+            $input.select2({
+                placeholder: options.placeholder,
+                allowClear: false,
+                minimumInputLength: 0,
+                data: favorites.concat(data || []),
+                templateResult: function (item) {
+                    if (!item.id || !item.icon) return item.text;
+                    return $('<span></span>').append($(item.icon)).append(document.createTextNode(' ' + item.text));
+                }
+            });
         });
         $input.on('select2:select', function (e) {
             var id = e.params.data.id;
             if (id && id.charAt(0) !== 'g')
-                window.location.href = '/applications/' + encodeURIComponent(id);
+                window.location.href = '/applications/' + encodeURIComponent(id) + '/overview';
         });
         $input.on('select2:open', function () {
             var $drop = $('.select2-dropdown');

@@ -93,7 +93,7 @@ namespace Privobex.Web.ClientResources
         /// <summary>The framework's script (postbacks, modal windows, AJAX calls, show/hide) and stylesheet.</summary>
         public static ClientResource AH { get; } = new JavascriptResource(assembly, Root + "ah.js", jquery, new StylesheetResource(assembly, Root + "ah.css"));
         public static ClientResource jquery_timepicker { get; } = new JavascriptResource(assembly, Root + "timepicker/jquery.timepicker.min.js", jquery, new StylesheetResource(assembly, Root + "timepicker/jquery.timepicker.min.css"));
-        public static ClientResource select2 { get; } = new JavascriptResource(assembly, Root + "select2/select2.min.js", jquery, new StylesheetResource(assembly, Root + "select2/select2.min.css"));
+        public static ClientResource select2 { get; } = new JavascriptResource(assembly, Root + "select2/select2.full.min.js", jquery, new StylesheetResource(assembly, Root + "select2/select2.min.css"));
     }
 
     public static class PrivobexLibWebCR
