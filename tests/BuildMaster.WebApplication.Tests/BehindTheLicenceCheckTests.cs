@@ -2,8 +2,11 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Privobex.BuildMaster;
 using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles;
 using Xunit;
+using ApplicationId = Privobex.BuildMaster.ApplicationId;
 
 namespace BuildMaster.WebApplication.Tests
 {
@@ -58,6 +61,28 @@ namespace BuildMaster.WebApplication.Tests
             var baseStylesheet = await client.GetStringAsync(Assert.Single(stylesheets, s => s.EndsWith("/buildmaster.css")));
             Assert.Contains(".application-image.Icon16 {", baseStylesheet);
             Assert.Contains(".simple-filter {", baseStylesheet);
+        }
+
+        [Fact]
+        public async Task ThePendingChangesScriptAndStylesheetsAndThePicturesThatPagesNameAreServed()
+        {
+            var app = new ApplicationId(new DB.Context().Applications_CreateApplication("Served Files App", "MajorMinor", "Sequential").Value);
+            ApplicationCache.Invalidate();
+            var fileId = (await DB.ConfigurationFiles_CreateConfigurationFileAsync(app, "served.config")).Value;
+            await DB.ConfigurationFiles_CreateConfigurationFileInstanceAsync(fileId, "Prod", null, fileContents: "a=1");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var pending = await client.GetStringAsync(PendingDiffsPage.BuildUrl(fileId, "Prod", 1));
+            var reference = await client.GetStringAsync("/reference");
+
+            Assert.Contains("<link rel=\"stylesheet\" href=\"/Resources/Monaco/vs/editor/editor.main.css\" />", pending);
+            Assert.Contains("function BmPendingDiffsPage_Init(", await client.GetStringAsync("/pages/configfiles/pendingdiffspage.cs.js"));
+            Assert.Contains(".diff-editor", await client.GetStringAsync("/Controls/MonacoDiffEditor.cs.css"));
+            Assert.Contains(".diff-editor", await client.GetStringAsync("/pages/configfiles/pendingdiffspage.cs.css"));
+            var pictures = Regex.Matches(reference, "<img src=\"([^\"]+)\"").Select(m => m.Groups[1].Value).Append("/Resources/Images/pipelines/status-loading.gif").ToList();
+            Assert.Equal(5, pictures.Count);
+            foreach (var picture in pictures)
+                Assert.StartsWith("image/", (await client.GetAsync(picture)).EnsureSuccessStatusCode().Content.Headers.ContentType.MediaType);
         }
 
         [Fact]

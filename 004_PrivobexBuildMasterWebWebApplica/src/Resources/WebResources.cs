@@ -47,7 +47,7 @@ internal static class WebResources
     public static class Monaco
     {
         public static ClientResource monacoJs => new JavascriptResource("/Resources/Monaco/vs/loader.js", new JavascriptResource("/Resources/Monaco/Monaco.OtterScriptLanguageConfig.js"));
-        public static ClientResource monacoCss => new JavascriptResource("/Resources/Monaco/vs/editor/editor.main.css");
+        public static ClientResource monacoCss => new StylesheetResource("/Resources/Monaco/vs/editor/editor.main.css");
     }
     public static class Marked
     {
