@@ -1,14 +1,21 @@
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Privobex.BuildMaster;
+using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Execution;
 using Privobex.BuildMaster.Extensibility.ResourceMonitors;
 using Privobex.BuildMaster.GeneralExecutions;
+using Privobex.BuildMaster.Rafts;
+using Privobex.BuildMaster.Web.WebApplication.Git;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
+using Privobex.Extensibility.RaftRepositories;
 using Privobex.Serialization;
 using Xunit;
 
@@ -418,6 +425,44 @@ namespace BuildMaster.WebApplication.Tests
             await PostFormAsync(client, url, "Save Change Script", "1.0", "", "01 INIT", "SELECT 3;");
 
             Assert.Equal(["1.0:SELECT 1;", "1.1:SELECT 2;"], DB.DatabaseChangeScripts_GetChangeScripts(app).Select(c => c.Release_Number + ":" + c.Script_Text).Order());
+        }
+
+        [Fact]
+        public async Task TheNewApplicationsPlatformPageOffersThePlatformDetectedInItsRepository()
+        {
+            var (app, resource) = await GitApplicationAsync("Detected Lib", new(), ("Calc.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"></Project>"));
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(NameNewApplicationPage.SelectNewApplicationDevPlatformPage.BuildUrl(app, resource));
+
+            Assert.Contains(".NET Application<", page);
+            Assert.DoesNotContain("Python Application<", page);
+        }
+
+        /// <summary>An application of the configuration with a Git connection, synced, to a repository of the files; the application and the connection's resource id.</summary>
+        private async Task<(ApplicationId App, int Resource)> GitApplicationAsync(string name, ApplicationConfiguration config, params (string Path, string Text)[] files)
+        {
+            var work = Path.Combine(host.Database.DataDirectory, "wizard-git", name.Replace(' ', '-'));
+            Directory.CreateDirectory(work);
+            foreach (var (path, text) in files)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(work, path)));
+                File.WriteAllText(Path.Combine(work, path), text);
+            }
+            foreach (var arguments in new[] { "init -q -b main", "add -A", "-c user.name=Tester -c user.email=tester@example.invalid commit -q -m first" })
+            {
+                using var git = Process.Start(new ProcessStartInfo("git", arguments) { WorkingDirectory = work, RedirectStandardError = true });
+                git.WaitForExit();
+                Assert.True(git.ExitCode == 0, git.StandardError.ReadToEnd());
+            }
+
+            BuildMasterConfig.System.WebTempPath = Path.Combine(host.Database.DataDirectory, "web");
+            var app = new ApplicationId(new DB.Context().Applications_CreateApplication(name, "MajorMinor", "Sequential", taskConfigurationXml: config.SerializeToPersistedObjectXml()).Value);
+            ApplicationCache.Invalidate();
+            var repository = new Privobex.Extensions.Git.GenericGitRepository { RepositoryUrl = work, SyncLocal = true };
+            var resource = DB.SecureResources_CreateOrUpdateSecureResource(name, null, app.Id, "R", repository.SerializeToPersistedObjectXml()).Value;
+            await GitConnection.FromSecureResourceId(resource).BeginSyncAsync(waitForCompletion: true);
+            return (app, resource);
         }
 
         /// <summary>Loads the page, fills its text, password and checkbox inputs and its selects in order, and presses the link <paramref name="button"/>.</summary>

@@ -7,23 +7,24 @@ namespace Privobex.BuildMaster.Applications
     {
         Other,
         DotNet,
-        DotNetCore,
         DotNetFramework,
         DotNetNpm,
         Java,
         JavaNpm,
         JavaPackage,
         Maven,
-        NodeJS,
         Npm,
         Python,
         PythonConda,
         PythonNpm,
         PythonPackage,
-        React,
-        Angular,
-        Vue,
-        ProprietaryLanguage
+        ProprietaryLanguage,
+        // the names that platform detection gives to the platforms above
+        DotNetCore = DotNet,
+        React = DotNetNpm,
+        Angular = PythonNpm,
+        Vue = JavaNpm,
+        NodeJS = Npm
     }
 
     /// <summary>Where an application's builds are deployed to.</summary>
