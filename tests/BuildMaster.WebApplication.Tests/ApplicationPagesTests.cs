@@ -439,6 +439,19 @@ namespace BuildMaster.WebApplication.Tests
             Assert.DoesNotContain("Python Application<", page);
         }
 
+        [Fact]
+        public async Task AGitSourcedApplicationsOverviewShowsItsSetUpSteps()
+        {
+            var config = new ApplicationConfiguration { Sources = ApplicationSources.GitRepository, DevelopmentPlatform = ApplicationDevelopmentPlatform.Python };
+            var (app, _) = await GitApplicationAsync("Guided App", config, ("calc.py", "def add(a, b):\n    return a + b\n"));
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var overview = await client.GetStringAsync(ApplicationOverviewPage.BuildUrl(app.Id));
+
+            Assert.Contains("Welcome to your new Python Application!", overview);
+            Assert.Contains("connected your application to Git", overview);
+        }
+
         /// <summary>An application of the configuration with a Git connection, synced, to a repository of the files; the application and the connection's resource id.</summary>
         private async Task<(ApplicationId App, int Resource)> GitApplicationAsync(string name, ApplicationConfiguration config, params (string Path, string Text)[] files)
         {

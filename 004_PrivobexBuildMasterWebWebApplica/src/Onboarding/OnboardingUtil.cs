@@ -677,14 +677,14 @@ internal sealed class OnboardingUtil
 
         // Applications created without an integration or import source have nothing to guide, so
         // they are treated as finished immediately.
-        if (!this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.ContinuousIntegration) &&
+        if (!this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.GitRepository) &&
             !this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.Import))
         {
             return ApplicationSetupStage.Complete;
         }
 
         // general
-        if (this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.ContinuousIntegration) &&
+        if (this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.GitRepository) &&
             this.model.ApplicationConfiguration.DevelopmentPlatform == ApplicationDevelopmentPlatform.Other &&
             this.model.ApplicationConfiguration.Target == ApplicationTarget.General)
         {
@@ -819,7 +819,7 @@ internal sealed class OnboardingUtil
 
         // The integration branch runs before the import branch, so an application with both source
         // flags is guided through integration only.
-        if (this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.ContinuousIntegration))
+        if (this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.GitRepository))
         {
             if (this.model.ApplicationConfiguration.UsesPackagePattern)
             {
@@ -1040,7 +1040,7 @@ internal sealed class OnboardingUtil
             AddPretty("Release Package", completed: this.stage > ApplicationSetupStage.NoReleases);
         }
         else if (this.model.ApplicationConfiguration.Target == ApplicationTarget.ContainerImage
-            && this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.ContinuousIntegration))
+            && this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.GitRepository))
         {
             if (this.stage == ApplicationSetupStage.NoProGet)
                 AddPretty("Connect to ProGet", completed: false);
@@ -1058,7 +1058,7 @@ internal sealed class OnboardingUtil
         }
         else
         {
-            if (this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.ContinuousIntegration))
+            if (this.model.ApplicationConfiguration.Sources.HasFlag(ApplicationSources.GitRepository))
             {
                 AddPretty("Create Build Script", completed: this.stage > ApplicationSetupStage.NoBuildScript);
                 AddPretty("Build", completed: this.stage > ApplicationSetupStage.NoSuccessfulBuilds);

@@ -93,7 +93,7 @@ namespace Privobex.BuildMaster.Applications
         None = 0,
         GitRepository = 1,
         ContinuousIntegration = 2,
-        Import = 4,
+        Import = ContinuousIntegration, // a CI project's builds are imported
         Docker = 8,
         WebHook = 16
     }
