@@ -452,6 +452,19 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("connected your application to Git", overview);
         }
 
+        [Fact]
+        public async Task TheDockerPathsScriptsAreListedOnTheScriptsPage()
+        {
+            var (app, resource) = await GitApplicationAsync("Docker Path App", new(), ("Dockerfile", "FROM scratch\n"));
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await PostFormAsync(client, NameNewApplicationPage.CreateDockerRepositoryPage.BuildUrl(app, resource), "Create Application", "ProGet/containers", "docker-path-app", "True");
+            var list = await client.GetStringAsync(Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ListScriptsPage.BuildUrl(app));
+
+            foreach (var name in new[] { "BuildDockerImage", "Tag", "Deploy" })
+                Assert.Contains(">" + name + "<", list);
+        }
+
         /// <summary>An application of the configuration with a Git connection, synced, to a repository of the files; the application and the connection's resource id.</summary>
         private async Task<(ApplicationId App, int Resource)> GitApplicationAsync(string name, ApplicationConfiguration config, params (string Path, string Text)[] files)
         {

@@ -122,7 +122,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                     // The empty value from the raft dropdown is turned into null, so the import
                     // script goes into the default raft. The same null-for-empty value is saved on
                     // the application below. Both places have to agree on which raft is used.
-                    RaftItems.WriteItem(new RaftItemId(new RaftId(AH.NullIf(ddlRafts.SelectedValue, string.Empty) ?? RaftRepository2.DefaultName), this.ApplicationId, RaftItemType.Operations, "Import"), script);
+                    RaftItems.WriteItem(new RaftItemId(new RaftId(AH.NullIf(ddlRafts.SelectedValue, string.Empty) ?? RaftRepository2.DefaultName), this.ApplicationId, RaftItemType.OtterScript, "Import"), script);
                     // Clearing OnboardingComplete keeps CI-sourced applications in the onboarding
                     // flow after this page.
                     application.ApplicationConfiguration.OnboardingComplete = false;
@@ -291,11 +291,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                                     application.Application_Name, application.Application_Description,
                                     application.ApplicationGroup_Id, configuration_Xml: application.ApplicationConfiguration.SerializeToPersistedObjectXml());
 
-                                // The three operation scripts are written to the application's own
+                                // The three OtterScripts are written to the application's own
                                 // raft. They are named BuildDockerImage, Tag and Deploy.
-                                RaftItems.WriteItem(new RaftItemId(application.RaftId, this.ApplicationId, RaftItemType.Operations, "BuildDockerImage"), await CreateBuildAsync());
-                                RaftItems.WriteItem(new(application.RaftId, this.ApplicationId, RaftItemType.Operations, "Tag"), GetCreateScript());
-                                RaftItems.WriteItem(new RaftItemId(application.RaftId, this.ApplicationId, RaftItemType.Operations, "Deploy"), await CreateDeployAsync());
+                                RaftItems.WriteItem(new RaftItemId(application.RaftId, this.ApplicationId, RaftItemType.OtterScript, "BuildDockerImage"), await CreateBuildAsync());
+                                RaftItems.WriteItem(new(application.RaftId, this.ApplicationId, RaftItemType.OtterScript, "Tag"), GetCreateScript());
+                                RaftItems.WriteItem(new RaftItemId(application.RaftId, this.ApplicationId, RaftItemType.OtterScript, "Deploy"), await CreateDeployAsync());
 
 
                                 async Task<string> CreateBuildAsync()
