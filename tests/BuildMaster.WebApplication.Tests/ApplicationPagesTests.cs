@@ -465,6 +465,20 @@ namespace BuildMaster.WebApplication.Tests
                 Assert.Contains(">" + name + "<", list);
         }
 
+        [Fact]
+        public async Task TheNuGetPackagePathMakesItsScriptsPipelineAndFirstRelease()
+        {
+            var config = new ApplicationConfiguration { Sources = ApplicationSources.GitRepository, DevelopmentPlatform = ApplicationDevelopmentPlatform.DotNet, Target = ApplicationTarget.ProGetNuGet };
+            var (app, resource) = await GitApplicationAsync("Package Path App", config, ("Calc/Calc.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"></Project>"));
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await PostFormAsync(client, ConfigureNuGetPackagePattern.BuildUrl(app, resource), "Complete Initial Configuration", "Calc", "1.2.0", "Calc/Calc.csproj", "Release", "", "checked", "", "ProGet::nuget");
+
+            Assert.Equal(["Build", "Deploy", "Deploy-RC"], RaftItems.GetItems(app).Where(i => i.RaftItemId.ItemType == RaftItemType.OtterScript).Select(i => i.ItemName).Order());
+            Assert.NotNull(RaftItems.GetItem(RaftItemType.Pipeline, app.Id, "Release"));
+            Assert.Equal(["1.2.0"], DB.Releases_GetReleases(app).Select(r => r.Release_Number));
+        }
+
         /// <summary>An application of the configuration with a Git connection, synced, to a repository of the files; the application and the connection's resource id.</summary>
         private async Task<(ApplicationId App, int Resource)> GitApplicationAsync(string name, ApplicationConfiguration config, params (string Path, string Text)[] files)
         {
