@@ -59,14 +59,6 @@ public sealed class DockerLoginOperation : DockerStandInOperation;
 [Description("Logs out of a container registry.")]
 public sealed class DockerLogoutOperation : DockerStandInOperation;
 
-[ScriptAlias("Tag")]
-[ScriptNamespace("Docker")]
-[Description("Tags a container image.")]
-public sealed class TagImageOperation : DockerStandInOperation
-{
-    public string NewTag { get; set; }
-}
-
 [ScriptAlias("Build-Image")]
 [ScriptNamespace("Docker")]
 [Description("Builds a container image.")]
