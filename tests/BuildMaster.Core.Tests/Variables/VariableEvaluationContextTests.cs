@@ -61,6 +61,16 @@ public sealed class VariableEvaluationContextTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ApplicationNameFindsAnApplicationThatAnotherProcessMadeAfterTheCacheWasLoaded()
+    {
+        Assert.Empty(ApplicationCache.GetApplications());
+        await this.db.ExecuteAsync("INSERT INTO \"Applications\" (\"Application_Id\", \"Application_Name\") VALUES (7, 'Made Elsewhere')");
+        var context = new BuildMasterVariableEvaluationContext(new SimpleBuildMasterContext(applicationId: 7));
+
+        Assert.Equal("Made Elsewhere", (await ProcessedString.Parse("$ApplicationName").EvaluateValueAsync(context)).AsString());
+    }
+
+    [Fact]
     public async Task CredentialPropertyReadsAnEncryptedPropertyOnlyWhereTheCredentialAllowsIt()
     {
         var xml = new UsernamePasswordCredentials { UserName = "deploy", Password = "s3cret".CreateSecureString() }.SerializeToPersistedObjectXml();

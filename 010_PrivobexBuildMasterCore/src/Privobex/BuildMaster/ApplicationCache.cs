@@ -7,7 +7,7 @@ using Privobex.BuildMaster.Data.Tables;
 namespace Privobex.BuildMaster
 {
     /// <summary>
-    /// The applications and application groups, read once from the database and kept until <see cref="Invalidate"/>.
+    /// The applications and application groups, read once from the database and kept until <see cref="Invalidate"/> or a lookup that misses.
     /// </summary>
     public static class ApplicationCache
     {
@@ -27,11 +27,20 @@ namespace Privobex.BuildMaster
         public static Applications_Extended GetApplication(ApplicationId applicationId) => GetApplication(applicationId.Id);
         public static Applications_Extended GetApplication(ApplicationId? applicationId) => applicationId is ApplicationId id ? GetApplication(id.Id) : null;
         public static Applications_Extended GetApplication(int? applicationId) => applicationId is int id ? GetApplication(id) : null;
-        public static Applications_Extended GetApplication(int applicationId) => Current.Applications.FirstOrDefault(a => a.Application_Id == applicationId);
+        public static Applications_Extended GetApplication(int applicationId) => Find(a => a.Application_Id == applicationId);
         public static Applications_Extended GetApplication(string applicationName) =>
-            Current.Applications.FirstOrDefault(a => string.Equals(a.Application_Name, applicationName, StringComparison.OrdinalIgnoreCase));
+            Find(a => string.Equals(a.Application_Name, applicationName, StringComparison.OrdinalIgnoreCase));
         public static Applications_Extended GetApplicationBySlug(string slug) =>
-            Current.Applications.FirstOrDefault(a => string.Equals(a.ApplicationConfiguration?.Slug, slug, StringComparison.OrdinalIgnoreCase));
+            Find(a => string.Equals(a.ApplicationConfiguration?.Slug, slug, StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>A lookup that misses reloads the applications once (another process may have made it since) before it answers null.</summary>
+        private static Applications_Extended Find(Func<Applications_Extended, bool> match)
+        {
+            var found = Current.Applications.FirstOrDefault(match);
+            if (found == null)
+                Invalidate();
+            return found ?? Current.Applications.FirstOrDefault(match);
+        }
 
         public static ApplicationGroups GetGroup(int applicationGroupId) => Current.Groups.GetValueOrDefault(applicationGroupId);
 
