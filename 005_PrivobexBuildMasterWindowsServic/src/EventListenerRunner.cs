@@ -297,8 +297,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             public IDictionary<string, object> Details => this.details;
             public int? ProjectId => null;
             public CancellationToken CancellationToken => default;
-            public int? BuildId => this.execution?.Value?.Build_Id;
-            public int? ReleaseId => this.execution?.Value?.Release_Id;
+            public int? BuildId => this.execution?.Value?.Build_Id ?? (this.BuildNumber is string b ? DB.Builds_GetBuild(this.ApplicationId, this.ReleaseNumber, b)?.Build_Id : null);
+            public int? ReleaseId => this.execution?.Value?.Release_Id ?? (this.ReleaseNumber is string r ? DB.Releases_GetReleaseSlim(this.ApplicationId, r)?.Release_Id : null);
             /// <summary>
             /// The pipeline is only reported when the execution record has already been loaded, so
             /// reading this property never triggers a database query; otherwise it is null.
@@ -306,10 +306,10 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             RaftItemId? IBuildMasterContext.PipelineId => this.execution?.IsValueCreated == true ? RaftItemId.TryParse(RaftItemType.Pipeline, this.execution.Value.Application_Id, this.execution.Value.Pipeline_Name) : null;
             private string? GetString(string key) => this.details.GetValueOrDefault(key) as string;
             /// <summary>
-            /// A detail stored as any type other than a boxed int, such as a long or a numeric
-            /// string, reads as null.
+            /// Details come from the database as text, so a numeric string reads as its number
+            /// (as does a boxed int); anything else reads as null.
             /// </summary>
-            private int? GetInt(string key) => this.details.GetValueOrDefault(key) as int?;
+            private int? GetInt(string key) => int.TryParse(this.details.GetValueOrDefault(key)?.ToString(), out var value) ? value : null;
         }
     }
 }

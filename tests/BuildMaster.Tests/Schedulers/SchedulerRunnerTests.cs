@@ -152,7 +152,7 @@ public sealed class SchedulerRunnerTests : IAsyncLifetime
     {
         WritePipeline(new PipelineStage { Name = "Integration" });
         DB.Variables_CreateOrUpdateVariable("Target", "S", Encoding.UTF8.GetBytes("prod"), Application_Id: 1);
-        DB.EventListeners_CreateOrUpdateEventListener("Heard", new Listener { Note = "to $Target" }.SerializeToPersistedObjectXml(), "alice", true, "DeploymentEnded", "", "", "", "|||", null);
+        DB.EventListeners_CreateOrUpdateEventListener("Heard", new Listener { Note = "to $Target: $ApplicationName $ReleaseNumber build $BuildNumber" }.SerializeToPersistedObjectXml(), "alice", true, "DeploymentEnded", "", "", "", "|||", null);
         DB.EventListeners_CreateOrUpdateEventListener("Elsewhere", new Listener { Note = "other stage" }.SerializeToPersistedObjectXml(), "bob", true, "DeploymentEnded", "", "", "Production", "|||", null);
         var listeners = new EventListenerRunner();
         this.service = new Service(new ExecutionDispatcherRunner(), listeners);
@@ -166,7 +166,7 @@ public sealed class SchedulerRunnerTests : IAsyncLifetime
         ExecutionDispatcherRunner.Run();
         await Until(() => !Listener.Heard.IsEmpty);
         Assert.Equal("C", DB.Executions_GetExecution(executionId).ExecutionRunState_Code);
-        Assert.Equal([("DeploymentEnded", "Integration", "to prod")], Listener.Heard);
+        Assert.Equal([("DeploymentEnded", "Integration", "to prod: App 1.0 build 1")], Listener.Heard);
         await this.RunAsync(listeners);
         Assert.Single(Listener.Heard);
     }
