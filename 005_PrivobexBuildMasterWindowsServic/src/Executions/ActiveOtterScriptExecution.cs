@@ -113,15 +113,15 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 
                 db.BeginTransaction();
                 await db.Builds_CompletePromotionAsync(promotion.Promotion_Id, promotionStatus).ConfigureAwait(false);
+                // The stage's release and issue tracker listeners run here, as its OtterScript ones run at the end of the deployment.
+                var build = await db.Builds_GetBuildByIdAsync(promotion.Build_Id).ConfigureAwait(false);
+                await pipeline.HandleEventAsync(build, promotionStatus == "Completed" ? Pipelines.Events.PipelineEvent.StageDeploySuccess : Pipelines.Events.PipelineEvent.StageDeployFailure, db, stage.Name);
                 if (promotionStatus == "Completed")
                 {
                     // Finishing the last stage completes the release; e.g. with 3 stages, index 2
                     // raises ReleaseCompleted instead of scheduling.
                     if (pipeline.Stages.IndexOf(stage) == pipeline.Stages.Count - 1)
                     {
-                        var build = await db.Builds_GetBuildByIdAsync(promotion.Build_Id)
-                            .ConfigureAwait(false);
-
                         await pipeline.HandleEventAsync(build, Pipelines.Events.PipelineEvent.PipelineComplete, db);
                     }
                     else if (stage.AutoPromote)

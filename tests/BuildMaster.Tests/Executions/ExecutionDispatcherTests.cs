@@ -225,6 +225,20 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AStageDeploymentRunsTheReleaseListenersOfItsStage()
+    {
+        var pipeline = new Pipeline { Stages = { new PipelineStage { Name = "Integration" }, new PipelineStage { Name = "Production" } } };
+        pipeline.EventListeners.Add(new CreateReleaseEventListener { Event = PipelineEvent.StageDeploySuccess, PipelineStageNames = ["Integration"] });
+        RaftItems.WriteItem(RaftItemType.Pipeline, 1, "Main", pipeline.ToJson());
+        DB.Releases_CreateOrUpdateRelease(1, "1.0", "Main", null);
+        var build = await BuildModel.CreateBuildAsync(1, "1.0", null, "Main", new Dictionary<string, string>(), null);
+
+        await this.DispatchAsync(await build.DeployBuildAsync(await build.PromoteBuildAsync("Integration")));
+
+        await WaitForAsync(() => Task.FromResult(DB.Releases_GetReleaseSlim(1, "1.1") != null));
+    }
+
+    [Fact]
     public async Task BuildCreatesItsArtifactAndTheStageDeploysItWithTheContextFunctionsLogged()
     {
         var source = Directory.CreateDirectory(Path.Combine(this.db.DataDirectory, "out", "lib")).Parent.FullName;

@@ -14,14 +14,14 @@ namespace Privobex.BuildMaster.Pipelines
         /// <summary>
         /// Runs the release listeners of the event for the build (those that change releases and builds in the
         /// database, and those that update the release's issue tracker); listeners that run as OtterScript are run by
-        /// the deployment's execution instead.
+        /// the deployment's execution instead. A stage event names its stage; otherwise listeners apply by the build's furthest stage.
         /// </summary>
-        public async Task HandleEventAsync(Builds_Extended build, PipelineEvent pipelineEvent, DB.Context db)
+        public async Task HandleEventAsync(Builds_Extended build, PipelineEvent pipelineEvent, DB.Context db, string stageName = null)
         {
             ArgumentNullException.ThrowIfNull(build);
             db ??= DB.Context.Default;
 
-            foreach (var listener in this.EventListeners.Where(l => l.Event == pipelineEvent && l.AppliesToStage(build.Furthest_PipelineStage_Name)))
+            foreach (var listener in this.EventListeners.Where(l => l.Event == pipelineEvent && l.AppliesToStage(stageName ?? build.Furthest_PipelineStage_Name)))
             {
                 switch (listener)
                 {
