@@ -2,15 +2,21 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using Privobex.BuildMaster;
 using Privobex.BuildMaster.Extensibility;
+using Privobex.BuildMaster.Messaging;
+using Privobex.BuildMaster.Web.WebApplication;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extensions;
 using Privobex.Extensibility;
 using Privobex.Extensibility.Operations;
+using Privobex.ServiceMessaging;
 using Xunit;
 
 namespace BuildMaster.WebApplication.Tests
@@ -86,6 +92,45 @@ namespace BuildMaster.WebApplication.Tests
             await client.PostAsync(url, form);
 
             Assert.Equal(Path.Combine(this.Extensions, "Uploaded.dll"), this.Installed()?.Path);
+        }
+
+        [Fact]
+        public async Task AnUploadedOrDeletedExtensionIsReloadedByTheServiceInItsOwnProcessToo()
+        {
+            this.UseFolders();
+            // the service in another process: a messenger server at a service node's endpoint that takes the restart that reloads its extensions
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var endpoint = "tcp://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var restarts = new SemaphoreSlim(0);
+            using var node = ServiceMessenger.CreateServer(endpoint, MessengerConfig.GetKey);
+            node.AddHandler<RestartServiceMessage, object>(_ => { restarts.Release(); return null; });
+            node.Start();
+            await host.Database.ExecuteAsync($"INSERT INTO \"ClusterNodes\" (\"Node_Name\", \"NodeType_Code\", \"LastUpdated_Date\", \"MessengerEndpointAddress_Text\", \"Primary_Indicator\") VALUES ('extensions-node', 'S', now() AT TIME ZONE 'UTC', '{endpoint}', 'Y')");
+            BuildMasterConfig.Service.HighAvailabilityMode = true;
+            try
+            {
+                await ((AggregateServiceMessengerClient)BuildMasterServiceMessenger.Messenger).UpdateAsync(true);
+                using var client = host.CreateBehindLicenceCheckClient();
+                var page = await client.GetStringAsync(UploadExtensionPage.BuildUrl());
+                await client.PostAsync(UploadExtensionPage.BuildUrl(), new MultipartFormDataContent
+                {
+                    { new StringContent(Regex.Match(page, "<a [^>]*name=\"([^\"]+)\"[^>]*>Upload</a>").Groups[1].Value), "__AhEventTarget" },
+                    { new StringContent(Regex.Match(page, "name=\"__AhCsrf\" value=\"([^\"]+)\"").Groups[1].Value), "__AhCsrf" },
+                    { new ByteArrayContent(File.ReadAllBytes(typeof(ExtensionsPagesTests).Assembly.Location)), Regex.Match(page, "<input [^>]*type=\"file\"[^>]*name=\"([^\"]+)\"").Groups[1].Value, "Uploaded.dll" }
+                });
+                Assert.True(await restarts.WaitAsync(TimeSpan.FromSeconds(10)), "The upload did not tell the service.");
+
+                await TestHost.PostBackAsync(client, DeleteExtensionPage.BuildUrl(this.Installed().Name), "Delete Extension");
+                Assert.Null(this.Installed());
+                Assert.True(await restarts.WaitAsync(TimeSpan.FromSeconds(10)), "The delete did not tell the service.");
+            }
+            finally
+            {
+                BuildMasterConfig.Service.HighAvailabilityMode = false;
+                await host.Database.ExecuteAsync("DELETE FROM \"ClusterNodes\" WHERE \"Node_Name\" = 'extensions-node'");
+            }
         }
 
         public void Dispose()

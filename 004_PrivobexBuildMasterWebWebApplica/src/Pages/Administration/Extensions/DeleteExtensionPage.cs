@@ -1,4 +1,5 @@
 using Privobex.BuildMaster.Extensibility;
+using Privobex.Diagnostics;
 using Privobex.Extensibility;
 using Privobex.Security;
 using Privobex.Web;
@@ -63,6 +64,15 @@ internal sealed class DeleteExtensionPage : BuildMasterSimplePage
             // The file is removed before the reload, so the reload no longer finds the extension.
             // The page warning says this restarts the site.
             File.Delete(extension.Path);
+            // A service in another process keeps the old extensions until it is told, as Reload Extensions tells it.
+            try
+            {
+                BuildMasterServiceMessenger.ReloadExtensions();
+            }
+            catch (Exception ex)
+            {
+                Logger.Warning("Service could not be restarted in a timely manner; you may need to restart the service manually to use the updated extensions. The error is: " + ex.Message);
+            }
             ExtensionsManager.Reload();
         }
 
