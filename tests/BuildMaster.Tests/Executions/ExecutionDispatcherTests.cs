@@ -150,6 +150,8 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
     {
         var environmentId = DB.Environments_GetEnvironments().Single(e => e.Environment_Name == "Integration").Environment_Id;
         var secondId = DB.Servers_CreateOrUpdateServer("second", new LocalAgent().SerializeToPersistedObjectXml(), true, false, $"{environmentId}", null, null, null).Value;
+        // as the server pages do when they save a server: the service scans it before a deployment uses it
+        BuildMasterServiceMessenger.RunExecuter("Server Checker");
         DB.Variables_CreateOrUpdateVariable("probe", "S", Encoding.UTF8.GetBytes("probe-localhost"), Server_Id: this.serverId);
         DB.Variables_CreateOrUpdateVariable("probe", "S", Encoding.UTF8.GetBytes("probe-second"), Server_Id: secondId);
         var target = new PipelineStageTarget { ScriptId = "Build", EnvironmentName = "Integration", DefaultServerContext = DefaultTargetServerContext.SpecificServersByName, ServerNames = ["localhost", "second"] };
