@@ -1,5 +1,4 @@
 using Privobex.BuildMaster.Extensibility;
-using Privobex.Diagnostics;
 using Privobex.Extensibility;
 using Privobex.Security;
 using Privobex.Web;
@@ -65,15 +64,7 @@ internal sealed class DeleteExtensionPage : BuildMasterSimplePage
             // The page warning says this restarts the site.
             File.Delete(extension.Path);
             // A service in another process keeps the old extensions until it is told, as Reload Extensions tells it.
-            try
-            {
-                BuildMasterServiceMessenger.ReloadExtensions();
-            }
-            catch (Exception ex)
-            {
-                Logger.Warning("Service could not be restarted in a timely manner; you may need to restart the service manually to use the updated extensions. The error is: " + ex.Message);
-            }
-            ExtensionsManager.Reload();
+            ReloadExtensionsPage.ReloadExtensions();
         }
 
         this.CloseModalWindow();

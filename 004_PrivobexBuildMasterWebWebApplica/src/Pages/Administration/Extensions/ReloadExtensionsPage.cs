@@ -26,20 +26,7 @@ internal sealed class ReloadExtensionsPage : BuildMasterSimplePage
                     "Reload Extensions",
                     () =>
                     {
-                        // A failure to reach the service is only logged as a warning, so the
-                        // in-process reload below still runs and the dialog still closes.
-                        try
-                        {
-                            BuildMasterServiceMessenger.ReloadExtensions();
-                        }
-                        catch (System.Exception ex)
-                        {
-                            Logger.Warning("Service could not be restarted in a timely manner; you may need to restart the service manually to use the updated extensions. The error is: " + ex.Message);
-                        }
-
-                        // The web process reloads its own extensions whether or not the service
-                        // was reached.
-                        ExtensionsManager.Reload();
+                        ReloadExtensions();
 
                         // Refreshing the opener lets the page behind the dialog show the reloaded
                         // extension list.
@@ -48,5 +35,27 @@ internal sealed class ReloadExtensionsPage : BuildMasterSimplePage
                 ), new CloseModalButtonLink()
             )
         );
+    }
+
+    /// <summary>
+    /// Tells the service to reload its extensions (it may run in another process), then reloads the web process's own;
+    /// the extension upload and delete pages reload through it too.
+    /// </summary>
+    internal static void ReloadExtensions()
+    {
+        // A failure to reach the service is only logged as a warning, so the
+        // in-process reload below still runs and the dialog still closes.
+        try
+        {
+            BuildMasterServiceMessenger.ReloadExtensions();
+        }
+        catch (System.Exception ex)
+        {
+            Logger.Warning("Service could not be restarted in a timely manner; you may need to restart the service manually to use the updated extensions. The error is: " + ex.Message);
+        }
+
+        // The web process reloads its own extensions whether or not the service
+        // was reached.
+        ExtensionsManager.Reload();
     }
 }

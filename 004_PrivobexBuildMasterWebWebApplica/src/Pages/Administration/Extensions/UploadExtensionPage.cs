@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Extensibility;
-using Privobex.Diagnostics;
 using Privobex.IO;
 using Privobex.Security;
 using Privobex.Web.Controls;
@@ -40,18 +39,9 @@ internal sealed class UploadExtensionPage : BuildMasterSimplePage
                 {
                     await ctlUpload.UploadedFile!.CopyToAsync(outputStream).ConfigureAwait(false);
                 }
-                // A service in another process keeps the old extensions until it is told, as Reload Extensions tells it.
-                try
-                {
-                    BuildMasterServiceMessenger.ReloadExtensions();
-                }
-                catch (Exception ex)
-                {
-                    Logger.Warning("Service could not be restarted in a timely manner; you may need to restart the service manually to use the updated extensions. The error is: " + ex.Message);
-                }
                 // Reloads only after the stream has been closed, so the reload sees the complete
-                // file.
-                ExtensionsManager.Reload();
+                // file; a service in another process keeps the old extensions until it is told, as Reload Extensions tells it.
+                ReloadExtensionsPage.ReloadExtensions();
 
                 this.CloseModalWindow();
             }
