@@ -15,7 +15,7 @@ public abstract class HostStandInOperation : Operation, IExecutingOperation
     /// <summary>What would do the work (Azure, IIS...).</summary>
     protected abstract string Host { get; }
 
-    public Task ExecuteAsync(IOperationExecutionContext context)
+    public virtual Task ExecuteAsync(IOperationExecutionContext context)
     {
         var type = this.GetType();
         var values = from p in type.GetProperties(BindingFlags.Public | BindingFlags.Instance)

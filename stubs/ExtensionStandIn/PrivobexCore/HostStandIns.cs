@@ -62,7 +62,7 @@ public sealed class DockerLogoutOperation : DockerStandInOperation;
 [ScriptAlias("Build-Image")]
 [ScriptNamespace("Docker")]
 [Description("Builds a container image.")]
-public sealed class BuildImageOperation : DockerStandInOperation, IExecutingOperation
+public sealed class BuildImageOperation : DockerStandInOperation
 {
     public string Tag { get; set; }
     public string DockerfileAsset { get; set; }
@@ -71,7 +71,7 @@ public sealed class BuildImageOperation : DockerStandInOperation, IExecutingOper
 
     /// <summary>Says what it was asked; in a build made with a container repository resource, the image's tag is attached
     /// to the build from it (no digest: no image was made), as the build's containers and $DockerTag read it.</summary>
-    public new async Task ExecuteAsync(IOperationExecutionContext context)
+    public override async Task ExecuteAsync(IOperationExecutionContext context)
     {
         await base.ExecuteAsync(context);
         var build = context is IBuildMasterContext { BuildId: int buildId } ? DB.Builds_GetBuildById(buildId) : null;
