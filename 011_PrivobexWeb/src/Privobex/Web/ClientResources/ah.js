@@ -62,7 +62,8 @@
     }
 
     window.AhModal = {
-        /* Opens the URL in a modal window (an iframe over the page); returns false to stop the link. */
+        /* Opens the URL in a modal window (an iframe over the page); returns false to stop the link.
+           modalOptions.onClose, when given, takes what the window closes with instead of the refresh, redirect or update. */
         Create: function (url, modalOptions, dialogOptions) {
             if (!url) return true;
             dialogOptions = dialogOptions || {};
@@ -101,7 +102,8 @@
             var overlay = modals.pop();
             var options = overlay ? overlay.data('ahModalOptions') : {};
             if (overlay) overlay.remove();
-            afterClose(result || {}, options || {});
+            if (options && options.onClose) options.onClose(result || {});
+            else afterClose(result || {}, options || {});
         }
     };
 
