@@ -28,7 +28,7 @@ namespace Privobex.Serialization
         private const string ItemElement = "Item";
 
         /// <summary>
-        /// Finds a loaded type by "Full.Type.Name,AssemblyName" for safe mode (the extension loader sets it, so that an extension
+        /// Finds a loaded type by "Full.Type.Name,AssemblyName", first in either mode (the extension loader sets it, so that an extension
         /// loaded again shadows its earlier load); without it, the first loaded assembly of the name is read.
         /// </summary>
         public static Func<string, Type> FindLoadedType { get; set; }
@@ -201,13 +201,12 @@ namespace Privobex.Serialization
             if (assemblyName == null)
                 return null;
 
-            if (!inSafeMode)
-                return Type.GetType(typeName + ", " + assemblyName, false);
-
-            return FindLoadedType?.Invoke(typeName + "," + assemblyName) ?? AppDomain.CurrentDomain.GetAssemblies()
+            // a loaded type (an extension's, in its own load context) is found first; outside safe mode an assembly may then be loaded
+            var loaded = FindLoadedType?.Invoke(typeName + "," + assemblyName) ?? AppDomain.CurrentDomain.GetAssemblies()
                 .Where(a => a.GetName().Name == assemblyName)
                 .Select(a => a.GetType(typeName, false))
                 .FirstOrDefault(t => t != null);
+            return loaded ?? (inSafeMode ? null : Type.GetType(typeName + ", " + assemblyName, false));
         }
         private static string DecodeName(XElement element) => XmlConvert.DecodeName(element.Name.LocalName);
         private static XElement TryParse(string xml)
