@@ -204,7 +204,7 @@ namespace Privobex.Web.Controls
     {
         public AhPasswordInput() : base("password") => this.AllowBrowserAutoComplete = false;
 
-        /// <summary>The password typed (it is never written back into the page).</summary>
+        /// <summary>The password typed, or the one the page gave it when none was (it is never written back into the page).</summary>
         public System.Security.SecureString Password
         {
             get
@@ -222,6 +222,13 @@ namespace Privobex.Web.Controls
         {
             get => this.Value;
             set => this.Value = value;
+        }
+
+        // Left empty (it is never written into the page), the box keeps the password the page gave it; a typed one replaces it.
+        protected override void SetValue(string value)
+        {
+            if (!string.IsNullOrEmpty(value) || string.IsNullOrEmpty(this.Value))
+                base.SetValue(value);
         }
 
         protected internal override void WriteHtml(SlimHtmlTextWriter writer)
