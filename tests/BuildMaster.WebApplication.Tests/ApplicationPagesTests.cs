@@ -480,7 +480,7 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         /// <summary>An application of the configuration with a Git connection, synced, to a repository of the files; the application and the connection's resource id.</summary>
-        private async Task<(ApplicationId App, int Resource)> GitApplicationAsync(string name, ApplicationConfiguration config, params (string Path, string Text)[] files)
+        internal async Task<(ApplicationId App, int Resource)> GitApplicationAsync(string name, ApplicationConfiguration config, params (string Path, string Text)[] files)
         {
             var work = Path.Combine(host.Database.DataDirectory, "wizard-git", name.Replace(' ', '-'));
             Directory.CreateDirectory(work);

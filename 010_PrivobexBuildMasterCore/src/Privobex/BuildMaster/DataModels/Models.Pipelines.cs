@@ -12,8 +12,8 @@ namespace Privobex.BuildMaster.DataModels
     {
         private PipelineLoadResults pipelineLoadResults;
 
-        /// <summary>The release's pipeline as read from its raft; null for a release without one.</summary>
-        public PipelineLoadResults PipelineLoadResults => this.pipelineLoadResults ??= this.Release?.Pipeline_Name == null ? null : PipelineCache.GetPipeline(this.Release.Application_Id, this.Release.Pipeline_Name);
+        /// <summary>The release's pipeline as read from its raft; one that doesn't exist for a release without one.</summary>
+        public PipelineLoadResults PipelineLoadResults => this.pipelineLoadResults ??= this.Release == null ? null : PipelineCache.GetPipeline(this.Release.Application_Id, this.Release.Pipeline_Name);
         public Pipeline Pipeline => this.PipelineLoadResults?.Pipeline;
     }
 
@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.DataModels
     {
         private PipelineLoadResults pipelineLoadResults;
 
-        public PipelineLoadResults PipelineLoadResults => this.pipelineLoadResults ??= this.Build?.Pipeline_Name == null ? null : PipelineCache.GetPipeline(this.Build.Application_Id, this.Build.Pipeline_Name);
+        public PipelineLoadResults PipelineLoadResults => this.pipelineLoadResults ??= this.Build == null ? null : PipelineCache.GetPipeline(this.Build.Application_Id, this.Build.Pipeline_Name);
         public Pipeline Pipeline => this.PipelineLoadResults?.Pipeline;
 
         /// <summary>Whether the current user may deploy the build to the stage: to the application, and to every environment the stage targets.</summary>
