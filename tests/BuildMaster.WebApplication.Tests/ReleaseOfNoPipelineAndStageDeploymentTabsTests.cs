@@ -38,5 +38,27 @@ namespace BuildMaster.WebApplication.Tests
             Assert.StartsWith("/builds/git/create/select-type", git.Headers.Location?.OriginalString);
         }
 
+        [Fact]
+        public async Task AStageDeploymentsBuildTabsOpenTheBuildsPages()
+        {
+            var app = new ApplicationId(new DB.Context().Applications_CreateApplication("Stage Tabs App", "MajorMinor", "Sequential", taskConfigurationXml: new ApplicationConfiguration { Slug = "stage-tabs-app" }.SerializeToPersistedObjectXml()).Value);
+            ApplicationCache.Invalidate();
+            RaftItems.WriteItem(RaftItemType.Pipeline, app, "Main", new Pipeline { Stages = { new() { Name = "Integration" } } }.ToJson());
+            PipelineCache.InvalidateAll();
+            Privobex.BuildMaster.API.Releases.CreateRelease(app.Id, "Main", "1.0");
+            var build = await BuildModel.CreateBuildAsync(app.Id, "1.0", null, "Main", null, null);
+            var executionId = await build.DeployBuildAsync(await build.PromoteBuildAsync("Integration"));
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var details = await client.GetStringAsync(ExecutionDetailsPage.BuildUrl(executionId));
+
+            Assert.Equal("S", DB.Executions_GetExecution(executionId).ExecutionMode_Code);
+            Assert.StartsWith("/applications/stage-tabs-app/builds/1.0/1/", ListBuildArtifactsPage.BuildUrl(build.Build));
+            foreach (var url in new[] { BuildOverviewPage.BuildUrl(build.Build), ListBuildArtifactsPage.BuildUrl(build.Build) })
+            {
+                Assert.Contains("href=\"" + url + "\"", details);
+                Assert.Equal(HttpStatusCode.OK, (await client.GetAsync(url)).StatusCode);
+            }
+        }
     }
 }

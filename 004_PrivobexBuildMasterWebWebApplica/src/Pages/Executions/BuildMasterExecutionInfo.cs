@@ -53,9 +53,9 @@ internal sealed class BuildMasterExecutionInfo
             RepositoryMonitorId = triggerExec?.RepositoryMonitor_Id,
             RepositoryMonitorName = triggerExec?.RepositoryMonitor_Name,
 
-            ReleaseName = buildExec?.Release_Name ?? hotfixExec?.Release_Name,
-            ReleaseNumber = buildExec?.Release_Number ?? hotfixExec?.Release_Number,
-            BuildNumber = buildExec?.Build_Number ?? hotfixExec?.Build_Number,
+            ReleaseName = buildExec?.Release_Name ?? deployExec?.Release_Name ?? hotfixExec?.Release_Name,
+            ReleaseNumber = buildExec?.Release_Number ?? deployExec?.Release_Number ?? hotfixExec?.Release_Number,
+            BuildNumber = buildExec?.Build_Number ?? deployExec?.Build_Number ?? hotfixExec?.Build_Number,
             PlanName = buildExec?.Plan_Name ?? triggerExec?.Plan_Name ?? hotfixExec?.Script_Name,
             BuildId = buildExec != null ? buildExec.Build_Id : (deployExec != null ? deployExec.Build_Id : (int?)(hotfixExec?.Build_Id)),
             PipelineName = buildExec?.Pipeline_Name ?? deployExec?.Pipeline_Name,
