@@ -466,6 +466,30 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TheWizardsDockerAndAzureApplicationsAreGuidedAndOfferedTheStepsOfTheirTarget()
+        {
+            var config = new ApplicationConfiguration { Sources = ApplicationSources.GitRepository, DevelopmentPlatform = ApplicationDevelopmentPlatform.DotNet };
+            var (docker, dockerResource) = await GitApplicationAsync("Docker Target App", config, ("Dockerfile", "FROM scratch\n"));
+            var (azure, azureResource) = await GitApplicationAsync("Azure Target App", config, ("Web.csproj", "<Project />"));
+            foreach (var global in DB.Credentials_GetCredentials().Where(c => c.Application_Id == null && c.SecureCredentials is Privobex.Extensibility.Azure.AzureServiceCredentials))
+                DB.Credentials_DeleteCredential(global.Credential_Id); // another test's shared Azure connection would count for this application
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await PostFormAsync(client, NameNewApplicationPage.CreateDockerRepositoryPage.BuildUrl(docker, dockerResource), "Create Application", "ProGet/containers", "docker-target-app", "True");
+            await PostFormAsync(client, NameNewApplicationPage.SelectDeployTargetPage.BuildUrl(azure, azureResource), "<h3>Azure App Service</h3><p>Deploy to an Azure App Service.</p>");
+            var build = await Privobex.BuildMaster.DataModels.BuildModel.CreateAdHocBuildAsync(azure.Id, null, null, null);
+            DB.Builds_SetBuildConfig(build.BuildId, new Privobex.BuildMaster.Builds.BuildConfiguration { ArtifactsInspected = true }.SerializeToPersistedObjectXml());
+
+            Assert.Contains("Create Docker Run", await client.GetStringAsync(ApplicationOverviewPage.BuildUrl(docker.Id)));
+            Assert.Contains("Docker Image Pipeline", await client.GetStringAsync(Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines.CreatePipelinePage.BuildUrl(docker, false)));
+            var connect = Regex.Match(await client.GetStringAsync(ApplicationOverviewPage.BuildUrl(azure.Id)), "href=\"([^\"]+)\"[^>]*>Connect to Azure<");
+            Assert.True(connect.Success, "no Connect to Azure step");
+            var tenantStep = await PostFormAsync(client, System.Net.WebUtility.HtmlDecode(connect.Groups[1].Value), "Enter Azure Service Principal &#187;", "tenant-1");
+            await PostFormAsync(client, tenantStep.Headers.Location.OriginalString, "Create Azure Service Principal", "app-1", "s3cret", "Azure Target", "");
+            Assert.DoesNotContain("Connect to Azure", await client.GetStringAsync(ApplicationOverviewPage.BuildUrl(azure.Id)));
+        }
+
+        [Fact]
         public async Task TheNuGetPackagePathMakesItsScriptsPipelineAndFirstRelease()
         {
             var config = new ApplicationConfiguration { Sources = ApplicationSources.GitRepository, DevelopmentPlatform = ApplicationDevelopmentPlatform.DotNet, Target = ApplicationTarget.ProGetNuGet };

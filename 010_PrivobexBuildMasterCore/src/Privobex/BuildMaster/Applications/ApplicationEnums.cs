@@ -39,16 +39,16 @@ namespace Privobex.BuildMaster.Applications
         WebApplication = 1 << 4,
         DotNetApplication = 1 << 5,
         Azure = 1 << 6,
-        AzureAppService = 1 << 7,
-        AzureWebApp = 1 << 8,
+        AzureAppService = Azure, // the names of one target are one value
+        AzureWebApp = Azure,
         NuGetPackage = 1 << 9,
         ClassicNuGetPackage = 1 << 10,
         ProGetNuGet = 1 << 11,
         Imported = 1 << 12,
         Docker = 1 << 13,
-        DockerContainer = 1 << 14,
-        ContainerImage = 1 << 15,
-        ContainerRegistry = 1 << 16,
+        DockerContainer = Docker,
+        ContainerImage = Docker,
+        ContainerRegistry = Docker,
         AnyDocker = Docker | DockerContainer | ContainerImage | ContainerRegistry
     }
 
