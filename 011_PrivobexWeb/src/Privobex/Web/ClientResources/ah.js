@@ -118,14 +118,19 @@
         }
     };
 
-    /* Show/hide: an element with data-ah-conditions is shown while all its conditions on other inputs hold. */
+    /* Show/hide: an element with data-ah-conditions is shown while all its conditions on other inputs hold;
+       show conditions on one input are alternatives (ShowIf(a, "x"), ShowIf(a, "y") is ShowIf(a, "x", "y")). */
     function applyHideables() {
         $('[data-ah-conditions]').each(function () {
-            var visible = $(this).data('ah-conditions').every(function (c) {
+            var conditions = $(this).data('ah-conditions');
+            var holds = function (c) {
                 var src = document.getElementById(c.id);
                 if (!src) return true;
                 var match = c.checked != null ? src.checked === c.checked : c.values.indexOf(String($(src).val())) >= 0;
                 return c.show ? match : !match;
+            };
+            var visible = conditions.every(function (c) {
+                return c.show ? conditions.some(function (d) { return d.show && d.id === c.id && holds(d); }) : holds(c);
             });
             $(this).toggle(visible);
         });

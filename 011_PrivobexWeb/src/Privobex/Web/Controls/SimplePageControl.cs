@@ -265,9 +265,9 @@ namespace Privobex.Web.Controls
         /// <summary>The show/hide directives added to the element: a <see cref="Hideable"/>, or any element given one in its collection initializer.</summary>
         internal List<Hideable.HideableDirective> Directives { get; } = [];
 
-        public Element Add(Hideable.HideableDirective directive)
+        public Element Add(params Hideable.HideableDirective[] directives)
         {
-            this.Directives.Add(directive ?? throw new ArgumentNullException(nameof(directive)));
+            this.Directives.AddRange(directives.Select(d => d ?? throw new ArgumentNullException(nameof(directives))));
             return this;
         }
 
