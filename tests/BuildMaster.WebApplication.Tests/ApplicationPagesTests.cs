@@ -495,6 +495,7 @@ namespace BuildMaster.WebApplication.Tests
             var config = new ApplicationConfiguration { Sources = ApplicationSources.GitRepository, DevelopmentPlatform = ApplicationDevelopmentPlatform.DotNet, Target = ApplicationTarget.ProGetNuGet };
             var (app, resource) = await GitApplicationAsync("Package Path App", config, ("Calc/Calc.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"></Project>"));
             using var client = host.CreateBehindLicenceCheckClient();
+            Assert.Contains("Complete NuGet Package Configuration", await client.GetStringAsync(ApplicationOverviewPage.BuildUrl(app.Id)));
 
             await PostFormAsync(client, ConfigureNuGetPackagePattern.BuildUrl(app, resource), "Complete Initial Configuration", "Calc", "1.2.0", "Calc/Calc.csproj", "Release", "", "checked", "", "ProGet::nuget");
 

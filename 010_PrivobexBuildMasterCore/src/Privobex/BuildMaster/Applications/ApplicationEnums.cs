@@ -43,7 +43,7 @@ namespace Privobex.BuildMaster.Applications
         AzureWebApp = Azure,
         NuGetPackage = 1 << 9,
         ClassicNuGetPackage = 1 << 10,
-        ProGetNuGet = 1 << 11,
+        ProGetNuGet = NuGetPackage,
         Imported = 1 << 12,
         Docker = 1 << 13,
         DockerContainer = Docker,
