@@ -39,6 +39,20 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task ARejectedBuildOfNoPipelineShowsItsOverview()
+        {
+            var app = new ApplicationId(new DB.Context().Applications_CreateApplication("Rejected No Pipeline", "MajorMinor", "Sequential").Value);
+            ApplicationCache.Invalidate();
+            var build = await BuildModel.CreateAdHocBuildAsync(app.Id, null, null, null);
+            DB.AdminEdit_UpdateBuildStatus(build.BuildId, "Rejected");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var overview = await client.GetAsync(BuildOverviewPage.BuildUrl(DB.Builds_GetBuildById(build.BuildId)));
+
+            Assert.Equal(HttpStatusCode.OK, overview.StatusCode);
+        }
+
+        [Fact]
         public async Task AStageDeploymentsBuildTabsOpenTheBuildsPages()
         {
             var app = new ApplicationId(new DB.Context().Applications_CreateApplication("Stage Tabs App", "MajorMinor", "Sequential", taskConfigurationXml: new ApplicationConfiguration { Slug = "stage-tabs-app" }.SerializeToPersistedObjectXml()).Value);

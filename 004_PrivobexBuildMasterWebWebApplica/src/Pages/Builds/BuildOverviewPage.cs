@@ -299,6 +299,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                 return;
             }
 
+            if (this.Build.Pipeline_Name == null)
+                return; // no pipeline, so no stage history
+
             string title = this.Model.PipelineLoadResults.Name;
             // Appends " Pipeline" unless the name already ends with it (ignoring case), so the
             // title never reads "Pipeline Pipeline".
