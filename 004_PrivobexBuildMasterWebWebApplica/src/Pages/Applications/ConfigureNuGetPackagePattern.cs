@@ -45,10 +45,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
         {
             var application = ApplicationCache.GetApplication(this.ApplicationId) ?? throw new HttpArgumentException(nameof(ApplicationId), $"Application ID={this.ApplicationId} does not exist");
 
-            // Only package applications (the ProGetNuGet target of the deploy page, the NuGetPackage
-            // target of the onboarding link) are set up here. Any other application is reactivated
-            // and returned to its overview without any scripts being created.
-            if (application.ApplicationConfiguration.Target is not (ApplicationTarget.ProGetNuGet or ApplicationTarget.NuGetPackage))
+            // Only package applications (the ProGetNuGet target of the deploy page, one value with the
+            // NuGetPackage target of the onboarding link) are set up here. Any other application is
+            // reactivated and returned to its overview without any scripts being created.
+            if (application.ApplicationConfiguration.Target != ApplicationTarget.ProGetNuGet)
             {
                 // Call the DB to reactivate the application,
                 // clear the cache, and redirect back to the application's overview page
