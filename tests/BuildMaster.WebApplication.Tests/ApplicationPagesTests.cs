@@ -365,6 +365,26 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TheFeaturesPageListsEachTargetOnceAndADockerApplicationsSavesAndReloadsAsDocker()
+        {
+            var config = new ApplicationConfiguration { Target = ApplicationTarget.ContainerRegistry, DevelopmentPlatform = ApplicationDevelopmentPlatform.DotNet };
+            var app = new DB.Context().Applications_CreateApplication("Features Docker App", "MajorMinor", "Sequential", taskConfigurationXml: config.SerializeToPersistedObjectXml()).Value;
+            ApplicationCache.Invalidate();
+            using var client = host.CreateBehindLicenceCheckClient();
+            var url = "/administration/settings/application-features?ApplicationId=" + app;
+            string Target(string page) => Regex.Matches(page, "<select [^>]*>(?:(?!</select>).)*</select>", RegexOptions.Singleline)[^1].Value;
+
+            var before = Target(await client.GetStringAsync(url));
+            await PostFormAsync(client, url, "Save", "Sequential", "checked", "", "", "", "Optional", "", "MajorMinor", "", "", "DotNet", Regex.Match(before, "value=\"([^\"]+)\" selected").Groups[1].Value);
+            ApplicationCache.Invalidate();
+
+            Assert.Equal(System.Enum.GetValues<ApplicationTarget>().Distinct().Count(), Regex.Matches(before, "<option").Count);
+            Assert.Contains("value=\"Docker\" selected", Target(await client.GetStringAsync(url)));
+            Assert.Equal(ApplicationTarget.Docker, ApplicationCache.GetApplication(app).ApplicationConfiguration.Target);
+            Assert.True(ApplicationCache.GetApplication(app).ApplicationConfiguration.DisplayBuildTests);
+        }
+
+        [Fact]
         public async Task IssuesAreCreatedInTheChosenReleaseOrUnassigned()
         {
             var config = new Privobex.BuildMaster.Applications.ApplicationConfiguration { AllowBuildMasterIssues = true, Slug = "issue-app" };

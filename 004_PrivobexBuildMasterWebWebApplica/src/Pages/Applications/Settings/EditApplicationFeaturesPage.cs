@@ -13,6 +13,7 @@ using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Runtime;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings;
@@ -74,14 +75,16 @@ internal sealed class EditApplicationFeaturesPage : BuildMasterSimplePage, ISecu
         var chkDisplayIssuesTab = new AhCheckboxInput("Display \"Issues\" navigation tab") { Checked = appConfig.DisplayIssues };
         var chkAllowInternalIssues = new AhCheckboxInput("Allow issues to be added to releases") { Checked = appConfig.AllowBuildMasterIssues };
 
-        // Options are built from the enum names, so new platform or target members show up without
+        // Options are built from the enum values, each once under the name it is declared with first (its
+        // other names are aliases of that value), so new platform or target members show up without
         // editing this list and always parse back on save.
+        static string Name(Enum value) => value?.GetType().GetFields(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(f => f.GetValue(null).Equals(value))?.Name;
         var ddlPlatform = new Select(
-            Enum.GetNames<ApplicationDevelopmentPlatform>().Select(n => new Option(n, n))
-        ) { SelectedValue = application.ApplicationConfiguration.DevelopmentPlatform.ToString() };
+            Enum.GetValues<ApplicationDevelopmentPlatform>().Distinct().Select(v => new Option(Name(v), Name(v)))
+        ) { SelectedValue = Name(application.ApplicationConfiguration.DevelopmentPlatform) };
         var ddlTarget = new Select(
-            Enum.GetNames<ApplicationTarget>().Select(n => new Option(n, n))
-        ) { SelectedValue = application.ApplicationConfiguration.Target.ToString() };
+            Enum.GetValues<ApplicationTarget>().Distinct().Select(v => new Option(Name(v), Name(v)))
+        ) { SelectedValue = Name(application.ApplicationConfiguration.Target) };
 
         var button = new PostBackButtonLink(
             buttonText: "Save",
