@@ -1003,6 +1003,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 
             Dictionary<int, string> environmentNames;
             ILookup<int, EnvironmentServers_Extended> serverEnvironments;
+            string serverName;
 
             using (var db = new DB.Context())
             {
@@ -1013,11 +1014,11 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 
                 var envs = await db.Environments_GetEnvironmentsAndServersAsync(testServersOnly: false);
                 // Only the build's own server is kept in the lookup. The server context below
-                // takes its name from the first matching row, which throws if the server is in no
-                // environment.
+                // takes its name from the server itself, which may be in no environment.
                 serverEnvironments = envs.EnvironmentServers_Extended
                     .Where(es => es.Server_Id == execution.Server_Id)
                     .ToLookup(es => es.Server_Id);
+                serverName = (await db.Servers_GetServerAsync(execution.Server_Id)).Servers.First().Server_Name;
 
                 environmentNames = (await db.Environments_GetEnvironmentsAsync())
                     .ToDictionary(e => e.Environment_Id, e => e.Environment_Name);
@@ -1027,7 +1028,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                 [
                     new SetContextStatement(
                         "server", 
-                        serverEnvironments[execution.Server_Id.Value].First().Server_Name, 
+                        serverName,
                         plan
                     )
                 ]

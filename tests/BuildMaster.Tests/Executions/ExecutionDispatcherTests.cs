@@ -86,6 +86,18 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task BuildScriptRunsOnAServerInNoEnvironment()
+    {
+        // as a fresh install's local server
+        this.serverId = DB.Servers_CreateOrUpdateServer("unassigned", new LocalAgent().SerializeToPersistedObjectXml(), true, false, null, null, null, null).Value;
+
+        var execution = await this.DispatchAsync(await this.CreateBuildExecutionAsync("Log-Information \"hello from unassigned\";"));
+
+        Assert.Equal("S", execution.ExecutionStatus_Code);
+        Assert.Contains("hello from unassigned", await this.GetLogTextAsync(execution.Execution_Id));
+    }
+
+    [Fact]
     public async Task AnOperationOfAnExtensionPackageInstalledNowRunsInABuild()
     {
         // the package as the feed gives it, with this assembly as the extension, put in the extensions folder and reloaded
