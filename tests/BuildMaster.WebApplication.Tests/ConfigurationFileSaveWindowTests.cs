@@ -43,5 +43,29 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal(3, DB.Releases_GetRelease(app, "1.1").ReleaseConfigurationFiles.Single().Version_Number);
             Assert.Empty(DB.Releases_GetRelease(app, "1.0").ReleaseConfigurationFiles);
         }
+
+        [Fact]
+        public async Task TheWindowPassesOnTheOnlyReleasesUnshownTickAndOfTwoReleasesTheTickedOneOnly()
+        {
+            var app = new DB.Context().Applications_CreateApplication("One Release App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            Privobex.BuildMaster.Rafts.RaftItems.WriteItem(Privobex.Extensibility.RaftRepositories.RaftItemType.Pipeline, new Privobex.BuildMaster.ApplicationId(app), "Rel", new Privobex.BuildMaster.Pipelines.Pipeline().ToJson());
+            Privobex.BuildMaster.Pipelines.PipelineCache.InvalidateAll();
+            Privobex.BuildMaster.API.Releases.CreateRelease(app, "Rel", "1.0");
+            var fileId = (await DB.ConfigurationFiles_CreateConfigurationFileAsync(app, "app.config")).Value;
+            await DB.ConfigurationFiles_CreateConfigurationFileInstanceAsync(fileId, "Prod", null, fileContents: "p=1");
+            using var client = host.CreateBehindLicenceCheckClient();
+            var editor = await client.GetStringAsync(EditConfigurationFilePage.BuildUrl(fileId));
+            async Task save(string contents, string releases) => (await client.PostAsync(Regex.Match(editor, "\"saveConfigFileUrl\":\"([^\"]+)\"").Groups[1].Value, new FormUrlEncodedContent(new Dictionary<string, string> { ["configFileId"] = fileId.ToString(), ["i_Prod"] = contents, ["releases"] = releases }))).EnsureSuccessStatusCode();
+            async Task<string> window(params string[] values) => Regex.Match(await (await ApplicationPagesTests.PostFormAsync(client, Regex.Match(editor, "\"saveUrl\":\"([^\"]+)\"").Groups[1].Value, "Save", values)).Content.ReadAsStringAsync(), "\"Releases\":\"([^\"]*)\"").Groups[1].Value;
+            int version(string release) => DB.Releases_GetRelease(app, release).ReleaseConfigurationFiles.Single().Version_Number;
+
+            await save("p=2", "1.0");
+            await save("p=3", await window());
+            Privobex.BuildMaster.API.Releases.CreateRelease(app, "Rel", "1.1");
+            await save("p=4", await window("", "checked"));
+
+            Assert.Equal((3, 4), (version("1.0"), version("1.1")));
+        }
     }
 }

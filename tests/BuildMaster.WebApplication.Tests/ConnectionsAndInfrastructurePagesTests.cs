@@ -113,6 +113,19 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AServersRolesEmptiedOnTheirPageAreSavedEmpty()
+        {
+            int server = DB.Servers_CreateOrUpdateServer("roles-emptied", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.BuildMaster.Extensibility.Agents.Local.LocalAgent())).Value;
+            DB.ServerRoles_CreateOrUpdateServerRole("Emptied Role", server.ToString(), null);
+            using var client = host.CreateBehindLicenceCheckClient();
+            Assert.Single(DB.Servers_GetServer(server).ServerRoles_Extended);
+
+            await FormAsync(client, AssignServerRolesPage.BuildUrl(server), "Assign Server Roles");
+
+            Assert.Empty(DB.Servers_GetServer(server).ServerRoles_Extended);
+        }
+
+        [Fact]
         public async Task EnvironmentsAreResequencedAndReparentedOnTheirPage()
         {
             int first = DB.Environments_CreateOrUpdateEnvironment("Reseq First", null, null, null, null).Value;

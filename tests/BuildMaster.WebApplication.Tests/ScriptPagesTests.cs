@@ -188,6 +188,24 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AConfigurationFileIsCreatedWithTheInstancesLeftInItsBoxAndWithNoneIsRefused()
+        {
+            var app = await CreateApplicationAsync("Instances App");
+            DB.Environments_CreateOrUpdateEnvironment("Kept Instance", null, null, null, null);
+            DB.Environments_CreateOrUpdateEnvironment("Removed Instance", null, null, null, null);
+            using var client = host.CreateBehindLicenceCheckClient();
+            var url = CreateConfigurationFilePage.BuildUrl(app) + "&Step=EnterInstances";
+
+            var none = await (await ApplicationPagesTests.PostFormAsync(client, url, "Set File Options &#187;")).Content.ReadAsStringAsync();
+            var instances = await ApplicationPagesTests.PostFormAsync(client, url, "Set File Options &#187;", "Kept Instance");
+            await ApplicationPagesTests.PostFormAsync(client, instances.Headers.Location.OriginalString, "Create Configuration File", "kept.config");
+
+            Assert.Contains("You must add one or more instances.", none);
+            Assert.Single(DB.ConfigurationFiles_GetConfigurationFiles(app).ConfigurationFiles_Extended);
+            Assert.Equal("Kept Instance", Assert.Single(DB.ConfigurationFiles_GetConfigurationFileInstances(app)).Instance_Name);
+        }
+
+        [Fact]
         public async Task AnInstancesVersionOpensComparedWithItsVersionBeforeASaveThatLeftItOut()
         {
             var app = await CreateApplicationAsync("Compare App");

@@ -195,11 +195,14 @@ namespace Privobex.Web.PageFree
         private async Task ProcessPostBackAsync()
         {
             var form = this.Context.Request.Form;
-            foreach (var p in this.postProcessors)
+            // Only a control the page shows is in the posted form: one not shown (itself or a container not Visible) keeps its state,
+            // and a shown multi-select that posts nothing was emptied, as a shown box that posts nothing was unchecked.
+            var shown = Shown(this.HeadContent.Concat(this.MainContent)).ToHashSet<object>();
+            foreach (var p in this.postProcessors.Where(shown.Contains))
                 p.ProcessPost(form);
             foreach (var c in this.postControls)
             {
-                var values = form.GetValues(c.Key);
+                var values = form.GetValues(c.Key) ?? (c is Select2 { AllowMultiple: true } && shown.Contains(c) ? [] : null);
                 if (values != null)
                     c.SetValues(values);
             }
@@ -221,6 +224,9 @@ namespace Privobex.Web.PageFree
 
             await processor.ProcessEventAsync(form[EventNameField] ?? "click", form[EventArgumentField]).ConfigureAwait(false);
         }
+
+        private static IEnumerable<ISimpleControl> Shown(IEnumerable<ISimpleControl> controls) =>
+            controls.SelectMany(c => c is not SimplePageControl s ? [c] : s.Visible ? Shown(s.Controls).Prepend(c) : []);
 
         internal async Task InitializeControlAsync(ISimpleControl control)
         {
