@@ -165,6 +165,26 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AnActiveBuildOfNoPipelineIsOfferedItsApplicationsDeployOtterScriptOrDockerImageScript()
+        {
+            var app = CreateApplication("Deploy Offer App");
+            var docker = new ApplicationId(new DB.Context().Applications_CreateApplication("Docker Offer App", "MajorMinor", "Sequential", taskConfigurationXml: new ApplicationConfiguration { Target = ApplicationTarget.Docker }.SerializeToPersistedObjectXml()).Value);
+            ApplicationCache.Invalidate();
+            foreach (var (a, name) in new[] { (app, "Deploy"), (docker, "Deploy"), (docker, "BuildDockerImage") })
+                RaftItems.WriteItem(RaftItemType.OtterScript, a, name, "Log-Information deploying;");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            foreach (var (a, offer, script) in new[] { (app, "Deploy Build", "Deploy"), (docker, "Build Image", "BuildDockerImage") })
+            {
+                var build = await BuildModel.CreateAdHocBuildAsync(a.Id, null, null, null);
+                var overview = await client.GetStringAsync(Privobex.BuildMaster.Web.WebApplication.Pages.Builds.BuildOverviewPage.BuildUrl(build.Build));
+                Assert.Contains("is active and eligible for deployment", overview);
+                Assert.Contains(">" + offer + "</a>", overview);
+                Assert.Contains("<img src=\"/handlers/script-icon?ScriptExtension=.otter\" /><h3>Run &quot;" + script + "&quot; Script", await client.GetStringAsync(DeployBuildPage.BuildUrl(build.Build)));
+            }
+        }
+
+        [Fact]
         public async Task AnAdHocBuildIsAddedToTheReleaseOrThePipelineChosenOnTheDeployPage()
         {
             var (app, _, _) = await CreateTwoBuildsAsync("Ad Hoc Pipeline App");

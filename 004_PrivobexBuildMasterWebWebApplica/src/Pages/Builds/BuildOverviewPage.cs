@@ -276,16 +276,16 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                 var app = new ApplicationModel(this.ApplicationId);
                 if (app.ApplicationConfiguration.Target == ApplicationTarget.DockerContainer)
                 {
-                    if (!app.AllRaftItems.Any(i => i.RaftItemId.ItemType == RaftItemType.DockerImagesScriptFolder && i.ItemName.Contains("Dockerfile", StringComparison.OrdinalIgnoreCase)))
+                    if (!app.AllRaftItems.Any(i => i.RaftItemId.ItemType == RaftItemType.Dockerfile && i.ItemName.Contains("Dockerfile", StringComparison.OrdinalIgnoreCase)))
                     {
-                        if (!app.AllRaftItems.Any(i => (i.RaftItemId.ItemType == RaftItemType.Plans || i.RaftItemId.ItemType == RaftItemType.BuildScriptsFolder) && i.ItemName.Contains("BuildDockerImage", StringComparison.OrdinalIgnoreCase)))
+                        if (!app.AllRaftItems.Any(i => (i.RaftItemId.ItemType == RaftItemType.Script || i.RaftItemId.ItemType == RaftItemType.OtterScript) && i.ItemName.Contains("BuildDockerImage", StringComparison.OrdinalIgnoreCase)))
                         {
                             return;
                         }
                     }
                 }
 
-                if (!app.AllRaftItems.Any(i => (i.RaftItemId.ItemType == RaftItemType.Plans || i.RaftItemId.ItemType == RaftItemType.BuildScriptsFolder) && i.ItemName.StartsWith("Deploy", StringComparison.OrdinalIgnoreCase)))
+                if (!app.AllRaftItems.Any(i => (i.RaftItemId.ItemType == RaftItemType.Script || i.RaftItemId.ItemType == RaftItemType.OtterScript) && i.ItemName.StartsWith("Deploy", StringComparison.OrdinalIgnoreCase)))
                 {
                     return;
                 }

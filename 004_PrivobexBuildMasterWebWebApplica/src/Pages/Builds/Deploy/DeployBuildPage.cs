@@ -124,7 +124,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Deploy
 
                 PickListItem2 createScriptItem(RaftItemLoadResults i)
                 {
-                    // Script info is read only for script items; containers get no summary and
+                    // Script info is read only for script items; OtterScript items get no summary and
                     // fall back to the item name.
                     var scriptInfo = i.Item.ItemType == RaftItemType.Script ? Scripting.GetScriptInfo(i.RaftItemId) : null;
 
@@ -133,11 +133,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Deploy
                         "Run \"" + (scriptInfo?.FileName ?? i.Name) + "\" Script",
                         (AH.NullIf(scriptInfo?.Summary + ". ", ". ") ?? "") + "This will not use a pipeline or a release, but you can select one later.")
                     {
-                        // A script whose language has no icon uses the container icon if the item
-                        // is a container, otherwise no icon.
+                        // A script whose language has no icon uses the OtterScript icon if the item
+                        // is OtterScript, otherwise no icon.
                         IconUrl = scriptInfo?.Language?.Icon switch
                         {
-                            null => (i.Item.ItemType == RaftItemType.Container) ? ScriptIconHandler.BuildUrl(".otter") : null,
+                            null => (i.Item.ItemType == RaftItemType.OtterScript) ? ScriptIconHandler.BuildUrl(".otter") : null,
                             _ => ScriptIconHandler.BuildUrl(scriptInfo.Language.FileExtension)
                         }
                     };
@@ -264,7 +264,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Deploy
                 // match ignores case.
                 string scriptPrefix = ApplicationCache.GetApplication(applicationId)?.ApplicationConfiguration.Target == ApplicationTarget.Docker ? "BuildDockerImage" : "Deploy";
 
-                foreach (var scrRelPath in raftSrc.GetItems(applicationId, RaftItemType.Script, RaftItemType.Container))
+                foreach (var scrRelPath in raftSrc.GetItems(applicationId, RaftItemType.Script, RaftItemType.OtterScript))
                 {
                     if (scrRelPath.Name?.StartsWith(scriptPrefix, StringComparison.OrdinalIgnoreCase) != true)
                         continue;
