@@ -308,18 +308,10 @@ namespace BuildMaster.WebApplication.Tests
         [Fact]
         public async Task TheDotNetBuildTemplatesOptionsCarryBothTheirConditionsAndShowNoneAsText()
         {
-            var app = await CreateApplicationAsync("Scripts DotNet Conditions");
-            var work = Directory.CreateDirectory(Path.Combine(host.Database.DataDirectory, "dotnet-conditions-repo")).FullName;
-            File.WriteAllText(Path.Combine(work, "Calc.csproj"), "<Project Sdk=\"Microsoft.NET.Sdk\"></Project>");
-            BuildPagesTests.Git(work, "init -q -b main");
-            BuildPagesTests.Git(work, "add -A");
-            BuildPagesTests.Git(work, "commit -q -m project");
-            BuildMasterConfig.System.WebTempPath ??= Path.Combine(host.Database.DataDirectory, "web");
-            var repository = new Privobex.Extensions.Git.GenericGitRepository { RepositoryUrl = work, SyncLocal = true };
-            await GitConnection.FromSecureResourceId(DB.SecureResources_CreateOrUpdateSecureResource("dotnet-conditions-repo", null, app, "R", repository.SerializeToPersistedObjectXml()).Value).BeginSyncAsync(waitForCompletion: true);
+            var (app, _) = await new ApplicationPagesTests(host).GitApplicationAsync("Scripts DotNet Conditions", new(), ("Calc.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"></Project>"));
             using var client = host.CreateBehindLicenceCheckClient();
 
-            var page = WebUtility.HtmlDecode(await client.GetStringAsync(EditScriptTemplatePage.BuildUrl(app, "CreateDotNetBuildEditor")));
+            var page = WebUtility.HtmlDecode(await client.GetStringAsync(EditScriptTemplatePage.BuildUrl(app.Id, "CreateDotNetBuildEditor")));
 
             Assert.DoesNotContain("HideableDirective", page);
             Assert.Matches(@"""values"":\[""__ahnull""\]},{[^}]*""show"":false,""values"":\[""""\]}]""><div><input[^>]*><label[^>]*>Use Temporary Source", page);
