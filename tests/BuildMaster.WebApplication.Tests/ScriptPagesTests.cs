@@ -118,6 +118,22 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AShellScriptNamedWithoutItsExtensionLikeAnExistingOneIsRefusedAndKeepsItsText()
+        {
+            var app = await CreateApplicationAsync("Taken Shell Name App");
+            RaftItems.WriteItem(RaftItemType.Script, app, "tally.sh", "echo tally");
+            using var client = host.CreateBehindLicenceCheckClient();
+            var create = CreateScriptPage.BuildUrl(RaftItemType.Script, null, default, app, ".sh");
+
+            var refused = await (await ApplicationPagesTests.PostFormAsync(client, create, "Create a Blank Shell Script", "tally")).Content.ReadAsStringAsync();
+            await ApplicationPagesTests.PostFormAsync(client, create, "Create a Blank Shell Script", "other");
+
+            Assert.Contains("A script with this name already exists.", refused);
+            Assert.Equal("echo tally", RaftItems.GetItem(RaftItemType.Script, app, "tally.sh").Item?.ReadAllText());
+            Assert.True(RaftItems.GetItem(RaftItemType.Script, app, "other.sh").Exists);
+        }
+
+        [Fact]
         public async Task TheVisualEditorShowsEachStatementAsABlockAndRemovesOne()
         {
             var app = await CreateApplicationAsync("Visual App");
@@ -203,6 +219,24 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("You must add one or more instances.", none);
             Assert.Single(DB.ConfigurationFiles_GetConfigurationFiles(app).ConfigurationFiles_Extended);
             Assert.Equal("Kept Instance", Assert.Single(DB.ConfigurationFiles_GetConfigurationFileInstances(app)).Instance_Name);
+        }
+
+        [Fact]
+        public async Task PurgingAConfigurationFileFromItsEditorSendsTheEditorToTheListWithoutIt()
+        {
+            var app = await CreateApplicationAsync("Purge Config App");
+            var purged = (await DB.ConfigurationFiles_CreateConfigurationFileAsync(app, "purged.config")).Value;
+            await DB.ConfigurationFiles_CreateConfigurationFileAsync(app, "kept.config");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var closed = await (await ApplicationPagesTests.PostFormAsync(client, PurgeConfigurationFilePage.BuildUrl(purged), "Purge purged.config")).Content.ReadAsStringAsync();
+            var redirect = Regex.Match(closed, "AhModal.Close\\(\\{[^)]*\"redirect\":\"([^\"]+)\"").Groups[1].Value;
+            var files = await client.PostAsync(Regex.Match(await client.GetStringAsync(redirect), "\"ajaxUrl\":\"([^\"]+)\"").Groups[1].Value, new System.Net.Http.FormUrlEncodedContent(new System.Collections.Generic.Dictionary<string, string> { ["applicationId"] = app.ToString(), ["includeInactive"] = "true" }));
+            var list = await files.Content.ReadAsStringAsync();
+
+            Assert.Equal(ConfigurationFileOverviewPage.BuildUrl(app), redirect);
+            Assert.Contains("kept.config", list);
+            Assert.DoesNotContain("purged.config", list);
         }
 
         [Fact]

@@ -54,8 +54,9 @@ internal sealed class PurgeConfigurationFilePage : BuildMasterSimplePage, ISecur
                 // Removes the file with all its instances and history; the dialog warns that this
                 // cannot be undone.
                 DB.ConfigurationFiles_PurgeConfigurationFile(ConfigurationFileId);
-                // Reports PurgeComplete to the opener so it can react to the removed file.
-                this.CloseModalWindow(true, null, new { PurgeComplete = true });
+                // Reports PurgeComplete and sends the opener, the purged file's editor, to the
+                // application's configuration files.
+                this.CloseModalWindow(false, ConfigurationFileOverviewPage.BuildUrl(config.Application_Id.Value), new { PurgeComplete = true });
             }
         };
         this.MainContent.Add(

@@ -109,7 +109,7 @@ internal sealed class CreateScriptPage : BuildMasterSimplePage, ISecuredByApplic
                 if (string.IsNullOrEmpty(ddlType.SelectedValue))
                     return new Privobex.Web.ValidationResults(false, "Type is required");
 
-                var existingItem = global::Privobex.BuildMaster.Rafts.RaftItems.GetItem(new RaftItemId(RaftId.DefaultRaftId, this.ApplicationId, ddlType.SelectedValue == "Dockerfile" ? Privobex.Extensibility.RaftRepositories.RaftItemType.Dockerfile : Enum.TryParse<Privobex.Extensibility.RaftRepositories.RaftItemType>(ddlType.SelectedValue, out var value) ? value : Privobex.Extensibility.RaftRepositories.RaftItemType.Script, val));
+                var existingItem = global::Privobex.BuildMaster.Rafts.RaftItems.GetItem(new RaftItemId(RaftId.DefaultRaftId, this.ApplicationId, ddlType.SelectedValue == "Dockerfile" ? Privobex.Extensibility.RaftRepositories.RaftItemType.Dockerfile : Enum.TryParse<Privobex.Extensibility.RaftRepositories.RaftItemType>(ddlType.SelectedValue, out var value) ? value : Privobex.Extensibility.RaftRepositories.RaftItemType.Script, ddlType.SelectedValue.StartsWith(".") && !val.EndsWith(ddlType.SelectedValue) ? val + ddlType.SelectedValue : val));
                 if (existingItem.Exists)
                 {
                     return new Privobex.Web.ValidationResults(false, "A script with this name already exists.");
