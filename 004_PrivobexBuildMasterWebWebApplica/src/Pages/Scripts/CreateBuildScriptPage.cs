@@ -101,6 +101,9 @@ internal sealed class CreateScriptPage : BuildMasterSimplePage, ISecuredByApplic
 
         var ddlRafts = new Privobex.Web.Controls.SimpleHtml.Select(from r in DB.Rafts_GetRafts() select new Privobex.Web.Controls.SimpleHtml.Option(r.Raft_Name, r.Raft_Id.ToString()));
 
+        // A script's name is written with its language's extension, appended when the name typed doesn't end with it.
+        string nameToWrite(string name) => ddlType.SelectedValue.StartsWith(".") && !name.EndsWith(ddlType.SelectedValue) ? name + ddlType.SelectedValue : name;
+
         var txtName = new Privobex.Web.Controls.AhTextInput
         {
             Required = true,
@@ -109,7 +112,7 @@ internal sealed class CreateScriptPage : BuildMasterSimplePage, ISecuredByApplic
                 if (string.IsNullOrEmpty(ddlType.SelectedValue))
                     return new Privobex.Web.ValidationResults(false, "Type is required");
 
-                var existingItem = global::Privobex.BuildMaster.Rafts.RaftItems.GetItem(new RaftItemId(RaftId.DefaultRaftId, this.ApplicationId, ddlType.SelectedValue == "Dockerfile" ? Privobex.Extensibility.RaftRepositories.RaftItemType.Dockerfile : Enum.TryParse<Privobex.Extensibility.RaftRepositories.RaftItemType>(ddlType.SelectedValue, out var value) ? value : Privobex.Extensibility.RaftRepositories.RaftItemType.Script, ddlType.SelectedValue.StartsWith(".") && !val.EndsWith(ddlType.SelectedValue) ? val + ddlType.SelectedValue : val));
+                var existingItem = global::Privobex.BuildMaster.Rafts.RaftItems.GetItem(new RaftItemId(RaftId.DefaultRaftId, this.ApplicationId, ddlType.SelectedValue == "Dockerfile" ? Privobex.Extensibility.RaftRepositories.RaftItemType.Dockerfile : Enum.TryParse<Privobex.Extensibility.RaftRepositories.RaftItemType>(ddlType.SelectedValue, out var value) ? value : Privobex.Extensibility.RaftRepositories.RaftItemType.Script, nameToWrite(val)));
                 if (existingItem.Exists)
                 {
                     return new Privobex.Web.ValidationResults(false, "A script with this name already exists.");
@@ -143,10 +146,7 @@ internal sealed class CreateScriptPage : BuildMasterSimplePage, ISecuredByApplic
             ? Privobex.Extensibility.RaftRepositories.RaftItemType.Script
             : ddlType.SelectedValue == "Dockerfile" ? Privobex.Extensibility.RaftRepositories.RaftItemType.Dockerfile : (Privobex.Extensibility.RaftRepositories.RaftItemType)Enum.Parse(typeof(Privobex.Extensibility.RaftRepositories.RaftItemType), ddlType.SelectedValue);
 
-            string name = txtName.Value;
-
-            if (type == Privobex.Extensibility.RaftRepositories.RaftItemType.Script && !name.EndsWith(ddlType.SelectedValue))
-                name += ddlType.SelectedValue;
+            string name = nameToWrite(txtName.Value);
 
             using (var writer = new StringWriter())
             {
