@@ -101,7 +101,7 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal(["Fix the login"], DB.Issues_GetIssues(app, null).Select(i => i.Title_Text));
         }
 
-        private static async Task<ApplicationId> CreateApplicationAsync(string name)
+        internal static async Task<ApplicationId> CreateApplicationAsync(string name)
         {
             await ExtensionsManager.WaitForInitializationAsync();
             var app = new ApplicationId((await DB.Applications_CreateApplicationAsync(name, null, null)).Value);

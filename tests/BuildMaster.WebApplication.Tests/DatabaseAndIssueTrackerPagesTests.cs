@@ -40,7 +40,7 @@ namespace BuildMaster.WebApplication.Tests
         {
             using var client = host.CreateBehindLicenceCheckClient();
             await ExtensionsManager.WaitForInitializationAsync();
-            var app = await CreateApplicationAsync("Db Connection App");
+            var app = await CredentialPagesTests.CreateApplicationAsync("Db Connection App");
             int environment = DB.Environments_CreateOrUpdateEnvironment("Db Connection Env", null, null, null, null).Value;
             int server = DB.Servers_CreateOrUpdateServer("db-connection-local", new Privobex.BuildMaster.Extensibility.Agents.Local.LocalAgent().SerializeToPersistedObjectXml()).Value;
             var type = ExtensionsManager.GetComponentsByBaseClass<DatabaseConnection>().ToList().FindIndex(c => c.Name == "PostgreSQL");
@@ -60,7 +60,7 @@ namespace BuildMaster.WebApplication.Tests
             using var tracker = await StandIn.StartAsync("IssueTrackerStandIn", "--data", data, "--user", "ann", "--password", "pw");
             using var client = host.CreateBehindLicenceCheckClient();
             await ExtensionsManager.WaitForInitializationAsync();
-            var app = await CreateApplicationAsync("Tracked App");
+            var app = await CredentialPagesTests.CreateApplicationAsync("Tracked App");
             DB.Releases_CreateOrUpdateRelease(app, "1.0", "Main", null);
             var service = ExtensionsManager.GetIssueTrackerServices().Single();
 
@@ -85,7 +85,7 @@ namespace BuildMaster.WebApplication.Tests
         {
             using var client = host.CreateBehindLicenceCheckClient();
             await ExtensionsManager.WaitForInitializationAsync();
-            var app = await CreateApplicationAsync("Issue Source App");
+            var app = await CredentialPagesTests.CreateApplicationAsync("Issue Source App");
             var project = (IssueTrackerProject)System.Activator.CreateInstance(ExtensionsManager.GetIssueTrackerServices().Single().ProjectType);
             DB.SecureResources_CreateOrUpdateSecureResource("Team/Api", null, app, "I", Persistence.SerializeToPersistedObjectXml(project), null, null);
             var type = ExtensionsManager.GetComponentsByBaseClass<IssueSource>().Single().ComponentType;
@@ -101,7 +101,7 @@ namespace BuildMaster.WebApplication.Tests
         {
             using var client = host.CreateBehindLicenceCheckClient();
             await ExtensionsManager.WaitForInitializationAsync();
-            var app = await CreateApplicationAsync("Unreachable Tracker App");
+            var app = await CredentialPagesTests.CreateApplicationAsync("Unreachable Tracker App");
             var service = ExtensionsManager.GetIssueTrackerServices().Single();
             var credentials = (IIssueTrackerServiceCredentials)System.Activator.CreateInstance(service.CredentialType);
             (credentials.ServiceUrl, credentials.UserName) = ("http://127.0.0.1:9/", "ann");
@@ -113,13 +113,6 @@ namespace BuildMaster.WebApplication.Tests
             var page = await (await ApplicationPagesTests.PostFormAsync(client, TroubleshootIssueTrackerPage.BuildUrl(resource), "Test", "list-versions")).Content.ReadAsStringAsync();
 
             Assert.Contains("[Error] An error occured while ensuring Version from Team/Web: Connection refused (127.0.0.1:9)", page);
-        }
-
-        private static async Task<ApplicationId> CreateApplicationAsync(string name)
-        {
-            var app = new ApplicationId((await DB.Applications_CreateApplicationAsync(name, null, null)).Value);
-            ApplicationCache.Invalidate();
-            return app;
         }
 
         /// <summary>Pulls the issues of the application's tracker project into its active releases on the manual sync page.</summary>
