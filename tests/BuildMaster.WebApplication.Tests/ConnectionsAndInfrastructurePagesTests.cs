@@ -126,6 +126,41 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AServerIsTakenOutOfItsEnvironmentsOnItsEditPage()
+        {
+            string integration = DB.Environments_CreateOrUpdateEnvironment("Taken Out Integration", null, null, null, null).Value.ToString();
+            string production = DB.Environments_CreateOrUpdateEnvironment("Taken Out Production", null, null, null, null).Value.ToString();
+            int server = DB.Servers_CreateOrUpdateServer("env-taken-out", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.BuildMaster.Extensibility.Agents.Local.LocalAgent()), environmentIds: $"{integration},{production}").Value;
+            using var client = host.CreateBehindLicenceCheckClient();
+            string Environments() => string.Join(",", DB.Servers_GetServer(server).Environments_Extended.Select(e => e.Environment_Id));
+
+            await FormAsync(client, EditLocalAgentPage.BuildUrl(server), "Save", "env-taken-out", "...", production);
+            Assert.Equal(production, Environments());
+            await FormAsync(client, EditLocalAgentPage.BuildUrl(server), "Save", "env-taken-out", "...");
+            Assert.Equal("", Environments());
+            DB.Servers_CreateOrUpdateServer(null, null, environmentIds: integration, serverId: server);
+            await FormAsync(client, EditLocalAgentPage.BuildUrl(server), "Save", "env-taken-out", "");
+            Assert.Equal("", Environments());
+        }
+
+        [Fact]
+        public async Task ServerRolesAssignedTogetherAreEachCheckedByName()
+        {
+            string environment = DB.Environments_CreateOrUpdateEnvironment("Roles Kept Env", null, null, null, null).Value.ToString();
+            int server = DB.Servers_CreateOrUpdateServer("roles-checked", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.BuildMaster.Extensibility.Agents.Local.LocalAgent()), environmentIds: environment).Value;
+            using var client = host.CreateBehindLicenceCheckClient();
+            string Roles() => string.Join(",", DB.Servers_GetServer(server).ServerRoles_Extended.Select(r => r.ServerRole_Name).Order());
+
+            var refused = await (await FormAsync(client, AssignServerRolesPage.BuildUrl(server), "Assign Server Roles", "checked-db\nbad/role?")).Content.ReadAsStringAsync();
+            Assert.Contains("A server role name can contain only", refused);
+            Assert.DoesNotContain(DB.ServerRoles_GetServerRoles(), r => r.ServerRole_Name is "checked-db" or "bad/role?");
+            await FormAsync(client, AssignServerRolesPage.BuildUrl(server), "Assign Server Roles", "checked-db\nchecked-web");
+
+            Assert.Equal("checked-db,checked-web", Roles());
+            Assert.Equal(environment, DB.Servers_GetServer(server).Environments_Extended.Single().Environment_Id.ToString());
+        }
+
+        [Fact]
         public async Task EnvironmentsAreResequencedAndReparentedOnTheirPage()
         {
             int first = DB.Environments_CreateOrUpdateEnvironment("Reseq First", null, null, null, null).Value;
@@ -382,7 +417,7 @@ namespace BuildMaster.WebApplication.Tests
             return Path.Combine(folder, "remote.git");
         }
 
-        /// <summary>Loads the page, fills its text, password and checkbox inputs and its selects in order (null leaves one as it is) and presses the link with the text <paramref name="button"/>.</summary>
+        /// <summary>Loads the page, fills its text, password and checkbox inputs and its selects in order (null leaves one as it is; each line of a value is posted as one of its values) and presses the link with the text <paramref name="button"/>.</summary>
         private static Task<HttpResponseMessage> FormAsync(HttpClient client, string url, string button, params string[] values) => FormAsync(client, url, button, [], values);
         private static async Task<HttpResponseMessage> FormAsync(HttpClient client, string url, string button, Dictionary<string, string> fields, params string[] values)
         {
@@ -396,7 +431,7 @@ namespace BuildMaster.WebApplication.Tests
             var token = Regex.Match(page, "name=\"__AhCsrf\" value=\"([^\"]+)\"");
             if (token.Success)
                 fields["__AhCsrf"] = token.Groups[1].Value;
-            return await client.PostAsync(url, new FormUrlEncodedContent(fields));
+            return await client.PostAsync(url, new FormUrlEncodedContent(fields.SelectMany(f => f.Value.Split('\n'), (f, value) => KeyValuePair.Create(f.Key, value))));
         }
     }
 }

@@ -118,12 +118,13 @@ internal abstract class EditAgentPageBase<TAgent> : EditServerPageBase
             new ActionButtonContainer(
                 new PostBackButtonLink("Save", () =>
                 {
-                    // An empty selection becomes null (no environment); "..." is replaced by the
-                    // comma-joined ids of the multi-select.
-                    string environmentIds = AH.NullIf(ddlSingleEnvironment.SelectedValue, "");
+                    // An empty selection becomes an empty list (no environment; null would keep
+                    // the server's environments); "..." is replaced by the comma-joined ids of the
+                    // multi-select.
+                    string environmentIds = ddlSingleEnvironment.SelectedValue ?? "";
                     if (ddlSingleEnvironment.SelectedValue == "...")
                     {
-                        environmentIds = AH.NullIf(string.Join(",", ddlMultipleEnvironments.SelectedValues), "");
+                        environmentIds = string.Join(",", ddlMultipleEnvironments.SelectedValues);
                     }
 
                     int? serverId = this.ServerId;

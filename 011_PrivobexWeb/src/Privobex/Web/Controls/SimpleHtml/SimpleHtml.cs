@@ -205,7 +205,8 @@ namespace Privobex.Web.Controls.SimpleHtml
 
         Task<ValidationResults> IValidatingControl.RunValidationAsync()
         {
-            var value = this.SelectedValue;
+            // A multi-select's check is given all its selected values, joined by commas.
+            var value = this is Select2 { AllowMultiple: true } multiple ? string.Join(",", multiple.SelectedValues) : this.SelectedValue;
             this.validation = this.Required && string.IsNullOrEmpty(value) ? new ValidationResults(false, "Required")
                 : this.ServerValidate != null && (!string.IsNullOrEmpty(value) || this.ServerValidateIfNullOrEmpty) ? this.ServerValidate(string.IsNullOrEmpty(value) ? null : value)
                 : ValidationResults.Valid;
