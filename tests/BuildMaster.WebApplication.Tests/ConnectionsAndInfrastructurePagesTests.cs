@@ -113,6 +113,25 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task BulkEditingRolesTakesTheServersOutOfTheirOldRolesWithoutDeletingThem()
+        {
+            string agent = Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.BuildMaster.Extensibility.Agents.Local.LocalAgent());
+            int a = DB.Servers_CreateOrUpdateServer("bulk-roles-a", agent).Value, b = DB.Servers_CreateOrUpdateServer("bulk-roles-b", agent).Value;
+            int web = DB.ServerRoles_CreateOrUpdateServerRole("bulk-web", $"{a},{b}", null).Value, db = DB.ServerRoles_CreateOrUpdateServerRole("bulk-db", a.ToString(), null).Value;
+            using var client = host.CreateBehindLicenceCheckClient();
+            var idsField = Regex.Match(await client.GetStringAsync(ListServersPage.BulkEditServerPage.BuildUrl()), "<input type=\"hidden\" [^>]*name=\"([^\"]+)\"[^>]*id=\"ids\"").Groups[1].Value;
+            string Roles(int server) => string.Join(",", DB.Servers_GetServer(server).ServerRoles_Extended.Select(r => r.ServerRole_Id).Order());
+
+            var saved = await FormAsync(client, ListServersPage.BulkEditServerPage.BuildUrl(), "Save", new Dictionary<string, string> { [idsField] = a.ToString() }, null, null, db.ToString());
+            Assert.NotEqual(HttpStatusCode.InternalServerError, saved.StatusCode);
+            Assert.Equal(db.ToString(), Roles(a));
+            Assert.Equal(web.ToString(), Roles(b));
+
+            await FormAsync(client, ListServersPage.BulkEditServerPage.BuildUrl(), "Save", new Dictionary<string, string> { [idsField] = b.ToString() });
+            Assert.Equal(web.ToString(), Roles(b));
+        }
+
+        [Fact]
         public async Task AServersRolesEmptiedOnTheirPageAreSavedEmpty()
         {
             int server = DB.Servers_CreateOrUpdateServer("roles-emptied", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.BuildMaster.Extensibility.Agents.Local.LocalAgent())).Value;

@@ -360,10 +360,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
                                 var current = await db.Servers_GetServerAsync(serverId);
                                 if (current.Servers.Count == 1)
                                 {
-                                    foreach (var role in current.ServerRoles_Extended)
-                                    {
-                                        await db.ServerRoles_DeleteServerRoleAsync(role.ServerRole_Id);
-                                    }
+                                    await db.Servers_CreateOrUpdateServerAsync(current.Servers[0].Server_Name, null, serverRoleIds: "", serverId: serverId);
                                 }
                             }
 
