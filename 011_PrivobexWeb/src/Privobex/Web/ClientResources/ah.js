@@ -114,9 +114,9 @@
     };
 
     window.AhTable = {
-        /* The values of the selected rows of a table, comma-separated and URL-encoded. */
+        /* The values of the selected rows of a table, comma-separated (posted as they are, or put after a link's "Values="). */
         GetValues: function (id) {
-            return encodeURIComponent($('#' + id).find('input.ah-row-select:checked').map(function () { return this.value; }).get().join(','));
+            return $('#' + id).find('input.ah-row-select:checked').map(function () { return this.value; }).get().join(',');
         }
     };
 
