@@ -104,8 +104,7 @@ namespace BuildMaster.WebApplication.Tests
             await FormAsync(client, EditLocalAgentPage.BuildUrl(false), "Save", "env-page", env);
             int onPage = DB.Servers_GetServers().Single(s => s.Server_Name == "env-page").Server_Id;
             int bulk = DB.Servers_CreateOrUpdateServer("env-bulk", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.BuildMaster.Extensibility.Agents.Local.LocalAgent())).Value;
-            var bulkPage = await client.GetStringAsync(ListServersPage.BulkEditServerPage.BuildUrl());
-            await FormAsync(client, ListServersPage.BulkEditServerPage.BuildUrl(), "Save", new Dictionary<string, string> { [Regex.Match(bulkPage, "<input type=\"hidden\" [^>]*name=\"([^\"]+)\"[^>]*id=\"ids\"").Groups[1].Value] = bulk.ToString() }, env);
+            await BulkEditAsync(client, bulk, env);
 
             Assert.Equal(env, DB.Servers_GetServer(onPage).Environments_Extended.Single().Environment_Id.ToString());
             Assert.Equal(env, DB.Servers_GetServer(bulk).Environments_Extended.Single().Environment_Id.ToString());
@@ -119,15 +118,14 @@ namespace BuildMaster.WebApplication.Tests
             int a = DB.Servers_CreateOrUpdateServer("bulk-roles-a", agent).Value, b = DB.Servers_CreateOrUpdateServer("bulk-roles-b", agent).Value;
             int web = DB.ServerRoles_CreateOrUpdateServerRole("bulk-web", $"{a},{b}", null).Value, db = DB.ServerRoles_CreateOrUpdateServerRole("bulk-db", a.ToString(), null).Value;
             using var client = host.CreateBehindLicenceCheckClient();
-            var idsField = Regex.Match(await client.GetStringAsync(ListServersPage.BulkEditServerPage.BuildUrl()), "<input type=\"hidden\" [^>]*name=\"([^\"]+)\"[^>]*id=\"ids\"").Groups[1].Value;
             string Roles(int server) => string.Join(",", DB.Servers_GetServer(server).ServerRoles_Extended.Select(r => r.ServerRole_Id).Order());
 
-            var saved = await FormAsync(client, ListServersPage.BulkEditServerPage.BuildUrl(), "Save", new Dictionary<string, string> { [idsField] = a.ToString() }, null, null, db.ToString());
+            var saved = await BulkEditAsync(client, a, null, null, db.ToString());
             Assert.NotEqual(HttpStatusCode.InternalServerError, saved.StatusCode);
             Assert.Equal(db.ToString(), Roles(a));
             Assert.Equal(web.ToString(), Roles(b));
 
-            await FormAsync(client, ListServersPage.BulkEditServerPage.BuildUrl(), "Save", new Dictionary<string, string> { [idsField] = b.ToString() });
+            await BulkEditAsync(client, b);
             Assert.Equal(web.ToString(), Roles(b));
         }
 
@@ -438,6 +436,9 @@ namespace BuildMaster.WebApplication.Tests
 
         /// <summary>Loads the page, fills its text, password and checkbox inputs and its selects in order (null leaves one as it is; each line of a value is posted as one of its values) and presses the link with the text <paramref name="button"/>.</summary>
         private static Task<HttpResponseMessage> FormAsync(HttpClient client, string url, string button, params string[] values) => FormAsync(client, url, button, [], values);
+        /// <summary>Saves the servers list's bulk edit window for one selected server, whose id the list's script puts in the hidden "ids" field.</summary>
+        private static async Task<HttpResponseMessage> BulkEditAsync(HttpClient client, int server, params string[] values) =>
+            await FormAsync(client, ListServersPage.BulkEditServerPage.BuildUrl(), "Save", new Dictionary<string, string> { [Regex.Match(await client.GetStringAsync(ListServersPage.BulkEditServerPage.BuildUrl()), "<input type=\"hidden\" [^>]*name=\"([^\"]+)\"[^>]*id=\"ids\"").Groups[1].Value] = server.ToString() }, values);
         private static async Task<HttpResponseMessage> FormAsync(HttpClient client, string url, string button, Dictionary<string, string> fields, params string[] values)
         {
             var page = await client.GetStringAsync(url);
