@@ -11,8 +11,8 @@ namespace Garvatec.Data
     internal abstract class DatabaseUpgradeManagerBase
     {
         /// <summary>
-        /// Filled once by EnsureInitialized and never refreshed. After Upgrade, CurrentVersion
-        /// still reports the version read before the upgrade.
+        /// Filled by EnsureInitialized and read again on next access after an Upgrade that ran
+        /// its steps.
         /// </summary>
         private bool m_Initialized;
         private bool m_UpgradeAvailable;
@@ -225,6 +225,7 @@ namespace Garvatec.Data
                     }
                 }
 
+                m_Initialized = false;
                 return result;
             }
         }
