@@ -123,6 +123,15 @@ namespace Garvatec.Data
                         progressSave.Update("Saving Package File to Disk", currentStep++);
                         //and save to a specified path
                         m_Archive.Save(); //save back to the same location we opened from
+
+                        //if a different path was requested, place the saved package there and use it from now on.
+                        if (string.IsNullOrEmpty(m_FileNamePath) == false
+                            && string.Equals(Path.GetFullPath(m_FileNamePath), Path.GetFullPath(fileNamePath), StringComparison.OrdinalIgnoreCase) == false)
+                        {
+                            File.Copy(m_FileNamePath, fileNamePath, true);
+                            m_Archive.Dispose();
+                            m_Archive = new ZipFile(fileNamePath);
+                        }
                         
                         //mark the Package clean
                         IsDirty = false;
@@ -190,7 +199,7 @@ namespace Garvatec.Data
         {
             Monitor.Log.Write(Monitor.LogMessageSeverity.Information, "Merging file into this package.", "Package file: {0}\r\nMerging file: {1}", new object[] { m_FileNamePath, fileNamePath});
 
-            using (FileStream fileStream = new FileStream(fileNamePath, FileMode.Open))
+            using (FileStream fileStream = new FileStream(fileNamePath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 GLFReader reader = new GLFReader(fileStream);
                 if (reader.IsSessionStream)
@@ -432,6 +441,11 @@ namespace Garvatec.Data
                 {
                     if (entry.IsDirectory == false)
                     {
+                        //only entries that stay inside our temp directory are used
+                        string entryPath = Path.GetFullPath(Path.Combine(workingDirectory, entry.FileName));
+                        if (entryPath.StartsWith(Path.GetFullPath(workingDirectory) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) == false)
+                            continue;
+
                         //unzip this file into our temp directory
                         entry.Extract(workingDirectory);
 
