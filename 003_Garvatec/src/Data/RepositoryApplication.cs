@@ -85,12 +85,18 @@ namespace Garvatec.Data
                     victimVersions.Add(applicationVersion.Name, applicationVersion);
                 }
 
+                var seenVersionNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
                 // Rows are not grouped here. Each row only contributes its Application_Version,
                 // and a DBNull value fails the string cast with InvalidCastException.
                 foreach (DataRow dataRow in applicationRows)
                 {
                     //create or update versions!
                     string dataVersionName = (string)dataRow["Application_Version"];
+                    if (!seenVersionNames.Add(dataVersionName))
+                    {
+                        continue;
+                    }
 
                     RepositoryApplicationVersion applicationVersion;
                     // A hit is taken out of the victim set so it survives. A miss builds a new
