@@ -20,10 +20,10 @@ namespace Garvatec.Data
             // only in text still compare by number.
             Name = name;
             Application = application;
-            // The name must be two to four dot-separated non-negative integers, or this throws and
-            // aborts the whole refresh. For example "2.1.0" parses, but "2.1 beta" throws
-            // FormatException and null throws ArgumentNullException.
-            Version = new Version(name);
+            // A name of two to four dot-separated non-negative integers is parsed. For example
+            // "2.1.0" parses, while "2.1 beta" or null leave an empty Version (0.0).
+            Version parsedVersion;
+            Version = Version.TryParse(name, out parsedVersion) ? parsedVersion : new Version();
         }
 
         #region IRepositoryApplicationVersion Members
