@@ -71,9 +71,12 @@ namespace Garvatec.Data
             {
                 using (VistaDBCommand command = new VistaDBCommand("Select @@VERSION", connection))
                 {
+                    if (connection.State != ConnectionState.Open)
+                        connection.Open();
+
                     using (VistaDBDataReader versionRow = command.ExecuteReader())
                     {
-                        if (versionRow.HasRows)
+                        if (versionRow.Read())
                         {
                             //Get the database version, which we'll log below since we can't after we close the connection.
                             string databaseVersion = versionRow.GetString(0);
