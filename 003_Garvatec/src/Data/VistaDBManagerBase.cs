@@ -648,6 +648,8 @@ namespace Garvatec.Data
             //we lock to make sure two threads don't try to connect at once.
             lock (m_Lock)
             {
+                if (IsOpen)
+                    return; // opened by another thread while we waited
                 // An unusable path throws InvalidOperationException from the else branch below. No
                 // file is touched in that case.
                 if (PathManager.PathIsUsable(m_DatabasePath))
