@@ -85,7 +85,7 @@ namespace Garvatec.Messaging.Net
 				var sslStream = new SslStream(networkStream, false);
 				// This blocks until the handshake ends, and a failed handshake throws out of the
 				// constructor. No client certificate is requested and revocation is not checked.
-				sslStream.AuthenticateAsServer(server.ServerCertificate, false, System.Security.Authentication.SslProtocols.Default, false);
+				sslStream.AuthenticateAsServer(server.ServerCertificate, false, System.Security.Authentication.SslProtocols.Tls12, false);
                 m_TcpStream = sslStream;
             }
             else
