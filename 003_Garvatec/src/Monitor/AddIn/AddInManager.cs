@@ -83,9 +83,9 @@ namespace Garvatec.Monitor.AddIn
             string oldDataPath = Path.Combine(programFilesCommon, @"Garvatec\Add In");
 
             // Order matters. Scanning keeps the first add-in registered under a name and skips
-            // later duplicates, so an add-in in the old folder hides one of the same name in the
-            // common folder.
-            m_AddInPaths = new string[] { oldDataPath, commonDataPath }; //I want this to be in order from least correct to most correct - new common folder will be scanned last
+            // later duplicates, so an add-in in the common folder hides one of the same name in the
+            // old folder.
+            m_AddInPaths = new string[] { commonDataPath, oldDataPath }; //I want this to be in order from most correct to least correct - new common folder will be scanned first
 
             // Null or empty means the default configuration location.
             m_ConfigurationPath = string.IsNullOrEmpty(configurationPath) ? PathManager.FindBestPath(PathType.Configuration) : PathManager.FindBestPath(PathType.Configuration, configurationPath);
