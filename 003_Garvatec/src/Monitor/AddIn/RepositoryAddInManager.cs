@@ -278,6 +278,20 @@ namespace Garvatec.Monitor.AddIn
                     // collections instead of loading the add ins again.
                     m_Disposed = true;
 
+                    //dispose the cached session managers first since they were created from our extensions.
+                    foreach (SessionAddInManager sessionManager in m_LoadedSessionManagers.Values)
+                    {
+                        try
+                        {
+                            sessionManager.Dispose();
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Write(LogMessageSeverity.Warning, LogWriteMode.Queued, ex, "Garvatec.Add Ins", "Unable to dispose a loaded Session Add In Manager", "While attempting to dispose a session add in manager an exception was thrown.  Some resources may not be cleaned up until the process exists.\r\nException: {0}", ex.Message);
+                        }
+                    }
+                    m_LoadedSessionManagers.Clear();
+
                     //dispose our loaded extensions.
 
                     //dispose in reverse order of load.
@@ -322,6 +336,19 @@ namespace Garvatec.Monitor.AddIn
                         }
                     }
                     m_SessionCommandExtensions.Clear();
+
+                    foreach (SessionAnalyzerExtension extension in m_SessionAnalyzerExtensions)
+                    {
+                        try
+                        {
+                            extension.Dispose();
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Write(LogMessageSeverity.Warning, LogWriteMode.Queued, ex, "Garvatec.Add Ins", "Unable to dispose session analyzer", "While disposing the analyzer an exception was thrown.  Some resources may not be freed until the process exits.\r\nException: {0}", ex.Message);
+                        }
+                    }
+                    m_SessionAnalyzerExtensions.Clear();
 
                     // Repository add ins go last because every extension above was created with
                     // one as its context.
