@@ -232,8 +232,22 @@ namespace Garvatec.Monitor.AddIn
                     // contributes no commands and no views.
                     if (addIn != null && addIn.IsValid)
                     {
-                        // Two add-ins whose names differ only in case make Add throw
-                        // ArgumentException, and this call sits outside any try block.
+                        // An add-in whose name matches, ignoring case, one already loaded is
+                        // logged, disposed and skipped.
+                        if (m_LoadedSessionAddIns.ContainsKey(addIn.Name))
+                        {
+                            Log.Write(LogMessageSeverity.Warning, "Garvatec.Add Ins", "Unable to load an addin", "Another addin named {0} is already loaded, so this one will not be used.", addIn.Name);
+                            try
+                            {
+                                addIn.Dispose();
+                            }
+                            catch (Exception ex)
+                            {
+                                Log.Write(LogMessageSeverity.Warning, LogWriteMode.Queued, ex, "Garvatec.Add Ins", "Unable to dispose Session Add In", "While disposing the addin an exception was thrown.  Some resources may not be freed until the process exits.\r\nException: {0}", ex.Message);
+                            }
+                            continue;
+                        }
+
                         m_LoadedSessionAddIns.Add(addIn.Name, addIn);
 
                         foreach (RegisteredExtensionType<ILogMessageCommand> registeredLogMessageCommand in repositoryAddIn.AddIn.RegisteredLogMessageCommands)
