@@ -140,8 +140,8 @@ namespace Garvatec.Monitor
                     {
                         if (!rawAnalysis.NewClassLogMessages.TryGetValue(classMessage, out savedClass))
                         {
-                            rawAnalysis.NewClassLogMessages.Add(classMessage, classMessage);
-                            savedClass = classMessage;
+                            savedClass = new ClassLogMessage(rawAnalysis, message.ClassName, message.Severity, caption);
+                            rawAnalysis.NewClassLogMessages.Add(savedClass, savedClass);
                         }
                         savedClass.AddMessage(message);
                     }
@@ -164,8 +164,8 @@ namespace Garvatec.Monitor
                     {
                         if (!rawAnalysis.NewCategoryLogMessages.TryGetValue(categoryMessage, out savedCategory))
                         {
-                            rawAnalysis.NewCategoryLogMessages.Add(categoryMessage, categoryMessage);
-                            savedCategory = categoryMessage;
+                            savedCategory = new CategoryLogMessage(rawAnalysis, message.CategoryName, message.Severity, caption);
+                            rawAnalysis.NewCategoryLogMessages.Add(savedCategory, savedCategory);
                         }
                         savedCategory.AddMessage(message);
                     }
