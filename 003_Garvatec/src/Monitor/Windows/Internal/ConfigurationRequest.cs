@@ -314,6 +314,8 @@ namespace Garvatec.Monitor.Windows.Internal
         {
             //handle being reloaded
             AgentConfigured = false;
+            IsProject = false;
+            IsWebApp = false;
             // A reload starts from a clean state so nothing from a previous target is carried
             // over.
             m_Configuration = null;
@@ -934,17 +936,17 @@ namespace Garvatec.Monitor.Windows.Internal
                 targetDirectory = Path.Combine(targetDirectory, "Bin");
             }
 
-            SafeFileCopy(m_AgentFileNamePath, Path.Combine(targetDirectory, AgentAssembly));
+            SafeFileCopy(Path.Combine(targetDirectory, AgentAssembly), m_AgentFileNamePath);
 
             if (IsWebApp)
             {
                 //for web apps, we have an additional requirement 
-                SafeFileCopy(m_AgentWebFileNamePath, Path.Combine(targetDirectory, AgentWebAssembly));
+                SafeFileCopy(Path.Combine(targetDirectory, AgentWebAssembly), m_AgentWebFileNamePath);
             }
             else
             {
                 //for non-web apps, we add the packager
-                SafeFileCopy(m_PackagerFileNamePath, Path.Combine(targetDirectory, PackagerAssembly));
+                SafeFileCopy(Path.Combine(targetDirectory, PackagerAssembly), m_PackagerFileNamePath);
             }
         }
 
@@ -1024,7 +1026,7 @@ namespace Garvatec.Monitor.Windows.Internal
                                 //is a pretty decent indication it isn't referenced either
                                 XmlNode previousItemGroup = vsProjectDocument.SelectSingleNode(
                                     "/vs:Project/vs:ItemGroup", vsProjectNameSpaceMangaer);
-                                referenceNode = vsProjectDocument.CreateElement("ItemGroup");
+                                referenceNode = vsProjectDocument.CreateElement("ItemGroup", vsProjectNamespaceValue);
                                 if (previousItemGroup == null)
                                 {
                                     vsProjectRoot.AppendChild(referenceNode);
@@ -1089,7 +1091,7 @@ namespace Garvatec.Monitor.Windows.Internal
                                     //is a pretty decent indication it isn't referenced either
                                     XmlNode previousItemGroup = vsProjectDocument.SelectSingleNode(
                                         "/vs:Project/vs:ItemGroup", vsProjectNameSpaceMangaer);
-                                    referenceNode = vsProjectDocument.CreateElement("ItemGroup");
+                                    referenceNode = vsProjectDocument.CreateElement("ItemGroup", vsProjectNamespaceValue);
                                     if (previousItemGroup == null)
                                     {
                                         vsProjectRoot.AppendChild(referenceNode);
@@ -1182,7 +1184,7 @@ namespace Garvatec.Monitor.Windows.Internal
                                 //if we don't find it, we need to create it 
                                 if (contentNode == null)
                                 {
-                                    contentNode = vsProjectDocument.CreateElement("ItemGroup");
+                                    contentNode = vsProjectDocument.CreateElement("ItemGroup", vsProjectNamespaceValue);
                                     // A new ItemGroup for the config file goes at the end of the
                                     // project.
                                     vsProjectRoot.AppendChild(contentNode); //add this at the bottom of project
@@ -1210,7 +1212,7 @@ namespace Garvatec.Monitor.Windows.Internal
                                 }
                                 if (compileNode == null)
                                 {
-                                    compileNode = vsProjectDocument.CreateElement("ItemGroup");
+                                    compileNode = vsProjectDocument.CreateElement("ItemGroup", vsProjectNamespaceValue);
                                     vsProjectRoot.AppendChild(compileNode); //add this at the bottom of project
                                 }
 
