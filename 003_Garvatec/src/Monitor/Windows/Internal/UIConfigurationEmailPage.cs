@@ -35,6 +35,7 @@ namespace Garvatec.Monitor.Windows.Internal
             cboEmailPort.Items.Add("25");
             cboEmailPort.Items.Add("587");
             cboEmailPort.SelectedText = "25";
+            cboEmailPort.SelectedIndexChanged += cboEmailPort_TextUpdate;
         }
 
         #endregion
@@ -179,38 +180,38 @@ namespace Garvatec.Monitor.Windows.Internal
             //  but really the best thing to do is send to where you want the package to
             //  go since many mail servers will block test messages used as spam.
 
-            var message = new MailMessage(m_Request.Configuration.Packager.DestinationEmailAddress,
-                m_Request.Configuration.Packager.DestinationEmailAddress, "Garvatec Agent Test Message",
-                "This is a test message to verify Garvatec Agent Configuration.");
-
-            // Without an override the client falls back to the port from configuration or the
-            // library default, the same as a stored Port of 0.
-            SmtpClient client;
-            if (chkOverrideEmailPort.Checked)
-            {
-                //  Non-default port
-                int portNumber = Convert.ToInt32(cboEmailPort.Text);
-                client = new SmtpClient(txtEmailServer.Text, portNumber);
-            }
-            else
-            {
-                client = new SmtpClient(txtEmailServer.Text);
-            }
-
-            //  To use SSL
-            client.EnableSsl = chkUseSSL.Checked;
-
-            // Set even when no login is given, so a test without authentication sends no Windows
-            // credentials.
-            client.UseDefaultCredentials = false; //  So the supplied credentials are used
-            if (chkEmailServerAuthentication.Checked)
-            {
-                client.Credentials = new NetworkCredential(txtEmailServerUser.Text, txtEmailServerPassword.Text);
-            }
-
-            //  Now send the email.  This is the heart of the feature
             try
             {
+                var message = new MailMessage(m_Request.Configuration.Packager.DestinationEmailAddress,
+                    m_Request.Configuration.Packager.DestinationEmailAddress, "Garvatec Agent Test Message",
+                    "This is a test message to verify Garvatec Agent Configuration.");
+
+                // Without an override the client falls back to the port from configuration or the
+                // library default, the same as a stored Port of 0.
+                SmtpClient client;
+                if (chkOverrideEmailPort.Checked)
+                {
+                    //  Non-default port
+                    int portNumber = Convert.ToInt32(cboEmailPort.Text);
+                    client = new SmtpClient(txtEmailServer.Text, portNumber);
+                }
+                else
+                {
+                    client = new SmtpClient(txtEmailServer.Text);
+                }
+
+                //  To use SSL
+                client.EnableSsl = chkUseSSL.Checked;
+
+                // Set even when no login is given, so a test without authentication sends no Windows
+                // credentials.
+                client.UseDefaultCredentials = false; //  So the supplied credentials are used
+                if (chkEmailServerAuthentication.Checked)
+                {
+                    client.Credentials = new NetworkCredential(txtEmailServerUser.Text, txtEmailServerPassword.Text);
+                }
+
+                //  Now send the email.  This is the heart of the feature
                 client.Send(message);
 
                 //  If we find that the email can be sent then we don't necessarily know it was
@@ -244,9 +245,8 @@ namespace Garvatec.Monitor.Windows.Internal
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
 
-            // Not reached if building the message or client throws before the try, such as an
-            // invalid destination address or port; the cursor and button would then stay in their
-            // busy state.
+            // Reached as well when building the message or client fails, such as an invalid
+            // destination address or port, since that failure is reported by the catch above.
             Cursor = Cursors.Default;
             btnEmailServerTest.Enabled = buttonEnabled;
         }
@@ -372,8 +372,8 @@ namespace Garvatec.Monitor.Windows.Internal
         }
 
         /// <summary>
-        /// TextUpdate fires only on typing; picking a list item does not raise it, so validation
-        /// waits for the next change elsewhere.
+        /// TextUpdate fires only on typing; picking a list item raises SelectedIndexChanged, which
+        /// the constructor also routes here.
         /// </summary>
         private void cboEmailPort_TextUpdate(object sender, EventArgs e)
         {
