@@ -221,7 +221,7 @@ namespace Garvatec.Monitor.Windows.Internal
                 return;
 
             //We will have been validated whether or not Next is allowed, so we can set this now for a shortcut when only navigating with valid data.
-            m_NextEnabled = true;
+            m_NextEnabled = enabled;
             OnIsValidChanged();
         }
 
