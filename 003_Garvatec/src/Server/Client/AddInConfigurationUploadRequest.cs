@@ -61,8 +61,9 @@ namespace Garvatec.Server.Client
             }
             catch (Exception ex)
             {
-                // A serialization failure is logged here and not rethrown.
+                // A serialization failure is logged here and rethrown so nothing is uploaded.
                 Monitor.Log.Write(Garvatec.Monitor.LogMessageSeverity.Error, Garvatec.Monitor.LogWriteMode.Queued, ex, "Garvatec.Add Ins", "Failed to serialize local configuration for uploade", "The provided configuration object couldn't be serialized to xml for transport to the server.\r\nAdd In: {0}\r\nCategory: {1}\r\n", AddInName, Category);
+                throw;
             }
 
             // PUT goes to the same path that AddInConfigurationGetRequest reads, so a later get
