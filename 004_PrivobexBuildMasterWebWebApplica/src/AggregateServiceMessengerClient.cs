@@ -196,9 +196,16 @@ namespace Privobex.BuildMaster.Web.WebApplication
 
                     if (newNodes != null)
                     {
-                        foreach (var node in newNodes)
+                        try
                         {
-                            updatedConnections.Add(node.ClusterNode_Id, this.TryCreateClient(node));
+                            foreach (var node in newNodes)
+                            {
+                                updatedConnections.Add(node.ClusterNode_Id, this.TryCreateClient(node));
+                            }
+                        }
+                        finally
+                        {
+                            this.connections = updatedConnections.ToImmutable();
                         }
                     }
 
