@@ -61,14 +61,17 @@ public sealed class AhReaderWriterLock
     }
 
     /// <summary>
-    /// Takes no lock, unlike the other paths that change lockState. Without the lock the reader
-    /// does not wait: check Acquired on the result before using it.
+    /// Takes syncLock like the other paths that change lockState, but the reader does not
+    /// wait: check Acquired on the result before using it.
     /// </summary>
     public AcquiredReader TryAcquireRead()
     {
-        if (this.TryAcquireReadInternal())
+        lock (this.syncLock)
         {
-            return new AcquiredReader(this);
+            if (this.TryAcquireReadInternal())
+            {
+                return new AcquiredReader(this);
+            }
         }
 
         // A default AcquiredReader has no instance, so Acquired is false and Dispose does nothing.
@@ -132,9 +135,12 @@ public sealed class AhReaderWriterLock
 
             // Only one waiter is woken per release. If it is a reader, any readers queued behind
             // it stay asleep until a later release.
-            if (ImmutableInterlocked.TryDequeue(ref this.notifyReadyList, out var next))
+            while (ImmutableInterlocked.TryDequeue(ref this.notifyReadyList, out var next))
             {
-                next.SetResult();
+                if (next.TrySetResult())
+                {
+                    break;
+                }
             }
         }
     }
@@ -180,9 +186,12 @@ public sealed class AhReaderWriterLock
             // Only the last reader to leave wakes the next waiter.
             if (newValue == 0)
             {
-                if (ImmutableInterlocked.TryDequeue(ref this.notifyReadyList, out var next))
+                while (ImmutableInterlocked.TryDequeue(ref this.notifyReadyList, out var next))
                 {
-                    next.SetResult();
+                    if (next.TrySetResult())
+                    {
+                        break;
+                    }
                 }
             }
         }
