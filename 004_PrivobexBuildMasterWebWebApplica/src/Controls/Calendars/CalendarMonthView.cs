@@ -243,10 +243,17 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls.Calendars
     internal readonly struct MonthInfo
     {
         /// <summary>
-        /// Captured once when the type is initialised, so it does not move on to a new month while
-        /// the process keeps running.
+        /// Read from the clock on each access, so it moves on to a new month while the process
+        /// keeps running.
         /// </summary>
-        public static MonthInfo Current = new MonthInfo(DateTime.UtcNow.Year, DateTime.UtcNow.Month);
+        public static MonthInfo Current
+        {
+            get
+            {
+                var now = DateTime.UtcNow;
+                return new MonthInfo(now.Year, now.Month);
+            }
+        }
 
         public MonthInfo(int year, int month)
         {
