@@ -212,7 +212,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
                 table.Rows.Add(
                     new StyledTableRow(
                         new StyledTableCell(
-                            new LiteralHtml(i.Description_Text, isEncoded: i.IssueTracker_IssueId_Text == null)
+                            new LiteralHtml(i.Description_Text, isEncoded: true)
                         ) { ColumnSpan = 4, Style = "font-size: 90%" }
                     )
                 );
