@@ -25,7 +25,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
             writer.WriteEncodedText(this.MarkdownText);
             writer.WriteEndTag();
             writer.WriteStartTag("script");
-            writer.Write($"(function(el) {{ el.innerHTML = marked(el.textContent); }})(document.getElementById({HttpUtility.JavaScriptStringEncode(this.ID, true)}));");
+            writer.Write($"(function(el) {{ el.innerHTML = marked(el.textContent, {{ sanitize: true }}); }})(document.getElementById({HttpUtility.JavaScriptStringEncode(this.ID, true)}));");
             writer.WriteEndTag();
         }
 
