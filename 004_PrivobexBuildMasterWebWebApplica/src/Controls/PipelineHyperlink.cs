@@ -17,8 +17,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
         public PipelineHyperlink(RaftItemId pipelineId, ApplicationId? context = null) : this(PipelineCache.GetPipeline(pipelineId), context) { }
         public string Target
         {
-            get => this.pipelineLink.Attributes["target"];
-            set => this.pipelineLink.Attributes["target"] = value;
+            get => this.pipelineLink?.Attributes["target"];
+            set
+            {
+                if (this.pipelineLink != null)
+                    this.pipelineLink.Attributes["target"] = value;
+            }
         }
 
         public PipelineHyperlink(PipelineLoadResults info, ApplicationId? context = null, string stageName = null)
