@@ -56,9 +56,9 @@ internal class Timeline3 : Ul
             w.WriteLine(" var h = $a.attr('href');");
             w.WriteLine(" var o = $.proxy(new Function(c),$a[0]);");
             w.WriteLine(" $(this).css('cursor','pointer').click(function(){");
-            // A falsy return from the original onclick cancels navigation, matching how a link
+            // A false return from the original onclick cancels navigation, matching how a link
             // treats "return false".
-            w.WriteLine("  if (c && !o()) return; if (h) window.location=h;");
+            w.WriteLine("  if (c && o() === false) return; if (h) window.location=h;");
             w.WriteLine(" });");
             w.WriteLine("});");
         }));
