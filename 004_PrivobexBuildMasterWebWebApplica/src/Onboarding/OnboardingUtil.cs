@@ -640,9 +640,10 @@ internal sealed class OnboardingUtil
             return new SimplePageControl();
         }
 
-        // Both checks matter. The flag is checked before the lazy stage so an application already
-        // marked complete never triggers the database queries inside CalculateStage.
-        if (this.model.ApplicationConfiguration.OnboardingComplete || this.stage == ApplicationSetupStage.Complete)
+        // Only the stored flag is checked here, so an application already marked complete never
+        // triggers the database queries inside CalculateStage. A calculated Complete stage still
+        // reaches the overview overload, which persists the flag.
+        if (this.model.ApplicationConfiguration.OnboardingComplete)
         {
             return new SimplePageControl();
         }
