@@ -145,6 +145,9 @@ internal sealed class InitializeEmbeddedDatabasePage : BuildMasterSimplePage
                                 var output = await EmbeddedDatabaseMan.ExecuteChangeScriptsAsync(connectionString);
                                 Append(output);
 
+                                if (output.ExitCode != 0)
+                                    throw new HttpException(500, "Could not run change scripts.");
+
                                 if (!string.IsNullOrEmpty(this.ReturnUrl))
                                     this.Context.Response.Redirect(this.ReturnUrl);
                                 else
