@@ -108,7 +108,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extension
                 Type = AH.Switch<ExpectedValueDataType, ValidationType>(variableInfo?.Type ?? default)
                 .Case(ExpectedValueDataType.Integer, ValidationType.Number)
                 .Case(ExpectedValueDataType.Whole, ValidationType.Digits)
-                .Case(ExpectedValueDataType.Text, ValidationType.Letters)
+                .Case(ExpectedValueDataType.Text, ValidationType.None)
                 .Default(ValidationType.None)
                 .End()
             };
