@@ -288,7 +288,8 @@ internal sealed class ExtensionsOverviewPage : BuildMasterSimplePage
 
             // Content type, cacheability and Last-Modified are set before the 304 check, so a Not
             // Modified reply still carries the caching headers.
-            context.Response.ContentType = response.Content.Headers.ContentType.ToString();
+            if (response.Content.Headers.ContentType != null)
+                context.Response.ContentType = response.Content.Headers.ContentType.ToString();
             context.Response.Cache.SetCacheability(HttpCacheability.Public);
             if (response.Content.Headers.LastModified.HasValue)
                 context.Response.Cache.SetLastModified(response.Content.Headers.LastModified.Value.UtcDateTime);
@@ -304,8 +305,8 @@ internal sealed class ExtensionsOverviewPage : BuildMasterSimplePage
         }
         catch
         {
-            // Any failure, including a response without a content type or an aborted request, ends
-            // as a 404. The image then falls back to a broken icon instead of an error page.
+            // Any failure, such as an aborted request, ends as a 404. The image then falls back to
+            // a broken icon instead of an error page.
             context.Response.StatusCode = 404;
         }
     }
