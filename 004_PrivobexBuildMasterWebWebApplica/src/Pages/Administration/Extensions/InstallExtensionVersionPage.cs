@@ -47,7 +47,7 @@ internal sealed class InstallExtensionVersionPage : BuildMasterSimplePage
         {
             // Matches on either name or title, ignoring case, and leaves out the installed version
             // so only other versions are offered.
-            extensions = (await client.GetExtensionsAsync(includePreviewVersions: false, latestVersionOnly: true).ConfigureAwait(false))
+            extensions = (await client.GetExtensionsAsync(includePreviewVersions: false, latestVersionOnly: false).ConfigureAwait(false))
                 .Where(e => (e.Name.Equals(this.Extension, StringComparison.OrdinalIgnoreCase) || e.Title.Equals(this.Extension, StringComparison.OrdinalIgnoreCase))
                     && (this.InstalledVersion == null || e.Version != ExtensionVersion.TryParse(this.InstalledVersion))
                 )
