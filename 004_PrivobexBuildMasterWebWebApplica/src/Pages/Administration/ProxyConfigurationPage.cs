@@ -153,10 +153,17 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration
                     }
                     else
                     {
+                        // The port is checked before anything in this branch is saved.
+                        var port = AH.ParseInt(txtPort.Value);
+                        if (port == null)
+                        {
+                            ctlConnectionMessage.Controls.AddLiteral("A numeric port is required.");
+                            ctlConnectionMessage.BlockType = InfoBlockType.Error;
+                            ctlConnectionMessage.Visible = true;
+                            return;
+                        }
                         BuildMasterConfig.Proxy.Host = txtHost.Value ?? "";
-                        // Assumes the port parsed; a blank or non-numeric port throws here before
-                        // anything else in this branch is saved.
-                        BuildMasterConfig.Proxy.Port = AH.ParseInt(txtPort.Value).Value;
+                        BuildMasterConfig.Proxy.Port = port.Value;
                         BuildMasterConfig.Proxy.UseDefault = false;
                         BuildMasterConfig.Proxy.Enabled = true;
                         BuildMasterConfig.Proxy.BypassOnLocal = chkBypassLocal.Checked;
@@ -171,10 +178,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration
                     ProxySettingsChanged = true;
 
                     // When system settings are chosen, the process-wide default proxy is set to
-                    // null rather than rebuilt; otherwise it gets a WebProxy built from the saved
+                    // the system proxy; otherwise it gets a WebProxy built from the saved
                     // values, or null when proxying is off.
-                    if (BuildMasterConfig.Proxy.UseDefault)
-                        System.Net.WebRequest.DefaultWebProxy = null;
+                    if (BuildMasterConfig.Proxy.Enabled && BuildMasterConfig.Proxy.UseDefault)
+                        System.Net.WebRequest.DefaultWebProxy = System.Net.WebRequest.GetSystemWebProxy();
                     else
                     {
                         System.Net.WebRequest.DefaultWebProxy = BuildMasterConfig.Proxy.Enabled
