@@ -202,7 +202,8 @@ internal sealed class CreateOrEditUserDirectoryPage : BuildMasterSimplePage
                         )
                     );
                     // The membership check is skipped when the user is not found; this early
-                    // return also skips the log output and the reveal at the end.
+                    // return also skips the log output, so the container is revealed here.
+                    divSearchResults.Visible = true;
                     return;
                 }
                 else
