@@ -158,7 +158,7 @@ internal sealed class ServiceMonitorPage : BuildMasterSimplePage
     private static string GetTimeSpanText(TimeSpan timeSpan)
     {
         var totalSeconds = timeSpan.TotalSeconds;
-        return $"{totalSeconds / 60:0}min {totalSeconds % 60:0.00}s";
+        return $"{(long)(totalSeconds / 60):0}min {totalSeconds % 60:0.00}s";
     }
 
     protected override void AddSideBySideResources()
