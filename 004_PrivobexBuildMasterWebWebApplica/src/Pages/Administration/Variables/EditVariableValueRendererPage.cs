@@ -220,11 +220,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Variables
 
             // Privileges are checked through the synchronous path of the same lazy loader that
             // CreateChildControlsAsync awaits, so both see one renderer. Users without global
-            // rights are checked against the renderer's stored application first, falling back to
-            // the query string, so an existing renderer cannot be opened under another
-            // application's rights.
+            // rights are checked against the renderer's stored application, using the query
+            // string only when no renderer exists, so an existing renderer cannot be opened under
+            // another application's rights.
             var r = this.getRenderer.Value;
-            int? applicationId = r?.Application_Id ?? this.ApplicationId;
+            int? applicationId = r != null ? r.Application_Id : this.ApplicationId;
 
             WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Applications_ManageApplication, applicationId: applicationId);
         }
