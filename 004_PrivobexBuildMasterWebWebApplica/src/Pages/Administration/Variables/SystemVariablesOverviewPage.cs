@@ -137,9 +137,9 @@ internal sealed partial class SystemVariablesOverviewPage : BuildMasterSimplePag
         int? applicationGroupId = this.ApplicationId.IsGlobal ? null : ApplicationCache.GetApplication(this.ApplicationId).ApplicationGroup_Id;
         // In the application view this keeps system-level variables, this application's own
         // variables and variables of its application group. It also keeps every server-role,
-        // environment or server scoped variable, whichever application it belongs to.
+        // environment or server scoped variable that belongs to no application or group.
         IEnumerable<Tables.Variables> vars = DB.Context.Default.Variables_GetVariables()
-            .Where(v => this.ApplicationId.IsGlobal || (v.Application_Id == null && v.ApplicationGroup_Id == null && v.ServerRole_Id == null && v.Environment_Id == null && v.Server_Id == null) || (v.Application_Id != null && (ApplicationId)v.Application_Id == this.ApplicationId) || (v.ApplicationGroup_Id != null && v.ApplicationGroup_Id == applicationGroupId) || v.ServerRole_Id != null || v.Environment_Id != null || v.Server_Id != null)
+            .Where(v => this.ApplicationId.IsGlobal || (v.Application_Id == null && v.ApplicationGroup_Id == null && v.ServerRole_Id == null && v.Environment_Id == null && v.Server_Id == null) || (v.Application_Id != null && (ApplicationId)v.Application_Id == this.ApplicationId) || (v.ApplicationGroup_Id != null && v.ApplicationGroup_Id == applicationGroupId) || (v.Application_Id == null && v.ApplicationGroup_Id == null && (v.ServerRole_Id != null || v.Environment_Id != null || v.Server_Id != null)))
             .Where(v =>
             {
                 // Search and scope filters only apply on the system view. An application view
