@@ -187,13 +187,13 @@ internal sealed partial class ChangeCertificatePage : BuildMasterSimplePage
                         {
                             SharedConfig.UpdateConfigFile((file) =>
                             {
-                                // AllowInvalid is always written as true here, whatever the
-                                // checkbox shows. Enum.Parse cannot fail on the two Location
+                                // AllowInvalid is written as the checkbox shows. Enum.Parse
+                                // cannot fail on the two Location
                                 // options, but a posted value outside them throws an exception
                                 // that the catch below does not handle.
                                 file.WebServerCertificate = new PrivobexProductCertificateConfiguration
                                 {
-                                    AllowInvalid = true,
+                                    AllowInvalid = cbxAllowInvalid.Checked,
                                     Subject = ddlSubject.SelectedValue,
                                     Location = Enum.Parse<StoreLocation>(ddlLocation.SelectedValue),
                                     Store = ddlStore.SelectedValue
