@@ -40,18 +40,19 @@ internal sealed class AllApplicationsByInactivePage : BuildMasterSimplePage, IPr
     [ForceManualTaskValidation]
     private static Task RestoreApplication(int id)
     {
-        // The page-level privilege check is empty, so this call is the only permission gate before
-        // reactivating; the attribute above defers validation to this manual check.
+        // This call is the permission gate before reactivating; the attribute above defers
+        // validation to this manual check.
         UserContext.Current.ValidatePrivileges(new(BuildMasterSecuredTask.Applications_ViewApplication));
         return DB.Applications_ReactivateApplicationAsync(id);
     }
 
     /// <summary>
-    /// Left empty so anyone may view the page; restoring is checked separately in
-    /// RestoreApplication.
+    /// Requires the inactive-applications privilege to view the page; restoring is also checked
+    /// separately in RestoreApplication.
     /// </summary>
     void IPrivilegesValidator.ValidatePrivileges()
     {
+        UserContext.Current.ValidatePrivileges(new(BuildMasterSecuredTask.Applications_ViewApplication));
     }
 
     private static class Render
