@@ -103,16 +103,18 @@ internal sealed class AllApplicationsPage : BuildMasterSimplePage, IPrivilegesVa
 
             var content = this.CreateByPipeline();
 
-            // Only the group and status selectors are wired to query-string arguments here.
+            // The group, status and activity selectors are wired to query-string arguments here.
             var filterLayout = new SimpleFilter(content);
             filterLayout.Add("ApplicationGroupId", groupList);
             filterLayout.Add("BuildStatus", statusList);
+            filterLayout.Add("ActiveDays", dateList);
 
             this.HeadContent.Add(filterLayout);
             this.MainContent.Add(
                 new Banner("Applications",
                     new BannerSection("Group:", groupList),
-                    new BannerSection("Status:", statusList)
+                    new BannerSection("Status:", statusList),
+                    new BannerSection("Activity:", dateList)
                 ),
                 new ContentContainer(
                     GetTabsAndButtonContainer(this),
@@ -132,6 +134,12 @@ internal sealed class AllApplicationsPage : BuildMasterSimplePage, IPrivilegesVa
         // One query for all latest builds, indexed by application. A lookup returns an empty
         // sequence for an application with no builds rather than throwing.
         var builds = DB.Applications_GetLatestPipelineBuilds(this.ApplicationGroupId)
+            .Where(b => this.BuildStatus switch
+            {
+                "Failed Only" => ctlStatusType(b.BuildStatus_Name) == Privobex.BuildMaster.Web.Controls.StatusType.Failed,
+                "Successful Only" => ctlStatusType(b.BuildStatus_Name) == Privobex.BuildMaster.Web.Controls.StatusType.Success,
+                _ => true
+            })
             .ToLookup(b => b.Application_Id);
 
         var appGroups = ApplicationCache.GetApplications(returnInactive: false)
@@ -398,7 +406,7 @@ internal sealed class AllApplicationsPage : BuildMasterSimplePage, IPrivilegesVa
         if (WebUserContext.CanPerformTask(task, applicationId: applicationId))
             return new A(text) { Href = url };
         else
-            return new LiteralHtml(text ?? string.Empty, false);
+            return new LiteralHtml(text ?? string.Empty, true);
     }
 
     protected override void AddSideBySideResources()
