@@ -222,6 +222,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Builds.Prom
             {
                 var stage = buildModel?.Pipeline.TryGetStage(this.promotion.PipelineStage_Name);
 
+                if (stage != null)
                 foreach (var environmentName in stage.Targets.Where(t => !string.IsNullOrWhiteSpace(t.EnvironmentName)).Select(t => t.EnvironmentName))
                 {
                     if (this.environments.TryGetValue(environmentName, out int environmentId))
