@@ -69,7 +69,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
 
             this.Title = applicationName + " SQL Scripts";
 
-            var scripts = DB.DatabaseChangeScripts_GetChangeScripts(this.ApplicationId, active: true);
+            var scripts = DB.DatabaseChangeScripts_GetChangeScripts(this.ApplicationId);
 
             // Count "all" passes null for no limit; a missing or unparsable value falls back to
             // 25. A number outside the dropdown list, such as 7, is still honoured because it
@@ -259,8 +259,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
                 rows.Rows.Add(new StyledTableRow("There are no change scripts to display."));
 
             // The "(n of m)" suffix compares against every script loaded, not the filtered set, so
-            // it appears whenever any filter or the count limit hides rows; m counts only scripts
-            // fetched with active: true. With 40 loaded and 25 shown the heading reads "Change
+            // it appears whenever any filter or the count limit hides rows; m counts both active
+            // and inactive scripts. With 40 loaded and 25 shown the heading reads "Change
             // Scripts Overview (25 of 40)".
             var displayedCount = recordCount != allScripts.Count ? $"({recordCount} of {allScripts.Count})" : "";
 
