@@ -133,6 +133,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                         "Complete Initial Configuration", 
                         () =>
                         {
+                            if (!this.IsValid)
+                                return;
+
                             // PackageId is set here, before any script is built, because both
                             // CreateScript and RepackageAction read it from the editor instead of
                             // from the text box.
