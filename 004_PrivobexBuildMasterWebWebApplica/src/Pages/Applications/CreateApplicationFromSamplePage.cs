@@ -49,6 +49,7 @@ internal sealed class CreateApplicationFromSamplePage : BuildMasterSimplePage
             var grouped = 
                 from packageVersion in versions
                 let a = (packageVersion, tags: packageVersion.Tags)
+                where a.tags != null
                 where a.tags.Contains("template", StringComparer.OrdinalIgnoreCase)
                     && a.packageVersion.Version.Major == ExportTemplatePage.AppTemplatCompatVersionMaj // limit to templates we know work
                     && a.packageVersion.Version.Minor <= ExportTemplatePage.AppTemplatCompatVersionMin // limit to templates we know work
