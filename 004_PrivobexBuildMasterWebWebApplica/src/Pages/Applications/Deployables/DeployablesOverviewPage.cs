@@ -54,11 +54,14 @@ internal sealed class DeployablesOverviewPage : BuildMasterSimplePage, IApplicat
         {
             grid.Rows.Add(
                 new StyledTableRow(
-                    new ModalHyperLink(EditDeployablePage.BuildUrl(dep.Application_Id, dep.Deployable_Id), dep.Deployable_Name)
-                    {
-                        UpdateOnClose = grid,
-                        Visible = canManage
-                    },
+                    new StyledTableCell(
+                        new ModalHyperLink(EditDeployablePage.BuildUrl(dep.Application_Id, dep.Deployable_Id), dep.Deployable_Name)
+                        {
+                            UpdateOnClose = grid,
+                            Visible = canManage
+                        },
+                        new SimpleHtml.Span(dep.Deployable_Name) { Visible = !canManage }
+                    ),
                     new StyledTableCell(
                         new SimpleHtml.Span("Dependencies: " + dep.Dependencies_Count) { Visible = dep.Dependencies_Count > 0 },
                         new LiteralHtml("<br/>") { Visible = dep.Dependencies_Count > 0 },
