@@ -58,11 +58,11 @@ internal sealed class EditDeployablePage : BuildMasterSimplePage, ISecuredByAppl
             null,
             null,
             this.DeployableId
-        );
+        ).Where(v => this.DeployableId != null).ToList();
 
         // Closes without rendering if the deployable belongs to a different application than the
         // one the page is secured by.
-        if (deployable != null && deployable.Application_Id != this.ApplicationId)
+        if (this.DeployableId != null && (deployable == null || deployable.Application_Id != this.ApplicationId))
         {
             this.CloseModalWindow();
             return;
@@ -88,9 +88,9 @@ internal sealed class EditDeployablePage : BuildMasterSimplePage, ISecuredByAppl
             {
                 // Dependencies are matched back to names through this application's list, so a
                 // dependency outside it leaves FirstOrDefault null here.
-                ctlDependencies.SelectedTags.Add(
-                    applicationDeployables.FirstOrDefault(d => d.Deployable_Id == dependency.DependsOn_Deployable_Id).Deployable_Name
-                );
+                var dependsOn = applicationDeployables.FirstOrDefault(d => d.Deployable_Id == dependency.DependsOn_Deployable_Id);
+                if (dependsOn != null)
+                    ctlDependencies.SelectedTags.Add(dependsOn.Deployable_Name);
             }
         }
 
@@ -127,9 +127,9 @@ internal sealed class EditDeployablePage : BuildMasterSimplePage, ISecuredByAppl
             // by the Trim below.
             foreach (string line in txtVariables.Value.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                // Lines with no '=' or with more than one are ignored, so "a=b=c" is not saved
-                // and, if "a" existed, it is deleted below.
-                string[] parts = line.Split('=');
+                // Lines with no '=' are ignored; only the first '=' separates name and value, so
+                // "a=b=c" stores variable "a" with value "b=c".
+                string[] parts = line.Split(new[] { '=' }, 2);
                 if (parts.Length != 2)
                     continue;
 
