@@ -130,6 +130,8 @@ internal sealed class TestHistoryPage : BuildMasterSimplePage, IApplicationHandl
             limit: count == "all" ? null : AH.ParseInt(count) ?? 25
         );
 
+        results = results.Where(t => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_ManageBuild, applicationId: t.Application_Id)).ToList();
+
         var table = new StyledTable(new StyledTableHeaderRow("Application", "Test Group", "Date", "Result"))
         {
             ID = "tblHistory"
