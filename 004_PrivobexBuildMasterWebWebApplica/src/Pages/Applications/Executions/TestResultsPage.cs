@@ -90,11 +90,11 @@ internal sealed class TestResultsPage : BuildMasterSimplePage, ISecuredByApplica
             ),
             new StyledTableRow(
                 new B("Tests Started"),
-                WUtil.FormatUtcDateTime(testResults.Min(t => t.TestStarted_Date), DateTimeFormat.Short)
+                testResults.Count > 0 ? WUtil.FormatUtcDateTime(testResults.Min(t => t.TestStarted_Date), DateTimeFormat.Short) : "N/A"
             ),
             new StyledTableRow(
                 new B("Tests Completed"),
-                WUtil.FormatUtcDateTime(testResults.Max(t => t.TestEnded_Date), DateTimeFormat.Short)
+                testResults.Count > 0 ? WUtil.FormatUtcDateTime(testResults.Max(t => t.TestEnded_Date), DateTimeFormat.Short) : "N/A"
             )
         );
 
