@@ -253,7 +253,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                 MainContent.Add(
                     new CuteInfoBox("Let's prepare your application for Docker!", "BuildMaster can help you build a container image for your application and deploy it to a docker host. ", "create-application-docker-config.svg"),
                     new SlimFormField("Push to registry (feed):", ddlPackageSource,
-                        new SimpleServerValidator(() => !string.IsNullOrWhiteSpace(ddlPackageSource.SelectedValue) ? true : new ValidationResults(false, "Required")) { Solid = false }, new Hideable((Element?)InfoBox.Warning("A Container Registry is required to use BuildMaster's Docker integration.")) { Hideable.ShowIf(ddlPackageSource, "__ahnull") }),
+                        new SimpleServerValidator(() => string.IsNullOrWhiteSpace(ddlPackageSource.SelectedValue) ? new ValidationResults(false, "Required") : ddlPackageSource.SelectedValue == "__ahnull" || ddlPackageSource.SelectedValue.Contains('/') ? (ValidationResults)true : new ValidationResults(false, "Expected format: credential/feed")) { Solid = false }, new Hideable((Element?)InfoBox.Warning("A Container Registry is required to use BuildMaster's Docker integration.")) { Hideable.ShowIf(ddlPackageSource, "__ahnull") }),
                     new SlimFormField("Repository (Image) name:", txtRepositoryName),
                     new SlimFormField("Dockerfile:", ddlDockerfile),
                     new ActionButtonContainer(
@@ -595,7 +595,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                         yield return new PickListItem2(
                             "None (No Setup Guidance Needed)",
                             $"You'll be on your own to create scripts, pipelines, builds, etc.",
-                            () => this.CloseModalWindow(ApplicationOverviewPage.BuildUrl(this.ApplicationId.Id))
+                            () =>
+                            {
+                                DB.Applications_ReactivateApplication(this.ApplicationId);
+                                ApplicationCache.Invalidate();
+                                this.CloseModalWindow(ApplicationOverviewPage.BuildUrl(this.ApplicationId.Id));
+                            }
                         );
                 }
 
