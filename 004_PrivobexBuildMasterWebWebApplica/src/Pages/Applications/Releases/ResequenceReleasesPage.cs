@@ -225,7 +225,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
                     options += string.Format("handle: '{0}'", this.HandleSelector);
                 }
 
-                ISimpleControl controller = new RenderJQueryDocReadyDelegator(w => w.Write("$('#{0}').inedobm_sortableex('{1}',{{{2}}});", this.ID, this.ResolveUrl(Ajax.GetUrl(this.MakeSortableDelegate)) + this.Context.Request.Url.Query, options));
+                ISimpleControl controller = new RenderJQueryDocReadyDelegator(w => w.Write("$('#{0}').inedobm_sortableex('{1}',{{{2}}});", this.ID, Privobex.PrivobexLib.Util.JavaScript.JsonEncode(this.ResolveUrl(Ajax.GetUrl(this.MakeSortableDelegate)) + this.Context.Request.Url.Query), options));
                 controller.WriteHtml(writer);
             }
 
