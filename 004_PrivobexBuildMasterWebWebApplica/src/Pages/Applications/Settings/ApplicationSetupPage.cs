@@ -418,7 +418,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                     settingNameControl = optional ? (ISimpleControl)new I(settingName) : (ISimpleControl)new InfoBlock(settingName) { BlockType = InfoBlockType.Warning, Solid = false };
                     description = $"${variableName} {(optional ? "can" : "must")} be created{settingPurpose}.";
 
-                    requireMatch = true;
+                    requireMatch = false;
                 }
                 else
                 {
@@ -886,7 +886,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                     {
                         changes.Add(prop.Name, value.Value);
                         if (allSame)
-                            allSame = (bool)typeof(ApplicationConfiguration).GetProperty(prop.Name).GetValue(appConfig) == value;
+                            allSame = (bool)typeof(ApplicationConfiguration).GetProperty(prop.Name).GetValue(appConfig ?? new ApplicationConfiguration()) == value;
                     }
                 }
 
