@@ -174,7 +174,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
 
                 foreach (var unusedPromptedVariable in unusedTemplateVariables)
                 {
-                    unusedRenderers.RemoveWhere(r => unusedPromptedVariable.VariableName.Name == r.VariableName.Name);
+                    unusedRenderers.RemoveWhere(r => unusedPromptedVariable.VariableName != null && unusedPromptedVariable.VariableName.Name == r.VariableName.Name);
 
                     var rows = tblVariables.Rows;
                     rows.Add(new StyledTableRow(
