@@ -266,7 +266,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages
                 }
                 else if (!string.IsNullOrEmpty(userName))
                 {
-                    writer.Write("Logged in as: " + userName);
+                    writer.Write("Logged in as: " + HttpUtility.HtmlEncode(userName));
                 }
                 else
                 {
