@@ -63,9 +63,9 @@ internal sealed class BuildPageTabs : SimplePageControl
             var urlFragment = type.GetCustomAttribute<BuildPageUrlAttribute>()?.RelativeUrl;
 
             string url;
-            // Unlike the base page, an empty slug or missing build number still takes the friendly
-            // form here.
-            if (app.Slug == null)
+            // Unlike the base page, an empty slug still takes the friendly form here; a missing build
+            // number falls back to the build id form.
+            if (app.Slug == null || string.IsNullOrEmpty(buildNumber))
                 url = $"/applications/{applicationId.Id}/builds/{urlFragment}?buildId={buildId}";
             else
                 url = $"/applications/{app.Slug}/builds/{AH.CoalesceString(releaseNumber, "-")}/{buildNumber}/{urlFragment}";
