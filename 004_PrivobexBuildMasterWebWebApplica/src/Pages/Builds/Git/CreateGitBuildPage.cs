@@ -220,11 +220,15 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Git
                                     this.CloseModalWindow(BuildOverviewPage.BuildUrl(build.Build));
                                 }
                             }
+                            else if (ddlServer == null)
+                            {
+                                this.CloseModalWindow(BuildOverviewPage.BuildUrl(build.Build));
+                            }
                             else
                             {
-                                // This branch assumes ddlServer exists, which is only the case
-                                // when a build script was loaded; int.Parse expects a server id
-                                // from the option values.
+                                // ddlServer exists here, which is only the case when a build
+                                // script was loaded; int.Parse expects a server id from the
+                                // option values.
                                 int executionId = await build.DeployAdHocBuildAsync(buildScript?.GetScopedName(this.ApplicationId), int.Parse(ddlServer.SelectedValue));
                                 this.CloseModalWindow(ExecutionInProgressPage.BuildUrl(executionId));
                             }
