@@ -37,7 +37,7 @@ internal sealed class ListBuildArtifactsPage : BuildPageBase
 
     protected override async Task AddPageContentAsync(SimpleControlCollection pageContent)
     {
-        if (this.Model.BuildArtifacts.Count == 0 && this.Model.Packages.Count == 0)
+        if (this.Model.BuildArtifacts.Count == 0 && this.Model.Packages.Count == 0 && this.Model.Containers.Count == 0)
         {
             pageContent.Add(InfoBox.Info(
                 new H2("No artifacts found"),
