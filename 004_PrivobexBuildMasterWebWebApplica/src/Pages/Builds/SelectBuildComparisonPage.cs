@@ -58,7 +58,7 @@ internal sealed class SelectBuildComparisonPage : BuildMasterSimplePage, ISecure
                 // A non-blank search must match a build number exactly, ignoring case, rather than
                 // as a substring.
                 var builds = DB.Builds_GetBuilds((int?)this.ApplicationId, null, null, null).Where(
-                    b => b.GitCommit != null && (string.IsNullOrWhiteSpace(search) || b.Build_Number.Equals(search, StringComparison.OrdinalIgnoreCase))
+                    b => b.GitCommit != null && (b.Build_Id == this.build.Value!.Build_Id || string.IsNullOrWhiteSpace(search) || b.Build_Number.Equals(search, StringComparison.OrdinalIgnoreCase))
                 );
 
                 foreach (var b in builds)
