@@ -84,6 +84,7 @@ internal sealed class EditCalendarPage : BuildMasterSimplePage, IPrivilegesValid
                 return users.Select(u => new Option(u.Name, u.Name)).ToAsyncEnumerable();
             },
             AllowMultiple = false,
+            SelectedValue = calendar?.Data.CalendarType_Code == "P" ? calendar.Data.Principal_Name : null,
         };
 
         var ddlGroup = new Select2
@@ -100,6 +101,7 @@ internal sealed class EditCalendarPage : BuildMasterSimplePage, IPrivilegesValid
                 return groups.Select(g => new Option(g.Name, g.Name)).ToAsyncEnumerable();
             },
             AllowMultiple = false,
+            SelectedValue = calendar?.Data.CalendarType_Code == "T" ? calendar.Data.Principal_Name : null,
         };
 
         var saveButton = new PostBackButtonLink("Save Calendar", postback: () =>
