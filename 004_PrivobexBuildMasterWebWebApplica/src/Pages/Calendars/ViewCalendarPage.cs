@@ -45,9 +45,9 @@ internal sealed class ViewCalendarPage : BuildMasterSimplePage, IPrivilegesValid
         var monthView = new CalendarMonthView(selectedCalendar, month, UserContext.Current);
 
         var ddlMonth = new Select(from i in Enumerable.Range(1, 12) select new Option(CultureInfo.CurrentCulture.DateTimeFormat.GetMonthName(i), i.ToString(), i == month.Month));
-        // The picker offers only the years 2010 to 2024 (Range(2010, 15)), so any other year has
-        // no selected option.
-        var ddlYear = new Select(from i in Enumerable.Range(2010, 15) select new Option(i.ToString(), i.ToString(), i == month.Year));
+        // The picker offers the years from 2010 to the later of the current and the shown year, so
+        // an earlier year has no selected option.
+        var ddlYear = new Select(from i in Enumerable.Range(2010, Math.Max(MonthInfo.Current.Year, month.Year) - 2010 + 1) select new Option(i.ToString(), i.ToString(), i == month.Year));
 
         var filter = new SimpleFilter(monthView)
         {
