@@ -223,10 +223,10 @@ internal sealed class CalendarOverview26Page : BuildMasterSimplePage
                     continue;
 
                 var releases = DB.Releases_GetReleases(applicationId, null, pipeline.Name, maxCount: 10);
-                // This leaves the whole pipeline loop, not just the current pipeline, so any
-                // pipelines after the first one that has no releases are skipped.
+                // A pipeline with no releases is skipped, and the loop moves on to the next
+                // pipeline.
                 if (releases.Count <= 0)
-                    break;
+                    continue;
 
                 // When there are Active releases, the first one in each major.minor group is
                 // taken, so each release line is forecast on its own. When there are none, only
@@ -387,8 +387,8 @@ internal sealed class CalendarOverview26Page : BuildMasterSimplePage
     }
 
     /// <summary>
-    /// Returns the version number cut down to major.minor when the scheme is "MajorMinor", and to a
-    /// single component otherwise. For example, 2.3.1 becomes "2.3" or "2". A number that cannot be
+    /// Returns the version number cut down to its major component when the scheme is "MajorMinor",
+    /// and to major.minor otherwise. For example, 2.3.1 becomes "2" or "2.3". A number that cannot be
     /// parsed as a version is returned unchanged, so it forms a group of its own.
     /// </summary>
     private static string GetMajorMinorRelease(Data.Tables.Releases_Extended release, Data.Tables.Applications_Extended application)
