@@ -45,10 +45,10 @@ internal class CalendarDateConverter : JsonConverter<DateTime?>
         // A JSON null gives null here and so reads as no date. A number or other non-string token
         // throws instead.
         string? value = reader.GetString();
-        // AssumeUniversal without AdjustToUniversal converts the parsed UTC midnight to local
-        // time, so west of UTC "2024-03-10" reads back as the evening of 9 March. Anything that is
+        // AssumeUniversal with AdjustToUniversal keeps the parsed value at UTC midnight, so
+        // "2024-03-10" reads back as 10 March in any time zone. Anything that is
         // not exactly year-month-day, including empty text, yields null rather than an error.
-        if (!DateTime.TryParseExact(value, format, null, System.Globalization.DateTimeStyles.AssumeUniversal, out var date))
+        if (!DateTime.TryParseExact(value, format, null, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var date))
         {
             return null;
         }
