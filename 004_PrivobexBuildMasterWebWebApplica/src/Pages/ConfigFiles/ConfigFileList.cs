@@ -82,6 +82,10 @@ internal sealed class ConfigFileList : Element
     [AjaxMethod]
     private static object GetConfigFiles(int applicationId, bool includeInactive, string? configurationFileConfigTypeCode)
     {
+        if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ViewConfigurationFiles, applicationId: applicationId)
+            && !DB.Environments_GetEnvironments().Any(e => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ViewConfigurationFiles, applicationId: applicationId, environmentId: e.Environment_Id)))
+            throw new UnauthorizedAccessException();
+
         var configFiles = DB.ConfigurationFiles_GetConfigurationFiles(applicationId, true, true, true);
         var configFilesExtended = configFiles.ConfigurationFiles_Extended;
 
