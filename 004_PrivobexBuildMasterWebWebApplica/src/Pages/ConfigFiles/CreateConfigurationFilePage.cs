@@ -109,9 +109,9 @@ internal sealed class CreateConfigurationFilePage : BuildMasterSimplePage, Privo
                     foreach (var file in DB.TemporaryFiles_GetFiles())
                     {
                         // clean up old temp config files
-                        if (file.File_Name.StartsWith("Config-", StringComparison.OrdinalIgnoreCase))
+                        if (file.File_Name.StartsWith("ConfigFile-", StringComparison.OrdinalIgnoreCase))
                         {
-                            // Only files whose name starts with "Config-" and that were last
+                            // Only files whose name starts with "ConfigFile-" and that were last
                             // modified more than five days ago are removed; anything newer is
                             // kept.
                             if (DateTime.UtcNow.AddDays(-5) > file.ModifiedOn_Date)
@@ -494,7 +494,7 @@ internal sealed class CreateConfigurationFilePage : BuildMasterSimplePage, Privo
                             this.ApplicationId,
                             txtConfigFileName.Value,
                             filePath: null,
-                            description: null,
+                            description: txtDescription.Value,
                             configType: this.ConfigType == "git" ? "S" : this.ConfigType,
                             processingType: ddlVariableReplacement.SelectedValue)
                         ).Value;
