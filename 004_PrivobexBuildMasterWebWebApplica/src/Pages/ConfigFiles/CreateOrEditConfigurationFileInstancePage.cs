@@ -210,7 +210,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
                             TransformType = string.Empty,
                             TemplateInstanceName = !isTemplate && hasTemplates ? AH.NullIf(ddlTemplateInstance.SelectedValue, string.Empty) : null,
                             Environment_Id = AH.ParseInt(ddlEnvironment.SelectedValue),
-                            Environment_Name = ddlEnvironment.SelectedValue,
+                            Environment_Name = DB.Environments_GetEnvironments().FirstOrDefault(e => e.Environment_Id == AH.ParseInt(ddlEnvironment.SelectedValue))?.Environment_Name,
                             Url = BuildUrl(this.ConfigurationFileId, txtInstanceName.Value),
                             EditorTypeCode = (!isTemplate ? ddlEditorType.SelectedValue : null) ?? "T"
                         });
@@ -230,7 +230,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
                         this.CloseModalWindow(true, result: new
                         {
                             Environment_Id = AH.ParseInt(ddlEnvironment.SelectedValue),
-                            Environment_Name = ddlEnvironment.SelectedValue,
+                            Environment_Name = DB.Environments_GetEnvironments().FirstOrDefault(e => e.Environment_Id == AH.ParseInt(ddlEnvironment.SelectedValue))?.Environment_Name,
                             Active = chkActive.Checked,
                             EditorTypeCode = (!isTemplate ? ddlEditorType.SelectedValue : null) ?? "T",
                             TemplateInstanceName = !isTemplate && hasTemplates ? AH.NullIf(ddlTemplateInstance.SelectedValue, string.Empty) : null
