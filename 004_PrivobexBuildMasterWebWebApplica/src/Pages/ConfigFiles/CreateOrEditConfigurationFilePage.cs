@@ -168,7 +168,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
                             // GetValueOrDefault gives it a null environment id.
                             var environmentIds = environments.ToDictionary(n => n.Environment_Name, n => (int?)n.Environment_Id, StringComparer.OrdinalIgnoreCase);
 
-                            newConfigFileId = DB.ConfigurationFiles_CreateConfigurationFile(this.ApplicationId, txtFilePath.Value, txtName.Value.NullIf(string.Empty), txtDescription.Value.NullIf(string.Empty)).Value;
+                            newConfigFileId = context.ConfigurationFiles_CreateConfigurationFile(this.ApplicationId, txtFilePath.Value, txtName.Value.NullIf(string.Empty), txtDescription.Value.NullIf(string.Empty)).Value;
 
                             if (!string.IsNullOrEmpty(ctlTemplateType.SelectedValue))
                             {
