@@ -131,7 +131,7 @@ internal sealed class DeployConfigurationFilePage : BuildMasterSimplePage, IPriv
 
             this.MainContent.Add(
                 new ActionButtonContainer(
-                    new PostBackButtonLink("Select Deployment Target »", () => Context.Response.Redirect(this.BuildUrl(ddlInstances.SelectedValue, int.Parse(ddlVersionDic[ddlInstances.SelectedValue].SelectedValue)))),
+                    new PostBackButtonLink("Select Deployment Target »", () => Context.Response.Redirect(this.BuildUrl(ddlInstances.SelectedValue, int.TryParse(ddlVersionDic[ddlInstances.SelectedValue].SelectedValue, out var versionNumber) ? versionNumber : (int?)null))),
                     new CloseModalButtonLink()
                 )
             );
@@ -203,6 +203,14 @@ internal sealed class DeployConfigurationFilePage : BuildMasterSimplePage, IPriv
                     new PostBackButtonLink("Preview Deployment » ", () => this.Context.Response.Redirect(this.BuidUrl(int.Parse(ddlServer.SelectedValue), PathEx.Combine(txtDirectory.Value, (txtFile.Value.CoalesceString(txtFile.Placeholder)))))),
                     new CloseModalButtonLink()
                 )
+            );
+        }
+        else if (!instances.Any(i => string.Equals(i.Instance_Name, this.InstanceName, StringComparison.OrdinalIgnoreCase))
+            || !WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_DeployConfigurationFiles, null, configFile.Application_Id, null, this.ServerId.GetValueOrDefault()))
+        {
+            this.MainContent.Add(
+                InfoBox.Error("You don't have permission to deploy this instance to the selected server."),
+                new ActionButtonContainer(new CloseModalButtonLink())
             );
         }
         else
