@@ -242,9 +242,9 @@ internal sealed class CreateNewAzureConnectionPage : BuildMasterSimplePage, ISec
                                 chkAllowFunctionAccess.Checked ? YNIndicator.Yes : YNIndicator.No
                             );
 
-                            // Redirects only to return URLs beginning with "/". Any other value,
+                            // Redirects only to return URLs beginning with a single "/". Any other value,
                             // or none, closes the modal instead.
-                            if (this.ReturnUrl?.StartsWith("/") ?? false)
+                            if ((this.ReturnUrl?.StartsWith("/") ?? false) && !this.ReturnUrl.StartsWith("//") && !this.ReturnUrl.StartsWith("/\\"))
                                 this.Context.Response.Redirect(this.ReturnUrl);
                             else
                                 this.CloseModalWindow(true);
