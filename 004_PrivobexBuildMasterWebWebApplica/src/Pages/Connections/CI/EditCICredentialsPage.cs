@@ -97,6 +97,8 @@ internal sealed class EditCICredentialsPage : BuildMasterSimplePage, IPrivileges
             where UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Connections_ManageConnections, default, credentialInfo?.Application_Id ?? (int?)this.ApplicationId, e.Environment_Id)
             select new Option(e.Environment_Name, e.Environment_Id.ToString())
         );
+        if (credentialInfo?.Environment_Id != null)
+            ddlEnvironment.SelectedValue = credentialInfo.Environment_Id.ToString();
         var chkEncrypted = new AhCheckboxInput { Checked = credentialInfo?.AllowFunctionAccess_Indicator ?? false, LabelText = "Allow encrypted properties to be accessed in OtterScript using the $CredentialProperty() function" };
         // New credentials default to shared, as the onboarding text promises.
         var chkShared = new AhCheckboxInput("Shared credentials (create as global)") { Checked = credentialInfo == null || credentialInfo.Application_Id == null };
@@ -184,7 +186,7 @@ internal sealed class EditCICredentialsPage : BuildMasterSimplePage, IPrivileges
             // Checking "Shared" always saves with no application; otherwise the existing
             // credential's application wins over the query string one.
             var appId = chkShared.Checked ? null : credentialInfo?.Application_Id ?? (int?)this.ApplicationId;
-            var projectId = DB.Credentials_CreateOrUpdateCredential(name, envId, appId, null, Persistence.SerializeToPersistedObjectXml(GetCredentials()), YNIndicator.No, sourceCredentialId);
+            var projectId = DB.Credentials_CreateOrUpdateCredential(name, envId, appId, null, Persistence.SerializeToPersistedObjectXml(GetCredentials()), chkEncrypted.Checked ? YNIndicator.Yes : YNIndicator.No, sourceCredentialId);
             return projectId.GetValueOrDefault();
         }
         bool CredentialNameExists(string? val = null)
