@@ -137,10 +137,10 @@ internal sealed class CreateDockerRepositoryPage : BuildMasterSimplePage, IPrivi
                 "D",
                 Persistence.SerializeToPersistedObjectXml(resource),
                 credentialName
-            );
+            ).GetAwaiter().GetResult();
 
-            // ReturnUrl is followed only when it starts with '/'. Otherwise the modal just closes.
-            if(ReturnUrl?.StartsWith('/') == true)
+            // ReturnUrl is followed only when it is a local path starting with a single '/'. Otherwise the modal just closes.
+            if(ReturnUrl?.StartsWith('/') == true && !ReturnUrl.StartsWith("//") && !ReturnUrl.StartsWith("/\\"))
                 Context.Response.Redirect(ReturnUrl);
             else
                 CloseModalWindow();
