@@ -51,6 +51,8 @@ internal sealed class CreateGitRepositoryPage : BuildMasterSimplePage, ISecuredB
     protected override async Task CreateChildControlsAsync()
     {
         var credentialInfo = DB.Credentials_GetCredential(this.SecureCredentialId) ?? throw new ArgumentException(nameof(SecureCredentialId));
+        if (credentialInfo.Application_Id != null && !WebUserContext.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: credentialInfo.Application_Id))
+            throw new ArgumentException(nameof(SecureCredentialId));
         var credentials = Persistence.DeserializeFromPersistedObjectXml<GitServiceCredentials>(credentialInfo.Configuration_Xml, true) ?? throw new InvalidOperationException();
         var serviceInfo = GitConnection.GetServiceFromType(credentials.GetType()) ?? throw new InvalidOperationException("Unknown ServiceType");
         var application = ApplicationCache.GetApplication(this.ApplicationId) ?? throw new InvalidOperationException($"Application ID={this.ApplicationId} not found");
