@@ -46,7 +46,7 @@ internal sealed class EditIssueTrackerProjectPage : BuildMasterSimplePage, IPriv
             new Option("$ReleaseName", "$ReleaseName"),
             new Option("User another variable expression...", "..."))
         {
-            SelectedValue = project.SimpleVersionMappingExpression
+            SelectedValue = project.SimpleVersionMappingExpression is null or "" or "$ReleaseNumber" or "$ReleaseName" ? project.SimpleVersionMappingExpression : "..."
         };
 
         // The text box is validated even when empty, but it only fails when the "..." option is
