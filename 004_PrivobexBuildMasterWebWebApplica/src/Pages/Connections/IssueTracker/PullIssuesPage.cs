@@ -90,7 +90,7 @@ internal sealed class PullIssuesPage : BuildMasterSimplePage, ISecuredByApplicat
                         // picked up.
                         foreach (var release in await DB.Releases_GetReleasesAsync(this.ApplicationId, "Active", null, null))
                         {
-                            var pullContext = new SimpleBuildMasterContext(null, secureResource.Application_Id, null, null, null, null, null, release.Release_Id, null);
+                            var pullContext = new SimpleBuildMasterContext(null, this.ApplicationId, null, null, null, null, null, release.Release_Id, null);
                             // Releases are pulled one after another with the request's
                             // cancellation token, so an aborted request stops the remaining pulls.
                             await IssuesUtil.PullIssuesAsync(secureResource, pullContext, this.Context.CancellationToken);
@@ -102,10 +102,10 @@ internal sealed class PullIssuesPage : BuildMasterSimplePage, ISecuredByApplicat
                         // entered even though the suggestions list only active releases.
                         foreach (var label in ctlReleases.SelectedTags)
                         {
-                            // The release is looked up under the connection's application, so a
+                            // The release is looked up under this page's application, so a
                             // number must belong to that application.
-                            var release = DB.Releases_GetReleaseSlim(secureResource.Application_Id, label);
-                            var context = new SimpleBuildMasterContext(null, secureResource.Application_Id, null, null, null, null, null, release.Release_Id, null);
+                            var release = DB.Releases_GetReleaseSlim(this.ApplicationId, label);
+                            var context = new SimpleBuildMasterContext(null, this.ApplicationId, null, null, null, null, null, release.Release_Id, null);
                             await IssuesUtil.PullIssuesAsync(secureResource, context, this.Context.CancellationToken);
                         }
                     }
