@@ -90,7 +90,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
                     continue;
                 // With an application selected, global credentials stay listed next to that
                 // application's own, because they are usable there too.
-                if (!this.ApplicationId.IsGlobal && data.Application_Id != this.ApplicationId && data.Application_Id != ApplicationId.Global)
+                if (!this.ApplicationId.IsGlobal && data.Application_Id != this.ApplicationId && data.Application_Id != null)
                     continue;
 
                 // Global credentials are checked against the environment alone; application-scoped
