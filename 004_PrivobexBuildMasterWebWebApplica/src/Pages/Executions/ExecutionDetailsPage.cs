@@ -176,11 +176,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
 
             if (this.ExecutionInfo.RunStateCode == "P")
             {
-                // Duration makes the check symmetric, so a pending run whose start time is more
-                // than one second away in either direction counts as scheduled. The same test is
-                // repeated in GetContentContainer for the start-date label.
+                // A pending run counts as scheduled only when its start time is more than one
+                // second in the future. The same test is repeated in GetContentContainer for the
+                // start-date label.
                 var time = (this.ExecutionInfo.StartDate - DateTime.UtcNow);
-                if (time.Duration() > TimeSpan.FromSeconds(1))
+                if (time > TimeSpan.FromSeconds(1))
                 {
                     container.Controls.Add(
                         InfoBox.Info(
@@ -297,7 +297,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
                 table.Rows.Add(new StyledTableRow("Created:", WUtil.FormatFriendlyUserActionTime(this.ExecutionInfo.CreatedByUserName, this.ExecutionInfo.CreatedOnDate, default)));
 
             var isScheduled = this.ExecutionInfo.RunStateCode == "P"
-                && (this.ExecutionInfo.StartDate - DateTime.UtcNow).Duration() > TimeSpan.FromSeconds(1);
+                && (this.ExecutionInfo.StartDate - DateTime.UtcNow) > TimeSpan.FromSeconds(1);
             table.Rows.Add(
                 new StyledTableRow(
                     isScheduled ? "Will start:" : "Start date:",
@@ -457,8 +457,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
                             // The root has no parent, and its entries are already in the list, so
                             // loading them again would duplicate them. Intermediate ancestors get
                             // their full entries because they are forced open.
-                            if (s.Parent_Scope_Sequence != null)
+                            if (s.Parent_Scope_Sequence != null && !forcedExpandedScopes.Contains(currentId.Value))
+                            {
+                                entries.RemoveAll(e => e.Scope_Sequence == currentId);
                                 entries.AddRange(db.Executions_GetLogEntries(ExecutionId, currentId, null, ExecutionInfo!.CanViewDebugLogs));
+                            }
                             forcedExpandedScopes.Add(currentId.Value);
                             currentId = s.Parent_Scope_Sequence;
                         }
