@@ -175,9 +175,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Git
                 if (this.ShowBranchPicker)
                 {
                     var branches = (await connection.GetBranchesAsync().ToListAsync());
-                    // Throws when no branch is marked as default, and also when the list is empty,
-                    // which fails the whole page render.
-                    var defaultBranch = branches?.FirstOrDefault(b => b.IsDefault)?.Name ?? throw new System.InvalidOperationException("no branches");
+                    // Falls back to the first branch when none is marked as default; throws when the
+                    // list is empty, which fails the whole page render.
+                    var defaultBranch = branches?.FirstOrDefault(b => b.IsDefault)?.Name ?? branches?.FirstOrDefault()?.Name ?? throw new System.InvalidOperationException("no branches");
                     // An empty or missing Branch query value falls back to the default branch; a
                     // Branch value not among the listed branches is still set as the selected
                     // value.
