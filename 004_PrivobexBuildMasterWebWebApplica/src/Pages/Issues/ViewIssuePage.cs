@@ -73,7 +73,7 @@ internal sealed class ViewIssuePage : BuildMasterSimplePage, IApplicationHandler
             new SlimFormField("Created:", WUtil.FormatFriendlyUserActionTime(issue.CreatedBy_User_Name, issue.CreatedOn_Date)),
             new SlimFormField("Status:", statusControl),
             new SlimFormField("Last pulled:", WUtil.FormatUtcDateTime(issue.IssueTracker_LastSync_Date)) { Visible = issue.IssueTracker_LastSync_Date.HasValue },
-            new SlimFormField("Description:", new LiteralHtml(issue.Description_Text ?? "")) { Visible = !string.IsNullOrEmpty(issue.Description_Text) },
+            new SlimFormField("Description:", new LiteralHtml(System.Net.WebUtility.HtmlEncode(issue.Description_Text ?? ""))) { Visible = !string.IsNullOrEmpty(issue.Description_Text) },
             new ActionButtonContainer(
                 new LeftAlignedButtonContainer(
                     new ButtonLink(CreateOrEditIssuePage.BuildUrl(this.ApplicationId, null, null, this.IssueId), "Edit Issue")
