@@ -65,14 +65,14 @@ internal sealed class CopyPipelinePage : BuildMasterSimplePage, ISecuredByApplic
 
                 // For the global application the name is looked up as "global::" + name, so
                 // "Deploy" is checked as "global::Deploy".
-                if (this.ApplicationId.IsGlobal)
+                if (this.ApplicationId.IsGlobal || this.CreateGlobal)
                 {
                     val = "global::" + val;
                 }
 
                 // A null result means the name cannot form a pipeline id, which is reported
                 // separately from a name that already exists.
-                var pipelineId = RaftItemId.TryParse(RaftItemType.Pipeline, this.ApplicationId, val);
+                var pipelineId = RaftItemId.TryParse(RaftItemType.Pipeline, this.CreateGlobal ? ApplicationId.Global : this.ApplicationId, val);
 
                 if (pipelineId == null)
                 {
@@ -109,8 +109,7 @@ internal sealed class CopyPipelinePage : BuildMasterSimplePage, ISecuredByApplic
                         var targetRaftId = new RaftId(AH.ParseInt(ddlRafts.SelectedValue)??RaftId.DefaultRaftId.Id);
 
                         // The id is built from the new name. With CreateGlobal it uses the global
-                        // application, which can differ from the application that was validated
-                        // above.
+                        // application, as the name check above does.
                         var newId = new RaftItemId(targetRaftId, this.CreateGlobal ? ApplicationId.Global : ApplicationId, RaftItemType.Pipeline, targetPipeline.Name);
 
                         PipelineEditorPage.SaveWorkingPipeline(newId, targetPipeline);                        
