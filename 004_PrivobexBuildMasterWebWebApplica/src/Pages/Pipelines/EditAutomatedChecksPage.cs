@@ -91,7 +91,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
                         Issues = new BuildMaster.Pipelines.Issues
                         {
                             Closed = ddlIssues.SelectedValue == "1",
-                            Statuses = txtIssueStatuses.Value.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                            Statuses = ddlIssues.SelectedValue == "2" ? txtIssueStatuses.Value.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries) : new string[0]
                         },
                         Tests = (UnitTestRequirements)Enum.Parse(typeof(UnitTestRequirements), ddlTests.SelectedValue),
                         Variables = txtVariables.Value
