@@ -110,11 +110,19 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
             {
                 var s = this.WorkingPipeline.Stages.TryGetStage(this.StageName);
 
+                if (this.Index != null && this.Group != (ddlType.SelectedValue != "user"))
+                {
+                    if (this.Group)
+                        s.Gate.GroupApprovals.RemoveAt(this.Index.Value);
+                    else
+                        s.Gate.UserApprovals.RemoveAt(this.Index.Value);
+                }
+
                 // "Any user" always stores the everyone group with a count of one, whatever the
                 // pickers hold.
                 if (ddlType.SelectedValue == "any")
                     this.Save(s.Gate.GroupApprovals, new GroupApproval() { Name = UserDirectory.EveryoneGroup.Name, Description = AH.CoalesceString(txtDescription.Value, "Build must be approved by " + txtUsers.SelectedPrincipal + " before it is promoted."), Count = 1 });
-                else if (this.Group || ddlType.SelectedValue == "group")
+                else if (ddlType.SelectedValue == "group")
                     this.Save(s.Gate.GroupApprovals, new GroupApproval() { Name = txtGroups.SelectedPrincipal, Description = AH.CoalesceString(txtDescription.Value, "Build must be approved by " + txtGroups.SelectedPrincipal + " before it is promoted."), Count = 1 });
                 else
                     this.Save(s.Gate.UserApprovals, new UserApproval() { Name = txtUsers.SelectedPrincipal, Description = AH.CoalesceString(txtDescription.Value, "Build must be approved by " + txtUsers.SelectedPrincipal + " before it is promoted.") });
@@ -136,11 +144,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
             );
         }
         /// <summary>
-        /// Replaces the item at Index when editing, otherwise appends.
+        /// Replaces the item at Index when editing within the same list, otherwise appends.
         /// </summary>
         private void Save<T>(System.Collections.Generic.IList<T> list, T newItem)
         {
-            if (this.Index != null)
+            if (this.Index != null && this.Group == (typeof(T) == typeof(GroupApproval)))
                 list[this.Index.Value] = newItem;
             else
                 list.Add(newItem);
