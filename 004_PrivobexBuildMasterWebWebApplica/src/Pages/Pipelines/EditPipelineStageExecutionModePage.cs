@@ -64,6 +64,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
                 // from the render-time lookup, so the edit applies to the working pipeline as it
                 // stands when Save is posted.
                 var stageToEdit = this.WorkingPipeline.Stages.TryGetStage(this.StageName);
+                if (stageToEdit == null)
+                {
+                    this.CloseModalWindow();
+                    return;
+                }
                 stageToEdit.TargetExecutionMode = mode;
 
                 // The chosen mode is stored only through this save, which also closes the dialog.
