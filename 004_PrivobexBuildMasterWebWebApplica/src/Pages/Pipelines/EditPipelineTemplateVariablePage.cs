@@ -179,15 +179,22 @@ internal sealed class EditPipelineTemplateVariablePage : PipelineEditorPage
                     variable.Usage = TemplateVariableUsage.Deploy;
                     variable.InitialValue = txtConstantValue.Value;
                     // Sensitive and custom rendering are written exclusively, with Sensitive
-                    // taking precedence. Unchecking a box does not clear a previously stored
+                    // taking precedence. Unchecking a box clears its previously stored
                     // value.
                     if (chkSensitive.Checked)
                     {
                         variable.Sensitive = chkSensitive.Checked;
+                        variable.CustomRenderer = null;
                     }
                     else if (chkCustomRendering.Checked)
                     {
+                        variable.Sensitive = false;
                         variable.CustomRenderer = txtCustomRendering.Value;
+                    }
+                    else
+                    {
+                        variable.Sensitive = false;
+                        variable.CustomRenderer = null;
                     }
 
                     this.SaveWorkingPipelineAndClose();
@@ -509,14 +516,21 @@ internal sealed class EditPipelineTemplateVariablePage : PipelineEditorPage
                     }
                     variable.Required = chkRequired.Checked;
                     // As on the constant page, Sensitive takes precedence over custom rendering,
-                    // and an unchecked option leaves the earlier stored value as it was.
+                    // and an unchecked option clears the earlier stored value.
                     if (chkSensitive.Checked)
                     {
                         variable.Sensitive = chkSensitive.Checked;
+                        variable.CustomRenderer = null;
                     }
                     else if (chkCustomRendering.Checked)
                     {
+                        variable.Sensitive = false;
                         variable.CustomRenderer = txtCustomRendering.Value;
+                    }
+                    else
+                    {
+                        variable.Sensitive = false;
+                        variable.CustomRenderer = null;
                     }
 
                     // List values are only kept for the plain List type, and every other type
