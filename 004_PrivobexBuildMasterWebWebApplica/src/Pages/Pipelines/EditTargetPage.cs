@@ -114,9 +114,9 @@ internal sealed class EditTargetPage : PipelineEditorPage
             Placeholder = "not set",
             ServerValidate = val =>
             {
-                // An empty value also fails here, so saving requires a grouping even though the
-                // field is only shown for parallel stages.
-                if (!int.TryParse(val, out var i) || i <= 0 || i >= 100)
+                // An empty value is accepted and leaves the grouping unset; the field is only
+                // shown for parallel stages.
+                if (!string.IsNullOrWhiteSpace(val) && (!int.TryParse(val, out var i) || i <= 0 || i >= 100))
                     return new ValidationResults(false, "Must be between 1 and 99");
 
                 return default;
