@@ -80,7 +80,7 @@ internal sealed class EditManualApprovalPage : PipelineEditorPage
             {
                 new("Any user", "any", groupApproval?.Name == Privobex.Extensibility.UserDirectories.UserDirectory.AuthenticatedGroup.Name),
                 new("Specific user...", "user", userApproval != null),
-                new("Member of group...", "group", groupApproval != null && groupApproval.Name != Privobex.Extensibility.UserDirectories.UserDirectory.EveryoneGroup.Name),
+                new("Member of group...", "group", groupApproval != null && groupApproval.Name != Privobex.Extensibility.UserDirectories.UserDirectory.AuthenticatedGroup.Name),
             })
         {
             ID = "ddlType"
@@ -101,7 +101,8 @@ internal sealed class EditManualApprovalPage : PipelineEditorPage
                     .Select(u => new Privobex.Web.Controls.SimpleHtml.Option(u.Name, u.Name))
                     .ToAsyncEnumerable();
             },
-            AllowMultiple = false
+            AllowMultiple = false,
+            SelectedValue = userApproval?.Name
         };
 
         var ddlGroup = new Select2()
@@ -117,7 +118,8 @@ internal sealed class EditManualApprovalPage : PipelineEditorPage
                     .Select(g => new Privobex.Web.Controls.SimpleHtml.Option(g.Name, g.Name))
                     .ToAsyncEnumerable();
             },
-            AllowMultiple = false
+            AllowMultiple = false,
+            SelectedValue = groupApproval?.Name
         };
 
         var txtDescription = new AhTextInput
@@ -130,17 +132,28 @@ internal sealed class EditManualApprovalPage : PipelineEditorPage
         // saving and closing.
         void save()
         {
-            // With Index set the entry is replaced in place, keeping its position; without it the
-            // entry is appended.
+            // With Index set and the list kept the entry is replaced in place, keeping its position;
+            // otherwise the entry is appended.
+            bool moved = false;
             void consolidateList<T>(IList<T> list, T newItem)
             {
-                if (this.Index != null)
+                if (this.Index != null && !moved)
                     list[this.Index.Value] = newItem;
                 else
                     list.Add(newItem);
             }
 
             var stageConfiguration = this.WorkingPipeline.Stages.TryGetStage(this.StageName);
+
+            bool toGroup = ddlType.SelectedValue != "user";
+            if (this.Index != null && toGroup != this.Group)
+            {
+                if (this.Group)
+                    stageConfiguration.Gate.GroupApprovals.RemoveAt(this.Index.Value);
+                else
+                    stageConfiguration.Gate.UserApprovals.RemoveAt(this.Index.Value);
+                moved = true;
+            }
 
             // "any" is tested first and always yields a group approval on the authenticated group
             // with Count 1.
@@ -155,7 +168,7 @@ internal sealed class EditManualApprovalPage : PipelineEditorPage
 
                 consolidateList(stageConfiguration.Gate.GroupApprovals, g);
             }
-            else if (this.Group || ddlType.SelectedValue == "group")
+            else if (ddlType.SelectedValue == "group")
             {
                 var g = new GroupApproval
                 {
