@@ -58,7 +58,7 @@ internal sealed class ListAllPipelineVariablesPage : PipelineEditorPage
             []
         );
         tblVariables.Body.Rows.AddRange(
-            this.WorkingPipeline.TemplateVariables.Select((variable, index) =>
+            pipeline.TemplateVariables.Select((variable, index) =>
             {
                 object variableName;
                 if (variable.Type == VariableTemplateType.Constant)
