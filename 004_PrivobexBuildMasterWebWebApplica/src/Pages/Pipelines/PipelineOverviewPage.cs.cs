@@ -425,13 +425,13 @@ internal sealed class PipelineOverviewPage : PipelineEditorPage
             );
         }
 
-        // The open-issues and unstable-package rows both delete through DeletePackagesCheck, and
-        // that handler clears only PackageOpenIssues.
+        // The open-issues row deletes through DeletePackagesCheck, which clears only
+        // PackageOpenIssues; the unstable-package row deletes through DeletePackageUnstableCheck.
         if (checks.PackageUnstable)
         {
             tblContainerRequirements.AddRow(
                 new A(EditAutomatedChecksPackagesPage.BuildUrl(this.PipelineId, stage.Name), "No unstable (prerelease) dependencies").ToModalLink(this.UpdateStage(divStageRequirements)),
-                new SmallDeleteActionButton(ActionHandlerDirective.Create(DeletePackagesCheck, this.PipelineId.ToString(), stage.Name)) { UpdateOnClose = this.UpdateStage(divStageRequirements) }
+                new SmallDeleteActionButton(ActionHandlerDirective.Create(DeletePackageUnstableCheck, this.PipelineId.ToString(), stage.Name)) { UpdateOnClose = this.UpdateStage(divStageRequirements) }
             );
         }
 
@@ -856,6 +856,11 @@ internal sealed class PipelineOverviewPage : PipelineEditorPage
     private static void DeletePackagesCheck(string id, string stageName)
     {
         EditWorkingPipelineStage(id, stageName, s => s.Gate.AutomatedChecks.PackageOpenIssues = false);
+    }
+    [AjaxMethod]
+    private static void DeletePackageUnstableCheck(string id, string stageName)
+    {
+        EditWorkingPipelineStage(id, stageName, s => s.Gate.AutomatedChecks.PackageUnstable = false);
     }
     [AjaxMethod]
     private static void DeleteVariablesCheck(string id, string stageName)
