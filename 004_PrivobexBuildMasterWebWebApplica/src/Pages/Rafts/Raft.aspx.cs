@@ -125,7 +125,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
 
             foreach (var kvp in availableFolders.OrderBy(kvp => kvp.Key))
             {
-                folderRows.Add(new StyledTableRow(new StyledTableCell(new A(CreateFolderIcon(), kvp.Key) { Href = folderUrlFactory(basePath + kvp.Key, kvp.Value.raftId) }, new Div(kvp.Value.description) { Class = "description" }) { ColumnSpan = colSpan }));
+                folderRows.Add(new StyledTableRow(new StyledTableCell(new A(CreateFolderIcon(), kvp.Key) { Href = folderUrlFactory(basePath + kvp.Value.itemName, kvp.Value.raftId) }, new Div(kvp.Value.description) { Class = "description" }) { ColumnSpan = colSpan }));
             }
 
             foreach (var item in remainingItems)
