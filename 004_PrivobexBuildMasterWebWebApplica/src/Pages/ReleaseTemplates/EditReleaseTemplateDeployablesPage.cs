@@ -58,9 +58,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
 
                     if (this.WorkingTemplate.DefaultDeployableOption == DefaultDeployableOption.SpecificVersions)
                     {
-                        // Only '\n' is used to split, so a trailing '\r' from Windows line endings
-                        // stays on the last part and is removed by Trim.
-                        foreach (var line in txtSpecificVersions.Value.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                        // Both '\r' and '\n' are used to split, so Windows line endings leave
+                        // no carriage returns on the parts.
+                        foreach (var line in txtSpecificVersions.Value.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                         {
                             var pair = line.Split('=');
                             // Lines with more than one '=' are skipped silently.
