@@ -61,6 +61,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
                 Height = 400,
                 DarkMode = this.IsDarkModeEnabled
             };
+            InfoBox CreateErrorBox() => new InfoBox(InfoBoxType.Error, new H2("There are errors with this Release Template."), new Ul(validationResults.Errors.Select(e => new Li("[ERROR] ", e)), validationResults.Warnings.Select(e => new Li("[WARN] ", e)))) { Visible = !validationResults.ValidNoWarnings };
+            var ctlErrors = new Div(CreateErrorBox());
+
             var postBackButtonLink = new PostBackButtonLink(
                 "Save Release Template",
                 () =>
@@ -93,6 +96,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
                         validationResults = new ReleaseTemplateValidationResult(new[] { exception.Message }, Enumerable.Empty<string>());
                         SaveWorkingTemplateJson(this.TemplateId, ctlJsonEditor.Text);
                     }
+
+                    ctlErrors.Controls.Clear();
+                    ctlErrors.Controls.Add(CreateErrorBox());
                 }
             );
 
@@ -106,7 +112,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
                         new Tab("Visual Editor", ReleaseTemplateOverviewPage.BuildUrl(this.ApplicationId, this.TemplateId)),
                         new Tab("JSON Editor", BuildUrl(this.ApplicationId, this.TemplateId), true)
                     ),
-                    new InfoBox(InfoBoxType.Error, new H2("There are errors with this Release Template."), new Ul(validationResults.Errors.Select(e => new Li("[ERROR] ", e)), validationResults.Warnings.Select(e => new Li("[WARN] ", e)))) { Visible = !validationResults.ValidNoWarnings },
+                    ctlErrors,
                     ctlJsonEditor,
                     new ActionButtonContainer(
                         new ActionButtonLink { InnerText = "Undo Changes", Color = ButtonColor.Red, ConfirmationMessage = "Are you sure you want to cancel editing? Changes will be reverted.", ActionHandler = ActionHandlerDirective.Create<string>(DeleteWorkingFile, this.TemplateId.ToString()), RefreshOnClose = true },
