@@ -125,8 +125,8 @@ internal sealed class CreateReleasePage : BuildMasterSimplePage, ISecuredByAppli
                 if (ciConnections.Count > 1) //only show optgroup labels if we have options for more than one CI system connection
                 {
                     // This second "::connection" is appended to a value that already holds "::",
-                    // so with several CI connections the split on the first "::" leaves
-                    // "scope::connection" as the project name.
+                    // so with several CI connections the save handler strips it from the part
+                    // after the first "::" to get the project name.
                     option.Value += $"::{connection.ConnectionName}";
                     option.OptGroup = connection.ConnectionName;
                 }
@@ -195,13 +195,16 @@ internal sealed class CreateReleasePage : BuildMasterSimplePage, ISecuredByAppli
                         var connectionName = ddlParts[0];
                         // An empty scope part, as in "connection::", is stored as null, meaning
                         // the CI info applies to all scopes of that connection.
-                        var projectName = AH.NullIf(ddlParts[1], "");
+                        var scopePart = ddlParts[1];
+                        if (ciConnections.Count > 1 && scopePart.EndsWith("::" + connectionName))
+                            scopePart = scopePart[..^(connectionName.Length + 2)];
+                        var projectName = AH.NullIf(scopePart, "");
                         DB.Releases_SetCIInfo(releaseInfo.Release_Id, connectionName, projectName);
                     }
 
-                    // Only a ReturnUrl starting with "/" is followed. Anything else closes the
-                    // modal and opens the new release's overview instead.
-                    if (this.ReturnUrl?.StartsWith("/") == true)
+                    // Only a local ReturnUrl starting with a single "/" is followed. Anything else
+                    // closes the modal and opens the new release's overview instead.
+                    if (this.ReturnUrl?.StartsWith("/") == true && !this.ReturnUrl.StartsWith("//") && !this.ReturnUrl.StartsWith("/\\"))
                     {
                         Context.Response.Redirect(this.ReturnUrl);
                         return ;
