@@ -138,7 +138,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
 
                 if (ddlCIProject.Items.Count > 1)
                 {
-                    ddlCIProject.SelectedValue = release.CIScope_Name + "::" + release.CIProject_Name;
+                    ddlCIProject.SelectedValue = release.CIProject_Name + "::" + release.CIScope_Name;
                 }
 
                 object buttons = null;
