@@ -59,10 +59,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                 if (template?.DefaultDeployableOption == BuildMaster.Applications.DefaultDeployableOption.SpecificVersions)
                 {
                     // Create returns null when a template name matches no deployable. Those nulls
-                    // stay in the list, so a later pass over releaseDeployables has to tolerate
-                    // null items.
+                    // are dropped, so releaseDeployables holds no null items.
                     var releaseDeployables = template.Deployables
                         .Select(d => ReleaseDeployableData.Create(d, deployables, importedDeployables))
+                        .Where(rd => rd != null)
                         .ToList();
                     this.InitializeCommon(applicationId, releaseDeployables, deployables, importedDeployables);
                     return;
