@@ -164,7 +164,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ResourceMonitors
             var filter = new SimpleFilter(
                 table
             );
-            filter.Add("ApplicationId", resourceType);
+            filter.Add("ApplicationId", applicationSelect);
             this.HeadContent.Add(filter);
 
             this.MainContent.Add(
