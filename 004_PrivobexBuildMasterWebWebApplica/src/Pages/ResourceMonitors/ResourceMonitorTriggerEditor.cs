@@ -115,7 +115,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ResourceMonitors
                 ServerValidateIfNullOrEmpty = true,
                 ServerValidate = val =>
                     ddlAction.SelectedValue == "release" && chkCreateRelease.Checked && string.IsNullOrEmpty(val) ? new ValidationResults(false, "Required")
-                    : !chkCreateRelease.Checked || (val.Replace("*", "") + "*") == val ? new ValidationResults(true)
+                    : ddlAction.SelectedValue != "release" || !chkCreateRelease.Checked || (val.Replace("*", "") + "*") == val ? new ValidationResults(true)
                     : new ValidationResults(false, "Must end with *")
             };
             var txtNewReleasePipeline = new AhTextInput
