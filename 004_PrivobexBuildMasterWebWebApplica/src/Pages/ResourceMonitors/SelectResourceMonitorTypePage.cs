@@ -71,7 +71,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ResourceMonitors
             {
                 // The monitor type is only instantiated to learn which resource type it needs, so
                 // it must have a public parameterless constructor and derive from ResourceMonitor,
-                // or the cast fails.
+                // which is checked before any instance is created.
+                if (this.MonitorType == null || !typeof(ResourceMonitor).IsAssignableFrom(this.MonitorType))
+                    throw new ArgumentException("MonitorType must derive from ResourceMonitor.");
                 var resourceType = ((ResourceMonitor)Activator.CreateInstance(this.MonitorType)).ResourceType;
 
                 var ddlApplication = new ApplicationPicker
