@@ -377,7 +377,7 @@ internal sealed class AddScriptPage : BuildMasterSimplePage, ISecuredByApplicati
         // "empty" message shows only when the checked lists are all empty.
         context.Response.Write(JsonConvert.SerializeObject(new
         {
-            empty = new P(string.IsNullOrWhiteSpace(searchString) ? "Could not find any scripts." : $"Could not find any scripts that match \"{searchString}\"") { Visible = (recommendedEditors.Count <= 0 && basicEditors.Count <= 0 && dotNetBuildEditors.Count <= 0 && deployEditors.Count <= 0 && scriptAssetEditors.Count <= 0) }.ToString(),
+            empty = new P(string.IsNullOrWhiteSpace(searchString) ? "Could not find any scripts." : $"Could not find any scripts that match \"{searchString}\"") { Visible = (recommendedEditors.Count <= 0 && basicEditors.Count <= 0 && dotNetBuildEditors.Count <= 0 && deployEditors.Count <= 0 && dockerEditors.Count <= 0 && scriptAssetEditors.Count <= 0) }.ToString(),
             recommendedScriptTemplates = new TitledContainer("Recommended Script Templates", new Ul(recommendedEditors) { Class = "editor-items" }) { Visible = recommendedEditors.Count > 0 }.ToString(),
             basicEditors = new TitledContainer("Create a New Script", new Ul(basicEditors) { Class = "editor-items" }) { Visible = basicEditors.Count > 0 }.ToString(),
             buildEditors = new TitledContainer("Build Script Templates", new Ul(dotNetBuildEditors) { Class = "editor-items" }) { Visible = dotNetBuildEditors.Count > 0 }.ToString(),
