@@ -77,7 +77,7 @@ internal sealed class EditScriptTemplatePage : BuildMasterSimplePage, ISecuredBy
                 this.Title = "Edit " + this.RaftItemId.ItemName;
 
                 var raftItem = RaftItems.GetItem(this.RaftItemId);
-                if (!raftItem.Exists)
+                if (this.RaftItemId.ApplicationId != this.ApplicationId || !raftItem.Exists)
                 {
                     this.Error($"Script {this.RaftItemId} not found.");
                     this.Context.Response.StatusCode = 404;
