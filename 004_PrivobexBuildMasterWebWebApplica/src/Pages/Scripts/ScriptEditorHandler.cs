@@ -137,10 +137,12 @@ internal sealed class ScriptEditorHandler : SimpleAsyncHandler, IPrivilegesValid
     private static KeyValuePair<string, object?> Arg(string key, object? value) => new(key, value);
 
     /// <summary>
-    /// Left empty, so no privilege check runs before the handler; creating a missing item checks
-    /// its own privilege.
+    /// Binary files, which are streamed back here, need the view privilege of their application;
+    /// creating a missing item checks its own privilege.
     /// </summary>
     public void ValidatePrivileges()
     {
+        if (ScriptId.ItemType == RaftItemType.BinaryFile)
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Scripts_ViewScripts, applicationId: ScriptId.ApplicationId);
     }
 }
