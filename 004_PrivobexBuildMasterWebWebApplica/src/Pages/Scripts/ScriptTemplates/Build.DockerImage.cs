@@ -86,10 +86,10 @@ internal sealed class DeployDockerImageEditor : ScriptTemplateEditor
             var opts = new List<Option>();
             try
             {
-                // When an instance is already selected, only entries whose FilePath_Text equals
+                // When a run config is already selected, only entries whose FilePath_Text equals
                 // that selection are kept.
                 var instances = DB.ConfigurationFiles_GetConfigurationFileInstances(context.ApplicationId, true)
-                    .Where(c => c.ConfigType_Code == "D" && (string.IsNullOrWhiteSpace(this.ddlConfigInstanceName.SelectedValue) || this.ddlConfigInstanceName.SelectedValue == c.FilePath_Text));
+                    .Where(c => c.ConfigType_Code == "D" && (string.IsNullOrWhiteSpace(this.ddlDockerRunConfig.SelectedValue) || this.ddlDockerRunConfig.SelectedValue == c.FilePath_Text));
                 foreach (var inst in instances)
                 {
                     if (string.IsNullOrWhiteSpace(filter) || inst.Instance_Name.Contains(filter, StringComparison.OrdinalIgnoreCase))
