@@ -340,6 +340,7 @@ internal sealed class CreateDotNetBuildEditor : CreateDotNetEditorBase
             return false;
         }
 
+        chkSetProjectVersion.Checked = false;
         if (s[0].ActionName.FullName == "DotNet::Set-ProjectVersion")
         {
             chkSetProjectVersion.Checked = true;
@@ -402,6 +403,7 @@ internal sealed class CreateDotNetBuildEditor : CreateDotNetEditorBase
         // RequiredSelect rejects an empty target.
         if (string.IsNullOrEmpty(ddlBuildTarget.SelectedValue) || !Advance(ref s)) return false;
 
+        chkRunPgScan.Checked = AH.NullIf(ddlPackageSource.SelectedValue, "__ahnull") is null;
         if (s[0].ActionName.FullName == "ProGet::Scan")
         {
             chkRunPgScan.Checked = true;
