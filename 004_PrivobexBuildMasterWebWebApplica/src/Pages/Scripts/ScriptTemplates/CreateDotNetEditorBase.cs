@@ -98,7 +98,7 @@ internal abstract partial class CreateDotNetEditorBase : ScriptTemplateEditor
             List<SolutionProjectInfo> projects = [];
             HashSet<string> configurations = [];
 
-            foreach (var path2 in xdoc.Root.Elements("Project")?.Select(p => (string)p.Attribute("Path")!) ?? [])
+            foreach (var path2 in xdoc.Root.Descendants("Project")?.Select(p => (string)p.Attribute("Path")!) ?? [])
             {
                 if (string.IsNullOrWhiteSpace(path2))
                     continue;
