@@ -259,12 +259,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
         }
 
         /// <summary>
-        /// A value missing from the options, including the empty string from an absent argument, is
-        /// added so the stored value survives a round trip through the form.
+        /// A value missing from the options is added so the stored value survives a round trip
+        /// through the form; an absent argument keeps the current (default) selection.
         /// </summary>
         private static void bindDdl(Select ddl, ActionStatement s, string argName)
         {
-            var value = argVal(s, argName, "");
+            var value = argVal(s, argName, ddl.SelectedValue);
 
             //ensure the import value exists
             if (!ddl.Items.Any(o => o.Value == value))
