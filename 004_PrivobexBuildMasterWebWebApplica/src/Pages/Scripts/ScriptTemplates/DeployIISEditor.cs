@@ -512,7 +512,7 @@ internal sealed class DeployIISEditor : ScriptTemplateEditor
 
         // Start-AppPool must be the statement reached at this point; anything else, including an
         // extra or out-of-order action, rejects the whole list.
-        if (statements[0].ActionName.FullName != "IIS::Start-AppPool")
+        if (statements[0].ActionName.FullName != "IIS::Start-AppPool" || statements.Length != 1)
             return false;
 
         return true;
