@@ -249,8 +249,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
                 }
             }
 
-            // Reading stops at Start-Service. Statements after it are not checked.
-            if (statements[0].ActionName.FullName != "Windows::Start-Service")
+            // Start-Service must be the last statement.
+            if (statements[0].ActionName.FullName != "Windows::Start-Service" || statements.Length != 1)
             {
                 return false;
             }
