@@ -47,7 +47,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
             this.txtWebAppName = new Select2 { IsIdRequired = true, AllowOptionCreation = true };
             this.ddlConfigFile = new Select(
                 new Option("None (don't deploy config file)", ""),
-                new Option("Deploy BuildMaster Configuration file", "bm")
+                new Option("Deploy BuildMaster Configuration file", "bm"),
+                new Option("Transform configuration file", "xf")
             );
             this.ddlBmConfigFile = new Select();
             this.txtBmConfigInstance = new AhTextInput { Placeholder = "$PipelineStageName" };
@@ -258,12 +259,13 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
                 // Mapping it back to null keeps the box empty, so the placeholder shows and a
                 // round trip leaves the value unchanged.
                 this.txtBmConfigInstance.Value = argVal(statements[0], "Instance").NullIf("$PipelineStageName");
-                this.txtBmConfigDeployPath.Value = argVal(statements[0], "To");
-
                 if (!Advance(ref statements)) { return false; }
 
                 if (statements[0].ActionName.FullName == "Azure::Deploy-AzureWebApp")
                 {
+                    var bmTarget = argVal(statements[0], "Target");
+                    var bmName = this.ddlBmConfigFile.SelectedValue ?? "";
+                    this.txtBmConfigDeployPath.Value = bmTarget.EndsWith(bmName, StringComparison.Ordinal) ? bmTarget[..^bmName.Length].TrimEnd('/', '\\') : bmTarget;
                     if (!Advance(ref statements)) { return false; }
                 }
                 else { return false; }
