@@ -164,10 +164,10 @@ internal sealed class DeployToFileShareEditor : ScriptTemplateEditor
 
     public override bool BindToStatements(ReadOnlySpan<ActionStatement> statements)
     {
-        void bindDdl(Select ddl, ActionStatement s, string argName)
+        void bindDdl(Select ddl, ActionStatement s, string argName, string defaultValue = "")
         {
             // addresses bug if config file was deleted but script editor still has it selected
-            var value = GetArgument(s, argName, "");
+            var value = GetArgument(s, argName, defaultValue);
             // A saved value that is not among the options, such as a config file since deleted, is
             // added as an option so the selection keeps it instead of losing it.
             if (!ddl.Items.Any(o => o.Value == value))
@@ -206,7 +206,7 @@ internal sealed class DeployToFileShareEditor : ScriptTemplateEditor
                     this.ddlConfigFile.SelectedValue = "xf";
                     this.txtXfConfigFile.Value = GetArgument(statements[1], "BaseConfig", "");
                     this.txtXfTransformFile.Value = GetArgument(statements[1], "TransformConfig", "");
-                    bindDdl(ddlXfConfigFileType, statements[1], "ConfigType");
+                    bindDdl(ddlXfConfigFileType, statements[1], "ConfigType", "Auto");
                     this.txtXfTargetFile.Value = GetArgument(statements[1], "Target", "");
                 }
 
