@@ -309,14 +309,14 @@ internal abstract class ScriptTemplateEditor
         // A null commitId is passed through unchanged to the browse target.
         repo.TraverseTree(new GitBrowseTarget(GitBrowseTargetType.Commit, commitId), (path, objectId, openBlob) =>
         {
-            // The check compares the whole path, so it matches only a root package.json, and the
-            // directory returned is that of the first match.
-            if (path.Equals("package.json", StringComparison.OrdinalIgnoreCase))
+            // The check matches a package.json at the root or in any subfolder, and the
+            // directory returned is that of the shallowest match, so a root package.json wins.
+            if (path.Equals("package.json", StringComparison.OrdinalIgnoreCase) || path.EndsWith("/package.json", StringComparison.OrdinalIgnoreCase))
                 packageJsons.Add(path);
 
             return true;
         });
 
-        return packageJsons.Select(PathEx.GetDirectoryName).FirstOrDefault();
+        return packageJsons.OrderBy(p => p.Count(c => c == '/')).Select(PathEx.GetDirectoryName).FirstOrDefault();
     }
 }
