@@ -34,9 +34,9 @@ internal sealed class SelectScriptTemplatePage : BuildMasterSimplePage
     /// </summary>
     protected override void CreateChildControls()
     {
-        // First() throws when the application has no Git connection, and the page then does not
-        // render.
-        var gitConnection = GitConnection.GetConnections(this.ApplicationId).First();
+        // FirstOrDefault() yields null when the application has no Git connection, and the page
+        // still renders.
+        var gitConnection = GitConnection.GetConnections(this.ApplicationId).FirstOrDefault();
 
         var templates = typeof(ScriptTemplateEditor).Assembly.DefinedTypes
             .Where(t => !t.IsAbstract && t.IsSubclassOf(typeof(ScriptTemplateEditor)));
