@@ -134,6 +134,9 @@ internal sealed class EditSecureResourcePage : BuildMasterSimplePage, ISecuredBy
                     ? ddlApplications.SelectedValue.ParseInt()
                     : this.ApplicationId.Id;
 
+                if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: applicationId))
+                    return;
+
                 var res = instance ?? (SecureResource)Activator.CreateInstance(type);
                 editor.WriteToInstance(res);
 
