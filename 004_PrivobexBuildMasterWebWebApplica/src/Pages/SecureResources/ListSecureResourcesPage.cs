@@ -203,6 +203,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.SecureResources
         [AjaxMethod]
         private static void DeleteSecureResource(int id)
         {
+            var data = CredentialsBll.SecureResources_GetSecureResources(null).FirstOrDefault(r => r.SecureResource_Id == id);
+            if (data != null && !(data.Application_Id != ApplicationId.Global ? UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: data.Application_Id) : UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials)))
+                throw new UnauthorizedAccessException();
             CredentialsBll.SecureResources_DeleteSecureResource(id);
         }
 
