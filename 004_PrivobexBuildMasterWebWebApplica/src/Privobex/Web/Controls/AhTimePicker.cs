@@ -142,7 +142,7 @@ namespace Privobex.Web.Controls
             writer.Write(@"$('#{0}').timepicker({{timeFormat:{1}}}).bind('showTimepicker',function(e){{$('#{0}').data('timepicker-list').width('{2}');}});",
                 this.ID,
                 HttpUtility.JavaScriptStringEncode(
-                    ConvertTimePattern((CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern)), true
+                    ConvertTimePattern((this.TimeFormat)), true
                 ),
                 this.Width
             );
