@@ -61,12 +61,12 @@ namespace Privobex.Web.Controls
 
             var modalOptions = new JObject();
             // Only one close action is sent, in the priority order refresh, then redirect, then
-            // update. UpdateOnClose must not be null when the first two are unset.
+            // update. If none of them is set, no close action is sent.
             if (this.RefreshOnClose == true)
                 modalOptions.Add("refreshOnClose", this.RefreshOnClose);
             else if (!string.IsNullOrEmpty(this.RedirectToOnClose))
                 modalOptions.Add("redirectToOnClose", this.RedirectToOnClose);
-            else if (this.UpdateOnClose.HasTargets)
+            else if (this.UpdateOnClose?.HasTargets == true)
                 modalOptions.Add("updateOnClose", new JArray(this.UpdateOnClose.GetTargetIds()));
 
             var dialogOptions = new JObject();
