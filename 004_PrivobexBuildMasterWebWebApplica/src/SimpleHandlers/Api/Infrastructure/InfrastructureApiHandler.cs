@@ -299,7 +299,7 @@ internal sealed partial class InfrastructureApiHandler : BuildMasterApiKeySecure
                 // null parent id.
                 var parentEnvId = data.ParentEnvironmentSet
                     ? parentEnv?.Id
-                    : this.Infrastructure.Environments.FirstOrDefault(e => string.Equals(e.Name, data.ParentEnvironmentName, StringComparison.OrdinalIgnoreCase))?.Id;
+                    : this.Infrastructure.Environments.FirstOrDefault(e => string.Equals(e.Name, existing.ParentEnvironmentName, StringComparison.OrdinalIgnoreCase))?.Id;
 
                 await this.db.Environments_CreateOrUpdateEnvironmentAsync(
                     this.Name,
