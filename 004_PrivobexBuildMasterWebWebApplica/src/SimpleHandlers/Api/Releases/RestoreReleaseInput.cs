@@ -27,9 +27,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Releases
 
         public static RestoreReleaseInput FromRequest(AhHttpRequest request)
         {
-            // Only an exact "application/json" content type is read as JSON; one with a charset
-            // suffix falls through to form and query parsing.
-            if (string.Equals(request.ContentType, "application/json", StringComparison.OrdinalIgnoreCase))
+            // An "application/json" media type, with or without parameters such as a charset,
+            // is read as JSON; anything else falls through to form and query parsing.
+            if (string.Equals((request.ContentType ?? string.Empty).Split(';')[0].Trim(), "application/json", StringComparison.OrdinalIgnoreCase))
             {
                 return ReadJsonFromRequestContent<RestoreReleaseInput>(request);
             }
