@@ -892,9 +892,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Variables
                 foreach (var v in variables)
                 {
                     jsonWriter.WritePropertyName(v.Variable_Name);
-                    // Only sensitive variables are written as objects. Other variables are written
-                    // as a plain string, so their evaluate flag does not appear in the output.
-                    if ((bool)v.Sensitive_Indicator)
+                    // Only sensitive or evaluated variables are written as objects. Other variables
+                    // are written as a plain string.
+                    if ((bool)v.Sensitive_Indicator || (bool)v.EvaluateVariables_Indicator)
                     {
                         jsonWriter.WriteStartObject();
                         jsonWriter.WritePropertyName("value"); jsonWriter.WriteValue(UTF8Encoding.GetString(v.Variable_Value));
