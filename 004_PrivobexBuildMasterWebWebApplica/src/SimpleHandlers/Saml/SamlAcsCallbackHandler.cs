@@ -81,9 +81,13 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Saml
                 var signedXml = new SignedXml(xml);
                 var nsMgr = new XmlNamespaceManager(xml.NameTable);
                 nsMgr.AddNamespace("ds", "http://www.w3.org/2000/09/xmldsig#");
+                nsMgr.AddNamespace("saml", "urn:oasis:names:tc:SAML:2.0:assertion");
 
                 var nodeList = xml.DocumentElement!.SelectSingleNode("//ds:Signature", nsMgr);
                 signedXml.LoadXml((XmlElement)nodeList!);
+
+                if (!SignatureCoversClaims(xml, signedXml, nsMgr))
+                    throw new HttpException(403, "SAML signature check failed, the signature does not cover the response or its single assertion.");
 
                 foreach(var certRaw in BuildMasterConfig.Saml.X509Certificates)
                 { 
@@ -102,6 +106,20 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Saml
             { 
                 throw new HttpException(403, "SAML signature check failed. Ensure the Saml.X509Certificates configuration value is a valid base-64-encoded certificate (or comma-separated list of certificates). Underlying error was: " + ex.Message, ex);
             }
+        }
+
+        internal static bool SignatureCoversClaims(XmlDocument xml, SignedXml signedXml, XmlNamespaceManager nsMgr)
+        {
+            var assertions = xml.SelectNodes("//saml:Assertion", nsMgr);
+            if (assertions == null || assertions.Count != 1 || signedXml.SignedInfo.References.Count != 1)
+                return false;
+            var uri = ((Reference)signedXml.SignedInfo.References[0]!).Uri;
+            if (uri == string.Empty)
+                return true;
+            if (string.IsNullOrEmpty(uri) || uri[0] != '#')
+                return false;
+            var signedElement = signedXml.GetIdElement(xml, uri.Substring(1));
+            return signedElement != null && (signedElement == xml.DocumentElement || signedElement == assertions[0]);
         }
 
         private static bool IsLocalUrl(string url)
