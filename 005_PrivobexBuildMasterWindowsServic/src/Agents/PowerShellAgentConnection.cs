@@ -103,7 +103,10 @@ internal sealed class PowerShellAgentConnection : AgentConnection
             // A successful reconnect replaces the client; any failure counts as still restarting.
             // The old client is not disposed here.
             var newClient = await PowerShellAgentClient.ConnectAsync(this.connectionInfo).ConfigureAwait(false);
+            var oldHost = this.remoteHost;
+            this.remoteHost = null;
             this.Client = newClient;
+            oldHost?.Dispose();
             return true;
         }
         catch
@@ -114,7 +117,8 @@ internal sealed class PowerShellAgentConnection : AgentConnection
 
     private async ValueTask<ScriptableRemoteAgentHost> GetRemoteHostAsync()
     {
-        // Built once per connection; later calls reuse it.
+        // Built once per client and kept only after its binaries are in place; later calls reuse
+        // it.
         if (this.remoteHost is null)
         {
             // Only loaded extensions with rooted paths are sent, keyed by file name without
@@ -126,10 +130,11 @@ internal sealed class PowerShellAgentConnection : AgentConnection
             var environmentInfo = await client.GetEnvironmentInfoAsync();
             // With no environment info the remote is treated as Windows.
             var platform = environmentInfo?.Platform ?? PrivobexAgentPlatform.Windows;
-            this.remoteHost = new ScriptableRemoteAgentHost(client.TempPath, platform == PrivobexAgentPlatform.Windows ? "BuildMaster.Agent.exe" : "BuildMaster.Agent", platform == PrivobexAgentPlatform.Windows ? AgentBinaries.Win64Digest : AgentBinaries.Linux64Digest, client.GetFileOps(), (IRemoteProcessExecuter)client);
+            var host = new ScriptableRemoteAgentHost(client.TempPath, platform == PrivobexAgentPlatform.Windows ? "BuildMaster.Agent.exe" : "BuildMaster.Agent", platform == PrivobexAgentPlatform.Windows ? AgentBinaries.Win64Digest : AgentBinaries.Linux64Digest, client.GetFileOps(), (IRemoteProcessExecuter)client);
             // The expected digest is compared with the remote copy so binaries are uploaded only
             // when they differ.
-            await this.remoteHost.EnsureAgentBinariesAsync(() => AgentBinaries.GetAgentUpdatePackage(platform), localExtensionFiles, f => FileEx.Open(localExtensions[f].Path, FileMode.Open, FileAccess.Read, FileShare.Read, FileOptions.Asynchronous | FileOptions.SequentialScan)).ConfigureAwait(false);
+            await host.EnsureAgentBinariesAsync(() => AgentBinaries.GetAgentUpdatePackage(platform), localExtensionFiles, f => FileEx.Open(localExtensions[f].Path, FileMode.Open, FileAccess.Read, FileShare.Read, FileOptions.Asynchronous | FileOptions.SequentialScan)).ConfigureAwait(false);
+            this.remoteHost = host;
         }
 
         return this.remoteHost;
