@@ -187,7 +187,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                                 }
                             }
                         }
-                        else if (stage.AutoPromote)
+                        else if (stage.AutoPromote && pipeline.Stages.IndexOf(stage) != pipeline.Stages.Count - 1)
                         {
                             // On the last stage this branch is never reached, so a null next stage
                             // name is not scheduled from here.
