@@ -75,17 +75,13 @@ internal sealed partial class AgentDockerHost : IDockerHost
         {
             foreach (var (oldPath, newPath, readOnly) in containerStartInfo.Volumes)
             {
-                // This flag is added once per read-only volume, but it applies to the whole
-                // container's root filesystem rather than to this mount.
-                if (readOnly)
-                    args.Append("--read-only ");
-
                 args.Append($"-v \"{oldPath}:");
                 // A volume with no target path gets a unique path, such as /var/bm- followed by 32
                 // hex digits, so unnamed mounts never collide.
                 var resolvedNewPath = string.IsNullOrWhiteSpace(newPath) ? $"/var/bm-{Guid.NewGuid():N}" : newPath;
                 args.Append(resolvedNewPath);
-                args.Append("\" ");
+                // A read-only volume gets the :ro option, which applies to this mount only.
+                args.Append(readOnly ? ":ro\" " : "\" ");
 
                 // Read-only mounts cannot be chowned, so only writable ones are queued.
                 if (!readOnly && !string.IsNullOrEmpty(userId))
@@ -100,8 +96,8 @@ internal sealed partial class AgentDockerHost : IDockerHost
         if (resolvedTag.Contains('*'))
         {
             // Each * becomes .* and the other text is escaped, so "3.*-alpine" becomes
-            // 3\..*-alpine. The pattern is not anchored, so it can match anywhere in a tag name.
-            var regex = new Regex(string.Join(".*", resolvedTag.Split('*').Select(Regex.Escape)), RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
+            // ^3\..*-alpine$. The pattern is anchored, so it must match the whole tag name.
+            var regex = new Regex("^" + string.Join(".*", resolvedTag.Split('*').Select(Regex.Escape)) + "$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
             var host = "https://registry.hub.docker.com";
             if (!string.IsNullOrEmpty(imageBasedService.RegistryName))
