@@ -38,7 +38,7 @@ internal sealed class OtterScriptExecuter : IExecutionHostEnvironment, IHasNames
     private readonly Lazy<ScopedExecutionLog> rootExecutionLogLazy;
     private readonly ScriptProcessorOutput nestedOutput;
     private IReadOnlyDictionary<RuntimeVariableName, IRuntimeVariable> nestedVariables;
-    internal Dictionary<string, ServerInfo> servers = new();
+    internal Dictionary<string, ServerInfo> servers = new(StringComparer.OrdinalIgnoreCase);
     internal readonly object logLock = new();
     private readonly ConcurrentDictionary<string, int> acquiredGlobalLocks = new(StringComparer.OrdinalIgnoreCase);
 
