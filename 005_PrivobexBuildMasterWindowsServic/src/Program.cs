@@ -569,6 +569,15 @@ public sealed partial class Program : IConsoleCommandContainer
                 if (svc is not null)
                 {
                     Console.WriteLine("Service " + BuildMasterService.Name + " already exists; attempting to uninstall...");
+                    using (var svcCtl = new ServiceController(BuildMasterService.Name))
+                    {
+                        if (svcCtl.CanStop)
+                        {
+                            Console.WriteLine("Stopping service " + BuildMasterService.Name + "...");
+                            svcCtl.Stop();
+                            svcCtl.WaitForStatus(ServiceControllerStatus.Stopped);
+                        }
+                    }
                     svc.Delete();
                     Console.WriteLine("Service removed.");
                 }
