@@ -56,15 +56,16 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
                 foreach (var policy in policies)
                 {
                     //Check that the subtask with Id of RetentionPolicy_Id is NOT already running
-                    if (this.IsSubtaskRunning(policy.RetentionPolicy_Id)) return;
+                    if (this.IsSubtaskRunning(policy.RetentionPolicy_Id)) continue;
                     //Check the queue for duplicates
+                    bool alreadyQueued = false;
                     foreach (var queuedPolicy in this.queuedPolicies)
                     {
-                        // Like the running check above, a match here returns from the whole method
-                        // rather than skipping one policy, so later policies in the list are not
-                        // queued in this pass.
-                        if (queuedPolicy.RetentionPolicy_Id == policy.RetentionPolicy_Id) { return; }
+                        // Like the running check above, a match here skips only this policy, so
+                        // later policies in the list are still queued in this pass.
+                        if (queuedPolicy.RetentionPolicy_Id == policy.RetentionPolicy_Id) { alreadyQueued = true; break; }
                     }
+                    if (alreadyQueued) continue;
                     //Start a new subtask if one is not running, else queue if there is one running
                     if (this.anyRunning)
                     {
