@@ -453,14 +453,16 @@ namespace Garvatec.Server.Client
 
         private void CurrentDataClient_ConnectionChanged(object sender, EventArgs e)
         {
+            bool isConnected;
             lock (m_ConnectionLock)
             {
                 if (!ReferenceEquals(sender, m_CurrentDataClient))
                 {
                     return;  //a previous connection - not important to us
                 }
+                isConnected = m_CurrentDataClient.IsConnected;
             }
-            IsConnected = m_CurrentDataClient.IsConnected;
+            IsConnected = isConnected;
         }
 
         private void CurrentDataClient_MessageAvailable(object sender, MessageAvailableEventArgs e)
