@@ -73,7 +73,7 @@ namespace Garvatec.Server.Messaging.Net.Internal
                     // Whatever definition is already registered under this key must be a
                     // CustomSampledMetricDefinition, or this cast throws InvalidCastException.
                     CustomSampledMetricDefinition metricDefinition = (CustomSampledMetricDefinition)definitionUntyped;
-                    if (metricDefinition.Metrics.TryGetValue(null, out m_PendingSocketsMetric) == false)
+                    if (metricDefinition.Metrics.TryGetValue(m_InstanceName, out m_PendingSocketsMetric) == false)
                     {
                         // The new metric is added under this object's instance name. This keeps
                         // one port pair's samples apart from another's within the same definition.
@@ -110,7 +110,7 @@ namespace Garvatec.Server.Messaging.Net.Internal
                     }
 
                     CustomSampledMetricDefinition metricDefinition = (CustomSampledMetricDefinition)definitionUntyped;
-                    if (metricDefinition.Metrics.TryGetValue(null, out m_ActiveAgentsMetric) == false)
+                    if (metricDefinition.Metrics.TryGetValue(m_InstanceName, out m_ActiveAgentsMetric) == false)
                     {
                         m_ActiveAgentsMetric = metricDefinition.Metrics.Add(m_InstanceName);
                     }
@@ -143,7 +143,7 @@ namespace Garvatec.Server.Messaging.Net.Internal
                     }
 
                     CustomSampledMetricDefinition metricDefinition = (CustomSampledMetricDefinition)definitionUntyped;
-                    if (metricDefinition.Metrics.TryGetValue(null, out m_ActiveClientsMetric) == false)
+                    if (metricDefinition.Metrics.TryGetValue(m_InstanceName, out m_ActiveClientsMetric) == false)
                     {
                         m_ActiveClientsMetric = metricDefinition.Metrics.Add(m_InstanceName);
                     }
@@ -177,7 +177,7 @@ namespace Garvatec.Server.Messaging.Net.Internal
                     }
 
                     CustomSampledMetricDefinition metricDefinition = (CustomSampledMetricDefinition)definitionUntyped;
-                    if (metricDefinition.Metrics.TryGetValue(null, out m_BuffersMetric) == false)
+                    if (metricDefinition.Metrics.TryGetValue(m_InstanceName, out m_BuffersMetric) == false)
                     {
                         m_BuffersMetric = metricDefinition.Metrics.Add(m_InstanceName);
                     }
@@ -199,7 +199,7 @@ namespace Garvatec.Server.Messaging.Net.Internal
                     }
 
                     CustomSampledMetricDefinition metricDefinition = (CustomSampledMetricDefinition)definitionUntyped;
-                    if (metricDefinition.Metrics.TryGetValue(null, out m_BufferSizeMetric) == false)
+                    if (metricDefinition.Metrics.TryGetValue(m_InstanceName, out m_BufferSizeMetric) == false)
                     {
                         m_BufferSizeMetric = metricDefinition.Metrics.Add(m_InstanceName);
                     }
