@@ -116,9 +116,9 @@ namespace Garvatec.Server.Messaging.Net
         /// <summary>
         /// Producer/consumer queue between ListChanged and UnregisterAgent on one side and the
         /// AsyncNotifyAnalyst task on the other. After Stop calls CompleteAdding it can no longer
-        /// accept items.
+        /// accept items until Start replaces it.
         /// </summary>
-        private readonly BlockingCollection<AgentUpdate> m_LiveSessionUpdates = new BlockingCollection<AgentUpdate>(MaxQueuedUpdates);
+        private BlockingCollection<AgentUpdate> m_LiveSessionUpdates = new BlockingCollection<AgentUpdate>(MaxQueuedUpdates);
 
         /// <summary>
         /// Starts true so that Start does its work on the first call. It is read without the lock
@@ -351,6 +351,10 @@ namespace Garvatec.Server.Messaging.Net
                     m_Metrics.PendingSocketsCount(0);
 
                     m_CancellationTokenSource = new CancellationTokenSource();
+                    if (m_LiveSessionUpdates.IsAddingCompleted)
+                    {
+                        m_LiveSessionUpdates = new BlockingCollection<AgentUpdate>(MaxQueuedUpdates);
+                    }
                     // LongRunning gives the notifier its own thread, because
                     // GetConsumingEnumerable blocks for the life of the server.
                     m_LiveSessionUpdateTask = new Task(AsyncNotifyAnalyst, m_CancellationTokenSource.Token, TaskCreationOptions.LongRunning);
@@ -692,8 +696,9 @@ namespace Garvatec.Server.Messaging.Net
         private void AgentTcpClientConnectCallback(IAsyncResult result)
         {
             // The flag is read without the lock. After Stop, the callback returns without calling
-            // EndAcceptTcpClient or starting another accept, which ends the accept loop.
-            if (m_Stopped)
+            // EndAcceptTcpClient or starting another accept, which ends the accept loop. So does a
+            // late callback of a listener that Stop closed, when Start has since opened a new one.
+            if (m_Stopped || !ReferenceEquals(result.AsyncState, m_AgentListener))
             {
                 return;
             }
@@ -742,7 +747,7 @@ namespace Garvatec.Server.Messaging.Net
         private void AnalystTcpClientConnectCallback(IAsyncResult result)
         {
             // Same stop check as the agent callback. Returning here ends the analyst accept loop.
-            if (m_Stopped)
+            if (m_Stopped || !ReferenceEquals(result.AsyncState, m_AnalystListener))
             {
                 return;
             }
@@ -830,8 +835,8 @@ namespace Garvatec.Server.Messaging.Net
         /// <returns></returns>
         private void StartProxySession(NetworkAnalystProxy analystProxy, NetworkAgentProxy agentProxy)
         {
-            // The caller must not hold m_Lock across the Start call, yet the conversation is added
-            // to m_Conversations here without taking the lock.
+            // The caller must not hold m_Lock across the Start call, so the lock is taken here only
+            // to add the conversation to m_Conversations.
             Log.Write(LogMessageSeverity.Verbose, LogCategory, "Starting new Live View proxy session", "We've matched an Analyst and an Agent together, we'll start a new conversation.\r\n{0}\r\n{1}", 
                       analystProxy, agentProxy);
 
@@ -844,7 +849,10 @@ namespace Garvatec.Server.Messaging.Net
                 // added and both proxies stay as they are.
                 conversation.Start();
 
-                m_Conversations.Add(conversation.Id, conversation);
+                lock (m_Lock)
+                {
+                    m_Conversations.Add(conversation.Id, conversation);
+                }
             }
             catch (Exception ex)
             {
@@ -1339,9 +1347,8 @@ namespace Garvatec.Server.Messaging.Net
         /// <param name="agentProxy"></param>
         internal void UnregisterLiveViewAgent(NetworkAgentProxy agentProxy)
         {
-            // Queues are keyed by ChannelId in MatchOrQueueProxy, but this passes SessionId. It
-            // has an effect only when the two values are equal.
-            UnregisterQueuedLiveViewProxy(agentProxy.SessionId, agentProxy, m_PendingAgents);
+            // Queues are keyed by ChannelId in MatchOrQueueProxy, so the same key is used here.
+            UnregisterQueuedLiveViewProxy(agentProxy.ChannelId, agentProxy, m_PendingAgents);
         }
 
         /// <summary>
@@ -1403,9 +1410,8 @@ namespace Garvatec.Server.Messaging.Net
         /// <param name="analystProxy"></param>
         internal void UnregisterLiveViewAnalyst(NetworkAnalystProxy analystProxy)
         {
-            // Passes SessionId for a queue keyed by ChannelId, so a queued entry is removed only
-            // when the two values are equal.
-            UnregisterQueuedLiveViewProxy(analystProxy.SessionId, analystProxy, m_PendingAnalysts);
+            // The queue is keyed by ChannelId, so the same key is used here.
+            UnregisterQueuedLiveViewProxy(analystProxy.ChannelId, analystProxy, m_PendingAnalysts);
 
         }
 
