@@ -51,7 +51,7 @@ namespace Garvatec.Server.Messaging.Net
             {
                 SslStream sslStream = new SslStream(sourceStream, false);
 
-                sslStream.AuthenticateAsServer(server.ServerCertificate, false, SslProtocols.Default, false);
+                sslStream.AuthenticateAsServer(server.ServerCertificate, false, SslProtocols.Tls12, false);
 
                 m_TcpStream = sslStream;
             }
