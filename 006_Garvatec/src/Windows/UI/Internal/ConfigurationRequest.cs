@@ -345,9 +345,10 @@ namespace Garvatec.Windows.UI.Internal
     private void Load(string targetFileNamePath)
     {
       // Reset state first so a failed or partial load never mixes data from a previous target with
-      // the new one. IsWebApp, IsProject and TargetFramework are not reset here, so they can carry
-      // over from an earlier target.
+      // the new one. TargetFramework is not reset here, so it can carry over from an earlier target.
       AgentConfigured = false;
+      IsWebApp = false;
+      IsProject = false;
       m_Configuration = null;
       m_ConfigDocument = null;
       m_ConfigFileInfo = null;
@@ -692,9 +693,9 @@ namespace Garvatec.Windows.UI.Internal
               if (itemGroupNode == null)
               {
                 XmlNode temp = project.SelectSingleNode("/vs:Project/vs:ItemGroup", ns);
-                // This ItemGroup is created without the project namespace, unlike the Reference
+                // This ItemGroup is created in the project namespace, like the Reference
                 // element added to it.
-                itemGroupNode = project.CreateElement("ItemGroup");
+                itemGroupNode = project.CreateElement("ItemGroup", nsProject);
 
                 if (temp == null)
                 {
@@ -742,7 +743,7 @@ namespace Garvatec.Windows.UI.Internal
                 if (itemGroupNode == null)
                 {
                   XmlNode temp = project.SelectSingleNode("/vs:Project/vs:ItemGroup", ns);
-                  itemGroupNode = project.CreateElement("ItemGroup");
+                  itemGroupNode = project.CreateElement("ItemGroup", nsProject);
 
                   if (temp == null)
                   {
@@ -780,7 +781,7 @@ namespace Garvatec.Windows.UI.Internal
             // otherwise nothing is added.
             if (!IsWebApp && !String.IsNullOrEmpty(m_PackagerFileNamePath))
             {
-              node = project.SelectSingleNode(String.Format(CultureInfo.InvariantCulture, "/vs:Project/vs:ItemGroup/vs:Content[contains(translate(@Include,'ABCDEFGHIJKLMNOPQRSTUVWXYZ','abcdefghijklmnopqrstuvwxyz'),'{0}')]", PackagerAssembly.ToLowerInvariant()), ns);
+              node = project.SelectSingleNode(String.Format(CultureInfo.InvariantCulture, "/vs:Project/vs:ItemGroup/vs:Content[contains(translate(@Include,'ABCDEFGHIJKLMNOPQRSTUVWXYZ','abcdefghijklmnopqrstuvwxyz'),'{0}')]", Path.GetFileNameWithoutExtension(PackagerAssembly).ToLowerInvariant()), ns);
               if (node == null)
               {
                 // add the packager exe
@@ -793,8 +794,8 @@ namespace Garvatec.Windows.UI.Internal
 
                   contentNode.Attributes.Append(project.CreateAttribute("Include"));
                   // The framework major version picks the packager: 4 or later uses the NET40
-                  // build under its own link name. Both are detected by the name PackagerAssembly,
-                  // so only the pre-4.0 link name is found again on a later run.
+                  // build under its own link name. Both are detected by the packager name without
+                  // its extension, so either one is found again on a later run.
                   contentNode.Attributes["Include"].Value = (TargetFramework.Major >= 4 ? m_Packager40FileNamePath : m_PackagerFileNamePath);
 
                   XmlNode linkNode = project.CreateElement("Link", nsProject);
@@ -829,8 +830,7 @@ namespace Garvatec.Windows.UI.Internal
                 }
                 if (itemGroupNode == null)
                 {
-                  // This fallback ItemGroup is also created without the project namespace.
-                  itemGroupNode = project.CreateElement("ItemGroup");
+                  itemGroupNode = project.CreateElement("ItemGroup", nsProject);
                   projectElement.AppendChild(itemGroupNode);
                 }
                 XmlNode noneNode = project.CreateElement("Content", nsProject);
@@ -848,7 +848,7 @@ namespace Garvatec.Windows.UI.Internal
                 }
                 if (itemGroupNode == null)
                 {
-                  itemGroupNode = project.CreateElement("ItemGroup");
+                  itemGroupNode = project.CreateElement("ItemGroup", nsProject);
                   projectElement.AppendChild(itemGroupNode);
                 }
 
@@ -1385,7 +1385,7 @@ namespace Garvatec.Windows.UI.Internal
             }
 
             // remove the packager exe
-            node = project.SelectSingleNode(String.Format(CultureInfo.InvariantCulture, "/vs:Project/vs:ItemGroup/vs:Content[contains(translate(@Include,'ABCDEFGHIJKLMNOPQRSTUVWXYZ','abcdefghijklmnopqrstuvwxyz'),'{0}')]", PackagerAssembly.ToLowerInvariant()), ns);
+            node = project.SelectSingleNode(String.Format(CultureInfo.InvariantCulture, "/vs:Project/vs:ItemGroup/vs:Content[contains(translate(@Include,'ABCDEFGHIJKLMNOPQRSTUVWXYZ','abcdefghijklmnopqrstuvwxyz'),'{0}')]", Path.GetFileNameWithoutExtension(PackagerAssembly).ToLowerInvariant()), ns);
             if (node != null)
             {
               XmlNode parent = node.ParentNode;
