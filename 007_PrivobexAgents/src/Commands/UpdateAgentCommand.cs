@@ -126,6 +126,8 @@ namespace Privobex.Agents.Commands
                     while (totalRead < size)
                     {
                         int read = reader.Read(buffer, 0, Math.Min(buffer.Length, size - totalRead));
+                        if (read <= 0)
+                            throw new EndOfStreamException();
                         stream.Write(buffer, 0, read);
                         totalRead += read;
                     }
