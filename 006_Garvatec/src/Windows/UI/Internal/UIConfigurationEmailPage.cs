@@ -40,6 +40,7 @@ namespace Garvatec.Windows.UI.Internal
             cboEmailPort.Items.Add("25");
             cboEmailPort.Items.Add("587");
             cboEmailPort.SelectedText = "25";
+            cboEmailPort.SelectedIndexChanged += cboEmailPort_TextUpdate;
         }
 
         public void Initialize(object requestData)
@@ -167,39 +168,39 @@ namespace Garvatec.Windows.UI.Internal
             //first let's put up a wait cursor
             using (new WaitCursorManager(this))
             {
-                // The test message goes to the packager's destination address and uses the same
-                // address as the sender.
-                var message = new MailMessage(m_Request.Configuration.Packager.DestinationEmailAddress, //from 
-                                                    m_Request.Configuration.Packager.DestinationEmailAddress, //to 
-                                                    "Loupe Agent Test Message", //subject 
-                                                    "This is a test message to verify Loupe Agent Configuration."); //body 
-
-                SmtpClient smtpClient;
-                // Without an override, SmtpClient takes its port from the application's mail
-                // settings, or 25.
-                if (chkOverrideEmailPort.Checked)
-                {
-                    // Convert.ToInt32 throws on non-numeric text. The button is only enabled when
-                    // the port text parses or the override is off.
-                    var port = Convert.ToInt32(cboEmailPort.Text); //port that server is covering
-                    smtpClient = new SmtpClient(txtEmailServer.Text, port); //smtp sever
-                } else 
-                {
-                    smtpClient = new SmtpClient(txtEmailServer.Text);
-                }
-                smtpClient.EnableSsl = chkUseSSL.Checked; //use ssl encryption to communicate with smtp server
-                // Without this, the current Windows user's credentials could be sent when no
-                // sign-in was entered.
-                smtpClient.UseDefaultCredentials = false;
-
-                if (chkEmailServerAuthentication.Checked)
-                {
-                    //if authentication is required, we must pass in a network credential object.
-                    //this is created with a username and password as a parameter
-                    smtpClient.Credentials = new NetworkCredential(txtEmailServerUser.Text, txtEmailServerPassword.Text);
-                }
                 try
                 {
+                    // The test message goes to the packager's destination address and uses the same
+                    // address as the sender.
+                    var message = new MailMessage(m_Request.Configuration.Packager.DestinationEmailAddress, //from 
+                                                        m_Request.Configuration.Packager.DestinationEmailAddress, //to 
+                                                        "Loupe Agent Test Message", //subject 
+                                                        "This is a test message to verify Loupe Agent Configuration."); //body 
+
+                    SmtpClient smtpClient;
+                    // Without an override, SmtpClient takes its port from the application's mail
+                    // settings, or 25.
+                    if (chkOverrideEmailPort.Checked)
+                    {
+                        // Convert.ToInt32 throws on non-numeric text. The button is only enabled when
+                        // the port text parses or the override is off.
+                        var port = Convert.ToInt32(cboEmailPort.Text); //port that server is covering
+                        smtpClient = new SmtpClient(txtEmailServer.Text, port); //smtp sever
+                    } else 
+                    {
+                        smtpClient = new SmtpClient(txtEmailServer.Text);
+                    }
+                    smtpClient.EnableSsl = chkUseSSL.Checked; //use ssl encryption to communicate with smtp server
+                    // Without this, the current Windows user's credentials could be sent when no
+                    // sign-in was entered.
+                    smtpClient.UseDefaultCredentials = false;
+
+                    if (chkEmailServerAuthentication.Checked)
+                    {
+                        //if authentication is required, we must pass in a network credential object.
+                        //this is created with a username and password as a parameter
+                        smtpClient.Credentials = new NetworkCredential(txtEmailServerUser.Text, txtEmailServerPassword.Text);
+                    }
                     smtpClient.Send(message); //send message to smtp server
                     MessageBox.Show("Test message sent successfully.\r\n\r\nNot all configuration problems will result in an error while sending.\r\nVerify that the message was received to ensure the configuration is correct.", "Test Email", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 } catch (Exception ex)
