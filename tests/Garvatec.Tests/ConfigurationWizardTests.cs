@@ -64,6 +64,30 @@ namespace Garvatec.Tests
         }
 
         [Fact]
+        public void Request_adds_the_agent_to_a_project_without_references_and_removes_its_packager_again()
+        {
+            string projectFile = Path.Combine(m_Folder, "Sample.csproj");
+            File.WriteAllText(projectFile,
+                "<Project ToolsVersion=\"4.0\" xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">" +
+                "<PropertyGroup><TargetFrameworkVersion>v4.0</TargetFrameworkVersion></PropertyGroup>" +
+                "<ItemGroup><Compile Include=\"Program.cs\" /></ItemGroup></Project>");
+            const string packagerLinks = "/vs:Project/vs:ItemGroup/vs:Content[vs:Link='Garvatec.Packager.NET40.exe']";
+
+            new ConfigurationRequest { TargetFileNamePath = projectFile, Operation = ConfigurationOperation.Add }.Execute();
+
+            XmlNamespaceManager ns;
+            XmlDocument project = LoadProject(projectFile, out ns);
+            Assert.NotNull(project.SelectSingleNode("/vs:Project/vs:ItemGroup/vs:Reference[starts-with(@Include, 'Garvatec.Agent,')]", ns));
+            Assert.Equal(1, project.SelectNodes(packagerLinks, ns).Count);
+
+            new ConfigurationRequest { TargetFileNamePath = projectFile, Operation = ConfigurationOperation.Edit }.Execute();
+            Assert.Equal(1, LoadProject(projectFile, out ns).SelectNodes(packagerLinks, ns).Count);
+
+            new ConfigurationRequest { TargetFileNamePath = projectFile, Operation = ConfigurationOperation.Remove }.Execute();
+            Assert.Equal(0, LoadProject(projectFile, out ns).SelectNodes(packagerLinks, ns).Count);
+        }
+
+        [Fact]
         public void Sequencer_skips_the_pages_that_the_packager_settings_rule_out()
         {
             ConfigurationRequest request = new ConfigurationRequest { TargetFileNamePath = m_Application, Operation = ConfigurationOperation.Add };
@@ -96,6 +120,15 @@ namespace Garvatec.Tests
             engine.CurrentPageIndex = 0;
             Assert.Same(engine.FinishedPage, sequencer.MoveNext());
             Assert.Null(sequencer.MovePrevious());
+        }
+
+        private static XmlDocument LoadProject(string projectFile, out XmlNamespaceManager ns)
+        {
+            XmlDocument project = new XmlDocument();
+            project.Load(projectFile);
+            ns = new XmlNamespaceManager(project.NameTable);
+            ns.AddNamespace("vs", "http://schemas.microsoft.com/developer/msbuild/2003");
+            return project;
         }
 
         private XmlDocument LoadConfig()
