@@ -88,6 +88,20 @@ namespace Garvatec.Tests
         }
 
         [Fact]
+        public void Request_retargeted_from_a_project_to_an_application_copies_the_agent_beside_it()
+        {
+            string projectFile = Path.Combine(m_Folder, "Sample.csproj");
+            File.WriteAllText(projectFile, "<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\"><ItemGroup /></Project>");
+            ConfigurationRequest request = new ConfigurationRequest { TargetFileNamePath = projectFile };
+
+            request.TargetFileNamePath = m_Application;
+            request.Operation = ConfigurationOperation.Add;
+            request.Execute();
+
+            Assert.True(File.Exists(Path.Combine(m_Folder, "Garvatec.Agent.dll")));
+        }
+
+        [Fact]
         public void Sequencer_skips_the_pages_that_the_packager_settings_rule_out()
         {
             ConfigurationRequest request = new ConfigurationRequest { TargetFileNamePath = m_Application, Operation = ConfigurationOperation.Add };
