@@ -70,6 +70,27 @@ namespace Garvatec.Tests
         }
 
         [Fact]
+        public void A_restarted_server_still_tells_a_viewer_of_new_sessions()
+        {
+            m_Server.Stop();
+            m_Server.Start();
+            LiveSessionsClient sessions = new LiveSessionsClient(m_Server.ClientConnectionOptions, Guid.NewGuid(), new UserDataPreferences());
+            sessions.Start();
+            try
+            {
+                Log.StartSession("Tests", "Restarted", new Version(1, 0));
+                Log.StartLiveStream(m_Server.AgentConnectionOptions);
+                Guid sessionId = Log.SessionSummary.Id;
+
+                Assert.True(WaitFor(() => { sessions.Refresh(); return sessions.Sessions.Contains(sessionId); }), "the viewer never saw the agent's session");
+            }
+            finally
+            {
+                sessions.Close();
+            }
+        }
+
+        [Fact]
         public void A_viewer_asking_for_an_unknown_session_is_refused()
         {
             int messages = 0;
