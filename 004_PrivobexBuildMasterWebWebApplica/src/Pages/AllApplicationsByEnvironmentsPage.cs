@@ -275,7 +275,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages
             if (WebUserContext.CanPerformTask(task, null, applicationId, null, null))
                 return new A(text) { Href = url };
             else
-                return new LiteralHtml(text ?? string.Empty, false);
+                return new LiteralHtml(text ?? string.Empty, true);
         }
     }
 }
