@@ -58,7 +58,7 @@ internal sealed class ExtensionUpdater : ILogger
             this.LogDebug("Getting extension metadata from " + client.FeedUrl + "...");
             // This is only a deferred query, so both feed calls and the filters run together when
             // the download loop enumerates it.
-            var extensions = (await client.GetExtensionsAsync(includePreviewVersions: false, latestVersionOnly: true).ConfigureAwait(false))
+            var extensions = (await client.GetExtensionsAsync(includePreviewVersions: false, latestVersionOnly: false).ConfigureAwait(false))
                 .Where(e => this.extensionsToBeInstalled.ContainsKey(e.Name) && this.extensionsToBeInstalled[e.Name] != null && e.Version == this.extensionsToBeInstalled[e.Name]);
 
             // for some extensions, we don't know the specific version, in that case we take the latest
