@@ -183,9 +183,9 @@ public static class BuildMasterConfig
         /// </summary>
         public static void ConfigureProxy()
         {
-            if (UseDefault)
+            if (Enabled && UseDefault)
             {
-                WebRequest.DefaultWebProxy = null;
+                WebRequest.DefaultWebProxy = WebRequest.GetSystemWebProxy();
                 return;
             }
 
