@@ -271,9 +271,8 @@ internal sealed class CreateApplicationFromSamplePage : BuildMasterSimplePage
                 message.Headers.IfModifiedSince = since;
 
             using var response = await httpClient.SendAsync(message, context.NativeContext.RequestAborted);
-            // If the remote response has no content type, this throws and the catch turns it into
-            // a 404.
-            context.Response.ContentType = response.Content.Headers.ContentType!.ToString();
+            if (response.Content.Headers.ContentType != null)
+                context.Response.ContentType = response.Content.Headers.ContentType.ToString();
             // Icons are marked publicly cacheable and keep the remote Last-Modified value so later
             // browser requests come back conditional.
             context.Response.Cache.SetCacheability(HttpCacheability.Public);
