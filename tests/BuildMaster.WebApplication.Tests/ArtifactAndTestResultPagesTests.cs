@@ -287,6 +287,18 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AnExecutionsTestResultsOfAGroupWithNoTestsShowAnEmptyList()
+        {
+            var (_, _, executions) = await this.RecordTestRunsAsync("Tests Empty Group");
+            using var client = this.host.CreateBehindLicenceCheckClient();
+
+            var none = await client.GetAsync(TestResultsPage.BuildUrl(executions[1], "Integration"));
+
+            Assert.Equal(HttpStatusCode.OK, none.StatusCode);
+            Assert.Contains("Tests Completed", await none.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
         public async Task ATestsHistoryListsItsRunsAndFiltersByStatus()
         {
             var (app, _, executions) = await this.RecordTestRunsAsync("Tests History");
