@@ -391,6 +391,23 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AnApplicationsVariablesListLeavesOutAnotherApplicationsEnvironmentVariables()
+        {
+            var own = new DB.Context().Applications_CreateApplication("Own Scoped Variables App", "MajorMinor", "Sequential").Value;
+            var other = new DB.Context().Applications_CreateApplication("Other Scoped Variables App", "MajorMinor", "Sequential").Value;
+            Privobex.BuildMaster.ApplicationCache.Invalidate();
+            int environment = DB.Environments_CreateOrUpdateEnvironment("Scoped Variables Env", null, null, null, null).Value;
+            DB.Variables_CreateOrUpdateVariable("EveryAppsEnvValue", "S", "1"u8.ToArray(), Environment_Id: environment);
+            DB.Variables_CreateOrUpdateVariable("OtherAppsEnvValue", "S", "2"u8.ToArray(), Environment_Id: environment, Application_Id: other);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var list = await client.GetStringAsync(SystemVariablesOverviewPage.BuildUrl(own));
+
+            Assert.Contains("EveryAppsEnvValue", list);
+            Assert.DoesNotContain("OtherAppsEnvValue", list);
+        }
+
+        [Fact]
         public async Task ServerRolesAndRaftsAreCreatedAndDuplicateNamesRefused()
         {
             using var client = host.CreateBehindLicenceCheckClient();
