@@ -448,6 +448,22 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TheChangeScriptsInactiveFilterListsTheInactiveScripts()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Inactive Scripts App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            DB.Releases_CreateOrUpdateRelease(app, "1.0", "Main", null);
+            DB.DatabaseChangeScripts_CreateOrUpdateChangeScript(app, "1.0", "01 current", "SELECT 1;", true, null, null);
+            DB.DatabaseChangeScripts_CreateOrUpdateChangeScript(app, "1.0", "02 retired", "SELECT 2;", false, null, null);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var inactive = await client.GetStringAsync("/applications/" + app + "/change-scripts?Status=inactive");
+
+            Assert.Contains("02 retired", inactive);
+            Assert.DoesNotContain("01 current", inactive);
+        }
+
+        [Fact]
         public async Task TheNewApplicationsPlatformPageOffersThePlatformDetectedInItsRepository()
         {
             var (app, resource) = await GitApplicationAsync("Detected Lib", new(), ("Calc.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"></Project>"));
