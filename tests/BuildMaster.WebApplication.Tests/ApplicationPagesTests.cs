@@ -464,6 +464,21 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task CreatingADeployableLeavesTheGlobalVariablesAlone()
+        {
+            var app = await CredentialPagesTests.CreateApplicationAsync("Deployable Variables App");
+            DB.Variables_CreateOrUpdateVariable("DeployableNeighbour", "S", "kept"u8.ToArray());
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await PostFormAsync(client, Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Deployables.EditDeployablePage.BuildUrl(app, null), "Save Deployable", "Web");
+
+            var deployable = Assert.Single(DB.Applications_GetDeployables(app));
+            Assert.Equal("Web", deployable.Deployable_Name);
+            Assert.Contains(DB.Variables_GetVariablesForScope(null, null, null, null, null, null), v => v.Variable_Name == "DeployableNeighbour");
+            Assert.Empty(DB.Variables_GetVariablesForScope(null, null, null, null, null, deployable.Deployable_Id));
+        }
+
+        [Fact]
         public async Task TheNewApplicationsPlatformPageOffersThePlatformDetectedInItsRepository()
         {
             var (app, resource) = await GitApplicationAsync("Detected Lib", new(), ("Calc.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"></Project>"));
