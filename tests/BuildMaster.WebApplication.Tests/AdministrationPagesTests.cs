@@ -44,6 +44,19 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AManualProxyWithoutAPortIsRefusedAndNothingIsSaved()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var refused = await ApplicationPagesTests.PostFormAsync(client, "/administration/proxy-configuration", "Save Proxy Settings", "2", "proxy.without-port", "");
+            BuildMasterConfig.InvalidateCache();
+
+            Assert.Equal(HttpStatusCode.OK, refused.StatusCode);
+            Assert.Contains("A numeric port is required.", await refused.Content.ReadAsStringAsync());
+            Assert.NotEqual("proxy.without-port", BuildMasterConfig.Proxy.Host);
+        }
+
+        [Fact]
         public async Task AnAdvancedSettingIsChangedWithoutALicenceKey()
         {
             using var client = await host.SignInAdministratorAsync();
