@@ -288,6 +288,22 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AnApostropheInTheResequencePagesLinkStaysInsideTheScriptsString()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Resequence Link App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            Privobex.BuildMaster.Rafts.RaftItems.WriteItem(Privobex.Extensibility.RaftRepositories.RaftItemType.Pipeline, new ApplicationId(app), "Rel", new Privobex.BuildMaster.Pipelines.Pipeline().ToJson());
+            Privobex.BuildMaster.Pipelines.PipelineCache.InvalidateAll();
+            Privobex.BuildMaster.API.Releases.CreateRelease(app, "Rel", "1.0");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync("/applications/" + app + "/releases/resequence?from=it's");
+
+            Assert.DoesNotContain("from=it's", page);
+            Assert.Contains("from=it\\u0027s", page);
+        }
+
+        [Fact]
         public async Task ABuildsTestsTabOfAnApplicationWithoutASlugOpensThatBuildsTests()
         {
             var app = new DB.Context().Applications_CreateApplication("No Slug App", "MajorMinor", "Sequential").Value;
