@@ -62,13 +62,12 @@ internal sealed class EditAutomatedChecksIssuesPage : AutomatedChecksPageBase
                 var stage = this.WorkingPipeline.Stages.TryGetStage(this.StageName);
                 var stageChecks = stage.Gate.AutomatedChecks;
 
-                // Closed is true only for option "1". Statuses are always taken from the text
-                // area, even when it is hidden, so text left there with option "0" or "1" is still
-                // saved.
+                // Closed is true only for option "1". Statuses are taken from the text area only
+                // for option "2", so text left hidden there with option "0" or "1" is not saved.
                 var issues = new BuildMaster.Pipelines.Issues
                 {
                     Closed = ddlIssues.SelectedValue == "1",
-                    Statuses = txtIssueStatuses.Value.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
+                    Statuses = ddlIssues.SelectedValue == "2" ? txtIssueStatuses.Value.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries) : []
                 };
 
                 stageChecks.Issues = issues;
