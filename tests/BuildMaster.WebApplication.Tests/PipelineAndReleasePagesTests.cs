@@ -247,5 +247,33 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Artifact Exists", requirements);
             Assert.Matches("<optgroup label=\"Git\">\\s*<option value=\"[^\"]*GitBranchListVariableType,PrivobexCore\"", variable);
         }
+
+        private static RaftItemId WritePipeline(ApplicationId app, string name, Pipeline pipeline)
+        {
+            RaftItems.WriteItem(RaftItemType.Pipeline, app, name, pipeline.ToJson());
+            PipelineCache.InvalidateAll();
+            return RaftItemId.Parse(RaftItemType.Pipeline, app, name);
+        }
+
+        private static Pipeline WorkingPipeline(RaftItemId id) =>
+            Pipeline.CreateFromJson(id, System.Text.Encoding.UTF8.GetString(DB.TemporaryFiles_GetFiles().Single(t => t.File_Name == PipelineEditorPage.GetWorkingFilePath(id)).Content_Bytes));
+
+        [Fact]
+        public async Task CopyingAsAGlobalPipelineRefusesTheNameOfAnExistingGlobalPipeline()
+        {
+            var app = CreateApplication("Copy Global App", "Alpha");
+            var global = WritePipeline(ApplicationId.Global, "SharedDeploy", new Pipeline { Stages = { new() { Name = "Production" } } });
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var response = await ApplicationPagesTests.PostFormAsync(client, CopyPipelinePage.BuildUrl(app, true), "Clone Pipeline", "Alpha", "SharedDeploy");
+            var page = await response.Content.ReadAsStringAsync();
+            var copied = DB.TemporaryFiles_GetFiles().Any(t => t.File_Name == PipelineEditorPage.GetWorkingFilePath(global));
+            // the other tests' applications are offered global pipelines too
+            RaftItems.DeleteItem(global);
+            PipelineCache.InvalidateAll();
+
+            Assert.Contains("global::SharedDeploy already exists", page);
+            Assert.False(copied);
+        }
     }
 }
