@@ -275,5 +275,16 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("global::SharedDeploy already exists", page);
             Assert.False(copied);
         }
+
+        [Fact]
+        public async Task SavingTheExecutionModeOfAStageThatIsNotThereClosesTheDialog()
+        {
+            var app = CreateApplication("Execution Mode App", "Alpha");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var response = await ApplicationPagesTests.PostFormAsync(client, EditPipelineStageExecutionModePage.BuildUrl(RaftItemId.Parse(RaftItemType.Pipeline, app, "Alpha"), "Staging"), "Save Stage", "Sequential");
+
+            Assert.Equal(System.Net.HttpStatusCode.OK, response.StatusCode);
+        }
     }
 }
