@@ -286,5 +286,18 @@ namespace BuildMaster.WebApplication.Tests
 
             Assert.Equal(System.Net.HttpStatusCode.OK, response.StatusCode);
         }
+
+        [Fact]
+        public async Task UncheckingSensitiveOnAConstantClearsIt()
+        {
+            var pipeline = new Pipeline { Stages = { new() { Name = "Integration" } } };
+            pipeline.TemplateVariables.Add(new TemplateVariable { Name = "Token", Type = Privobex.Extensibility.VariableTemplates.VariableTemplateType.Constant, InitialValue = "abc", Sensitive = true, Usage = TemplateVariableUsage.Deploy });
+            var id = WritePipeline(CreateApplication("Sensitive Constant App"), "Alpha", pipeline);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await ApplicationPagesTests.PostFormAsync(client, EditPipelineTemplateVariablePage.ConstantPage.BuildUrl(id, null, 0), "Save Changes", "Token", "abc", "", "", "", "");
+
+            Assert.False(WorkingPipeline(id).TemplateVariables.Single().Sensitive);
+        }
     }
 }
