@@ -299,5 +299,21 @@ namespace BuildMaster.WebApplication.Tests
 
             Assert.False(WorkingPipeline(id).TemplateVariables.Single().Sensitive);
         }
+
+        [Fact]
+        public async Task AUserApprovalChangedToAGroupApprovalIsMovedToTheGroupApprovals()
+        {
+            var pipeline = new Pipeline { Stages = { new() { Name = "Integration" } } };
+            pipeline.Stages[0].Gate.UserApprovals.Add(new UserApproval { Name = "Admin", Description = "Admin signs off" });
+            var id = WritePipeline(CreateApplication("Approval Type App"), "Alpha", pipeline);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var response = await ApplicationPagesTests.PostFormAsync(client, EditManualApprovalPage.BuildUrl(id, "Integration", 0, false), "Save", "group", "Admin", "Administrators", "Administrators sign off");
+
+            Assert.Equal(System.Net.HttpStatusCode.OK, response.StatusCode);
+            var gate = WorkingPipeline(id).Stages[0].Gate;
+            Assert.Empty(gate.UserApprovals);
+            Assert.Equal("Administrators", Assert.Single(gate.GroupApprovals).Name);
+        }
     }
 }
