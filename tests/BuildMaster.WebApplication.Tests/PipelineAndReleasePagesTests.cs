@@ -315,5 +315,23 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Empty(gate.UserApprovals);
             Assert.Equal("Administrators", Assert.Single(gate.GroupApprovals).Name);
         }
+
+        [Fact]
+        public async Task DeletingTheUnstableDependenciesRequirementKeepsTheNoncompliantPackagesOne()
+        {
+            var pipeline = new Pipeline { Stages = { new() { Name = "Integration" } } };
+            pipeline.Stages[0].Gate.AutomatedChecks.PackageOpenIssues = true;
+            pipeline.Stages[0].Gate.AutomatedChecks.PackageUnstable = true;
+            var id = WritePipeline(CreateApplication("Package Checks App"), "Alpha", pipeline);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var overview = await client.GetStringAsync(PipelineOverviewPage.BuildUrl(id, null));
+            var delete = System.Text.RegularExpressions.Regex.Match(overview, "No unstable \\(prerelease\\) dependencies.*?AhWeb\\.Action\\(&quot;(.*?)&quot;", System.Text.RegularExpressions.RegexOptions.Singleline).Groups[1].Value;
+            await client.PostAsync(System.Net.WebUtility.HtmlDecode(delete), null);
+            var checks = WorkingPipeline(id).Stages[0].Gate.AutomatedChecks;
+
+            Assert.False(checks.PackageUnstable);
+            Assert.True(checks.PackageOpenIssues);
+        }
     }
 }
