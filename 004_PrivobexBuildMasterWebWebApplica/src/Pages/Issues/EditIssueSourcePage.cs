@@ -112,6 +112,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues
 
             var appId = issueSourceData?.Application_Id ?? (int?)this.ApplicationId;
 
+            if (issueSourceInstance == null && !typeof(IssueSource).IsAssignableFrom(this.IssueSourceType))
+                throw new ArgumentException($"{this.IssueSourceType.Name} is not an issue source.", nameof(this.IssueSourceType));
+
             var ddlResources = new Select(
                 from info in SDK.GetSecureResources(new ResourceResolutionContext(appId))
                 let types = (issueSourceInstance ?? (IssueSource)Activator.CreateInstance(this.IssueSourceType)).CompatibleResources
