@@ -52,6 +52,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.EventListeners
 
             if (this.EventListenerType != null)
             {
+                if (!typeof(EventListenerBase).IsAssignableFrom(this.EventListenerType))
+                    throw new ArgumentException($"{this.EventListenerType.Name} is not an event listener.", nameof(this.EventListenerType));
                 listener = (EventListenerBase)Activator.CreateInstance(this.EventListenerType);
             }
             else
