@@ -55,7 +55,7 @@ internal sealed class SelectSecureCredentialsTypePage : BuildMasterSimplePage
 
     protected override void CreateChildControls()
     {
-        var resource = this.ResourceType == null ? null : Activator.CreateInstance(this.ResourceType) as SecureResource;
+        var resource = this.ResourceType == null || !typeof(SecureResource).IsAssignableFrom(this.ResourceType) ? null : Activator.CreateInstance(this.ResourceType) as SecureResource;
 
         var picker = new PickList(
             from c in ExtensionsManager.GetComponentsByBaseClass<SecureCredentials>()
