@@ -269,7 +269,7 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
                 WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: this.ApplicationId);
 
                 credentialInfo = null;
-                serviceInfo = Activator.CreateInstance(this.ServiceInfoType) as IssueTrackerService ?? throw new InvalidOperationException("Unexpected error: type is not IssueTrackerService");
+                serviceInfo = typeof(IssueTrackerService).IsAssignableFrom(this.ServiceInfoType) ? (IssueTrackerService)Activator.CreateInstance(this.ServiceInfoType)! : throw new InvalidOperationException("Unexpected error: type is not IssueTrackerService");
                 if (this.ApplicationId == null)
                 {
                     this.Title = "Create " + serviceInfo.ServiceName + " Credentials";
