@@ -66,7 +66,7 @@ internal sealed class EditGitCredentialsPage() : BuildMasterSimplePage, IPrivile
             WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: this.ApplicationId);
             credentialInfo = null;
             credentials = null;
-            serviceInfo = Activator.CreateInstance(this.ServiceInfoType) as GitService ?? throw new InvalidOperationException("Unexpected error: type is not GitService");
+            serviceInfo = typeof(GitService).IsAssignableFrom(this.ServiceInfoType) ? (GitService)Activator.CreateInstance(this.ServiceInfoType)! : throw new InvalidOperationException("Unexpected error: type is not GitService");
 
             // ApplicationId is default when the page is opened outside the new-application flow;
             // with an application, an info box is shown in place of a title.
