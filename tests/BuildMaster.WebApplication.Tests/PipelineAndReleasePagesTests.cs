@@ -333,5 +333,18 @@ namespace BuildMaster.WebApplication.Tests
             Assert.False(checks.PackageUnstable);
             Assert.True(checks.PackageOpenIssues);
         }
+
+        [Fact]
+        public async Task TheGateApprovalEditorOpensWithTheStoredUserChosen()
+        {
+            var pipeline = new Pipeline { Stages = { new() { Name = "Integration" } } };
+            pipeline.Stages[0].Gate.UserApprovals.Add(new UserApproval { Name = "Admin", Description = "Admin signs off" });
+            var id = WritePipeline(CreateApplication("Gate Approval App"), "Alpha", pipeline);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines.Gates.EditManualApprovalPage.BuildUrl(id, "Integration", 0, false));
+
+            Assert.Contains("<option value=\"Admin\" selected", page);
+        }
     }
 }
