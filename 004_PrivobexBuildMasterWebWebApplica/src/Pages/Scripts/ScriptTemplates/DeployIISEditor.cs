@@ -486,7 +486,7 @@ internal sealed class DeployIISEditor : ScriptTemplateEditor
 
             this.txtXfConfigFile.Value = argVal(statements[0], "BaseConfig", "");
             this.txtXfTransformFile.Value = argVal(statements[0], "TransformConfig", "");
-            bindDdl(this.ddlXfConfigFileType, statements[0], "ConfigType");
+            bindDdl(this.ddlXfConfigFileType, statements[0], "ConfigType", "Auto");
             this.txtXfTargetFile.Value = argVal(statements[0], "Target", "");
 
             if (!Advance(ref statements))
@@ -613,9 +613,9 @@ internal sealed class DeployIISEditor : ScriptTemplateEditor
     /// Adds an unknown value as a new option before selecting it, so a script holding a value
     /// outside the list, such as a deleted config file, still reads back and re-emits that value.
     /// </summary>
-    private static void bindDdl(Select ddl, ActionStatement s, string argName)
+    private static void bindDdl(Select ddl, ActionStatement s, string argName, string defaultValue = "")
     {
-        var val = argVal(s, argName, "");
+        var val = argVal(s, argName, defaultValue);
         if (!ddl.Items.Any(o => o.Value == val))
         {
             ddl.Items.Add(new Option(val, val));
