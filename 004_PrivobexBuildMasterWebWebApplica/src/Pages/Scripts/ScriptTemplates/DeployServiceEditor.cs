@@ -221,7 +221,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
                 this.txtXfTransformFile.Value = argVal(statements[0], "TransformConfig");
                 // The Select overload of bindDdl runs here, so a config type not in the list is
                 // added as an option.
-                bindDdl(this.ddlXfConfigFileType, statements[0], "ConfigType");
+                bindDdl(this.ddlXfConfigFileType, statements[0], "ConfigType", "Auto");
                 this.txtXfTargetFile.Value = argVal(statements[0], "Target");
 
                 if (!Advance(ref statements))
@@ -290,9 +290,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
         /// If the bound value is not already an option, it is added so the selection still takes
         /// effect. This covers a config file that no longer exists for the application.
         /// </summary>
-        private static void bindDdl(Select ddl, ActionStatement s, string argName)
+        private static void bindDdl(Select ddl, ActionStatement s, string argName, string defaultValue = "")
         {
-            var argVal = DeployServiceEditor.argVal(s, argName);
+            var argVal = DeployServiceEditor.argVal(s, argName, defaultValue);
             if (!ddl.Items.Any(o=>o.Value == argVal))
             {
                 ddl.Items.Add(new Option(argVal, argVal));
