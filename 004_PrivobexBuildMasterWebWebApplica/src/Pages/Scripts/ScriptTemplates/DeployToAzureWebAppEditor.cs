@@ -243,7 +243,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
                 this.ddlConfigFile.SelectedValue = "xf";
                 this.txtXfConfigFile.Value = argVal(statements[0], "BaseConfig");
                 this.txtXfTransformFile.Value = argVal(statements[0], "TransformConfig");
-                bindDdl(this.ddlXfConfigFileType, statements[0], "ConfigType");
+                bindDdl(this.ddlXfConfigFileType, statements[0], "ConfigType", "Auto");
                 this.txtXfTargetFile.Value = argVal(statements[0], "Target");
                 if (!Advance(ref statements)) { return false; }
             }
@@ -384,9 +384,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
         /// unknown value, including "", is added as an option first, so a bound value is never
         /// lost.
         /// </summary>
-        private static void bindDdl(Select ddl, ActionStatement s, string argName)
+        private static void bindDdl(Select ddl, ActionStatement s, string argName, string defaultValue = "")
         {
-            var value = argVal(s, argName, "");
+            var value = argVal(s, argName, defaultValue);
 
             if (!ddl.Items.Any(o => o.Value == value))
             {
