@@ -271,8 +271,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
                 else { return false; }
             }
 
-            // Statements after Start-AzureWebApp are not checked, so a longer script still binds.
-            if (statements[0].ActionName.FullName != "Azure::Start-AzureWebApp")
+            // Start-AzureWebApp must be the last statement.
+            if (statements[0].ActionName.FullName != "Azure::Start-AzureWebApp" || statements.Length != 1)
             {
                 return false;
             }
