@@ -147,7 +147,7 @@ internal sealed class DeployDockerImageEditor : ScriptTemplateEditor
             return false;
         }
 
-        if (s[0].ActionName.FullName == "Docker::Run-Container")
+        if (s[0].ActionName.FullName == "Docker::Run-Container" && s.Length == 1)
         {
             // Values equal to the placeholder variables are read back as null, so the form shows
             // the placeholder rather than the literal, and saving restores the same variable.
