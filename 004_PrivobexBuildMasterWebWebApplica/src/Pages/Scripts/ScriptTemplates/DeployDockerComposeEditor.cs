@@ -143,7 +143,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
                 return false;
             }
 
-            if (s[0].ActionName.FullName == "Docker::Compose-Up")
+            if (s[0].ActionName.FullName == "Docker::Compose-Up" && s.Length == 1)
             {
                 // The Compose-Up file value is bound after the deploy step's, so if the two
                 // statements disagree the Compose-Up value is what the form shows.
