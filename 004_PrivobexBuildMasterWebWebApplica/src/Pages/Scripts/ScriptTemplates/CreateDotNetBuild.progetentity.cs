@@ -424,7 +424,7 @@ internal sealed class CreateDotNetBuildEditor : CreateDotNetEditorBase
             if (!Advance(ref s)) return false;
         }
 
-        if (s[0].ActionName.FullName != "Create-Artifact") return false;
+        if (s[0].ActionName.FullName != "Create-Artifact" || s.Length != 1) return false;
         txtArtifactName.Value = GetArgument(s[0], "Name");
         // Same default mapping as Output: "publish" comes back as an empty box.
         txtArtifactsPath.Value = AH.NullIf(GetArgument(s[0], "From"), "publish");
