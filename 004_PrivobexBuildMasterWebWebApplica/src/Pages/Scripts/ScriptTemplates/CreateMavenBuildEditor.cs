@@ -396,7 +396,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
             if (!Advance(ref s))
                 return false;
 
-            if (s[0].ActionName.FullName != "Create-Artifact")
+            if (s[0].ActionName.FullName != "Create-Artifact" || s.Length != 1)
                 return false;
 
             this.txtArtifactName.Value = ArgVal(s[0], "Name");
