@@ -334,7 +334,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
 
 			// Attach-Package arguments are not read back; name, version and feed are rebuilt from
 			// the other fields.
-			if (!Advance(ref s) || s[0].ActionName.FullName != "Packages::Attach-Package")
+			if (!Advance(ref s) || s[0].ActionName.FullName != "Packages::Attach-Package" || s.Length != 1)
 				return false;
 
 			return true;
