@@ -87,8 +87,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
             }
 
             // A script is only read back if it has the order GetStatements writes:
-            // Deploy-Artifact, an optional Docker::Login, then Docker::Build-Image. Any other
-            // shape returns false. Docker::Logout is not checked.
+            // Deploy-Artifact, an optional Docker::Login, then Docker::Build-Image and an optional
+            // Docker::Logout. Any other shape returns false.
             if (s[0].ActionName.FullName == "Deploy-Artifact")
             {
                 this.txtArtifactName.Value = ArgVal(s[0], "Name", "");
@@ -132,6 +132,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
                         .Split(",", System.StringSplitOptions.TrimEntries)
                     );
                 }
+                // Only a closing Docker::Logout may follow the build.
+                if (s.Length > 2 || (s.Length == 2 && s[1].ActionName.FullName != "Docker::Logout"))
+                    return false;
                 return true;
             }
 
