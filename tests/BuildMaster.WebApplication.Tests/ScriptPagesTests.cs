@@ -384,6 +384,18 @@ namespace BuildMaster.WebApplication.Tests
             }
         }
 
+        [Fact]
+        public async Task TheTemplatePickerOpensForAnApplicationWithoutAGitConnection()
+        {
+            var app = await CreateApplicationAsync("Scripts Picker Without Git");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var response = await client.GetAsync(SelectScriptTemplatePage.BuildUrl(app));
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("DeployServiceEditor", await response.Content.ReadAsStringAsync());
+        }
+
         private static async Task<int> CreateApplicationAsync(string name)
         {
             var id = (await DB.Applications_CreateApplicationAsync(name, null, null)).Value;
