@@ -396,6 +396,22 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("DeployServiceEditor", await response.Content.ReadAsStringAsync());
         }
 
+        [Fact]
+        public async Task AScriptTemplateOfOneApplicationIsNotOpenedUnderAnotherApplicationsId()
+        {
+            var app = await CreateApplicationAsync("Scripts Template Owner");
+            var other = await CreateApplicationAsync("Scripts Template Other");
+            var deploy = new RaftItemId(RaftId.DefaultRaftId, app, RaftItemType.OtterScript, "Deploy");
+            RaftItems.WriteItem(deploy, new Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates.DeployServiceEditor().CreateScript());
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var own = await client.GetAsync(EditScriptTemplatePage.BuildUrl(app, deploy));
+            var crossed = await client.GetAsync(EditScriptTemplatePage.BuildUrl(other, deploy));
+
+            Assert.Equal(HttpStatusCode.OK, own.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, crossed.StatusCode);
+        }
+
         private static async Task<int> CreateApplicationAsync(string name)
         {
             var id = (await DB.Applications_CreateApplicationAsync(name, null, null)).Value;
