@@ -412,6 +412,20 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal(HttpStatusCode.NotFound, crossed.StatusCode);
         }
 
+        [Fact]
+        public async Task AScriptWithStatementsAfterItsTemplatesLastStepIsNotOpenedInTheTemplateEditor()
+        {
+            var app = await CreateApplicationAsync("Scripts Template Longer");
+            var template = new Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates.DeployServiceEditor().CreateScript();
+            var deploy = new RaftItemId(RaftId.DefaultRaftId, app, RaftItemType.OtterScript, "Deploy");
+            RaftItems.WriteItem(deploy, template + template[(template.IndexOf('\n') + 1)..]);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = WebUtility.HtmlDecode(await client.GetStringAsync(EditScriptTemplatePage.BuildUrl(app, deploy)));
+
+            Assert.Contains("Script cannot be edited with template editor DeployServiceEditor.", page);
+        }
+
         private static async Task<int> CreateApplicationAsync(string name)
         {
             var id = (await DB.Applications_CreateApplicationAsync(name, null, null)).Value;
