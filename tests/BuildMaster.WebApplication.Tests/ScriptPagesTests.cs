@@ -426,6 +426,17 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Script cannot be edited with template editor DeployServiceEditor.", page);
         }
 
+        [Fact]
+        public async Task AnUploadedAssetIsDownloadedOnlyByAUserWhoMayViewTheApplicationsScripts()
+        {
+            var app = await CreateApplicationAsync("Scripts Asset Privilege");
+            var handler = new ScriptEditorHandler { ScriptId = new RaftItemId(RaftId.DefaultRaftId, app, RaftItemType.BinaryFile, "tools.zip") };
+
+            Assert.Throws<Privobex.Security.SecuredTaskDeniedException>(() => handler.ValidatePrivileges());
+            Privobex.BuildMaster.Web.Security.WebUserContext.SetUser(Privobex.BuildMaster.Web.Security.WebSecurity.GetUser("Admin", "Admin"));
+            handler.ValidatePrivileges();
+        }
+
         private static async Task<int> CreateApplicationAsync(string name)
         {
             var id = (await DB.Applications_CreateApplicationAsync(name, null, null)).Value;
