@@ -224,6 +224,24 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task ASecureResourceIsDeletedFromItsListOnlyByAUserWhoMayManageTheApplicationsCredentials()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Resource Delete App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            var id = DB.SecureResources_CreateOrUpdateSecureResource("deleted-images", null, app, "R", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.Extensions.SecureResources.ProGetDockerRepository { FeedName = "images", RepositoryName = "web" })).Value;
+            var page = typeof(Privobex.BuildMaster.Web.WebApplication.Pages.SecureResources.ListSecureResourcesPage);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var refused = Assert.Throws<System.Reflection.TargetInvocationException>(() => page.GetMethod("DeleteSecureResource", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, [id]));
+            var kept = DB.SecureResources_GetSecureResources(null).Any(r => r.SecureResource_Id == id);
+            await client.PostAsync($"/0x44/BuildMaster.WebApplication/{page.FullName}/DeleteSecureResource?id={id}", null);
+
+            Assert.IsType<UnauthorizedAccessException>(refused.InnerException);
+            Assert.True(kept);
+            Assert.DoesNotContain(DB.SecureResources_GetSecureResources(null), r => r.SecureResource_Id == id);
+        }
+
+        [Fact]
         public async Task AProGetDockerRepositoryWithoutItsCredentialsIsOfferedByItsName()
         {
             var app = new DB.Context().Applications_CreateApplication("Unlinked Docker App", "MajorMinor", "Sequential").Value;
