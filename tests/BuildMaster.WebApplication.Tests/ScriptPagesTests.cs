@@ -385,6 +385,25 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public void ADotNetBuildScriptWithoutVersionAndScanStepsIsWrittenBackWithoutThemByItsTemplate()
+        {
+            var editor = new Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates.CreateDotNetBuildEditor();
+            var statements = new[]
+            {
+                new Privobex.ExecutionEngine.ActionStatement("Git::Checkout-Code"),
+                new Privobex.ExecutionEngine.ActionStatement("DotNet::Build", new System.Collections.Generic.Dictionary<string, string> { ["Project"] = "Calc.csproj", ["PackageSource"] = "internal-nuget" }),
+                new Privobex.ExecutionEngine.ActionStatement("Create-Artifact")
+            };
+
+            Assert.True(editor.BindToStatements(statements));
+            var script = editor.CreateScript();
+
+            Assert.Contains("PackageSource: internal-nuget", script);
+            Assert.DoesNotContain("ProGet::Scan", script);
+            Assert.DoesNotContain("DotNet::Set-ProjectVersion", script);
+        }
+
+        [Fact]
         public async Task TheTemplatePickerOpensForAnApplicationWithoutAGitConnection()
         {
             var app = await CreateApplicationAsync("Scripts Picker Without Git");
