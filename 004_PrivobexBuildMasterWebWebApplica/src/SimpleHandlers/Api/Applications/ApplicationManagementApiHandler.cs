@@ -312,7 +312,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
 
         private static CloneApplication ParseCloneApplication(AhHttpRequest request)
         {
-            if (request.ContentType == "application/json")
+            if (request.ContentType.Split(';')[0].Trim() == "application/json")
             {
                 using (var reader = new JsonTextReader(new StreamReader(request.InputStream, Privobex.PrivobexLib.UTF8Encoding)))
                     return JsonSerializer.Create().Deserialize<CloneApplication>(reader);
@@ -325,7 +325,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
 
         private static ImportApplication ParseImportApplication(AhHttpRequest request)
         {
-            if (request.ContentType == "application/json")
+            if (request.ContentType.Split(';')[0].Trim() == "application/json")
             {
                 using (var reader = new JsonTextReader(new StreamReader(request.InputStream, Privobex.PrivobexLib.UTF8Encoding)))
                     return JsonSerializer.Create().Deserialize<ImportApplication>(reader);
@@ -344,9 +344,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
         private static ApplicationInfo ParseBasicApplicationInfo(AhHttpRequest request)
         {
             ApplicationInfo a;
-            // The content type must be exactly "application/json". A charset suffix, for example,
-            // sends the body to the form-data reader.
-            if (request.ContentType == "application/json")
+            // The media type must be exactly "application/json"; parameters such as a charset are
+            // ignored.
+            if (request.ContentType.Split(';')[0].Trim() == "application/json")
             {
                 using (var reader = new JsonTextReader(new StreamReader(request.InputStream, Privobex.PrivobexLib.UTF8Encoding)))
                     a = JsonSerializer.Create().Deserialize<ApplicationInfo>(reader);
