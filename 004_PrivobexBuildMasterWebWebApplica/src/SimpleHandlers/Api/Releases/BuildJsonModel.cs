@@ -133,13 +133,13 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Releases
         public string BuildNumber { get => this.Number; set => this.Number = value; }
 
         /// <summary>
-        /// Reads the body as JSON only when the content type equals "application/json" ignoring
-        /// case. Any other value, including one with parameters such as a charset, is read as form
-        /// or query fields.
+        /// Reads the body as JSON only when the media type is "application/json" ignoring case,
+        /// with or without parameters such as a charset. Any other value is read as form or query
+        /// fields.
         /// </summary>
         public static BuildJsonModel FromRequest(AhHttpRequest request)
         {
-            if (string.Equals(request.ContentType, "application/json", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(request.ContentType.Split(';')[0].Trim(), "application/json", StringComparison.OrdinalIgnoreCase))
             {
                 return ReadJsonFromRequestContent<BuildJsonModel>(request);
             }
