@@ -51,12 +51,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Releases
         public string PipelineName { get; set; }
 
         /// <summary>
-        /// JSON body when the content type is exactly "application/json" ignoring case. Otherwise
-        /// form or query fields are used.
+        /// JSON body when the media type is "application/json" ignoring case, with or without
+        /// parameters such as a charset. Otherwise form or query fields are used.
         /// </summary>
         public static CreateReleaseFromTemplateInput FromRequest(AhHttpRequest request)
         {
-            if (string.Equals(request.ContentType, "application/json", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(request.ContentType.Split(';')[0].Trim(), "application/json", StringComparison.OrdinalIgnoreCase))
             {
                 return ReadJsonFromRequestContent<CreateReleaseFromTemplateInput>(request);
             }
