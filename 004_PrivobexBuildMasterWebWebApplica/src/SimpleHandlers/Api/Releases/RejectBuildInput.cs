@@ -65,12 +65,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Releases
         public string PackageNumber { get => this.BuildNumber; set => this.BuildNumber = value; }
 
         /// <summary>
-        /// JSON body when the content type is exactly "application/json" ignoring case. Otherwise
-        /// form or query fields are used.
+        /// JSON body when the media type is "application/json" ignoring case, with or without
+        /// parameters such as a charset. Otherwise form or query fields are used.
         /// </summary>
         public static RejectBuildInput FromRequest(AhHttpRequest request)
         {
-            if (string.Equals(request.ContentType, "application/json", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(request.ContentType.Split(';')[0].Trim(), "application/json", StringComparison.OrdinalIgnoreCase))
             {
                 return ReadJsonFromRequestContent<RejectBuildInput>(request);
             }
