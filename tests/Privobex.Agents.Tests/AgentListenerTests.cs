@@ -170,5 +170,17 @@ namespace Privobex.Agents.Tests
             var unknown = Assert.Throws<AgentConnectionException>(() => AgentCommandDispatcher.MetaDispatcher.GetCommand(99));
             Assert.Equal(AgentConnectionError.UnknownCommand, unknown.Reason);
         }
+
+        [Fact]
+        public async Task UpdateWhoseLargeFileEndsEarlyFailsInsteadOfHanging()
+        {
+            var sent = new UpdateAgentCommand { AgentType = AgentType.BuildMaster, Assemblies = [new UpdateAgentCommand.UpdateFile("agent.dll", DateTime.UtcNow, new MemoryStream(new byte[100000]))] };
+            var stream = new MemoryStream();
+            sent.SerializeInternal(stream);
+            var cut = new MemoryStream(stream.ToArray(), 0, 50000);
+
+            var received = (UpdateAgentCommand)AgentCommandDispatcher.MetaDispatcher.GetCommand(MessageTypeCodes.UpdateAgent);
+            await Assert.ThrowsAsync<EndOfStreamException>(() => Task.Run(() => received.DeserializeInternal(cut)).WaitAsync(TimeSpan.FromSeconds(10)));
+        }
     }
 }
