@@ -100,6 +100,19 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task InfrastructureApiKeepsAnEnvironmentsParentWhenTheUpdateLeavesItOut()
+        {
+            using var client = this.Client(CreateKey(k => { k.CanViewInfrastructure = true; k.CanUpdateInfrastructure = true; }));
+            await client.PostAsync("/api/infrastructure/environments/create/api-parent", Json("{}"));
+            await client.PostAsync("/api/infrastructure/environments/create/api-child", Json("{\"parentName\":\"api-parent\"}"));
+
+            Assert.True((await client.PostAsync("/api/infrastructure/environments/update/api-child", Json("{}"))).IsSuccessStatusCode);
+
+            var environments = JArray.Parse(await client.GetStringAsync("/api/infrastructure/environments/list"));
+            Assert.Equal("api-parent", (string)environments.Single(e => (string)e["name"] == "api-child")["parentName"]);
+        }
+
+        [Fact]
         public async Task VariablesApiSetsTwoGlobalVariablesAndListsThemRefusesOtherKeysAndADeleteWithoutName()
         {
             using var client = this.Client(CreateKey(k => k.AllowVariablesManagementApi = true));
