@@ -129,6 +129,20 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task VariablesApiKeepsTheEvaluateFlagWhenAListedCollectionIsSentBack()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Api Evaluate App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            using var client = this.Client(CreateKey(k => k.AllowVariablesManagementApi = true));
+            var url = "/api/variables/application/Api%20Evaluate%20App";
+            await client.PutAsync(url, Json("{\"Greeting\":{\"value\":\"hello\",\"evaluate\":true}}"));
+
+            await client.PutAsync(url, Json(await client.GetStringAsync(url)));
+
+            Assert.True((bool)DB.Variables_GetVariablesForScope(null, null, null, null, app).Single(v => v.Variable_Name == "Greeting").EvaluateVariables_Indicator);
+        }
+
+        [Fact]
         public async Task CIBadgeApiDrawsTheUnknownBadgeCompressedOrNotRefusesAnUnknownKeyAndAnUnknownEndpoint()
         {
             var key = CreateKey(k => k.AllowCIBadgeApi = true);
