@@ -247,6 +247,23 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task ReleaseApiRestoresAReleaseSentAsJsonWithACharset()
+        {
+            var app = new ApplicationId(new DB.Context().Applications_CreateApplication("Api Restore Json App", "MajorMinor", "Sequential").Value);
+            ApplicationCache.Invalidate();
+            RaftItems.WriteItem(RaftItemType.Pipeline, app, "Rel", new Pipeline { Stages = { new() { Name = "Integration" } } }.ToJson());
+            PipelineCache.InvalidateAll();
+            using var client = this.Client(CreateKey(k => k.AllowReleaseAndPackageDeploymentApi = true));
+            var release = ("applicationId", app.Id.ToString());
+            await client.PostAsync("/api/releases/create", Form(release, ("releaseNumber", "1.0"), ("pipelineName", "Rel")));
+            await client.PostAsync("/api/releases/cancel", Form(release, ("releaseNumber", "1.0")));
+
+            var restored = await client.PostAsync("/api/releases/restore", new StringContent($"{{\"applicationId\":{app.Id},\"releaseNumber\":\"1.0\"}}", System.Text.Encoding.UTF8, "application/json"));
+
+            Assert.Equal("active", (string)JObject.Parse(await restored.Content.ReadAsStringAsync())["status"]);
+        }
+
+        [Fact]
         public async Task WebhookApiAnswersAnUnknownHookWithNotFound()
         {
             using var client = host.CreateBehindLicenceCheckClient();
