@@ -139,9 +139,13 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Saml
                 var signedXml = new SignedXml(xml);
                 var nsMgr = new XmlNamespaceManager(xml.NameTable);
                 nsMgr.AddNamespace("ds", "http://www.w3.org/2000/09/xmldsig#");
+                nsMgr.AddNamespace("saml", "urn:oasis:names:tc:SAML:2.0:assertion");
 
                 var nodeList = xml.DocumentElement!.SelectSingleNode("//ds:Signature", nsMgr);
                 signedXml.LoadXml((XmlElement)nodeList!);
+
+                if (!SamlAcsCallbackHandler.SignatureCoversClaims(xml, signedXml, nsMgr))
+                    throw new HttpException(403, "SAML signature check failed, the signature does not cover the response or its single assertion.");
 
                 foreach(var certRaw in BuildMasterConfig.Saml.X509Certificates)
                 { 
