@@ -94,6 +94,23 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Null(RemoteGitRepoInfo.Load(connection.ResourceInfo.SecureResource_Id));
         }
 
+        [Fact]
+        public async Task AReaderWaitingForTheRepositoryLockThatGivesUpDoesNotStopTheNextFromGettingIt()
+        {
+            var repoLock = new Privobex.BuildMaster.Web.WebApplication.AhReaderWriterLock();
+            await repoLock.AcquireWriteAsync();
+            using var givenUp = new System.Threading.CancellationTokenSource();
+            var abandoned = repoLock.AcquireReadAsync(givenUp.Token).AsTask();
+            var waiting = repoLock.AcquireReadAsync().AsTask();
+            givenUp.Cancel();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => abandoned);
+
+            repoLock.ReleaseWrite();
+
+            using var reader = await waiting.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.True(reader.Acquired);
+        }
+
         private static async Task<GitConnection> SyncAsync(string url, bool newBackend)
         {
             BuildMasterConfig.Web.UseNewGitBackend = newBackend;
