@@ -123,6 +123,15 @@ public sealed class ExecutionDispatcherTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AServerNamedTwiceInAnotherLetterCaseRunsBothBlocks()
+    {
+        var execution = await this.DispatchAsync(await this.CreateBuildExecutionAsync("for server LOCALHOST { Log-Information \"first block\"; }\nfor server LocalHost { Log-Information \"second block\"; }"));
+
+        Assert.Equal("S", execution.ExecutionStatus_Code);
+        Assert.Contains("second block", await this.GetLogTextAsync(execution.Execution_Id));
+    }
+
+    [Fact]
     public async Task CanceledExecutionStops()
     {
         var executionId = await this.CreateBuildExecutionAsync(LongScript);
