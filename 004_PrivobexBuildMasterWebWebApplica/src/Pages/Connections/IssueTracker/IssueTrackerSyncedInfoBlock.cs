@@ -92,7 +92,7 @@ internal sealed class IssueTrackerSyncedInfoBlock : SimplePageControl
                             int count = 0;
                             foreach (var rId in releaseIds)
                             {
-                                count += await IssuesUtil.PullIssuesAsync(projectInfo, new SimpleBuildMasterContext(applicationId: projectInfo.Application_Id, releaseId: (int?)rId));
+                                count += await IssuesUtil.PullIssuesAsync(projectInfo, new SimpleBuildMasterContext(applicationId: projectInfo.Application_Id ?? (int?)applicationId, releaseId: (int?)rId));
                             }
 
                             // Success is reported only when at least one issue was pulled; a sync
