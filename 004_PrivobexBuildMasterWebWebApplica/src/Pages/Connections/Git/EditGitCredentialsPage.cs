@@ -127,6 +127,8 @@ internal sealed class EditGitCredentialsPage() : BuildMasterSimplePage, IPrivile
                 )
                 .Select(e => new Option(e.Environment_Name, e.Environment_Id.ToString()))
         );
+        if (credentialInfo?.Environment_Id != null)
+            ddlEnvironment.SelectedValue = credentialInfo.Environment_Id.ToString();
         var chkAllowFunctionAccess = new AhCheckboxInput
         {
             Checked = credentialInfo?.AllowFunctionAccess_Indicator ?? false,
