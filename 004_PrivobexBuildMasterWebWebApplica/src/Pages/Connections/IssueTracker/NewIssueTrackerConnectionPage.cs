@@ -315,6 +315,8 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
                 where UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Credentials_ManageCredentials, applicationId: credentialInfo?.Application_Id ?? this.ApplicationId, environmentId: e.Environment_Id)
                 select new Option(e.Environment_Name, e.Environment_Id.ToString())
             );
+            if (credentialInfo?.Environment_Id != null)
+                ddlEnvironment.SelectedValue = credentialInfo.Environment_Id.ToString();
 
             var chkAllowFunctionAccess = new AhCheckboxInput
             {
@@ -406,7 +408,7 @@ internal sealed class NewIssueTrackerConnectionPage : BuildMasterSimplePage, ISe
                     chkShared.Checked ? null : credentialInfo?.Application_Id ?? this.ApplicationId,
                     null,
                     Persistence.SerializeToPersistedObjectXml(CreateSecureCredentials()),
-                    false,
+                    chkAllowFunctionAccess.Checked,
                     this.CredentialId
                 ).GetValueOrDefault();
             }
