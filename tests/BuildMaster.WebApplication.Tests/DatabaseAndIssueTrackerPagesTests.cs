@@ -115,6 +115,37 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("[Error] An error occured while ensuring Version from Team/Web: Connection refused (127.0.0.1:9)", page);
         }
 
+        /// <summary>A shared (global) tracker connection pulls its issues into the release of the application that the sync page names.</summary>
+        [Fact]
+        public async Task ASharedTrackerConnectionSyncsTheReleaseNamedOnTheSyncPage()
+        {
+            var data = Path.Combine(host.Database.DataDirectory, "shared-tracker.json");
+            File.WriteAllText(data, Tracker);
+            using var tracker = await StandIn.StartAsync("IssueTrackerStandIn", "--data", data, "--user", "ann", "--password", "pw");
+            await ExtensionsManager.WaitForInitializationAsync();
+            var app = await CredentialPagesTests.CreateApplicationAsync("Shared Tracker App");
+            DB.Releases_CreateOrUpdateRelease(app, "2.0", "Main", null);
+            var service = ExtensionsManager.GetIssueTrackerServices().Single();
+            var credentials = (IIssueTrackerServiceCredentials)System.Activator.CreateInstance(service.CredentialType);
+            (credentials.ServiceUrl, credentials.UserName, credentials.Password) = (tracker.Url, "ann", Privobex.AH.CreateSecureString("pw"));
+            int credential = DB.Credentials_CreateOrUpdateCredential("Shared Tracker", null, null, null, Persistence.SerializeToPersistedObjectXml(credentials), false, null).Value;
+            var project = (IssueTrackerProject)System.Activator.CreateInstance(service.ProjectType);
+            (project.Namespace, project.ProjectName) = ("Team", "Web");
+            int resource = DB.SecureResources_CreateOrUpdateSecureResource("Team/Shared", null, null, "I", Persistence.SerializeToPersistedObjectXml(project), "Shared Tracker", null).Value;
+            using var client = host.CreateBehindLicenceCheckClient();
+            try
+            {
+                await ApplicationPagesTests.PostFormAsync(client, PullIssuesPage.BuildUrl(app), "Sync Issues", resource.ToString(), "", "2.0");
+            }
+            finally
+            {
+                DB.SecureResources_DeleteSecureResource(resource);
+                DB.Credentials_DeleteCredential(credential);
+            }
+
+            Assert.Equal(["Later work"], DB.Issues_GetIssues(app, null).Select(i => i.Title_Text));
+        }
+
         /// <summary>Pulls the issues of the application's tracker project into its active releases on the manual sync page.</summary>
         private static Task<HttpResponseMessage> SyncAsync(HttpClient client, ApplicationId app)
             => ApplicationPagesTests.PostFormAsync(client, PullIssuesPage.BuildUrl(app), "Sync Issues", DB.SecureResources_GetSecureResources(app).Single().SecureResource_Id.ToString(), "checked");
