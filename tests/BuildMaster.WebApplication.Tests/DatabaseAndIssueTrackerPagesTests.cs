@@ -146,6 +146,21 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal(["Later work"], DB.Issues_GetIssues(app, null).Select(i => i.Title_Text));
         }
 
+        /// <summary>An issue's description is shown as text: markup in it is encoded, not rendered.</summary>
+        [Fact]
+        public async Task AnIssuesDescriptionIsShownAsText()
+        {
+            var app = await CredentialPagesTests.CreateApplicationAsync("Described Issue App");
+            DB.Issues_CreateIssue(app, null, null, "Bold description", "<b>x</b>", null);
+            int issue = DB.Issues_GetIssues(app, null).Single().Issue_Id;
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(ViewIssuePage.BuildUrl(app, issue));
+
+            Assert.Contains("&lt;b&gt;x&lt;/b&gt;", page);
+            Assert.DoesNotContain("<b>x</b>", page);
+        }
+
         /// <summary>Pulls the issues of the application's tracker project into its active releases on the manual sync page.</summary>
         private static Task<HttpResponseMessage> SyncAsync(HttpClient client, ApplicationId app)
             => ApplicationPagesTests.PostFormAsync(client, PullIssuesPage.BuildUrl(app), "Sync Issues", DB.SecureResources_GetSecureResources(app).Single().SecureResource_Id.ToString(), "checked");
