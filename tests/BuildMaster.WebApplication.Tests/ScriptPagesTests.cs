@@ -184,6 +184,38 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("config-local", await client.GetStringAsync(ConfigurationFileDeploymentHistoryPage.BuildUrl(app, fileId)));
         }
 
+        /// <summary>The deploy page's last step refuses a server in an environment where deploying configuration files is denied, though the query string names it.</summary>
+        [Fact]
+        public async Task AConfigurationFileIsNotDeployedToAServerWhereDeployingIsDenied()
+        {
+            var app = await CreateApplicationAsync("Denied Config App");
+            var fileId = (await DB.ConfigurationFiles_CreateConfigurationFileAsync(app, "denied.config")).Value;
+            await DB.ConfigurationFiles_CreateConfigurationFileInstanceAsync(fileId, "Prod", null, fileContents: "a=1");
+            int environment = DB.Environments_CreateOrUpdateEnvironment("Locked", null, null, null, null).Value;
+            var serverId = DB.Servers_CreateOrUpdateServer("denied-local", Persistence.SerializeToPersistedObjectXml(new LocalAgent()), null, null, environment.ToString()).Value;
+            int role = DB.Security_CreateOrUpdateRole(null, "Deploy Configuration Files", null, ((int)Privobex.Security.BuildMasterSecuredTask.ConfigurationFiles_DeployConfigurationFiles).ToString());
+            DB.Security_AddPrivilege(null, "Administrators", "G", role, null, null, environment, "D");
+            Privobex.Security.UserContext.InvalidateCache();
+            var path = Path.Combine(host.Database.DataDirectory, "denied-deploy", "denied.config");
+            using var client = host.CreateBehindLicenceCheckClient();
+            string page;
+            try
+            {
+                var deploy = $"/configuration-files/deploy?ConfigurationFileId={fileId}&InstanceName=Prod&ServerId={serverId}&Path={Uri.EscapeDataString(path)}";
+                page = await client.GetStringAsync(deploy);
+                await ApplicationPagesTests.PostFormAsync(client, deploy, "Deploy Configuration File");
+                await ApplicationPagesTests.RunQueuedAsync("Deploy Configuration File");
+            }
+            finally
+            {
+                await DB.Security_RemovePrivilegeAsync(DB.Security_GetPrivileges().Single(p => p.Role_Id == role).Privilege_Id);
+                Privobex.Security.UserContext.InvalidateCache();
+            }
+
+            Assert.Contains("permission to deploy this instance to the selected server.", page);
+            Assert.False(File.Exists(path));
+        }
+
         [Fact]
         public async Task AKeyValueConfigurationFileCreatedOnItsPageDeploysThroughItsTemplate()
         {
