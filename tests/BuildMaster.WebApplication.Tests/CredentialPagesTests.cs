@@ -101,6 +101,30 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal(["Fix the login"], DB.Issues_GetIssues(app, null).Select(i => i.Title_Text));
         }
 
+        /// <summary>A CI credential restricted to an environment and allowed in OtterScript keeps both when its edit page is saved as shown, with the box checked.</summary>
+        [Fact]
+        public async Task ACICredentialSavedAsShownKeepsItsEnvironmentAndItsOtterScriptAccess()
+        {
+            var folder = Path.Combine(host.Database.DataDirectory, "scoped-ci-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "Shop", "7"));
+            using var ciServer = await StandIn.StartAsync("CIServerStandIn", "--folder", folder, "--user", "dev", "--password", "pw");
+            var app = await CreateApplicationAsync("Scoped CI");
+            int environment = DB.Environments_CreateOrUpdateEnvironment("Scoped CI Stage", null, null, null, null).Value;
+            var ci = (CIServiceCredentials)Activator.CreateInstance(ExtensionsManager.GetCIServerServices().Single().CredentialType);
+            (ci.ServiceUrl, ci.UserName, ci.Password) = (ciServer.Url, "dev", AH.CreateSecureString("pw"));
+            int ciId = DB.Credentials_CreateOrUpdateCredential("Scoped CI", environment, app, null, ci.SerializeToPersistedObjectXml(), true, null).Value;
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(EditCICredentialsPage.BuildUrl(ciId));
+            var shownEnvironment = Regex.Match(page, "<option [^>]*value=\"(\\d+)\"[^>]*selected|<option [^>]*selected[^>]*value=\"(\\d+)\"");
+            await ApplicationPagesTests.PostFormAsync(client, EditCICredentialsPage.BuildUrl(ciId), "Save Changes", ciServer.Url, "dev", "", "Scoped CI",
+                shownEnvironment.Groups[1].Value + shownEnvironment.Groups[2].Value, "", "checked");
+
+            var saved = DB.Credentials_GetCredential(ciId);
+            Assert.Equal(environment, saved.Environment_Id);
+            Assert.True(saved.AllowFunctionAccess_Indicator);
+        }
+
         internal static async Task<ApplicationId> CreateApplicationAsync(string name)
         {
             await ExtensionsManager.WaitForInitializationAsync();
