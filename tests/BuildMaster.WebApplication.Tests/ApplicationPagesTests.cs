@@ -252,6 +252,24 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Web Child", list);
         }
 
+        /// <summary>A team calendar saved on its edit page as the page shows it stays with its group.</summary>
+        [Fact]
+        public async Task ATeamCalendarSavedAsShownStaysWithItsGroup()
+        {
+            DB.Users_CreateGroup("Release Team");
+            DB.Calendars_CreateOrUpdateCalendar("Team Releases", "T", "Release Team", null, "Admin");
+            var id = DB.Calendars_GetCalendars().Single(c => c.Calendar_Name == "Team Releases").Calendar_Id;
+            using var client = host.CreateBehindLicenceCheckClient();
+            var url = "/calendars/edit?CalendarId=" + id;
+
+            var page = await client.GetStringAsync(url);
+            var shown = Regex.Matches(page, "<select [^>]*>(.*?)</select>", RegexOptions.Singleline)
+                .Select(m => Regex.Match(Regex.Match(m.Groups[1].Value, "<option [^>]*selected[^>]*>").Value, "value=\"([^\"]*)\"").Groups[1].Value);
+            await PostFormAsync(client, url, "Save Calendar", ["Team Releases", .. shown]);
+
+            Assert.Equal("Release Team", DB.Calendars_GetCalendar(id).Principal_Name);
+        }
+
         [Fact]
         public async Task TheCalendarDrawsItsGridWithTheScriptThatItsEntryPointNames()
         {
