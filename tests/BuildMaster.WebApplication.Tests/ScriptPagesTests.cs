@@ -216,6 +216,31 @@ namespace BuildMaster.WebApplication.Tests
             Assert.False(File.Exists(path));
         }
 
+        /// <summary>The configuration files list's AJAX method gives nothing of an application whose configuration files the user may not view.</summary>
+        [Fact]
+        public async Task TheConfigurationFilesOfAnApplicationWhereViewingIsDeniedAreNotListed()
+        {
+            var app = await CreateApplicationAsync("Hidden Config App");
+            await DB.ConfigurationFiles_CreateConfigurationFileAsync(app, "hidden.config");
+            int role = DB.Security_CreateOrUpdateRole(null, "View Configuration Files", null, ((int)Privobex.Security.BuildMasterSecuredTask.ConfigurationFiles_ViewConfigurationFiles).ToString());
+            DB.Security_AddPrivilege(null, "Administrators", "G", role, null, app, null, "D");
+            Privobex.Security.UserContext.InvalidateCache();
+            using var client = host.CreateBehindLicenceCheckClient();
+            System.Net.Http.HttpResponseMessage response;
+            try
+            {
+                response = await client.PostAsync($"/0x44/BuildMaster.WebApplication/{typeof(ConfigFileList).FullName}/GetConfigFiles?applicationId={app}&includeInactive=true&configurationFileConfigTypeCode=", null);
+            }
+            finally
+            {
+                await DB.Security_RemovePrivilegeAsync(DB.Security_GetPrivileges().Single(p => p.Role_Id == role).Privilege_Id);
+                Privobex.Security.UserContext.InvalidateCache();
+            }
+
+            Assert.False(response.IsSuccessStatusCode);
+            Assert.DoesNotContain("hidden.config", await response.Content.ReadAsStringAsync());
+        }
+
         [Fact]
         public async Task AKeyValueConfigurationFileCreatedOnItsPageDeploysThroughItsTemplate()
         {
