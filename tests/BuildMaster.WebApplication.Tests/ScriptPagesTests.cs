@@ -260,6 +260,19 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal("server=db1:5432", File.ReadAllText(path));
         }
 
+        /// <summary>The description entered in the configuration file wizard is saved with the file.</summary>
+        [Fact]
+        public async Task AConfigurationFileIsCreatedWithTheDescriptionEnteredInTheWizard()
+        {
+            var app = await CreateApplicationAsync("Described Config App");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var instances = await ApplicationPagesTests.PostFormAsync(client, CreateConfigurationFilePage.BuildUrl(app) + "&Step=EnterInstances&ConfigType=K", "Set File Options &#187;", "Prod");
+            await ApplicationPagesTests.PostFormAsync(client, instances.Headers.Location.OriginalString, "Create Configuration File", "shop.conf", "Settings of the shop");
+
+            Assert.Equal("Settings of the shop", Assert.Single(DB.ConfigurationFiles_GetConfigurationFiles(app).ConfigurationFiles_Extended).Description_Text);
+        }
+
         [Fact]
         public async Task AConfigurationFileIsCreatedWithTheInstancesLeftInItsBoxAndWithNoneIsRefused()
         {
