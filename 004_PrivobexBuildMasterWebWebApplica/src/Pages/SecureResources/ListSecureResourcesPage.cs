@@ -87,7 +87,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.SecureResources
                     if (Type != obj?.GetType())
                         continue;
                 }
-                if (!this.ApplicationId.IsGlobal && data.Application_Id != applicationId && data.Application_Id != ApplicationId.Global)
+                if (!this.ApplicationId.IsGlobal && data.Application_Id != applicationId && data.Application_Id != null)
                     continue;
                 if (this.ApplicationId.IsGlobal && !applicationId.IsGlobal && data.Application_Id != applicationId)
                     continue;
