@@ -64,7 +64,7 @@ internal sealed class EditCICredentialsPage : BuildMasterSimplePage, IPrivileges
             WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Connections_ManageConnections, default, (int?)this.ApplicationId);
             credentialInfo = null;
             credentials = null;
-            serviceInfo = Activator.CreateInstance(this.ServiceInfoType) as CIService ?? throw new InvalidOperationException("Unexpected error: type is not CIService");
+            serviceInfo = typeof(CIService).IsAssignableFrom(this.ServiceInfoType) ? (CIService)Activator.CreateInstance(this.ServiceInfoType)! : throw new InvalidOperationException("Unexpected error: type is not CIService");
             // Without an application this is a plain create; with one, the page is part of
             // application onboarding and shows an introduction.
             if (this.ApplicationId == null)
