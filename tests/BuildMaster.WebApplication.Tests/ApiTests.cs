@@ -233,6 +233,9 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/api/releases/cancel", Form(release, ("releaseNumber", "1.0")))).StatusCode);
             var restored = JObject.Parse(await (await client.PostAsync("/api/releases/restore", Form(release, ("releaseNumber", "1.0")))).Content.ReadAsStringAsync());
             Assert.Equal("active", (string)restored["status"]);
+            await client.PostAsync("/api/releases/cancel", Form(release, ("releaseNumber", "1.0")));
+            var restoredFromJson = await client.PostAsync("/api/releases/restore", new StringContent($"{{\"applicationId\":{app.Id},\"releaseNumber\":\"1.0\"}}", System.Text.Encoding.UTF8, "application/json"));
+            Assert.Equal("active", (string)JObject.Parse(await restoredFromJson.Content.ReadAsStringAsync())["status"]);
 
             await client.PostAsync("/api/releases/builds/create", Form(release, ("releaseNumber", "1.0")));
             var second = JObject.Parse(await (await client.PostAsync("/api/releases/builds/create", Form(release, ("releaseNumber", "1.0")))).Content.ReadAsStringAsync());
@@ -244,23 +247,6 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal(["active", "rejected"], builds.Select(b => (string)b["status"]).OrderBy(s => s));
             var deployments = JArray.Parse(await client.GetStringAsync($"/api/releases/deployments?applicationId={app.Id}"));
             Assert.Equal(("Integration", (string)second["number"]), ((string)deployments.Single()["pipelineStageName"], (string)deployments.Single()["buildNumber"]));
-        }
-
-        [Fact]
-        public async Task ReleaseApiRestoresAReleaseSentAsJsonWithACharset()
-        {
-            var app = new ApplicationId(new DB.Context().Applications_CreateApplication("Api Restore Json App", "MajorMinor", "Sequential").Value);
-            ApplicationCache.Invalidate();
-            RaftItems.WriteItem(RaftItemType.Pipeline, app, "Rel", new Pipeline { Stages = { new() { Name = "Integration" } } }.ToJson());
-            PipelineCache.InvalidateAll();
-            using var client = this.Client(CreateKey(k => k.AllowReleaseAndPackageDeploymentApi = true));
-            var release = ("applicationId", app.Id.ToString());
-            await client.PostAsync("/api/releases/create", Form(release, ("releaseNumber", "1.0"), ("pipelineName", "Rel")));
-            await client.PostAsync("/api/releases/cancel", Form(release, ("releaseNumber", "1.0")));
-
-            var restored = await client.PostAsync("/api/releases/restore", new StringContent($"{{\"applicationId\":{app.Id},\"releaseNumber\":\"1.0\"}}", System.Text.Encoding.UTF8, "application/json"));
-
-            Assert.Equal("active", (string)JObject.Parse(await restored.Content.ReadAsStringAsync())["status"]);
         }
 
         [Fact]
