@@ -10,7 +10,7 @@ using Xunit;
 
 namespace BuildMaster.WebApplication.Tests
 {
-    /// <summary>The configuration file editor's save window (issue 60, part 2).</summary>
+    /// <summary>The configuration file editor's save window.</summary>
     [Collection("WebApplication")]
     public sealed class ConfigurationFileSaveWindowTests(TestHost host)
     {

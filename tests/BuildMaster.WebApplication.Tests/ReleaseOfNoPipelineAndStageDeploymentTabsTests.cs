@@ -18,7 +18,7 @@ using ApplicationId = Privobex.BuildMaster.ApplicationId;
 
 namespace BuildMaster.WebApplication.Tests
 {
-    /// <summary>Issue 62, parts 1 and 4: a release of no pipeline on the application's pages, and a stage deployment's build tabs.</summary>
+    /// <summary>A release of no pipeline on the application's pages, and a stage deployment's build tabs.</summary>
     [Collection("WebApplication")]
     public sealed class ReleaseOfNoPipelineAndStageDeploymentTabsTests(TestHost host)
     {
