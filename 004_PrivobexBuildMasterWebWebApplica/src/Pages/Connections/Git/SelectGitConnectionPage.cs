@@ -103,7 +103,7 @@ internal sealed class SelectGitConnectionPage : BuildMasterSimplePage, ISecuredB
                     {
                         Heading = gitServices[i].ServiceName,
                         Href = EditGitCredentialsPage.BuildUrl(gitServices[i].GetType(), this.ApplicationId),
-                        IconUrl = Giiit.GetIconUrl(gitServices[i])
+                        IconUrl = GitServiceExtensions.GetIconUrl(gitServices[i])
                     }
                 );
             }
@@ -178,7 +178,7 @@ internal sealed class SelectGitConnectionPage : BuildMasterSimplePage, ISecuredB
                         href: CreateGitRepositoryPage.BuildUrl(credsInfo.Id, this.ApplicationId),
                         heading: displayName,
                         description: "Connect with username: " + gitServiceCreds.UserName,
-                        iconUrl: Giiit.GetIconUrl(gitService)
+                        iconUrl: GitServiceExtensions.GetIconUrl(gitService)
                     )
                 );
             }

@@ -11,7 +11,7 @@ using Privobex.Web;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Git
 {
-    internal static class Giiit
+    internal static class GitServiceExtensions
     {
         /// <summary>
         /// Maps a service by its exact, case-sensitive name to an icon; any unlisted name gets the
