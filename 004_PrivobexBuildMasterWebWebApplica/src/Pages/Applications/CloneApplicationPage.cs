@@ -29,7 +29,7 @@ internal sealed class CloneApplicationPage : BuildMasterSimplePage
 
     protected override void CreateChildControls()
     {
-        var applicationPicker = new ApplicationPickerOfTheOld();
+        var applicationPicker = new ApplicationPickerOld();
         var newApplicationNameText = new AhTextInput
         {
             MaxLength = 50,

@@ -53,7 +53,7 @@ internal sealed class EditCalendarViewPage : BuildMasterSimplePage, IPrivilegesV
             Required = true,
             Value = view?.Name
         };
-        var ddlApplication = new ApplicationPickerOfTheOld
+        var ddlApplication = new ApplicationPickerOld
         {
             SelectedApplicationId = view?.Scope.ApplicationId
         };

@@ -69,7 +69,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ResourceMonitors
                 }
             };
 
-            var ddlApplication = new ApplicationPickerOfTheOld
+            var ddlApplication = new ApplicationPickerOld
             {
                 IsIdRequired = true
             };

@@ -9,9 +9,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls;
 /// Values are plain application ids, grouped and sorted by group name and then application name,
 /// and limited to applications the user may manage.
 /// </summary>
-internal sealed class ApplicationPickerOfTheOld : SelectList, ISimplePostControl
+internal sealed class ApplicationPickerOld : SelectList, ISimplePostControl
 {
-    public ApplicationPickerOfTheOld()
+    public ApplicationPickerOld()
     {
         this.Items.AddRange(
             from a in ApplicationCache.GetApplications(false)
