@@ -102,7 +102,7 @@ internal sealed class ConfigureSamlAzureAdAuthenticationPage : BuildMasterSimple
                 )
             ),
             new ActionButtonContainer(
-                new ButtonLink(BuildUrl(2), "Next »") { ID = "btnStep1OfTheNext" },
+                new ButtonLink(BuildUrl(2), "Next »") { ID = "btnStep1Next" },
                 new CloseModalButtonLink()
             ) { Classes = { "fixed" } }
         );

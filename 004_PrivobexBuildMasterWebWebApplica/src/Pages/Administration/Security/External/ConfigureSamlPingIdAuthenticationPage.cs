@@ -97,7 +97,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
 					),
 					new P("For more advanced configurations, see our ", PrivobexDocsLink.PingIdSaml("PingID Single Sign-on"), " documentation.")
 				),
-				new ActionButtonContainer(new ButtonLink(BuildUrl(2), "Next »") { ID = "btnStep1OfTheNext" }, new CloseModalButtonLink()) { }.WithClass("fixed")
+				new ActionButtonContainer(new ButtonLink(BuildUrl(2), "Next »") { ID = "btnStep1Next" }, new CloseModalButtonLink()) { }.WithClass("fixed")
 			);
 			#endregion
 

@@ -2,7 +2,7 @@
 var ConfigureSamlPingIdAuthenticationPage = {
     Init: function () {
         $(function () {
-            $('#btnStep1OfTheNext').on('click', function () { $('#step2_tab a').click(); return false; });
+            $('#btnStep1Next').on('click', function () { $('#step2_tab a').click(); return false; });
         });
     }
 };
