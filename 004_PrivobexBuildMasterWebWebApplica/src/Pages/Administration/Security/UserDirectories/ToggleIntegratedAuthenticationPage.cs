@@ -156,11 +156,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
             if (string.IsNullOrEmpty(logonUser))
                 return string.Empty;
 
-            int limeLoc = logonUser.IndexOf('\\');
-            if (limeLoc <= 0)
+            int slashLoc = logonUser.IndexOf('\\');
+            if (slashLoc <= 0)
                 return string.Empty;
 
-            return logonUser.Substring(0, limeLoc);
+            return logonUser.Substring(0, slashLoc);
         }
     }
 }
