@@ -420,18 +420,18 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
                 {
                     // A child is promoted only when there is exactly one; with zero or several
                     // children, OneOrDefault returns null and the empty root is kept.
-                    var rootred = OneOrDefault(allScopes.Where(s => s.Parent_Scope_Sequence == rootScope.Scope_Sequence));
-                    if (rootred != null && (rootred.Scope_Name?.Length ?? 0) == 0)
+                    var onlyChild = OneOrDefault(allScopes.Where(s => s.Parent_Scope_Sequence == rootScope.Scope_Sequence));
+                    if (onlyChild != null && (onlyChild.Scope_Name?.Length ?? 0) == 0)
                     {
                         // The old root has to leave allScopes and the child's parent has to be
                         // cleared. Otherwise the tree would still hang off the removed scope, and
                         // the ancestor walk below would look for a scope that is gone.
                         allScopes.Remove(rootScope);
-                        rootred.Parent_Scope_Sequence = null;
-                        rootScope = rootred;
+                        onlyChild.Parent_Scope_Sequence = null;
+                        rootScope = onlyChild;
                         // The promoted scope is now the root, so its full entries replace the
                         // empty list loaded for the old root.
-                        entries = db.Executions_GetLogEntries(this.ExecutionId, rootred.Scope_Sequence, null, this.ExecutionInfo!.CanViewDebugLogs).ToList();
+                        entries = db.Executions_GetLogEntries(this.ExecutionId, onlyChild.Scope_Sequence, null, this.ExecutionInfo!.CanViewDebugLogs).ToList();
                     }
                 }
 
