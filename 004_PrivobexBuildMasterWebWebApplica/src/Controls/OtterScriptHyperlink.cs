@@ -65,19 +65,19 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
 
             if (!string.IsNullOrWhiteSpace(loadResults?.ScriptTemplateType.Value))
             {
-                this.link = new A(crl(loadResults, "basic-editor-icon " + loadResults?.ScriptTemplateType.Value))
+                this.link = new A(CreateScriptLabel(loadResults, "basic-editor-icon " + loadResults?.ScriptTemplateType.Value))
                 {
                     Href = EditScriptTemplatePage.BuildUrl(loadResults.ApplicationId, loadResults.RaftItemId)
                 }.ToModalLink(true);
             }
             else
             {
-                this.link = new A(crl(loadResults))
+                this.link = new A(CreateScriptLabel(loadResults))
                 {
                     Href = ScriptEditorHandler.BuildUrl(id, null)
                 }.ToPopUpLink();
             }
-            this.name = new Span(crl(loadResults)) { Visible = false };
+            this.name = new Span(CreateScriptLabel(loadResults)) { Visible = false };
 
             AhControls.Add(this.Controls, this.link, this.name);
         }
@@ -98,7 +98,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
             }
         }
 
-        internal static object crl(RaftItemLoadResults script, string iconClass = null)
+        internal static object CreateScriptLabel(RaftItemLoadResults script, string iconClass = null)
         {
             var raftId = script.RaftItemId.RaftId.IsDefault ? "" : script.RaftItemId.RaftId.Name + "::";
             string fullScriptName = raftId + script.ItemName;
