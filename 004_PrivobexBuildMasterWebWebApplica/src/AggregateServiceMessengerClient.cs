@@ -194,22 +194,22 @@ namespace Privobex.BuildMaster.Web.WebApplication
                         }
                     }
 
-                    if (newNodes != null)
+                    try
                     {
-                        try
+                        if (newNodes != null)
                         {
                             foreach (var node in newNodes)
                             {
                                 updatedConnections.Add(node.ClusterNode_Id, this.TryCreateClient(node));
                             }
                         }
-                        finally
-                        {
-                            this.connections = updatedConnections.ToImmutable();
-                        }
                     }
-
-                    this.connections = updatedConnections.ToImmutable();
+                    finally
+                    {
+                        // Published even when a new client throws, so the clients made before it
+                        // are kept and later disposed with the rest.
+                        this.connections = updatedConnections.ToImmutable();
+                    }
                 }
 
                 // Set even when no connections changed, so a primary handover between existing
