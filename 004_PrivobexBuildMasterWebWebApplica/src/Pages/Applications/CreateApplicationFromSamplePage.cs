@@ -229,7 +229,7 @@ internal sealed class CreateApplicationFromSamplePage : BuildMasterSimplePage
             ?? throw new InvalidOperationException("there is no global \"Templates\" source of universal packages.");
     }
 
-    private static async Task<bool> IsPackageIconAsync(string iconUrl)
+    internal static async Task<bool> IsPackageIconAsync(string iconUrl)
     {
         // A URL not seen yet triggers a fresh feed listing, which covers icons requested before
         // the sample list was rendered in this process.

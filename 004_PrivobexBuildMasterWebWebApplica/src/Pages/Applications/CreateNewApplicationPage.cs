@@ -84,17 +84,6 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
 
         private static readonly SemaphoreSlim DownloadPackageIcon_semaphore = new SemaphoreSlim(5, 5);
 
-        // Only an icon URL of a package in the templates source is fetched; the source itself may
-        // be on a private network, so addresses are not refused as such.
-        private static async Task<bool> IsAllowedIconUrlAsync(string url)
-        {
-            var feed = (await ProGetClient.TryCreateTemplatesSourceAsync())?.UpackFeed;
-            if (string.IsNullOrEmpty(url) || feed == null)
-                return false;
-            var versions = await feed.ListPackageVersionsAsync(new UniversalPackageId("*", string.Empty), default, null, default);
-            return versions.Any(v => v.Icon == url);
-        }
-
         [AjaxMethod]
         private static async Task DownloadPackageIcon(AhHttpContext context)
         {
@@ -102,7 +91,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
             try
             {
                 var url = context.Request.QueryString["iconUrl"];
-                if (!await IsAllowedIconUrlAsync(url))
+                // Only an icon URL of a package in the templates source is fetched, as on the
+                // sample page; the source itself may be on a private network.
+                if (string.IsNullOrEmpty(url) || !await CreateApplicationFromSamplePage.IsPackageIconAsync(url))
                 {
                     context.Response.StatusCode = 404;
                     return;
