@@ -51,14 +51,16 @@ internal sealed class EditDeployablePage : BuildMasterSimplePage, ISecuredByAppl
         // another application gives null here.
         var deployable = applicationDeployables.FirstOrDefault(d => d.Deployable_Id == this.DeployableId);
 
-        var variables = DB.Variables_GetVariablesForScope(
+        // A new deployable has no variables yet; without an ID the scope query would give the
+        // global ones.
+        var variables = this.DeployableId == null ? new List<Data.Tables.Variables>() : DB.Variables_GetVariablesForScope(
             null,
             null,
             null,
             null,
             null,
             this.DeployableId
-        ).Where(v => this.DeployableId != null).ToList();
+        );
 
         // Closes without rendering if the deployable belongs to a different application than the
         // one the page is secured by.
