@@ -33,7 +33,7 @@ internal sealed class VerifySecureCredentialsPage : BuildMasterSimplePage, IPriv
         var creds = DB.Credentials_GetCredential(this.CredentialId) ?? throw new ArgumentException($"SecureCredential (ID={this.CredentialId}) not found.", nameof(this.CredentialId));
         var serviceCreds = creds.SecureCredentials as ServiceCredentials ?? throw new ArgumentException($"\"{creds.Credential_Name}\" is not a valid service credential.", nameof(this.CredentialId));
 
-        if (this.ReturnUrl?.StartsWith("/") != true || this.ReturnUrl.StartsWith("//") || this.ReturnUrl.StartsWith("/\\")) throw new ArgumentException(nameof(this.ReturnUrl));
+        if (!WUtil.IsLocalUrl(this.ReturnUrl)) throw new ArgumentException(nameof(this.ReturnUrl));
 
         this.Title = $"Test \"{creds.Credential_Name}\" Service";
 

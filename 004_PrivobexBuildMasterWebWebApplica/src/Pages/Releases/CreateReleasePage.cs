@@ -204,7 +204,7 @@ internal sealed class CreateReleasePage : BuildMasterSimplePage, ISecuredByAppli
 
                     // Only a local ReturnUrl starting with a single "/" is followed. Anything else
                     // closes the modal and opens the new release's overview instead.
-                    if (this.ReturnUrl?.StartsWith("/") == true && !this.ReturnUrl.StartsWith("//") && !this.ReturnUrl.StartsWith("/\\"))
+                    if (WUtil.IsLocalUrl(this.ReturnUrl))
                     {
                         Context.Response.Redirect(this.ReturnUrl);
                         return ;

@@ -244,7 +244,7 @@ internal sealed class CreateNewAzureConnectionPage : BuildMasterSimplePage, ISec
 
                             // Redirects only to return URLs beginning with a single "/". Any other value,
                             // or none, closes the modal instead.
-                            if ((this.ReturnUrl?.StartsWith("/") ?? false) && !this.ReturnUrl.StartsWith("//") && !this.ReturnUrl.StartsWith("/\\"))
+                            if (WUtil.IsLocalUrl(this.ReturnUrl))
                                 this.Context.Response.Redirect(this.ReturnUrl);
                             else
                                 this.CloseModalWindow(true);
