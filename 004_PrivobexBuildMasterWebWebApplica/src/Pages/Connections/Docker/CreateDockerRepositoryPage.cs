@@ -110,7 +110,7 @@ internal sealed class CreateDockerRepositoryPage : BuildMasterSimplePage, IPrivi
         };
 
 
-        var createButton = new PostBackButtonLink("Save Repository", () =>
+        var createButton = new PostBackButtonLink("Save Repository", async () =>
         {
             SecureResource resource;
             string credentialName;
@@ -130,17 +130,17 @@ internal sealed class CreateDockerRepositoryPage : BuildMasterSimplePage, IPrivi
             
             // The resource name uses the same fallback as the validator, so what was checked is
             // what gets stored.
-            Data.DB.SecureResources_CreateOrUpdateSecureResourceAsync(
+            await Data.DB.SecureResources_CreateOrUpdateSecureResourceAsync(
                 AH.CoalesceString(txtResourceName.Value, getRepositoryName()),
                 null,
                 ApplicationId,
                 "D",
                 Persistence.SerializeToPersistedObjectXml(resource),
                 credentialName
-            ).GetAwaiter().GetResult();
+            );
 
             // ReturnUrl is followed only when it is a local path starting with a single '/'. Otherwise the modal just closes.
-            if(ReturnUrl?.StartsWith('/') == true && !ReturnUrl.StartsWith("//") && !ReturnUrl.StartsWith("/\\"))
+            if(WUtil.IsLocalUrl(ReturnUrl))
                 Context.Response.Redirect(ReturnUrl);
             else
                 CloseModalWindow();
