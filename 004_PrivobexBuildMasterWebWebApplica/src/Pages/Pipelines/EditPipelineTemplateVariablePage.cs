@@ -181,21 +181,8 @@ internal sealed class EditPipelineTemplateVariablePage : PipelineEditorPage
                     // Sensitive and custom rendering are written exclusively, with Sensitive
                     // taking precedence. Unchecking a box clears its previously stored
                     // value.
-                    if (chkSensitive.Checked)
-                    {
-                        variable.Sensitive = chkSensitive.Checked;
-                        variable.CustomRenderer = null;
-                    }
-                    else if (chkCustomRendering.Checked)
-                    {
-                        variable.Sensitive = false;
-                        variable.CustomRenderer = txtCustomRendering.Value;
-                    }
-                    else
-                    {
-                        variable.Sensitive = false;
-                        variable.CustomRenderer = null;
-                    }
+                    variable.Sensitive = chkSensitive.Checked;
+                    variable.CustomRenderer = !chkSensitive.Checked && chkCustomRendering.Checked ? txtCustomRendering.Value : null;
 
                     this.SaveWorkingPipelineAndClose();
                 }
@@ -517,21 +504,8 @@ internal sealed class EditPipelineTemplateVariablePage : PipelineEditorPage
                     variable.Required = chkRequired.Checked;
                     // As on the constant page, Sensitive takes precedence over custom rendering,
                     // and an unchecked option clears the earlier stored value.
-                    if (chkSensitive.Checked)
-                    {
-                        variable.Sensitive = chkSensitive.Checked;
-                        variable.CustomRenderer = null;
-                    }
-                    else if (chkCustomRendering.Checked)
-                    {
-                        variable.Sensitive = false;
-                        variable.CustomRenderer = txtCustomRendering.Value;
-                    }
-                    else
-                    {
-                        variable.Sensitive = false;
-                        variable.CustomRenderer = null;
-                    }
+                    variable.Sensitive = chkSensitive.Checked;
+                    variable.CustomRenderer = !chkSensitive.Checked && chkCustomRendering.Checked ? txtCustomRendering.Value : null;
 
                     // List values are only kept for the plain List type, and every other type
                     // clears them. Each line of the textarea becomes one item, with blank lines
