@@ -139,7 +139,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Releases
         /// </summary>
         public static BuildJsonModel FromRequest(AhHttpRequest request)
         {
-            if (string.Equals(request.ContentType.Split(';')[0].Trim(), "application/json", StringComparison.OrdinalIgnoreCase))
+            if (IsJsonRequest(request))
             {
                 return ReadJsonFromRequestContent<BuildJsonModel>(request);
             }

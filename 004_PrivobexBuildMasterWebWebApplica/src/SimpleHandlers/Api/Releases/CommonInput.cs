@@ -82,6 +82,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Releases
         }
 
         /// <summary>
+        /// True when the media type is "application/json", ignoring case and any parameters such
+        /// as a charset.
+        /// </summary>
+        internal static bool IsJsonRequest(AhHttpRequest request) => string.Equals(request.ContentType.Split(';')[0].Trim(), "application/json", StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>
         /// Deserializes the body as UTF-8 and then moves prefixed extra members into Variables.
         /// That step must run after deserialization, because ExtendedProperties is only filled by
         /// it.

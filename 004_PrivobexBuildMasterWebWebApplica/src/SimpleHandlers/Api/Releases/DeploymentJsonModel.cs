@@ -207,7 +207,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Releases
         /// </summary>
         public static DeploymentJsonModel FromRequest(AhHttpRequest request)
         {
-            if (string.Equals(request.ContentType.Split(';')[0].Trim(), "application/json", StringComparison.OrdinalIgnoreCase))
+            if (CommonInput.IsJsonRequest(request))
             {
                 // The whole body is read into memory as UTF-8 before it is deserialized.
                 using (var sr = new System.IO.StreamReader(request.InputStream, PrivobexLib.UTF8Encoding))

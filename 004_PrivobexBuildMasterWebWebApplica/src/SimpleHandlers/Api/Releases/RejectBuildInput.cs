@@ -70,7 +70,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Releases
         /// </summary>
         public static RejectBuildInput FromRequest(AhHttpRequest request)
         {
-            if (string.Equals(request.ContentType.Split(';')[0].Trim(), "application/json", StringComparison.OrdinalIgnoreCase))
+            if (IsJsonRequest(request))
             {
                 return ReadJsonFromRequestContent<RejectBuildInput>(request);
             }

@@ -29,7 +29,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Releases
         {
             // An "application/json" media type, with or without parameters such as a charset,
             // is read as JSON; anything else falls through to form and query parsing.
-            if (string.Equals((request.ContentType ?? string.Empty).Split(';')[0].Trim(), "application/json", StringComparison.OrdinalIgnoreCase))
+            if (IsJsonRequest(request))
             {
                 return ReadJsonFromRequestContent<RestoreReleaseInput>(request);
             }
