@@ -193,24 +193,17 @@ namespace BuildMaster.WebApplication.Tests
             await DB.ConfigurationFiles_CreateConfigurationFileInstanceAsync(fileId, "Prod", null, fileContents: "a=1");
             int environment = DB.Environments_CreateOrUpdateEnvironment("Locked", null, null, null, null).Value;
             var serverId = DB.Servers_CreateOrUpdateServer("denied-local", Persistence.SerializeToPersistedObjectXml(new LocalAgent()), null, null, environment.ToString()).Value;
-            int role = DB.Security_CreateOrUpdateRole(null, "Deploy Configuration Files", null, ((int)Privobex.Security.BuildMasterSecuredTask.ConfigurationFiles_DeployConfigurationFiles).ToString());
-            DB.Security_AddPrivilege(null, "Administrators", "G", role, null, null, environment, "D");
-            Privobex.Security.UserContext.InvalidateCache();
             var path = Path.Combine(host.Database.DataDirectory, "denied-deploy", "denied.config");
             using var client = host.CreateBehindLicenceCheckClient();
-            string page;
-            try
+            var deploy = $"/configuration-files/deploy?ConfigurationFileId={fileId}&InstanceName=Prod&ServerId={serverId}&Path={Uri.EscapeDataString(path)}";
+
+            var page = await DeniedToAdministratorsAsync(Privobex.Security.BuildMasterSecuredTask.ConfigurationFiles_DeployConfigurationFiles, null, environment, async () =>
             {
-                var deploy = $"/configuration-files/deploy?ConfigurationFileId={fileId}&InstanceName=Prod&ServerId={serverId}&Path={Uri.EscapeDataString(path)}";
-                page = await client.GetStringAsync(deploy);
+                var shown = await client.GetStringAsync(deploy);
                 await ApplicationPagesTests.PostFormAsync(client, deploy, "Deploy Configuration File");
                 await ApplicationPagesTests.RunQueuedAsync("Deploy Configuration File");
-            }
-            finally
-            {
-                await DB.Security_RemovePrivilegeAsync(DB.Security_GetPrivileges().Single(p => p.Role_Id == role).Privilege_Id);
-                Privobex.Security.UserContext.InvalidateCache();
-            }
+                return shown;
+            });
 
             Assert.Contains("permission to deploy this instance to the selected server.", page);
             Assert.False(File.Exists(path));
@@ -222,23 +215,30 @@ namespace BuildMaster.WebApplication.Tests
         {
             var app = await CreateApplicationAsync("Hidden Config App");
             await DB.ConfigurationFiles_CreateConfigurationFileAsync(app, "hidden.config");
-            int role = DB.Security_CreateOrUpdateRole(null, "View Configuration Files", null, ((int)Privobex.Security.BuildMasterSecuredTask.ConfigurationFiles_ViewConfigurationFiles).ToString());
-            DB.Security_AddPrivilege(null, "Administrators", "G", role, null, app, null, "D");
-            Privobex.Security.UserContext.InvalidateCache();
             using var client = host.CreateBehindLicenceCheckClient();
-            System.Net.Http.HttpResponseMessage response;
+
+            var response = await DeniedToAdministratorsAsync(Privobex.Security.BuildMasterSecuredTask.ConfigurationFiles_ViewConfigurationFiles, app, null,
+                () => client.PostAsync($"/0x44/BuildMaster.WebApplication/{typeof(ConfigFileList).FullName}/GetConfigFiles?applicationId={app}&includeInactive=true&configurationFileConfigTypeCode=", null));
+
+            Assert.False(response.IsSuccessStatusCode);
+            Assert.DoesNotContain("hidden.config", await response.Content.ReadAsStringAsync());
+        }
+
+        /// <summary>Runs <paramref name="run"/> while the administrators are denied <paramref name="task"/> in the given application or environment, and lifts the denial afterwards.</summary>
+        private static async Task<T> DeniedToAdministratorsAsync<T>(Privobex.Security.BuildMasterSecuredTask task, int? applicationId, int? environmentId, Func<Task<T>> run)
+        {
+            int role = DB.Security_CreateOrUpdateRole(null, "Denied " + task, null, ((int)task).ToString());
+            DB.Security_AddPrivilege(null, "Administrators", "G", role, null, applicationId, environmentId, "D");
+            Privobex.Security.UserContext.InvalidateCache();
             try
             {
-                response = await client.PostAsync($"/0x44/BuildMaster.WebApplication/{typeof(ConfigFileList).FullName}/GetConfigFiles?applicationId={app}&includeInactive=true&configurationFileConfigTypeCode=", null);
+                return await run();
             }
             finally
             {
                 await DB.Security_RemovePrivilegeAsync(DB.Security_GetPrivileges().Single(p => p.Role_Id == role).Privilege_Id);
                 Privobex.Security.UserContext.InvalidateCache();
             }
-
-            Assert.False(response.IsSuccessStatusCode);
-            Assert.DoesNotContain("hidden.config", await response.Content.ReadAsStringAsync());
         }
 
         [Fact]
