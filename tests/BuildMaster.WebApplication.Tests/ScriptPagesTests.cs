@@ -225,7 +225,7 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         /// <summary>Runs <paramref name="run"/> while the administrators are denied <paramref name="task"/> in the given application or environment, and lifts the denial afterwards.</summary>
-        private static async Task<T> DeniedToAdministratorsAsync<T>(Privobex.Security.BuildMasterSecuredTask task, int? applicationId, int? environmentId, Func<Task<T>> run)
+        internal static async Task<T> DeniedToAdministratorsAsync<T>(Privobex.Security.BuildMasterSecuredTask task, int? applicationId, int? environmentId, Func<Task<T>> run)
         {
             int role = DB.Security_CreateOrUpdateRole(null, "Denied " + task, null, ((int)task).ToString());
             DB.Security_AddPrivilege(null, "Administrators", "G", role, null, applicationId, environmentId, "D");
