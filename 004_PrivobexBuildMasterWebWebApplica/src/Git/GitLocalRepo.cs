@@ -380,13 +380,21 @@ internal sealed class GitLocalRepo : IDisposable
         }
 
         /// <summary>
-        /// The repository is disposed as this returns, so the stream is read after its repository
-        /// is closed.
+        /// The repository stays open until the returned stream is disposed, so the stream is never
+        /// read after its repository is closed.
         /// </summary>
         public override Stream OpenBlob(string localPath, string blobId)
         {
-            using var repo = TRepo.Open(localPath);
-            return repo.OpenBlob(blobId);
+            var repo = TRepo.Open(localPath);
+            try
+            {
+                return new DisposingStream(repo.OpenBlob(blobId), repo);
+            }
+            catch
+            {
+                repo.Dispose();
+                throw;
+            }
         }
 
         public override GitTreeItem? GetTreeItem(string localPath, string objectId, string branch)
