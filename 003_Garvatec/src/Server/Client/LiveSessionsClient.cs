@@ -129,7 +129,7 @@ namespace Garvatec.Server.Client
           }
           else if (closePacket != null)
           {
-            RemoveHeader(headerPacket);
+            RemoveHeader(closePacket.SessionId);
           }
         }
       } while (packet != null);
@@ -210,15 +210,20 @@ namespace Garvatec.Server.Client
       OnSessionHeaderAvailable(headerPacket.SessionHeader);
     }
 
-    private void RemoveHeader(SessionHeaderPacket headerPacket)
+    private void RemoveHeader(Guid sessionId)
     {
+      SessionHeader header;
       lock(m_Lock)
       {
-        // Removing an unknown Id does nothing, but the removed event below still fires.
-        m_Sessions.Remove(headerPacket.SessionHeader.SessionID);
+        // An unknown Id has no header to report, so it removes nothing and raises no event.
+        if(!m_Sessions.TryGetValue(sessionId, out header))
+        {
+          return;
+        }
+        m_Sessions.Remove(sessionId);
       }
 
-      OnSessionHeaderRemoved(headerPacket.SessionHeader);
+      OnSessionHeaderRemoved(header);
     }
   }
 }
