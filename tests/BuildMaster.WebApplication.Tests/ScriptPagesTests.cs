@@ -455,6 +455,20 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AMavenBuildScriptWithASettingsTemplateAndTheProjectVersionReopensInItsTemplateEditor()
+        {
+            var (app, _) = await new ApplicationPagesTests(host).GitApplicationAsync("Scripts Maven Reopen", new(), ("pom.xml", "<project />"));
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await ApplicationPagesTests.PostFormAsync(client, EditScriptTemplatePage.BuildUrl(app, "CreateMavenBuildEditor"), "Save", "MavenBuild", "", "", "", "", "checked", "2.0.0", "template", "__ahnull", "__ahnull", "maven-settings", "");
+            var page = WebUtility.HtmlDecode(await client.GetStringAsync(EditScriptTemplatePage.BuildUrl(app, new RaftItemId(RaftId.DefaultRaftId, app, RaftItemType.OtterScript, "MavenBuild"))));
+
+            Assert.DoesNotContain("Script cannot be edited with template editor", page);
+            Assert.Contains("value=\"maven-settings\"", page);
+            Assert.Contains("value=\"2.0.0\"", page);
+        }
+
+        [Fact]
         public void ADotNetBuildScriptWithoutVersionAndScanStepsIsWrittenBackWithoutThemByItsTemplate()
         {
             var editor = new Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates.CreateDotNetBuildEditor();

@@ -287,7 +287,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
         }
         /// <summary>
         /// Reads a script back into the form. Statements are matched in a fixed order: checkout,
-        /// optional versions:set, optional Apply-Template, optional npm steps, the main Maven call,
+        /// optional Apply-Template, optional versions:set, optional npm steps, the main Maven call,
         /// then Create-Artifact. Any other shape returns false, so the script is not treated as
         /// this template.
         /// </summary>
@@ -300,6 +300,14 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
             // the script is rejected.
             if (s[0].ActionName.FullName != "Git::Checkout-Code" || !Advance(ref s))
                 return false;
+
+            if (s[0].ActionName.FullName == "PrivobexCore::Apply-Template")
+            {
+                this.ddlSettingsXml.SelectedValue = "template";
+                this.txtTextTemplate.Value = ArgVal(s[0], "Asset");
+                if (!Advance(ref s))
+                    return false;
+            }
 
             // Only a Maven call whose goal is exactly versions:set (any case) counts as the
             // versioning step; any other Maven call here is left for the main build check below.
@@ -320,14 +328,6 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
             else
             {
                 this.chkSetProjectVersion.Checked = false;
-            }
-
-            if (s[0].ActionName.FullName == "PrivobexCore::Apply-Template")
-            {
-                this.ddlSettingsXml.SelectedValue = "template";
-                this.txtTextTemplate.Value = ArgVal(s[0], "Asset");
-                if (!Advance(ref s))
-                    return false;
             }
 
             if (s[0].ActionName.FullName == "npm::Set-ProjectVersion")
