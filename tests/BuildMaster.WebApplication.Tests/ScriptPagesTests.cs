@@ -54,6 +54,25 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task RenamingAScriptToTheBareNameOfAnotherScriptWithItsExtensionIsRefusedAndToAFreeOneKeepsTheExtension()
+        {
+            var app = await CreateApplicationAsync("Scripts Rename Extension");
+            RaftItems.WriteItem(RaftItemType.Script, app, "deploy.ps1", "Write-Host one");
+            RaftItems.WriteItem(RaftItemType.Script, app, "deploy2.ps1", "Write-Host two");
+            using var client = host.CreateBehindLicenceCheckClient();
+            var deploy = new RaftItemId(RaftId.DefaultRaftId, app, RaftItemType.Script, "deploy.ps1");
+
+            var refused = await (await ApplicationPagesTests.PostFormAsync(client, RenameScriptPage.BuildUrl(deploy), "Rename Script", "deploy2")).Content.ReadAsStringAsync();
+
+            Assert.Contains("A Script with that name already exists.", refused);
+            Assert.Equal("Write-Host one", RaftItems.GetItem(deploy).Item.ReadAllText());
+            Assert.Equal("Write-Host two", RaftItems.GetItem(RaftItemType.Script, app, "deploy2.ps1").Item.ReadAllText());
+
+            await ApplicationPagesTests.PostFormAsync(client, RenameScriptPage.BuildUrl(deploy), "Rename Script", "deploy3");
+            Assert.Equal("Write-Host one", RaftItems.GetItem(RaftItemType.Script, app, "deploy3.ps1").Item.ReadAllText());
+        }
+
+        [Fact]
         public async Task TwoUploadedAssetsAreListedAndDownloadAsTheyWereUploaded()
         {
             var app = await CreateApplicationAsync("Assets App");

@@ -77,6 +77,17 @@ internal sealed class RenameScriptPage : BuildMasterSimplePage, ISecuredByApplic
                 if (!res.IsValid)
                     return res;
 
+                // A script keeps its extension on save (see the click below), so the checks below
+                // look at the name that will be saved.
+                if (ScriptId.ItemType == RaftItemType.Script)
+                {
+                    if (ScriptId.ItemName.EndsWith(".ps1", StringComparison.OrdinalIgnoreCase) && !val.EndsWith(".ps1", StringComparison.OrdinalIgnoreCase))
+                        val += ".ps1";
+
+                    if (ScriptId.ItemName.EndsWith(".sh", StringComparison.OrdinalIgnoreCase) && !val.EndsWith(".sh", StringComparison.OrdinalIgnoreCase))
+                        val += ".sh";
+                }
+
                 // Global items are resolved with the "global::" prefix, so the parse and the
                 // duplicate check below look in the global namespace rather than an application's.
                 if (ScriptId.ApplicationId.IsGlobal)
