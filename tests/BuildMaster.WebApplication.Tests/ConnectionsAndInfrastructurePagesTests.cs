@@ -270,6 +270,24 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal(2, DB.ResourceMonitors_GetResourceMonitors(app).ResourceMonitors_Extended.Count);
         }
 
+        /// <summary>The properties of a legacy Git monitor, which has no resource, are shown only to a user who may manage the application's monitors.</summary>
+        [Fact]
+        public async Task ALegacyGitMonitorsPropertiesAreShownOnlyToAUserWhoMayManageItsMonitors()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Legacy Monitor App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            var monitor = new Privobex.BuildMaster.Extensibility.ResourceMonitors.GitRepositoryMonitor();
+            monitor.GetType().GetProperty("LegacyProperties").SetValue(monitor, "Password=legacy-secret");
+            var id = (await DB.ResourceMonitors_CreateOrUpdateResourceMonitorAsync(Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(monitor), Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.BuildMaster.Extensibility.ResourceMonitors.ResourceMonitorTrigger()), app, null, false, null)).Value;
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var shown = await client.GetStringAsync(EditResourceMonitorPage.BuildUrl(id));
+            var denied = await ScriptPagesTests.DeniedToAdministratorsAsync(Privobex.Security.BuildMasterSecuredTask.Monitors_ManageMonitors, app, null, () => client.GetAsync(EditResourceMonitorPage.BuildUrl(id)));
+
+            Assert.Contains("legacy-secret", shown);
+            Assert.DoesNotContain("legacy-secret", await denied.Content.ReadAsStringAsync());
+        }
+
         [Fact]
         public async Task AScheduledJobWithABadCronExpressionIsRefused()
         {

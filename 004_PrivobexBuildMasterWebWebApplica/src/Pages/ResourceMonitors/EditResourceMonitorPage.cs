@@ -80,6 +80,17 @@ internal class EditResourceMonitorPage : BuildMasterSimplePage, IPrivilegesValid
 
             monitorType = model.Monitor.GetType();
 
+            // A monitor with no application is global and requires the configure-BuildMaster
+            // right.
+            if (model.MonitorInfo.Application_Id == null)
+            {
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Admin_ConfigureBuildMaster);
+            }
+            else
+            {
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors, applicationId: model.MonitorInfo.Application_Id);
+            }
+
             if (model.Resource == null)
             {
                 // Git monitors that still carry legacy properties have no resource. Their raw
@@ -120,17 +131,6 @@ internal class EditResourceMonitorPage : BuildMasterSimplePage, IPrivilegesValid
             }
 
             resourceType = model.Resource.GetType();
-            // A monitor with no application is global and requires the configure-BuildMaster
-            // right.
-            if (model.MonitorInfo.Application_Id == null)
-            {
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Admin_ConfigureBuildMaster);
-            }
-            else
-            {
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Monitors_ManageMonitors, applicationId: model.MonitorInfo.Application_Id);
-            }
-
             // The resource name is shown only for global monitors.
             if (model.MonitorInfo.Application_Id == null && model.ResourceInfo != null)
             {
