@@ -285,6 +285,25 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("var CalendarOverview2Page", script);
         }
 
+        /// <summary>The calendar list's AJAX delete method deletes a calendar only for a user who may configure BuildMaster.</summary>
+        [Fact]
+        public async Task ACalendarIsDeletedOnlyByAUserWhoMayConfigureBuildMaster()
+        {
+            DB.Calendars26_CreateOrUpdateCalendar("Kept Days", null, null);
+            var id = DB.Calendars26_GetCalendars().Single(c => c.Calendar_Name == "Kept Days").Calendar_Id;
+            using var client = host.CreateBehindLicenceCheckClient();
+            var delete = $"/0x44/BuildMaster.WebApplication/{typeof(Privobex.BuildMaster.Web.WebApplication.Pages.Calendars26.Admin.ListCalendarsPage).FullName}/DeleteCalendar?calendarId={id}";
+
+            var denied = await ScriptPagesTests.DeniedToAdministratorsAsync(Privobex.Security.BuildMasterSecuredTask.Admin_ConfigureBuildMaster, null, null, () => client.PostAsync(delete, null));
+            var kept = DB.Calendars26_GetCalendar(id);
+            var allowed = await client.PostAsync(delete, null);
+
+            Assert.False(denied.IsSuccessStatusCode);
+            Assert.NotNull(kept);
+            Assert.True(allowed.IsSuccessStatusCode);
+            Assert.Null(DB.Calendars26_GetCalendar(id));
+        }
+
         [Fact]
         public async Task ReleasesAreResequencedByTheDragScriptThatThePageNames()
         {

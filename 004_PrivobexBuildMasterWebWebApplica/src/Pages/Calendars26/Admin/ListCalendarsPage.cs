@@ -66,6 +66,7 @@ internal sealed class ListCalendarsPage : BuildMasterSimplePage, Privobex.BuildM
     [AjaxMethod]
     public static void DeleteCalendar(int calendarId)
     {
+        Privobex.BuildMaster.Web.Security.WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Admin_ConfigureBuildMaster);
         DB.Calendars26_DeleteCalendar(calendarId);
     }
 
