@@ -213,6 +213,37 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("<option value=\"specific\" selected", change);
         }
 
+        /// <summary>A user who administers only an application is offered the migration of its templates, but not of the global ones.</summary>
+        [Fact]
+        public async Task TheGlobalTemplatesAreNotOfferedForMigrationToAnApplicationsAdministrator()
+        {
+            var app = CreateApplication("Migration Admin App", "Rel");
+            RaftItems.WriteItem(RaftItemType.ReleaseTemplate, app, "Plain", new ReleaseTemplate { Pipeline = "Rel" }.ToJson());
+            var url = MigrateReleaseTemplatesPage.BuildUrl() + $"?HideInfo=true&ApplicationIds=[{app.Id}]";
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            // the administrators' privilege is narrowed to the application while the pages are asked for
+            var everywhere = DB.Security_GetPrivileges().Single(p => p.Principal_Name == "Administrators" && p.Role_Name == "Administer");
+            await DB.Security_RemovePrivilegeAsync(everywhere.Privilege_Id);
+            DB.Security_AddPrivilege(null, "Administrators", "G", everywhere.Role_Id, null, app.Id, null, "G");
+            Privobex.Security.UserContext.InvalidateCache();
+            string appOnly, withGlobal;
+            try
+            {
+                appOnly = await client.GetStringAsync(url);
+                withGlobal = await (await client.GetAsync(url + "&Global=true")).Content.ReadAsStringAsync();
+            }
+            finally
+            {
+                await DB.Security_RemovePrivilegeAsync(DB.Security_GetPrivileges().Single(p => p.Principal_Name == "Administrators" && p.Role_Name == "Administer").Privilege_Id);
+                DB.Security_AddPrivilege(null, "Administrators", "G", everywhere.Role_Id, null, null, null, "G");
+                Privobex.Security.UserContext.InvalidateCache();
+            }
+
+            Assert.Contains("Run Migration", appOnly);
+            Assert.DoesNotContain("Run Migration", withGlobal);
+        }
+
         [Fact]
         public async Task TwoVersionsOfARaftItemAreComparedInTheCodeEditorThatThePageLoads()
         {

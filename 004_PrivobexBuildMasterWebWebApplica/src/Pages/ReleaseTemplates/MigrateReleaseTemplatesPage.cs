@@ -67,6 +67,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
                 }
                 else
                 {
+                    if (this.Global)
+                        WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Admin_ConfigureBuildMaster, null, null, null, null);
                     foreach (var x in this.ApplicationIds)
                         WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Admin_ConfigureBuildMaster, null, x, null, null);
                 }
