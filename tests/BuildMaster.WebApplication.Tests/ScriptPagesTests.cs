@@ -256,6 +256,7 @@ namespace BuildMaster.WebApplication.Tests
             finally
             {
                 await DB.Security_RemovePrivilegeAsync(DB.Security_GetPrivileges().Single(p => p.Role_Id == role).Privilege_Id);
+                DB.Security_DeleteRole(role);
                 Privobex.Security.UserContext.InvalidateCache();
             }
         }
