@@ -373,6 +373,19 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("There was an error saving the variables JSON", bad);
         }
 
+        /// <summary>The JSON build variables page, which saves the build's variables, is refused to a user who may view the build but not manage it.</summary>
+        [Fact]
+        public async Task TheJsonBuildVariablesPageIsRefusedWhereManagingBuildsIsDenied()
+        {
+            var app = CreateApplication("Build Pages Variables Denied");
+            var build = await CreateBuildAsync(app);
+            using var client = await host.SignInAdministratorAsync();
+
+            var response = await ScriptPagesTests.DeniedToAdministratorsAsync(Privobex.Security.BuildMasterSecuredTask.Builds_ManageBuild, app.Id, null, () => client.GetAsync(EditJsonBuildVariablesPage.BuildUrl(build)));
+
+            Assert.Equal(System.Net.HttpStatusCode.Forbidden, response.StatusCode);
+        }
+
         [Fact]
         public async Task ThePipelinesBuildVariablePromptIsSavedAndRequired()
         {

@@ -114,8 +114,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Variables
         {
             var package = DB.Builds_GetBuildById(this.PackageId);
             if (package == null)
-                throw new SecuredTaskDeniedException(BuildMasterSecuredTask.Builds_ViewBuild, WebUserContext.UserInfo.Name);
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Builds_ViewBuild, applicationId: package.Application_Id);
+                throw new SecuredTaskDeniedException(BuildMasterSecuredTask.Builds_ManageBuild, WebUserContext.UserInfo.Name);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Builds_ManageBuild, applicationId: package.Application_Id);
         }
 
         private sealed class JsonPackageVariableEditor : Div
