@@ -130,6 +130,31 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Second", overview);
         }
 
+        /// <summary>The delete-note page checks managing releases in the application of the release or build whose note it deletes: a user who may manage only that application's releases gets past it, one denied there does not.</summary>
+        [Fact]
+        public async Task TheDeleteNotePageChecksManagingReleasesInTheNotesApplication()
+        {
+            var app = CreateApplication("Release Note Denied App", "Rel");
+            Privobex.BuildMaster.API.Releases.CreateRelease(app.Id, "Rel", "1.0", null);
+            var release = DB.Releases_GetReleaseSlim(app.Id, "1.0").Release_Id;
+            var build = (await BuildModel.CreateAdHocBuildAsync(app.Id, null, null, null)).BuildId;
+            DB.Users_CreateOrUpdateUser("noah", "Noah", null, "<groups></groups>");
+            Privobex.BuildMaster.Extensibility.UserDirectories.BuiltInDirectory.SetPassword("noah", "noah-pw");
+            DB.Security_AddPrivilege(null, "noah", "U", DB.Security_CreateOrUpdateRole(null, "Release Notes", null, ((int)Privobex.Security.BuildMasterSecuredTask.Releases_ManageRelease).ToString()), null, app.Id, null, "G");
+            Privobex.Security.UserContext.InvalidateCache();
+            using var manager = host.CreateClient();
+            await TestHost.PostBackAsync(manager, "/log-in", "Log In", "noah", "noah-pw");
+            using var client = await host.SignInAdministratorAsync();
+
+            var managed = await manager.GetAsync(DeleteReleaseNotePage.BuildUrl(1, release));
+            var (ofRelease, ofBuild) = await ScriptPagesTests.DeniedToAdministratorsAsync(Privobex.Security.BuildMasterSecuredTask.Releases_ManageRelease, app.Id, null,
+                async () => (await client.GetAsync(DeleteReleaseNotePage.BuildUrl(1, release)), await client.GetAsync(DeleteReleaseNotePage.BuildUrl(1, buildId: build))));
+
+            Assert.NotEqual(System.Net.HttpStatusCode.Forbidden, managed.StatusCode);
+            Assert.Equal(System.Net.HttpStatusCode.Forbidden, ofRelease.StatusCode);
+            Assert.Equal(System.Net.HttpStatusCode.Forbidden, ofBuild.StatusCode);
+        }
+
         [Fact]
         public async Task APipelineIsRenamedWithItsReleasesAndATakenNameIsRefused()
         {

@@ -1,4 +1,5 @@
 using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Web.Security;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
@@ -11,8 +12,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases;
 
 [ModalPage, PageTitle("Delete Note"), CanonicalUrl("/releases/delete-note")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Releases_ManageRelease)]
-internal sealed class DeleteReleaseNotePage : BuildMasterSimplePage
+internal sealed class DeleteReleaseNotePage : BuildMasterSimplePage, IPrivilegesValidator
 {
     [QueryStringArgument(IsOptional = true)]
     public int? ReleaseId { get; set; }
@@ -56,5 +56,16 @@ internal sealed class DeleteReleaseNotePage : BuildMasterSimplePage
                 new CloseModalButtonLink()
             )
         );
+    }
+
+    /// <summary>
+    /// Managing releases is required in the application of the release and of the build whose note is deleted.
+    /// </summary>
+    void IPrivilegesValidator.ValidatePrivileges()
+    {
+        if (this.ReleaseId != null)
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: DB.Releases_GetReleaseSlimById(this.ReleaseId)?.Application_Id);
+        if (this.BuildId != null)
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: DB.Builds_GetBuildById(this.BuildId)?.Application_Id);
     }
 }
