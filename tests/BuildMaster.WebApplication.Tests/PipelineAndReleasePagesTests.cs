@@ -130,6 +130,21 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Second", overview);
         }
 
+        /// <summary>The releases list filtered by the ApplicationId argument shows that application's pipelines, and is refused where managing its releases is denied.</summary>
+        [Fact]
+        public async Task TheReleasesListFilteredToAnApplicationIsRefusedWhereManagingItsReleasesIsDenied()
+        {
+            var app = CreateApplication("Releases Filter App", "Filtered Pipeline");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var allowed = await client.GetStringAsync("/releases?ApplicationId=" + app.Id);
+            var denied = await ScriptPagesTests.DeniedToAdministratorsAsync(Privobex.Security.BuildMasterSecuredTask.Releases_ManageRelease, app.Id, null, () => client.GetAsync("/releases?ApplicationId=" + app.Id));
+
+            Assert.Contains("Filtered Pipeline", allowed);
+            Assert.False(denied.IsSuccessStatusCode);
+            Assert.DoesNotContain("Filtered Pipeline", await denied.Content.ReadAsStringAsync());
+        }
+
         /// <summary>The delete-note page checks managing releases in the application of the release or build whose note it deletes: a user who may manage only that application's releases gets past it, one denied there does not.</summary>
         [Fact]
         public async Task TheDeleteNotePageChecksManagingReleasesInTheNotesApplication()

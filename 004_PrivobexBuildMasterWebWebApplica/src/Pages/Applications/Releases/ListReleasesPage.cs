@@ -84,11 +84,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
                     .Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: a.Application_Id))
                     .Select(a => new Option(a.Application_Name, a.Application_Id.ToString())));
             }
-            else
+            if (this.ApplicationId.IsNotGlobal)
             {
-                // A specific application requires Releases_ManageRelease there. In the global view there
-                // is no page-wide check, and access is enforced per application in the dropdown
-                // and in each table row.
+                // A specific application, whether the page's own or the ApplicationId filter of the
+                // global view, requires Releases_ManageRelease there. The unfiltered global view has no
+                // page-wide check, and access is enforced per application in the dropdown and in each
+                // table row.
                 WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: this.ApplicationId);
             }
             var countBox = new Select(
