@@ -43,6 +43,22 @@ namespace BuildMaster.WebApplication.Tests
             Assert.DoesNotContain("Browse One", inactive);
         }
 
+        /// <summary>The header's application navigator lists an application that the user may view though not manage its builds, and not one that the user may not view.</summary>
+        [Fact]
+        public async Task TheHeaderNavigatorListsTheApplicationsThatTheUserMayView()
+        {
+            var app = (await DB.Applications_CreateApplicationAsync("Navigator Viewed", null, null)).Value;
+            ApplicationCache.Invalidate();
+            using var client = host.CreateBehindLicenceCheckClient();
+            var search = $"/0x44/BuildMaster.WebApplication/{typeof(Privobex.BuildMaster.Web.WebApplication.Controls.HeaderApplicationTab).FullName}/GetApplications?searchTerm=Navigator";
+
+            var viewed = await ScriptPagesTests.DeniedToAdministratorsAsync(Privobex.Security.BuildMasterSecuredTask.Builds_ManageBuild, app, null, async () => await (await client.PostAsync(search, null)).Content.ReadAsStringAsync());
+            var hidden = await ScriptPagesTests.DeniedToAdministratorsAsync(Privobex.Security.BuildMasterSecuredTask.Applications_ViewApplication, app, null, async () => await (await client.PostAsync(search, null)).Content.ReadAsStringAsync());
+
+            Assert.Contains("Navigator Viewed", viewed);
+            Assert.DoesNotContain("Navigator Viewed", hidden);
+        }
+
         [Fact]
         public async Task CloningQueuesAnExecutionThatCopiesTheApplicationAndATakenNameIsRefused()
         {

@@ -36,7 +36,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
             // first, then by group name and application name.
             var applications = ApplicationCache.GetApplications()
                 .Where(a => string.IsNullOrEmpty(searchTerm) || a.Application_Name.Contains(searchTerm, StringComparison.OrdinalIgnoreCase) || (a.ApplicationGroup_Name?.Contains(searchTerm, StringComparison.OrdinalIgnoreCase) ?? false))
-                .Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Builds_ManageBuild, a.ApplicationGroup_Id, a.Application_Id, null, null))
+                .Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Applications_ViewApplication, a.ApplicationGroup_Id, a.Application_Id, null, null))
                 .OrderBy(a => a.ApplicationGroup_Id != null ? 1 : 0)
                 .ThenBy(a => a.ApplicationGroup_Name)
                 .ThenBy(a => a.Application_Name);
