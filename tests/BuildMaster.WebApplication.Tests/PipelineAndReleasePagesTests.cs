@@ -170,6 +170,18 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Equal(System.Net.HttpStatusCode.Forbidden, ofBuild.StatusCode);
         }
 
+        /// <summary>The release deployables list loads for a release number that has no release yet.</summary>
+        [Fact]
+        public async Task TheReleaseDeployablesListLoadsForAReleaseNumberThatIsNotThereYet()
+        {
+            var app = CreateApplication("Release Deployables App", "Rel");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var response = await client.PostAsync($"/0x44/BuildMaster.WebApplication/{typeof(ReleaseDeployablesList).FullName}/GetReleaseDeployables?applicationId={app.Id}&releaseNumber=9.9", null);
+
+            Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        }
+
         [Fact]
         public async Task APipelineIsRenamedWithItsReleasesAndATakenNameIsRefused()
         {

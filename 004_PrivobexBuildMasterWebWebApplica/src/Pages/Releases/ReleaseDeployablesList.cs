@@ -54,8 +54,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
         }
 
         /// <summary>
-        /// Ajax endpoint for the list; returns the sorted rows plus an edit link when the user may
-        /// manage releases.
+        /// Ajax endpoint for the list; returns the sorted rows plus an edit link when the release
+        /// exists and the user may manage releases.
         /// </summary>
         [AjaxMethod]
         private static object GetReleaseDeployables(int applicationId, string releaseNumber, string returnUrl = null)
@@ -67,7 +67,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
 
             return new
             {
-                manageUrl = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: applicationId) ? EditReleaseDeployablesPage.BuildUrl(release.Release_Id, returnUrl) : null,
+                manageUrl = release != null && WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_ManageRelease, applicationId: applicationId) ? EditReleaseDeployablesPage.BuildUrl(release.Release_Id, returnUrl) : null,
                 deployables = DB.Releases_GetReleaseDeployables(applicationId).Where(d => string.Equals(d.Release_Number, releaseNumber, System.StringComparison.OrdinalIgnoreCase)).OrderBy(d => d.Deployable_Name).ThenBy(d => d.Referenced_Application_Name).Select(d => new
                 {
                     deployableName = d.Deployable_Name,
