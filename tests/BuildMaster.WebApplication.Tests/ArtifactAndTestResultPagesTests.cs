@@ -107,6 +107,19 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Null(await DB.Artifacts_GetArtifactByBuildIdAsync(build.Build_Id, "../Web"));
         }
 
+        /// <summary>The system-wide artifact settings are refused to a user who may not configure BuildMaster (the module checks the task before the licence).</summary>
+        [Fact]
+        public async Task TheSystemArtifactSettingsAreRefusedToAUserWhoMayNotConfigureBuildMaster()
+        {
+            using var client = await this.host.SignInAdministratorAsync();
+
+            var allowed = await client.GetAsync(ConfigureArtifactSettingsPage.BuildUrl());
+            var denied = await ScriptPagesTests.DeniedToAdministratorsAsync(Privobex.Security.BuildMasterSecuredTask.Admin_ConfigureBuildMaster, null, null, () => client.GetAsync(ConfigureArtifactSettingsPage.BuildUrl()));
+
+            Assert.NotEqual(HttpStatusCode.Forbidden, allowed.StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, denied.StatusCode);
+        }
+
         [Fact]
         public async Task SelectingAnArtifactOffersTheUploadUnlessTheApplicationDisablesArtifacts()
         {

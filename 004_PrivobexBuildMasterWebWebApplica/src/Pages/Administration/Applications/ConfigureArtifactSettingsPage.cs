@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applicati
 [ModalPage]
 [PageTitle("Configure Artifacts Settings")]
 [CanonicalUrl("/administration/artifacts/configuration")]
-[SecuredTaskRequired(BuildMasterSecuredTask.Applications_ManageApplication)]
+[SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
 internal sealed class ConfigureArtifactSettingsPage : BuildMasterSimplePage
 {
     public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ConfigureArtifactSettingsPage>();
