@@ -88,7 +88,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRol
                 var environments = context.Environments_GetEnvironments().ToList();
                 // Used as the set of environments the user may see; a role shows only if every
                 // environment it belongs to is in this set.
-                var privilegedEnvironmentIds = environments.Select(e => e.Environment_Id).ToHashSet();
+                var privilegedEnvironmentIds = environments.Where(e => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ViewInfrastructure, environmentId: e.Environment_Id)).Select(e => e.Environment_Id).ToHashSet();
 
                 var rows =
                     from r in context.ServerRoles_SearchServerRoles(this.EnvironmentId).ToList()
