@@ -142,6 +142,22 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Empty(DB.Servers_GetServer(server).ServerRoles_Extended);
         }
 
+        /// <summary>The server roles list leaves out a role in an environment whose infrastructure the user may not view.</summary>
+        [Fact]
+        public async Task TheServerRolesListLeavesOutARoleInAnEnvironmentWhereViewingIsDenied()
+        {
+            int environment = DB.Environments_CreateOrUpdateEnvironment("Roles Hidden Env", null, null, null, null).Value;
+            int server = DB.Servers_CreateOrUpdateServer("roles-hidden", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.BuildMaster.Extensibility.Agents.Local.LocalAgent()), environmentIds: environment.ToString()).Value;
+            DB.ServerRoles_CreateOrUpdateServerRole("hidden-role", server.ToString(), null);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var shown = await client.GetStringAsync(ListServerRolesPage.BuildUrl());
+            var denied = await ScriptPagesTests.DeniedToAdministratorsAsync(Privobex.Security.BuildMasterSecuredTask.Infrastructure_ViewInfrastructure, null, environment, () => client.GetStringAsync(ListServerRolesPage.BuildUrl()));
+
+            Assert.Contains("hidden-role", shown);
+            Assert.DoesNotContain("hidden-role", denied);
+        }
+
         [Fact]
         public async Task AServerIsTakenOutOfItsEnvironmentsOnItsEditPage()
         {

@@ -76,9 +76,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRol
             var canManage = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ManageInfrastructure) && !BuildMasterConfig.InfrastructureSync.Enabled;
             using (var context = new DB.Context())
             {
-                // Only environments returned for this context count as visible; roles tied to any
-                // other environment are dropped below.
-                var privilegedEnvironments = context.Environments_GetEnvironments().ToList();
+                // Only environments where the user may view infrastructure count as visible; roles
+                // tied to any other environment are dropped below.
+                var privilegedEnvironments = context.Environments_GetEnvironments().Where(e => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Infrastructure_ViewInfrastructure, environmentId: e.Environment_Id)).ToList();
                 var privilegedEnvironmentIds = privilegedEnvironments.Select(e => e.Environment_Id).ToHashSet();
 
                 // A group join so a role with no environments still appears with an empty set; an
