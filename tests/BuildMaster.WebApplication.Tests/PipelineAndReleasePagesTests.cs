@@ -101,6 +101,22 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task APackagePipelinesRCStageRepackagesTheCIVersionAndItsReleaseStageTheRCVersion()
+        {
+            var app = CreateApplication("Package Pipeline Scripts App");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            await ApplicationPagesTests.PostFormAsync(client, CreatePipelinePage.BuildUrl(app, false) + "&TemplateName=ProGetPackage", "Create Pipeline", "Package", "", "checked", "feed", "Calc");
+            var rc = RaftItems.GetItem(RaftItemType.OtterScript, app, "Deploy-RC").Item.ReadAllText();
+            var release = RaftItems.GetItem(RaftItemType.OtterScript, app, "Deploy").Item.ReadAllText();
+
+            Assert.Contains("Version: \"$ReleaseNumber-ci.$BuildNumber\",", rc);
+            Assert.Contains("NewVersion: \"$ReleaseNumber-rc.$BuildNumber\"", rc);
+            Assert.Contains("Version: \"$ReleaseNumber-rc.$BuildNumber\",", release);
+            Assert.Matches(@"NewVersion: \$ReleaseNumber\s*\)", release);
+        }
+
+        [Fact]
         public async Task ThePipelineDetailsColourBoxHasTheChooserItStarts()
         {
             var app = CreateApplication("Pipeline Colour App", "Alpha");

@@ -226,12 +226,12 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
                 // For example, release 1.2 build 5 repackages 1.2-rc.5 to 1.2. Deploy-RC turns
                 // 1.2-ci.5 into 1.2-rc.5.
                 if (isPackage)
-                    WriteDeployPackageCi(writer, txtPackageSource.Value, txtPackageName.Value, "ci", "rc");
+                    WriteDeployPackageCi(writer, txtPackageSource.Value, txtPackageName.Value, "rc");
                 else
                     WriteDeploy(writer);
             }
             else if (scriptName == "Deploy-RC")
-                WriteDeployPackageCi(writer, txtPackageSource.Value, txtPackageName.Value, "rc");
+                WriteDeployPackageCi(writer, txtPackageSource.Value, txtPackageName.Value, "ci", "rc");
             else if (scriptName == "Create-Pull-Request")
                 WriteCreatePullRequest(writer, this.ApplicationId);
             return sw.ToString();
