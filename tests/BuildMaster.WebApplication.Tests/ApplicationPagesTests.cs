@@ -517,6 +517,25 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AChangeScriptEditedFromItsOwnPageIsCheckedAgainstItsApplicationsScripts()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Script Edit App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            DB.Releases_CreateOrUpdateRelease(app, "1.0", "Main", null);
+            DB.DatabaseChangeScripts_CreateOrUpdateChangeScript(app, "1.0", "01 init", "SELECT 1;", true, "Schema", null);
+            DB.DatabaseChangeScripts_CreateOrUpdateChangeScript(app, "1.0", "02 more", "SELECT 2;", true, null, null);
+            var second = DB.DatabaseChangeScripts_GetChangeScripts(app).Single(c => c.Script_Name == "02 more").Script_Id;
+            using var client = host.CreateBehindLicenceCheckClient();
+            var url = Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScripts.CreateOrUpdateChangeScriptPage.BuildUrl(null, second);
+
+            var page = await client.GetStringAsync(url);
+            await PostFormAsync(client, url, "Save Change Script", "1.0", "", "01 INIT", "checked", "SELECT 3;");
+
+            Assert.Contains("<option value=\"Schema\">", page);
+            Assert.Equal(["01 init:SELECT 1;", "02 more:SELECT 2;"], DB.DatabaseChangeScripts_GetChangeScripts(app).Select(c => c.Script_Name + ":" + c.Script_Text).Order());
+        }
+
+        [Fact]
         public async Task TheChangeScriptsInactiveFilterListsTheInactiveScripts()
         {
             var app = new DB.Context().Applications_CreateApplication("Inactive Scripts App", "MajorMinor", "Sequential").Value;

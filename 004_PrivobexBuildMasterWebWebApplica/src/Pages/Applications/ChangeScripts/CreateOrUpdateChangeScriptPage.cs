@@ -95,7 +95,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
 
                 // Checks the release chosen in the picker on this postback, so moving a script to
                 // another release is checked against that release's names.
-                var scripts = DB.DatabaseChangeScripts_GetChangeScripts(this.ApplicationId, ddlReleaseNumber.SelectedValue, true);
+                var scripts = DB.DatabaseChangeScripts_GetChangeScripts(this.RealApplicationId, ddlReleaseNumber.SelectedValue, true);
                 return !scripts.Any(scr => string.Equals(scr.Script_Name, txtName.Value, StringComparison.OrdinalIgnoreCase));
             };
 
@@ -104,7 +104,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
             var txtChangeScriptGroup = new AhTextInput
             {
                 MaxLength = 50,
-                AutoCompleteValues = DB.DatabaseChangeScripts_GetChangeScripts(this.ApplicationId, null).Select(cs => cs.Group_Name).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct()
+                AutoCompleteValues = DB.DatabaseChangeScripts_GetChangeScripts(this.RealApplicationId, null).Select(cs => cs.Group_Name).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct()
             };
 
             var chkActive = new AhCheckboxInput()
