@@ -72,11 +72,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Git
         }
         public override async Task ProcessRequestAsync(AhHttpContext context)
         {
-            // The sent file completes the response, so the base page handling then renders nothing.
+            // The sent file is the whole response, so the page itself is not built.
             if (this.Download)
             {
                 using var stream = await GetContentStreamAsync(context.CancellationToken);
                 await context.Response.TransmitStreamAsync(stream, this.FileName);
+                return;
             }
             
             await base.ProcessRequestAsync(context);
