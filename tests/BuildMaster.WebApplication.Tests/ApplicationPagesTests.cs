@@ -536,6 +536,20 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task AChangeScriptsEditFormShowsItsGroup()
+        {
+            var app = new DB.Context().Applications_CreateApplication("Script Group App", "MajorMinor", "Sequential").Value;
+            ApplicationCache.Invalidate();
+            DB.DatabaseChangeScripts_CreateOrUpdateChangeScript(app, null, "01 init", "SELECT 1;", true, "Schema", null);
+            var script = DB.DatabaseChangeScripts_GetChangeScripts(app).Single().Script_Id;
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await client.GetStringAsync(Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScripts.CreateOrUpdateChangeScriptPage.BuildUrl(app, script));
+
+            Assert.Contains("<input type=\"text\" value=\"Schema\"", page);
+        }
+
+        [Fact]
         public async Task TheChangeScriptsInactiveFilterListsTheInactiveScripts()
         {
             var app = new DB.Context().Applications_CreateApplication("Inactive Scripts App", "MajorMinor", "Sequential").Value;

@@ -122,10 +122,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
                 DarkMode = BuildMaster.Users.UserConfig.DarkMode
             };
 
-            // Group is not prefilled here, so an edit saves whatever is typed in the group box.
+            // An edit starts from the script's saved values, its group included.
             if (script != null)
             {
                 ddlReleaseNumber.SelectedReleaseNumber = script.Release_Number;
+                txtChangeScriptGroup.Value = script.Group_Name;
                 txtName.Value = script.Script_Name;
                 chkActive.Checked = script.Active_Indicator;
                 txtScript.Text = script.Script_Text;
