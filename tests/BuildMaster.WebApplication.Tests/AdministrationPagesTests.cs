@@ -151,6 +151,17 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TheOperationsReferenceClosesTheLastOptionalArgumentOfAnOperation()
+        {
+            using var client = host.CreateBehindLicenceCheckClient();
+            await ExtensionsManager.WaitForInitializationAsync();
+
+            var page = await client.GetStringAsync("/reference/operations");
+
+            Assert.Matches(@"\[In: &lt;text&gt;\]\s*\);", page);
+        }
+
+        [Fact]
         public async Task TheReferenceIsDownloadedAsAnArchiveAtItsZipAddress()
         {
             using var client = host.CreateBehindLicenceCheckClient();

@@ -308,10 +308,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Reference.Operations
                         sb.AppendLine(HttpUtility.HtmlEncode($"\t{prefix}{prop.ScriptAlias}: <{prop.TypeName}>{suffix},"));
                     }
                     // Removes the comma after the last argument. It steps back past the comma and
-                    // the newline that AppendLine just wrote, so it relies on the newline being
-                    // "\r\n". With "\n" alone, the character removed would be the ">" or "]"
-                    // before the comma instead.
-                    sb.Remove(sb.Length - ",\r\n".Length, 1);
+                    // the newline that AppendLine just wrote.
+                    sb.Remove(sb.Length - ("," + Environment.NewLine).Length, 1);
                     sb.AppendLine(");");
                     sb.AppendLine();
                 }
