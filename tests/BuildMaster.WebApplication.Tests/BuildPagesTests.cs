@@ -117,6 +117,27 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Matches("^20[0-9]{12}$", date);
         }
 
+        /// <summary>Deleting a build's note from its overview deletes that note alone, not also the release's note of the same number.</summary>
+        [Fact]
+        public async Task DeletingABuildNoteFromTheBuildsOverviewKeepsTheReleaseNoteOfTheSameNumber()
+        {
+            var app = CreateApplication("Build Pages Notes");
+            Privobex.BuildMaster.API.Releases.CreateRelease(app.Id, "Standard", "1.0");
+            var build = await CreateBuildAsync(app, "1.0");
+            var release = DB.Releases_GetReleaseSlim(app.Id, "1.0").Release_Id;
+            DB.Releases_CreateOrUpdateReleaseNote(release, "release note", build, null);
+            DB.Builds_CreateOrUpdateBuildNote(build, "build note", null);
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var overview = await client.GetStringAsync(BuildOverviewPage.BuildUrl(app, build));
+            var deleteLinks = System.Text.RegularExpressions.Regex.Matches(overview, "/releases/delete-note[^\"]*").Select(m => System.Net.WebUtility.HtmlDecode(m.Value)).ToList();
+            await PostAsync(client, deleteLinks[1], "Yes, delete note");
+
+            Assert.Equal(2, deleteLinks.Count);
+            Assert.Null(DB.Builds_GetBuildNote(build, 1));
+            Assert.Equal("release note", DB.Releases_GetReleaseNote(release, 1)?.Notes_Text);
+        }
+
         internal static void Git(string folder, string arguments)
         {
             using var git = Process.Start(new ProcessStartInfo("git", "-c user.name=Tester -c user.email=tester@example.invalid " + arguments) { WorkingDirectory = folder, RedirectStandardError = true });
