@@ -435,8 +435,9 @@ namespace Garvatec.Server.Messaging.Net
                 if (m_LiveSessionUpdateTask != null)
                 {
                     // Waits at most 1,000 ms for the notifier to exit. It is disposed afterwards
-                    // either way.
-                    m_LiveSessionUpdateTask.Wait(1000); // give it a few seconds to exit
+                    // either way. The wait handle does not throw when the cancellation above came
+                    // before the notifier started, and so canceled the task itself.
+                    ((IAsyncResult)m_LiveSessionUpdateTask).AsyncWaitHandle.WaitOne(1000); // give it a few seconds to exit
                     m_LiveSessionUpdateTask.SafeDispose();
                     m_LiveSessionUpdateTask = null;
                 }
