@@ -114,9 +114,10 @@ internal sealed class ReleaseNotes : SimplePageControl
             // the third is delete. "(edited …)" appears only when the modified time differs from
             // the created time. A build note's links carry no release id, and a release note's
             // delete link no build id, so neither reaches the other kind's note of the same number.
+            var isBuildNote = note is Data.Tables.BuildNotes_Extended;
             yield return new StyledTableRow(
                 new StyledTableCell(
-                    new ModalHyperLink { InnerText = "#" + note.Sequence.ToString(), Href = EditReleaseNotePage.BuildUrl(note is Data.Tables.BuildNotes_Extended ? null : this.releaseModel?.ReleaseId, this.buildModel?.Build.Build_Id, note.Sequence), Visible = this.canManage, UpdateOnClose = new PartialRenderDirective(this.tblReleaseNotes) }
+                    new ModalHyperLink { InnerText = "#" + note.Sequence.ToString(), Href = EditReleaseNotePage.BuildUrl(isBuildNote ? null : this.releaseModel?.ReleaseId, this.buildModel?.Build.Build_Id, note.Sequence), Visible = this.canManage, UpdateOnClose = new PartialRenderDirective(this.tblReleaseNotes) }
                 ) { Width = 35 },
                 new StyledTableCell(
                    new Div(
@@ -128,7 +129,7 @@ internal sealed class ReleaseNotes : SimplePageControl
                 ),
                 new StyledTableCell(
                     new ActionButtonContainer(
-                        new SmallDeleteButton { Visible = this.canManage, UpdateOnClose = new PartialRenderDirective(this.tblReleaseNotes), Href = DeleteReleaseNotePage.BuildUrl(note.Sequence, note is Data.Tables.BuildNotes_Extended ? null : this.releaseModel?.ReleaseId, note is Data.Tables.BuildNotes_Extended ? this.buildModel?.Build.Build_Id : null), ModalWidth = 500, ModalHeight = 200 }
+                        new SmallDeleteButton { Visible = this.canManage, UpdateOnClose = new PartialRenderDirective(this.tblReleaseNotes), Href = DeleteReleaseNotePage.BuildUrl(note.Sequence, isBuildNote ? null : this.releaseModel?.ReleaseId, isBuildNote ? this.buildModel?.Build.Build_Id : null), ModalWidth = 500, ModalHeight = 200 }
                     )
                 ) { Width = 60 }
             );

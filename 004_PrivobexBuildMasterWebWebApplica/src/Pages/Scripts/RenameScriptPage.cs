@@ -54,6 +54,21 @@ internal sealed class RenameScriptPage : BuildMasterSimplePage, ISecuredByApplic
 
         var raftItem = scriptInfo.Item;
 
+        // Only scripts keep their extension: renaming "deploy.ps1" to "deploy2" saves
+        // "deploy2.ps1", and the matching is case-insensitive.
+        string WithExtension(string newName)
+        {
+            if (ScriptId.ItemType == RaftItemType.Script)
+            {
+                if (ScriptId.ItemName.EndsWith(".ps1", StringComparison.OrdinalIgnoreCase) && !newName.EndsWith(".ps1", StringComparison.OrdinalIgnoreCase))
+                    newName += ".ps1";
+
+                if (ScriptId.ItemName.EndsWith(".sh", StringComparison.OrdinalIgnoreCase) && !newName.EndsWith(".sh", StringComparison.OrdinalIgnoreCase))
+                    newName += ".sh";
+            }
+            return newName;
+        }
+
         var txtName = new AhTextInput
         {
             Required = true,
@@ -77,16 +92,9 @@ internal sealed class RenameScriptPage : BuildMasterSimplePage, ISecuredByApplic
                 if (!res.IsValid)
                     return res;
 
-                // A script keeps its extension on save (see the click below), so the checks below
-                // look at the name that will be saved.
-                if (ScriptId.ItemType == RaftItemType.Script)
-                {
-                    if (ScriptId.ItemName.EndsWith(".ps1", StringComparison.OrdinalIgnoreCase) && !val.EndsWith(".ps1", StringComparison.OrdinalIgnoreCase))
-                        val += ".ps1";
-
-                    if (ScriptId.ItemName.EndsWith(".sh", StringComparison.OrdinalIgnoreCase) && !val.EndsWith(".sh", StringComparison.OrdinalIgnoreCase))
-                        val += ".sh";
-                }
+                // A script keeps its extension on save, so the checks below look at the name that
+                // will be saved.
+                val = WithExtension(val);
 
                 // Global items are resolved with the "global::" prefix, so the parse and the
                 // duplicate check below look in the global namespace rather than an application's.
@@ -112,17 +120,7 @@ internal sealed class RenameScriptPage : BuildMasterSimplePage, ISecuredByApplic
             InnerText = "Rename Script",
             ClickAsync = async () =>
             {
-                var newName = txtName.Value;
-                // Only scripts keep their extension: renaming "deploy.ps1" to "deploy2" saves
-                // "deploy2.ps1", and the matching is case-insensitive.
-                if (ScriptId.ItemType == RaftItemType.Script)
-                {
-                    if (ScriptId.ItemName.EndsWith(".ps1", StringComparison.OrdinalIgnoreCase) && !newName.EndsWith(".ps1", StringComparison.OrdinalIgnoreCase))
-                        newName += ".ps1";
-
-                    if (ScriptId.ItemName.EndsWith(".sh", StringComparison.OrdinalIgnoreCase) && !newName.EndsWith(".sh", StringComparison.OrdinalIgnoreCase))
-                        newName += ".sh";
-                }
+                var newName = WithExtension(txtName.Value);
 
                 // The item is read again at click time, so the source written under the new name
                 // is its content at save, not at page load.
