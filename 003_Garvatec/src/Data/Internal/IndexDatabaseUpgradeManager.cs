@@ -5,7 +5,7 @@ namespace Garvatec.Data.Internal
 {
     internal partial class IndexDatabaseUpgradeManager:DatabaseUpgradeManagerBase
     {
-        private readonly Version m_LatestVersion = new Version(0, 5);
+        private readonly Version m_LatestVersion = new Version(0, 14);
 
         internal IndexDatabaseUpgradeManager(IndexManager index)
         {
@@ -37,7 +37,16 @@ namespace Garvatec.Data.Internal
                 new IndexDatabaseUpgrade01_02(this), 
                 new IndexDatabaseUpgrade02_03(this),
                 new IndexDatabaseUpgrade03_04(this),
-                new IndexDatabaseUpgrade04_05(this)
+                new IndexDatabaseUpgrade04_05(this),
+                new IndexDatabaseUpgrade05_06(this),
+                new IndexDatabaseUpgrade06_07(this),
+                new IndexDatabaseUpgrade07_08(this),
+                new IndexDatabaseUpgrade08_09(this),
+                new IndexDatabaseUpgrade09_010(this),
+                new IndexDatabaseUpgrade010_011(this),
+                new IndexDatabaseUpgrade011_012(this),
+                new IndexDatabaseUpgrade012_013(this),
+                new IndexDatabaseUpgrade013_014(this)
             }.ToArray();
         }
 
