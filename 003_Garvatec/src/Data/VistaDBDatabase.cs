@@ -160,7 +160,7 @@ namespace Garvatec.Data
 
                         // Close above ran while this method already held the lock and the DDA
                         // object was open.
-                        database.PackDatabase(m_FileNamePath, null, false, null);
+                        database.PackDatabase(m_FileNamePath, null, null, newSize, 0, false, false, null);
                     }
                 }
             }
