@@ -1369,6 +1369,8 @@ namespace Garvatec.Monitor.Windows.Internal
                             String.Format(CultureInfo.InvariantCulture,
                                             "/vs:Project/vs:ItemGroup/vs:Content[contains(@Include,'{0}')]", AgentAssembly),
                             vsProjectNameSpaceMangaer);
+                        if (agentNode == null) //Add puts the agent in as a Reference item
+                            agentNode = vsProjectDocument.SelectSingleNode("/vs:Project/vs:ItemGroup/vs:Reference[contains(@Include,'Garvatec.Agent,')]", vsProjectNameSpaceMangaer);
                         if (agentNode != null) //The Garvatec.Agent file was located in the project
                         {
                             // find its containing ItemGroup and remove this one if it had no other children, which
@@ -1393,6 +1395,8 @@ namespace Garvatec.Monitor.Windows.Internal
                             String.Format(CultureInfo.InvariantCulture,
                                             "/vs:Project/vs:ItemGroup/vs:Content[contains(@Include,'{0}')]", AgentWebAssembly),
                             vsProjectNameSpaceMangaer);
+                        if (agentNode == null) //Add puts the agent web in as a Reference item
+                            agentNode = vsProjectDocument.SelectSingleNode("/vs:Project/vs:ItemGroup/vs:Reference[contains(@Include,'Garvatec.Agent.Web')]", vsProjectNameSpaceMangaer);
                         if (agentNode != null) //The Garvatec.Agent.Web file was located in the project
                         {
                             // find its containing ItemGroup and remove this one if it had no other children, which
