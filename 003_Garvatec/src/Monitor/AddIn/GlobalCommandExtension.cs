@@ -9,14 +9,14 @@ namespace Garvatec.Monitor.AddIn
     /// A global command provided by an add in.
     /// </summary>
     [System.Diagnostics.DebuggerDisplay("FullName: {FullName} Enabled: {Enabled}")]
-    internal class GlobalCommandExtension : ExtensionCommand
+    internal class GlobalAddInCommand : ExtensionCommand
     {
         /// <summary>
         /// Constructs a new instance of an add in command.
         /// </summary>
         /// <param name="type">The registered extension type in the addin that defines the command.</param>
         /// <param name="addIn">The add in this command is part of, its resources will be used.</param>
-        internal GlobalCommandExtension(RegisteredExtensionType<IAddInCommand> type, GlobalAddIn addIn)
+        internal GlobalAddInCommand(RegisteredExtensionType<IAddInCommand> type, GlobalAddIn addIn)
             : base(addIn, type.AddInType.FullName, type.Name,
               (type.GarvatecAttribute as GarvatecCommandAttribute == null) || ((GarvatecCommandAttribute)type.GarvatecAttribute).IsUserInteractive, //see if we have an attribute options, if so see if it's user interactive or not
               type.Name, 
