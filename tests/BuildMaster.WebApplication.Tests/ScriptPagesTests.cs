@@ -508,6 +508,22 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public async Task TheDotNetBuildTemplateScansTheDotNetProjectAndTheNpmProjectEachAsItsOwnTypeAndReopensTheScript()
+        {
+            var (app, _) = await new ApplicationPagesTests(host).GitApplicationAsync("Scripts DotNet Npm Scan", new(), ("Calc.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"></Project>"));
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            // named NuGet and npm feeds, both scan boxes checked
+            await ApplicationPagesTests.PostFormAsync(client, EditScriptTemplatePage.BuildUrl(app.Id, "CreateDotNetBuildEditor"), "Save", "Build", "Calc.csproj", "nuget-feed", "", "checked", "Release", "", "", "", "", "DotNet::Build", "", "", "", "", "", "", "", bool.TrueString, "npm-feed", "checked", "", "web", "", "__ahnull");
+            var script = RaftItems.GetItem(RaftItemType.OtterScript, app.Id, "Build").Item.ReadAllText().ReplaceLineEndings("\n");
+            var page = WebUtility.HtmlDecode(await client.GetStringAsync(EditScriptTemplatePage.BuildUrl(app.Id, new RaftItemId(RaftId.DefaultRaftId, app.Id, RaftItemType.OtterScript, "Build"))));
+
+            Assert.Contains("ProGet::Scan\n(\n    Project: Calc.csproj,\n    ProjectType: DotNet\n)", script);
+            Assert.Contains("ProGet::Scan\n(\n    Project: web,\n    ProjectType: Npm\n)", script);
+            Assert.DoesNotContain("Script cannot be edited with template editor", page);
+        }
+
+        [Fact]
         public async Task TheTemplatePickerOpensForAnApplicationWithoutAGitConnection()
         {
             var app = await CreateApplicationAsync("Scripts Picker Without Git");

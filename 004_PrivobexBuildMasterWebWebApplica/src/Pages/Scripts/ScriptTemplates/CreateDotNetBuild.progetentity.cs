@@ -272,6 +272,13 @@ internal sealed class CreateDotNetBuildEditor : CreateDotNetEditorBase
                 "npm::Build",
                 new[] { ("SourceDirectory", AH.NullIf(txtNpmSourceDirectory.Value, string.Empty)), ("PackageSource", AH.NullIf(ddlNpmPackageSource.SelectedValue, "__ahnull")), ("AllowSelfSignedCertificate", AH.NullIf((chkNpmAllowSelfSigned.Checked && !string.IsNullOrWhiteSpace(AH.NullIf(ddlNpmPackageSource.SelectedValue, "__ahnull"))).ToString(), bool.FalseString)), ("AdditionalArguments", AH.NullIf(txtNpmBuildArguments.Value, string.Empty)) }
             );
+            // The npm dependencies get their own scan, of the npm project's directory, when npm is
+            // built from a named source and its scan box is checked.
+            if (AH.NullIf(ddlNpmPackageSource.SelectedValue, "__ahnull") is not null && chkRunPgScanForNpm.Checked)
+                yield return Action(
+                    "ProGet::Scan",
+                    new[] { ("Project", AH.NullIf(txtNpmSourceDirectory.Value, string.Empty)), ("ProjectType", Privobex.DependencyScan.DependencyScannerType.Npm.ToString()) }
+                );
         }
         // The action name is the dropdown's value, either DotNet::Publish or DotNet::Build.
         // Boolean options become null when false, so only set options are written out.
@@ -285,7 +292,7 @@ internal sealed class CreateDotNetBuildEditor : CreateDotNetEditorBase
         {
             yield return Action(
                 "ProGet::Scan",
-                new[] { ("Project", ddlBuildTarget.SelectedValue), ("ProjectType", (ddlBuildNpm.SelectedValue == bool.TrueString && AH.NullIf(ddlNpmPackageSource.SelectedValue, "__ahnull") is not null && chkRunPgScanForNpm.Checked ? Privobex.DependencyScan.DependencyScannerType.Npm : Privobex.DependencyScan.DependencyScannerType.DotNet).ToString()) }
+                new[] { ("Project", ddlBuildTarget.SelectedValue), ("ProjectType", Privobex.DependencyScan.DependencyScannerType.DotNet.ToString()) }
             );
         }
         if (!string.IsNullOrEmpty(ddlTestProjects.SelectedValue))
@@ -379,6 +386,10 @@ internal sealed class CreateDotNetBuildEditor : CreateDotNetEditorBase
             if (s[0].ActionName.FullName != "npm::Build") return false;
             txtNpmBuildArguments.Value = GetArgument(s[0], "AdditionalArguments");
             if (!Advance(ref s)) { return false; };
+            // The npm scan follows npm::Build. As with the NuGet scan box, this box is left checked
+            // when the default npm source hides it.
+            chkRunPgScanForNpm.Checked = AH.NullIf(ddlNpmPackageSource.SelectedValue, "__ahnull") is null || s[0].ActionName.FullName == "ProGet::Scan";
+            if (s[0].ActionName.FullName == "ProGet::Scan" && !Advance(ref s)) return false;
         }
 
         if (s[0].ActionName.FullName != "DotNet::Publish" && s[0].ActionName.FullName != "DotNet::Build") return false;
@@ -407,13 +418,13 @@ internal sealed class CreateDotNetBuildEditor : CreateDotNetEditorBase
         if (s[0].ActionName.FullName == "ProGet::Scan")
         {
             chkRunPgScan.Checked = true;
-            // Whether the scan targets npm matters only when npm is built from a named source,
-            // since those are the only conditions under which GetStatements writes ProjectType as
-            // Npm. A missing ProjectType counts as npm.
+            // GetStatements writes this scan as DotNet and the npm scan after npm::Build. A scan
+            // here with ProjectType Npm, or none, when npm is built from a named source also stands
+            // for the npm scan, so it turns that box on and never off.
             if (ddlBuildNpm.SelectedValue == bool.TrueString && AH.NullIf(ddlNpmPackageSource.SelectedValue, "__ahnull") is not null)
             {
                 var projectType = GetArgument(s[0], "ProjectType");
-                chkRunPgScanForNpm.Checked = string.IsNullOrWhiteSpace(projectType) || (Enum.TryParse<Privobex.DependencyScan.DependencyScannerType>(projectType, out var ddlProjectType) && ddlProjectType == Privobex.DependencyScan.DependencyScannerType.Npm);
+                chkRunPgScanForNpm.Checked |= string.IsNullOrWhiteSpace(projectType) || (Enum.TryParse<Privobex.DependencyScan.DependencyScannerType>(projectType, out var ddlProjectType) && ddlProjectType == Privobex.DependencyScan.DependencyScannerType.Npm);
             }
             if (!Advance(ref s)) return false;
         }
