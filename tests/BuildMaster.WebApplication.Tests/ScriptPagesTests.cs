@@ -524,6 +524,27 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Fact]
+        public void AnAzureWebAppScriptThatTransformsItsConfigUploadsTheTransformedFileAndReopensInItsTemplate()
+        {
+            var statements = new[]
+            {
+                new Privobex.ExecutionEngine.ActionStatement("Azure::Stop-AzureWebApp", new System.Collections.Generic.Dictionary<string, string> { ["From"] = "azure", ["ResourceGroupName"] = "group", ["Name"] = "site" }),
+                new Privobex.ExecutionEngine.ActionStatement("Deploy-Artifact"),
+                new Privobex.ExecutionEngine.ActionStatement("Azure::Deploy-AzureWebApp"),
+                new Privobex.ExecutionEngine.ActionStatement("DotNet::Transform-Config", new System.Collections.Generic.Dictionary<string, string> { ["BaseConfig"] = "web.config", ["TransformConfig"] = "web.Release.config" }),
+                new Privobex.ExecutionEngine.ActionStatement("Azure::Start-AzureWebApp")
+            };
+            var editor = new Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates.DeployToAzureWebAppEditor();
+
+            Assert.True(editor.BindToStatements(statements));
+            var written = Compiler.CompileText(editor.CreateScript()).Script.Statements.Cast<Privobex.ExecutionEngine.ActionStatement>().ToArray();
+
+            Assert.Equal(["Azure::Stop-AzureWebApp", "Deploy-Artifact", "Azure::Deploy-AzureWebApp", "DotNet::Transform-Config", "Azure::Deploy-AzureWebApp", "Azure::Start-AzureWebApp"], written.Select(s => s.ActionName.FullName));
+            Assert.Equal("web.config", written[4].Arguments["Source"]);
+            Assert.True(new Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates.DeployToAzureWebAppEditor().BindToStatements(written));
+        }
+
+        [Fact]
         public async Task TheTemplatePickerOpensForAnApplicationWithoutAGitConnection()
         {
             var app = await CreateApplicationAsync("Scripts Picker Without Git");

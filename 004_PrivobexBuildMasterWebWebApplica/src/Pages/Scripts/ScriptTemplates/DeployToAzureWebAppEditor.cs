@@ -246,6 +246,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
                 bindDdl(this.ddlXfConfigFileType, statements[0], "ConfigType", "Auto");
                 this.txtXfTargetFile.Value = argVal(statements[0], "Target");
                 if (!Advance(ref statements)) { return false; }
+                // The upload of the transformed file that follows is made from the transform's
+                // arguments, so it is only stepped over.
+                if (statements[0].ActionName.FullName == "Azure::Deploy-AzureWebApp" && !Advance(ref statements)) { return false; }
             }
 
             // A Deploy-ConfigFile step must be followed by its own static
@@ -311,6 +314,16 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts.ScriptTemplates
                     ("TransformConfig", txtXfTransformFile.Value),
                     ("ConfigType", ddlXfConfigFileType.SelectedValue.NullIf("Auto")),
                     ("Target", txtXfTargetFile.Value)
+                );
+                // The web app already has the artifact, so the transformed file is uploaded after it.
+                yield return Action("Azure::Deploy-AzureWebApp",
+                    ("From", ddlServicePrincipal.SelectedValue),
+                    ("ResourceGroupName", this.txtResourceGroupName.SelectedValue),
+                    ("Name", this.txtWebAppName.SelectedValue),
+                    ("Slot", this.txtSlotName.Value.NullIf(string.Empty)),
+                    ("Type", "static"),
+                    ("Source", txtXfTargetFile.Value.NullIf(string.Empty) ?? txtXfConfigFile.Value),
+                    ("Target", txtXfTargetFile.Value.NullIf(string.Empty) ?? txtXfConfigFile.Value)
                 );
             }
             else if (this.ddlConfigFile.SelectedValue == "bm" && !string.IsNullOrWhiteSpace(ddlBmConfigFile.SelectedValue))
