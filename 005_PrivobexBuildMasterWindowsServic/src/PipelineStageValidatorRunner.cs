@@ -137,8 +137,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
                         context.Id.ReleaseNumber,
                         context.Id.BuildNumber,
                         context.Id.PipelineStageName,
-                        true,
                         false,
+                        true,
                         ex.Message
                     );
                 }

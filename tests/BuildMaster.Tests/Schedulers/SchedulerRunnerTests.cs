@@ -103,6 +103,18 @@ public sealed class SchedulerRunnerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task TheStageValidatorRecordsARequirementThatThrowsAsAnUnmetError()
+    {
+        WritePipeline(new PipelineStage { Name = "Integration", Gate = { AutomaticApprovals = { new Requirement { Throws = true } } } });
+        var build = await BuildModel.CreateBuildAsync(1, "1.0", null, null, null, null);
+        var runner = await this.StartAsync(new PipelineStageValidatorRunner());
+
+        await this.RunAsync(runner, build.BuildId);
+        Assert.Equal("N:Y:unreachable", await Until(async () => await this.db.ScalarAsync(
+            $"""SELECT "Met_Indicator" || ':' || "Error_Indicator" || ':' || "Status_Text" FROM "BuildPromotionRequirementStatuses" WHERE "Build_Id" = {build.BuildId}""") as string, s => s != null));
+    }
+
+    [Fact]
     public async Task ACommitToAWatchedRepositoryCreatesAndDeploysABuild()
     {
         WritePipeline(new PipelineStage { Name = "Integration" });
@@ -293,9 +305,10 @@ public sealed class SchedulerRunnerTests : IAsyncLifetime
     public sealed class Requirement : PromotionRequirement
     {
         public bool Pass { get; set; }
+        public bool Throws { get; set; }
         public override RichDescription GetDescription() => new("test requirement");
         public override Task<PromotionRequirementStatus> GetStatusAsync(PromotionContext context)
-            => Task.FromResult(new PromotionRequirementStatus(this.Pass ? PromotionRequirementState.Met : PromotionRequirementState.Unsatisfied, new(this.Pass ? "passed" : "failed")));
+            => this.Throws ? throw new InvalidOperationException("unreachable") : Task.FromResult(new PromotionRequirementStatus(this.Pass ? PromotionRequirementState.Met : PromotionRequirementState.Unsatisfied, new(this.Pass ? "passed" : "failed")));
     }
 
     public sealed class Listener : EventListenerBase
