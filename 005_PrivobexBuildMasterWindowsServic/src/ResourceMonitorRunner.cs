@@ -243,14 +243,21 @@ internal sealed class ResourceMonitorRunner : TaskRunnerWithSubtasks<int>
             {
                 runError = ex;
                 this.LogError($"An unexpected error occurred while checking monitor ID={model.MonitorInfo.ResourceMonitor_Id}: {ex.Message}", ex);
-                // The rethrow leaves the method before the state update below, so a failing
-                // monitor keeps its old states, and the monitors after it in this group are not
-                // evaluated on this pass.
-                throw;
+                // A failed first run records nothing, so the next pass is a first run again; on a
+                // later run the scopes not reached keep their stored states. The monitors after
+                // this one in the group are still evaluated on this pass.
+                if (model.MonitorInfo.LastRun_Date == null)
+                    continue;
+                newStoredStates.AddRange(model.States.Where(s => !newStoredStates.Any(n => n.Scope_Name == s.Key)).Select(s => new ResourceMonitorStateData
+                {
+                    Scope_Name = s.Key,
+                    ResourceMonitorState_Configuration = Serialization.Persistence.SerializeToPersistedObjectXml(s.Value)
+                }));
             }
 
-            // The stored state set is replaced with exactly the states reported now; a scope that
-            // no longer appears is dropped and will count as new if it comes back.
+            // The stored state set is replaced with exactly the states reported now (after an
+            // error, with the stored states of the scopes not reached); a scope that no longer
+            // appears is dropped and will count as new if it comes back.
             await DB.ResourceMonitors_UpdateStatesAsync(
                 model.MonitorInfo.ResourceMonitor_Id,
                 (IEnumerable<ResourceMonitorStateData>)newStoredStates,

@@ -145,6 +145,29 @@ public sealed class SchedulerRunnerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AMonitorWhoseActionFailsRecordsTheErrorAndItsStatesAndTheNextMonitorStillRuns()
+    {
+        WritePipeline(new PipelineStage { Name = "Integration" });
+        using var git = new GitServer(this.folder);
+        git.Commit("first");
+        int resourceId = DB.SecureResources_CreateOrUpdateSecureResource("repo", null, 1, "R", new GenericGitRepository { RepositoryUrl = git.Url }.SerializeToPersistedObjectXml()).Value;
+        int failingId = (await DB.ResourceMonitors_CreateOrUpdateResourceMonitorAsync(new GitRepositoryMonitor().SerializeToPersistedObjectXml(),
+            new ResourceMonitorTrigger { TriggerAction = TriggerAction.DoBuildWithScript, ServerName = "gone", ScriptName = "build" }.SerializeToPersistedObjectXml(), 1, resourceId, YNIndicator.No, null)).Value;
+        await DB.ResourceMonitors_CreateOrUpdateResourceMonitorAsync(new GitRepositoryMonitor().SerializeToPersistedObjectXml(),
+            new ResourceMonitorTrigger { TriggerAction = TriggerAction.DoBuildWithPipeline, PipelineFilter = "Rel" }.SerializeToPersistedObjectXml(), 1, resourceId, YNIndicator.No, null);
+        var runner = await this.StartAsync(new ResourceMonitorRunner());
+
+        await this.RunAsync(runner);
+        var commit = git.Commit("second");
+        await this.RunAsync(runner);
+
+        var failing = ResourceMonitorModel.Create(failingId);
+        Assert.Equal($"Unknown server name (gone) on monitor:{failingId}", failing.MonitorInfo.LastRunErrorMessage_Text);
+        Assert.Equal(commit, failing.States["main"].ToString());
+        Assert.Single(DB.Builds_GetBuilds(1));
+    }
+
+    [Fact]
     public async Task AScheduledJobRunsItsScriptWhenItsCronTimeComesAndRecordsTheRun()
     {
         int monitorId = (await DB.ResourceMonitors_CreateOrUpdateResourceMonitorAsync(new ScheduledJobMonitor { CronExpression = "0/2 * * * * ?" }.SerializeToPersistedObjectXml(),
