@@ -123,7 +123,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
                         context.Id.ReleaseNumber,
                         context.Id.BuildNumber,
                         context.Id.PipelineStageName,
-                        result.State != PromotionRequirementState.Unsatisfied,
+                        result.State == PromotionRequirementState.Met,
                         result.State == PromotionRequirementState.Error,
                         AH.CoalesceString(result.Description?.ToString(), requirement.GetDescription()?.ToString()) ?? string.Empty
                     );

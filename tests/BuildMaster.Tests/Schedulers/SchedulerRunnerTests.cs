@@ -115,6 +115,18 @@ public sealed class SchedulerRunnerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task TheStageValidatorRecordsARequirementReportedNotMetOrInErrorAsUnmet()
+    {
+        WritePipeline(new PipelineStage { Name = "Integration", Gate = { AutomaticApprovals = { new Requirement { State = PromotionRequirementState.NotMet }, new Requirement { State = PromotionRequirementState.Error } } } });
+        var build = await BuildModel.CreateBuildAsync(1, "1.0", null, null, null, null);
+        var runner = await this.StartAsync(new PipelineStageValidatorRunner());
+
+        await this.RunAsync(runner, build.BuildId);
+        Assert.Equal("0:N:N,1:N:Y", await Until(async () => await this.db.ScalarAsync(
+            $"""SELECT string_agg("Requirement_Id" || ':' || "Met_Indicator" || ':' || "Error_Indicator", ',' ORDER BY "Requirement_Id") FROM "BuildPromotionRequirementStatuses" WHERE "Build_Id" = {build.BuildId}""") as string, s => s?.Count(c => c == ',') == 1));
+    }
+
+    [Fact]
     public async Task ACommitToAWatchedRepositoryCreatesAndDeploysABuild()
     {
         WritePipeline(new PipelineStage { Name = "Integration" });
@@ -329,9 +341,10 @@ public sealed class SchedulerRunnerTests : IAsyncLifetime
     {
         public bool Pass { get; set; }
         public bool Throws { get; set; }
+        public PromotionRequirementState? State { get; set; }
         public override RichDescription GetDescription() => new("test requirement");
         public override Task<PromotionRequirementStatus> GetStatusAsync(PromotionContext context)
-            => this.Throws ? throw new InvalidOperationException("unreachable") : Task.FromResult(new PromotionRequirementStatus(this.Pass ? PromotionRequirementState.Met : PromotionRequirementState.Unsatisfied, new(this.Pass ? "passed" : "failed")));
+            => this.Throws ? throw new InvalidOperationException("unreachable") : Task.FromResult(new PromotionRequirementStatus(this.State ?? (this.Pass ? PromotionRequirementState.Met : PromotionRequirementState.Unsatisfied), new(this.Pass ? "passed" : "failed")));
     }
 
     public sealed class Listener : EventListenerBase
