@@ -46,6 +46,7 @@ namespace BuildMaster.WebApplication.Tests
 
             Assert.Equal(["third", "second", "first"], repo.GetCommits(develop).Select(c => c.Message.Trim()));
             Assert.Equal(["second"], repo.GetCommits(develop, skip: 1, take: 1).Select(c => c.Message.Trim()));
+            Assert.Equal(["third"], repo.GetCommits(develop, take: 1).Select(c => c.Message.Trim()));
             var tree = repo.GetTree(develop).ToDictionary(t => t.Name);
             Assert.Equal("second", tree["a.txt"].LatestCommit.Message.Trim());
             Assert.Equal("third", tree["c.txt"].LatestCommit.Message.Trim());

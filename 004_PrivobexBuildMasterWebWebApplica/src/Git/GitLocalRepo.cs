@@ -1022,8 +1022,8 @@ internal sealed class GitLocalRepo : IDisposable
             }
 
             // When until names the head itself, only the head is returned, or nothing if it was
-            // skipped.
-            if (until != null && untilGitObjectId == latestGitObjectId)
+            // skipped; a take already reached by the head also ends the walk here.
+            if ((until != null && untilGitObjectId == latestGitObjectId) || (take != null && count >= take))
             {
                 yield break;
             }
