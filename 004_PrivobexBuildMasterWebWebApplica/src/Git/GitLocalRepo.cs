@@ -1492,8 +1492,7 @@ internal sealed class GitLocalRepo : IDisposable
         }
 
         /// <summary>
-        /// Returns the matching entry with the path of the folder that holds it, not the path
-        /// including the entry's own name.
+        /// Returns the matching entry with its path, including the entry's own name.
         /// </summary>
         private (GitTreeEntry Entry, string Path)? FindPathByObject(GitTree tree, string path, GitSha1ObjectId objectId)
         {
@@ -1514,7 +1513,7 @@ internal sealed class GitLocalRepo : IDisposable
 
                 if (entry.Target == objectId)
                 {
-                    return (entry, path);
+                    return (entry, PathEx.Combine(path, entry.Name));
                 }
             }
 
