@@ -80,6 +80,15 @@ namespace BuildMaster.WebApplication.Tests
         }
 
         [Theory, InlineData(false), InlineData(true)]
+        public async Task AFileIsFoundByItsObjectIdOnABranchThatIsNotTheDefault(bool newBackend)
+        {
+            using var repo = await (await SyncAsync(this.Remote, newBackend)).GetLocalRepositoryAsync();
+            var file = repo.GetTree(new GitBrowseTarget(GitBrowseTargetType.Branch, "develop"), "sub").Single();
+
+            Assert.Equal("sub/b.txt", repo.GetTreeItem(file.Id, "develop")?.Name);
+        }
+
+        [Theory, InlineData(false), InlineData(true)]
         public async Task ASecondSyncFetchesNewCommitsAndDropsDeletedBranches(bool newBackend)
         {
             var remote = repositories.CopyOfRemote();

@@ -729,9 +729,9 @@ internal sealed class GitLocalRepo : IDisposable
         }
         public GitTreeItem? GetTreeItem(string objectId, string branch)
         {
-            // The first commit of the branch is its tip, used both to search the tree and to label
-            // the result.
-            var headCommit = repository.Branches[branch]?.Commits.FirstOrDefault();
+            // The branch's tip, found as Convert finds it, is used both to search the tree and to
+            // label the result.
+            var headCommit = this.Convert(new GitBrowseTarget(GitBrowseTargetType.Branch, branch));
             var headTree = headCommit?.Tree;
             if (headTree == null)
             {
