@@ -1,7 +1,9 @@
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Garvatec.Agent.Metrics;
 using Garvatec.Analyst.Data;
@@ -62,6 +64,7 @@ namespace Garvatec.Tests
 
                 Log.EndSession();
                 Assert.True(WaitFor(() => { sessions.Refresh(); return !sessions.Sessions.Contains(sessionId); }), "the ended session stayed listed");
+                Assert.True(WaitFor(() => ((ICollection)typeof(LiveMonitorServer).GetField("m_Conversations", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_Server)).Count == 0), "the ended conversation stayed with the server");
             }
             finally
             {

@@ -73,9 +73,10 @@ namespace Garvatec.Server.Messaging.Net
 
         /// <summary>
         /// Keyed by conversation Id. Entries are added only after the conversation has started
-        /// successfully.
+        /// successfully, and removed when it closes: that removal can run under the conversation's own
+        /// lock, which Stop takes while holding m_Lock, so it takes no m_Lock and the map is concurrent.
         /// </summary>
-        private readonly Dictionary<Guid, NetworkConversation> m_Conversations = new Dictionary<Guid, NetworkConversation>();
+        private readonly ConcurrentDictionary<Guid, NetworkConversation> m_Conversations = new ConcurrentDictionary<Guid, NetworkConversation>();
 
         /// <summary>
         /// Sockets that are accepted but not yet registered as a control channel or queued for a
@@ -852,8 +853,11 @@ namespace Garvatec.Server.Messaging.Net
 
                 lock (m_Lock)
                 {
-                    m_Conversations.Add(conversation.Id, conversation);
+                    m_Conversations.TryAdd(conversation.Id, conversation);
                 }
+
+                // Either end closing closes both, so the analyst's end closing ends the conversation.
+                analystProxy.Closed += (sender, e) => { NetworkConversation closed; m_Conversations.TryRemove(conversation.Id, out closed); };
             }
             catch (Exception ex)
             {
