@@ -64,7 +64,7 @@ namespace Garvatec.Tests
         }
 
         [Fact]
-        public void Request_adds_the_agent_to_a_project_without_references_and_removes_its_packager_again()
+        public void Request_adds_the_agent_to_a_project_without_references_and_removes_it_and_its_packager_again()
         {
             string projectFile = Path.Combine(m_Folder, "Sample.csproj");
             File.WriteAllText(projectFile,
@@ -84,7 +84,9 @@ namespace Garvatec.Tests
             Assert.Equal(1, LoadProject(projectFile, out ns).SelectNodes(packagerLinks, ns).Count);
 
             new ConfigurationRequest { TargetFileNamePath = projectFile, Operation = ConfigurationOperation.Remove }.Execute();
-            Assert.Equal(0, LoadProject(projectFile, out ns).SelectNodes(packagerLinks, ns).Count);
+            project = LoadProject(projectFile, out ns);
+            Assert.Equal(0, project.SelectNodes(packagerLinks, ns).Count);
+            Assert.Null(project.SelectSingleNode("/vs:Project/vs:ItemGroup/vs:Reference[starts-with(@Include, 'Garvatec.Agent,')]", ns));
         }
 
         [Fact]

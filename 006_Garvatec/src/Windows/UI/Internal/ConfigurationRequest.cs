@@ -1355,6 +1355,11 @@ namespace Garvatec.Windows.UI.Internal
 
             // remove the agent redist
             node = project.SelectSingleNode(String.Format(CultureInfo.InvariantCulture, "/vs:Project/vs:ItemGroup/vs:Content[contains(translate(@Include,'ABCDEFGHIJKLMNOPQRSTUVWXYZ','abcdefghijklmnopqrstuvwxyz'),'{0}')]", AgentAssembly.ToLowerInvariant()), ns);
+            if (node == null)
+            {
+              // Add makes the agent a Reference item
+              node = project.SelectSingleNode("/vs:Project/vs:ItemGroup/vs:Reference[contains(translate(@Include,'ABCDEFGHIJKLMNOPQRSTUVWXYZ','abcdefghijklmnopqrstuvwxyz'),'garvatec.agent,')]", ns);
+            }
             if (node != null)
             {
               XmlNode parent = node.ParentNode;
@@ -1371,6 +1376,10 @@ namespace Garvatec.Windows.UI.Internal
 
             // remove the web agent redist
             node = project.SelectSingleNode(String.Format(CultureInfo.InvariantCulture, "/vs:Project/vs:ItemGroup/vs:Content[contains(translate(@Include,'ABCDEFGHIJKLMNOPQRSTUVWXYZ','abcdefghijklmnopqrstuvwxyz'),'{0}')]", AgentWebAssembly.ToLowerInvariant()), ns);
+            if (node == null)
+            {
+              node = project.SelectSingleNode("/vs:Project/vs:ItemGroup/vs:Reference[contains(translate(@Include,'ABCDEFGHIJKLMNOPQRSTUVWXYZ','abcdefghijklmnopqrstuvwxyz'),'garvatec.agent.web')]", ns);
+            }
             if (node != null)
             {
               XmlNode parent = node.ParentNode;
