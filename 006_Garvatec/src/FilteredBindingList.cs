@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Reflection;
@@ -81,6 +82,9 @@ namespace Garvatec
 
         private void DataSource_ListChanged(object sender, ListChangedEventArgs e)
         {
+            // The source may change on another thread: the list changes under its SyncRoot, which
+            // derived lists lock to read it.
+            lock (((ICollection)this).SyncRoot)
             switch (e.ListChangedType)
             {
                 case ListChangedType.ItemAdded:

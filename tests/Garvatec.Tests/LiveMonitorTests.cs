@@ -107,6 +107,24 @@ namespace Garvatec.Tests
         }
 
         [Fact]
+        public void A_live_session_list_takes_its_source_changes_under_its_lock()
+        {
+            BindingListEx<LiveSession> source = new BindingListEx<LiveSession>();
+            LiveSessionCollection sessions = new LiveSessionCollection(source, null, true);
+            LiveSession session = new LiveSession(new SessionHeader { Id = Guid.NewGuid() });
+            Thread adder = new Thread(() => source.Add(session));
+
+            lock (sessions.SyncLock)
+            {
+                adder.Start();
+                Assert.False(adder.Join(500), "the list changed while its lock was held");
+            }
+
+            adder.Join();
+            Assert.Same(session, sessions[session.Id]);
+        }
+
+        [Fact]
         public void An_event_metric_is_read_back_from_the_session_file()
         {
             Log.StartSession("Tests", "Metrics", new Version(2, 0));

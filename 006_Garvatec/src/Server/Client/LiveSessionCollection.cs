@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 
 namespace Garvatec.Server.Client
@@ -20,9 +21,9 @@ namespace Garvatec.Server.Client
         /// </summary>
         public object SyncLock
         {
-            // This lock is separate from any lock held by the base class; it only guards the ID
-            // lookups below.
-            get { return m_Lock; }
+            // The list's SyncRoot: the base class holds it while it takes the data source's changes,
+            // and the ID lookups below take it too.
+            get { return ((ICollection)this).SyncRoot; }
         }
 
         /// <summary>
@@ -32,7 +33,7 @@ namespace Garvatec.Server.Client
         {
             get
             {
-                lock (m_Lock)
+                lock (SyncLock)
                 {
                     foreach (LiveSession session in Items)
                     {
@@ -50,11 +51,11 @@ namespace Garvatec.Server.Client
         /// </summary>
         public void Remove(Guid sessionId)
         {
-            // Matches are gathered under the lock and removed afterwards, so the base Remove and
-            // any events it raises run outside m_Lock.
+            // Matches are gathered under the lock and removed afterwards, as the list can't change
+            // while it is enumerated; the removal takes the lock again.
             List<LiveSession> toBeRemoved = new List<LiveSession>();
 
-            lock (m_Lock)
+            lock (SyncLock)
             {
                 foreach (LiveSession session in Items)
                 {
@@ -63,10 +64,13 @@ namespace Garvatec.Server.Client
                 }
             }
 
-            foreach (LiveSession session in toBeRemoved)
+            lock (SyncLock)
             {
-                // Every entry with a matching ID is removed, so duplicates are cleared too.
-                Remove(session);
+                foreach (LiveSession session in toBeRemoved)
+                {
+                    // Every entry with a matching ID is removed, so duplicates are cleared too.
+                    Remove(session);
+                }
             }
         }
 
@@ -77,7 +81,7 @@ namespace Garvatec.Server.Client
         public bool TryGetValue(Guid sessionId, out LiveSession session)
         {
             session = null;
-            lock (m_Lock)
+            lock (SyncLock)
             {
                 // This is a linear search, so each lookup costs time in proportion to the size of
                 // the collection.
@@ -92,7 +96,5 @@ namespace Garvatec.Server.Client
             }
             return false;
         }
-
-        private readonly object m_Lock = new object();
     }
 }
