@@ -485,6 +485,42 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("Application names must be unique", await taken.Content.ReadAsStringAsync());
         }
 
+        /// <summary>A file raft whose commit fails leaves no application behind, so the name is free for another try.</summary>
+        [Fact]
+        public async Task ABlankApplicationWhoseRaftCommitFailsIsNotKept()
+        {
+            int raft = DB.Rafts_CreateOrUpdateRaft("Refusing Raft", null, new TestRaft { FailCommit = true }.SerializeToPersistedObjectXml()).Value;
+            try
+            {
+                using var client = host.CreateBehindLicenceCheckClient();
+
+                var response = await CreateBlankInRaftAsync(client, "Unpushed App", "Refusing Raft");
+                ApplicationCache.Invalidate();
+
+                Assert.Contains("push refused", await response.Content.ReadAsStringAsync());
+                Assert.Null(ApplicationCache.GetApplication("Unpushed App"));
+            }
+            finally
+            {
+                DB.Rafts_DeleteRaft(raft);
+            }
+        }
+
+        /// <summary>Creates a blank application, with no scripts or pipeline, in the raft named <paramref name="raftName"/>.</summary>
+        private static async Task<HttpResponseMessage> CreateBlankInRaftAsync(HttpClient client, string name, string raftName)
+        {
+            const string url = "/administration/applications/create-blank";
+            RaftId.InvalidateCache();
+            var page = await client.GetStringAsync(url);
+            return await client.PostAsync(url, new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                [Regex.Match(page, "<input type=\"text\" [^>]*name=\"([^\"]+)\"").Groups[1].Value] = name,
+                [Regex.Match(page, "<select [^>]*name=\"([^\"]+)\"(?:(?!</select>).)*>" + raftName + "<", RegexOptions.Singleline).Groups[1].Value] = raftName,
+                ["__AhEventTarget"] = Regex.Match(page, "<a [^>]*name=\"([^\"]+)\"[^>]*>Create</a>").Groups[1].Value,
+                ["__AhCsrf"] = Regex.Match(page, "name=\"__AhCsrf\" value=\"([^\"]+)\"").Groups[1].Value
+            }));
+        }
+
         [Fact]
         public async Task IssuesAreCreatedRightAfterTheyAreEnabled()
         {
@@ -714,6 +750,21 @@ namespace BuildMaster.WebApplication.Tests
                 .Select(e => DB.Executions_GetManualExecution(e.Execution_Id))
                 .Where(m => m != null && m.ExecutionType_Name == executionType)
                 .ToList();
+
+        /// <summary>A raft that keeps nothing and refuses its commit when asked to.</summary>
+        private sealed class TestRaft : RaftRepository2
+        {
+            [Persistent]
+            public bool FailCommit { get; set; }
+
+            public override IAsyncEnumerable<RaftItem2> GetRaftItemsAsync(CancellationToken cancellationToken = default) => AsyncEnumerable.Empty<RaftItem2>();
+            public override IAsyncEnumerable<RaftItem2> GetRaftItemVersionsAsync(RaftItemType type, string name, CancellationToken cancellationToken = default) => AsyncEnumerable.Empty<RaftItem2>();
+            public override Task WriteRaftItemAsync(RaftItemType type, string name, Stream content, System.DateTimeOffset? lastWriteTime = null, string modifiedByUser = null, CancellationToken cancellationToken = default) => Task.CompletedTask;
+            public override Task DeleteRaftItemAsync(RaftItemType type, string name, CancellationToken cancellationToken = default) => Task.CompletedTask;
+            public override IAsyncEnumerable<string> GetProjectsAsync(bool recursive, CancellationToken cancellationToken = default) => AsyncEnumerable.Empty<string>();
+            public override Task<RaftRepository2> GetProjectScopedRaftRepositoryAsync(string project, CancellationToken cancellationToken = default) => Task.FromResult<RaftRepository2>(new TestRaft { FailCommit = this.FailCommit });
+            public override Task CommitAsync(Privobex.Extensibility.UserDirectories.IUserDirectoryUser user, CancellationToken cancellationToken = default) => this.FailCommit ? throw new IOException("push refused") : Task.CompletedTask;
+        }
 
         private sealed class Context(int executionId, ScopedExecutionLog log) : IGeneralExecutionContext
         {

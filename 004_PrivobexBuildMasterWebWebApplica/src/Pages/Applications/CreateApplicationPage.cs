@@ -308,14 +308,14 @@ internal sealed class CreateApplicationPage : BuildMasterSimplePage
                                         );
                                     }
 
+                                    // A file-based raft is committed before the database, so a
+                                    // failed raft commit rolls the application back too. If any
+                                    // earlier step throws, nothing is pushed to the raft.
+                                    if (raft is not DatabaseRaftRepository2)
+                                        await raft.CommitAsync(User.UserInfo); // wait until the end for file-based rafts
                                     db.CommitTransaction();
                                     ApplicationCache.Invalidate();
 
-                                    // A file-based raft is committed only after the database
-                                    // commit succeeds. If any earlier step throws, nothing is
-                                    // pushed to the raft.
-                                    if (raft is not DatabaseRaftRepository2)
-                                        await raft.CommitAsync(User.UserInfo); // wait until the end for file-based rafts
                                     CloseModalWindow(ApplicationOverviewPage.BuildUrl(applicationId));
                                 }
                                 catch (Exception ex)
