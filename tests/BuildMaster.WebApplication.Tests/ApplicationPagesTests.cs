@@ -506,6 +506,28 @@ namespace BuildMaster.WebApplication.Tests
             }
         }
 
+        /// <summary>Creating an application in a file raft disposes the raft's repository and the application's one in it.</summary>
+        [Fact]
+        public async Task ABlankApplicationInAFileRaftDisposesTheRepositoriesItUsed()
+        {
+            int raft = DB.Rafts_CreateOrUpdateRaft("Counted Raft", null, new TestRaft().SerializeToPersistedObjectXml()).Value;
+            TestRaft.Created = TestRaft.Disposed = 0;
+            try
+            {
+                using var client = host.CreateBehindLicenceCheckClient();
+
+                await CreateBlankInRaftAsync(client, "Counted App", "Counted Raft");
+                ApplicationCache.Invalidate();
+
+                Assert.NotNull(ApplicationCache.GetApplication("Counted App"));
+                Assert.Equal((2, 2), (TestRaft.Created, TestRaft.Disposed));
+            }
+            finally
+            {
+                DB.Rafts_DeleteRaft(raft);
+            }
+        }
+
         /// <summary>Creates a blank application, with no scripts or pipeline, in the raft named <paramref name="raftName"/>.</summary>
         private static async Task<HttpResponseMessage> CreateBlankInRaftAsync(HttpClient client, string name, string raftName)
         {
@@ -751,9 +773,12 @@ namespace BuildMaster.WebApplication.Tests
                 .Where(m => m != null && m.ExecutionType_Name == executionType)
                 .ToList();
 
-        /// <summary>A raft that keeps nothing and refuses its commit when asked to.</summary>
+        /// <summary>A raft that keeps nothing, counts its repositories made and disposed, and refuses its commit when asked to.</summary>
         private sealed class TestRaft : RaftRepository2
         {
+            public static int Created, Disposed;
+            public TestRaft() => Created++;
+
             [Persistent]
             public bool FailCommit { get; set; }
 
@@ -764,6 +789,7 @@ namespace BuildMaster.WebApplication.Tests
             public override IAsyncEnumerable<string> GetProjectsAsync(bool recursive, CancellationToken cancellationToken = default) => AsyncEnumerable.Empty<string>();
             public override Task<RaftRepository2> GetProjectScopedRaftRepositoryAsync(string project, CancellationToken cancellationToken = default) => Task.FromResult<RaftRepository2>(new TestRaft { FailCommit = this.FailCommit });
             public override Task CommitAsync(Privobex.Extensibility.UserDirectories.IUserDirectoryUser user, CancellationToken cancellationToken = default) => this.FailCommit ? throw new IOException("push refused") : Task.CompletedTask;
+            protected override void Dispose(bool disposing) => Disposed++;
         }
 
         private sealed class Context(int executionId, ScopedExecutionLog log) : IGeneralExecutionContext

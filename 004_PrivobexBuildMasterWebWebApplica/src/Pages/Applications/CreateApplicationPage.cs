@@ -200,8 +200,8 @@ internal sealed class CreateApplicationPage : BuildMasterSimplePage
                                 return;
                             }
 
-                            // This context is disposed in the finally block whether creation
-                            // succeeds, fails or throws before the transaction starts.
+                            // This context and the raft are disposed in the finally block whether
+                            // creation succeeds, fails or throws before the transaction starts.
                             var db = new Context();
                             RaftRepository2 raft = null;
                             try
@@ -330,6 +330,7 @@ internal sealed class CreateApplicationPage : BuildMasterSimplePage
                             finally
                             {
                                 db?.Dispose();
+                                raft?.Dispose();
                             }
                         }
                     },
