@@ -74,6 +74,19 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("When build Completes Pipeline", overview);
         }
 
+        /// <summary>A global pipeline made from an application's page is refused under the name of an existing global pipeline.</summary>
+        [Fact]
+        public async Task AGlobalPipelineMadeFromAnApplicationIsRefusedTheNameOfAnExistingGlobalOne()
+        {
+            var app = CreateApplication("Global Clash App");
+            RaftItems.WriteItem(RaftItemType.Pipeline, ApplicationId.Global, "Shared Clash", new Pipeline { Name = "Shared Clash" }.ToJson());
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var response = await TestHost.PostBackAsync(client, $"/pipelines/create?ApplicationId={app.Id}&CreateGlobal=true&TemplateName=NoTemplate", "Create Pipeline", "Shared Clash");
+
+            Assert.Contains("global::Shared Clash already exists", await response.Content.ReadAsStringAsync());
+        }
+
         [Fact]
         public async Task TheStepPageOffersTheApplicationsScripts()
         {

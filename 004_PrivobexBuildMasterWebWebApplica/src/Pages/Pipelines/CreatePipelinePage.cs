@@ -124,7 +124,7 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
                 // Global pipelines are looked up under a "global::" prefix, so the existence check
                 // must use that prefixed name or a clash with an existing global pipeline would go
                 // undetected.
-                if (this.ApplicationId.IsGlobal)
+                if (this.CreateGlobal)
                     val = "global::" + val;
 
                 var newId = RaftItemId.TryParse(RaftItemType.Pipeline, this.ApplicationId, val);
