@@ -125,12 +125,37 @@ namespace BuildMaster.WebApplication.Tests
             Assert.True(saved.AllowFunctionAccess_Indicator);
         }
 
+        /// <summary>Testing a service credential that the service refuses, though nothing it logged was an error, shows the failure.</summary>
+        [Fact]
+        public async Task TestingACredentialThatTheServiceRefusesShowsAnError()
+        {
+            int id = DB.Credentials_CreateOrUpdateCredential("Refused Service", null, null, null, new RefusedCredentials { ServiceUrl = "http://127.0.0.1/" }.SerializeToPersistedObjectXml(), false, null).Value;
+            using var client = host.CreateBehindLicenceCheckClient();
+            using var request = new HttpRequestMessage(HttpMethod.Get, Privobex.BuildMaster.Web.WebApplication.Pages.Credentials.VerifySecureCredentialsPage.BuildUrl(id, "/"));
+            request.Headers.Add("X-Ah-Partial-Render", "ahc1");
+
+            var page = await (await client.SendAsync(request)).Content.ReadAsStringAsync();
+
+            Assert.Contains("[Information] not accepted", page);
+            Assert.Contains("info-box error", page);
+        }
+
         internal static async Task<ApplicationId> CreateApplicationAsync(string name)
         {
             await ExtensionsManager.WaitForInitializationAsync();
             var app = new ApplicationId((await DB.Applications_CreateApplicationAsync(name, null, null)).Value);
             ApplicationCache.Invalidate();
             return app;
+        }
+
+        /// <summary>Credentials that the service refuses, with no warning or error logged.</summary>
+        private sealed class RefusedCredentials : Privobex.Extensibility.Credentials.ServiceCredentials
+        {
+            public override System.Threading.Tasks.ValueTask<bool> ValidateAsync(System.Threading.CancellationToken cancellationToken = default)
+            {
+                this.Log(Privobex.Diagnostics.MessageLevel.Information, "not accepted");
+                return System.Threading.Tasks.ValueTask.FromResult(false);
+            }
         }
 
         /// <summary>Opens the credential from the "Edit Credentials" button of a connection page that its server refused, and saves the fields given.</summary>

@@ -82,7 +82,7 @@ internal sealed class VerifySecureCredentialsPage : BuildMasterSimplePage, IPriv
 
             this.Controls.Add(
                 new InfoBox(
-                    maxMessageLevel switch { MessageLevel.Error => InfoBoxType.Error, MessageLevel.Warning => InfoBoxType.Warning, _ => InfoBoxType.Success },
+                    !result ? InfoBoxType.Error : maxMessageLevel switch { MessageLevel.Error => InfoBoxType.Error, MessageLevel.Warning => InfoBoxType.Warning, _ => InfoBoxType.Success },
                     "Validation Complete"
                 ),
                 new Element("pre", buffer.ToString())
