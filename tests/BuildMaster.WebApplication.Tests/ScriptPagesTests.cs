@@ -228,6 +228,21 @@ namespace BuildMaster.WebApplication.Tests
             Assert.False(File.Exists(path));
         }
 
+        /// <summary>The versions page links a first version's instance to its view page for a user who may view but not manage configuration files.</summary>
+        [Fact]
+        public async Task TheVersionsPageLinksAFirstVersionToAUserWhoMayOnlyViewConfigurationFiles()
+        {
+            var app = await CreateApplicationAsync("Viewed Config App");
+            var fileId = (await DB.ConfigurationFiles_CreateConfigurationFileAsync(app, "viewed.config")).Value;
+            await DB.ConfigurationFiles_CreateConfigurationFileInstanceAsync(fileId, "Prod", null, fileContents: "a=1");
+            using var client = host.CreateBehindLicenceCheckClient();
+
+            var page = await DeniedToAdministratorsAsync(Privobex.Security.BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles, app, null,
+                () => client.GetStringAsync(AllConfigurationFileVersionsPage.BuildUrl(app, fileId)));
+
+            Assert.Contains(">Prod</a>", page);
+        }
+
         /// <summary>The configuration files list's AJAX method gives nothing of an application whose configuration files the user may not view.</summary>
         [Fact]
         public async Task TheConfigurationFilesOfAnApplicationWhereViewingIsDeniedAreNotListed()

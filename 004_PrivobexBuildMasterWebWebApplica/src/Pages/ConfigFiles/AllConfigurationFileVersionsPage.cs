@@ -173,7 +173,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
                     InnerText = i.Instance_Name,
                     Href = ViewConfigurationFilePage.BuildUrl(i.ConfigurationFile_Id, i.Instance_Name, version.Number)
                 };
-                link.Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ManageConfigurationFiles, applicationId: i.Application_Id, environmentId: i.Environment_Id);
+                link.Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_ViewConfigurationFiles, applicationId: i.Application_Id, environmentId: i.Environment_Id);
                 return link;
             }
         }
