@@ -87,6 +87,26 @@ namespace BuildMaster.WebApplication.Tests
             Assert.Contains("global::Shared Clash already exists", await response.Content.ReadAsStringAsync());
         }
 
+        /// <summary>A global pipeline is refused the name of one that already exists in the raft chosen for it.</summary>
+        [Fact]
+        public async Task AGlobalPipelineIsRefusedTheNameOfOneInTheRaftChosenForIt()
+        {
+            int raft = DB.Rafts_CreateOrUpdateRaft("Second Pipelines").Value;
+            try
+            {
+                RaftItems.WriteItem(new RaftItemId(new RaftId(raft), ApplicationId.Global, RaftItemType.Pipeline, "Raft Clash"), new Pipeline { Name = "Raft Clash" }.ToJson());
+                using var client = host.CreateBehindLicenceCheckClient();
+
+                var response = await ApplicationPagesTests.PostFormAsync(client, CreatePipelinePage.BuildUrl(ApplicationId.Global, true) + "&TemplateName=NoTemplate", "Create Pipeline", raft.ToString(), "Raft Clash");
+
+                Assert.Contains("global::Raft Clash already exists", await response.Content.ReadAsStringAsync());
+            }
+            finally
+            {
+                DB.Rafts_DeleteRaft(raft);
+            }
+        }
+
         [Fact]
         public async Task TheStepPageOffersTheApplicationsScripts()
         {

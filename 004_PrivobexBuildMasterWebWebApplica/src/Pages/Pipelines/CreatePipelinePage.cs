@@ -123,11 +123,11 @@ internal sealed class CreatePipelinePage : BuildMasterSimplePage, ISecuredByAppl
 
                 // Global pipelines are looked up under a "global::" prefix, so the existence check
                 // must use that prefixed name or a clash with an existing global pipeline would go
-                // undetected.
+                // undetected. It looks in the raft that the pipeline is saved to.
                 if (this.CreateGlobal)
                     val = "global::" + val;
 
-                var newId = RaftItemId.TryParse(RaftItemType.Pipeline, this.ApplicationId, val);
+                var newId = RaftItemId.TryParse(RaftItemType.Pipeline, this.ApplicationId, ddlRafts.SelectedValue + "::" + val);
                 if (newId == null)
                     return new ValidationResults(false, "invalid pipeline name");
                 if (PipelineCache.GetPipeline(newId).Exists)
