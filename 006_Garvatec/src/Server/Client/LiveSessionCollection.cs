@@ -51,8 +51,8 @@ namespace Garvatec.Server.Client
         /// </summary>
         public void Remove(Guid sessionId)
         {
-            // Matches are gathered under the lock and removed afterwards, as the list can't change
-            // while it is enumerated; the removal takes the lock again.
+            // Matches are gathered first and removed afterwards, under the same lock, as the list
+            // can't change while it is enumerated.
             List<LiveSession> toBeRemoved = new List<LiveSession>();
 
             lock (SyncLock)
@@ -62,10 +62,7 @@ namespace Garvatec.Server.Client
                     if (session.Id == sessionId)
                         toBeRemoved.Add(session);
                 }
-            }
 
-            lock (SyncLock)
-            {
                 foreach (LiveSession session in toBeRemoved)
                 {
                     // Every entry with a matching ID is removed, so duplicates are cleared too.
